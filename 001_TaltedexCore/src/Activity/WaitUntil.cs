@@ -1,0 +1,4 @@
+namespace Taltedex.Core.Activity;
+
+/// <summary>Unix-seconds deadline.</summary>
+public sealed record WaitUntil(double At, string Reason) : WaitBarrier(Reason);

@@ -1,0 +1,3 @@
+using System.Text.Json.Nodes;
+
+namespace Taltedex.Core.Jobs;

@@ -1,0 +1,19 @@
+using System;
+
+namespace Taltedex.Core.Kanban;
+
+/// <summary>Every duration KanbanStore schedules.</summary>
+public sealed record KanbanStoreTiming
+{
+    /// <summary>The default timing.</summary>
+    public static KanbanStoreTiming Standard { get; } = new();
+
+    /// <summary>
+    /// Standard is one shared instance with init-only values. Use a with-expression to vary a
+    /// timing, as in Standard with { Poll = ... }.
+    /// </summary>
+    public TimeSpan Poll { get; init; } = TimeSpan.FromSeconds(30);
+    public TimeSpan BoardsStale { get; init; } = TimeSpan.FromSeconds(30);
+    public TimeSpan ProfilesStale { get; init; } = TimeSpan.FromSeconds(60);
+    public TimeSpan RetryDelay { get; init; } = TimeSpan.FromSeconds(1.5);
+}

@@ -1,0 +1,5 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Taltedex.Core.Rpc;
+
+namespace Taltedex.Core.Questions;

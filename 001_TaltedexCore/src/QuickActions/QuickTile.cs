@@ -1,0 +1,443 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace Taltedex.Core.QuickActions;
+
+/// <summary>
+/// What a quick tile does on a tap.
+///
+/// The RAW strings are a contract, not an enum name: tiles live in the user's
+/// preferences, so a name must keep its spelling forever. New kind, new raw
+/// value - and a kind this build has never heard of decodes into an
+/// Unreadable tile rather than failing.
+/// </summary>
+public static class QuickTileKinds
+{
+    /// <summary>
+    /// Every kind without its own arm writes as "search", so a new kind needs an arm here before
+    /// its tiles are saved.
+    /// </summary>
+    public static string Raw(this QuickTileKind kind) => kind switch
+    {
+        QuickTileKind.NewChat => "new-chat",
+        QuickTileKind.Memo => "memo",
+        QuickTileKind.Talk => "talk",
+        QuickTileKind.Send => "send",
+        QuickTileKind.OpenChat => "open-chat",
+        QuickTileKind.AddTask => "add-task",
+        QuickTileKind.RunJob => "run-job",
+        QuickTileKind.Page => "page",
+        _ => "search",
+    };
+
+    /// <summary>
+    /// The cast to nullable makes an unmatched string give null rather than the first enum value.
+    /// The match is exact, so "New-Chat" does not parse.
+    /// </summary>
+    public static QuickTileKind? Parse(string raw) =>
+        System.Enum.GetValues<QuickTileKind>().Cast<QuickTileKind?>()
+            .FirstOrDefault(k => k.Value.Raw() == raw);
+
+    /// <summary>run-job fires without leaving the ribbon.</summary>
+    public static bool StaysOnPage(this QuickTileKind kind) => kind == QuickTileKind.RunJob;
+
+    /// <summary>These kinds talk to a chat, so they are the ones that fail when
+    /// there is no reachable agent.</summary>
+    public static bool NeedsBot(this QuickTileKind kind) => kind is
+        QuickTileKind.NewChat or QuickTileKind.Memo or QuickTileKind.Talk or QuickTileKind.Send or
+        QuickTileKind.OpenChat;
+
+    /// <summary>
+    /// Null and empty both fall back to the generic label. Create passes nulls, so a new tile
+    /// always gets the generic name.
+    /// </summary>
+    public static string DefaultName(this QuickTileKind kind, string? bot, string? job, string? page) => kind switch
+    {
+        QuickTileKind.NewChat => "New Chat",
+        QuickTileKind.Memo => "Memo",
+        QuickTileKind.Talk => "Talk",
+        QuickTileKind.Send => "Message",
+        QuickTileKind.OpenChat => string.IsNullOrEmpty(bot) ? "Open Chat" : bot!,
+        QuickTileKind.AddTask => "Add Task",
+        QuickTileKind.RunJob => string.IsNullOrEmpty(job) ? "Run Job" : job!,
+        QuickTileKind.Page => string.IsNullOrEmpty(page) ? "Page" : page!,
+        _ => "Search Chats",
+    };
+
+    public static (string symbol, QuickTileColor color) DefaultLook(this QuickTileKind kind) => kind switch
+    {
+        QuickTileKind.NewChat => ("square.and.pencil", QuickTileColor.Accent),
+        QuickTileKind.Memo => ("mic.fill", QuickTileColor.Red),
+        QuickTileKind.Talk => ("waveform", QuickTileColor.Green),
+        QuickTileKind.Send => ("paperplane.fill", QuickTileColor.Indigo),
+        QuickTileKind.OpenChat => ("bubble.left.fill", QuickTileColor.Green),
+        QuickTileKind.AddTask => ("checklist", QuickTileColor.Teal),
+        QuickTileKind.RunJob => ("bolt.fill", QuickTileColor.Orange),
+        QuickTileKind.Page => ("square.grid.2x2.fill", QuickTileColor.Gray),
+        _ => ("magnifyingglass", QuickTileColor.Gray),
+    };
+
+    /// <summary>
+    /// The persisted colour is the lower-cased member name. Renaming a member changes what is
+    /// written, and older rows stop matching it.
+    /// </summary>
+    public static string Raw(this QuickTileColor color) => color.ToString().ToLowerInvariant();
+
+    public static QuickTileColor? ParseColor(string raw) =>
+        System.Enum.GetValues<QuickTileColor>().Cast<QuickTileColor?>()
+            .FirstOrDefault(c => c.Value.Raw() == raw);
+}
+
+/// <summary>
+/// One user-made control: a persisted description of a ready-to-fire action
+/// that one tap performs anywhere.
+///
+/// EVERY PROPERTY MUST COMPARE. The value store deduplicates on equality, so
+/// a property that equality ignores would change in memory but never reach
+/// disk. Therefore <see cref="Unreadable"/> compares, and
+/// <see cref="Subtitle"/> recomputes from the compared fields instead of
+/// backing one.
+///
+/// <see cref="Name"/>, <see cref="Symbol"/> and <see cref="Color"/> carry
+/// property-level defaults, so a row lacking those keys still decodes.
+/// </summary>
+public sealed record QuickTile
+{
+    public required string Id { get; init; }
+    public required string Kind { get; init; }
+    public string Name { get; init; } = "";
+    public string Symbol { get; init; } = "square.grid.2x2.fill";
+    public string Color { get; init; } = "gray";
+    public bool Wide { get; init; }
+    public bool Short { get; init; }
+    public string? Bot { get; init; }
+    public string? BotName { get; init; }
+    public string? Project { get; init; }
+    public string? ProjectName { get; init; }
+    public string? Message { get; init; }
+
+    /// <summary>
+    /// A kind-specific option; null when the stored row has no such key.
+    /// </summary>
+    public bool? Flag { get; init; }
+    public string? Job { get; init; }
+    public string? JobName { get; init; }
+    public string? Page { get; init; }
+    public string? PageName { get; init; }
+    public string? Pin { get; init; }
+    public string? PinName { get; init; }
+
+    /// <summary>
+    /// Flag compares as a nullable, so an absent flag (null) differs from false. Extra keys and
+    /// unreadable content compare by value, so a change to either counts as a change.
+    /// </summary>
+    public bool Equals(QuickTile? other)
+    {
+        if (ReferenceEquals(this, other)) return true;
+        // The plain value comparisons run before the string and JSON ones.
+        if (other is null || Wide != other.Wide || Short != other.Short || Flag != other.Flag) return false;
+        // Id goes through the same comparer that GetHashCode uses, which keeps equal tiles hashing
+        // equal.
+        bool Same(string? a, string? b) => QuickTileJson.Text.Equals(a, b);
+        return Same(Id, other.Id) && Same(Kind, other.Kind) && Same(Name, other.Name) &&
+               Same(Symbol, other.Symbol) && Same(Color, other.Color) && Same(Bot, other.Bot) &&
+               Same(BotName, other.BotName) && Same(Project, other.Project) && Same(ProjectName, other.ProjectName) &&
+               Same(Message, other.Message) && Same(Job, other.Job) && Same(JobName, other.JobName) &&
+               Same(Page, other.Page) && Same(PageName, other.PageName) && Same(Pin, other.Pin) &&
+               Same(PinName, other.PinName) && QuickTileJson.SameValue(ExtraJson, other.ExtraJson) &&
+               QuickTileJson.SameValue(Unreadable, other.Unreadable);
+    }
+
+    /// <summary>Equal tiles share an id, so identity is the id.</summary>
+    public override int GetHashCode() => QuickTileJson.Text.GetHashCode(Id);
+
+    /// <summary>
+    /// A tile this build does not know how to run - today, a kind added by a
+    /// newer app. When it is present it IS the tile: every other property is
+    /// ignored and <see cref="ToJson"/> writes the original node back
+    /// untouched, so saving settings can never lose an action it could not
+    /// even display.
+    /// </summary>
+    public string? Unreadable { get; init; }
+    /// <summary>
+    /// Keys this build does not recognise, held as canonical text. Only Read sets it, and ToJson
+    /// writes it back.
+    /// </summary>
+    private string? ExtraJson { get; init; }
+
+    /// Null when the kind is unknown to this build.
+    public QuickTileKind? Known => Unreadable is null ? QuickTileKinds.Parse(Kind) : null;
+
+    /// <summary>
+    /// A colour string this build does not know shows as gray but stays stored as written.
+    /// </summary>
+    public QuickTileColor Tint => QuickTileKinds.ParseColor(Color) ?? QuickTileColor.Gray;
+
+    /// <summary>Build a tile of a given kind with its defaults.</summary>
+    public static QuickTile Create(
+        QuickTileKind kind,
+        string? id = null,
+        string? name = null,
+        string? symbol = null,
+        QuickTileColor? color = null,
+        bool wide = false) =>
+        new()
+        {
+            Id = id ?? System.Guid.NewGuid().ToString("D").ToUpperInvariant(),
+            Kind = kind.Raw(),
+            Name = name ?? kind.DefaultName(null, null, null),
+            Symbol = symbol ?? kind.DefaultLook().symbol,
+            Color = (color ?? kind.DefaultLook().color).Raw(),
+            Wide = wide,
+        };
+
+    /// <summary>A tile whose persisted form is kept verbatim for writing
+    /// back. Its id is the node's own when it has one, and a stable hash of
+    /// the content otherwise, because two unreadable tiles must not collide
+    /// and a REORDER must not rewrite an id.</summary>
+    public static QuickTile FromUnreadable(JsonNode raw)
+    {
+        // The canonical text is computed first because both the stored content and a fallback id
+        // come from it.
+        var canonical = QuickTileJson.Canonical(raw);
+        // Only a string id is used. A numeric or missing id falls back to the content hash, so
+        // identical content always gets the same id.
+        var id = StringOf(J.Get(raw, "id")) ?? StableID(canonical);
+        return new QuickTile
+        {
+            Id = id,
+            Kind = StringOf(J.Get(raw, "kind")) ?? "unknown",
+            Name = StringOf(J.Get(raw, "name")) ?? "Unknown Action",
+            Symbol = "questionmark.square.dashed",
+            Color = QuickTileKinds.Raw(QuickTileColor.Gray),
+            Wide = J.Get(raw, "wide") is JsonValue { } w && w.GetValueKind() == JsonValueKind.True,
+            Short = J.Get(raw, "short") is JsonValue { } s && s.GetValueKind() == JsonValueKind.True,
+            Unreadable = canonical,
+        };
+    }
+
+    /// <summary>
+    /// Numbers, booleans, nulls and missing keys all give null.
+    /// </summary>
+    private static string? StringOf(JsonNode? node) =>
+        node is JsonValue { } v && v.GetValueKind() == JsonValueKind.String ? v.GetValue<string>() : null;
+
+    /// <summary>FNV-1a 64 over the canonical content: deterministic across
+    /// runs, which the persisted layout cannot do without.</summary>
+    private static string StableID(string canonical)
+    {
+        // This is the FNV-1a 64-bit offset basis. Changing it changes every hashed id already on
+        // disk.
+        var acc = 0xcbf29ce484222325ul;
+        foreach (var b in Encoding.UTF8.GetBytes(canonical))
+        {
+            // XOR comes before the multiply, which is the 1a order. Swapping them gives different
+            // ids.
+            acc ^= b;
+            // This relies on the multiply wrapping modulo 2^64. In a checked context it would
+            // throw.
+            acc *= 0x100000001b3ul;
+        }
+
+        // The hash is lower-case hex with no padding, so a hash below 2^60 yields fewer than 16
+        // digits.
+        return "unreadable-" + acc.ToString("x");
+    }
+
+    /// <summary>One element of the preferences array. Returns null when a
+    /// value is in the wrong shape - the caller drops that tile for this
+    /// read.</summary>
+    internal static QuickTile? Read(JsonElement row)
+    {
+        // Non-object rows, such as a bare string or number, are dropped.
+        if (row.ValueKind != JsonValueKind.Object)
+        {
+            return null;
+        }
+
+        // Each Take removes its key from this dictionary, so whatever is left afterwards is the
+        // set of unknown keys.
+        var remaining = QuickTileJson.Fields(row);
+        // A wrong-typed key clears this flag, but reading continues so that every known key is
+        // still removed.
+        var ok = true;
+        string? Str(string k) => StrOrNull(Take(k, ref remaining), ref ok);
+        bool? Bl(string k) => BoolOrNull(Take(k, ref remaining), ref ok);
+
+        // Id and kind must both be strings. Without them the tile is dropped immediately.
+        if (Str("id") is not { } id || Str("kind") is not { } kind)
+        {
+            return null;
+        }
+
+        // Missing keys get the same defaults as the property initialisers.
+        var tile = new QuickTile
+        {
+            Id = id,
+            Kind = kind,
+            Name = Str("name") ?? "",
+            Symbol = Str("symbol") ?? "square.grid.2x2.fill",
+            Color = Str("color") ?? QuickTileKinds.Raw(QuickTileColor.Gray),
+            Wide = Bl("wide") ?? false,
+            Short = Bl("short") ?? false,
+            Bot = Str("bot"),
+            BotName = Str("botName"),
+            Project = Str("project"),
+            ProjectName = Str("projectName"),
+            Message = Str("message"),
+            Flag = Bl("flag"),
+            Job = Str("job"),
+            JobName = Str("jobName"),
+            Page = Str("page"),
+            PageName = Str("pageName"),
+            Pin = Str("pin"),
+            PinName = Str("pinName"),
+        };
+
+        // One wrong-typed known key, such as "wide": "yes", drops the whole tile.
+        if (!ok)
+        {
+            return null;
+        }
+
+        // With no extras, ExtraJson stays null, so the tile equals one built in code with the same
+        // fields.
+        if (remaining.Count == 0)
+        {
+            return tile;
+        }
+
+        // If the extras cannot be rebuilt, the tile is kept without them.
+        try
+        {
+            return tile with { ExtraJson = QuickTileJson.Canonical(QuickTileJson.Object(remaining)) };
+        }
+        catch (System.Exception error) when (error is JsonException or System.InvalidOperationException)
+        {
+            return tile;
+        }
+    }
+
+    /// <summary>Properties are written in a fixed order, always - and so is
+    /// an unreadable tile's recorded content, because the id may be a hash of
+    /// it.</summary>
+    internal JsonNode ToJson()
+    {
+        if (Unreadable is { } raw)
+        {
+            // The node is re-parsed on every call, so callers never share a node with this tile.
+            return JsonNode.Parse(raw, null, QuickTileJson.ReadOptions)!;
+        }
+
+        // Extras go into the object first, so they precede the known keys in the output, and a
+        // known key always overwrites an extra of the same name.
+        var o = ExtraJson is { } extra
+            ? JsonNode.Parse(extra, null, QuickTileJson.ReadOptions)!.AsObject()
+            : new JsonObject();
+        o["id"] = Id;
+        o["kind"] = Kind;
+        o["name"] = Name;
+        o["symbol"] = Symbol;
+        o["color"] = Color;
+        // Wide and short are written only when true. An absent key reads back as false, so a round
+        // trip stays equal.
+        if (Wide)
+        {
+            o["wide"] = true;
+        }
+
+        if (Short)
+        {
+            o["short"] = true;
+        }
+
+        void Put(string k, string? v)
+        {
+            if (v is not null) o[k] = v;
+        }
+        Put("bot", Bot);
+        Put("botName", BotName);
+        Put("project", Project);
+        Put("projectName", ProjectName);
+        Put("message", Message);
+        // Both true and false are written. Null is omitted, which keeps null distinct from false
+        // after a round trip.
+        if (Flag is { } flag) o["flag"] = flag;
+        Put("job", Job);
+        Put("jobName", JobName);
+        Put("page", Page);
+        Put("pageName", PageName);
+        Put("pin", Pin);
+        Put("pinName", PinName);
+        return o;
+    }
+
+    /// <summary>Recomputed on every read, never stored. The inputs are the
+    /// compared fields, and the value store deduplicates on that equality: a
+    /// stored derivation would freeze on the first comparison it lost.</summary>
+    public string Subtitle(string? currentBotName)
+    {
+        // The name is taken from the live bot name, then the stored name, then the raw bot id,
+        // then the empty string.
+        var name = currentBotName ?? BotName ?? Bot ?? "";
+        // Known is null for unreadable tiles and unknown kinds, and both fall to the last arm.
+        return Known switch
+        {
+            QuickTileKind.Memo => "to " + name,
+            QuickTileKind.Talk => "with " + name,
+            QuickTileKind.NewChat => (ProjectName ?? Project) is { Length: > 0 } p ? "in " + p : "with " + name,
+            QuickTileKind.Send => Flag == true ? "with " + name : "asks " + name,
+            QuickTileKind.OpenChat => "chat with " + name,
+            QuickTileKind.AddTask => Bot is null ? "for me" : "for " + name,
+            QuickTileKind.RunJob => "run job",
+            QuickTileKind.Page => "page",
+            QuickTileKind.Search => "all chats",
+            _ => "needs a newer app",
+        };
+    }
+
+    /// <summary>
+    /// A missing key yields default(JsonElement), whose kind is Undefined, and the readers treat
+    /// that as absent.
+    /// </summary>
+    private static JsonElement Take(string key, ref Dictionary<string, JsonElement> remaining) =>
+        remaining.Remove(key, out var v) ? v : default;
+
+    private static string? StrOrNull(JsonElement e, ref bool ok)
+    {
+        // An explicit JSON null counts the same as a missing key.
+        if (e.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null)
+        {
+            return null;
+        }
+
+        if (e.ValueKind == JsonValueKind.String)
+        {
+            return e.GetString();
+        }
+
+        // A wrong type is recorded rather than thrown, so Read decides whether the tile survives.
+        ok = false;
+        return null;
+    }
+
+    private static bool? BoolOrNull(JsonElement e, ref bool ok)
+    {
+        if (e.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null)
+        {
+            return null;
+        }
+
+        if (e.ValueKind is JsonValueKind.True or JsonValueKind.False)
+        {
+            return e.GetBoolean();
+        }
+
+        ok = false;
+        return null;
+    }
+
+}

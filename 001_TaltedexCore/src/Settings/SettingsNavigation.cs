@@ -1,0 +1,8 @@
+/*
+ * Settings categories, General first, and soft or hard top edges.
+ */
+namespace Taltedex.Core.Settings;
+
+public enum SettingsCategory { General, Appearance, Chat, Sounds, Gateway, About }
+
+public enum TopEdge { Soft, Hard }

@@ -1,0 +1,52 @@
+namespace Taltedex.Core.Voice;
+
+/// <summary>
+/// Which half a route serves.
+/// </summary>
+public enum TalkRouteKind
+{
+    /// <summary>
+    /// Listening half. Routes and choices both carry a kind, so one list can hold both halves and
+    /// be split by it.
+    /// </summary>
+    Input,
+    /// <summary>
+    /// Speaking half. The speaker button stands behind a route of this kind.
+    /// </summary>
+    Output,
+}
+
+/// <summary>
+/// One audio destination the OS reports.
+/// </summary>
+/// <param name="Kind">Which half it serves.</param>
+/// <param name="IsActive">True for the route currently in use.</param>
+/// <param name="IsDefault">True for the system default route.</param>
+public sealed record TalkAudioRoute(
+    string Id,
+    string Name,
+    TalkRouteKind Kind,
+    bool IsActive,
+    bool IsDefault = false);
+
+/// <summary>
+/// One selectable router in the Voice window.
+/// </summary>
+/// <param name="Id">The device id (<see cref="TalkAudioRoute.Id"/>).</param>
+/// <param name="Kind">Which half it serves.</param>
+/// <param name="IsSelected">True only for the router the user chose.</param>
+public sealed record TalkRouteChoice(
+    string Id,
+    string Label,
+    TalkRouteKind Kind,
+    bool IsSelected);
+
+/// <summary>
+/// The one button behind a speaking route: whether it can be pressed, whether
+/// it is on, and the label and glyph it shows.
+/// </summary>
+public sealed record TalkSpeakerButton(
+    bool Enabled,
+    bool Active,
+    string Label,
+    string Glyph);

@@ -1,0 +1,13 @@
+using IxdaZo.Shell;
+using Microsoft.UI.Xaml;
+using Screen = IxdaZo.Shell.PageScreen;
+
+namespace IxdaZo.Features.BotPages;
+
+public sealed class MessagingPage : PageHost
+{
+    /// <summary>
+    /// The argument is ignored. Every host starts on a fresh MessagingModel.
+    /// </summary>
+    protected override Screen First(object? argument) => new MessagingModel();
+}

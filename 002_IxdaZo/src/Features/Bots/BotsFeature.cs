@@ -1,0 +1,20 @@
+using IxdaZo.Features.Heads;
+using IxdaZo.Shell;
+
+using Taltedex.Core.Bots;
+using Taltedex.Core.Util;
+
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Xaml.Controls;
+
+namespace IxdaZo.Features.Bots;
+
+public static class BotsFeature
+{
+    public static void Register()
+    {
+        // Face changes from a bot row open the head editor on that bot's model.
+        BotActions.ChangeFace = (bot, root) => Heads.HeadsFeature.EditHead(bot.Model, root);
+    }
+
+}

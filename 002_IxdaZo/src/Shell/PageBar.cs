@@ -1,0 +1,28 @@
+using IxdaZo.Features.Settings;
+using Taltedex.Core.Shell;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Automation;
+
+namespace IxdaZo.Shell;
+
+public static class PageBar
+{
+    /// <summary>
+    /// The automation id of a page title, e.g. "sessions" gives "sessions.title".
+    /// </summary>
+    public static string TitleId(string page) => page + ".title";
+
+    public static void Title(TextBlock title, string page)
+    {
+        title.FontSize = DesktopLook.PageTitleSize(ThemeService.State.DesktopLook);
+        title.FontWeight = new Windows.UI.Text.FontWeight { Weight = 600 };
+        // A null page leaves the title without an automation id.
+        if (page != null) AutomationProperties.SetAutomationId(title, TitleId(page));
+    }
+
+    public static void Glyph(FontIcon glyph) => glyph.FontSize = 15;
+
+    public static Thickness Padding(double top, double bottom)
+        => new(20, top, DesktopLook.BarTrailingPad, bottom);
+}
