@@ -1,0 +1,1 @@
+// Replacement for CSharpMath (not served): filled by the Typeset work.
