@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Taltedex.Core.Json;
 using Taltedex.Core.Rpc;
 
 namespace Taltedex.Core.Activity;
@@ -17,6 +16,10 @@ public sealed class ActivityStore
     };
 
     public static readonly TimeSpan ReadTimeout = TimeSpan.FromSeconds(15);
+
+    /// <summary>A background process this client recorded for the session; Running is what the
+    /// last process read said.</summary>
+    public sealed record ProcessClaim(string Id, bool Running);
 
     /// <summary>
     /// Unix seconds with millisecond precision, for example 1500 ms gives 1.5.

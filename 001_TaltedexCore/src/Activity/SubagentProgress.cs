@@ -2,33 +2,33 @@ namespace Taltedex.Core.Activity;
 
 public sealed record SubagentProgress
 {
-    public required string Id { get; init; }
-    public string? ParentId { get; init; }
-    public required string Goal { get; init; }
-    public string? SessionId { get; init; }
-    public string? DelegationId { get; init; }
-    public string? Model { get; init; }
-    public required SubagentStatus Status { get; init; }
+    public string Id { get; set; } = "";
+    public string? ParentId { get; set; }
+    public string Goal { get; set; } = "";
+    public string? SessionId { get; set; }
+    public string? DelegationId { get; set; }
+    public string? Model { get; set; }
+    public SubagentStatus Status { get; set; }
     /// <summary>
     /// Defaults to one task, so a record built without counts describes a single task at TaskIndex
     /// 0.
     /// </summary>
-    public int TaskCount { get; init; } = 1;
-    public int TaskIndex { get; init; }
-    public double StartedAt { get; init; }
-    public double UpdatedAt { get; init; }
-    public double? DurationSeconds { get; init; }
-    public double? InputTokens { get; init; }
-    public double? OutputTokens { get; init; }
-    public double? ToolCount { get; init; }
+    public int TaskCount { get; set; } = 1;
+    public int TaskIndex { get; set; }
+    public double StartedAt { get; set; }
+    public double UpdatedAt { get; set; }
+    public double? DurationSeconds { get; set; }
+    public double? InputTokens { get; set; }
+    public double? OutputTokens { get; set; }
+    public double? ToolCount { get; set; }
     /// <summary>
     /// Collections start empty rather than null, so readers need no null check.
     /// </summary>
-    public ValueList<string> FilesRead { get; init; } = ValueList<string>.Empty;
-    public ValueList<string> FilesWritten { get; init; } = ValueList<string>.Empty;
-    public ValueList<SubagentStreamEntry> Stream { get; init; } = ValueList<SubagentStreamEntry>.Empty;
-    public string? Summary { get; init; }
-    public string? CurrentTool { get; init; }
+    public ValueList<string> FilesRead { get; set; } = ValueList<string>.Empty;
+    public ValueList<string> FilesWritten { get; set; } = ValueList<string>.Empty;
+    public ValueList<SubagentStreamEntry> Stream { get; set; } = ValueList<SubagentStreamEntry>.Empty;
+    public string? Summary { get; set; }
+    public string? CurrentTool { get; set; }
 
     /// <summary>
     /// Derived from Status alone; timestamps and durations are not consulted.

@@ -409,6 +409,28 @@ namespace Taltedex.Core.Activity
                 Changed?.Invoke();
         }
 
+        /// <summary>
+        /// One read of a ledger route. Null when the route gave nothing readable, so the caller keeps
+        /// that route's last snapshot instead of evicting its sessions.
+        /// </summary>
+        private async Task<WorkingLedgerSnapshot?> ReadRouteAsync(string path, bool fromServe, CancellationToken ct)
+        {
+            try
+            {
+                var json = await _restGet(path, ct).ConfigureAwait(false);
+                return json == null ? null : WorkingLedgerSnapshot.Parse(json, fromServe);
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                return null;
+            }
+            catch (Exception)
+            {
+                // A route that is briefly unavailable leaves its last snapshot in place.
+                return null;
+            }
+        }
+
         private async Task LoopAsync(CancellationToken ct)
         {
             while (!ct.IsCancellationRequested)

@@ -74,7 +74,7 @@ public sealed record MessagingCatalogPlatform(
             .Select(From)
             .OfType<MessagingCatalogPlatform>()
             .Where(c => seen.Add(c.Name)));
-        return new EquatableList<MessagingCatalogPlatform>(added);
+        return new ValueList<MessagingCatalogPlatform>(added);
     }
 
     /// <summary>Case-insensitive match against the platform name, display title, or blurb.</summary>
@@ -120,7 +120,7 @@ public sealed record MessagingCatalogInstallResult(
             .Select(PagesRest.PgString)
             .Where(s => !string.IsNullOrEmpty(s))
             .OfType<string>());
-        var platformList = new EquatableList<string>(platforms);
+        var platformList = new ValueList<string>(platforms);
 
         var w = new List<string>();
         w.AddRange((J.Arr(json, "warnings") ?? new JsonArray())
@@ -134,7 +134,7 @@ public sealed record MessagingCatalogInstallResult(
             Platforms: platformList,
             Error: string.IsNullOrEmpty(err) ? null : err,
             InstallCommand: string.IsNullOrEmpty(cmd) ? null : cmd,
-            Warnings: new EquatableList<string>(w));
+            Warnings: new ValueList<string>(w));
     }
 }
 

@@ -174,20 +174,20 @@ public sealed record MessagingPlatform(
             .Select(From)
             .OfType<MessagingPlatform>()
             .Where(p => seen.Add(p.Id)));
-        return new R<MessagingPlatform>(rows);
+        return new ValueList<MessagingPlatform>(rows);
     }
 
     /// <summary>
     /// The everyday secrets: the tokens that representative setup guides
     /// start with. Shown first.
     /// </summary>
-    public IReadOnlyList<MessagingEnvVar> Keys { get { var r = new List<MessagingEnvVar>(); r.AddRange(Vars.Where(v => !v.Advanced)); return new R<MessagingEnvVar>(r); } }
+    public IReadOnlyList<MessagingEnvVar> Keys { get { var r = new List<MessagingEnvVar>(); r.AddRange(Vars.Where(v => !v.Advanced)); return new ValueList<MessagingEnvVar>(r); } }
 
     /// <summary>
     /// Optional and rare settings (an address filter, a channel to post to
     /// instead of the default). Kept out of the way.
     /// </summary>
-    public IReadOnlyList<MessagingEnvVar> AdvancedKeys { get { var r = new List<MessagingEnvVar>(); r.AddRange(Vars.Where(v => v.Advanced)); return new R<MessagingEnvVar>(r); } }
+    public IReadOnlyList<MessagingEnvVar> AdvancedKeys { get { var r = new List<MessagingEnvVar>(); r.AddRange(Vars.Where(v => v.Advanced)); return new ValueList<MessagingEnvVar>(r); } }
 
     /// <summary>The state the gateway is reporting, in everyday words.</summary>
     public MessagingStatus Status => MessagingStatus.Of(this);
@@ -235,7 +235,7 @@ public sealed record MessagingPlatform(
     /// </summary>
     public static IReadOnlyList<MessagingPlatform> Sorted(
         IEnumerable<MessagingPlatform> rows, string query) =>
-        new R<MessagingPlatform>(rows.Where(p => p.Matches(query))
+        new ValueList<MessagingPlatform>(rows.Where(p => p.Matches(query))
             .OrderBy(p => MessagingStatus.SortRank(p.Status.Kind))
             .ThenBy(p => p.Name, System.StringComparer.CurrentCultureIgnoreCase)
             .ToList());

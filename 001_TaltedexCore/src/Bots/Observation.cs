@@ -1,4 +1,4 @@
-using Taltedex.Core.Chats;
+using Taltedex.Core.Chat;
 using Taltedex.Core.Groups;
 
 namespace Taltedex.Core.Bots;

@@ -439,6 +439,34 @@ public sealed partial class BriefsStore
             _entries.Remove(all[i].Id);
     }
 
+    /// <summary>
+    /// Restores what SaveToDiskLocked wrote. A missing, unreadable or malformed cache leaves the
+    /// store empty.
+    /// </summary>
+    private void LoadFromDisk()
+    {
+        lock (_gate)
+        {
+            try
+            {
+                if (!File.Exists(_cachePath))
+                    return;
+                var payload = JsonSerializer.Deserialize<DiskPayload>(File.ReadAllText(_cachePath!));
+                if (payload is null)
+                    return;
+                foreach (var e in payload.Entries)
+                    _entries[e.Id] = e;
+                foreach (var id in payload.SeenIds)
+                    AddSeenLocked(id);
+                _nextSeq = Math.Max(payload.NextSeq, _entries.Values.Select(e => e.Sequence).DefaultIfEmpty(0).Max());
+                TrimLocked();
+            }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
+            catch (JsonException) { }
+        }
+    }
+
     private void SaveToDiskLocked()
     {
         if (string.IsNullOrWhiteSpace(_cachePath))

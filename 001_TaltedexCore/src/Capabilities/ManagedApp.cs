@@ -1,4 +1,3 @@
-using Taltedex.Core.Ports;
 namespace Taltedex.Core.Capabilities;
 
 /// <summary>

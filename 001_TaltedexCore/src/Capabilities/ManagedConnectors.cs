@@ -185,7 +185,7 @@ public sealed class ManagedConnectorsApi(RpcConnection rpc)
         else if (reconnect && connectionId is not null) p["connection_id"] = connectionId;
         // A null operation from the gateway becomes an InvalidConnectorResponse failure instead of
         // a null return.
-        var op = ManagedWire.Operation(await Call("connectors.connect", p, profile), new dp<string>(slug))
+        var op = ManagedWire.Operation(await Call("connectors.connect", p, profile), ValueList.Create(slug))
                  ?? throw new ConnectorFailure(ConnectorErrorReason.InvalidConnectorResponse, null, "no operation");
         return op;
     }

@@ -43,7 +43,7 @@ public sealed class ServerIssues
                 // Rows past their lifetime stay in _stored but are filtered out here, newest
                 // SeenAt first, so every read re-applies the cutoff.
                 var list = new List<ServerIssue>(_stored.Where(i => i.LastSeen > cutoff).OrderByDescending(i => i.SeenAt));
-                return new KeepOrder<ServerIssue>(list);
+                return new ValueList<ServerIssue>(list);
             }
         }
     }

@@ -42,7 +42,7 @@ public sealed record ToolsetConfig(
                 J.Text(p, "post_setup"),
                 env,
                 J.Text(p, "web_backend"),
-                new DN<string>((J.Arr(p, "capabilities") ?? new JsonArray()).Select(J.AsString).OfType<string>().ToList())));
+                new ValueList<string>((J.Arr(p, "capabilities") ?? new JsonArray()).Select(J.AsString).OfType<string>().ToList())));
         }
         return new(
             J.Bool(v, "has_category") ?? false,

@@ -60,7 +60,7 @@ public sealed class FileTranscriptCache : ITranscriptCache
 		}));
 		// The two flags between row id and interrupted are not stored, so they always come back
 		// false.
-		return new ChatMessage(d.Id,d.Role,new dn<ChatPart>(parts),d.Timestamp,d.RowId,false,false,d.Interrupted);
+		return new ChatMessage(d.Id,d.Role,new ValueList<ChatPart>(parts),d.Timestamp,d.RowId,false,false,d.Interrupted);
 	}
 
 	sealed record Dto(string Id,Role Role,List<PartDto> Parts,DateTimeOffset? Timestamp,long? RowId,bool Interrupted);

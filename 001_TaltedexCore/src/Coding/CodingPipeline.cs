@@ -9,7 +9,6 @@ namespace Taltedex.Core.Coding;
 
 using Taltedex.Core.Insights;
 using Taltedex.Core.Sessions;
-using Taltedex.Core.Tiles;
 
 /// <summary>The four pipeline buckets, in display order.</summary>
 public enum CodingPipelineBucket { Ready, NeedsYou, InFlight, Shipped }

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Taltedex.Core.Chat;
 using Taltedex.Core.Model;
+using Taltedex.Core.Models;
 using Taltedex.Core.Net;
 using Taltedex.Core.Rpc;
 using Taltedex.Core.Screen;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
+using Taltedex.Core.Models;
 
 namespace Taltedex.Core.Composer;
 
@@ -44,6 +45,13 @@ public sealed record ModelOptions(
                 if (price is not null) pricing[entry.Key] = price;  // null = free, omitted
             }
 
+            var multipliers = new Dictionary<string, double>();
+            JsonObject usageMultipliers = J.Obj(item, "usage_multipliers") ?? new JsonObject();
+            foreach (KeyValuePair<string, JsonNode?> entry in usageMultipliers)
+            {
+                if (J.Num(usageMultipliers, entry.Key) is { } multiplier) multipliers[entry.Key] = multiplier;
+            }
+
             providers.Add(new ModelProviderRow
             {
                 Slug = slug,
@@ -61,6 +69,11 @@ public sealed record ModelOptions(
                 Usage = ProviderUsage.Parse(J.Get(item, "usage")),
                 Plan = PlanUsage.Parse(J.Get(item, "plan_usage")),
                 Limit = ProviderLimit.Parse(J.Get(item, "limit")),
+                UsageBasis = J.Str(item, "usage_basis"),
+                UsageBasisName = J.Str(item, "usage_basis_name"),
+                UsageFreeModels = (from model in J.Arr(item, "usage_free_models") ?? new JsonArray()
+                                   select J.AsString(model)).OfType<string>().ToArray(),
+                UsageMultipliers = multipliers,
             });
         }
         // Missing top-level "model" or "provider" become empty strings, so no selection is active.

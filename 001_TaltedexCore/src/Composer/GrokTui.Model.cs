@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Taltedex.Core.Models;
 
 namespace Taltedex.Core.Composer;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Taltedex.Core.Models;
 
 namespace Taltedex.Core.Composer
 {

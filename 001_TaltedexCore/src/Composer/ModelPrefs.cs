@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Taltedex.Core.Models;
 
 namespace Taltedex.Core.Composer;
 
@@ -118,10 +119,10 @@ public sealed class ModelPrefs
                 // valid rows are returned even if invalid rows come first.
                 list.AddRange(arr
                     .Select(row => row is JsonObject o
-                        && Taltedex.Core.Composer.J.Str(o, "id") is { } id
-                        && Taltedex.Core.Composer.J.Str(o, "name") is { } name
-                        && Taltedex.Core.Composer.J.Str(o, "provider") is { } provider
-                            ? new ModelChoice(id, name, provider, Taltedex.Core.Composer.J.Str(o, "providerName"))
+                        && J.Str(o, "id") is { } id
+                        && J.Str(o, "name") is { } name
+                        && J.Str(o, "provider") is { } provider
+                            ? new ModelChoice(id, name, provider, J.Str(o, "providerName"))
                             : null)
                     .OfType<ModelChoice>()
                     .Take(RecentsLimit));

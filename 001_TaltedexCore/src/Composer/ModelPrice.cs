@@ -15,12 +15,12 @@ public sealed record ModelPrice(string Input, string Output, string? Cache = nul
         }
 
         // An empty cache string counts as no cache price.
-        var cache = Taltedex.Core.Composer.J.Str(json, "cache");
+        var cache = J.Str(json, "cache");
         return new ModelPrice(
-            Taltedex.Core.Composer.J.Str(json, "input") ?? "",
-            Taltedex.Core.Composer.J.Str(json, "output") ?? "",
+            J.Str(json, "input") ?? "",
+            J.Str(json, "output") ?? "",
             cache is { Length: > 0 } ? cache : null,
-            Taltedex.Core.Composer.J.Bool(json, "free") ?? false);
+            J.Bool(json, "free") ?? false);
     }
 
     /// <summary>Turn per-million USD rates into display strings (absent -> ""). Free when input is 0 and

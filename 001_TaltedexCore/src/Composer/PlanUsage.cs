@@ -28,8 +28,17 @@ public sealed record PlanUsage(
             double? resets = J.Num(g, "resets_at_ms");
             return new Gauge(label, J.Str(g, "title") ?? "", fraction,
                 resets is { } t ? DateTimeOffset.FromUnixTimeMilliseconds((long)t) : null);
-        }).OfType<Gauge>()], J.Str(json, "paused_reason"));
+        }).OfType<Gauge>()], J.Str(json, "paused_reason"))
+        {
+            Kind = J.Str(json, "kind"),
+            SubscriptionModelIds = [.. (J.Arr(json, "subscription_model_ids") ?? []).Select(J.AsString).OfType<string>()],
+        };
     }
+
+    /// <summary>The plan's kind, e.g. <c>usage_window</c> for plans metered by multipliers.</summary>
+    public string? Kind { get; init; }
+    /// <summary>Models the subscription includes outright.</summary>
+    public IReadOnlyList<string> SubscriptionModelIds { get; init; } = [];
 
     /// <summary>
     /// One usage gauge: how much of that limit is left and when it resets.

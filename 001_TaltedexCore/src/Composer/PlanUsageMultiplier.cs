@@ -7,6 +7,7 @@
 namespace Taltedex.Core.Composer;
 
 using System.Globalization;
+using Taltedex.Core.Models;
 
 /// <summary>The usage chip shown beside a model on a usage-window plan.</summary>
 public abstract record UsageMultiplierChip

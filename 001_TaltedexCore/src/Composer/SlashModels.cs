@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using Taltedex.Core.Model;
 using Taltedex.Core.Net;
-using Taltedex.Core.Rendering;
 
 namespace Taltedex.Core.Composer;
 

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Text.Json.Nodes;
+using Taltedex.Core.Models;
 
 namespace Taltedex.Core.Composer;
 

@@ -14,6 +14,3 @@ public abstract record DraftAnswer
     /// text," which is what a blank draft field answers.
     public sealed record Send(string? Body) : DraftAnswer;
 }
-
-/// One message of the conversation a draft answers.
-public sealed record DraftThreadMessage(string From, string When, string Text);

@@ -12,7 +12,6 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Taltedex.Core.Groups;
 using Taltedex.Core.Model;
-using Taltedex.Core.Protocol.Json;
 
 namespace Taltedex.Core.Drafts;
 

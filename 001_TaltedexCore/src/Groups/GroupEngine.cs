@@ -140,7 +140,7 @@ public sealed class GroupEngine
             // Holds are always computed. With detection off, only existing holds that survive in
             // the result are kept, so releases apply but new holds do not.
             var next = GroupHolds.Apply(r.Holds, mentions, text, stamp,
-                new dn<string>([.. seats.Select(s => s.Key)]));
+                new ValueList<string>([.. seats.Select(s => s.Key)]));
             if (r.HoldDetection) r.Holds = next;
             else if (r.Holds.Count > 0)
                 r.Holds = r.Holds.Where(kv => next.ContainsKey(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value);

@@ -1,19 +1,7 @@
 namespace Taltedex.Core.Heads;
 
-/// <summary>
-/// The design vocabulary of a matrix head: its silhouettes, eyes and mouths.
-/// Older heads were stored as the shapes vocabulary
-/// (<see cref="MatrixSilhouettes.ShapesForm"/>).
-/// </summary>
-public enum MatrixSilhouette { Shield, Square, Wide, Arch, Round, Tall, Pebble, Cloud, Heart, Drop, Leaf, Hex, Octagon }
-/// <summary>
-/// Slits must stay first: MatrixDesign.Of leaves Eyes at its default, which is the zero member.
-/// </summary>
-public enum MatrixEyes { Slits, Dots, Disc, Ring, Happy, Crossed, Heart, Zero }
-/// <summary>
-/// None must stay first for the same reason: Of relies on the default mouth being none.
-/// </summary>
-public enum MatrixMouth { None, Smile, Grin, Line, Open, Smirk }
+// MatrixSilhouette, MatrixEyes and MatrixMouth stand in HeadModels.cs (the vocabulary the drawing code
+// names, Round first, Slits and None at zero); the second vocabulary that stood here is left out.
 
 /// <summary>Head wire words → the silhouette vocabulary (the round silhouette on an unknown word).</summary>
 public static class MatrixSilhouettes
@@ -109,7 +97,7 @@ public readonly record struct MatrixPose(int Gaze = 0, int Lift = 0, int Lids = 
 /// its heat.
 /// </summary>
 public readonly record struct MatrixDot(int Col, int Row, MatrixDotKind Kind, double Light, double Hot);
-public enum MatrixDotKind { Body, Shadow, Highlight, Heat }
+// MatrixDotKind stands in HeadModels.cs (Body, Hole, White, Blush, Pupil); the second set that stood here is left out.
 
 /// <summary>A cell of the body field.</summary>
 public readonly record struct Cell(int Col, int Row);

@@ -8,5 +8,5 @@ using System.Text.Json.Nodes;
 namespace Taltedex.Core.Insights;
 
 public enum TileKind { Image, File, Link }
-public enum TileSize { Small, Medium, Tall, Banner, Large, ExtraLarge }
+// TileSize stands in TileSizes.cs; the identical repeat that stood here is left out.
 public enum TilesView { Grid, Cards, List }

@@ -5,5 +5,5 @@ using System.Text.Json.Nodes;
 
 namespace Taltedex.Core.Insights;
 
-public enum TileVersionKind { Made, Changed, Outside, First }
+// TileVersionKind stands in TileVersions.cs; the identical repeat that stood here is left out.
 public enum TileVersionsOffer { Hidden, Disabled, Enabled }

@@ -2,7 +2,6 @@
  * Editor outcomes; an unset outcome reads as Created, not Failed.
  */
 using Taltedex.Core.Questions;
-using Taltedex.Core.Rest;
 using Taltedex.Core.Rpc;
 
 namespace Taltedex.Core.Jobs;

@@ -99,7 +99,7 @@ public static partial class JobBlueprints
         : field.Type switch
         {
             "time" => BlueprintControl.Time,
-            "enum" or "weekdays" when field.Choices.Count > 0 => BlueprintControl.Picker,
+            "enum" or "weekdays" when field.Choices.Count > 0 => BlueprintControl.Choice,
             _ => BlueprintControl.Text,
         };
 

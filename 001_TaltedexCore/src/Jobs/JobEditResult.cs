@@ -1,4 +1,3 @@
-using Taltedex.Core.Entities;
 
 namespace Taltedex.Core.Jobs;
 

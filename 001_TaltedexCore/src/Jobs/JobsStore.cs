@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using Taltedex.Core.Net;
-using Taltedex.Core.Util;
 
 namespace Taltedex.Core.Jobs;
 
@@ -145,7 +144,7 @@ public sealed class JobsStore : IDisposable
             .Select(j => (Job: j, Title: JobWords.HumanJobTitle(JobWords.JobTitle(j), casing)))
             .OrderBy(x => x.Title, NaturalComparer.Instance)
             .Select(x => x.Job));
-        Jobs = new ListView<CronJob>(ordered);
+        Jobs = new ValueList<CronJob>(ordered);
     }
 
     /// <summary>"User requests", not "job 1270" — unless the bot actually named it that.
@@ -724,7 +723,7 @@ public sealed class JobsStore : IDisposable
             // Removing keeps the sorted order, so no re-sort is needed.
             var next = new List<CronJob>();
             next.AddRange(Jobs.Where(j => j.Key != key));
-            Jobs = new ListView<CronJob>(next);
+            Jobs = new ValueList<CronJob>(next);
         }
         Notify();
     }

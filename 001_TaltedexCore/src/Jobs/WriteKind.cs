@@ -3,7 +3,6 @@
  */
 using Taltedex.Core.Insights;
 using Taltedex.Core.Questions;
-using Taltedex.Core.Rest;
 using Taltedex.Core.Rpc;
 
 namespace Taltedex.Core.Jobs;

@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using Taltedex.Core.Rest;
 using Taltedex.Core.Rpc;
 
 namespace Taltedex.Core.Kanban;

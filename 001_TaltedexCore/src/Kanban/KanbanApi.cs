@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
 using Taltedex.Core.Attachments;
-using Taltedex.Core.Networking;
+using Taltedex.Core.Net;
 
 namespace Taltedex.Core.Kanban;
 

@@ -1,5 +1,5 @@
 using System.Text.Json.Nodes;
-using Taltedex.Core.Networking;
+using Taltedex.Core.Net;
 
 namespace Taltedex.Core.Kanban;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Taltedex.Core.Composer;
 
 namespace Taltedex.Core.Models;
 
@@ -62,6 +63,15 @@ public sealed record ModelProviderRow
     public PlanUsage? Plan { get; init; }
     /// <summary>A metered limit the provider reports.</summary>
     public ProviderLimit? Limit { get; init; }
+    /// <summary>On a usage-window plan: the model id that 1× is measured against.</summary>
+    public string? UsageBasis { get; init; }
+    /// <summary>Display name of <see cref="UsageBasis"/>; blank falls back to the id.</summary>
+    public string? UsageBasisName { get; init; }
+    /// <summary>Models a usage-window plan serves free.</summary>
+    public IReadOnlyList<string> UsageFreeModels { get; init; } = Array.Empty<string>();
+    /// <summary>Per-model usage multipliers relative to <see cref="UsageBasis"/>.</summary>
+    public IReadOnlyDictionary<string, double> UsageMultipliers { get; init; }
+        = new Dictionary<string, double>();
 
     /// <summary>Whether a provider name means this row. An empty name never does.</summary>
     public bool Matches(string provider)

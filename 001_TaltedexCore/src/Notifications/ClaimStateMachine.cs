@@ -9,7 +9,7 @@
 namespace Taltedex.Core.Notifications;
 
 /// <summary>How much of the fleet a clear targets.</summary>
-public enum NotificationClearScope { Session, Account }
+// NotificationClearScope stands in ChatViewing.cs; the identical repeat that stood here is left out.
 
 public static class NotificationClearScopes
 {

@@ -847,4 +847,4 @@ public sealed record NotificationCopy(string Title, string Subtitle, string Body
 /// <param name="Chat">The conversation's title.</param>
 /// <param name="Group">The conversation's own group, when it has one — for example a Matrix space.</param>
 /// <param name="Bot">Whether the author is automated.</param>
-public sealed record NotificationWho(string Sender, string Chat, string Group, bool Bot);
+public sealed record NotificationWho(string Sender = "", string Chat = "", string Group = "", bool Bot = false);

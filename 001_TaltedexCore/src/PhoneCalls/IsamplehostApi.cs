@@ -118,15 +118,15 @@ public interface IsamplehostApi
         => throw new NotSupportedException("AssignNumberConnectionAsync is not implemented by this IsamplehostApi.");
 
     /// Creates a voice connection and assigns the number to it.
-    Task<(samplehostCallControlAppSummary app, samplehostNumber rebound)> ProvisionVoiceConnectionAsync(
-        string apiKey, samplehostNumber number,
+    Task<(samplehostCallControlAppSummary App, samplehostNumber? UpdatedNumber)> ProvisionVoiceConnectionAsync(
+        string apiKey, samplehostNumber? number,
         string webhookUrl = "https://voice-events.invalid/ixdazo",
         CancellationToken ct = default)
         => throw new NotSupportedException("ProvisionVoiceConnectionAsync is not implemented by this IsamplehostApi.");
 
-    /// Repairs an existing voice connection for the number; `url` is the webhook resulting on the connection.
-    Task<(string status, string url, samplehostNumber rebound)> RepairVoiceConnectionAsync(
-        string apiKey, string connectionId, samplehostNumber number,
+    /// Repairs the number's voice connection, giving the connection's id and name and the number as updated.
+    Task<(string? ConnectionId, string? ConnectionName, samplehostNumber? UpdatedNumber)> RepairVoiceConnectionAsync(
+        string apiKey, string? connectionId, samplehostNumber? number,
         string webhookUrl = "https://voice-events.invalid/ixdazo",
         CancellationToken ct = default)
         => throw new NotSupportedException("RepairVoiceConnectionAsync is not implemented by this IsamplehostApi.");

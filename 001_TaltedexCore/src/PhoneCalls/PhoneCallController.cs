@@ -192,7 +192,7 @@ public sealed class PhoneCallController
         // state, then any transcript line. Once set it never clears.
         var answeredAt = call.AnsweredAt
             ?? status?.AnsweredAt
-            ?? (status?.State is "active" or "answered" or "connected" ? now : null)
+            ?? (status?.State is "active" or "answered" or "connected" ? now : (DateTimeOffset?)null)
             ?? (lines.Count > 0 ? now : null);
         // Voicemail detection is sticky. Once any event reports a machine result, later refreshes
         // keep it true.
@@ -281,7 +281,7 @@ public sealed class PhoneCallController
         _localAnswers[toolCallId] = text;
         var local = new PhoneTranscriptLine(
             "you-" + Guid.NewGuid().ToString("N")[..8],
-            PhoneSpeaker.You, text, _clock(), FromTaltedex: true);
+            PhoneSpeaker.You, text, _clock(), Pending: true);
         _pendingOwnerLines.Add(local);
         // Only the question this answer targets is cleared and moved into QAs; a different pending
         // question stays open.
@@ -313,7 +313,7 @@ public sealed class PhoneCallController
 
         var local = new PhoneTranscriptLine(
             "you-" + Guid.NewGuid().ToString("N")[..8],
-            PhoneSpeaker.You, text, _clock(), FromTaltedex: true);
+            PhoneSpeaker.You, text, _clock(), Pending: true);
         _pendingOwnerLines.Add(local);
         ActiveCall = call with
         {

@@ -3,7 +3,6 @@
  */
 using System.Collections.Concurrent;
 using Taltedex.Core.Offline;
-using Taltedex.Core.Rest;
 using Taltedex.Core.Rpc;
 
 namespace Taltedex.Core.PhoneCalls;

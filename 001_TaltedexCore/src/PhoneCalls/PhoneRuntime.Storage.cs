@@ -86,7 +86,7 @@ public sealed record PhoneCallRecord
         return new PhoneCallRecord
         {
             Id = id, AccountId = J.Text(node, "account_id") ?? "default", To = to, TargetName = J.Text(node, "target_name"), Goal = goal,
-            Voicemail = string.Equals(J.Str(node, "voicemail"), "leave", StringComparison.OrdinalIgnoreCase) ? PhoneVoicemailChoice.LeaveMessage : PhoneVoicemailChoice.Hangup,
+            Voicemail = string.Equals(J.Str(node, "voicemail"), "leave", StringComparison.OrdinalIgnoreCase) ? PhoneVoicemailChoice.LeaveMessage : PhoneVoicemailChoice.HangUp,
             State = J.Str(node, "state")?.ToLowerInvariant() switch { "dialing" => PhoneCallState.Dialing, "ringing" => PhoneCallState.Ringing, "connected" => PhoneCallState.Connected, "onhold" => PhoneCallState.OnHold, "ending" => PhoneCallState.Ending, _ => PhoneCallState.Ended },
             IsMuted = J.Bool(node, "muted") ?? false,
             CallControlId = J.Text(node, "call_control_id"), CallLegId = J.Text(node, "call_leg_id"), ConversationId = J.Text(node, "conversation_id"),

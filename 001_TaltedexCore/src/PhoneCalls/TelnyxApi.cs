@@ -186,7 +186,7 @@ public sealed class TelnyxApi : ITelnyxApi, IDisposable
             J.Text(d, "name") ?? "Phone Assistant",
             J.Text(d, "model"),
             TelephonyEnabled: telephonyOn,
-            RecordCalls: recordingOn,
+            RecordingEnabled: recordingOn,
             J.Text(J.Obj(d, "voice_settings"), "voice"));
     }
 

@@ -4,7 +4,6 @@
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Taltedex.Core.Rest;
 using Taltedex.Core.Rpc;
 
 namespace Taltedex.Core.Screen;

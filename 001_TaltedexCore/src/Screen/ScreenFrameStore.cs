@@ -8,13 +8,12 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
-using Taltedex.Core.Rest;
 using Taltedex.Core.Rpc;
 using Taltedex.Core.Shell;
 
 namespace Taltedex.Core.Screen;
 
-public enum ScreenHolder { Agent, Human }
+public enum ScreenHolder { Agent, Human, None }
 
 public interface IScreenFrameLink : IDisposable
 {

@@ -439,6 +439,64 @@ public sealed partial class ScreenJpeg : IScreenJpegDecoder
         return ended;
     }
 
+    /// <summary>
+    /// One 8×8 block: its DC difference and AC run-lengths read against the component's tables,
+    /// dequantised, turned back into samples by the IDCT and written into the component's plane
+    /// at the given block column and row.
+    /// </summary>
+    private static void DecodeBlock(ref Bits reader, Component component, int[][] quant, Huffman[] dc, Huffman[] ac,
+        int[] block, int column, int row)
+    {
+        Array.Clear(block);
+        int[] table = quant[component.Tq];
+        // The DC coefficient is sent as a difference from the previous block of this component.
+        int size = reader.Decode(dc[component.Td & 3]);
+        if (size > 16) throw new InvalidDataException("dc");
+        component.Pred += Extend(reader.Receive(size), size);
+        block[0] = component.Pred * table[0];
+        Huffman acTable = ac[component.Ta & 3];
+        for (int k = 1; k < 64;)
+        {
+            int symbol = reader.Decode(acTable);
+            int run = symbol >> 4, bits = symbol & 15;
+            if (bits == 0)
+            {
+                // 0xF0 is sixteen zeroes in a row; any other zero-sized symbol ends the block.
+                if (run == 15) { k += 16; continue; }
+                break;
+            }
+            k += run;
+            if (k > 63) throw new InvalidDataException("coefficient");
+            // The quantisation table is stored in the stream's zig-zag order, as the coefficients are.
+            block[ZigZag[k]] = Extend(reader.Receive(bits), bits) * table[k];
+            k++;
+        }
+
+        // The separable IDCT: rows first, then columns, each with the folded cosine terms.
+        Span<float> rows = stackalloc float[64];
+        for (int v = 0; v < 8; v++)
+        {
+            for (int x = 0; x < 8; x++)
+            {
+                float sum = 0;
+                for (int u = 0; u < 8; u++) sum += Cosines[x, u] * block[v * 8 + u];
+                rows[v * 8 + x] = sum;
+            }
+        }
+        int stride = component.BlocksPerLine * 8;
+        int origin = row * 8 * stride + column * 8;
+        for (int y = 0; y < 8; y++)
+        {
+            for (int x = 0; x < 8; x++)
+            {
+                float sum = 0;
+                for (int v = 0; v < 8; v++) sum += Cosines[y, v] * rows[v * 8 + x];
+                // The 1/4 of the 2-D transform, then the level shift back from signed samples.
+                component.Plane[origin + y * stride + x] = (byte)Math.Clamp((int)MathF.Round(sum / 4f + 128f), 0, 255);
+            }
+        }
+    }
+
     /// <summary>One restart's resume – the reader steps over its marker and every component's predictor starts their differences again.</summary>
     private static void Resume(ref Bits reader, List<Component> scan)
     {

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using Taltedex.Core.Rest;
 using Taltedex.Core.Rpc;
 
 namespace Taltedex.Core.Screen;

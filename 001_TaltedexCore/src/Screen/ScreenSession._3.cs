@@ -446,7 +446,7 @@ public sealed class ScreenService
         if (open.Count == 0) return;
         using CancellationTokenSource clock = new(limit ?? TimeSpan.FromSeconds(2));
         // Releases run one at a time, in open order.
-        foreach (var session in open) await session.LeaveConfirming(cancel: clock.Token);
+        foreach (var session in open) await session.LeaveConfirming(ct: clock.Token);
     }
 
     /// <summary>

@@ -67,18 +67,18 @@ public sealed class ScreenSetupCardState
     /// <summary>Presenter-owned copy and enabled state for native card controls.</summary>
     public ScreenSetupCardLook Look => new(
         ScreenSetupCopy.Heading(ControlOnly),
-        Visible: !_windows,
-        WindowsVisible: _windows,
-        Collapsed: !_windows,
-        Checklist: !_windows,
-        UpdateNotice: !_windows && _needsUpdate,
-        Status: Message,
-        StatusVisible: !_windows && Message.Length > 0,
-        Alert: Error,
-        AlertVisible: !_windows && Error.Length > 0,
+        HeadingShown: !_windows,
+        WindowsNoteShown: _windows,
+        PointsShown: !_windows,
+        ButtonsShown: !_windows,
+        UpdateShown: !_windows && _needsUpdate,
+        Message: Message,
+        MessageShown: !_windows && Message.Length > 0,
+        Error: Error,
+        ErrorShown: !_windows && Error.Length > 0,
         Primary: ScreenSetupCopy.Primary(_requested, ControlOnly, Busy),
         Check: ScreenSetupCopy.Check(Checking),
-        ControlsEnabled: !Busy && !Checking,
+        Enabled: !Busy && !Checking,
         AutomationId: ControlOnly ? "screen.setup.card.control" : "screen.setup.card");
 
     /// <summary>

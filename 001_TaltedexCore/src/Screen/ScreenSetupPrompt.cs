@@ -55,6 +55,12 @@ public sealed class ScreenSetupError : Exception, IEquatable<ScreenSetupError>
     public ScreenSetupFailure Failure { get; }
     public string? Said { get; }
 
+    public ScreenSetupError(ScreenSetupFailure failure, string? said = null) : base(Words(failure, said))
+    {
+        Failure = failure;
+        Said = said;
+    }
+
     /// <summary>
     /// Only Installer uses said, and only when it is non-empty. Any kind not listed here falls
     /// through to the queueing message.

@@ -20,7 +20,7 @@ public interface IScreenSetupChat
     /// <summary>
     /// Returns two strings as an unnamed tuple, so callers rely on their order.
     /// </summary>
-    Task<(string, string)> AttachAsync(string name, string dataUrl);
+    Task<(string RefText, string RuntimeId)> AttachAsync(string name, string dataUrl);
     void Send(string refText, ScreenSetupBundle bundle);
 }
 

@@ -68,12 +68,12 @@ public sealed class ScreenStageInput
     public void Wheel(ScreenPointerArgs e)
     {
         // Shift alone turns a vertical wheel horizontal, while Ctrl+Shift keeps it as reported.
-        // Only a touchpad forces precise to false; every other device passes null.
+        // Only a touchpad forces discrete to false; every other device passes null.
         stage.Wheel(
             e.WheelDelta,
             e.At,
-            ctrl: e.Ctrl,
+            zoom: e.Ctrl,
             horizontal: e.HorizontalWheel || (e.Shift && !e.Ctrl),
-            precise: e.DeviceType == Touchpad ? false : null);
+            discrete: e.DeviceType == Touchpad ? false : null);
     }
 }

@@ -56,7 +56,7 @@ public sealed class ScreenStream {
 		_isMain = isMain ?? (() => false);
 		_note = note;
 		_shared = new Shared {
-			Rule = new ScreenStuckRule(_now(), stuckAfter, firstPictureWait, live: true),
+			Rule = new ScreenStuckRule(_now(), stuckAfter, firstPictureWait, awaitingFirst: true),
 		};
 	}
 
@@ -309,7 +309,7 @@ public sealed class ScreenStream {
 	}
 
 	private sealed class Shared {
-		public ScreenStuckRule Rule = null!;
+		public ScreenStuckRule Rule;
 		public bool Ended;
 		public bool? StopHandBack;
 		public bool Live;

@@ -26,18 +26,3 @@ public interface IScreenSocket
     string CloseReason { get; }
 }
 
-public enum RfbErrorKind
-{
-    BadVersion,
-    NoSecurity,
-    SecurityFailed,
-    BadSize,
-    UnknownMessage,
-    UnknownEncoding,
-    RectOutside,
-    TooLong,
-    Zlib,
-    BadFilter,
-    BadJpegs,
-    Overflow
-}

@@ -84,4 +84,7 @@ public sealed class RfbException : Exception
 {
     /// <summary>The underlying error.</summary>
     public RfbError Error { get; }
+
+    public RfbException(RfbError error)
+        : base(error.Reason.Length > 0 ? $"{error.LogName}: {error.Reason}" : error.LogName) => Error = error;
 }

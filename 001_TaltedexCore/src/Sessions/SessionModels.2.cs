@@ -6,19 +6,15 @@ using Taltedex.Core.Rpc;
 
 namespace Taltedex.Core.Sessions;
 
-public enum BotChatsMode
-{
-    Off,
-    Active,
-    Pinned,
-    Recent
-}
+// BotChatsMode stands in BotChats.cs; the identical repeat that stood here is left out.
 
 public enum NewChatKey
 {
     Other,
     Space,
-    Enter
+    Enter,
+    Left,
+    Right
 }
 
 public enum NewChatKeyAction
@@ -34,7 +30,15 @@ public enum SessionStatus
     Working,
     Unread,
     Draft,
-    Idle
+    Idle,
+    Open,
+    Background,
+    Approval,
+    NeedsAttention,
+    WaitingToRespond,
+    UnreadResponse,
+    Sending,
+    None
 }
 
 public enum SessionStatusChip

@@ -13,26 +13,53 @@ public sealed record SessionSummary
     // here too: a session's cwd never changes once it exists.
     public required string Id { get; init; }
     public required string Profile { get; init; }
-    public required string Cwd { get; init; }
-    public required SessionStatus Status { get; init; }
+    public string? Cwd { get; set; }
+    /// <summary>
+    /// A row built without a state reads as Idle with nothing pending.
+    /// </summary>
+    public SessionStatus Status { get; set; } = SessionStatus.Idle;
     public bool Locked { get; init; }
     public bool Hidden { get; init; }
-    public bool Archived { get; init; }
-    public bool Pinned { get; init; }
+    public bool Archived { get; set; }
+    public bool Pinned { get; set; }
+    /// Pinned within its project group.
     public bool ProjectPinned { get; init; }
-    public string Title { get; init; } = "Untitled";
-    public string? Model { get; init; }
-    public DateTimeOffset? StartedAt { get; init; }
-    public DateTimeOffset? LastActive { get; init; }
-    public string? Preview { get; init; }
-    public bool Unread { get; init; }
+    public required string Title { get; init; }
+    public string? Model { get; set; }
+    public DateTimeOffset? StartedAt { get; set; }
+    public DateTimeOffset? LastActive { get; set; }
+    public string Preview { get; set; } = "";
+    public bool Unread { get; set; }
     public string? LatestReply { get; init; }
-    public string? Branch { get; init; }
+    public string? Branch { get; set; }
     public int ParentCount { get; init; }
-    public bool IsRunning { get; init; }
+    public bool IsRunning { get; set; }
     public string? DisplayProfile { get; init; }
-    public long Tokens { get; init; }
-    public double Cost { get; init; }
+    /// <summary>
+    /// Usage totals start at zero for rows that report none.
+    /// </summary>
+    public long Tokens { get; set; }
+    public double Cost { get; set; }
+    public string? Source { get; set; }
+    /// The session lives outside the usual session store.
+    public bool Outside { get; set; }
+    /// <summary>
+    /// Starts as an empty string rather than null.
+    /// </summary>
+    public string Metadata { get; set; } = "";
+    public string? Step { get; set; }
+    /// <summary>
+    /// Nullable, so an unknown count stays apart from zero.
+    /// </summary>
+    public long? MessageCount { get; set; }
+    public string? Owner { get; set; }
+    public SessionPending? Pending { get; set; }
+    /// The pull request status carried with the row, when the caller already has one.
+    public Taltedex.Core.Coding.SessionPRStatus? PullRequest { get; init; }
+
+    /// The project subgroup this session lands in, as computed by the
+    /// session list pipeline.
+    public string? Key => SessionListPipeline.Key(this);
 }
 
 /// <summary>

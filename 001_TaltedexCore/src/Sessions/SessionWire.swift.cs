@@ -91,28 +91,7 @@ public sealed record SessionProject(string Id, string Label, string Root, IReadO
     }
 }
 
-/// A grouped tile row (a project or one of its spawn trees/modules). DISPLAY data only;
-/// the prompt/create targets stay the SessionProject fields.
-public sealed record SessionGroup
-{
-    public required string Id { get; init; }
-    public string Title { get; init; } = "";
-    public List<SessionSummary> Sessions { get; init; } = new();
-    public bool Collapsed { get; init; }
-    public bool Expanded { get; init; }
-    public int Total { get; init; }
-    public int Unread { get; init; }
-    public int More { get; init; }
-    public DateTimeOffset? Newest { get; init; }
-    public string? LatestTitle { get; init; }
-    public bool Working { get; init; }
-    public List<string> Profiles { get; init; } = new();
-    public string? PageKey { get; init; }
-    public string? Branch { get; init; }
-    public int Needs { get; init; }
-    public int Ready { get; init; }
-    public int Busy { get; init; }
-}
+// SessionGroup stands in SessionModels.cs; the repeat of it (same members) that stood here is left out.
 
 /// A minimal (key,label) entry for the bridge's loose project surface (/projects,
 /// the add-project response). Distinct from the canonical SessionProject record.

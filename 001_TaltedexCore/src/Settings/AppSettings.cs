@@ -7,8 +7,8 @@ using System.Text.Json.Nodes;
 
 namespace Taltedex.Core.Settings;
 
-public enum AppearanceSetting { System, Light, Dark }
+// AppearanceSetting stands in Appearance.cs; the identical repeat that stood here is left out.
 public enum BubbleStyle { Solid, Glass, Tinted, Card }
 public enum BackdropGroup { Classic, Solids, Photographic, Illustrated, Painted, Doodles }
 public enum BackdropPlace { App, Chats }
-public enum ChatsUnderBotsChoice { Off, One, Three, Five, All }
+// ChatsUnderBotsChoice stands in ChatsUnderBotsRow.cs; the identical repeat that stood here is left out.

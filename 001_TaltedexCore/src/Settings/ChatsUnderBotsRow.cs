@@ -94,14 +94,8 @@ public static class ChatsUnderBotsRow
     ];
 }
 
-/// <summary>
-/// The backdrop’s groups: Solids (flat colors) and Gradients.
-/// </summary>
-public enum BackdropGroup
-{
-    Solids,
-    Gradients,
-}
+// BackdropGroup stands in AppSettings.cs (Classic, Solids, Photographic, Illustrated, Painted, Doodles: the
+// groups BackdropGroups and BackdropSource name); the two-group set that stood here is left out.
 
 /// <summary>One of the backdrop’s presets: its id, label and group,
 /// a light and a dark color, and the accents a preset may carry.

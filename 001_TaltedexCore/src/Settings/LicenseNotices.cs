@@ -3,9 +3,7 @@ using System.Text.Json.Nodes;
 
 namespace Taltedex.Core.Settings;
 
-/// One open-source component's license text, for display in the app.
-/// <see cref="Version"/> may be blank; <see cref="Name"/> and <see cref="Text"/> never are.
-public sealed record LicenseNotice(string Name, string Version, string License, string Text);
+// LicenseNotice stands in LicenseNotice.cs (the same record with Meta); the repeat that stood here is left out.
 
 /// Pure decision rules for the license viewer. The generated bundle (`licenses.json`) is
 /// decoded and validated here so a corrupt asset degrades to a friendly inline row.

@@ -79,8 +79,7 @@ public sealed class SettingsWindowRegistry<T> where T : class
     public void Closed(T window) => _one.Closed(window);
 }
 
-/// <summary>What opening the settings window should do.</summary>
-public enum SettingsWindowOutcome { InMainWindow, BroughtForward, Opened }
+// SettingsWindowOutcome stands in SettingsWindow.cs (same members); the repeat that stood here is left out.
 
 /// <summary>
 /// Show carries the requested target unchanged. BackToIndex is true only when an already open
@@ -109,28 +108,8 @@ public static class SettingsWindowPlan
         SettingsCategories.Parse(last).GetValueOrDefault();
 }
 
-/// <summary>A keystroke the settings window reacts to.</summary>
-public enum SettingsWindowKeyPress { Escape, CtrlW }
-
-/// <summary>What a key in the settings window does.</summary>
-public enum SettingsWindowKeyAction
-{
-    /// <summary>Something above has focus: it handles this key itself.</summary>
-    Nothing,
-    /// <summary>
-    /// Escape closes whatever is over the window before anything else.
-    /// </summary>
-    LeaveToWhatIsOver,
-    /// <summary>
-    /// Escape during a search empties the search before any navigation.
-    /// </summary>
-    ClearSearch,
-    /// <summary>From a district back to the index.</summary>
-    Back,
-    /// <summary>All the way out.</summary>
-    CloseWindow,
-    BringForward,
-}
+// SettingsWindowKeyPress and SettingsWindowKeyAction stand in SettingsWindow.cs (GoBack, the name the app
+// handles, for the Back that stood here); the second copies that stood here are left out.
 
 public static class SettingsWindowKeys
 {
@@ -142,7 +121,7 @@ public static class SettingsWindowKeys
         {
             SettingsWindowKeyPress.Escape when somethingOver => SettingsWindowKeyAction.LeaveToWhatIsOver,
             SettingsWindowKeyPress.Escape when searching => SettingsWindowKeyAction.ClearSearch,
-            SettingsWindowKeyPress.Escape => canGoBack ? SettingsWindowKeyAction.Back : SettingsWindowKeyAction.CloseWindow,
+            SettingsWindowKeyPress.Escape => canGoBack ? SettingsWindowKeyAction.GoBack : SettingsWindowKeyAction.CloseWindow,
             _ when somethingOver => SettingsWindowKeyAction.Nothing,
             SettingsWindowKeyPress.CtrlW => SettingsWindowKeyAction.CloseWindow,
             _ => SettingsWindowKeyAction.BringForward,

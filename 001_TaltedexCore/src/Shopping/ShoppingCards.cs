@@ -297,7 +297,7 @@ public static class ShoppingCards
             Charges: charges,
             Total: total,
             Currency: currency,
-            ShipTo: OneLine(shipTo is null ? null : J.Get(shipTo, "name"), 80),
+            ShipName: OneLine(shipTo is null ? null : J.Get(shipTo, "name"), 80),
             ShipAddress: OneLine(shipTo is null ? null : J.Get(shipTo, "address"), 200),
             PayWith: OneLine(J.Get(o, "pay_with") ?? J.Get(o, "payWith"), 60),
             Arrives: OneLine(J.Get(o, "arrives"), 60),
@@ -403,15 +403,14 @@ public static class ShoppingCards
         var images = baseProduct.Images.ToList();
         // The line's own image is put first unless the product already holds it.
         if (item.Image is { } image && !images.Contains(image)) images.Insert(0, image);
-        // The with-copy leaves baseProduct untouched. Price and Images are then set on the copy
-        // only.
+        // The with-copy leaves baseProduct untouched. Price and Images are set on the copy only.
+        // The line's price overrides the catalog price. A line without one keeps the catalog's.
         var product = baseProduct with
         {
             Options = options.Count > 0 ? options : baseProduct.Options,
+            Price = item.Price ?? baseProduct.Price,
+            Images = images,
         };
-        // The line's price overrides the catalog price. A line without one keeps the catalog's.
-        product.Price = item.Price ?? baseProduct.Price;
-        product.Images = images;
         return product;
     }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Taltedex.Core.Json;
 
 namespace Taltedex.Core.Tasks;
 

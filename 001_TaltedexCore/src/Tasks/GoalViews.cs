@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
-using Taltedex.Core.Json;
 
 namespace Taltedex.Core.Tasks;
 

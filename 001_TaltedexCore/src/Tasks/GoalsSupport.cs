@@ -7,11 +7,7 @@ namespace Taltedex.Core.Tasks;
 
 public enum GoalGroupKey { Active, Someday, Achieved, LetGo, Found }
 
-public enum GoalState { Active, Paused, Achieved, LetGo }
-
 public enum GoalsAddAction { NewTask, NewGoal, UpdateAddOn }
-
-public enum TaskNowKind { Reopen, Answer, Share, OpenLink, OpenFile, Call, AskUpdate, AskStart, AskHelp, MarkDone }
 
 public enum GoalChoiceKind { Goal, NoMilestone, Milestone, NoGoal, OpenGoal }
 

@@ -35,12 +35,12 @@ public sealed record TaskIdeasConnector
     {
         // Anything other than a JSON object, or an object where Text yields no id, is rejected
         // here; the other fields only fall back to defaults.
-        if (n is not JsonObject || Text(n, "id") is not { } id) return null;
+        if (n is not JsonObject || J.Text(n, "id") is not { } id) return null;
         return new TaskIdeasConnector(
             id,
-            Text(n, "name") ?? id,
-            Text(n, "kind") ?? "mcp",
-            (Arr(n, "bots") ?? new JsonArray()).Select(AsString).OfType<string>().Where(s => s.Length > 0).ToList()
+            J.Text(n, "name") ?? id,
+            J.Text(n, "kind") ?? "mcp",
+            (J.Arr(n, "bots") ?? new JsonArray()).Select(AsString).OfType<string>().Where(s => s.Length > 0).ToList()
         );
     }
 
@@ -113,8 +113,8 @@ public sealed record TaskIdeasAvailableSources
         // Connector entries that fail to decode drop out through OfType rather than failing the
         // whole list, and blank bot ids are removed the same way as in the connector decoder.
         return new TaskIdeasAvailableSources(
-            (Arr(n, "connectors") ?? new JsonArray()).Select(TaskIdeasConnector.From).OfType<TaskIdeasConnector>().ToList(),
-            (Arr(n, "bots") ?? new JsonArray()).Select(AsString).OfType<string>().Where(s => s.Length > 0).ToList()
+            (J.Arr(n, "connectors") ?? new JsonArray()).Select(TaskIdeasConnector.From).OfType<TaskIdeasConnector>().ToList(),
+            (J.Arr(n, "bots") ?? new JsonArray()).Select(AsString).OfType<string>().Where(s => s.Length > 0).ToList()
         );
     }
 

@@ -90,7 +90,7 @@ namespace Taltedex.Core.Tasks
                 At = J.Str(n, "at") is { Length: > 0 } at ? at : null,
                 Source = GoalSource.From(J.Get(n, "source")),
                 CheckedAt = J.Str(n, "checked_at") is { Length: > 0 } chk ? chk : null,
-                History = new dn<GoalReading>(J.Arr(n, "history")?
+                History = new ValueList<GoalReading>(J.Arr(n, "history")?
                     .Select(GoalReading.From).OfType<GoalReading>().ToList() ?? new List<GoalReading>()),
             };
             return m;

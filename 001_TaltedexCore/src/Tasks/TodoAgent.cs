@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Taltedex.Core.Achievements;
 
 namespace Taltedex.Core.Tasks;
 

@@ -1,3 +1,5 @@
+using static Taltedex.Core.Terminal.CellStyle;
+
 namespace Taltedex.Core.Terminal;
 
 /// How one cell is drawn, as far as it is drawn with at all: a colour, a background,
@@ -5,7 +7,7 @@ namespace Taltedex.Core.Terminal;
 ///
 /// Colour is 24-bit or nothing: what cannot be said as 24-bit is said to be the
 /// device's own.
-public readonly record struct CellStyle(
+public record struct CellStyle(
     /// 24-bit foreground as made by [Rgb], or -1 for the device's own foreground.
     int Fg = -1,
     /// 24-bit background as made by [Rgb], or -1 for no background.

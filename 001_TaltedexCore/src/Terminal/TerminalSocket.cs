@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.WebSockets;
 using Taltedex.Core.Net;
-using Taltedex.Core.Realtime;
 
 namespace Taltedex.Core.Terminal;
 

@@ -432,7 +432,7 @@ public static class TravelCards
         // Only user turns count, so a marker line quoted in an assistant reply never marks a card
         // as acted on; each text part of a message is scanned on its own.
         foreach (var m in messages)
-            if (m.Role == ChatRole.User)
+            if (m.Role == Role.User)
                 foreach (var p in m.Parts.OfType<TextPart>()) Scan(p.Text);
         // Queued texts are scanned too, so a card whose message is still waiting to send already
         // counts as acted on.

@@ -33,7 +33,7 @@ public sealed class SessionWorkspaceRest : IWorkspaceRest
 
     public async Task<(int Status, string Body)> GetAsync(string path, IReadOnlyList<KeyValuePair<string, string>> query, CancellationToken ct)
     {
-        var r = await session.SendAsync(HttpMethod.Get, path, query: query, bearer: true, ct: ct);
+        var r = await session.SendAsync(HttpMethod.Get, path, query: query, ct: ct);
         return (r.Status, r.Body);
     }
     public Task DownloadToFileAsync(string path, IReadOnlyList<KeyValuePair<string, string>> query, string file,

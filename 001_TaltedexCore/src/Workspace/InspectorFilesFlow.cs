@@ -321,7 +321,7 @@ public sealed class InspectorFilesFlow
             {
                 // Read only what can be shown; else download.
                 WorkspaceFileText? file = null;
-                if (WorkspaceRoot.Opening(entry.Name) == WorkspaceRoot.Mode.Read)
+                if (WorkspaceRoot.Opening(entry.Name) == WorkspaceRoot.OpeningKind.Text)
                 {
                     try
                     {

@@ -59,6 +59,7 @@ namespace Taltedex.Core.Workspace
             var answer = await session.SendBytesAsync(
                 HttpMethod.Post,
                 $"/api/profiles/{encoded}/export/download",
+                query: null,
                 body: payload,
                 contentType: "application/json",
                 timeout: TimeSpan.FromMinutes(2),

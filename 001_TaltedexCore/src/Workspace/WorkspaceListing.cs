@@ -94,7 +94,7 @@ public static class WorkspaceListing
                     ? new ListingContent.State(WorkspaceRoot.NotGit, "arrow.triangle.branch", false, true)
                     : new ListingContent.State(new("Couldn’t Load Changes", body), "exclamationmark.triangle", true, false);
             // Choosing another folder is offered only at the root and outside a chooser.
-            return new ListingContent.State(WorkspaceRoot.FolderErrorText(body, root: isRoot && visit.Root?.Source == WorkspaceRoot.Source.Chat), "exclamationmark.triangle", true, isRoot && !chooser);
+            return new ListingContent.State(WorkspaceRoot.FolderErrorText(body, chatFolder: isRoot && visit.Root?.Source == WorkspaceRoot.Source.Chat), "exclamationmark.triangle", true, isRoot && !chooser);
         }
     }
 }

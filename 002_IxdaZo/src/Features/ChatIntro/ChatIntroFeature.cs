@@ -32,7 +32,7 @@ internal static class ChatIntroFeature
     }
 
     /// <summary>
-    /// One per chat. Root stays collapsed until Update settles on Active or Off.
+    /// One per chat. Root stays collapsed until Update settles on Empty or Blank.
     /// </summary>
     sealed class IntroView
     {
@@ -88,7 +88,7 @@ internal static class ChatIntroFeature
             MinHeight = 36
         };
         /// <summary>
-        /// Shown only in Off mode. It has zero opacity and takes no hits, so it cannot be seen or
+        /// Shown only in Blank mode. It has zero opacity and takes no hits, so it cannot be seen or
         /// clicked but stays reachable by its automation id and name.
         /// </summary>
         readonly TextBlock _off = new()
@@ -172,13 +172,13 @@ internal static class ChatIntroFeature
             // Logged only on a change, so repeated refreshes stay quiet.
             if (mode != Mode) AppLog.Note("chatui", $"intro {Mode} -> {mode}");
             Mode = mode;
-            // Only Active and Off show anything. Any other mode collapses the whole intro.
-            Root.Visibility = mode is ChatIntroMode.Active or ChatIntroMode.Off ? Visibility.Visible : Visibility.Collapsed;
-            _stack.Visibility = mode == ChatIntroMode.Active ? Visibility.Visible : Visibility.Collapsed;
-            _off.Visibility = mode == ChatIntroMode.Off ? Visibility.Visible : Visibility.Collapsed;
-            // Outside Active mode the card's text is left as it was and refreshed on the next
-            // Active pass.
-            if (mode != ChatIntroMode.Active) return;
+            // Only Empty and Blank show anything. Any other mode collapses the whole intro.
+            Root.Visibility = mode is ChatIntroMode.Empty or ChatIntroMode.Blank ? Visibility.Visible : Visibility.Collapsed;
+            _stack.Visibility = mode == ChatIntroMode.Empty ? Visibility.Visible : Visibility.Collapsed;
+            _off.Visibility = mode == ChatIntroMode.Blank ? Visibility.Visible : Visibility.Collapsed;
+            // Outside Empty mode the card's text is left as it was and refreshed on the next
+            // Empty pass.
+            if (mode != ChatIntroMode.Empty) return;
             var row = Row();
             var name = ChatIntro.BotName(row?.Name, _ctx.Session.Profile);
             // The head always gets the profile as its name, even when no row is found and Bot is

@@ -512,11 +512,11 @@ internal sealed class ComposerController : IModelSwitchUi
         // pick.
         switch (SlashCatalog.PickActionFor(row, _catalog ?? _c.LatestCommands))
         {
-            case PickAction.OpenModelPicker:
+            case PickAction.Models:
                 SetText("");
                 ShowModels();
                 return;
-            case PickAction.FillForArguments:
+            case PickAction.Insert:
                 SetText(row.Command + " ");
                 return;
             default:

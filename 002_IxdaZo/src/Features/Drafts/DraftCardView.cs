@@ -152,14 +152,14 @@ public static class DraftCardView
                     // values are clamped to two lines below.
                     var value = new TextBlock
                     {
-                        Text = field.People ? DraftCards.ShownPeople(field.Value) : field.Value,
+                        Text = field.Person ? DraftCards.ShownPeople(field.Value) : field.Value,
                         FontSize = 13,
-                        FontWeight = field.Strong ? FontWeights.SemiBold : FontWeights.Normal,
+                        FontWeight = field.Quoted ? FontWeights.SemiBold : FontWeights.Normal,
                         Foreground = ThemeBrushes.Get("TextFillColorPrimaryBrush"),
                         TextWrapping = TextWrapping.Wrap,
                         IsTextSelectionEnabled = true,
                     };
-                    if (!field.People)
+                    if (!field.Person)
                     {
                         value.MaxLines = 2;
                         value.TextTrimming = TextTrimming.CharacterEllipsis;

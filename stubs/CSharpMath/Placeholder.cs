@@ -1,1 +1,0 @@
-// Replacement for CSharpMath (not served): filled by the Typeset work.
