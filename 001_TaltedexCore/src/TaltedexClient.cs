@@ -58,7 +58,7 @@ public async Task<Sidebar> SessionsAsync(CancellationToken ct=default)
 		var listed=J.Arr(await Rpc.RequestAsync("session.list",new JsonObject{["profile"]=bot.Name,["title"]="Bot Chat",["limit"]=200,["include_hidden"]=true},TimeSpan.FromSeconds(30),ct),"sessions");
 		var existing=listed?.FirstOrDefault(s=>(J.Text(s,"root_title")??J.Text(s,"title"))=="Bot Chat");
 if(existing!=null)return J.Text(existing,"resolved_id")??J.Text(existing,"id");
-		var created=await Settings.SessionCreate.CallAsync(Rpc.RequestAsync,new JsonObject{["profile"]=bot.Name,["title"]="Bot Chat",["hidden"]=true,["follow_profile_config"]=true},bot.Name,TimeSpan.FromSeconds(60),ct:ct);
+		var created=await SessionCreate.CallAsync(Rpc.RequestAsync,new JsonObject{["profile"]=bot.Name,["title"]="Bot Chat",["hidden"]=true,["follow_profile_config"]=true},bot.Name,TimeSpan.FromSeconds(60),ct:ct);
 		var stored=J.Text(created,"stored_session_id")??J.Text(created,"session_id");
 		var live=J.Text(created,"session_id");
 		if(live!=null)

@@ -1,7 +1,6 @@
 // Replacement for CSharpMath (not served by the registry), written for Taltedex.Typeset's calls:
 // the math list that LaTeXParser builds and the atoms MathEngine inspects.
 using System.Drawing;
-using CSharpMath.Atom.Atoms;
 
 namespace CSharpMath.Atom
 {
@@ -72,17 +71,29 @@ namespace CSharpMath.Atom.Atoms
         internal string RightDelimiter { get; }
     }
 
-    /// <summary>A large operator (a symbol such as a sum, or a name such as lim); null limits follow the style.</summary>
+    /// <summary>
+    /// A large operator, a symbol such as a sum or a name such as lim. Its limits go above and below in
+    /// display style when <see cref="DisplayLimits"/>, unless \limits or \nolimits set <see cref="Limits"/>.
+    /// </summary>
     public sealed class LargeOperator : MathAtom
     {
-        internal LargeOperator(string nucleus, bool? limits, bool symbol) : base(AtomType.LargeOperator, nucleus)
+        internal LargeOperator(string nucleus, bool displayLimits, bool symbol) : base(AtomType.LargeOperator, nucleus)
         {
-            Limits = limits;
+            DisplayLimits = displayLimits;
             Symbol = symbol;
         }
 
+        internal bool DisplayLimits { get; }
         internal bool? Limits { get; set; }
+        /// <summary>A symbol grows in display style and centres on the axis; a name is set as upright text.</summary>
         internal bool Symbol { get; }
+    }
+
+    /// <summary>Explicit space, in mu (eighteenths of an em).</summary>
+    internal sealed class Space : MathAtom
+    {
+        internal Space(float mu) : base(AtomType.Space, "") => Mu = mu;
+        internal float Mu { get; }
     }
 
     /// <summary>A root: its radicand under the sign, and its degree, if any, in the sign's crook.</summary>

@@ -50,6 +50,8 @@ public sealed partial class GatewayStandIn : IAsyncDisposable
         MapRpc(_app);
         MapSessions(_app);
         MapChat();
+        MapComposer();
+        MapFiles(_app);
         _profiles.Add(new Profile("default") { IsDefault = true });
     }
 
@@ -63,6 +65,9 @@ public sealed partial class GatewayStandIn : IAsyncDisposable
         gateway.BaseAddress = new Uri(bound.TrimEnd('/') + "/");
         return gateway;
     }
+
+    /// <summary>Completes when the process is told to stop (Ctrl+C, SIGTERM).</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
 
     public async ValueTask DisposeAsync()
     {
@@ -153,7 +158,8 @@ public sealed partial class GatewayStandIn : IAsyncDisposable
 
     Profile? FindProfile(string? name) => _profiles.FirstOrDefault(p => p.Name == (name ?? "default"));
 
-    static bool Visible(JsonObject row) => Str(row, "display_kind") != "hidden" && Str(row, "role") is "user" or "assistant";
+    static bool Visible(JsonObject row) =>
+        Str(row, "display_kind") != "hidden" && Str(row, "role") is "user" or "assistant" && Str(row, "content") is { Length: > 0 };
 
     JsonObject SessionRow(StoredSession s)
     {

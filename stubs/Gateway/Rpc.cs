@@ -152,18 +152,6 @@ public sealed partial class GatewayStandIn
         }
     }
 
-    /// <summary>Sends a request to the app (string id) and waits for its answer frame.</summary>
-    async Task<JsonObject> AskAsync(string method, JsonObject p, CancellationToken ct)
-    {
-        var id = "gw-" + Interlocked.Increment(ref _askSeq);
-        var waiter = new TaskCompletionSource<JsonObject>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _asked[id] = waiter;
-        var frame = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["method"] = method, ["params"] = p };
-        foreach (var c in _conns.Keys) c.Post(frame);
-        using (ct.Register(() => { _asked.TryRemove(id, out _); waiter.TrySetCanceled(); }))
-            return await waiter.Task;
-    }
-
     /// <summary>Cuts every open socket, as a network drop does; the app reconnects and replays.</summary>
     public void DropSockets()
     {

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Taltedex.Core.Chat;
 using Taltedex.Core.Rpc;
 
 namespace Taltedex.Core.Activity;

@@ -192,6 +192,46 @@ public sealed partial class AttachmentCenter : IDisposable
 
     public static bool CanNormalize(string name) => MediaKinds.ImageExtensions.Contains(MediaKinds.Ext(name));
 
+    /// <summary>
+    /// Copies a pick into its own staging folder: a photo through the normaliser, any other file
+    /// as it is. The result is ready to upload.
+    /// </summary>
+    private async Task<DraftAttachment> PrepareAsync(PickedItem pick, string id, CancellationToken ct)
+    {
+        string safe = SafeName(pick.Name);
+        bool image = pick.Source is PickSource.Capture or PickSource.Clipboard || CanNormalize(pick.Name);
+        string folder = Path.Combine(StagingRoot, id);
+        try
+        {
+            long size = new FileInfo(pick.Path).Length;
+            if (size > AttachmentLimit.Bytes) throw new AttachmentPrepareException(AttachmentPrepareException.Reason.TooLarge, safe);
+            Directory.CreateDirectory(folder);
+            ct.ThrowIfCancellationRequested();
+            if (image)
+            {
+                NormalizedPhoto photo = await NormalizeAsync(pick.Path, Stem(safe), safe, folder, ct);
+                return new DraftAttachment(id, DraftKind.Image, photo.Name, photo.Path, photo.ByteSize,
+                    photo.PixelWidth, photo.PixelHeight, UploadState.Ready, null);
+            }
+            string target = Path.Combine(folder, safe);
+            await using (var source = File.OpenRead(pick.Path))
+            await using (var copy = File.Create(target))
+                await source.CopyToAsync(copy, ct);
+            return new DraftAttachment(id, DraftKind.File, safe, target, size, null, null, UploadState.Ready, null);
+        }
+        catch (OperationCanceledException)
+        {
+            throw new AttachmentPrepareException(AttachmentPrepareException.Reason.Cancelled, safe);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            throw new AttachmentPrepareException(
+                pick.Source == PickSource.Camera ? AttachmentPrepareException.Reason.CameraNotSaved
+                : image ? AttachmentPrepareException.Reason.UnreadablePhoto
+                : AttachmentPrepareException.Reason.UnreadableFile, safe);
+        }
+    }
+
     private static async Task<NormalizedPhoto> NormalizeAsync(string source, string stem, string safe,
                                                               string folder, CancellationToken ct)
     {
@@ -657,6 +697,51 @@ public sealed partial class AttachmentCenter : IDisposable
 
     private string _root;
     private string DraftsFile => Path.Combine(_root, "drafts.json");
+
+    private readonly object _saveGate = new();
+
+    /// <summary>Writes every draft to drafts.json, beside and then into place.</summary>
+    private void Save()
+    {
+        var chats = new JsonObject();
+        lock (_gate)
+        {
+            foreach (var (scope, d) in _drafts)
+            {
+                // Empty drafts are not kept.
+                if (d.Text.Length == 0 && d.Ids.Count == 0) continue;
+                var list = new JsonArray();
+                foreach (var id in d.Ids)
+                    if (_items.TryGetValue(id, out var a) && !a.IsPreparing) list.Add(ToJson(a));
+                chats[scope] = new JsonObject { ["text"] = d.Text, ["profile"] = d.Profile,
+                                                ["updatedAt"] = d.UpdatedAt, ["attachments"] = list };
+            }
+        }
+        string text = new JsonObject { ["chats"] = chats }.ToJsonString();
+        lock (_saveGate)
+        {
+            try
+            {
+                Directory.CreateDirectory(_root);
+                string partial = DraftsFile + ".partial";
+                File.WriteAllText(partial, text);
+                File.Move(partial, DraftsFile, true);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        }
+    }
+
+    /// <summary>Deletes the staging folders no draft attachment holds any more.</summary>
+    private void Sweep()
+    {
+        if (!Directory.Exists(StagingRoot)) return;
+        foreach (var folder in Directory.EnumerateDirectories(StagingRoot))
+        {
+            string id = Path.GetFileName(folder);
+            lock (_gate) { if (_shutDown || _items.ContainsKey(id) || _preparations.ContainsKey(id)) continue; }
+            TryDeleteFolder(folder);
+        }
+    }
 
     private void Load()
     {

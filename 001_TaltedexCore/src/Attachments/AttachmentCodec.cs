@@ -83,12 +83,12 @@ public static class AttachmentCodec
                 else return null;
                 // A missing name shows as "File". Missing w, h or bytes stay null.
                 var message = new MessageAttachment(
-                    file: file,
-                    source: source,
-                    name: J.Str(props, "name") ?? "File",
-                    pixelWidth: J.Int(props, "w") is { } width ? (int?)width : null,
-                    pixelHeight: J.Int(props, "h") is { } height ? (int?)height : null,
-                    byteSize: J.Int(props, "bytes"));
+                    Kind: file,
+                    Source: source,
+                    Name: J.Str(props, "name") ?? "File",
+                    PixelWidth: J.Int(props, "w") is { } width ? (int?)width : null,
+                    PixelHeight: J.Int(props, "h") is { } height ? (int?)height : null,
+                    ByteSize: J.Int(props, "bytes"));
                 return new AttachmentPart(message);
             }
 
@@ -98,12 +98,12 @@ public static class AttachmentCodec
                 // the decode.
                 Enum.TryParse<GeneratedImageInfo.AspectHint>(J.Str(props, "aspect"), out var aspect);
                 return new GeneratedImagePart(
-                    toolId: J.Str(props, "id") ?? "",
-                    image: new GeneratedImageInfo(
-                        source: J.Str(props, "source"),
-                        pixelWidth: J.Int(props, "w") is { } width ? (int?)width : null,
-                        pixelHeight: J.Int(props, "h") is { } height ? (int?)height : null,
-                        aspect: aspect,
+                    ToolId: J.Str(props, "id") ?? "",
+                    Image: new GeneratedImageInfo(
+                        Source: J.Str(props, "source"),
+                        PixelWidth: J.Int(props, "w") is { } width ? (int?)width : null,
+                        PixelHeight: J.Int(props, "h") is { } height ? (int?)height : null,
+                        Aspect: aspect,
                         true,
                         new HashSet<string>()));
             }

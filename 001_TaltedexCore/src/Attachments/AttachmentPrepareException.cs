@@ -12,6 +12,11 @@ public sealed class AttachmentPrepareException : Exception
         Cancelled,
     }
 
+    public AttachmentPrepareException(Reason why, string? name) : base(Words(why, name))
+    {
+        Why = why;
+    }
+
     public Reason Why { get; }
 
     /// <summary>

@@ -12,7 +12,14 @@ public sealed class MediaLoadException : Exception
         Unavailable,
     }
 
+    public MediaLoadException(Kinds kind)
+    {
+        Kind = kind;
+    }
+
     public Kinds Kind { get; }
+
+    public override string Message => FileMessage;
 
     /// <summary>
     /// Unreachable, NotImage and Unavailable all share the generic try-again text.

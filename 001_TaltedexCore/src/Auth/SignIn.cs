@@ -36,7 +36,7 @@ public sealed class SignIn
         using var probeSession = Session(gw, new StoredAccount(gw.ToString(), ""));
         try
         {
-            var status = await probeSession.SendAsync(HttpMethod.Get, "/api/status", timeout: TimeSpan.FromSeconds(5), cancellationToken: ct);
+            var status = await probeSession.SendAsync(HttpMethod.Get, "/api/status", timeout: TimeSpan.FromSeconds(5), ct: ct);
             var methods = status.Json;
             JsonArray? providers = (status.Status == 200 && methods is not null) ? J.Arr(methods, "auth_providers") : null;
             // The gateway replied, but not with a 200 and a provider list. Both methods stay
@@ -57,7 +57,7 @@ public sealed class SignIn
         string username,
         string password,
         CancellationToken ct = default,
-        string? label = null)
+        string? name = null)
     {
         ct.ThrowIfCancellationRequested();
         // The username is trimmed here and in the login body alike. The password is sent exactly
@@ -65,7 +65,7 @@ public sealed class SignIn
         var pwSession = Session(gw, new StoredAccount(gw.ToString(), username.Trim()));
         try
         {
-            var probed = await pwSession.SendAsync(HttpMethod.Get, "/api/auth/providers", cancellationToken: ct);
+            var probed = await pwSession.SendAsync(HttpMethod.Get, "/api/auth/providers", ct: ct);
             ct.ThrowIfCancellationRequested();
             // A 404 here can mean an old Taltedex or some other server. The status probe tells the
             // two apart.
@@ -81,7 +81,7 @@ public sealed class SignIn
                 ["provider"] = provider,
                 ["username"] = username.Trim(),
                 ["password"] = password,
-            }, cancellationToken: ct);
+            }, ct: ct);
             ct.ThrowIfCancellationRequested();
             if (answer.Status == 401)
                 throw new GatewayException("bad-password", "That username or password isn't right.", status: 401);
@@ -93,7 +93,7 @@ public sealed class SignIn
             await VerifyAsync(pwSession, ct);
             ct.ThrowIfCancellationRequested();
             pwSession.UpdateAccount(pwSession.Account with { Provider = provider });
-            pwSession.Save(AccountLabel(label));
+            pwSession.Save(AccountLabel(name));
             return pwSession;
         }
         catch
@@ -109,12 +109,12 @@ public sealed class SignIn
         GatewayAddress gw,
         Func<Uri, Task> openBrowser,
         CancellationToken ct = default,
-        string? label = null)
+        string? name = null)
     {
         var quavavanSession = Session(gw, new StoredAccount(gw.ToString(), ""));
         try
         {
-            var status = await quavavanSession.SendAsync(HttpMethod.Get, "/api/status", cancellationToken: ct);
+            var status = await quavavanSession.SendAsync(HttpMethod.Get, "/api/status", ct: ct);
             // A 429, or a 400 that names an invalid Host header, is raised as its own HTTP error
             // instead of the generic not-taltedex message below.
             if (status.Status == 429 ||
@@ -154,7 +154,7 @@ public sealed class SignIn
             {
                 ["code"] = callback.Code,
                 ["code_verifier"] = pkce.Verifier,
-            }, cancellationToken: ct);
+            }, ct: ct);
             if (answer.Status != 200) throw QuavavanProtocol.ExchangeError(answer);
             var tokens =
                 QuavavanProtocol.ParseTokens(answer, DateTimeOffset.UtcNow)
@@ -170,7 +170,7 @@ public sealed class SignIn
             ct.ThrowIfCancellationRequested();
             // Saving comes only after the gateway confirms the identity, so a failed check leaves
             // nothing stored.
-            quavavanSession.Save(AccountLabel(label));
+            quavavanSession.Save(AccountLabel(name));
             return quavavanSession;
         }
         catch
@@ -255,8 +255,8 @@ public sealed class SignIn
         {
             var status = await session.SendAsync(
                 HttpMethod.Get, "/api/status",
-                timeout: GatewayCompatibility.CheckTime, authorized: true,
-                cancellationToken: ct);
+                timeout: GatewayCompatibility.CheckTime, refreshOn401: true,
+                ct: ct);
             return status.Ok ? GatewayCompatibility.From(status.Json) : GatewayCompatibility.Unknown;
         }
         catch (Exception e) when (e is GatewayException or OperationCanceledException or HttpRequestException)
@@ -272,7 +272,7 @@ public sealed class SignIn
     {
         try
         {
-            var status = await session.SendAsync(HttpMethod.Get, "/api/status", cancellationToken: ct);
+            var status = await session.SendAsync(HttpMethod.Get, "/api/status", ct: ct);
             // Any version field is enough to count the server as Taltedex.
             if (J.Str(status.Json, "version") is not null)
                 return new GatewayException("gateway-outdated", "This Taltedex is too old for the app. Update Taltedex.");
@@ -285,7 +285,7 @@ public sealed class SignIn
 
     private static async Task VerifyAsync(GatewaySession session, CancellationToken ct)
     {
-        var me = await session.SendAsync(HttpMethod.Get, "/api/auth/me", cancellationToken: ct);
+        var me = await session.SendAsync(HttpMethod.Get, "/api/auth/me", ct: ct);
         if (!me.Ok || me.Json is not JsonObject)
             throw new GatewayException("not-taltedex", "Signed in, but the gateway didn't confirm who you are.", status: me.Status);
     }

@@ -1,4 +1,4 @@
-using Taltedex.Core.Bot;
+using Taltedex.Core.Bots;
 
 namespace Taltedex.Core.BotPages;
 

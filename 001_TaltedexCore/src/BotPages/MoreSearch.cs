@@ -186,7 +186,7 @@ public static class MoreSearch
 
         // Total here is the returned row count, not a full match count. ShowAll only ever applies
         // to sessions anyway.
-        var settingRows = SettingsSearch.Results(query, settings, cap: Limit);
+        var settingRows = SettingsSearch.Results(query, settings, limit: Limit);
         if (settingRows.Count > 0)
         {
             // The order of these add calls is the panel order. Callers index groups by position

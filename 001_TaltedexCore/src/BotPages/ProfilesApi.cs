@@ -96,5 +96,23 @@ public sealed class BotWriteException : Exception
     /// </summary>
     public BotWriteException(string title, string reason) : base(reason) => Title = title;
 
+    /// <summary>Detail is the technical wording behind the reason, such as the gateway's own
+    /// message, kept apart from the sentence shown.</summary>
+    public BotWriteException(string title, string reason, string? detail) : base(reason)
+    {
+        Title = title;
+        Detail = detail;
+    }
+
     public string Title { get; }
+
+    /// <summary>The sentence shown under the title.</summary>
+    public string Reason => Message;
+
+    public string? Detail { get; }
+
+    /// <summary>The sentence to show for any failed write: a refusal keeps its own reason, and
+    /// anything else is worded as the bot pages word it.</summary>
+    public static string ReasonOf(Exception e) =>
+        e is BotWriteException b ? b.Reason : PagesRest.Reason(e);
 }

@@ -214,6 +214,14 @@ public static class BotIdentity
         return null;
     }
 
+    /// <summary>The title a bot's meta keeps: the trimmed title, or "" when it only repeats the
+    /// name the bot shows anyway.</summary>
+    public static string PersistedTitle(string name, string title)
+    {
+        var t = title.Trim();
+        return t == DisplayName(name, "") ? "" : t;
+    }
+
     /// <summary>Clone a meta blob for duplication: drop chat, created stamp, image, and pet; label it a copy.</summary>
     public static JsonObject DuplicateMeta(JsonObject meta)
     {

@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
+using Taltedex.Core.BotPages;
 using Taltedex.Core.Models;
 using Taltedex.Core.Net;
 using Taltedex.Core.Settings;
@@ -235,7 +236,7 @@ public sealed class BotStore
         Steps = OwnSteps(profiles),
         Waking = WakingInput(),
         Attention = _attention.ToDictionary(kv => kv.Key, kv => AttentionReason.Words(kv.Value)),
-        MintedChats = new(_minted)
+        MintedChats = new Dictionary<string, string>(_minted)
       });
       Layout = layout;
       Sections = BotList.Compose(layout, Device.Sections);

@@ -236,7 +236,7 @@ public sealed class BrowserActivityChannel {
       BrowserPluginInfo info = await service.PluginAsync(false, TimeSpan.FromSeconds(4), cts.Token).ConfigureAwait(false);
       // Checked after every await: Close or a newer Connect may have run meanwhile.
       if (!IsCurrent(mine)) return;
-      if (info.Setup != BrowserPluginSetup.Ready) {
+      if (info.Setup != BrowserSetup.Ready) {
         // No usable plugin: end this attempt quietly without scheduling a retry.
         lock (_gate) if (_generation == mine) ClearWorkLocked(cts);
         return;

@@ -69,7 +69,7 @@ public sealed class BrowserCloudSettingsModel {
             var read = await Service.CloudSettingsAsync(ct).ConfigureAwait(false);
             // A null read clears the key and turns both switches off.
             Cloud = read?.Cloud;
-            OffersAll = read?.OffersAll == true;
+            OffersAll = read?.Toggleable == true;
             Hosted = read?.Hosted == true;
             // Cleared only by a successful read. A failed read leaves the last answer about the
             // add-on.

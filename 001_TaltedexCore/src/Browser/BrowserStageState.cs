@@ -322,7 +322,7 @@ public sealed class BrowserStageState
             }
         }
         // Only under control; without timers a hold never fires.
-        _holdTimer = _timers?.Schedule(TimeSpan.FromSeconds(0.45), repeating: false, SingleHoldFired);
+        _holdTimer = _timers?.Schedule(TimeSpan.FromSeconds(0.45), repeats: false, SingleHoldFired);
     }
 
     public void SingleHoldFired()
@@ -411,7 +411,7 @@ public sealed class BrowserStageState
                 _tapTimer?.Dispose();
                 if (_timers is not null)
                     _tapTimer = _timers.Schedule(TimeSpan.FromSeconds(0.32),
-                                                 repeating: false, () => Host?.StageWatchTap());
+                                                 repeats: false, () => Host?.StageWatchTap());
                 else Host?.StageWatchTap();
             }
             return;
@@ -484,7 +484,7 @@ public sealed class BrowserStageState
         if (_timers is null) return;
         // One pending timer at a time, so everything within 16 ms goes out together.
         if (_batchTimer is not null) return;
-        _batchTimer = _timers.Schedule(TimeSpan.FromMilliseconds(16), repeating: false, Flush);
+        _batchTimer = _timers.Schedule(TimeSpan.FromMilliseconds(16), repeats: false, Flush);
     }
 
     private void Run(IReadOnlyList<BrowserOneFingerOut> outs)
@@ -553,7 +553,7 @@ public sealed class BrowserStageState
         if (_timers is null) return;
         _flingVelocity = velocity;
         _flingLast = _now();
-        _flingTimer = _timers.Schedule(TimeSpan.FromMilliseconds(16), repeating: true, FlingStep);
+        _flingTimer = _timers.Schedule(TimeSpan.FromMilliseconds(16), repeats: true, FlingStep);
     }
 
     private void FlingStep()

@@ -208,11 +208,11 @@ public sealed class BrowserViewerController : IBrowserStageHost
     {
         if (Session is null) return;
         var m = _host.StageMetrics;
-        if (m.width <= 0) return;
+        if (m.Width <= 0) return;
         // A zoomed stage shows a slice of the bot's page, not all of it: scale the size by the zoom.
         var zoom = Stage.Drawn.Zoom;
         // For example, an 800‑wide stage at zoom 1.5 sends 1200.
-        Session.SetViewSize(m.width * zoom, m.height * zoom, m.scale);
+        Session.SetViewSize(m.Width * zoom, m.Height * zoom, m.Scale);
     }
 
     /// <summary>Ask once, then every time it comes up (from its Load, and from the view held here).</summary>
@@ -240,7 +240,7 @@ public sealed class BrowserViewerController : IBrowserStageHost
     {
         try
         {
-            var found = await Service.PluginAsync(refresh: true, ct: ct).ConfigureAwait(false);
+            var found = await Service.PluginAsync(fresh: true, ct: ct).ConfigureAwait(false);
             // Cancellation is checked before posting and again inside the post, since Close can
             // run between the two.
             if (ct.IsCancellationRequested) return;
@@ -283,7 +283,7 @@ public sealed class BrowserViewerController : IBrowserStageHost
     private async Task RevalidateAsync(CancellationToken ct)
     {
         BrowserPluginInfo found;
-        try { found = await Service.PluginAsync(refresh: true, ct: ct).ConfigureAwait(false); }
+        try { found = await Service.PluginAsync(fresh: true, ct: ct).ConfigureAwait(false); }
         catch (OperationCanceledException) { return; }
         catch (Exception e)
         {
@@ -387,7 +387,7 @@ public sealed class BrowserViewerController : IBrowserStageHost
             _endedAgentAt = null;
             var watch = new BrowserWatchSession(Service,
                 rowId: row.Id,
-                basePath: Plugin?.Base ?? "/api/plugins/ixdazo-browser",
+                @base: Plugin?.Base ?? "/api/plugins/ixdazo-browser",
                 profile: row.Profile, name: Name);
             Wire(watch); Session = watch;
             Service.Note?.Invoke("viewer watching a browser");
@@ -696,7 +696,7 @@ public sealed class BrowserViewerController : IBrowserStageHost
         var ask = view?.Ask ?? Row?.Ask;
         // The bot's ask shows only when connected, live and with no one in control.
         var showAsk = connected && !showingLastPage && ask is not null
-            && (view?.Control.State ?? BrowserControl.None) == BrowserControl.None;
+            && (view?.Control.State ?? BrowserControl.Bot) == BrowserControl.Bot;
 
         // Dialogs are settled before the cursor and keyboard. They count as held only while
         // control is this viewer's and the control state is Person.
@@ -770,7 +770,7 @@ public sealed class BrowserViewerController : IBrowserStageHost
             Live = hasFrame,
             Mine = mine,
             HasPage = connected,
-            PacingSummary = Session?.Pacing.Summary,
+            PacingSummary = Session?.Pacing?.Summary,
         };
         _host.Render(State);
     }
@@ -983,7 +983,7 @@ public sealed class BrowserViewerController : IBrowserStageHost
             if (_noticedDialogId != dialog.Id)
             {
                 _noticedDialogId = dialog.Id;
-                var what = dialog.Kind is BrowserPageDialogKind.SignInNextOptions or BrowserPageDialogKind.SignInParameters ? "is asking which account to sign in with" : "is showing a message";
+                var what = dialog.Kind is BrowserPageDialogKind.Accounts or BrowserPageDialogKind.Signin ? "is asking which account to sign in with" : "is showing a message";
                 ShowNotice($"{dialog.Site ?? "The page"} {what}. Take control to answer it.", false, keep: true, render: false);
             }
             return;

@@ -57,11 +57,22 @@ public sealed record BrowserViewerEmptyState(
     string Body,
     string ActionTitle,
     bool ActionEnabled,
-    string ProblemText);
+    string ProblemText)
+{
+    /// <summary>
+    /// The stage's notice as the viewer words it: a spinner while connecting, the icon with the
+    /// settings hint, and a button that is shown disabled while <paramref name="showAction"/> is false.
+    /// </summary>
+    public BrowserViewerEmptyState(bool isConnecting, string title, string body, bool showAction = true,
+        bool showSettingsHint = false, string? action = null, string? problem = null)
+        : this(isConnecting, showSettingsHint, title, body, action!, showAction, problem!)
+    {
+    }
+}
 
 public sealed record BrowserViewerBarState(
     BrowserViewerBarMode Mode,
     bool TakeEnabled,
     bool Typing,
-    string Caption,
-    string WaitingText);
+    string? Caption,
+    string? WaitingText = null);

@@ -16,7 +16,7 @@ public sealed record BrowserViewerState
     public BrowserViewerSetup Setup { get; init; } = BrowserViewerSetup.Checking.Instance;
 
     /// <summary>What the kept frame is empty of, or nothing when it is not.</summary>
-    public BrowserViewerEmptyState Empty { get; init; } = BrowserViewerEmptyState.None.Instance;
+    public BrowserViewerEmptyState? Empty { get; init; }
 
     /// <summary>Whether the picture is hidden entirely.</summary>
     public bool StageHidden { get; init; } = true;

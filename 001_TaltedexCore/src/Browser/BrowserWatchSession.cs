@@ -411,14 +411,14 @@ public sealed class BrowserWatchSession
     private BrowserFrameDecoder MakeDecoder(int dial)
     {
         return new BrowserFrameDecoder(
-            onFrame: (frame, image) => Service.Post(() => Show(frame, image, dial)),
-            onAcknowledge: seq => Service.Post(() =>
+            decoded: (frame, image) => Service.Post(() => Show(frame, image, dial)),
+            skipped: seq => Service.Post(() =>
             {
                 if (!IsDial(dial)) return;
                 IBrowserSocket? s; lock (_gate) s = _socket;
                 if (s != null) _ = s.SendTextAsync(new BrowserClientMessage.Ack(seq).ToJson());
             }),
-            onUnrecoverable: () => Service.Post(() =>
+            failed: () => Service.Post(() =>
             {
                 if (!IsDial(dial)) return;
                 IBrowserSocket? s; lock (_gate) s = _socket;

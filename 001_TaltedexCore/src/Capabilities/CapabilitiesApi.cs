@@ -269,6 +269,13 @@ public sealed class CapabilitiesApi
         });
     }
 
+    /// The stored value of one setting, in the clear; empty when it isn't set.
+    public async Task<string> RevealEnvAsync(string key, string profile, CancellationToken ct = default)
+    {
+        var v = await Rest(HttpMethod.Post, "/api/env/reveal", profile, null, new JsonObject { ["key"] = key }, ct: ct);
+        return J.Str(v!, "value") ?? "";
+    }
+
     // ---- MCP setup -----------------------------------------------------------
 
     /// What Taltedex has wired up for this profile, sorted by name.
@@ -504,9 +511,21 @@ public sealed class CapabilitiesApi
 
     public async Task<List<PluginInfo>> PluginsAsync(string profile, CancellationToken ct = default)
     {
-        var v = await Call("plugins.manage", new JsonObject { ["action"] = "list", ["profile"] = profile }, ct: ct);
+        JsonNode? v;
+        try { v = await Call("plugins.manage", new JsonObject { ["action"] = "list", ["profile"] = profile }, ct: ct); }
+        catch (Exception e) when (IsTimeout(e)) { _pluginListTimedOutAt = DateTimeOffset.UtcNow; throw; }
         return (J.Arr(v, "plugins") ?? []).Select(PluginInfo.Read).OfType<PluginInfo>().ToList();
     }
+
+    private DateTimeOffset? _pluginListTimedOutAt;
+
+    /// Whether a plugin list read timed out within <see cref="PluginListCache.Keep"/>: a slow gateway is
+    /// left alone by the automatic update check for that long.
+    public bool PluginListTimedOutRecently() =>
+        _pluginListTimedOutAt is { } at && DateTimeOffset.UtcNow - at < PluginListCache.Keep;
+
+    /// Whether a failure is the gateway not answering in time.
+    public static bool IsTimeout(Exception e) => e is GatewayException { Code: "timeout" } or TimeoutException;
 
     public Task<PluginResult> PluginAsync(PluginAction action, string profile)
     {

@@ -69,18 +69,18 @@ public static class ManagedJoin
                 Description: meta?.Description ?? "",
                 Category: meta?.Category ?? "",
                 LogoUrl: meta?.LogoUrl,
-                Listed: meta is not null,
+                InCatalog: meta is not null,
                 Connected: keep is not null || (setup?.Connected ?? false),
                 ConnectionStatus: keep?.Status ?? setup?.ConnectionStatus,
                 StatusReason: keep?.StatusReason ?? setup?.StatusReason,
                 AccountLabel: keep?.Label,
                 ConnectedAt: keep?.CreatedAt,
                 DisabledTools: disabled,
-                Enables: policy.MemberEnables(slug) && (setup?.Enabled ?? true),
-                Locked: policy.OrgLocks(slug))
+                Enabled: policy.MemberEnables(slug) && (setup?.Enabled ?? true),
+                OrgLocked: policy.OrgLocks(slug))
             {
                 Accounts = ordered,
-                Retired = new(own.Where(a => a.Disabled).ToList()),
+                Retired = own.Where(a => a.Disabled).ToList(),
             };
 
             // A pending connection a local flow gave up on reads as disconnected.
@@ -89,10 +89,13 @@ public static class ManagedJoin
             {
                 // Only pending accounts are dropped below; settled accounts of the same connector
                 // stay.
-                app = app with { Connected = false, ConnectionStatus = null, AccountLabel = null, ConnectedAt = null };
                 // Accounts is given a new filtered list rather than edited in place, so the list
                 // built above keeps its pending entries.
-                app.Accounts = new(app.Accounts.Where(a => a.Status != "pending").ToList());
+                app = app with
+                {
+                    Connected = false, ConnectionStatus = null, AccountLabel = null, ConnectedAt = null,
+                    Accounts = app.Accounts.Where(a => a.Status != "pending").ToList(),
+                };
             }
             return app;
         })

@@ -1,7 +1,7 @@
 namespace Taltedex.Core.Capabilities
 {
     /// <summary>A plugin and a skill sit in one catalogue; the merged list shows either.</summary>
-    public sealed record MarketplaceItem(PluginCatalogEntry? Plugin, MarketSkill? Skill)
+    public sealed record MarketplaceItem(PluginCatalogEntry? Plugin = null, MarketSkill? Skill = null)
     {
         /// <summary>
         /// The prefix keeps ids distinct when a plugin name equals a skill's install identifier.

@@ -50,7 +50,7 @@ public sealed class MarketplaceState
         var result = new List<MarketplaceItem>();
         // A kind that is neither Plugins nor Skills takes both lists, plugins first.
         if (Kind != MarketplaceKind.Skills) result.AddRange(plugins.Select(p => new MarketplaceItem(p)));
-        if (Kind != MarketplaceKind.Plugins) result.AddRange(skills.Select(s => new MarketplaceItem(skill: s)));
+        if (Kind != MarketplaceKind.Plugins) result.AddRange(skills.Select(s => new MarketplaceItem(Skill: s)));
         return result;
     }
 

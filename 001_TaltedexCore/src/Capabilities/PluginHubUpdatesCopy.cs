@@ -67,7 +67,7 @@ namespace Taltedex.Core.Capabilities
             HttpAnswer answer;
             // Only a cancellation caused by ct escapes. Any other exception, including an
             // OperationCanceledException that ct did not cause, ends up as the default Support.
-            try { answer = await session.SendAsync(HttpMethod.Get, "/api/plugins/ixdazo-push/status", null, null, TimeSpan.FromSeconds(10), auth: true, ct).ConfigureAwait(false); }
+            try { answer = await session.SendAsync(HttpMethod.Get, "/api/plugins/ixdazo-push/status", null, null, TimeSpan.FromSeconds(10), refreshOn401: true, ct).ConfigureAwait(false); }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception) { return default; }
             // A non-success answer, or a body that isn't a JSON object, gives Support(false,
@@ -110,7 +110,7 @@ namespace Taltedex.Core.Capabilities
             HttpAnswer start;
             // Starting the job is allowed 30 seconds. A thrown request other than caller
             // cancellation gives a fixed Failed message, because no job exists to poll.
-            try { start = await session.SendAsync(HttpMethod.Post, Route, null, approved.ToBody(profile, name), TimeSpan.FromSeconds(30), auth: true, ct).ConfigureAwait(false); }
+            try { start = await session.SendAsync(HttpMethod.Post, Route, null, approved.ToBody(profile, name), TimeSpan.FromSeconds(30), refreshOn401: true, ct).ConfigureAwait(false); }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception) { return new PluginUpdateCopyResult.Failed("Taltedex’s add-on didn’t answer."); }
             // Only status 200 with a job id in an object body starts polling; any other success
@@ -132,7 +132,7 @@ namespace Taltedex.Core.Capabilities
                 HttpAnswer answer;
                 // The job id is escaped because it is put into the URL path. Each poll may take up
                 // to 15 seconds.
-                try { answer = await session.SendAsync(HttpMethod.Get, Route + "/" + Uri.EscapeDataString(jobId), null, null, TimeSpan.FromSeconds(15), auth: true, ct).ConfigureAwait(false); }
+                try { answer = await session.SendAsync(HttpMethod.Get, Route + "/" + Uri.EscapeDataString(jobId), null, null, TimeSpan.FromSeconds(15), refreshOn401: true, ct).ConfigureAwait(false); }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (Exception) { continue; } // transient while the add-on restarts
                 // A 200 answer whose job state has no result yet (null from ParseJobResult) breaks

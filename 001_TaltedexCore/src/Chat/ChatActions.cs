@@ -180,9 +180,9 @@ public static class ChatActionRules
         new MessageMenuRow(MessageMenuItem.Share, "Share…"),
         new MessageMenuRow(MessageMenuItem.SelectText, "Select Text"),
         running ? new MessageMenuRow(
-                    MessageMenuItem.Branch, "Branch in New Chat", Disabled: true, DisabledReason: "Still Replying")
+                    MessageMenuItem.Branch, "Branch in New Chat", Disabled: true, Subtitle: "Still Replying")
               : offline ? new MessageMenuRow(
-                    MessageMenuItem.Branch, "Branch in New Chat", Disabled: true, DisabledReason: "Offline")
+                    MessageMenuItem.Branch, "Branch in New Chat", Disabled: true, Subtitle: "Offline")
               : new MessageMenuRow(MessageMenuItem.Branch, "Branch in New Chat"),
     };
 

@@ -369,6 +369,9 @@ public sealed partial class ChatSession : IMemoChatSession, IAsyncDisposable
         client.Rpc.Reconnected += OnReconnected;
         // Every Changed also checks whether Busy flipped.
         Changed += ReportRunning;
+        // A thread's store hears each change, and a parent's busy routing hears its reply land.
+        Changed += () => OnThreadChange?.Invoke();
+        TurnEnded += _ => OnMainReplyLanded?.Invoke();
     }
 
     public TaltedexClient Client => _client;
@@ -828,6 +831,7 @@ public sealed partial class ChatSession : IMemoChatSession, IAsyncDisposable
             Cwd = J.Str(info, "cwd") ?? Cwd;
             InfoChanged?.Invoke(info);
         }
+        NoteCacheWarmth(e.Payload);
         Transcript.Outcome outcome;
         lock (_lock) outcome = _t.Apply(e);
         EventApplied?.Invoke(e);
@@ -838,7 +842,7 @@ public sealed partial class ChatSession : IMemoChatSession, IAsyncDisposable
             RaiseProblem(problem ?? "");
             return;
         }
-        if (outcome == Transcript.Outcome.Unchanged)
+        if (outcome == Transcript.Outcome.None)
         {
             // The gateway reports idle while this transcript has no running turn. Listeners still
             // hear that a run ended.
@@ -2636,6 +2640,8 @@ public sealed partial class ChatSession : IMemoChatSession, IAsyncDisposable
         public DateTimeOffset? Deadline;
         public int Tries;
         public DateTimeOffset? HandOffRefusedSince;
+        /// <summary>True once the submit went out, so a failure may still have reached the gateway.</summary>
+        public bool Submitted;
 
         public OwnerWaitRun(string localId, int epoch)
         {

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
-using Taltedex.Core.Json;
 using Taltedex.Core.Model;
 
 namespace Taltedex.Core.Chat;

@@ -33,6 +33,45 @@ public sealed class FileTranscriptCache : ITranscriptCache
 	static string Safe(string s)
 		=>new string(s.Select(c=>char.IsLetterOrDigit(c)||c is ('-'or'.'or'_')?c:'_').ToArray()).TrimStart('.');
 
+	/// <summary>
+	/// The last messages written for the chat, null when none are kept or the file can't be read.
+	/// </summary>
+	public IReadOnlyList<ChatMessage>? Read(string account,string profile,string storedId)
+	{
+		lock(_lock)
+		{
+			try
+			{
+				var path=PathFor(account,profile,storedId);
+				if(!File.Exists(path))return null;
+				var dtos=JsonSerializer.Deserialize<List<Dto>>(File.ReadAllText(path));
+				return dtos?.Select(FromDto).ToList();
+			}
+			catch(Exception e) when(e is IOException or UnauthorizedAccessException or JsonException or NotSupportedException){return null;}
+		}
+	}
+
+	/// <summary>
+	/// Keeps the newest KeepMessages messages. An entry over MaxEntryBytes is not kept at all, so
+	/// an older copy can't stand in for it.
+	/// </summary>
+	public void Write(string account,string profile,string storedId,IReadOnlyList<ChatMessage> messages)
+	{
+		lock(_lock)
+		{
+			var path=PathFor(account,profile,storedId);
+			try
+			{
+				var bytes=JsonSerializer.SerializeToUtf8Bytes(messages.TakeLast(KeepMessages).Select(ToDto).ToList());
+				if(bytes.Length>MaxEntryBytes){File.Delete(path);return;}
+				Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+				File.WriteAllBytes(path,bytes);
+				Trim();
+			}
+			catch(Exception e) when(e is IOException or UnauthorizedAccessException or NotSupportedException){}
+		}
+	}
+
 	// ── Dto mapping ─────
 
 	static Dto ToDto(ChatMessage m)

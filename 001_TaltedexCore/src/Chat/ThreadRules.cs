@@ -58,8 +58,8 @@ public static class ThreadRules
     //   • "Sending to Thread" — otherwise; the detail names why the main chat is busy.
     public static ThreadBusyBanner ProactiveBanner(
         string? activeTitle,
-        string threadKey,
-        BusyReasonKind reason = BusyReasonKind.RunningReply,
+        string? threadKey,
+        OwnerWaitKind reason = OwnerWaitKind.RunningReply,
         string? messagingApp = null)
     {
         // The generic "Thread" title counts as untitled, so the banner never says Continuing
@@ -71,24 +71,24 @@ public static class ThreadRules
         if (title is not null)
         {
             return new ThreadBusyBanner(
-                Headline: "Replying in Thread",
-                Detail: "Continuing “" + title + "”",
+                Title: "Replying in Thread",
+                Note: "Continuing “" + title + "”",
                 ThreadKey: threadKey);
         }
 
         var detail = reason switch
         {
-            BusyReasonKind.BackgroundTask => "Busy with a background task",
-            BusyReasonKind.MessagingTurn => string.IsNullOrWhiteSpace(messagingApp)
+            OwnerWaitKind.BackgroundTask => "Busy with a background task",
+            OwnerWaitKind.MessagingTurn => string.IsNullOrWhiteSpace(messagingApp)
                 ? "Busy with a messaging turn"
                 : "Busy with a " + messagingApp + " message",
-            BusyReasonKind.OtherWindow => "Busy in another window",
+            OwnerWaitKind.OtherWindow => "Busy in another window",
             _ => "Busy in the main chat",
         };
 
         return new ThreadBusyBanner(
-            Headline: "Sending to Thread",
-            Detail: detail,
+            Title: "Sending to Thread",
+            Note: detail,
             ThreadKey: threadKey);
     }
 

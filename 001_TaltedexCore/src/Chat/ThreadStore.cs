@@ -11,6 +11,7 @@ using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using Taltedex.Core.Bots;
 using Taltedex.Core.Model;
+using Taltedex.Core.Net;
 using Taltedex.Core.Sessions;
 using Taltedex.Core.Settings;
 
@@ -585,12 +586,13 @@ public sealed class ThreadStore
                 var name = ThreadRules.Name(ToChatThread(entry, null));
                 // The latch's own reason wins; without one, external work is shown as a background
                 // task.
-                return ThreadRules.ProactiveBanner(botName, name, entry.Key, latch.Reason
-                    ?? (parent.ExternalWorking ? OwnerWait.BackgroundTask : null));
+                var reason = latch.Reason ?? (parent.ExternalWorking ? OwnerWait.BackgroundTask : null);
+                return ThreadRules.ProactiveBanner(name, entry.Key, reason?.Kind ?? OwnerWaitKind.RunningReply,
+                    reason?.App);
             }
             // Routing caused only by external work gets a banner with no thread name and no key.
-            return ThreadRules.ProactiveBanner(botName, null, null,
-                parent.ExternalWorking ? OwnerWait.BackgroundTask : null);
+            return ThreadRules.ProactiveBanner(null, null,
+                parent.ExternalWorking ? OwnerWaitKind.BackgroundTask : OwnerWaitKind.RunningReply);
         }
     }
     /// <summary>The button, and the one-time notice, and the window cannot

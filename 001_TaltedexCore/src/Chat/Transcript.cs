@@ -1,6 +1,4 @@
 using Taltedex.Core.Attachments;
-using Taltedex.Core.History;
-using Taltedex.Core.Messages;
 using Taltedex.Core.Model;
 using Taltedex.Core.Rpc;
 using Taltedex.Core.Transcripts;

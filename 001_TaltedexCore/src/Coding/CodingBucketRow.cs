@@ -11,7 +11,7 @@ public sealed record CodingBucketRow(SessionSummary Session, SessionPRStatus? Pr
 	/// A null status, or any state other than open, keeps this false even inside the ready-to-merge
 	/// bucket.
 	/// </summary>
-	public bool IsReadyToMerge => Bucket == CodingPipelineBucket.ReadyToMerge && PrStatus?.State == SessionPRState.Open;
+	public bool IsReadyToMerge => Bucket == CodingPipelineBucket.Ready && PrStatus?.State == SessionPRState.Open;
 
 	public bool HasFailingChecks => CodingPipeline.HasFailingChecks(Session, PrStatus);
 }

@@ -10,6 +10,12 @@ public enum PullRequestFileBodyKind
 
     /// <summary>A binary file — no body; the stats column shows "Binary".</summary>
     Binary,
+
+    /// <summary>The diff was too long to send, so no body came with it.</summary>
+    PatchCut,
+
+    /// <summary>No diff came with the file.</summary>
+    NoPatch,
 }
 
 /// <summary>

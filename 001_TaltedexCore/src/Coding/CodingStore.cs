@@ -116,7 +116,7 @@ public sealed class CodingStore
             {
                 var key = $"{profile}:{sessionId}";
                 if (!_statuses.ContainsKey(key))
-                    _statuses[key] = new SessionPRStatus(SessionPRState.Unknown, Reason: reason);
+                    _statuses[key] = new SessionPRStatus(SessionPRState.Unknown, UnknownReason: reason);
             }
             Changed?.Invoke();
         }

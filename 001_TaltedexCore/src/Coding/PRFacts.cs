@@ -75,10 +75,10 @@ public static class PRFacts
             Items: items,
             Size: size,
             Checks: checks,
-            Review: ParseReviewVerdict(J.Str(node, "review_decision") ?? J.Str(node, "review_verdict") ?? J.Str(node, "review")),
-            Comments: (int)System.Math.Max(0, comments),
+            ReviewVerdict: ParseReviewVerdict(J.Str(node, "review_decision") ?? J.Str(node, "review_verdict") ?? J.Str(node, "review")),
+            CommentsCount: (int)System.Math.Max(0, comments),
             Title: Clean(J.Str(node, "title"), TitleLimit),
-            BaseBranch: Clean(J.Str(node, "base"), RunNameLimit),
+            Base: Clean(J.Str(node, "base"), RunNameLimit),
             Files: files);
     }
 
@@ -125,7 +125,7 @@ public static class PRFacts
             ParseReviewVerdict(J.Str(node, "review_decision") ?? J.Str(node, "review_verdict") ?? J.Str(node, "review")),
             (int)System.Math.Max(0, comments),
             Title: Clean(J.Str(node, "title"), TitleLimit),
-            BaseBranch: Clean(J.Str(node, "base"), RunNameLimit),
+            Base: Clean(J.Str(node, "base"), RunNameLimit),
             Files: ParseFiles(J.Arr(node, "files")));
     }
 

@@ -291,7 +291,7 @@ public sealed record PullRequestCardModel
         var body = file.Binary
             ? PullRequestFileBodyKind.Binary
             : !string.IsNullOrEmpty(file.Patch)
-                ? PullRequestFileBodyKind.Patch
+                ? PullRequestFileBodyKind.Text
                 : file.PatchCut
                     ? PullRequestFileBodyKind.PatchCut
                     : PullRequestFileBodyKind.NoPatch;
@@ -322,16 +322,16 @@ public sealed record PullRequestCardModel
             if (checks?.State == SessionPRCheckState.Failed)
             {
                 items.Add(new PullRequestActionItem(PullRequestQuickAction.AskBotToFixCI, "Ask Bot to Fix CI",
-                    emphasized: true, needsConfirm: false, confirmTitle: null, confirmMessage: null,
-                    prompt: FixChecksPrompt(number, checks)));
+                    Primary: true, Destructive: false, ConfirmationTitle: null, ConfirmationMessage: null,
+                    BotPrompt: FixChecksPrompt(number, checks)));
             }
             // The fix-review button is emphasized only when fix-CI is absent, so at most one fix
             // button stands out.
             if (review == PRReviewVerdict.ChangesRequested)
             {
                 items.Add(new PullRequestActionItem(PullRequestQuickAction.AskBotToFixReview, "Ask Bot to Fix Review",
-                    emphasized: checks?.State != SessionPRCheckState.Failed, needsConfirm: false, confirmTitle: null,
-                    confirmMessage: null, prompt: FixReviewPrompt(number)));
+                    Primary: checks?.State != SessionPRCheckState.Failed, Destructive: false, ConfirmationTitle: null,
+                    ConfirmationMessage: null, BotPrompt: FixReviewPrompt(number)));
             }
 
             // Merge is named by its consequence and asks for confirmation when it is risky.
@@ -343,56 +343,56 @@ public sealed record PullRequestCardModel
             items.Add(new PullRequestActionItem(
                 PullRequestQuickAction.Merge,
                 MergeWords(number, checks, review),
-                emphasized: !riskyMerge,
-                needsConfirm: riskyMerge,
-                confirmTitle: confirmTitle,
-                confirmMessage: confirmMessage,
-                prompt: "Merge " + pr + repoSuffix + "."));
+                Primary: !riskyMerge,
+                Destructive: riskyMerge,
+                ConfirmationTitle: confirmTitle,
+                ConfirmationMessage: confirmMessage,
+                BotPrompt: "Merge " + pr + repoSuffix + "."));
 
             items.Add(new PullRequestActionItem(PullRequestQuickAction.Approve, "Approve",
-                emphasized: false, needsConfirm: false, confirmTitle: null, confirmMessage: null,
-                prompt: "Submit an approval review on " + pr + repoSuffix + "."));
+                Primary: false, Destructive: false, ConfirmationTitle: null, ConfirmationMessage: null,
+                BotPrompt: "Submit an approval review on " + pr + repoSuffix + "."));
             items.Add(new PullRequestActionItem(PullRequestQuickAction.RequestChanges, "Request Changes",
-                emphasized: false, needsConfirm: false, confirmTitle: null, confirmMessage: null,
-                prompt: "Request changes on " + pr + repoSuffix + " with the inline review notes."));
+                Primary: false, Destructive: false, ConfirmationTitle: null, ConfirmationMessage: null,
+                BotPrompt: "Request changes on " + pr + repoSuffix + " with the inline review notes."));
         }
         else if (state == SessionPRState.Draft && checks?.State == SessionPRCheckState.Failed)
         {
             items.Add(new PullRequestActionItem(PullRequestQuickAction.AskBotToFixCI, "Ask Bot to Fix CI",
-                emphasized: true, needsConfirm: false, confirmTitle: null, confirmMessage: null,
-                prompt: FixChecksPrompt(number, checks)));
+                Primary: true, Destructive: false, ConfirmationTitle: null, ConfirmationMessage: null,
+                BotPrompt: FixChecksPrompt(number, checks)));
         }
 
         // Checkout needs either a branch or a number, matching what CheckoutPrompt can name.
         if (!string.IsNullOrWhiteSpace(branch) || number is not null)
         {
             items.Add(new PullRequestActionItem(PullRequestQuickAction.Checkout, "Checkout Branch",
-                emphasized: false, needsConfirm: false, confirmTitle: null, confirmMessage: null,
-                prompt: CheckoutPrompt(branch, number)));
+                Primary: false, Destructive: false, ConfirmationTitle: null, ConfirmationMessage: null,
+                BotPrompt: CheckoutPrompt(branch, number)));
         }
 
         if (!string.IsNullOrEmpty(url))
         {
             items.Add(new PullRequestActionItem(PullRequestQuickAction.OpenInBrowser, "Open on GitHub",
-                emphasized: false, needsConfirm: false, confirmTitle: null, confirmMessage: null, prompt: null));
+                Primary: false, Destructive: false, ConfirmationTitle: null, ConfirmationMessage: null, BotPrompt: null));
         }
 
         // Open Chat is always added, so the action list is never empty.
         items.Add(new PullRequestActionItem(PullRequestQuickAction.OpenChat, "Open Chat",
-            emphasized: false, needsConfirm: false, confirmTitle: null, confirmMessage: null, prompt: null));
+            Primary: false, Destructive: false, ConfirmationTitle: null, ConfirmationMessage: null, BotPrompt: null));
 
         // Mark Closed always asks for confirmation but passes no dialog title or message.
         if (state is SessionPRState.Open or SessionPRState.Draft or SessionPRState.Unknown)
         {
             items.Add(new PullRequestActionItem(PullRequestQuickAction.MarkClosed, "Mark Closed",
-                emphasized: false, needsConfirm: true, confirmTitle: null, confirmMessage: null, prompt: null));
+                Primary: false, Destructive: true, ConfirmationTitle: null, ConfirmationMessage: null, BotPrompt: null));
         }
         else if (manual && state == SessionPRState.Closed)
         {
             // Reopen is offered only for a manually tracked Closed PR. Merged PRs get neither
             // Reopen nor Mark Closed.
             items.Add(new PullRequestActionItem(PullRequestQuickAction.Reopen, "Reopen Status",
-                emphasized: false, needsConfirm: false, confirmTitle: null, confirmMessage: null, prompt: null));
+                Primary: false, Destructive: false, ConfirmationTitle: null, ConfirmationMessage: null, BotPrompt: null));
         }
 
         return items;

@@ -184,7 +184,7 @@ public static class ComposerDrawer
         }
         // "none" tells a catalog with no rows at all, which gets the No Commands note, apart from
         // a query that matched nothing.
-        var sections = SlashCatalog.Sections(catalog, isBotChat, compact: true);
+        var sections = SlashCatalog.Sections(catalog, isBotChat, forDrawer: true);
         var none = sections.All(s => s.Rows.Count == 0);
         var q2 = query.ToLowerInvariant();
         if (q2.Length == 0)
@@ -376,7 +376,7 @@ public static class ComposerDrawer
         string word, int start, int length, CommandsCatalog? catalog, bool isBotChat)
     {
         if (catalog is null) return null;
-        var skills = SlashCatalog.Sections(catalog, isBotChat, compact: true)
+        var skills = SlashCatalog.Sections(catalog, isBotChat, forDrawer: true)
             .SelectMany(s => s.Rows).Where(r => r.Skill).ToList();
         // The word carries its '/', so it is dropped before ranking. A bare "/" lists every skill.
         var rows = Rank(skills, word.Length > 0 ? word[1..] : "");

@@ -25,6 +25,20 @@ public sealed class ModelPrefs
 
     public static string Key(string provider, string model) => $"{provider}::{model}";
 
+    /// <summary>Fires with the account id after that account's prefs changed, whichever instance wrote them.</summary>
+    public static event Action<string>? Changed;
+
+    /// <summary>Tells listeners that <paramref name="accountId"/>'s prefs changed.</summary>
+    public static void NotifyChanged(string accountId) => Changed?.Invoke(accountId);
+
+    /// <summary>Removes everything stored for an account, as when it is signed out for good.</summary>
+    public static void Forget(string accountId, IKeyValueStore store)
+    {
+        foreach (string web in new[] { FavoritesKey, RecentsKey, PresetsKey, FoldedKey, CommandFavoritesKey })
+            store.Set($"{web}|{accountId}", null);
+        NotifyChanged(accountId);
+    }
+
     /// <summary>
     /// Appending the account id after "|" gives each account its own entries, so
     /// "hq.favorite-commands" becomes "hq.favorite-commands|{AccountId}".
@@ -37,7 +51,11 @@ public sealed class ModelPrefs
         return raw is null ? null : J.Parse(raw);
     }
 
-    private void Write(string web, JsonNode? value) => _store.Set(StorageKey(web), value?.ToJsonString());
+    private void Write(string web, JsonNode? value, bool notify = true)
+    {
+        _store.Set(StorageKey(web), value?.ToJsonString());
+        if (notify) NotifyChanged(AccountId);
+    }
 
     /// <summary>
     /// A missing entry or a non-array value reads as empty. Non-string and empty-string items are
@@ -48,18 +66,18 @@ public sealed class ModelPrefs
             ? arr.Select(J.AsString).OfType<string>().Where(s => s.Length > 0).ToList()
             : new List<string>();
 
-    private void SetStrings(string web, IEnumerable<string> values)
+    private void SetStrings(string web, IEnumerable<string> values, bool notify = true)
     {
         // Distinct keeps the first occurrence of each value. An empty result writes null, which
         // clears the entry rather than storing "[]".
         var list = values.Distinct().ToList();
-        Write(web, list.Count == 0 ? null : new JsonArray(list.Select(v => (JsonNode?)v).ToArray()));
+        Write(web, list.Count == 0 ? null : new JsonArray(list.Select(v => (JsonNode?)v).ToArray()), notify);
     }
 
     // Favorite models.
     public IReadOnlyList<string> Favorites => Strings(FavoritesKey);
 
-    public void SetFavorites(IEnumerable<string> keys) => SetStrings(FavoritesKey, keys);
+    public void SetFavorites(IEnumerable<string> keys, bool notify = true) => SetStrings(FavoritesKey, keys, notify);
 
     public void ToggleFavorite(string provider, string model)
     {
@@ -78,7 +96,8 @@ public sealed class ModelPrefs
     /// <summary>
     /// Sorting makes the stored order independent of the order the caller passes.
     /// </summary>
-    public void SetFoldedProviders(IEnumerable<string> providers) => SetStrings(FoldedKey, providers.Order());
+    public void SetFoldedProviders(IEnumerable<string> providers, bool notify = true) =>
+        SetStrings(FoldedKey, providers.Order(), notify);
 
     // Favorite slash commands.
     public IReadOnlyList<string> FavoriteCommands => Strings(CommandFavoritesKey);
@@ -106,6 +125,7 @@ public sealed class ModelPrefs
     {
         _store.Set(StorageKey(FavoritesKey), null);
         _store.Set(StorageKey(RecentsKey), null);
+        NotifyChanged(AccountId);
     }
 
     public IReadOnlyList<ModelChoice> Recents
@@ -140,9 +160,14 @@ public sealed class ModelPrefs
         var next = new[] { model }.Concat(Recents.Where(m => m.Id != model.Id || m.Provider != model.Provider))
             .Take(RecentsLimit)
             .ToArray();
+        SetRecents(next);
+    }
 
+    /// <summary>Replaces the recents list with <paramref name="models"/>, first RecentsLimit kept.</summary>
+    public void SetRecents(IEnumerable<ModelChoice> models, bool notify = true)
+    {
         var array = new JsonArray();
-        foreach (var item in next)
+        foreach (var item in models)
         {
             var entry = new JsonObject { ["id"] = item.Id, ["name"] = item.Name, ["provider"] = item.Provider };
             if (item.ProviderName is not null)
@@ -151,13 +176,14 @@ public sealed class ModelPrefs
             }
 
             array.Add(entry);
+            if (array.Count == RecentsLimit) break;
         }
 
-        Write(RecentsKey, array);
+        Write(RecentsKey, array, notify);
     }
 
     // Per-model effort / fast-mode presets.
-    private Dictionary<string, ModelPreset> AllPresets()
+    public Dictionary<string, ModelPreset> AllPresets()
     {
         var result = new Dictionary<string, ModelPreset>();
         if (Read(PresetsKey) is JsonObject obj)
@@ -198,7 +224,11 @@ public sealed class ModelPrefs
         WritePresets(all);
     }
 
-    private void WritePresets(Dictionary<string, ModelPreset> all)
+    /// <summary>Replaces every preset at once.</summary>
+    public void SetAllPresets(IReadOnlyDictionary<string, ModelPreset> all, bool notify = true) =>
+        WritePresets(all, notify);
+
+    private void WritePresets(IReadOnlyDictionary<string, ModelPreset> all, bool notify = true)
     {
         var obj = new JsonObject();
         foreach (var (key, value) in all)
@@ -219,6 +249,6 @@ public sealed class ModelPrefs
             obj[key] = o;
         }
 
-        Write(PresetsKey, obj);
+        Write(PresetsKey, obj, notify);
     }
 }

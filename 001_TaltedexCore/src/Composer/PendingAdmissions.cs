@@ -37,17 +37,14 @@ public static class PendingAdmissions
     {
         var list = new List<QueuedMessage>();
         // Visible has already removed hidden rows, so IsHidden is always false here. Preview,
-        // platform and attachments are not carried over from the admission.
+        // platform, attachments, automation and the sending client are not carried over from the
+        // admission: a queue row holds none of them.
         list.AddRange(Visible(items).Select(i => new QueuedMessage(
             Id: i.AdmissionId,
             Text: i.Text,
-            PreviewText: null,
-            IsHidden: i.IsHidden,
-            AttachmentsCount: 0,
-            Platform: null,
-            ImageAttachments: null,
-            IsAutomated: i.Automation,
-            ClientDisplayLabel: i.Client?.DisplayLabel)));
+            Display: null,
+            Hidden: i.IsHidden,
+            AttachmentCount: 0)));
         return list.AsReadOnly();
     }
 }

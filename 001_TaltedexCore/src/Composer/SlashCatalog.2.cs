@@ -278,7 +278,7 @@ public static class SlashCatalog
         var sections = groups.Select(g =>
         {
             var pairs = g.Pairs.Where(p => IsListed(p.Name, catalog, isBotChat, forDrawer));
-            var rows = pairs.Select(p => MakeRow(p.Name, p.Meta, false, seen, catalog));
+            var rows = pairs.Select(p => MakeRow(p.Name, p.Desc, false, seen, catalog));
             var title = g.Name.Length == 0 ? "Commands" : g.Name;
             return new CommandSection(title, rows.ToList());
         }).ToList();

@@ -233,7 +233,7 @@ public static class SlashResults
 
     /// <summary>Terminal's flags: <c>--global</c>/<c>-g</c>/<c>global</c> and <c>--session</c>/<c>-s</c>/<c>session</c>,
     /// matched lowercase, then whatever is left of the argument is the value. Null when nothing is left.</summary>
-    public static (string value, string? scope)? ReasoningParams(string arg)
+    public static (string Value, string? Scope)? ReasoningParams(string arg)
     {
         string? scope = null;
         var rest = new List<string>();

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using Taltedex.Core.Http;
 
 /// <summary>
 /// Whether an existing Taltedex instance can serve this app's Rooms endpoints.

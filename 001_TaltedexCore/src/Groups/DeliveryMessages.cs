@@ -77,7 +77,7 @@ public static class DeliveryMessages
             var message = messages[i];
             // A message that already has a sender is skipped, so running the pass again over its
             // own output changes nothing.
-            if (message.Role != ChatRole.User || message.Sender != null
+            if (message.Role != Role.User || message.Sender != null
                 || message.Parts.Count == 0 || message.Parts[0] is not TextPart { Text: var text })
             {
                 continue;
@@ -113,7 +113,7 @@ public static class DeliveryMessages
     {
         // Unlike Resolve, this does not skip messages that already carry a sender.
         return messages.Any(m =>
-            m.Role == ChatRole.User
+            m.Role == Role.User
             && m.Parts.Count > 0
             && m.Parts[0] is TextPart { Text: var text }
             && MayBeDelivery(text)

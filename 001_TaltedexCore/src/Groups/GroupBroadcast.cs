@@ -27,6 +27,10 @@ public abstract record RoomSendRefusal
 /// </summary>
 public sealed class GroupNameTakenException : Exception
 {
+    public GroupNameTakenException(string name)
+        : base(name.Length == 0 ? "Give the group chat a name." : $"There’s already a group chat named “{name}”.")
+        => Name = name;
+
     /// <summary>The name the room refused.</summary>
     public string Name { get; }
 }

@@ -49,7 +49,7 @@ public static class GroupInfoWords
     /// The header's second line: an unsendable state the member pickers reason
     /// about, else how many bots the headcount counts.
     public static string Subtitle(GroupRowModel? row, int seats) =>
-        row is not { Tone: not GroupTone.Ready } ? GroupRowWords.Bots(seats) : row.Line;
+        row is not { Tone: not GroupRowWords.Tone.Secondary } ? GroupRowWords.Bots(seats) : row.Line;
 
     /// One member's line: where it runs for a bot on another gateway, its
     /// typing state while it is replying, its reason while it cannot be

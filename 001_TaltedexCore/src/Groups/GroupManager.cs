@@ -1,6 +1,7 @@
 namespace Taltedex.Core.Groups;
 
 using System.Text.Json.Nodes;
+using Taltedex.Core.BotPages;
 using Taltedex.Core.Bots;
 
 /// One group chat's user-visible writes: create, rename, change members,
@@ -297,6 +298,57 @@ public sealed partial class GroupManager
             // A failure from CreateAsync is retitled as a change to this bot's group chats.
             throw Failure(error, GroupManageWords.CouldNotChangeGroupChats(botName));
         }
+    }
+
+    /// Create a group chat of [profiles] under [raw]: each installed bot's
+    /// roster names it first, then the room joins the store; returns its key.
+    /// An empty or taken name fails [GroupNameTakenException]. A failed write
+    /// restores every bot already written.
+    public async Task<string> CreateAsync(string raw, IReadOnlyCollection<string> profiles, string? image = null)
+    {
+        var name = GroupKeys.CleanName(raw);
+        if (name.Length == 0 || TakenNames().Contains(name))
+        {
+            throw new GroupNameTakenException(name);
+        }
+
+        var title = GroupManageWords.CouldNotCreate(name);
+        var installed = writer.ProfileNames.ToHashSet();
+        List<string> done = [];
+        try
+        {
+            foreach (var profile in profiles.Where(installed.Contains))
+            {
+                await Write(profile, title, m => GroupKeys.MembershipAdding(m, name));
+                done.Add(profile);
+            }
+        }
+        catch (Exception error)
+        {
+            foreach (var profile in done)
+            {
+                try
+                {
+                    await Write(profile, title, m => GroupKeys.MembershipRemoving(m, name));
+                }
+                catch (Exception)
+                {
+                    // The original failure is the one the page shows.
+                }
+            }
+
+            throw Failure(error, title);
+        }
+
+        var room = new GroupRoom(name, GroupKeys.NewRoomId())
+        {
+            Members = Descriptors(profiles, []),
+            Image = image,
+            SyncRevision = 1,
+        };
+        Store.Add(room);
+        sync?.Schedule(room.Key);
+        return room.Key;
     }
 
     /// Delete the group chat: remove the local mirror, write a tombstone for

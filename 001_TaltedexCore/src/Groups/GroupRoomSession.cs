@@ -136,7 +136,7 @@ public sealed class GroupRoomSession : IDisposable
             : Title;
 
     public DateTimeOffset? SeenThrough => Room?.Log is { Count: > 0 } log
-        ? DateTimeOffset.FromUnixTimeMilliseconds(log[^1].At)
+        ? DateTimeOffset.FromUnixTimeMilliseconds((long)log[^1].At)
         : null;
 
     public string Title => Room?.Name ?? lastName;
@@ -324,7 +324,7 @@ public sealed class GroupRoomSession : IDisposable
             // Two entries with the same page id are shown once, and the first one wins. The same
             // applies to entries without an id whose keys hash alike.
             if (!seen.Add(id)) continue;
-            var at = DateTimeOffset.FromUnixTimeMilliseconds(entry.At);
+            var at = DateTimeOffset.FromUnixTimeMilliseconds((long)entry.At);
             if (entry.From.Kind == GroupAuthorKind.User)
                 messages.Add(new ChatMessage(id, Role.User, [new TextPart(entry.Text)], at));
             else

@@ -43,6 +43,8 @@ public sealed record GroupRowModel(string Id, string Name, string Line, GroupRow
 	/// </summary>
 	public bool Online { get; init; } = true;
 	public bool Hidden { get; init; }
+	// a group chat still being created: its row offers only pin, unread and remove
+	public bool Pending { get; init; }
 
 	public sealed record Face(string Profile, JsonNode Head);
 }

@@ -26,5 +26,7 @@ public enum BotMood
     Replying,
     Asking,
     Done,
-    Failed
+    Failed,
+    /// <summary>Nothing under way: the standing mood a run's moods start from.</summary>
+    Idle
 }

@@ -10,7 +10,6 @@
 namespace Taltedex.Core.Heads;
 
 using System.Collections.Generic;
-using Taltedex.Core.Tools;
 
 /// Authored clips per mood, mirrored by the side the face is on.
 public static class FaceRoutines

@@ -36,10 +36,10 @@ public static class MatrixActSvg
             foreach (var (c, kind) in cells)
                 if (kind == MatrixDotKind.Hole)
                 {
-                    // The Row > 0 and Row + 1 < Px checks keep the leds lookup inside the grid;
+                    // The Row > 0 and Row + 1 < Grid checks keep the leds lookup inside the grid;
                     // leds is indexed row first, then column.
                     if (c.Row == top && c.Row > 0 && leds[c.Row - 1][c.Col]) caps.Add(new Cell(c.Col, c.Row - 1));
-                    if (c.Row == bottom && c.Row + 1 < MatrixHead.Px && leds[c.Row + 1][c.Col]) caps.Add(new Cell(c.Col, c.Row + 1));
+                    if (c.Row == bottom && c.Row + 1 < MatrixHead.Grid && leds[c.Row + 1][c.Col]) caps.Add(new Cell(c.Col, c.Row + 1));
                 }
             // TryAdd keeps whatever kind an already-lit cell has, and it absorbs a cap that two
             // holes both asked for.
@@ -81,23 +81,23 @@ public static class MatrixActSvg
         var cells = FaceLeds(design, pose);
 
         var palette = MatrixPalette.Make(design, dark);
-        const double pitch = 1024.0 / MatrixHead.Px;
-        double full = MatrixHeadSvg.Fill(pointSide / MatrixHead.Px);
+        const double pitch = 1024.0 / MatrixHead.Grid;
+        double full = MatrixHeadSvg.Fill(pointSide / MatrixHead.Grid);
 
         // The face, with the bad-connection shift applied to the cell each lit pixel lands on
         // (clamped to the grid).
         var dots = new List<MatrixDot>();
-        for (int row = 0; row < MatrixHead.Px; row++)
+        for (int row = 0; row < MatrixHead.Grid; row++)
         {
             // For example, with glitch 1, row 5 shifts by 2 and row 13 by -1, so an LED in column
             // 10 draws in column 12 on row 5 and in column 9 on row 13.
             int shift = GlitchShift(row, pose.Glitch);
-            for (int col = 0; col < MatrixHead.Px; col++)
+            for (int col = 0; col < MatrixHead.Grid; col++)
             {
                 if (!leds[row][col]) continue;
-                // Clamping can stack an edge dot onto column 0 or Px-1 on top of another dot; both
+                // Clamping can stack an edge dot onto column 0 or Grid-1 on top of another dot; both
                 // are still drawn.
-                int c = Math.Clamp(col + shift, 0, MatrixHead.Px - 1);
+                int c = Math.Clamp(col + shift, 0, MatrixHead.Grid - 1);
                 // Lighting and face kind are looked up at the unshifted column, so only the drawn
                 // position moves.
                 var (light, hot) = MatrixHead.Lighting(design, box, col + 0.5, row + 0.5);

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Taltedex.Core.DrawingProtocol;
 
 namespace Taltedex.Core.Heads;
 

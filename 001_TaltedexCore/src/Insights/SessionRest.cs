@@ -21,7 +21,7 @@ public sealed class SessionRest : IGatewayRest
         CancellationToken ct = default
     )
     {
-        var reply = await session.SendAsync(method, path, query, body, timeout, api: true, ct);
+        var reply = await session.SendAsync(method, path, query, body, timeout, refreshOn401: true, ct);
         // A non-success status throws before the body is looked at.
         if (!reply.Ok) throw GatewaySession.HttpError(reply);
         // An empty or whitespace-only body yields null rather than an error, so callers must

@@ -20,7 +20,7 @@ public static class StarMapApi
     private static async Task<JsonNode?> GetAsync(GatewaySession session, string path,
         List<KeyValuePair<string, string>> query, CancellationToken ct)
     {
-        var answer = await session.SendAsync(HttpMethod.Get, path, query, cancellationToken: ct);
+        var answer = await session.SendAsync(HttpMethod.Get, path, query, ct: ct);
         if (!answer.Ok) throw GatewaySession.HttpError(answer);
         // A blank body reaches FromJson as null rather than failing.
         if (string.IsNullOrWhiteSpace(answer.Body)) return null;

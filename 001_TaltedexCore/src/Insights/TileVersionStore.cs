@@ -61,7 +61,7 @@ public sealed class TileVersionReader(GatewaySession session, string profile, st
     {
         var query = new List<KeyValuePair<string, string>> { new("path", TileVersionFiles.IndexPath(tile)) };
         if (profile.Length > 0) { query.Add(new("profile", profile)); }
-        var answer = await session.SendAsync(HttpMethod.Get, "/api/fs/download", query, null, TimeSpan.FromSeconds(60), checkViewer: true, ct);
+        var answer = await session.SendAsync(HttpMethod.Get, "/api/fs/download", query, null, TimeSpan.FromSeconds(60), refreshOn401: true, ct);
         // A missing index reads as none, so the first note starts a fresh list.
         if (answer.Status == 404) { return TileVersionList.Empty; }
         // At most the first 65,536 characters of the answer's body are carried in the error.
@@ -99,7 +99,7 @@ public sealed class TileVersionStore(GatewaySession session, string profile, str
     {
         var query = new List<KeyValuePair<string, string>> { new("path", path) };
         if (profile.Length > 0) { query.Add(new("profile", profile)); }
-        var answer = await session.SendAsync(HttpMethod.Get, "/api/fs/download", query, null, TimeSpan.FromSeconds(60), checkViewer: true, ct);
+        var answer = await session.SendAsync(HttpMethod.Get, "/api/fs/download", query, null, TimeSpan.FromSeconds(60), refreshOn401: true, ct);
         // A 404 gives null. Callers decide whether a missing file is none or an error.
         if (answer.Status == 404) { return null; }
         if (!answer.Ok) { throw new GatewayException("http", $"The gateway answered {answer.Status}.", answer.Status, answer.Body is { Length: > 65536 } b ? b[..65536] : answer.Body); }
@@ -110,7 +110,7 @@ public sealed class TileVersionStore(GatewaySession session, string profile, str
     private async Task WriteTextAsync(string path, string content, CancellationToken ct)
     {
         var body = new System.Text.Json.Nodes.JsonObject { ["path"] = path, ["content"] = content };
-        var answer = await session.SendAsync(HttpMethod.Post, "/api/fs/write-text", ProfileQuery(), body, TimeSpan.FromSeconds(30), checkViewer: true, ct);
+        var answer = await session.SendAsync(HttpMethod.Post, "/api/fs/write-text", ProfileQuery(), body, TimeSpan.FromSeconds(30), refreshOn401: true, ct);
         if (!answer.Ok) { throw new GatewayException("http", $"The gateway answered {answer.Status}.", answer.Status, answer.Body is { Length: > 65536 } b ? b[..65536] : answer.Body); }
         // A success status alone is not enough. The reply must parse to an object that doesn't
         // mark ok false and holds no error.
@@ -121,7 +121,7 @@ public sealed class TileVersionStore(GatewaySession session, string profile, str
     private async Task MakeFolderAsync(CancellationToken ct)
     {
         var body = new System.Text.Json.Nodes.JsonObject { ["path"] = TileVersionFiles.Folder(tile) };
-        var answer = await session.SendAsync(HttpMethod.Post, "/api/files/mkdir", ProfileQuery(), body, TimeSpan.FromSeconds(30), checkViewer: true, ct);
+        var answer = await session.SendAsync(HttpMethod.Post, "/api/files/mkdir", ProfileQuery(), body, TimeSpan.FromSeconds(30), refreshOn401: true, ct);
         // A 409 is not taken as a failure, so a folder already present doesn't stop the first
         // note.
         if (!answer.Ok && answer.Status != 409) { throw new GatewayException("http", $"The gateway answered {answer.Status}.", answer.Status, answer.Body is { Length: > 65536 } b ? b[..65536] : answer.Body); }

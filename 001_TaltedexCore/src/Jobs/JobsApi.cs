@@ -32,7 +32,7 @@ public class JobsApi
         IEnumerable<KeyValuePair<string, string>>? query = null,
         JsonNode? body = null, TimeSpan? timeout = null, CancellationToken ct = default)
     {
-        var answer = await Session.SendAsync(method, path, query, body, timeout, parseJson: true, ct).ConfigureAwait(false);
+        var answer = await Session.SendAsync(method, path, query, body, timeout, refreshOn401: true, ct).ConfigureAwait(false);
         if (!answer.Ok) throw GatewaySession.HttpError(answer);
         // A blank or whitespace-only body gives null instead of a parse.
         return answer.Body.Trim().Length == 0 ? null : answer.Json;

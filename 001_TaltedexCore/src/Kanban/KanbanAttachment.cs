@@ -126,7 +126,7 @@ public sealed class KanbanAttachmentFlow
         if (Refusal(after) is { } late) return late;
         // A false result from the upload gives Failed. The reason for the failure is not produced
         // here.
-        return await upload(target, chosen) ? KanbanAttachmentOutcome.Refreshed : KanbanAttachmentOutcome.Failed;
+        return await upload(target, chosen) ? KanbanAttachmentOutcome.Uploaded : KanbanAttachmentOutcome.Failed;
     }
 
     // --- Inputs ---

@@ -18,8 +18,10 @@ public sealed partial class KanbanStore
     int _nextToken = 1;
 
     public KanbanStore(KanbanApi api, string accountId, IKanbanPrefs? prefs = null,
-                       KanbanStoreTiming? timing = null)
+                       KanbanStoreTiming? timing = null,
+                       System.Func<IReadOnlyList<KeyValuePair<string, string>>, CancellationToken, Task<IKanbanEventsSocket>>? events = null)
     {
+        _dial = events;
         Api = api;
         AccountId = accountId;
         _prefs = prefs ?? new MemoryKanbanPrefs();
@@ -70,10 +72,11 @@ public sealed partial class KanbanStore
         // The old loop is cancelled first, so calling this twice while shown never leaves two
         // polls running.
         _poll?.Cancel(); _poll = null;
-        if (!shown) return;
+        if (!shown) { StopEvents(); return; }
         RefreshAll(force: false);
         var cts = _poll = new CancellationTokenSource();
         _ = PollAsync(cts.Token);
+        StartEvents();
     }
 
     async Task PollAsync(CancellationToken ct)
@@ -88,7 +91,7 @@ public sealed partial class KanbanStore
         }
     }
 
-    public void Stop() { _poll?.Cancel(); _poll = null; }
+    public void Stop() { _poll?.Cancel(); _poll = null; StopEvents(); }
 
     public void RefreshAll(bool force)
     {
@@ -116,6 +119,36 @@ public sealed partial class KanbanStore
             _ = ReadBoardsAsync();
         if (force || (!_profilesInFlight && (_profilesReadAt is not { } p || now - p > _timing.ProfilesStale)))
             _ = ReadProfilesAsync();
+    }
+
+    /// <summary>Reads the board in view. A read that lands after the pick changed or an
+    /// optimistic edit painted (both bump the generation), or while a write is still in flight,
+    /// is dropped, so it never paints over newer state.</summary>
+    /// <returns>The reason the read failed, or null.</returns>
+    public async Task<string?> ReadBoardAsync()
+    {
+        var generation = _boardGeneration;
+        LoadingBoard = true;
+        try
+        {
+            var board = await Api.BoardAsync(Slug);
+            if (generation != _boardGeneration || _writesInFlight > 0) return null;
+            Board = board;
+            BoardError = null;
+            return null;
+        }
+        catch (System.Exception e)
+        {
+            var reason = KanbanRest.Reason(e);
+            // The last snapshot stays on screen; the reason shows only where there is none.
+            if (generation == _boardGeneration) BoardError = reason;
+            return reason;
+        }
+        finally
+        {
+            LoadingBoard = false;
+            Raise();
+        }
     }
 
     bool _boardsInFlight, _profilesInFlight;
@@ -181,6 +214,8 @@ public sealed partial class KanbanStore
         Board = null;                // the new board's snapshot is not the old one's
         Raise();
         _ = ReadBoardAsync();
+        // The tail follows the board in view.
+        if (_events is not null) StartEvents();
     }
 
     // ---- writes -------------------------------------------------------------

@@ -11,7 +11,7 @@ namespace Taltedex.Core.Net;
 /// One signed-in conversation with a gateway: its HTTP client, its cookie jar and, for a
 /// Quavavan account, its tokens, kept in step with the token store.
 /// </summary>
-public sealed partial class GatewaySession : IDisposable
+public sealed partial class GatewaySession : IDisposable, IAsyncDisposable
 {
     private readonly ITokenStore _store;
     private readonly HttpClient _http;
@@ -97,6 +97,19 @@ public sealed partial class GatewaySession : IDisposable
         // store.
         _savedCookieSignature = CookieSignature();
     }
+
+    /// <summary>A session for the keep-alive: its renewals coordinated through
+    /// <paramref name="renewals"/> and measured on <paramref name="clock"/>.</summary>
+    public GatewaySession(GatewayAddress address, StoredAccount account, ITokenStore store,
+        HttpMessageHandler? handler, QuavavanRenewals renewals, Func<DateTimeOffset> clock)
+        : this(address, account, store, handler)
+    {
+        _renewals = renewals;
+        _clock = clock;
+    }
+
+    private readonly QuavavanRenewals? _renewals;
+    private readonly Func<DateTimeOffset> _clock = () => DateTimeOffset.UtcNow;
 
     public bool IsQuavavan => Account.Quavavan != null;
 
@@ -214,6 +227,28 @@ public sealed partial class GatewaySession : IDisposable
                 () => DetailedLogging.FailureLine(method.Method, url, control, Elapsed(), e.Message));
             throw new GatewayException("offline", "Can't reach the gateway. " + e.Message);
         }
+    }
+
+    /// <summary>
+    /// One request as bytes, with no renewal and no retry. The timeout is an idle bound: it
+    /// restarts with every buffer moved, so a slow transfer that keeps moving is not cut.
+    /// </summary>
+    private async Task<ByteAnswer> RawBytesAsync(HttpMethod method, string path,
+        IEnumerable<KeyValuePair<string, string>>? query, byte[]? body, string? contentType,
+        TimeSpan timeout, CancellationToken ct, TimeProvider? transferClock)
+    {
+        using var idle = new TransferIdleTimeout(timeout, transferClock ?? TimeProvider.System, ct);
+        using var req = new HttpRequestMessage(method, Address.Endpoint(path, query));
+        if (body != null)
+        {
+            req.Content = idle.Content(body);
+            if (contentType != null) req.Content.Headers.ContentType = MediaTypeHeaderValue.Parse(contentType);
+        }
+        Decorate(req);
+        try { return await idle.ReadAsync(_http, req); }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        { throw new GatewayException("timeout", "The gateway took too long to answer."); }
+        catch (HttpRequestException e) { throw new GatewayException("offline", "Can't reach the gateway. " + e.Message); }
     }
 
     /// <summary>A path that must always answer JSON.</summary>
@@ -345,6 +380,48 @@ public sealed partial class GatewaySession : IDisposable
         return true;
         }
         finally { _refreshGate.Release(); }
+    }
+
+    /// <summary>
+    /// Renews this account's Quavavan tokens when they are older than <paramref name="interval"/>,
+    /// through the shared renewals so two holders never redeem the same refresh token. True when
+    /// a new set was obtained.
+    /// </summary>
+    public async Task<bool> KeepAliveAsync(TimeSpan interval, DateTimeOffset now, CancellationToken ct)
+    {
+        if (Account.Quavavan is not { } sent || !QuavavanSessionKeepAlive.RefreshDue(sent, interval, now)) return false;
+        var outcome = await (_renewals ?? QuavavanRenewals.Shared).RenewAsync(Account.Key, sent,
+            async tokens =>
+            {
+                var rsp = await RawAsync(HttpMethod.Post, "/auth/native/refresh", null,
+                    new JsonObject { ["refresh_token"] = tokens.RefreshToken, ["provider"] = "quavavan" },
+                    TimeSpan.FromSeconds(15), ct);
+                if (rsp.Status is 400 or 401 or 403) return new QuavavanRenewals.Outcome.Refused();
+                if (!rsp.Ok) return new QuavavanRenewals.Outcome.Unavailable(rsp.Status, rsp.Headers.RetryAfter?.Delta);
+                return QuavavanProtocol.ParseTokens(rsp, _clock()) is { } fresh
+                    ? new QuavavanRenewals.Outcome.Tokens(fresh)
+                    : new QuavavanRenewals.Outcome.Refused();
+            },
+            (expected, renewed) =>
+            {
+                Account = Account with { Quavavan = renewed };
+                Persist(expected);
+                return SavedAccounts.FromJson(_store.Read()).Accounts
+                    .Any(a => a.Key == Account.Key && a.Quavavan?.RefreshToken == renewed.RefreshToken);
+            }, _clock);
+        switch (outcome)
+        {
+            case QuavavanRenewals.Outcome.Tokens { Pair: var pair } when pair.UserId == sent.UserId:
+                if (Account.Quavavan?.SamePair(pair) != true) Account = Account with { Quavavan = pair };
+                return !pair.SamePair(sent);
+            case QuavavanRenewals.Outcome.Refused:
+            case QuavavanRenewals.Outcome.Tokens:
+                // A refused refresh token, or a set for someone else, ends the sign-in.
+                EndSession();
+                return false;
+            default:
+                return false;
+        }
     }
 
     // — Cookies ———————————————————————————————————————————————————————————————
@@ -650,4 +727,10 @@ public sealed partial class GatewaySession : IDisposable
     }
 
     public void Dispose() => _http.Dispose();
+
+    public ValueTask DisposeAsync()
+    {
+        Dispose();
+        return ValueTask.CompletedTask;
+    }
 }

@@ -92,9 +92,7 @@ public static class AddOnReminder
                     "ixdazo-push",
                     installed,
                     latestEffective,
-                    installed == null,
-                    recordedCommits: null,
-                    commitsAhead: null);
+                    installed == null);
             }
         }
         var changed = false;

@@ -1,11 +1,8 @@
 using System.Runtime.InteropServices;
-using Taltedex.Core.Auth.SignIn;
+using static Taltedex.Core.Auth.SignIn;
 using Taltedex.Core.Net;
 
 namespace Taltedex.Core.Onboarding;
-
-/// Which ways to sign in the form shows, from probing whatever has been typed.
-public enum SignInWays { Both, Quavavan, Password }
 
 /// <summary>
 /// Both is the only value for which ShowsQuavavan and ShowsPassword are both true. Quavavan and Password

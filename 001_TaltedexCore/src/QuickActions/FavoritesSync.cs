@@ -388,6 +388,42 @@ public sealed partial class FavoritesSync : IDisposable
             ?? rows.FirstOrDefault(r => J.Bool(r, "is_default") == true);
     }
 
+    /// <summary>
+    /// Writes this PC's lists into the default profile's ui_meta as a fresh envelope, naming the
+    /// revision the row was read at when the gateway keeps revisions. A gateway that can't keep
+    /// ui_meta, or an envelope over <see cref="MaxBytes"/>, sets <see cref="CantWrite"/> until the
+    /// next local edit; a write the gateway turned down stays pending for the next sync.
+    /// </summary>
+    private async Task PublishAsync(JsonNode row, CancellationToken ct)
+    {
+        var value = CurrentValue();
+        var at = (double)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var envelope = new Envelope(at, DeviceName, value).Json;
+        if (System.Text.Encoding.UTF8.GetByteCount(envelope.ToJsonString()) > MaxBytes)
+        {
+            CantWrite = true;
+            return;
+        }
+        var parameters = new JsonObject
+        {
+            ["name"] = J.Str(row, "name") ?? "default",
+            ["ui_meta"] = new JsonObject { [MetaKey] = envelope },
+        };
+        if (J.Obj(row, "ui_meta_revisions") is { } revisions)
+            parameters["ui_meta_expected_revisions"] = new JsonObject { [MetaKey] = J.Int(revisions, MetaKey) ?? 0 };
+        var result = await _rpc("profiles.configure", parameters, TimeSpan.FromSeconds(20), ct).ConfigureAwait(false);
+        if (result is null || J.Obj(result, "applied") is not { } applied)
+        {
+            CantWrite = true;
+            return;
+        }
+        if (J.Bool(applied, "ui_meta") != true)
+            return;
+        Writes++;
+        // What was written is the new base, so the next pull doesn't adopt this PC's own envelope.
+        SetState(baseAt: at, pending: false, known: value);
+    }
+
     private static JsonNode? Wire(JsonNode node) => JsonNode.Parse(node.ToJsonString());
 
     public void Dispose()

@@ -30,6 +30,19 @@ public static class QuickTileKinds
         QuickTileKind.AddTask => "add-task",
         QuickTileKind.RunJob => "run-job",
         QuickTileKind.Page => "page",
+        QuickTileKind.Section => "section",
+        QuickTileKind.NeedsYou => "needs-you",
+        QuickTileKind.Tasks => "tasks",
+        QuickTileKind.BotCard => "bot-card",
+        QuickTileKind.GatewayStatus => "gateway-status",
+        QuickTileKind.UsageWindow => "usage-window",
+        QuickTileKind.Goal => "goal",
+        QuickTileKind.Jobs => "jobs",
+        QuickTileKind.KanbanQuick => "kanban",
+        QuickTileKind.GroupChat => "group-chat",
+        QuickTileKind.ChatSession => "chat-session",
+        QuickTileKind.DashboardTile => "dashboard-tile",
+        QuickTileKind.JobCard => "job-card",
         _ => "search",
     };
 
@@ -40,6 +53,21 @@ public static class QuickTileKinds
     public static QuickTileKind? Parse(string raw) =>
         System.Enum.GetValues<QuickTileKind>().Cast<QuickTileKind?>()
             .FirstOrDefault(k => k.Value.Raw() == raw);
+
+    /// <summary>A section header: a full-width label, not an action.</summary>
+    public static bool IsSection(QuickTileKind kind) => kind == QuickTileKind.Section;
+
+    /// <summary>A dashboard tile drawn as its picture, with its name as a caption.</summary>
+    public static bool IsPicture(QuickTileKind kind) => kind == QuickTileKind.DashboardTile;
+
+    /// <summary>A card that shows live state rather than firing one action.</summary>
+    public static bool IsLiveCard(QuickTileKind kind) => kind is
+        QuickTileKind.NeedsYou or QuickTileKind.Tasks or QuickTileKind.BotCard or QuickTileKind.GatewayStatus or
+        QuickTileKind.UsageWindow or QuickTileKind.Goal or QuickTileKind.Jobs or QuickTileKind.KanbanQuick or
+        QuickTileKind.GroupChat or QuickTileKind.ChatSession or QuickTileKind.JobCard;
+
+    /// <summary>The tiles that take the two-row sizes: live cards and pictures.</summary>
+    public static bool IsWidget(QuickTileKind kind) => IsLiveCard(kind) || IsPicture(kind);
 
     /// <summary>run-job fires without leaving the ribbon.</summary>
     public static bool StaysOnPage(this QuickTileKind kind) => kind == QuickTileKind.RunJob;
@@ -64,6 +92,19 @@ public static class QuickTileKinds
         QuickTileKind.AddTask => "Add Task",
         QuickTileKind.RunJob => string.IsNullOrEmpty(job) ? "Run Job" : job!,
         QuickTileKind.Page => string.IsNullOrEmpty(page) ? "Page" : page!,
+        QuickTileKind.Section => "Section",
+        QuickTileKind.NeedsYou => "Needs You",
+        QuickTileKind.Tasks => "Today",
+        QuickTileKind.BotCard => string.IsNullOrEmpty(bot) ? "Bot" : bot!,
+        QuickTileKind.GatewayStatus => "Gateway",
+        QuickTileKind.UsageWindow => "Usage",
+        QuickTileKind.Goal => "Goal",
+        QuickTileKind.Jobs => "Upcoming Jobs",
+        QuickTileKind.KanbanQuick => "Kanban",
+        QuickTileKind.GroupChat => "Group Chat",
+        QuickTileKind.ChatSession => "Chat",
+        QuickTileKind.DashboardTile => "Dashboard Tile",
+        QuickTileKind.JobCard => string.IsNullOrEmpty(job) ? "Job" : job!,
         _ => "Search Chats",
     };
 
@@ -77,6 +118,19 @@ public static class QuickTileKinds
         QuickTileKind.AddTask => ("checklist", QuickTileColor.Teal),
         QuickTileKind.RunJob => ("bolt.fill", QuickTileColor.Orange),
         QuickTileKind.Page => ("square.grid.2x2.fill", QuickTileColor.Gray),
+        QuickTileKind.Section => ("textformat", QuickTileColor.Gray),
+        QuickTileKind.NeedsYou => ("exclamationmark.bubble.fill", QuickTileColor.Orange),
+        QuickTileKind.Tasks => ("checklist", QuickTileColor.Teal),
+        QuickTileKind.BotCard => ("person.crop.circle.fill", QuickTileColor.Accent),
+        QuickTileKind.GatewayStatus => ("server.rack", QuickTileColor.Green),
+        QuickTileKind.UsageWindow => ("chart.bar.fill", QuickTileColor.Indigo),
+        QuickTileKind.Goal => ("flag.fill", QuickTileColor.Yellow),
+        QuickTileKind.Jobs => ("clock.fill", QuickTileColor.Orange),
+        QuickTileKind.KanbanQuick => ("rectangle.split.3x1.fill", QuickTileColor.Teal),
+        QuickTileKind.GroupChat => ("person.3.fill", QuickTileColor.Green),
+        QuickTileKind.ChatSession => ("bubble.left.and.bubble.right.fill", QuickTileColor.Green),
+        QuickTileKind.DashboardTile => ("chart.xyaxis.line", QuickTileColor.Gray),
+        QuickTileKind.JobCard => ("bolt.fill", QuickTileColor.Orange),
         _ => ("magnifyingglass", QuickTileColor.Gray),
     };
 
@@ -130,6 +184,26 @@ public sealed record QuickTile
     public string? Pin { get; init; }
     public string? PinName { get; init; }
 
+    /// <summary>The size picked for the tile; null for a tile saved before sizes, which reads its Wide flag.</summary>
+    public QuickTileSize? Size { get; init; }
+    /// <summary>The favorites page the tile is on; null for the main page.</summary>
+    public string? PageId { get; init; }
+    /// <summary>The gateway that was open when the tile was pinned.</summary>
+    public string? GatewayId { get; init; }
+    public string? TaskView { get; init; }
+    public string? TaskViewName { get; init; }
+    /// <summary>The window a usage card counts over, in days.</summary>
+    public int? Days { get; init; }
+    public string? GoalId { get; init; }
+    public string? GoalName { get; init; }
+    public string? RoomKey { get; init; }
+    public string? RoomName { get; init; }
+    public string? SessionId { get; init; }
+    public string? SessionTitle { get; init; }
+
+    /// <summary>The size the tile lays out at: the one picked, else Wide or Small by its Wide flag.</summary>
+    public QuickTileSize EffectiveSize => Size ?? (Wide ? QuickTileSize.Wide : QuickTileSize.Small);
+
     /// <summary>
     /// Flag compares as a nullable, so an absent flag (null) differs from false. Extra keys and
     /// unreadable content compare by value, so a change to either counts as a change.
@@ -138,7 +212,8 @@ public sealed record QuickTile
     {
         if (ReferenceEquals(this, other)) return true;
         // The plain value comparisons run before the string and JSON ones.
-        if (other is null || Wide != other.Wide || Short != other.Short || Flag != other.Flag) return false;
+        if (other is null || Wide != other.Wide || Short != other.Short || Flag != other.Flag ||
+            Size != other.Size || Days != other.Days) return false;
         // Id goes through the same comparer that GetHashCode uses, which keeps equal tiles hashing
         // equal.
         bool Same(string? a, string? b) => QuickTileJson.Text.Equals(a, b);
@@ -147,7 +222,11 @@ public sealed record QuickTile
                Same(BotName, other.BotName) && Same(Project, other.Project) && Same(ProjectName, other.ProjectName) &&
                Same(Message, other.Message) && Same(Job, other.Job) && Same(JobName, other.JobName) &&
                Same(Page, other.Page) && Same(PageName, other.PageName) && Same(Pin, other.Pin) &&
-               Same(PinName, other.PinName) && QuickTileJson.SameValue(ExtraJson, other.ExtraJson) &&
+               Same(PinName, other.PinName) && Same(PageId, other.PageId) && Same(GatewayId, other.GatewayId) &&
+               Same(TaskView, other.TaskView) && Same(TaskViewName, other.TaskViewName) &&
+               Same(GoalId, other.GoalId) && Same(GoalName, other.GoalName) && Same(RoomKey, other.RoomKey) &&
+               Same(RoomName, other.RoomName) && Same(SessionId, other.SessionId) &&
+               Same(SessionTitle, other.SessionTitle) && QuickTileJson.SameValue(ExtraJson, other.ExtraJson) &&
                QuickTileJson.SameValue(Unreadable, other.Unreadable);
     }
 
@@ -183,7 +262,8 @@ public sealed record QuickTile
         string? name = null,
         string? symbol = null,
         QuickTileColor? color = null,
-        bool wide = false) =>
+        bool wide = false,
+        QuickTileSize? size = null) =>
         new()
         {
             Id = id ?? System.Guid.NewGuid().ToString("D").ToUpperInvariant(),
@@ -192,6 +272,7 @@ public sealed record QuickTile
             Symbol = symbol ?? kind.DefaultLook().symbol,
             Color = (color ?? kind.DefaultLook().color).Raw(),
             Wide = wide,
+            Size = size,
         };
 
     /// <summary>A tile whose persisted form is kept verbatim for writing
@@ -266,6 +347,7 @@ public sealed record QuickTile
         var ok = true;
         string? Str(string k) => StrOrNull(Take(k, ref remaining), ref ok);
         bool? Bl(string k) => BoolOrNull(Take(k, ref remaining), ref ok);
+        int? Int(string k) => IntOrNull(Take(k, ref remaining), ref ok);
 
         // Id and kind must both be strings. Without them the tile is dropped immediately.
         if (Str("id") is not { } id || Str("kind") is not { } kind)
@@ -295,7 +377,20 @@ public sealed record QuickTile
             PageName = Str("pageName"),
             Pin = Str("pin"),
             PinName = Str("pinName"),
+            PageId = Str("pageId"),
+            GatewayId = Str("gatewayId"),
+            TaskView = Str("taskView"),
+            TaskViewName = Str("taskViewName"),
+            Days = Int("days"),
+            GoalId = Str("goalId"),
+            GoalName = Str("goalName"),
+            RoomKey = Str("roomKey"),
+            RoomName = Str("roomName"),
+            SessionId = Str("sessionId"),
+            SessionTitle = Str("sessionTitle"),
         };
+        // A size word this build doesn't know reads as no size, like a tile saved before sizes.
+        if (Str("size") is { } size) tile = tile with { Size = QuickTileSizes.Parse(size) };
 
         // One wrong-typed known key, such as "wide": "yes", drops the whole tile.
         if (!ok)
@@ -372,6 +467,18 @@ public sealed record QuickTile
         Put("pageName", PageName);
         Put("pin", Pin);
         Put("pinName", PinName);
+        Put("size", Size?.Raw());
+        Put("pageId", PageId);
+        Put("gatewayId", GatewayId);
+        Put("taskView", TaskView);
+        Put("taskViewName", TaskViewName);
+        if (Days is { } days) o["days"] = days;
+        Put("goalId", GoalId);
+        Put("goalName", GoalName);
+        Put("roomKey", RoomKey);
+        Put("roomName", RoomName);
+        Put("sessionId", SessionId);
+        Put("sessionTitle", SessionTitle);
         return o;
     }
 
@@ -395,6 +502,19 @@ public sealed record QuickTile
             QuickTileKind.RunJob => "run job",
             QuickTileKind.Page => "page",
             QuickTileKind.Search => "all chats",
+            QuickTileKind.Section => "section",
+            QuickTileKind.NeedsYou => "questions and approvals",
+            QuickTileKind.Tasks => "tasks · " + (TaskViewName ?? TaskView ?? "Today"),
+            QuickTileKind.BotCard => name,
+            QuickTileKind.GatewayStatus => "gateway",
+            QuickTileKind.UsageWindow => "last " + (Days ?? 7) + " days",
+            QuickTileKind.Goal => "goal",
+            QuickTileKind.Jobs => "upcoming jobs",
+            QuickTileKind.KanbanQuick => "kanban",
+            QuickTileKind.GroupChat => "group chat",
+            QuickTileKind.ChatSession => "chat with " + name,
+            QuickTileKind.DashboardTile => "dashboard",
+            QuickTileKind.JobCard => "job",
             _ => "needs a newer app",
         };
     }
@@ -420,6 +540,22 @@ public sealed record QuickTile
         }
 
         // A wrong type is recorded rather than thrown, so Read decides whether the tile survives.
+        ok = false;
+        return null;
+    }
+
+    private static int? IntOrNull(JsonElement e, ref bool ok)
+    {
+        if (e.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null)
+        {
+            return null;
+        }
+
+        if (e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out var n))
+        {
+            return n;
+        }
+
         ok = false;
         return null;
     }

@@ -41,7 +41,7 @@ public sealed record QuickTileBentoMetrics(
             : Math.Min(ColumnWidth, Math.Floor(220 * Math.Max(1, Scale)));
 }
 
-public sealed record QuickTilePlacement(int Index, QuickTileRect Frame, bool FillsRow);
+public sealed record QuickTilePlacement(int Index, QuickTileRect Frame, bool FillsRow = false);
 
 public sealed record QuickTileBentoResult(
     IReadOnlyList<QuickTilePlacement> Placements,

@@ -1,5 +1,5 @@
 /*
- * Nine quick tile kinds, with NewChat first at zero.
+ * Nine quick tile kinds, with NewChat first at zero, then the section header and the live cards.
  */
 namespace Taltedex.Core.QuickActions;
 
@@ -13,5 +13,37 @@ public enum QuickTileKind
     AddTask,
     RunJob,
     Page,
-    Search
+    Search,
+    /// <summary>A full-width header that names the tiles below it.</summary>
+    Section,
+    /// <summary>The questions and approvals waiting on the user.</summary>
+    NeedsYou,
+    /// <summary>One task view (TaskView), today's by default.</summary>
+    Tasks,
+    /// <summary>A bot with its live state; tapping opens its chat.</summary>
+    BotCard,
+    /// <summary>Whether the gateway and its messaging apps are up.</summary>
+    GatewayStatus,
+    /// <summary>Token use over the last Days days.</summary>
+    UsageWindow,
+    /// <summary>One goal (GoalId) and its progress.</summary>
+    Goal,
+    /// <summary>The scheduled jobs coming up.</summary>
+    Jobs,
+    /// <summary>The Kanban board's columns at a glance.</summary>
+    KanbanQuick,
+    /// <summary>One group chat (RoomKey).</summary>
+    GroupChat,
+    /// <summary>One chat (SessionId) of a bot.</summary>
+    ChatSession,
+    /// <summary>A pinned dashboard tile (Pin), shown as its picture.</summary>
+    DashboardTile,
+    /// <summary>One scheduled job (Job) with its last run.</summary>
+    JobCard,
+
+    /// <summary>The names the favorites presets use for the voice memo, quick ask and blank chat tiles:
+    /// the same actions, stored under the same raw words.</summary>
+    VoiceMemo = Memo,
+    QuickAsk = Send,
+    BlankChat = NewChat,
 }

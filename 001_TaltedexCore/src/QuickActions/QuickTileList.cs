@@ -10,26 +10,41 @@ namespace Taltedex.Core.QuickActions;
 public sealed class QuickTileList : IEquatable<QuickTileList?>
 {
     private readonly List<QuickTile> _tiles;
+    private readonly List<FavoritePage> _pages;
 
     public QuickTileList() : this(Array.Empty<QuickTile>(), seeded: false)
     {
     }
 
-    public QuickTileList(IEnumerable<QuickTile> tiles, bool seeded)
+    public QuickTileList(IEnumerable<QuickTile> tiles, bool seeded = false)
+        : this(tiles, seeded, Array.Empty<FavoritePage>())
+    {
+    }
+
+    public QuickTileList(IEnumerable<QuickTile> tiles, bool seeded, IEnumerable<FavoritePage> pages)
     {
         // The sequence is copied, so later changes to the caller's collection do not reach this
         // list. Copy shares the init-only tile records.
         _tiles = tiles.ToList();
+        _pages = pages.ToList();
         Seeded = seeded;
     }
 
     public IReadOnlyList<QuickTile> Tiles => _tiles;
 
+    /// <summary>The favorites pages made beyond the main one; empty while there is only the main page.</summary>
+    public IReadOnlyList<FavoritePage> Pages => _pages;
+
+    /// <summary>Every page, the main one first even when none was made.</summary>
+    public IReadOnlyList<FavoritePage> AllPages =>
+        _pages.Count == 0 ? [FavoritePage.Main]
+        : _pages[0].Id == FavoritePage.MainId ? _pages : [FavoritePage.Main, .. _pages.Where(p => p.Id != FavoritePage.MainId)];
+
     /// <summary>True once the ribbon has been populated, EVEN for an empty list.</summary>
     public bool Seeded { get; set; }
 
     /// <summary>A copy of the list's entire mutable state.</summary>
-    public QuickTileList Copy() => new(_tiles, Seeded);
+    public QuickTileList Copy() => new(_tiles, Seeded, _pages);
 
     /// <summary>
     /// Duplicate ids are not checked here. Replace, SetWide and Step act on the first match, while
@@ -133,7 +148,7 @@ public sealed class QuickTileList : IEquatable<QuickTileList?>
     /// Seeded is part of equality, so marking an empty list as seeded counts as a change.
     /// </summary>
     public bool Equals(QuickTileList? other) =>
-        other is not null && Seeded == other.Seeded && _tiles.SequenceEqual(other._tiles);
+        other is not null && Seeded == other.Seeded && _tiles.SequenceEqual(other._tiles) && _pages.SequenceEqual(other._pages);
 
     public override bool Equals(object? obj) => Equals(obj as QuickTileList);
     /// <summary>

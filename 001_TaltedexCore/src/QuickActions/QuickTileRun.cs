@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Taltedex.Core.Chat;
 using Taltedex.Core.Jobs;
 using Taltedex.Core.Net;
-using J = Taltedex.Core.Json;
 
 namespace Taltedex.Core.QuickActions;
 
@@ -135,7 +134,7 @@ public static class QuickTileRun
         // shortcut again and sending a duplicate.
         return await chat.SendAsync(words, ct).ConfigureAwait(false) switch
         {
-            SendOutcome.Accepted => new QuickTileSaid.Done("Sent to " + name),
+            SendOutcome.Sent => new QuickTileSaid.Done("Sent to " + name),
             SendOutcome.Unconfirmed => new QuickTileSaid.Failed(MessageUnconfirmed(name)),
             _ => new QuickTileSaid.Failed(MessageRefused),
         };

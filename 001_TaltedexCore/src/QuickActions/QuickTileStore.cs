@@ -20,8 +20,62 @@ public static partial class QuickTileStore
     /// <summary>Row ID of the primary tile row.</summary>
     public const string RowID = "quick-actions";
 
+    /// <summary>Key that keeps the favorites page last shown on this device.</summary>
+    public const string PageKey = "hqn.quickActions.page";
+    /// <summary>Key that keeps whether tiles pinned on other gateways are hidden.</summary>
+    public const string HideOtherGatewaysKey = "hqn.quickActions.hideOtherGateways";
+
+    /// <summary>Raised after a save that asked to be shared, with the list as written.</summary>
+    public static event Action<QuickTileList>? OnLocalSave;
+
     /// <summary>A loadable store, else <see langword="null"/>.</summary>
     public static QuickTileList Decode(string text) => Decode(text, out _);
+
+    /// <summary>
+    /// A loadable store and the version it was written with, else <see langword="null"/>. The root
+    /// must be an object whose tiles are an array; a version must be a whole number and seeded a
+    /// boolean when present. A tile this build can't read is kept as an unreadable placeholder, and
+    /// a page it can't read is dropped.
+    /// </summary>
+    public static QuickTileList? Decode(string text, out long? version)
+    {
+        version = null;
+        try
+        {
+            using var doc = JsonDocument.Parse(text, QuickTileJson.ReadOptions);
+            if (doc.RootElement.ValueKind != JsonValueKind.Object)
+                return null;
+            var root = QuickTileJson.Fields(doc.RootElement);
+            if (root.TryGetValue("version", out var v) && v.ValueKind != JsonValueKind.Null)
+            {
+                version = ReadVersion(v);
+                if (version is null)
+                    return null;
+            }
+            bool seeded = false;
+            if (root.TryGetValue("seeded", out var s) && s.ValueKind != JsonValueKind.Null)
+            {
+                if (s.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
+                    return null;
+                seeded = s.GetBoolean();
+            }
+            if (!root.TryGetValue("tiles", out var tiles) || tiles.ValueKind != JsonValueKind.Array)
+                return null;
+            var list = tiles.EnumerateArray()
+                .Select(e => QuickTile.Read(e) ?? QuickTile.FromUnreadable(QuickTileJson.Value(e)))
+                .ToList();
+            var pages = new List<FavoritePage>();
+            if (root.TryGetValue("pages", out var p) && p.ValueKind == JsonValueKind.Array)
+                foreach (var element in p.EnumerateArray())
+                    if (FavoritePage.Read(element) is { } page)
+                        pages.Add(page);
+            return new QuickTileList(list, seeded, FavoritesSync.NormalizedPages(pages));
+        }
+        catch (Exception error) when (error is JsonException or InvalidOperationException)
+        {
+            return null;
+        }
+    }
 
     /// <summary>
     /// Yields null for a non-number, a fraction, or a value outside the long range, so Decode can
@@ -68,14 +122,18 @@ public static partial class QuickTileStore
         var tiles = new JsonArray();
         foreach (QuickTile tile in list.Tiles)
             tiles.Add(tile.ToJson());
+        var root = new JsonObject
+        {
+            ["version"] = version,
+            ["seeded"] = list.Seeded,
+            ["tiles"] = tiles
+        };
+        // Pages are written only once there are any, so a single-page list reads as before.
+        if (list.Pages.Count > 0)
+            root["pages"] = new JsonArray([.. list.Pages.Select(p => (JsonNode)p.ToJson())]);
         try
         {
-            return QuickTileJson.Canonical(new JsonObject
-            {
-                ["version"] = version,
-                ["seeded"] = list.Seeded,
-                ["tiles"] = tiles
-            });
+            return QuickTileJson.Canonical(root);
         }
         catch (InvalidOperationException)
         {
@@ -109,7 +167,7 @@ public static partial class QuickTileStore
     /// Writes only when the list changed, carrying the loaded list's schema version
     /// forward (never below version 1).
     /// </summary>
-    public static bool Save(QuickTileList list, IKeyValueStore store)
+    public static bool Save(QuickTileList list, IKeyValueStore store, bool notify = false)
     {
         var toStore = list.Copy();
         // Whatever is saved counts as seeded, so a list the user emptied on purpose is never
@@ -133,7 +191,34 @@ public static partial class QuickTileStore
         if (encoded is null)
             return false;
         store.Set(Key, encoded);
+        // A save the user made is shared; one adopted from the synced copy is not.
+        if (notify)
+            OnLocalSave?.Invoke(toStore);
         return true;
+    }
+
+    /// <summary>The favorites page last shown here; "main" when none was kept.</summary>
+    public static string CurrentPage(IKeyValueStore store) =>
+        store.Get(PageKey) is { Length: > 0 } page ? page : FavoritePage.MainId;
+
+    public static void SetCurrentPage(string page, IKeyValueStore store) => store.Set(PageKey, page);
+
+    /// <summary>Whether tiles pinned while another gateway was open stay out of sight.</summary>
+    public static bool HidesOtherGateways(IKeyValueStore store) => store.Get(HideOtherGatewaysKey) == "true";
+
+    public static void SetHidesOtherGateways(bool hide, IKeyValueStore store) =>
+        store.Set(HideOtherGatewaysKey, hide ? "true" : "false");
+
+    /// <summary>
+    /// Whether the list is still the starter set exactly as seeded, for whichever bot it was seeded
+    /// for, with no pages made: nothing the user would lose if it were displaced.
+    /// </summary>
+    public static bool IsUneditedStarter(QuickTileList list)
+    {
+        if (list.Pages.Count > 0 || list.Tiles.Count == 0)
+            return false;
+        var first = list.Tiles[0];
+        return list.Tiles.SequenceEqual(Starter(first.Bot ?? "", first.BotName ?? ""));
     }
 
     /// <summary>

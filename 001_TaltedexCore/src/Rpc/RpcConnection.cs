@@ -471,7 +471,7 @@ public sealed class RpcConnection : IAsyncDisposable
                     // With the feature off, server requests are dropped without an answer.
                     if (!ServerRequestsEnabled) continue;
                     var rparams = J.Get(msg, "params") as JsonObject ?? new JsonObject();
-                    Deliver(ServerRequest, new ServerRequest(rids, rmethod, rparams, J.Str(rparams, "session_id") ?? "", SocketEpoch: _socketEpoch));
+                    Deliver(ServerRequest, new ServerRequest(rids, rmethod, rparams, J.Str(rparams, "session_id") ?? "", false, _socketEpoch));
                     continue;
                 }
                 }

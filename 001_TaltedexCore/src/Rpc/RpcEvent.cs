@@ -7,7 +7,7 @@ public sealed record RpcEvent(
     string Type,
     string? SessionId,
     JsonNode? Payload,
-    long? Seq)
+    long? Seq = null)
 {
     /// Event generation claimed by the connection that delivered this event.
     public long? Generation { get; init; }

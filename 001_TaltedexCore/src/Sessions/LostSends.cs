@@ -153,6 +153,39 @@ public sealed partial class LostSends(string baseFolder) {
         if (tell) Changed?.Invoke();
     }
 
+    /// <summary>
+    /// Writes the account's file in the shape Load reads, unless a newer save was queued since:
+    /// only the latest generation writes. An account left with nothing has its file deleted.
+    /// </summary>
+    void Write(string accountId, int generation) {
+        lock (_writeGate) {
+            JsonObject chats;
+            lock (_gate) {
+                if (_writeGeneration.GetValueOrDefault(accountId) != generation || !_accounts.TryGetValue(accountId, out var held)) return;
+                chats = new JsonObject();
+                foreach (var (key, kept) in held) {
+                    var list = new JsonArray();
+                    foreach (var e in kept) {
+                        var o = new JsonObject { ["id"] = e.Id, ["text"] = e.Text, ["at"] = e.At.ToUnixTimeMilliseconds() / 1000.0 };
+                        if (e.After is { } after) o["after"] = after;
+                        list.Add(o);
+                    }
+                    chats[key] = list;
+                }
+            }
+            var path = FilePath(accountId, _base);
+            try {
+                if (chats.Count == 0) { File.Delete(path); return; }
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                var temp = path + ".tmp";
+                File.WriteAllText(temp, new JsonObject { ["v"] = 1, ["chats"] = chats }.ToJsonString());
+                File.Move(temp, path, true);
+            }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
+        }
+    }
+
     void Save(string accountId, TimeSpan delay) {
         int generation;
         lock (_gate) generation = _writeGeneration[accountId] = _writeGeneration.GetValueOrDefault(accountId) + 1;

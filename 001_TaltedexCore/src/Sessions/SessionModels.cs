@@ -96,6 +96,8 @@ public sealed record SessionGroup
 }
 
 public sealed record SessionDetail(SessionTurn[] Transcript);
+/// One turn of a loaded session's transcript: who spoke ("user", "assistant" ...) and what.
+public sealed record SessionTurn(string Role, string Text);
 public sealed record SessionSettingResult(bool Ok, string? Error = null);
 public sealed record SessionBranchResult(bool Ok, string? Id = null, string? Error = null);
 public sealed record SessionDeleteResult(bool Deleted, bool Live);

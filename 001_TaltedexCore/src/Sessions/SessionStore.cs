@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Taltedex.Core.BotPages;
 using Taltedex.Core.Bots;
 using Taltedex.Core.Chat;
 using Taltedex.Core.Net;

@@ -40,7 +40,7 @@ public sealed class GatewayUiPreferencesChannel : IUiPreferencesChannel
 
     public GatewayUiPreferencesChannel(GatewaySession session)
         : this(session.Account.Key,
-               (m, p, b, t, ct) => session.SendAsync(m, p, null, b, t, viaGateway: true, ct: ct))
+               (m, p, b, t, ct) => session.SendAsync(m, p, null, b, t, refreshOn401: true, ct: ct))
     {
     }
 

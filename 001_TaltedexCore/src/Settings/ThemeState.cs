@@ -59,4 +59,12 @@ public sealed record ThemeState
 
     /// <summary>The bubble style normalises under the desktop look.</summary>
     public BubbleStyle AppliedBubbleStyle => DesktopLook ? BubbleStyle.Solid : BubbleStyle;
+
+    /// <summary>
+    /// The corner radius a shape of <paramref name="role"/> uses, given its standard radius: under
+    /// the desktop look every shape follows the desktop corners in proportion (the default desktop
+    /// corners keep the standard), otherwise the standard stands.
+    /// </summary>
+    public double ShapeRadius(ShapeRole role, double standard) =>
+        DesktopLook ? standard * DesktopCorners / DefaultDesktopCorners : standard;
 }

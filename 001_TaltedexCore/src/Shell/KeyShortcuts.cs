@@ -161,33 +161,33 @@ public static class KeyShortcuts
         /// Each chord here should match its binding listed in Registered below, because the window
         /// shows these chords while those declarations do the work.
         /// </summary>
-        public static readonly KeyChord Inspector = new("I", ctrl: true, alt: false, shift: false);
+        public static readonly KeyChord Inspector = new("I", Ctrl: true, Alt: false, Shift: false);
         /// <summary>
         /// The key is named "Plus" rather than "+" so it reads as a key in the label. It is bound
         /// as virtual key 187 in ThemeService.
         /// </summary>
-        public static readonly KeyChord TextBigger = new("Plus", ctrl: true, alt: false, shift: false);
-        public static readonly KeyChord TextActual = new("0", ctrl: true, alt: false, shift: false);
-        public static readonly KeyChord TextSmaller = new("-", ctrl: true, alt: false, shift: false);
-        public static readonly KeyChord Send = new("Enter", ctrl: true, alt: false, shift: false);
-        public static readonly KeyChord Escape = new("Esc", ctrl: false, alt: false, shift: false);
-        public static readonly KeyChord AttachFiles = new("A", ctrl: true, alt: false, shift: true);
-        public static readonly KeyChord TerminalNewTab = new("T", ctrl: true, alt: false, shift: true);
+        public static readonly KeyChord TextBigger = new("Plus", Ctrl: true, Alt: false, Shift: false);
+        public static readonly KeyChord TextActual = new("0", Ctrl: true, Alt: false, Shift: false);
+        public static readonly KeyChord TextSmaller = new("-", Ctrl: true, Alt: false, Shift: false);
+        public static readonly KeyChord Send = new("Enter", Ctrl: true, Alt: false, Shift: false);
+        public static readonly KeyChord Escape = new("Esc", Ctrl: false, Alt: false, Shift: false);
+        public static readonly KeyChord AttachFiles = new("A", Ctrl: true, Alt: false, Shift: true);
+        public static readonly KeyChord TerminalNewTab = new("T", Ctrl: true, Alt: false, Shift: true);
         /// <summary>
         /// Previous and next tab share one Tab binding in the Terminal. Shift turns the step to -1,
         /// and without Shift it is +1.
         /// </summary>
-        public static readonly KeyChord TerminalPreviousTab = new("Tab", ctrl: true, alt: false, shift: true);
-        public static readonly KeyChord TerminalNextTab = new("Tab", ctrl: true, alt: false, shift: false);
-        public static readonly KeyChord Find = new("F", ctrl: true, alt: false, shift: false);
-        public static readonly KeyChord FindNext = new("G", ctrl: true, alt: false, shift: false);
+        public static readonly KeyChord TerminalPreviousTab = new("Tab", Ctrl: true, Alt: false, Shift: true);
+        public static readonly KeyChord TerminalNextTab = new("Tab", Ctrl: true, Alt: false, Shift: false);
+        public static readonly KeyChord Find = new("F", Ctrl: true, Alt: false, Shift: false);
+        public static readonly KeyChord FindNext = new("G", Ctrl: true, Alt: false, Shift: false);
         /// <summary>
         /// F3 and Shift+F3 are second chords on the same Find rows, so those rows show two chords
         /// each.
         /// </summary>
-        public static readonly KeyChord FindNextAlt = new("F3", ctrl: false, alt: false, shift: false);
-        public static readonly KeyChord FindPrevious = new("G", ctrl: true, alt: false, shift: true);
-        public static readonly KeyChord FindPreviousAlt = new("F3", ctrl: false, alt: false, shift: true);
+        public static readonly KeyChord FindNextAlt = new("F3", Ctrl: false, Alt: false, Shift: false);
+        public static readonly KeyChord FindPrevious = new("G", Ctrl: true, Alt: false, Shift: true);
+        public static readonly KeyChord FindPreviousAlt = new("F3", Ctrl: false, Alt: false, Shift: true);
     }
 
     /// <summary>

@@ -63,7 +63,7 @@ public sealed class ScreenStandIn : IScreenGateway, IScreenRpc, IScreenRest, ISc
 
     /// <summary>The sample desktop: a gradient background with a light panel
     /// under a title bar in the middle.</summary>
-    public static (byte, byte, byte) Pixel(int x, int y) =>
+    public static (byte R, byte G, byte B) Pixel(int x, int y) =>
         x >= 80 && x < 240 && y >= 50 && y < 150
             ? y < 64 ? ((byte)200, (byte)120, (byte)40) : ((byte)236, (byte)236, (byte)236)
             : ((byte)(120 + x * 100 / 320), (byte)(70 + y * 60 / 200), (byte)40);

@@ -68,7 +68,7 @@ public static class ScreenWalkProof
         var f = s.Fallback;
         if (f is null || !f.Visible || !s.FallbackShown)
             return "fallback: the latest-screenshots page isn't shown";
-        if (f.Reason != ScreenFallbackReason.Fallback)
+        if (f.Reason != ScreenSession.Fallback.Unsupported)
             return $"fallback: the reason is {f.Reason}";
         if (!s.StageHidden || !s.BarHidden)
             return "fallback: the picture or the bar still shows";

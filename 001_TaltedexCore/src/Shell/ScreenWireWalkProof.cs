@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Taltedex.Core.Backend;
 using Taltedex.Core.Screen;
 using Taltedex.Core.Settings;
 
@@ -70,7 +69,7 @@ public static class ScreenWireWalkProof
     {
         var f = s.Fallback;
         if (f is null || !f.Visible || !s.FallbackShown) return "setup: the screenshots page isn't shown";
-        if (f.Reason != ScreenFallbackReason.NotConnected) return $"setup: the reason is {f.Reason}";
+        if (f.Reason != ScreenSession.Fallback.Unsupported) return $"setup: the reason is {f.Reason}";
         if (f.Managed) return "setup: the page is managed, so it has no setup card";
         if (!s.StageHidden || !s.BarHidden) return "setup: the picture or the bar shows";
         return null;

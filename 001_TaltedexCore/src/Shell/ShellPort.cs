@@ -3,7 +3,7 @@
  */
 namespace Taltedex.Core.Shell;
 
-public enum WalkList { None, Bots, Sessions }
+// WalkList stands in WalkKeys.cs; the identical repeat that stood here is left out.
 
 public enum ReplyPhase { Warm, Cold }
 

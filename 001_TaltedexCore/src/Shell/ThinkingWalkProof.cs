@@ -115,7 +115,7 @@ public static class ThinkingWalkProof
     public static ToolCall? StoredStep()
     {
         // With userRow 1 the stored turn spans rows 1 to 4.
-        IReadOnlyList<(ChatMessage Message, ToolCall Call)> steps = LatestSteps.Of(HistoryFold.Fold(StoredTurn(userRow: 1), latestRunning: 0));
+        IReadOnlyList<(ChatMessage Message, ToolCall Call)> steps = LatestSteps.Of(HistoryFold.Fold(StoredTurn(userRow: 1)));
         // Only exactly one step yields a call. No steps, or two or more, yield null.
         return steps is [var only] ? only.Call : null;
     }
@@ -145,12 +145,12 @@ public static class ThinkingWalkProof
         // A fixed instant keeps the build independent of the clock. The held message sits one
         // second later, so it orders after the prompt.
         DateTimeOffset at = DateTimeOffset.FromUnixTimeSeconds(1_790_000_000);
-        ChatMessage prompt = new("u", Role.User, [new TextPart(Text)], at, RowId: 1, Loaded: false);
-        ChatMessage held = new("a", Role.Assistant, [new ToolPart(StepCall())], at.AddSeconds(1), RowId: 2, Running: true);
+        ChatMessage prompt = new("u", Role.User, [new TextPart(Text)], at, RowId: 1);
+        ChatMessage held = new("a", Role.Assistant, [new ToolPart(StepCall())], at.AddSeconds(1), RowId: 2, IsStreaming: true);
 
         // The row must exist before its label or OpensSteps mean anything, so absence is checked
         // first.
-        WaitingRow? row = ThinkingRow.Build(new ThinkingRow.Input([prompt, held], SteppingRunning: true, BotName: BotName));
+        WaitingRow? row = ThinkingRow.Build(new ThinkingRow.Input([prompt, held], IsRunning: true, BotName: BotName));
         if (row is null) { return "words: no thinking row for the held step"; }
         if (row.Label != Label) { return $"words: the row reads \"{row.Label}\", not \"{Label}\""; }
         if (!row.OpensSteps) { return "words: the row doesn't open the turn's steps"; }

@@ -8,6 +8,8 @@ public enum OpenPane
     Place,
     Web,
     BotChat,
+    /// The chat switcher, open over a chat.
+    ChatSwitcher,
 }
 
 /// Which list ⌘[ / ⌘] walk.

@@ -144,7 +144,7 @@ namespace Taltedex.Core.Voice
                 if (gen != _generation)
                 {
                     // cancelled while the capture was starting — dump the take
-                    await _capture.StopAsync(discard: true);
+                    await _capture.StopAsync(cancel: true);
                     return;
                 }
                 // Live words run *beside* the recording, from the same start
@@ -168,7 +168,7 @@ namespace Taltedex.Core.Voice
                 // a take the user abandoned.
                 if (gen != _generation) return;
                 ResetState();
-                if (ex.Error == DictationCaptureError.MicrophoneDenied)
+                if (ex.Error == DictationCaptureError.PermissionDenied)
                 {
                     PostMicDenied(scope);
                 }
@@ -176,7 +176,7 @@ namespace Taltedex.Core.Voice
                 {
                     NoticePosted?.Invoke(scope, new MemoNotice(
                         MemoNoticeTone.Error, "Couldn’t Dictate", ex.Message,
-                        RetryAction: MemoNoticeAction.RetryDictation));
+                        Action: MemoNoticeAction.RetryDictation));
                 }
             }
             catch (Exception ex)
@@ -186,7 +186,7 @@ namespace Taltedex.Core.Voice
                 var failure = VoicePlainWords.Plain(ex, "start dictation");
                 NoticePosted?.Invoke(scope, new MemoNotice(
                     MemoNoticeTone.Error, "Couldn’t Dictate", failure.Message, failure.Detail,
-                    RetryAction: MemoNoticeAction.RetryDictation));
+                    Action: MemoNoticeAction.RetryDictation));
             }
         }
 
@@ -228,7 +228,7 @@ namespace Taltedex.Core.Voice
             DictationTake? take;
             try
             {
-                take = await _capture.StopAsync(discard: false);
+                take = await _capture.StopAsync(cancel: false);
             }
             catch (Exception ex)
             {
@@ -237,7 +237,7 @@ namespace Taltedex.Core.Voice
                 var failure = VoicePlainWords.Plain(ex, "finish dictation");
                 NoticePosted?.Invoke(scope, new MemoNotice(
                     MemoNoticeTone.Error, "Couldn’t Dictate", failure.Message, failure.Detail,
-                    RetryAction: MemoNoticeAction.RetryDictation));
+                    Action: MemoNoticeAction.RetryDictation));
                 return;
             }
 
@@ -275,7 +275,7 @@ namespace Taltedex.Core.Voice
                     NoticePosted?.Invoke(scope, new MemoNotice(
                         MemoNoticeTone.Warning, "Speech-to-Text Unavailable",
                         "Turn on Speech-to-Text on your gateway or enable Windows speech recognition.",
-                        RetryAction: MemoNoticeAction.VoiceSettings));
+                        Action: MemoNoticeAction.VoiceSettings));
                     return;
                 }
 
@@ -294,7 +294,7 @@ namespace Taltedex.Core.Voice
                     NoticePosted?.Invoke(scope, new MemoNotice(
                         MemoNoticeTone.Warning, "Speech-to-Text Is Off",
                         "Turn on Speech-to-Text in Voice Settings to dictate with Taltedex.",
-                        RetryAction: MemoNoticeAction.VoiceSettings));
+                        Action: MemoNoticeAction.VoiceSettings));
                     return;
                 }
 
@@ -331,7 +331,7 @@ namespace Taltedex.Core.Voice
                 var failure = VoicePlainWords.Plain(ex, "transcribe your dictation");
                 NoticePosted?.Invoke(scope, new MemoNotice(
                     MemoNoticeTone.Error, "Couldn’t Dictate", failure.Message, failure.Detail,
-                    RetryAction: MemoNoticeAction.RetryDictation));
+                    Action: MemoNoticeAction.RetryDictation));
             }
             finally
             {
@@ -359,7 +359,7 @@ namespace Taltedex.Core.Voice
 
         private async Task StopAndDiscardQuietly()
         {
-            try { TryDeleteFile((await _capture.StopAsync(discard: true))?.FilePath); }
+            try { TryDeleteFile((await _capture.StopAsync(cancel: true))?.FilePath); }
             catch (Exception) { /* nothing to discard */ }
         }
 
@@ -425,7 +425,7 @@ namespace Taltedex.Core.Voice
             Cancel();
             NoticePosted?.Invoke(scope, new MemoNotice(
                 MemoNoticeTone.Warning, "Dictation Stopped", message,
-                RetryAction: MemoNoticeAction.RetryDictation));
+                Action: MemoNoticeAction.RetryDictation));
         }
 
         private void OnLiveWordsChanged(LiveWordsText text)
@@ -443,7 +443,7 @@ namespace Taltedex.Core.Voice
             NoticePosted?.Invoke(scope, new MemoNotice(
                 MemoNoticeTone.Warning, "Microphone Access Is Off",
                 $"Turn on Microphone for {MemoNotice.AppName} in Settings to dictate.",
-                RetryAction: MemoNoticeAction.OpenSettings));
+                Action: MemoNoticeAction.OpenSettings));
 
         private void PostNoSpeech(string scope) =>
             NoticePosted?.Invoke(scope, new MemoNotice(

@@ -114,7 +114,7 @@ public sealed class MemoAppWiring
         // A transfer deferred by the departing account belongs to it: its
         // in-memory waiter would otherwise settle on the new account (#127).
         Uploads.Reset();
-        Stores.Deactivate();
+        Stores.Deactivate(purge: false);
     }
 
     /// <summary>

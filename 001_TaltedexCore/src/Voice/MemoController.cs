@@ -347,7 +347,7 @@ public sealed class MemoController : IDisposable
 		}
 		switch (stopped.Disposition)
 		{
-			case MemoStopDisposition.Kept:
+			case MemoStopDisposition.Await:
 				break;
 			case MemoStopDisposition.Failed failed:
 				DropWords();

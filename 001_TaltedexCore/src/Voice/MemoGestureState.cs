@@ -39,5 +39,5 @@ public sealed record MemoGestureState
     /// <summary>
     /// Locked counts as recording too, so callers need not check both phases.
     /// </summary>
-    public bool IsRecording => Phase is MemoPhase.Recording or MemoPhase.Locked;
+    public bool IsRecording => Phase is MemoPhase.Holding or MemoPhase.Locked;
 }

@@ -76,7 +76,7 @@ public static class MemoPolicy
 	{
 		MemoStopReason.Limit => MemoFinish.Await,
 		MemoStopReason.Cancel => MemoFinish.Discard,
-		_ => elapsed >= 1 ? MemoFinish.Complete : MemoFinish.Cancel,
+		_ => elapsed >= 1 ? MemoFinish.Draft : MemoFinish.Discard,
 	};
 
 	/// <summary>The soft recording limit, after the Mac's VoicePolicy.LimitSeconds:

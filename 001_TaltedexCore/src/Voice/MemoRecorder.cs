@@ -499,7 +499,7 @@ public sealed class MemoRecorder : IMemoCapturing
     {
         // Only the current box may stop the take. Callbacks from a discarded or replaced box are
         // ignored.
-        if (ReferenceEquals(take, _recorder)) NativeStop(successfully ? MemoStopReason.Finished : MemoStopReason.Unsuccessful);
+        if (ReferenceEquals(take, _recorder)) NativeStop(successfully ? MemoStopReason.Limit : MemoStopReason.Error);
     }, null);
 
     private void OnEncodeError(IMemoAudioTake take) => _context.Post(_ =>

@@ -34,7 +34,7 @@ public static class MemoSessionNotice
 		info.GetValueOrDefault(ScopeKey) is { } scope
 			? new(info.GetValueOrDefault(KindKey) == "draft"
 				? MemoSessionNoticeKind.SavedAsDraft
-				: MemoSessionNoticeKind.Transcript, scope,
+				: MemoSessionNoticeKind.NoTranscript, scope,
 				info.GetValueOrDefault(DetailKey), info.GetValueOrDefault(BotKey))
 			: null;
 

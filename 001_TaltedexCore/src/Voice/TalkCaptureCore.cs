@@ -106,7 +106,7 @@ public sealed class TalkCaptureCore
                 _recorded.AddRange(_preRoll.Drain());
                 _recorded.AddRange(pcm);
             }
-            else if (result == EndpointResult.Idle)
+            else if (result == EndpointResult.Listening)
             {
                 // Only idle chunks feed the pre-roll, so it holds the sound just before the onset.
                 _preRoll.Push(pcm);
@@ -115,7 +115,7 @@ public sealed class TalkCaptureCore
             {
                 _recorded.AddRange(pcm);
             }
-            else if (result is EndpointResult.Closed or EndpointResult.Backstop)
+            else if (result is EndpointResult.Ended or EndpointResult.TimedOut)
             {
                 _recorded.AddRange(pcm);
                 take = BuildTakeLocked();

@@ -675,7 +675,7 @@ public sealed class TalkController : IDisposable
             // The timestamp is reset when playback ends, so the echo window is measured from the
             // end of the speech and not from its start.
             _lastBotSpokenAt = _now();
-            if (outcome == TalkSpeechOutcome.Finished)
+            if (outcome == TalkSpeechOutcome.Completed)
             {
                 DispatchClassic(new TalkLoopInput.SpeechFinished());
             }
@@ -1059,7 +1059,7 @@ public sealed class TalkController : IDisposable
         {
             TalkCaptureError.PermissionDenied => TalkNotice.MicDenied(),
             TalkCaptureError.MeterStalled => new TalkNotice(
-                TalkNoticeKind.MicStalled,
+                TalkNoticeKind.MeterLost,
                 "Microphone Stopped",
                 message,
                 null,

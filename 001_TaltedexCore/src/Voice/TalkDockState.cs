@@ -98,7 +98,7 @@ public static class TalkDockState
         // any other status keeps the active bar and shows the notice inline.
         bool takeover = status is TalkStatus.Paused or TalkStatus.Stopped
             || (status == TalkStatus.Idle && notice != null);
-        TalkDockPhase phase = takeover ? TalkDockPhase.Takeover : TalkDockPhase.Active;
+        TalkDockPhase phase = takeover ? TalkDockPhase.Notice : TalkDockPhase.Live;
 
         var visual = Visual(status);
         string line = StatusLine(status, silenceHint, heardSpeech, engine);

@@ -38,7 +38,7 @@ public static class TalkLoop
         switch (input)
         {
             case TalkLoopInput.Start:
-                if (state.Status is not (TalkStatus.Off or TalkStatus.Stopped))
+                if (state.Status is not (TalkStatus.Idle or TalkStatus.Stopped))
                 {
                     return (state, effects); // already on or working — ignore
                 }
@@ -280,7 +280,7 @@ public static class TalkLoop
 
             case TalkLoopInput.AutoMute autoMute:
                 // Every other status can auto-mute, including Starting and Transcribing.
-                if (state.Status is TalkStatus.Off or TalkStatus.Muted or TalkStatus.Stopped or TalkStatus.Paused)
+                if (state.Status is TalkStatus.Idle or TalkStatus.Muted or TalkStatus.Stopped or TalkStatus.Paused)
                 {
                     return (state, effects);
                 }
@@ -320,7 +320,7 @@ public static class TalkLoop
                 }, [new TalkLoopEffect.StopCapture(), new TalkLoopEffect.Haptic(TalkHaptic.Paused)]);
 
             case TalkLoopInput.Pause pause:
-                if (state.Status is TalkStatus.Off or TalkStatus.Stopped)
+                if (state.Status is TalkStatus.Idle or TalkStatus.Stopped)
                 {
                     return (state, effects); // nothing to pause
                 }
@@ -377,7 +377,7 @@ public static class TalkLoop
             case TalkLoopInput.End end:
                 // Off with a leftover notice still runs End, which clears that notice. Once End
                 // runs, every stop effect is emitted whatever was active.
-                if (state.Status == TalkStatus.Off && state.Notice is null)
+                if (state.Status == TalkStatus.Idle && state.Notice is null)
                 {
                     return (state, effects); // nothing running
                 }

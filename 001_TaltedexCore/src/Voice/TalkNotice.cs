@@ -6,7 +6,9 @@ public sealed record TalkNotice(
     string Message,
     string? Detail = null,
     TalkNoticeAction Action = TalkNoticeAction.None,
-    bool Fatal = false)
+    bool Fatal = false,
+    // True when the notice's action restarts the conversation by itself, as after a failed start.
+    bool AutoResume = false)
 {
     /// <summary>
     /// Null for None, so that notice carries no action title.

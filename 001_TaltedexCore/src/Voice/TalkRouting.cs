@@ -1,25 +1,11 @@
 namespace Taltedex.Core.Voice;
 
-/// <summary>
-/// Which half a route serves.
-/// </summary>
-public enum TalkRouteKind
-{
-    /// <summary>
-    /// Listening half. Routes and choices both carry a kind, so one list can hold both halves and
-    /// be split by it.
-    /// </summary>
-    Input,
-    /// <summary>
-    /// Speaking half. The speaker button stands behind a route of this kind.
-    /// </summary>
-    Output,
-}
+// TalkRouteKind (the kind of device a route is) stands in VoiceEnums.cs.
 
 /// <summary>
 /// One audio destination the OS reports.
 /// </summary>
-/// <param name="Kind">Which half it serves.</param>
+/// <param name="Kind">The kind of device it is.</param>
 /// <param name="IsActive">True for the route currently in use.</param>
 /// <param name="IsDefault">True for the system default route.</param>
 public sealed record TalkAudioRoute(
@@ -33,7 +19,7 @@ public sealed record TalkAudioRoute(
 /// One selectable router in the Voice window.
 /// </summary>
 /// <param name="Id">The device id (<see cref="TalkAudioRoute.Id"/>).</param>
-/// <param name="Kind">Which half it serves.</param>
+/// <param name="Kind">The kind of device it is.</param>
 /// <param name="IsSelected">True only for the router the user chose.</param>
 public sealed record TalkRouteChoice(
     string Id,

@@ -39,6 +39,6 @@ public sealed record TalkState(
     TalkDockSnapshot Dock,
     TalkAwayPillContent AwayPill)
 {
-    /// <summary>True while the bar is doing anything (i.e. not <see cref="TalkStatus.Off"/>).</summary>
-    public bool IsActive => Status != TalkStatus.Off;
+    /// <summary>True while the bar is doing anything (i.e. not <see cref="TalkStatus.Idle"/>).</summary>
+    public bool IsActive => Status != TalkStatus.Idle;
 }

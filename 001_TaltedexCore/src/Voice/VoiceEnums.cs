@@ -46,8 +46,6 @@ public enum MemoPhase { Idle, Pressing, Holding, Locked, Ending, Review }
 
 public enum MemoPlayState { Idle, Loading, Playing, Paused }
 
-public enum MemoSaidKind { Text, Empty, Off, Failed }
-
 public enum MemoSessionNoticeKind { NoTranscript, SavedAsDraft }
 
 public enum MemoStopReason { Interrupted, RouteLost, Reset, Background, Error, Limit, Cancel }
@@ -55,12 +53,6 @@ public enum MemoStopReason { Interrupted, RouteLost, Reset, Background, Error, L
 public enum MemoSystemEvent { InterruptionBegan, InterruptionEnded, OldDeviceUnavailable, RouteChanged, MediaServicesReset, EnteredBackground }
 
 public enum MemoTip { NowHold, HoldToRecord, Talk }
-
-/// <summary>
-/// Text is zero both here and in MemoSaidKind, but Off and Failed sit at one and two here and at
-/// two and three there.
-/// </summary>
-public enum MemoTranscriptKind { Text, Off, Failed, Pending }
 
 /// <summary>
 /// Same three names in the same order as ReadAloudPhase, so each pair shares a numeric value.
@@ -93,7 +85,7 @@ public enum TalkNoticeKind
 	LiveFallback, MeterLost, SilencePaused, Interrupted, RouteLost, SessionEnded, Busy, Generic
 }
 
-public enum TalkPauseCause { Silence, Interrupted, RouteLost, OtherAudio, Background, Question, Approval, User, LostSpeech, Disconnected }
+public enum TalkPauseCause { Silence, Interrupted, RouteLost, OtherAudio, Background, Question, Approval, User, LostSpeech, Disconnected, StrandedFinalize, StrandedPartial }
 
 public enum TalkRouteKind { Default, Speaker, Headphones, Bluetooth, Usb }
 
@@ -109,7 +101,7 @@ public static class TalkSilence
 
 public enum TalkSpeechOutcome { Completed, Cancelled, Failed }
 
-public enum TalkStatus { Idle, Starting, Listening, Transcribing, Thinking, Waiting, Speaking, Muted, Paused, Stopped }
+public enum TalkStatus { Idle, Starting, Listening, Transcribing, Thinking, Waiting, Speaking, Muted, Paused, Stopped, SettlingTurn }
 
 public enum VoiceFailureKind
 {

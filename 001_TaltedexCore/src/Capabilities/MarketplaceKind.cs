@@ -1,0 +1,4 @@
+namespace Taltedex.Core.Capabilities;
+
+/// <summary>What the Marketplace is browsing.</summary>
+public enum MarketplaceKind { All, Plugins, Skills }

@@ -1,0 +1,4 @@
+namespace Taltedex.Core.Coding;
+
+/// <summary>Which of a project's chats notify.</summary>
+public enum ProjectNotifyMode { All, NeedsMe, Mute }
