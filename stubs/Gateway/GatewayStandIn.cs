@@ -52,6 +52,7 @@ public sealed partial class GatewayStandIn : IAsyncDisposable
         MapChat();
         MapComposer();
         MapFiles(_app);
+        MapBotPages(_app);
         _profiles.Add(new Profile("default") { IsDefault = true });
     }
 
@@ -122,7 +123,7 @@ public sealed partial class GatewayStandIn : IAsyncDisposable
     sealed class Profile(string name)
     {
         public string Name = name;
-        public string? DisplayName, Description, Soul;
+        public string? DisplayName, Description, Soul, Avatar;
         public string? Model = "stand-in-echo";
         public bool IsDefault;
         public JsonObject UiMeta = [], Revisions = [];
@@ -130,7 +131,8 @@ public sealed partial class GatewayStandIn : IAsyncDisposable
 
     sealed class StoredSession(string id, string profile)
     {
-        public readonly string Id = id, Profile = profile;
+        public readonly string Id = id;
+        public string Profile = profile;
         public string? Title, Cwd, ParentId;
         public string Source = "desktop";
         public double StartedAt = Now, LastActive = Now;

@@ -8,6 +8,8 @@ namespace Taltedex.Stubs.Gateway;
 public sealed partial class GatewayStandIn
 {
     readonly Dictionary<string, Runtime> _runtimes = [];
+    /// <summary>session.create idempotency keys and the sessions they made.</summary>
+    readonly Dictionary<string, string> _created = [];
 
     /// <summary>A session live in this gateway process: its turn, queue and numbered events.</summary>
     sealed class Runtime(string id, StoredSession s)
@@ -58,7 +60,7 @@ public sealed partial class GatewayStandIn
         var row = new JsonObject
         {
             ["name"] = p.Name, ["display_name"] = p.DisplayName, ["description"] = p.Description, ["model"] = p.Model,
-            ["provider"] = "stand-in", ["is_default"] = p.IsDefault, ["path"] = Path.Combine(Workspace, ".taltedex", "profiles", p.Name), ["has_avatar"] = false,
+            ["provider"] = "stand-in", ["is_default"] = p.IsDefault, ["path"] = Path.Combine(Workspace, ".taltedex", "profiles", p.Name), ["has_avatar"] = p.Avatar != null,
             ["ui_meta"] = p.UiMeta.DeepClone(), ["ui_meta_revisions"] = p.Revisions.DeepClone(),
         };
         if (!sessions) return row;
@@ -211,14 +213,23 @@ public sealed partial class GatewayStandIn
             {
                 var profile = FindProfile(Str(p, "name")) ?? throw new RpcError(4004, "No bot named " + Str(p, "name"));
                 var applied = new JsonObject();
+                // A write that names the revisions it expects lands only on those revisions.
                 if (p["ui_meta"] is JsonObject meta)
                 {
-                    foreach (var (key, value) in meta)
+                    var expected = p["ui_meta_expected_revisions"] as JsonObject ?? [];
+                    applied["ui_meta"] = expected.All(kv => (Long(profile.Revisions, kv.Key) ?? 0) == Long(expected, kv.Key));
+                    if (Bool(applied, "ui_meta") == true)
                     {
-                        if (value is null) profile.UiMeta.Remove(key); else profile.UiMeta[key] = value.DeepClone();
-                        profile.Revisions[key] = (Long(profile.Revisions, key) ?? 0) + 1;
+                        var revisions = new JsonObject();
+                        foreach (var (key, value) in meta)
+                        {
+                            if (value is null) profile.UiMeta.Remove(key); else profile.UiMeta[key] = value.DeepClone();
+                            var next = (Long(profile.Revisions, key) ?? 0) + 1;
+                            profile.Revisions[key] = next;
+                            revisions[key] = next;
+                        }
+                        applied["ui_meta_revisions"] = revisions;
                     }
-                    applied["ui_meta"] = true;
                 }
                 if (Str(p, "description") is { } description) { profile.Description = description; applied["description"] = true; }
                 if (Str(p, "model") is { } model) { profile.Model = model; applied["model"] = true; }
@@ -272,20 +283,28 @@ public sealed partial class GatewayStandIn
             {
                 var profile = FindProfile(Str(p, "profile")) ?? throw new RpcError(4004, "No bot named " + Str(p, "profile"));
                 if (Str(p, "cwd") is { } cwd && !Directory.Exists(cwd)) throw new RpcError(4000, "No such folder: " + cwd);
+                var key = Str(p, "idempotency_key");
+                if (key != null && _created.TryGetValue(key, out var earlier) && _sessions.TryGetValue(earlier, out var again)) return Snapshot(Live(again));
                 var s = NewSession(profile.Name, Str(p, "title"), Str(p, "source") ?? "desktop", Bool(p, "hidden") ?? false, Str(p, "cwd"));
+                if (key != null) _created[key] = s.Id;
                 s.ParentId = Str(p, "parent_session_id");
                 foreach (var m in p["messages"] as JsonArray ?? [])
                     AddRow(s, Str(m, "role") ?? "user", Str(m, "content") ?? "", row => row["display_kind"] = Str(m, "display_kind"));
                 return Snapshot(Live(s));
             }
         });
+        // By runtime id, stored id, or a title under the named bot (the newest such session).
         On("session.resume", p =>
         {
             lock (_gate)
             {
                 var id = Str(p, "session_id") ?? "";
-                if (_runtimes.TryGetValue(id, out var rt)) return Snapshot(rt);
-                return _sessions.TryGetValue(id, out var s) ? Snapshot(Live(s)) : throw new RpcError(4004, "No such session: " + id);
+                var stored = _sessions.GetValueOrDefault(id)
+                    ?? _sessions.Values.Where(s => s.Title == id && s.Profile == (Str(p, "profile") ?? "default")).MaxBy(s => s.LastActive);
+                var rt = _runtimes.GetValueOrDefault(id) ?? (stored is null ? throw new RpcError(4007, "session not found") : Live(stored));
+                var snapshot = Snapshot(rt);
+                if (Bool(p, "omit_messages") != true) snapshot["messages"] = new JsonArray([.. rt.S.Rows.Select(r => r.DeepClone())]);
+                return snapshot;
             }
         });
         On("session.activate", p => { lock (_gate) return Snapshot(LiveRuntime(p)); });

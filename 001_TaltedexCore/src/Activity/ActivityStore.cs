@@ -35,6 +35,7 @@ public sealed class ActivityStore
     private readonly Dictionary<string, SubagentTail> _tails = new(StringComparer.Ordinal);
     private readonly Dictionary<string, SubagentProgress> _unread = new(StringComparer.Ordinal);
     private readonly HashSet<string> _read = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (string Profile, string? StoredId, List<ProcessClaim> Claims)> _claims = new(StringComparer.Ordinal);
 
     public ActivityStore(string profile = "", string? runtimeId = null, string? storedId = null)
     {
@@ -49,6 +50,11 @@ public sealed class ActivityStore
     public bool Interrupted { get; private set; }
     public int Version { get; private set; }
     public int ControlVersion { get; private set; }
+
+    /// <summary>The background processes a process read listed for a session, kept under its
+    /// runtime id with the chat they belong to; a new read replaces the earlier claims.</summary>
+    public void SetProcessClaims(string runtimeId, string profile, string? storedId, IEnumerable<ProcessClaim> claims) =>
+        _claims[runtimeId] = (profile, storedId, claims.ToList());
 
     public void Bind(string? runtimeId, string? storedId = null, string? profile = null)
     {

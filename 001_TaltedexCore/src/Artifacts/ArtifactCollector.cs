@@ -62,16 +62,20 @@ public static class ArtifactCollector
         return found;
     }
 
-    /// <summary>One record per profile, kind and value, the newest kept; newest first.</summary>
+    /// <summary>One record per profile, kind and value, the newest kept with the count of its
+    /// showings in <see cref="ArtifactRecord.Repeats"/>; newest first.</summary>
     public static List<ArtifactRecord> Unique(IEnumerable<ArtifactRecord> records)
     {
         var newest = new Dictionary<string, ArtifactRecord>(StringComparer.Ordinal);
+        var counts = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var r in records)
         {
             var key = ArtifactHidden.Key(r.Profile, r.Kind.Raw() + "\u001F" + r.Value);
+            counts[key] = counts.GetValueOrDefault(key) + r.Repeats;
             if (!newest.TryGetValue(key, out var held) || r.Timestamp > held.Timestamp) newest[key] = r;
         }
-        return newest.Values.OrderByDescending(r => r.Timestamp).ThenBy(r => r.Value, StringComparer.Ordinal).ToList();
+        return newest.Select(p => p.Value with { Repeats = counts[p.Key] })
+            .OrderByDescending(r => r.Timestamp).ThenBy(r => r.Value, StringComparer.Ordinal).ToList();
     }
 
     /// <summary>The words a tile shows for a value: a link's host and path, otherwise the last

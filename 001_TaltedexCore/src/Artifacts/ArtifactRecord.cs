@@ -16,6 +16,16 @@ public sealed record ArtifactRecord(
     string SessionTitle,
     double Timestamp)
 {
+    /// <summary>How many times the chats showed this artifact; <see cref="ArtifactCollector.Unique"/>
+    /// counts them.</summary>
+    public int Repeats { get; init; } = 1;
+
+    /// <summary>The tile's repeat mark ("×3"), or null for an artifact shown once.</summary>
+    public string? RepeatBadge => Repeats > 1 ? $"×{Repeats}" : null;
+
+    /// <summary>The repeat mark as spoken, or null for an artifact shown once.</summary>
+    public string? RepeatSpoken => Repeats > 1 ? $"shared {Repeats} times" : null;
+
     /// <summary>The artifact's identity: its session scope, kind and value.</summary>
     public string Id => ArtifactIndex.Key(Profile ?? "", SessionId) + "\u001F" + Kind.Raw() + "\u001F" + Value;
 

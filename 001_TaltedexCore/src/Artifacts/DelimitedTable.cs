@@ -149,7 +149,7 @@ public sealed class DelimitedTable
 
     /// <summary>The view's rows as a pipe table, numeric columns right-aligned.</summary>
     public string CopyMarkdown()
-        => TableData.Markdown(ShownRows(), [.. Numeric.Select(n => n ? TableAlignment.Right : TableAlignment.Natural)]);
+        => TableData.Markdown(ShownRows(), [.. Numeric.Select(n => n ? TableAlignment.Right : TableAlignment.Left)]);
 
     /// <summary>A column's width from its longest line of text, clamped between 64 and 360.
     /// A two-line cell counts its longer line.</summary>

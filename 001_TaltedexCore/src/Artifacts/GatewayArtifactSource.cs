@@ -52,6 +52,19 @@ public sealed class GatewayArtifactSource(GatewaySession session) : IArtifactSou
         return answer.Body;
     }
 
+    public async Task DownloadAsync(ArtifactRecord record, string file, CancellationToken ct = default)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        // An inline picture is already here: only its bytes are written.
+        if (record.Value.StartsWith("data:", StringComparison.Ordinal))
+        {
+            await File.WriteAllBytesAsync(file, ArtifactFiles.DecodeDataUrl(record.Value), ct).ConfigureAwait(false);
+            return;
+        }
+        await Session.DownloadToFileAsync("/api/fs/download", ArtifactFiles.Query(record), file, ArtifactFiles.FileLimit,
+            null, ct).ConfigureAwait(false);
+    }
+
     /// <summary>The answer's JSON; a failure status is the gateway's error, a blank body is null.</summary>
     static JsonNode? Read(HttpAnswer answer)
     {

@@ -15,4 +15,7 @@ public interface IArtifactSource
 
     /// <summary>The bytes of a file on the gateway's machine, read in the artifact's session.</summary>
     Task<byte[]> FileAsync(ArtifactRecord record, CancellationToken ct = default);
+
+    /// <summary>Saves the artifact's file to <paramref name="file"/> on this computer.</summary>
+    Task DownloadAsync(ArtifactRecord record, string file, CancellationToken ct = default);
 }

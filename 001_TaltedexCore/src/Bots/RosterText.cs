@@ -73,7 +73,12 @@ public static class RosterText
     {
         if (node is not JsonValue v) return null;
         double d;
-        if (v.GetValueKind() == JsonValueKind.Number) d = v.GetValue<double>();
+        if (v.GetValueKind() == JsonValueKind.Number)
+            d = v.TryGetValue<double>(out var x) ? x
+                : v.TryGetValue<long>(out var l) ? l
+                : v.TryGetValue<int>(out var i) ? i
+                : v.TryGetValue<decimal>(out var m) ? (double)m
+                : double.NaN;
         else if (v.GetValueKind() != JsonValueKind.String
                  || !double.TryParse(v.GetValue<string>().Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out d))
             return null;

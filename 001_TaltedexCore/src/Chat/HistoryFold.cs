@@ -20,6 +20,7 @@ public static class HistoryFold
        long? turnRow = null;
        long? turnWordsRow = null;
        DateTimeOffset? turnTime = null;
+       DateTimeOffset? turnLatest = null;
        var images = new Dictionary<string, JsonNode?>();
        IReadOnlyList<MessageReaction> turnReactions = Array.Empty<MessageReaction>();
        // Emits the open reply turn only if it has parts, then resets every per-turn field so the
@@ -28,9 +29,9 @@ public static class HistoryFold
        {
            if (turn is { Count: > 0 })
                output.Add(new ChatMessage(turnId!, Role.Assistant, SealTools(turn),
-                   turnTime, turnRow, reactions: turnReactions.Count > 0 ? turnReactions : null,
-                   wordsRowId: turnWordsRow));
-           turn = null; turnId = null; turnRow = null; turnTime = null;
+                   turnTime, turnRow, Reactions: turnReactions.Count > 0 ? turnReactions : null,
+                   ReactionRow: turnWordsRow) { LatestTimestamp = turnLatest != turnTime ? turnLatest : null });
+           turn = null; turnId = null; turnRow = null; turnTime = null; turnLatest = null;
            turnReactions = Array.Empty<MessageReaction>();
            turnWordsRow = null;
        }
@@ -66,12 +67,13 @@ public static class HistoryFold
                    var reactions = MessageReactions.FromRow(r);
                    output.Add(new ChatMessage(Id("user"), Role.User,
                        AttachmentHydration.UserParts(RowText(r), J.Get(r, "content")), at, rowId,
-                       reactions: reactions.Count > 0 ? reactions : null, wordsRowId: rowId));
+                       Reactions: reactions.Count > 0 ? reactions : null, ReactionRow: rowId));
                    break;
                case "assistant":
                    // Consecutive assistant rows share one turn, which keeps the first row's id,
                    // row and time.
                    if (turn is null) { turn = []; turnId = Id("assistant"); turnRow = rowId; turnTime = at; }
+                   turnLatest = at ?? turnLatest;
                    if (Reasoning(r) is { } reasoning)
                        turn!.Add(new ReasoningPart(reasoning));
                    var assistantText = RowText(r);
@@ -105,6 +107,7 @@ public static class HistoryFold
                case "tool":
                    // A tool result with no open reply starts its own turn.
                    if (turn is null) { turn = []; turnId = Id("tools"); turnRow = rowId; turnTime = at; }
+                   turnLatest = at ?? turnLatest;
                    PairResult(turn, r);
                    GeneratedImages.Apply(turn, r, images);
                    break;

@@ -54,10 +54,16 @@ public sealed class GroupStore
 
     public bool IsClosed { get; private set; }
 
-    /// <summary>The rooms, in the order held. Callers must not change the list.</summary>
-    public IReadOnlyList<GroupRoom> Rooms => rooms;
+    /// <summary>The rooms, in the order held: a copy of the list, the rooms themselves live.</summary>
+    public IReadOnlyList<GroupRoom> Rooms
+    {
+        get { lock (gate) return rooms.ToList(); }
+    }
 
-    public int Count => rooms.Count;
+    public int Count
+    {
+        get { lock (gate) return rooms.Count; }
+    }
 
     public Marks MarksState => marks;
 

@@ -121,7 +121,7 @@ public static class StarMapRules
 
     // The stars are the nodes the filter keeps; skill–memory edges are an extra channel (seam note 6.1).
     public static List<StarMapNode> Stars(IEnumerable<StarMapNode> nodes, StarMapFilter filter) =>
-        nodes.Where(filter.Matches).ToList();
+        nodes.Where(n => filter.Matches(n)).ToList();
 
     /// <summary>
     /// For example 1 and 3 give "1 skill across 3 categories".

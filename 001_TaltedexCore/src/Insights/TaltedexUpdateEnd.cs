@@ -78,8 +78,8 @@ public abstract record TaltedexUpdateEnd
         string v = version.Trim().ToLowerInvariant();
         if (v.StartsWith("taltedex ", StringComparison.Ordinal))
         {
-            // 7 is the length of "taltedex ", so "Taltedex v0.13.0" becomes "0.13.0".
-            v = v[7..];
+            // Cut by the prefix's own length, so "Taltedex v0.13.0" becomes "0.13.0".
+            v = v["taltedex ".Length..];
         }
         if (v.StartsWith('v'))
         {

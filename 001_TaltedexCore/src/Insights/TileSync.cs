@@ -108,7 +108,7 @@ public sealed partial class TileSync
         finally { _adopting = false; }
         // The store normalises whatever arrived; what we hold has to be what it produced, or the
         // differs-from-baseline test below owes a write back for its own spelling differences.
-        Set(name, known: merge == TileSyncMerge.Remote ? Value(name) : data);
+        Set(name, known: merge == TileSyncMerge.Replace ? Value(name) : data);
     }
 
     // The profile named default, else whichever row says it is the default.
@@ -163,13 +163,47 @@ public sealed partial class TileSync
 
             // A zero baseline means this device never took an envelope for the key, so remote and
             // local are unioned.
-            Adopt(name, envelope.Data, Base(name) == 0 ? TileSyncMerge.Union : TileSyncMerge.Remote);
+            Adopt(name, envelope.Data, Base(name) == 0 ? TileSyncMerge.FirstContact : TileSyncMerge.Replace);
             // Publish back only if the merge left something the envelope lacks.
             Set(name, baseAt: envelope.At, pending: !JsonNode.DeepEquals(Value(name), envelope.Data));
             // Only a pins change is reported to the caller.
             pull |= name == "pins";
         }
         return pull;
+    }
+
+    // ── Writing ───────────────────────────────────────────────────────────────
+
+    /// <summary>
+    /// Writes each pending key into the default row's ui_meta as a fresh envelope, in one call,
+    /// naming the revisions the row was read at when the gateway keeps them. A gateway that can't
+    /// keep ui_meta, or an envelope over MaxBytes, sets CantWrite until the next local edit; a write
+    /// the gateway turned down stays pending for the next sync.
+    /// </summary>
+    async Task PublishAsync(JsonNode row, CancellationToken ct)
+    {
+        var at = (double)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var meta = new JsonObject();
+        var expected = new JsonObject();
+        var written = new Dictionary<string, JsonNode?>();
+        foreach (var name in new[] { "hidden", "pins" }.Where(Pending))
+        {
+            var value = Value(name);
+            var envelope = new Envelope(at, DeviceName, value ?? new JsonObject()).Json;
+            if (System.Text.Encoding.UTF8.GetByteCount(envelope.ToJsonString()) > MaxBytes) { CantWrite = true; return; }
+            meta[KeyPrefix + name] = envelope;
+            expected[KeyPrefix + name] = J.Int(J.Obj(row, "ui_meta_revisions"), KeyPrefix + name) ?? 0;
+            written[name] = value;
+        }
+        if (written.Count == 0) return;
+        var parameters = new JsonObject { ["name"] = J.Str(row, "name") ?? "default", ["ui_meta"] = meta };
+        if (J.Obj(row, "ui_meta_revisions") is not null) parameters["ui_meta_expected_revisions"] = expected;
+        var result = await _rpc("profiles.configure", parameters, TimeSpan.FromSeconds(20), ct);
+        if (result is null || J.Obj(result, "applied") is not { } applied) { CantWrite = true; return; }
+        if (J.Bool(applied, "ui_meta") != true) return;
+        Writes++;
+        // What was written is each key's new base, so the next pull doesn't adopt this PC's own envelope.
+        foreach (var (name, value) in written) Set(name, baseAt: at, pending: false, known: value);
     }
 
     // The shape both keys wrap their data in. Readers check `at` against the value they last saw.

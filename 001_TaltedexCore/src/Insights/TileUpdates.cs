@@ -171,6 +171,45 @@ public sealed class TileUpdates(GatewaySession session)
         Forget(job.Owner);
     }
 
+    /// <summary>
+    /// Change some of the job's fields: a PUT carrying <paramref name="updates"/> as the `updates`
+    /// sub-object, as <see cref="SetFrequencyAsync"/> does for the schedule alone.
+    /// </summary>
+    public async Task UpdateJobAsync(TileCronJob job, JsonObject updates, CancellationToken ct = default)
+    {
+        var answer = await _session.SendAsync(HttpMethod.Put, JobPath(job.Id),
+            ProfileQuery(job.Owner), new JsonObject { ["updates"] = updates.DeepClone() },
+            TimeSpan.FromSeconds(30), ct: ct);
+        if (!answer.Ok)
+            throw new GatewayException("http", $"The gateway answered {answer.Status}.", answer.Status, answer.Body);
+        Forget(job.Owner);
+    }
+
+    /// <summary>
+    /// Reads the lists of <paramref name="profiles"/> that aren't fresh, at most
+    /// <paramref name="parallel"/> at a time, so the lookups after it cost no read. A profile whose
+    /// read fails keeps what it had; its lookup tries again.
+    /// </summary>
+    public async Task PrefetchAsync(IEnumerable<string> profiles, int parallel, CancellationToken ct = default)
+    {
+        using var slots = new SemaphoreSlim(Math.Max(1, parallel));
+        var reads = profiles.Distinct(StringComparer.Ordinal).Where(profile =>
+        {
+            lock (_lock) return !(_lists.TryGetValue(profile, out var kept) && DateTimeOffset.UtcNow - kept.Stamp < Fresh);
+        }).Select(async profile =>
+        {
+            await slots.WaitAsync(ct);
+            try
+            {
+                var list = await ReadListAsync(profile, ct);
+                lock (_lock) _lists[profile] = (list, DateTimeOffset.UtcNow);
+            }
+            catch (GatewayException) { }
+            finally { slots.Release(); }
+        }).ToList();
+        await Task.WhenAll(reads);
+    }
+
     public async Task SetPausedAsync(TileCronJob job, bool pause, CancellationToken ct = default)
     {
         var answer = await _session.SendAsync(HttpMethod.Post,

@@ -2,7 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Taltedex.Core.Kanban;
 using Taltedex.Core.Net;
-using Taltedex.Core.Queue;
 
 namespace Taltedex.Core.Insights;
 

@@ -136,7 +136,7 @@ public sealed class TileVersionsModel
                 // With a store, listing goes through NoteAsync; the reader is used only when there
                 // is no store.
                 TileVersionList list = _store != null
-                    ? await _store(path).NoteAsync(TileVersionKind.Outside, ct: ct)
+                    ? await _store(path).NoteAsync(TileVersionKind.Outside, null, ct)
                     : await _reader!(path).ListAsync(ct);
                 next = new State.Listed(list);
             }

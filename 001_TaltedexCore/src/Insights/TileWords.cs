@@ -161,7 +161,7 @@ public static class TileWords
         // IsPage is tested first, so a page pin says page’s whatever its Kind. Any kind not named
         // here, File included, falls through to file’s.
         string own = pin.IsPage ? "page’s"
-            : pin.Kind == TileKind.Picture ? "picture’s"
+            : pin.Kind == TileKind.Image ? "picture’s"
             : pin.Kind == TileKind.Link ? "link’s"
             : "file’s";
         // For a link pin this gives "Leave it empty to use the link’s own name." The apostrophes

@@ -34,6 +34,15 @@ public sealed class KanbanApi(IPagesRest rest, KanbanNudger? nudger = null)
         => KanbanBoard.From(await Rest.JsonAsync(HttpMethod.Get, $"{Base}/board",
             KanbanRest.Query(board), ct: ct))!;
 
+    /// <summary>Gives a board a new display name; its slug stays.</summary>
+    public Task RenameBoardAsync(string slug, string name, CancellationToken ct = default)
+        => Rest.JsonAsync(HttpMethod.Patch, $"{Base}/boards/{KanbanRest.Segment(slug)}",
+            body: new JsonObject { ["name"] = name.Trim() }, ct: ct);
+
+    /// <summary>Deletes a board and its tasks.</summary>
+    public Task DeleteBoardAsync(string slug, CancellationToken ct = default)
+        => Rest.JsonAsync(HttpMethod.Delete, $"{Base}/boards/{KanbanRest.Segment(slug)}", ct: ct);
+
     public async Task<KanbanTaskDetail> TaskAsync(string id, string? board, CancellationToken ct = default)
         => KanbanTaskDetail.From(await Rest.JsonAsync(HttpMethod.Get, TaskPath(id), KanbanRest.Query(board), ct: ct))
            ?? throw new PagesMessageException("The gateway sent a task this app can’t read.");

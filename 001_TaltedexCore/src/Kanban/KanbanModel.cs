@@ -367,6 +367,16 @@ public static partial class KanbanModel
                 : char.ToUpperInvariant(word[0]) + word[1..]));
     }
 
+    /// <summary>The default board (the empty or "default" slug) can be renamed, never deleted.</summary>
+    public static bool CanDeleteBoard(string slug) => slug.Length > 0 && slug != "default";
+
+    /// <summary>The delete confirmation's words, naming what goes with the board when its total is known.</summary>
+    public static string DeleteBoardMessage(string title, int? total) =>
+        (total is { } n
+            ? $"“{title}” and its {n} {(n == 1 ? "task" : "tasks")} will be deleted."
+            : $"“{title}” and its tasks will be deleted.")
+        + " This can’t be undone.";
+
     /// <summary>Payload as an object, alongside its raw text when it came as text — a corrupt
     /// text payload is the one a person most needs to read, so it must not render as "{}".</summary>
     static JsonObject PayloadObject(JsonNode? payload, out string? raw)

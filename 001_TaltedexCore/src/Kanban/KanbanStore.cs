@@ -363,6 +363,33 @@ public sealed partial class KanbanStore
         return created.Warning;
     }
 
+    /// <returns>The reason the rename failed, or null.</returns>
+    public async Task<string?> RenameBoardAsync(string slug, string name)
+    {
+        if (ReadOnlyGateway) return "Changes are off for this gateway.";
+        try { await Api.RenameBoardAsync(slug, name); }
+        catch (System.Exception e) { return KanbanRest.Reason(e); }
+        await ReadBoardsAsync();
+        return null;
+    }
+
+    /// <returns>The reason the delete failed, or null. Deleting the board in view falls back to
+    /// the gateway's current board.</returns>
+    public async Task<string?> DeleteBoardAsync(string slug)
+    {
+        if (ReadOnlyGateway) return "Changes are off for this gateway.";
+        if (!KanbanModel.CanDeleteBoard(slug)) return "The default board can’t be deleted. You can rename it.";
+        try { await Api.DeleteBoardAsync(slug); }
+        catch (System.Exception e) { return KanbanRest.Reason(e); }
+        var shown = BoardKey == slug;
+        var following = Slug.Length == 0;
+        if (shown) Select("");
+        await ReadBoardsAsync();
+        // Already following the gateway's board, the pick did not change: read its new one.
+        if (shown && following) await ReadBoardAsync();
+        return null;
+    }
+
     public void Reset()
     {
         Stop();

@@ -33,6 +33,21 @@ public sealed record ChatMessage(
     /// <summary>Identifies the agent or user that authored this message.</summary>
     public ChatSender? Sender { get; init; }
 
+    /// <summary>The scheduled job this message came from, when the row names one.</summary>
+    public string? Job { get; init; }
+
+    /// <summary>True for another bot's reply to a message this chat sent it.</summary>
+    public bool ReplyToOurDM { get; init; }
+
+    /// <summary>The newest row time folded into this message; null when it is one row.</summary>
+    public DateTimeOffset? LatestTimestamp { get; init; }
+
+    /// <summary>The plugin card a system row links to, if any.</summary>
+    public PluginCard? PluginCard { get; init; }
+
+    /// <summary>The notice a system row carries when the model refused the content, if any.</summary>
+    public string? ContentRefusedNotice { get; init; }
+
     /// <summary>
     /// Tool calls in part order. Like Text and Attachments, this re-filters Parts on each
     /// enumeration rather than caching.

@@ -147,7 +147,7 @@ public static class ClarifyLate
         {
             var message = messages[i];
             // Only user messages count; the marker in any other role is ignored.
-            if (message.Role != ChatRole.User)
+            if (message.Role != Role.User)
             {
                 continue;
             }

@@ -288,8 +288,8 @@ public sealed class QuestionCenter : IDisposable
             e.Id,
             J.Str(p, "command") ?? "",
             J.Str(p, "description") ?? "",
-            SessionPersistable: choices?.Contains("session") ?? true,
-            PermanentPersistable: choices?.Contains("always") ?? (J.Bool(p, "allow_permanent") != false),
+            AllowSession: choices?.Contains("session") ?? true,
+            AllowAlways: choices?.Contains("always") ?? (J.Bool(p, "allow_permanent") != false),
             ClockKey(e),
             e.FirstSeen,
             e.Answering,
@@ -1282,6 +1282,55 @@ public sealed class QuestionCenter : IDisposable
         });
     }
 
+    /// <summary>
+    /// Sends the staged answers, one per question id. A request answers with its
+    /// <c>answers</c> map; a shared prompt takes one answer, the lone text or the map as JSON.
+    /// </summary>
+    public async Task SendClarifyAsync(string requestId, IReadOnlyList<(string Qid, string Text)> answers)
+    {
+        Entry entry;
+        lock (_gate)
+        {
+            var e = _entries.FirstOrDefault(e => e.Id == requestId);
+            if (e == null || e.Kind != PromptKind.Clarify || e.State != EntryState.Open) return;
+            entry = e;
+            e.State = EntryState.Answering;
+            Changed(e.SessionId);
+        }
+        Flush();
+        var map = new JsonObject();
+        foreach (var (qid, text) in answers) map[qid] = text;
+        try
+        {
+            if (entry.Prompt is { } prompt)
+                await SharedRespondAsync(requestId, entry.SessionId, prompt,
+                    answers.Count == 1 ? answers[0].Text : map.ToJsonString());
+            else
+                await RespondOnceAsync(requestId, new JsonObject { ["answers"] = map }, Offline, ClarifyFailed);
+        }
+        catch (PromptAnswerException)
+        {
+            lock (_gate)
+            {
+                if (_entries.FirstOrDefault(e => e.Id == requestId) is { } back)
+                {
+                    back.State = EntryState.Open;
+                    Changed(entry.SessionId);
+                }
+            }
+            Flush();
+            throw;
+        }
+        // The summary reads each answer as sent; a checkbox answer's JSON array reads as comma text.
+        FinishClarify(entry, ClarifyText.Normalize(J.Get(entry.Params, "questions")).Select(q =>
+        {
+            string text = answers.FirstOrDefault(a => a.Qid == q.Qid).Text ?? "";
+            return new SentClarifyRow(q.Question, q.MultiSelect && J.Parse(text) is JsonArray picks
+                ? string.Join(", ", picks.Select(n => J.AsString(n) ?? ""))
+                : text);
+        }).ToList());
+    }
+
     public async Task SkipClarifyAsync(string requestId)
     {
         Entry entry;
@@ -1423,7 +1472,7 @@ public sealed class QuestionCenter : IDisposable
             {
                 if (!_runtimes.TryGetValue(s, out var rt)) continue;
                 var needs = PromptsLocked([s]).NeedsInput;
-                var told = _toldNeeds.TryGetValue(s, out var t) ? t : ((NeedsInput, string?)?)null;
+                var told = _toldNeeds.TryGetValue(s, out var t) ? t : ((NeedsInput Needs, string? StoredId)?)null;
                 if (told == null ? needs == null : told.Value.Needs == needs && told.Value.StoredId == rt.StoredId)
                     continue;
                 if (needs is { } n) _toldNeeds[s] = (n, rt.StoredId);

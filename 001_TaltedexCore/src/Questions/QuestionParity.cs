@@ -6,8 +6,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-using Approvals;
-
 /// <summary>
 /// Clarify normalization and choice labels. Everything here is pure.
 /// </summary>

@@ -18,8 +18,8 @@ public static class SettledClarify
     /// one or holds no rows. Late answers found before the message's own position are ignored.</summary>
     public static SettledClarifyCard? Card(ToolCall call, ChatMessage message, IReadOnlyList<ChatMessage> messages, IEnumerable<string>? queued = null, bool room = false)
     {
-        // A call still generating has no settled result to parse, so it gets no card.
-        if (call.Name != "clarify" || call.State == ToolState.Generating) { return null; }
+        // A call still running has no settled result to parse, so it gets no card.
+        if (call.Name != "clarify" || call.State == ToolState.Running) { return null; }
         IReadOnlyList<ClarifyQA>? rows = ClarifySettled.Parse(call.ResultText);
         if (rows == null || rows.Count <= 0) { return null; }
         string key = ClarifyLate.Key(rows.Select(r => r.Question));

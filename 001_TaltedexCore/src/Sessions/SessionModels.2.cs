@@ -1,5 +1,5 @@
 /*
- * Five small session enums for list display and keyboard handling; each member's value follows
+ * Four small session enums for list display and keyboard handling; each member's value follows
  * declaration order from zero.
  */
 using Taltedex.Core.Rpc;

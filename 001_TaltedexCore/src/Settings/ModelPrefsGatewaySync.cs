@@ -288,7 +288,7 @@ public sealed partial class ModelPrefsGatewaySync : IDisposable
         {
             // A base of 0 means this client has never adopted the document, so there is no common
             // ancestor and a union is used in place of a rebase.
-            var merge = Base(SettingsDoc) == 0 ? TileSyncMerge.FirstContact : TileSyncMerge.ThreeWay;
+            var merge = Base(SettingsDoc) == 0 ? TileSyncMerge.FirstContact : TileSyncMerge.Rebase;
             var (didAdopt, mergedDiffers) = AdoptSettings(settings.Data, merge, Known(SettingsDoc));
             changed |= didAdopt;
             // The remote data becomes the new "known" base for the next three-way merge. Pending
@@ -306,7 +306,7 @@ public sealed partial class ModelPrefsGatewaySync : IDisposable
         }
         else if (providers.At > Base(ProvidersDoc) && !Pending(ProvidersDoc))
         {
-            var merge = Base(ProvidersDoc) == 0 ? TileSyncMerge.FirstContact : TileSyncMerge.ThreeWay;
+            var merge = Base(ProvidersDoc) == 0 ? TileSyncMerge.FirstContact : TileSyncMerge.Rebase;
             // The provider store raises its own Changed event when it adopts. Without this flag,
             // that event would mark the document pending again.
             _adopting = true;

@@ -234,7 +234,7 @@ public static class WalkProof
     };
 
     /// <summary>The run tile of the triage job.</summary>
-    public static QuickTile QuickRunTile() => QuickTile.Create(QuickTileKind.RunJob, QuickRunTileId, title: QuickRunJobName) with
+    public static QuickTile QuickRunTile() => QuickTile.Create(QuickTileKind.RunJob, QuickRunTileId, name: QuickRunJobName) with
     {
         Job = QuickRunJobOwner + QuickActions.QuickTileTargets.JobSeparator + QuickRunJobId,
         JobName = QuickRunJobName,

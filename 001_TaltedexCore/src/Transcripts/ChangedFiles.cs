@@ -304,7 +304,7 @@ public static class ChangedFiles
             sawChange = true;
             // Removed lines use the minus sign U+2212 for display, so preview text never starts
             // with a diff '-'.
-            lines.Add(new(added ? PreviewLineKind.Add : PreviewLineKind.Remove,
+            lines.Add(new(added ? PreviewLineKind.Added : PreviewLineKind.Removed,
                 (added ? "+" : "−") + line[1..]));
         }
         return (lines, truncated);

@@ -101,7 +101,7 @@ public static class ChatFind
             else if (inFence) lines.Add(line);
             else if (kind != Taltedex.Core.Voice.SpeechText.TableLineKind.Delimiter)
             {
-                var readable = kind == Taltedex.Core.Voice.SpeechText.TableLineKind.Text
+                var readable = kind == Taltedex.Core.Voice.SpeechText.TableLineKind.Plain
                     ? line
                     : string.Join("\t", cells.Select(c => Taltedex.Core.Voice.SpeechText.ReplaceTableEscapes(c, "|")));
                 // $1 keeps the list's indentation before the bullet.

@@ -49,7 +49,7 @@ public static class FileLinks {
     public static List<BarePath> Bare(string text) {
         if (!text.Contains('/') && !text.Contains('\\')) return new();
         var found = new List<BarePath>();
-        foreach (var m in BareWord.Re.Matches(text)) {
+        foreach (System.Text.RegularExpressions.Match m in BareWord.Re.Matches(text)) {
             var w = m.Value;
             while (w.Length > 0 && Trails(w[^1], w)) w = w[..^1];
             // Only the end is trimmed, so the match index is still the start.

@@ -80,6 +80,18 @@ public static partial class PageEncoding
     }
   }
 
+  /// <summary>The page's bytes when it needs to be drawn as UTF-8 (see <see cref="NeedsUtf8"/>),
+  /// otherwise, or when it can't be read, null.</summary>
+  private static byte[]? Utf8Undeclared(string file)
+  {
+    try {
+      byte[] data = File.ReadAllBytes(file);
+      return NeedsUtf8(data) ? data : null;
+    } catch (Exception e) when (e is IOException or UnauthorizedAccessException) {
+      return null;
+    }
+  }
+
   /// The name a page is drawn under. A page held
   /// without a declared encoding is laid
   /// beside itself under a .utf8 name with a byte

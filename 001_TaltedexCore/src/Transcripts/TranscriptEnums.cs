@@ -19,7 +19,7 @@ public enum SessionProblemPrimary { ChooseModel, TryAgain, NewChat }
 
 public enum StepGlyph { File, Explore, Terminal, Other, Thinking, Worked, Subagent }
 
-public enum TableAlignment { Natural, Center, Right }
+public enum TableAlignment { Left, Center, Right }
 
 public enum ToolCallStyle { Rows, Line, Bottom, Bubbles, Header }
 

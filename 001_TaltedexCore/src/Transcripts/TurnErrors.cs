@@ -313,10 +313,10 @@ public sealed record SessionProblem(string Title, string Body, string Detail, Se
         // Raw text is shown only when it is a single line of at most 240 characters; anything
         // longer or multi-line gets the generic body and stays in Detail.
         var body = copy?.Body ?? (trimmed.Length <= 240 && !trimmed.Any(TxText.IsNewline) ? trimmed : "Something went wrong with this chat. Copy the details if it keeps happening.");
-        // A model that cannot start or is gone leads to Configuration outside a room; everything
-        // else leads to the features.
+        // A model that cannot start or is gone leads to choosing a model outside a room; everything
+        // else leads to trying again.
         var configuration = !room && (copy?.Kind == TurnErrorKind.ModelStart || copy?.Kind == TurnErrorKind.ModelGone);
-        return new SessionProblem(title, body, trimmed, configuration ? SessionProblemPrimary.OpenConfiguration : SessionProblemPrimary.Features);
+        return new SessionProblem(title, body, trimmed, configuration ? SessionProblemPrimary.ChooseModel : SessionProblemPrimary.TryAgain);
     }
 
     /// <summary>

@@ -20,7 +20,7 @@ internal static class TxText
         '\u205F', '\u3000'
     ];
 
-    public static string TrimSpaces(string s) => s.Trim(HorizontalSpace);
+    public static string TrimSpaces(this string s) => s.Trim(HorizontalSpace);
 
     // Characters treated as line breaks
     private static readonly char[] NewlineChars =

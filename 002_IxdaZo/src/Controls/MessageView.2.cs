@@ -212,9 +212,9 @@ public sealed partial class MessageView : ContentControl
     {
         // The stored timeline note reads as a sentence; anything else shows its own text.
         var note = TimelineNotes.Note(item.Text);
-        if (note.Kind == TimelineNoteKind.Departure) return new Border(); // day divider names the date
+        if (note.Kind == TimelineNoteKind.Hidden) return new Border(); // day divider names the date
         // A suggestion shows the note's sentence, while any other note kind shows the raw text.
-        var text = note.Kind == TimelineNoteKind.Suggestion ? note.Text : item.Text;
+        var text = note.Kind == TimelineNoteKind.Words ? note.Text : item.Text;
         return NoteLine(text);
     }
 

@@ -907,8 +907,8 @@ private static FrameworkElement CalmCardRail(UIElement card, bool quietFolded = 
                 () => ChooseModelRequested?.Invoke(item.Owner?.Session),
                 () => SettingsWindows.Show("providers")));
         var note = TimelineNotes.Note(item.Text, false, null);
-        if (note.Kind == TimelineNoteKind.Suppressed) return new Border();
-        return NoteLine(note.Kind == TimelineNoteKind.Plain ? note.Text! : item.Text);
+        if (note.Kind == TimelineNoteKind.Hidden) return new Border();
+        return NoteLine(note.Kind == TimelineNoteKind.Words ? note.Text : item.Text);
     }
 
     private static FrameworkElement NoteLine(string text) => new TextBlock

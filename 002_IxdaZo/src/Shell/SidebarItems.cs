@@ -85,31 +85,48 @@ public sealed class SidebarRoom : SidebarItem
 /// <summary>Session row: title, latest, age.</summary>
 public sealed class SidebarChat : SidebarItem
 {
-    public SidebarChat(SessionSummary chat, string bot, bool last)
+    /// <summary>
+    /// first, showsPin and botModel are optional and default to false, false and null, so callers
+    /// need only pass the chat, the bot name and the last flag.
+    /// </summary>
+    public SidebarChat(SessionSummary chat, string bot, bool last,
+        bool first = false, bool showsPin = false, Taltedex.Core.Model.Bot? botModel = null)
     {
         Chat = chat;
         Bot = bot;
         Last = last;
+        First = first;
+        ShowsPin = showsPin;
+        BotModel = botModel;
     }
 
     public SessionSummary Chat { get; }
     public string Bot { get; }
     /// <summary>Last row in its bot's group.</summary>
     public bool Last { get; }
+    public bool First { get; }
+    public bool ShowsPin { get; }
+    /// <summary>Owning bot. Null = none.</summary>
+    public Taltedex.Core.Model.Bot? BotModel { get; }
 }
 
 /// <summary>"+N older" row.</summary>
 public sealed class SidebarMore : SidebarItem
 {
-    public SidebarMore(string bot, int count)
+    public SidebarMore(string bot, int count, bool first = false, Taltedex.Core.Model.Bot? botModel = null)
     {
         Bot = bot;
         // Count is the N in the "+N older" caption, e.g. 3 reads "+3 older".
         Count = count;
+        First = first;
+        BotModel = botModel;
     }
 
     public string Bot { get; }
     public int Count { get; }
+    public bool First { get; }
+    /// <summary>Owning bot. Null = none.</summary>
+    public Taltedex.Core.Model.Bot? BotModel { get; }
 }
 
 /// <summary>Place destination row (Chats, Jobs, Tools…).</summary>

@@ -9,6 +9,7 @@
  * session, and goal actions are bracketed by the store's BeginControl and EndControl or
  * FailControl.
  */
+using Taltedex.Core;
 using Taltedex.Core.Activity;
 using Taltedex.Core.Chat;
 using Taltedex.Core.Net;

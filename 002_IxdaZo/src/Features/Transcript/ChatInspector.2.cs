@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Taltedex.Core;
 using Taltedex.Core.Activity;
 using Taltedex.Core.Bots;
 using Taltedex.Core.Chat;
