@@ -216,7 +216,7 @@ public static class AskCards
                 // ReplyTo stays null, so Reply returns null for every choice.
                 if (appName.Length > 0)
                 {
-                    replies = values;
+                    replies = [.. values];
                     replyTo = new AskReplyTo(appName, to, subject, fromAddress);
                 }
             }

@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Net.WebSockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Taltedex.Core.Rest;
 
 namespace Taltedex.Core.Settings;
 

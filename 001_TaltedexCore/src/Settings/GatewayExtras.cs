@@ -8,7 +8,6 @@
  */
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Taltedex.Core.Commands;
 using Taltedex.Core.Net;
 namespace Taltedex.Core.Settings;
 /// <summary>Model picker settings (<c>GET /api/model/info</c> and related endpoints).</summary>

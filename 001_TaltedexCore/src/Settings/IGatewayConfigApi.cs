@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using Taltedex.Core.Rest;
 
 namespace Taltedex.Core.Settings;
 

@@ -4,7 +4,6 @@
  */
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Taltedex.Core.Rest;
 
 namespace Taltedex.Core.Settings;
 
