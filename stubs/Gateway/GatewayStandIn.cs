@@ -53,6 +53,7 @@ public sealed partial class GatewayStandIn : IAsyncDisposable
         MapComposer();
         MapFiles(_app);
         MapBotPages(_app);
+        MapJobs(_app);
         _profiles.Add(new Profile("default") { IsDefault = true });
     }
 
@@ -75,6 +76,7 @@ public sealed partial class GatewayStandIn : IAsyncDisposable
         lock (_gate)
             foreach (var rt in _runtimes.Values) { rt.Dead = true; rt.Turn?.Cancel(); }
         DropSockets();
+        _cronClock?.Dispose();
         await _app.StopAsync();
         await _app.DisposeAsync();
         if (_ownWorkspace) try { Directory.Delete(Workspace, true); } catch (IOException) { }
@@ -216,7 +218,7 @@ public sealed partial class GatewayStandIn : IAsyncDisposable
 
     static long? Long(JsonNode? n, string key) =>
         n is JsonObject o && o[key] is JsonValue v
-            ? v.TryGetValue<long>(out var l) ? l : v.TryGetValue<double>(out var d) ? (long)d
+            ? v.GetValueKind() == System.Text.Json.JsonValueKind.Number ? (long)double.Parse(v.ToJsonString(), System.Globalization.CultureInfo.InvariantCulture)
             : v.TryGetValue<string>(out var s) && long.TryParse(s, out var p) ? p : null
             : null;
 

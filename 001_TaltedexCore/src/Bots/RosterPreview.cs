@@ -25,7 +25,7 @@ public static class RosterPreview
     static readonly Regex Heading = new(@"^\s{0,3}#{1,6}\s+", RegexOptions.Multiline);
     static readonly Regex Bullet = new(@"^\s*(?:[-*+]|\d+[.)])\s+", RegexOptions.Multiline);
     static readonly Regex Fence = new(@"^\s*(?:```|~~~).*$", RegexOptions.Multiline);
-    static readonly Regex Emphasis = new(@"(\*\*|__|~~|\*|_|`)(?=\S)(.+?)(?<=\S)\1");
+    static readonly Regex Emphasis = new(@"(\*\*|~~|\*|`)(?=\S)(.+?)(?<=\S)\1|(?<!\w)(__|_)(?=\S)(.+?)(?<=\S)\3(?!\w)");
     static readonly Regex Spaces = new(@"\s+");
 
     /// <summary>Markdown markup taken out of a text: headings, list bullets, fences, emphasis,
@@ -41,7 +41,7 @@ public static class RosterPreview
         // Nested emphasis ("***x***") needs more than one pass.
         for (var i = 0; i < 3; i++)
         {
-            var next = Emphasis.Replace(s, "$2");
+            var next = Emphasis.Replace(s, m => m.Groups[2].Success ? m.Groups[2].Value : m.Groups[4].Value);
             if (next == s) break;
             s = next;
         }

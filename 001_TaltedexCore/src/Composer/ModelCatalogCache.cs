@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using Taltedex.Core.Models;
 
 namespace Taltedex.Core.Composer;
 
@@ -127,7 +128,23 @@ public sealed class ModelCatalogCache
 	/// failure recorded in _failed.
 	/// </summary>
 	public void Store(ModelOptions options, Key key)
-		=> _entries[key] = new Entry(options, DateTimeOffset.UtcNow);
+	{
+		_entries[key] = new Entry(options, DateTimeOffset.UtcNow);
+		CatalogStored?.Invoke(key.Account);
+	}
+
+	/// <summary>Fires with the account id after a catalog of that account is stored.</summary>
+	public event Action<string>? CatalogStored;
+
+	/// <summary>
+	/// The provider rows of the account's newest stored catalog, under any profile or scope; empty
+	/// when none is cached.
+	/// </summary>
+	public IReadOnlyList<ModelProviderRow> RawProviders(string account)
+		=> _entries.Where(p => p.Key.Account == account)
+			.OrderByDescending(p => p.Value.At)
+			.Select(p => p.Value.Options.Providers)
+			.FirstOrDefault() ?? [];
 
 	public void MarkStale(Key key)
 	{

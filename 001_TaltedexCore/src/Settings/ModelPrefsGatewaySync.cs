@@ -16,8 +16,9 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using Taltedex.Core.Composer;
+using Taltedex.Core.Models;
 using Taltedex.Core.Insights;
-using Taltedex.Core.Insights.TileSync;
+using static Taltedex.Core.Insights.TileSync;
 
 namespace Taltedex.Core.Settings;
 
@@ -34,7 +35,7 @@ public sealed partial class ModelPrefsGatewaySync : IDisposable
     /// </summary>
     public const string AccountToken = "{account}";
 
-    private readonly Rpc _rpc;
+    private readonly TileSync.Rpc _rpc;
     private readonly string _accountId;
     private readonly ModelPrefs _modelPrefs;
     private readonly ProviderPrefsStore _providerPrefs;
@@ -87,6 +88,28 @@ public sealed partial class ModelPrefsGatewaySync : IDisposable
     public int Writes { get; private set; }
 
     public event Action? Adopted;
+
+    /// <summary>
+    /// Picks up the saved state (bases, pending flags, known data and stamps) for this account and
+    /// starts listening for local edits. The local values as they stand now are the baseline a
+    /// later scan compares with.
+    /// </summary>
+    public ModelPrefsGatewaySync(TileSync.Rpc rpc, string accountId, ModelPrefs modelPrefs,
+        ProviderPrefsStore providerPrefs, string? statePath = null)
+    {
+        _rpc = rpc;
+        _accountId = accountId;
+        _modelPrefs = modelPrefs;
+        _providerPrefs = providerPrefs;
+        _statePath = statePath;
+        // A missing or unreadable state file starts from nothing: first contact for both documents.
+        _state = (statePath is not null && System.IO.File.Exists(statePath)
+            ? J.Parse(System.IO.File.ReadAllText(statePath)) as JsonObject : null) ?? new JsonObject();
+        _stamps = ReadStamps(J.Obj(_state, "stamps"));
+        _lastLocal = SnapshotLocalEncoded();
+        ModelPrefs.Changed += OnModelPrefsChanged;
+        _providerPrefs.Changed += OnProviderPrefsChanged;
+    }
 
     /// <summary>
     /// Unsubscribes and cancels any waiting debounce. A sync already past its delay is not awaited;
@@ -757,6 +780,44 @@ public sealed partial class ModelPrefsGatewaySync : IDisposable
         // toggled on.
         foreach (var c in cmds.Where(c => !_modelPrefs.FavoriteCommands.Contains(c, StringComparer.Ordinal)))
             _modelPrefs.ToggleFavoriteCommand(c);
+    }
+
+    /// <summary>
+    /// Writes each pending document into the default row's ui_meta as a fresh envelope, in one
+    /// call, naming the revisions the row was read at when the gateway keeps them. The settings
+    /// document is laid over the remote one, so keys this client doesn't sync ride along. A
+    /// gateway that can't keep ui_meta, or an envelope over MaxBytes, sets CantWrite until the next
+    /// local edit; a write the gateway turned down stays pending. Must hold _gate.
+    /// </summary>
+    private async Task PublishAsync(JsonNode row, CancellationToken ct)
+    {
+        var meta = J.Obj(row, "ui_meta");
+        var revisions = J.Obj(row, "ui_meta_revisions");
+        var at = NowMs();
+        var written = new Dictionary<string, JsonNode>(StringComparer.Ordinal);
+        if (Pending(SettingsDoc))
+            written[SettingsDoc] = BuildSettingsPayload(
+                Envelope.From(meta is null ? null : J.Get(meta, KeyPrefix + SettingsDoc))?.Data as JsonObject);
+        if (Pending(ProvidersDoc))
+            written[ProvidersDoc] = _providerPrefs.SyncValue();
+        if (written.Count == 0) return;
+        var update = new JsonObject();
+        var expected = new JsonObject();
+        foreach (var (doc, value) in written)
+        {
+            var envelope = new Envelope(at, DeviceName, value).Json;
+            if (Encoding.UTF8.GetByteCount(envelope.ToJsonString()) > MaxBytes) { CantWrite = true; return; }
+            update[KeyPrefix + doc] = envelope;
+            expected[KeyPrefix + doc] = J.Int(revisions, KeyPrefix + doc) ?? 0;
+        }
+        var parameters = new JsonObject { ["name"] = J.Str(row, "name") ?? "default", ["ui_meta"] = update };
+        if (revisions is not null) parameters["ui_meta_expected_revisions"] = expected;
+        var result = await _rpc("profiles.configure", parameters, TimeSpan.FromSeconds(20), ct).ConfigureAwait(false);
+        if (result is null || J.Obj(result, "applied") is not { } applied) { CantWrite = true; return; }
+        if (J.Bool(applied, "ui_meta") != true) return;
+        Writes++;
+        // What was written is each document's new base, so the next pull doesn't adopt it back.
+        foreach (var (doc, value) in written) SetDoc(doc, baseAt: at, pending: false, known: value);
     }
 
     // ------------------------------------------------------------------ state persistence

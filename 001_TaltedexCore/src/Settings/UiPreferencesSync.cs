@@ -10,6 +10,7 @@
  * OnCatalogStored.
  */
 using Taltedex.Core.Composer;
+using Taltedex.Core.Models;
 
 namespace Taltedex.Core.Settings;
 
