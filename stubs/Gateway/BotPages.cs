@@ -1,5 +1,7 @@
-// Stand-in for the gateway server's bot pages: a bot's SOUL document, its rename and avatar picture, and the
-// gateway's own actions (a restart really restarts the stand-in's live state: new replay epoch, sockets cut).
+// Stand-in for the gateway server's bot pages: a bot's SOUL document, its rename and avatar picture, the
+// gateway's own actions (a restart really restarts the stand-in's live state: new replay epoch, sockets cut),
+// and other tools' chats on the host, read from <workspace>/.foreign/<source>/<id>.jsonl (one {role, content}
+// turn a line) and imported as sessions.
 using System.Text.Json.Nodes;
 
 namespace Taltedex.Stubs.Gateway;
@@ -7,6 +9,23 @@ namespace Taltedex.Stubs.Gateway;
 public sealed partial class GatewayStandIn
 {
     readonly Dictionary<string, (bool Running, int? Exit, List<string> Lines)> _actions = [];
+    readonly Dictionary<string, string> _imported = [];
+
+    /// <summary>The foreign chat files, newest first.</summary>
+    List<FileInfo> ForeignChats(string? source)
+    {
+        var root = new DirectoryInfo(Path.Combine(Workspace, ".foreign"));
+        return !root.Exists ? [] : [.. root.EnumerateFiles("*.jsonl", SearchOption.AllDirectories)
+            .Where(f => source is null || f.Directory!.Name == source).OrderByDescending(f => f.LastWriteTimeUtc)];
+    }
+
+    static List<JsonObject> ForeignTurns(FileInfo f) =>
+        [.. File.ReadLines(f.FullName).Select(l => { try { return JsonNode.Parse(l) as JsonObject; } catch (System.Text.Json.JsonException) { return null; } })
+            .OfType<JsonObject>().Where(t => Str(t, "content") is { Length: > 0 })];
+
+    FileInfo ForeignChat(JsonObject p) =>
+        ForeignChats(null).FirstOrDefault(f => $"{f.Directory!.Name}:{Path.GetFileNameWithoutExtension(f.Name)}" == Str(p, "id"))
+        ?? throw new RpcError(4004, "No such chat: " + Str(p, "id"));
 
     void MapBotPages(WebApplication app)
     {
@@ -55,6 +74,45 @@ public sealed partial class GatewayStandIn
                     : Detail(404, "No such action: " + name);
         });
 
+        On("session.foreign.list", p =>
+        {
+            var all = ForeignChats(Str(p, "source"));
+            int offset = (int)(Long(p, "offset") ?? 0), limit = (int)(Long(p, "limit") ?? 50);
+            return new JsonObject
+            {
+                ["sessions"] = new JsonArray([.. all.Skip(offset).Take(limit).Select(f => new JsonObject
+                {
+                    ["id"] = $"{f.Directory!.Name}:{Path.GetFileNameWithoutExtension(f.Name)}", ["source"] = f.Directory.Name,
+                    ["title"] = ForeignTurns(f).Select(t => Str(t, "content")).FirstOrDefault(), ["cwd"] = Workspace,
+                    ["mtime"] = new DateTimeOffset(f.LastWriteTimeUtc).ToUnixTimeSeconds(),
+                })]),
+                ["next_offset"] = offset + limit < all.Count ? offset + limit : null, ["host"] = Environment.MachineName, ["unreadable"] = 0,
+            };
+        });
+        On("session.foreign.preview", p =>
+        {
+            var turns = ForeignTurns(ForeignChat(p));
+            lock (_gate)
+                return new JsonObject
+                {
+                    ["messages"] = new JsonArray([.. turns.Take(50).Select(t => t.DeepClone())]), ["total"] = turns.Count,
+                    ["truncated"] = turns.Count > 50, ["already_imported"] = _imported.GetValueOrDefault(Str(p, "id")!), ["cwd"] = Workspace,
+                };
+        });
+        On("session.foreign.import", p =>
+        {
+            var chat = ForeignChat(p);
+            lock (_gate)
+            {
+                if (_imported.TryGetValue(Str(p, "id")!, out var made) && _sessions.ContainsKey(made))
+                    return new JsonObject { ["session_id"] = made, ["already_imported"] = true };
+                var turns = ForeignTurns(chat);
+                var s = NewSession(FindProfile(Str(p, "profile"))?.Name ?? "default", Str(turns.FirstOrDefault(), "content"), chat.Directory!.Name, false, null);
+                foreach (var t in turns) AddRow(s, Str(t, "role") == "user" ? "user" : "assistant", Str(t, "content")!);
+                _imported[Str(p, "id")!] = s.Id;
+                return new JsonObject { ["session_id"] = s.Id, ["already_imported"] = false };
+            }
+        });
         On("profiles.get_asset", p =>
         {
             lock (_gate)

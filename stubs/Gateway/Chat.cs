@@ -27,7 +27,7 @@ public sealed partial class GatewayStandIn
 
     void MapChat()
     {
-        _rpc["prompt.submit"] = c =>
+        _rpc.Add("prompt.submit", c =>
         {
             lock (_gate)
             {
@@ -64,7 +64,7 @@ public sealed partial class GatewayStandIn
                 if (submission != null) rt.Submitted[submission] = result.DeepClone();
                 return Task.FromResult<JsonNode?>(result);
             }
-        };
+        });
         On("session.interrupt", p =>
         {
             lock (_gate)
@@ -130,6 +130,8 @@ public sealed partial class GatewayStandIn
         {
             if (QuestionFor(text, rt.Id) is { } question)
                 answered = AnswerLine(question.Method, await AskAsync(rt, question.Method, question.Params, ct));
+            await ActivityAsync(rt, text, ct);
+            await ToolLinesAsync(rt, text, ct);
             if (text.Contains("tool", StringComparison.OrdinalIgnoreCase))
             {
                 var id = "call_" + NewId(4);

@@ -54,6 +54,15 @@ public sealed partial class GatewayStandIn : IAsyncDisposable
         MapFiles(_app);
         MapBotPages(_app);
         MapJobs(_app);
+        MapKanban(_app);
+        MapTasks(_app);
+        MapActivity();
+        MapVoice(_app);
+        MapScreen(_app);
+        MapBrowser(_app);
+        MapPhone(_app);
+        MapMessaging(_app);
+        MapGroups();
         _profiles.Add(new Profile("default") { IsDefault = true });
     }
 
@@ -181,13 +190,14 @@ public sealed partial class GatewayStandIn : IAsyncDisposable
 
     // ── sign-in gate and JSON helpers ───────────────────────────────────────────────────────────
 
-    static readonly string[] OpenPaths = ["/api/status", "/api/auth/providers", "/api/ws"];
+    static readonly string[] OpenPaths = ["/api/status", "/api/auth/providers"];
 
-    /// <summary>Every /api/ route but the open ones needs the session cookie or a live bearer token.</summary>
+    /// <summary>Every /api/ route but the open ones needs the session cookie or a live bearer token; a socket
+    /// shows its ticket (or cookie) to its own route.</summary>
     async Task RequireSignIn(HttpContext ctx, RequestDelegate next)
     {
         var path = ctx.Request.Path.Value ?? "";
-        if (path.StartsWith("/api/") && !OpenPaths.Contains(path) && SignedInAs(ctx) is null)
+        if (path.StartsWith("/api/") && !OpenPaths.Contains(path) && !ctx.WebSockets.IsWebSocketRequest && SignedInAs(ctx) is null)
         {
             await Json(new JsonObject { ["detail"] = "unauthorized" }, 401).ExecuteAsync(ctx);
             return;

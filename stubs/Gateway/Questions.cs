@@ -1,6 +1,7 @@
-// Stand-in for the gateway server's questions to the app: a prompt that names "approve", "clarify", "sudo" or
-// "secret" makes the bot ask that question (a request with a string id) before it replies, and the reply
-// reports the answer the app sent. Open questions ride in resume and activate snapshots.
+// Stand-in for the gateway server's questions to the app: a prompt that names "approve", "clarify", "sudo",
+// "secret" or "vault" (with "code" or "login": a one-time code or a login for the site it names) makes the
+// bot ask that question (a request with a string id) before it replies, and the reply reports the answer the
+// app sent. Open questions ride in resume and activate snapshots.
 using System.Text.Json.Nodes;
 
 namespace Taltedex.Stubs.Gateway;
@@ -30,6 +31,16 @@ public sealed partial class GatewayStandIn
         }
         if (t.Contains("sudo")) { p["prompt"] = "Password for sudo"; return ("sudo", p); }
         if (t.Contains("secret")) { p["prompt"] = "Value for API_KEY"; p["env_var"] = "API_KEY"; return ("secret", p); }
+        if (t.Contains("vault"))
+        {
+            // The site is the first host name in the prompt.
+            if (System.Text.RegularExpressions.Regex.Match(text, @"\b[a-z0-9-]+(\.[a-z0-9-]+)+\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase) is { Success: true } host)
+                p["site"] = host.Value.ToLowerInvariant();
+            if (t.Contains("code")) return ("vault.code", p);
+            if (t.Contains("login")) { p["origin"] = "https://" + Str(p, "site"); return ("vault.save_login", p); }
+            p["display_name"] = "Stand-in Vault";
+            return ("vault.unlock_prompt", p);
+        }
         return null;
     }
 

@@ -45,7 +45,8 @@ public sealed partial class GatewayStandIn
         }
     }
 
-    void On(string method, Func<JsonObject, JsonNode?> handler) => _rpc[method] = c => Task.FromResult(handler(c.P));
+    /// <summary>Registers a method's handler; a method registered twice stops the start.</summary>
+    void On(string method, Func<JsonObject, JsonNode?> handler) => _rpc.Add(method, c => Task.FromResult(handler(c.P)));
 
     void MapRpc(WebApplication app)
     {
@@ -155,7 +156,7 @@ public sealed partial class GatewayStandIn
     /// <summary>Cuts every open socket, as a network drop does; the app reconnects and replays.</summary>
     public void DropSockets()
     {
-        foreach (var c in _conns.Keys) c.Ws.Abort();
+        foreach (var c in _conns.Keys.Concat(_boardConns.Keys)) c.Ws.Abort();
     }
 
     /// <summary>A gateway restart: a new replay epoch, every live session gone, every socket cut.</summary>

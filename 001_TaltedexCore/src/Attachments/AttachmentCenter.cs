@@ -841,6 +841,20 @@ public sealed partial class AttachmentCenter : IDisposable
     }
     public static AttachmentCenter? Existing(string accountId) { lock (Centers) return Centers.GetValueOrDefault(accountId); }
 
+    /// <summary>
+    /// The account signed out: its center stops, and its drafts, staged copies and kept files on
+    /// this PC go with it.
+    /// </summary>
+    public static void SignedOut(string? accountId)
+    {
+        if (string.IsNullOrEmpty(accountId)) return;
+        AttachmentCenter? center;
+        lock (Centers) Centers.Remove(accountId, out center);
+        if (center is null) return;
+        center.Dispose();
+        TryDeleteFolder(center._root);
+    }
+
     public static string AccountKey(string id) =>
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(id)))[..24].ToLowerInvariant();
 }

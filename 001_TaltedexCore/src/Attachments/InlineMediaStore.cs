@@ -26,6 +26,13 @@ public static class InlineMediaStore
         return key;
     }
 
+    /// <summary>Deletes every kept image, as when an account signs out.</summary>
+    public static void Purge()
+    {
+        try { if (Directory.Exists(Root)) Directory.Delete(Root, true); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+    }
+
     /// <summary>The file for a key; it may not exist.</summary>
     public static string PathFor(string key) => Path.Combine(Root, key);
 }

@@ -72,6 +72,16 @@ public sealed class FileTranscriptCache : ITranscriptCache
 		}
 	}
 
+	/// <summary>Forgets every transcript kept for the account.</summary>
+	public void Purge(string account)
+	{
+		lock(_lock)
+		{
+			try{var dir=Path.Combine(_root,AccountDir(account));if(Directory.Exists(dir))Directory.Delete(dir,true);}
+			catch(Exception e) when(e is IOException or UnauthorizedAccessException){}
+		}
+	}
+
 	// ── Dto mapping ─────
 
 	static Dto ToDto(ChatMessage m)

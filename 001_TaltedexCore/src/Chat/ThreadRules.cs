@@ -195,6 +195,21 @@ public static class ThreadRules
         return (Name(thread), n > 0 ? CountWords(thread.Spoken.Count) : null);
     }
 
+    /// <summary>The threads <see cref="ByAnchor"/> leaves out: no anchor in these messages, in start order.</summary>
+    public static List<ChatThread> Unanchored(IEnumerable<ChatThread> threads, IReadOnlyList<ChatMessage> messages) =>
+        threads.OrderBy(t => t.StartedAt).Where(t => AnchorIndex(t, messages) is null).ToList();
+
+    /// <summary>
+    /// The message a thread started from the composer hangs from: while a reply runs, the one
+    /// <see cref="BusyAnchor"/> picks, else the newest message that is not a system line.
+    /// </summary>
+    public static ChatMessage? ComposerAnchor(IReadOnlyList<ChatMessage> messages, bool busy) =>
+        busy ? BusyAnchor(messages, null) : messages.LastOrDefault(m => m.Role != Role.System);
+
+    /// <summary>What a folded thread's chip says after its name: how many messages, or nothing for an empty one.</summary>
+    public static string? FoldedTail(ChatThread thread) =>
+        thread.Spoken.Count == 0 ? null : CountWords(thread.Spoken.Count);
+
     public static Dictionary<int, List<ChatThread>> ByAnchor(IEnumerable<ChatThread> threads, IReadOnlyList<ChatMessage> messages)
     {
         var map = new Dictionary<int, List<ChatThread>>();

@@ -47,6 +47,26 @@ public static class ClarifyLate
         return $"q-{h:x8}";
     }
 
+    /// <summary>
+    /// True when the late answer at <paramref name="index"/> only repeats the clarify card right
+    /// above it: the nearest earlier message that is not a system line is a reply whose settled
+    /// clarify call asked the batch <paramref name="key"/> names.
+    /// </summary>
+    public static bool IsAdjacentAnswerEcho(IReadOnlyList<ChatMessage> messages, int index, string key)
+    {
+        if (index <= 0 || index >= messages.Count) return false;
+        for (int i = index - 1; i >= 0; i--)
+        {
+            ChatMessage m = messages[i];
+            if (m.Role == Role.System) continue;
+            if (m.Role != Role.Assistant) return false;
+            return m.Tools.Any(c => c.Name == "clarify"
+                && ClarifySettled.Parse(c.ResultText) is { Count: > 0 } rows
+                && Key(rows.Select(r => r.Question)) == key);
+        }
+        return false;
+    }
+
     /// <summary>The answers a batch was given, and the index of the message that recorded them.</summary>
     public sealed record Found(IReadOnlyDictionary<string, string> Answers, int Index);
 

@@ -43,6 +43,7 @@ public static class QuickTileKinds
         QuickTileKind.ChatSession => "chat-session",
         QuickTileKind.DashboardTile => "dashboard-tile",
         QuickTileKind.JobCard => "job-card",
+        QuickTileKind.QuickAsk => "quick-ask",
         _ => "search",
     };
 
@@ -76,7 +77,7 @@ public static class QuickTileKinds
     /// there is no reachable agent.</summary>
     public static bool NeedsBot(this QuickTileKind kind) => kind is
         QuickTileKind.NewChat or QuickTileKind.Memo or QuickTileKind.Talk or QuickTileKind.Send or
-        QuickTileKind.OpenChat;
+        QuickTileKind.OpenChat or QuickTileKind.QuickAsk;
 
     /// <summary>
     /// Null and empty both fall back to the generic label. Create passes nulls, so a new tile
@@ -105,6 +106,7 @@ public static class QuickTileKinds
         QuickTileKind.ChatSession => "Chat",
         QuickTileKind.DashboardTile => "Dashboard Tile",
         QuickTileKind.JobCard => string.IsNullOrEmpty(job) ? "Job" : job!,
+        QuickTileKind.QuickAsk => "Quick Ask",
         _ => "Search Chats",
     };
 
@@ -131,6 +133,7 @@ public static class QuickTileKinds
         QuickTileKind.ChatSession => ("bubble.left.and.bubble.right.fill", QuickTileColor.Green),
         QuickTileKind.DashboardTile => ("chart.xyaxis.line", QuickTileColor.Gray),
         QuickTileKind.JobCard => ("bolt.fill", QuickTileColor.Orange),
+        QuickTileKind.QuickAsk => ("questionmark.bubble.fill", QuickTileColor.Indigo),
         _ => ("magnifyingglass", QuickTileColor.Gray),
     };
 
@@ -515,6 +518,7 @@ public sealed record QuickTile
             QuickTileKind.ChatSession => "chat with " + name,
             QuickTileKind.DashboardTile => "dashboard",
             QuickTileKind.JobCard => "job",
+            QuickTileKind.QuickAsk => "asks " + name,
             _ => "needs a newer app",
         };
     }

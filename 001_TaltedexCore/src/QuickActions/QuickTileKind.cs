@@ -40,10 +40,11 @@ public enum QuickTileKind
     DashboardTile,
     /// <summary>One scheduled job (Job) with its last run.</summary>
     JobCard,
+    /// <summary>Asks a bot something typed on the spot; Flag opens its chat with it by default.</summary>
+    QuickAsk,
 
-    /// <summary>The names the favorites presets use for the voice memo, quick ask and blank chat tiles:
-    /// the same actions, stored under the same raw words.</summary>
+    /// <summary>The names the favorites presets use for the voice memo and blank chat tiles: the same
+    /// actions, stored under the same raw words.</summary>
     VoiceMemo = Memo,
-    QuickAsk = Send,
     BlankChat = NewChat,
 }

@@ -10,7 +10,7 @@ public abstract record QuickTileRoute
     /// <summary>False when the route takes the person away from the page, which is what the rail is
     /// open to do. Sending a message is not one of those: it happens beside the chat the person is
     /// already in, and leaving the page to confirm it landed would be a worse answer than staying.</summary>
-    public bool StaysOnPage => this is SendInBackground or RunJob or Unavailable;
+    public bool StaysOnPage => this is SendInBackground or RunJob or Unavailable or ToggleSection;
 
     /// <summary>The route for a tile that carries a name IxdaZo does not know yet, a message with
     /// no one to address it to, or a backend too old for what the tile asks. Already worked out
@@ -44,6 +44,20 @@ public abstract record QuickTileRoute
             QuickTileKind.AddTask => new NewTask(string.IsNullOrEmpty(tile.Bot) ? null : tile.Bot),
             QuickTileKind.RunJob => new RunJob(tile.Job ?? "", tile.JobName ?? tile.Name),
             QuickTileKind.Page => new Page(tile.Page ?? ""),
+            QuickTileKind.QuickAsk => new QuickAsk(who, tile.Flag == true),
+            QuickTileKind.Section => new ToggleSection(tile.Id),
+            QuickTileKind.NeedsYou => new NeedsYou(),
+            QuickTileKind.Tasks => new TasksView(tile.TaskView ?? "today"),
+            QuickTileKind.BotCard => new OpenChat(who),
+            QuickTileKind.GatewayStatus => new GatewayStatus(),
+            QuickTileKind.UsageWindow => new Usage(),
+            QuickTileKind.Goal => new Goal(tile.GoalId ?? ""),
+            QuickTileKind.Jobs => new Page("jobs"),
+            QuickTileKind.JobCard => new JobDetail(tile.Job ?? ""),
+            QuickTileKind.KanbanQuick => new Kanban(null, null),
+            QuickTileKind.GroupChat => new GroupChat(tile.RoomKey ?? ""),
+            QuickTileKind.ChatSession => new ChatSession(who, tile.SessionId ?? ""),
+            QuickTileKind.DashboardTile => new DashboardTile(tile.Pin ?? ""),
             _ => new Search(),
         };
     }
@@ -95,6 +109,43 @@ public abstract record QuickTileRoute
     /// <summary>The search box. Every wall answers a search tile the same way by opening it, so it
     /// is spelled out as a route rather than falling out of the others.</summary>
     public sealed record Search : QuickTileRoute;
+
+    /// <summary>Asks the profile something typed on the spot; <c>DefaultOpen</c> sends it into the
+    /// chat rather than in the background unless the person says otherwise.</summary>
+    public sealed record QuickAsk(string Profile, bool DefaultOpen) : QuickTileRoute;
+
+    /// <summary>Folds or unfolds the tiles under a section header; the page stays as it is.</summary>
+    public sealed record ToggleSection(string Id) : QuickTileRoute;
+
+    /// <summary>The first thing waiting on the person: a question or an approval.</summary>
+    public sealed record NeedsYou : QuickTileRoute;
+
+    /// <summary>The tasks page at one of its views (<c>today</c> unless the tile names another).</summary>
+    public sealed record TasksView(string Key) : QuickTileRoute;
+
+    /// <summary>The tasks page at one goal.</summary>
+    public sealed record Goal(string Id) : QuickTileRoute;
+
+    /// <summary>The jobs page, for the job the tile names.</summary>
+    public sealed record JobDetail(string Key) : QuickTileRoute;
+
+    /// <summary>The Kanban board, on the board and column the tile names when it names them.</summary>
+    public sealed record Kanban(string? Board, string? Status) : QuickTileRoute;
+
+    /// <summary>The gateway's status page.</summary>
+    public sealed record GatewayStatus : QuickTileRoute;
+
+    /// <summary>The usage page.</summary>
+    public sealed record Usage : QuickTileRoute;
+
+    /// <summary>One group chat, by its room key.</summary>
+    public sealed record GroupChat(string Key) : QuickTileRoute;
+
+    /// <summary>One chat of a profile, by its session id.</summary>
+    public sealed record ChatSession(string Profile, string SessionId) : QuickTileRoute;
+
+    /// <summary>One pinned dashboard tile, shown on its own.</summary>
+    public sealed record DashboardTile(string Id) : QuickTileRoute;
 
     /// <summary>A tile that names something IxdaZo does not know, or a message with no one to
     /// address it to. Kept rather than thrown, so the tile says what is wrong with it and how to fix

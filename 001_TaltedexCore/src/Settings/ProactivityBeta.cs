@@ -36,11 +36,11 @@ public static class ProactivityBeta
         Label: PageLabel,
         Description: Description,
         Icon: "Sunrise",
-        Route: "/proactive",
+        TabPath: "/proactive",
         Entry: "dist/index.js",
         Css: "dist/style.css",
-        TabVisible: true,
-        Section: "plugin",
+        HasApi: true,
+        Source: "plugin",
         Version: FallbackVersion);
 
     /// <summary>

@@ -17,6 +17,10 @@ public sealed record ThemeSet(
 
     /// <summary>The stock Quavavan look without the desktop chrome - the product default.</summary>
     public bool IsStandardLook => !State.DesktopLook && State.SkinId == "quavavan";
+
+    /// <summary>The stock Quavavan skin, in either look: its page is the system's grouped background
+    /// rather than a color of the theme's own.</summary>
+    public bool GroupedPageIsSystem => State.SkinId == "quavavan";
 }
 
 /// <summary>
@@ -229,7 +233,7 @@ public static class ThemeResolver
             t.MeBubble = o.MeBubble;
             t.MeText = t.Label;
             // The time stamp needs only 3:1, measured against the bubble composited over the page.
-            t.MeTime = ThemeMath.Readable(o.Subtle, t.Label, o.MeBubble.Over(t.Page), minRatio: 3);
+            t.MeTime = ThemeMath.Readable(o.Subtle, t.Label, o.MeBubble.Over(t.Page), ratio: 3);
         }
         else
         {

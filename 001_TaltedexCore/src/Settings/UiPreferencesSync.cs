@@ -439,7 +439,7 @@ public sealed class UiPreferencesSync : IDisposable
                     {
                         // A failed seed records no base and leaves _pendingPush as it was, so the
                         // next pull tries again.
-                        var afterEmpty = await channel.PatchAsync(dict, overwrite: true, ct).ConfigureAwait(false);
+                        var afterEmpty = await channel.PatchAsync(dict, seed: true, ct).ConfigureAwait(false);
                         RecordBaseline(afterEmpty, isHttp ? null : channel.QuickStat());
                         _pendingPush = false;
                     }
@@ -534,7 +534,7 @@ public sealed class UiPreferencesSync : IDisposable
             {
                 try
                 {
-                    var after = await channel.PatchAsync(toPush, overwrite: false, ct).ConfigureAwait(false);
+                    var after = await channel.PatchAsync(toPush, seed: false, ct).ConfigureAwait(false);
                     RecordBaseline(after, isHttp ? null : channel.QuickStat());
                     _pendingPush = false;
                 }
@@ -724,7 +724,7 @@ public sealed class UiPreferencesSync : IDisposable
 
                 if (!updated.Equals(currentSnapshot))
                 {
-                    _providerPrefs.Replace(updated, notify: false);
+                    _providerPrefs.Replace(updated, notifyLocalChange: false);
                     changed = true;
                 }
             }

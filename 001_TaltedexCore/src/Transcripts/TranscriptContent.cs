@@ -66,7 +66,7 @@ public static partial class LinkChips {
 
 		// Every reference definition travels with each run of words that lacks it: a card must
 		// not break a reference link in the text around it.
-		var definitions = lines.Where(RefDefinition().IsMatch).ToList();
+		var definitions = lines.Where(l => RefDefinition().IsMatch(l)).ToList();
 		var result = new List<ReplySegment>();
 		var run = new List<string>();
 

@@ -515,8 +515,8 @@ public sealed partial class MessageView : ContentControl
                     }
                     // The step shows as live only while the call is pending and the message is
                     // still streaming. A pending call in a finished reply does not spin.
-                    var title = RunSummary.Summarize([cardRow.Call], cardRow.Call.State == ToolState.Pending && m.IsStreaming);
-                    yield return StepLine(item, new StepsRow(cardRow.Call.Id, [cardRow.Call], title, RunSummary.GlyphFor(title), cardRow.Call.State == ToolState.Pending && m.IsStreaming));
+                    var title = RunSummary.Summarize([cardRow.Call], cardRow.Call.State == ToolState.Running && m.IsStreaming);
+                    yield return StepLine(item, new StepsRow(cardRow.Call.Id, [cardRow.Call], title, RunSummary.GlyphFor(title), cardRow.Call.State == ToolState.Running && m.IsStreaming));
                     break;
 
                 case ErrorRow errorRow:
@@ -717,7 +717,7 @@ public sealed partial class MessageView : ContentControl
         bool failed = call.State == ToolState.Failed;
         // A pending call shows a spinner. A failed one shows "Failed" in the critical colour, and
         // a finished call shows its duration, or nothing when it has none.
-        FrameworkElement right = call.State != ToolState.Pending
+        FrameworkElement right = call.State != ToolState.Running
             ? new TextBlock { Text = failed ? "Failed" : call.DurationSeconds is double d ? StepWords.FormatDuration(d) : "",
                             FontSize = Type.Footnote.Size,
                               Foreground = Res<Brush>(failed ? "SystemFillColorCriticalBrush" : "TextFillColorTertiaryBrush") }

@@ -15,10 +15,6 @@ namespace IxdaZo.Services;
 
 internal static partial class ProofWalks
 {
-    /// <summary>The handle of the window currently in the foreground.</summary>
-    [DllImport("user32.dll", EntryPoint = "GetForegroundWindow")]
-    private static extern nint Foreground();
-
     /// <summary>The interruptible question dock's own Border: it carries the AutomationProperties.Name "Question" and
     /// its Skip/Cancel/Skip All buttons.</summary>
     private static Border? QuestionDockIn(IxdaZo.Pages.ChatPage chat) =>

@@ -454,13 +454,13 @@ internal static class AttachmentRenderers
             Grid.SetColumn(textStack, 1);
             Root.Children.Add(textStack);
 
-            var kind = a.Kind is AttachmentKind.Directory ? "Folder" : a.Kind is AttachmentKind.Link ? "Link" : "File";
+            var kind = a.Kind is AttachmentKind.Folder ? "Folder" : a.Kind is AttachmentKind.Link ? "Link" : "File";
             AutomationProperties.SetName(Root, a.Kind is AttachmentKind.Link
                 ? "Link, " + (a.GatewayPath ?? a.Name)
                 : $"{kind}, {a.Name}, {Detail()}");
             // Folders are not activatable and take no tab stop, but they still get the menu with
             // Copy Path.
-            if (a.Kind is not AttachmentKind.Directory)
+            if (a.Kind is not AttachmentKind.Folder)
             {
                 AutomationProperties.SetHelpText(Root, a.Kind is AttachmentKind.Link ? "Opens the page" : "Opens the file");
                 Root.IsTabStop = true;

@@ -402,7 +402,7 @@ public static class BrowserFeature
         {
             // Through the page's own busy test: sent at once while the bot is idle, a running turn's at its end.
             var outcome = await liveSession.SendAsync(prompt, default, liveSession.Busy, displayTitle).ConfigureAwait(false);
-            if (outcome is SendOutcome.NotConnected or SendOutcome.Failed)
+            if (outcome is SendOutcome.NotConnected or SendOutcome.Refused)
                 throw new InvalidOperationException("Couldn’t send the request to the bot. Try again.");
             return;
         }
@@ -417,7 +417,7 @@ public static class BrowserFeature
         try
         {
             var outcome = await session.SendAsync(prompt, default, false, displayTitle).ConfigureAwait(false);
-            if (outcome is SendOutcome.NotConnected or SendOutcome.Failed)
+            if (outcome is SendOutcome.NotConnected or SendOutcome.Refused)
                 throw new InvalidOperationException("Couldn’t send the request to the bot. Try again.");
         }
         finally { if (session != null) await session.DisposeAsync(); }

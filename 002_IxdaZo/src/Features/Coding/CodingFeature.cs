@@ -312,7 +312,7 @@ public static class CodingFeature
             // A busy chat first tries its own send handler; otherwise the
             // session sends directly, bypassing the busy flag when busy.
             if (!chat.Session.Busy || chat.SendHandler == null || !chat.SendHandler(words))
-                _ = chat.Session.SendAsync(words, bypassBusy: chat.Session.Busy);
+                _ = chat.Session.SendAsync(words, queued: chat.Session.Busy);
             AppLog.Note("coding", $"pr card: delivered prompt ({words.Length} chars)");
             return true;
         }

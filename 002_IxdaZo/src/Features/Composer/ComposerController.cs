@@ -232,7 +232,7 @@ internal sealed class ComposerController : IModelSwitchUi
         }
 
         _drawer.Close();
-        _c.Send(text, queueNextIfBusy: false);
+        _c.Send(text, queue: false);
         return true;
     }
 
@@ -301,7 +301,7 @@ internal sealed class ComposerController : IModelSwitchUi
             if (ComposerText.SendText(text).Length == 0) return true;
 
             _drawer.Close();
-            _c.Send(text, queueNextIfBusy: true);
+            _c.Send(text, queue: true);
             SetText("");
             return true;
         }
@@ -538,7 +538,7 @@ internal sealed class ComposerController : IModelSwitchUi
                 // pick from the Commands panel leaves a draft in place.
                 if (fromDrawer) SetText("");
                 _drawer.Close();
-                _c.Send(row.Command, queueNextIfBusy: false);
+                _c.Send(row.Command, queue: false);
                 return;
         }
     }

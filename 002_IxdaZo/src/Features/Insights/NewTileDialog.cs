@@ -21,12 +21,6 @@ using Microsoft.UI.Xaml.Media;
 namespace IxdaZo.Features.Insights;
 
 /// <summary>
-/// A request to build one tile: the bot that makes it, the prompt, and the chosen size, update schedule and page.
-/// </summary>
-internal sealed record NewTileRequest(Bot Bot, string Prompt, TileSize Size, TileScheduleChoice Schedule,
-    string TargetPageId = "main");
-
-/// <summary>
 /// Make a tile by asking for it. The tile describes what it shows and the bot builds it. Built entirely in code, no XAML.
 /// Returns the request, or null for Cancel or Escape. On Cancel it first offers to keep a typed prompt.
 /// </summary>

@@ -120,7 +120,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
 
     /// <summary>Talk to the tile's own bot and ask it to change the tile. <paramref name="duplicate"/>
     /// asks for a copy instead of changing the original.</summary>
-    private async Task ShowChangeTileAsync(TilePin pin, bool duplicate, string initialWhat = "")
+    private async Task ShowChangeTileAsync(TilePin pin, bool duplicate = false, string initialWhat = "")
     {
         // Only pins with a gateway path can be changed, since the prompt points the bot at that
         // path.
@@ -219,9 +219,9 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
             Toast(changingPin is not null
                     ? bot.DisplayName + " is changing your tile"
                     : bot.DisplayName + " is making your tile");
-            // Only FailedToSend undoes the maker, and every other outcome leaves it running for
+            // Only a send that never went out undoes the maker, and every other outcome leaves it running for
             // the chat events to finish.
-            if (await chat.SendAsync(prompt, displayTitle: acting ? null : displayTitle) == SendOutcome.FailedToSend)
+            if (await chat.SendAsync(prompt, display: acting ? null : displayTitle) is SendOutcome.Refused or SendOutcome.NotConnected or SendOutcome.NotSent)
             {
                 StopAndRemoveMaker(maker, chat);
                 OnUi(() => { Toast("Couldn’t Send to This Tile"); Render(); });
@@ -368,7 +368,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         // The status prefers the title of the last assistant message's in-progress tool, then the
         // chat status, then Working… or Finishing… depending on Busy.
         var lastMessage = chat.Messages.LastOrDefault(m => m.Role == Role.Assistant);
-        var call = lastMessage?.Tools.LastOrDefault(t => t.State == ToolState.InProgress);
+        var call = lastMessage?.Tools.LastOrDefault(t => t.State == ToolState.Running);
         var text = !string.IsNullOrWhiteSpace(call?.Title) ? call!.Title
             : !string.IsNullOrWhiteSpace(chat.Status) ? chat.Status
             : chat.Busy ? "Working…" : "Finishing…";

@@ -396,10 +396,10 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
     {
         var sub = new MenuFlyoutSubItem { Text = "Updates", Icon = new FontIcon { Glyph = "\uE823" } };
         AutomationProperties.SetAutomationId(sub, "tile.updates");
-        // This disabled placeholder is shown while `FillUpdates` runs. The submenu is returned
+        // This disabled placeholder is shown while `FillUpdatesMenuAsync` runs. The submenu is returned
         // without waiting for it.
         sub.Items.Add(new MenuFlyoutItem { Text = "Updating…", IsEnabled = false });
-        _ = FillUpdates(sub, pin);
+        _ = FillUpdatesMenuAsync(pin, sub);
         return sub;
     }
 

@@ -313,7 +313,7 @@ public static class PhoneCallsFeature
             if (!string.Equals(profile, ctx.Session.Profile, StringComparison.Ordinal)) return false;
             if (!string.Equals(sessionId, ctx.Session.StoredId, StringComparison.Ordinal)) return false;
             // A send refused because of an exclusive run counts as not delivered.
-            return await ctx.Session.SendAsync(message) != SendOutcome.RefusedExclusiveRun;
+            return await ctx.Session.SendAsync(message) != SendOutcome.Refused;
         });
         controller.Changed += changed;
 

@@ -392,7 +392,7 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
         // failure is logged and swallowed.
         try
         {
-            await RunAsync(tile);
+            await RunTileAsync(tile);
         }
         catch (System.Exception error) when (error is not OperationCanceledException)
         {

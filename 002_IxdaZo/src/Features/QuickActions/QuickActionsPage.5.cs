@@ -251,7 +251,7 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
     /// <summary>
     /// Only a saved, non-null result replaces the tile. Cancelling leaves the list untouched.
     /// </summary>
-    private async Task ShowSetupAsync(QuickTile tile, bool isNew)
+    private async Task ShowSetupAsync(QuickTile tile, bool isNew = false)
     {
         var saved = await QuickActionDialogs.SetUpAsync(XamlRoot, tile, isNew, Bots(), Jobs(), BuildSetupContext());
         if (saved is not null) Change(l => l.Replace(saved));

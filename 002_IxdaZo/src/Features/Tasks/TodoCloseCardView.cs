@@ -16,7 +16,7 @@ internal static class TodoCloseCardView
 {
     public static UIElement? Render(ToolCall call, ChatMessage message)
     {
-        if (call.Name != "tasks_update" || call.State is ToolState.Preparing) return null;
+        if (call.Name != "tasks_update" || call.State is ToolState.Running) return null;
         var args = ParseJson(call.ArgsJson);
         var result = ParseJson(call.ResultText);
         var payload = TodoCloseCards.FromTasksUpdate(args, result, "default");

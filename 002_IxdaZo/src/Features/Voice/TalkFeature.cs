@@ -279,7 +279,7 @@ public static class TalkFeature
             ChatSession session, string text, CancellationToken ct)
         {
             // Blank text fails at once without touching the session.
-            if (string.IsNullOrWhiteSpace(text)) return SendOutcome.Failed;
+            if (string.IsNullOrWhiteSpace(text)) return SendOutcome.NotSent;
             if (session.Busy)
             {
                 // RunContinuationsAsynchronously keeps the code after the await from running
@@ -312,8 +312,8 @@ public static class TalkFeature
                     session.TurnEnded -= OnIdle;
                     session.Changed -= OnChanged;
                 }
-                if (ct.IsCancellationRequested || AppShutdown.Stopping) return SendOutcome.Failed;
-                return await session.SendAsync(text, ct, queueIfBusy: true);
+                if (ct.IsCancellationRequested || AppShutdown.Stopping) return SendOutcome.NotSent;
+                return await session.SendAsync(text, ct, queued: true);
             }
             // Idle path: sent immediately without queueIfBusy.
             return await session.SendAsync(text, ct);

@@ -1,0 +1,104 @@
+using Taltedex.Core.Bots;
+using Taltedex.Core.Chat;
+using Taltedex.Core.Composer;
+using Taltedex.Core.Model;
+using Taltedex.Stubs.Gateway;
+using Xunit;
+
+namespace Taltedex.Tests;
+
+/// <summary>Jobs 5, 6 and 10: a chat as the transcript, the composer and the threads feature open it.</summary>
+public sealed class ChatTests
+{
+    [Fact]
+    public async Task AnOpenChatPagesItsHistoryStreamsRepliesReplaysAfterADropAndKeepsACache()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        var id = gw.AddSession("default", "Long", Enumerable.Range(0, 100).Select(i => "m" + i));
+        var cacheDir = Signed.TempDir();
+        await using var client = await Signed.InAsync(gw.Url, cache: new FileTranscriptCache(cacheDir));
+        var chat = client.OpenChat("default", id, "Long");
+        await chat.OpenAsync();
+        Assert.True(chat.HasOlder);
+        Assert.Equal("m99", chat.Messages[^1].Text);
+        while (chat.HasOlder) await chat.LoadOlderAsync();
+        Assert.Equal(Enumerable.Range(0, 100).Select(i => "m" + i), chat.Messages.Select(m => m.Text));
+
+        // The socket drops while the reply streams; the reconnect replays what was missed.
+        gw.ChunkDelay = TimeSpan.FromMilliseconds(150);
+        const string prompt = "one two three four five six seven";
+        Assert.Equal(SendOutcome.Sent, await chat.SendAsync(prompt));
+        await Signed.Until(() => chat.Messages[^1].Text.StartsWith("You said"), "the reply to stream in");
+        gw.DropSockets();
+        await Signed.Until(() => !chat.Busy && chat.Messages[^1].Text == GatewayStandIn.Reply(prompt), "the whole reply");
+
+        // The newest page stays on disk for an offline open.
+        Assert.Contains(new FileTranscriptCache(cacheDir).Read(client.AccountId, "default", id)!, m => m.Text == "m99");
+    }
+
+    [Fact]
+    public async Task TheComposerSendsQueuesSteersStopsRunsSlashCommandsAndPicksAModel()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        gw.ChunkDelay = TimeSpan.FromMilliseconds(100);
+        var id = gw.AddSession("default", "Chat");
+        await using var client = await Signed.InAsync(gw.Url);
+        var chat = client.OpenChat("default", id, "Chat");
+        await chat.OpenAsync();
+        using var composer = new ChatComposer(chat, new ModelPrefs(client.AccountId, new MemoryStore()));
+        string Stored() => string.Join("\n", gw.Rows(id)!.Select(r => (string?)r["content"]));
+
+        composer.Send("first question here");
+        await Signed.Until(() => chat.Busy, "the reply to start");
+        composer.Send("second", queue: true);
+        Assert.Single(composer.Queue.Items);
+        composer.Send("shorter please");
+        await Signed.Until(() => Stored().Contains(GatewayStandIn.Reply("second")), "the queued message's reply");
+        Assert.Contains("[also: shorter please]", Stored());
+
+        composer.Send("a long prompt to be stopped before its reply ends");
+        await Signed.Until(() => chat.Busy, "the third reply to start");
+        await chat.StopAsync();
+        await Signed.Until(() => !chat.Busy, "the stop");
+        Assert.DoesNotContain(GatewayStandIn.Reply("a long prompt to be stopped before its reply ends"), Stored());
+
+        composer.Send("/echo hello there");
+        await Signed.Until(() => chat.Messages.Any(m => m.Parts.OfType<SlashOutputPart>().Any(p => p.Output == "hello there")), "the slash output");
+
+        var large = (await composer.LoadModelsAsync()).Single(m => m.Id == "stand-in-echo-large");
+        Assert.True(await composer.SwitchModelAsync(large, null));
+        Assert.Equal("stand-in-echo-large", (string?)gw.Session(id)!["model"]);
+    }
+
+    [Fact]
+    public async Task ARefusedSendHandsItsTextBack()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        await using var client = await Signed.InAsync(gw.Url);
+        var chat = client.OpenChat("default", gw.AddSession("default", "Chat"), "Chat");
+        await chat.OpenAsync();
+        string? returned = null;
+        chat.DraftReturned += (_, text) => returned = text;
+        Assert.Equal(SendOutcome.Refused, await chat.SendAsync("   "));
+        Assert.Equal("   ", returned);
+        Assert.Empty(chat.Messages);
+    }
+
+    [Fact]
+    public async Task AThreadReplyRunsInItsOwnChat()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        var parentId = gw.AddSession("default", "Main", ["what is new", "nothing much"]);
+        await using var client = await Signed.InAsync(gw.Url);
+        var parent = client.OpenChat("default", parentId, "Main");
+        await parent.OpenAsync();
+        var threads = new ThreadStore(client.AccountId, new FileDeviceStore(Signed.TempDir())) { Client = client };
+        threads.WireParent(parent);
+
+        var key = await threads.StartAsync("tell me more", parent, parent.Messages[^1]);
+        var thread = threads.GetOrOpenSession(key)!;
+        await Signed.Until(() => !thread.Busy && thread.Messages.Any(m => m.Text == GatewayStandIn.Reply("tell me more")), "the thread's reply");
+        Assert.True(threads.IsThreadSession(thread.StoredId, "default"));
+        Assert.Equal(2, gw.Rows(parentId)!.Count);
+    }
+}

@@ -1,0 +1,84 @@
+using System.Net;
+using System.Net.Sockets;
+using Taltedex.Core;
+using Taltedex.Core.Auth;
+using Taltedex.Core.Net;
+using Taltedex.Core.Onboarding;
+using Taltedex.Core.Rpc;
+using Xunit;
+
+namespace Taltedex.Tests;
+
+/// <summary>Jobs 1 and 2: signing in with a password or with Quavavan, restoring and signing out.</summary>
+public sealed class SignInTests
+{
+    [Fact]
+    public async Task PasswordSignInOpensTheClientRestoresAtLaunchAndSignsOut()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        gw.AddBot("research", "Research");
+        var store = new MemoryTokenStore();
+        await using (var client = await Signed.InAsync(gw.Url, store))
+        {
+            Assert.Equal(ConnectionState.Open, client.Rpc.State);
+            Assert.Equal(["default", "research"], (await client.BotsAsync()).Select(b => b.Name));
+        }
+
+        // The next launch: the saved account signs straight in.
+        var signIn = new SignIn(store);
+        var restored = Assert.IsType<SignIn.RestoreState.SignedIn>(signIn.Restore()).Session;
+        await using (var client = new TaltedexClient(restored))
+        {
+            Assert.Equal(2, (await client.BotsAsync()).Count);
+            await client.Session.SignOutAsync();
+        }
+        var after = Assert.IsType<SignIn.RestoreState.SignedOut>(signIn.Restore());
+        Assert.Equal(GatewayFixture.User, after.Prefill?.Username);
+    }
+
+    [Fact]
+    public async Task QuavavanSignInGoesThroughTheLoopbackAndKeepsTheTokensFresh()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        var store = new MemoryTokenStore();
+        // The browser: the gateway's authorize page redirects to the app's loopback relay.
+        using var browser = new HttpClient();
+        var session = await new SignIn(store).QuavavanAsync(GatewayAddress.FromTyped(gw.Url),
+            async url => (await browser.GetAsync(url)).EnsureSuccessStatusCode());
+        Assert.Equal("quavavan:" + gw.QuavavanUserId, session.Account.Username);
+        await using (var client = new TaltedexClient(session))
+            Assert.Single(await client.BotsAsync());
+
+        var before = SavedAccounts.FromJson(store.Read()).CurrentAccount!.Quavavan!;
+        Assert.Equal(1, await QuavavanSessionKeepAlive.RefreshDueAsync(store, TimeSpan.Zero));
+        var after = SavedAccounts.FromJson(store.Read()).CurrentAccount!.Quavavan!;
+        Assert.Equal(1, gw.Refreshes);
+        Assert.NotEqual(before.RefreshToken, after.RefreshToken);
+        Assert.Equal(before.UserId, after.UserId);
+        var resumed = Assert.IsType<SignIn.RestoreState.SignedIn>(new SignIn(store).Restore()).Session;
+        using (resumed) Assert.True((await resumed.SendAsync(HttpMethod.Get, "/api/auth/me")).Ok);
+    }
+
+    [Fact]
+    public async Task AWrongPasswordOrAnAddressThatCantBeUsedEndsInTheFormsError()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        var store = new MemoryTokenStore();
+        var wrong = await Assert.ThrowsAsync<GatewayException>(() =>
+            new SignIn(store).PasswordAsync(GatewayAddress.FromTyped(gw.Url), GatewayFixture.User, "wrong"));
+        Assert.Equal("auth-rejected", SignInCopy.Code(wrong));
+        Assert.Null(store.Read());
+
+        // Nothing listens on a port just let go.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var unknown = await Assert.ThrowsAsync<GatewayException>(() =>
+            new SignIn(store).PasswordAsync(GatewayAddress.FromTyped($"http://127.0.0.1:{port}"), "a", "b"));
+        Assert.Equal("unreachable", SignInCopy.Code(unknown));
+
+        // Plain http only to a private address.
+        Assert.Equal("insecure-url", Assert.Throws<GatewayException>(() => GatewayAddress.FromTyped("http://example.com")).Code);
+    }
+}
