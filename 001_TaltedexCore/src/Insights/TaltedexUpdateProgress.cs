@@ -62,10 +62,12 @@ public sealed class TaltedexUpdateProgress
     {
         // The update running means the check is behind it.
         if (id == TaltedexUpdateStepId.Check) return TaltedexUpdateStepState.Done;
-        // Going away is the restart, whether or not the output said so first.
-        var reached = _gone && _stage < TaltedexUpdateStepId.Restart ? TaltedexUpdateStepId.Restart : _stage;
+        // Going away is the restart, whether or not the output said so first, and answering again
+        // after it puts everything up to the confirm behind.
+        var reached = _stage;
+        if (_gone && (reached is null || reached < TaltedexUpdateStepId.Restart)) reached = TaltedexUpdateStepId.Restart;
+        if (_back) reached = TaltedexUpdateStepId.Confirm;
         if (reached is not { } at) return TaltedexUpdateStepState.Waiting;
-        if (id == TaltedexUpdateStepId.Restart && _back) return TaltedexUpdateStepState.Done;
         if (id < at)
             // A drain the output went past without naming was never needed.
             return id == TaltedexUpdateStepId.Drain && Drain is null ? TaltedexUpdateStepState.Skipped : TaltedexUpdateStepState.Done;

@@ -1,1 +1,0 @@
-class X { void F() { int y = "s"; } }
