@@ -1,0 +1,55 @@
+using Taltedex.Core.BotPages;
+using Xunit;
+
+namespace Taltedex.Tests;
+
+/// <summary>Job 12: the bot pages create, rename, instruct and delete bots, set up Telegram and restart the gateway.</summary>
+public sealed class BotPagesTests
+{
+    [Fact]
+    public async Task ABotIsCreatedRenamedInstructedAndDeleted()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        await using var client = await Signed.InAsync(gw.Url);
+        var pages = new ClientPagesGateway(client);
+        var made = await new NewBotApi(pages).CreateAsync("Inbox Triage", "", "Sorts the mail", []);
+        Assert.Equal(("inbox-triage", "Inbox Triage"), (made.Slug, made.DisplayName));
+        // The same name again is refused inline, as the name field shows it.
+        await Assert.ThrowsAsync<NewBotInlineException>(() => new NewBotApi(pages).CreateAsync("inbox triage", "", "", []));
+
+        var api = new ProfilesApi(pages);
+        Assert.Contains("Sorts the mail", (await api.SoulAsync("inbox-triage")).Content);
+        Assert.Equal("mail", (await api.RenameAsync("inbox-triage", "mail")).Name);
+        await api.SaveSoulAsync("mail", "Be brief.");
+        Assert.Equal("Be brief.", (await api.SoulAsync("mail")).Content);
+        await api.DeleteAsync("mail", "Mail");
+        Assert.Equal(["default"], (await api.ListAsync()).Select(r => r.Name));
+        var refused = await Assert.ThrowsAsync<BotWriteException>(() => api.DeleteAsync("default", "Taltedex"));
+        Assert.Equal(BotDelete.FailTitle("Taltedex"), refused.Title);
+    }
+
+    [Fact]
+    public async Task TelegramSetupWaitsForTheOwnerThenTurnsTelegramOnForThem()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        await using var client = await Signed.InAsync(gw.Url);
+        var api = new MessagingApi(new ClientPagesGateway(client));
+        var setup = new TelegramSetup(new TelegramSetup.Calls(
+            ct => api.TelegramStartAsync(null!, "default", ct),
+            (id, ct) => api.TelegramStatusAsync(id, "default", ct),
+            (id, allowed, ct) => api.TelegramApplyAsync(id, allowed, "default", ct),
+            id => api.TelegramCancelAsync(id, "default"))) { Interval = TimeSpan.FromMilliseconds(50) };
+
+        setup.Start();
+        await Signed.Until(() => setup.Current is TelegramSetup.Phase.Waiting, "the pairing link");
+        var link = ((TelegramSetup.Phase.Waiting)setup.Current).Start.OpenUrl!;
+        Assert.True(gw.TelegramOwnerWrites(link.ToString(), "4242"));
+        await Signed.Until(() => setup.Current is TelegramSetup.Phase.Ready { OwnerUserId: "4242" }, "the owner's message");
+        setup.Finish(["4242"]);
+        await Signed.Until(() => setup.Current is TelegramSetup.Phase.Applied, "the setup to apply");
+
+        var telegram = (await api.PlatformsAsync("default")).Single(p => p.Id == "telegram");
+        Assert.True(telegram.Enabled);
+        Assert.Equal("4242", telegram.Vars.Single(v => v.Key == "TELEGRAM_ALLOWED_USERS").RedactedValue);
+    }
+}
