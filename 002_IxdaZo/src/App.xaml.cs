@@ -67,7 +67,7 @@ public partial class App : Application
             Exit();
             return;
         }
-        Features.Composer.MemoApp.Start();
+        Features.Voice.VoiceMemosFeature.EnsureStarted();
         Window = new MainWindow();
         Window.Activate();
         await Window.StartAsync();

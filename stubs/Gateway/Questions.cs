@@ -87,7 +87,8 @@ public sealed partial class GatewayStandIn
         finally
         {
             lock (_gate) rt.Open.Remove(frame);
-            if (_asked.TryRemove(id, out _)) Emit(rt, "request.cancel", new JsonObject { ["id"] = id, ["reason"] = "interrupted" });
+            // Every other window showing the question drops it: answered here, or no longer asked.
+            Emit(rt, "request.cancel", new JsonObject { ["id"] = id, ["reason"] = _asked.TryRemove(id, out _) ? "interrupted" : "answered" });
         }
     }
 }

@@ -29,6 +29,22 @@ public sealed class BotPagesTests
     }
 
     [Fact]
+    public async Task AGatewayRestartIsFollowedToItsEndAndTheSocketComesBack()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        await using var client = await Signed.InAsync(gw.Url);
+        var actions = new GatewayActionsApi(new ClientPagesGateway(client));
+        var run = new GatewayActionRun(actions) { Interval = TimeSpan.FromMilliseconds(50) };
+        bool? restarted = null;
+        client.Rpc.Reconnected += fresh => restarted = fresh;
+
+        await run.Start(ct => actions.RestartAsync("default", ct));
+        Assert.Equal(new GatewayActionRun.Phase.Finished(true, "Gateway restarted"), run.Current);
+        await Signed.Until(() => restarted == true, "the socket to come back to the restarted gateway");
+        Assert.NotNull(await client.Rpc.RequestAsync("gateway.ping", new(), Signed.Wait));
+    }
+
+    [Fact]
     public async Task TelegramSetupWaitsForTheOwnerThenTurnsTelegramOnForThem()
     {
         await using var gw = await GatewayFixture.StartAsync();

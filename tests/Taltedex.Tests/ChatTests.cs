@@ -77,10 +77,10 @@ public sealed class ChatTests
         await using var client = await Signed.InAsync(gw.Url);
         var chat = client.OpenChat("default", gw.AddSession("default", "Chat"), "Chat");
         await chat.OpenAsync();
-        string? returned = null;
-        chat.DraftReturned += (_, text) => returned = text;
+        (string, string)? returned = null;
+        chat.DraftReturned += (text, why) => returned = (text, why);
         Assert.Equal(SendOutcome.Refused, await chat.SendAsync("   "));
-        Assert.Equal("   ", returned);
+        Assert.Equal(("   ", "There is nothing to send."), returned);
         Assert.Empty(chat.Messages);
     }
 

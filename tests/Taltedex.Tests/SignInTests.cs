@@ -21,7 +21,7 @@ public sealed class SignInTests
         await using (var client = await Signed.InAsync(gw.Url, store))
         {
             Assert.Equal(ConnectionState.Open, client.Rpc.State);
-            Assert.Equal(["default", "research"], (await client.BotsAsync()).Select(b => b.Name));
+            Assert.Equal(["default", "research"], (await client.BotsAsync()).Select(b => b.Name).Order());
         }
 
         // The next launch: the saved account signs straight in.

@@ -85,7 +85,7 @@ internal static class AppShutdown
         // the client is disposed; see CloseGatewayForQuitAsync.
         plan.Add(Taltedex.Core.Shell.ShutdownStage.CloseServices, "gateway socket", AppState.CloseGatewayForQuitAsync);
         plan.Add(Taltedex.Core.Shell.ShutdownStage.StopMedia, "read aloud", () => ReadAloudFeature.Center.Stop());
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.StopMedia, "memo player", MemoApp.StopForQuit);
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.StopMedia, "memo player", IxdaZo.Features.Voice.VoiceMemosFeature.StopForQuit);
         plan.Add(Taltedex.Core.Shell.ShutdownStage.StopMedia, "completion cue player", CompletionCue.StopForQuit);
         plan.Add(Taltedex.Core.Shell.ShutdownStage.CloseOpenWindows, "settings window", SettingsWindow.CloseOpen);
         plan.Add(Taltedex.Core.Shell.ShutdownStage.CloseOpenWindows, "screen window", ScreenWindow.CloseOpen);

@@ -19,6 +19,7 @@ using IxdaZo.Features.Browser;
 using IxdaZo.Features.Composer;
 using IxdaZo.Features.Jobs;
 using IxdaZo.Features.PhoneCalls;
+using IxdaZo.Features.Voice;
 using Taltedex.Core;
 using Taltedex.Core.Auth;
 using Taltedex.Core.Chat;
@@ -64,7 +65,7 @@ public static class AppState
     {
         // Captured before it is replaced, so the outgoing client can be let go below.
         var outgoing = Client;
-        MemoApp.SignedIn(session.Account.Key);
+        VoiceMemosFeature.SignedIn(session.Account.Key);
 
         SentTitles.Shared.NoteFixedPairs();
         Client = new TaltedexClient(session, Cache) { LostSends = LostSends, SentTitles = SentTitles.Shared };
@@ -141,7 +142,7 @@ public static class AppState
         client.BotsChanged -= ParkRoster;
         var key = client.AccountId;
 
-        MemoApp.SignedOut(key);
+        VoiceMemosFeature.SignedOut(key);
 
         // Local data is purged before the session's own sign-out is awaited, so the purge has
         // already happened if that call throws.
@@ -186,7 +187,7 @@ public static class AppState
         Client = null;
         client.BotsChanged -= ParkRoster;
 
-        MemoApp.Ended();
+        VoiceMemosFeature.Ended();
         ComposerServices.Ended();
 
         await client.DisposeAsync();
@@ -204,7 +205,7 @@ public static class AppState
         LaunchChat.Forget(key);
         AttachmentsFeature.SignedOut(key);
         JobsFeature.SignedOut(key);
-        MemoApp.Forget(key);
+        VoiceMemosFeature.Forget(key);
         ComposerServices.SignedOut(key);
         BrowserFeature.SignedOut(key);
         BriefsFeature.SignedOut(key);

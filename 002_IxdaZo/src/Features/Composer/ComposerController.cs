@@ -77,7 +77,7 @@ internal sealed class ComposerController : IModelSwitchUi
             ComposerServices.Prefs(ctx.Session.Client.AccountId));
 
         // The memo writes its text into the composer and shows its notices above it.
-        _memo = new ComposerMemo(ctx, _c, MemoApp.Stores, MemoApp.Controller, MemoApp.Player,
+        _memo = new ComposerMemo(ctx, _c, IxdaZo.Features.Voice.VoiceMemosFeature.Stores, IxdaZo.Features.Voice.VoiceMemosFeature.Controller, IxdaZo.Features.Voice.VoiceMemosFeature.Player,
             text => SetText(text),
             text => SwitchNotice(text, TimeSpan.FromSeconds(5), false));
 

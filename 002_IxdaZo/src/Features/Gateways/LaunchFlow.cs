@@ -108,7 +108,7 @@ public static class LaunchFlow {
             view.Render(rendered);
             // The view check drops renders from a launch view that has since been replaced. The
             // stage check keeps a pass seen while Booting, SignIn or Offline from opening the app.
-            if (rendered.Phase == LaunchGate.Phase.Passed && _stage == Stage.Waiting && ReferenceEquals(view, _launch))
+            if (rendered.Phase == LaunchGate.Phase.Leaving && _stage == Stage.Waiting && ReferenceEquals(view, _launch))
                 HandOver();
         }, null, () => KnownGateway() is { } hint && hint.Url.Contains(".ts.net"),
             () => KnownGateway() is { } hint && OfflineCopy.QuavavanHosted(new Uri(hint.Url)));
@@ -136,10 +136,10 @@ public static class LaunchFlow {
     // nil = the gate passes (spec §9.4).
     static LaunchBlocker? Blocker() {
         var client = AppState.Client;
-        if (client is null) return LaunchBlocker.Link;
-        if (client.Rpc.State != ConnectionState.Connected) return LaunchBlocker.Link;
+        if (client is null) return LaunchBlocker.Cover;
+        if (client.Rpc.State != ConnectionState.Connected) return LaunchBlocker.Cover;
         // A missing client counts as a link blocker, and the link is checked before data.
-        return client.Bots is null ? LaunchBlocker.Data : null;
+        return client.Bots is null ? LaunchBlocker.Loading : null;
     }
 
     static void LaunchTryAgain() {
@@ -167,7 +167,7 @@ public static class LaunchFlow {
         _stage = Stage.Waiting;
         // The current launch view is reused only while its gate is still in Progress. A passed or
         // failed gate gets a new view and gate.
-        if (_launch is null || _gate is null || _gate.Current.Phase != LaunchGate.Phase.Progress)
+        if (_launch is null || _gate is null || _gate.Current.Phase != LaunchGate.Phase.Shown)
             ShowLaunchScreen();
         else
             _window?.ShowRoot(_launch);
@@ -230,7 +230,7 @@ public static class LaunchFlow {
         switch (_stage) {
             // This guarded case must stay above the plain Waiting case, or a dropped link would
             // only re-check the gate and never show the Offline screen.
-            case Stage.Waiting when Blocker() == LaunchBlocker.Link && client.Rpc.State == ConnectionState.Down:
+            case Stage.Waiting when Blocker() == LaunchBlocker.Cover && client.Rpc.State == ConnectionState.Down:
                 ShowOffline();
                 break;
             case Stage.Waiting:
@@ -282,10 +282,10 @@ public static class LaunchFlow {
         _screen = new OfflineScreenModel();
         Fill(_screen);
         _offline = new OfflineView(_screen,
-            onTryAgain: OfflineTryAgain,
-            onDifferent: DifferentGateway,
-            onSignIn: SignInAgain,
-            onSwitch: SwitchFromOffline);
+            tryAgain: OfflineTryAgain,
+            differentGateway: DifferentGateway,
+            signInAgain: SignInAgain,
+            switchTo: SwitchFromOffline);
         _window?.ShowRoot(_offline);
         RefreshStatus();
         AppLog.Note("launch", "offline screen: " + (_screen.Reason ?? "-"));

@@ -149,10 +149,10 @@ public sealed class LaunchView : UserControl
         _spinner.IsActive = view.Spinner;
         _spinner.Opacity = view.Spinner ? 1 : 0;
         // The Connected phase shows no caption, whatever Status holds.
-        var words = view.Phase == Taltedex.Core.Offline.LaunchGate.Phase.Connected ? "" : view.Status;
+        var words = view.Phase == Taltedex.Core.Offline.LaunchGate.Phase.Leaving ? "" : view.Status;
         _caption.Text = words;
         _actions.Visibility = view.Actions ? Visibility.Visible : Visibility.Collapsed;
-        Opacity = view.Phase == Taltedex.Core.Offline.LaunchGate.Phase.Idle ? 1 : 0;
+        Opacity = view.Phase == Taltedex.Core.Offline.LaunchGate.Phase.Shown ? 1 : 0;
         // Only a caption that is non-empty and different from the last one announced is spoken. An
         // empty caption leaves _spoken as it was, so the same caption returning after Connected is
         // not spoken again.

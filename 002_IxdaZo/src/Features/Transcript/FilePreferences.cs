@@ -45,4 +45,21 @@ public sealed class FilePreferences : IPreferences
         // A key that is absent returns null rather than throwing.
         lock (_lock) return _values.GetValueOrDefault(key);
     }
+
+    /// <summary>Stores the pair and writes the whole file back; a null value removes the key. A
+    /// file that can't be written keeps the value for this run only.</summary>
+    public void Set(string key, string value)
+    {
+        lock (_lock)
+        {
+            if (value is null) _values.Remove(key);
+            else _values[key] = value;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+                File.WriteAllText(_path, JsonSerializer.Serialize(_values));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
+    }
 }
