@@ -4,8 +4,8 @@
 //   its uptime until process.kill ends it; nothing is really run);
 // - "delegate: GOAL" has a helper subagent answer the goal in a child session (subagent.* events, and
 //   subagent.list/tail/steer/interrupt, subagent.roster, agents.list);
-// - "@name" hands the message to the teammate bot of that name, which answers it in its own chat; a name
-//   no bot here has fails the delivery (bot_delivery.list).
+// - "ask @name" or "tell @name" hands the message to the teammate bot of that name, which answers it in its
+//   own chat; a name no bot here has fails the delivery (bot_delivery.list).
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -37,7 +37,7 @@ public sealed partial class GatewayStandIn
                     ["started_at"] = Now, ["output_tail"] = "$ " + command + "\n",
                 });
         if (After(text, "delegate") is { Length: > 0 } goal) await DelegateAsync(rt, goal, ct);
-        foreach (var name in Regex.Matches(text, @"(?<!\w)@([\w-]+)").Select(m => m.Groups[1].Value).Distinct())
+        foreach (var name in Regex.Matches(text, @"\b(?:ask|tell)\s+@([\w-]+)", RegexOptions.IgnoreCase).Select(m => m.Groups[1].Value).Distinct())
             Deliver(rt, name, text);
     }
 
@@ -60,7 +60,8 @@ public sealed partial class GatewayStandIn
         }
     }
 
-    /// <summary>A helper answers the goal in a child session; a steer joins its answer, an interrupt ends it.</summary>
+    /// <summary>A helper answers the goal in a child session; a steer joins its answer, an interrupt (of the helper or
+    /// of the turn) ends it.</summary>
     async Task DelegateAsync(Runtime rt, string goal, CancellationToken ct)
     {
         JsonObject row;
@@ -78,11 +79,17 @@ public sealed partial class GatewayStandIn
         }
         Emit(rt, "subagent.spawn_requested", (JsonObject)row.DeepClone());
         Emit(rt, "subagent.start", (JsonObject)row.DeepClone());
-        await Task.Delay(ChunkDelay, ct);
-        Emit(rt, "subagent.progress", new JsonObject { ["subagent_id"] = Str(row, "subagent_id"), ["text"] = "Working on: " + goal });
-        await Task.Delay(ChunkDelay, ct);
+        var stopped = false;
+        try
+        {
+            await Task.Delay(ChunkDelay, ct);
+            Emit(rt, "subagent.progress", new JsonObject { ["subagent_id"] = Str(row, "subagent_id"), ["text"] = "Working on: " + goal });
+            await Task.Delay(ChunkDelay, ct);
+        }
+        catch (OperationCanceledException) { stopped = true; }
         lock (_gate)
         {
+            if (stopped && Str(row, "status") == "running") row["status"] = "interrupted";
             if (Str(row, "status") == "running")
             {
                 var steers = (row["steers"] as JsonArray ?? []).Select(s => s?.GetValue<string>()).ToList();
@@ -99,6 +106,8 @@ public sealed partial class GatewayStandIn
             ["subagent_id"] = Str(row, "subagent_id"), ["status"] = Str(row, "status"), ["summary"] = Str(row, "summary"),
             ["duration_seconds"] = row["duration_seconds"]!.DeepClone(),
         });
+        // The helper ends with the turn that started it.
+        if (stopped) throw new OperationCanceledException(ct);
     }
 
     /// <summary>Hands the message to a teammate bot, which answers it in its own chat.</summary>

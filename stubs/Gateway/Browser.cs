@@ -178,16 +178,17 @@ public sealed partial class GatewayStandIn
 
     /// <summary>Pumps a plugin socket's frames out, hands each text message in to <paramref name="received"/>,
     /// and every 15 s runs <paramref name="keepAlive"/> so the viewer never sees the link fall silent.</summary>
-    static async Task KeepOpenAsync(Conn conn, Action<JsonObject>? received, Action keepAlive)
+    async Task KeepOpenAsync(Conn conn, Action<JsonObject>? received, Action keepAlive)
     {
         var pump = conn.PumpAsync();
+        var stopping = _app.Lifetime.ApplicationStopping;
         var reading = Task.Run(async () =>
         {
             var buffer = new byte[64 * 1024];
             using var message = new MemoryStream();
             while (conn.Ws.State == WebSocketState.Open)
             {
-                var res = await conn.Ws.ReceiveAsync(buffer, default);
+                var res = await conn.Ws.ReceiveAsync(buffer, stopping);
                 if (res.MessageType == WebSocketMessageType.Close) return;
                 message.Write(buffer, 0, res.Count);
                 if (!res.EndOfMessage) continue;
@@ -198,7 +199,7 @@ public sealed partial class GatewayStandIn
         });
         try
         {
-            while (await Task.WhenAny(reading, Task.Delay(TimeSpan.FromSeconds(15))) != reading) keepAlive();
+            while (await Task.WhenAny(reading, Task.Delay(TimeSpan.FromSeconds(15), stopping)) != reading && !stopping.IsCancellationRequested) keepAlive();
             await reading;
         }
         catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }

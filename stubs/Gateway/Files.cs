@@ -99,7 +99,8 @@ public sealed partial class GatewayStandIn
         {
             if (!r.HasFormContentType) return Detail(400, "Send the file as multipart/form-data.");
             var form = await r.ReadFormAsync();
-            if (form.Files.GetFile("file") is not { } upload) return Detail(400, "No file in the upload.");
+            // A file part sent with an empty file name arrives as a plain field.
+            if (form.Files.GetFile("file") is not { } upload) return Detail(400, form.ContainsKey("file") ? "The upload has no file name." : "No file in the upload.");
             string? asked = form["path"].ToString() is { Length: > 0 } p ? p : upload.FileName;
             if (string.IsNullOrWhiteSpace(Path.GetFileName(asked))) return Detail(400, "The upload has no file name.");
             if (Resolve(asked) is not { } file) return Outside(asked);

@@ -117,13 +117,13 @@ public sealed partial class GatewayStandIn
         try
         {
             if (!valid) { await ws.CloseAsync((WebSocketCloseStatus)4401, "ticket", default); return; }
-            await new RfbLink(this, ws, t.Profile, ViewerHash(t.Viewer)).RunAsync();
+            await new RfbLink(this, ws, t.Profile, ViewerHash(t.Viewer), _app.Lifetime.ApplicationStopping).RunAsync();
         }
         catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }
     }
 
     /// <summary>One viewer's RFB conversation: the handshake, then its requests and input, one message at a time.</summary>
-    sealed class RfbLink(GatewayStandIn g, WebSocket ws, string profile, string viewerHash)
+    sealed class RfbLink(GatewayStandIn g, WebSocket ws, string profile, string viewerHash, CancellationToken stopping)
     {
         readonly List<byte> _in = [];
         bool _bigEndian, _pending, _full;
@@ -134,7 +134,7 @@ public sealed partial class GatewayStandIn
             var buffer = new byte[64 * 1024];
             while (_in.Count < n)
             {
-                var res = await ws.ReceiveAsync(buffer, default);
+                var res = await ws.ReceiveAsync(buffer, stopping);
                 if (res.MessageType == WebSocketMessageType.Close) throw new OperationCanceledException();
                 _in.AddRange(buffer.AsSpan(0, res.Count));
             }

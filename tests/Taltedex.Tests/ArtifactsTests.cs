@@ -28,5 +28,10 @@ public sealed class ArtifactsTests
         var picture = store.Artifacts.Single(a => a.Kind == ArtifactKind.Image);
         Assert.Equal("default", picture.Profile);
         Assert.Equal([1, 2, 3], await ArtifactReads.ImageAsync(store.Source, picture));
+
+        // The next start shows what was found before it reads anything.
+        var next = new ArtifactsStore(store.Source, Path.Combine(dir, "index.json"), ArtifactHidden.Of(client.AccountId, dir));
+        next.Prepare();
+        Assert.Equal(store.Artifacts.Select(a => a.Value), next.Artifacts.Select(a => a.Value));
     }
 }

@@ -49,6 +49,6 @@ public sealed class AttachmentsTests
 
         var refused = await Assert.ThrowsAsync<AttachmentUploadException>(() => stager.StageAsync(file, "", "default", null, default));
         Assert.Equal(AttachmentUploadException.Kinds.Final, refused.Kind);
-        Assert.StartsWith("Your gateway refused “”: ", refused.Message);
+        Assert.Equal("Your gateway refused “”: The upload has no file name.", refused.Message);
     }
 }

@@ -23,17 +23,19 @@ public sealed class ChatTests
         Assert.Equal("m99", chat.Messages[^1].Text);
         while (chat.HasOlder) await chat.LoadOlderAsync();
         Assert.Equal(Enumerable.Range(0, 100).Select(i => "m" + i), chat.Messages.Select(m => m.Text));
+        // The newest page stays on disk for an offline open.
+        Assert.Contains(new FileTranscriptCache(cacheDir).Read(client.AccountId, "default", id)!, m => m.Text == "m99");
 
         // The socket drops while the reply streams; the reconnect replays what was missed.
         gw.ChunkDelay = TimeSpan.FromMilliseconds(150);
         const string prompt = "one two three four five six seven";
+        var streamed = new System.Text.StringBuilder();
+        client.Rpc.Event += e => { if (e.Type == "message.delta") lock (streamed) streamed.Append((string?)e.Payload?["text"]); };
         Assert.Equal(SendOutcome.Sent, await chat.SendAsync(prompt));
         await Signed.Until(() => chat.Messages[^1].Text.StartsWith("You said"), "the reply to stream in");
         gw.DropSockets();
         await Signed.Until(() => !chat.Busy && chat.Messages[^1].Text == GatewayStandIn.Reply(prompt), "the whole reply");
-
-        // The newest page stays on disk for an offline open.
-        Assert.Contains(new FileTranscriptCache(cacheDir).Read(client.AccountId, "default", id)!, m => m.Text == "m99");
+        Assert.Equal(GatewayStandIn.Reply(prompt), streamed.ToString());
     }
 
     [Fact]

@@ -45,4 +45,23 @@ public sealed class KanbanTests
         Assert.Equal("No such column: someday", reason);
         Assert.Equal("todo", store.Board!.AllTasks.Single().Status);
     }
+
+    [Fact]
+    public async Task DeletingTheBoardInViewFallsBackToTheGatewaysBoardAndTheDefaultBoardStays()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        await using var client = await Signed.InAsync(gw.Url);
+        var store = Store(client);
+        await store.CreateAsync("Dig", "", null, 0, [], "todo", false, board: "garden");
+        await store.ReadBoardsAsync();
+        store.Select("garden");
+        Assert.Null(await store.RenameBoardAsync("garden", " Vegetable patch "));
+        Assert.Equal("Vegetable patch", store.BoardTitle);
+
+        Assert.Null(await store.DeleteBoardAsync("garden"));
+
+        Assert.Equal(("", "default"), (store.Slug, store.BoardKey));
+        Assert.Equal(["default"], store.Boards!.Boards.Select(b => b.Slug));
+        Assert.Equal("The default board can’t be deleted. You can rename it.", await store.DeleteBoardAsync("default"));
+    }
 }

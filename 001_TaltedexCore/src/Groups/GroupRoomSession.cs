@@ -200,7 +200,7 @@ public sealed class GroupRoomSession : IDisposable
     /// Offline and failed connections take precedence over any turn state.
     /// </summary>
     public string RoomStatusLine =>
-        Connection is ConnectionState.Offline or ConnectionState.Failed
+        Connection is ConnectionState.Offline
             ? "Offline"
             : Room is { Running: true } r && r.Turn is { } turn
                 ? turn.WaitingOnUser

@@ -108,6 +108,11 @@ public static class BotChatsUnder
         return (shown, chats.Count - shown.Count);
     }
 
+    /// <summary>Whether a shown chat wears the pin mark: a pinned one among shown chats that aren't
+    /// all pinned, where the mark tells them apart.</summary>
+    public static bool ShowsPin(SessionSummary s, IReadOnlyList<SessionSummary> shown) =>
+        s.Pinned && shown.Any(c => !c.Pinned);
+
     /// <summary>Approval first, then working or running chats: a prompt is why a chat wants you.</summary>
     static int Rank(SessionSummary s) => s.Status switch
     {

@@ -60,6 +60,14 @@ public static class ShellKeys
     public static readonly KeyChord OpenQuickly = new("K", Ctrl: true);
     public static readonly KeyChord QuickActions = new("K", Ctrl: true, Shift: true);
     public static readonly KeyChord HideSidebar = new("S", Ctrl: true, Shift: true);
+    public static readonly KeyChord HideList = new("L", Ctrl: true, Shift: true);
+
+    // The workspace tabs: Ctrl+Tab and Ctrl+Shift+Tab, or Ctrl+Shift+] and [ (the Terminal keeps
+    // Ctrl+Tab for its own tabs while it is open).
+    public static readonly KeyChord NextTab = new("Tab", Ctrl: true);
+    public static readonly KeyChord PreviousTab = new("Tab", Ctrl: true, Shift: true);
+    public static readonly KeyChord NextTabBracket = new("]", Ctrl: true, Shift: true);
+    public static readonly KeyChord PreviousTabBracket = new("[", Ctrl: true, Shift: true);
 
     // Ctrl+R refreshes; F5 does the same.
     public static readonly KeyChord Refresh = new("R", Ctrl: true);

@@ -70,7 +70,7 @@ public sealed class TasksApi
 
     /// <summary>The goals API (envelope `{ok, goal}`; detail adds `child_tasks`).</summary>
     public async Task<Goal> CreateGoalAsync(JsonObject fields, CancellationToken ct = default)
-        => Goal.From(await Rest.JsonAsync(HttpMethod.Post, Route + "/goals", body: fields, ct: ct)) ?? throw new PagesMessageException("The gateway sent a goal this app can’t read.");
+        => GoalOf(await Rest.JsonAsync(HttpMethod.Post, Route + "/goals", body: fields, ct: ct));
 
     public async Task<Goal> PatchGoalAsync(string goalId, int rev, JsonObject fields, CancellationToken ct = default)
     {

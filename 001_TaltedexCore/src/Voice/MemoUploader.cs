@@ -103,7 +103,7 @@ public sealed class MemoUploader
         // This is checked before any network call, so a missing recording costs no upload.
         if (!File.Exists(file)) throw new MemoSendException("The voice memo’s recording is no longer on this PC.");
         // Words the phone already wrote need no transcription.
-        string? phoneWords = VoiceMemo.TrimWhitespaceAndNewlines(memo.Words) is { Length: > 0 } w ? w : null;
+        string? phoneWords = VoiceMemo.TrimWhitespaceAndNewlines(memo.Words ?? "") is { Length: > 0 } w ? w : null;
         // Read once: the answer can change on the gateway while the upload runs.
         var stt = phoneWords is not null ? Task.FromResult(true) : SttEnabledAsync(profile);
         (string path, string folder) staging;

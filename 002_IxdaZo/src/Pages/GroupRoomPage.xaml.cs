@@ -202,7 +202,7 @@ public sealed class GroupRoomPage : Page {
 		session = open;
 		// A lambda, so the session reads the client's state when it asks rather than once here. It
 		// reads Closed when there is no client.
-		open.ConnectionProvider = () => AppState.Client?.Rpc.State ?? ConnectionState.Closed;
+		open.ConnectionProvider = () => AppState.Client?.Rpc.State ?? ConnectionState.Offline;
 		open.OnChange = _ => Dirty();
 		open.OnChromeChange = Dirty;   // who is selected has no transcript change to wake this page
 		// Queued onto the page's dispatcher before it touches any controls.

@@ -1333,20 +1333,20 @@ public sealed partial class ShellPage : Page
         {
             if (_detached || AppShutdown.Stopping) return;
             // A stopped connection is handled as a session end, not shown in the bar.
-            if (state == ConnectionState.Stopped) { OnEnded(); return; }
+            if (state == ConnectionState.SignedOut) { OnEnded(); return; }
             if (_notice is not null) return;   // a service's notice is the one showing
             // Connected closes the bar with a success dot. Reconnecting opens a warning bar with a
             // caution dot. Connecting opens an informational bar with a neutral dot.
-            ConnectionBar.IsOpen = state is ConnectionState.Connecting or ConnectionState.Reconnecting;
-            ConnectionBar.Severity = state == ConnectionState.Reconnecting
+            ConnectionBar.IsOpen = state is ConnectionState.Connecting or ConnectionState.Offline;
+            ConnectionBar.Severity = state == ConnectionState.Offline
                 ? InfoBarSeverity.Warning : InfoBarSeverity.Informational;
-            ConnectionBar.Message = state == ConnectionState.Reconnecting
+            ConnectionBar.Message = state == ConnectionState.Offline
                 ? "Can't reach your gateway. Trying again…"
                 : "Connecting…";
             ConnectionDot.Fill = ThemeBrushes.Get(state switch
             {
-                ConnectionState.Connected => "SystemFillColorSuccessBrush",
-                ConnectionState.Reconnecting => "SystemFillColorCautionBrush",
+                ConnectionState.Open => "SystemFillColorSuccessBrush",
+                ConnectionState.Offline => "SystemFillColorCautionBrush",
                 _ => "SystemFillColorNeutralBrush",
             });
         });
@@ -1453,7 +1453,7 @@ public sealed partial class ShellPage : Page
             _openIsBotChat ? OpenPane.BotChat : OpenPane.ProductChat,
             chat.Profile,
             chat.StoredId,
-            _client?.Rpc.State == ConnectionState.Connected,
+            _client?.Rpc.State == ConnectionState.Open,
             summary?.Archived == true,
             Local: false,
             Stored: true);

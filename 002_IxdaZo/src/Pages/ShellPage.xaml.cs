@@ -332,7 +332,7 @@ public sealed partial class ShellPage : Page
                 IxdaZo.Services.WindowsUpdateUiState.UpToDate or
                 IxdaZo.Services.WindowsUpdateUiState.Failed)
             {
-                IxdaZo.Services.WindowsUpdateService.CheckAsync(userInitiated: false);
+                IxdaZo.Services.WindowsUpdateService.CheckAsync(silent: true);
             }
         };
         AccountMenu.Items.Insert(AccountMenu.Items.Count - 1, _updateMenuItem);
@@ -429,8 +429,8 @@ public sealed partial class ShellPage : Page
         var chatBot = NewChatBotId();
         var state = new ShortcutState(
             ShortcutState.BotName(chatBot, chatBot == null ? null : _hub?.Bots.Bot(chatBot)?.Model.DisplayName),
-            rail: Rail,
-            inspectorShown: ChatPage.Current?.InspectorShown == true);
+            SidebarFolded: Rail,
+            InspectorShown: ChatPage.Current?.InspectorShown == true);
         // The sheet is shown without being awaited; the handler returns at once.
         _ = ShortcutsSheet.ShowAsync(XamlRoot, KeyShortcuts.Sections(
             tabOrder, hasTerminal, state));
@@ -641,9 +641,9 @@ public sealed partial class ShellPage : Page
                 if (heads.Count == 0) continue;
                 if (list.Count > 0) list.Add(new SidebarDivider());
             }
-            else if (!string.IsNullOrEmpty(section.Title) || section.Block != BotBlock.Groupless)
+            else if (!string.IsNullOrEmpty(section.Title) || section.Block != BotBlock.Everything)
                 list.Add(new SidebarHeader(section.Title ?? "", section.Key, collapsed,
-                    section.Block == BotBlock.UserSection ? section.SectionId : null));
+                    section.Block == BotBlock.User ? section.SectionId : null));
 
             // A collapsed section keeps its header but drops its rows in the open sidebar; the
             // rail ignores collapse and shows every row.
@@ -654,13 +654,13 @@ public sealed partial class ShellPage : Page
                 if (head.Room is { } room)
                 {
                     list.Add(new SidebarRoom(room, section.Block,
-                        section.Block == BotBlock.UserSection ? section.SectionId : null));
+                        section.Block == BotBlock.User ? section.SectionId : null));
                     continue;
                 }
                 // A head without a room always carries a bot here.
                 var row = head.Bot!;
                 list.Add(new SidebarBot(row, hub.Bots.MuteOf(row.Id, now) != null,
-                    section.Block, section.Block == BotBlock.UserSection ? section.SectionId : null));
+                    section.Block, section.Block == BotBlock.User ? section.SectionId : null));
                 // The rail and hidden bots show no nested chats.
                 if (rail || row.Hidden) continue;
 
@@ -763,7 +763,7 @@ public sealed partial class ShellPage : Page
     {
         // Restyles the existing containers only; no row is rebuilt.
         if (_detached || AppShutdown.Stopping) return;
-        var canvasBrush = BackdropPainter.CreateBrush(BackdropPlace.ChatCanvas);
+        var canvasBrush = BackdropPainter.CreateBrush(BackdropPlace.Chats);
         GlassShell.StyleCanvas(CanvasBorder, canvasBrush, CanvasShadowReceiver);
         GlassShell.StyleSidebar(SidebarPane);
         foreach (var row in _sidebarRows)
@@ -817,7 +817,7 @@ public sealed partial class ShellPage : Page
         var (second, time, tone) = BotList.SecondLine(b.Bot);
         return $"B|{b.Bot.Id}|{b.Bot.Name}|{(int)BotList.StatusOf(b.Bot)}|{second}|{time}|{(int)tone}|" +
                $"{(BotList.ShowsUnread(b.Bot) ? '1' : '0')}|{(b.Muted ? '1' : '0')}|{(b.Bot.Hidden ? '1' : '0')}|" +
-               $"{(BotList.RowShowsSpinner(b.Bot) ? '1' : '0')}|{(int)BotList.FaceBadgeOf(b.Bot, rail, WorkingRing.IsOn)}|" +
+               $"{(BotList.RowShowsSpinner(b.Bot) ? '1' : '0')}|{(int)BotList.FaceBadgeOf(b.Bot, rail, WorkingRing.IsOn, true)}|" +
                $"{(b.Bot.Model.HasAvatar ? '1' : '0')}|{b.Bot.Model.HeadRevision}|{b.Bot.Model.BotsRevision}|{(int)b.Block}|{b.SectionId}";
     }
 
@@ -1103,13 +1103,13 @@ public sealed partial class ShellPage : Page
         // RefreshKeys decides whether the open page refreshes itself, the lists refresh, or the
         // key is declined.
         switch (RefreshKeys.Target(KeyState().Pane,
-            hasContent: (ContentFrame.Content as IKeyRefreshing) != null, answersDialog: false))
+            pageRefreshes: (ContentFrame.Content as IKeyRefreshing) != null, covered: false))
         {
-            case RefreshTarget.ContentFrame:
+            case RefreshTarget.Page:
                 AppLog.Note("keys", "refresh");
                 ((IKeyRefreshing)ContentFrame.Content).KeyRefresh();
                 return true;
-            case RefreshTarget.LoadedChat:
+            case RefreshTarget.Lists:
                 AppLog.Note("keys", "refresh");
                 // Refresh_Click ignores its arguments, so null is passed for the event args.
                 Refresh_Click(this, null!);
@@ -1355,21 +1355,21 @@ public sealed partial class ShellPage : Page
             case SidebarBot b:
                 switch (b.Block)
                 {
-                    case BotBlock.UserSection when b.SectionId is { } dest && dest != bot.SectionId:
+                    case BotBlock.User when b.SectionId is { } dest && dest != bot.SectionId:
                         _actions.Move(row, dest);
                         break;
-                    case BotBlock.UserSection:
+                    case BotBlock.User:
                         // Already in that section — a no-op.
                         break;
-                    case BotBlock.Pinned or BotBlock.Favorites when !row.Pinned:
+                    case BotBlock.Pinned when !row.Pinned:
                         _actions.Pin(row, true);
                         break;
-                    case BotBlock.Pinned or BotBlock.Favorites:
+                    case BotBlock.Pinned:
                         // Already pinned — a no-op here too.
                         break;
-                    case BotBlock.Ungrouped:
+                    case BotBlock.Unassigned:
                         // Dropped on an ungrouped row: out of the section. A no-op if it already is.
-                        if (bot.Block == BotBlock.UserSection) _actions.Move(row, null);
+                        if (bot.Block == BotBlock.User) _actions.Move(row, null);
                         break;
                 }
                 break;
@@ -1455,7 +1455,7 @@ public sealed partial class ShellPage : Page
             _toolsRail = rail;
             // The tools host gets both a find-apps and an add-more action.
             ToolsHost.Content = SidebarTools.Build(rail,
-                onFindApps: ShowOpenQuickly, onAddMore: () => NewChat_Click(null!, null!));
+                openQuickly: ShowOpenQuickly, newChat: () => NewChat_Click(null!, null!));
         }
         // The rail hides the gateway footer and the add button and lays the foot buttons out in a
         // row.
@@ -1615,10 +1615,10 @@ public sealed partial class ShellPage : Page
                         bots.MarkRead(bot.Name); // opening the bot chat reads it
                         // A bot chat's tab uses the bot name as both profile and id.
                         RecordWorkspaceOpen(
-                            new(WorkspaceTabKind.BotChat, bot.Name, bot.Name, bot.DisplayName),
+                            new(WorkspaceTabKind.Bot, bot.Name, bot.Name, bot.DisplayName),
                             new WorkspaceBotNav(bot.Name));
                     }
-                    catch (Exception e) when (e is GatewayException or BotWriteException)
+                    catch (Exception e) when (e is GatewayException or Taltedex.Core.BotPages.BotWriteException)
                     {
                         if (_wakingBot == bot.Name) _wakingBot = null;
                         bots.NoteBotOpening(bot.Name, false);
@@ -1762,22 +1762,22 @@ public sealed partial class ShellPage : Page
         {
             if (_detached || AppShutdown.Stopping) return;
             // An ending connection goes the same way as an ended session.
-            if (state == Taltedex.Core.Rpc.ConnectionState.Ending) OnEnded();
+            if (state == Taltedex.Core.Rpc.ConnectionState.SignedOut) OnEnded();
             else if (_notice == null)
             {
                 // The bar shows only while connecting or reconnecting; reconnecting is a warning,
                 // connecting informational.
-                ConnectionBar.IsOpen = state == Taltedex.Core.Rpc.ConnectionState.Reconnecting ||
+                ConnectionBar.IsOpen = state == Taltedex.Core.Rpc.ConnectionState.Offline ||
                                        state == Taltedex.Core.Rpc.ConnectionState.Connecting;
-                ConnectionBar.Severity = state == Taltedex.Core.Rpc.ConnectionState.Reconnecting
+                ConnectionBar.Severity = state == Taltedex.Core.Rpc.ConnectionState.Offline
                     ? InfoBarSeverity.Warning : InfoBarSeverity.Informational;
-                ConnectionBar.Message = state == Taltedex.Core.Rpc.ConnectionState.Reconnecting
+                ConnectionBar.Message = state == Taltedex.Core.Rpc.ConnectionState.Offline
                     ? "Can't reach your gateway. Trying again…" : "Connecting…";
                 // Connected shows green, reconnecting caution, any other state neutral.
                 ConnectionDot.Fill = ThemeBrushes.Get(state switch
                 {
-                    Taltedex.Core.Rpc.ConnectionState.Connected => "SystemFillColorSuccessBrush",
-                    Taltedex.Core.Rpc.ConnectionState.Reconnecting => "SystemFillColorCautionBrush",
+                    Taltedex.Core.Rpc.ConnectionState.Open => "SystemFillColorSuccessBrush",
+                    Taltedex.Core.Rpc.ConnectionState.Offline => "SystemFillColorCautionBrush",
                     _ => "SystemFillColorNeutralBrush",
                 });
             }
@@ -1865,12 +1865,12 @@ public sealed partial class ShellPage : Page
     {
         // With no open chat the pane is a place or nothing, reported as connected and unarchived.
         if (_openChat is not {} open)
-            return new(_openKey?.StartsWith("place:", StringComparison.Ordinal) == true ? OpenPane.Place : OpenPane.None,
+            return new(_openKey?.StartsWith("place:", StringComparison.Ordinal) == true ? OpenPane.Place : OpenPane.Nothing,
                 null, null, connected: true, archived: false, paletteOpen: false, spotlightOpen: false);
         // A bot chat has no session row, so archived is false for it.
         var row = _openIsBotChat ? null : _hub?.Sessions.Row(open.Profile, open.StoredId);
         return new(_openIsBotChat ? OpenPane.BotChat : OpenPane.Chat, open.Profile, open.StoredId,
-            _client?.Rpc.State == Taltedex.Core.Rpc.ConnectionState.Connected, row?.Archived == true, false, false);
+            _client?.Rpc.State == Taltedex.Core.Rpc.ConnectionState.Open, row?.Archived == true, false, false);
     }
 
     // Nothing open in the pane: no chat, the placeholder showing, no chat page.
@@ -2177,7 +2177,7 @@ public sealed partial class ShellPage : Page
                             titlesChanged = true;
                     }
                     // A running session counts as working either by its flag or by its status.
-                    isWorking = found.IsRunning || found.Status == SessionStatus.Running;
+                    isWorking = found.IsRunning || found.Status == SessionStatus.Working;
                     isUnread = found.Unread;
                 }
             }
@@ -2246,7 +2246,7 @@ public sealed partial class ShellPage : Page
     {
         // Bot tabs open the bot's chat, looking it up in the store and then in the layout's flat
         // list.
-        if (record.Kind == WorkspaceTabKind.BotChat)
+        if (record.Kind == WorkspaceTabKind.Bot)
         {
             var row = _hub?.Bots.Bot(record.Id);
             if (row is not null)
@@ -2412,8 +2412,8 @@ public sealed partial class ShellPage : Page
 
     // Open Quickly: a panel over the pane, not a dialog.
     void ShowOpenQuickly() => OpenQuicklyPanel.Show(XamlRoot, _hub,
-        new(onNewChat: () => NewChat_Click(null!, null!),
-            onNewBot: () => _ = _actions?.NewBotAsync()));
+        new(NewChat: () => NewChat_Click(null!, null!),
+            NewBot: () => _ = _actions?.NewBotAsync()));
 
     #endregion
 }

@@ -1,5 +1,5 @@
 using Taltedex.Core.Transcripts;
-using Taltedex.Core.Transcripts.MessageRuns;
+using static Taltedex.Core.Transcripts.MessageRuns;
 
 namespace IxdaZo.ViewModels;
 

@@ -17,6 +17,7 @@ using IxdaZo.Controls;
 using IxdaZo.Services;
 using IxdaZo.Shell;
 using Taltedex.Core.Bots;
+using Taltedex.Core.BotPages;
 using Taltedex.Core.Sessions;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
@@ -213,38 +214,38 @@ public sealed class BotActions
         same.Click += (_, _) => Store.SetChatsUnder(bot.Id, null);
         menu.Items.Add(same);
         menu.Items.Add(new MenuFlyoutSeparator());
-        // These mode rows compare only Mode. The Pinned rows below also compare Count, so a stored
-        // Pinned choice with count N checks only the row reading Pinned + N Recent.
-        foreach (var mode in new[] { BotChatsMode.Show, BotChatsMode.Moved, BotChatsMode.Hidden })
+        // These mode rows compare only Mode. The Recent rows below also compare Count, so a stored
+        // Recent choice with count N checks only the row reading Pinned + N Recent.
+        foreach (var mode in new[] { BotChatsMode.Off, BotChatsMode.Active, BotChatsMode.Pinned })
         {
             var item = new ToggleMenuFlyoutItem
             {
                 Text = BotChatsChoice.Title(mode),
                 IsChecked = current?.Mode == mode,
             };
-            item.Click += (_, _) => Store.SetChatsUnder(bot.Id, new BotChatsChoice(mode).Stored);
+            item.Click += (_, _) => Store.SetChatsUnder(bot.Id, new BotChatsChoice(mode, BotChatsChoice.Standard.Count).Stored);
             menu.Items.Add(item);
         }
-        // Pinned gets one row for each entry in BotChatsChoice.Counts instead of a single mode
+        // Recent gets one row for each entry in BotChatsChoice.Counts instead of a single mode
         // row.
         foreach (var count in BotChatsChoice.Counts)
         {
             var item = new ToggleMenuFlyoutItem
             {
                 Text = $"Pinned + {count} Recent",
-                IsChecked = current?.Mode == BotChatsMode.Pinned && current.Count == count,
+                IsChecked = current?.Mode == BotChatsMode.Recent && current.Count == count,
             };
-            item.Click += (_, _) => Store.SetChatsUnder(bot.Id, new BotChatsChoice(BotChatsMode.Pinned, count).Stored);
+            item.Click += (_, _) => Store.SetChatsUnder(bot.Id, new BotChatsChoice(BotChatsMode.Recent, count).Stored);
             menu.Items.Add(item);
         }
         menu.Items.Add(new MenuFlyoutSeparator());
         // The All Bots submenu writes the "*" entry, which Same as All Bots follows.
         var everyone = new MenuFlyoutSubItem { Text = "All Bots" };
-        foreach (var mode in new[] { BotChatsMode.Show, BotChatsMode.Moved, BotChatsMode.Hidden, BotChatsMode.Pinned })
+        foreach (var mode in new[] { BotChatsMode.Off, BotChatsMode.Active, BotChatsMode.Pinned, BotChatsMode.Recent })
         {
-            // Here Pinned has a single row that stores BotChatsChoice.Standard. Its check compares
-            // Mode only, so any stored Pinned count checks it.
-            var choice = mode == BotChatsMode.Pinned ? BotChatsChoice.Standard : new BotChatsChoice(mode);
+            // Here Recent has a single row that stores BotChatsChoice.Standard. Its check compares
+            // Mode only, so any stored Recent count checks it.
+            var choice = mode == BotChatsMode.Recent ? BotChatsChoice.Standard : new BotChatsChoice(mode, BotChatsChoice.Standard.Count);
             var item = new ToggleMenuFlyoutItem
             {
                 Text = BotChatsChoice.Title(mode),
@@ -262,7 +263,7 @@ public sealed class BotActions
         // Lists the device's sections and checks the one that currently shows the bot.
         var sub = new MenuFlyoutSubItem { Text = "Move to Section", Icon = new FontIcon { Glyph = "\uE8B7" } };
         // Null when no section holds the bot, else the one that does.
-        var current = PinnedSection.ShownSectionId(Store.CurrentMeta(bot.Id), PinnedSection.Current(Store.CurrentMeta(bot.Id)));
+        var current = PinnedSection.Current(Store.CurrentMeta(bot.Id));
         // The "ixdazo-pinned" section is left out of this list.
         foreach (var s in Store.Device.Sections.Where(s => s.Id != "ixdazo-pinned"))
         {
@@ -663,7 +664,7 @@ public sealed class BotActions
         shown.Toggled += (_, _) => { if (shown.IsOn == bot.Hidden) _ = Hide(bot, !shown.IsOn); };
         settings.Children.Add(pinned);
         settings.Children.Add(shown);
-        var current = PinnedSection.ShownSectionId(Store.CurrentMeta(bot.Id), PinnedSection.Current(Store.CurrentMeta(bot.Id)));
+        var current = PinnedSection.Current(Store.CurrentMeta(bot.Id));
         // Reads Unassigned when no section holds the bot or when the id matches no device section.
         var sections = new DropDownButton {
             Content = "Section · " + (Store.Device.Sections.FirstOrDefault(s => s.Id == current)?.Name ?? "Unassigned"),

@@ -2,7 +2,6 @@ using IxdaZo.Features.Heads;
 using IxdaZo.Shell;
 
 using Taltedex.Core.Bots;
-using Taltedex.Core.Util;
 
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml.Controls;

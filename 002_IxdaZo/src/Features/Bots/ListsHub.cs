@@ -6,7 +6,6 @@ using Taltedex.Core.Groups;
 using Taltedex.Core.Net;
 using Taltedex.Core.Rpc;
 using Taltedex.Core.Sessions;
-using Taltedex.Core.Util;
 
 using Microsoft.UI.Dispatching;
 
@@ -136,7 +135,7 @@ public sealed class ListsHub
             });
         };
         lost.Changed += _lostChanged;
-        Groups = LoadGroups(disk, account, Bots, () => client.Rpc.State is ConnectionState.Connected);
+        Groups = LoadGroups(disk, account, Bots, () => client.Rpc.State is ConnectionState.Open);
         _groupSync = new GroupSync(Groups, gateway) { Log = line => AppLog.Note("groups", line) };
         GroupManager = new GroupManager(Groups, new BotStoreGroupWriter(Bots), _groupSync);
         // Checked against the current time on every call, so an expired mute stops counting
@@ -200,7 +199,7 @@ public sealed class ListsHub
     void PullGroups()
     {
         if (_life.IsCancellationRequested || AppShutdown.Stopping) return;
-        _ = _groupSync.Pulled(Bots.DefaultProfileRow(), fromOrigin: true);
+        _groupSync.Pulled(Bots.DefaultProfileRow());
     }
     public async Task RefreshAsync()
     {

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Taltedex.Core.Bots;
+using Taltedex.Core.BotPages;
 using Taltedex.Core.Net;
 using Taltedex.Core.Sessions;
 using Microsoft.UI.Xaml;

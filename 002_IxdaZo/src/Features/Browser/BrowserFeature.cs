@@ -95,7 +95,7 @@ public static class BrowserFeature
             {
                 var rpc = AppState.Client;
                 // A missing client counts as disconnected, as does any state but Connected.
-                bool disconnected = rpc == null || rpc.Rpc.State != Taltedex.Core.Rpc.ConnectionState.Connected;
+                bool disconnected = rpc == null || rpc.Rpc.State != Taltedex.Core.Rpc.ConnectionState.Open;
                 var (tooltip, disabled) = Taltedex.Core.Browser.BrowserMenuRule.ChatItem(disconnected);
                 item.IsEnabled = !disabled;
             }
@@ -343,7 +343,7 @@ public static class BrowserFeature
     {
         var client = AppState.Client;
         // No connection and no main bot throw the same text.
-        if (client == null || client.Rpc.State != Taltedex.Core.Rpc.ConnectionState.Connected)
+        if (client == null || client.Rpc.State != Taltedex.Core.Rpc.ConnectionState.Open)
             throw new InvalidOperationException("Couldn’t send the request to the bot. Try again.");
         if (FindMainBot() == null)
             throw new InvalidOperationException("Couldn’t send the request to the bot. Try again.");

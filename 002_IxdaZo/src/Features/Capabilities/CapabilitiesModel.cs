@@ -41,7 +41,7 @@ internal sealed class CapabilitiesModel
 	public string Profile { get; private set; }
 	public CapabilitiesApi? Api => CapabilitiesServices.Api;
 	public bool ReadOnly => Api?.ReadOnly == true;
-	public bool IsConnected => CapabilitiesServices.Client?.Rpc.State == ConnectionState.Connected;
+	public bool IsConnected => CapabilitiesServices.Client?.Rpc.State == ConnectionState.Open;
 	public string BotName => CapabilitiesServices.BotName(Profile);
 
 	/// <summary>What the search box holds. Call <see cref="Notify"/> after

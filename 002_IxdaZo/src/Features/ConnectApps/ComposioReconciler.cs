@@ -87,7 +87,7 @@ namespace IxdaZo.Features.ConnectApps
 
                 // A skipped pass leaves every counter untouched and simply polls again two seconds
                 // later.
-                if (AppShutdown.Stopping || ComposioBotsGate.Applying || client.Rpc.State != ConnectionState.Connected) continue;
+                if (AppShutdown.Stopping || ComposioBotsGate.Applying || client.Rpc.State != ConnectionState.Open) continue;
                 var api = Capabilities.CapabilitiesServices.Api;
                 if (api == null || api.ReadOnly) continue;
                 var bots = client.Bots;

@@ -70,7 +70,7 @@ public sealed class ConnectionNotice : IDisposable
         var rpc = _client.Rpc;
         // No warning while the link is open or inactive, or before it has ever opened, so failures
         // on the first connect stay silent.
-        if (rpc.State == ConnectionState.Open || rpc.State == ConnectionState.Inactive || !rpc.EverOpen)
+        if (rpc.State == ConnectionState.Open || rpc.State == ConnectionState.SignedOut || !rpc.EverOpen)
         {
             _hold.Stop(); _turn.Stop(); _since = null;
             Clear();

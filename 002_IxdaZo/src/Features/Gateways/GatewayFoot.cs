@@ -144,9 +144,9 @@ public sealed class GatewayFoot : UserControl
     /// </summary>
     public static string Status(ConnectionState state, bool everOpen) => state switch
     {
-        ConnectionState.Connected => "Connected",
+        ConnectionState.Open => "Connected",
         ConnectionState.Connecting => everOpen ? "Reconnecting…" : "Connecting…",
-        ConnectionState.Disconnected => everOpen ? "Reconnecting…" : "Offline",
+        ConnectionState.Offline => everOpen ? "Reconnecting…" : "Offline",
         _ => "Signed Out"
     };
 
@@ -167,7 +167,7 @@ public sealed class GatewayFoot : UserControl
         var s = _client.Rpc.State;
         // The start time is cleared on connect and set only once per outage, so the caution period
         // counts from the first drop.
-        if (s == ConnectionState.Connected) _reconnectingSince = null;
+        if (s == ConnectionState.Open) _reconnectingSince = null;
         else if (_client.Rpc.EverOpen) _reconnectingSince ??= DateTimeOffset.UtcNow;
 
         // Trimming always starts from the whole name, so only a real change resets the text and
@@ -184,9 +184,9 @@ public sealed class GatewayFoot : UserControl
         // then turns critical.
         _dot.Fill = GuideKit.Brush(s switch
         {
-            ConnectionState.Connected => "SystemFillColorSuccessBrush",
+            ConnectionState.Open => "SystemFillColorSuccessBrush",
             ConnectionState.Connecting => "SystemFillColorCautionBrush",
-            ConnectionState.Disconnected when _client.Rpc.EverOpen
+            ConnectionState.Offline when _client.Rpc.EverOpen
                 && (DateTimeOffset.UtcNow - _reconnectingSince) < HeaderLink.OfflineAfter
                 => "SystemFillColorCautionBrush",
             _ => "SystemFillColorCriticalBrush"

@@ -137,7 +137,7 @@ public static class LaunchFlow {
     static LaunchBlocker? Blocker() {
         var client = AppState.Client;
         if (client is null) return LaunchBlocker.Cover;
-        if (client.Rpc.State != ConnectionState.Connected) return LaunchBlocker.Cover;
+        if (client.Rpc.State != ConnectionState.Open) return LaunchBlocker.Cover;
         // A missing client counts as a link blocker, and the link is checked before data.
         return client.Bots is null ? LaunchBlocker.Loading : null;
     }
@@ -220,17 +220,17 @@ public static class LaunchFlow {
     static void StateChanged() {
         var client = AppState.Client;
         if (client is null) return;
-        if (client.Rpc.State == ConnectionState.Connected) client.StartFirstRead();
+        if (client.Rpc.State == ConnectionState.Open) client.StartFirstRead();
         // A stopped link ends the session only before the app is shown. In stage App this handler
         // leaves it alone.
-        if (client.Rpc.State == ConnectionState.Stopped && _stage is Stage.Waiting or Stage.Offline) {
+        if (client.Rpc.State == ConnectionState.SignedOut && _stage is Stage.Waiting or Stage.Offline) {
             SessionEnded();
             return;
         }
         switch (_stage) {
             // This guarded case must stay above the plain Waiting case, or a dropped link would
             // only re-check the gate and never show the Offline screen.
-            case Stage.Waiting when Blocker() == LaunchBlocker.Cover && client.Rpc.State == ConnectionState.Down:
+            case Stage.Waiting when Blocker() == LaunchBlocker.Cover && client.Rpc.State == ConnectionState.Offline:
                 ShowOffline();
                 break;
             case Stage.Waiting:
@@ -240,7 +240,7 @@ public static class LaunchFlow {
                 break;
             // When the link returns, the gate is remounted only if a blocker remains, such as bots
             // not loaded yet. Otherwise the app opens directly.
-            case Stage.Offline when client.Rpc.State == ConnectionState.Connected:
+            case Stage.Offline when client.Rpc.State == ConnectionState.Open:
                 if (Blocker() is { }) {
                     EnterWaiting();
                 } else {
@@ -365,7 +365,7 @@ public static class LaunchFlow {
         var next = client.Rpc.NextRetry;
         // The status is busy only when no retry is scheduled and the link is connecting or
         // connected.
-        screen.SetStatus(next, next is null && client.Rpc.State is ConnectionState.Connecting or ConnectionState.Connected);
+        screen.SetStatus(next, next is null && client.Rpc.State is ConnectionState.Connecting or ConnectionState.Open);
         screen.Reason = client.Rpc.LastFailure ?? screen.Reason;
         _offline?.Render();
     }

@@ -57,12 +57,12 @@ public sealed class UpdateTaltedexView : UserControl
         // XamlRoot is read at click time, when the control is in the tree. When the updater
         // finishes, it runs a recheck.
         _update = UpdateHook != null && model.Info.CanUpdate
-            ? GuideKit.Action("Update Taltedex", () => UpdateHook?.Invoke(XamlRoot, () => _model.CheckAgainAsync()), primary: true)
+            ? GuideKit.Action("Update Taltedex", () => UpdateHook?.Invoke(XamlRoot, () => _model.CheckAgainAsync()), prominent: true)
             : null;
         // Only one button is styled as primary: Check Again takes that role when there is no
         // update button.
-        _check = GuideKit.Action("Check Again", () => _model.CheckAgainAsync(), primary: _update == null);
-        _continue = GuideKit.Action("Continue Anyway", _model.ContinueAnyway);
+        _check = GuideKit.Action("Check Again", () => _model.CheckAgainAsync(), prominent: _update == null);
+        _continue = GuideKit.Action("Continue Anyway", _model.ContinueAnyway, prominent: false);
 
         _ring = new ProgressRing { Width = 16, Height = 16, IsActive = false, Visibility = Visibility.Collapsed };
         _status = new TextBlock

@@ -50,7 +50,7 @@ public sealed class CommandCenterModel
 		Client = client;
 		_ui = ui;
 		Api = new(client.Session);
-		Online = client.Rpc.State == ConnectionState.Connected;
+		Online = client.Rpc.State == ConnectionState.Open;
 		Restart = new(Api.Actions);
 		// Maintenance runs are polled every 1.2 s.
 		Maintenance = new(Api.Actions) { Interval = TimeSpan.FromMilliseconds(1200) };
@@ -131,7 +131,7 @@ public sealed class CommandCenterModel
 	{
 		OnUi(async () =>
 		{
-			var online = state == ConnectionState.Connected;
+			var online = state == ConnectionState.Open;
 			if (online == Online) return;
 			Online = online;
 			Changed?.Invoke();

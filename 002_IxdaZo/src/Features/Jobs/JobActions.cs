@@ -133,7 +133,7 @@ internal sealed class JobActions
         // from every job in the store, not just this one.
         var copy = JobWords.RunNowCopy(store.Title(job), job.Deliver ?? "local", job.Origin,
             JobDelivery.Labels, JobWords.KnownChatNames(store.Jobs));
-        return (JobWords.RunAlertTitle(copy.Title), copy.Body);
+        return (JobWords.RunAlertTitle(copy.Title), copy.Detail);
     }
 
     // MARK: run now
@@ -184,19 +184,20 @@ internal sealed class JobActions
         {
             switch (result.Kind)
             {
-                case RunKind.Accepted:
+                case RunKind.Started:
                     // The copy says what this window actually knows: the request
                     // was accepted.
                     hud("Run Started");
                     break;
                 // A run refused because the job is still busy is reported as a notice, not as a
                 // failure dialog.
-                case RunKind.Blocked:
+                case RunKind.StillRunning:
+                case RunKind.AlreadyRunning:
                     hud("Still Running on Your Gateway");
                     break;
                 // The store can report read-only at write time even though the flag checked before
                 // the confirmation was clear; the same refusal notice is shown.
-                case RunKind.ReadOnly:
+                case RunKind.Refused:
                     Refused();
                     break;
                 case RunKind.Failed:
@@ -204,7 +205,7 @@ internal sealed class JobActions
                     // default case, get a retry.
                     Failure("Couldn’t Run Job", result.Reason ?? "", null);
                     break;
-                case RunKind.ResumeFailed:
+                case RunKind.RestorePauseFailed:
                     Failure("Couldn’t Restore Pause",
                         "Couldn’t restore the job’s paused state after running. Check its schedule.", null);
                     break;
@@ -238,7 +239,7 @@ internal sealed class JobActions
             OnUi(() =>
             {
                 // Any result other than ReadOnly or Failed shows nothing here.
-                if (result.Kind == WriteKind.ReadOnly) Refused();
+                if (result.Kind == WriteKind.Refused) Refused();
                 else if (result.Kind == WriteKind.Failed)
                     Failure(pause ? "Couldn’t Pause Job" : "Couldn’t Resume Job",
                         result.Reason ?? "", () => TogglePause(store.Job(job.Key) ?? job));
@@ -275,10 +276,10 @@ internal sealed class JobActions
             var outcome = await store.DeleteAsync(job);
             OnUi(() =>
             {
-                // OnDeleted fires only on a Deleted result, and receives the job as it was
+                // OnDeleted fires only on a Done result, and receives the job as it was
                 // captured before the delete.
-                if (outcome.Kind == WriteKind.Deleted) OnDeleted?.Invoke(job);
-                else if (outcome.Kind == WriteKind.ReadOnly) Refused();
+                if (outcome.Kind == WriteKind.Done) OnDeleted?.Invoke(job);
+                else if (outcome.Kind == WriteKind.Refused) Refused();
                 else Failure("Couldn’t Delete Job", outcome.Reason ?? "", () => Delete(job));
             });
         }

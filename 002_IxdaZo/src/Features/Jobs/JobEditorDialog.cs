@@ -13,6 +13,7 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Windows.System;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
 
 namespace IxdaZo.Features.Jobs;
 
@@ -63,7 +64,7 @@ internal sealed class JobEditorDialog
     private JobModelPickerSession? _models;
     private StackPanel? _modelRows;
     private string _shape = "";
-    private EditorOutcome _outcome = new(EditorOutcomeKind.Cancelled);
+    private EditorOutcome _outcome = new(EditorOutcomeKind.Failed);
     private readonly StackPanel _body = new() { Width = 560, Spacing = 8 };
     private string _cardFor = "";
 
@@ -130,17 +131,17 @@ internal sealed class JobEditorDialog
             // Saving an unchanged edit just closes the sheet.
             if (_model.IsEdit && _model.IsComplete && _model.Updates() == null)
             {
-                // Cancel false lets the sheet close. The Cancelled outcome tells the caller
+                // Cancel false lets the sheet close. The Failed outcome tells the caller
                 // nothing was written.
                 args.Cancel = false;
-                _outcome = new EditorOutcome(EditorOutcomeKind.Cancelled);
+                _outcome = new EditorOutcome(EditorOutcomeKind.Failed);
                 return;
             }
             var outcome = await _model.SaveAsync();
             _outcome = outcome;
-            // A Cancelled outcome from SaveAsync keeps the sheet open. Render runs at once so the
+            // A Failed outcome from SaveAsync keeps the sheet open. Render runs at once so the
             // failure card and the failed field's footer appear straight away.
-            args.Cancel = outcome.Kind == EditorOutcomeKind.Cancelled;
+            args.Cancel = outcome.Kind == EditorOutcomeKind.Failed;
             if (args.Cancel) Render();
         }
         finally { deferral.Complete(); }
@@ -180,7 +181,7 @@ internal sealed class JobEditorDialog
     private void BuildDiscardBar()
     {
         var inner = new StackPanel { Spacing = 8 };
-        inner.Children.Add(JobsUi.Text("Discard Changes?", 14, null, semibold: true));
+        inner.Children.Add(JobsUi.Text("Discard Changes?", 14, null, bold: true));
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         var discard = new Button { Content = "Discard Changes", Foreground = JobsUi.Red };
         // The flag must be set before Hide, because Hide raises Closing again and that pass has to
@@ -268,7 +269,7 @@ internal sealed class JobEditorDialog
         var stack = new StackPanel { Spacing = 4 };
         var title = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         title.Children.Add(JobsUi.Glyph("\uE7BA", 14, JobsUi.Red));
-        title.Children.Add(JobsUi.Text("Couldn’t save the job", 14, JobsUi.Red, semibold: true));
+        title.Children.Add(JobsUi.Text("Couldn’t save the job", 14, JobsUi.Red, bold: true));
         stack.Children.Add(title);
         stack.Children.Add(JobsUi.Text(failure, 14, JobsUi.Red, wrap: true));
         AutomationProperties.SetAutomationId(stack, "job.editor.failure");
@@ -306,7 +307,7 @@ internal sealed class JobEditorDialog
             var face = JobsUi.Face(name, 32);
             face.HorizontalAlignment = HorizontalAlignment.Center;
             stack.Children.Add(face);
-            stack.Children.Add(JobsUi.Text(profile, 12, selected ? JobsUi.Accent : null, semibold: selected, wrap: false));
+            stack.Children.Add(JobsUi.Text(profile, 12, selected ? JobsUi.Accent : null, bold: selected, wrap: false));
             var tile = new ToggleButton
             {
                 Content = stack,
@@ -1182,9 +1183,9 @@ internal sealed class JobEditorDialog
     private UIElement SlotHeader(BlueprintField field, BlueprintControl control)
     {
         var header = new Grid { Margin = new Thickness(16, 16, 16, 6) };
-        if (control is BlueprintControl.Text or BlueprintControl.Delivery)
+        if (control is BlueprintControl.Text or BlueprintControl.Deliver)
         {
-            header.Children.Add(JobsUi.Text(field.Title, 13, semibold: true));
+            header.Children.Add(JobsUi.Text(field.Title, 13, bold: true));
             if (field.Optional)
             {
                 var tag = JobsUi.Text("Optional", 13, JobsUi.Tertiary);
@@ -1251,7 +1252,7 @@ internal sealed class JobEditorDialog
                 AutomationProperties.SetAutomationId(box, "job.editor.slot." + field.Name);
                 card = box;
                 break;
-            case BlueprintControl.Delivery:
+            case BlueprintControl.Deliver:
                 // Same rows the schedule's Send Results To uses, but exactly one
                 // can be on - a slot is one value.
                 var deliveryBox = new StackPanel();
@@ -1314,7 +1315,7 @@ internal sealed class JobEditorDialog
             footer.Children.Add(Footer(failure, JobsUi.Red));
             return;
         }
-        if (control == BlueprintControl.Delivery)
+        if (control == BlueprintControl.Deliver)
         {
             if (_model.TargetsState == EditorLoad.Failed)
             {

@@ -22,6 +22,8 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.System;
 using Windows.UI.ViewManagement;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace IxdaZo.Features.Jobs;
 
@@ -380,7 +382,7 @@ public sealed class JobsPage : Page
         var grid = new Grid { Margin = new Thickness(4, 18, 4, 6) };
         var stack = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         if (section == JobSection.NeedsAttention) stack.Children.Add(JobsUi.Glyph("\uE7BA", 13, JobsUi.Red));
-        if (section == JobSection.Active) stack.Children.Add(new ProgressRing { IsActive = true, Width = 12, Height = 12 });
+        if (section == JobSection.Running) stack.Children.Add(new ProgressRing { IsActive = true, Width = 12, Height = 12 });
         var title = JobWords.SectionTitle(section);
         // A collapsed Completed section shows its count on the Show link instead.
         var label = section == JobSection.Completed && !open ? title : $"{title} {count}";
@@ -415,8 +417,8 @@ public sealed class JobsPage : Page
         var paused = section == JobSection.Paused;
         var overdue = JobWords.NextRunOverdue(job, now).HasValue;
         var lead = JobWords.Lead(running, failed, overdue, paused);
-        var edge = JobWords.Edge(job, now, isRunning: running);
-        var schedule = JobWords.RowSchedule(job, now, isRunning: running);
+        var edge = JobWords.Edge(job, now, running: running);
+        var schedule = JobWords.RowSchedule(job, now, running: running);
         var title = store.Title(job);
         var fit = JobRowLayout.Fit(TextScale(),
             IxdaZo.Features.Settings.ThemeService.State.Scale,
@@ -480,7 +482,7 @@ public sealed class JobsPage : Page
 
     private static Brush ToneBrush(JobRowTone tone) => tone switch
     {
-        JobRowTone.Accent => JobsUi.Accent,
+        JobRowTone.Tint => JobsUi.Accent,
         JobRowTone.Red => JobsUi.Red,
         JobRowTone.Orange => JobsUi.Orange,
         _ => JobsUi.Secondary,

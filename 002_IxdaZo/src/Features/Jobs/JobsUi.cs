@@ -83,7 +83,7 @@ namespace IxdaZo.Features.Jobs
         /// The Profiles page's bot-head avatar — the real generative identity for that bot
         /// (its deterministic profile form). Falls back to a name wash for a bot the store
         /// hasn't seen — a job moved to a profile created elsewhere.
-        public static UIElement Face(string profile, double size)
+        public static FrameworkElement Face(string profile, double size)
         {
             var head = new BotHead { Width = size, Height = size, VerticalAlignment = VerticalAlignment.Top };
             var bot = JobsServices.Bot(profile);
@@ -95,6 +95,11 @@ namespace IxdaZo.Features.Jobs
             AutomationProperties.SetAccessibilityView(head, Microsoft.UI.Xaml.Automation.Peers.AccessibilityView.Raw);
             return head;
         }
+
+        /// Grid placement inline, for an element built in the same expression that adds it.
+        public static T WithRow<T>(this T element, int row) where T : UIElement { Grid.SetRow(element, row); return element; }
+        public static T WithColumn<T>(this T element, int column) where T : UIElement { Grid.SetColumn(element, column); return element; }
+        public static T WithColumnSpan<T>(this T element, int span) where T : UIElement { Grid.SetColumnSpan(element, span); return element; }
 
         /// A label/value row, trailing-aligned value.
         public static Grid Labeled(string label, string value, Brush? valueColor = null)

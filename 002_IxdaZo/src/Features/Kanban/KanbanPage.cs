@@ -396,7 +396,7 @@ public sealed class KanbanPage : Page
     /// </summary>
     private void OnLinkChanged(ConnectionState state)
     {
-        if (state == ConnectionState.Ready)
+        if (state == ConnectionState.Open)
             _ui.TryEnqueue(() => _store?.GatewayReady());
     }
 

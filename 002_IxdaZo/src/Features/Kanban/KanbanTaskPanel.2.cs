@@ -427,7 +427,7 @@ internal sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
         _epoch,
         _store.ReadOnlyGateway,
         AppState.Client is { } client && client.AccountId == _store.AccountId
-            && client.Rpc.State == ConnectionState.Connected,
+            && client.Rpc.State == ConnectionState.Open,
         _busy.Contains("upload"));
 
     /// <summary>

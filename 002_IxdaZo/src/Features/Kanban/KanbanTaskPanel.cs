@@ -907,7 +907,7 @@ sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
         return new(
             Task?.Id, _store.Slug, _epoch, _store.ReadOnlyGateway,
             client is not null && client.AccountId == _store.AccountId
-                && client.Rpc.State == Taltedex.Core.Rpc.ConnectionState.Connected,
+                && client.Rpc.State == Taltedex.Core.Rpc.ConnectionState.Open,
             _busy.Contains("upload"));
     }
 

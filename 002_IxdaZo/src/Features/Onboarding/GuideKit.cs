@@ -133,10 +133,10 @@ public static class GuideKit
         {
             switch (span.Kind)
             {
-                case GuideText.Kind.Strong:
+                case GuideText.Kind.Bold:
                     inlines.Add(new Run { Text = span.Text, FontWeight = FontWeights.SemiBold });
                     break;
-                case GuideText.Kind.StrongCode:
+                case GuideText.Kind.Key:
                     inlines.Add(new Run { Text = span.Text, FontWeight = FontWeights.SemiBold, FontFamily = CodeFont });
                     break;
                 case GuideText.Kind.Code:

@@ -13,7 +13,7 @@ namespace IxdaZo.Features.Onboarding;
 public static class GuideScreens
 {
     /// <summary>
-    /// Maps each step to a freshly built screen. Any step without a case here, OnboardingStep.Entry
+    /// Maps each step to a freshly built screen. Any step without a case here, OnboardingStep.Connect
     /// included, throws ArgumentOutOfRangeException.
     /// </summary>
     public static FrameworkElement Build(OnboardingStep step, GuideContext c) => step switch
@@ -21,16 +21,16 @@ public static class GuideScreens
         OnboardingStep.Welcome => new WelcomeScreen(c),
         OnboardingStep.Start => Start(c),
         OnboardingStep.GetTaltedex => GetTaltedex(c),
-        OnboardingStep.LetTaltedex => LetTaltedex(c),
+        OnboardingStep.Taltedex => LetTaltedex(c),
         OnboardingStep.Where => Where(c),
-        OnboardingStep.ThisComputer => QuickCommand(OnboardingCopy.QuickKind.ThisComputer, c),
-        OnboardingStep.DesktopApp => QuickCommand(OnboardingCopy.QuickKind.DesktopApp, c),
-        OnboardingStep.ThisComputerRun => QuickRun(OnboardingCopy.QuickKind.ThisComputer, c),
-        OnboardingStep.DesktopAppRun => QuickRun(OnboardingCopy.QuickKind.DesktopApp, c),
-        OnboardingStep.ThisComputerAddress => QuickAddress(OnboardingCopy.QuickKind.ThisComputer, c),
-        OnboardingStep.DesktopAppAddress => QuickAddress(OnboardingCopy.QuickKind.DesktopApp, c),
-        OnboardingStep.WindowsTailscale => WindowsTailscale(c),
-        OnboardingStep.WindowsMessage => WindowsMessage(c),
+        OnboardingStep.Mac1 => QuickCommand(OnboardingCopy.QuickKind.Mac, c),
+        OnboardingStep.Linux1 => QuickCommand(OnboardingCopy.QuickKind.Linux, c),
+        OnboardingStep.Mac2 => QuickRun(OnboardingCopy.QuickKind.Mac, c),
+        OnboardingStep.Linux2 => QuickRun(OnboardingCopy.QuickKind.Linux, c),
+        OnboardingStep.Mac3 => QuickAddress(OnboardingCopy.QuickKind.Mac, c),
+        OnboardingStep.Linux3 => QuickAddress(OnboardingCopy.QuickKind.Linux, c),
+        OnboardingStep.Other1 => WindowsTailscale(c),
+        OnboardingStep.Other2 => WindowsMessage(c),
         OnboardingStep.Manual => Manual(c),
         _ => throw new ArgumentOutOfRangeException(nameof(step)),
     };
@@ -66,14 +66,14 @@ public static class GuideScreens
         return GuideKit.Page("Get Taltedex first.",
             [GuideKit.Paragraph("Taltedex is the AI agent that IxdaZo talks to. There are two ways to get one."),
             buttons,
-            GuideKit.Paragraph("After you install it, come back here and click **I’ve Installed Taltedex**.", dim: true)],
-            [GuideKit.Action("I’ve Installed Taltedex", () => c.Go(OnboardingStep.Start), primary: false)],
+            GuideKit.Paragraph("After you install it, come back here and click **I’ve Installed Taltedex**.")],
+            [GuideKit.Action("I’ve Installed Taltedex", () => c.Go(OnboardingStep.Start), prominent: false)],
             link, c.Centred);
     }
 
     private static FrameworkElement LetTaltedex(GuideContext c)
     {
-        var message = GuideKit.Block(OnboardingCopy.Text(OnboardingCopy.FeedbackKind.LetTaltedex, c.Reach.TailnetOnly));
+        var message = GuideKit.Block(OnboardingCopy.Text(OnboardingCopy.FeedbackKind.Agent, c.Reach.TailnetOnly));
         var steps = new ContentControl { IsTabStop = false, HorizontalContentAlignment = HorizontalAlignment.Stretch };
         var foot = new ContentControl { IsTabStop = false, HorizontalContentAlignment = HorizontalAlignment.Stretch };
 
@@ -82,14 +82,13 @@ public static class GuideScreens
         // other child throws InvalidCastException.
         void Mirror()
         {
-            ((TextBlock)message.Child).Text = OnboardingCopy.Text(OnboardingCopy.FeedbackKind.LetTaltedex, c.Reach.TailnetOnly);
+            ((TextBlock)message.Child).Text = OnboardingCopy.Text(OnboardingCopy.FeedbackKind.Agent, c.Reach.TailnetOnly);
             steps.Content = GuideKit.Steps(c.Reach.TailnetOnly ? OnboardingCopy.Tailnet.LetTaltedexSteps : OnboardingCopy.LetTaltedex.Steps);
             foot.Content = GuideKit.Paragraph((c.Reach.TailnetOnly
                     ? "Leave Tailscale connected on this PC: the address works only on your Tailscale network. "
                     : "Tailscale runs only on that computer: nothing to install on this PC. ")
                 + "Works when Taltedex runs on a Mac or Linux, servers included. "
-                + "Taltedex on Windows? Click **Set It Up Myself**.",
-                dim: true);
+                + "Taltedex on Windows? Click **Set It Up Myself**.");
         }
 
         // Must run before the page is built, or steps and foot would start out empty.
@@ -97,14 +96,14 @@ public static class GuideScreens
         var disclosure = GuideKit.Disclosure("Show the message", message);
         // The reach is passed as a lambda, not a value, so a copy after a toggle uses the current
         // setting.
-        var command = GuideKit.CommandCard(OnboardingCopy.FeedbackKind.LetTaltedex, "Copy Message", c.Actions, () => c.Reach.TailnetOnly, disclosure);
+        var command = GuideKit.CommandCard(OnboardingCopy.FeedbackKind.Agent, "Copy Message", c.Actions, () => c.Reach.TailnetOnly, disclosure);
         var toggle = GuideKit.TailnetToggle(c.Reach, Mirror);
 
         return GuideKit.Page("Let Taltedex set it up.",
             [GuideKit.Paragraph("Send this message to your Taltedex, wherever you chat with it: Telegram, Discord, the Taltedex app or its terminal. Taltedex sets up its own computer for you."),
             command, steps, foot, toggle],
-            [GuideKit.Action("I Have the Address", () => c.Go(OnboardingStep.Entry), primary: true),
-            GuideKit.Action("Set It Up Myself", () => c.Go(OnboardingStep.Where), primary: false)],
+            [GuideKit.Action("I Have the Address", () => c.Go(OnboardingStep.Connect), prominent: true),
+            GuideKit.Action("Set It Up Myself", () => c.Go(OnboardingStep.Where), prominent: false)],
             null, c.Centred);
     }
 
@@ -121,8 +120,8 @@ public static class GuideScreens
 
     private static FrameworkElement QuickCommand(OnboardingCopy.QuickKind kind, GuideContext c)
     {
-        // This computer uses the terminal command; the desktop app uses its own text.
-        var feedback = kind == OnboardingCopy.QuickKind.ThisComputer ? OnboardingCopy.FeedbackKind.Terminal : OnboardingCopy.FeedbackKind.DesktopApp;
+        // A Mac uses the Terminal command; Linux the same command, confirmed for a terminal there.
+        var feedback = kind == OnboardingCopy.QuickKind.Mac ? OnboardingCopy.FeedbackKind.Connect : OnboardingCopy.FeedbackKind.ConnectLinux;
         // Read once per build. The toggle below updates only the command text, so the heading,
         // lead, footnote and button label keep the reach that was set when the screen was built.
         var content = OnboardingCopy.QuickFor(kind, c.Reach.TailnetOnly);
@@ -137,10 +136,10 @@ public static class GuideScreens
         return GuideKit.Page(content.Heading1,
             [GuideKit.Paragraph(content.Lead1),
             card,
-            GuideKit.Paragraph(content.Footnote1, dim: true),
+            GuideKit.Paragraph(content.Footnote1),
             toggle],
             [GuideKit.Action(content.Next,
-                () => c.Go(kind == OnboardingCopy.QuickKind.ThisComputer ? OnboardingStep.ThisComputerRun : OnboardingStep.DesktopAppRun))],
+                () => c.Go(kind == OnboardingCopy.QuickKind.Mac ? OnboardingStep.Mac2 : OnboardingStep.Linux2))],
             null, c.Centred);
     }
 
@@ -158,7 +157,7 @@ public static class GuideScreens
             card.Children.Add(new TextBlock { Text = item.Problem, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
             // Links inside a fix report open failures to the page's error line rather than to each
             // card.
-            card.Children.Add(GuideKit.Paragraph(item.Fix, link: address => GuideKit.OpenLink(c.Actions, address, error), dim: true));
+            card.Children.Add(GuideKit.Paragraph(item.Fix, onLink: address => GuideKit.OpenLink(c.Actions, address, error)));
             trouble.Children.Add(card);
         }
 
@@ -167,7 +166,7 @@ public static class GuideScreens
             GuideKit.Note(content.Note2),
             GuideKit.Disclosure(content.TroubleTitle, trouble)],
             [GuideKit.Action(content.Next,
-                () => c.Go(kind == OnboardingCopy.QuickKind.ThisComputer ? OnboardingStep.ThisComputerAddress : OnboardingStep.DesktopAppAddress))],
+                () => c.Go(kind == OnboardingCopy.QuickKind.Mac ? OnboardingStep.Mac3 : OnboardingStep.Linux3))],
             error, c.Centred);
     }
 
@@ -179,7 +178,7 @@ public static class GuideScreens
             [GuideKit.Paragraph(content.Lead3),
             GuideKit.Steps(content.Steps3),
             GuideKit.Note(content.Note3)],
-            [GuideKit.Action(content.TypeAddress, () => c.Go(OnboardingStep.Entry))],
+            [GuideKit.Action(content.TypeAddress, () => c.Go(OnboardingStep.Connect))],
             null, c.Centred);
     }
 
@@ -199,7 +198,7 @@ public static class GuideScreens
         return GuideKit.Page("Install Tailscale on both.",
             [GuideKit.Paragraph("Tailscale is a free app that privately links this PC and the computer running Taltedex, wherever you are."),
             steps],
-            [GuideKit.Action("Next", () => c.Go(OnboardingStep.WindowsMessage))],
+            [GuideKit.Action("Next", () => c.Go(OnboardingStep.Other2))],
             error, c.Centred);
     }
 
@@ -217,7 +216,7 @@ public static class GuideScreens
             card,
             GuideKit.Paragraph("Taltedex does the setup, has you choose a password, then tells you the **address** and **username** to sign in with."),
             self],
-            [GuideKit.Action("Next: Sign In", () => c.Go(OnboardingStep.Entry))],
+            [GuideKit.Action("Next: Sign In", () => c.Go(OnboardingStep.Connect))],
             null, c.Centred);
     }
 
@@ -246,8 +245,8 @@ public static class GuideScreens
             // Copy returns false on failure, and that case shows its own message instead of a
             // silent no-op.
             GuideKit.Say(status, c.Actions.Copy(OnboardingCopy.SetupStepsText)
-                ? OnboardingCopy.Copied(OnboardingCopy.FeedbackKind.SetupSteps)
-                : OnboardingCopy.CouldNotCopy(OnboardingCopy.FeedbackKind.SetupSteps));
+                ? OnboardingCopy.Copied(OnboardingCopy.FeedbackKind.Steps)
+                : OnboardingCopy.CouldNotCopy(OnboardingCopy.FeedbackKind.Steps));
         });
         var footer = new StackPanel { Spacing = 4, Children = { all, status } };
 
@@ -260,24 +259,24 @@ public static class GuideScreens
         return GuideKit.Page("Set it up yourself.",
             [GuideKit.Paragraph(
                 "Type these on the computer running Taltedex, not on this PC. Tailscale should already be on both, signed in to the same account, with MagicDNS and HTTPS Certificates turned on in its <<admin console|https://login.tailscale.com/admin/dns>>.",
-                link: OpenDoc),
+                onLink: OpenDoc),
             footer,
             Section(1, "Share Taltedex on your Tailscale network",
                 GuideKit.Block("tailscale serve --bg 9119"),
-                GuideKit.Paragraph("It prints your address, like https://your-computer.your-tailnet.ts.net. If this computer already shares something with Tailscale Serve, this replaces it: use --https=8443 instead and add :8443 to the address.", dim: true),
+                GuideKit.Paragraph("It prints your address, like https://your-computer.your-tailnet.ts.net. If this computer already shares something with Tailscale Serve, this replaces it: use --https=8443 instead and add :8443 to the address."),
                 GuideKit.Link("Tailscale Serve guide", () => OpenDoc("https://tailscale.com/docs/features/tailscale-serve")),
-                GuideKit.Paragraph("Not using Tailscale? Any address this PC can reach works: your own VPN such as WireGuard, your local network, or your own https:// address. Skip this step and use that address in step 2.", dim: true)),
+                GuideKit.Paragraph("Not using Tailscale? Any address this PC can reach works: your own VPN such as WireGuard, your local network, or your own https:// address. Skip this step and use that address in step 2.")),
             Section(2, "Turn on sign-in",
-                GuideKit.Paragraph("Make a secret:", dim: true),
+                GuideKit.Paragraph("Make a secret:"),
                 GuideKit.Block("openssl rand -base64 32"),
-                GuideKit.Paragraph("Add four lines to the file ~/.taltedex/.env, with your own username, password, that secret and the address from step 1:", dim: true),
+                GuideKit.Paragraph("Add four lines to the file ~/.taltedex/.env, with your own username, password, that secret and the address from step 1:"),
                 GuideKit.Block(OnboardingCopy.Setup.Env),
-                GuideKit.Paragraph("You choose this username and password here; they aren’t your AI provider’s login. Without the last line, Taltedex turns your PC away.", dim: true),
+                GuideKit.Paragraph("You choose this username and password here; they aren’t your AI provider’s login. Without the last line, Taltedex turns your PC away."),
                 GuideKit.Link("Sign-in guide", () => OpenDoc("https://taltedex-agent.nousresearch.com/docs/user-guide/features/web-dashboard"))),
             Section(3, "Start Taltedex",
-                GuideKit.Paragraph("Run this and leave it running. Restart it whenever you change those lines.", dim: true),
+                GuideKit.Paragraph("Run this and leave it running. Restart it whenever you change those lines."),
                 GuideKit.Block("taltedex dashboard --no-open"))],
-            [GuideKit.Action("Next: Sign In", () => c.Go(OnboardingStep.Entry))],
+            [GuideKit.Action("Next: Sign In", () => c.Go(OnboardingStep.Connect))],
             error, c.Centred);
     }
 }

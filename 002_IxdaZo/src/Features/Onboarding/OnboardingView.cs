@@ -27,7 +27,7 @@ public sealed class OnboardingView : UserControl
     public sealed record Options
     {
         public string? SheetTitle { get; init; }
-        public OnboardingGate.Entry Entry { get; init; } = OnboardingGate.Entry.Setup;
+        public OnboardingGate.Entry Entry { get; init; } = OnboardingGate.Entry.Welcome;
         public string Address { get; init; } = "";
         public string Username { get; init; } = "";
         public string? Notice { get; init; }
@@ -68,7 +68,7 @@ public sealed class OnboardingView : UserControl
     public OnboardingView(Options options)
     {
         _options = options;
-        _stack = new OnboardingStack(firstRun: !IsSheet, entry: options.Entry);
+        _stack = new OnboardingStack(root: !IsSheet, entry: options.Entry);
         _context = new GuideContext
         {
             Go = Go,
@@ -179,7 +179,7 @@ public sealed class OnboardingView : UserControl
     {
         if (_stack.Busy || _locked) return false;
         // Go can be refused by the stack; the address is still filled into the form either way.
-        Go(OnboardingStep.SignIn);
+        Go(OnboardingStep.Connect);
         _form.Fill(address);
         return true;
     }
@@ -203,7 +203,7 @@ public sealed class OnboardingView : UserControl
         var current = _stack.Current;
         // The same SignInForm instance is reused across visits so its entered state survives,
         // while guide screens are built fresh on each render.
-        _host.Content = current == OnboardingStep.SignIn ? (UIElement)_form : GuideScreens.Build(current, _context);
+        _host.Content = current == OnboardingStep.Connect ? (UIElement)_form : GuideScreens.Build(current, _context);
         ApplyBar();
     }
 
@@ -232,7 +232,7 @@ public sealed class OnboardingView : UserControl
         _cancel.Visibility = IsSheet && !_locked ? Visibility.Visible : Visibility.Collapsed;
         // The gateway switcher appears only on the sign-in step, and only when other gateways
         // exist.
-        _others.Visibility = !_locked && _options.OtherGateways.Count > 0 && _stack.Current == OnboardingStep.SignIn
+        _others.Visibility = !_locked && _options.OtherGateways.Count > 0 && _stack.Current == OnboardingStep.Connect
             ? Visibility.Visible : Visibility.Collapsed;
         _eyebrow.Text = _locked ? "" : OnboardingStack.Eyebrow(_stack.Current);
     }

@@ -13,6 +13,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.System;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
 
 namespace IxdaZo.Features.Onboarding;
 
@@ -456,7 +457,7 @@ public sealed class SignInForm : UserControl
             _passwordWay.Children.Add(_nameField);
             _passwordWay.Children.Add(_signIn);
         }
-        _signIn.Style = way == SignInWays.ServerHasNone ? GuideKit.Style("AccentButtonStyle") : GuideKit.Style("DefaultButtonStyle");
+        _signIn.Style = way == SignInWays.Password ? GuideKit.Style("AccentButtonStyle") : GuideKit.Style("DefaultButtonStyle");
 
         // Also repaints the button contents and the Continue rule for the new layout.
         ApplyBusy(null);
@@ -467,6 +468,7 @@ public sealed class SignInForm : UserControl
     private void ApplyBusy(Way? busy)
     {
         IsBusy = busy != null;
+        BusyChanged?.Invoke(IsBusy);
         _address.IsEnabled = _username.IsEnabled = _password.IsEnabled = _name.IsEnabled = !IsBusy;
         _quavavan.IsEnabled = _signIn.IsEnabled = _help.IsEnabled = !IsBusy;
         // Same rule as in AddressChanged and SetChecking: there must be text, no probe running and
@@ -572,42 +574,28 @@ public sealed class SignInForm : UserControl
             // Confirm the gateway's API/engine versions while still busy, so we
             // can tell whether this Taltedex speaks HQ's protocol before handing
             // the session to the host. Reject a poor API/engine before entering.
-            var compatibility = await GatewayCompatibility.EnsureLoadedAsync(ct => SignIn.CompatibilityAsync(session, ct), _windowStop);
+            var compatibility = await GatewayCompatibility.CappedAsync(ct => SignIn.CompatibilityAsync(session, ct), stop: _windowStop);
             // The try-block's return still runs the finally, so the form is unlocked before
             // control goes back.
-            SignedIn?.Invoke(session, SignInOutcome.Completed(way == Way.Quavavan ? SignInOutcome.Path.Quavavan : SignInOutcome.Path.Password, compatibility));
+            SignedIn?.Invoke(session, compatibility.Outdated is { } outdated ? new SignInOutcome(outdated) : SignInOutcome.Enter);
             return;
         }
         catch (GatewayException error)
         {
-            // A rejected remembered sign-in retracts the guide into
-            // the card: nothing to do with the form, and every path
-            // caught here leaves it untouched, so the tester's
-            // address, name and username are still there to read and
-            // fix. A poor API/engine also retracts as the assistant's fault,
-            // not the form's; a raw SDK string never reaches the user.
+            // A poor API/engine or a gateway that turns this address away is the gateway's
+            // fault, not the form's: the form keeps the address, name and username to read and
+            // fix, and shows the remedy in plain words, never a raw SDK string.
             if (error.Code is GatewayErrors.Upgrade or GatewayErrors.Misconfigured)
-            {
-                session?.Dispose();
                 AppLog.Note("signin", $"the gateway can't keep a sign-in: {error.Code}");
-                // The session is null here too; the outcome alone tells the host which way to
-                // retract.
-                SignedIn?.Invoke(null!, SignInOutcome.Retracted(error.Code == GatewayErrors.Misconfigured
-                    ? SignInOutcome.Retract.Misconfigured : SignInOutcome.Retract.NotRecognised));
-                return;
-            }
 
             // Unreachable marks the address and AuthFailed marks the password. Any other code only
             // shows the message.
-            Fail(Taltedex.Core.Onboarding.SignInCopy.Message(error.Code), error.Code == GatewayErrors.Unreachable, error.Code == GatewayErrors.AuthFailed);
+            Fail(Taltedex.Core.Onboarding.SignInCopy.Message(error), error.Code == GatewayErrors.Unreachable, error.Code == GatewayErrors.AuthFailed);
         }
         finally { ApplyBusy(null); }
-        // Only reached after a GatewayException that didn't retract. A session the sign-in did
-        // return, before the compatibility check failed, is dropped here.
+        // Only reached after a GatewayException. A session the sign-in did return, before the
+        // compatibility check failed, is dropped here; the form stays, unlocked by ApplyBusy.
         session?.Dispose();
-        // The host hears that the attempt ended on the form, with a null session, so it can unlock
-        // whatever it locked.
-        SignedIn?.Invoke(null!, SignInOutcome.Stayed);
     }
 
     private void Fail(string message, bool markAddress, bool markPassword)

@@ -1,6 +1,5 @@
 using Taltedex.Core.Onboarding;
 using Taltedex.Core.Settings;
-using IxdaZo.Features.Chat;
 using IxdaZo.Features.Settings;
 using IxdaZo.Services;
 using Microsoft.UI.Dispatching;
@@ -55,9 +54,9 @@ public sealed partial class WelcomeScreen : UserControl
         // With no context (the parameterless constructor), both buttons do nothing when clicked.
         if (c is not null)
         {
-            Start.Click += (_, _) => c.Go(OnboardingStep.Install);
+            Start.Click += (_, _) => c.Go(OnboardingStep.Start);
 
-            Address.Click += (_, _) => c.Go(OnboardingStep.Address);
+            Address.Click += (_, _) => c.Go(OnboardingStep.Connect);
         }
         // A guide that isn't centred starts the column at the top with its own padding instead of
         // centring it.

@@ -1,6 +1,5 @@
 using Windows.Foundation;
 using Taltedex.Core.Settings;
-using IxdaZo.Features.Chat;
 using IxdaZo.Features.Settings;
 using IxdaZo.Services;
 using Microsoft.UI;

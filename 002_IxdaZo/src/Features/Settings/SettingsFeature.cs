@@ -219,7 +219,7 @@ public static class SettingsFeature
         {
             ConnectionState.Open => GatewayConnection.Running,
             ConnectionState.Connecting => GatewayConnection.Starting,
-            ConnectionState.Closed
+            ConnectionState.Offline
             => _wasOpen ? GatewayConnection.Reconnecting
                         : GatewayConnection.Stopped,
             _ => GatewayConnection.Failed,

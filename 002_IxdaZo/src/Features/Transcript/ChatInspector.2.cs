@@ -143,7 +143,7 @@ public sealed class ChatInspector
         // The panel's content comes from Core.
         ChatInfoPanelContent? content = ChatInfoPanel.Content(_session.Title, _session.Profile, hub?.Sessions.Row(_session.Profile, _session.StoredId),
             _session.StoredId, profile?.Profile.Model, owner, hub?.Client.Session.Address.Base.Host ?? "",
-            ChatInfoPanel.GatewayNote(hub?.Client.Rpc.State ?? ConnectionState.Connected));
+            ChatInfoPanel.GatewayNote(hub?.Client.Rpc.State ?? ConnectionState.Open));
         // Content may be null, and then the page shows the "No Info" note instead.
         if (content is null) return Note("\uE946", "No Info", "This chat has nothing to show yet.");
 

@@ -581,7 +581,7 @@ public sealed class ChatInspector : IDisposable
             model: bot?.Profile.Model,
             ownerName: owner,
             host: list?.Client.Session.Address.Base.Host ?? "",
-            gatewayNote: ChatInfoPanel.GatewayNote(list?.Client.Rpc.State ?? ConnectionState.Disconnected));
+            gatewayNote: ChatInfoPanel.GatewayNote(list?.Client.Rpc.State ?? ConnectionState.Offline));
         if (content is null) return Note("\uE946", "No Info", "This chat has nothing to show yet.");
 
         var dim = Res<Brush>("TextFillColorSecondaryBrush");
