@@ -72,7 +72,7 @@ public sealed partial class GatewayStandIn
                 var rt = LiveRuntime(p);
                 var running = rt.Turn is { } turn && !turn.IsCancellationRequested;
                 rt.Turn?.Cancel();
-                return new JsonObject { ["ok"] = true, ["interrupted"] = running };
+                return new JsonObject { ["ok"] = true, ["interrupted"] = running, ["status"] = running ? "interrupted" : "not_interrupted" };
             }
         });
         // A steer joins the running reply at its next chunk; with no reply running, it joins the next one.

@@ -25,7 +25,7 @@ public sealed class AttachmentsTests
 
         Assert.Empty(await center.AddPicksAsync(chat.DraftScope, "default",
             [new(Path.Combine(picked, "dot.png"), "dot.png", PickSource.Files), new(Path.Combine(picked, "notes.txt"), "notes.txt", PickSource.Files)]));
-        await Signed.Until(() => center.GetDraft(chat.DraftScope).Attachments.All(a => a.Upload is UploadState.Uploaded), "the uploads");
+        // Sent at once: the send waits for the uploads.
         await chat.SendAsync("what are these", center.GetDraft(chat.DraftScope).Attachments, center);
         await Signed.Until(() => !chat.Busy && chat.Messages[^1].Text.Contains("Images: dot.png"), "the reply");
 

@@ -29,6 +29,25 @@ public sealed class BotPagesTests
     }
 
     [Fact]
+    public async Task AnotherToolsChatIsImportedOnceAsABotsSession()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        Directory.CreateDirectory(Path.Combine(gw.Workspace, ".foreign", "claude"));
+        File.WriteAllLines(Path.Combine(gw.Workspace, ".foreign", "claude", "fix.jsonl"),
+            ["""{"role":"user","content":"fix the build"}""", """{"role":"assistant","content":"done"}"""]);
+        await using var client = await Signed.InAsync(gw.Url);
+        var store = new ForeignSessionsStore(new ClientPagesGateway(client), "default");
+
+        await store.Reload();
+        var chat = store.Rows.Single();
+        Assert.Equal(["fix the build", "done"], (await store.PreviewAsync(chat)).Messages.Select(t => t.Content));
+        var made = await store.ImportAsync(chat);
+        Assert.False(made.AlreadyImported);
+        Assert.Equal(2, gw.Rows(made.SessionId)!.Count);
+        Assert.Equal(new ForeignImportResult(made.SessionId, true), await store.ImportAsync(chat));
+    }
+
+    [Fact]
     public async Task AGatewayRestartIsFollowedToItsEndAndTheSocketComesBack()
     {
         await using var gw = await GatewayFixture.StartAsync();

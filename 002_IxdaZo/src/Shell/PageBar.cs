@@ -13,7 +13,7 @@ public static class PageBar
     /// </summary>
     public static string TitleId(string page) => page + ".title";
 
-    public static void Title(TextBlock title, string page)
+    public static void Title(TextBlock title, string? page = null)
     {
         title.FontSize = DesktopLook.PageTitleSize(ThemeService.State.DesktopLook);
         title.FontWeight = new Windows.UI.Text.FontWeight { Weight = 600 };

@@ -26,6 +26,9 @@ using Windows.Devices.Enumeration;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.System;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
+using DispatcherQueueHandler = Microsoft.UI.Dispatching.DispatcherQueueHandler;
 
 namespace IxdaZo.Features.Attachments;
 

@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Windows.UI;
-using Screen = IxdaZo.Shell.PageScreen;
 
 namespace IxdaZo.Features.BotPages;
 
@@ -63,9 +62,10 @@ internal sealed class ImportList : Screen
     }
 
     /// <summary>
-    /// Only a manual refresh passes mayPrompt: true. The first load in Shown uses the default.
+    /// Only a manual refresh passes keeping: true, so the rows stay while they are re-read. The
+    /// first load in Shown uses the default.
     /// </summary>
-    public override void Refresh() => Store.Reload(mayPrompt: true);
+    public override void Refresh() => Store.Reload(keeping: true);
 
     private void ChooseBot(string profile)
     {
@@ -189,9 +189,9 @@ internal sealed class ImportList : Screen
         content.Children.Add(Kit.Text(ForeignWords.Title(s), 15, null, true, maxLines: 3));
         // The current time is passed in so relative dates are worked out when the page is built.
         var detail = ForeignWords.Detail(s, DateTimeOffset.UtcNow);
-        // The label prefix is added only for the OtherApps source, and only when the label is
-        // non-empty.
-        if (Store.Source == ForeignSessionsStore.SourceKind.OtherApps && s.Label.Length > 0)
+        // The label prefix is added only for the All source, where the rows mix agents, and only
+        // when the label is non-empty.
+        if (Store.Source == ForeignSessionsStore.SourceKind.All && s.Label.Length > 0)
         {
             detail = $"{s.Label} · {detail}";
         }
@@ -202,7 +202,7 @@ internal sealed class ImportList : Screen
         }
         // The preview gets this list so it imports through the same Store and target profile.
         var link = Kit.LinkRow(content, () => Host.Push(new ImportPreview(this, s)), chevron: true,
-            automationName: ForeignWords.Spoken(s, DateTimeOffset.UtcNow));
+            name: ForeignWords.Spoken(s, DateTimeOffset.UtcNow));
         AutomationProperties.SetAutomationId(link, $"{Row}.row.{s.Id}");
         return link;
     }

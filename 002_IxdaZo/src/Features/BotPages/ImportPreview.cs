@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Windows.UI;
-using Screen = IxdaZo.Shell.PageScreen;
 
 namespace IxdaZo.Features.BotPages;
 

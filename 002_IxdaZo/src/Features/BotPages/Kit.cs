@@ -491,11 +491,11 @@ public static class Kit
             {
                 Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 8,
             };
-            if (w.Progress) row.Children.Add(new ProgressRing { IsActive = true, Width = 16, Height = 16 });
+            if (w.Busy) row.Children.Add(new ProgressRing { IsActive = true, Width = 16, Height = 16 });
             // Red for errors, secondary for in-progress or untracked phases, green for any other
             // settled phase.
-            row.Children.Add(Text(w.Text, 13, w.Error ? Red
-                : w.Progress || run.Current is GatewayActionRun.Phase.Untracked ? Secondary : Green, wrap: true));
+            row.Children.Add(Text(w.Title, 13, w.Failed ? Red
+                : w.Busy || run.Current is GatewayActionRun.Phase.Untracked ? Secondary : Green, wrap: true));
             stack.Children.Add(row);
         }
         // The restart button appears only in the full form, only with write access, and never

@@ -374,10 +374,10 @@ internal sealed class MessagingModel : Screen
         // the gateway in use when the flow began.
         var api = Api;
         return new TelegramSetup(new TelegramSetup.Calls(
-            start: ct => api.TelegramStartAsync(null, profile, ct),
-            status: (id, ct) => api.TelegramStatusAsync(id, profile, ct),
-            apply: (id, allowed, ct) => api.TelegramApplyAsync(id, allowed, profile, ct),
-            cancel: id => api.TelegramCancelAsync(id, profile)));
+            Start: ct => api.TelegramStartAsync(null, profile, ct),
+            Status: (id, ct) => api.TelegramStatusAsync(id, profile, ct),
+            Apply: (id, allowed, ct) => api.TelegramApplyAsync(id, allowed, profile, ct),
+            Cancel: id => api.TelegramCancelAsync(id, profile)));
     }
 
     internal void TelegramApplied(TelegramSetupApplied applied, string flowProfile)
@@ -446,9 +446,9 @@ internal sealed class MessagingModel : Screen
 
     internal static Brush ToneBrush(MessagingStatus.Tone t) => t switch
     {
-        MessagingStatus.Tone.Ok => Kit.Green,
+        MessagingStatus.Tone.Good => Kit.Green,
         MessagingStatus.Tone.Warn => Kit.Orange,
-        MessagingStatus.Tone.Crash => Kit.Red,
+        MessagingStatus.Tone.Bad => Kit.Red,
         _ => Kit.Secondary,
     };
 
@@ -463,11 +463,11 @@ internal sealed class MessagingModel : Screen
         var copy = new StackPanel { Spacing = 3 };
         copy.Children.Add(Kit.Text(p.Name, 14, bold: true));
         copy.Children.Add(Kit.StatusLine(p.Status.Text, ToneBrush(p.Status.Kind),
-            p.Status.Kind == MessagingStatus.Tone.Crash));
+            p.Status.Kind == MessagingStatus.Tone.Bad));
         row.Children.Add(copy);
 
         var button = Kit.LinkRow(row, () => Host.Push(new MessagingPlatformScreen(this, p.Id)),
-            spare: true, automationName: p.Name + ", " + p.Status.Text);
+            name: p.Name + ", " + p.Status.Text);
         AutomationProperties.SetAutomationId(button, "messaging.row." + p.Id);
         return button;
     }

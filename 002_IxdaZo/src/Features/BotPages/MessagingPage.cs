@@ -1,6 +1,5 @@
 using IxdaZo.Shell;
 using Microsoft.UI.Xaml;
-using Screen = IxdaZo.Shell.PageScreen;
 
 namespace IxdaZo.Features.BotPages;
 

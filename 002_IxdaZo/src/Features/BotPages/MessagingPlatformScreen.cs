@@ -35,7 +35,7 @@ sealed class MessagingPlatformScreen(MessagingModel model, string id) : Screen
         if (p.Description.Length > 0)
             head.Children.Add(Kit.Text(p.Description, 13, Kit.Secondary));
         var status = Kit.StatusLine(p.Status.Text, MessagingModel.ToneBrush(p.Status.Kind),
-            p.Status.Kind == MessagingStatus.Tone.Attention);
+            p.Status.Kind == MessagingStatus.Tone.Bad);
         AutomationProperties.SetAutomationId(status, "messaging.platform.status");
         head.Children.Add(status);
         col.Children.Add(Kit.Card(Kit.Row(head, minHeight: 44)));
@@ -45,7 +45,7 @@ sealed class MessagingPlatformScreen(MessagingModel model, string id) : Screen
         {
             col.Children.Add(new Border { Height = 16 });
             var setup = Kit.Push("Set Up with Telegram", () => TelegramSetupDialog.ShowAsync(_model),
-                primary: true);
+                accent: true);
             setup.IsEnabled = _model.CanWrite;
             AutomationProperties.SetAutomationId(setup, "messaging.telegram.setup");
             col.Children.Add(setup);
@@ -61,7 +61,7 @@ sealed class MessagingPlatformScreen(MessagingModel model, string id) : Screen
             // the prompt back.
             var done = _model.Restart.Current is GatewayActionRun.Phase.Finished { Ok: true } && !_model.RestartNeeded;
             col.Children.Add(Kit.RestartNotice("Restart your gateway to use this change.", _model.Restart, _model.CanWrite,
-                _model.AskRestart, done));
+                () => _ = _model.AskRestart(), done));
         }
 
         col.Children.Add(new Border { Height = 16 });

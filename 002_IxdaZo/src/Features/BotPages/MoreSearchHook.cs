@@ -133,9 +133,9 @@ public static class MoreSearchHook
         MoreSearch.Item item, IReadOnlyList<Taltedex.Core.Model.Bot> bots)
     {
         // A settings route takes precedence and skips the kind switch.
-        switch (OpenQuickly.Route(kind, item))
+        switch (Taltedex.Core.Shell.OpenQuickly.Route(kind, item))
         {
-            case OpenQuickly.OpenSettings o:
+            case Taltedex.Core.Shell.OpenQuickly.OpenSettings o:
                 SettingsWindows.Show(o.Argument);
                 return;
             default:
@@ -143,10 +143,10 @@ public static class MoreSearchHook
         }
         switch (kind)
         {
-            case MoreSearch.Kind.Navigate:
+            case MoreSearch.Kind.GoTo:
                 Navigator.Open(item.Id);
                 break;
-            case MoreSearch.Kind.ChatBot:
+            case MoreSearch.Kind.Bots:
             {
                 var bot = bots.FirstOrDefault(b => b.Name == item.Id);
                 // If the bot was removed after the results were built, the click does nothing.
@@ -154,14 +154,14 @@ public static class MoreSearchHook
                     Navigator.Go(new BotChatDestination(bot));
                 break;
             }
-            case MoreSearch.Kind.ChatSession:
+            case MoreSearch.Kind.Sessions:
             {
                 var split = item.Id.IndexOf('|');
                 Navigator.Go(new ChatDestination(item.Id[..split], item.Id[(split + 1)..],
                     item.Title, ""));
                 break;
             }
-            case MoreSearch.Kind.Action:
+            case MoreSearch.Kind.Actions:
             {
                 // An unknown action id does nothing.
                 switch (item.Id)

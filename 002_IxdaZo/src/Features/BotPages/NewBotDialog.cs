@@ -126,7 +126,7 @@ internal static class NewBotDialog
             // The slug comes from Name and Display Name together. An empty slug is previewed as
             // "new-bot" but is never valid to create.
             var parts = BotIdentity.ProfileIdentity(name.Text, title.Text);
-            var slug = parts.slug;
+            var slug = parts.Id;
             var shown = BotIdentity.DisplayName(slug.Length == 0 ? "new-bot" : slug, title.Text);
 
             var valid = BotIdentity.IsValidProfileId(slug);
@@ -142,7 +142,8 @@ internal static class NewBotDialog
 
             head.Content = new BotHead
             {
-                Bot = new Bot(slug.Length == 0 ? "new-bot" : slug, BotIdentity.DisplayName(slug, title.Text), null),
+                Bot = new Bot(slug.Length == 0 ? "new-bot" : slug, BotIdentity.DisplayName(slug, title.Text),
+                    null, null, false, false, false, null, false, null, null),
                 DisplayName = shown,
                 Width = 72,
                 Height = 72,
@@ -190,7 +191,7 @@ internal static class NewBotDialog
             {
                 // Prefers the error's own title. Otherwise it builds one from the name as typed,
                 // e.g. "Inbox Triage".
-                var t = ex is BotWriteException be ? be.Title : NewBotWords.FailTitle(BotIdentity.DisplayName(BotIdentity.ProfileIdentity(name.Text, title.Text).slug, title.Text));
+                var t = ex is BotWriteException be ? be.Title : NewBotWords.FailTitle(BotIdentity.DisplayName(BotIdentity.ProfileIdentity(name.Text, title.Text).Id, title.Text));
                 var m = ex is BotWriteException be2 ? be2.Message : PagesRest.Reason(ex);
                 // Cleared before Hide, because the Closing handler cancels any non-Primary close
                 // while creating is true.

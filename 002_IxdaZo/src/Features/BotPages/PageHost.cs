@@ -14,6 +14,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using Windows.System;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
 using FontIcon = Microsoft.UI.Xaml.Controls.FontIcon;
 using Rpc = Taltedex.Core.Rpc;
 using WinUiGridLength = Microsoft.UI.Xaml.GridLength;

@@ -42,17 +42,17 @@ internal sealed class ProfileDetail(ProfilesList list, string name) : Screen
         head.Children.Add(heading);
         column.Children.Add(head);
 
-        var facts = new List<UIElement> { Kit.Fact("Bot ID", row.Name, wrap: true) };
+        var facts = new List<UIElement> { Kit.Fact("Bot ID", row.Name) };
 
         if (list.ModelName(row) is { } model)
-            facts.Add(Kit.Fact("Default Model", model, wrap: true));
+            facts.Add(Kit.Fact("Default Model", model));
 
         if (row.Provider is { } provider)
-            facts.Add(Kit.Fact("Provider", provider, wrap: true));
+            facts.Add(Kit.Fact("Provider", provider));
 
         // The count is formatted with the invariant culture, so it always shows the same digits
         // whatever the user's locale.
-        facts.Add(Kit.Fact("Skills Installed", row.SkillCount.ToString(System.Globalization.CultureInfo.InvariantCulture), wrap: true));
+        facts.Add(Kit.Fact("Skills Installed", row.SkillCount.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 
         if (row.Path is { } path)
         {
@@ -61,7 +61,7 @@ internal sealed class ProfileDetail(ProfilesList list, string name) : Screen
             folder.Foreground = Kit.Secondary;
             folder.MaxLines = 4;
             where.Children.Add(folder);
-            var row2 = Kit.Row(where, height: 44);
+            var row2 = Kit.Row(where, minHeight: 44);
             // The row is a custom container, so its accessible name is given explicitly: the
             // label, then the path.
             AutomationProperties.SetName(row2, "Folder, " + path);

@@ -521,7 +521,7 @@ internal sealed class SoulEditor : Screen
             AutomationProperties.SetAutomationId(retry, "soul.save-failure.retry");
             note.Children.Add(retry);
 
-            var card = Kit.Card(Kit.Row(note, height: 44));
+            var card = Kit.Card(Kit.Row(note, minHeight: 44));
             card.Margin = new(16, 8, 16, 4);
             return card;
         }
@@ -531,7 +531,7 @@ internal sealed class SoulEditor : Screen
             var note = new StackPanel();
             note.Children.Add(Kit.Text("You can change this once your gateway is back.", 13, Kit.Secondary));
 
-            var card = Kit.Card(Kit.Row(note, height: 44));
+            var card = Kit.Card(Kit.Row(note, minHeight: 44));
             card.Margin = new(16, 8, 16, 4);
             return card;
         }

@@ -78,15 +78,15 @@ internal sealed class WebhookDetail : Screen
         {
             Kit.Fact("Events",
                 route.EventList.Count == 0 ? "All Events"
-                : string.Join(", ", route.EventList), wrap: true),
-            Kit.Fact("Deliver To", WebhookDeliver.Label(route.Deliver), wrap: true),
+                : string.Join(", ", route.EventList)),
+            Kit.Fact("Deliver To", WebhookDeliver.Label(route.Deliver)),
         };
-        if (route.DeliverOnly) stats.Add(Kit.Fact("Deliver Payload Only", "Yes", wrap: true));
+        if (route.DeliverOnly) stats.Add(Kit.Fact("Deliver Payload Only", "Yes"));
         if (route.SkillList.Count > 0)
         {
-            stats.Add(Kit.Fact("Skills", string.Join(", ", route.SkillList), wrap: true));
+            stats.Add(Kit.Fact("Skills", string.Join(", ", route.SkillList)));
         }
-        stats.Add(Kit.Fact("Secret", route.SecretSet ? "Set" : "Not Set", wrap: true));
+        stats.Add(Kit.Fact("Secret", route.SecretSet ? "Set" : "Not Set"));
         // CreatedAt is optional, and the row is left out when it has no value. The time is shown
         // in local time with a fixed pattern, taking month names from the current culture.
         if (route.CreatedAt is DateTimeOffset created)
@@ -94,8 +94,7 @@ internal sealed class WebhookDetail : Screen
             // Only the date and time: the seconds are precision nobody uses.
             stats.Add(Kit.Fact("Created",
                 created.ToLocalTime().ToString("MMM d, yyyy 'at' h:mm tt",
-                    CultureInfo.CurrentCulture),
-                wrap: true));
+                    CultureInfo.CurrentCulture)));
         }
         column.Children.Add(Kit.Card(stats.ToArray()));
 
@@ -118,7 +117,7 @@ internal sealed class WebhookDetail : Screen
         bool busy = Model.Busy.Contains(Name);
         Button delete = Kit.Push(busy ? "Deleting…" : "Delete Webhook", () =>
             Model.AskDelete(route, () => Host.PopTo(Model)),
-            false, danger: true);
+            false, destructive: true);
         delete.IsEnabled = Model.CanWrite && !busy;
         AutomationProperties.SetAutomationId(delete, "webhooks.detail.delete");
         column.Children.Add(delete);

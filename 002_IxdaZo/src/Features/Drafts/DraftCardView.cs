@@ -28,10 +28,10 @@ public static class DraftCardView
     const int BodyClampLines = 14;
 
     /// <summary>
-    /// Overload for a fresh card, which starts Pending with the action buttons showing.
+    /// Overload for a fresh card, which starts Waiting with the action buttons showing.
     /// </summary>
     public static UIElement? TryBuild(ToolCall call, Action<string>? sendMessage)
-        => TryBuild(call, sendMessage, DraftState.Pending);
+        => TryBuild(call, sendMessage, DraftState.Waiting);
 
     public static UIElement? TryBuild(
         ToolCall call,
@@ -263,7 +263,7 @@ public static class DraftCardView
                 Width = 2.5,
                 Margin = new Thickness(11, 2, 0, 2),
                 CornerRadius = new CornerRadius(1.25),
-                Background = ThemeBrushes.Get(state == DraftState.Pending ? "HQTintBrush" : "HQSeparatorBrush"),
+                Background = ThemeBrushes.Get(state == DraftState.Waiting ? "HQTintBrush" : "HQSeparatorBrush"),
             });
             var right = new StackPanel { Spacing = 4 };
             // A collapsed body clamps to BodyClampLines, and MaxLines 0 removes the limit when

@@ -10,6 +10,7 @@
 using Taltedex.Core;
 using Taltedex.Core.Attachments;
 using Taltedex.Core.Bots;
+using Taltedex.Core.BotPages;
 using Taltedex.Core.Groups;
 using Taltedex.Core.Model;
 using Taltedex.Core.Net;
@@ -109,12 +110,12 @@ public static class GroupManageFeature
                     items.Add(Item(entry.Title, room.Pinned ? "\uE77A" : "\uE718", id,
                                    () => hub.Groups.SetPinned(key, !room.Pinned)));
                     break;
-                // An entry with no durations becomes a single item that sets MuteChoice.Never,
+                // An entry with no durations becomes a single item that sets MuteChoice.Off,
                 // lifting the mute. Mutes live in hub.Bots under the key GroupKeys.MuteKey
                 // derives, not in the group store.
                 case "mute" when entry.Durations.Count == 0:
                     items.Add(Item(entry.Title, "\uEA8F", id, () =>
-                        hub.Bots.SetMute(GroupKeys.MuteKey(key), MuteChoice.Never, DateTimeOffset.UtcNow)));
+                        hub.Bots.SetMute(GroupKeys.MuteKey(key), MuteChoice.Off, DateTimeOffset.UtcNow)));
                     break;
                 // Otherwise a submenu holds one item per offered duration, each with its id
                 // suffixed by the choice. Each click stamps the mute with the current UTC time, so
@@ -157,7 +158,7 @@ public static class GroupManageFeature
         if (Hub is not { } hub || hub.Groups.Room(key) is not { } room) return false;
         if (!await Prompts.ConfirmAsync(root, GroupManageWords.DeleteTitle(room.Name),
                 "The group chat and its messages are removed. The bots and their own chats are kept. This can’t be undone.",
-                "Delete Group Chat", danger: true))
+                "Delete Group Chat", destructive: true))
             return false;
         // Leaves the room's own page for the sessions page before deleting, so that page isn't
         // left on a room about to vanish. Once confirmed the result is true; the delete's outcome
@@ -257,12 +258,12 @@ public static class GroupManageFeature
                                       await GroupActivityDialog.ShowAsync(XamlRootOf(), hub, key);
                                       if (hub.Groups.Room(key) is not null) await ShowInfoAsync(XamlRootOf(), key);
                                   })));
-        // A one-tap toggle: a muted room is set to Never and an unmuted one to Forever, based on
+        // A one-tap toggle: a muted room is set to Off and an unmuted one to Always, based on
         // muted as read when this content was built. It stays enabled offline, because the mute is
         // written to hub.Bots.
         tiles.Children.Add(Button(GroupInfoWords.MuteTile(muted), "group-info.tile.mute", enabled: true,
                                   () => hub.Bots.SetMute(GroupKeys.MuteKey(key),
-                                                         muted ? MuteChoice.Never : MuteChoice.Forever, DateTimeOffset.UtcNow)));
+                                                         muted ? MuteChoice.Off : MuteChoice.Always, DateTimeOffset.UtcNow)));
         root.Children.Add(tiles);
 
         root.Children.Add(Header("Members"));
@@ -293,7 +294,7 @@ public static class GroupManageFeature
                     GroupKeys.MuteKey(key), DateTimeOffset.UtcNow), DateTimeOffset.UtcNow) };
         AutomationProperties.SetAutomationId(mute, "group-info.mute");
         var flyout = new MenuFlyout();
-        // Every MuteChoice value is offered, Never included, and each item writes its choice
+        // Every MuteChoice value is offered, Off included, and each item writes its choice
         // directly.
         foreach (var choice in Enum.GetValues<MuteChoice>())
         {
@@ -539,7 +540,7 @@ public static class GroupManageFeature
                 // Uses the room's current row for the avatar's member faces, or a plain fallback
                 // row when the room list has none. Only the image is replaced with the draft's.
                 var preview = hub.Groups.Rows().FirstOrDefault(r => r.Id == key)
-                              ?? new GroupRowModel(key, draft.OriginalName, "", GroupRowWords.Tone.MentionAll);
+                              ?? new GroupRowModel(key, draft.OriginalName, "", GroupRowWords.Tone.Secondary);
                 avatar.Child = new GroupAvatar(preview with { Image = draft.Image }, 64,
                                                p => hub.Bots.Bot(p)?.Model);
             }
@@ -934,7 +935,7 @@ public static class GroupManageFeature
                 stack.Children.Add(new TextBlock { Text = GroupJoinRules.Subtitle(member, seats), FontSize = 12, Foreground = Secondary });
                 row.Children.Add(stack);
                 var toggle = new ToggleSwitch { IsOn = member, OnContent = "", OffContent = "",
-                                                IsEnabled = GroupJoinRules.Of(member, seats) == GroupJoinRules.State.Mayjoin && online && !working };
+                                                IsEnabled = GroupJoinRules.Of(member, seats) == GroupJoinRules.State.Open && online && !working };
                 AutomationProperties.SetName(toggle, r.Name);
                 AutomationProperties.SetAutomationId(toggle, $"add-to-group.switch.{r.Name}");
                 Grid.SetColumn(toggle, 1);
@@ -1014,7 +1015,7 @@ public static class GroupManageFeature
         // Closing with Done ends the flow here.
         if (!removeAll) return;
         if (await Prompts.ConfirmAsync(root, GroupJoinRules.RemoveAllTitle(botName),
-            "The group chats and their history are kept.", "Remove from All Group Chats", danger: true))
+            "The group chats and their history are kept.", "Remove from All Group Chats", destructive: true))
         {
             // The room list is read after confirming, so it reflects memberships as they stand
             // then. Rooms are left one at a time, and an exception from one room ends the loop.

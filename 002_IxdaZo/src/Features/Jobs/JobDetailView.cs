@@ -13,7 +13,7 @@ namespace IxdaZo.Features.Jobs;
 /// actions of its menu as buttons, and its recent runs. A run opens through the page, which pushes
 /// the run's chat or document over this view. The view reads the job from the store by key on
 /// every StoreChanged, so it always shows the store's current copy.</summary>
-internal sealed class JobDetailView : ScrollViewer
+internal sealed class JobDetailView : UserControl
 {
     private readonly JobsStore _store;
     private readonly JobActions _actions;
@@ -31,8 +31,7 @@ internal sealed class JobDetailView : ScrollViewer
         _actions = actions;
         _key = key;
         _openRun = openRun;
-        Content = _body;
-        HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
+        Content = new ScrollViewer { Content = _body, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
         AutomationProperties.SetAutomationId(this, "job.detail");
         StoreChanged();
     }

@@ -828,7 +828,7 @@ internal sealed class JobEditorDialog
             _scheduleFooter.Children.Add(Footer(JobSchedule.ClockNote));
     }
 
-    private UIElement DeliveryIcon(string id)
+    private FrameworkElement DeliveryIcon(string id)
     {
         // Delivery ids are "local", "origin", "bot-chat:" followed by a bot key, or anything else,
         // which gets the generic glyph.

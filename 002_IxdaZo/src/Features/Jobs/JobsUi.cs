@@ -97,9 +97,9 @@ namespace IxdaZo.Features.Jobs
         }
 
         /// Grid placement inline, for an element built in the same expression that adds it.
-        public static T WithRow<T>(this T element, int row) where T : UIElement { Grid.SetRow(element, row); return element; }
-        public static T WithColumn<T>(this T element, int column) where T : UIElement { Grid.SetColumn(element, column); return element; }
-        public static T WithColumnSpan<T>(this T element, int span) where T : UIElement { Grid.SetColumnSpan(element, span); return element; }
+        public static T WithRow<T>(this T element, int row) where T : UIElement { element.SetValue(Grid.RowProperty, row); return element; }
+        public static T WithColumn<T>(this T element, int column) where T : UIElement { element.SetValue(Grid.ColumnProperty, column); return element; }
+        public static T WithColumnSpan<T>(this T element, int span) where T : UIElement { element.SetValue(Grid.ColumnSpanProperty, span); return element; }
 
         /// A label/value row, trailing-aligned value.
         public static Grid Labeled(string label, string value, Brush? valueColor = null)

@@ -8,7 +8,6 @@
  * selection intact.
  */
 using IxdaZo.Services;
-using IxdaZo.Theme;
 using Taltedex.Core.Kanban;
 using Microsoft.UI;
 using Microsoft.UI.Text;
@@ -367,19 +366,19 @@ internal static class KanbanDialogs
             };
             // The closing and opened handlers are created once and attached to every dialog in
             // turn; they share state only through the captured locals.
-            dialog.Closing += onClosing ??= (d, e) =>
+            dialog.Closing += onClosing ??= new TypedEventHandler<ContentDialog, ContentDialogClosingEventArgs>((d, e) =>
             {
                 // A close that follows a successful add is let through without asking the draft.
                 if (e.Result == ContentDialogResult.Primary && added) return;
                 // The draft decides how the close goes. DiscardFirst lets the dialog close and
                 // marks the discard question for the loop. KeepEditing cancels the close and drops
                 // any pending priority prompt. Any other decision simply closes.
-                switch (draft.Close(pendingOther ? KanbanNewTaskDraft.CloseReason.PendingOther : KanbanNewTaskDraft.CloseReason.Other))
+                switch (draft.Close(pendingOther ? KanbanNewTaskDraft.CloseReason.OtherNumber : KanbanNewTaskDraft.CloseReason.Dismiss))
                 {
-                    case KanbanNewTaskDraft.CloseDecision.DiscardFirst:
+                    case KanbanNewTaskDraft.CloseDecision.AskToDiscard:
                         askDiscard = true;
                         break;
-                    case KanbanNewTaskDraft.CloseDecision.KeepEditing:
+                    case KanbanNewTaskDraft.CloseDecision.Hold:
                         e.Cancel = true;
                         pendingOther = false;
                         return;
@@ -389,7 +388,7 @@ internal static class KanbanDialogs
                 var length = lastField.SelectionLength;
                 selected = length;
                 caret = at;
-            };
+            });
             dialog.Opened += onOpened ??= (d, e) =>
             {
                 lastField.Focus(FocusState.Programmatic);

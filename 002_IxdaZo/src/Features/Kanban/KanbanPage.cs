@@ -23,6 +23,7 @@ using Microsoft.UI.Xaml.Shapes;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.System;
 using Windows.UI.Core;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
 
 namespace IxdaZo.Features.Kanban;
 
@@ -197,7 +198,7 @@ public sealed class KanbanPage : Page
         // Boards instead.
         _boardButton.Click += (_, _) =>
         {
-            if (_store?.BoardPickerStyle == KanbanBoardPickerStyle.Browser) ShowBoardList();
+            if (_store?.BoardPickerStyle == KanbanBoardPickerStyle.List) ShowBoardList();
         };
 
         PageBar.Title(_title, "kanban");
@@ -440,7 +441,7 @@ public sealed class KanbanPage : Page
         _state.Children.Clear();
         // A null board is treated as loading even if the face says otherwise. A store error
         // replaces the spinner with the error card and its retry button.
-        if (view.Face == KanbanBoardFace.Loading || store.Board is not { } board)
+        if (view.Face == KanbanBoardFace.Status || store.Board is not { } board)
         {
             ShowState(store.BoardError is { } err ? ErrorState(err) : LoadingState());
             return;
@@ -450,7 +451,7 @@ public sealed class KanbanPage : Page
         {
             // NoMatches quotes the search words. Any other non-column face is the empty-board
             // message. Either may offer New Task.
-            ShowState(view.Face == KanbanBoardFace.NoMatches
+            ShowState(view.Face == KanbanBoardFace.NoResults
                 ? EmptyState(KanbanCopy.NoResults(view.Words), "Try another word.", view.OffersNewTask)
                 : EmptyState("No Tasks Yet", "Tasks you and your bots add to this board show here.", view.OffersNewTask));
             return;
@@ -541,7 +542,7 @@ public sealed class KanbanPage : Page
         AutomationProperties.SetName(_boardButton, "Board: " + store.BoardTitle + ". Switch board");
         // The right-click menu exists only once the board list is known.
         _boardButton.ContextFlyout = store.Boards != null ? BoardActionsMenu(store) : null;
-        if (store.BoardPickerStyle == KanbanBoardPickerStyle.Browser)
+        if (store.BoardPickerStyle == KanbanBoardPickerStyle.List)
         {
             // The board browser opens on click.
             _boardButton.Flyout = null;

@@ -452,10 +452,10 @@ sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
         ClearDictationNotice();
         switch (action)
         {
-            case MemoNoticeAction.OpenPrivacy:
+            case MemoNoticeAction.OpenSettings:
                 VoiceMemosFeature.OpenMicrophoneSettings();
                 break;
-            case MemoNoticeAction.OpenPermission:
+            case MemoNoticeAction.VoiceSettings:
                 SettingsWindows.Show("voice");
                 break;
             case MemoNoticeAction.Retry:
@@ -923,8 +923,8 @@ sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
     {
         KanbanAttachmentOutcome.ReadOnly => (Action)(() => Show(
             "Changes are off for this gateway.")),
-        KanbanAttachmentOutcome.NoWindow => Render,
-        KanbanAttachmentOutcome.Stale => () => AppLog.Note("kanban",
+        KanbanAttachmentOutcome.Cancelled => Render,
+        KanbanAttachmentOutcome.ContextChanged => () => AppLog.Note("kanban",
             "attachment pick dropped: the task or board changed"),
         _ => () => { },
     })();
@@ -937,7 +937,7 @@ sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
         var picker = new FileOpenPicker(window.AppWindow.Id)
         {
             ViewMode = choice.Thumbnails ? PickerViewMode.Thumbnail : PickerViewMode.List,
-            SuggestedStartLocation = choice.Start == KanbanPickerStart.Pictures
+            SuggestedStartLocation = choice.Start == KanbanPickerStart.PicturesLibrary
                 ? PickerLocationId.PicturesLibrary
                 : PickerLocationId.DocumentsLibrary,
         };
@@ -1197,7 +1197,7 @@ sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
         if (!Running && KanbanModel.LatestUpdate(task) is { } latest)
         {
             _page.Children.Add(PageKit.Header("Latest Update"));
-            _page.Children.Add(Folded(latest, FFTextPart.LatestReport));
+            _page.Children.Add(Folded(latest, FFTextPart.LatestUpdate));
         }
 
         if (task.LastFailureError is { Length: > 0 } failure)
@@ -1296,7 +1296,7 @@ sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
     void NowBlock(KanbanTask task, DateTimeOffset now)
     {
         // The quick move is offered only when the model names one and its target is not locked.
-        var quick = KanbanModel.QuickMove(task.Status) is { } p && !KanbanModel.IsLocked(p.Move)
+        var quick = KanbanModel.QuickMove(task.Status) is { } p && !KanbanModel.IsLocked(p.Status)
             ? p : ((string Move, string Label)?)null;
         var diagnostics = task.Diagnostics ?? [];
         // A ready task with no one assigned and no default bot will not start.
@@ -1436,7 +1436,7 @@ sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
                 Height = 1, Background = PageKit.Brush("DividerStrokeColorDefaultBrush"),
             });
             stack.Children.Add(PageKit.Text("Latest Update", 12, bold: true, color: PageKit.Secondary));
-            stack.Children.Add(Folded(update, FFTextPart.Running));
+            stack.Children.Add(Folded(update, FFTextPart.WorkingUpdate));
         }
 
         var card = PageKit.TintedCard(stack, PageKit.Green);
@@ -1810,10 +1810,10 @@ sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
         }
         else
         {
-            // Only the Preview mode shows the body. Any other mode shows a link that starts
+            // Only the Markdown mode shows the body. Any other mode shows a link that starts
             // editing from an empty draft.
-            var view = KanbanText.Description(task.Body);
-            if (view is { Mode: KanbanDescriptionMode.Preview })
+            var view = KanbanText.Description(task.Body, null);
+            if (view is { Mode: KanbanDescriptionMode.Markdown })
             {
                 _page.Children.Add(PageKit.Card(Folded(task.Body!, FFTextPart.Description)));
             }
@@ -2124,9 +2124,9 @@ sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
                     .GetKeyStateForCurrentThread(VirtualKey.Shift)
                     .HasFlag(CoreVirtualKeyStates.Down);
                 var action = KanbanCommentDraft.OnReturn(_comment, Sending(), shift, e.KeyStatus.WasKeyDown);
-                if (action == KanbanCommentDraft.ReturnAction.Allow) return;
+                if (action == KanbanCommentDraft.ReturnAction.NewLine) return;
                 e.Handled = true;
-                if (action == KanbanCommentDraft.ReturnAction.Send)
+                if (action == KanbanCommentDraft.ReturnAction.Post)
                     SendComment(false);
             };
             // Losing focus runs any rebuild that was deferred while the user typed.
@@ -2243,7 +2243,7 @@ sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
             words.Children.Add(PageKit.Text(attachment.Filename, 13, true, null, false));
             // A missing or zero size shows no size line.
             if (attachment.Size is { } size and > 0)
-                words.Children.Add(PageKit.Text(PageKit.FormatSize(size), 11.5, false, PageKit.Tertiary, false));
+                words.Children.Add(PageKit.Text(Taltedex.Core.Workspace.WorkspaceRoot.FileSize(size), 11.5, false, PageKit.Tertiary, false));
             Grid.SetColumn(words, 1);
             row.Children.Add(words);
 

@@ -25,6 +25,9 @@ internal static class PageKit
     public static Brush Tertiary => Brush("TextFillColorTertiaryBrush");
     public static Brush Critical => Brush("SystemFillColorCriticalBrush");
     public static Brush Accent => Brush("AccentTextFillColorPrimaryBrush");
+    public static Brush Primary => Brush("TextFillColorPrimaryBrush");
+    public static Brush Success => Brush("SystemFillColorSuccessBrush");
+    public static Brush Caution => Brush("SystemFillColorCautionBrush");
     public static readonly Windows.UI.Color Red = Rgb(255, 59, 48);
     public static readonly Windows.UI.Color Orange = Rgb(255, 159, 10);
     public static readonly Windows.UI.Color Green = Rgb(48, 185, 77);
@@ -71,6 +74,14 @@ internal static class PageKit
         return b;
     }
 
+    /// <summary>A card washed in one tone, its outline in the same tone a little stronger.</summary>
+    public static Border TintedCard(UIElement child, Windows.UI.Color tone, double padding = 12) => new()
+    {
+        Child = child, Padding = new Thickness(padding), CornerRadius = new CornerRadius(8),
+        Background = new SolidColorBrush(tone) { Opacity = 0.12 },
+        BorderBrush = new SolidColorBrush(tone) { Opacity = 0.35 }, BorderThickness = new Thickness(1)
+    };
+
     public static Brush AccentWash(double opacity)
     {
         // Each call makes a new brush, so setting its opacity touches no shared resource. Blue
@@ -100,6 +111,8 @@ internal static class PageKit
         _           => Rgb(142, 142, 147),
     };
 
+    public static Brush StatusBrush(string status) => Solid(Tone(status));
+
     /// <summary>The installation's bots, as the client knows them.</summary>
     public static System.Collections.Generic.IReadOnlyList<Taltedex.Core.Model.Bot> Bots => AppState.Client?.Bots ?? System.Array.Empty<Taltedex.Core.Model.Bot>();
 
@@ -123,7 +136,7 @@ internal static class PageKit
 
     /// <summary>A bot's face: the known bot's head, or a head carrying the profile's name. A dashed outline
     /// means "no assignee".</summary>
-    public static FrameworkElement Face(string? profile, double size)
+    public static FrameworkElement Face(string? profile, double size = 20)
     {
         // Only null gets the dashed outline. An empty profile still gets a head, named "No One".
         if (profile == null)
@@ -163,7 +176,7 @@ internal static class PageKit
         return await ShowAsync(root, dlg) == ContentDialogResult.Primary;
     }
 
-    public static async Task FailedAsync(XamlRoot root, string title, string reason, Func<Task>? retry)
+    public static async Task FailedAsync(XamlRoot root, string title, string reason, Func<Task>? retry = null)
     {
         // Primary is the default only when there is a retry, since otherwise no primary button
         // exists.
@@ -178,7 +191,7 @@ internal static class PageKit
             await retry();
     }
 
-    public static async Task<string?> PromptAsync(XamlRoot root, string title, string message, string value, string action,
+    public static async Task<string?> PromptAsync(XamlRoot root, string title, string message, string value = "", string action = "OK",
         string placeholder = "")
     {
         var box = new TextBox { Text = value, PlaceholderText = placeholder };

@@ -335,7 +335,7 @@ public static class NewChatSheet
                     // Take Enter and Space before the dialog's default button does.
                     switch (_model.PillKey(id, KeyOf(e.Key)))
                     {
-                        case NewChatKeyAction.Light:
+                        case NewChatKeyAction.Select:
                             e.Handled = true;
                             Light(id);
                             break;
@@ -363,8 +363,8 @@ public static class NewChatSheet
         // Only Enter and Space matter to the pills.
         private static NewChatKey KeyOf(VirtualKey key) => key switch
         {
-            VirtualKey.Enter => NewChatKey.Activate,
-            VirtualKey.Space => NewChatKey.SpaceBar,
+            VirtualKey.Enter => NewChatKey.Enter,
+            VirtualKey.Space => NewChatKey.Space,
             _ => NewChatKey.Other,
         };
 

@@ -265,7 +265,7 @@ public sealed class SessionActions
         // toggle.
         MenuFlyoutItem item = radioGroup != null
             ? new RadioMenuFlyoutItem { GroupName = radioGroup, IsChecked = node.Checked }
-            : node.Action?.Kind is SessionFilterActionKind.NewSection or SessionFilterActionKind.SetShowArchived or SessionFilterActionKind.MarkAllRead
+            : node.Action?.Kind is SessionFilterActionKind.NewProject or SessionFilterActionKind.Clear or SessionFilterActionKind.ReadAll
                 ? new MenuFlyoutItem()
                 : new ToggleMenuFlyoutItem { IsChecked = node.Checked };
         item.Text = node.Title;
@@ -277,14 +277,14 @@ public sealed class SessionActions
 
     private void Pick(SessionFilterAction action, string? homeBot)
     {
-        if (action.Kind == SessionFilterActionKind.NewSection)
+        if (action.Kind == SessionFilterActionKind.NewProject)
         {
             // New projects from the filter menu go to the filtered bot's profile, falling back to
             // homeBot when no bot filter is set.
             _ = NewProjectAsync(Store.BotFilter ?? homeBot, null);
             return;
         }
-        if (action.Kind == SessionFilterActionKind.MarkAllRead)
+        if (action.Kind == SessionFilterActionKind.ReadAll)
         {
             _ = Store.MarkAllReadAsync();
             return;
@@ -296,7 +296,7 @@ public sealed class SessionActions
         if (Store.RecentsLimit > recentsBefore) _ = Store.RefreshAsync();
         // Grouping by project needs the project list, so choosing Group By › Project also starts
         // loading projects.
-        if (action.Kind == SessionFilterActionKind.GroupBy && Store.Prefs.GroupBy == SessionGroupBy.Project)
+        if (action.Kind == SessionFilterActionKind.Group && Store.Prefs.GroupBy == SessionGroupBy.Project)
             _ = Store.LoadProjectsAsync();
     }
 }

@@ -224,7 +224,7 @@ public static class ThreadsFeature
                     cardsHost.Children.Add(ThreadCardView.Build(t, ThreadRules.IsOpen(t, i, transcript),
                         chosen => Open(chosen.Id)));
             foreach (ChatThread t in parentless)
-                cardsHost.Children.Add(ThreadCardView.Build(t, live: true, onOpen: chosen => Open(chosen.Id)));
+                cardsHost.Children.Add(ThreadCardView.Build(t, isOpen: true, onOpen: chosen => Open(chosen.Id)));
             // The footer panel collapses when no thread has a card.
             cardsHost.Visibility = cardsHost.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         }
