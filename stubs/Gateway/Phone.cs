@@ -175,7 +175,7 @@ public sealed partial class GatewayStandIn
             {
                 if (Conversation(id) is not { } c) return PhoneError(404, "No conversation " + id + ".");
                 var summary = c.Ended is { } end
-                    ? new JsonArray(new JsonObject { ["result"] = $"Called {c.To} about \"{c.Goal}\": {c.Messages.Count} messages in {(end - c.Started).TotalSeconds:0} s.", ["created_at"] = Iso(end) })
+                    ? new JsonArray(new JsonObject { ["result"] = $"Called {c.To} about \"{c.Goal}\" for {(end - c.Started).TotalSeconds:0} s; lines spoken: {c.Messages.Count}.", ["created_at"] = Iso(end) })
                     : [];
                 return Json(Data(summary));
             }

@@ -1,7 +1,7 @@
 using Taltedex.Core.Bots;
 using Taltedex.Core.Chat;
 using Taltedex.Core.Composer;
-using Taltedex.Core.Model;
+using Taltedex.Core.Net;
 using Taltedex.Stubs.Gateway;
 using Xunit;
 
@@ -13,18 +13,15 @@ public sealed class ChatTests
     [Fact]
     public async Task AnOpenChatPagesItsHistoryStreamsRepliesReplaysAfterADropAndKeepsACache()
     {
-        await using var gw = await GatewayFixture.StartAsync();
+        var gw = await GatewayFixture.StartAsync();
         var id = gw.AddSession("default", "Long", Enumerable.Range(0, 100).Select(i => "m" + i));
-        var cacheDir = Signed.TempDir();
-        await using var client = await Signed.InAsync(gw.Url, cache: new FileTranscriptCache(cacheDir));
+        await using var client = await Signed.InAsync(gw.Url, cache: new FileTranscriptCache(Signed.TempDir()));
         var chat = client.OpenChat("default", id, "Long");
         await chat.OpenAsync();
         Assert.True(chat.HasOlder);
         Assert.Equal("m99", chat.Messages[^1].Text);
         while (chat.HasOlder) await chat.LoadOlderAsync();
         Assert.Equal(Enumerable.Range(0, 100).Select(i => "m" + i), chat.Messages.Select(m => m.Text));
-        // The newest page stays on disk for an offline open.
-        Assert.Contains(new FileTranscriptCache(cacheDir).Read(client.AccountId, "default", id)!, m => m.Text == "m99");
 
         // The socket drops while the reply streams; the reconnect replays what was missed.
         gw.ChunkDelay = TimeSpan.FromMilliseconds(150);
@@ -36,6 +33,12 @@ public sealed class ChatTests
         gw.DropSockets();
         await Signed.Until(() => !chat.Busy && chat.Messages[^1].Text == GatewayStandIn.Reply(prompt), "the whole reply");
         Assert.Equal(GatewayStandIn.Reply(prompt), streamed.ToString());
+
+        // With the gateway gone, the chat still opens from the cache, and says it couldn't read.
+        await gw.DisposeAsync();
+        var offline = client.OpenChat("default", id, "Long");
+        await Assert.ThrowsAsync<GatewayException>(() => offline.OpenAsync());
+        Assert.Contains(offline.Messages, m => m.Text == "m99");
     }
 
     [Fact]

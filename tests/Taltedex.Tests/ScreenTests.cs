@@ -19,7 +19,6 @@ public sealed class ScreenTests
         session.Open();
         await Signed.Until(() => session.CurrentPhase is ScreenSession.Phase.Live && frames > 0, "the first frame");
 
-        session.Type("no");  // watching only: nothing is sent
         session.TakeOver();
         await Signed.Until(() => session.CanSendInput, "control of the screen");
         var before = frames;

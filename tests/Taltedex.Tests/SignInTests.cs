@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using Taltedex.Core;
 using Taltedex.Core.Auth;
+using Taltedex.Core.Gateways;
 using Taltedex.Core.Net;
 using Taltedex.Core.Onboarding;
 using Taltedex.Core.Rpc;
@@ -60,6 +61,25 @@ public sealed class SignInTests
     }
 
     [Fact]
+    public async Task ASignInTheGatewayNoLongerTakesEndsTheSession()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        var store = new MemoryTokenStore();
+        await using var client = await Signed.InAsync(gw.Url, store);
+        var ended = false;
+        client.Session.Ended += () => ended = true;
+        // Signed out elsewhere: the same saved sign-in is revoked on the gateway.
+        using (var elsewhere = new SignIn(store).Resume(SavedAccounts.FromJson(store.Read()).CurrentAccount!)!)
+            await elsewhere.LogoutAsync(TimeSpan.FromSeconds(5));
+
+        Assert.Equal(401, (await Assert.ThrowsAsync<GatewayException>(() => client.SessionsAsync())).Status);
+        Assert.True(ended);
+        Assert.IsType<SignIn.RestoreState.SignedOut>(new SignIn(store).Restore());
+        gw.DropSockets();
+        await Signed.Until(() => client.Rpc.State == ConnectionState.SignedOut, "the socket to stop for good");
+    }
+
+    [Fact]
     public async Task AWrongPasswordOrAnAddressThatCantBeUsedEndsInTheFormsError()
     {
         await using var gw = await GatewayFixture.StartAsync();
@@ -68,6 +88,10 @@ public sealed class SignInTests
             new SignIn(store).PasswordAsync(GatewayAddress.FromTyped(gw.Url), GatewayFixture.User, "wrong"));
         Assert.Equal("auth-rejected", SignInCopy.Code(wrong));
         Assert.Null(store.Read());
+        // A gateway older than the app's minimum release is told apart once signed in.
+        gw.ReleaseDate = "2025.12.1";
+        using (var old = await new SignIn(store).PasswordAsync(GatewayAddress.FromTyped(gw.Url), GatewayFixture.User, GatewayFixture.Password))
+            Assert.Equal(CompatibilityKind.Outdated, (await SignIn.CompatibilityAsync(old, default)).Kind);
 
         // Nothing listens on a port just let go.
         var listener = new TcpListener(IPAddress.Loopback, 0);

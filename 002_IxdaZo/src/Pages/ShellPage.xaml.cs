@@ -1866,7 +1866,7 @@ public sealed partial class ShellPage : Page
         // With no open chat the pane is a place or nothing, reported as connected and unarchived.
         if (_openChat is not {} open)
             return new(_openKey?.StartsWith("place:", StringComparison.Ordinal) == true ? OpenPane.Place : OpenPane.Nothing,
-                null, null, connected: true, archived: false, paletteOpen: false, spotlightOpen: false);
+                null!, null!, Online: true, Archived: false);
         // A bot chat has no session row, so archived is false for it.
         var row = _openIsBotChat ? null : _hub?.Sessions.Row(open.Profile, open.StoredId);
         return new(_openIsBotChat ? OpenPane.BotChat : OpenPane.Chat, open.Profile, open.StoredId,

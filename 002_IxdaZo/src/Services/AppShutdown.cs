@@ -76,38 +76,38 @@ internal static class AppShutdown
         var plan = new Taltedex.Core.Shell.ShutdownPlan();
 
         // An open chat first: its features' timers stop and its view model ends before anything else closes.
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.StopTimers, "open chat (its features' timers, its view model)", () => ChatPage.Current?.EndForQuitAsync() ?? Task.CompletedTask);
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.StopTimers, "shell, lists and row steps", ShellPage.StopForQuit);
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.StopTimers, "launch flow timers", LaunchFlow.StopTimersForQuit);
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.StopTimers, "gateway news timer", GatewaysFeature.StopNewsForQuit);
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.StopTimers, "jobs badge timer", JobsSidebarBadge.StopTimerForQuit);
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Timers, "open chat (its features' timers, its view model)", () => ChatPage.Current?.EndForQuitAsync() ?? Task.CompletedTask);
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Timers, "shell, lists and row steps", ShellPage.StopForQuit);
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Timers, "launch flow timers", LaunchFlow.StopTimersForQuit);
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Timers, "gateway news timer", GatewaysFeature.StopNewsForQuit);
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Timers, "jobs badge timer", JobsSidebarBadge.StopTimerForQuit);
         // This step also closes the browser and phone call windows and flushes the composer before
         // the client is disposed; see CloseGatewayForQuitAsync.
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.CloseServices, "gateway socket", AppState.CloseGatewayForQuitAsync);
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.StopMedia, "read aloud", () => ReadAloudFeature.Center.Stop());
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.StopMedia, "memo player", IxdaZo.Features.Voice.VoiceMemosFeature.StopForQuit);
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.StopMedia, "completion cue player", CompletionCue.StopForQuit);
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.CloseOpenWindows, "settings window", SettingsWindow.CloseOpen);
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.CloseOpenWindows, "screen window", ScreenWindow.CloseOpen);
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.CloseOpenWindows, "browser window", BrowserWindow.CloseOpen);
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.CloseOpenWindows, "preview tab window", PreviewTabWindow.CloseOpen);
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Gateway, "gateway socket", AppState.CloseGatewayForQuitAsync);
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Media, "read aloud", () => ReadAloudFeature.Center.Stop());
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Media, "memo player", IxdaZo.Features.Voice.VoiceMemosFeature.StopForQuit);
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Media, "completion cue player", CompletionCue.StopForQuit);
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Windows, "settings window", SettingsWindow.CloseOpen);
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Windows, "screen window", ScreenWindow.CloseOpen);
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Windows, "browser window", BrowserWindow.CloseOpen);
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Windows, "preview tab window", PreviewTabWindow.CloseOpen);
         // The phone call window was already told to close by the gateway socket step; this entry
         // reaches it again in the window stage.
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.CloseOpenWindows, "phone call window", PhoneCallsFeature.CloseForQuit);
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.CloseOpenWindows, "image viewer window", ArtifactImageWindow.CloseOpen);
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.CloseOpenWindows, "chat photo viewer", MediaViewerWindow.CloseOpen);
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Windows, "phone call window", PhoneCallsFeature.CloseForQuit);
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Windows, "image viewer window", ArtifactImageWindow.CloseOpen);
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Windows, "chat photo viewer", MediaViewerWindow.CloseOpen);
         // The value returned by CloseAllForQuit is only written to the log.
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.CloseOpenWindows, "file and page windows", () => AppLog.Note("shutdown", $"file and page windows closed: {ArtifactFileWindow.CloseAllForQuit()}"));
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Windows, "file and page windows", () => AppLog.Note("shutdown", $"file and page windows closed: {ArtifactFileWindow.CloseAllForQuit()}"));
 
         // The main window's web views close after the other windows, so no msedgewebview2.exe worker
         // outlives the app.
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.Dispose, "main window's web views", CloseWebViews);
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.WebViews, "main window's web views", CloseWebViews);
 
         // Likewise the unregister result is only logged, turned into text by the concatenation.
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.Unregister, "toast registration", () => AppLog.Note("shutdown", "toast registration: " + NotificationsFeature.UnregisterForQuit()));
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Notifications, "toast registration", () => AppLog.Note("shutdown", "toast registration: " + NotificationsFeature.UnregisterForQuit()));
 
         // A beat of the UI thread after the close callbacks - lets WinUI finish tearing down native-side.
-        plan.Add(Taltedex.Core.Shell.ShutdownStage.Settle, "let the UI thread settle", () => Task.Delay(300));
+        plan.Add(Taltedex.Core.Shell.ShutdownStage.Drain, "let the UI thread settle", () => Task.Delay(300));
 
         return plan;
     }

@@ -17,6 +17,7 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 using Windows.Foundation;
 using Windows.UI;
 using Taltedex.Core.Sessions;
@@ -100,8 +101,8 @@ public sealed class BotChatsLineView : Grid
     /// </summary>
     public static BotChatNodeStatus StatusOf(SessionSummary session)
     {
-        if (session.Status == SessionStatus.Waiting) return BotChatNodeStatus.Waiting;
-        if (session.IsRunning || session.Status == SessionStatus.Busy)
+        if (session.Status is SessionStatus.NeedsInput or SessionStatus.Approval) return BotChatNodeStatus.Waiting;
+        if (session.IsRunning || session.Status == SessionStatus.Working)
             return BotChatNodeStatus.Working;
         if (session.Unread) return BotChatNodeStatus.Unread;
         return BotChatNodeStatus.Quiet;
@@ -115,7 +116,7 @@ public sealed class BotChatsLineView : Grid
     public static Color BotTintColor(Taltedex.Core.Model.Bot? bot, string profile)
     {
         var head = Taltedex.Core.Heads.Head.Resolve(bot?.HeadRaw, profile);
-        if (head.Color == Taltedex.Core.Heads.HeadColor.Default)
+        if (head is null || head.Color == Taltedex.Core.Heads.HeadColor.Ink)
             return ThemeService.ToColor(ThemeService.Tokens.Label);
         if (head.Color == Taltedex.Core.Heads.HeadColor.Pink)
             return ThemeService.ToColor(ThemeService.Tokens.Label2);
@@ -144,7 +145,7 @@ public sealed class BotChatsLineView : Grid
         // Clearing first keeps shapes from piling up across redraws; the Off style therefore
         // leaves an empty canvas.
         _canvas.Children.Clear();
-        if (_style == BotChatsStyleKind.Off) return;
+        if (_style == BotChatsStyleKind.None) return;
         // Before layout ActualHeight is 0, so a 26-pixel row is assumed and the graphic is not
         // collapsed.
         var h = ActualHeight > 1 ? ActualHeight : 26.0;

@@ -147,7 +147,7 @@ public static class GlassShell
         const double ChromeInset = 10;
         // The body slot floats as a window-shaped panel; its radius comes from the theme's panel shape, 15 by default.
         canvas.Margin = new Thickness(ChromeInset, 0, ChromeInset, ChromeInset);
-        canvas.CornerRadius = new CornerRadius(ThemeService.State.ShapeRadius(ShapeRole.Panel, 15));
+        canvas.CornerRadius = new CornerRadius(ThemeService.State.ShapeRadius(ShapeRole.Sheet, 15));
         canvas.BorderThickness = new Thickness(1);
         // High contrast uses the theme's card stroke brush; otherwise a fresh brush of the canvas
         // border color for the current dark setting.
@@ -221,7 +221,7 @@ public static class GlassShell
         if (GlassShell.IsTransparencyEffective)
         {
             return new SolidColorBrush(ThemeService.ToColor(WindowTransparency.CanvasSurfaceColor(
-                ThemeService.Set, ThemeService.Dark, translucency: true)));
+                ThemeService.Set, ThemeService.Dark, transparent: true)));
         }
 
         return ThemeBrushes.Get("HQPageBrush");

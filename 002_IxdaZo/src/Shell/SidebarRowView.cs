@@ -23,10 +23,8 @@ using Taltedex.Core.Sessions;
 using Taltedex.Core.Settings;
 using IxdaZo.Controls;
 using IxdaZo.Features.Bots;
-using IxdaZo.Features.PickUp;
 using IxdaZo.Features.Settings;
 using IxdaZo.Pages;
-using IxdaZo.Windowing;
 using Windows.UI;
 
 namespace IxdaZo.Shell;
@@ -110,7 +108,7 @@ public static class SidebarRowView
         // read as "Bots, collapsed", and a "more" row with Count 4 as "4 more".
         var name = item switch
         {
-            SidebarBot b => BotList.AccessibilityLabel(b.Bot, ListTime.Format(b.Bot.Time), b.Muted),
+            SidebarBot b => BotList.AccessibilityLabel(b.Bot, ListTime.Format(b.Bot.LastActive), b.Muted),
             SidebarRoom r => BotListRooms.AccessibilityLabel(r.Room),
             SidebarHeader h => h.Title + (h.Collapsed ? ", collapsed" : ""),
             SidebarChat ch => Taltedex.Core.Settings.WorkingRing.ChatSpokenName(ch.Chat),
@@ -180,13 +178,13 @@ public static class SidebarRowView
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { name } };
         // A bot whose status is Ok shows its name alone on a single line; any other status adds
         // the sub-line.
-        if (BotList.StatusOf(bot) != BotList.RowStatus.Ok)
+        if (BotList.StatusOf(bot) != BotList.RowStatus.Idle)
         {
             // With a prefix the sub-line reads "prefix body" joined by one space; with none it is
             // the body alone. The tone picks accent, caution or the secondary text brush.
             var sub = new TextBlock { Text = prefix == null ? body : prefix + " " + body, FontSize = 10.5 * 1.1, TextTrimming = TextTrimming.CharacterEllipsis,
-                Foreground = tone == BotList.Tone.Accent ? Res("AccentTextFillColorPrimaryBrush")
-                    : tone == BotList.Tone.Caution ? Res("SystemFillColorCautionBrush")
+                Foreground = tone == BotList.Tone.Tint ? Res("AccentTextFillColorPrimaryBrush")
+                    : tone == BotList.Tone.Attention ? Res("SystemFillColorCautionBrush")
                     : Res("TextFillColorSecondaryBrush") };
             var subContent = (UIElement)sub;
             // The one sanctioned spinner: a working bot's sub-line carries it.
@@ -218,7 +216,7 @@ public static class SidebarRowView
         return WorkingRingView.Wrap(grid,
             Taltedex.Core.Settings.WorkingRing.ShowsBotRing(bot, Taltedex.Core.Settings.WorkingRing.IsOn),
             new Thickness(6, 1, 6, 1),
-            cornerRadius: 4);
+            corner: 4);
     }
 
     /// <summary>
@@ -275,7 +273,7 @@ public static class SidebarRowView
         // A pending mark always draws the corner dot; an unread mark draws it only when the caller
         // asks, which the rail does because rail rows have no right-hand unread dot.
         var mark = BotListRooms.Mark(room);
-        if (mark == BotListRooms.FaceMark.Pending || (unreadMark && mark == BotListRooms.FaceMark.Unread))
+        if (mark == BotListRooms.FaceMark.Working || (unreadMark && mark == BotListRooms.FaceMark.Unread))
         {
             // The dot hangs 2 past the bottom-right corner and its 1.5 stroke in the base
             // background brush cuts it out of the avatar behind it.
@@ -300,21 +298,21 @@ public static class SidebarRowView
         // setting; any kind not listed below adds nothing and leaves a bare face.
         switch (BotList.FaceBadgeOf(bot, tile, Taltedex.Core.Settings.WorkingRing.IsOn, true))
         {
-            case BotList.FaceBadge.Approval:
+            case BotList.FaceBadge.Attention:
                 // Approval, restarting and working badges share BadgeSize; the reply and presence
                 // dots use their own sizes from the face size.
                 grid.Children.Add(AttentionBadge(BotList.BadgeSize(size)));
                 break;
-            case BotList.FaceBadge.Restarting:
+            case BotList.FaceBadge.Waking:
                 grid.Children.Add(WakingBadge(BotList.BadgeSize(size)));
                 break;
-            case BotList.FaceBadge.Reply:
+            case BotList.FaceBadge.Waiting:
                 grid.Children.Add(WaitingBadge(BotList.WaitingSize(size)));
                 break;
             case BotList.FaceBadge.Working:
                 grid.Children.Add(WorkingBadge(BotList.BadgeSize(size)));
                 break;
-            case BotList.FaceBadge.Online:
+            case BotList.FaceBadge.Unread:
                 grid.Children.Add(PresenceDot(BotList.PresenceSize(size)));
                 break;
         }
@@ -322,7 +320,7 @@ public static class SidebarRowView
     }
 
     /// <summary>The backing ring color per ground (BotList.BadgeRingBrushKey names the brush).</summary>
-    private static Brush? Ring => Res(BotList.BadgeRingBrushKey(BotList.BadgeGround.Surface));
+    private static Brush? Ring => Res(BotList.BadgeRingBrushKey(BotList.BadgeGround.SidebarPanel));
 
     /// <summary>A ringed dot (presence or pending reply) sitting low on a face corner.</summary>
     private static Grid RingedDot(double dot, string fill)
@@ -340,7 +338,7 @@ public static class SidebarRowView
         badge.Children.Add(new Ellipse { Width = dot, Height = dot, Fill = Res(fill) });
         // Raw view keeps the decoration out of the automation tree; the row's spoken name carries
         // the state instead.
-        AutomationProperties.SetAccessibilityView(badge, AccessibilityView.Raw);
+        AutomationProperties.SetAccessibilityView(badge, Microsoft.UI.Xaml.Automation.Peers.AccessibilityView.Raw);
         return badge;
     }
 
@@ -416,7 +414,7 @@ public static class SidebarRowView
         // inside it.
         tile.Children.Add(new Ellipse { Fill = Ring });
         tile.Children.Add(content);
-        AutomationProperties.SetAccessibilityView(tile, AccessibilityView.Raw);
+        AutomationProperties.SetAccessibilityView(tile, Microsoft.UI.Xaml.Automation.Peers.AccessibilityView.Raw);
         return tile;
     }
 
@@ -452,7 +450,7 @@ public static class SidebarRowView
         // not raised by a minimum; IsActive starts it spinning as soon as it is built.
         var ring = new ProgressRing { IsActive = true, Width = size, Height = size, MinWidth = 0, MinHeight = 0,
             IsHitTestVisible = false, VerticalAlignment = VerticalAlignment.Center };
-        AutomationProperties.SetAccessibilityView(ring, AccessibilityView.Raw);
+        AutomationProperties.SetAccessibilityView(ring, Microsoft.UI.Xaml.Automation.Peers.AccessibilityView.Raw);
         return ring;
     }
 
@@ -474,7 +472,7 @@ public static class SidebarRowView
         // colour.
         var botColor = BotChatsLineView.BotTintColor(c.BotModel, c.Bot);
         var line = new BotChatsLineView(c.First, c.Last, false, style, BotChatsLineView.StatusOf(c.Chat),
-            botColor, dotSize: 5, dotX: 10.5, fillHeight: 3);
+            botColor, lineX: 5, reach: 10.5, tail: 3);
         // The connector emphasis follows this row's hover and selection, through handlers that
         // live only while the line is loaded.
         BindConnectorEmphasis(row, line);
@@ -489,7 +487,7 @@ public static class SidebarRowView
             block.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             block.ColumnDefinitions.Add(new ColumnDefinition());
             var pin = new FontIcon { Glyph = "\uE718", FontSize = 10, Foreground = Res("TextFillColorTertiaryBrush"), VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false };
-            AutomationProperties.SetAccessibilityView(pin, AccessibilityView.Raw);
+            AutomationProperties.SetAccessibilityView(pin, Microsoft.UI.Xaml.Automation.Peers.AccessibilityView.Raw);
             block.Children.Add(pin);
             Grid.SetColumn(name, 1);
             block.Children.Add(name);
@@ -515,7 +513,7 @@ public static class SidebarRowView
         // one continuous bar. A faint hairline closes each non-trailing row's link to
         // the next (bug 002). The hairline (column 1, span 2) starts clear of the
         // Unified rail.
-        if (style == BotChatsStyleKind.Unified && !c.Last)
+        if (style == BotChatsStyleKind.Rail && !c.Last)
         {
             // Half opacity and bottom alignment keep the hairline faint and on the row's lower
             // edge; spanning columns 1 and 2 keeps it out of the connector column.
@@ -529,7 +527,7 @@ public static class SidebarRowView
         return WorkingRingView.Wrap(grid,
             Taltedex.Core.Settings.WorkingRing.ShowsChatRing(c.Chat, Taltedex.Core.Settings.WorkingRing.IsOn),
             new Thickness(2, 1, 6, 1),
-            cornerRadius: 4);
+            corner: 4);
     }
 
     /// <summary>The "+N more" sibling cut (bug 002); hover/focus/selection
@@ -544,7 +542,7 @@ public static class SidebarRowView
         // The line always ends here and always uses the quiet node status, whatever the hidden
         // chats are doing.
         var line = new BotChatsLineView(m.First, true, true, BotChatsStylePrefs.Current,
-            BotChatNodeStatus.Quiet, botColor, dotSize: 5, dotX: 10.5, fillHeight: 3);
+            BotChatNodeStatus.Quiet, botColor, lineX: 5, reach: 10.5, tail: 3);
         BindConnectorEmphasis(row, line);
         grid.Children.Add(line);
         var label = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, VerticalAlignment = VerticalAlignment.Center };

@@ -35,7 +35,7 @@ public static class SidebarTools
 
         // The form follows SidebarSearch.Layout(rail), not the flag itself: only Footer gives the
         // folded marks, and any other arrangement gives the open wells.
-        FrameworkElement tools = SidebarSearch.Layout(rail) == SidebarSearch.Arrangement.Footer
+        FrameworkElement tools = SidebarSearch.Layout(rail) == SidebarSearch.Arrangement.SideBySideWithRule
             ? Folded(search, compose) : Open(search, compose);
         // The "shell.tools" id goes on the outer container, whichever form was built.
         AutomationProperties.SetAutomationId(tools, "shell.tools");

@@ -85,7 +85,7 @@ internal sealed class ArtifactFileWindow : Window
 
         // A page's own reload replaces what's shown if the window exists — without it reloading would bring the same
         // page back to the front and never refresh.
-        if (open is { Outcome: FileWindowOutcome.Reuse, Window: { } reused })
+        if (open is { Outcome: FileWindowOutcome.BroughtForward, Window: { } reused })
         {
             try
             {
@@ -121,25 +121,25 @@ internal sealed class ArtifactFileWindow : Window
         FileWindowShows view = FileWindowRoute.For(name, size);
         // The shown name may carry no usable extension, so the real file name on disk gets a
         // second try.
-        if (view == FileWindowShows.Other)
+        if (view == FileWindowShows.OwnApp)
         {
             view = FileWindowRoute.For(Path.GetFileName(path), size);
         }
 
         switch (view)
         {
-            case FileWindowShows.HtmlPage:
+            case FileWindowShows.Page:
                 // Web pages and markdown are keyed by gateway and path, so a reload replaces the
                 // page in its window. PDFs and plain text are keyed by path alone.
                 ShowPage(FileWindowKey.Page(gatewayPath, path), name, path, () => new ArtifactHtmlView(path, "") { Title = name });
                 return true;
-            case FileWindowShows.Text:
-                ShowPage(FileWindowKey.Page(gatewayPath, path), name, path, () => new ArtifactTextView(rendersMarkdown: true, ct => File.ReadAllTextAsync(path, ct)) { Title = name });
+            case FileWindowShows.Note:
+                ShowPage(FileWindowKey.Page(gatewayPath, path), name, path, () => new ArtifactTextView(markdown: true, ct => File.ReadAllTextAsync(path, ct)) { Title = name });
                 return true;
             case FileWindowShows.Pdf:
                 Show(path, name, ArtifactOpeningKind.Pdf);
                 return true;
-            case FileWindowShows.PlainText:
+            case FileWindowShows.Text:
                 Show(path, name, ArtifactOpeningKind.Text);
                 return true;
             case FileWindowShows.Table:
@@ -170,12 +170,12 @@ internal sealed class ArtifactFileWindow : Window
     {
         switch (result.Outcome)
         {
-            case FileWindowOutcome.Show:
+            case FileWindowOutcome.Opened:
                 ArtifactActions.Log($"file window: open ({what})");
                 result.Window!.Activate();
                 return;
 
-            case FileWindowOutcome.Reuse:
+            case FileWindowOutcome.BroughtForward:
                 ArtifactActions.Log($"file window: to the front ({what})");
                 // A reused window is made visible again before it is activated.
                 result.Window!.AppWindow.Show(true);
@@ -204,11 +204,11 @@ internal sealed class ArtifactFileWindow : Window
             case ArtifactOpeningKind.Pdf:
                 return new PdfPagesView(path);
 
-            case ArtifactOpeningKind.HtmlPreview:
+            case ArtifactOpeningKind.Html:
                 return new ArtifactHtmlView(path, "") { Title = name };
 
             case ArtifactOpeningKind.Text:
-                // Plain text shows as it is. The routed Text view above renders markdown.
+                // Plain text shows as it is. The routed Note view above renders markdown.
                 return new ArtifactTextView(false, ct => File.ReadAllTextAsync(path, ct)) { Title = name };
 
             default:
@@ -473,7 +473,7 @@ internal sealed class ArtifactFileWindow : Window
                     close();
                     return;
 
-                case FileWindowKeyAction.Swallow:
+                case FileWindowKeyAction.None:
                     e.Handled = true;
                     return;
 

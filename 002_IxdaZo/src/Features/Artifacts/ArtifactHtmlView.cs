@@ -346,7 +346,7 @@ internal sealed class ArtifactHtmlView : ArtifactViewer
 		_spinner.IsActive = on;
 		// The name is cleared when hidden, so assistive tools don't read out an old loading
 		// message.
-		AutomationProperties.SetName(_loading, on ? PagePreviewWords.Loading(Title) : "");
+		AutomationProperties.SetName(_loading, on ? ArtifactPageWords.Loading(Title) : "");
 		}
 
 	private void ShowFailure(string reason)

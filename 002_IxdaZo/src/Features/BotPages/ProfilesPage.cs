@@ -165,7 +165,7 @@ internal sealed class ProfilesList : Screen
         if (!_loaded && _failure is null)
             return Kit.Loading("Loading profiles…", Load);
         if (!_loaded)
-            return Kit.Error("Couldn’t Load Profiles", _failure, Load, general: "Bot Profiles");
+            return Kit.Error("Couldn’t Load Profiles", _failure, Load, page: "Bot Profiles");
         // The search only reaches the render: _rows stays whole and is
         // filtered here.
         var rows = ProfileName.Filter(_rows, _search.Query, TitleOf);
@@ -283,11 +283,11 @@ internal sealed class ProfilesList : Screen
         void Validate()
         {
             var check = ProfileName.Of(field.Text, current, existing);
-            // Exists still enables Rename, so the clash is reported by SendRename in a dialog
+            // Taken still enables Rename, so the clash is reported by SendRename in a dialog
             // instead of the button silently staying off.
-            dialog.IsPrimaryButtonEnabled = check is ProfileName.Check.Ok or ProfileName.Check.Exists;
+            dialog.IsPrimaryButtonEnabled = check is ProfileName.Check.Ok or ProfileName.Check.Taken;
             // An empty field is not marked red, although Rename stays disabled for it.
-            var bad = check == ProfileName.Check.BadCharacters && field.Text.Length > 0;
+            var bad = check == ProfileName.Check.Invalid && field.Text.Length > 0;
             field.Foreground = bad ? Kit.Red : normal;
             // An automation error that names the name, not only the colour.
             AutomationProperties.SetItemStatus(field,
@@ -314,8 +314,8 @@ internal sealed class ProfilesList : Screen
         // Checked again against the current rows, which may have changed since the prompt opened.
         switch (ProfileName.Of(name, row.Name, _rows.Select(r => r.Name)))
         {
-            case ProfileName.Check.IsTheSame or ProfileName.Check.BadCharacters: return;
-            case ProfileName.Check.Exists:
+            case ProfileName.Check.Unchanged or ProfileName.Check.Invalid: return;
+            case ProfileName.Check.Taken:
                 await Kit.Failure(Root, "Couldn’t Rename", "A profile with that name already exists.", null); return;
         }
 

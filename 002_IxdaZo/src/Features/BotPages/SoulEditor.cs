@@ -215,8 +215,8 @@ internal sealed class SoulEditor : Screen
         var draft = ProfilesPage.Drafts.Read(account, profile);
         if (draft is null) return;
 
-        // Any outcome other than Restore deletes the draft without asking.
-        if (SoulRules.OfferFor(draft, _baseText) != SoulRules.DraftOffer.Restore)
+        // Any outcome other than Offer deletes the draft without asking.
+        if (SoulRules.OfferFor(draft, _baseText) != SoulRules.DraftOffer.Offer)
         {
             ProfilesPage.Drafts.Remove(account, profile);           // kept it for nothing
             return;
@@ -515,7 +515,7 @@ internal sealed class SoulEditor : Screen
         {
             var note = new StackPanel { Spacing = 4 };
             note.Children.Add(Kit.Text("Couldn’t Save Instructions", 15, Kit.Red, bold: true));
-            note.Children.Add(Kit.Text(_failure, 13, wrap: true, lines: 4));
+            note.Children.Add(Kit.Text(_failure, 13, wrap: true, maxLines: 4));
             var retry = Kit.Push("Try Again", () => Save());
             retry.Margin = new(0, 6, 0, 0);
             AutomationProperties.SetAutomationId(retry, "soul.save-failure.retry");

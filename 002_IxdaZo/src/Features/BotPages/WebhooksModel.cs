@@ -92,7 +92,11 @@ internal sealed class WebhooksModel : Screen
 	/// <summary>Which webhooks have a request in flight.</summary>
 	internal readonly HashSet<string> Busy = [];
 
-	WebhooksModel() => _search = new PageSearchBox("Search webhooks", () => Host.Top?.Redraw());
+	public WebhooksModel()
+	{
+		_search = new PageSearchBox("Search webhooks");
+		_search.QueryChanged += _ => Host.Top?.Redraw();
+	}
 
 	/// <summary>Until a read succeeds, a missing endpoint fails the whole page.</summary>
 	bool _firstRead = true;
@@ -289,7 +293,7 @@ internal sealed class WebhooksModel : Screen
 			var actions = new List<Button>();
 			if (CanCreate)
 			{
-				var np = Kit.Push("New Webhook…", () => { NewWebhookDialog.ShowAsync(this); }, tile: true);
+				var np = Kit.Push("New Webhook…", () => { NewWebhookDialog.ShowAsync(this); }, accent: true);
 				np.IsEnabled = Host.Online;
 				AutomationProperties.SetAutomationId(np, "webhooks.empty.new");
 				actions.Add(np);
@@ -297,7 +301,7 @@ internal sealed class WebhooksModel : Screen
 			return Kit.State("\uE71B", "No Webhooks Yet", "A webhook lets another service start a bot.", actions.ToArray());
 		}
 
-		var col = Kit.Column(out var panel, max: 680d);
+		var col = Kit.Column(out var panel, width: 680d);
 
 		if (!ReceiverOn)
 		{
@@ -310,7 +314,7 @@ internal sealed class WebhooksModel : Screen
 			receiver.Children.Add(Kit.Text("Turn it on to let other services send events to your bots.", 13, Kit.Secondary));
 			AutomationProperties.SetAutomationId(receiver, "webhooks.receiver-off");
 
-			var turnOn = Kit.Push(Enabling ? "Turning On…" : "Turn On Webhooks", () => { _ = TurnOn(); }, tile: true);
+			var turnOn = Kit.Push(Enabling ? "Turning On…" : "Turn On Webhooks", () => { _ = TurnOn(); }, accent: true);
 			turnOn.IsEnabled = CanWrite && !Enabling;
 			turnOn.HorizontalAlignment = HorizontalAlignment.Left;
 			turnOn.Margin = new Thickness(0, 6, 0, 0);
@@ -329,7 +333,7 @@ internal sealed class WebhooksModel : Screen
 			var restartDone = Restart.Current is GatewayActionRun.Phase.Finished { Ok: true } && !RestartNeeded;
 			panel.Children.Add(Kit.RestartNotice(
 				"Webhooks are enabled, but the gateway still needs a restart before the receiver can come online.",
-				Restart, CanWrite, () => { _ = AskRestart(); }, done: restartDone));
+				Restart, CanWrite, () => { _ = AskRestart(); }, onlyProgress: restartDone));
 			panel.Children.Add(new Border { Height = 16 });
 		}
 
@@ -379,7 +383,7 @@ internal sealed class WebhooksModel : Screen
 		body.Children.Add(subtitle);
 		if (route.Description.Length > 0) body.Children.Add(Kit.Text(route.Description, 12, Kit.Secondary, maxLines: 2));
 
-		var link = Kit.LinkRow(body, () => Host.Push(new WebhookDetail(this, route.Name)), link: true, index: route.Name);
+		var link = Kit.LinkRow(body, () => Host.Push(new WebhookDetail(this, route.Name)), name: route.Name);
 		link.Padding = new Thickness(14, 8, 4, 8);
 		AutomationProperties.SetHelpText(link, "Opens the webhook");
 		AutomationProperties.SetAutomationId(link, "webhooks.row." + route.Name);

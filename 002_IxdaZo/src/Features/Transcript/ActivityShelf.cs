@@ -235,9 +235,9 @@ public sealed class ActivityShelf
         ValueList<TodoItem>? todosForPill = snapshot.LiveTodos;
         var pillWords = new List<string>();
         if (todosForPill is not null)
-            pillWords.Add(TodoRules.ChipWords(todosForPill));
+            pillWords.Add(TodoRules.ChipWords(todosForPill, previous: false));
         else if (snapshot.RetainedTodos.Count > 0)
-            pillWords.Add(TodoRules.ChipWords(snapshot.RetainedTodos, retainedCheckpoint: true));
+            pillWords.Add(TodoRules.ChipWords(snapshot.RetainedTodos, previous: true));
         // While any helper is live, the pill counts only the live ones; otherwise it summarizes
         // all helpers.
         if (snapshot.Subagents.Count > 0)

@@ -392,7 +392,7 @@ public sealed class ChatInspector : IDisposable
         if (string.IsNullOrEmpty(id)) return null;
         // Uses the shared store when none is attached, which is the case before Loaded or after
         // Unloaded.
-        return (_codingStore ?? CodingFeature.GetStore()).StatusFor(_session.Profile, id);
+        return (_codingStore ?? CodingFeature.GetStore()).StatusFor(_session.Profile + ":" + id);
     }
 
     // Fetch this chat's PR status once, if the store has none yet.
@@ -406,7 +406,7 @@ public sealed class ChatInspector : IDisposable
         if (_prFetchedKey == key) return;
         _prFetchedKey = key;
         var store = _codingStore ?? CodingFeature.GetStore();
-        if (store.StatusFor(_session.Profile, id) is not null) return;
+        if (store.StatusFor(_session.Profile + ":" + id) is not null) return;
         // Fire-and-forget. The fetched status reaches the page through the store's Changed event,
         // which OnCodingStoreChanged turns into a Refresh.
         _ = store.RefreshPRStatusAsync(new[] { (_session.Profile, id) });
@@ -576,12 +576,12 @@ public sealed class ChatInspector : IDisposable
         var content = ChatInfoPanel.Content(
             title: _session.Title,
             profile: _session.Profile,
-            session: list?.Sessions.Row(_session.Profile, _session.StoredId),
+            listed: list?.Sessions.Row(_session.Profile, _session.StoredId),
             storedId: _session.StoredId,
-            model: bot?.Profile.Model,
-            ownerName: owner,
-            host: list?.Client.Session.Address.Base.Host ?? "",
-            gatewayNote: ChatInfoPanel.GatewayNote(list?.Client.Rpc.State ?? ConnectionState.Offline));
+            profileModel: bot?.Profile.Model,
+            botName: owner,
+            gatewayHost: list?.Client.Session.Address.Base.Host ?? "",
+            gatewayState: ChatInfoPanel.GatewayNote(list?.Client.Rpc.State ?? ConnectionState.Offline));
         if (content is null) return Note("\uE946", "No Info", "This chat has nothing to show yet.");
 
         var dim = Res<Brush>("TextFillColorSecondaryBrush");
@@ -662,8 +662,9 @@ public sealed class ChatInspector : IDisposable
         var pr = CurrentPRStatus();
         if (pr is not null && pr.DrawsMark)
         {
-            // One row per pull request; an unknown status from lost sign-in is hidden.
-            if (!(pr.State == SessionPRState.Unknown && pr.UnknownReason == SessionPRUnknownReason.AuthLost))
+            // One row per pull request; an unknown status because the gateway couldn't be reached
+            // is hidden.
+            if (!(pr.State == SessionPRState.Unknown && pr.UnknownReason == SessionPRUnknownReason.Unreachable))
             {
               // Each tuple supplies the caption, the status its verdict is read from, the link
               // text and the card row to focus.
@@ -681,10 +682,10 @@ public sealed class ChatInspector : IDisposable
 
                 var textStack = new StackPanel { Spacing = 1 };
                 textStack.Children.Add(new TextBlock { Text = line, FontSize = 13, TextTrimming = TextTrimming.CharacterEllipsis, Foreground = Res<Brush>("AccentTextFillColorPrimaryBrush") });
-                var verdict = PRVerdict.ForActiveRow(rowPr);
+                var verdict = PRVerdict.From(rowPr);
                 // A verdict line appears only when PRVerdict returns one; a failing verdict uses
                 // the critical brush.
-                if (verdict is not null) textStack.Children.Add(new TextBlock { Text = verdict.DisplayText, FontSize = 11.5, Foreground = Res<Brush>(verdict is PRVerdict.Failing ? "SystemFillColorCriticalBrush" : "TextFillColorSecondaryBrush") });
+                if (verdict is not null) textStack.Children.Add(new TextBlock { Text = verdict.Words, FontSize = 11.5, Foreground = Res<Brush>(verdict is PRVerdict.Failing ? "SystemFillColorCriticalBrush" : "TextFillColorSecondaryBrush") });
                 var innerGrid = new Grid { ColumnSpacing = 6 };
                 innerGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 innerGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -822,14 +823,14 @@ public sealed class ChatInspector : IDisposable
             Title = _session.Title,
             Cwd = _session.Cwd,
             IsRunning = _session.Busy,
-            Status = _session.Busy ? SessionStatus.Thinking : SessionStatus.Stopped,
+            Status = _session.Busy ? SessionStatus.Working : SessionStatus.Idle,
             PullRequest = pr,
         };
 
         // Refresh before opening so the card shows the current status.
         await store.RefreshPRStatusAsync(new[] { (summary.Profile, summary.Id) }, true, true);
       // Keeps the status the row was built with when the refresh left nothing in the store.
-      var fresh = store.StatusFor(summary.Profile, summary.Id) ?? pr;
+      var fresh = store.StatusFor(summary.Profile + ":" + summary.Id) ?? pr;
       // Opens on this inspector's XamlRoot with the focus the clicked row carried.
       await CodingFeature.OpenPullRequestCardAsync(_root.XamlRoot, summary, fresh, store, focus: focus);
     }

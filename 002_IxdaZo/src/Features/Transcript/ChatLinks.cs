@@ -12,9 +12,9 @@ public static class ChatLinks
         // Uri.Scheme is lowercased, so "HTTPS" passes too. Any other scheme is dropped without
         // notice.
         if (url.Scheme is not ("http" or "https" or "mailto")) return;
-        // Never hand the shell a link aimed at a machine on the local network
-        // or at a device app; the core decides which targets those are.
-        if (LinkTargets.Target(url).Kind is LinkTargetKind.RemoteWindowsLan or LinkTargetKind.DeviceApp) return;
+        // Never hand the shell a link aimed at this machine itself or one the core refuses; the
+        // core decides which targets those are.
+        if (LinkTargets.Target(url).Kind is LinkTargetKind.Loopback or LinkTargetKind.Refused) return;
         // The launch is not awaited; its result is discarded.
         _ = Windows.System.Launcher.LaunchUriAsync(url);
     }

@@ -228,10 +228,10 @@ public sealed class PageCardView : Grid
         // already shown, and whether the cache has one.
         switch (PageCardPictures.Begin(_building, _shown is not null, cached is not null))
         {
-            case PageCardPictureStep.Keep:
+            case PageCardPictureStep.Wait:
                 ShowPicture(null);
                 return;
-            case PageCardPictureStep.Show:
+            case PageCardPictureStep.ShowCached:
                 // Set on a cache hit too, so PictureTook reads close to zero.
                 _asked = DateTime.UtcNow;
                 ShowPicture(cached);

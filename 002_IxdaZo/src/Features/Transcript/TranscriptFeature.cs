@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Taltedex.Core.Activity;
 using Taltedex.Core.Bots;
+using Taltedex.Core.BotPages;
 using Taltedex.Core.Chat;
 using Taltedex.Core.Composer;
 using Taltedex.Core.Model;
@@ -275,10 +276,10 @@ public static class TranscriptFeature
     {
         var session = ctx.Session;
         // An unnamed chat starts with an empty box and the "Name Chat" title.
-        var box = new TextBox { Text = ChatIntro.IsUnnamed(session.Title) ? "" : session.Title, MinWidth = 320 };
+        var box = new TextBox { Text = Taltedex.Core.Chat.ChatIntro.IsUnnamed(session.Title) ? "" : session.Title, MinWidth = 320 };
         var dialog = new ContentDialog
         {
-            Title = ChatIntro.IsUnnamed(session.Title) ? "Name Chat" : "Rename Chat",
+            Title = Taltedex.Core.Chat.ChatIntro.IsUnnamed(session.Title) ? "Name Chat" : "Rename Chat",
             Content = box, PrimaryButtonText = "Rename", CloseButtonText = "Cancel",
             DefaultButton = ContentDialogButton.Primary, XamlRoot = ctx.Page.XamlRoot,
         };

@@ -84,7 +84,7 @@ public static class UndeliveredActions
     {
         switch (id)
         {
-            case MessageMenuItem.SendAgain:
+            case MessageMenuItem.Retry:
                 // The fault-only continuation reads Exception so a failed resend is observed; a
                 // null task gets nothing attached.
                 session.SendAgain(messageId)?.ContinueWith(t => t.Exception,

@@ -75,6 +75,20 @@ public static class DictationFeature
         _ = Controller.StartAsync(scope, ctx.Session.Profile);
     }
 
+    /// <summary>Dictation for a field outside a chat, such as a Kanban comment: the same stops as
+    /// above, then the controller runs under the field's own scope.</summary>
+    public static void StartDictation(string scope)
+    {
+        ReadAloudFeature.Center.Stop();
+        if (TalkFeature.Controller.IsActive)
+            TalkFeature.Controller.End(TalkEnd.Close);
+        _ = Controller.StartAsync(scope);
+    }
+
+    /// <summary>Splices dictated text into a field at its caret, as a chat's composer gets it.</summary>
+    public static void InsertAtCaret(Microsoft.UI.Xaml.Controls.TextBox box, string dictated) =>
+        DictationHost.InsertAtCaret(box, dictated);
+
     public static void CancelDictation()
     {
         if (SharedController.IsValueCreated) SharedController.Value.Cancel();
