@@ -256,8 +256,8 @@ public static class UsageLimitsModel
     /// <summary>One row of the chat's figures: its label, a formatted value, an optional short secondary line, and an optional 0–1 bar.</summary>
     public sealed record ChatRow(string Label, string Value, string? Note = null, double? Bar = null);
 
-    /// <summary>The rows of a finished <c>/usage</c> answer's <c>usage</c> object, already worded for this sheet. <paramref name="price"/>, when given, is the model&apos;s price per million tokens (<c>Included</c>, <c>Free</c> or a figure) and becomes the cost row&apos;s secondary line.</summary>
-    public static IReadOnlyList<ChatRow> ChatRows(JsonNode answer, string? price = null)
+    /// <summary>The rows of a finished <c>/usage</c> answer's <c>usage</c> object, already worded for this sheet. <paramref name="price"/>, when given, is the model&apos;s price per million tokens (<c>Included</c>, <c>Free</c> or a figure) and becomes the cost row&apos;s secondary line. The prompt cache row reads the answer's warm-until time, else <paramref name="warmUntil"/> (the session's), at <paramref name="now"/>.</summary>
+    public static IReadOnlyList<ChatRow> ChatRows(JsonNode answer, string? price = null, DateTimeOffset? now = null, double? warmUntil = null)
     {
         var rows = new List<ChatRow>();
         // An answer without a usage object is read as the usage object itself.
@@ -315,6 +315,11 @@ public static class UsageLimitsModel
             // "$0.00".
             rows.Add(new ChatRow("Cost", "$" + cost.ToString(cost < 0.01 ? "F4" : "F2", System.Globalization.CultureInfo.InvariantCulture), points));
         }
+        // A live cache says until when it stays warm; a cold one says only that.
+        var warm = PromptCacheClock.ExtractWarmUntil(answer) ?? warmUntil;
+        if (PromptCacheClock.ShortValue(warm, now) is { } cache)
+            rows.Add(new ChatRow("Prompt Cache", cache,
+                warm is double until && PromptCacheClock.IsLive(until, now) == true ? "Warm until " + PromptCacheClock.UntilLabel(until) : null));
         return rows;
     }
 

@@ -37,6 +37,7 @@ using Microsoft.UI.Xaml.Controls;
 using WinMedia = Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Shapes;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 
@@ -157,7 +158,7 @@ public sealed class MessageView : ContentControl
         // Compares against the high-contrast value captured in _drawnLook at the last build;
         // Rebuild then still applies its own cache check.
         bool shapeChange = _drawnLook.hc != ThemeService.SystemHighContrast
-            || ThemeService.State.AppliedBubbleStyle is BubbleStyle.SoftFill or BubbleStyle.PaintOnly;
+            || ThemeService.State.AppliedBubbleStyle is BubbleStyle.Solid or BubbleStyle.Tinted;
         if (shapeChange) Rebuild();
     }
 
@@ -185,8 +186,8 @@ public sealed class MessageView : ContentControl
     private static bool HasChatBackground()
     {
         if (ThemeService.State.DesktopLook || ThemeService.SystemHighContrast) return false;
-        var state = BackdropPainter.Prefs.Load(BackdropPlace.Chat);
-        return BackdropPainter.Prefs.Load(BackdropPlace.Window).EffectiveSource(state) != null;
+        var state = BackdropPainter.Prefs.Load(BackdropPlace.Chats);
+        return BackdropPainter.Prefs.Load(BackdropPlace.App).EffectiveSource(state) != null;
     }
 
     private void Rebuild()
@@ -579,26 +580,26 @@ public sealed class MessageView : ContentControl
                 // card settled, so it folds quietly.
                 var orderState = shoppingAnswers is not null &&
                                  shoppingAnswers.OrderStates.TryGetValue(call.Id, out var s)
-                    ? s : OrderState.Open;
+                    ? s : OrderState.Waiting;
                 // The stateful overload is used whenever either session-derived input exists; an
                 // empty product list is passed when no show_products were found.
                 card = orderProducts is not null || shoppingAnswers is not null
                     ? IxdaZo.Features.Shopping.OrderCardView.TryBuild(call, choose, orderState, orderProducts ?? [])
                     : IxdaZo.Features.Shopping.OrderCardView.TryBuild(call, choose);
-                settled = orderState != OrderState.Open;
+                settled = orderState != OrderState.Waiting;
             }
             else
                 card = IxdaZo.Features.Shopping.ProductCardsView.TryBuild(call, choose);
         }
         else if (Taltedex.Core.Drafts.DraftCards.IsDraftTool(call.Name))
         {
-            var draftState = DraftState.Open;
+            var draftState = DraftState.Waiting;
             var draft = Taltedex.Core.Drafts.DraftCards.Parse(call);
             // Draft state precedence is a recorded answer first (Send becomes Sending, anything
             // else Keeping), then superseded, then stale, else Open. The superseded and stale sets
             // are keyed by the message-and-call row id, not by the draft id.
             if (draft is not null && answers is not null && answers.TryGetValue(draft.Id, out var answer))
-                draftState = answer is Taltedex.Core.Drafts.DraftAnswer.Send ? DraftState.Sending : DraftState.Keeping;
+                draftState = answer is Taltedex.Core.Drafts.DraftAnswer.Send ? DraftState.Sent : DraftState.Skipped;
             else if (supersededIds is not null && supersededIds.Contains(Taltedex.Core.Drafts.DraftCards.RowId(message.Id, call.Id))) draftState = DraftState.Superseded;
             else if (staleIds is not null && staleIds.Contains(Taltedex.Core.Drafts.DraftCards.RowId(message.Id, call.Id))) draftState = DraftState.Stale;
             card = messages is not null
@@ -606,7 +607,7 @@ public sealed class MessageView : ContentControl
                 : IxdaZo.Features.Drafts.DraftCardView.TryBuild(call, choose);
             // drafting and asking record that a card of that kind actually rendered, which is a
             // condition for folding the ready boilerplate later.
-            if (card is not null) { drafting = true; settled = draftState != DraftState.Open; }
+            if (card is not null) { drafting = true; settled = draftState != DraftState.Waiting; }
         }
         else if (Taltedex.Core.Asks.AskCards.IsAskTool(call.Name))
         {
@@ -755,8 +756,8 @@ private static FrameworkElement CalmCardRail(UIElement card, bool quietFolded = 
         if (state.DesktopLook || ThemeService.SystemHighContrast) return;
         if (!mine && plain) return;
         var style = state.AppliedBubbleStyle;
-        if (style == BubbleStyle.Classic) return;
-        if (style is BubbleStyle.Glass or BubbleStyle.PaintOnly
+        if (style == BubbleStyle.Card) return;
+        if (style is BubbleStyle.Glass or BubbleStyle.Tinted
             && (!hasBackdrop || GlassShell.SystemReduceTransparency)) return;
         // A lane without a recognizable bubble border is left as built.
         var (box, tail) = FindBubbleBox(lane, mine);
@@ -766,7 +767,7 @@ private static FrameworkElement CalmCardRail(UIElement card, bool quietFolded = 
         Rgba fill, edge;
         // SoftFill paints token colours at high alpha, slightly lower over a backdrop; the other
         // styles blend the bubble colour toward the backdrop tint.
-        bool solid = style == BubbleStyle.SoftFill;
+        bool solid = style == BubbleStyle.Solid;
         if (solid)
         {
             if (mine)
@@ -864,8 +865,8 @@ private static FrameworkElement CalmCardRail(UIElement card, bool quietFolded = 
     /// </summary>
     private static Rgba ResolveChatBackdropTint(ThemeTokens tokens, bool dark)
     {
-        var chat = BackdropPainter.Prefs.Load(BackdropPlace.Chat);
-        var source = BackdropPainter.Prefs.Load(BackdropPlace.Window).EffectiveSource(chat);
+        var chat = BackdropPainter.Prefs.Load(BackdropPlace.Chats);
+        var source = BackdropPainter.Prefs.Load(BackdropPlace.App).EffectiveSource(chat);
         if (source is null) return tokens.Tint;
         if (source.IsSolid) return BackdropCatalog.ResolveSolidBase(source, dark, tokens.Tint);
         if (source is BackdropSource.Preset preset && BackdropCatalog.Find(preset.Id) is { } info)
@@ -1232,12 +1233,12 @@ private static FrameworkElement CalmCardRail(UIElement card, bool quietFolded = 
     /// </summary>
     private static string Glyph(StepGlyph glyph) => glyph switch
     {
-        StepGlyph.Edit => "\uE8A5",
-        StepGlyph.Folder => "\uE8B7",
+        StepGlyph.File => "\uE8A5",
+        StepGlyph.Explore => "\uE8B7",
         StepGlyph.Terminal => "\uE756",
-        StepGlyph.Thought => "\uEA80",
-        StepGlyph.Done => "\uE930",
-        StepGlyph.Agent => "\uE716",
+        StepGlyph.Thinking => "\uEA80",
+        StepGlyph.Worked => "\uE930",
+        StepGlyph.Subagent => "\uE716",
         _ => "\uE713",
     };
 
@@ -1418,7 +1419,7 @@ private static FrameworkElement CalmCardRail(UIElement card, bool quietFolded = 
         var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         header.Children.Add(new FontIcon
         {
-            Glyph = Glyph(StepGlyph.Edit), FontSize = 12,
+            Glyph = Glyph(StepGlyph.File), FontSize = 12,
             Foreground = Res<WinMedia.Brush>("TextFillColorSecondaryBrush"),
         });
         header.Children.Add(new TextBlock
@@ -1505,7 +1506,7 @@ private static FrameworkElement CalmCardRail(UIElement card, bool quietFolded = 
             ? new ProgressRing { IsActive = true, Width = 12, Height = 12 }
             : new FontIcon
             {
-                Glyph = Glyph(StepGlyph.Thought), FontSize = 12,
+                Glyph = Glyph(StepGlyph.Thinking), FontSize = 12,
                 Foreground = Res<WinMedia.Brush>("TextFillColorSecondaryBrush"),
             };
         header.Children.Add(mark);
@@ -1720,7 +1721,7 @@ private static FrameworkElement CalmCardRail(UIElement card, bool quietFolded = 
         {
             var text = new TextBlock
             {
-                Text = chip.Text, FontSize = 12,
+                Text = chip.Count > 1 ? $"{chip.Emoji} {chip.Count}" : chip.Emoji, FontSize = 12,
                 Foreground = Res<WinMedia.Brush>(chip.Mine ? "HQMeTextBrush" : "HQLabel2Brush"),
             };
             if (chip.Mine) ThemeService.ContrastWords(text);
@@ -1803,12 +1804,12 @@ private static FrameworkElement CalmCardRail(UIElement card, bool quietFolded = 
         // These are the menu items that Act handles. Without an owner, only copy, share and select
         // are offered.
         var handled = owner is null
-            ? new HashSet<MessageMenuItem> { MessageMenuItem.Copy, MessageMenuItem.Share, MessageMenuItem.Select }
+            ? new HashSet<MessageMenuItem> { MessageMenuItem.Copy, MessageMenuItem.Share, MessageMenuItem.SelectText }
             : new HashSet<MessageMenuItem>
             {
-                MessageMenuItem.Copy, MessageMenuItem.Share, MessageMenuItem.Select, MessageMenuItem.Steps,
-                MessageMenuItem.Quote, MessageMenuItem.Redo, MessageMenuItem.Edit, MessageMenuItem.Rewind,
-                MessageMenuItem.ReadAloud, MessageMenuItem.TryAgain, MessageMenuItem.Discard,
+                MessageMenuItem.Copy, MessageMenuItem.Share, MessageMenuItem.SelectText, MessageMenuItem.Steps,
+                MessageMenuItem.Branch, MessageMenuItem.Regenerate, MessageMenuItem.Edit, MessageMenuItem.Rewind,
+                MessageMenuItem.ReadAloud, MessageMenuItem.Retry, MessageMenuItem.Delete,
             };
         // Tiles come before list rows, and anything outside the handled set is dropped.
         foreach (var row in MessageMenu.Tiles(reply, context).Concat(MessageMenu.Rows(reply, context)).Where(r => handled.Contains(r.Id)))
@@ -1822,13 +1823,13 @@ private static FrameworkElement CalmCardRail(UIElement card, bool quietFolded = 
             {
                 MessageMenuItem.Copy => "\uE8C8",
                 MessageMenuItem.Share => "\uE72D",
-                MessageMenuItem.Select => "\uE8E3",
-                MessageMenuItem.Quote => "\uE70F",
-                MessageMenuItem.Redo => "\uE72C",
+                MessageMenuItem.SelectText => "\uE8E3",
+                MessageMenuItem.Branch => "\uE70F",
+                MessageMenuItem.Regenerate => "\uE72C",
                 MessageMenuItem.Edit => "\uE8AB",
                 MessageMenuItem.Rewind => "\uE7A7",
-                MessageMenuItem.TryAgain => "\uE72C",
-                MessageMenuItem.Discard => "\uE74D",
+                MessageMenuItem.Retry => "\uE72C",
+                MessageMenuItem.Delete => "\uE74D",
                 MessageMenuItem.ReadAloud => context.Reading == true ? "\uE71A" : "\uE767",
                 _ => "\uE8FD",
             } };
@@ -1890,7 +1891,7 @@ private static FrameworkElement CalmCardRail(UIElement card, bool quietFolded = 
                 ShareText(ReadableText.Of(message.Text),
                           item.Role == Role.User ? "Your message" : item.Display.Context.BotName);
                 break;
-            case MessageMenuItem.Select:
+            case MessageMenuItem.SelectText:
                 SelectTextAsync(ReadableText.Of(message.Text));
                 break;
             case MessageMenuItem.Steps:
@@ -1900,12 +1901,12 @@ private static FrameworkElement CalmCardRail(UIElement card, bool quietFolded = 
                 if (item.Owner is { } tts)
                     ReadAloudFeature.Toggle(tts.Session, message.Id);
                 break;
-            case MessageMenuItem.Quote or MessageMenuItem.Redo or MessageMenuItem.Edit or MessageMenuItem.Rewind:
+            case MessageMenuItem.Branch or MessageMenuItem.Regenerate or MessageMenuItem.Edit or MessageMenuItem.Rewind:
                 // Forwarded by message id to the current chat page; with no current page nothing
                 // happens.
                 IxdaZo.Pages.ChatPage.Current?.PerformMessageAction(id, message.Id);
                 break;
-            case MessageMenuItem.TryAgain or MessageMenuItem.Discard:
+            case MessageMenuItem.Retry or MessageMenuItem.Delete:
                 // Retry and discard of an undelivered message act on the owner's session; without
                 // an owner nothing happens.
                 if (item.Owner is { } undelivered)

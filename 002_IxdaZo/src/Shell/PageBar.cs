@@ -25,4 +25,23 @@ public static class PageBar
 
     public static Thickness Padding(double top, double bottom)
         => new(20, top, DesktopLook.BarTrailingPad, bottom);
+
+    /// <summary>
+    /// Puts a veil behind the bar while the content under it is scrolled, so text passing beneath
+    /// stays legible; disposing it takes the veil and the watch away.
+    /// </summary>
+    public static IDisposable AttachScrollVeil(Panel bar, ScrollViewer scroller)
+    {
+        void Update() => bar.Background = scroller.VerticalOffset > 0 ? ThemeBrushes.Get("HQPageBrush") : null;
+        EventHandler<ScrollViewerViewChangedEventArgs> changed = (_, _) => Update();
+        scroller.ViewChanged += changed;
+        Update();
+        return new Veil(() => { scroller.ViewChanged -= changed; bar.Background = null; });
+    }
+
+    sealed class Veil(Action remove) : IDisposable
+    {
+        Action? _remove = remove;
+        public void Dispose() { _remove?.Invoke(); _remove = null; }
+    }
 }

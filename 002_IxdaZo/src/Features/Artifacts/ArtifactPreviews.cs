@@ -59,7 +59,7 @@ internal sealed class ArtifactPreviews
     public string FullFile(ArtifactRecord record) => ArtifactFiles.PreviewPath(Path.Combine(_root, "pictures"), record);
 
     /// <summary>A very small picture reads better at its own size than scaled up and smeared.</summary>
-    public bool IsTiny(ArtifactRecord record) => record.Kind == ArtifactKind.Photograph && _tiny.Contains(record.Id);
+    public bool IsTiny(ArtifactRecord record) => record.Kind == ArtifactKind.Image && _tiny.Contains(record.Id);
 
     /// <summary>
     /// A decoded image wins over a recorded failure. With neither, the state reads as Loading even
@@ -147,7 +147,7 @@ internal sealed class ArtifactPreviews
                 // A cached image beats a failure sentence.
                 if (!_images.ContainsKey(id))
                 {
-                    _failures[id] = (ArtifactFiles.FailureText(ex, previewing: true), ArtifactFiles.IsMissing(ex),
+                    _failures[id] = (ArtifactFiles.FailureText(ex, image: true), ArtifactFiles.IsMissing(ex),
                         ex is RemoteImageRefusedException, ArtifactFiles.IsTransient(ex));
                 }
                 AppLog.Note("artifacts", "picture failed: " + ex.GetType().Name);

@@ -134,7 +134,7 @@ sealed class ArtifactTextView : ArtifactViewer
             ? null
             : ("Open in Default App", () => OpenElsewhere());
         var state = Look.State("\uE9CE", FailureTitle ?? "Couldn’t Open This File",
-            Taltedex.Core.Artifacts.ArtifactFiles.FailureText(error), ("Try Again", Reload), offer);
+            Taltedex.Core.Artifacts.ArtifactFiles.FailureText(error, false), ("Try Again", Reload), offer);
         state.Tag = "failure";
         Children.Add(state);
     }
@@ -192,10 +192,10 @@ sealed class ArtifactTextView : ArtifactViewer
         var link = Taltedex.Core.Artifacts.ArtifactLinks.Classify(destination);
         switch (link.Kind)
         {
-            case Taltedex.Core.Artifacts.ArtifactLinkKind.Fragment:
+            case Taltedex.Core.Artifacts.ArtifactLinkKind.Hash:
                 ScrollTo(link.Fragment);
                 break;
-            case Taltedex.Core.Artifacts.ArtifactLinkKind.Artifact:
+            case Taltedex.Core.Artifacts.ArtifactLinkKind.File:
                 // With no LinkOpener set, an artifact link does nothing.
                 LinkOpener?.Invoke(link.Target, link.Fragment);
                 break;

@@ -435,7 +435,7 @@ public sealed class ArtifactsPage : Page, IKeyRefreshing
             if (_unavailableOpen) foreach (var r in unavailableKind) _list.Children.Add(Card(r, missing: true));
         }
         var view = ArtifactIndex.View(store.Loaded, shown + unavailableKind.Count, store.Refreshing, store.LoadError);
-        var bare = view != ArtifactsView.Items;
+        var bare = view != ArtifactsView.List;
         switch (view)
         {
             case ArtifactsView.Loading:
@@ -784,8 +784,8 @@ public sealed class ArtifactsPage : Page, IKeyRefreshing
         // Web links and pictures open without a download. Everything else downloads first.
         var opening = ArtifactFiles.Opening(record);
         // Web links go to the default app.
-        if (opening.Kind == ArtifactOpeningKind.Web) { ArtifactActions.OpenOutside(record.Value); return; }
-        if (opening.Kind == ArtifactOpeningKind.Preview) { OpenImage(record); return; }
+        if (opening.Kind == ArtifactOpeningKind.Link) { ArtifactActions.OpenOutside(record.Value); return; }
+        if (opening.Kind == ArtifactOpeningKind.Image) { OpenImage(record); return; }
         // The store and source are taken now, so the download and the mark use the same store even
         // if a navigation clears the page's fields.
         var store = _store;
@@ -795,7 +795,7 @@ public sealed class ArtifactsPage : Page, IKeyRefreshing
         {
             await source.DownloadAsync(record, file, ct);
             store.MarkAvailable(record.Id);
-            if (opening.Kind == ArtifactOpeningKind.Document &&
+            if (opening.Kind == ArtifactOpeningKind.Text &&
                 ArtifactFiles.OpensAsText(opening, new FileInfo(file).Length))
             {
                 var reader = new ArtifactTextView(opening.Markdown, _ => ReadText(file))
@@ -828,7 +828,7 @@ public sealed class ArtifactsPage : Page, IKeyRefreshing
                 web.OpenInWindow = () => ArtifactFileWindow.Show(viewFile, record.Label, ArtifactOpeningKind.Html);
                 ShowBeside(web, record);
             }
-            else ArtifactFileWindow.Show(file, record.Label, opening.Kind == ArtifactOpeningKind.Document ? ArtifactOpeningKind.Text : opening.Kind);
+            else ArtifactFileWindow.Show(file, record.Label, opening.Kind);
         });
     }
 
@@ -978,14 +978,14 @@ public sealed class ArtifactsPage : Page, IKeyRefreshing
         var name = ArtifactLinks.Name(path);
         var record = @base with
         {
-            Value = path, Href = path, Label = name,
-            Kind = ArtifactKind.Markdown, Repeats = 1, Id = @base.Id + "\u001F" + path,
+            Value = path, Label = name,
+            Kind = ArtifactKind.File, Repeats = 1,
         };
         var opening = ArtifactFiles.Opening(record);
         var file = ArtifactFiles.PreviewPath(FilesRoot, record);
 
         // Anything that is not a document goes to its own window, not the pane.
-        if (opening.Kind != ArtifactOpeningKind.Document)
+        if (opening.Kind != ArtifactOpeningKind.Text)
         {
             _ = OpenElsewhereAsync(record, opening, file);
             return;
@@ -1021,7 +1021,7 @@ public sealed class ArtifactsPage : Page, IKeyRefreshing
         try
         {
             // Pictures open in the image viewer.
-            if (opening.Kind == ArtifactOpeningKind.Preview) { ArtifactImageWindow.Show([record], 0, _previews); return; }
+            if (opening.Kind == ArtifactOpeningKind.Image) { ArtifactImageWindow.Show([record], 0, _previews); return; }
             await _store!.Source.DownloadAsync(record, file, CancellationToken.None);
             ArtifactFileWindow.Show(file, record.Label, opening.Kind);
         }

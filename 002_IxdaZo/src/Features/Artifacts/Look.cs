@@ -32,7 +32,7 @@ static class Look
 
     /// <summary>The viewer's small state pages: a glyph, a title, the reason behind it, and the
     /// one or two things that help.</summary>
-    public static StackPanel State(string glyph, string title, string words,
+    public static StackPanel State(string glyph, string title, string words = "",
         (string, Action)? primary = null, (string, Action)? secondary = null)
     {
         var state = new StackPanel { Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, MaxWidth = 420, Margin = new Thickness(24) };

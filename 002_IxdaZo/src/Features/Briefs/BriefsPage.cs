@@ -141,7 +141,7 @@ public sealed class BriefsPage : Page
 
     private void ApplyBackdrop()
     {
-        Background = BackdropPainter.CreateBrush(BackdropPlace.General) ?? ThemeBrushes.Get("HQPageBrush");
+        Background = BackdropPainter.CreateBrush(BackdropPlace.App) ?? ThemeBrushes.Get("HQPageBrush");
     }
 
     private void OnLookChanged()

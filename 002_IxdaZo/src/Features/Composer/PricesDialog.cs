@@ -1,4 +1,3 @@
-using IxdaZo.Interaction;
 using Taltedex.Core.Composer;
 using Taltedex.Core.Net;
 using Microsoft.UI.Dispatching;
@@ -43,16 +42,16 @@ internal static class PricesDialog
             var options = c.Options;
             // With no model list yet, this shows either the loading text, or the error with its
             // cause and a retry button, or nothing once loading ended without an error.
-            if (options is null) { list.Children.Add(Ui.Text(loading ? "Loading models…" : failure is null ? "" : "Couldn’t load the models." + (ModelLoad.Words(failure, c.Offline) is { } cause ? " " + cause : ""), 13, emphasized: true, wrap: true)); if (!loading && failure is not null) { Button retry = new() { Content = "Try Again" }; retry.Click += (_, _) => Load(); list.Children.Add(retry); } return; }
+            if (options is null) { list.Children.Add(Ui.Text(loading ? "Loading models…" : failure is null ? "" : "Couldn’t load the models." + (ModelLoad.Words(failure, c.Offline) is { } cause ? " " + cause : ""), 13, secondary: true, wrap: true)); if (!loading && failure is not null) { Button retry = new() { Content = "Try Again" }; retry.Click += (_, _) => Load(); list.Children.Add(retry); } return; }
             var current = c.Current();
             var sections = ModelPricesModel.Sections(options, fallback, fallbackFailed, search.Text, (current.Id, current.Provider));
-            if (sections.Count == 0) { list.Children.Add(Ui.Text(search.Text.Trim().Length > 0 ? "No Results for “" + search.Text.Trim() + "”" : "No signed-in provider lists models.", 13, emphasized: true, wrap: true)); return; }
-            if (lookingUp) list.Children.Add(Ui.Text("Looking up list prices…", 12, emphasized: true, wrap: true));
+            if (sections.Count == 0) { list.Children.Add(Ui.Text(search.Text.Trim().Length > 0 ? "No Results for “" + search.Text.Trim() + "”" : "No signed-in provider lists models.", 13, secondary: true, wrap: true)); return; }
+            if (lookingUp) list.Children.Add(Ui.Text("Looking up list prices…", 12, secondary: true, wrap: true));
             foreach (var s in sections)
             {
                 list.Children.Add(Ui.Header(s.Title));
                 foreach (var row in s.Rows) list.Children.Add(Row(row));
-                if (s.Footer is not null) list.Children.Add(Ui.Text(s.Footer, 12, emphasized: true, wrap: true));
+                if (s.Footer is not null) list.Children.Add(Ui.Text(s.Footer, 12, secondary: true, wrap: true));
             }
         }
         void Load()
@@ -105,10 +104,10 @@ internal static class PricesDialog
         grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         StackPanel name = new();
         name.Children.Add(Ui.Text(row.Name, 14, bold: row.Current));
-        if (row.Current) name.Children.Add(Ui.Text("This Chat", 12, emphasized: true, wrap: true));
+        if (row.Current) name.Children.Add(Ui.Text("This Chat", 12, secondary: true, wrap: true));
         grid.Children.Add(name);
-        // A model with no price gets its detail text in the quieter emphasized style.
-        var price = Ui.Text(row.Detail, 13, emphasized: !row.Priced);
+        // A model with no price gets its detail text in the quieter secondary style.
+        var price = Ui.Text(row.Detail, 13, secondary: !row.Priced);
         Grid.SetColumn(price, 1);
         grid.Children.Add(price);
         // The exact id and the long description live in the tooltip and the announced name.

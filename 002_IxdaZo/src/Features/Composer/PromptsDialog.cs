@@ -1,4 +1,3 @@
-using IxdaZo.Interaction;
 using Taltedex.Core.Composer;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
@@ -18,7 +17,7 @@ internal static class PromptsDialog
 
         StackPanel list = new();
         StackPanel undo = new() { Orientation = Orientation.Horizontal, Spacing = 8, Visibility = Visibility.Collapsed };
-        var undoText = Ui.Text("", 13, emphasized: true);
+        var undoText = Ui.Text("", 13, secondary: true);
         HyperlinkButton restore = new() { Content = "Undo" };
         undo.Children.Add(undoText);
         undo.Children.Add(restore);
@@ -93,7 +92,7 @@ internal static class PromptsDialog
             {
                 StackPanel none = new() { Spacing = 6, Margin = new(12, 30, 12, 30), HorizontalAlignment = HorizontalAlignment.Center };
                 none.Children.Add(new TextBlock { Text = "No Prompts Yet", FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Center });
-                var hint = Ui.Text("Keep the prompts you use often here. A click puts one in the message box.", 13, emphasized: true, wrap: true);
+                var hint = Ui.Text("Keep the prompts you use often here. A click puts one in the message box.", 13, secondary: true, wrap: true);
                 hint.TextAlignment = TextAlignment.Center;
                 none.Children.Add(hint);
                 list.Children.Add(none);
@@ -102,7 +101,7 @@ internal static class PromptsDialog
             {
                 StackPanel text = new();
                 text.Children.Add(Ui.Text(prompt.DisplayTitle, 14, bold: true));
-                if (prompt.Preview.Length > 0) text.Children.Add(Ui.Text(prompt.Preview, 12, emphasized: true));
+                if (prompt.Preview.Length > 0) text.Children.Add(Ui.Text(prompt.Preview, 12, secondary: true));
                 var open = Ui.Row(text, (_, _) => Put(prompt));
                 AutomationProperties.SetName(open, prompt.DisplayTitle);
                 MenuFlyout menu = new();
@@ -140,7 +139,7 @@ internal static class PromptsDialog
         browse.Children.Add(head);
         browse.Children.Add(new ScrollViewer { Content = list, Height = 340 });
         browse.Children.Add(undo);
-        browse.Children.Add(Ui.Text("A click puts the prompt in the message box. Kept on this PC, for every bot and chat.", 12, emphasized: true, wrap: true));
+        browse.Children.Add(Ui.Text("A click puts the prompt in the message box. Kept on this PC, for every bot and chat.", 12, secondary: true, wrap: true));
 
         // Browse and editor share a single grid cell, and Write and Back keep exactly one of them
         // visible.

@@ -1,4 +1,3 @@
-using IxdaZo.Theme;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
@@ -18,7 +17,7 @@ internal sealed class QueueCard
     private readonly Func<bool> _running;
     private readonly StackPanel _rows = new() { Spacing = 2 };
     private readonly Button _resume;
-    private readonly TextBlock _header = Ui.Text("", 13, quiet: true, wrap: true);
+    private readonly TextBlock _header = Ui.Text("", 13, secondary: true, wrap: true);
     private bool _expanded;
 
     /// Raised when the user asks to edit a queued message.
@@ -107,11 +106,11 @@ internal sealed class QueueCard
         var (text, quiet) = QueueWords.RowWords(item);
         var caption = QueueWords.Caption(sending, editing == item.Id, item.AttachedLabel);
         var content = new StackPanel { Spacing = 3, VerticalAlignment = VerticalAlignment.Center };
-        var line = Ui.Text(text, 14, quiet: quiet, wrap: false);
+        var line = Ui.Text(text, 14, secondary: quiet, wrap: false);
         line.MaxLines = 1;
         content.Children.Add(line);
         if (caption != null)
-            content.Children.Add(Ui.Text(caption, 12, quiet: true, wrap: false));
+            content.Children.Add(Ui.Text(caption, 12, secondary: true, wrap: false));
         var menu = Menu(item, running, sending, editing);
         // Clicking the row opens the same menu as the "more" button.
         var whole = Ui.Row(content, (sender, _) => menu.ShowAt((FrameworkElement)sender));

@@ -39,7 +39,7 @@ internal static class UsageDialog
         };
         // fresh sits above the scroller, so the freshness line stays visible while page scrolls,
         // and page is the only container Draw clears.
-        var fresh = Ui.Text("", 12, dim: true, wrap: true);
+        var fresh = Ui.Text("", 12, secondary: true, wrap: true);
         var page = new StackPanel { Spacing = 4 };
         dialog.Content = new StackPanel
         {
@@ -82,12 +82,12 @@ internal static class UsageDialog
             if (options == null)
             {
                 page.Children.Add(Ui.Text(failure != null ? "Couldn’t read your plans." : "Checking your plans…",
-                    13, dim: true, wrap: true));
+                    13, secondary: true, wrap: true));
                 return;
             }
             var blocks = UsageLimitsModel.Blocks(options, current.Provider, now);
             if (blocks.Count == 0)
-                page.Children.Add(Ui.Text("None of your signed-in providers report a plan limit.", 13, dim: true, wrap: true));
+                page.Children.Add(Ui.Text("None of your signed-in providers report a plan limit.", 13, secondary: true, wrap: true));
 
             foreach (var block in blocks)
             {
@@ -97,7 +97,7 @@ internal static class UsageDialog
                 foreach (var gauge in block.Gauges)
                     page.Children.Add(Gauge(gauge));
                 foreach (var note in block.Notes)
-                    page.Children.Add(Ui.Text(note, 12, dim: true, wrap: true));
+                    page.Children.Add(Ui.Text(note, 12, secondary: true, wrap: true));
                 // A credits balance appears only under the current provider's block without a
                 // named account. The provider must be in BalanceInItsOwnChat and the parsed report
                 // must hold an entry for it.
@@ -156,7 +156,7 @@ internal static class UsageDialog
                             Value = bar * 100, Maximum = 100, Margin = new Thickness(0, 0, 0, 2),
                         });
                     if (row.Note != null)
-                        page.Children.Add(Ui.Text(row.Note, 12, dim: true, wrap: true));
+                        page.Children.Add(Ui.Text(row.Note, 12, secondary: true, wrap: true));
                 }
             }
             var credits = UsageLimitsModel.CreditLines(usage);
@@ -181,7 +181,7 @@ internal static class UsageDialog
                 {
                     page.Children.Add(Pair(row.Label, row.Value));
                     if (row.Note != null)
-                        page.Children.Add(Ui.Text(row.Note, 12, dim: true, wrap: true));
+                        page.Children.Add(Ui.Text(row.Note, 12, secondary: true, wrap: true));
                 }
                 if (quiet.Count > 0)
                 {
@@ -196,7 +196,7 @@ internal static class UsageDialog
                     });
                 }
                 page.Children.Add(Ui.Text(
-                    "Balances as Taltedex reports them. A provider paid by API key may not report one.", 12, dim: true, wrap: true));
+                    "Balances as Taltedex reports them. A provider paid by API key may not report one.", 12, secondary: true, wrap: true));
             }
 
             // /usage ends in prose, not a command result, so there’s nothing to
@@ -219,7 +219,7 @@ internal static class UsageDialog
                 HorizontalContentAlignment = HorizontalAlignment.Left,
             });
             page.Children.Add(Ui.Text(
-                "Taltedex’s full usage report for this chat, asked live from its provider.", 12, dim: true, wrap: true));
+                "Taltedex’s full usage report for this chat, asked live from its provider.", 12, secondary: true, wrap: true));
         }
 
         // On success it stamps updated and clears failure. On error it keeps the exception for
@@ -230,7 +230,7 @@ internal static class UsageDialog
         {
             try
             {
-                await c.LoadModelsAsync(force: false, unattended: true);
+                await c.LoadModelsAsync();
                 updated = DateTimeOffset.UtcNow;
                 failure = null;
             }
@@ -359,7 +359,7 @@ internal static class UsageDialog
         line.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         line.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         line.Children.Add(Ui.Text(g.Title, 13, wrap: false));
-        var reading = Ui.Text(g.Detail, 12, dim: true, wrap: false);
+        var reading = Ui.Text(g.Detail, 12, secondary: true, wrap: false);
         Grid.SetColumn(reading, 1);
         line.Children.Add(reading);
         block.Children.Add(line);
@@ -371,7 +371,7 @@ internal static class UsageDialog
         block.Children.Add(bar);
         // Pace text appears only when a pace exists and it is not UsagePace.Steady.
         if (g.Pace is { } pace and not UsagePace.Steady)
-            block.Children.Add(Ui.Text(pace.Text, 12, dim: true, wrap: true));
+            block.Children.Add(Ui.Text(pace.Text, 12, secondary: true, wrap: true));
         return block;
     }
 
@@ -385,7 +385,7 @@ internal static class UsageDialog
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.Children.Add(Ui.Text(label, 13, wrap: false));
-        var field = Ui.Text(value, 13, dim: true, wrap: false);
+        var field = Ui.Text(value, 13, secondary: true, wrap: false);
         Grid.SetColumn(field, 1);
         grid.Children.Add(field);
         return grid;

@@ -20,7 +20,7 @@ using System.Linq;
 
 namespace IxdaZo.Features.Transcript;
 
-public sealed class BotChatsPanel : ScrollViewer
+public sealed class BotChatsPanel : UserControl
 {
     readonly StackPanel _list = new() { Spacing = 2, Padding = new Thickness(12, 8, 12, 16) };
     ChatSession _session;
@@ -30,8 +30,7 @@ public sealed class BotChatsPanel : ScrollViewer
     {
         _session = session;
         _isBotChat = isBotChat;
-        Content = _list;
-        HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
+        Content = new ScrollViewer { Content = _list, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
         AutomationProperties.SetAutomationId(this, "chats.list");
     }
 
