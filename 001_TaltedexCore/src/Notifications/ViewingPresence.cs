@@ -59,6 +59,18 @@ public static class ViewingRules
         : reported is not null ? new ViewingStep(ViewingStepKind.Clear)
         : default;
 
+    /// <summary>The report sent over the socket or posted to <see cref="ViewingRoute"/>: the
+    /// shown chat, how long the report holds, and which desktop session sent it. The clear
+    /// is the same object with active false.</summary>
+    public static System.Text.Json.Nodes.JsonObject ViewingBody(ViewingChat chat, string desktopSession) => new()
+    {
+        ["active"] = true,
+        ["session"] = chat.Session,
+        ["profile"] = chat.Profile,
+        ["ttl"] = TtlSeconds,
+        ["desktop"] = desktopSession,
+    };
+
     /// <summary>The per-device viewing route; <see cref="ViewingSocketUri"/> is its
     /// websocket twin.</summary>
     public static string ViewingRoute(string deviceId)

@@ -377,7 +377,8 @@ public static class MarkdownRenderer
         // only that spot. BlockToken then gives the spot's index.
         var text = InlineText(inline).Trim();
         if (MathText.BlockToken(text) is { } n && n >= 0 && n < _formulas.Count)
-            return MathRunPlan.Display(_formulas[n], BodySize, Measure);
+            // The first display formula of the message takes no top reserve.
+            return MathRunPlan.Display(_formulas[n], BodySize, Measure, !_formulas.Take(n).Any(f => f.Block));
         return null;
     }
 
@@ -407,7 +408,7 @@ public static class MarkdownRenderer
             case MathRunKind.Picture:
                 surface = MathPictures.Inline(run);
                 break;
-            case MathRunKind.Words:
+            case MathRunKind.Readable:
             {
                 var words = new Span { FontFamily = new FontFamily("Cambria Math") };
                 foreach (var fragment in run.Text)
@@ -415,7 +416,7 @@ public static class MarkdownRenderer
                     var piece = new Run { Text = fragment.Text };
                     // Fragments with a limit set carry their own size; the others inherit the
                     // span's size.
-                    if (fragment.Limit != MathTextLimit.None) piece.FontSize = fragment.Size;
+                    if (fragment.Limit != 0) piece.FontSize = fragment.Size;
                     words.Inlines.Add(piece);
                 }
                 surface = words;
@@ -810,7 +811,7 @@ public static class MarkdownRenderer
                     // Targets that LinkTargets classes as an issue or pull request show as dimmed
                     // text with no hyperlink.
                     var kind = LinkTargets.Target(linkUri).Kind;
-                    if (kind is LinkTargetKind.Issue or LinkTargetKind.PullRequest)
+                    if (kind is LinkTargetKind.Refused)
                     {
                         var link = new Span { Foreground = ThemeBrushes.Get("TextFillColorSecondaryBrush") };
                         var hasLinkContent = false;
@@ -869,7 +870,7 @@ public static class MarkdownRenderer
                     }
 
                     var kind = LinkTargets.Target(autoUri).Kind;
-                    if (kind is LinkTargetKind.Issue or LinkTargetKind.PullRequest)
+                    if (kind is LinkTargetKind.Refused)
                     {
                         yield return new Run
                         {

@@ -186,7 +186,7 @@ public sealed class MermaidCardView : UserControl
 	{
 		// A new canvas is built on every call rather than restyled, and this is how a theme change
 		// reaches the diagram.
-		var canvas = MermaidRenderer.RenderCanvas(_diagram, isFullscreen: false);
+		var canvas = MermaidRenderer.RenderCanvas(_diagram, solidBackground: false);
 		// Uniform with DownOnly shrinks a wide canvas to fit but never enlarges it. For example,
 		// an 800-wide canvas in a 400-wide card is drawn at half size, while a 200-wide canvas
 		// stays at 200.

@@ -271,7 +271,7 @@ public static class MermaidRenderer
         var maxRank = rank.Count > 0 ? rank.Values.Max() : 0;
 
         // Reflect ranks for RL/BT so nodes flow in the requested visual order.
-        if (direction is MermaidDirection.RightLeft or MermaidDirection.BottomTop)
+        if (direction is MermaidDirection.RightLeft or MermaidDirection.BottomUp)
         {
             // ToList snapshots the keys because the loop writes back into the same dictionary.
             // Example: ranks 0, 1, 2 become 2, 1, 0, so the source node ends up at the far right
@@ -315,7 +315,7 @@ public static class MermaidRenderer
             {
                 // After reflection, RL and BT run from high rank to low, so a step up in rank is
                 // the backward case there; TD and LR treat a step down as backward.
-                loop = direction is MermaidDirection.BottomTop or MermaidDirection.RightLeft
+                loop = direction is MermaidDirection.BottomUp or MermaidDirection.RightLeft
                     ? rt > rf
                     : rt < rf;
             }
@@ -328,23 +328,23 @@ public static class MermaidRenderer
         {
             // Small DoubleCircle markers labelled Start, End or a dot are fixed 44 by 44 circles,
             // whatever their text.
-            if (n.Shape == MermaidNodeShape.DoubleCircle && n.Label is "Start" or "End" or "●")
+            if (n.Shape == MermaidNodeShape.Circle && n.Label is "Start" or "End" or "●")
                 return new Windows.Foundation.Size(44, 44);
             var lines = n.Label.Split('\n');
             var widest = lines.Length > 0 ? lines.Max(add => EstimateLineWidth(add, 13.5)) : 40;
             // Rhombus nodes get extra width because their text has to fit inside the diamond.
-            var inset = n.Shape == MermaidNodeShape.Rhombus ? 42.0 : 28.0;
+            var inset = n.Shape == MermaidNodeShape.Diamond ? 42.0 : 28.0;
             // Width is clamped to 76..220. Example: "Hi" estimates 14, plus a 28 inset gives 42,
             // which is raised to the 76 minimum.
             var width = Math.Min(MaxNodeWidth, Math.Max(76, widest + inset));
             // The wrap width is the node width minus both insets (and 20 more for a rhombus),
             // never below 24. For "Hi" it is 76 - 16 = 60.
-            var textMax = Math.Max(24, width - LabelInset * 2 - (n.Shape == MermaidNodeShape.Rhombus ? 20 : 0));
+            var textMax = Math.Max(24, width - LabelInset * 2 - (n.Shape == MermaidNodeShape.Diamond ? 20 : 0));
             var wrapped = EstimateWrappedText(n.Label, 13.5, textMax);
             // Height is the wrapped text plus vertical padding, clamped to 38..150. "Hi" gives 18
             // + 18 = 36, which is raised to 38.
-            var height = Math.Min(MaxNodeHeight, Math.Max(38, wrapped.height + (n.Shape == MermaidNodeShape.Rhombus ? 30 : 18)));
-            return new Windows.Foundation.Size(width, height);
+            var height = Math.Min(MaxNodeHeight, Math.Max(38, wrapped.height + (n.Shape == MermaidNodeShape.Diamond ? 30 : 18)));
+            return new Windows.Foundation.Size((float)width, (float)height);
         }
 
         var hasLoops = loopCount > 0;
@@ -716,7 +716,7 @@ public static class MermaidRenderer
             var forward = layout.Direction switch
             {
                 MermaidDirection.TopDown => MidY(toFrame) >= MidY(fromFrame),
-                MermaidDirection.BottomTop => MidY(toFrame) <= MidY(fromFrame),
+                MermaidDirection.BottomUp => MidY(toFrame) <= MidY(fromFrame),
                 MermaidDirection.LeftRight => MidX(toFrame) >= MidX(fromFrame),
                 MermaidDirection.RightLeft => MidX(toFrame) <= MidX(fromFrame),
                 _ => true,
@@ -832,7 +832,7 @@ public static class MermaidRenderer
                 StrokeThickness = edge.Style == MermaidEdgeStyle.Thick ? 2.5 : 1.5,
                 Data = new PathGeometry { Figures = { path } },
             };
-            if (edge.Style == MermaidEdgeStyle.Dotted)
+            if (edge.Style == MermaidEdgeStyle.Dashed)
             {
                 line.StrokeDashArray = [5, 4];
             }
@@ -862,14 +862,14 @@ public static class MermaidRenderer
             if (!layout.NodeFrames.TryGetValue(node.Id, out var frame)) continue;
             // Rhombus and DoubleCircle nodes get the accent stroke at 1.6 px; all others get the
             // separator stroke at 1.25.
-            var accent = node.Shape is MermaidNodeShape.Rhombus or MermaidNodeShape.DoubleCircle;
+            var accent = node.Shape is MermaidNodeShape.Diamond or MermaidNodeShape.Circle;
             var shape = BuildNodeShape(node.Shape, frame, palette.NodeFill, accent ? palette.AccentBrush : palette.NodeStroke, accent ? 1.6 : 1.25);
             Canvas.SetLeft(shape, frame.Left);
             Canvas.SetTop(shape, frame.Top);
             canvas.Children.Add(shape);
 
             // Rhombus labels move in a further 10 on each side to stay within the diamond.
-            var textInset = LabelInset + (node.Shape == MermaidNodeShape.Rhombus ? 10 : 0);
+            var textInset = LabelInset + (node.Shape == MermaidNodeShape.Diamond ? 10 : 0);
             // The Grid is the frame less both insets, and 8 shorter, placed 4 down, so the centred
             // TextBlock sits in the node's middle. Real wrapping and trimming happen against this
             // box, not against the estimate.
@@ -934,7 +934,7 @@ public static class MermaidRenderer
             StrokeThickness = edge.Style == MermaidEdgeStyle.Thick ? 2.5 : 1.5,
             Data = new PathGeometry { Figures = { figure } },
         };
-        if (edge.Style == MermaidEdgeStyle.Dotted)
+        if (edge.Style == MermaidEdgeStyle.Dashed)
         {
             line.StrokeDashArray = [5, 4];
         }
@@ -995,12 +995,12 @@ public static class MermaidRenderer
         var h = frame.Height;
         switch (shape)
         {
-            case MermaidNodeShape.DoubleCircle:
+            case MermaidNodeShape.Circle:
             {
                 var ellipse = new Ellipse { Width = w, Height = h, Fill = fill, Stroke = stroke, StrokeThickness = strokeThickness };
                 return ellipse;
             }
-            case MermaidNodeShape.Rhombus:
+            case MermaidNodeShape.Diamond:
             {
                 var polygon = new Polygon
                 {
@@ -1014,7 +1014,7 @@ public static class MermaidRenderer
                 };
                 return polygon;
             }
-            case MermaidNodeShape.Parallelogram:
+            case MermaidNodeShape.Hexagon:
             {
                 // A six-point outline whose corners are inset by skew, which is 16% of the width
                 // capped at ArchStep. A 100-wide node gets 14, because 16 exceeds the cap.
@@ -1038,14 +1038,14 @@ public static class MermaidRenderer
                 var rect = new Microsoft.UI.Xaml.Shapes.Rectangle { Width = w, Height = h, RadiusX = r, RadiusY = r, Fill = fill, Stroke = stroke, StrokeThickness = strokeThickness };
                 return rect;
             }
-            case MermaidNodeShape.Round:
+            case MermaidNodeShape.Rounded:
             {
                 // The radius is 35% of the height, capped at 16, so a 38-high node gets 13.3.
                 var r = Math.Min(16, h * 0.35);
                 var rect = new Microsoft.UI.Xaml.Shapes.Rectangle { Width = w, Height = h, RadiusX = r, RadiusY = r, Fill = fill, Stroke = stroke, StrokeThickness = strokeThickness };
                 return rect;
             }
-            case MermaidNodeShape.Circle:
+            case MermaidNodeShape.Cylinder:
             {
                 var rect = new Microsoft.UI.Xaml.Shapes.Rectangle { Width = w, Height = h, RadiusX = 12, RadiusY = 12, Fill = fill, Stroke = stroke, StrokeThickness = strokeThickness };
                 return rect;

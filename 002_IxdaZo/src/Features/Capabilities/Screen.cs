@@ -33,6 +33,9 @@ abstract class Screen
 	/// stays put while the transcript above it scrolls.
 	public virtual UIElement? Bottom => null;
 
+	/// The widest the page is drawn; null lets it use the whole view.
+	public virtual double? MaxContentWidth => StackHost.ContentWidth;
+
 	/// <summary>
 	/// Paired hooks for subscriptions that should live only while the screen is visible.
 	/// </summary>

@@ -4,11 +4,11 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Taltedex.Core.Bots;
+using Taltedex.Core.BotPages;
 using Taltedex.Core.Chat;
 using Taltedex.Core.Composer;
 using Taltedex.Core.Net;
 using Taltedex.Core.Sessions;
-using Taltedex.Math;
 using IxdaZo.Controls;
 using IxdaZo.Features.Bots;
 using IxdaZo.Services;
@@ -359,7 +359,7 @@ internal sealed class ComposerController : IModelSwitchUi
 
             case ComposerDrawer.Mode.Skill skill:
                 _gate.Clear();
-                _drawer.Show(ComposerDrawer.SkillSections(skill.Word, skill.Start, skill.Length, _catalog), marksFirstMatch: false);
+                _drawer.Show(ComposerDrawer.SkillSections(skill.Word, skill.Start, skill.Length, _catalog, _ctx.IsBotChat), marksFirstMatch: false);
                 break;
 
             case ComposerDrawer.Mode.At at:
@@ -372,9 +372,9 @@ internal sealed class ComposerController : IModelSwitchUi
                 _atShown = ComposerDrawer.AtSections(
                     at.Word, at.Start, at.Length, [], _ctx.Session.Profile,
                     folder,
-                    offerOnFail: folderLive,
+                    waiting: folderLive,
                     failed: _memory.Failed(folderKey) || _c.Offline,
-                    streaming: false, previous: _atShown);
+                    folderMissing: false, previous: _atShown);
                 _drawer.Show(_atShown, marksFirstMatch: false);
                 if (at.Word.Length > 0 && _memory.WantsAsk(folderKey)) Want(folderKey);
                 break;

@@ -8,7 +8,6 @@
  */
 using Taltedex.Core;
 using Taltedex.Core.Composer;
-using Taltedex.Core.Session;
 using Taltedex.Core.Voice;
 using IxdaZo.Shell;
 using Microsoft.UI;

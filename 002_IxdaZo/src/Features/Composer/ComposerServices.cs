@@ -9,7 +9,7 @@
  */
 using Taltedex.Core;
 using Taltedex.Core.Composer;
-using Taltedex.Core.Insights.TileSync;
+using static Taltedex.Core.Insights.TileSync;
 using Taltedex.Core.Model;
 using Taltedex.Core.Settings;
 using Taltedex.Core.Transcripts;
@@ -27,6 +27,7 @@ using Microsoft.UI.Xaml.Shapes;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using Path = System.IO.Path;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;

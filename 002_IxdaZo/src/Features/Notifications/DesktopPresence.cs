@@ -153,18 +153,18 @@ internal sealed class DesktopPresence
         // For example, if all-chats is refused at 12:00, _allUnsupportedUntil becomes 13:00, and
         // ticks before then report the focused chat instead.
         var allTemporarilyUnavailable = mode == DesktopPresenceMode.AllChats && DateTimeOffset.UtcNow < _allUnsupportedUntil;
-        var effectiveMode = allTemporarilyUnavailable ? DesktopPresenceMode.Focused : mode;
+        var effectiveMode = allTemporarilyUnavailable ? DesktopPresenceMode.CurrentChat : mode;
         var shown = ViewingRules.Shown(inFront, focus, effectiveMode, idle);
-        // Step compares the wanted state with _reported and gives None when they already match.
+        // Step compares the wanted state with _reported and gives Nothing when they already match.
         var step = ViewingRules.Step(shown, _reported);
 
         // Nothing to send: the timer only keeps running while a later tick could have work.
-        if (step.Kind == ViewingStepKind.None)
+        if (step.Kind == ViewingStepKind.Nothing)
         {
             // Stops only when no later tick could have work: HQ is not in front, presence is off,
             // or focused mode has no chat open. Otherwise idle time or the open chat may still
             // change.
-            if (!inFront || mode == DesktopPresenceMode.Off || (mode == DesktopPresenceMode.Focused && focus == null))
+            if (!inFront || mode == DesktopPresenceMode.Off || (mode == DesktopPresenceMode.CurrentChat && focus == null))
                 _timer?.Stop();
             return;
         }

@@ -639,7 +639,7 @@ public static partial class NotificationsFeature
             var disabled = ToastLog.Blocked(_registered, _registrationError, setting);
             if (disabled is not null)
             {
-                ToastLog.Shared.Note(toast, ToastDelivery.Blocked, disabled);
+                ToastLog.Shared.Note(toast, ToastDelivery.NotShown, disabled);
                 AppLog.Note("notify", $"{toast.Kind} skipped: {disabled}");
                 return (false, disabled);
             }
@@ -690,7 +690,7 @@ public static partial class NotificationsFeature
             // Post failures are recorded in both logs and returned, so the test button can show
             // the reason.
             var reason = $"post failed: {ToastLog.Error(ex)}";
-            ToastLog.Shared.Note(toast, ToastDelivery.Blocked, reason);
+            ToastLog.Shared.Note(toast, ToastDelivery.NotShown, reason);
             AppLog.Note("notify", $"post {toast.Kind} failed: {ToastLog.Error(ex)}");
             return (false, reason);
         }
@@ -700,6 +700,22 @@ public static partial class NotificationsFeature
 
     /// The fixture's cold-launch receipt; its presence marks a fixture launch.
     internal static string ColdReceipt => Path.Combine(AppPaths.Root, "fixture-reply-run.txt");
+
+    /// The receipt's run stamp, read once and removed so a later launch is an ordinary one;
+    /// null when it can't be read.
+    static string? TakeColdStamp()
+    {
+        try
+        {
+            var stamp = File.ReadAllText(ColdReceipt, System.Text.Encoding.ASCII).Trim();
+            File.Delete(ColdReceipt);
+            return stamp;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
 
     /// Proof counter: warm taps routed while a proof's receiver was wired.
     internal static long WarmActivations => Interlocked.Read(ref _warmActivations);
@@ -819,7 +835,7 @@ public static partial class NotificationsFeature
             // failures log the exception type.
             var result = await client.Questions.AnswerApprovalFromAlertAsync(
                 request,
-                approve ? ApprovalChoice.Approve : ApprovalChoice.Deny);
+                approve ? ApprovalChoice.Once : ApprovalChoice.Deny);
             AppLog.Note("notify", result == AlertAnswer.Sent
                 ? $"local answer sent: {LocalApprovalWords.Sent(approve)}"
                 : "local answer: gone");
@@ -999,9 +1015,9 @@ public static partial class NotificationsFeature
         // The toggle buttons act as one choice: a click saves the mode, updates the caption and
         // resets every button so only the clicked one stays checked.
         foreach (var m in (DesktopPresenceMode[])[
-            DesktopPresenceMode.Auto,
-            DesktopPresenceMode.AlwaysToastPhone,
-            DesktopPresenceMode.AlwaysInApp,
+            DesktopPresenceMode.CurrentChat,
+            DesktopPresenceMode.Off,
+            DesktopPresenceMode.AllChats,
         ])
         {
             // Each click handler closes over its own mode value.

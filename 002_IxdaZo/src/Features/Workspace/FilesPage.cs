@@ -9,12 +9,12 @@ public sealed class FilesPage : WorkspaceListPage
     /// <summary>
     /// Both pages share one list page; only the visit kind given to the base differs.
     /// </summary>
-    public FilesPage() : base(WorkspaceVisit.Kind.Reading) { }
+    public FilesPage() : base(WorkspaceVisit.Kind.Files) { }
 }
 
 /// <summary>The Changes worktab: edits this agent has made.</summary>
 [Microsoft.UI.Xaml.Data.Bindable]
 public sealed class ChangesPage : WorkspaceListPage
 {
-    public ChangesPage() : base(WorkspaceVisit.Kind.Edit) { }
+    public ChangesPage() : base(WorkspaceVisit.Kind.Review) { }
 }

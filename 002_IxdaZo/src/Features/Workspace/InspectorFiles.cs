@@ -98,7 +98,7 @@ internal sealed class InspectorFiles : Grid
 			InspectorFilesContent.Loading loading => Page(loading.Folder, loading.Folder != _flow.Root, W.Loading()),
 			InspectorFilesContent.Text text => new FileTextView(text.Name, text.File.Text, false, text.File.Truncated ? WorkspaceRoot.TruncatedNotice(text.File.ByteSize) : null,
 				text.File.Truncated is false && WorkspaceRoot.IsMarkdown(text.Name), onBack: _flow.Back),
-			_ => W.State("folder", "No Folder", "This chat isn’t working in a folder, so there are no files to show.", automationId: "inspector.files.none"),
+			_ => W.State("folder", "No Folder", "This chat isn’t working in a folder, so there are no files to show.", id: "inspector.files.none"),
 		};
 	}
 
@@ -119,7 +119,7 @@ internal sealed class InspectorFiles : Grid
 			bar.Children.Add(backBtn);
 		}
 		var labels = new StackPanel();
-		labels.Children.Add(W.Text(WorkspaceRoot.Name(folder), 14, semibold: true));
+		labels.Children.Add(W.Text(WorkspaceRoot.Name(folder), 14, bold: true));
 		var where = W.Text(folder, 12, W.Secondary);
 		where.FontFamily = W.Mono;
 		where.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -141,9 +141,9 @@ internal sealed class InspectorFiles : Grid
 		FrameworkElement body;
 		if (listing.Failure is { } reason)
 			body = W.State("exclamationmark.triangle", reason.Title, reason.Body,
-				action: ("Try Again", () => _flow.Retry()), automationId: "workspace.state");
+				primary: ("Try Again", () => _flow.Retry()), id: "workspace.state");
 		else if (listing.Rows.Count == 0)
-			body = W.State("folder", WorkspaceRoot.EmptyFolder.Title, WorkspaceRoot.EmptyFolder.Body, automationId: "workspace.state");
+			body = W.State("folder", WorkspaceRoot.EmptyFolder.Title, WorkspaceRoot.EmptyFolder.Body, id: "workspace.state");
 		else
 		{
 			var rows = new StackPanel { Padding = new Thickness(6, 0, 6, 12) };

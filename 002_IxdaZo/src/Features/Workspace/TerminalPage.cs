@@ -783,7 +783,7 @@ public sealed class TerminalPage : Page
         // A tab whose Shell is not live is removed at once, with no question.
         if (tab.Phase is not TerminalConnection.Phase.Live) { Remove(tab); return; }
         var (title, body) = TerminalWords.CloseTabAsk;
-        if (!await W.AskAsync(XamlRoot, title, body, "Close Tab", dangerous: true)) { FocusShell(); return; }
+        if (!await W.AskAsync(XamlRoot, title, body, "Close Tab", destructive: true)) { FocusShell(); return; }
         // The close lands when the Shell says its session is gone.
         tab.Closing = true;
         tab.Connection?.EndShell();
@@ -822,7 +822,7 @@ public sealed class TerminalPage : Page
         var field = new TextBox { Text = tab.CustomName, PlaceholderText = tab.Name ?? $"Shell {index + 1}", MaxLength = 40 };
         AP.SetAutomationId(field, "terminal.tab.name");
         var (title, body) = TerminalWords.RenameAsk;
-        if (await W.AskAsync(XamlRoot, title, body, "Rename", dangerous: false, content: field))
+        if (await W.AskAsync(XamlRoot, title, body, "Rename", destructive: false, field: field))
         {
             // The text is trimmed and cut to 40 characters; an empty result clears the custom
             // name.
@@ -1173,7 +1173,7 @@ public sealed class TerminalPage : Page
         if (TerminalWords.PasteAsks(text, shell))
         {
             var (title, body) = TerminalWords.PasteAsk(TerminalWords.PasteLines(text));
-            if (!await W.AskAsync(XamlRoot, title, body, "Paste", dangerous: false)) { FocusShell(); return; }
+            if (!await W.AskAsync(XamlRoot, title, body, "Paste", destructive: false)) { FocusShell(); return; }
         }
         AppLog.Note("terminal", $"paste {Encoding.UTF8.GetByteCount(text)} bytes");
         // Bracketed paste is read again here, because the Shell may have changed mode while the
@@ -1243,7 +1243,7 @@ public sealed class TerminalPage : Page
             // A new Shell replaces a running one, and a running program
             // stops as a result: confirmed first.
             var (title, body) = TerminalWords.NewShellAsk;
-            if (!await W.AskAsync(XamlRoot, title, body, "New Shell", dangerous: true)) return;
+            if (!await W.AskAsync(XamlRoot, title, body, "New Shell", destructive: true)) return;
         }
         // A live Shell is ended first; the new one comes up once the old one
         // says it is finished.
@@ -1268,7 +1268,7 @@ public sealed class TerminalPage : Page
     {
         var (title, body) = TerminalWords.EndShellAsk;
         var tab = Front;
-        if (!await W.AskAsync(XamlRoot, title, body, "End Shell", dangerous: true)) { FocusShell(); return; }
+        if (!await W.AskAsync(XamlRoot, title, body, "End Shell", destructive: true)) { FocusShell(); return; }
         // Lets the Ended card say the Shell was ended from here rather than on its own.
         tab.EndedHere = true;
         tab.Connection?.EndShell();

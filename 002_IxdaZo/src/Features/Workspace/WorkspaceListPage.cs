@@ -58,7 +58,7 @@ public abstract class WorkspaceListPage : Page
     /// </summary>
     CancellationTokenSource? _opening;
     DispatcherQueue _ui = null!;
-    bool IsReview => _kind == WorkspaceVisit.Kind.Changes;
+    bool IsReview => _kind == WorkspaceVisit.Kind.Review;
     string Title => IsReview ? "Changes" : "Files";
 
     readonly Grid _root;
@@ -161,7 +161,7 @@ public abstract class WorkspaceListPage : Page
         var bar = new Grid { Padding = PageBar.Padding(12, 8) };
         bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         bar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        var head = W.Text(Title, 17, semibold: true);
+        var head = W.Text(Title, 17, bold: true);
         PageBar.Title(head);
         _barLead.Children.Add(head);
         AutomationProperties.SetAutomationId(_botPicker, "more.bot-picker");
@@ -240,7 +240,7 @@ public abstract class WorkspaceListPage : Page
         var labels = IsReview ? new[] { "Name", "Status", "Lines" } : new[] { "Name", "Kind" };
         for (var i = 0; i < labels.Length; i++)
         {
-            var h = W.Text(labels[i], 12, W.Secondary, semibold: true);
+            var h = W.Text(labels[i], 12, W.Secondary, bold: true);
             // Labels start at column 1, since column 0 holds the icon.
             Grid.SetColumn(h, i + 1);
             _columns.Children.Add(h);
@@ -364,7 +364,7 @@ public abstract class WorkspaceListPage : Page
         {
             try
             {
-                var content = await WorkspaceListing.ReadAsync(visit, path!, recover: true, review: false, cts.Token);
+                var content = await WorkspaceListing.ReadAsync(visit, path!, isRoot: false, chooser: false, cts.Token);
                 _ui.TryEnqueue(() => { if (!cts.IsCancellationRequested) Show(content); });
             }
             catch (OperationCanceledException) { }
@@ -384,9 +384,9 @@ public abstract class WorkspaceListPage : Page
                 // Retry alone gives "Try Again", and Choose alone gives "Choose Folder…". When
                 // both are set, Try Again is primary and Choose Folder is the secondary button.
                 _body.Content = W.State(state.Glyph, state.Words.Title, state.Words.Body,
-                    retry: state.Retry ? ("Try Again", Reload) : state.Choose ? ("Choose Folder…", () => _ = ChooseFolderAsync()) : null,
+                    primary: state.Retry ? ("Try Again", Reload) : state.Choose ? ("Choose Folder…", () => _ = ChooseFolderAsync()) : null,
                     secondary: state.Retry && state.Choose ? ("Choose Folder…", () => _ = ChooseFolderAsync()) : null,
-                    automationId: "workspace.state");
+                    id: "workspace.state");
                 break;
             case ListingContent.Entries entries:
                 for (var i = 0; i < entries.Rows.Count; i++) _list.Items.Add(EntryRow(entries.Rows[i], i));
@@ -433,7 +433,7 @@ public abstract class WorkspaceListPage : Page
                 var (name, target) = crumbs[i];
                 if (i > 0) _trail.Children.Add(W.Glyph("\uE76C", 10, W.Tertiary));
                 var current = i == crumbs.Count - 1;
-                var text = W.Text(name, 14, current ? null : W.Secondary, semibold: current);
+                var text = W.Text(name, 14, current ? null : W.Secondary, bold: current);
                 FrameworkElement element;
                 if (current)
                 {
@@ -463,7 +463,7 @@ public abstract class WorkspaceListPage : Page
                 _trail.Children.Add(element);
             }
         }
-        else _trail.Children.Add(W.Text(_content is ListingContent.Loading ? "Finding the Folder…" : "No Folder", 14, semibold: true));
+        else _trail.Children.Add(W.Text(_content is ListingContent.Loading ? "Finding the Folder…" : "No Folder", 14, bold: true));
 
         _count.Text = _content switch
         {
@@ -694,7 +694,7 @@ public abstract class WorkspaceListPage : Page
             {
                 // Only viewer kinds try a text read first; anything else goes straight to a
                 // download.
-                if (WorkspaceRoot.Opening(entry.Name) is WorkspaceRoot.OpeningKind.Viewer)
+                if (WorkspaceRoot.Opening(entry.Name) is WorkspaceRoot.OpeningKind.Text)
                 {
                     WorkspaceFileText? file = null;
                     try { file = await workspace.ReadTextAsync(entry.Path, cts.Token); }
