@@ -46,8 +46,17 @@ public sealed partial class GatewayStandIn
             var status = new JsonObject
             {
                 ["auth_required"] = true, ["auth_providers"] = new JsonArray("basic", "quavavan"),
-                ["auth_flows"] = new JsonArray("native_pkce"), ["version"] = "stand-in",
+                ["auth_flows"] = new JsonArray("native_pkce"), ["version"] = Version,
             };
+            // The status tiles' part (Insights.cs): the gateway runs, its live chats, each bot's Telegram when on.
+            lock (_gate)
+            {
+                status["gateway_running"] = true;
+                status["active_sessions"] = _runtimes.Values.Count(rt => rt.Running != null);
+                var platforms = new JsonObject();
+                if (_telegram.Values.Any(t => t.Enabled)) platforms["telegram"] = new JsonObject { ["state"] = "connected" };
+                status["gateway_platforms"] = platforms;
+            }
             if (ReleaseDate is { } date) status["release_date"] = date;
             return Json(status);
         });

@@ -46,26 +46,27 @@ public sealed partial class GatewayStandIn
         Git(dir, "commit", "-q", "--allow-empty", "-m", message);
     }
 
-    /// <summary>A folder's uncommitted changes, paths from the repository root; null outside a repository.</summary>
+    /// <summary>Lines added and removed per file, as a git diff counts them (an untracked file: all its lines).</summary>
+    static (long Added, long Removed) Counted(string root, string path, params string[] diff)
+    {
+        if (Git(root, "ls-files", "--error-unmatch", path) is null) return (File.ReadLines(Path.Combine(root, path)).LongCount(), 0);
+        var line = (Git(root, [.. diff, "--numstat", "--", path]) ?? "").Split('\t');
+        return line.Length == 3 ? (long.TryParse(line[0], out var a) ? a : 0, long.TryParse(line[1], out var r) ? r : 0) : (0, 0);
+    }
+
+    /// <summary>A folder's uncommitted changes, a row for what is staged and one for what is not, paths from the
+    /// repository root; null outside a repository.</summary>
     static (string Root, List<JsonObject> Files)? Changes(string dir)
     {
         if (Git(dir, "rev-parse", "--show-toplevel")?.Trim() is not { Length: > 0 } root) return null;
-        var counts = new Dictionary<string, (long, long)>();
-        foreach (var line in (Git(root, "diff", "--numstat", "HEAD") ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries))
-            if (line.Split('\t') is [var a, var r, var p])
-                counts[p] = (long.TryParse(a, out var x) ? x : 0, long.TryParse(r, out var y) ? y : 0);
         var files = new List<JsonObject>();
         foreach (var line in (Git(root, "status", "--porcelain", "--untracked-files=all") ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries))
-        {
-            var path = line[3..];
-            var untracked = line[0] == '?';
-            var (added, removed) = counts.TryGetValue(path, out var c) ? c : untracked ? (File.ReadLines(Path.Combine(root, path)).LongCount(), 0L) : (0, 0);
-            files.Add(new JsonObject
+            foreach (var (code, staged) in new[] { (line[0], true), (line[1], false) })
             {
-                ["path"] = path, ["status"] = line.Trim()[..1], ["staged"] = line[0] is not (' ' or '?'),
-                ["added"] = added, ["removed"] = removed,
-            });
-        }
+                if (code == ' ' || (staged && code == '?')) continue;
+                var (added, removed) = Counted(root, line[3..], staged ? ["diff", "--cached"] : ["diff"]);
+                files.Add(new JsonObject { ["path"] = line[3..], ["status"] = code.ToString(), ["staged"] = staged, ["added"] = added, ["removed"] = removed });
+            }
         return (root, files);
     }
 
@@ -79,15 +80,13 @@ public sealed partial class GatewayStandIn
         if (!_pulls.TryGetValue(id, out var pr)) return new JsonObject { ["state"] = "none" };
         var status = (JsonObject)pr.DeepClone();
         var cwd = _sessions.GetValueOrDefault(id)?.Cwd;
-        if (cwd is not null && Directory.Exists(cwd) && Changes(cwd) is (var root, var files))
+        if (cwd is not null && Directory.Exists(cwd) && Changes(cwd) is (var root, var rows))
         {
-            status["size"] = new JsonObject { ["files"] = files.Count, ["additions"] = files.Sum(f => Long(f, "added")), ["deletions"] = files.Sum(f => Long(f, "removed")) };
+            var files = rows.Select(f => Str(f, "path")!).Distinct().Select(path => (Path: path, Count: Counted(root, path, "diff", "HEAD"))).ToList();
+            status["size"] = new JsonObject { ["files"] = files.Count, ["additions"] = files.Sum(f => f.Count.Added), ["deletions"] = files.Sum(f => f.Count.Removed) };
             if (detail)
                 status["files"] = new JsonArray([.. files.Select(f => new JsonObject
-                {
-                    ["path"] = Str(f, "path"), ["additions"] = Long(f, "added"), ["deletions"] = Long(f, "removed"),
-                    ["patch"] = Diff(root, Str(f, "path")!, false),
-                })]);
+                    { ["path"] = f.Path, ["additions"] = f.Count.Added, ["deletions"] = f.Count.Removed, ["patch"] = Diff(root, f.Path, false) })]);
         }
         return status;
     }

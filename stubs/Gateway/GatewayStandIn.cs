@@ -63,6 +63,14 @@ public sealed partial class GatewayStandIn : IAsyncDisposable
         MapPhone(_app);
         MapMessaging(_app);
         MapGroups();
+        MapTerminal(_app);
+        MapCoding(_app);
+        MapCapabilities(_app);
+        MapSettings(_app);
+        MapInsights(_app);
+        MapUpdates(_app);
+        MapCloud(_app);
+        MapNotifications(_app);
         _profiles.Add(new Profile("default") { IsDefault = true });
     }
 

@@ -20,7 +20,9 @@ public sealed partial class GatewayStandIn
     void MapTerminal(WebApplication app)
     {
         app.MapGet("/api/plugins/ixdazo-push/status", () =>
-            Json(new JsonObject { ["ok"] = true, ["terminal"] = true, ["terminalOff"] = false, ["version"] = "stand-in" }));
+            Json(new JsonObject { ["ok"] = true, ["terminal"] = true, ["terminalOff"] = false, ["version"] = "stand-in",
+                // The push add-on's side of the same status (Notifications.cs): its version, the kinds it delivers, its task board.
+                ["pluginVersion"] = PushVersion, ["kinds"] = new JsonArray("turnDone", "approval", "input"), ["tasks"] = true, ["task_fields"] = true, ["goal_pages"] = 1 }));
         app.Map("/api/plugins/ixdazo-push/terminal", async ctx =>
         {
             if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = 400; return; }

@@ -385,7 +385,8 @@ public sealed class CapabilitiesApi
     }
 
     /// Save which of a connector's tools are offered.
-    public Task<ToolRulesOutcome> SaveToolRulesAsync(string name, IReadOnlyList<string> disabled, IReadOnlyList<string> discovered, string profile)
+    public Task<ToolRulesOutcome> SaveToolRulesAsync(string name, IReadOnlyList<string> disabled, IReadOnlyList<string> discovered, string profile,
+        IReadOnlyDictionary<string, McpToolPermission>? levels = null)
     {
         Refuse("Couldn’t Save");
         return Serial<ToolRulesOutcome>(profile, async () =>
@@ -396,6 +397,7 @@ public sealed class CapabilitiesApi
             // back would put the mask in the file.
             if (McpToolFilter.LooksRedacted(old)) throw new CapabilityException("Couldn’t Save", "This connector’s tool list can be changed on the computer running Taltedex.");
             var next = McpToolFilter.SetDisabled(old, disabled, discovered);
+            if (levels is not null) next = McpToolFilter.SetLevels(next, levels);
             // Nothing asked to change is nothing done — no remove, no write, and nothing announced.
             if (JsonNode.DeepEquals(next, old)) return new ToolRulesOutcome.Unchanged();
             // If the remove fails, nothing has changed yet and the failure goes straight to the
@@ -417,6 +419,20 @@ public sealed class CapabilitiesApi
             await ReloadMcpAsync();
             return new ToolRulesOutcome.Saved();
         });
+    }
+
+    /// Save each of a connector's tools at its level: the blocked ones are switched off, the others keep their level.
+    public Task<ToolRulesOutcome> SaveToolPoliciesAsync(string name, IReadOnlyDictionary<string, McpToolPermission> levels, IReadOnlyList<string> discovered, string profile)
+        => SaveToolRulesAsync(name, [.. levels.Where(l => l.Value == McpToolPermission.Blocked).Select(l => l.Key)], discovered, profile, levels);
+
+    /// Whether the gateway's add-on judges connector calls by level (its status says <c>toolLevels</c>), and whether it
+    /// can stop to ask before one (<c>toolLevelsAsk</c>, assumed unless it says no). No add-on, or a refused answer, is neither.
+    public async Task<(bool Levels, bool CanAsk)> AddOnToolLevelsAsync(CancellationToken ct = default)
+    {
+        var a = await Session.SendAsync(HttpMethod.Get, "/api/plugins/ixdazo-push/status", null, null, TimeSpan.FromSeconds(10), true, ct);
+        if (!a.Ok || a.Json is not JsonObject status) return (false, false);
+        var levels = J.Bool(status, "toolLevels") == true;
+        return (levels, levels && J.Bool(status, "toolLevelsAsk") != false);
     }
 
     /// The messages Taltedex holds about itself, ending at what happened just now.

@@ -27,4 +27,6 @@ public enum ConnectorErrorReason
     OrgAccessDenied,
     InvalidPolicy,
     AliasTaken,
+    ConnectionPending,
+    RevocationFailed,
 }

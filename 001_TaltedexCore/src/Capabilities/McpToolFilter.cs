@@ -66,6 +66,66 @@ public static class McpToolFilter
         return copy;
     }
 
+    /// <summary>The level stored for a tool under <c>tools.levels</c>; none stored, or a token this client doesn't know,
+    /// reads as always allow.</summary>
+    public static McpToolPermission StoredLevel(JsonNode? server, string name) =>
+        McpToolPermissions.Parse(J.Str(J.Obj(server!, "tools")?.Obj("levels")!, name)) ?? McpToolPermission.AlwaysAllow;
+
+    /// <summary>A tool switched off is blocked whatever its stored level; a tool that is on has its stored level, a stored
+    /// block reading as always allow.</summary>
+    public static McpToolPermission PermissionFor(JsonNode? server, string name) =>
+        !IsEnabled(server, name) ? McpToolPermission.Blocked
+        : StoredLevel(server, name) is var level && level != McpToolPermission.Blocked ? level : McpToolPermission.AlwaysAllow;
+
+    /// <summary>Every named tool's level for this connector's current settings.</summary>
+    public static Dictionary<string, McpToolPermission> Permissions(JsonNode? server, IEnumerable<string> names)
+    {
+        var all = new Dictionary<string, McpToolPermission>(StringComparer.Ordinal);
+        foreach (var name in names) all[name] = PermissionFor(server, name);
+        return all;
+    }
+
+    /// <summary>Stores the levels under <c>tools.levels</c> (who is off stays <see cref="SetDisabled"/>'s business): always
+    /// allow removes a tool's level, a blocked tool keeps the level it had so switching it back on restores it, and an
+    /// emptied block is removed.</summary>
+    public static JsonNode SetLevels(JsonNode server, IReadOnlyDictionary<string, McpToolPermission> levels)
+    {
+        if (server is not JsonObject copy) return server.DeepClone();
+        copy = (JsonObject)copy.DeepClone();
+        var tools = copy.Obj("tools") ?? new JsonObject();
+        var stored = tools.Obj("levels") ?? new JsonObject();
+        foreach (var (name, level) in levels)
+        {
+            if (level == McpToolPermission.AlwaysAllow) stored.Remove(name);
+            else if (level != McpToolPermission.Blocked) stored[name] = level.Raw();
+        }
+        if (stored.Count == 0) tools.Remove("levels");
+        else tools["levels"] = stored;
+        if (tools.Count == 0) copy.Remove("tools");
+        else copy["tools"] = tools;
+        return copy;
+    }
+
+    /// <summary>The save bar's line for a draft: with levels, how many tools change and how many will ask or be reviewed;
+    /// without, how many go off and how many come back on.</summary>
+    public static string DraftSummary(bool levels, int changed, int off, int backOn, int review, int ask)
+    {
+        var parts = new List<string>();
+        if (levels)
+        {
+            parts.Add(CapabilitiesWords.Plural(changed, "tool", "tools") + " changed");
+            if (review > 0) parts.Add(review + " auto-reviewed");
+            if (ask > 0) parts.Add(ask + " ask first");
+            if (off > 0) parts.Add(off + " off");
+        }
+        else
+        {
+            if (off > 0) parts.Add(CapabilitiesWords.Plural(off, "tool", "tools") + " off");
+            if (backOn > 0) parts.Add(CapabilitiesWords.Plural(backOn, "tool", "tools") + " back on");
+        }
+        return parts.Count > 0 ? string.Join(" · ", parts) : "Unsaved changes";
+    }
+
     /// <summary>How many of the given tool names are switched on for this connector's current settings.</summary>
     public static int CountEnabled(JsonNode? server, IEnumerable<string> names) => names.Count(n => IsEnabled(server, n));
 

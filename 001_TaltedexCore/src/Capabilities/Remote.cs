@@ -36,6 +36,8 @@ public static class ConnectorErrorReasons
         ["ORG_ACCESS_DENIED"] = ConnectorErrorReason.OrgAccessDenied,
         ["INVALID_POLICY"] = ConnectorErrorReason.InvalidPolicy,
         ["ALIAS_TAKEN"] = ConnectorErrorReason.AliasTaken,
+        ["CONNECTION_PENDING"] = ConnectorErrorReason.ConnectionPending,
+        ["REVOCATION_FAILED"] = ConnectorErrorReason.RevocationFailed,
     };
 
     /// <summary>

@@ -43,19 +43,21 @@ public sealed record ModelFallbackRow(
     public static ModelFallbackRow FromFallback(ModelFallback fallback)
     {
         var using_ = fallback.FallbackProvider is { } provider ? $"{fallback.Fallback} via {provider}" : fallback.Fallback;
-        if (!fallback.IsActionable)
+        var detail = new DetailModel(fallback);
+        // A limit, a busy provider or a slow answer passes by itself; anything else wants a fix.
+        if (fallback.Category is ModelFallbackCategory.RateLimit or ModelFallbackCategory.Busy or ModelFallbackCategory.Timeout)
             return new ModelFallbackRow(PresentationKind.TransientPill,
-                $"{fallback.Primary} unavailable · using {using_}", fallback.Reason, new DetailModel(fallback));
-        var why = fallback.Category switch
+                $"{fallback.Primary} unavailable · using {using_}", fallback.Reason, detail);
+        var fix = fallback.Category switch
         {
-            ModelFallbackCategory.RateLimit => "It hit a rate limit.",
-            ModelFallbackCategory.Busy => "Its provider is busy.",
-            ModelFallbackCategory.Timeout => "It took too long to answer.",
-            _ => fallback.HttpStatus is { } status ? $"It failed with {status}." : "It failed.",
+            ModelFallbackCategory.Auth => "Sign in to its provider again or update its key.",
+            ModelFallbackCategory.Billing => "Check the billing of its provider.",
+            ModelFallbackCategory.NotFound => "Choose a model the provider still offers.",
+            _ => detail.PrimaryCommand is { } command ? $"Run `{command}` to fix it."
+                : fallback.HttpStatus is { } status ? $"It failed with {status}." : "It failed.",
         };
-        var retry = fallback.RetryAfterSeconds is { } seconds ? $" It can be tried again in about {seconds} s." : "";
         return new ModelFallbackRow(PresentationKind.ActionableCard,
-            $"Replied with {using_} instead of {fallback.Primary}", why + retry, new DetailModel(fallback));
+            $"{fallback.Primary} didn’t reply · {using_} answered", fix, detail);
     }
 
     /// <summary>The row a kept notice text reads as; null when the text is no fallback notice.</summary>

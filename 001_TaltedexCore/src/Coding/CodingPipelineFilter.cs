@@ -33,6 +33,11 @@ public sealed record CodingPipelineFilter
     public SessionStatusChip? StatusChip { get; init; }
 
     /// <summary>
+    /// The pipeline bucket to restrict to, or null for every bucket.
+    /// </summary>
+    public CodingPipelineBucket? SelectedBucket { get; init; }
+
+    /// <summary>
     /// Free text to search the list with; empty for no search.
     /// </summary>
     public string SearchQuery { get; init; } = "";

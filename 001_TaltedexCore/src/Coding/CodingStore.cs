@@ -33,6 +33,16 @@ public sealed class CodingStore
     public SessionPRReposState ReposState { get; private set; } = SessionPRReposState.Unknown;
     public string? ReposError { get; private set; }
 
+    /// <summary>The gateway answered a PR-status read with an unknown route: it has no PR status
+    /// at all, so nothing on a project page can be checked.</summary>
+    public bool IsPRRouteUnsupported { get; private set; }
+
+    /// <summary>Projects whose own folder was tried as their repository and refused, so the try
+    /// isn't made again on every refresh.</summary>
+    private readonly HashSet<string> _autoLinkFailed = new(StringComparer.Ordinal);
+
+    public bool HasAutoLinkFailed(string projectKey) => _autoLinkFailed.Contains(projectKey);
+
     public SessionPRStatus? StatusFor(string sessionKey) =>
         _statuses.TryGetValue(sessionKey, out var status) ? status : null;
 
@@ -102,6 +112,7 @@ public sealed class CodingStore
                 _statuses[key] = status;
                 _refreshedAt[key] = now;
             }
+            IsPRRouteUnsupported = false;
             Changed?.Invoke();
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
@@ -110,6 +121,7 @@ public sealed class CodingStore
             var reason = KanbanRest.IsUnknownRoute(ex)
                 ? SessionPRUnknownReason.FeatureUnavailable
                 : SessionPRUnknownReason.Unreachable;
+            IsPRRouteUnsupported = reason == SessionPRUnknownReason.FeatureUnavailable;
             // Only sessions with no cached badge get an Unknown one, and no refresh time is
             // recorded for them.
             foreach (var (profile, sessionId) in sessions)
@@ -165,6 +177,57 @@ public sealed class CodingStore
             Changed?.Invoke();
         return saved;
     }
+
+    /// <summary>
+    /// A coding project with no link gets its own folder linked, when that folder is an absolute
+    /// path. A folder the gateway refuses (not a repository, or a bad entry) is remembered as a
+    /// failed auto-link; an offline gateway or an old add-on is not, so a later refresh tries again.
+    /// </summary>
+    public async Task LinkOwnFolderIfUnlinkedAsync(string projectKey, string? folder, CancellationToken ct = default)
+    {
+        var path = RepoPathHelpers.NormalizeFolderPath(folder);
+        if (RepoFor(projectKey) is not null || _autoLinkFailed.Contains(projectKey)
+            || !RepoPathHelpers.IsAbsoluteFolderPath(path)) return;
+        try { await LinkRepoAsync(new SessionPRRepo(projectKey, path), ct); }
+        catch (SessionPRRepoException ex) when (ex.Kind is not (SessionPRRepoErrorKind.Offline or SessionPRRepoErrorKind.OlderAddOn))
+        {
+            _autoLinkFailed.Add(projectKey);
+            Changed?.Invoke();
+        }
+        catch (SessionPRRepoException) { }
+    }
+
+    /// <summary>
+    /// The folders offered for a project's repository: its own root and the folders its sessions'
+    /// project holds ("here"), then the folders other projects link ("elsewhere"), each once.
+    /// </summary>
+    public RepositoryFolderChoiceSet RepositoryFolderChoices(string projectKey,
+        IReadOnlyDictionary<string, List<Taltedex.Core.Sessions.SessionProject>>? projectsByProfile, string? rootFolder)
+    {
+        var here = new List<string>();
+        void AddHere(string? path)
+        {
+            var p = RepoPathHelpers.NormalizeFolderPath(path);
+            if (RepoPathHelpers.IsAbsoluteFolderPath(p) && !here.Contains(p, StringComparer.Ordinal)) here.Add(p);
+        }
+        AddHere(rootFolder);
+        foreach (var (profile, projects) in projectsByProfile ?? new Dictionary<string, List<Taltedex.Core.Sessions.SessionProject>>())
+            foreach (var project in projects.Where(p => Taltedex.Core.Sessions.SessionProjects.KeyOf(p, profile) == projectKey))
+            {
+                AddHere(project.Root);
+                foreach (var path in project.Paths) AddHere(path);
+            }
+        var elsewhere = _repos.Values.Where(r => r.Project != projectKey)
+            .Select(r => RepoPathHelpers.NormalizeFolderPath(r.Path))
+            .Where(p => p.Length > 0 && !here.Contains(p, StringComparer.Ordinal))
+            .Distinct(StringComparer.Ordinal).OrderBy(p => p, StringComparer.Ordinal).ToList();
+        return new RepositoryFolderChoiceSet(here, elsewhere);
+    }
+
+    /// <summary>The public repositories any linked project names, each once, in order.</summary>
+    public IReadOnlyList<string> PublicRepoChoices() => _repos.Values
+        .Select(r => r.PublicRepo).OfType<string>().Where(p => p.Length > 0)
+        .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(p => p, StringComparer.OrdinalIgnoreCase).ToList();
 
     public async Task UnlinkRepoAsync(string projectKey, CancellationToken ct = default)
     {

@@ -63,6 +63,44 @@ public static partial class RepoPathHelpers
         return s;
     }
 
+    /// <summary>A path on the gateway's machine that stands on its own: "/…", "~/…", a drive
+    /// ("C:\\…" or "C:/…") or a share ("\\\\server\\…").</summary>
+    public static bool IsAbsoluteFolderPath(string? path)
+    {
+        if (string.IsNullOrWhiteSpace(path)) return false;
+        var p = path.Trim();
+        return p.StartsWith('/') || p == "~" || p.StartsWith("~/", StringComparison.Ordinal)
+            || p.StartsWith(@"\\", StringComparison.Ordinal)
+            || (p.Length >= 3 && char.IsLetter(p[0]) && p[1] == ':' && p[2] is '/' or '\\');
+    }
+
+    /// <summary>A folder's own name, its last part: "/work/app" gives "app", "/" gives "/".</summary>
+    public static string FolderName(string? path)
+    {
+        var p = NormalizeFolderPath(path);
+        var cut = p.LastIndexOfAny(['/', '\\']);
+        return cut < 0 || cut == p.Length - 1 ? p : p[(cut + 1)..];
+    }
+
+    /// <summary>The folder a folder sits in: "/work/app" gives "/work", "/work" gives "/", and a
+    /// bare name gives "".</summary>
+    public static string ParentFolder(string? path)
+    {
+        var p = NormalizeFolderPath(path);
+        var cut = p.LastIndexOfAny(['/', '\\']);
+        if (cut < 0 || p.Length == 1) return "";
+        return cut == 0 ? p[..1] : p[..cut];
+    }
+
+    /// <summary>A folder as a header shows it: its last two parts ("src/app"), or the whole of a
+    /// shorter path; blank for none.</summary>
+    public static string ShortFolder(string? path)
+    {
+        var p = NormalizeFolderPath(path);
+        var parts = p.Split(['/', '\\'], StringSplitOptions.RemoveEmptyEntries);
+        return parts.Length <= 2 ? p : string.Join("/", parts[^2..]);
+    }
+
     // ── Project look (chip + accent) ───────────────────────────────────────
     // The eight hues and eight icon presets offered for a project.
 

@@ -22,7 +22,9 @@ public enum ComposioErrorKind
     Server,
     Rejected,
     NoKey,
-    Network
+    Network,
+    /// <summary>This PC couldn't keep or read the key; nothing reached Composio.</summary>
+    HostFailed
 }
 
 /// <summary>The gateway calls the Composio setup relies on, kept abstract so tests can drive it with a fake.</summary>

@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 public sealed record SessionRow(
     string Id, string Title, string Preview, string Profile, string? Source,
     DateTimeOffset? LastActive, long? MessageCount, bool Pinned, bool Unread,
-    bool Archived, string? Model)
+    bool Archived, string? Model, string? Cwd = null, string? Branch = null)
 {
     /// <summary>
     /// Returns null for a row with no id. The title falls back to the preview and then to a fixed
@@ -27,7 +27,9 @@ public sealed record SessionRow(
             J.Bool(n, "pinned") ?? false,
             J.Bool(n, "unread") ?? false,
             J.Bool(n, "archived") ?? false,
-            J.Text(n, "model"));
+            J.Text(n, "model"),
+            J.Text(n, "cwd"),
+            J.Text(n, "git_branch") ?? J.Text(n, "branch"));
     }
 }
 

@@ -23,8 +23,14 @@ public static class MermaidParser
             .ToList();
         if (lines.Count == 0) return null;
         var header = lines[0];
-        var word = header.Split(' ', 2)[0];
         var body = lines.Skip(1).ToList();
+        // "graph TD; A-->B" keeps its first statements on the header line.
+        if (header.IndexOf(';') is var semi and > 0)
+        {
+            body.Insert(0, header[(semi + 1)..]);
+            header = header[..semi].Trim();
+        }
+        var word = header.Split(' ', 2)[0];
         MermaidKind? kind = word.ToLowerInvariant() switch
         {
             "flowchart" or "graph" => Flowchart(header, body),

@@ -1,6 +1,5 @@
 namespace IxdaZo.Controls;
 
-using Taltedex.Core.Messaging;
 using Taltedex.Core.Settings;
 using IxdaZo.Features.Settings;
 using Microsoft.UI.Text;

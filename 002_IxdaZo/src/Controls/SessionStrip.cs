@@ -206,7 +206,7 @@ public sealed class SessionStrip : UserControl
     public void Refresh(bool force = false)
     {
         if (!_configured || AppShutdown.Stopping) { Visibility = Visibility.Collapsed; return; }
-        if (!SessionStripRules.ShouldShow(hasBotsFeed: true, _isTaskChat, _isGroupRoom))
+        if (!SessionStripRules.ShouldShow(true, _isTaskChat, _isGroupRoom))
         {
             _lastFingerprint = null;
             Visibility = Visibility.Collapsed;
@@ -225,9 +225,9 @@ public sealed class SessionStrip : UserControl
         var otherCount = SessionStripRules.ChatsForBot(_profile, summaries, botKey).Count;
         var (bot0, sessions) = SessionStripRules.Split(SessionStripRules.TabsForBot(
             _profile, summaries, _currentSessionId, removed,
-            botName: bot?.Name, botId: botKey, botWorking: bot?.IsWorking ?? false, botUnread: bot?.Unread ?? false,
-            currentIsBotChat: _isBotChat,
-            known: known, savedOrder: saved));
+            botName: bot?.Name, botCanonicalSessionId: botKey, botWorking: bot?.IsWorking ?? false, botUnread: bot?.Unread ?? false,
+            onBotChat: _isBotChat,
+            keptIds: known, previousOrder: saved));
         // Remember only what was on the strip (the pills) and keep its order; with no pills the saved order goes.
         if (sessions.Count > 0)
         {

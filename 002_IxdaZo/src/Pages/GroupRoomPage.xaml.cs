@@ -137,7 +137,7 @@ public sealed class GroupRoomPage : Page {
 	/// <summary>
 	/// The button is showing Stop exactly when its glyph is the one SendButton(true) gives.
 	/// </summary>
-	public bool StopShown => sendGlyph.Glyph == GroupRoomChrome.SendButton(true).glyph;
+	public bool StopShown => sendGlyph.Glyph == GroupRoomChrome.SendButton(true).Glyph;
 
 	public bool RoomRunning => session?.RoomRunning ?? false;
 	public string ComposerText => composer.Text;
@@ -284,7 +284,7 @@ public sealed class GroupRoomPage : Page {
 				{ ShowsSender = GroupRoomChrome.ShowsSenderName(model, i, heading != null) };
 			if (rows.TryGetValue(message.Id, out var pair)) pair.item.Update(message, display);
 			else {
-				var item = new MessageItem(message, renders: null, display);
+				var item = new MessageItem(message, null, display);
 				pair = (item, new MessageView { Item = item });
 				rows[message.Id] = pair;
 			}
@@ -385,8 +385,8 @@ public sealed class GroupRoomPage : Page {
 				: TypingDots.Curves[i - 1] == TypingDots.Curve.Linear ? new LinearDoubleKeyFrame()
 				: new SplineDoubleKeyFrame {
 					KeySpline = new KeySpline {
-						ControlPoint1 = new Windows.Foundation.Point(TypingDots.EaseInEaseOut.x1, TypingDots.EaseInEaseOut.y1),
-						ControlPoint2 = new Windows.Foundation.Point(TypingDots.EaseInEaseOut.x2, TypingDots.EaseInEaseOut.y2),
+						ControlPoint1 = new Windows.Foundation.Point(TypingDots.EaseInEaseOut.X1, TypingDots.EaseInEaseOut.Y1),
+						ControlPoint2 = new Windows.Foundation.Point(TypingDots.EaseInEaseOut.X2, TypingDots.EaseInEaseOut.Y2),
 					},
 				};
 			frame.KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(time * 1.2));
@@ -416,9 +416,9 @@ public sealed class GroupRoomPage : Page {
 		// A clip left from an earlier squeeze is removed once the room has messages.
 		if (!empty) { emptyRoom.Clip = null; return; }
 		var flame = RoomEmptyFit.Words(session.Title, session.MemberNames);
-		emptyName.Text = flame.name;
-		emptyMembers.Text = flame.members;
-		emptyHint.Text = flame.hint;
+		emptyName.Text = flame.Name;
+		emptyMembers.Text = flame.Members;
+		emptyHint.Text = flame.Hint;
 		var hub = IxdaZo.Features.Bots.ListsHub.Current;
 		var stored = hub?.Groups.Room(session.RoomKey);
 		if (stored is not null) {
@@ -458,7 +458,7 @@ public sealed class GroupRoomPage : Page {
 		emptyContent.Width = column;
 		var fit = RoomEmptyFit.Fit(width, height, Measured(emptyName), Measured(emptyMembers), Measured(emptyHint));
 		foreach (var (part, element) in new[] {
-			(RoomEmptyFit.Part.Avatar, (FrameworkElement)emptyAvatar), (RoomEmptyFit.Part.Names, emptyName),
+			(RoomEmptyFit.Part.Avatar, (FrameworkElement)emptyAvatar), (RoomEmptyFit.Part.Name, emptyName),
 			(RoomEmptyFit.Part.Members, emptyMembers), (RoomEmptyFit.Part.Hint, emptyHint),
 		}) {
 			element.Visibility = fit.Shows(part) ? Visibility.Visible : Visibility.Collapsed;

@@ -29,8 +29,6 @@ using Taltedex.Core.Coding;
 using Taltedex.Core.Bots;
 using Taltedex.Core.Sessions;
 using Taltedex.Core.Settings;
-using IxdaZo.Features.Support;
-using H = IxdaZo.Appearance;
 
 namespace IxdaZo.Pages;
 
@@ -160,7 +158,7 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
             // In projects grouping, the store is first asked to switch back to chat grouping, so
             // that the bot filter set next narrows a list of chats and not a list of projects.
             if (_hub.Sessions.Prefs.Pills == SessionPills.Projects)
-                _hub.Sessions.ApplyFilter(new SessionFilterAction(SessionFilterActionKind.SetPills, SessionGroupBy.Chat), botId);
+                _hub.Sessions.ApplyFilter(new SessionFilterAction(SessionFilterActionKind.Group, SessionGroupBy.Date), botId);
             _hub.Sessions.BotFilter = botId;
         }
         // Archived sessions live in their own cache. The projects view
@@ -258,7 +256,7 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
 
     // Layer composition includes current theme identity and shape settings.
     static string SessionModeSignature(SessionStore store) =>
-        $"{(ThemeService.State.Compact ? '1' : '0')}|{(WorkingRing.IsOn ? '1' : '0')}|{(ThemeService.Dark ? 'D' : 'L')}|{ThemeService.State.SkinId}|{(ThemeService.State.DesktopLook ? '1' : '0')}|{ThemeService.State.ShapeRadius(ShapeRole.Element, 12):0.##}|{(store.Prefs.BotFaces ? '1' : '0')}|{(store.Prefs.RecentRows ? '1' : '0')}|{string.Join(",", store.Prefs.ShownDetail.OrderBy(d => d).Select(d => (int)d))}";
+        $"{(ThemeService.State.Compact ? '1' : '0')}|{(WorkingRing.IsOn ? '1' : '0')}|{(ThemeService.Dark ? 'D' : 'L')}|{ThemeService.State.SkinId}|{(ThemeService.State.DesktopLook ? '1' : '0')}|{ThemeService.State.ShapeRadius(ShapeRole.Control, 12):0.##}|{(store.Prefs.BotFaces ? '1' : '0')}|{(store.Prefs.RecentRows ? '1' : '0')}|{string.Join(",", store.Prefs.ShownDetail.OrderBy(d => d).Select(d => (int)d))}";
 
     // Section signatures must change whenever any visible row signal changes. #486
     string SessionRowSignature(Row row, SessionStore store) => row switch
@@ -292,8 +290,8 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
         {
             // The same test ChatView uses for its badge. A PR whose state is Unknown only because
             // of the initial load counts as not drawn, so its details do not churn the signature.
-            var drawn = pr.DrawsMark && (pr.State != SessionPRState.Unknown || pr.UnknownReason != SessionPRUnknownReason.InitialLoad);
-            var verdictText = drawn ? PRVerdict.ForActiveRow(pr)?.DisplayText : null;
+            var drawn = pr.DrawsMark && (pr.State != SessionPRState.Unknown || pr.UnknownReason != SessionPRUnknownReason.Checking);
+            var verdictText = drawn ? PRVerdict.From(pr)?.Words : null;
             // Covers the badge text and color inputs: ready, failing, number, label, failed count.
             // It also holds the verdict text, so a change in check results redraws the row.
             mark = $"{(drawn ? '1' : '0')}|{(int)pr.State}|{pr.Number}|{pr.Label}|{pr.Summary}|{(CodingPipeline.IsReadyToMerge(s, pr) ? '1' : '0')}|{(CodingPipeline.HasFailingChecks(s, pr) ? '1' : '0')}|{pr.Checks?.Failed}|{verdictText}";
@@ -690,7 +688,7 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
     {
         var stack = new StackPanel { Spacing = 0 };
         foreach (var row in sectionRows) stack.Children.Add(MakeRowButton(row, store));
-        var radius = ThemeService.State.ShapeRadius(ShapeRole.Element, 12);
+        var radius = ThemeService.State.ShapeRadius(ShapeRole.Control, 12);
         return new Border
         {
             Child = stack,
@@ -794,7 +792,7 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
             if (ResolvePR(chat.Chat) is { DrawsMark: true } pr)
             {
                 label += ". Pull request: " + pr.Summary;
-                if (PRVerdict.ForActiveRow(pr) is { } verdict) label += ". " + verdict.Spoken;
+                if (PRVerdict.From(pr) is { } verdict) label += ". " + verdict.Spoken;
             }
             AutomationProperties.SetName(button, label);
         }
@@ -874,7 +872,7 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
     /// coding store by profile and id, using GetStore when the page holds no store.
     /// </summary>
     SessionPRStatus ResolvePR(SessionSummary s) =>
-        s.PullRequest ?? (_codingStore ?? CodingFeature.GetStore()).StatusFor(s.Profile, s.Id);
+        s.PullRequest ?? (_codingStore ?? CodingFeature.GetStore()).StatusFor($"{s.Profile}:{s.Id}");
 
     /// <summary>
     /// Adds the PR actions above the row's other menu items, then a separator. Rows without a drawn
@@ -884,14 +882,14 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
     {
         var pr = ResolvePR(s);
         if (pr == null || !pr.DrawsMark
-            || (pr.State == SessionPRState.Unknown && pr.UnknownReason == SessionPRUnknownReason.InitialLoad))
+            || (pr.State == SessionPRState.Unknown && pr.UnknownReason == SessionPRUnknownReason.Checking))
             return;
 
         var botName = SessionRules.OwnerName(s.Profile, store.BotNames);
         var chatWorking = s.IsRunning || s.Status == SessionStatus.Working;
         // The card model supplies each action, its prompt and the merge confirmation title for the
         // chat's working state.
-        var card = PullRequestCardModel.Build(s, pr, null, null, null, null, botName, chatWorking);
+        var card = PullRequestCardModel.Build(s, pr);
         var codingStore = _codingStore ?? CodingFeature.GetStore();
         var comments = CodingFeature.GetCommentStore(s.Key);
         var quick = new List<MenuFlyoutItemBase>();
@@ -903,7 +901,7 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
         {
             var merge = new MenuFlyoutItem { Text = "Merge PR…", Icon = new FontIcon { Glyph = "\uE73E" } };
             merge.Click += (_, _) => CodingFeature.ExecuteActionAsync(XamlRoot, s, pr,
-                mergeAction with { ConfirmationTitle = card.MergeConfirmTitle(chatWorking) },
+                mergeAction,
                 codingStore, comments, null, () => Open(s));
             quick.Add(merge);
         }
@@ -911,7 +909,7 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
         // A fix action is looked up only when checks are failing. Open PR is offered only when no
         // fix action with a prompt exists, so at most one of the two appears.
         var fixAction = CodingPipeline.HasFailingChecks(s, pr)
-            ? card.Actions.FirstOrDefault(a => a.Kind == PullRequestQuickAction.FixChecks)
+            ? card.Actions.FirstOrDefault(a => a.Kind == PullRequestQuickAction.AskBotToFixCI)
             : null;
         if (fixAction is { BotPrompt.Length: > 0 })
         {
@@ -921,7 +919,7 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
                 codingStore, comments, null, () => Open(s));
             quick.Add(fix);
         }
-        else if (card.Actions.FirstOrDefault(a => a.Kind == PullRequestQuickAction.OpenPullRequest) is { BotPrompt.Length: > 0 } openPrAction)
+        else if (card.Actions.FirstOrDefault(a => a.Kind == PullRequestQuickAction.OpenInBrowser) is { BotPrompt.Length: > 0 } openPrAction)
         {
             var openPr = new MenuFlyoutItem { Text = openPrAction.Label + "…", Icon = new FontIcon { Glyph = "\uE943" } };
             openPr.Click += (_, _) => CodingFeature.ExecuteActionAsync(XamlRoot, s, pr, openPrAction,
@@ -954,8 +952,8 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
         var botName = SessionRules.OwnerName(s.Profile, store.BotNames);
         var pr = ResolvePR(s);
         var drawsMark = pr != null && pr.DrawsMark
-            && (pr.State != SessionPRState.Unknown || pr.UnknownReason != SessionPRUnknownReason.InitialLoad);
-        var verdict = drawsMark ? PRVerdict.ForActiveRow(pr) : null;
+            && (pr.State != SessionPRState.Unknown || pr.UnknownReason != SessionPRUnknownReason.Checking);
+        var verdict = drawsMark ? PRVerdict.From(pr) : null;
         var sizes = DensitySizes.Sessions(ThemeService.State.Compact);
 
         var grid = new Grid { ColumnSpacing = 10, Padding = new Thickness(0, sizes.Pad, 0, sizes.Pad) };
@@ -999,7 +997,7 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
                 Text = row.Recent ? detail : botName + " · " + detail,
                 FontSize = 12,
                 TextTrimming = TextTrimming.CharacterEllipsis,
-                Foreground = Res(s.Status == SessionStatus.NeedsYou ? "SystemFillColorCautionBrush"
+                Foreground = Res(s.Status is SessionStatus.NeedsInput or SessionStatus.Approval or SessionStatus.NeedsAttention ? "SystemFillColorCautionBrush"
                     : s.Status == SessionStatus.Working ? "AccentTextFillColorPrimaryBrush"
                     : "TextFillColorSecondaryBrush"),
             };
@@ -1139,12 +1137,12 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
                 Children =
                 {
                     new ProgressRing { IsActive = true, Width = 10, Height = 10, VerticalAlignment = VerticalAlignment.Center },
-                    new TextBlock { Text = verdict.DisplayText, FontSize = 11.5, Foreground = Res("TextFillColorSecondaryBrush"), VerticalAlignment = VerticalAlignment.Center },
+                    new TextBlock { Text = verdict.Words, FontSize = 11.5, Foreground = Res("TextFillColorSecondaryBrush"), VerticalAlignment = VerticalAlignment.Center },
                 },
             };
         return new TextBlock
         {
-            Text = verdict.DisplayText,
+            Text = verdict.Words,
             FontSize = 11.5,
             Foreground = Res(verdict is PRVerdict.Failing ? "SystemFillColorCriticalBrush" : "TextFillColorSecondaryBrush"),
             VerticalAlignment = VerticalAlignment.Center,
@@ -1198,7 +1196,7 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
         var store = Store;
         if (store == null) return;
         if (store.Prefs.Pills != SessionPills.Projects)
-            store.ApplyFilter(new SessionFilterAction(SessionFilterActionKind.SetPills, SessionGroupBy.Project), HomeBot);
+            store.ApplyFilter(new SessionFilterAction(SessionFilterActionKind.Group, SessionGroupBy.Project), HomeBot);
         store.Prefs.ProjectFilter.Clear();
         store.Prefs.ProjectFilter.Add(key);
         _ = store.LoadArchivedAsync();
@@ -1287,9 +1285,9 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
         var store = Store;
         // When the grouping changes, the redraw is left to the store's change event. When the page
         // is already in chat grouping, it just redraws.
-        if (store != null && store.Prefs.Pills != SessionPills.Chats)
+        if (store != null && store.Prefs.Pills != SessionPills.Bots)
         {
-            store.ApplyFilter(new SessionFilterAction(SessionFilterActionKind.SetPills, SessionGroupBy.Chat), HomeBot);
+            store.ApplyFilter(new SessionFilterAction(SessionFilterActionKind.Group, SessionGroupBy.Date), HomeBot);
             return;
         }
         Rebuild();
@@ -1303,7 +1301,7 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
         {
             // Switching to projects also starts loading projects and archived chats, neither
             // awaited, so a project with only archived chats is known early.
-            store.ApplyFilter(new SessionFilterAction(SessionFilterActionKind.SetPills, SessionGroupBy.Project), HomeBot);
+            store.ApplyFilter(new SessionFilterAction(SessionFilterActionKind.Group, SessionGroupBy.Project), HomeBot);
             _ = store.LoadProjectsAsync(false);
             _ = store.LoadArchivedAsync();
             return;
@@ -1325,7 +1323,7 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
         if (ReferenceEquals(sender, EmptyClear)) store.BotFilter = null;
         // Re-applies the current sort through ApplyFilter, so the cleared values go through the
         // store's filter path.
-        store.ApplyFilter(new SessionFilterAction(SessionFilterActionKind.SetSort, store.Prefs.SortBy), HomeBot);
+        store.ApplyFilter(new SessionFilterAction(SessionFilterActionKind.Sort, store.Prefs.SortBy), HomeBot);
     }
 
     void Compose_Click(object sender, RoutedEventArgs e)

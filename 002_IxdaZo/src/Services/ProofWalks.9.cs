@@ -379,7 +379,7 @@ internal static partial class ProofWalks
 
         async Task CloseActivity()
         {
-            GroupActivityDialog.AutomationClose();
+            GroupActivityDialog.Close();
             // The dialog counts as closed only once no Activity title is shown.
             await Until<ShellPage>(() => GroupActivityDialog.ShownTitle is null ? shell : null,
                 "the Activity dialog to close", 10);

@@ -92,48 +92,48 @@ namespace IxdaZo.Services {
           Taltedex.Core.Notifications.QuietChat.B => ChatB,
           _ => null,
         };
-        if (trace is null) return Taltedex.Core.Notifications.QuietForeground.WrongTrace;
-        if (App.Window is not { } window) return Taltedex.Core.Notifications.QuietForeground.NoMainWindow;
+        if (trace is null) return Taltedex.Core.Notifications.QuietForeground.ExpectedChatUnknown;
+        if (App.Window is not { } window) return Taltedex.Core.Notifications.QuietForeground.WindowMissing;
         // Every later check reads XAML objects, so off the window's dispatcher thread the snapshot
         // stops here.
-        if (!window.DispatcherQueue.HasThreadAccess) return Taltedex.Core.Notifications.QuietForeground.WrongThread;
-        if (window.SheetShown) return Taltedex.Core.Notifications.QuietForeground.SheetOpen;
+        if (!window.DispatcherQueue.HasThreadAccess) return Taltedex.Core.Notifications.QuietForeground.NotUiThread;
+        if (window.SheetShown) return Taltedex.Core.Notifications.QuietForeground.SheetShown;
         // Checks run in dependency order and the first failure is returned, so reordering changes
         // which reason gets reported.
-        if (window.Content is not FrameworkElement content) return Taltedex.Core.Notifications.QuietForeground.UnreadableTree;
-        if (content.XamlRoot is not { } mainRoot) return Taltedex.Core.Notifications.QuietForeground.NoMainXamlRoot;
-        if (Pages.ShellPage.Current is not { } shell) return Taltedex.Core.Notifications.QuietForeground.NoShellPage;
+        if (window.Content is not FrameworkElement content) return Taltedex.Core.Notifications.QuietForeground.ContentNotElement;
+        if (content.XamlRoot is not { } mainRoot) return Taltedex.Core.Notifications.QuietForeground.RootMissing;
+        if (Pages.ShellPage.Current is not { } shell) return Taltedex.Core.Notifications.QuietForeground.ShellMissing;
         if (!shell.IsLoaded) return Taltedex.Core.Notifications.QuietForeground.ShellNotLoaded;
-        if (shell.XamlRoot != mainRoot) return Taltedex.Core.Notifications.QuietForeground.WrongXamlRoot;
-        if (shell.KeyState() is not { } keys) return Taltedex.Core.Notifications.QuietForeground.NoKeyState;
-        if (!keys.Online) return Taltedex.Core.Notifications.QuietForeground.Offline;
-        if (keys.Pane is not (Taltedex.Core.Shell.OpenPane.ActiveChats or Taltedex.Core.Shell.OpenPane.ChatsOpen))
-          return Taltedex.Core.Notifications.QuietForeground.WrongPane;
+        if (shell.XamlRoot != mainRoot) return Taltedex.Core.Notifications.QuietForeground.ShellRootMismatch;
+        if (shell.KeyState() is not { } keys) return Taltedex.Core.Notifications.QuietForeground.ShellStateMissing;
+        if (!keys.Online) return Taltedex.Core.Notifications.QuietForeground.ShellOffline;
+        if (keys.Pane is not (Taltedex.Core.Shell.OpenPane.Chat or Taltedex.Core.Shell.OpenPane.BotChat))
+          return Taltedex.Core.Notifications.QuietForeground.NotChatPane;
         // The shell's stored id and the chat page's id are checked separately, and both must equal
         // the expected conversation.
         if (keys.StoredId != trace)
-          return Taltedex.Core.Notifications.QuietForeground.WrongConversation;
-        if (Pages.ChatPage.Current is not { } page) return Taltedex.Core.Notifications.QuietForeground.NoChatPage;
-        if (!page.IsLoaded) return Taltedex.Core.Notifications.QuietForeground.ChatPageNotLoaded;
-        if (page.StoredId != trace) return Taltedex.Core.Notifications.QuietForeground.ChatPageWrongConversation;
-        if (page.XamlRoot != mainRoot) return Taltedex.Core.Notifications.QuietForeground.ChatPageWrongXamlRoot;
+          return Taltedex.Core.Notifications.QuietForeground.ShellChatMismatch;
+        if (Pages.ChatPage.Current is not { } page) return Taltedex.Core.Notifications.QuietForeground.ChatMissing;
+        if (!page.IsLoaded) return Taltedex.Core.Notifications.QuietForeground.ChatNotLoaded;
+        if (page.StoredId != trace) return Taltedex.Core.Notifications.QuietForeground.ChatIdMismatch;
+        if (page.XamlRoot != mainRoot) return Taltedex.Core.Notifications.QuietForeground.ChatRootMismatch;
         if (!Features.Notifications.NotificationsFeature.Tracks(trace))
-          return Taltedex.Core.Notifications.QuietForeground.NotificationsRestricted;
+          return Taltedex.Core.Notifications.QuietForeground.ChatNotTracked;
         // Any open popup on the main root fails the snapshot, wherever it is drawn.
         if (VisualTreeHelper.GetOpenPopupsForXamlRoot(mainRoot).Any(p => p.IsOpen))
-          return Taltedex.Core.Notifications.QuietForeground.PopupOpen;
-        if (page.FindName("Composer") is not TextBox composer) return Taltedex.Core.Notifications.QuietForeground.NoComposer;
-        if (!composer.IsEnabled) return Taltedex.Core.Notifications.QuietForeground.ComposerBusy;
-        if (composer.Visibility != Visibility.Visible) return Taltedex.Core.Notifications.QuietForeground.ComposerHidden;
+          return Taltedex.Core.Notifications.QuietForeground.OpenPopup;
+        if (page.FindName("Composer") is not TextBox composer) return Taltedex.Core.Notifications.QuietForeground.ComposerNotTextBox;
+        if (!composer.IsEnabled) return Taltedex.Core.Notifications.QuietForeground.ComposerDisabled;
+        if (composer.Visibility != Visibility.Visible) return Taltedex.Core.Notifications.QuietForeground.ComposerNotVisible;
         // Focus is compared by reference to the composer within the main root only.
         if (FocusManager.GetFocusedElement(mainRoot) != composer)
-          return Taltedex.Core.Notifications.QuietForeground.OutsideComposer;
+          return Taltedex.Core.Notifications.QuietForeground.ComposerNotFocused;
         // XAML focus does not prove the window is in front, so the native foreground window is
         // compared last.
         var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(window);
-        if (hwnd == System.IntPtr.Zero) return Taltedex.Core.Notifications.QuietForeground.WindowHandleUnavailable;
-        if (hwnd != GetForegroundWindow()) return Taltedex.Core.Notifications.QuietForeground.WindowNotForeground;
-        return Taltedex.Core.Notifications.QuietForeground.Confirmed;
+        if (hwnd == System.IntPtr.Zero) return Taltedex.Core.Notifications.QuietForeground.OwnedHandleMissing;
+        if (hwnd != GetForegroundWindow()) return Taltedex.Core.Notifications.QuietForeground.ForegroundNotOwned;
+        return Taltedex.Core.Notifications.QuietForeground.Verified;
       }
     }
   }

@@ -96,7 +96,7 @@ internal static class AttachmentRenderers
         // they await, inside their own catch blocks.
         var m = MediaContext.Current;
         return m is null
-            ? Task.FromException<string?>(new MediaLoadException(MediaLoadException.Kinds.Msg))
+            ? Task.FromException<string?>(new MediaLoadException(MediaLoadException.Kinds.Unavailable))
             : m.Center.Media.ImageAsync(a, m.Profile, m.SessionId);
     }
 

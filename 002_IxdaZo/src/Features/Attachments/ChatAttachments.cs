@@ -152,7 +152,7 @@ internal sealed class ChatAttachments
         ctx.HasDraftContent.Add(() => _center.Count(Scope) > 0);
         // Send is held while any attachment is still preparing. Refresh calls RefreshComposer
         // whenever items change, so the composer reads this again.
-        ctx.HoldsSend.Add(() => _center.GetDraft(Scope).items.Any(a => a.IsPreparing));
+        ctx.HoldsSend.Add(() => _center.GetDraft(Scope).Attachments.Any(a => a.IsPreparing));
         ctx.SendHandlers.Add(TakeSend);
 
         // A text draft saved by an earlier composer for the same scope is restored only if the box
@@ -271,7 +271,7 @@ internal sealed class ChatAttachments
     private void Refresh()
     {
         // Refresh must run on the UI thread. Every event path reaches it through TryEnqueue.
-        var draft = _center.GetDraft(Scope).items;
+        var draft = _center.GetDraft(Scope).Attachments;
         var ids = new HashSet<string>();
         foreach (var id in draft.Select(a => a.Id)) ids.Add(id);
         // A new set replaces the old one instead of clearing it in place, so any earlier reference
@@ -686,7 +686,7 @@ internal sealed class ChatAttachments
         // Only one alert is shown: the first rejection if there is one, otherwise the too-many
         // message when items were cut. The full count goes to the log.
         var first = rejections.FirstOrDefault()
-            ?? (dropped ? new AttachmentPrepareException(AttachmentPrepareException.Reason.TooMany).Message : null);
+            ?? (dropped ? new AttachmentPrepareException(AttachmentPrepareException.Reason.LimitReached, null).Message : null);
         if (first != null)
         {
             AppLog.Note("attachments", $"{rejections.Count} item(s) couldn't attach");
@@ -694,7 +694,7 @@ internal sealed class ChatAttachments
         }
     }
 
-    private System.Threading.Tasks.Task LimitAlert() => MediaActions.AlertAsync(_ctx.Page.XamlRoot, "Couldn’t Attach", new AttachmentPrepareException(AttachmentPrepareException.Reason.TooMany).Message);
+    private System.Threading.Tasks.Task LimitAlert() => MediaActions.AlertAsync(_ctx.Page.XamlRoot, "Couldn’t Attach", new AttachmentPrepareException(AttachmentPrepareException.Reason.LimitReached, null).Message);
 
     private async System.Threading.Tasks.Task OpenTileAsync(DraftAttachment a)
     {

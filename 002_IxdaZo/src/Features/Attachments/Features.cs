@@ -227,7 +227,7 @@ internal sealed class AttachmentTray
 
             // _thumbFor keeps repeated Updates for the same file from reloading the image. It is
             // set before the load, so a load that fails is not tried again for that path.
-            if (a.Kind == DraftKind.Photo && !a.IsPreparing && _thumbFor != a.LocalFile && File.Exists(a.LocalFile))
+            if (a.Kind == DraftKind.Image && !a.IsPreparing && _thumbFor != a.LocalFile && File.Exists(a.LocalFile))
             {
                 _thumbFor = a.LocalFile;
                 // Fire-and-forget: Update returns before the bitmap is ready, and LoadThumb sets
@@ -278,7 +278,7 @@ internal sealed class AttachmentTray
                     break;
             }
 
-            var kindWord = a.Kind switch { DraftKind.Photo => "Photo", DraftKind.Link => "Link", _ => "File" };
+            var kindWord = a.Kind switch { DraftKind.Image => "Photo", DraftKind.Link => "Link", _ => "File" };
             var name = $"{kindWord}, {a.Name}";
             AutomationProperties.SetName(_body, name);
             // The item status is cleared to empty when there is no status, so a stale "Uploading"
@@ -312,7 +312,7 @@ internal sealed class AttachmentTray
             // the previous face before a new Border takes it; otherwise setting Child would throw.
             if (_thumb.Parent is Border parent) parent.Child = null;
 
-            if (a.Kind == DraftKind.Photo)
+            if (a.Kind == DraftKind.Image)
             {
                 _face.Width = 64;
                 _face.Height = 64;

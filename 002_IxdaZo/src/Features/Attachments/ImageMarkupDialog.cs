@@ -362,7 +362,7 @@ internal static class ImageMarkupDialog
                     break;
                 // Any two opposite corners work, because width and height are taken as absolute
                 // values and the position as the smaller coordinates.
-                case ImageMarkupTool.Rectangle:
+                case ImageMarkupTool.Box:
                     if (stroke.Points.Count < 2) break;
                     var (rx1, ry1) = stroke.Points[0].ToCanvas(w, h);
                     var (rx2, ry2) = stroke.Points[^1].ToCanvas(w, h);
@@ -519,7 +519,7 @@ internal static class ImageMarkupDialog
 
             // Arrow and rectangle keep only their two defining points;
             // pen and highlighter keep every sampled point.
-            if (activeStroke.Tool is ImageMarkupTool.Arrow or ImageMarkupTool.Rectangle)
+            if (activeStroke.Tool is ImageMarkupTool.Arrow or ImageMarkupTool.Box)
             {
                 // The first move adds the end point; later moves overwrite it, so the shape
                 // follows the pointer and never holds more than two points.
@@ -556,7 +556,7 @@ internal static class ImageMarkupDialog
                 bool commit = true;
                 // A stroke that never moved past a few pixels is a stray graze, not a mark,
                 // except for pen/highlighter dots which are intentional.
-                if (stroke.Tool is ImageMarkupTool.Arrow or ImageMarkupTool.Rectangle)
+                if (stroke.Tool is ImageMarkupTool.Arrow or ImageMarkupTool.Box)
                 {
                     if (points.Count < 2) commit = false;
                     else

@@ -14,6 +14,7 @@ public static class BriefsFeature
 {
     public static void Register()
     {
+        Places.Register("briefs", typeof(BriefsPage));
         BriefsHub.Use(AppState.Client?.AccountId);
         AppState.ClientChanged += client => BriefsHub.Use(client?.AccountId);
         ChatExtensions.OnOpen.Add(ctx =>

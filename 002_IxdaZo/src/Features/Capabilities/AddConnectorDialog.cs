@@ -139,13 +139,13 @@ internal static class AddConnectorDialog
             var type = new RadioButtons { MaxColumns = 2 };
             type.Items.Add("Web Address");
             type.Items.Add("Command");
-            // Index 0 means Url and 1 means Stdio; the handler maps any index other than 1 back to
-            // Url.
-            type.SelectedIndex = draft.Kind == ConnectorDraft.Kinds.Url ? 0 : 1;
+            // Index 0 means Web and 1 means Command; the handler maps any index other than 1 back to
+            // Web.
+            type.SelectedIndex = draft.Kind == ConnectorDraft.Kinds.Web ? 0 : 1;
             type.SelectionChanged += (_, _) =>
             {
                 var kind = type.SelectedIndex == 1
-                    ? ConnectorDraft.Kinds.Stdio : ConnectorDraft.Kinds.Url;
+                    ? ConnectorDraft.Kinds.Command : ConnectorDraft.Kinds.Web;
                 // Only a real change of kind rebuilds, swapping the address fields for the command
                 // fields; the draft keeps the values typed for both.
                 if (kind != draft.Kind) { draft.Kind = kind; Rebuild(); }
@@ -153,7 +153,7 @@ internal static class AddConnectorDialog
             form.Children.Add(type);
             form.Children.Add(typeNote);
 
-            if (draft.Kind == ConnectorDraft.Kinds.Url)
+            if (draft.Kind == ConnectorDraft.Kinds.Web)
             {
                 form.Children.Add(Heading("Web Address"));
                 form.Children.Add(Field("https://example.com/mcp", draft.Url,
@@ -171,9 +171,9 @@ internal static class AddConnectorDialog
                     if (value != draft.Auth) { draft.Auth = value; Rebuild(); }
                 };
                 form.Children.Add(auth);
-                // The token row exists only for Token sign-in. Switching away rebuilds without it,
+                // The token row exists only for Bearer sign-in. Switching away rebuilds without it,
                 // but draft.Token keeps its value until a successful add clears it.
-                if (draft.Auth == ConnectorDraft.Auths.Token)
+                if (draft.Auth == ConnectorDraft.Auths.Bearer)
                 {
                     var row = new Grid { ColumnSpacing = 8 };
                     row.ColumnDefinitions.Add(new ColumnDefinition
@@ -250,7 +250,7 @@ internal static class AddConnectorDialog
                 nameNote.Text = $"Add a connector to {model.BotName}.";
                 nameNote.Foreground = Kit.Secondary;
             }
-            typeNote.Text = draft.Kind == ConnectorDraft.Kinds.Url
+            typeNote.Text = draft.Kind == ConnectorDraft.Kinds.Web
                 ? "A service on the internet."
                 : "A program on the computer running Taltedex.";
             // Add is enabled only when the draft is complete against the taken names and no add is

@@ -116,7 +116,7 @@ public static class AddOnUpdateDialog
         var builtInChanges = AddOnChanges.BuiltInChanges(
             pluginName, cleanCurrent, setUp && cleanCurrent is null ? 5 : 25);
         var builtInTo = AddOnChanges.BestTargetVersion(
-            AddOnChanges.Newest(builtInChanges), expected: null, plugin: pluginName);
+            AddOnChanges.Newest(builtInChanges), "", pluginName);
         var card = new ChangingCard(pluginName, title)
         {
             From = cleanCurrent,
@@ -124,7 +124,7 @@ public static class AddOnUpdateDialog
             Lines = builtInChanges,
             Loading = true,
             Fallback = AddOnChanges.FallbackSummary(
-                pluginName, cleanCurrent, builtInTo, setUp, note: null)
+                pluginName, cleanCurrent, builtInTo, setUp, botsNote: null)
         };
 
         // ── Steps ──────────────────────────────────────────────────
@@ -241,7 +241,7 @@ public static class AddOnUpdateDialog
                                 steps[2].Detail = on ? RestartPlanMine : RestartPlan(mainBotName);
                             Render();
                         },
-                        detail: byHand
+                        subtitle: byHand
                             ? "After an add-on update, you restart it on its computer."
                             : "After an add-on update, " + mainBotName + " restarts it from its chat.")
                 }));
@@ -249,7 +249,7 @@ public static class AddOnUpdateDialog
 
                 // RunAsync catches its own exceptions and reports them through the Failed phase,
                 // so its task is not observed here.
-                var update = Kit.Button(setUp ? "Set Up" : "Update", () => RunAsync(), primary: true);
+                var update = Kit.Button(setUp ? "Set Up" : "Update", () => RunAsync(), accent: true);
                 update.HorizontalAlignment = HorizontalAlignment.Stretch;
                 update.MinHeight = 36;
                 body.Children.Add(update);
@@ -267,7 +267,7 @@ public static class AddOnUpdateDialog
             {
                 // Reruns the whole check, which resets every step, so a failed install goes back
                 // to the question rather than retrying in place.
-                var retry = Kit.Button("Try Again", () => CheckAsync(), primary: true);
+                var retry = Kit.Button("Try Again", () => CheckAsync(), accent: true);
                 retry.HorizontalAlignment = HorizontalAlignment.Stretch;
                 body.Children.Add(retry);
             }
@@ -294,7 +294,7 @@ public static class AddOnUpdateDialog
                 card.Lines = merged;
                 card.To = AddOnChanges.BestTargetVersion(AddOnChanges.Newest(merged), card.To, pluginName);
                 card.Fallback = AddOnChanges.FallbackSummary(
-                    pluginName, card.From, card.To, setUp, note: card.Note);
+                    pluginName, card.From, card.To, setUp, botsNote: card.Note);
                 // Clearing Loading swaps the spinner or busy text for the lines or the fallback.
                 card.Loading = false;
                 Render();
@@ -366,7 +366,7 @@ public static class AddOnUpdateDialog
                     card.To = bestTarget;
                     card.Lines = builtIn;
                     card.Fallback = AddOnChanges.FallbackSummary(
-                        pluginName, detected, bestTarget, setUp, note: card.Note);
+                        pluginName, detected, bestTarget, setUp, botsNote: card.Note);
                     steps[0].State = StepState.Done;
                     steps[1].Title = setUp ? "Install the add-on" : "Install the update";
                     steps[2].Detail = byHand ? RestartPlanMine : RestartPlan(mainBotName);
@@ -769,7 +769,7 @@ public static class AddOnUpdateDialog
         head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         var headLeft = new StackPanel { Spacing = 2 };
-        headLeft.Children.Add(Kit.Text(card.Title, 14, strong: true));
+        headLeft.Children.Add(Kit.Text(card.Title, 14, bold: true));
         if (!string.IsNullOrEmpty(card.Note)) headLeft.Children.Add(Kit.Text(card.Note!, 12, secondary: true));
         head.Children.Add(headLeft);
 

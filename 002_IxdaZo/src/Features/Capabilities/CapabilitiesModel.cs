@@ -113,11 +113,11 @@ internal sealed class CapabilitiesModel
 			var shown = (Toolsets ?? []).Where(t => q.Length == 0 || new[] { t.Name, t.Label, t.Description }
 				.Concat(t.Tools).Any(s => s.Contains(q, StringComparison.CurrentCultureIgnoreCase)));
 			var byName = StringComparer.CurrentCultureIgnoreCase;
-			// MostUsed sorts by call count, highest first. Any sort other than MostUsed or Name
+			// Most sorts by call count, highest first. Any sort other than Most or Name
 			// sorts lowest first. Ties always fall back to the label.
 			return EffectiveSort switch
 			{
-				ToolSort.MostUsed => shown.OrderByDescending(t => CapabilitiesWords.Calls(t, ToolUsage))
+				ToolSort.Most => shown.OrderByDescending(t => CapabilitiesWords.Calls(t, ToolUsage))
 					.ThenBy(t => t.Label, byName).ToList(),
 				ToolSort.Name => shown.OrderBy(t => t.Label, byName).ToList(),
 				_ => shown.OrderBy(t => CapabilitiesWords.Calls(t, ToolUsage))
@@ -318,7 +318,7 @@ internal sealed class CapabilitiesModel
 				await Task.WhenAll(ReloadServers(), ReloadCatalog(), ReloadManaged());
 				break;
 			case CapabilitiesTab.Plugins:
-				await Task.WhenAll(ReloadPlugins(), CapabilitiesServices.PluginCatalog.LoadAsync(refetch: true));
+				await Task.WhenAll(ReloadPlugins(), CapabilitiesServices.PluginCatalog.LoadAsync(force: true));
 				break;
 		}
 		Notify();
@@ -479,7 +479,7 @@ internal sealed class CapabilitiesModel
 		// Running shares one set across installs and uninstalls, keyed here by identifier.
 		var api = Api; if (api is null || !Running.Add(identifier)) return false;
 		var profile = Profile;
-		var notice = new InstallNotice(profile, identifier, name, BotName);
+		var notice = new InstallNotice(profile, identifier, name, BotName, false);
 		// Any notice with the same Id, including a finished one still counting down, is replaced
 		// rather than shown twice.
 		Notices.RemoveAll(n => n.Id == notice.Id);
@@ -1142,7 +1142,7 @@ internal sealed class CapabilitiesModel
 		// At most five warnings are listed. Example: 8 warnings give five lines plus "and 3 more".
 		if (result.Warnings.Count > 0)
 		{
-			var lines = result.Warnings.Take(5).Select(w => w.Text()).ToList();
+			var lines = result.Warnings.Take(5).ToList();
 			if (result.Warnings.Count > 5) lines.Add($"and {result.Warnings.Count - 5} more");
 			note += "\n" + string.Join("\n", lines);
 		}

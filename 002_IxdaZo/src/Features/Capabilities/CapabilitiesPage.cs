@@ -116,10 +116,10 @@ internal sealed class HubScreen : Screen
 
     public static string GlyphOf(H.CapabilitiesTab tab) => tab switch
     {
-        H.CapabilitiesTab.Skills   => "\uE945", // Lightning bolt
-        H.CapabilitiesTab.Toolsets => "\uE90F", // Repair
-        H.CapabilitiesTab.Mcp      => "\uE71B", // Link
-        _                          => "\uEA86"  // Puzzle
+        H.CapabilitiesTab.Skills     => "\uE945", // Lightning bolt
+        H.CapabilitiesTab.Tools      => "\uE90F", // Repair
+        H.CapabilitiesTab.Connectors => "\uE71B", // Link
+        _                            => "\uEA86"  // Puzzle
     };
 
     /// <summary>
@@ -131,7 +131,7 @@ internal sealed class HubScreen : Screen
 
         // With no bot locked, MCP opens on the first server that has an issue,
         // under the bot that server belongs to.
-        if (tab == H.CapabilitiesTab.Mcp && !_botLocked && focus is null &&
+        if (tab == H.CapabilitiesTab.Connectors && !_botLocked && focus is null &&
             issues.Issues.FirstOrDefault() is { } only)
         {
             // Only the first issue in list order is used: with failing servers on bots A and B, in
@@ -155,18 +155,18 @@ internal sealed class HubScreen : Screen
             // their text is null.
             UIElement? trailing = tab switch
             {
-                H.CapabilitiesTab.Mcp     when issues.RowText is { } r => Kit.Text(r, 14, false, false, false, Kit.Critical),
+                H.CapabilitiesTab.Connectors     when issues.RowText is { } r => Kit.Text(r, 14, false, false, false, Kit.Critical),
                 H.CapabilitiesTab.Plugins when PluginUpdateReminder.BadgeLabel is { } r => Kit.Text(r, 14, false, false, false, Kit.Accent),
                 _ => null
             };
 
             var row = Kit.Row(H.CapabilitiesTabs.Title(tab), null, Kit.Tile(GlyphOf(tab)),
                 trailing: trailing,
-                action: () => Open(tab));
+                click: () => Open(tab));
 
             // The fuller summary goes into accessibility help text, apart from the shorter visible
             // RowText.
-            if (tab == H.CapabilitiesTab.Mcp && issues.Summary is { } summary)
+            if (tab == H.CapabilitiesTab.Connectors && issues.Summary is { } summary)
                 AutomationProperties.SetHelpText(row, summary);
 
             if (tab == H.CapabilitiesTab.Plugins && PluginUpdateReminder.Spoken is { } spoken)
@@ -185,7 +185,7 @@ internal sealed class HubScreen : Screen
         if (!_botLocked)
         {
             var apps = Kit.Row("Connect Apps", "Composio",
-                Kit.Tile("\uE703"), action: () =>
+                Kit.Tile("\uE703"), click: () =>
                 {
                     // Register runs again just before the connect-apps route is opened, so this
                     // click works whether or not Shown has already run.
@@ -211,12 +211,12 @@ internal sealed class HubScreen : Screen
             var rows = entries.Select(item =>
             {
                 UIElement? trailing = manyBots
-                    ? Kit.Text(item.Profiles.Count == 1 ? CapabilitiesServices.BotName(item.Profiles[0]) : $"{item.Profiles.Count} Bots", 13, dim: true)
+                    ? Kit.Text(item.Profiles.Count == 1 ? CapabilitiesServices.BotName(item.Profiles[0]) : $"{item.Profiles.Count} Bots", 13, secondary: true)
                     : null;
 
                 var row = Kit.Row(item.Page.Label, null, PluginPageTile(item.Page.Glyph),
                     trailing: trailing,
-                    action: () =>
+                    click: () =>
                     {
                         PluginPagesService.Register();
                         // A locked hub opens the page directly for its own bot; otherwise the
@@ -289,7 +289,7 @@ internal static class BotRow
         // never called.
         if (locked || bots.Count == 0)
         {
-            choice = Kit.Text(CapabilitiesServices.BotName(profile), 14, dim: true);
+            choice = Kit.Text(CapabilitiesServices.BotName(profile), 14, secondary: true);
         }
         else
         {

@@ -142,7 +142,7 @@ internal static class CapabilitiesServices
     // True when this machine's app talks to a gateway on loopback: a development sandbox. The
     // portal of such a gateway is on the loopback too, and a link to it must open, where a link
     // to the public portal must not.
-    public static bool LoopbackGateway => Client?.Session.Address is { } address && address.Endpoint().IsLoopback;
+    public static bool LoopbackGateway => Client?.Session.Address is { } address && address.Base.IsLoopback;
 
     /// <summary>
     /// Every profile's state sees the payload and reports whether it changed anything. The event is

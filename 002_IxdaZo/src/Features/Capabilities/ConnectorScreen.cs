@@ -256,7 +256,7 @@ internal sealed class ConnectorScreen(CapabilitiesModel model, McpServer server)
     {
         var names = _list.Select(tool => tool.Name).ToList();
         var rules = McpToolFilter.Permissions(Entry, names);
-        var off = names.Where(name => rules[name] == McpToolPermission.Off).ToHashSet(StringComparer.Ordinal);
+        var off = names.Where(name => rules[name] == McpToolPermission.Blocked).ToHashSet(StringComparer.Ordinal);
         // Dirty must be taken before _savedOff and _savedPermissions change, since it compares
         // against them.
         var dirty = Dirty;
@@ -275,7 +275,7 @@ internal sealed class ConnectorScreen(CapabilitiesModel model, McpServer server)
         _draftPermissions.TryGetValue(tool, out var level)
             ? level
             : _draftOff.Contains(tool)
-                ? McpToolPermission.Off
+                ? McpToolPermission.Blocked
                 : McpToolFilter.PermissionFor(Entry, tool);
 
     private int CountFor(McpToolPermission level) =>
@@ -289,7 +289,7 @@ internal sealed class ConnectorScreen(CapabilitiesModel model, McpServer server)
     {
         var before = _savedPermissions.TryGetValue(tool.Name, out var level)
             ? level
-            : _savedOff.Contains(tool.Name) ? McpToolPermission.Off : McpToolPermission.Enabled;
+            : _savedOff.Contains(tool.Name) ? McpToolPermission.Blocked : McpToolPermission.AlwaysAllow;
         return PermissionFor(tool.Name) != before;
     });
 
@@ -302,7 +302,7 @@ internal sealed class ConnectorScreen(CapabilitiesModel model, McpServer server)
         var restored = _lastEnabledPermission.TryGetValue(tool, out var last)
             ? last
             : McpToolFilter.StoredLevel(Entry, tool);
-        return restored == McpToolPermission.Off ? McpToolPermission.Enabled : restored;
+        return restored == McpToolPermission.Blocked ? McpToolPermission.AlwaysAllow : restored;
     }
 
     /// <summary>
@@ -313,11 +313,11 @@ internal sealed class ConnectorScreen(CapabilitiesModel model, McpServer server)
     private void PutPermission(McpToolPermission level, string? tool)
     {
         var previous = PermissionFor(tool!);
-        if (level == McpToolPermission.Off)
+        if (level == McpToolPermission.Blocked)
         {
             // Only a level that isn't Off is remembered, so turning an Off tool off again keeps
             // its earlier level.
-            if (previous != McpToolPermission.Off) _lastEnabledPermission[tool!] = previous;
+            if (previous != McpToolPermission.Blocked) _lastEnabledPermission[tool!] = previous;
             _draftOff.Add(tool!);
         }
         else
@@ -345,7 +345,7 @@ internal sealed class ConnectorScreen(CapabilitiesModel model, McpServer server)
 
     private void SetTool(string tool, bool on)
     {
-        SetPermission(on ? RestoredLevel(tool) : McpToolPermission.Off, tool);
+        SetPermission(on ? RestoredLevel(tool) : McpToolPermission.Blocked, tool);
     }
 
     /// <summary>
@@ -359,10 +359,10 @@ internal sealed class ConnectorScreen(CapabilitiesModel model, McpServer server)
         {
             if (!on)
             {
-                PutPermission(McpToolPermission.Off, tool.Name);
+                PutPermission(McpToolPermission.Blocked, tool.Name);
                 continue;
             }
-            if (PermissionFor(tool.Name) != McpToolPermission.Off) continue;
+            if (PermissionFor(tool.Name) != McpToolPermission.Blocked) continue;
             PutPermission(RestoredLevel(tool.Name), tool.Name);
         }
         Render();
@@ -390,7 +390,7 @@ internal sealed class ConnectorScreen(CapabilitiesModel model, McpServer server)
         Render();
         try
         {
-            var result = await api.McpTestAsync(Name, _profile, showSensitiveDetails: false);
+            var result = await api.McpTestAsync(Name, _profile);
             // OAuth needed is not a failure: the flag moves State to NeedsAuth and the list goes
             // back to Idle so it is read again after sign-in.
             if (result.OauthNeeded)
@@ -535,8 +535,8 @@ internal sealed class ConnectorScreen(CapabilitiesModel model, McpServer server)
             // Ask.
             var summary = McpToolFilter.DraftSummary(
                 _levels, ChangedCount(), _draftOff.Count,
-                _savedOff.Except(_draftOff).Count(), CountFor(McpToolPermission.Review),
-                CountFor(McpToolPermission.Ask));
+                _savedOff.Except(_draftOff).Count(), CountFor(McpToolPermission.AutoReview),
+                CountFor(McpToolPermission.NeedsApproval));
             bar.Children.Add(H.Also(H.Text(summary, 12, wrap: true), t =>
             {
                 t.VerticalAlignment = VerticalAlignment.Center;
@@ -644,20 +644,20 @@ internal sealed class ConnectorScreen(CapabilitiesModel model, McpServer server)
     {
         return State switch
         {
-            Status.Ok => ("Connected · " + CapabilitiesWords.Plural(s.Tools ?? _list.Count, "tool", "tools"), ConnectorTone.Ok),
-            Status.Probing => ("Connecting…", ConnectorTone.Probing),
-            Status.Off => ("Off", ConnectorTone.Off),
-            Status.NeedsAuth => ("Needs sign-in", ConnectorTone.Attention),
-            Status.Error => ("Couldn’t connect", ConnectorTone.Error),
-            _ => ("Starts when needed", ConnectorTone.Probing),
+            Status.Ok => ("Connected · " + CapabilitiesWords.Plural(s.Tools ?? _list.Count, "tool", "tools"), ConnectorTone.Good),
+            Status.Probing => ("Connecting…", ConnectorTone.Busy),
+            Status.Off => ("Off", ConnectorTone.Quiet),
+            Status.NeedsAuth => ("Needs sign-in", ConnectorTone.Warn),
+            Status.Error => ("Couldn’t connect", ConnectorTone.Bad),
+            _ => ("Starts when needed", ConnectorTone.Busy),
         };
     }
 
     private static Brush PermissionTint(McpToolPermission level) => level switch
     {
-        McpToolPermission.Enabled => H.Secondary,
-        McpToolPermission.Review => H.Accent,
-        McpToolPermission.Ask => H.Caution,
+        McpToolPermission.AlwaysAllow => H.Secondary,
+        McpToolPermission.AutoReview => H.Accent,
+        McpToolPermission.NeedsApproval => H.Caution,
         _ => H.Critical,
     };
 
@@ -666,7 +666,7 @@ internal sealed class ConnectorScreen(CapabilitiesModel model, McpServer server)
         var tint = PermissionTint(level);
         var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5, VerticalAlignment = VerticalAlignment.Center };
         content.Children.Add(H.Glyph(McpToolPermissions.Glyph(level), 11, tint));
-        content.Children.Add(H.Text(McpToolPermissions.Title(level), 11, semibold: true, wrap: false, foreground: tint));
+        content.Children.Add(H.Text(McpToolPermissions.Title(level), 11, bold: true, wrap: false, color: tint));
         if (interactive) content.Children.Add(H.Glyph("\uE70D", 9, tint));
         // Returns a static pill when read-only or when no tool name is given, since the menu needs
         // a tool to act on.
@@ -744,11 +744,11 @@ internal sealed class ConnectorScreen(CapabilitiesModel model, McpServer server)
             var items = new List<UIElement>();
             if (detail is not null) items.Add(H.Plain(detail));
             if (showSignIn)
-                items.Add(H.Row(_signingIn ? "Signing in…" : "Sign In", onClick: _signingIn ? null : SignIn,
-                    tintColor: H.Accent));
+                items.Add(H.Row(_signingIn ? "Signing in…" : "Sign In", click: _signingIn ? null : SignIn,
+                    tint: H.Accent));
             if (showCheck)
                 items.Add(H.Row(_checking ? "Checking…" : State == Status.Error ? "Try Again" : "Check Now",
-                    onClick: _checking ? null : Check));
+                    click: _checking ? null : Check));
             page.Children.Add(H.Section(null, items));
         }
         if (!model.ReadOnly && !IsPlugin)
@@ -762,11 +762,11 @@ internal sealed class ConnectorScreen(CapabilitiesModel model, McpServer server)
 
         var more = new List<UIElement>
         {
-            H.Row("Advanced", "The configuration and logs", onClick: () => Push(new ConnectorAdvancedScreen(this)), chevron: true),
+            H.Row("Advanced", "The configuration and logs", click: () => Push(new ConnectorAdvancedScreen(this)), chevron: true),
         };
         // Plugin servers are managed from the plugin list, so a link there is added along with a
         // footer naming the plugin.
-        if (IsPlugin) more.Add(H.Row("Open Plugins", onClick: () => Push(new ListScreen(CapabilitiesTab.Plugins, _profile))));
+        if (IsPlugin) more.Add(H.Row("Open Plugins", click: () => Push(new ListScreen(CapabilitiesTab.Plugins, _profile, false))));
         page.Children.Add(H.Section(null, more, footer: IsPlugin && s.Plugin is { } name ? $"Provided by the {name} plugin." : null));
     }
 
@@ -823,7 +823,7 @@ internal sealed class ConnectorScreen(CapabilitiesModel model, McpServer server)
                             {
                                 Orientation = Orientation.Horizontal, Spacing = 4,
                             };
-                            label.Children.Add(H.Text("Set All", 12, semibold: true, wrap: false, foreground: H.Accent));
+                            label.Children.Add(H.Text("Set All", 12, bold: true, wrap: false, color: H.Accent));
                             label.Children.Add(H.Glyph("\uE70D", 9, H.Accent));
                             var set = new Button
                             {
@@ -841,7 +841,7 @@ internal sealed class ConnectorScreen(CapabilitiesModel model, McpServer server)
                             // The All Tools switch reads on only when no tool is off in the draft;
                             // a single off tool shows it off.
                             actions.Children.Add(H.Switch(_draftOff.Count == 0, "All Tools", SetAllTools, enabled: !_saving));
-                            toolRowsHost.Children.Add(H.Row("All Tools", trailing: actions, switchValue: true));
+                            toolRowsHost.Children.Add(H.Row("All Tools", trailing: actions));
                         }
                         else
                         {
@@ -874,11 +874,11 @@ internal sealed class ConnectorScreen(CapabilitiesModel model, McpServer server)
                         // already gives the level, and a plain "Off" only when levels are absent
                         // and the tool is off.
                         UIElement? leading = editable
-                            ? H.Switch(level != McpToolPermission.Off, t.Name, on => SetTool(t.Name, on), !_saving)
-                            : _levels || level != McpToolPermission.Off ? null : H.Text("Off", 13, secondary: true, wrap: true);
+                            ? H.Switch(level != McpToolPermission.Blocked, t.Name, on => SetTool(t.Name, on), !_saving)
+                            : _levels || level != McpToolPermission.Blocked ? null : H.Text("Off", 13, secondary: true, wrap: true);
                         var trailing = leading;
                         var subtitle = content.Children.Count > 0 ? content : null;
-                        var row = H.Row(t.Name, trailing: trailing, align: true, subtitle: subtitle);
+                        var row = H.Row(t.Name, trailing: trailing, subtitleElement: subtitle);
                         toolRowsHost.Children.Add(row);
                     }
                 }
@@ -899,15 +899,15 @@ internal sealed class ConnectorScreen(CapabilitiesModel model, McpServer server)
                 }
                 // Chips appear when levels are supported and there are more than three tools or
                 // any tool is not at Enabled.
-                if (_levels && (_list.Count > 3 || _list.Any(tool => PermissionFor(tool.Name) != McpToolPermission.Enabled)))
+                if (_levels && (_list.Count > 3 || _list.Any(tool => PermissionFor(tool.Name) != McpToolPermission.AlwaysAllow)))
                 {
-                    var chips = new FlowWrapPanel { HorizontalSpacing = 6, VerticalSpacing = 6 };
+                    var chips = new Tasks.TaskWrapPanel { HorizontalSpacing = 6, VerticalSpacing = 6 };
                     void AddChip(string label, bool active, Action click)
                     {
                         var button = new Button
                         {
-                            Content = H.Text(label, 12, semibold: true, wrap: false,
-                                foreground: active ? H.Brush("TextOnAccentFillColorPrimaryBrush") : H.Secondary),
+                            Content = H.Text(label, 12, bold: true, wrap: false,
+                                color: active ? H.Brush("TextOnAccentFillColorPrimaryBrush") : H.Secondary),
                             Padding = new(10, 4, 10, 4),
                             CornerRadius = new(12),
                             BorderThickness = new(0),

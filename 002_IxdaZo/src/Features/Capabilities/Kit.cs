@@ -1,6 +1,5 @@
 using Taltedex.Core.Capabilities;
 using IxdaZo.Services;
-using IxdaZo.Ui;
 using Microsoft.UI;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
@@ -48,7 +47,7 @@ static class Kit
     // ------------------------------------------------------------ Primitives
 
     public static TextBlock Text(string text, double size = 14, bool secondary = false, bool bold = false,
-        bool wrap = true, Brush? color = null) => new()
+        bool wrap = true, Brush? color = null, bool selectable = false) => new()
     {
         Text = text,
         FontSize = size,
@@ -56,7 +55,7 @@ static class Kit
         TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
         TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis,
         Foreground = color ?? (secondary ? Secondary : Primary),
-        IsTextSelectionEnabled = false
+        IsTextSelectionEnabled = selectable
     };
 
     public static FontIcon Glyph(string glyph, double size = 14, Brush? color = null) =>
@@ -134,11 +133,11 @@ static class Kit
 
     /// <summary>A generic row: a leading element, wrapped title and subtitle, a trailing element, and an
     /// optional chevron. With a <paramref name="click"/> the whole row is one button; without, it is a
-    /// static line.</summary>
+    /// static line. A <paramref name="tint"/> colours the title, as for a row that acts like a link.</summary>
     public static UIElement Row(string title, string? subtitle = null, UIElement? leading = null,
         UIElement? trailing = null, Action? click = null, bool chevron = false, string? tip = null,
         bool boldTitle = false, Brush? subtitleColor = null, UIElement? subtitleElement = null,
-        bool mono = false, int subtitleLines = 2)
+        bool mono = false, int subtitleLines = 2, Brush? tint = null)
     {
         // Icon | middle (which takes all the spare width) | a compact cluster at the end.
         var grid = new Grid { ColumnSpacing = 12 };
@@ -150,7 +149,7 @@ static class Kit
         if (leading != null) grid.Children.Add(leading);
 
         var middle = new StackPanel { Spacing = 1, VerticalAlignment = VerticalAlignment.Center };
-        var t = Text(title, 14, bold: boldTitle);
+        var t = Text(title, 14, bold: boldTitle, color: tint);
         if (mono) t.FontFamily = Res<Microsoft.UI.Xaml.Media.FontFamily>("CodeFont");
         middle.Children.Add(t);
         if (subtitleElement != null)
@@ -362,16 +361,16 @@ static class Kit
     /// <summary>The small circle beside a status line, drawn from the system's semantic brushes.</summary>
     public static Brush DotBrush(ConnectorTone tone) => tone switch
     {
-        ConnectorTone.Connected => Success,
-        ConnectorTone.Warning => Caution,
-        ConnectorTone.Error => Critical,
+        ConnectorTone.Good => Success,
+        ConnectorTone.Warn => Caution,
+        ConnectorTone.Bad => Critical,
         _ => Tertiary
     };
 
     public static Brush WordsBrush(ConnectorTone tone) => tone switch
     {
-        ConnectorTone.Warning => Caution,
-        ConnectorTone.Error => Critical,
+        ConnectorTone.Warn => Caution,
+        ConnectorTone.Bad => Critical,
         _ => Secondary
     };
 
@@ -396,7 +395,7 @@ static class Kit
     public static UIElement Badge(string words, ConnectorTone tone) => new Microsoft.UI.Xaml.Controls.Border
     {
         Child = Text(words, 11, bold: true, wrap: false,
-            color: tone is > ConnectorTone.Connected and < ConnectorTone.Warning ? Secondary : DotBrush(tone)),
+            color: tone is > ConnectorTone.Good and < ConnectorTone.Warn ? Secondary : DotBrush(tone)),
         Padding = new Thickness(8, 2, 8, 2),
         CornerRadius = new CornerRadius(10),
         Background = Brush("SubtleFillColorSecondaryBrush")

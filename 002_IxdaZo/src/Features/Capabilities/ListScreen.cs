@@ -48,7 +48,7 @@ sealed class ListScreen : Screen
         {
             case CapabilitiesTab.Skills:
                 yield return Kit.Item("Marketplace", "\uE719",
-                    () => Push(new MarketplaceScreen(m, MarketplaceKind.Skill)));
+                    () => Push(new MarketplaceScreen(m, MarketplaceKind.Skills)));
                 // This needs usage data and an editable bot. It is enabled only when there are
                 // unused skills and no disable run is already going.
                 if (m.HasUsage && !m.ReadOnly)
@@ -73,7 +73,7 @@ sealed class ListScreen : Screen
                 break;
             case CapabilitiesTab.Plugins:
                 yield return Kit.Item("Marketplace", "\uE719",
-                    () => Push(new MarketplaceScreen(m, MarketplaceKind.Plugin)));
+                    () => Push(new MarketplaceScreen(m, MarketplaceKind.Plugins)));
                 if (!m.ReadOnly && !m.PluginsUnavailable)
                     yield return Kit.Item("Install from Git…", "\uE710",
                         () => Push(new PluginInstallScreen(m)));
@@ -185,8 +185,8 @@ sealed class ListScreen : Screen
             var row = Kit.Row(title, meta, null,
                 Kit.Switch(skill.Enabled, DisplayName.Title(skill.Name), on => Model.SetSkill(skill, on),
                     !Model.Toggling.Contains(skill.Name) && !Model.ReadOnly),
-                () => Push(new SkillScreen(Model, skill)), supporting: extra,
-                lines: CapabilitiesWords.SkillLineLines(TextScale()));
+                () => Push(new SkillScreen(Model, skill)), tip: extra,
+                subtitleLines: CapabilitiesWords.SkillLineLines(TextScale()));
             // The automation id uses the raw skill name, not the display title.
             AutomationProperties.SetAutomationId(row, "skill-row-" + skill.Name);
             rows.Add(row);
@@ -218,7 +218,7 @@ sealed class ListScreen : Screen
                 // shows the grid with a spinner.
                 avail.Add(n.Done
                     ? Kit.Row(n.Title, n.Message, null, Kit.Glyph("\uE73E", 18, Kit.Success),
-                        () => Model.Dismiss(n), false, null, true, lines: 2)
+                        () => Model.Dismiss(n), false, null, true, subtitleLines: 2)
                     : Kit.Pad(notice));
             }
             foreach (var o in available)
@@ -234,8 +234,8 @@ sealed class ListScreen : Screen
                 var title = DisplayName.Title(o.Name);
                 var meta = CapabilitiesWords.OfficialLine(o);
                 var extra = CapabilitiesWords.SkillTip(o.Description);
-                avail.Add(Kit.Row(title, meta, null, action, lines: CapabilitiesWords.SkillLineLines(TextScale()),
-                    supporting: extra));
+                avail.Add(Kit.Row(title, meta, null, action, subtitleLines: CapabilitiesWords.SkillLineLines(TextScale()),
+                    tip: extra));
             }
             page.Children.Add(Kit.Section("Available from Taltedex", avail, "Changes apply to new chats."));
         }
@@ -277,7 +277,7 @@ sealed class ListScreen : Screen
         // gives three rows plus "Open the Marketplace" with the catalog total.
         rows.Add(Kit.BrowseRow(all.Count > 5 ? "See All Results" : "Open the Marketplace",
             all.Count > 5 ? all.Count : catalog.Count,
-            () => Push(new MarketplaceScreen(Model, MarketplaceKind.Skill,
+            () => Push(new MarketplaceScreen(Model, MarketplaceKind.Skills,
                 all.Count > 5 ? Model.Trimmed : ""))));
         page.Children.Add(Kit.Section("Taltedex Marketplace", rows,
             "Skills from Taltedex, Quavavan, NVIDIA, OpenAI, Hugging Face and Anthropic, ready to install."));
@@ -339,7 +339,7 @@ sealed class ListScreen : Screen
                         : m.ReadOnly
                             ? (UIElement)Kit.Text("", 1)!
                             : Kit.RowAction("Get", () => m.Install(r), $"Get {r.Name}");
-                rows.Add(Kit.Row(DisplayName.Title(r.Name), null, null, action, extra: body));
+                rows.Add(Kit.Row(DisplayName.Title(r.Name), null, null, action, subtitleElement: body));
             }
             // The community footer appears only when at least one result is a community skill.
             foot = shown.Any(r => r.IsCommunity)
@@ -406,7 +406,7 @@ sealed class ListScreen : Screen
                 extra.Children.Add(meta);
                 rows.Add(Kit.Row(t.Label, null, null,
                     m.ReadOnly ? null : Kit.Switch(t.Enabled, t.Label, on => m.SetToolset(t, on), !m.ToolToggling.Contains(t.Name)),
-                    () => Push(new ToolsetScreen(m, t)), true, extra: extra));
+                    () => Push(new ToolsetScreen(m, t)), true, subtitleElement: extra));
             }
             page.Children.Add(Kit.Section(null, rows, "Changes apply to new chats."));
             return;
@@ -429,7 +429,7 @@ sealed class ListScreen : Screen
         var m = Model;
         var q = m.Trimmed;
         if (m.ServersNotice is { } note)
-            page.Children.Add(Kit.Section(null, [Kit.Notice(note, "\uE73E", onClose: () => { m.ServersNotice = null; Render(); })]));
+            page.Children.Add(Kit.Section(null, [Kit.Notice(note, "\uE73E", close: () => { m.ServersNotice = null; Render(); })]));
         Connected(page);
         // The managed section is built exactly once. If it is quiet it moves to the bottom, after
         // the catalog and "More Ways to Connect". Otherwise it comes right after Connected.
@@ -493,7 +493,7 @@ sealed class ListScreen : Screen
             CapabilitiesWords.RowWords(s));
         var row = Kit.Row(name, null, Kit.Logo(null, s.Name),
             controllable ? Kit.Switch(s.Enabled, name, on => m.SetMcp(s, on), !m.McpToggling.Contains(s.Name)) : null,
-            () => Push(new ConnectorScreen(m, s)), !controllable, extra: line);
+            () => Push(new ConnectorScreen(m, s)), !controllable, subtitleElement: line);
         // The focused connector is scrolled to the vertical middle once its row has loaded.
         if (m.Focus == s.Name && row is FrameworkElement fe)
             fe.Loaded += (_, _) => fe.StartBringIntoView(new() { VerticalAlignmentRatio = .5 });
@@ -711,7 +711,7 @@ sealed class ListScreen : Screen
                 var rows = PluginCatalogEntry.Picks(m.PluginCatalogAvailable, 5)
                     .Select(e => PluginCatalogRow(m, e, this)).ToList();
                 rows.Add(Kit.BrowseRow("Open the Marketplace", all.Count,
-                    () => Push(new MarketplaceScreen(m, MarketplaceKind.Plugin)),
+                    () => Push(new MarketplaceScreen(m, MarketplaceKind.Plugins)),
                     $"Open the Marketplace, {all.Count} plugins"));
                 page.Children.Add(Kit.Section("Find Plugins", rows,
                     "Popular plugins from the Taltedex Marketplace. Quavavan reviews every one before it is listed."));
@@ -725,7 +725,7 @@ sealed class ListScreen : Screen
             results.AddRange(matches.Take(8).Select(e => PluginCatalogRow(m, e, this)));
             if (matches.Count > 8)
                 results.Add(Kit.BrowseRow("See All Results", matches.Count,
-                    () => Push(new MarketplaceScreen(m, MarketplaceKind.Plugin, q))));
+                    () => Push(new MarketplaceScreen(m, MarketplaceKind.Plugins, q))));
             page.Children.Add(Kit.Section("Taltedex Marketplace", results));
         }
         else if (catalog.Error is { } error)
@@ -750,6 +750,6 @@ sealed class ListScreen : Screen
                 : null!;
         return Kit.Row(e.Title, footer, null, trailing,
             () => from.Push(new PluginCatalogEntryScreen(m, e)), true,
-            lines: Taltedex.Core.Settings.DensitySizes.DescriptionLines(ThemeService.State.Compact));
+            subtitleLines: Taltedex.Core.Settings.DensitySizes.DescriptionLines(ThemeService.State.Compact));
     }
 }

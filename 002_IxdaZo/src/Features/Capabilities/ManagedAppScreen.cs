@@ -117,7 +117,7 @@ internal sealed class ManagedAppScreen(CapabilitiesModel model, string slug) : S
     {
         if (App is null)
         {
-            page.Children.Add(Kit.Plain("This app is no longer in the catalog.", muted: true));
+            page.Children.Add(Kit.Plain("This app is no longer in the catalog.", secondary: true));
             return;
         }
         // App looks the slug up on each read, so one captured instance keeps the rest of the build
@@ -125,10 +125,10 @@ internal sealed class ManagedAppScreen(CapabilitiesModel model, string slug) : S
         var app = App;
         var waiting = _m.Managed?.Waiting(_slug) ?? false;
         page.Children.Add(Kit.Header(app.Name,
-            hero: Kit.Logo(app.LogoUrl, app.Name),
-            status: (waiting ? "Connecting" : app.StateWord, app.Tone(waiting)),
-            chips: "Managed by Quavavan",
-            subtitle: app.Description));
+            Kit.Logo(app.LogoUrl, app.Name),
+            (waiting ? "Connecting" : app.StateWord, app.Tone(waiting)),
+            "Managed by Quavavan",
+            app.Description));
 
         // At most one of the next three cards is shown, in this order: waiting for the browser, a
         // failed or expired sign-in, then the app's own verb button.
@@ -153,14 +153,14 @@ internal sealed class ManagedAppScreen(CapabilitiesModel model, string slug) : S
                  && connect.Settled
                  // Once the connector says the app is active, a stale sentence
                  // must not stand above the switch and say the opposite.
-                 && app.State != ManagedState.Active)
+                 && app.State != ManagedState.Connected)
         {
             // Reached only when this slug's target failed or expired, the operation has settled,
             // and the app is not Active.
             var panel = new StackPanel { Spacing = 6 };
             panel.Children.Add(Kit.Text(
                 target.State == ConnectionTargetState.Expired ? "The sign-in link expired." : "The sign-in did not finish.",
-                14, strong: true));
+                14, bold: true));
             // The connector's own words say what happened, so the screen must
             // show them rather than a sentence it made up. An empty detail
             // still says something: a failed connection still says that
@@ -173,7 +173,7 @@ internal sealed class ManagedAppScreen(CapabilitiesModel model, string slug) : S
                         _ => "Links stay open for a short while. Start again to get a new one.",
                     }
                     : target.Detail,
-                13, muted: true));
+                13, secondary: true));
             // While the slug is in ManagedBusy the button reads "Starting…" and is disabled, so a
             // second connect cannot begin.
             panel.Children.Add(Kit.Also(
@@ -187,13 +187,13 @@ internal sealed class ManagedAppScreen(CapabilitiesModel model, string slug) : S
             // The app's reason sits above the button.
             if (app.Reason is { } reason)
             {
-                cards.Add(Kit.Plain(reason, muted: true));
+                cards.Add(Kit.Plain(reason, secondary: true));
             }
             // The label becomes "Opening sign-in…" only for a Connect already starting. Any busy
             // verb disables the button.
             var button = new Button
             {
-                Content = Kit.Text(starting && verb == ManagedVerb.Connect ? "Opening sign-in…" : ManagedApp.VerbTitle(verb), 14, strong: true),
+                Content = Kit.Text(starting && verb == ManagedVerb.Connect ? "Opening sign-in…" : ManagedApp.VerbTitle(verb), 14, bold: true),
                 Style = Kit.Res<Style>("AccentButtonStyle"),
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 IsEnabled = !starting,
@@ -207,14 +207,14 @@ internal sealed class ManagedAppScreen(CapabilitiesModel model, string slug) : S
                     case ManagedVerb.StopWaiting:
                         _m.ManagedStopWaiting(_slug);
                         break;
-                    case ManagedVerb.TurnOn:
+                    case ManagedVerb.TurnBackOn:
                         _m.ManagedSetEnabled(_slug, true);
                         break;
                     default:
                         // Any other verb goes through ManagedConnect. The second argument is false
                         // for Connect and true otherwise, and the first account's ConnectionId is
                         // passed, or null when there are no accounts.
-                        _m.ManagedConnect(_slug, verb != ManagedVerb.Connect, accountId: app.Accounts.FirstOrDefault()?.ConnectionId);
+                        _m.ManagedConnect(_slug, verb != ManagedVerb.Connect, connectionId: app.Accounts.FirstOrDefault()?.ConnectionId);
                         break;
                 }
             };
@@ -226,7 +226,7 @@ internal sealed class ManagedAppScreen(CapabilitiesModel model, string slug) : S
         var notice = _m.ManagedNotices.GetValueOrDefault(_slug);
         if (notice is not null)
         {
-            cards.Add(Kit.Notice(notice, "\uE7BA", foreground: Kit.Caution));
+            cards.Add(Kit.Notice(notice, "\uE7BA", tint: Kit.Caution));
         }
         // The card section is added only when some card exists, so an idle app shows no empty
         // section.
@@ -235,7 +235,7 @@ internal sealed class ManagedAppScreen(CapabilitiesModel model, string slug) : S
             page.Children.Add(Kit.Section(null, cards));
         }
         // The switch also appears for an app paused by its owner that has no connection.
-        if (app.Connected || app.State == ManagedState.PausedByOwner)
+        if (app.Connected || app.State == ManagedState.Off)
         {
             // An organisation lock forces the switch to show off, whatever Enabled says.
             var on = app.Enabled && !app.OrgLocked;
@@ -273,7 +273,7 @@ internal sealed class ManagedAppScreen(CapabilitiesModel model, string slug) : S
                     }),
                     button => button.Foreground = Kit.Critical);
                 // Accounts that need reconnecting get the caution colour.
-                return (UIElement)Kit.Row(a.Name, accessory: accessory, primary: remove, caution: a.NeedsReconnect ? Kit.Caution : null);
+                return (UIElement)Kit.Row(a.Name, accessory, trailing: remove, subtitleColor: a.NeedsReconnect ? Kit.Caution : null);
             }).ToList();
             page.Children.Add(Kit.Section(app.Accounts.Count == 1 ? "Account" : "Accounts", rows));
         }
@@ -297,7 +297,7 @@ internal sealed class ManagedAppScreen(CapabilitiesModel model, string slug) : S
             if (locked.Count > 0)
             {
                 panel.Add(Kit.Row($"Your organisation turned {locked.Count} tool{(locked.Count == 1 ? "" : "s")} off.",
-                    primary: Kit.Button("Open the Connectors Admin", () => Kit.Open("https://portal.example/connectors"))));
+                    trailing: Kit.Button("Open the Connectors Admin", () => Kit.Open("https://portal.example/connectors"))));
             }
             // Only lists of more than eight tools get a search box. With eight, show still runs
             // with whatever _search holds.
@@ -338,29 +338,29 @@ internal sealed class ManagedAppScreen(CapabilitiesModel model, string slug) : S
                 {
                     // "brings no tools" only when the fetched list is empty. Any other empty
                     // result reads as a filter miss.
-                    rowsHost.Children.Add(Kit.Plain(result.Tools.Count == 0 ? app.Name + " brings no tools." : "No tool matches these filters.", muted: true));
+                    rowsHost.Children.Add(Kit.Plain(result.Tools.Count == 0 ? app.Name + " brings no tools." : "No tool matches these filters.", secondary: true));
                 }
                 foreach (var tool in tools)
                 {
                     // A colour alone leaves the word invisible on a screen
                     // that cannot show colour; the tooltip carries the long
                     // form for anyone who wants to know what "write" covers.
-                    var chip = Kit.Text(ManagedToolWords.Facet(tool.Facet), 11, strong: true, wrap: false, foreground: tool.Facet == "destructive" ? Kit.Critical : Kit.Secondary);
+                    var chip = Kit.Text(ManagedToolWords.Facet(tool.Facet), 11, bold: true, wrap: false, color: tool.Facet == "destructive" ? Kit.Critical : Kit.Secondary);
                     ToolTipService.SetToolTip(chip, ManagedToolWords.FacetLong(tool.Facet));
                     var right = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
                     right.Children.Add(chip);
                     // "Off" marks a tool the user disabled or one the organisation locked.
                     if (off.Contains(tool.Slug) || locked.Contains(tool.Slug))
                     {
-                        right.Children.Add(Kit.Text("Off", 13, muted: true));
+                        right.Children.Add(Kit.Text("Off", 13, secondary: true));
                     }
-                    rowsHost.Children.Add(Kit.Row(tool.Name, tool.Description, primary: right));
+                    rowsHost.Children.Add(Kit.Row(tool.Name, tool.Description, trailing: right));
                 }
             }
         }
         else if (_toolsError is { } failure)
         {
-            panel.Add(Kit.Plain(failure, muted: true));
+            panel.Add(Kit.Plain(failure, secondary: true));
         }
         else
         {
@@ -368,7 +368,7 @@ internal sealed class ManagedAppScreen(CapabilitiesModel model, string slug) : S
         }
         // Footer priority: a connected app paused by its owner, then a stale list, then the
         // default sentence.
-        var footer = app.State == ManagedState.PausedByOwner && app.Connected
+        var footer = app.State == ManagedState.Off && app.Connected
             ? "Turn " + app.Name + " on to change its tools."
             : _tools?.Stale == true ? "Sign in to read the latest tool list."
             : "Quavavan apps follow your account, not the bot.";

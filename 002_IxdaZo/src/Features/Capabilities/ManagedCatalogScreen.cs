@@ -56,7 +56,7 @@ internal sealed class ManagedCatalogScreen : Screen
         }
         if (managed.CatalogFailure is { } failure)
         {
-            page.Children.Add(Kit.Section(null, [Kit.Notice(failure.Words("The app catalog is unavailable right now. Try again later."), "\uE7BA", foreground: Kit.Caution, actionTitle: "Try Again", onAction: () => _m.ReloadManaged())]));
+            page.Children.Add(Kit.Section(null, [Kit.Notice(failure.Words("The app catalog is unavailable right now. Try again later."), "\uE7BA", tint: Kit.Caution, action: "Try Again", run: () => _m.ReloadManaged())]));
         }
         // An app must match the query and, when a category is set, belong to it.
         var apps = managed.Apps.Where(a => a.Matches(Query) && (_category == null || a.Category == _category)).ToList();
@@ -64,7 +64,7 @@ internal sealed class ManagedCatalogScreen : Screen
         {
             // Clearing resets both the query and the category, then asks the host to render this
             // screen.
-            page.Children.Add(Kit.Section(null, [Kit.Plain("No matching apps"), Kit.Pad(Kit.Button("Clear the Search", () => { Query = ""; _category = null; Host.Render(this); }), top: 9)]));
+            page.Children.Add(Kit.Section(null, [Kit.Plain("No matching apps"), Kit.Pad(Kit.Button("Clear the Search", () => { Query = ""; _category = null; Host.Render(this); }), 9)]));
             return;
         }
         // Connected apps first, broken connections before idle ones.
@@ -72,14 +72,14 @@ internal sealed class ManagedCatalogScreen : Screen
         // Sorted by name, ignoring case, in the current culture.
         var available = apps.Where(a => a.State == ManagedState.Available).OrderBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
         // Only paused apps with no connection go here.
-        var off = apps.Where(a => a.State == ManagedState.PausedByOwner && !a.Connected).ToList();
+        var off = apps.Where(a => a.State == ManagedState.Off && !a.Connected).ToList();
         if (mine.Count > 0)
         {
             page.Children.Add(Kit.Section("Connected", mine.Select(a => ManagedSection.Row(_m, a, () => Push(new ManagedAppScreen(_m, a.Slug)))), footer: "Broken connections first."));
         }
         if (available.Count > 0)
         {
-            page.Children.Add(Kit.Section("Available", available.Select(a => ManagedSection.Row(_m, a, () => Push(new ManagedAppScreen(_m, a.Slug)), add: true, showDescription: true))));
+            page.Children.Add(Kit.Section("Available", available.Select(a => ManagedSection.Row(_m, a, () => Push(new ManagedAppScreen(_m, a.Slug)), showDescription: true, connectButton: true))));
         }
         if (off.Count > 0)
         {

@@ -50,7 +50,7 @@ static class ManagedSection
         {
             // Loading returns before the titled section, so only skeletons show and no helper text
             // appears.
-            case ManagedPhase.Loading: page.Children.Add(Kit.Skeletons(height: 2, label: "Managed Apps")); return;
+            case ManagedPhase.Loading: page.Children.Add(Kit.Skeletons(2, "Managed Apps")); return;
 
             case ManagedPhase.SignedOut or ManagedPhase.Unavailable:
                 elements.Add(Kit.Pad(QuavavanBox(screen, m, state), 10));
@@ -60,15 +60,15 @@ static class ManagedSection
                 // A fix, not a fault — no second Try Again button, since an
                 // immediate retry cannot help.
                 StackPanel older = new() { Spacing = 4 };
-                older.Children.Add(Kit.Text("Managed apps need a newer Taltedex.", 14, semibold: true));
-                older.Children.Add(Kit.Text(ConnectorFailure.TooOldWords, 13, subtle: true));
+                older.Children.Add(Kit.Text("Managed apps need a newer Taltedex.", 14, bold: true));
+                older.Children.Add(Kit.Text(ConnectorFailure.TooOldWords, 13, secondary: true));
                 elements.Add(Kit.Pad(older, 10));
                 break;
 
-            case ManagedPhase.Failed { Detail: var detail }:
+            case ManagedPhase.Failed { Reason: var detail }:
                 StackPanel failed = new() { Spacing = 8 };
-                failed.Children.Add(Kit.Text("Couldn’t reach the managed apps.", 14, semibold: true));
-                failed.Children.Add(Kit.Text($"{detail} Your other connectors are unaffected; nothing was turned off.", 13, subtle: true));
+                failed.Children.Add(Kit.Text("Couldn’t reach the managed apps.", 14, bold: true));
+                failed.Children.Add(Kit.Text($"{detail} Your other connectors are unaffected; nothing was turned off.", 13, secondary: true));
                 // It is the whole state here, so its button is a real one rather
                 // than a row's phantom action (P27, P30).
                 failed.Children.Add(Kit.Also(Kit.Button("Try Again", () => m.ReloadManaged()),
@@ -87,12 +87,12 @@ static class ManagedSection
                 // in the catalogue.
                 List<ManagedApp> shown = query.Length == 0 ? ManagedJoin.Mine(apps) : apps.Where(a => a.Matches(query)).ToList();
                 if (query.Length == 0 && shown.Count == 0)
-                    elements.Add(Kit.Plain("No apps connected yet. Connect Gmail, GitHub, Slack and more through Quavavan.", subtle: true));
+                    elements.Add(Kit.Plain("No apps connected yet. Connect Gmail, GitHub, Slack and more through Quavavan.", secondary: true));
                 // Keep the inline list short; the full catalogue is one click away.
                 foreach (ManagedApp app in shown.Take(query.Length == 0 ? 50 : 8))
                     elements.Add(Row(m, app, () => screen.Push(new ManagedAppScreen(m, app.Slug))));
                 if (query.Length > 0 && shown.Count == 0)
-                    elements.Add(Kit.Plain($"No managed app matches “{query}”.", subtle: true));
+                    elements.Add(Kit.Plain($"No managed app matches “{query}”.", secondary: true));
                 // The browse row appears only when the catalogue has apps, and it carries the
                 // query so the catalogue opens already filtered.
                 if (apps.Count > 0)
@@ -119,13 +119,13 @@ static class ManagedSection
         bool busy = m.ManagedBusy.Contains(app.Slug);
         // A description replaces the status line only for an app not yet connected, and only when
         // there is text. Otherwise "Connecting" overrides the state word while the app is waiting.
-        UIElement detail = (showDescription && app.Description.Length > 0 && app.State == ManagedState.NotConnected)
-            ? Kit.Also(Kit.Text(app.Description, 12, subtle: true), t => t.MaxLines = 2)
+        UIElement detail = (showDescription && app.Description.Length > 0 && app.State == ManagedState.Available)
+            ? Kit.Also(Kit.Text(app.Description, 12, secondary: true), t => t.MaxLines = 2)
             : Kit.StatusLine(waiting ? "Connecting" : app.StateWord, app.Tone(waiting));
 
         UIElement? button = null;
         // Connect is offered only for an app that isn't connected, and never when read-only.
-        if (connectButton && app.State == ManagedState.NotConnected && !m.ReadOnly)
+        if (connectButton && app.State == ManagedState.Available && !m.ReadOnly)
             button = busy ? Kit.Spinner() : Kit.RowAction("Connect", () => m.ManagedConnect(app.Slug), "Connect " + app.Name);
         else if (busy)
             button = Kit.Spinner();
@@ -133,7 +133,7 @@ static class ManagedSection
         // With a Connect button the row itself stays unclickable, so a tap meant for Connect
         // doesn't also open the app. A busy row swaps the button for a spinner, so the whole row
         // opens it again.
-        return Kit.Row(app.Name, null, Kit.Logo(app.LogoUrl, app.Name), button, open, clickable: button is null || busy, detail: detail);
+        return Kit.Row(app.Name, null, Kit.Logo(app.LogoUrl, app.Name), button, button is null || busy ? open : null, subtitleElement: detail);
     }
 
     // MARK: Quavavan account box
@@ -156,13 +156,13 @@ static class ManagedSection
         StackPanel s = new() { Spacing = 8 };
         void section(string title, string detail)
         {
-            s.Children.Add(Kit.Text(title, 14, semibold: true));
-            if (detail.Length > 0) s.Children.Add(Kit.Text(detail, 13, subtle: true));
+            s.Children.Add(Kit.Text(title, 14, bold: true));
+            if (detail.Length > 0) s.Children.Add(Kit.Text(detail, 13, secondary: true));
         }
 
         switch (account.State)
         {
-            case QuavavanAccount.States.Waiting { UserCode: var code }:
+            case QuavavanAccount.States.Waiting { Code: var code }:
                 section("Approve the sign-in on the Quavavan page.", QuavavanAccount.Words.ApproveDetail(code));
                 StackPanel r = new() { Orientation = Orientation.Horizontal, Spacing = 10 };
                 r.Children.Add(Kit.Spinner());
@@ -173,7 +173,7 @@ static class ManagedSection
             // Guards make case order matter. Unknown or SignedIn without the Unavailable phase
             // fall through to the sign-in prompt below.
             case QuavavanAccount.States.Unknown when unavailable:
-                s.Children.Add(Kit.Text("Managed apps aren’t available for this account yet. Your other connectors are unaffected.", 12, subtle: true));
+                s.Children.Add(Kit.Text("Managed apps aren’t available for this account yet. Your other connectors are unaffected.", 12, secondary: true));
                 break;
 
             case QuavavanAccount.States.Starting:
@@ -184,7 +184,7 @@ static class ManagedSection
             case QuavavanAccount.States.SignedIn when unavailable:
                 // Signed in, yet nothing comes back: a fact about the account,
                 // resolved on Quavavan's side (P12) — not a button that changes nothing.
-                s.Children.Add(Kit.Text("Quavavan hasn’t turned on managed apps for your account yet. They appear here once it does.", 12, subtle: true));
+                s.Children.Add(Kit.Text("Quavavan hasn’t turned on managed apps for your account yet. They appear here once it does.", 12, secondary: true));
                 break;
 
             default:
@@ -192,13 +192,13 @@ static class ManagedSection
                     QuavavanAccount.Words.SignInDetail(m.BotName));
                 // A failed sign-in keeps the sign-in prompt and adds its message in the critical
                 // colour underneath.
-                if (account.State is QuavavanAccount.States.Failed { Message: var bad })
+                if (account.State is QuavavanAccount.States.Failed { Reason: var bad })
                     s.Children.Add(Kit.Text(bad, 13, color: Kit.Critical));
                 // Read-only: signing in here wouldn't change anything, so a
                 // disabled button would be theatrics (P30); say why instead.
                 if (m.ReadOnly)
-                    s.Children.Add(Kit.Text(QuavavanAccount.Words.ReadOnly, 13, subtle: true));
-                else s.Children.Add(Kit.Also(Kit.Button("Sign In to Quavavan", account.Start, prominent: true),
+                    s.Children.Add(Kit.Text(QuavavanAccount.Words.ReadOnly, 13, secondary: true));
+                else s.Children.Add(Kit.Also(Kit.Button("Sign In to Quavavan", account.Start, accent: true),
                     b => b.HorizontalAlignment = HorizontalAlignment.Stretch));
                 break;
         }

@@ -29,8 +29,8 @@ protected override void OnNavigatedTo(NavigationEventArgs e)
         base.OnNavigatedTo(e);
         // The argument is null unless the parameter is a PlaceArgs whose Argument is a string.
         string? argument = (e.Parameter as PlaceArgs)?.Argument as string;
-        var model = new CapabilitiesModel(CapabilitiesTab.Marketplace, argument);
-        _host.Reset(new MarketplaceScreen(model, MarketplaceKind.Marketplace, ""));
+        var model = new CapabilitiesModel(CapabilitiesTab.Plugins, argument);
+        _host.Reset(new MarketplaceScreen(model, MarketplaceKind.All, ""));
     }
 
     protected override void OnNavigatedFrom(NavigationEventArgs e)

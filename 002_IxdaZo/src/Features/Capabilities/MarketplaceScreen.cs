@@ -76,8 +76,8 @@ internal sealed class MarketplaceScreen : Screen
     /// </summary>
     public override async Task RefreshAsync()
     {
-        await Task.WhenAll(CapabilitiesServices.PluginCatalog.LoadAsync(refresh: true),
-            CapabilitiesServices.SkillCatalog.LoadAsync(refresh: true));
+        await Task.WhenAll(CapabilitiesServices.PluginCatalog.LoadAsync(force: true),
+            CapabilitiesServices.SkillCatalog.LoadAsync(force: true));
         Render();
     }
 
@@ -97,8 +97,8 @@ internal sealed class MarketplaceScreen : Screen
         _layoutBucket = LayoutBucket(Host.ActualWidth);
         var loads = new List<Task>
         {
-            CapabilitiesServices.PluginCatalog.LoadAsync(refresh: false),
-            CapabilitiesServices.SkillCatalog.LoadAsync(refresh: false)
+            CapabilitiesServices.PluginCatalog.LoadAsync(force: false),
+            CapabilitiesServices.SkillCatalog.LoadAsync(force: false)
         };
         if (_m.Plugins is null)
         {
@@ -106,7 +106,7 @@ internal sealed class MarketplaceScreen : Screen
         }
         if (_m.Skills is null)
         {
-            loads.Add(_m.ReloadSkills(withHub: false));
+            loads.Add(_m.ReloadSkills());
         }
         Render();
         await Task.WhenAll(loads);
@@ -298,7 +298,7 @@ internal sealed class MarketplaceScreen : Screen
                 _m.SetProfile(names[box.SelectedIndex]);
                 // Skills are reloaded for the new profile fire-and-forget; a redraw comes through
                 // the model's Changed event if the model raises it.
-                _ = _m.ReloadSkills(withHub: false);
+                _ = _m.ReloadSkills();
             };
             Grid.SetColumn(box, 2);
             bar.Children.Add(box);
@@ -347,7 +347,7 @@ internal sealed class MarketplaceScreen : Screen
         {
             _state.Choose(MarketplaceKind.All);
             _state.Tiers.Clear();
-            _state.Sort = MarketplaceSort.Default;
+            _state.Sort = MarketplaceSort.Stars;
             Query = "";
             Host.Render(this);
             ClearSearch();
@@ -400,7 +400,7 @@ internal sealed class MarketplaceScreen : Screen
                 return;
             }
             _m.SetProfile(names[box.SelectedIndex]);
-            _ = _m.ReloadSkills(withHub: false);
+            _ = _m.ReloadSkills();
         };
         side.Children.Add(box);
 
@@ -444,7 +444,13 @@ internal sealed class MarketplaceScreen : Screen
             var complete = MarketplaceFeatured.QualityOfLife(entries);
             if (complete.Count > 0)
             {
-                main.Children.Add(Shelf("Quality of Life Improvements", "The most-starred desktop and tool plugins in the catalog.", complete.Select(PluginCard), ("See All", () => Choose(MarketplaceKind.Plugins, PluginCatalogCategories.Raw(PluginCatalogCategory.ToolsAndDesktop)))));
+                main.Children.Add(Shelf("Quality of Life Improvements", "The most-starred desktop and tool plugins in the catalog.", complete.Select(PluginCard), ((string, Action)?)("See All", () =>
+                {
+                    // The shelf holds tool and desktop plugins, so See All chooses both categories.
+                    Choose(MarketplaceKind.Plugins, PluginCatalogCategories.Raw(PluginCatalogCategory.Tools));
+                    _state.Categories.Add(PluginCatalogCategories.Raw(PluginCatalogCategory.Desktop));
+                    Render();
+                })));
             }
 
             var spotlight = MarketplaceFeatured.Spotlight(entries);
@@ -452,7 +458,7 @@ internal sealed class MarketplaceScreen : Screen
             // to plugins and searches by the maker's name instead of filtering by a category.
             if (spotlight is var (maker, pluginsFrom))
             {
-                main.Children.Add(Shelf($"Spotlight: {maker}", $"{pluginsFrom.Count} picks from the community maintainer with the most plugins in the catalog.", pluginsFrom.Select(PluginCard), ("See All", () =>
+                main.Children.Add(Shelf($"Spotlight: {maker}", $"{pluginsFrom.Count} picks from the community maintainer with the most plugins in the catalog.", pluginsFrom.Select(PluginCard), ((string, Action)?)("See All", () =>
                 {
                     _state.Choose(MarketplaceKind.Plugins);
                     Query = maker;
@@ -462,7 +468,7 @@ internal sealed class MarketplaceScreen : Screen
         }
         else
         {
-            Loading(main, "plugins", plugins.Error, () => plugins.LoadAsync(refresh: true));
+            Loading(main, "plugins", plugins.Error, () => plugins.LoadAsync(force: true));
         }
 
         if (skills.Entries is { } marketSkills)
@@ -479,12 +485,12 @@ internal sealed class MarketplaceScreen : Screen
         }
         else
         {
-            Loading(main, "skills", skills.Error, () => skills.LoadAsync(refresh: true));
+            Loading(main, "skills", skills.Error, () => skills.LoadAsync(force: true));
         }
 
         main.Children.Add(Kit.Section("Talk to Taltedex Anywhere", MarketplaceFeatured.Anywhere.Select(a => Kit.Row(a.Item1, a.Item2, Kit.Tile("\uE8BD", 34), null, () => IxdaZo.Shell.Navigator.Open("messaging"), chevron: true)), "Chat where you already are. Set each one up in Messaging, or add more chat apps with a plugin."));
 
-        main.Children.Add(Kit.Section("More", [Kit.Row("Connectors", "Connect Taltedex to the apps you already use, with one sign-in each.", Kit.Tile("\uE71B", 34), null, () => Push(new ListScreen(CapabilitiesTab.Connectors, _m.Profile, withHub: false)), chevron: true), Kit.Row("Make a Taltedex Plugin", "Build a plugin or a skill for Taltedex and send it to Vantor to be listed.", Kit.Tile("\uE943", 34), Kit.Glyph("\uE8A7", 12, Kit.Tertiary), () => Kit.Open("https://taltedex-agent.example/docs/developer-guide/plugins")), Kit.Row("Open the Marketplace Website", "Everything in the Marketplace, in your browser.", Kit.Tile("\uE774", 34), Kit.Glyph("\uE8A7", 12, Kit.Tertiary), () => Kit.Open("https://taltedex-agent.example/marketplace"))]));
+        main.Children.Add(Kit.Section("More", [Kit.Row("Connectors", "Connect Taltedex to the apps you already use, with one sign-in each.", Kit.Tile("\uE71B", 34), null, () => Push(new ListScreen(CapabilitiesTab.Connectors, _m.Profile, false)), chevron: true), Kit.Row("Make a Taltedex Plugin", "Build a plugin or a skill for Taltedex and send it to Vantor to be listed.", Kit.Tile("\uE943", 34), Kit.Glyph("\uE8A7", 12, Kit.Tertiary), () => Kit.Open("https://taltedex-agent.example/docs/developer-guide/plugins")), Kit.Row("Open the Marketplace Website", "Everything in the Marketplace, in your browser.", Kit.Tile("\uE774", 34), Kit.Glyph("\uE8A7", 12, Kit.Tertiary), () => Kit.Open("https://taltedex-agent.example/marketplace"))]));
     }
 
     private void Loading(StackPanel main, string what, string? error, Func<Task> retry)
@@ -498,7 +504,7 @@ internal sealed class MarketplaceScreen : Screen
         }
         else
         {
-            main.Children.Add(Kit.Section(null, Kit.Busy("Loading " + what + "…")));
+            main.Children.Add(Kit.Section(null, [Kit.Busy("Loading " + what + "…")]));
         }
     }
 
@@ -642,12 +648,12 @@ internal sealed class MarketplaceScreen : Screen
         inner.Children.Add(BannerVisual(entry.Image, entry.Title, "\uEA86", width: width - 2, height: 132, radius: 0));
 
         var text = new StackPanel { Spacing = 6, Padding = new Thickness(14, 12, 14, 12) };
-        var tags = new FlowWrapPanel { HorizontalSpacing = 6, VerticalSpacing = 4 };
+        var tags = new Tasks.TaskWrapPanel { HorizontalSpacing = 6, VerticalSpacing = 4 };
         // The tier badge tone depends on verification; the tag row is added only when it holds a
         // badge or a maintainer.
         if (entry.TierWord is { } t)
         {
-            tags.Children.Add(Kit.Badge(t, entry.IsVerified ? ConnectorTone.Ready : ConnectorTone.Optional));
+            tags.Children.Add(Kit.Badge(t, entry.IsVerified ? ConnectorTone.Good : ConnectorTone.Quiet));
         }
         if (entry.Maintainer.Length > 0)
         {
@@ -673,9 +679,9 @@ internal sealed class MarketplaceScreen : Screen
         }
         else
         {
-            actions.Children.Add(Kit.Button("Install", () => _ = AskPlugin(entry), a: true, label: "Install " + entry.Title));
+            actions.Children.Add(Kit.Button("Install", () => _ = AskPlugin(entry), accent: true, name: "Install " + entry.Title));
         }
-        actions.Children.Add(Kit.Button("Details", () => Push(new PluginCatalogEntryScreen(_m, entry)), label: null));
+        actions.Children.Add(Kit.Button("Details", () => Push(new PluginCatalogEntryScreen(_m, entry)), name: null));
         text.Children.Add(actions);
         inner.Children.Add(text);
 
@@ -695,10 +701,10 @@ internal sealed class MarketplaceScreen : Screen
         var text = new StackPanel { Spacing = 8 };
         text.Children.Add(Kit.Text("FEATURED THIS WEEK", 11, bold: true, color: Kit.Accent));
         text.Children.Add(Kit.Text(entry.Title, 20, bold: true));
-        var tags = new FlowWrapPanel { HorizontalSpacing = 6, VerticalSpacing = 4 };
+        var tags = new Tasks.TaskWrapPanel { HorizontalSpacing = 6, VerticalSpacing = 4 };
         if (entry.TierWord is { } t)
         {
-            tags.Children.Add(Kit.Badge(t, entry.IsVerified ? ConnectorTone.Ready : ConnectorTone.Optional));
+            tags.Children.Add(Kit.Badge(t, entry.IsVerified ? ConnectorTone.Good : ConnectorTone.Quiet));
         }
         if (entry.Maintainer.Length > 0)
         {
@@ -720,9 +726,9 @@ internal sealed class MarketplaceScreen : Screen
         }
         else
         {
-            actions.Children.Add(Kit.Button("Install", () => _ = AskPlugin(entry), a: true, label: "Install " + entry.Title));
+            actions.Children.Add(Kit.Button("Install", () => _ = AskPlugin(entry), accent: true, name: "Install " + entry.Title));
         }
-        actions.Children.Add(Kit.Button("Details", () => Push(new PluginCatalogEntryScreen(_m, entry)), label: null));
+        actions.Children.Add(Kit.Button("Details", () => Push(new PluginCatalogEntryScreen(_m, entry)), name: null));
         text.Children.Add(actions);
 
         UIElement content;
@@ -806,7 +812,7 @@ internal sealed class MarketplaceScreen : Screen
             head.Children.Add(all);
         }
 
-        var row = new FlowWrapPanel { HorizontalSpacing = 12, VerticalSpacing = 12, HorizontalAlignment = HorizontalAlignment.Stretch };
+        var row = new Tasks.TaskWrapPanel { HorizontalSpacing = 12, VerticalSpacing = 12, HorizontalAlignment = HorizontalAlignment.Stretch };
         foreach (var card in cards)
         {
             row.Children.Add(card);
@@ -822,7 +828,7 @@ internal sealed class MarketplaceScreen : Screen
         titleRow.Children.Add(Kit.Text(title, 14, bold: true, selectable: false));
         if (badge is not null)
         {
-            titleRow.Children.Add(Kit.Badge(badge, ConnectorTone.Optional));
+            titleRow.Children.Add(Kit.Badge(badge, ConnectorTone.Quiet));
         }
         text.Children.Add(titleRow);
         if (by.Length > 0)
@@ -836,7 +842,7 @@ internal sealed class MarketplaceScreen : Screen
         grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         grid.Children.Add(text);
-        Grid.SetRow(action, 1);
+        Grid.SetRow((FrameworkElement)action, 1);
         grid.Children.Add(action);
         // The fixed size keeps every card the same in a shelf's wrap panel, whatever the text
         // length.
@@ -888,7 +894,7 @@ internal sealed class MarketplaceScreen : Screen
         {
             if (await Kit.Confirm(Root, $"Install {e.Title} for {_m.BotName}?", MarketplaceWords.PluginInstallMessage(e), "Install", destructive: false))
             {
-                Push(new PluginCatalogEntryScreen(_m, e, confirmInstall: true));
+                Push(new PluginCatalogEntryScreen(_m, e, autoInstall: true));
             }
         }
         catch (Exception ex)
@@ -976,7 +982,7 @@ internal sealed class MarketplaceScreen : Screen
         var facets = _state.TierRows(all);
         if (facets.Count > 0)
         {
-            var chips = new FlowWrapPanel { HorizontalSpacing = 6, VerticalSpacing = 6, Margin = new Thickness(0, 0, 0, 10) };
+            var chips = new Tasks.TaskWrapPanel { HorizontalSpacing = 6, VerticalSpacing = 6, Margin = new Thickness(0, 0, 0, 10) };
             foreach (var (tier, count) in facets)
             {
                 var chip = new Microsoft.UI.Xaml.Controls.Primitives.ToggleButton { Content = $"{MarketplaceWords.Title(tier)} {count}", IsChecked = _state.Tiers.Contains(tier), CornerRadius = new CornerRadius(12), Padding = new Thickness(10, 3, 10, 4) };
@@ -995,20 +1001,20 @@ internal sealed class MarketplaceScreen : Screen
         // shows whatever the other catalog holds.
         if (_state.Kind != MarketplaceKind.Skills && plugins.Entries is null)
         {
-            Loading(main, "plugins", plugins.Error, () => plugins.LoadAsync(refresh: true));
+            Loading(main, "plugins", plugins.Error, () => plugins.LoadAsync(force: true));
         }
         if (_state.Kind != MarketplaceKind.Plugins && skills.Entries is null)
         {
-            Loading(main, "skills", skills.Error, () => skills.LoadAsync(refresh: true));
+            Loading(main, "skills", skills.Error, () => skills.LoadAsync(force: true));
         }
 
         // Filtering applies both tiers and categories, and ordering follows the chosen sort.
-        var filtered = _state.Ordered(_state.Filter(all, ignoreTiers: false, ignoreCategories: false));
+        var filtered = _state.Ordered(_state.Filter(all));
         // The empty message appears only when at least one catalog has loaded; while both are
         // loading, the placeholders above stand alone.
         if (filtered.Count == 0 && (plugins.Entries!=null || skills.Entries!=null))
         {
-            main.Children.Add(Kit.Section(null, Kit.Plain(_state.Trimmed.Length == 0 ? "Nothing here matches these filters." : MarketplaceWords.NothingFor(_state.Trimmed))));
+            main.Children.Add(Kit.Section(null, [Kit.Plain(_state.Trimmed.Length == 0 ? "Nothing here matches these filters." : MarketplaceWords.NothingFor(_state.Trimmed))]));
             return;
         }
 
@@ -1037,6 +1043,6 @@ internal sealed class MarketplaceScreen : Screen
                 : _m.ReadOnly ? (UIElement)Kit.Text("", 1) : Kit.RowAction("Install", () => _m.Install(s), "Install " + s.Name);
         // The subtitle joins badge, category label and description, skipping empty parts. The row
         // opens the skill's page only when a page URL exists.
-        return Kit.Row(s.Name, string.Join(" · ", new[] { s.Badge, s.CategoryLabel, s.Description }.Where(x => x.Length > 0)), null, action, s.PageUrl is { } u ? () => Kit.Open(u.ToString()) : null, lines: Taltedex.Core.Settings.DensitySizes.DescriptionLines(IxdaZo.Features.Settings.ThemeService.State.Compact));
+        return Kit.Row(s.Name, string.Join(" · ", new[] { s.Badge, s.CategoryLabel, s.Description }.Where(x => x.Length > 0)), null, action, s.PageUrl is { } u ? () => Kit.Open(u.ToString()) : null, subtitleLines: Taltedex.Core.Settings.DensitySizes.DescriptionLines(IxdaZo.Features.Settings.ThemeService.State.Compact));
     }
 }

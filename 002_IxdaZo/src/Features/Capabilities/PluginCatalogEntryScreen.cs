@@ -130,7 +130,7 @@ sealed class PluginCatalogEntryScreen : Screen
 				// commit. Any other failure from either call goes to the outer catch.
 				result = await api.PluginAsync(
 					new PluginAction.Install(_entry.InstallIdentifier, Force: false, Enable: true,
-						Pin: _entry.Sha.Length == 0 ? null : _entry.Sha),
+						Ref: _entry.Sha.Length == 0 ? null : _entry.Sha),
 					_profile);
 			}
 			// The gateway's reported name is preferred over the catalog name. The lookup below
@@ -201,7 +201,7 @@ sealed class PluginCatalogEntryScreen : Screen
 			else
 			{
 				// Long gateway errors are cut to 600 characters.
-				_error = McpEntryMask.Phone.Text(detail) is { Length: > 600 } t ? new string(t.Take(600).ToArray()) : t;
+				_error = McpEntryMask.Phone.Text(detail) is var t && t.Length > 600 ? new string(t.Take(600).ToArray()) : t;
 			}
 		}
 		// Reached after success and after the handled failures above. The static flag must be
@@ -236,7 +236,7 @@ sealed class PluginCatalogEntryScreen : Screen
 		{
 			return ("Taltedex is downloading the version Quavavan reviewed. This can take a minute.", Kit.Secondary);
 		}
-		if (_entry.Category == PluginCatalogCategory.DesktopApp)
+		if (_entry.Category == PluginCatalogCategory.Desktop)
 		{
 			return ("This one adds to the Taltedex desktop app on the computer running Taltedex. It won’t show in IxdaZo.", Kit.Secondary);
 		}
@@ -267,7 +267,7 @@ sealed class PluginCatalogEntryScreen : Screen
 			};
 			AutomationProperties.SetName(picture, "Picture of " + _entry.Title);
 			var frame = new Border { Child = picture, CornerRadius = new CornerRadius(10), HorizontalAlignment = HorizontalAlignment.Center };
-			var bannerSection = Kit.Section(card: Kit.Pad(frame, 8));
+			var bannerSection = Kit.Section(null, [Kit.Pad(frame, 8)]);
 			bannerSection.Visibility = Visibility.Collapsed;
 			source.ImageOpened += (_, _) => bannerSection.Visibility = Visibility.Visible;
 			source.ImageFailed += (_, _) => bannerSection.Visibility = Visibility.Collapsed;
@@ -281,10 +281,10 @@ sealed class PluginCatalogEntryScreen : Screen
 		intro.Children.Add(Kit.Tile("\uEA86", 56));
 		var words = new StackPanel { Spacing = 5, VerticalAlignment = VerticalAlignment.Center };
 		words.Children.Add(Kit.Text(_entry.Title, 20, bold: true));
-		var line = new FlowWrapPanel { HorizontalSpacing = 6, VerticalSpacing = 4 };
+		var line = new Tasks.TaskWrapPanel { HorizontalSpacing = 6, VerticalSpacing = 4 };
 		if (_entry.TierWord is { } tier)
 		{
-			line.Children.Add(Kit.Badge(tier, _entry.IsVerified ? ConnectorTone.Good : ConnectorTone.Info));
+			line.Children.Add(Kit.Badge(tier, _entry.IsVerified ? ConnectorTone.Good : ConnectorTone.Quiet));
 		}
 		line.Children.Add(Kit.Text(_entry.Maintainer.Length == 0
 			? PluginCatalogCategories.Title(_entry.Category)
@@ -310,7 +310,7 @@ sealed class PluginCatalogEntryScreen : Screen
 				header.Children.Add(Kit.Link(_expanded ? "Less" : "More", () => { _expanded = !_expanded; Render(); }));
 			}
 		}
-		page.Children.Add(Kit.Section(card: Kit.Pad(header, 12)));
+		page.Children.Add(Kit.Section(null, [Kit.Pad(header, 12)]));
 
 		var getIt = new StackPanel { Spacing = 10, Margin = new Thickness(0, 0, 0, 18) };
 		// The picker appears only with more than one bot. Choosing one changes the model's
@@ -318,7 +318,7 @@ sealed class PluginCatalogEntryScreen : Screen
 		// opened with.
 		if (CapabilitiesServices.Bots().Count > 1)
 		{
-			getIt.Children.Add(BotRow.Make(_model.Profile, tokenSafe: false, p =>
+			getIt.Children.Add(BotRow.Make(_model.Profile, false, p =>
 			{
 				_model.SetProfile(p);
 				Render();
@@ -327,12 +327,12 @@ sealed class PluginCatalogEntryScreen : Screen
 		if (Installed != null)
 		{
 			// Read fresh on every render, so removing or turning on the plugin elsewhere shows here.
-			getIt.Children.Add(Kit.Also(Kit.Text($"✓ Installed for {_model.BotName}", 13, bold: true, tint: Kit.Success),
+			getIt.Children.Add(Kit.Also(Kit.Text($"✓ Installed for {_model.BotName}", 13, bold: true, color: Kit.Success),
 				t => t.HorizontalAlignment = HorizontalAlignment.Center));
 			// Installed is read again at click time, so a plugin removed after the draw opens
 			// nothing.
 			getIt.Children.Add(Kit.Also(Kit.Button("Open in Plugins",
-				() => { if (Installed is { } p) Push(new PluginScreen(_model, p)); }, prominent: true),
+				() => { if (Installed is { } p) Push(new PluginScreen(_model, p)); }, accent: true),
 				b => b.HorizontalAlignment = HorizontalAlignment.Stretch));
 		}
 		else
@@ -365,7 +365,7 @@ sealed class PluginCatalogEntryScreen : Screen
 			getIt.Children.Add(button);
 			if (Note() is { } n)
 			{
-				getIt.Children.Add(Kit.Also(Kit.Text(n.Text, 13, tint: n.Tone, selectable: true), t => t.TextAlignment = TextAlignment.Center));
+				getIt.Children.Add(Kit.Also(Kit.Text(n.Text, 13, color: n.Tone, selectable: true), t => t.TextAlignment = TextAlignment.Center));
 			}
 		}
 		// Shows the catalog name but is blank when the entry has no install identifier; the text
@@ -381,9 +381,9 @@ sealed class PluginCatalogEntryScreen : Screen
 
 		if (_entry.ReadmeUrl is { } readmeUrl)
 		{
-			page.Children.Add(Kit.Section(card: Kit.Row("Read the README", null,
+			page.Children.Add(Kit.Section(null, [Kit.Row("Read the README", null,
 				Kit.Glyph("\uE8A5", 14, Kit.Accent), null,
-				() => Push(new PluginReadmeScreen(_entry.Title, readmeUrl)))));
+				() => Push(new PluginReadmeScreen(_entry.Title, readmeUrl)))]));
 		}
 		UIElement Detail(string label, string value) => Kit.Pad(new StackPanel
 		{
@@ -399,7 +399,7 @@ sealed class PluginCatalogEntryScreen : Screen
 		if (_entry.Disclosure is { Length: > 0 } said)
 		{
 			var explained = Kit.Also(Kit.Text(said, 13, selectable: true), t => t.IsTextSelectionEnabled = true);
-			page.Children.Add(Kit.Section("What It Shares", Kit.Pad(explained, 10), "From the plugin’s catalog listing, which Quavavan checks."));
+			page.Children.Add(Kit.Section("What It Shares", [Kit.Pad(explained, 10)], "From the plugin’s catalog listing, which Quavavan checks."));
 		}
 
 		var rows = new List<UIElement>();
@@ -475,7 +475,7 @@ sealed class PluginCatalogEntryScreen : Screen
 					$"All {maintainerSet.Count} by {_entry.Maintainer}"));
 			}
 			page.Children.Add(Kit.Section("More by " + _entry.Maintainer, shown,
-				CapabilitiesWords.Plural(maintainerSet.Count, "plugin") + " by " + _entry.Maintainer + " in the catalog."));
+				CapabilitiesWords.Plural(maintainerSet.Count, "plugin", "plugins") + " by " + _entry.Maintainer + " in the catalog."));
 		}
 	}
 }

@@ -107,7 +107,7 @@ internal sealed class PluginInstallScreen : Screen
 
     public override void Build(StackPanel page)
     {
-        page.Children.Add(Kit.Section(null, Kit.Plain("Install only from sources you trust. A plugin is code that runs on the computer running Taltedex.")));
+        page.Children.Add(Kit.Section(null, [Kit.Plain("Install only from sources you trust. A plugin is code that runs on the computer running Taltedex.")]));
         var repoNote = Kit.Text("", 12, false, false, true);
         var pinNote = Kit.Text("", 12, false, false, true);
         var install = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -126,7 +126,7 @@ internal sealed class PluginInstallScreen : Screen
             if (_repo != repo.Text) { _repo = repo.Text; _already = null; Refresh(); }
         };
         AutomationProperties.SetName(repo, "Repository");
-        page.Children.Add(Kit.Section("Repository", Kit.Pad(repo, 8), footer: repoNote));
+        page.Children.Add(Kit.Section("Repository", [Kit.Pad(repo, 8)], footerElement: repoNote));
         var pin = new TextBox { PlaceholderText = "Full 40-character commit SHA", Text = _ref, IsSpellCheckEnabled = false, FontFamily = Kit.Res<FontFamily>("CodeFont") };
         pin.TextChanged += (_, _) =>
         {
@@ -134,10 +134,10 @@ internal sealed class PluginInstallScreen : Screen
         };
         AutomationProperties.SetName(pin, "Pin to Commit (Optional)");
         // The switches only set fields that CanInstall does not read, so they need no Refresh.
-        page.Children.Add(Kit.Section("Options", Kit.Rows(Kit.SwitchRow("Turn On After Installing", _enable, v => _enable = v), Kit.SwitchRow("Replace If Already Installed", _force, v => _force = v), Kit.Pad(pin, 8)), footer: pinNote));
+        page.Children.Add(Kit.Section("Options", [Kit.SwitchRow("Turn On After Installing", _enable, v => _enable = v), Kit.SwitchRow("Replace If Already Installed", _force, v => _force = v), Kit.Pad(pin, 8)], footerElement: pinNote));
         if (_uncertain)
-            page.Children.Add(Kit.Section(null, Kit.Notice("Taltedex stopped waiting for the install result, but the plugin may still be installing. Go back and press Ctrl+R to refresh Plugins before trying Install again.", "\uE7BA", Kit.Caution)));
-        page.Children.Add(Kit.Section(null, Kit.Pad(b, 9), footer: $"Installs for {_model.BotName}. Plugin changes take effect after your gateway restarts."));
+            page.Children.Add(Kit.Section(null, [Kit.Notice("Taltedex stopped waiting for the install result, but the plugin may still be installing. Go back and press Ctrl+R to refresh Plugins before trying Install again.", "\uE7BA", Kit.Caution)]));
+        page.Children.Add(Kit.Section(null, [Kit.Pad(b, 9)], footer: $"Installs for {_model.BotName}. Plugin changes take effect after your gateway restarts."));
         // Updates the button and notes in place without laying out the page again. Invalid takes
         // priority over Insecure, which takes priority over the duplicate message.
         void Refresh()

@@ -83,19 +83,19 @@ internal sealed class PluginReadmeScreen : Screen
         {
             var host = new StackPanel { Spacing = 6 };
             MarkdownRenderer.Render(_markdown, host);
-            page.Children.Add(Kit.Section(children: new[] { Kit.Pad(host) }));
+            page.Children.Add(Kit.Section(null, new[] { Kit.Pad(host) }));
         }
         else if (_error != null)
         {
             var content = new StackPanel { Spacing = 8 };
             content.Children.Add(Kit.Text("Couldn’t load README", 15, bold: true, wrap: true));
-            content.Children.Add(Kit.Text(_error, 13, dim: true, wrap: true));
+            content.Children.Add(Kit.Text(_error, 13, secondary: true, wrap: true));
             content.Children.Add(Kit.Also(Kit.Button("Try Again", Load), b => b.HorizontalAlignment = HorizontalAlignment.Left));
-            page.Children.Add(Kit.Section(children: new[] { Kit.Pad(content) }));
+            page.Children.Add(Kit.Section(null, new[] { Kit.Pad(content) }));
         }
         else
         {
-            page.Children.Add(Kit.Section(children: new[] { Kit.Busy("Loading README…") }));
+            page.Children.Add(Kit.Section(null, new[] { Kit.Busy("Loading README…") }));
         }
     }
 }

@@ -211,7 +211,7 @@ internal sealed class PluginScreen : Screen
         }
         catch (Exception ex)
         {
-            Kit.Fail(Root, "Couldn’t Save " + _plugin.Name + " Settings", McpEntryMask.Phone.Text(ex.Detail()));
+            Kit.Fail(Root, "Couldn’t Save " + _plugin.Name + " Settings", McpEntryMask.Phone.Text(CapabilitiesWords.Detail(ex)));
         }
         // Runs after both success and failure, so the Saving state always ends.
         _saving = false; Render();
@@ -253,7 +253,7 @@ internal sealed class PluginScreen : Screen
         }
         catch (Exception ex)
         {
-            Kit.Fail(Root, "Couldn’t Uninstall " + _plugin.Name, McpEntryMask.Phone.Text(ex.Detail()));
+            Kit.Fail(Root, "Couldn’t Uninstall " + _plugin.Name, McpEntryMask.Phone.Text(CapabilitiesWords.Detail(ex)));
         }
         // Also reached after a failure, which leaves the user on this screen to try again.
         _busy = false; Render();
@@ -264,13 +264,13 @@ internal sealed class PluginScreen : Screen
         // Shown when the profile changed or the plugin disappeared after a reload.
         if (Current is not { } p)
         {
-            page.Children.Add(Kit.Section(null, [Kit.Plain("This plugin isn’t on " + _model.BotName + " any more.", statusStyle: true)]));
+            page.Children.Add(Kit.Section(null, [Kit.Plain("This plugin isn’t on " + _model.BotName + " any more.", secondary: true)]));
             return;
         }
         var info = new StackPanel { Spacing = 6 };
         if (p.Description.Length > 0) info.Children.Add(Kit.Text(p.Description));
-        if (p.Version.Length > 0) info.Children.Add(Kit.Text("Version " + p.Version, 13, statusStyle: true));
-        if (p.SourceWords is { } source) info.Children.Add(Kit.Text(source, 13, statusStyle: true));
+        if (p.Version.Length > 0) info.Children.Add(Kit.Text("Version " + p.Version, 13, secondary: true));
+        if (p.SourceWords is { } source) info.Children.Add(Kit.Text(source, 13, secondary: true));
         var rows = new List<UIElement> { Kit.Pad(info, 12) };
         if (p.Key is not null && !_model.ReadOnly)
             rows.Add(Kit.SwitchRow("On for " + _model.BotName, p.Enabled, on => _model.SetPlugin(p, on), !_model.PluginBusy.Contains(p.Name)));
@@ -286,7 +286,7 @@ internal sealed class PluginScreen : Screen
                 var shown = PluginUpdateFlow.DisplayUpdateVersion(p);
                 // While busy, the row shows progress and has no action, so it can't be started
                 // twice.
-                actions.Add(Kit.Row(_busy ? "Updating…" : "Update to " + (shown ?? "the Latest Version"), accessoryKind: RowAccessoryKind.None, rowAction: _busy ? null : Update));
+                actions.Add(Kit.Row(_busy ? "Updating…" : "Update to " + (shown ?? "the Latest Version"), click: _busy ? null : Update));
             }
             if (p.CanUninstall) actions.Add(Kit.Pad(Kit.Also(Kit.Button("Uninstall", Uninstall, enabled: !_busy), b => b.Foreground = Kit.Critical), 9));
             page.Children.Add(Kit.Section(null, actions));
@@ -336,7 +336,7 @@ internal sealed class PluginScreen : Screen
                     field.Children.Add(label);
                     if (f.Env is null)
                     {
-                        field.Children.Add(Kit.Text("Set this one on the computer running Taltedex.", 12, statusStyle: true));
+                        field.Children.Add(Kit.Text("Set this one on the computer running Taltedex.", 12, secondary: true));
                         break;
                     }
                     // The box starts with any unsaved secret; a stored secret is only hinted at in
@@ -370,15 +370,15 @@ internal sealed class PluginScreen : Screen
                 default:
                     field.Children.Add(label);
                     // Field types without an editor show their value as read-only text.
-                    field.Children.Add(Kit.Text(McpEntryMask.Phone.Text(TextOf(f)), 13, statusStyle: true));
+                    field.Children.Add(Kit.Text(McpEntryMask.Phone.Text(TextOf(f)), 13, secondary: true));
                     break;
             }
             // Joins the field's description with the secret hint, dropping whichever is empty.
             var note = string.Join(" ", new[] { f.Description, f.Type == "secret" && f.Env is not null ? "Saved as a secret on the computer running Taltedex. Leave blank to keep the current value." : "" }.Where(x => x.Length > 0));
-            if (note.Length > 0) field.Children.Add(Kit.Text(note, 12, statusStyle: true));
+            if (note.Length > 0) field.Children.Add(Kit.Text(note, 12, secondary: true));
             rows.Add(Kit.Pad(field, 9));
         }
-        if (_fieldError is { } fieldError) rows.Add(Kit.Pad(Kit.Text(fieldError, 13, foreground: Kit.Critical), 9));
+        if (_fieldError is { } fieldError) rows.Add(Kit.Pad(Kit.Text(fieldError, 13, color: Kit.Critical), 9));
         if (saveBtn is not null) rows.Add(Kit.Pad(saveBtn, 9));
         // Without a key the fields show but can't be edited, and the footer says how to enable
         // editing.

@@ -54,7 +54,7 @@ namespace IxdaZo.Features.Capabilities
             {
                 // The first call sets neither Accept nor Force, so the gateway can report what
                 // needs consent before anything is approved.
-                PluginResult result = await api.PluginAsync(new PluginAction.Update(plugin.Name), profile);
+                PluginResult result = await api.PluginAsync(new PluginAction.Update(plugin.Name, Accept: false), profile);
                 if (result.ConsentRequired)
                 {
                     // Declining returns with nothing changed. Accepting keeps the delta lines and
@@ -80,7 +80,7 @@ namespace IxdaZo.Features.Capabilities
                         var idSupport = await PluginUpdateConsent.GetSupportAsync(api.Session);
                         if (idSupport.Checked)
                         {
-                            var approved = new PluginUpdateConsent.Approved(null, Array.Empty<PluginScanFinding>(), acceptedLines, accepted, ForceScan: true);
+                            var approved = new PluginUpdateConsent.Approved(null, Array.Empty<PluginScanFinding>(), acceptedLines, accepted, force: true);
                             var outcome = await ApplyWithConsentAsync(root, api.Session, profile, plugin, approved);
                             await FinishCopyResultAsync(root, model, api, profile, plugin, outcome, accepted, forced, acceptedLines);
                             return;
@@ -277,7 +277,7 @@ namespace IxdaZo.Features.Capabilities
             var names = PluginUpdateWords.Distinct(outdated.Select(o => o.Plugin.Name));
             var knownNames = names.Select(AddOnChanges.DisplayTitle).ToList();
             var lines = new StackPanel { Spacing = 6 };
-            lines.Children.Add(Kit.Text(PluginUpdateWords.Why(knownNames), 13, h: true));
+            lines.Children.Add(Kit.Text(PluginUpdateWords.Why(knownNames), 13));
             /* Named individually, so the person sees exactly what will be touched before
                saying so. */
             foreach (var name in names)
@@ -340,7 +340,7 @@ namespace IxdaZo.Features.Capabilities
                 // counts as older.
                 string newest = AddOnChanges.BestTargetVersion(
                     AddOnChanges.Newest(AddOnChanges.BuiltInChanges(plugin.Name, plugin.Version)),
-                    null, name: plugin.Name);
+                    "", plugin.Name);
                 if (!string.IsNullOrEmpty(newest) && !AddOnChanges.IsCommitSha(newest) &&
                     (string.IsNullOrWhiteSpace(plugin.Version) || !AddOnChanges.VersionAtLeast(plugin.Version, newest)))
                     return newest;
@@ -411,7 +411,7 @@ namespace IxdaZo.Features.Capabilities
             {
                 Title = PluginUpdateWords.AddsPackages(new[] { plugin.Name }),
                 Content = Kit.Text(PluginUpdateWords.NeedsBot(new[] { plugin.Name }, new[] { packages }, botName), 14),
-                PrimaryButtonText = mainBot != null ? PluginUpdateWords.AskBot(botName) : "",
+                PrimaryButtonText = mainBot != null ? PluginUpdateWords.AskBot(botName, 1) : "",
                 CloseButtonText = "OK",
                 DefaultButton = mainBot != null ? ContentDialogButton.Primary : ContentDialogButton.Close
             };

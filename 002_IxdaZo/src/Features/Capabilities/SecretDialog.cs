@@ -27,7 +27,7 @@ internal static class SecretDialog
         var body = new StackPanel { Spacing = 8 };
         body.Children.Add(Kit.Text(name, 12, false, true, true, Kit.Secondary));
         body.Children.Add(entry);
-        body.Children.Add(Kit.Text(isSet ? "A value is stored on the computer running Taltedex. Saving replaces it." : "Stored on the computer running Taltedex for this bot.", 12, muted: true));
+        body.Children.Add(Kit.Text(isSet ? "A value is stored on the computer running Taltedex. Saving replaces it." : "Stored on the computer running Taltedex for this bot.", 12, secondary: true));
         // An empty SecondaryButtonText hides Remove, so it appears only when a value is already
         // stored.
         var dialog = new ContentDialog

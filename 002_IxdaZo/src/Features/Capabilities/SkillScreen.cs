@@ -121,8 +121,8 @@ internal sealed class SkillScreen : Screen
         {
             body = Kit.Pad(new StackPanel { Spacing = 8, Children =
             {
-                Kit.Text("Couldn’t load this skill", 15, semibold: true, multiline: true),
-                Kit.Text(error, 13, dim: true, multiline: true),
+                Kit.Text("Couldn’t load this skill", 15, bold: true, wrap: true),
+                Kit.Text(error, 13, secondary: true, wrap: true),
                 Kit.Also(Kit.Button("Try Again", Load), b => b.HorizontalAlignment = HorizontalAlignment.Left)
             }});
         }
@@ -146,8 +146,8 @@ internal sealed class SkillScreen : Screen
 
     private async void Uninstall()
     {
-        if (!await Kit.Confirm(Root, $"Uninstall {DisplayName.Title(_skill.Name)}?",
-                confirm: "Uninstall", destructive: true))
+        if (!await Kit.Confirm(Root, $"Uninstall {DisplayName.Title(_skill.Name)}?", "",
+                action: "Uninstall", destructive: true))
             return;
 
         // Pops only when the uninstall succeeds and this screen is still on top, so a screen

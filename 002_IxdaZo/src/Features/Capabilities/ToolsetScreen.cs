@@ -608,6 +608,33 @@ internal sealed partial class ToolsetScreen : Screen
         }
     }
 
+    /// The providers the tool can run on: the one in use is checked, another is taken with Use, and
+    /// a row opens its own keys and models below.
+    void RunsOn(StackPanel page, ToolsetConfig config, Toolset t)
+    {
+        if (config.Providers.Count == 0)
+        {
+            return;
+        }
+
+        var rows = config.Providers.Select(p =>
+        {
+            // The provider being committed shows progress; the one in use is checked; any other
+            // can be taken unless the gateway is read-only.
+            UIElement? trailing = _selecting == p.Name ? Kit.Spinner()
+                : p.IsActive ? InUse()
+                : _model.ReadOnly ? null
+                : Kit.RowAction("Use", () => Select(p), $"Use {p.Name} for {t.Label}");
+            var words = new[] { p.Badge, p.Tag, p.StatusWord ?? "" }.Where(w => w.Length > 0);
+            return Kit.Row(p.Name, string.Join(" · ", words), null, trailing, () => Expand(p),
+                boldTitle: Expanded?.Name == p.Name);
+        }).ToList();
+
+        // A provider that needs Quavavan says so under the list until another selection clears it.
+        page.Children.Add(Kit.Section("Runs On", rows,
+            _needsQuavavan is { } needs ? $"{needs} needs a Quavavan sign-in. Set it up under Providers in Settings." : null));
+    }
+
     void Keys(StackPanel page, ToolProvider p)
     {
         var rows = new List<UIElement>();

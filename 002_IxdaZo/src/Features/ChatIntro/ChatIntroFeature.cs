@@ -10,6 +10,8 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 namespace IxdaZo.Features.ChatIntro;
+// The feature's namespace shares its name with Core's ChatIntro rules: this names the class.
+using ChatIntro = Taltedex.Core.Chat.ChatIntro;
 /// <summary>The chat intro: a bot's welcome, shown while a session has no
 /// messages.</summary>
 internal static class ChatIntroFeature

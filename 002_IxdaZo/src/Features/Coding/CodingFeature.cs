@@ -149,7 +149,7 @@ public static class CodingFeature
         // Without onAction, clicks go to ExecuteDefaultAction, which acts without any
         // confirmation.
         return new PullRequestCardView(session, status, activeStore, activeComments,
-            onAction ?? (action => ExecuteDefaultAction(session, status, action,
+            onAction ?? new Action<PullRequestActionItem>(action => ExecuteDefaultAction(session, status, action,
                 activeStore, activeComments)),
             onClose, initialFocus, name, working, onRepository);
     }
@@ -166,8 +166,8 @@ public static class CodingFeature
         ContentDialog? dialog = null;
         // At click time the handler reads the latest status from the store and falls back to the
         // status passed in; the returned task is discarded.
-        var acting = onAction ?? (action => _ = ExecuteActionAsync(root, session,
-            activeStore.StatusFor(session.Profile, session.Id) ?? status, action,
+        var acting = onAction ?? new Action<PullRequestActionItem>(action => _ = ExecuteActionAsync(root, session,
+            activeStore.StatusFor($"{session.Profile}:{session.Id}") ?? status, action,
             activeStore, activeComments, () => dialog?.Hide(), openChat));
         var card = BuildPullRequestCard(session, status, activeStore, activeComments,
             acting, onClose: () => dialog?.Hide(), initialFocus: initialFocus,
@@ -225,7 +225,7 @@ public static class CodingFeature
         // path.
         switch (action.Kind)
         {
-            case PullRequestQuickAction.OpenExternal:
+            case PullRequestQuickAction.OpenInBrowser:
             {
                 // Only a non-null result of ValidGitHubPullUrl that parses as an absolute URI is
                 // launched; the launch is not awaited and true is returned even when nothing
@@ -242,20 +242,20 @@ public static class CodingFeature
                 if (openChat != null) openChat();
                 else Navigator.Go(new ChatDestination(session.Profile, session.Id, session.Title));
                 return true;
-            case PullRequestQuickAction.MarkMerged:
+            case PullRequestQuickAction.Reopen:
                 // Awaited here, unlike ExecuteDefaultAction, so the caller sees the store update
                 // before true returns.
-                await store.MarkClosedAsync(session.Profile, session.Id, merged: true);
+                await store.MarkClosedAsync(session.Profile, session.Id, closed: false);
                 return true;
             case PullRequestQuickAction.MarkClosed:
-                await store.MarkClosedAsync(session.Profile, session.Id, merged: false);
+                await store.MarkClosedAsync(session.Profile, session.Id, closed: true);
                 return true;
         }
 
-        // SendReview formats the stored diff comments with the PR label and bot prompt; other
+        // RequestChanges formats the stored diff comments with the PR label and bot prompt; other
         // kinds use the bot prompt unchanged. Blank text falls back to BotPrompt, and text still
         // empty after trimming returns false with no dialog.
-        var raw = action.Kind == PullRequestQuickAction.SendReview
+        var raw = action.Kind == PullRequestQuickAction.RequestChanges
             ? comments.FormatReviewMessage(status.Label, action.BotPrompt) : action.BotPrompt ?? "";
         var words = string.IsNullOrWhiteSpace(raw) ? action.BotPrompt ?? "" : raw;
         words = words.Trim();
@@ -345,7 +345,7 @@ public static class CodingFeature
         // prompts are delivered with a null root, so a chat that fails to open is only logged.
         switch (action.Kind)
         {
-            case PullRequestQuickAction.OpenExternal:
+            case PullRequestQuickAction.OpenInBrowser:
                 var trusted = PRFacts.ValidGitHubPullUrl(status.Url);
                 if (trusted != null && Uri.TryCreate(trusted, UriKind.Absolute, out var uri))
                     _ = Launcher.LaunchUriAsync(uri);
@@ -353,13 +353,13 @@ public static class CodingFeature
             case PullRequestQuickAction.OpenChat:
                 Navigator.Go(new ChatDestination(session.Profile, session.Id, session.Title));
                 break;
-            case PullRequestQuickAction.MarkMerged:
-                _ = store.MarkClosedAsync(session.Profile, session.Id, merged: true);
+            case PullRequestQuickAction.Reopen:
+                _ = store.MarkClosedAsync(session.Profile, session.Id, closed: false);
                 break;
             case PullRequestQuickAction.MarkClosed:
-                _ = store.MarkClosedAsync(session.Profile, session.Id, merged: false);
+                _ = store.MarkClosedAsync(session.Profile, session.Id, closed: true);
                 break;
-            case PullRequestQuickAction.SendReview:
+            case PullRequestQuickAction.RequestChanges:
                 var raw = comments.FormatReviewMessage(status.Label, action.BotPrompt);
                 // A blank formatted review falls back to BotPrompt; DeliverToChatAsync returns
                 // false when that is empty too.
@@ -413,10 +413,10 @@ public static class CodingFeature
                     Status = ctx.Session.Busy ? SessionStatus.Working : SessionStatus.Idle
                 };
                 // Refresh this session's PR status before the card opens.
-                await store.RefreshPRStatusAsync(new[] { (session.Profile, session.Id) }, forced: true, recent: true);
+                await store.RefreshPRStatusAsync(new[] { (session.Profile, session.Id) }, fresh: true, detail: true);
                 // When the store has no status, the card opens with a None state instead of
                 // failing.
-                var status = store.StatusFor(session.Profile, session.Id) ?? new SessionPRStatus(SessionPRState.None, reason: SessionPRUnknownReason.None);
+                var status = store.StatusFor($"{session.Profile}:{session.Id}") ?? new SessionPRStatus(SessionPRState.None);
                 await OpenPullRequestCardAsync(ctx.Page.XamlRoot, session, status, store,
                     GetCommentStore(session.Key));
             }

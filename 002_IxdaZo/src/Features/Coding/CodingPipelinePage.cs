@@ -201,13 +201,13 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
         {
             _project = context;
             if (context.Sessions is not null)
-                _sessions = context.Sessions.Where(s => !SessionListPipeline.IsHiddenTileChat(s)).ToList();
+                _sessions = context.Sessions.Where(s => !IsTileChat(s)).ToList();
         }
         else if (e.Parameter is CodingProjectContext context2)
         {
             _project = context2;
             if (context2.Sessions is not null)
-                _sessions = context2.Sessions.Where(s => !SessionListPipeline.IsHiddenTileChat(s)).ToList();
+                _sessions = context2.Sessions.Where(s => !IsTileChat(s)).ToList();
         }
 
         // Subscribes before the first Render; OnNavigatedFrom removes the handler, so each visit
@@ -285,7 +285,7 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
                             Cwd = r.Cwd,
                             Branch = r.Branch,
                         })
-                        .Where(s => !SessionListPipeline.IsHiddenTileChat(s) && MatchesProject(s, normalizedRoot))
+                        .Where(s => !IsTileChat(s) && MatchesProject(s, normalizedRoot))
                         .ToList();
                 }
                 catch (Exception ex)
@@ -302,7 +302,7 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
                 // At most the first 50 sessions, in list order, are sent. Hydration is requested
                 // only for small batches: 3 sessions gives hydrate true, 10 gives false.
                 var refs = _sessions.Select(s => (s.Profile, s.Id)).Take(50).ToList();
-                await _store.RefreshPRStatusAsync(refs, fresh: fresh, hydrate: refs.Count <= 4);
+                await _store.RefreshPRStatusAsync(refs, fresh: fresh, detail: refs.Count <= 4);
             }
         }
         finally
@@ -311,6 +311,10 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
             Render();
         }
     }
+
+    /// <summary>A chat that builds a tile, kept off the pipeline.</summary>
+    private static bool IsTileChat(SessionSummary s) =>
+        Taltedex.Core.Insights.TileChats.IsTileChat(s.Title, s.Id) || Taltedex.Core.Insights.TileChats.IsTileChat(s.Preview, s.Id);
 
     /// <summary>
     /// Returns true for the default project or an empty root. Otherwise it first tries the
@@ -478,11 +482,11 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
             // An empty bucket is disabled and dimmed unless it is the selected one, so a bucket
             // whose count drops to zero can still be clicked to clear the selection.
             var isZero = count == 0 && !selected;
-            // Only ReadyMerge and NeedsYou get a colored dot, and only when their count is above
+            // Only Ready and NeedsYou get a colored dot, and only when their count is above
             // zero.
             var activeDot = bucket switch
             {
-                CodingPipelineBucket.ReadyMerge => (Windows.UI.Color?)PageKit.Green,
+                CodingPipelineBucket.Ready => (Windows.UI.Color?)PageKit.Green,
                 CodingPipelineBucket.NeedsYou => PageKit.Orange,
                 _ => null,
             };
@@ -490,10 +494,10 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
             var inner = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5, HorizontalAlignment = HorizontalAlignment.Center };
             if (activeDot is { } dotColor && count > 0)
                 inner.Children.Add(PageKit.Dot(dotColor, 6));
-            // The count is tertiary when zero, secondary for an unselected Merged bucket, and
+            // The count is tertiary when zero, secondary for an unselected Shipped bucket, and
             // otherwise uses the default color (null).
             inner.Children.Add(PageKit.Text(count.ToString(), 15, bold: true,
-                color: isZero ? PageKit.Tertiary : bucket == CodingPipelineBucket.Merged && !selected ? PageKit.Secondary : null));
+                color: isZero ? PageKit.Tertiary : bucket == CodingPipelineBucket.Shipped && !selected ? PageKit.Secondary : null));
 
             var labelStack = new StackPanel { Spacing = 2, HorizontalAlignment = HorizontalAlignment.Center };
             labelStack.Children.Add(inner);
@@ -745,7 +749,7 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
         // Prefers the PR title when a status is known, otherwise the chat title.
         var title = row.PrStatus?.Title ?? row.Session.Title;
         titleLine.Children.Add(PageKit.Text(title, 14,
-            bold: row.Session.Unread || row.Bucket is CodingPipelineBucket.ReadyMerge or CodingPipelineBucket.NeedsYou,
+            bold: row.Session.Unread || row.Bucket is CodingPipelineBucket.Ready or CodingPipelineBucket.NeedsYou,
             wrap: false));
         if (row.PrStatus?.Number is { } prNumber)
             titleLine.Children.Add(PageKit.Text($"#{prNumber}", 12, color: PageKit.Secondary, wrap: false));
@@ -760,9 +764,9 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
         meta.Add(PageKit.BotName(row.Session.Profile));
         // Needing input takes priority over running; a running session shows its current step, or
         // "Working…" when there is none.
-        if (row.Session.Status == SessionStatus.NeedsYou)
+        if (row.Session.Status == SessionStatus.NeedsInput)
             meta.Add("Needs your input");
-        else if (row.Session.IsRunning || row.Session.Status == SessionStatus.Running)
+        else if (row.Session.IsRunning || row.Session.Status == SessionStatus.Working)
             meta.Add(row.Session.Step ?? "Working…");
         if (row.PrStatus?.ReviewVerdict is { } reviewVerdict && reviewVerdict != PRReviewVerdict.None)
             meta.Add(reviewVerdict.LabelWord());
@@ -797,7 +801,7 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
         {
             // No generic label is drawn for an Unknown state whose reason is pending checks.
             if (row.PrStatus.State != SessionPRState.Unknown ||
-                row.PrStatus.UnknownReason != SessionPRUnknownReason.PendingChecks)
+                row.PrStatus.UnknownReason != SessionPRUnknownReason.Checking)
             {
                 right.Children.Add(BadgePill(row.PrStatus.Label, BucketColor(row.Bucket)));
             }
@@ -841,7 +845,7 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
         card.Tapped += (_, _) =>
         {
             _selectedSessionKey = row.Session.Key;
-            _ = _store.RefreshPRStatusAsync(new[] { (row.Session.Profile, row.Session.Id) }, fresh: false, hydrate: true);
+            _ = _store.RefreshPRStatusAsync(new[] { (row.Session.Profile, row.Session.Id) }, fresh: false, detail: true);
             Render();
         };
 
@@ -856,16 +860,16 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
     {
         menu.Items.Clear();
         var botName = PageKit.BotName(session.Profile);
-        var running = session.IsRunning || session.Status == SessionStatus.Running;
+        var running = session.IsRunning || session.Status == SessionStatus.Working;
         // The same card model the pane uses supplies the actions, so the menu offers nothing the
         // model does not.
-        var model = PullRequestCardModel.Build(session, pr, botName: botName, running: running);
+        var model = PullRequestCardModel.Build(session, pr);
         var comments = CodingFeature.GetCommentStore(session.Key);
 
         // When the session is ready but the model has no merge action, the chain falls through to
         // the failing-checks and open-PR checks.
         if (CodingPipeline.IsReadyToMerge(session, pr) &&
-            model.Actions.FirstOrDefault(a => a.Kind == PullRequestQuickAction.MergePullRequest) is { } mergeAction)
+            model.Actions.FirstOrDefault(a => a.Kind == PullRequestQuickAction.Merge) is { } mergeAction)
         {
             var mergeItem = new MenuFlyoutItem
             {
@@ -876,7 +880,7 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
             menu.Items.Add(mergeItem);
         }
         else if (CodingPipeline.HasFailingChecks(session, pr) &&
-                 model.Actions.FirstOrDefault(a => a.Kind == PullRequestQuickAction.FixFailingChecks) is { } fixAction)
+                 model.Actions.FirstOrDefault(a => a.Kind == PullRequestQuickAction.AskBotToFixCI) is { } fixAction)
         {
             var fixItem = new MenuFlyoutItem
             {
@@ -886,7 +890,7 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
             fixItem.Click += (_, _) => _ = HandleActionAsync(session, pr, fixAction, comments);
             menu.Items.Add(fixItem);
         }
-        else if (model.Actions.FirstOrDefault(a => a.Kind == PullRequestQuickAction.OpenOnGitHub) is { } openPrAction)
+        else if (model.Actions.FirstOrDefault(a => a.Kind == PullRequestQuickAction.OpenInBrowser) is { } openPrAction)
         {
             var openPrItem = new MenuFlyoutItem
             {
@@ -925,12 +929,11 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
 
         // Uses the store's status first, then the session's own pull request, and finally an
         // Unknown/NotFetched placeholder that keeps the session's branch.
-        var status = _store.StatusFor(session.Profile, session.Id)
+        var status = _store.StatusFor($"{session.Profile}:{session.Id}")
                      ?? session.PullRequest
                      ?? new SessionPRStatus(
                          SessionPRState.Unknown,
-                         SessionPRUnknownReason.NotFetched,
-                         Label: null,
+                         SessionPRUnknownReason.Checking,
                          Branch: session.Branch);
 
         var comments = CodingFeature.GetCommentStore(session.Key);
@@ -949,7 +952,7 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
             },
             onOpenSession: null,
             botName: PageKit.BotName(session.Profile),
-            running: session.IsRunning || session.Status == SessionStatus.Running,
+            running: session.IsRunning || session.Status == SessionStatus.Working,
             onOpenRepository: () => CodingFeature.OpenProjectRepository(_project));
         _pane.Visibility = Visibility.Visible;
     }
@@ -1029,19 +1032,19 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
     }
 
     /// <summary>
-    /// Maps the verdict tone to a color (Warning is shown in blue) and uses grey for any other
+    /// Maps the verdict tone to a color (Active is shown in blue) and uses grey for any other
     /// tone.
     /// </summary>
     internal static FrameworkElement VerdictPill(PRVerdict verdict)
     {
         Windows.UI.Color color = verdict.Tone switch
         {
-            PRVerdictTone.Good => PageKit.Green,
-            PRVerdictTone.Bad => PageKit.Red,
-            PRVerdictTone.Warning => PageKit.Blue,
+            PRVerdictTone.Positive => PageKit.Green,
+            PRVerdictTone.Critical => PageKit.Red,
+            PRVerdictTone.Active => PageKit.Blue,
             _ => PageKit.Rgb(142, 142, 147),
         };
-        return BadgePill(verdict.DisplayText, color);
+        return BadgePill(verdict.Words, color);
     }
 
     /// <summary>
@@ -1061,12 +1064,12 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
     }
 
     /// <summary>
-    /// Only ReadyMerge and NeedsYou get a dot color; section headers use this method, and the
+    /// Only Ready and NeedsYou get a dot color; section headers use this method, and the
     /// pipeline bar applies the same mapping inline.
     /// </summary>
     internal static Windows.UI.Color? BucketDotColor(CodingPipelineBucket bucket) => bucket switch
     {
-        CodingPipelineBucket.ReadyMerge => PageKit.Green,
+        CodingPipelineBucket.Ready => PageKit.Green,
         CodingPipelineBucket.NeedsYou => PageKit.Orange,
         _ => null,
     };
@@ -1077,10 +1080,10 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
     /// </summary>
     internal static Windows.UI.Color BucketColor(CodingPipelineBucket bucket) => bucket switch
     {
-        CodingPipelineBucket.ReadyMerge => PageKit.Green,
+        CodingPipelineBucket.Ready => PageKit.Green,
         CodingPipelineBucket.NeedsYou => PageKit.Orange,
-        CodingPipelineBucket.Open => PageKit.Blue,
-        CodingPipelineBucket.Merged => PageKit.Rgb(175, 82, 222),
+        CodingPipelineBucket.InFlight => PageKit.Blue,
+        CodingPipelineBucket.Shipped => PageKit.Rgb(175, 82, 222),
         _ => PageKit.Rgb(142, 142, 147),
     };
 
@@ -1090,11 +1093,11 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
     /// </summary>
     internal static Windows.UI.Color StageColor(CodingPipelineStage stage) => stage switch
     {
-        CodingPipelineStage.NeedsYou => PageKit.Red,
+        CodingPipelineStage.NeedsAttention => PageKit.Red,
         CodingPipelineStage.ReadyToMerge => PageKit.Green,
-        CodingPipelineStage.Open => PageKit.Blue,
-        CodingPipelineStage.Working => PageKit.Orange,
-        CodingPipelineStage.Idle => PageKit.Rgb(142, 142, 147),
+        CodingPipelineStage.InReview => PageKit.Blue,
+        CodingPipelineStage.ChecksRunning => PageKit.Orange,
+        CodingPipelineStage.Drafting => PageKit.Rgb(142, 142, 147),
         CodingPipelineStage.Merged => PageKit.Rgb(175, 82, 222),
         _ => PageKit.Rgb(108, 108, 112),
     };

@@ -738,13 +738,13 @@ public sealed class ProjectRepositoryPage : Page
             ReadChoices();
         }
         catch (SessionPRRepoException
-            ex) when (ex.Kind == SessionPRRepoErrorKind.NotRepository)
+            ex) when (ex.Kind == SessionPRRepoErrorKind.NotARepository)
         {
             _error = "That folder isn’t a git repository on the computer "
                 + "running Taltedex.";
         }
         catch (SessionPRRepoException
-            ex) when (ex.Kind == SessionPRRepoErrorKind.InvalidInput)
+            ex) when (ex.Kind == SessionPRRepoErrorKind.InvalidPublicRepo)
         {
             _error = "Write the public repository as owner/repo.";
         }

@@ -165,7 +165,7 @@ public static class ProjectSettingsDialog
         // controls right-aligned.
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        var text = PageKit.Text(label, 14, strong: false, wrap: true);
+        var text = PageKit.Text(label, 14, bold: false, wrap: true);
         text.VerticalAlignment = VerticalAlignment.Center;
         grid.Children.Add(text);
         control.VerticalAlignment = VerticalAlignment.Center;

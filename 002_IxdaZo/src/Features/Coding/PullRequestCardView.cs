@@ -31,7 +31,10 @@ public sealed class PullRequestCardView : UserControl
     /// The card starts focused on the lead PR; tapping a sibling under "Also in This Chat" moves it
     /// to that item's index.
     /// </summary>
-    private PullRequestCardFocus _focus = new PullRequestCardFocus.Lead();
+    private PullRequestCardFocus _focus;
+    private readonly string? _botName;
+    private readonly bool _running;
+    private readonly Action? _onOpenRepository;
     private readonly StackPanel _body = new()
     { Spacing = 10, Padding = new Thickness(16, 8, 16, 20) };
     private readonly TextBlock _headerTitle = Text("Pull Request", 14, true, null, false);
@@ -42,8 +45,17 @@ public sealed class PullRequestCardView : UserControl
         CodingStore store,
         DiffCommentStore comments,
         Action<PullRequestActionItem> onAction,
-        Action? onClose = null)
+        Action? onClose = null,
+        PullRequestCardFocus? initialFocus = null,
+        string? botName = null,
+        bool running = false,
+        Action? onOpenRepository = null,
+        Action? onOpenSession = null)
     {
+        _focus = initialFocus ?? new PullRequestCardFocus.Lead();
+        _botName = botName;
+        _running = running;
+        _onOpenRepository = onOpenRepository;
         _session = session;
         _status = status;
         _store = store;
@@ -87,6 +99,17 @@ public sealed class PullRequestCardView : UserControl
             Spacing = 4,
         };
         rowsButtons.Children.Add(refresh);
+        if (onOpenSession != null)
+        {
+            var chat = new Button
+            {
+                Content = new FontIcon { Glyph = "\uE8BD", FontSize = 13 },
+                Style = PageKit.Style("QuietButtonStyle"),
+            };
+            AutomationProperties.SetName(chat, "Open Chat");
+            chat.Click += (_, _) => onOpenSession();
+            rowsButtons.Children.Add(chat);
+        }
         if (_onClose != null)
         {
             var close = new Button
@@ -134,7 +157,7 @@ public sealed class PullRequestCardView : UserControl
         // XAML elements.
         await _store.RefreshPRStatusAsync(
             new[] { (_session.Profile, _session.Id) }, true, true).ConfigureAwait(true);
-        var refreshed = _store.StatusFor(_session.Key);
+        var refreshed = _store.StatusFor($"{_session.Profile}:{_session.Id}");
         // A null lookup keeps the previous status rather than blanking the card, but Render still
         // runs so the refreshed-at text can change.
         if (refreshed != null) _status = refreshed;
@@ -157,7 +180,7 @@ public sealed class PullRequestCardView : UserControl
         // order on each pass.
         _body.Children.Clear();
         var model = PullRequestCardModel.Build(_session, _status, _focus,
-            _comments.CountsByFile(true), _store.RefreshedAt(_session.Key));
+            _comments.CountsByFile(true), _store.RefreshedAt($"{_session.Profile}:{_session.Id}"));
 
         // The open diff outranks the checks subpage, so when both flags are set the diff is shown;
         // the back button clears both flags together.
@@ -178,7 +201,7 @@ public sealed class PullRequestCardView : UserControl
                 _comments,
                 model.BadgeLabel,
                 reviewMessage => _onAction(new PullRequestActionItem(
-                    PullRequestQuickAction.SendInlineReview,
+                    PullRequestQuickAction.AskBotToFixReview,
                     "Send Review",
                     false,
                     false,
@@ -233,6 +256,9 @@ public sealed class PullRequestCardView : UserControl
             titleBlock.Children.Add(Text(string.Join(" · ", meta), 12, false, PageKit.Secondary, true));
         if (model.RefreshedText is { } refreshedText)
             titleBlock.Children.Add(Text(refreshedText, 11, false, PageKit.Tertiary, true));
+        // While the chat's bot is mid-turn, the card says so: a fix asked for now waits its turn.
+        if (_running)
+            titleBlock.Children.Add(Text((_botName ?? "The bot") + " is working in this chat.", 12, false, PageKit.Accent, true));
 
         _body.Children.Add(titleBlock);
 
@@ -243,6 +269,9 @@ public sealed class PullRequestCardView : UserControl
             unknownBox.Children.Add(Text(unknownText, 13, false, PageKit.Secondary, true));
             // Retry runs the same refresh as the header button, and the result is discarded.
             unknownBox.Children.Add(PageKit.Push("Retry Check", () => _ = RefreshStatusAsync(), false));
+            // A branch no repository claims is fixed by linking the project's repository.
+            if (model.UnknownReason == SessionPRUnknownReason.Unmatched && _onOpenRepository != null)
+                unknownBox.Children.Add(PageKit.Push("Link Repository…", _onOpenRepository, false));
             _body.Children.Add(Card(unknownBox, 10));
         }
 
@@ -269,12 +298,11 @@ public sealed class PullRequestCardView : UserControl
                 // keeps the accent style.
                 if (a.Destructive && !a.Primary)
                     button.Foreground = PageKit.Critical;
-                // OpenReview, Merge and SendInlineReview always go in the top row, but they take
-                // the accent style only when Primary is set.
+                // Merge and the review fix always go in the top row, but they take the accent style
+                // only when Primary is set.
                 bool isPrimary = a.Primary
-                    || a.Kind == PullRequestQuickAction.OpenReview
                     || a.Kind == PullRequestQuickAction.Merge
-                    || a.Kind == PullRequestQuickAction.SendInlineReview;
+                    || a.Kind == PullRequestQuickAction.AskBotToFixReview;
                 if (isPrimary) primaryRow.Children.Add(button);
                 else secondaryRow.Children.Add(button);
             }
@@ -349,7 +377,7 @@ public sealed class PullRequestCardView : UserControl
                 // present at that moment, not those present when the row was built.
                 var reviewMessage = _comments.FormatReviewMessage(model.BadgeLabel, null);
                 _onAction(new PullRequestActionItem(
-                    PullRequestQuickAction.SendInlineReview,
+                    PullRequestQuickAction.AskBotToFixReview,
                     "Send Review to Bot",
                     false,
                     false,
@@ -432,7 +460,7 @@ public sealed class PullRequestCardView : UserControl
             });
             right.Children.Add(diffBtn);
         }
-        else if (file.BodyKind == PullRequestFileBodyKind.TooLarge)
+        else if (file.BodyKind == PullRequestFileBodyKind.PatchCut)
             right.Children.Add(Text("Too large", 11, false, PageKit.Tertiary, false));
         Grid.SetColumn(right, 1);
         grid.Children.Add(right);
@@ -486,7 +514,7 @@ public sealed class PullRequestCardView : UserControl
         SessionPRState.Open => PageKit.Green,
         SessionPRState.Merged => PageKit.Rgb(175, 82, 222),
         SessionPRState.Closed => PageKit.Red,
-        SessionPRState.Checking => PageKit.Rgb(142, 142, 147),
+        SessionPRState.Unknown => PageKit.Rgb(142, 142, 147),
         _ => PageKit.Orange,
     };
 

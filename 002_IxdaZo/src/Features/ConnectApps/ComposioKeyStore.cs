@@ -76,10 +76,10 @@ internal sealed class ComposioKeyStore : IComposioKeyStore
     public void SaveKey(string accountId, string apiKey)
     {
         var key = apiKey.Trim();
-        // Validation sits outside the try, so a rejected key reaches the caller as HostRejected
+        // Validation sits outside the try, so a rejected key reaches the caller as BadKey
         // and not the generic HostFailed.
         if (!ComposioKeyRules.Plausible(key))
-            throw new ComposioException(ComposioErrorKind.HostRejected, "That doesn’t look like a Composio key.");
+            throw new ComposioException(ComposioErrorKind.BadKey, "That doesn’t look like a Composio key.");
 
         var plain = Encoding.UTF8.GetBytes(key);
         try

@@ -661,10 +661,10 @@ internal sealed class ComposioModel : IDisposable
             // Both loads run at once; each one notifies on its own.
             await Task.WhenAll(LoadHomeAsync(), LoadBotsAsync());
         }
-        catch (ComposioException e) when (e.Kind is ComposioErrorKind.NoKey or ComposioErrorKind.Auth)
+        catch (ComposioException e) when (e.Kind is ComposioErrorKind.NoKey or ComposioErrorKind.BadKey)
         {
             Phase = ComposioPhase.Setup;
-            SetupNotice = new ComposioNotice("Key Not Accepted", "Composio didn’t accept the key saved on this PC. Paste a new one below.", Warning: true);
+            SetupNotice = new ComposioNotice("Key Not Accepted", "Composio didn’t accept the key saved on this PC. Paste a new one below.", IsError: true);
             AppLog.Note("connect", $"composio start failed: {e.Kind}");
             Notify();
         }
@@ -767,19 +767,19 @@ internal sealed class ComposioModel : IDisposable
                         : null;
                     if (string.IsNullOrWhiteSpace(found))
                     {
-                        SetupNotice = new ComposioNotice("Couldn’t Set Up Composio", "No bot on your gateway holds a Composio key now. Paste yours instead.", Warning: true);
+                        SetupNotice = new ComposioNotice("Couldn’t Set Up Composio", "No bot on your gateway holds a Composio key now. Paste yours instead.", IsError: true);
                         return;
                     }
                     key = found!.Trim();
                 }
                 catch (GatewayException e) when (e.Status == 429)
                 {
-                    SetupNotice = new ComposioNotice("Couldn’t Set Up Composio", "Your gateway is busy. Wait half a minute, then try again.", Warning: true);
+                    SetupNotice = new ComposioNotice("Couldn’t Set Up Composio", "Your gateway is busy. Wait half a minute, then try again.", IsError: true);
                     return;
                 }
                 catch (Exception e)
                 {
-                    SetupNotice = new ComposioNotice("Couldn’t Set Up Composio", CapabilitiesWords.Detail(e), Warning: true);
+                    SetupNotice = new ComposioNotice("Couldn’t Set Up Composio", CapabilitiesWords.Detail(e), IsError: true);
                     return;
                 }
             }
@@ -787,7 +787,7 @@ internal sealed class ComposioModel : IDisposable
             // The format is checked before any network call.
             if (!ComposioKeyRules.Plausible(key))
             {
-                SetupNotice = new ComposioNotice("Key Not Accepted", "That doesn’t look like a Composio key.", Warning: true);
+                SetupNotice = new ComposioNotice("Key Not Accepted", "That doesn’t look like a Composio key.", IsError: true);
                 return;
             }
 
@@ -836,9 +836,9 @@ internal sealed class ComposioModel : IDisposable
             catch (ComposioException e)
             {
                 SetupNotice = new ComposioNotice(
-                    e.Kind == ComposioErrorKind.Auth ? "Key Not Accepted" : "Couldn’t Set Up Composio",
+                    e.Kind == ComposioErrorKind.BadKey ? "Key Not Accepted" : "Couldn’t Set Up Composio",
                     e.Message,
-                    Warning: true);
+                    IsError: true);
                 AppLog.Note("connect", $"composio setup failed: {e.Kind}");
             }
         }
@@ -1168,7 +1168,7 @@ internal sealed class ComposioModel : IDisposable
                     // The first bot on a gateway with no record: write one for this session.
                     var fresh = new ComposioRecord(
                         string.IsNullOrEmpty(session.UserId) ? CachedSession()?.UserId ?? ComposioRecord.NewUserId() : session.UserId,
-                        session.Id);
+                        session.Id, false);
                     await gateway.WriteAsync(fresh);
                     Record = fresh;
                 }
@@ -1215,7 +1215,7 @@ internal sealed class ComposioModel : IDisposable
             // new id.
             var record = Record ?? new ComposioRecord(
                 string.IsNullOrEmpty(session.UserId) ? CachedSession()?.UserId ?? ComposioRecord.NewUserId() : session.UserId,
-                session.Id);
+                session.Id, false);
             // The record also names the current session, so it matches what the bots are switched
             // to.
             var next = record with { AllBots = on, SessionId = session.Id };
@@ -1226,7 +1226,7 @@ internal sealed class ComposioModel : IDisposable
             catch (Exception e)
             {
                 // The record must be written first; if that fails, no bot is touched.
-                BotsNotice = new ComposioNotice("Couldn’t Change All Bots", CapabilitiesWords.Detail(e), Warning: true);
+                BotsNotice = new ComposioNotice("Couldn’t Change All Bots", CapabilitiesWords.Detail(e), IsError: true);
                 return;
             }
             Record = next;
@@ -1264,7 +1264,7 @@ internal sealed class ComposioModel : IDisposable
                 BotsNotice = new ComposioNotice(
                     left == 1 ? "1 Bot Not Updated Yet" : $"{left} Bots Not Updated Yet",
                     "IxdaZo tries them again the next time it opens. Each one says why below.",
-                    Warning: false);
+                    IsError: false);
             }
         }
         finally
@@ -1591,7 +1591,7 @@ internal sealed class ComposioModel : IDisposable
                 // names the new session.
                 if (record != null || servers.Count > 0)
                 {
-                    var fresh = (record ?? new ComposioRecord(user, next.Id)) with { SessionId = next.Id };
+                    var fresh = (record ?? new ComposioRecord(user, next.Id, false)) with { SessionId = next.Id };
                     await gateway.WriteAsync(fresh);
                     Record = fresh;
                 }
@@ -1741,7 +1741,7 @@ internal sealed class ComposioModel : IDisposable
         // A notice appears only when some gateway step failed, pointing to where leftover entries
         // can be removed.
         SetupNotice = reason != null
-            ? new ComposioNotice("Removed From This PC Only", "IxdaZo couldn’t update every bot (" + reason + "). If Capabilities › Connectors still lists “composio” on a bot, remove it there.", Warning: false)
+            ? new ComposioNotice("Removed From This PC Only", "IxdaZo couldn’t update every bot (" + reason + "). If Capabilities › Connectors still lists “composio” on a bot, remove it there.", IsError: false)
             : null;
         Notify();
         return reason;

@@ -54,7 +54,7 @@ namespace IxdaZo.Features.ConnectApps
             Stop();
             if (client == null) return;
             _account = client.AccountId;
-            _hasKey = ConnectAppsFeature.KeyStore.Status(_account).HasKey;
+            _hasKey = ConnectAppsFeature.KeyStore.Status(_account).Saved;
             _tries = 0;
             _retryAt = null;
             _rosterCount = -1;

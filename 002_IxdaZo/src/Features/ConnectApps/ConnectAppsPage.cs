@@ -1139,7 +1139,7 @@ public sealed partial class ConnectAppsPage : Page, IKeyRefreshing
 		Render();
 		if (err is not null)
 		{
-			_ = Kit.Fail(XamlRoot, "Couldn’t Open " + bot.DisplayName, err);
+			Kit.Fail(XamlRoot, "Couldn’t Open " + bot.DisplayName, err);
 		}
 	}
 
@@ -1256,7 +1256,7 @@ public sealed partial class ConnectAppsPage : Page, IKeyRefreshing
 		try
 		{
 			await model.DisconnectAccountAsync(toolkit.Slug, account.Id);
-			if (detailToolkit is not null) { detailToolkit = detailToolkit.Value with { Account = null }; }
+			if (detailToolkit is not null) { detailToolkit = detailToolkit with { Account = null }; }
 			await RefreshDetailToolkitAsync(toolkit.Slug);
 		}
 		catch (ComposioException ex) { disconnectError = ex.Message; }

@@ -191,7 +191,7 @@ public sealed class AnimatedHeadFace : Grid
     }
 
     /// <summary>
-    /// Priority: an explicit posed mood, then the profile's shared mood, then Overdrive while
+    /// Priority: an explicit posed mood, then the profile's shared mood, then Thinking while
     /// working, otherwise none.
     /// </summary>
     private BotMood? EffectiveMood
@@ -201,7 +201,7 @@ public sealed class AnimatedHeadFace : Grid
             if (_posedMood is { } posed) return posed;
             var profileMood = _profile != null ? BotMoods.Shared.MoodFor(_profile) : null;
             if (profileMood is { } mood) return mood;
-            return _working ? BotMood.Overdrive : null;
+            return _working ? BotMood.Thinking : null;
         }
     }
 
@@ -523,7 +523,7 @@ public sealed class AnimatedHeadFace : Grid
             }
             else
             {
-                _currentEyes = FaceRoutines.Still(live);
+                _currentEyes = FaceRoutines.Still(live, 1);
             }
         }
         else

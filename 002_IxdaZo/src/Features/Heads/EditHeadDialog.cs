@@ -24,7 +24,7 @@ namespace IxdaZo.Features.Heads;
 /// machinery (Taltedex.Core.Heads); this class only draws them.</summary>
 public sealed class EditHeadDialog
 {
-    static string StylePath => Path.Combine(AppPaths.Root, "head-style.json");
+    static string StylePath => System.IO.Path.Combine(AppPaths.Root, "head-style.json");
 
     readonly EditHeadModel _model;
     readonly TaltedexClient _client;
@@ -114,7 +114,7 @@ public sealed class EditHeadDialog
     /// <summary>
     /// This adapts the client's RPC channel to the delegate the model's SaveAsync expects.
     /// </summary>
-    RpcCall Rpc => (verb, args) => _client.Rpc.RequestAsync(verb, args);
+    RpcCall Rpc => (verb, args, timeout, ct) => _client.Rpc.RequestAsync(verb, args, timeout, ct);
 
     async void OnSave(ContentDialog sender, ContentDialogButtonClickEventArgs args)
     {
@@ -156,7 +156,7 @@ public sealed class EditHeadDialog
             // Each model change rebuilds the panels' children. The text boxes and the panels that
             // hold them are created once and kept, so focus and caret survive a rebuild.
             _top.Children.Clear();
-            var face = new HeadFace(model.Draft.Head, 96, compact: false)
+            var face = new HeadFace(model.Draft.Head, 96)
             {
                 HorizontalAlignment = HorizontalAlignment.Center,
             };
@@ -224,7 +224,7 @@ public sealed class EditHeadDialog
             // The selected tile previews the draft itself. Every other tile previews the draft
             // re-themed, so each tile shows what picking it would give.
             var preview = new HeadFace((selected ? _model.Draft : EditHeadModel.Themed(_model.Draft, theme)).Head,
-                60, compact: false);
+                60);
             var tile = Tile(new StackPanel
             {
                 Spacing = 6, HorizontalAlignment = HorizontalAlignment.Center,
@@ -247,7 +247,7 @@ public sealed class EditHeadDialog
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         foreach (var (idea, i) in _model.Ideas.Select((h, i) => (h, i)))
         {
-            var tile = Tile(new HeadFace(idea.Head, 56, compact: false), false, () => _model.SetWhole(idea));
+            var tile = Tile(new HeadFace(idea.Head, 56), false, () => _model.SetWhole(idea));
             // The number is 1-based for the spoken label.
             AutomationProperties.SetName(tile, $"Idea {i + 1}: {HeadLabels.Summary(idea)}");
             row.Children.Add(tile);
@@ -262,7 +262,7 @@ public sealed class EditHeadDialog
         foreach (var option in options)
         {
             // Each tile previews the draft with just this one option applied.
-            var tile = Tile(new HeadFace(EditHeadModel.With(_model.Draft, field, option).Head, 56, compact: false),
+            var tile = Tile(new HeadFace(EditHeadModel.With(_model.Draft, field, option).Head, 56),
                 current == option, () => _model.Set(h => EditHeadModel.Assign(h, field, option)));
             AutomationProperties.SetName(tile, HeadLabels.Name(names, option));
             row.Children.Add(tile);
@@ -469,7 +469,7 @@ public sealed class EditHeadDialog
     /// 288px. If rendering fails for any reason, save nothing.</summary>
     async Task<byte[]?> MirrorPngAsync(Head head)
     {
-        var face = new HeadFace(head, 288, compact: true);
+        var face = new HeadFace(head, 288);
         // RenderTargetBitmap can only capture an element that is in the live visual tree. The face
         // is added to the zero-size host and pushed far off to the left, so it is rendered but
         // never seen.
@@ -478,8 +478,8 @@ public sealed class EditHeadDialog
         try
         {
             // A fixed wait gives the face time to lay out and draw before the capture. Themed and
-            // Chance heads wait 400 ms; every other head waits 60 ms.
-            await Task.Delay(head.Themed != null || head.Theme == HeadTheme.Chance ? 400 : 60);
+            // Matrix heads (both drawn from SVG) wait 400 ms; every other head waits 60 ms.
+            await Task.Delay(head.Themed != null || head.Theme == HeadTheme.Matrix ? 400 : 60);
             var bitmap = new RenderTargetBitmap();
             await bitmap.RenderAsync(face, 288, 288);
             var pixels = (await bitmap.GetPixelsAsync()).ToArray();

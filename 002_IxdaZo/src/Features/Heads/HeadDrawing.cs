@@ -124,7 +124,7 @@ public static class HeadDrawing
                 if (layout.Board is { } board)
                 {
                     canvas.Children.Add(new Path { Data = Geometry(Squircle), Fill = Brush(board.Outer) });
-                    canvas.Children.Add(new Path { Data = Geometry(Squircle20), Fill = Brush(board.Inner) });
+                    canvas.Children.Add(new Path { Data = Geometry(Squircle20), Fill = Brush(board.Face) });
                 }
                 var flatten = new Canvas { Width = 1024, Height = 1024 };
                 if (layout.Placement is { } placement)
@@ -178,7 +178,7 @@ public static class HeadDrawing
                 }
                 // Only this theme gets the image handle and the glint overlay; other SVG heads
                 // leave all three null.
-                if (head.Theme == Taltedex.Core.Heads.HeadTheme.EmojiFilter)
+                if (head.Theme == Taltedex.Core.Heads.HeadTheme.Matrix)
                 {
                     matrixImage = image;
                     glintTr = new CompositeTransform();
@@ -232,7 +232,7 @@ public static class HeadDrawing
         if (layout.Board is { } board)
         {
             canvas.Children.Add(new Path { Data = Geometry(Squircle), Fill = Brush(board.Outer) });
-            canvas.Children.Add(new Path { Data = Geometry(Squircle20), Fill = Brush(board.Inner) });
+            canvas.Children.Add(new Path { Data = Geometry(Squircle20), Fill = Brush(board.Face) });
         }
 
         var face = new Canvas { Width = 1024, Height = 1024 };

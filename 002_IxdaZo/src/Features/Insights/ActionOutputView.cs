@@ -65,7 +65,7 @@ internal sealed class ActionOutputView : UserControl
             stack.Children.Add(Kit.Text(words.Text, 14, wrap: true));
             AutomationProperties.SetAutomationId(stack, "action-output.status");
             AutomationProperties.SetName(stack, words.Text);
-            column.Children.Add(Kit.Section(null, stack));
+            column.Children.Add(Kit.Section(null, [stack]));
         }
         UIElement output;
         // With no lines yet, the message depends on whether the run is still busy.
@@ -74,7 +74,7 @@ internal sealed class ActionOutputView : UserControl
             output = new Border
             {
                 Padding = new Thickness(16, 12, 16, 12),
-                Child = Kit.Text(_run.IsBusy ? "Waiting for output…" : "No output.", 14, tone: true),
+                Child = Kit.Text(_run.IsBusy ? "Waiting for output…" : "No output.", 14, secondary: true),
             };
         }
         else
@@ -92,7 +92,7 @@ internal sealed class ActionOutputView : UserControl
             AutomationProperties.SetAutomationId(text, "action-output.lines");
             output = text;
         }
-        column.Children.Add(Kit.Section("Output", output));
+        column.Children.Add(Kit.Section("Output", [output]));
         Content = scroll;
     }
 }

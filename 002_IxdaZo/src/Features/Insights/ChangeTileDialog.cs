@@ -108,10 +108,10 @@ internal static class ChangeTileDialog
         identity.Children.Add(Kit.Text(tileName, 14, bold: true, secondary: true));
         identity.Children.Add(Kit.Text(duplicate
             ? "Based on this tile · made by " + bot.DisplayName
-            : "Changed by " + bot.DisplayName, 12, muted: true));
+            : "Changed by " + bot.DisplayName, 12, secondary: true));
         // The status line is optional; an empty or blank one adds no row.
         if (!string.IsNullOrWhiteSpace(statusLine))
-            identity.Children.Add(Kit.Text(statusLine, 11.5, muted: true));
+            identity.Children.Add(Kit.Text(statusLine, 11.5, secondary: true));
 
         var who = new StackPanel
         {

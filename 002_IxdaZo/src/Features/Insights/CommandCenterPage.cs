@@ -186,7 +186,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
     {
         if (_queued) return;
         _queued = true;
-        Ui.TryEnqueue(DispatcherQueuePriority.Low, () => { _queued = false; Render(); });
+        Ui.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () => { _queued = false; Render(); });
     }
 
     private void Render()
@@ -250,9 +250,9 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
             {
                 Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal,
                 Spacing = 8,
-                Children = { new FontIcon { Glyph = "\uE7BA", FontSize = 16 }, Kit.Text("Couldn’t Load Status", 15, semibold: true) }
+                Children = { new FontIcon { Glyph = "\uE7BA", FontSize = 16 }, Kit.Text("Couldn’t Load Status", 15, bold: true) }
             });
-            banner.Children.Add(Kit.Text(failed, 13, dim: true, wrap: true));
+            banner.Children.Add(Kit.Text(failed, 13, secondary: true, wrap: true));
             banner.Children.Add(retry);
             column.Children.Add(Kit.Section("Status", [banner]));
         }
@@ -264,7 +264,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
                 var retry = new Button { Content = "Try Again" };
                 retry.Click += (_, _) => m.LoadStatusAsync();
                 var note = Kit.Row("Couldn’t refresh. Showing the last status.",
-                    detail: null, detailBrush: null, onTap: null, trailing: retry);
+                    detail: null, detailColor: null, open: null, trailing: retry);
                 AutomationProperties.SetAutomationId(note, "command-center.refresh-failed");
                 column.Children.Add(Kit.Section(null, [note]));
             }
@@ -272,7 +272,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
             // A null GatewayRunning means the state is unknown; it shows as an uncolored dash.
             UIElement gatewayIndicator = r.GatewayRunning is bool up
                 ? Kit.StatusLine(r.GatewayWords, up ? Kit.Green : Kit.Red)
-                : Kit.Text("—", 14, dim: true);
+                : Kit.Text("—", 14, secondary: true);
             var version = Kit.Row("Version", r.VersionWords);
             AutomationProperties.SetAutomationId(version, "command-center.version");
             var gateway = Kit.Row("Messaging", trailing: gatewayIndicator);
@@ -290,7 +290,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
 
             var controls = new List<UIElement>();
             if (!m.ReadOnly) controls.Add(RestartRow(m));
-            var logs = Kit.Row("Recent Logs", onTap: () => OpenLogs(m));
+            var logs = Kit.Row("Recent Logs", open: () => OpenLogs(m));
             AutomationProperties.SetAutomationId(logs, "command-center.logs");
             controls.Add(logs);
             column.Children.Add(Kit.Section(null, controls,
@@ -313,7 +313,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
         // IsUp is checked first, so a platform flagged both up and down shows green.
         var color = p.IsUp ? Kit.Green : p.IsDown ? Kit.Red : Kit.Grey;
         var row = Kit.Row(p.Name, null, p.Error, p.Error is null ? null : new SolidColorBrush(Kit.Red),
-            onTap: opensMessaging ? () => Shell.Navigator.Open("messaging") : null,
+            open: opensMessaging ? () => Shell.Navigator.Open("messaging") : null,
             trailing: Kit.StatusLine(p.Words, color));
 
         // Only a plain Grid row, one that doesn't open Messaging, gets the wider right padding of
@@ -331,7 +331,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
     {
         var text = new StackPanel { Spacing = 2 };
         text.Children.Add(Kit.Text("Gateway", 14));
-        text.Children.Add(Kit.Text("Restarting stops replies for a moment.", 12, dim: true));
+        text.Children.Add(Kit.Text("Restarting stops replies for a moment.", 12, secondary: true));
         if (RestartProgress(m.Restart) is { } restartLine)
         {
             restartLine.Margin = new Thickness(0, 6, 0, 0);
@@ -461,7 +461,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
         var tail = run.IsRunning ? run.RowStatus : run.Line;
         if (tail is not null)
         {
-            var line = Kit.Text(tail, 12, dim: true, wrap: true);
+            var line = Kit.Text(tail, 12, secondary: true, wrap: true);
             line.MaxLines = 3;
             text.Children.Add(line);
         }
@@ -517,7 +517,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
             var text = new StackPanel { Spacing = 3, Children =
             {
                 title,
-                Kit.Text(Maintenance.Detail(action), 12, dim: true, wrap: true)
+                Kit.Text(Maintenance.Detail(action), 12, secondary: true, wrap: true)
             }};
             var grid = new Grid { ColumnSpacing = 12, Padding = new Thickness(16, 12, 14, 12) };
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -552,7 +552,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
             var phrase = running is { IsError: true, IsBusy: false } && m.Maintenance.Lines.Count == 0 ? "Failed"
                 : running.Text.Length <= 24 ? running.Text : null;
             var output = Kit.Row(Maintenance.OutputTitle(kind) + " Output", phrase,
-                onTap: () => OpenOutput(m));
+                open: () => OpenOutput(m));
             AutomationProperties.SetAutomationId(output, "command-center.maintenance.output");
             column.Children.Add(Kit.Section(null, [output]));
         }
@@ -609,22 +609,22 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
         var summary = StatusSummary.Of(m.Status, failed, m.Online);
         var (glyph, color) = summary.Tone switch
         {
-            StatusTone.Running => ("\uE930", Kit.Green),
-            StatusTone.NeedsAttention => ("\uE7BA", Kit.Orange),
-            StatusTone.Stopped => ("\uEA39", Kit.Red),
-            StatusTone.Busy => ("\uEB5E", Kit.Grey),
+            StatusTone.Good => ("\uE930", Kit.Green),
+            StatusTone.Warning => ("\uE7BA", Kit.Orange),
+            StatusTone.Bad => ("\uEA39", Kit.Red),
+            StatusTone.Quiet => ("\uEB5E", Kit.Grey),
             _ => ("\uE9F5", Kit.Grey)
         };
 
         var text = new StackPanel { Spacing = 1, VerticalAlignment = VerticalAlignment.Center };
-        var words = Kit.Text(summary.Words, 18, semibold: true, wrap: true);
+        var words = Kit.Text(summary.Words, 18, bold: true, wrap: true);
         // Overrides the semibold weight with bold.
         words.FontWeight = Microsoft.UI.Text.FontWeights.Bold;
         AutomationProperties.SetHeadingLevel(words, AutomationHeadingLevel.Level2);
         text.Children.Add(words);
         if (summary.Detail.Length > 0)
         {
-            var line = Kit.Text(summary.Detail, 12, dim: true, wrap: true);
+            var line = Kit.Text(summary.Detail, 12, secondary: true, wrap: true);
             line.MaxLines = 2;
             text.Children.Add(line);
         }
@@ -685,7 +685,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         // ToUpperInvariant keeps the caps independent of the user's culture.
-        var left = Kit.Text(title.ToUpperInvariant(), 10.5, semibold: true, dim: true, wrap: false);
+        var left = Kit.Text(title.ToUpperInvariant(), 10.5, bold: true, secondary: true, wrap: false);
         left.VerticalAlignment = VerticalAlignment.Center;
         AutomationProperties.SetHeadingLevel(left, AutomationHeadingLevel.Level2);
         header.Children.Add(left);
@@ -719,10 +719,10 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
         if (dot is { } d)
             valueRow.Children.Add(new Ellipse { Width = 10, Height = 10, Fill = new SolidColorBrush(d),
                 VerticalAlignment = VerticalAlignment.Center });
-        valueRow.Children.Add(Kit.Text(value, 21, semibold: true, wrap: false));
+        valueRow.Children.Add(Kit.Text(value, 21, bold: true, wrap: false));
         // A space keeps a note line in tiles that have no note, so every tile has the same three
         // lines.
-        var sub = Kit.Text(note ?? " ", 11, dim: true, wrap: false);
+        var sub = Kit.Text(note ?? " ", 11, secondary: true, wrap: false);
         if (noteColor is not null) sub.Foreground = noteColor;
         var tile = new Microsoft.UI.Xaml.Controls.Border
         {
@@ -730,7 +730,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
             CornerRadius = new CornerRadius(12),
             Child = new StackPanel { Spacing = 3, Children =
             {
-                Kit.Text(title.ToUpperInvariant(), 10.5, semibold: true, dim: true, wrap: false),
+                Kit.Text(title.ToUpperInvariant(), 10.5, bold: true, secondary: true, wrap: false),
                 valueRow,
                 sub
             }},
@@ -896,7 +896,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
             ? new FontIcon { Glyph = glyph, FontSize = 20,
                 Foreground = Kit.Brush("TextFillColorTertiaryBrush") }
             : new ProgressRing { IsActive = true, Width = 16, Height = 16 });
-        var text = Kit.Text(words, 12.5, dim: true, wrap: true);
+        var text = Kit.Text(words, 12.5, secondary: true, wrap: true);
         text.TextAlignment = Microsoft.UI.Xaml.TextAlignment.Center;
         content.Children.Add(text);
         if (extra is not null) content.Children.Add(extra);
@@ -980,7 +980,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
         }
         var note = Kit.Text("For the whole gateway, all "
                             + "bots together.", 11,
-            dim: true);
+            secondary: true);
         note.Margin = new Thickness(0, 5, 0, 0);
         column.Children.Add(note);
 
@@ -1022,7 +1022,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
             var summary = new StackPanel { Spacing = 1, Children =
             {
                 Kit.Text(check?.UpdateWords ?? (m.UpdateChecked ? "Couldn’t Check" : "Checking…"), 13),
-                Kit.Text(m.Status?.VersionWords ?? "", 11.5, dim: true)
+                Kit.Text(m.Status?.VersionWords ?? "", 11.5, secondary: true)
             }};
             AutomationProperties.SetAutomationId(summary, "command-center.update");
             status.Children.Add(summary);
@@ -1057,7 +1057,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
             && c.Behind != 0
             && c.Message is { } message
             && m.UpdateRun is null)
-            rows.Children.Add(Kit.Text(message, 11.5, dim: true));
+            rows.Children.Add(Kit.Text(message, 11.5, secondary: true));
 
         return DashCard("Taltedex Update", rows);
     }
@@ -1079,7 +1079,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
             grid.Children.Add(new StackPanel { Spacing = 1, Children =
             {
                 Kit.Text(Maintenance.Title(action), 13),
-                Kit.Text(Maintenance.Detail(action), 11.5, dim: true)
+                Kit.Text(Maintenance.Detail(action), 11.5, secondary: true)
             }});
             FrameworkElement trailing;
             // Only the running action's Run button becomes a spinner; the others keep Run, gated
@@ -1123,7 +1123,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
             title.Foreground = Kit.Brush("AccentTextFillColorPrimaryBrush");
             Grid.SetColumn(title, 1);
             row.Children.Add(title);
-            var phraseLine = Kit.Text(phrase.Text, 11.5, dim: true, wrap: false);
+            var phraseLine = Kit.Text(phrase.Text, 11.5, secondary: true, wrap: false);
             phraseLine.HorizontalAlignment = HorizontalAlignment.Right;
             phraseLine.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(phraseLine, 3);
@@ -1141,7 +1141,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
 
         var footnote = Kit.Text(
             m.Online ? "These run on the computer running Taltedex. Nothing is sent anywhere else."
-                     : "You can change this once your gateway is back.", 11, dim: true);
+                     : "You can change this once your gateway is back.", 11, secondary: true);
         footnote.Margin = new Thickness(0, 5, 0, 0);
         column.Children.Add(footnote);
         return DashCard("Maintenance", column);

@@ -28,10 +28,11 @@ public static class Kit
     /// <summary>App style by resource key.</summary>
     public static Style Style(string key) => (Style)Microsoft.UI.Xaml.Application.Current.Resources[key];
 
-    /// <summary>Plain body text in the theme's text fill: primary by default, secondary when secondary is true.</summary>
-    public static TextBlock Text(string text, double size = 14, bool secondary = false, bool bold = false, bool wrap = true) => new()
+    /// <summary>Plain body text in the theme's text fill: primary by default, secondary when secondary is true; selectable text can be copied.</summary>
+    public static TextBlock Text(string text, double size = 14, bool secondary = false, bool bold = false, bool wrap = true, bool selectable = false) => new()
     {
         Text = text,
+        IsTextSelectionEnabled = selectable,
         FontSize = size,
         FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
         TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
@@ -76,7 +77,7 @@ public static class Kit
     }
 
     /// <summary>Borderless card with a divider between rows, like the Home cards.</summary>
-    public static Border Card(IEnumerable<UIElement> rows)
+    public static Border Card(params IEnumerable<UIElement> rows)
     {
         var list = new StackPanel();
         bool first = true;

@@ -81,7 +81,7 @@ internal sealed class LogsView : UserControl
             var bar = new Grid { ColumnSpacing = 12, Padding = new Thickness(0, 3, 0, 3) };
             bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             bar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            bar.Children.Add(Kit.Text(_model.RefreshFailedText, 13, tone: true, wrap: true));
+            bar.Children.Add(Kit.Text(_model.RefreshFailedText, 13, secondary: true, wrap: true));
             Grid.SetColumn(retry, 1);
             bar.Children.Add(retry);
             column.Children.Add(bar);

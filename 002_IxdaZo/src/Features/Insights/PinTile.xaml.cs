@@ -3,9 +3,7 @@
  * children in wrapping rows. TileFlowPanel uses the same line-breaking rule in measure and
  * arrange, so the positions it arranges match the size it measured.
  */
-using IxdaZo.Graphics;
 using IxdaZo.Services;
-using IxdaZo.Toast;
 using Microsoft.UI;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;

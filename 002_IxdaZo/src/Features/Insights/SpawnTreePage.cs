@@ -278,7 +278,7 @@ public sealed partial class SpawnTreePage : InsightsPage
                 Retry);
             return;
         }
-        if (_loader.State == SpawnTreeLoader.Load.NotAvailable)
+        if (_loader.State == SpawnTreeLoader.Load.Older)
         {
             _dashView = null;
             _listView = null;
@@ -673,15 +673,15 @@ public sealed partial class SpawnTreePage : InsightsPage
     /// </summary>
     private static FrameworkElement StatusGlyph(SpawnStatus s, double size) => s switch
     {
-        SpawnStatus.Started => new ProgressRing { IsActive = true, Width = size, Height = size },
-        SpawnStatus.Interrupted => new FontIcon
+        SpawnStatus.Running => new ProgressRing { IsActive = true, Width = size, Height = size },
+        SpawnStatus.Queued => new FontIcon
         {
             // Not a failure.
             Glyph = "\uE823",
             FontSize = size,
             Foreground = Kit.Brush("TextFillColorTertiaryBrush"),
         },
-        SpawnStatus.Completed => new FontIcon
+        SpawnStatus.Done => new FontIcon
         {
             Glyph = "\uE930",
             FontSize = size,
@@ -756,7 +756,7 @@ public sealed partial class SpawnTreePage : InsightsPage
                             }
                             // Elapsed time is shown only while a task runs. Finished tasks, and a
                             // duration that comes back null, show a dash.
-                            h.Time.Text = r.Status == SpawnStatus.Started
+                            h.Time.Text = r.Status == SpawnStatus.Running
                                 ? SpawnTree.Duration(_loader.Now - r.StartedAt) ?? "—" : "—";
                             AutomationProperties.SetName(h.Root, SpawnTree.Spoken(row, _loader.Now));
                         }
@@ -1078,7 +1078,7 @@ public sealed partial class SpawnTreePage : InsightsPage
         };
         Put(grid, statusHost, 3);
 
-        var time = r.Status == SpawnStatus.Started
+        var time = r.Status == SpawnStatus.Running
             ? SpawnTree.Duration(_loader.Now - r.StartedAt) ?? "—" : "—";
         var durationText = Kit.Text(time, 12, true, false, false);
         durationText.HorizontalAlignment = HorizontalAlignment.Right;
@@ -1098,29 +1098,29 @@ public sealed partial class SpawnTreePage : InsightsPage
     {
         var colour = s switch
         {
-            SpawnStatus.Started => Kit.Blue,
-            SpawnStatus.Interrupted => Kit.Grey,
-            SpawnStatus.Completed => Kit.Green,
+            SpawnStatus.Running => Kit.Blue,
+            SpawnStatus.Queued => Kit.Grey,
+            SpawnStatus.Done => Kit.Green,
             _ => Kit.Red,
         };
         var brush = new SolidColorBrush(colour);
         var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
         content.Children.Add(s switch
         {
-            SpawnStatus.Started => new ProgressRing
+            SpawnStatus.Running => new ProgressRing
             {
                 IsActive = true,
                 Width = ColGap,
                 Height = ColGap,
                 Foreground = brush,
             },
-            SpawnStatus.Interrupted => new FontIcon
+            SpawnStatus.Queued => new FontIcon
             {
                 Glyph = "\uE823",
                 FontSize = ColGap,
                 Foreground = brush,
             },
-            SpawnStatus.Completed => new FontIcon
+            SpawnStatus.Done => new FontIcon
             {
                 Glyph = "\uE73E",
                 FontSize = ColGap,

@@ -15,6 +15,8 @@ using System.Linq;
 using Windows.Foundation;
 using Windows.System;
 using Windows.UI;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace IxdaZo.Features.Insights
 {

@@ -43,7 +43,7 @@ public sealed class StarMapPage : InsightsPage, IKeyRefreshing {
     readonly Grid _segments = new() { Height = 28,
         CornerRadius = new CornerRadius(8) };
     readonly ToggleButton _mapButton, _listButton;
-    readonly TextBlock _subtitle = Kit.Text("", 12, faint: true, selectable: true);
+    readonly TextBlock _subtitle = Kit.Text("", 12, secondary: true, selectable: true);
     readonly Grid _refreshFailed = new() { ColumnSpacing = 12 };
     readonly Border _content = new();
     readonly StarMapCanvas _map;
@@ -112,7 +112,7 @@ public sealed class StarMapPage : InsightsPage, IKeyRefreshing {
         AutomationProperties.SetAutomationId(_subtitle, "starmap.subtitle");
 
         var failedLine = Kit.Text("Couldn’t refresh. Showing the last map.", 13,
-            faint: true, selectable: true);
+            secondary: true, selectable: true);
         failedLine.VerticalAlignment = VerticalAlignment.Center;
         var retry = new Button { Content = "Try Again" };
         retry.Click += (_, _) => Retry();
@@ -296,7 +296,7 @@ public sealed class StarMapPage : InsightsPage, IKeyRefreshing {
                 // The selection during this fetch decides the shown
                 // map; a change that lands after this shows up in
                 // SetFilter instead (see its rebuild path).
-                var shown = StarMapShown.Make(graph, filter);
+                var shown = StarMapShown.Make(graph, filter, mine);
                 OnUi(() => {
                     // A result is dropped if its token was cancelled (page hidden or a newer load
                     // started), if a later Load has bumped _loadGeneration, or if the profile has
@@ -307,7 +307,7 @@ public sealed class StarMapPage : InsightsPage, IKeyRefreshing {
                     // with the current _filter keeps the installed map matching the menu's checked
                     // item.
                     if (filter != _filter)
-                        shown = StarMapShown.Make(graph, _filter);
+                        shown = StarMapShown.Make(graph, _filter, mine);
                     Take(graph, shown);
                 });
             } catch (Exception e) {
@@ -455,16 +455,16 @@ public sealed class StarMapPage : InsightsPage, IKeyRefreshing {
                 break;
             case Phase.Failed:
                 _content.Child = Kit.Error("Couldn’t Load Star Map",
-                    _reason, Retry, glyph: "\ue734");
+                    _reason, Retry, unavailableGlyph: "\ue734");
                 AutomationProperties.SetAutomationId(_content.Child,
                     IsUnavailable ? "starmap.unavailable" : "starmap.error");
                 break;
-            case _ when _graph is { IsEmpty: true }:
+            case var _ when _graph is { IsEmpty: true }:
                 _content.Child = Kit.Empty("\ue734", "Nothing Learned Yet",
                     "As Taltedex builds skills and memories for your work, they appear here.");
                 AutomationProperties.SetAutomationId(_content.Child, "starmap.empty");
                 break;
-            case _ when FilterMiss:
+            case var _ when FilterMiss:
                 var showAll = new Button { Content = "Show All", Style = Kit.Style("AccentButtonStyle") };
                 // Show All goes through SetFilter, so it rebuilds from the held graph without a
                 // new read.
@@ -515,7 +515,7 @@ public sealed class StarMapPage : InsightsPage, IKeyRefreshing {
             meta = pin;
         }
         var row = Kit.Row(n.Label, null, StarMapRules.UsedLine(n.UseCount), null,
-            () => Open(n.Id), meta: meta);
+            () => Open(n.Id), trailing: meta);
         AutomationProperties.SetAutomationId(row, "starmap.row." + n.Id);
         return row;
     }
@@ -534,7 +534,7 @@ public sealed class StarMapPage : InsightsPage, IKeyRefreshing {
         }
         // A body identical to the title is shown once, as the title.
         if (card.Body.Length > 0 && card.Body != card.Title) {
-            body = Kit.Text(card.Body, 13, faint: true, selectable: true);
+            body = Kit.Text(card.Body, 13, secondary: true, selectable: true);
             body.MaxLines = 4;
             body.TextTrimming = TextTrimming.CharacterEllipsis;
             stack.Children.Add(body);
@@ -602,7 +602,7 @@ public sealed class StarMapPage : InsightsPage, IKeyRefreshing {
         column.Children.Add(pills);
         var quiet = StarMapRules.QuietLine(node);
         if (quiet.Length > 0) {
-            var line = Kit.Text(quiet, 12, faint: true, selectable: true);
+            var line = Kit.Text(quiet, 12, secondary: true, selectable: true);
             AutomationProperties.SetAutomationId(line, "starmap.node.line");
             column.Children.Add(line);
         }
@@ -624,7 +624,7 @@ public sealed class StarMapPage : InsightsPage, IKeyRefreshing {
             words.Children.Clear();
             var spin = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
             spin.Children.Add(new ProgressRing { IsActive = true, Width = 16, Height = 16 });
-            spin.Children.Add(Kit.Text("Loading…", 13, faint: true, selectable: true));
+            spin.Children.Add(Kit.Text("Loading…", 13, secondary: true, selectable: true));
             AutomationProperties.SetAutomationId(spin, "starmap.node.loading");
             words.Children.Add(spin);
             try {
@@ -636,8 +636,7 @@ public sealed class StarMapPage : InsightsPage, IKeyRefreshing {
                 words.Children.Clear();
                 var text = new StackPanel { Spacing = 6 };
                 AutomationProperties.SetAutomationId(text, "starmap.node.text");
-                MarkdownRenderer.Render(StarMapNodeDetail.StripFrontMatter(detail.Content), text,
-                    onOpenMedia: null, onReference: null, onLink: null, attachments: null);
+                MarkdownRenderer.Render(StarMapNodeDetail.StripFrontMatter(detail.Content), text);
                 words.Children.Add(text);
             } catch (Exception e) {
                 if (cts.IsCancellationRequested) return;
@@ -645,12 +644,12 @@ public sealed class StarMapPage : InsightsPage, IKeyRefreshing {
                 // A missing node gets no retry button, since asking again for the same id and
                 // profile gives the same answer.
                 if (StarMapApi.IsMissing(e)) {
-                    var gone = Kit.Text("This is no longer in the map.", 13, faint: true, selectable: true);
+                    var gone = Kit.Text("This is no longer in the map.", 13, secondary: true, selectable: true);
                     AutomationProperties.SetAutomationId(gone, "starmap.node.missing");
                     words.Children.Add(gone);
                     return;
                 }
-                var failed = Kit.Text("Couldn’t load this.", 13, faint: true, selectable: true);
+                var failed = Kit.Text("Couldn’t load this.", 13, secondary: true, selectable: true);
                 AutomationProperties.SetAutomationId(failed, "starmap.node.failed");
                 var retry = new Button { Content = "Try Again" };
                 AutomationProperties.SetAutomationId(retry, "starmap.node.retry");

@@ -35,9 +35,9 @@ internal static class TileActivityDialog
         var body = new StackPanel { Spacing = 14, MinWidth = 460, MaxWidth = 540 };
 
         var statusPanel = new StackPanel { Spacing = 4, Padding = new Thickness(14, 12, 14, 12) };
-        statusPanel.Children.Add(Kit.Text(summary.Headline, 14, weight: true));
+        statusPanel.Children.Add(Kit.Text(summary.Headline, 14, bold: true));
         var detail = summary.Detail;
-        if (detail is not null) statusPanel.Children.Add(Kit.Text(detail, 12, muted: true));
+        if (detail is not null) statusPanel.Children.Add(Kit.Text(detail, 12, secondary: true));
         // The status card always appears, but the bulk actions only appear when at least one
         // scheduled job exists.
         if (scheduled.Count > 0)
@@ -107,8 +107,8 @@ internal static class TileActivityDialog
                 row.Children.Add(new ProgressRing { IsActive = true, Width = 16, Height = 16, VerticalAlignment = VerticalAlignment.Center });
 
                 var legacyText = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
-                legacyText.Children.Add(Kit.Text(m.DisplayTitle, 13, weight: true));
-                legacyText.Children.Add(Kit.Text($"{m.Bot.DisplayName} · {m.Status}", 11.5, muted: true));
+                legacyText.Children.Add(Kit.Text(m.DisplayTitle, 13, bold: true));
+                legacyText.Children.Add(Kit.Text($"{m.Bot.DisplayName} · {m.Status}", 11.5, secondary: true));
                 Grid.SetColumn(legacyText, 1);
                 row.Children.Add(legacyText);
 
@@ -149,9 +149,9 @@ internal static class TileActivityDialog
                 schedRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
                 var schedLabel = new StackPanel { Spacing = 2 };
-                schedLabel.Children.Add(Kit.Text(s.TileName, 13.5, weight: true));
+                schedLabel.Children.Add(Kit.Text(s.TileName, 13.5, bold: true));
                 schedLabel.Children.Add(Kit.Text($"{TileJobs.Status(s.Job, now)} · {TileJobs.ModelWords(s.Job, s.BotName, s.BotModel)}",
-                    11.5, muted: true));
+                    11.5, secondary: true));
                 schedRow.Children.Add(schedLabel);
 
                 var schedAct = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
@@ -173,7 +173,7 @@ internal static class TileActivityDialog
         else if (makers.Count == 0)
         {
             // This hint appears only when there are neither makers nor scheduled jobs.
-            body.Children.Add(Kit.Text("Tiles kept up to date by a scheduled job appear here.", 12.5, muted: true));
+            body.Children.Add(Kit.Text("Tiles kept up to date by a scheduled job appear here.", 12.5, secondary: true));
         }
 
         // Horizontal scrolling is disabled so content is held to the panel's MaxWidth of 540;

@@ -74,7 +74,7 @@ public sealed class TileCell : Microsoft.UI.Xaml.Controls.Grid
         // than the image one.
         if (failed) return pin.IsPage ? "\uE9CE" : "\uE91B";
         if (pin.IsPage) return "\uE9D2";
-        return pin.Kind switch { TileKind.Image => "\uEB9F", TileKind.Speaking => "\uE71B", _ => "\uE8A5" };
+        return pin.Kind switch { TileKind.Image => "\uEB9F", TileKind.Link => "\uE71B", _ => "\uE8A5" };
     }
 
     // Derived from the panel's current metrics each time the cell is resized, so a drag keeps
@@ -92,7 +92,7 @@ public sealed class TileCell : Microsoft.UI.Xaml.Controls.Grid
         _pictureContent = new Microsoft.UI.Xaml.Controls.Grid();
         _picture = new Border
         {   // The shelf's picture is squarer: it is the shelf's list marker, not the grid's card.
-            CornerRadius = new CornerRadius(view == TilesView.Shelf ? 8 : Radius),
+            CornerRadius = new CornerRadius(view == TilesView.List ? 8 : Radius),
             Background = Kit.Brush("CardBackgroundFillColorSecondaryBrush"),
             BorderBrush = Kit.Brush("CardStrokeColorDefaultBrush"),
             BorderThickness = new Thickness(1),
@@ -164,7 +164,7 @@ public sealed class TileCell : Microsoft.UI.Xaml.Controls.Grid
                 if (showsName) Children.Add(_name);
                 break;
 
-            case TilesView.List:
+            case TilesView.Cards:
                 // A card: the picture rounds into a head and the caption sits below it.
                 var body = new Microsoft.UI.Xaml.Controls.Grid();
                 body.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
@@ -195,7 +195,7 @@ public sealed class TileCell : Microsoft.UI.Xaml.Controls.Grid
                 });
                 break;
 
-            default: // Shelf
+            default: // List
                 ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(44) });
                 ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 Padding = new Thickness(Radius, 6, Radius, 6);
@@ -356,9 +356,9 @@ public sealed class TileCell : Microsoft.UI.Xaml.Controls.Grid
         glyph = health.Kind switch
         {
             TileJobs.HealthKind.Failed => new FontIcon { Glyph = "\uE783" /* warning */, FontSize = 11, Foreground = new SolidColorBrush(Microsoft.UI.Colors.White) },
-            TileJobs.HealthKind.Gone   => new FontIcon { Glyph = "\uE823" /* UnPin */, FontSize = 11 },
-            TileJobs.HealthKind.Waiting=> new FontIcon { Glyph = "\uE769" /* Remote */, FontSize = 9 },
-            TileJobs.HealthKind.Running=> new ProgressRing { Width = 12, Height = 12, IsActive = true },
+            TileJobs.HealthKind.Late   => new FontIcon { Glyph = "\uE823" /* UnPin */, FontSize = 11 },
+            TileJobs.HealthKind.Paused => new FontIcon { Glyph = "\uE769" /* Remote */, FontSize = 9 },
+            TileJobs.HealthKind.Updating=> new ProgressRing { Width = 12, Height = 12, IsActive = true },
             _ => null,
         };
 
@@ -470,7 +470,7 @@ public sealed class TileCell : Microsoft.UI.Xaml.Controls.Grid
             Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
             Children =
             {
-                new FontIcon { Glyph = Glyph(Pin, gone), FontSize = _view == TilesView.Shelf ? 18 : 26,
+                new FontIcon { Glyph = Glyph(Pin, gone), FontSize = _view == TilesView.List ? 18 : 26,
                     Foreground = gone ? Kit.Brush("TextFillColorTertiaryBrush") : Kit.Brush("AccentTextFillColorPrimaryBrush") },
             }
         };
@@ -504,7 +504,7 @@ public sealed class TileCell : Microsoft.UI.Xaml.Controls.Grid
 
     async Task StartWeb(WebView2 web, string html, bool dark)
     {
-        if (!await TileWeb.PrepareAsync(web, dark, script: true, tile: true)) return;
+        if (!await TileWeb.PrepareAsync(web, dark, talks: true, inTile: true)) return;
         // The message handler is attached only after this check, so a WebView2 the card has
         // dropped never raises WebMessage.
         if (web != _web) return; // the card has moved on since

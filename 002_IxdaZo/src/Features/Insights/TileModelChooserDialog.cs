@@ -46,7 +46,7 @@ internal static class TileModelChooserDialog
         AutomationProperties.SetAutomationId(dialog, "tile.model.chooser");
         var search = new TextBox { PlaceholderText = "Search models…" };
         var list = new StackPanel { Spacing = 6 };
-        var status = Kit.Text("Loading models…", 12.5, dim: true, selectable: true);
+        var status = Kit.Text("Loading models…", 12.5, secondary: true, selectable: true);
         var ring = new ProgressRing { IsActive = true, Width = 20, Height = 20 };
 
         var content = new StackPanel
@@ -57,7 +57,7 @@ internal static class TileModelChooserDialog
             Children =
             {
                 Kit.Text("This tile alone. " + botName + " keeps its own model for everything else.",
-                         12, dim: true, selectable: true),
+                         12, secondary: true, selectable: true),
                 search,
                 new StackPanel
                 {
@@ -94,7 +94,7 @@ internal static class TileModelChooserDialog
                 // Providers with no matching model get no heading, so no empty groups appear.
                 if (models.Count == 0) continue;
                 list.Children.Add(Kit.Text(ModelNames.PlainProviderName(prov.Name), 11.5,
-                                           dim: true, bold: true, selectable: true));
+                                           secondary: true, bold: true, selectable: true));
                 foreach (var model in models)
                 {
                     var pick = new TileModelPick(prov.Slug, model);
@@ -118,7 +118,7 @@ internal static class TileModelChooserDialog
                             Children =
                             {
                                 Kit.Text(TileModels.Name(pick), 13, selectable: true, bold: sel),
-                                Kit.Text(model, 11, dim: true, selectable: true)
+                                Kit.Text(model, 11, secondary: true, selectable: true)
                             }
                         }
                     };
@@ -129,7 +129,7 @@ internal static class TileModelChooserDialog
             // The empty-result message is held back while the ring is active, so "No matching
             // models." never shows during the first load.
             if (list.Children.Count == 0 && !ring.IsActive)
-                list.Children.Add(Kit.Text("No matching models.", 12.5, dim: true, selectable: true));
+                list.Children.Add(Kit.Text("No matching models.", 12.5, secondary: true, selectable: true));
         }
 
         search.TextChanged += (_, __) => Render();

@@ -51,7 +51,7 @@ public sealed class TilePictures
         {
             switch (TileFiles.OpeningOf(pin))
             {
-                case TileFiles.Opening.Native:
+                case TileFiles.Opening.Html:
                     e.Html = await TileFiles.TextAsync(session, pin);
                     e.Head = TileNames.ReadHead(e.Html);
                     break;
@@ -70,7 +70,7 @@ public sealed class TilePictures
         }
         catch (Exception ex) when (ex is GatewayException or PagesMessageException or OperationCanceledException)
         {
-            e.Failure = TileFiles.FailureText(ex, pin.Kind == TileKind.Markup);
+            e.Failure = TileFiles.FailureText(ex, pin.Kind == TileKind.Image);
             e.Gone = TileFiles.IsMissing(ex);
         }
         e.ReadAt = DateTimeOffset.UtcNow;

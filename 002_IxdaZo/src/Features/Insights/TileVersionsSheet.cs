@@ -30,7 +30,7 @@ public static class TileVersionsSheet
         var body = new StackPanel { Spacing = 8, MinWidth = 440 };
 
         // Titled "Versions", with the card's name beneath it.
-        var title = new StackPanel { Children = { new TextBlock { Text = "Versions" }, Kit.Text(model.Name, 12, muted: true) } };
+        var title = new StackPanel { Children = { new TextBlock { Text = "Versions" }, Kit.Text(model.Name, 12, secondary: true) } };
         var dialog = new ContentDialog
         {
             Title = title, XamlRoot = root, CloseButtonText = "Done", DefaultButton = ContentDialogButton.Close,
@@ -101,8 +101,8 @@ public static class TileVersionsSheet
                         Spacing = 8, Padding = new Thickness(14, 12, 14, 12),
                         Children =
                         {
-                            Kit.Text("Roll Back to This Version?", 14, semibold: true, wrap: true),
-                            Kit.Text(TileVersionsModel.RollBackWords(number, botName, hasJob), 12.5, muted: true, wrap: true),
+                            Kit.Text("Roll Back to This Version?", 14, bold: true, wrap: true),
+                            Kit.Text(TileVersionsModel.RollBackWords(number, botName, hasJob), 12.5, secondary: true, wrap: true),
                             actions,
                         },
                     });
@@ -135,8 +135,8 @@ public static class TileVersionsSheet
                         Spacing = 8, Padding = new Thickness(16, 12, 16, 12),
                         Children =
                         {
-                            Kit.Text("Couldn’t Read This Tile’s Versions", 14, semibold: true, wrap: true),
-                            Kit.Text(problem.Words, 12, muted: true, wrap: true),
+                            Kit.Text("Couldn’t Read This Tile’s Versions", 14, bold: true, wrap: true),
+                            Kit.Text(problem.Words, 12, secondary: true, wrap: true),
                             retry,
                         },
                     }));
@@ -146,7 +146,7 @@ public static class TileVersionsSheet
                     body.Children.Add(Kit.Card(new StackPanel
                     {
                         Orientation = Orientation.Horizontal, Spacing = 10, Padding = new Thickness(16, 12, 16, 12),
-                        Children = { new ProgressRing { IsActive = true, Width = 16, Height = 16 }, Kit.Text("Reading versions…", 14, muted: true, wrap: true) },
+                        Children = { new ProgressRing { IsActive = true, Width = 16, Height = 16 }, Kit.Text("Reading versions…", 14, secondary: true, wrap: true) },
                     }));
                     break;
             }
@@ -210,19 +210,19 @@ public static class TileVersionsSheet
     {
         var titleStack = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children =
                          {
-                             Kit.Text(row.Title, 14, semibold: true),  // full title, no ellipsis
+                             Kit.Text(row.Title, 14, bold: true),  // full title, no ellipsis
                          } };
         if (row.Current)
             titleStack.Children.Add(new Border { CornerRadius = new CornerRadius(8), Padding = new Thickness(6, 1, 6, 1), VerticalAlignment = VerticalAlignment.Center,
                 Background = Kit.Brush("AccentFillColorSecondaryBrush"),
                 Child = new TextBlock { Text = "Current", FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = Kit.Brush("TextOnAccentFillColorPrimaryBrush") } });
 
-        var words = Kit.Text(row.Words, 12, muted: true, wrap: true);
+        var words = Kit.Text(row.Words, 12, secondary: true, wrap: true);
         // The preview is capped at two lines, but the title above it is never trimmed.
         words.MaxLines = 2;
         words.TextTrimming = TextTrimming.CharacterEllipsis;
 
-        var when = Kit.Text(row.When, 11, muted: true);  // "when it was saved"
+        var when = Kit.Text(row.When, 11, secondary: true);  // "when it was saved"
 
         var openButton = new Button
         {

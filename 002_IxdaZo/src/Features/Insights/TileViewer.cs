@@ -12,7 +12,6 @@ using System;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
 using IxdaZo.Features.Insights;
-using IxdaZo.Features.Media;
 using IxdaZo.Features.Settings;
 using IxdaZo.Controls;
 using IxdaZo.Services;
@@ -66,7 +65,7 @@ public sealed class TileViewer : Grid
     public event Action<TilePin, TileWeb.Message, WebView2>? WebMessage;
     public event Action<TilePin>? ShareRequested;
 
-    public TileViewer(GatewaySession session, TilePin pin, string name, string status)
+    public TileViewer(GatewaySession session, TilePin pin, string name, string? status = null)
     {
         _session = session;
         _pin = pin;
@@ -227,7 +226,7 @@ public sealed class TileViewer : Grid
                         // The key matches the theme handed to PrepareAsync, so a later theme event
                         // acts only if the theme really differs.
                         _themeKey = TileWeb.ThemeKey(dark);
-                        if (!await TileWeb.PrepareAsync(wv, dark, scrollbars: true))
+                        if (!await TileWeb.PrepareAsync(wv, dark, talks: true, inTile: false))
                         {
                             // The WebView is closed only when it has been orphaned; if it is still
                             // current it stays in the body with no content.
@@ -312,10 +311,10 @@ public sealed class TileViewer : Grid
             // Dropping the WebView makes a retry build and prepare a new one.
             CloseWeb();
             UiTree.DeactivateProgressRings(_body);
-            // Notebook pins get different failure wording from FailureText.
-            var notebook = _pin.Kind == TileKind.Notebook;
+            // Image pins get different failure wording from FailureText.
+            var image = _pin.Kind == TileKind.Image;
             // Retry empties the body so the spinner shows again before the reload.
-            _body.Child = Kit.Error("Couldn’t Open This File", TileFiles.FailureText(ex, notebook),
+            _body.Child = Kit.Error("Couldn’t Open This File", TileFiles.FailureText(ex, image),
                 () => { _body.Child = null; _ = LoadAsync(true); });
         }
     }

@@ -60,10 +60,9 @@ public static class TileWeb
         try
         {
             var tokens = ThemeService.Set.Tokens(dark);
-            // Rounds away from zero, so a radius of 6.5 becomes 7 rather than 6; without the
-            // desktop look the radius is a fixed 16.
+            // Without the desktop look the radius is a fixed 16.
             var radius = ThemeService.State.DesktopLook
-                ? (int)Math.Round(ThemeService.State.DesktopRadius, MidpointRounding.AwayFromZero)
+                ? ThemeService.State.DesktopCorners
                 : 16;
             return new TileThemePalette(
                 tokens.Label, tokens.Label2, tokens.Tint, tokens.Separator,
@@ -141,7 +140,7 @@ public static class TileWeb
             TileWebTheme.PreludeScript(palette, talks, inTile));
 
         // Only http and https are cancelled; other schemes navigate normally.
-        core.NavigationStarting += (_, a) =>
+        core.NavigationStarting += (sender, a) =>
         {
             // The fence: no in-place navigation off the tile's own content.
             // Plain links open in the default browser instead.
@@ -154,7 +153,7 @@ public static class TileWeb
                     _ = Launcher.LaunchUriAsync(external);
             }
         };
-        core.NewWindowRequested += (_, a) =>
+        core.NewWindowRequested += (sender, a) =>
         {
             // Marking it handled without supplying a window stops WebView2 from opening a popup;
             // non-web schemes are dropped.

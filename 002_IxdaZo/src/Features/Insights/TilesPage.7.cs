@@ -2,7 +2,6 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using IxdaZo.Features.Attachments;
 using IxdaZo.Features.Bots;
-using IxdaZo.Features.Chats;
 using IxdaZo.Services;
 using IxdaZo.Shell;
 using Taltedex.Core;
@@ -25,6 +24,7 @@ using Windows.Foundation;
 using Windows.System;
 using Point = Windows.Foundation.Point;
 using Size = Windows.Foundation.Size;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 using Thickness = Microsoft.UI.Xaml.Thickness;
 
 namespace IxdaZo.Features.Insights;
@@ -41,7 +41,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         // Any stored value other than "cards" or "list", including none, means Tiles.
         get => Prefs.Get("view") switch
         {
-            "cards" => TilesView.Cards, "list" => TilesView.List, _ => TilesView.Tiles
+            "cards" => TilesView.Cards, "list" => TilesView.List, _ => TilesView.Grid
         };
         // Stored lowercased, so Cards and List read back; Tiles is stored as "tiles" and falls to
         // the default.
@@ -397,7 +397,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         if (!_cells.TryGetValue(pin.Id, out var cell)) return;
         // A live web cell reloads its HTML in place; every other cell redraws its picture.
         if (cell.HasWeb && entry?.Html is { } html) cell.Reload(html);
-        else cell.ShowPicture(entry, ShowsNames, ActualTheme == ElementTheme.Dark, animate: true);
+        else cell.ShowPicture(entry, ShowsNames, ActualTheme == ElementTheme.Dark, allowWeb: true);
         cell.SetHealth(Health(pin.Id));
     }
 
@@ -405,7 +405,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
     {
         // A gone page outranks whatever its job says.
         if (_pictures?.Get(id) is { Gone: true })
-            return new TileJobs.Health(TileJobs.HealthKind.Failing, "The page isn’t on your gateway anymore.");
+            return new TileJobs.Health(TileJobs.HealthKind.Failed, "The page isn’t on your gateway anymore.");
         return _updates?.Health(id) ?? TileJobs.Health.None;
     }
 
@@ -550,7 +550,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
 
         var local = _pictures?.Get(pin.Id);
 
-        cell.ShowPicture(local, ShowsNames, ActualTheme == ElementTheme.Dark, animate: true);
+        cell.ShowPicture(local, ShowsNames, ActualTheme == ElementTheme.Dark, allowWeb: true);
         // Only reads when nothing is cached yet, or the cached entry has nothing to show and no
         // known failure or Gone mark. fresh: false lets a cached copy serve.
         if (local is null || (local.Html is null && local.Image is null && !local.Gone && local.Failure is null))
@@ -568,7 +568,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         var cells = _canvas.Children.OfType<TileCell>().ToList();
         switch (View)
         {
-            case TilesView.Tiles:
+            case TilesView.Grid:
                 var (columns, unit) = TileGridPacking.Metrics(width - 2 * GridInset, GridSpacing);
                 double cellHeight = unit + (ShowsNames ? NameHeight : 0);
                 var (spots, rows) = TileGridPacking.Place(cells.Select(c => TileSizes.Span(c.Pin.TileSize)), columns);
@@ -720,18 +720,18 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         }
         else
         {
-            var view = Kit.BarButton(View switch { TilesView.Tiles => "\uF0E2", TilesView.Cards => "\uE8A9", _ => "\uE8FD" }, "View As", () => { });
+            var view = Kit.BarButton(View switch { TilesView.Grid => "\uF0E2", TilesView.Cards => "\uE8A9", _ => "\uE8FD" }, "View As", () => { });
             AutomationProperties.SetAutomationId(view, "pins.view");
             var flyout = new MenuFlyout();
             flyout.Items.Add(new MenuFlyoutItem { Text = "View As", IsEnabled = false });
-            foreach (var mode in new[] { TilesView.Tiles, TilesView.Cards, TilesView.List })
+            foreach (var mode in new[] { TilesView.Grid, TilesView.Cards, TilesView.List })
             {
                 var item = new RadioMenuFlyoutItem { Text = TileWords.ViewTitle(mode), GroupName = "view", IsChecked = View == mode };
                 AutomationProperties.SetAutomationId(item, "pins.view." + mode.ToString().ToLowerInvariant());
                 item.Click += (_, _) => { View = mode; _cells.Clear(); Render(); };
                 flyout.Items.Add(item);
             }
-            if (View == TilesView.Tiles) // names are this layout's choice (§3.7.20)
+            if (View == TilesView.Grid) // names are this layout's choice (§3.7.20)
             {
                 flyout.Items.Add(new MenuFlyoutSeparator());
                 var names = new ToggleMenuFlyoutItem { Text = "Show Names", IsChecked = ShowsNames };
@@ -1010,7 +1010,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
                 : await _client.BotChatIdAsync(bot);
             chat = _client.OpenChat(bot.Name, chatId, changingPin is not null ? "Change tile: " + what : "New tile: " + what);
             await chat.OpenAsync();
-            maker = new ActiveTileMaker { Id = Guid.NewGuid().ToString("N"), Bot = bot, What = what, SessionId = chatId,
+            maker = new ActiveTileMaker { Id = Guid.NewGuid().ToString("N"), AccountId = _client.AccountId, Bot = bot, What = what, SessionId = chatId,
                 PinId = changingPin?.Id, PinName = changingPin is not null ? _pins.Name(changingPin) : null,
                 Status = "Working…",
                 CancelAction = () => { ActiveMakers.Remove(maker!); chat.StopAsync(); _ = chat.DisposeAsync(); OnUi(Render); } };
@@ -1164,7 +1164,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         menu.Items.Add(new MenuFlyoutItem { Text = name, IsEnabled = false });
 
         // Size only applies to the tile view; other views use their own layouts and ignore TileSize.
-        if (View == TilesView.Tiles)
+        if (View == TilesView.Grid)
         {
             menu.Items.Add(new MenuFlyoutSeparator());
             menu.Items.Add(new MenuFlyoutItem { Text = "Size", IsEnabled = false });
@@ -1182,9 +1182,9 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         Item(menu, "Open", pin.IsPage ? "\uE774" : "\uE8A7", () => Open(pin));
         if (pin.SessionId.Length > 0) Item(menu, "Show in Chat", "\uE8BD", () => ShowInChat(pin));
         // A link has no file to share or save.
-        if (pin.Kind != TileKind.Site) Item(menu, "Share…", "\uE72D", () => Share(pin));
-        if (pin.Kind != TileKind.Site && TileFiles.IsGatewayFile(pin)) Item(menu, "Save As…", "\uE74E", () => SaveAs(pin));
-        Item(menu, pin.Kind == TileKind.Site ? "Copy Link" : "Copy Path", "\uE8C8", () =>
+        if (pin.Kind != TileKind.Link) Item(menu, "Share…", "\uE72D", () => Share(pin));
+        if (pin.Kind != TileKind.Link && TileFiles.IsGatewayFile(pin)) Item(menu, "Save As…", "\uE74E", () => SaveAs(pin));
+        Item(menu, pin.Kind == TileKind.Link ? "Copy Link" : "Copy Path", "\uE8C8", () =>
         {
             MediaActions.CopyText(pin.Value);
             Toast("Copied");
@@ -1234,7 +1234,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
             menu.Items.Add(new MenuFlyoutSeparator());
             menu.Items.Add(moveTo);
         }
-        if (View == TilesView.Tiles)
+        if (View == TilesView.Grid)
         {
             menu.Items.Add(new MenuFlyoutSeparator());
             Item(menu, "Edit Tiles", "\uE740", () => SetEditing(true));
@@ -1259,12 +1259,12 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
     MenuFlyoutItem? VersionsItem(TilePin pin)
     {
         var offer = TileVersionsModel.Offer(pin, ReadOnlyGateway, true);
-        if (offer == TileVersionsOffer.None) return null; // no file, no saves
+        if (offer == TileVersionsOffer.Hidden) return null; // no file, no saves
         var item = new MenuFlyoutItem
         {
             Text = "Versions",
             Icon = new FontIcon { Glyph = "\uE81C" },
-            IsEnabled = offer == TileVersionsOffer.Show,
+            IsEnabled = offer == TileVersionsOffer.Enabled,
         };
         AutomationProperties.SetAutomationId(item, "tile.versions");
         if (TileVersionsModel.MenuSubtitle(pin) is { } subtitle) ToolTipService.SetToolTip(item, subtitle);
@@ -1381,7 +1381,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
 
         // A failing job says why.
         var health = TileJobs.HealthOf(job, DateTimeOffset.Now);
-        if (health.Kind == TileJobs.HealthKind.Failing)
+        if (health.Kind == TileJobs.HealthKind.Failed)
             sub.Items.Add(new MenuFlyoutItem { Text = "Last Update Failed" + (health.Why is { } why ? " — " + (why.Length > 120 ? why[..120] : why) : ""), IsEnabled = false });
 
         sub.Items.Add(new MenuFlyoutSeparator());
@@ -1430,7 +1430,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         // Clicks open nothing while arranging, so a tap can select without launching.
         if (_client is null || _editing) return;
         var opening = TileFiles.OpeningOf(pin);
-        if (opening is TileFiles.Opening.LaunchUrl)
+        if (opening == TileFiles.Opening.Link)
         {
             // A link opens in the browser; only http and https are launched.
             if (Uri.TryCreate(pin.Value, UriKind.Absolute, out var url)
@@ -1438,7 +1438,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
                 Windows.System.Launcher.LaunchUriAsync(url);
             return;
         }
-        if (opening is TileFiles.Opening.MediaAction)
+        if (opening == TileFiles.Opening.Other)
         {
             OpenOutside(pin);
             return;

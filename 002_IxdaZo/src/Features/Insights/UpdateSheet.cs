@@ -198,11 +198,11 @@ public static class UpdateSheet
         // Any mark not listed gets the fallback orange glyph.
         var mark = (FrameworkElement)(run.Symbol switch
         {
-            TaltedexUpdate.Mark.Working => new ProgressRing { IsActive = true, Width = 32, Height = 32 },
-            TaltedexUpdate.Mark.Ready => Glyph("\uE896", Kit.Brush("AccentTextFillColorPrimaryBrush")),
-            TaltedexUpdate.Mark.Done => Glyph("\uE930", new SolidColorBrush(Kit.Green)),
-            TaltedexUpdate.Mark.Note => Glyph("\uE9CE", new SolidColorBrush(Kit.Orange)),
-            TaltedexUpdate.Mark.CheckFailed => Glyph("\uE756", new SolidColorBrush(Kit.Orange)),
+            TaltedexUpdate.Mark.None => new ProgressRing { IsActive = true, Width = 32, Height = 32 },
+            TaltedexUpdate.Mark.Asking => Glyph("\uE896", Kit.Brush("AccentTextFillColorPrimaryBrush")),
+            TaltedexUpdate.Mark.Good => Glyph("\uE930", new SolidColorBrush(Kit.Green)),
+            TaltedexUpdate.Mark.Unsure => Glyph("\uE9CE", new SolidColorBrush(Kit.Orange)),
+            TaltedexUpdate.Mark.Terminal => Glyph("\uE756", new SolidColorBrush(Kit.Orange)),
             _ => Glyph("\uE7BA", new SolidColorBrush(Kit.Orange)),
         });
         mark.VerticalAlignment = VerticalAlignment.Top;
@@ -276,7 +276,7 @@ public static class UpdateSheet
 
             var text = new StackPanel { Spacing = 2 };
             var title = Kit.Text(item.Title, 14, false, false, true);
-            if (item.State is TaltedexUpdateStepState.Future or TaltedexUpdateStepState.Skipped)
+            if (item.State is TaltedexUpdateStepState.Waiting or TaltedexUpdateStepState.Skipped)
                 title.Foreground = Kit.Brush("TextFillColorSecondaryBrush");
             text.Children.Add(title);
             if (TaltedexUpdate.StepDetail(item) is { } detail)
@@ -364,10 +364,10 @@ public static class UpdateSheet
 
         switch (run.Phase)
         {
-            case TaltedexUpdate.PhaseKind.Available:
+            case TaltedexUpdate.PhaseKind.Checking:
                 primary.Children.Add(Button("Hide", "taltedex-update.close", Close, prominent: true));
                 break;
-            case TaltedexUpdate.PhaseKind.Confirmation:
+            case TaltedexUpdate.PhaseKind.Asking:
                 primary.Children.Add(Button("Not Now", "taltedex-update.close", Close));
                 primary.Children.Add(Button("Update", "taltedex-update.go", run.Confirm, prominent: true));
                 break;

@@ -144,7 +144,7 @@ public sealed class UsagePage : InsightsPage, IKeyRefreshing
 
         // The narrow layout always charts tokens and ignores the sessions switch.
         if (usage.Daily.Count > 0)
-            col.Children.Add(Kit.Section("Daily Tokens", [new UsageChart(usage, false, legend: false, dateFormat: "MMM d", labelStep: 4) { Height = 190, Margin = new Microsoft.UI.Xaml.Thickness(12, 8, 12, 8) }]));
+            col.Children.Add(Kit.Section("Daily Tokens", [new UsageChart(usage, false, split: false, dayFormat: "MMM d", desiredTicks: 4) { Height = 190, Margin = new Microsoft.UI.Xaml.Thickness(12, 8, 12, 8) }]));
 
         if (usage.Models.Count > 0)
         {
@@ -314,7 +314,7 @@ public sealed class UsagePage : InsightsPage, IKeyRefreshing
     /// The daily chart card: a read/written legend, or the hovered day's summary, and a tokens/sessions switch in its header.
     private Microsoft.UI.Xaml.FrameworkElement ChartCard(UsageReport usage)
     {
-        var chart = new UsageChart(usage, _sessions, legend: true, dateFormat: "MMM d", labelStep: 8) { Height = 232 };
+        var chart = new UsageChart(usage, _sessions, split: true, dayFormat: "MMM d", desiredTicks: 8) { Height = 232 };
         var heading = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, VerticalAlignment = VerticalAlignment.Center };
         // A hover only rebuilds this header, not the whole page.
         chart.Hovered += day => { _hovered = day; Headers(); };

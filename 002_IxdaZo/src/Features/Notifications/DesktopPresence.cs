@@ -252,7 +252,7 @@ internal sealed class DesktopPresence
         {
             var ans = await client.Session.SendAsync(HttpMethod.Post, ViewingRules.ViewingRoute(_deviceId),
                                                      null, payload, TimeSpan.FromSeconds(15)).ConfigureAwait(false);
-            if (ans.Status == System.Net.HttpStatusCode.Forbidden)
+            if (ans.Status == (int)System.Net.HttpStatusCode.Forbidden)
             {
                 // The server refuses this report: back off all-chats for an hour and
                 // HTTP reporting for a day.

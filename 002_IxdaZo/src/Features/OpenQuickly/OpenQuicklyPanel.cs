@@ -76,7 +76,7 @@ public static class OpenQuicklyPanel
     /// </summary>
     static string Glyph(Kind kind, Item item) => !string.IsNullOrEmpty(item.Glyph) ? item.Glyph : kind switch
     {
-        Kind.Action => "\uE72A", Kind.Setting => "\uE77B", Kind.Chat => "\uE8BD", Kind.Session => "\uE713", _ => "\uE945",
+        Kind.Actions => "\uE72A", Kind.Bots => "\uE77B", Kind.Sessions => "\uE8BD", Kind.Settings => "\uE713", _ => "\uE945",
     };
 
     /// <summary>The shell's own new chat and new bot actions, which the panel runs for those rows.</summary>
@@ -359,7 +359,7 @@ public static class OpenQuicklyPanel
                     break;
                 case OpenPlace p: Navigator.Open(p.Id, p.Argument); break;
                 case OpenSettings s: SettingsWindows.Show(s.Argument); break;
-                case NewChat: _actions.NewChat(); break;
+                case OpenQuickly.NewChat: _actions.NewChat(); break;
                 case NewBot: _actions.NewBot(); break;
             }
         }

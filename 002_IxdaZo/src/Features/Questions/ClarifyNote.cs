@@ -52,7 +52,7 @@ namespace IxdaZo.Features.Questions
             Button answerButton = null;
             if (card.Answerable && answerNow != null)
             {
-                answerButton = QuestionUi.Capsule("Answer Now", filled: true);
+                answerButton = QuestionUi.Capsule("Answer Now", accent: true);
                 answerButton.HorizontalAlignment = HorizontalAlignment.Right;
                 answerButton.VerticalAlignment = VerticalAlignment.Center;
                 AutomationProperties.SetAutomationId(answerButton, "clarify.answerNow");

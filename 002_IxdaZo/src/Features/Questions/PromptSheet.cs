@@ -72,9 +72,9 @@ namespace IxdaZo.Features.Questions
 
             foreach (var field in Copy.Fields)
             {
-                // Secret and Token fields mask their input. Every other kind becomes a plain text
+                // Secure and Password fields mask their input. Every other kind becomes a plain text
                 // box with spelling and prediction turned off.
-                Control input = field.Kind is PromptFieldKind.Secret or PromptFieldKind.Token
+                Control input = field.Kind is PromptFieldKind.Secure or PromptFieldKind.Password
                     ? (Control)new PasswordBox { PlaceholderText = field.Placeholder, Header = field.Label }
                     : new TextBox
                     {
@@ -82,7 +82,7 @@ namespace IxdaZo.Features.Questions
                         Header = field.Label,
                         IsSpellCheckEnabled = false,
                         IsTextPredictionEnabled = false,
-                        InputScope = Scope(field.Kind == PromptFieldKind.Url
+                        InputScope = Scope(field.Kind == PromptFieldKind.Code
                             ? InputScopeNameValue.NumericPin : InputScopeNameValue.EmailNameOrAddress),
                     };
                 if (input is PasswordBox password) password.PasswordChanged += (_, _) => Validate();

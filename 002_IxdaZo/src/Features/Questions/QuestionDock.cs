@@ -642,7 +642,7 @@ internal sealed class QuestionDock
                 Padding = new Thickness(6, 1, 6, 2),
                 VerticalAlignment = VerticalAlignment.Top,
                 Background = QuestionUi.Brush("SubtleFillColorSecondaryBrush"),
-                Child = QuestionUi.Text("Recommended", 11, "AccentTextFillColorPrimaryBrush", bold: true),
+                Child = QuestionUi.Text("Recommended", 11, "AccentTextFillColorPrimaryBrush", semibold: true),
             };
             Grid.SetColumn(badge, 2);
             row.Children.Add(badge);

@@ -54,13 +54,14 @@ internal static class QuestionUi
         },
     };
 
-    public static TextBlock Text(string text, double size = 14, string brush = "TextFillColorPrimaryBrush", bool semibold = false) => new()
+    public static TextBlock Text(string text, double size = 14, string brush = "TextFillColorPrimaryBrush", bool semibold = false, bool selectable = false) => new()
     {
         Text = text,
         FontSize = size,
         TextWrapping = TextWrapping.Wrap,
         Foreground = Brush(brush),
         FontWeight = semibold ? FontWeights.SemiBold : FontWeights.Normal,
+        IsTextSelectionEnabled = selectable,
     };
 
     public static Button Capsule(string title, bool accent = false, bool plain = false)

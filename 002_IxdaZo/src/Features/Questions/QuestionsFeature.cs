@@ -117,8 +117,8 @@ public sealed class WaitingBots : System.ComponentModel.INotifyPropertyChanged
         PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs("Item[]"));
     }
 
-    /// Most consequential parked kind for `profile` (driving outranks confirming
-    /// outranks deciding); null when none. A named `storedId` also requires the
+    /// Most consequential parked kind for `profile` (an approval outranks a reply
+    /// outranks waiting); null when none. A named `storedId` also requires the
     /// entry to carry that id.
     public NeedsInput? For(string profile, string? storedId = null)
     {
@@ -127,8 +127,8 @@ public sealed class WaitingBots : System.ComponentModel.INotifyPropertyChanged
         {
             if (p != profile) continue;
             if (storedId is not null && stored != storedId) continue;
-            // Ties keep the first entry seen. For example, Confirming and Driving entries under
-            // one profile yield Driving.
+            // Ties keep the first entry seen. For example, Reply and Approval entries under one
+            // profile yield Approval.
             if (best is not { } b || Rank(k) > Rank(b)) best = k;
         }
         return best;
@@ -144,12 +144,12 @@ public sealed class WaitingBots : System.ComponentModel.INotifyPropertyChanged
     public IReadOnlyCollection<string> Profiles => _byRuntime.Values.Select(v => v.Profile).Distinct().ToList();
 
     /// <summary>
-    /// Every kind other than Driving and Confirming ranks lowest, so deciding never outranks them.
+    /// Every kind other than Approval and Reply ranks lowest, so waiting never outranks them.
     /// </summary>
     private static int Rank(NeedsInput k) => k switch
     {
-        NeedsInput.Driving => 3,
-        NeedsInput.Confirming => 2,
+        NeedsInput.Approval => 3,
+        NeedsInput.Reply => 2,
         _ => 1,
     };
 }

@@ -20,7 +20,6 @@ using Taltedex.Core.Net;
 using Taltedex.Core.QuickActions;
 using IxdaZo.Features.Kanban;
 using IxdaZo.Features.Bots;
-using IxdaZo.Features.AgentsLive;
 using IxdaZo.Features.Insights;
 using IxdaZo.Shell;
 using IxdaZo.Services;

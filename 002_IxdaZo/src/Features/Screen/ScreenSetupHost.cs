@@ -1,4 +1,3 @@
-using Taltedex.Core.GatewayClient;
 using Taltedex.Core.Screen;
 using Taltedex.Core.Shell;
 using IxdaZo.Features.Bots;

@@ -43,7 +43,7 @@ public static class OrderCardView
     /// open and has no catalog history for item lookup.
     /// </summary>
     public static UIElement? TryBuild(ToolCall call, Action<string>? sendMessage) =>
-        TryBuild(call, sendMessage, OrderState.Open, null);
+        TryBuild(call, sendMessage, OrderState.Waiting, null);
 
     /// <summary>
     /// A native order card for a <c>render_order</c> call, or <c>null</c>. Tapping
@@ -105,7 +105,7 @@ public static class OrderCardView
         // after each Cancel or Pay.
         void Render()
         {
-            var settled = state != OrderState.Open;
+            var settled = state != OrderState.Waiting;
             // Paid counts as settled but not as terminal. A Paid card keeps the accent icon
             // background while its text goes quiet; a Cancelled or Replaced card also greys the
             // icon background.
@@ -402,11 +402,11 @@ public static class OrderCardView
                 };
                 caption.Children.Add(new FontIcon
                 {
-                    Glyph = state == OrderState.Paid
+                    Glyph = state == OrderState.Approved
                         ? "\uE73E"
                         : state == OrderState.Replaced ? "\uE8AB" : "\uE738",
                     FontSize = 13,
-                    Foreground = ThemeBrushes.Get(state == OrderState.Paid
+                    Foreground = ThemeBrushes.Get(state == OrderState.Approved
                         ? "HQTintTextBrush"
                         : "TextFillColorTertiaryBrush")
                 });
@@ -465,7 +465,7 @@ public static class OrderCardView
                 // no longer offers either action unless StatusText yields null for Paid.
                 pay.Click += (_, _) =>
                 {
-                    state = OrderState.Paid;
+                    state = OrderState.Approved;
                     sendMessage?.Invoke(ShoppingCards.PayMessage(order));
                     Render();
                 };

@@ -299,12 +299,12 @@ public static class ProductCardsView
             MaxLines = 1,
         });
 
-        // Buyable products offer Buy, which sends the Track ask. Other products offer Notify Me,
-        // which sends the CheckStock ask.
-        var mainAsk = product.Buyable ? ShoppingAsk.Track : ShoppingAsk.CheckStock;
+        // Buyable products offer Buy, which sends the Buy ask. Other products offer Notify Me,
+        // which sends the WatchStock ask.
+        var mainAsk = product.Buyable ? ShoppingAsk.Buy : ShoppingAsk.WatchStock;
         // The same test as asks.Contains(mainAsk). Once the card's main ask has been sent, a
         // static confirmation replaces the button, so it cannot be pressed again from the card.
-        if (product.Buyable ? asks.Contains(ShoppingAsk.Track) : asks.Contains(ShoppingAsk.CheckStock))
+        if (product.Buyable ? asks.Contains(ShoppingAsk.Buy) : asks.Contains(ShoppingAsk.WatchStock))
         {
             var sent = new Microsoft.UI.Xaml.Controls.StackPanel
             {
@@ -432,7 +432,7 @@ public static class ProductCardsView
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         // A 48 by 48 swatch with an 8 corner radius. The last argument tells PhotoBox whether the
         // product is out of stock.
-        var swatch = ShoppingUi.PhotoBox(product.Image, 48, 48, 8, product.Stock == StockState.OutOfStock);
+        var swatch = ShoppingUi.PhotoBox(product.Image, 48, 48, 8, product.Stock == StockState.Out);
         grid.Children.Add(swatch);
 
         var copy = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 2, VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center };

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Taltedex.Core.Shopping;
-using IxdaZo.Features.Inbox;
 using IxdaZo.Features.Travel;
 using IxdaZo.Services;
 using Microsoft.UI.Text;
@@ -215,7 +214,7 @@ public static class ProductDetailDialog
                     FontWeight = FontWeights.SemiBold,
                 };
                 AutomationProperties.SetAutomationId(priceButton, "shopping.watch-price");
-                priceButton.Click += (_, _) => Submit(ShoppingAsk.NotifyPriceDrop);
+                priceButton.Click += (_, _) => Submit(ShoppingAsk.WatchPrice);
                 panel.Children.Add(priceButton);
             }
         }

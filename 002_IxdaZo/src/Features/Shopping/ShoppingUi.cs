@@ -110,7 +110,7 @@ internal static class ShoppingUi
         }
 
         // The photo is dimmed only when the stock state is OutOfStock.
-        holder.Children.Add(PhotoBox(product.Image, width, height, radius, product.Stock == StockState.OutOfStock));
+        holder.Children.Add(PhotoBox(product.Image, width, height, radius, product.Stock == StockState.Out));
 
         var availability = ShoppingCards.StockText(product.Stock);
         // Text from StockText takes precedence over Badge; with no stock text, an empty Badge

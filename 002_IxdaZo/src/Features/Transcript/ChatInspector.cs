@@ -832,7 +832,7 @@ public sealed class ChatInspector : IDisposable
       // Keeps the status the row was built with when the refresh left nothing in the store.
       var fresh = store.StatusFor(summary.Profile + ":" + summary.Id) ?? pr;
       // Opens on this inspector's XamlRoot with the focus the clicked row carried.
-      await CodingFeature.OpenPullRequestCardAsync(_root.XamlRoot, summary, fresh, store, focus: focus);
+      await CodingFeature.OpenPullRequestCardAsync(_root.XamlRoot, summary, fresh, store, initialFocus: focus);
     }
 
     /// <summary>

@@ -99,7 +99,7 @@ public static class HelperStatusRows
             try
             {
                 JsonNode raw = await session.Client.Rpc.RequestAsync(method, parameters, ActivityStore.ReadTimeout);
-                store?.ApplyTail(child.Id, raw);
+                if (store is not null) lock (store) store.ApplyTail(child.Id, raw);
                 tail = HelperTailReport.Parse(child.Id, raw);
             }
             catch (GatewayException e) { AppLog.Note("activity", $"helper tail unavailable: {e.Code}"); }

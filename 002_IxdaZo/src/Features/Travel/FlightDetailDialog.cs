@@ -276,7 +276,7 @@ public static class FlightDetailDialog
 
         // The watch status or button takes column 0 by default. If onAsk is null and no watch was
         // asked, column 0 stays empty and Open Site keeps its half width.
-        if (states.Contains(TravelAsk.Watch))
+        if (states.Contains(TravelAsk.WatchPrice))
         {
             btnRow.Children.Add(TravelUi.SectionCard(TravelUi.BulletRow("Watching fare", "\uEA8F", "TextFillColorSecondaryBrush")));
         }
@@ -285,7 +285,7 @@ public static class FlightDetailDialog
             var watch = new Button { Content = "Watch Fare", HorizontalAlignment = HorizontalAlignment.Stretch,
                 CornerRadius = new CornerRadius(18), MinHeight = 36 };
             AutomationProperties.SetAutomationId(watch, "travel.flight.watch");
-            watch.Click += (_, __) => Submit(TravelAsk.Watch);
+            watch.Click += (_, __) => Submit(TravelAsk.WatchPrice);
             btnRow.Children.Add(watch);
         }
         var doc = new Button { Content = "Open Site", HorizontalAlignment = HorizontalAlignment.Stretch,

@@ -179,7 +179,7 @@ public static class HotelDetailDialog
         {
             // The flow panel wraps pills onto new lines. Only the deal badge is tinted.
             var pillFlow = new TravelFlowPanel { Spacing = 8, LineSpacing = 8 };
-            if (hotel.Badge.Length > 0) pillFlow.Children.Add(TravelUi.Pill(hotel.Badge, tinted: true));
+            if (hotel.Badge.Length > 0) pillFlow.Children.Add(TravelUi.Pill(hotel.Badge, accent: true));
             if (hotel.Cancellation.Length > 0) pillFlow.Children.Add(TravelUi.Pill(hotel.Cancellation));
             if (hotel.Breakfast.Length > 0) pillFlow.Children.Add(TravelUi.Pill(hotel.Breakfast));
             main.Children.Add(pillFlow);
@@ -360,7 +360,7 @@ public static class HotelDetailDialog
         var row = new Grid { ColumnSpacing = 8 };
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        if (state.Contains(TravelAsk.Watch))
+        if (state.Contains(TravelAsk.WatchPrice))
         {
             // With no column set, the footnote sits in column 0, in the same place as the Watch
             // button.
@@ -382,7 +382,7 @@ public static class HotelDetailDialog
                 submitted = true;
                 // Follows the same hide-then-ask order as Book.
                 dialog?.Hide();
-                onAsk(TravelAsk.Watch);
+                onAsk(TravelAsk.WatchPrice);
             };
             row.Children.Add(watch);
         }

@@ -180,7 +180,7 @@ internal static class TravelUi
     }
 
     /// <summary>Chip with a wrapping label of up to three lines, accent tinted when requested.</summary>
-    public static Border Pill(string text, bool accent)
+    public static Border Pill(string text, bool accent = false)
         => new()
         {
             Padding = new Thickness(9, 4, 9, 4),

@@ -139,14 +139,14 @@ public static class TypeToChatFeature
     // control that takes text, a combo box, or anything else.
     static Focus FocusKind(DependencyObject? focused, ContentControl dock) {
         if (focused is null) return Focus.Nothing;
-        if (Within(focused, dock)) return Focus.InDock;
+        if (Within(focused, dock)) return Focus.QuestionDock;
         // The walk goes from the focused element upward, and the nearest text control or combo box
         // decides.
         for (var el = focused; el is not null; el = VisualTreeHelper.GetParent(el)) {
-            if (el is TextBox or RichEditBox or PasswordBox or AutoSuggestBox or NumberBox or RichTextBlock or TextBlock) return Focus.OwnsType;
-            if (el is ComboBox) return Focus.Unknown;
+            if (el is TextBox or RichEditBox or PasswordBox or AutoSuggestBox or NumberBox or RichTextBlock or TextBlock) return Focus.TextInput;
+            if (el is ComboBox) return Focus.ChoiceBox;
         }
-        return Focus.Elsewhere;
+        return Focus.Other;
     }
 
     // The composer is shown only if no element in its ancestry is collapsed.

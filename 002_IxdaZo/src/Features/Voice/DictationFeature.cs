@@ -66,7 +66,7 @@ public static class DictationFeature
         // Read-aloud playback and talk mode are stopped before dictation starts.
         ReadAloudFeature.Center.Stop();
         if (TalkFeature.Controller.IsActive)
-            TalkFeature.Controller.End(TalkEnd.Close);
+            TalkFeature.Controller.End(TalkEnd.Replaced);
         // This must stay the same expression as DictationHost.Scope. Row visibility, inserts and
         // notices are routed by comparing the two.
         string scope = ctx.Session.MemoScope ?? ctx.Session.DraftScope;
@@ -81,7 +81,7 @@ public static class DictationFeature
     {
         ReadAloudFeature.Center.Stop();
         if (TalkFeature.Controller.IsActive)
-            TalkFeature.Controller.End(TalkEnd.Close);
+            TalkFeature.Controller.End(TalkEnd.Replaced);
         _ = Controller.StartAsync(scope);
     }
 
@@ -104,7 +104,7 @@ public static class DictationFeature
             new ActiveClientVoiceGateway(),
             liveWords,
             wordFixes,
-            maxDurationSeconds: 120);
+            limitSeconds: 120);
     }
 
     /// <summary>Marshals controller events to the chat UI and inserts finished text.</summary>

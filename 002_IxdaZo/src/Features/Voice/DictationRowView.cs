@@ -158,7 +158,7 @@ public sealed class DictationRowView : UserControl
             _liveWords.Reset();
             return;
         }
-        if (state.Phase == DictationPhase.WarmingUp && !state.StartingShown)
+        if (state.Phase == DictationPhase.Starting && !state.StartingShown)
         {
             // Quick grabs never flash "Starting…"; keep the row collapsed.
             Visibility = Visibility.Collapsed;
@@ -167,13 +167,13 @@ public sealed class DictationRowView : UserControl
         Visibility = Visibility.Visible;
 
         // During warm-up and transcription the spinner replaces the mic icon.
-        bool busy = state.Phase is DictationPhase.WarmingUp or DictationPhase.Transcribing;
+        bool busy = state.Phase is DictationPhase.Starting or DictationPhase.Transcribing;
         _spinner.IsActive = busy;
         _spinner.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
         _micIcon.Visibility = busy ? Visibility.Collapsed : Visibility.Visible;
         _statusText.Text = state.Phase switch
         {
-            DictationPhase.WarmingUp => "Starting…",
+            DictationPhase.Starting => "Starting…",
             DictationPhase.Transcribing => "Transcribing…",
             _ => "Dictating",
         };
@@ -187,7 +187,7 @@ public sealed class DictationRowView : UserControl
         // Done is offered only while recording. In the other visible phases only Cancel is active.
         _doneBtn.IsEnabled = state.Phase == DictationPhase.Recording;
 
-        _liveWords.Update(state.LiveWords, isFinal: false);
+        _liveWords.Update(state.LiveWords);
 
         if (state.Phase == DictationPhase.Recording)
         {

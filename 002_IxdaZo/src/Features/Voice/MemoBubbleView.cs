@@ -65,7 +65,7 @@ public sealed class MemoBubbleView : UserControl
     /// </summary>
     public static FrameworkElement? TryCreate(ChatMessage message, ChatSession? session = null)
     {
-        if (message.Role != Role.user)
+        if (message.Role != Role.User)
         {
             return null;
         }
@@ -380,8 +380,8 @@ public sealed class MemoBubbleView : UserControl
             _bars[i].Fill = active;
             // A bar is filled when its centre lies at or before the progress fraction. For
             // example, with 48 bars and progress 0.5, bars 0 to 23 are filled (23.5/48 ≈ 0.49). In
-            // any state other than Playing or Finished, every bar is dimmed.
-            var filled = (snap.PlayState is MemoPlayState.Playing or MemoPlayState.Finished) &&
+            // any state other than Playing or Paused, every bar is dimmed.
+            var filled = (snap.PlayState is MemoPlayState.Playing or MemoPlayState.Paused) &&
                         ((i + 0.5) / Bars) <= snap.Progress;
             _bars[i].Opacity = filled ? 1.0 : 0.4;
         }
@@ -466,7 +466,7 @@ public sealed class MemoBubbleView : UserControl
                     _queue.TryEnqueue(() => shapes.MarkFailed(path));
                     return;
                 }
-                var peaks = result;
+                var peaks = result.Value;
                 _queue.TryEnqueue(() => shapes.Remember(path, peaks.Peaks, peaks.Seconds));
             });
         }

@@ -114,8 +114,8 @@ public sealed class MemoMicControl : ContentControl
     /// page after every render, including the per-tick explore-anchor render.</summary>
     public void UpdateVisual(MemoGestureState state, bool activeHere)
     {
-        // The `or` pattern applies only to Phase, so this is activeHere && (Holding or Recording).
-        _holdingVisual = activeHere && state.Phase is MemoPhase.Holding or MemoPhase.Recording;
+        // The `or` pattern applies only to Phase, so this is activeHere && (Holding or Locked).
+        _holdingVisual = activeHere && state.Phase is MemoPhase.Holding or MemoPhase.Locked;
         if (_holdingVisual)
         {
             _circle.Background = ThemeBrushes.Get(state.CancelArmed
@@ -164,7 +164,7 @@ public sealed class MemoMicControl : ContentControl
         // The controller always receives at least 220. A composer measured at 150 (or 0 before
         // layout) is passed as 220.
         var composerWidth = Math.Max(220, _composerWidth());
-        controller.MemoDown(target, composerWidth, keyboard: false, keyboardUp: _keyboardUp());
+        controller.MemoDown(target, composerWidth, a11y: false, keyboardUp: _keyboardUp());
     }
 
     void OnPointerMoved(object sender, PointerRoutedEventArgs e)
@@ -214,7 +214,7 @@ public sealed class MemoMicControl : ContentControl
         _capturedPointerId = null;
         // A lost capture without an explicit up/cancel (e.g. the window deactivated)
         // must cancel rather than silently send a recording the user never confirmed.
-        if (_controller() is { } controller && controller.State.Phase is MemoPhase.Holding or MemoPhase.Recording)
+        if (_controller() is { } controller && controller.State.Phase is MemoPhase.Holding or MemoPhase.Locked)
         {
             controller.Input(new MemoInput.PointerCancel());
         }
@@ -232,7 +232,7 @@ public sealed class MemoMicControl : ContentControl
         // The keyboard start passes no down point and takes no pointer capture, so no slide
         // offsets reach the controller. Handling the key keeps Enter/Space from also reaching
         // other handlers.
-        controller.MemoDown(target, composerWidth, keyboard: true, keyboardUp: _keyboardUp());
+        controller.MemoDown(target, composerWidth, a11y: true, keyboardUp: _keyboardUp());
         e.Handled = true;
     }
 }

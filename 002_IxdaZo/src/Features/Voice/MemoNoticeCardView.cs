@@ -160,11 +160,11 @@ public sealed class MemoNoticeCardView : UserControl
                 _glyph.Glyph = "\uEA39";
                 _glyph.Foreground = ThemeBrushes.Get("SystemFillColorCriticalBrush");
                 break;
-            case MemoNoticeTone.Caution:
+            case MemoNoticeTone.Warning:
                 _glyph.Glyph = "\uE7BA";
                 _glyph.Foreground = ThemeBrushes.Get("SystemFillColorCautionBrush");
                 break;
-            // Any tone other than Error or Caution gets the accent styling.
+            // Any tone other than Error or Warning gets the accent styling.
             default:
                 _glyph.Glyph = "\uE946";
                 _glyph.Foreground = ThemeBrushes.Get("AccentFillColorDefaultBrush");

@@ -299,8 +299,8 @@ public sealed class MemoRecorderBar : UserControl
         var state = _controller.State;
         var shown = _controller.ShownPhase;
 
-        // Running / Ended mount nothing.
-        if (shown is MemoPhase.Running or MemoPhase.Ended)
+        // Pressing / Idle mount nothing.
+        if (shown is MemoPhase.Pressing or MemoPhase.Idle)
         {
             Visibility = Visibility.Collapsed;
             return;
@@ -309,7 +309,7 @@ public sealed class MemoRecorderBar : UserControl
         Visibility = Visibility.Visible;
         // Submitting is read from state.Phase, while the layout follows ShownPhase. A submitting
         // memo still shows the locked or review row, with its buttons disabled.
-        var submitting = state.Phase == MemoPhase.Submitting;
+        var submitting = state.Phase == MemoPhase.Ending;
         // Remaining is clamped at 0, so past the limit the clock keeps the caution colour. Caution
         // starts at 10 seconds left and applies only while recording.
         var remaining = Math.Max(0, _controller.Limit - state.Seconds);
@@ -321,7 +321,7 @@ public sealed class MemoRecorderBar : UserControl
             _holdingRow.Visibility = Visibility.Visible;
             _lockedRow.Visibility = Visibility.Collapsed;
 
-            _liveWords.UpdatePlain(_controller.Words, reviewAnchor: false);
+            _liveWords.UpdatePlain(_controller.Words, editable: false);
             // The dot pulse advances one step per Refresh in the holding shape, so its speed
             // follows how often Refresh is called. Phase runs 0..15, and sin(phase·π/8) makes one
             // full cycle every 16 calls.
@@ -348,7 +348,7 @@ public sealed class MemoRecorderBar : UserControl
         _holdingRow.Visibility = Visibility.Collapsed;
         _lockedRow.Visibility = Visibility.Visible;
 
-        var reviewing = shown == MemoPhase.Reviewing;
+        var reviewing = shown == MemoPhase.Review;
         // Delete, stop and send are all disabled while submitting, so no further input reaches the
         // controller from these buttons until the phase changes.
         _deleteBtn.IsEnabled = !submitting;
@@ -359,12 +359,12 @@ public sealed class MemoRecorderBar : UserControl
         _stopBtn.Visibility = reviewing ? Visibility.Collapsed : Visibility.Visible;
         _playReviewBtn.Visibility = reviewing ? Visibility.Visible : Visibility.Collapsed;
 
-        _liveWords.UpdatePlain(_controller.Words, reviewAnchor: reviewing);
+        _liveWords.UpdatePlain(_controller.Words, editable: reviewing);
 
         if (reviewing && _controller.File is { } review)
         {
             // Guarded the moment the durable file exists (REVIEWING only).
-            var playState = _player?.StateOf(review.Path) ?? MemoPlayState.Stopped;
+            var playState = _player?.StateOf(review.Path) ?? MemoPlayState.Idle;
             var currentTime = _player?.CurrentTime(review.Path) ?? 0;
             // The file's own length wins. The player's duration is only a fallback, and with
             // neither the duration is 0.
@@ -445,7 +445,7 @@ public sealed class MemoRecorderBar : UserControl
     {
         // Scrubbing can only start in review with a file and a player. Presses in any other shape
         // fall through unhandled.
-        if (_controller.ShownPhase != MemoPhase.Reviewing
+        if (_controller.ShownPhase != MemoPhase.Review
             || _controller.File is not { } review
             || _player is null)
         {

@@ -123,7 +123,7 @@ public sealed class TalkAwayPillView : UserControl
         if (!pill.Visible)
         {
             Visibility = Visibility.Collapsed;
-            _visual.SetVisual(TalkDockVisual.Ready, false);
+            _visual.SetVisual(TalkDockVisual.Bars, false);
             return;
         }
         Visibility = Visibility.Visible;

@@ -311,7 +311,7 @@ public sealed class TalkDockView : UserControl
             // until the next non-notice Update.
             _livePanel.Visibility = Visibility.Collapsed;
             _noticePanel.Visibility = Visibility.Visible;
-            _visual.SetVisual(TalkDockVisual.Notice, false);
+            _visual.SetVisual(TalkDockVisual.Muted, false);
             RenderNoticeDock(d.Notice);
             return;
         }
@@ -408,11 +408,11 @@ public sealed class TalkDockView : UserControl
         // There is no default branch, so None and any unlisted value do nothing.
         switch (_last.Controls.Center)
         {
-            case TalkDockCenter.Send:
+            case TalkDockCenter.SendNow:
                 _controller.SendNow();
                 break;
-            // Cancel and Interrupt both stop the current turn through the same call.
-            case TalkDockCenter.Cancel:
+            // Stop and Interrupt both stop the current turn through the same call.
+            case TalkDockCenter.Stop:
             case TalkDockCenter.Interrupt:
                 _controller.Interrupt();
                 break;
@@ -453,21 +453,21 @@ public sealed class TalkDockView : UserControl
         // A missing snapshot or notice matches no case and does nothing.
         switch (_last?.Notice?.Action)
         {
-            case TalkNoticeAction.OpenMicrophoneSettings:
+            case TalkNoticeAction.OpenSettings:
                 VoiceMemosFeature.OpenMicrophoneSettings();
                 break;
-            case TalkNoticeAction.OpenVoiceSettings:
+            case TalkNoticeAction.VoiceSettings:
                 SettingsWindows.Show("voice");
                 break;
-            case TalkNoticeAction.ResumeListening:
-            case TalkNoticeAction.ResumeChat:
+            case TalkNoticeAction.Resume:
+            case TalkNoticeAction.Retry:
                 // The resume task is discarded, so the click returns at once.
                 _ = _controller.ResumeAsync();
                 break;
-            case TalkNoticeAction.UseNativeVoice:
+            case TalkNoticeAction.SwitchToClassic:
                 // The engine preference is set first, so the resume that follows starts with the
                 // native engine preferred.
-                _controller.SetPreferredEngine(TalkEngine.Native);
+                _controller.SetPreferredEngine(TalkEngine.Classic);
                 _ = _controller.ResumeAsync();
                 break;
             case TalkNoticeAction.Dismiss:

@@ -107,7 +107,7 @@ public static class TalkFeature
     public static async Task StartTalkAsync(ChatContext ctx, TalkEngine? engine = null)
     {
         var scope = ctx.Session.MemoScope ?? ctx.Session.DraftScope;
-        if (Controller.IsActiveIn(scope)) { Controller.End(TalkEnd.UserStopped); return; }
+        if (Controller.IsActiveIn(scope)) { Controller.End(TalkEnd.User); return; }
 
         // The first-Talk notice gates BEFORE anything mutates (Memos/dictation untouched until accepted).
         if (!await TalkIntroDialog.EnsureIntroAcceptedAsync(ctx.Page.XamlRoot, ctx.Session.Title, true)) return;
@@ -160,8 +160,8 @@ public static class TalkFeature
         var speaker = WindowsVoiceAudio.CreateTalkSpeaker();
         var live = WindowsVoiceAudio.CreateLiveWords();            // Live words: heard AND spoken native, no docker
         var controller = new TalkController(capture, speaker, FilePreferences.Shared, new ActiveClientVoiceGateway(),
-            liveVoice: WindowsVoiceAudio.CreateLiveTransport,      // the one exception: the openai-realtime docker socket
-            liveHear: live,
+            liveFactory: WindowsVoiceAudio.CreateLiveTransport,      // the one exception: the openai-realtime docker socket
+            liveWords: live,
             systemEvents: WindowsVoiceAudio.SystemEvents);
         controller.ChimeRequested += VoiceConnectedChime.Play;                    // the connected chime (app plumbing)
         // Dropping the bridge when a record completes means the next Talk builds a fresh one for
@@ -230,7 +230,7 @@ public static class TalkFeature
         /// 12 messages and the default 10, start is 2 and indices 2–11 are scanned; any system
         /// messages among them are dropped, not replaced.
         /// </summary>
-        public IReadOnlyList<(string Role, string Text)> RecentHistory(int maxMessages = 10)
+        public IReadOnlyList<(string, string)> RecentHistory(int maxMessages = 10)
         {
             var messages = _session.Messages;
             var start = Math.Max(0, messages.Count - maxMessages);
@@ -378,12 +378,12 @@ public static class TalkFeature
             _talkBtn.Click += (_, _) => StartTalk(_ctx);
             // Right-click opens the voice options flyout; setting Handled stops the default
             // context handling.
-            _talkBtn.ContextRequested += (_, e) => { TalkRouteMenu.BuildVoiceOptionsFlyout(_ctx, Controller, showEnd: true, queued: true).ShowAt(_talkBtn); e.Handled = true; };
+            _talkBtn.ContextRequested += (_, e) => { TalkRouteMenu.BuildVoiceOptionsFlyout(_ctx, Controller).ShowAt(_talkBtn); e.Handled = true; };
 
             _dockView = new TalkDockView(Controller);
             _awayPill = new TalkAwayPillView();
             _awayPill.ReturnClicked += () => Controller.RequestReturnToChat();
-            _awayPill.EndClicked += () => Controller.End(TalkEnd.UserStopped);
+            _awayPill.EndClicked += () => Controller.End(TalkEnd.User);
 
             ctx.ComposerTrailing.Children.Add(_talkBtn);
             ctx.TranscriptOverlay.Children.Add(_awayPill);
@@ -450,7 +450,7 @@ public static class TalkFeature
             if (_disposed || AppShutdown.Stopping) return;
             // Example: the active scope is chat A and this host is chat B, so showHere is false;
             // the clock stops, the dock is released if it was ours, and the pill is still updated.
-            var showHere = state.ActiveScope == Scope && state.Dock.Phase != DockPhase.Hidden;
+            var showHere = state.ActiveScope == Scope && state.Dock.Phase != TalkDockPhase.None;
 
             if (showHere)
             {

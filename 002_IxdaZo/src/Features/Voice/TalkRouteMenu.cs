@@ -94,7 +94,7 @@ public static class TalkRouteMenu
         {
             if (activeHere)
             {
-                controller.End(TalkEnd.UserStopped);
+                controller.End(TalkEnd.User);
             }
             else
             {
@@ -109,11 +109,11 @@ public static class TalkRouteMenu
             Text = $"Voice Mode ({TalkEngineInfo.Label(controller.PreferredEngine)})",
             Icon = new FontIcon { Glyph = "\uE7F5" },
         };
-        AddEngineItem(engineMenu, controller, TalkEngine.Synthesized, enabled: true);
+        AddEngineItem(engineMenu, controller, TalkEngine.Classic, enabled: true);
         // The two offer flags default to false, so callers that omit them see Live and Grok dimmed
         // unless one of them is already the preferred engine.
-        AddEngineItem(engineMenu, controller, TalkEngine.Live, enabled: liveOffered);
-        AddEngineItem(engineMenu, controller, TalkEngine.Grok, enabled: grokOffered);
+        AddEngineItem(engineMenu, controller, TalkEngine.GptLive, enabled: liveOffered);
+        AddEngineItem(engineMenu, controller, TalkEngine.GrokLive, enabled: grokOffered);
         flyout.Items.Add(engineMenu);
 
         // Read once at build time: picking a new engine above only changes this submenu the next

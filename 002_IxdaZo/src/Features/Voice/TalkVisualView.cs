@@ -128,19 +128,19 @@ public sealed class TalkVisualView : Grid
     {
         _visual = visual;
         // Exactly one child is visible per visual; a visual outside these four shows none of them.
-        _barsHost.Visibility = visual == TalkDockVisual.Idle
+        _barsHost.Visibility = visual == TalkDockVisual.Bars
             ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-        _dotsHost.Visibility = visual == TalkDockVisual.Thinking
+        _dotsHost.Visibility = visual == TalkDockVisual.Dots
             ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-        _spinner.Visibility = visual == TalkDockVisual.Connecting
+        _spinner.Visibility = visual == TalkDockVisual.Spinner
             ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-        _spinner.IsActive = active && visual == TalkDockVisual.Connecting;
+        _spinner.IsActive = active && visual == TalkDockVisual.Spinner;
         _mutedGlyph.Visibility = visual == TalkDockVisual.Muted
             ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
 
-        // The timer runs only for Idle and Thinking while active. Every other case stops it,
+        // The timer runs only for Bars and Dots while active. Every other case stops it,
         // leaving the last frame drawn.
-        bool running = active && visual is TalkDockVisual.Idle or TalkDockVisual.Thinking;
+        bool running = active && visual is TalkDockVisual.Bars or TalkDockVisual.Dots;
         if (running)
         {
             if (!_timer.IsRunning) _timer.Start();
@@ -155,15 +155,15 @@ public sealed class TalkVisualView : Grid
 
     public void SetLevel(double level)
     {
-        // The level is always stored, but it only repaints in Idle; other visuals pick it up when
-        // they return to Idle.
+        // The level is always stored, but it only repaints in Bars; other visuals pick it up when
+        // they return to Bars.
         _level = Math.Clamp(level, 0, 1);
-        if (_visual == TalkDockVisual.Idle) PaintFrame();
+        if (_visual == TalkDockVisual.Bars) PaintFrame();
     }
 
     private void PaintFrame()
     {
-        if (_visual == TalkDockVisual.Idle)
+        if (_visual == TalkDockVisual.Bars)
         {
             // Must match the barMax values in the constructor's size table.
             double maxH = _size switch
@@ -176,7 +176,7 @@ public sealed class TalkVisualView : Grid
             // Relies on BarHeights returning at least one height per bar.
             for (int i = 0; i < _bars.Length; i++) _bars[i].Height = heights[i];
         }
-        else if (_visual == TalkDockVisual.Thinking)
+        else if (_visual == TalkDockVisual.Dots)
         {
             double[] opacities = TalkVisualMath.DotOpacities(_phase, _dots.Length);
             for (int i = 0; i < _dots.Length; i++) _dots[i].Opacity = opacities[i];

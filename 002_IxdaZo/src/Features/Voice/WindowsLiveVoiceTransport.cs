@@ -8,7 +8,7 @@ namespace IxdaZo.Features.Voice;
 // selects the wire codec and endpoint.
 internal sealed class WindowsLiveVoiceTransport : ILiveVoiceTransport, IAsyncDisposable
 {
-    TalkEngine _engine = TalkEngine.Gpt;
+    TalkEngine _engine = TalkEngine.GptLive;
     ClientWebSocket? _ws;
     CancellationTokenSource? _rxCts;
     readonly SemaphoreSlim _sendGate = new(1, 1);
@@ -27,7 +27,7 @@ internal sealed class WindowsLiveVoiceTransport : ILiveVoiceTransport, IAsyncDis
         var ws = new ClientWebSocket();
         Uri url;
         string voice;
-        if (engine == TalkEngine.GrokDirect)
+        if (engine == TalkEngine.GrokLive)
         {
             if (grokSession is null)
                 throw new LiveVoiceException("Missing Grok Live session.", terminal: true);
@@ -54,7 +54,7 @@ internal sealed class WindowsLiveVoiceTransport : ILiveVoiceTransport, IAsyncDis
         _rxCts = new CancellationTokenSource();
 
         // The first control message: voice, instructions and, for GPT, barge-in.
-        var first = engine == TalkEngine.GrokDirect
+        var first = engine == TalkEngine.GrokLive
             ? GrokLiveWire.SessionUpdate(voice, instructions)
             : LiveVoiceWire.SessionUpdate(voice, instructions, bargeIn: true);
         await SendControlAsync(first, ct);
@@ -68,7 +68,7 @@ internal sealed class WindowsLiveVoiceTransport : ILiveVoiceTransport, IAsyncDis
         // Each chunk goes out as its own append message, in order, through the same send gate.
         foreach (var chunk in LiveVoiceWire.ChunkPcm(pcm24k.Span, maxBytes: 4800))
         {
-            var j = _engine == TalkEngine.GrokDirect
+            var j = _engine == TalkEngine.GrokLive
                 ? GrokLiveWire.AudioAppend(chunk)
                 : LiveVoiceWire.AudioAppend(chunk);
             await SendControlAsync(j, ct);
@@ -120,7 +120,7 @@ internal sealed class WindowsLiveVoiceTransport : ILiveVoiceTransport, IAsyncDis
                 // Binary messages are read in full and then ignored.
                 if (r.MessageType != WebSocketMessageType.Text) continue;
                 var json = Encoding.UTF8.GetString(ms.ToArray());
-                var ev = _engine == TalkEngine.GrokDirect
+                var ev = _engine == TalkEngine.GrokLive
                     ? GrokLiveWire.ParseEvent(json)
                     : LiveVoiceWire.ParseEvent(json);
                 if (ev != null) EventReceived?.Invoke(ev);

@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using IxdaZo.Services;
-using Taltedex.Core.Services;
 using Taltedex.Core.Voice;
 using Microsoft.UI;
 using Microsoft.UI.Windowing;

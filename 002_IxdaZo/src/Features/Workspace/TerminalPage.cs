@@ -377,11 +377,11 @@ public sealed class TerminalPage : Page
         AppLog.Note("terminal", $"add-on says {addOn} (status {code})");
         switch (addOn)
         {
-            case TerminalWire.AddOn.Missing: SetState(new State.NeedsAddOn()); break;
-            // LockedOut and Denied are shown as a Stopped phase with an Off or Denied ending, so
+            case TerminalWire.AddOn.NeedsUpdate: SetState(new State.NeedsAddOn()); break;
+            // Off and Unsupported are shown as a Stopped phase with an Off or Unsupported ending, so
             // the Stopped card supplies the words. No connection is started.
-            case TerminalWire.AddOn.LockedOut: SetState(new State.Connection(new TerminalConnection.Phase.Stopped(new TerminalWire.Ending(TerminalWire.EndingKind.Off, null)))); break;
-            case TerminalWire.AddOn.Denied: SetState(new State.Connection(new TerminalConnection.Phase.Stopped(new TerminalWire.Ending(TerminalWire.EndingKind.Denied, null)))); break;
+            case TerminalWire.AddOn.Off: SetState(new State.Connection(new TerminalConnection.Phase.Stopped(new TerminalWire.Ending(TerminalWire.EndingKind.Off, null)))); break;
+            case TerminalWire.AddOn.Unsupported: SetState(new State.Connection(new TerminalConnection.Phase.Stopped(new TerminalWire.Ending(TerminalWire.EndingKind.Unsupported, null)))); break;
             // Any other answer means the add-on is there. The command is placed first, so the tab
             // chosen for it carries it into its Live phase.
             default:

@@ -15,6 +15,8 @@ using Exe = Windows.UI.Text.FontStyle;
 using Deco = Windows.UI.Text.TextDecorations;
 using Windows.UI.Core;
 using Windows.System;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace IxdaZo.Features.Workspace;
 
@@ -38,7 +40,7 @@ internal sealed class TerminalView : UserControl
     readonly List<(Canvas Backgrounds, TextBlock Text)> _rows = [];
     long _drawn = -1;
     double _cellW = 8, _cellH = 17;
-    string _family = TerminalSettings.Family(TerminalSettings.Face.Cascadia);
+    string _family = TerminalSettings.Family(TerminalSettings.Face.System);
     double _size = 16;
     /// <summary>Lines scrolled back from the live bottom; zero follows live output.</summary>
     int _scroll;
@@ -198,7 +200,7 @@ internal sealed class TerminalView : UserControl
             void Flush()
             {
                 if (run.Length == 0 || runStyle is not { } rs) return;
-                var fg = TerminalColors.Resolve(rs).fg;
+                var fg = TerminalColors.Resolve(rs).Fg;
                 var inline = new Run { Text = run.ToString(), Foreground = Cached(fg) };
                 if (rs.Has(CellStyle.Attr.Bold)) inline.FontWeight = FontWeights.Bold;
                 if (rs.Has(CellStyle.Attr.Italic)) inline.FontStyle = Exe.Italic;

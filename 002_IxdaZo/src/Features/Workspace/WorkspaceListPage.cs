@@ -26,6 +26,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Input;
 using Windows.System;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
 using Windows.UI.Core;
 
 namespace IxdaZo.Features.Workspace;

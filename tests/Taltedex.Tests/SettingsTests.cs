@@ -1,0 +1,53 @@
+using System.Text.Json.Nodes;
+using Taltedex.Core.Composer;
+using Taltedex.Core.Settings;
+using Xunit;
+
+namespace Taltedex.Tests;
+
+/// <summary>Job 23: the model settings and the gateway config, as the Settings panes read and write them.</summary>
+public sealed class SettingsTests
+{
+    [Fact]
+    public async Task AModelAndAConfigSettingChangedInOneClientAreReadBackByANewOne()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        await using (var client = await Signed.InAsync(gw.Url))
+        {
+            var models = new ModelSettingsApi(client.Session);
+            var large = (await models.GetModelOptionsAsync()).Single().Models[1];
+            await Assert.ThrowsAsync<ModelConfirmRequiredException>(() => models.SetModelAsync("main", "stand-in", large));
+            await models.SetModelAsync("main", "stand-in", large, confirmExpensive: true);
+            var store = new GatewayConfigStore(new GatewayConfigApi(client.Session));
+            await store.LoadAsync();
+            store.Set("agent.reasoning_effort", JsonValue.Create("high"));
+            await store.Flush();
+        }
+
+        await using var again = await Signed.InAsync(gw.Url);
+        Assert.Equal(new MainModelInfo("stand-in", "stand-in-echo-large"), await new ModelSettingsApi(again.Session).GetModelInfoAsync());
+        var fresh = new GatewayConfigStore(new GatewayConfigApi(again.Session));
+        await fresh.LoadAsync();
+        Assert.Equal("high", fresh.Value("agent.reasoning_effort")!.GetValue<string>());
+        Assert.Equal("medium", ConfigPath.Get(await fresh.DefaultsAsync(), "agent.reasoning_effort")!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task AFavouriteModelMarkedOnOnePcReachesAnotherThroughTheGateway()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        await using var client = await Signed.InAsync(gw.Url);
+        UiPreferencesSync Pc(ModelPrefs prefs) => new(client.AccountId, prefs, new ProviderPrefsStore(Signed.TempDir()),
+            new ModelCatalogCache(), new MemoryStore(), new GatewayUiPreferencesChannel(client.Session));
+        var (here, there) = (new ModelPrefs(client.AccountId, new MemoryStore()), new ModelPrefs(client.AccountId, new MemoryStore()));
+        using var hereSync = Pc(here);
+        using var thereSync = Pc(there);
+
+        here.ToggleFavorite("stand-in", "stand-in-echo-large");
+        await hereSync.FlushNowAsync();
+        await thereSync.PullNowAsync(force: true);
+
+        Assert.Equal([ModelPrefs.Key("stand-in", "stand-in-echo-large")], there.Favorites);
+        Assert.True(thereSync.GatewaySupported);
+    }
+}
