@@ -2,7 +2,8 @@
 // skills (the bot's skill files; a small hub writes more of them, as actions that finish at once), toolsets, connectors (MCP servers,
 // kept in the bot's config file under mcp_servers; a small catalog installs them with their keys, which go into
 // the bot's environment; a server reaches "connected" once the keys it needs are set), plugins (plugins.manage)
-// and the hosted app connectors (connectors.*), whose sign-in link is a stand-in page that completes it.
+// and the hosted app connectors (connectors.*), whose sign-in link is a stand-in page that completes it and
+// tells the app (connection.update).
 using System.Text.Json.Nodes;
 
 namespace Taltedex.Stubs.Gateway;
@@ -365,6 +366,8 @@ public sealed partial class GatewayStandIn
                 target["connection_id"] = connection;
                 o["seq"] = (Long(o, "seq") ?? 0) + 1;
                 if ((o["targets"] as JsonArray)!.All(t => Str(t, "state") == "connected")) { o["settled"] = true; o["settled_by"] = "connected"; }
+                var update = Frame("connection.update", Operation(o));
+                foreach (var c in _conns.Keys) c.Post(update);
                 return Results.Content($"<html><body>{slug} is connected. You can close this window.</body></html>", "text/html");
             }
         });

@@ -22,4 +22,42 @@ public sealed class CapabilitiesTests
         Assert.True((await api.McpCatalogAsync("default"))!.Single(e => e.Name == "github").Installed);
         Assert.Equal("ghp_secret", await api.RevealEnvAsync("GITHUB_PERSONAL_ACCESS_TOKEN", "default"));
     }
+
+    [Fact]
+    public async Task AHostedAppSignedInThroughItsLinkSettlesItsOperationAndShowsConnected()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        await using var client = await Signed.InAsync(gw.Url);
+        var state = new ManagedAppsState(new ManagedConnectorsApi(client.Rpc), "default");
+        client.Rpc.Event += ev => { if (ev.Type == "connection.update") lock (state) state.Apply(ev.Payload!); };
+        await state.ReloadAsync();
+        Assert.False(state.App("gmail")!.Connected);
+
+        var op = await state.Api.ConnectAsync("gmail", false, state.Profile);
+        lock (state) state.Remember(op, "gmail");
+        using (var browser = new HttpClient())
+            (await browser.GetAsync(op.Target("gmail").ConnectUrl)).EnsureSuccessStatusCode();
+        await Signed.Until(() => { lock (state) return state.OperationFor("gmail")!.Settled; }, "the operation to settle");
+        await state.ReloadAccountsAndListAsync();
+
+        var gmail = state.App("gmail")!;
+        Assert.Equal((true, "tester@gmail"), (gmail.Connected, gmail.AccountLabel));
+        Assert.False(state.Waiting("gmail"));
+    }
+
+    [Fact]
+    public async Task AHubSkillsInstallIsFollowedToItsEndAndTheSkillIsListed()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        await using var client = await Signed.InAsync(gw.Url);
+        var api = new CapabilitiesApi(client.Session, client.Rpc);
+        var hub = (await api.SearchHubAsync("pdf", "default")).Results.Single();
+
+        var steps = await api.InstallAsync(hub.Identifier, "default").ToListAsync();
+
+        Assert.Equal((false, 0), (steps[^1].Running, steps[^1].ExitCode));
+        Assert.Equal(("pdf-tools", true), (await api.SkillsAsync("default")).Select(k => (k.Name, k.Enabled)).Single());
+        await api.SetSkillAsync("pdf-tools", false, "default");
+        Assert.False((await api.SkillsAsync("default")).Single().Enabled);
+    }
 }

@@ -53,4 +53,18 @@ public sealed class UpdatesTests
         Assert.Contains("Wait for Bots: Waiting for default to finish", said);
         Assert.False((await new CommandCenterApi(client.Session).UpdateCheckAsync()).UpdateAvailable);
     }
+
+    [Fact]
+    public async Task AGatewayOnTheNewestTaltedexIsUpToDateAndRefusesAnUpdate()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        await using var client = await Signed.InAsync(gw.Url);
+        var api = new TaltedexUpdateApi(new SessionRest(client.Session));
+        var update = new TaltedexUpdate(client.AccountId, "Home", "here", api);
+
+        update.Check();
+        await Signed.Until(() => update.Phase == TaltedexUpdate.PhaseKind.Ended, "the check");
+        Assert.Equal((new TaltedexUpdateEnd.UpToDate("0.13.0"), "Taltedex Is Up to Date"), (update.End, update.Headline));
+        Assert.Equal("Taltedex 0.13.0 is the newest.", (await Assert.ThrowsAsync<TaltedexUpdateRefusal>(api.StartAsync)).Message);
+    }
 }

@@ -9,6 +9,12 @@ namespace Taltedex.Core.Tasks
                                   string? Due = null, string? Section = null,
                                   TodoFrom? From = null, string? CreatedAt = null)
     {
+        /// <summary>What the bot could do for it, and where the idea came from in words; null when
+        /// not sent. A bot helps only with an idea it says how.</summary>
+        public string? Help { get; init; }
+        public string? Source { get; init; }
+        public bool BotHelps => !string.IsNullOrWhiteSpace(Help);
+
         public static TaskIdea? FromJson(JsonNode n)
         {
             // Anything other than a JSON object yields no idea.
@@ -19,7 +25,11 @@ namespace Taltedex.Core.Tasks
             return id is null ? null : new TaskIdea(
                 id, J.Str(n, "title") ?? "", J.Str(n, "why") ?? J.Str(n, "reason") ?? "",
                 J.Text(n, "bot"), J.Text(n, "due"), J.Text(n, "section"),
-                TodoFrom.From(J.Get(n, "from")), J.Text(n, "created_at"));
+                TodoFrom.From(J.Get(n, "from")), J.Text(n, "created_at"))
+            {
+                Help = J.Text(n, "help"),
+                Source = J.Text(n, "source"),
+            };
         }
     }
 }

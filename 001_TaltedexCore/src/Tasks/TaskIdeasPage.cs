@@ -14,6 +14,12 @@ public sealed record TaskIdeasPage(
 {
     public static readonly TaskIdeasPage Empty = new(false, "default", null, 3, false, null, []);
 
+    /// <summary>Where the service looks for ideas, what it could look in, and the note it reads
+    /// first, as the service reports them; null when it says nothing.</summary>
+    public TodoIdeasSources? Sources { get; init; }
+    public TaskIdeasAvailableSources? AvailableSources { get; init; }
+    public string? Note { get; init; }
+
     public static TaskIdeasPage From(JsonNode? n)
     {
         // Anything but a JSON object, including null or an array, gives the Empty defaults instead
@@ -30,6 +36,11 @@ public sealed record TaskIdeasPage(
         // OfType drops null results, so entries FromJson rejects are skipped rather than failing
         // the whole page.
         ideas.AddRange((J.Arr(n, "ideas") ?? []).Select(TaskIdea.FromJson).OfType<TaskIdea>());
-        return new(on, bot, at, max, running, at0, ideas);
+        return new(on, bot, at, max, running, at0, ideas)
+        {
+            Sources = J.Get(n, "sources") is JsonObject sources ? TodoIdeasSources.From(sources) : null,
+            AvailableSources = J.Get(n, "available_sources") is JsonObject available ? TaskIdeasAvailableSources.From(available) : null,
+            Note = J.Str(n, "note"),
+        };
     }
 }

@@ -26,6 +26,36 @@ public sealed class TaskIdeasStore
 
     public TaskIdeasStore(TasksApi api) { _api = api; Page = TaskIdeasPage.Empty; }
 
+    /// <summary>With a folder, the last page read is kept there and shown at the next start.</summary>
+    public TaskIdeasStore(TasksApi api, string? cacheDirectory) : this(api) => _cacheFile =
+        cacheDirectory is null ? null : Path.Combine(cacheDirectory, "ideas.json");
+
+    private readonly string? _cacheFile;
+    private bool _forgotten;
+
+    /// <summary>Shows the page saved by the last read, until a read replaces it.</summary>
+    public void Prepare()
+    {
+        if (Loaded || _cacheFile is null || !File.Exists(_cacheFile)) return;
+        try { Page = TaskIdeasPage.From(J.Parse(File.ReadAllText(_cacheFile))); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+    }
+
+    /// <summary>The store is let go: later reads are neither shown nor saved.</summary>
+    public void Forget() => _forgotten = true;
+
+    /// <summary>A read now; without force, none while one is already out.</summary>
+    public Task RefreshAsync(bool force) => !force && Loading ? Task.CompletedTask : RefreshAsync();
+
+    /// <summary>What the sources picker can offer, remembered on the page for the next picker.</summary>
+    public async Task<TaskIdeasAvailableSources> GetAvailableSourcesAsync(CancellationToken ct = default)
+    {
+        var available = await _api.GetIdeasSourcesAsync(ct);
+        Page = Page with { AvailableSources = available };
+        Changed?.Invoke();
+        return available;
+    }
+
     public TaskIdeasPage Page { get; private set; }
     public bool Loaded { get; private set; }
     public bool Loading { get; private set; }
@@ -53,8 +83,19 @@ public sealed class TaskIdeasStore
         Loading = true; Changed?.Invoke();
         try
         {
-            var page = await _api.GetIdeasAsync(ct);
+            var node = await _api.GetIdeasJsonAsync(ct);
+            if (_forgotten) return;
+            var page = TaskIdeasPage.From(node);
             Page = page; Loaded = true; Error = null;
+            if (_cacheFile is not null)
+            {
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(_cacheFile)!);
+                    File.WriteAllText(_cacheFile, node.ToJsonString());
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+            }
             // If the file dropped an id we had hidden locally, stop hiding it — the deck says it has moved on.
             var liveIds = page.Ideas.Select(i => i.Id).ToHashSet(StringComparer.Ordinal);
             _decided.RemoveWhere(id => !liveIds.Contains(id));

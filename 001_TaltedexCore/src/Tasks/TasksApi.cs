@@ -109,7 +109,15 @@ public sealed class TasksApi
     /// <summary>The filed ideas: how many there are and what they say. [TaskIdeasPage.From] reads the
     /// envelope.</summary>
     public async Task<TaskIdeasPage> GetIdeasAsync(CancellationToken ct = default)
-        => TaskIdeasPage.From(await Rest.JsonAsync(HttpMethod.Get, Base + "/ideas", ct: ct));
+        => TaskIdeasPage.From(await GetIdeasJsonAsync(ct));
+
+    /// <summary>The ideas envelope as sent, for a copy kept on disk.</summary>
+    public Task<JsonNode> GetIdeasJsonAsync(CancellationToken ct = default)
+        => Rest.JsonAsync(HttpMethod.Get, Base + "/ideas", ct: ct);
+
+    /// <summary>What the idea sources picker can offer: the connectors set up and the bots.</summary>
+    public async Task<TaskIdeasAvailableSources> GetIdeasSourcesAsync(CancellationToken ct = default)
+        => TaskIdeasAvailableSources.From(await Rest.JsonAsync(HttpMethod.Get, Base + "/ideas/sources", ct: ct));
 
     /// <summary>Make an idea a real task through the gateway's own promote route. Returns the new task,
     /// read either from the answer itself or from its `task` field.</summary>

@@ -194,6 +194,8 @@ public sealed partial class TasksStore
 
             // One Raise covers tasks, goal and offers.
             Raise();
+            // A plan taken is told apart, so its goal's lead can be handed the plan.
+            if (ans.Offer is { Kind: "plan" } plan) NotePlanTaken(plan);
             return ans;
         }
         catch (Exception e)

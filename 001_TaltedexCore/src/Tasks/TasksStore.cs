@@ -198,6 +198,7 @@ public sealed partial class TasksStore
             }
 
             Adopt(fresh, answer.Rev, answer.Settings, leftAt);
+            NoteRead();
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {

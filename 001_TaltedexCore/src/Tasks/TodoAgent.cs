@@ -81,6 +81,15 @@ public sealed record TodoSettings(bool Enabled = true, string Capture = "ask", s
     public string? IdeasBot { get; init; }
     public string? IdeasAt { get; init; }
     public int? IdeasMax { get; init; }
+    /// <summary>Where suggestions look, which bots suggest, and the note they read first; null
+    /// when unset, and then left out of the wire.</summary>
+    public TodoIdeasSources? IdeasSources { get; init; }
+    public IReadOnlyList<string>? IdeasBots { get; init; }
+    public string? IdeasNote { get; init; }
+
+    /// <summary>The bots that suggest: the chosen list, else the one ideas bot, else none.</summary>
+    public IReadOnlyList<string> ActiveIdeasBots =>
+        IdeasBots is { Count: > 0 } bots ? bots : IdeasBot is { Length: > 0 } one ? [one] : [];
 
     /// <summary>
     /// Each missing field falls back to the same default as the property initialisers, e.g. a file
@@ -96,7 +105,10 @@ public sealed record TodoSettings(bool Enabled = true, string Capture = "ask", s
         Ideas = J.Bool(n, "ideas"),
         IdeasBot = J.Str(n, "ideas_bot"),
         IdeasAt = J.Str(n, "ideas_at"),
-        IdeasMax = J.Int(n, "ideas_max") is { } m ? (int)m : null
+        IdeasMax = J.Int(n, "ideas_max") is { } m ? (int)m : null,
+        IdeasSources = J.Get(n, "ideas_sources") is JsonObject sources ? TodoIdeasSources.From(sources) : null,
+        IdeasBots = J.Arr(n, "ideas_bots")?.Select(J.AsString).OfType<string>().Where(b => b.Length > 0).ToArray(),
+        IdeasNote = J.Str(n, "ideas_note"),
     };
 
     public JsonObject Wire()
@@ -107,6 +119,9 @@ public sealed record TodoSettings(bool Enabled = true, string Capture = "ask", s
         if (IdeasBot is { } ideasBot) o["ideas_bot"] = ideasBot;
         if (IdeasAt is { } ideasWhen) o["ideas_at"] = ideasWhen;
         if (IdeasMax is { } ideasMax) o["ideas_max"] = ideasMax;
+        if (IdeasSources is { } ideasSources) o["ideas_sources"] = ideasSources.Wire();
+        if (IdeasBots is { } ideasBots) o["ideas_bots"] = new JsonArray([.. ideasBots.Select(b => (JsonNode)b)]);
+        if (IdeasNote is { } ideasNote) o["ideas_note"] = ideasNote;
         return o;
     }
 }

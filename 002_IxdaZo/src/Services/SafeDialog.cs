@@ -1,6 +1,6 @@
 /*
- * Shows content dialogs one at a time. WinUI allows one open ContentDialog per window and throws
- * when a second one opens, so each call waits its turn behind the dialog already showing. A dialog
+ * Shows content dialogs one at a time per window. WinUI allows one open ContentDialog per window and
+ * throws when a second one opens, so each call waits its turn behind the dialog already showing there. A dialog
  * with no root, or one asked for while the app is stopping, is not shown and answers None.
  */
 using System;
@@ -13,13 +13,14 @@ namespace IxdaZo.Services;
 
 public static class SafeDialog
 {
-    static readonly SemaphoreSlim Turn = new(1, 1);
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<XamlRoot, SemaphoreSlim> Turns = new();
 
     public static async Task<ContentDialogResult> ShowAsync(XamlRoot? root, ContentDialog dialog)
     {
         root ??= dialog.XamlRoot;
         if (root is null || AppShutdown.Stopping) return ContentDialogResult.None;
-        await Turn.WaitAsync();
+        var turn = Turns.GetValue(root, _ => new SemaphoreSlim(1, 1));
+        await turn.WaitAsync();
         try
         {
             // The window may have closed while this dialog waited.
@@ -34,7 +35,7 @@ public static class SafeDialog
         }
         finally
         {
-            Turn.Release();
+            turn.Release();
         }
     }
 }

@@ -29,7 +29,7 @@ public static class SettingsFeature
         // One preference store for the whole app: every area reads
         // and writes the same file.
         ChatPrefs.Store = FilePreferences.Shared;
-        ChatIntro.Store = FilePreferences.Shared;
+        Taltedex.Core.Chat.ChatIntro.Store = FilePreferences.Shared;
         DefaultProjectFolder.Store = FilePreferences.Shared;
         ThemeService.Install();
         Services.AppLog.Noted += ErrorLog.Note;
@@ -193,10 +193,10 @@ public static class SettingsFeature
     public static GatewayInfo Gateway()
     {
         var c = AppState.Client;
-        // When signed out, the readout shows Failed with no host, zero bots and no version.
+        // When signed out, the readout shows SignedOut with no host, zero bots and no version.
         if (c is null)
             return new("Not Signed In", "",
-                GatewayConnection.Failed, 0, null);
+                GatewayConnection.SignedOut, 0, null);
         var name = AppState.Gateways.CurrentTitle;
         var host = GatewayNaming.Host(c.Session.Address.Base, true);
         // A blank gateway title falls back to the host string computed above.
@@ -210,19 +210,19 @@ public static class SettingsFeature
     }
 
     /// <summary>
-    /// The readout, read off the socket: Running when open, Starting
+    /// The readout, read off the socket: Ready when open, Connecting
     /// while connecting, Reconnecting when closed after having been
-    /// open, Stopped when closed before ever opening, else Failed.
+    /// open, Offline when closed before ever opening, else SignedOut.
     /// </summary>
     private static GatewayConnection Connection(ConnectionState s)
         => s switch
         {
-            ConnectionState.Open => GatewayConnection.Running,
-            ConnectionState.Connecting => GatewayConnection.Starting,
+            ConnectionState.Open => GatewayConnection.Ready,
+            ConnectionState.Connecting => GatewayConnection.Connecting,
             ConnectionState.Offline
             => _wasOpen ? GatewayConnection.Reconnecting
-                        : GatewayConnection.Stopped,
-            _ => GatewayConnection.Failed,
+                        : GatewayConnection.Offline,
+            _ => GatewayConnection.SignedOut,
         };
 
     /// <summary>

@@ -379,7 +379,7 @@ public sealed class SettingsPage : Page
 
         var statusRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         // Any state other than the three named ones is shown orange.
-        statusRow.Children.Add(new Ellipse { Width = 7, Height = 7, Fill = Kit.B(info.State switch { GatewayConnection.Running => "HQGreenBrush", GatewayConnection.NotReachable => "HQRedBrush", GatewayConnection.Unrecognized => "TextFillColorTertiaryBrush", _ => "HQOrangeBrush" }), VerticalAlignment = VerticalAlignment.Center });
+        statusRow.Children.Add(new Ellipse { Width = 7, Height = 7, Fill = Kit.B(info.State switch { GatewayConnection.Ready => "HQGreenBrush", GatewayConnection.Offline => "HQRedBrush", GatewayConnection.SignedOut => "TextFillColorTertiaryBrush", _ => "HQOrangeBrush" }), VerticalAlignment = VerticalAlignment.Center });
         statusRow.Children.Add(new TextBlock
         {
             Text = SettingsWords.StatusLine(info.State, info.Bots, info.Version), FontSize = 12,
@@ -609,7 +609,7 @@ public sealed class SettingsPage : Page
         // A target that matches none of the cases above and has no pane does nothing further.
         if (SettingsPanes.PageFor(this, target) is { } page)
         {
-            Push(page.Title, page.Make);
+            Push(page.Title, page.Build);
         }
     }
 
@@ -644,7 +644,7 @@ public sealed class SettingsPage : Page
     void RunFileAction(string target)
     {
         // Queued at low priority so the pane's cards get to mount first.
-        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, async () =>
+        DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, async () =>
         {
             // 40 tries of 50 ms each gives a wait of at most two seconds for About's file actions
             // to be set and their host loaded.

@@ -237,7 +237,7 @@ internal static partial class SettingsPanes
                     ChatDisplaySettings.Reactions, on => ChatDisplaySettings.Reactions = on, "row:message-reactions", changed: true),
                 Kit.Toggle(null, "Greeting on Empty Chats",
                     null,
-                    ChatIntro.IsOn, on => ChatIntro.IsOn = on, "row:intro-splash", changed: true),
+                    Taltedex.Core.Chat.ChatIntro.IsOn, on => Taltedex.Core.Chat.ChatIntro.IsOn = on, "row:intro-splash", changed: true),
             ]),
             Kit.Section("Toolbar & Navigation", null, [
                 Kit.Toggle("\uE8B7", "Files Button in Chats",

@@ -87,8 +87,8 @@ internal sealed class SettingsWindow : Window
     {
         var plan = SettingsWindowPlan.Open(Navigator.Listening && App.Window is not null && AppState.Client is not null,
             Registry.Open is not null, argument);
-        // Refused before a window is made or focused.
-        if (plan.Outcome == SettingsWindowOutcome.RefusedForAutomation) return false;
+        // Without a main window the settings stay in its frame: no window is made or focused.
+        if (plan.Outcome == SettingsWindowOutcome.InMainWindow) return false;
         var result = Registry.Show(() => new SettingsWindow(argument));
         switch (result.Outcome)
         {
@@ -96,7 +96,7 @@ internal sealed class SettingsWindow : Window
                 AppLog.Note("mac", "settings window: open");
                 result.Window.Activate();
                 return true;
-            case FileWindowOutcome.Focused:                  // Asked for twice, it's one Settings, not two.
+            case FileWindowOutcome.BroughtForward:                  // Asked for twice, it's one Settings, not two.
                 AppLog.Note("mac", "settings window: to the front");
                 var window = result.Window;
                 // Only the already-open window needs the section applied here. A new window gets
@@ -168,7 +168,7 @@ internal sealed class SettingsWindow : Window
             double scale = App.Window?.Content?.XamlRoot?.RasterizationScale ?? 1.0;
             var wanted = SettingsWindowLayout.Decode(FilePreferences.Shared.Get("hqn.settings.windowFrame"), 320, 240);
             var owner = App.Window;
-            var parent = owner is null ? null
+            var parent = owner is null ? (WindowFrame?)null
                 : new WindowFrame(owner.AppWindow.Position.X, owner.AppWindow.Position.Y, owner.AppWindow.Size.Width, owner.AppWindow.Size.Height);
 
             // The work area of the screen it wants to be on: the one it was left on, or the main window's (or the primary).
@@ -208,9 +208,9 @@ internal sealed class SettingsWindow : Window
         void add(VirtualKey key, VirtualKeyModifiers mods, TypedEventHandler<KeyboardAccelerator, KeyboardAcceleratorInvokedEventArgs> handler)
         { var a = new KeyboardAccelerator { Key = key }; if (mods != VirtualKeyModifiers.None) a.Modifiers = mods; a.Invoked += handler; _root.KeyboardAccelerators.Add(a); }
         add(VirtualKey.Escape, VirtualKeyModifiers.None, (_, e) => OnKey(SettingsWindowKeyPress.Escape, e));
-        add(VirtualKey.W, VirtualKeyModifiers.Control, (_, e) => OnKey(SettingsWindowKeyPress.CloseWindow, e));
+        add(VirtualKey.W, VirtualKeyModifiers.Control, (_, e) => OnKey(SettingsWindowKeyPress.CtrlW, e));
         // Ctrl with this key asks for Settings again, which only brings this window forward.
-        add((VirtualKey)188, VirtualKeyModifiers.Control, (_, e) => OnKey(SettingsWindowKeyPress.OpenSettings, e));
+        add((VirtualKey)188, VirtualKeyModifiers.Control, (_, e) => OnKey(SettingsWindowKeyPress.CtrlComma, e));
         // Hidden, so the shortcuts aren't shown in tooltips.
         _root.KeyboardAcceleratorPlacementMode = KeyboardAcceleratorPlacementMode.Hidden;
     }
@@ -223,12 +223,12 @@ internal sealed class SettingsWindow : Window
         switch (SettingsWindowKeys.Route(press, popup, page?.Searching ?? false, page?.CanGoBack ?? false))
         {
             case SettingsWindowKeyAction.CloseWindow: e.Handled = true; AppLog.Note("keys", "close window (settings)"); Close(); break;
-            case SettingsWindowKeyAction.LeaveSearch: e.Handled = true; page!.ClearSearch(); break;
+            case SettingsWindowKeyAction.ClearSearch: e.Handled = true; page!.ClearSearch(); break;
             case SettingsWindowKeyAction.GoBack: e.Handled = true; page!.Back(); break;
-            case SettingsWindowKeyAction.OpenWindow: e.Handled = true; Open(null); break;
+            case SettingsWindowKeyAction.BringForward: e.Handled = true; Open(null); break;
             // An ignored Escape stays unhandled so it passes on. Other ignored keys are swallowed
             // here.
-            case SettingsWindowKeyAction.Ignore: e.Handled = press != SettingsWindowKeyPress.Escape; break;
+            case SettingsWindowKeyAction.Nothing: e.Handled = press != SettingsWindowKeyPress.Escape; break;
             default: e.Handled = false; break;
         }
     }

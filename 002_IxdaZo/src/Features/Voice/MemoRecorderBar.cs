@@ -280,12 +280,16 @@ public sealed class MemoRecorderBar : UserControl
         };
     }
 
+    /// <summary>Whether the composer's '+' stays beside the review row: attachments can still be
+    /// staged to go with the memo until it is being sent.</summary>
+    public bool RecorderKeepsPlus => _controller.State.Phase != MemoPhase.Ending;
+
     /// <summary>The review state's automation default button: send.</summary>
     public void FocusPrimary() => _sendBtn.Focus(FocusState.Programmatic);
 
     /// <summary>Folds controller state into the visuals (idempotent — safe
     /// to call repeatedly).</summary>
-    public void Refresh(IMemoChatHost host)
+    public void Refresh(IMemoChatHost host, bool attachmentsPreparing = false)
     {
         // When the controller is inactive for this host, the bar hides and the transcript is
         // cleared.
@@ -353,7 +357,8 @@ public sealed class MemoRecorderBar : UserControl
         // controller from these buttons until the phase changes.
         _deleteBtn.IsEnabled = !submitting;
         _stopBtn.IsEnabled = !submitting;
-        _sendBtn.IsEnabled = !submitting;
+        // Send also waits while staged attachments are still preparing, since they go with the memo.
+        _sendBtn.IsEnabled = !submitting && !attachmentsPreparing;
         // Stop and play never show together. Review swaps stop for play, and stop reappears when
         // leaving review.
         _stopBtn.Visibility = reviewing ? Visibility.Collapsed : Visibility.Visible;

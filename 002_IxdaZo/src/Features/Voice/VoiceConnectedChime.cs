@@ -99,7 +99,7 @@ public static class VoiceConnectedChime
         {
             try
             {
-                using var player = new WinMmWaveOutPlayer(SampleRate, channelCount: 1);
+                using var player = new WinMmWaveOutPlayer(SampleRate, channels: 1);
                 // The buffer lasts 280 ms, and the sleep below waits 320 ms.
                 player.Write(ChimePcm.Value);
                 // Allow the device to finish draining the wave buffer before we tear

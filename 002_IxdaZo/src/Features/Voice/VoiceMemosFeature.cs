@@ -79,7 +79,7 @@ public static class VoiceMemosFeature
         // audio device therefore gives callers null instead of an exception.
         try
         {
-            // Sessions, uploads, sheet source and context are passed as null. Cache files go under
+            // Sessions, uploads, queued paths and context keep their defaults. Cache files go under
             // the app root's "cache" folder, and player state goes in memo-player.json at the
             // root.
             _wiring = MemoAppWiring.Build(
@@ -88,15 +88,11 @@ public static class VoiceMemosFeature
                     WindowsVoiceAudio.FolderGuard),
                 input: WindowsVoiceAudio.MemoInput,
                 output: WindowsVoiceAudio.MemoOutput,
-                system: WindowsVoiceAudio.SystemEvents,
-                preferences: FilePreferences.Shared,
-                playerStore: new JsonFileStore(
+                events: WindowsVoiceAudio.SystemEvents,
+                prefs: FilePreferences.Shared,
+                playerDefaults: new JsonFileStore(
                     System.IO.Path.Combine(IxdaZo.Services.AppPaths.Root, "memo-player.json")),
-                windowActive: WindowsVoiceAudio.IsWindowActive,
-                sessions: null,
-                uploads: null,
-                sheetSource: null,
-                currentContext: null);
+                appActive: WindowsVoiceAudio.IsWindowActive);
             // Adopts an account that was already signed in before the wiring existed, because
             // earlier SignedIn forwards were dropped by Run while _wiring was null.
             var client = AppState.Client;
@@ -222,7 +218,7 @@ public static class VoiceMemosFeature
         /// All controller, store and player callbacks are re-posted through this queue, because
         /// they update controls.
         /// </summary>
-        private readonly DispatcherQueue _queue;
+        private readonly Microsoft.UI.Dispatching.DispatcherQueue _queue;
 
         private readonly MemoMicControl _mic;
         private readonly MemoRecorderBar _recorderBar;
@@ -250,7 +246,7 @@ public static class VoiceMemosFeature
             _attachments = AttachmentsFeature.CenterFor(ctx.Session.Client);
             // The constructor must run on the page's UI thread, because the queue captured here is
             // the one every later update is posted to.
-            _queue = DispatcherQueue.GetForCurrentThread();
+            _queue = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
 
             // The session adopts the account's memo stores unless it already has some.
             if (ctx.Session.MemoStores is null) ctx.Session.MemoStores = wiring.Stores;
@@ -260,9 +256,9 @@ public static class VoiceMemosFeature
             // whenever the composer is in any focus state except Unfocused.
             _mic = new MemoMicControl(
                 controller: () => _wiring.Controller,
-                makeTarget: MakeTarget,
-                liveWidth: () => ctx.Composer.ActualWidth > 0 ? ctx.Composer.ActualWidth : 340,
-                isScreenFocused: () => ctx.Composer.FocusState != FocusState.Unfocused
+                target: MakeTarget,
+                composerWidth: () => ctx.Composer.ActualWidth > 0 ? ctx.Composer.ActualWidth : 340,
+                keyboardUp: () => ctx.Composer.FocusState != FocusState.Unfocused
             );
             // Starting any recording stops model TTS before the mic opens.
             _mic.BeforeRecordStart += () =>
@@ -270,7 +266,7 @@ public static class VoiceMemosFeature
                 // Read-aloud, an active talk session and active dictation are all ended before
                 // capture starts, so no other audio feature runs while the mic is open.
                 ReadAloudFeature.Center.Stop();
-                if (TalkFeature.Controller.IsActive) TalkFeature.Controller.End(TalkEnd.MemoStart);
+                if (TalkFeature.Controller.IsActive) TalkFeature.Controller.End(TalkEnd.Replaced);
                 if (DictationFeature.Controller.IsActive) DictationFeature.Controller.Cancel();
             };
             // The row is bound to the app-wide controller and player, not to per-screen copies.
@@ -412,10 +408,10 @@ public static class VoiceMemosFeature
         /// True = handled; false = let the composer do its normal send.</summary>
         private bool HandleComposerSend(string typed)
         {
-            // Only Recording or Review on this screen counts as live. A TranscribingNow phase, or
+            // Only Holding, Locked or Review on this screen counts as live. Any other phase, or
             // a recording owned by another screen, falls through to the draft path.
             var live = _wiring.Controller.IsActive(this)
-                && _wiring.Controller.State.Phase is MemoPhase.Recording or MemoPhase.Review;
+                && _wiring.Controller.State.Phase is MemoPhase.Holding or MemoPhase.Locked or MemoPhase.Review;
             if (live)
             {
                 // While attachments are still preparing, the send is swallowed (true). This keeps
@@ -449,6 +445,16 @@ public static class VoiceMemosFeature
             return (sent, sent.Count > 0 ? _attachments : null);
         }
 
+        /// <summary>The memo goes out first; staged attachments follow as their own message once
+        /// the gateway has taken it, so a refused memo keeps them back too.</summary>
+        private async Task SendMemoAsync(MemoFile memo, string typed, IReadOnlyList<DraftAttachment> attachments,
+            AttachmentCenter? sentCenter)
+        {
+            var outcome = await _ctx.Session.SendMemoAsync(memo, typed);
+            if (sentCenter is not null && outcome is SendOutcome.Sent or SendOutcome.Unconfirmed)
+                await _ctx.Session.SendAsync("", attachments, sentCenter);
+        }
+
         /// <summary>Send THIS screen's oldest draft via its own session.</summary>
         private bool SendCurrentDraft(string? typedOverride = null)
         {
@@ -471,7 +477,7 @@ public static class VoiceMemosFeature
             var (attachments, sentCenter) = TakeStagedAttachments();
             // The send is started without awaiting, so the screen refreshes right away rather than
             // after delivery.
-            _ = _ctx.Session.SendMemoAsync(draft, typed, attachments: attachments, sentCenter: sentCenter);
+            _ = SendMemoAsync(draft, typed, attachments, sentCenter);
             RefreshAll();
             return true;
         }
@@ -483,22 +489,22 @@ public static class VoiceMemosFeature
             _wiring.Controller.DismissNotice(Scope);
             switch (action)
             {
-                case MemoNoticeAction.Settings:
+                case MemoNoticeAction.OpenSettings:
                     VoiceMemosFeature.OpenMicrophoneSettings();
                     break;
                 case MemoNoticeAction.VoiceSettings:
                     SettingsWindows.Show("voice");
                     break;
-                case MemoNoticeAction.TryAgain:
+                case MemoNoticeAction.Retry:
                     // Starts a new recording for this screen.
                     if (MakeTarget() is { } target)
-                        _wiring.Controller.MemoDown(target, Math.Max(220, _ctx.Composer.ActualWidth), keyboardWasUp: true);
+                        _wiring.Controller.MemoDown(target, Math.Max(220, _ctx.Composer.ActualWidth), keyboardUp: true);
                     break;
-                case MemoNoticeAction.SearchAgain:
+                case MemoNoticeAction.RetryDictation:
                     // Dictation and talk are started for this chat context.
                     DictationFeature.StartDictation(_ctx);
                     break;
-                case MemoNoticeAction.TalkInstead:
+                case MemoNoticeAction.RetryTalk:
                     TalkFeature.StartTalk(_ctx);
                     break;
             }
@@ -522,7 +528,7 @@ public static class VoiceMemosFeature
                 if (typed.Length > 0) _ctx.Composer.Text = "";
                 // Attachments are taken exactly as on the draft path, from DraftScope.
                 var (attachments, sentCenter) = TakeStagedAttachments();
-                _ = _ctx.Session.SendMemoAsync(file, typed, attachments: attachments, sentCenter: sentCenter);
+                _ = SendMemoAsync(file, typed, attachments, sentCenter);
                 RefreshAll();
             });
         }
@@ -619,9 +625,9 @@ public static class VoiceMemosFeature
         {
             // Uses ShownPhase rather than State.Phase.
             var phase = _wiring.Controller.ShownPhase;
-            // For example, while Recording or TranscribingNow on this screen every leading button
+            // For example, while Holding or Locked on this screen every leading button
             // is hidden and disabled. On other screens, busy is false.
-            bool busy = activeHere && phase is MemoPhase.Recording or MemoPhase.TranscribingNow;
+            bool busy = activeHere && phase is MemoPhase.Holding or MemoPhase.Locked;
             bool reviewing = activeHere && phase == MemoPhase.Review;
             // During review, '+' stays only when the recorder row keeps it. Every other button is
             // collapsed.

@@ -11,7 +11,7 @@ internal static class WindowsAudioDevices
         // The system default is always first and stays listed even when enumeration fails.
         var routes = new List<TalkAudioRoute>
         {
-            new("default", "System Default", TalkRouteKind.System, true, true),
+            new("default", "System Default", TalkRouteKind.Default, true, true),
         };
         try
         {
@@ -67,7 +67,7 @@ internal static class WindowsAudioDevices
         // Order matters: a Bluetooth headset matches this rule before the headset rule below.
         if (n.Contains("bluetooth") || n.Contains("airpods") || n.Contains("buds") || n.Contains("hands-free")) return TalkRouteKind.Bluetooth;
         if (n.Contains("headphone") || n.Contains("headset") || n.Contains("earphone")) return TalkRouteKind.Headphones;
-        if (n.Contains("usb")) return TalkRouteKind.External;
-        return TalkRouteKind.System;
+        if (n.Contains("usb")) return TalkRouteKind.Usb;
+        return TalkRouteKind.Default;
     }
 }

@@ -48,7 +48,7 @@ internal sealed class WindowsDictationCapture : IDictationCapturing
         lock (_gate)
         {
             if (_capture is not null)
-                throw new DictationCaptureException(DictationCaptureError.SessionAlreadyActive, "Dictation is already running.");
+                throw new DictationCaptureException(DictationCaptureError.Busy, "Dictation is already running.");
             // The limit is floored at 10 s, so 3 becomes 10. It is enforced in OnBuffer, not by a
             // timer.
             _limit = Math.Max(10, limitSeconds);
@@ -69,7 +69,7 @@ internal sealed class WindowsDictationCapture : IDictationCapturing
                 // A failed start closes the stream and deletes the file, leaving state clear for
                 // another StartAsync.
                 CleanupLocked(deleteFile: true);
-                throw new DictationCaptureException(DictationCaptureError.EngineFailed, ex.Message);
+                throw new DictationCaptureException(DictationCaptureError.Failed, ex.Message);
             }
         }
         return Task.CompletedTask;
@@ -139,11 +139,11 @@ internal sealed class WindowsDictationCapture : IDictationCapturing
         // Events are raised outside the lock, on the waveIn thread.
         PcmCaptured?.Invoke(samples);
         LevelChanged?.Invoke(level, elapsed);
-        if (overLimit) Interrupted?.Invoke(DictationCaptureError.TimeLimitReached, "Reached the dictation time limit.");
+        if (overLimit) Interrupted?.Invoke(DictationCaptureError.Limit, "Reached the dictation time limit.");
     }
 
     private void OnError(Exception ex) =>
-        Interrupted?.Invoke(DictationCaptureError.EngineFailed, ex.Message);
+        Interrupted?.Invoke(DictationCaptureError.Failed, ex.Message);
 
     private void CleanupLocked(bool deleteFile)
     {

@@ -30,7 +30,7 @@ internal sealed class WindowsLiveVoiceTransport : ILiveVoiceTransport, IAsyncDis
         if (engine == TalkEngine.GrokLive)
         {
             if (grokSession is null)
-                throw new LiveVoiceException("Missing Grok Live session.", terminal: true);
+                throw new LiveVoiceException("Missing Grok Live session.", fatal: true);
             url = grokSession.WebSocketUrl;
             voice = grokSession.Voice;
             ws.Options.SetRequestHeader("Authorization", "Bearer " + grokSession.ClientSecret);
@@ -38,7 +38,7 @@ internal sealed class WindowsLiveVoiceTransport : ILiveVoiceTransport, IAsyncDis
         else
         {
             if (gptLease is null)
-                throw new LiveVoiceException("Missing GPT Live lease.", terminal: true);
+                throw new LiveVoiceException("Missing GPT Live lease.", fatal: true);
             // A lease without an endpoint falls back to the public realtime URL. Its model and
             // voice fall back to fixed defaults when null.
             url = gptLease.Endpoint ?? new Uri("wss://api.openai.com/v1/realtime?model=" + Uri.EscapeDataString(gptLease.Model ?? "gpt-4o-realtime-preview"));
@@ -53,10 +53,10 @@ internal sealed class WindowsLiveVoiceTransport : ILiveVoiceTransport, IAsyncDis
         _ws = ws;
         _rxCts = new CancellationTokenSource();
 
-        // The first control message: voice, instructions and, for GPT, barge-in.
+        // The first control message: voice and instructions (GPT's frame carries barge-in itself).
         var first = engine == TalkEngine.GrokLive
             ? GrokLiveWire.SessionUpdate(voice, instructions)
-            : LiveVoiceWire.SessionUpdate(voice, instructions, bargeIn: true);
+            : LiveVoiceWire.SessionUpdate(voice, instructions);
         await SendControlAsync(first, ct);
         // Not awaited. The loop reports its own end as a Closed event rather than through a task.
         _ = ReceiveLoopAsync(ws, _rxCts.Token);
@@ -66,7 +66,7 @@ internal sealed class WindowsLiveVoiceTransport : ILiveVoiceTransport, IAsyncDis
     {
         if (pcm24k.IsEmpty) return;
         // Each chunk goes out as its own append message, in order, through the same send gate.
-        foreach (var chunk in LiveVoiceWire.ChunkPcm(pcm24k.Span, maxBytes: 4800))
+        foreach (var chunk in LiveVoiceWire.ChunkPcm(pcm24k.Span, chunkBytes: 4800))
         {
             var j = _engine == TalkEngine.GrokLive
                 ? GrokLiveWire.AudioAppend(chunk)

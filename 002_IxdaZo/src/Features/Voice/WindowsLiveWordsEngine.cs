@@ -13,7 +13,7 @@ internal sealed class WindowsLiveWordsEngine : ILiveWordsListening
     string _pending = "";
     bool _running;
 
-    public LiveWordsSource Source => LiveWordsSource.WindowsPreview;
+    public LiveWordsSource Source => LiveWordsSource.Device;
 
     public bool IsAvailable
     {

@@ -24,7 +24,7 @@ public sealed class WindowsMemoAudioInput : IMemoAudioInput, IMemoAudioFormat
                 // Only whether an input device exists is checked.
                 return WinMm.waveInGetNumDevs() > 0
                     ? MemoMicPermission.Granted
-                    : MemoMicPermission.NoDevice;
+                    : MemoMicPermission.Denied;
             }
             catch (Exception)
             {

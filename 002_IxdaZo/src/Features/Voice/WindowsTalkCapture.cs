@@ -46,7 +46,7 @@ internal sealed class WindowsTalkCapture : ITalkCapturing
             // A second start while running is a no-op, unlike dictation, which throws.
             if (_capture is not null) return Task.CompletedTask;
             if (WinMm.waveInGetNumDevs() == 0)
-                throw new TalkCaptureException(TalkCaptureError.NoMicrophone, "No microphone device was found.");
+                throw new TalkCaptureException(TalkCaptureError.DeviceUnavailable, "No microphone device was found.");
             // Resetting before the new capture keeps leftovers of a previous utterance out of the
             // next take.
             _core.Reset(); // fresh utterance
@@ -61,7 +61,7 @@ internal sealed class WindowsTalkCapture : ITalkCapturing
             catch (Exception ex)
             {
                 cap.Dispose();
-                throw new TalkCaptureException(TalkCaptureError.EngineFailed, ex.Message);
+                throw new TalkCaptureException(TalkCaptureError.Failed, ex.Message);
             }
         }
         return Task.CompletedTask;
@@ -93,7 +93,7 @@ internal sealed class WindowsTalkCapture : ITalkCapturing
         // Stop tolerates repeats, so an error after an explicit stop is harmless before Failed is
         // raised.
         Stop();
-        Failed?.Invoke(TalkCaptureError.EngineFailed, ex.Message);
+        Failed?.Invoke(TalkCaptureError.Failed, ex.Message);
     }
 
     public void Dispose() => Stop();
