@@ -101,7 +101,11 @@ public sealed partial class GatewayStandIn
             await next(ctx);
             var status = ctx.Response.StatusCode;
             var level = status >= 500 ? "ERROR" : status >= 400 ? "WARNING" : "INFO";
-            lock (_log) _log.Add($"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} {level} gateway: {ctx.Request.Method} {ctx.Request.Path} {status}");
+            lock (_log)
+            {
+                _log.Add($"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} {level} gateway: {ctx.Request.Method} {ctx.Request.Path} {status}");
+                if (_log.Count > 2000) _log.RemoveAt(0);
+            }
         });
         app.MapGet("/api/logs", (HttpRequest r) =>
         {

@@ -39,4 +39,24 @@ public sealed class CodingTests
         Assert.True(await store.MarkClosedAsync("default", chat, true));
         Assert.Equal(SessionPRState.Closed, store.StatusFor("default:" + chat)!.State);
     }
+
+    [Fact]
+    public async Task AFolderWithoutGitIsRefusedInWordsAndALinkedRepositoryMakesACodingProjectForTheNextStore()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        await using var client = await Signed.InAsync(gw.Url);
+        var store = new CodingStore(new CodingApi(new GatewaySessionRest(client.Session)), new MemoryStore());
+
+        var refused = await Assert.ThrowsAsync<SessionPRRepoException>(() => store.LinkRepoAsync(new SessionPRRepo("web", gw.Workspace)));
+        Assert.Equal((SessionPRRepoErrorKind.NotARepository, "That folder isn’t a Git repository."), (refused.Kind, refused.Message));
+        GatewayStandIn.CommitAll(gw.Workspace);
+        await store.LinkRepoAsync(new SessionPRRepo("web", gw.Workspace, PublicRepo: "acme/web"));
+
+        var later = new CodingStore(new CodingApi(new GatewaySessionRest(client.Session)));
+        await later.RefreshReposAsync();
+        Assert.Equal(("acme/web", true), (later.RepoFor("web")!.PublicRepo, later.SettingsFor("web").CodingProject));
+        await later.UnlinkRepoAsync("web");
+        await store.RefreshReposAsync();
+        Assert.Null(store.RepoFor("web"));
+    }
 }

@@ -1083,6 +1083,9 @@ public sealed class BrowserViewerController : IBrowserStageHost
         }));
     }
 
+    /// <summary>Ask the main bot to update the add-on, for an offer taken where the app can't update it itself.</summary>
+    public void AskForUpdate() => Install(UpdatePrompt);
+
     public void OpenPlugins()
     {
         if (Closing || OpenPluginsAction is null) return;

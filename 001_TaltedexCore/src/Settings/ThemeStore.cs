@@ -112,6 +112,8 @@ public sealed class ThemeStore(IPreferences prefs)
 
     public void SetHighContrast(bool on) => prefs.Set(Key.HighContrast, on ? "true" : null);
 
+    public void SetPlainReplies(bool plain) => prefs.Set(Key.PlainReplies, plain ? "true" : null);
+
     public void SetUiScale(int percent) =>
         prefs.Set(Key.UiScale, percent == DefaultScale ? null : percent.ToString(CultureInfo.InvariantCulture));
 

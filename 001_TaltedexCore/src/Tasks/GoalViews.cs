@@ -17,6 +17,9 @@ public static class GoalOffers
     /// <summary>The proposal's plain-words sources for the setup. Empty when the proposal named none.</summary>
     public static IReadOnlyList<string> BuiltOnLines(TodoOffer offer) => offer.Plan?.BuiltOn ?? [];
 
+    /// <summary>"1 milestone", "3 milestones".</summary>
+    public static string MilestoneCount(int milestones) => milestones == 1 ? "1 milestone" : $"{milestones} milestones";
+
     /// <summary>The rows of the proposal — the goal, why, the number, and the due date — skipping
     /// anything left blank.</summary>
     public static IReadOnlyList<GoalSetupRow> SetupRows(GoalPlanSetup plan, DateTimeOffset now, TimeZoneInfo zone)

@@ -142,6 +142,9 @@ public static class TodoOfferRules
         return Array.Empty<TodoOfferButton>();
     }
 
+    /// <summary>"1 task", "3 tasks".</summary>
+    public static string Count(int tasks) => tasks == 1 ? "1 task" : $"{tasks} tasks";
+
     /// <summary>The settled receipt's label for an offer's final status; empty for any other status.</summary>
     public static string DoneLabel(TodoOffer offer) => offer.Status switch
     {

@@ -493,4 +493,89 @@ public static class TodoViews
         // The cap of 10 applies after duplicates and empty pieces are dropped.
         return output.Take(10).ToList();
     }
+
+    /// <summary>The groups with the tasks of someday goals kept off Today, so a goal parked for
+    /// later doesn't crowd the day.</summary>
+    public static List<TodoGroup> Groups(IReadOnlyList<TodoTask> tasks, TodoView view, IReadOnlyList<TodoUserSection> sections,
+        IReadOnlyList<string> bots, DateTimeOffset now, TimeZoneInfo zone, string sort, IReadOnlySet<string>? somedayGoals)
+        => Groups(view.Key == "today" && somedayGoals is { Count: > 0 } parked
+            ? [.. tasks.Where(t => t.Goal is not { } goal || !parked.Contains(goal))] : tasks,
+            view, sections, bots, now, zone, sort);
+
+    /// <summary>One day of the week strip: today's groups for today, otherwise that day's
+    /// Upcoming group.</summary>
+    public static List<TodoGroup> DayGroups(IReadOnlyList<TodoTask> tasks, string dayKey, IReadOnlyList<TodoUserSection> sections,
+        IReadOnlyList<string> bots, DateTimeOffset now, TimeZoneInfo zone, string sort, IReadOnlySet<string>? somedayGoals)
+        => dayKey == DayKey(TodoDates.LocalDay(now, zone))
+            ? Groups(tasks, TodoView.Today, sections, bots, now, zone, sort, somedayGoals)
+                .Where(g => g.Kind != TodoGroupKind.Done && !g.Kind.IsNext).ToList()
+            : Groups(tasks, TodoView.Upcoming, sections, bots, now, zone, sort, somedayGoals)
+                .Where(g => g.Kind.Arg == dayKey).ToList();
+
+    /// <summary>The empty words of a picked day: "Nothing planned for Tomorrow."</summary>
+    public static string DayEmptyText(string dayKey, DateTimeOffset now, TimeZoneInfo zone)
+        => TodoDates.Day(dayKey, zone) is { } day
+            ? "Nothing planned for " + TodoWords.Day(day, now, zone) switch
+            {
+                "Today" => "today",
+                "Tomorrow" => "tomorrow",
+                var other => DayHeading(dayKey, now, zone).Title is var title && title == other ? other : title,
+            } + "."
+            : "Nothing planned for this day.";
+
+    /// <summary>The week strip's title: "Jun 2 – 8", across a month "Jun 30 – Jul 6", and with the
+    /// year when it isn't this year's.</summary>
+    public static string WeekRangeTitle(IReadOnlyList<DateTimeOffset> days, TimeZoneInfo zone)
+    {
+        if (days.Count == 0) return "";
+        var first = TimeZoneInfo.ConvertTime(days[0], zone);
+        var last = TimeZoneInfo.ConvertTime(days[^1], zone);
+        var thisYear = TimeZoneInfo.ConvertTime(DateTimeOffset.Now, zone).Year;
+        var end = first.Month == last.Month ? last.ToString("%d", En) : last.ToString("MMM d", En);
+        var year = last.Year != thisYear ? ", " + last.Year : "";
+        return first.ToString("MMM d", En) + " – " + end + year;
+    }
+
+    /// <summary>The logbook: done tasks matching the query, grouped by the day they were done,
+    /// newest first ("Today", "Yesterday", then the date).</summary>
+    public static List<TodoLogbookGroup> Logbook(IReadOnlyList<TodoTask> tasks, string? query, DateTimeOffset now, TimeZoneInfo zone)
+    {
+        DateTimeOffset Finished(TodoTask t) => TodoDates.Moment(t.DoneAt) ?? TodoDates.Moment(t.UpdatedAt)
+            ?? TodoDates.Moment(t.CreatedAt) ?? DateTimeOffset.MinValue;
+        return TodoSections.Filtered(tasks.Where(t => t.IsDone), query ?? "")
+            .OrderByDescending(Finished).ThenByDescending(t => t.Id, StringComparer.Ordinal)
+            .GroupBy(t => DayKey(TodoDates.LocalDay(Finished(t), zone)))
+            .Select(g => new TodoLogbookGroup(g.Key,
+                Finished(g.First()) == DateTimeOffset.MinValue ? "Earlier" : TodoWords.Day(Finished(g.First()), now, zone), [.. g]))
+            .ToList();
+    }
+
+    /// <summary>The title a bot suggests, while it still answers the title it was suggested for
+    /// and differs from it; null otherwise.</summary>
+    public static string? CurrentSuggestedTitle(TodoTask task)
+        => task.SuggestedTitle?.Trim() is { Length: > 0 } suggested && suggested != task.Title.Trim()
+           && (task.SuggestedForTitle is null || task.SuggestedForTitle == task.Title)
+            ? suggested : null;
+
+    /// <summary>"Starts Tomorrow": the planned day, when the task has one.</summary>
+    public static string? StartWords(TodoTask task, DateTimeOffset now, TimeZoneInfo zone)
+        => task.Starts is { Length: >= 10 } starts && TodoDates.Day(starts[..10], zone) is { } day
+            ? "Starts " + TodoWords.Day(day, now, zone) : null;
+
+    /// <summary>The links the helper left for you to act on while it waits on you.</summary>
+    public static IReadOnlyList<TodoMade> AskActionLinks(TodoTask task)
+        => WaitsOnYou(task) ? [.. task.Made.Where(m => m.IsLink && m.LinkUrl is not null && !m.IsYours)] : [];
+
+    /// <summary>Every tag on the board, each once, in order.</summary>
+    public static IReadOnlyList<string> AllTags(IEnumerable<TodoTask> tasks)
+        => [.. tasks.SelectMany(t => t.Tags).Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase)];
+
+    /// <summary>The row's priority mark: "!" to "!!!"; null without a priority.</summary>
+    public static string? PriorityMark(int priority) => priority switch
+    {
+        <= 0 => null,
+        1 => "!",
+        2 => "!!",
+        _ => "!!!",
+    };
 }

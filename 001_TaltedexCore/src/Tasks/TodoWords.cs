@@ -54,9 +54,14 @@ public static class TodoWords
         return due.HasTime ? day + ", " + Clock(due.Date, zone) : day;
     }
 
+    /// <summary>The custom repeat rules offered where the gateway takes them.</summary>
+    public static readonly string[] CustomRepeatPresets = ["biweekly", "quarterly"];
+
     /// <summary>A repeat rule's name for the screen.</summary>
     public static string RepeatLabel(string? rule) => rule switch
     {
+        "biweekly" => "Every 2 Weeks",
+        "quarterly" => "Every 3 Months",
         "daily" => "Every Day",
         "weekdays" => "Every Weekday",
         "weekly" => "Every Week",
@@ -85,5 +90,38 @@ public static class TodoWords
         // their capitals.
         var lower = day is "Today" or "Yesterday" ? day.ToLowerInvariant() : day;
         return "Completed " + lower + ", " + Clock(when, zone);
+    }
+
+    /// <summary>How long ago a written moment was: "just now", "5m ago", "3h ago", then the day
+    /// ("Yesterday", "Jun 2"); "" when it doesn't read as a moment.</summary>
+    public static string Ago(string? at, DateTimeOffset now, TimeZoneInfo zone)
+    {
+        if (TodoDates.Moment(at) is not { } when) return "";
+        var span = now - when;
+        if (span < TimeSpan.FromMinutes(1)) return "just now";
+        if (span < TimeSpan.FromHours(1)) return $"{(int)span.TotalMinutes}m ago";
+        if (TodoDates.LocalDay(when, zone) == TodoDates.LocalDay(now, zone)) return $"{(int)span.TotalHours}h ago";
+        return Day(when, now, zone);
+    }
+
+    /// <summary>When the task came to its state, as Ago words; null without a stamp.</summary>
+    public static string? StateTime(TodoTask task, DateTimeOffset now, TimeZoneInfo zone)
+        => Ago(task.UpdatedAt, now, zone) is { Length: > 0 } words ? words : null;
+
+    /// <summary>What the helper last said on the task: its page's summary, else its newest log
+    /// entry; null when it said nothing.</summary>
+    public static string? BotWords(TodoTask task)
+    {
+        if (task.Page?.Summary is { Length: > 0 } summary) return summary.Trim();
+        var said = task.Log.LastOrDefault(e => e.By != "you" && e.Text.Trim().Length > 0);
+        return said?.Text.Trim();
+    }
+
+    /// <summary>The attachments a task shows: what was made for it, files and notes, without the
+    /// links its helper is waiting on you to open.</summary>
+    public static IReadOnlyList<TodoMade> ShownMade(TodoTask task)
+    {
+        var asks = TodoViews.AskActionLinks(task);
+        return [.. task.Made.Where(m => !asks.Contains(m))];
     }
 }

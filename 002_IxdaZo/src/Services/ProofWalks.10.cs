@@ -5,7 +5,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Windows.System;
-using Taltedex.Context;
 using IxdaZo.Pages;
 
 namespace IxdaZo.Services;

@@ -3,7 +3,7 @@ using Taltedex.Core;
 using Taltedex.Core.Model;
 using Taltedex.Core.Settings;
 using Taltedex.Core.Shell;
-using Taltedex.Core.Transcript;
+using Taltedex.Core.Transcripts;
 using IxdaZo.Controls;
 using IxdaZo.Features.Settings;
 using IxdaZo.Features.Transcript;

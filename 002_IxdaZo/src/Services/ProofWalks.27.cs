@@ -11,7 +11,6 @@ using Taltedex.Core.Chat;
 using Taltedex.Core.Shell;
 using IxdaZo.Features.Bots;
 using IxdaZo.Features.Composer;
-using IxdaZo.Interop;
 using IxdaZo.Pages;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;

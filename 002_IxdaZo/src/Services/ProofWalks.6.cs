@@ -6,7 +6,6 @@ using Taltedex.Core.Auth;
 using Taltedex.Core.Sessions;
 using Taltedex.Core.Shell;
 using Taltedex.Core.Tasks;
-using Taltedex.Diagnostics;
 using IxdaZo.Features.Bots;
 using IxdaZo.Features.OpenQuickly;
 using IxdaZo.Pages;

@@ -19,8 +19,8 @@ internal sealed partial class BrowserChoiceDialog
             Padding = new Thickness(0, 4, 0, 4),
             Children =
             {
-                Kit.Text(confirm.Title, 16, semi: true),
-                Kit.Text(confirm.Message, 14, muted: true)
+                Kit.Text(confirm.Title, 16, bold: true),
+                Kit.Text(confirm.Message, 14, secondary: true)
             }
         };
 

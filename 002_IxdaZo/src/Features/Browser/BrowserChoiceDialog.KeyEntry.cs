@@ -20,12 +20,12 @@ internal sealed partial class BrowserChoiceDialog
             Padding = new Thickness(0, 4, 0, 4),
             Children =
             {
-                Kit.Text("Browser Use API Key", 16, semi: true),
+                Kit.Text("Browser Use API Key", 16, bold: true),
                 Kit.Text(
                     "Paste your Browser Use Cloud API key. It is stored on the computer "
                         + "running Taltedex and checked with Browser Use.",
                     13,
-                    muted: true)
+                    secondary: true)
             }
         };
 

@@ -1,5 +1,4 @@
 using Microsoft.UI;
-using CoreAppearance = Taltedex.Core.ThemeController.Appearance;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;

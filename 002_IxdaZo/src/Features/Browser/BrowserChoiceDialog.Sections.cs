@@ -1,5 +1,4 @@
 using Taltedex.Core.Browser;
-using Taltedex.Core.Live;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Text;
@@ -36,7 +35,7 @@ internal sealed partial class BrowserChoiceDialog
         var explanation = BrowserChoiceModel.Explanation(choice, _model.BotName);
         if (explanation is not null)
         {
-            var lines = new List<UIElement> { Kit.Plain(explanation, muted: false) };
+            var lines = new List<UIElement> { Kit.Plain(explanation, secondary: false) };
             var takeOverTitle = BrowserChoiceModel.TakeOverTitle(choice, _model.BotName);
             if (takeOverTitle is not null)
             {
@@ -57,7 +56,7 @@ internal sealed partial class BrowserChoiceDialog
                         },
                         accent: true,
                         enabled: !busy),
-                    top: 9));
+                    vertical: 9));
             }
             body.Children.Add(Kit.Section(null, lines));
         }
@@ -164,7 +163,7 @@ internal sealed partial class BrowserChoiceDialog
             var reason = BrowserChoiceModel.Unsupported(unsupported.Reason, unsupported.Program);
             if (unsupported.Program is not null)
             {
-                var line = Kit.Text(reason, 12, muted: true);
+                var line = Kit.Text(reason, 12, secondary: true);
                 line.IsTextSelectionEnabled = true;
                 explained = line;
             }
@@ -302,7 +301,7 @@ internal sealed partial class BrowserChoiceDialog
             choice.NormalWindow,
             Choose,
             enabled: !busy,
-            detail: "Keep Chrome visible on the computer running Taltedex instead of "
+            subtitle: "Keep Chrome visible on the computer running Taltedex instead of "
                 + "running in the background.");
 
         body.Children.Add(Kit.Section("Window", [control]));

@@ -3,7 +3,6 @@ using IxdaZo.Features.Capabilities;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml.Automation;
-using CoreAppearance = Taltedex.Core.ThemeController.Appearance;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 
@@ -146,7 +145,7 @@ internal sealed partial class BrowserChoiceDialog
         {
             body.Children.Add(Kit.Plain(
                 "Browser choices aren’t available on this gateway yet.",
-                muted: true));
+                secondary: true));
         }
 
         if (!string.IsNullOrEmpty(_model.Working))

@@ -109,7 +109,7 @@ public sealed class BrowserCloudSettingsDialog
         if (!string.IsNullOrEmpty(_model.Failure))
         {
             stack.Children.Add(Kit.Section(null,
-                [Kit.Notice(_model.Failure!, "\uE7BA", Kit.Critical, action: _model.DismissFailure)]));
+                [Kit.Notice(_model.Failure!, "\uE7BA", Kit.Critical, close: _model.DismissFailure)]));
         }
 
         // Loading hides the other states, so a stale load error isn't shown during a retry. The
@@ -131,7 +131,7 @@ public sealed class BrowserCloudSettingsDialog
             };
             if (_model.SetUp is { } setUp)
             {
-                children.Add(Kit.Pad(Kit.Button("Set Up Browser Add-on", setUp, primary: true), 9));
+                children.Add(Kit.Pad(Kit.Button("Set Up Browser Add-on", setUp, accent: true), 9));
             }
             stack.Children.Add(Kit.Section(null, children));
         }
@@ -144,7 +144,7 @@ public sealed class BrowserCloudSettingsDialog
                     cloud.KeySet ? (cloud.KeyHint ?? "Saved") : "Not set",
                     trailing: Kit.Button(cloud.KeySet ? "Change" : "Add Key",
                         () => { _keyEntry = new PendingKeyEntry(false); Rebuild(); },
-                        primary: !cloud.KeySet, enabled: !busy))
+                        accent: !cloud.KeySet, enabled: !busy))
             };
             if (cloud.KeySet)
             {
@@ -194,7 +194,7 @@ public sealed class BrowserCloudSettingsDialog
                         Destructive: false,
                         Run: () => _model.ApplyAllAsync(false, _life.Token));
                     Rebuild();
-                }, enabled: !busy, help: "Switch every bot with browser tools enabled to Browser Use Cloud.");
+                }, enabled: !busy, subtitle: "Switch every bot with browser tools enabled to Browser Use Cloud.");
 
                 // When this is null, the general hint is shown instead.
                 var foot = BrowserCloudSettingsModel.SkippedLine(_model.Skipped);
@@ -204,8 +204,8 @@ public sealed class BrowserCloudSettingsDialog
         }
         else
         {
-            stack.Children.Add(Kit.Plain(
-                "Browser Use Cloud requires a newer version of the browser add-on on this gateway.", error: true));
+            stack.Children.Add(Kit.Pad(Kit.Text(
+                "Browser Use Cloud requires a newer version of the browser add-on on this gateway.", color: Kit.Critical), 12));
         }
 
         var working = _model.Working;
@@ -245,7 +245,7 @@ public sealed class BrowserCloudSettingsDialog
             Padding = new Thickness(0, 4, 0, 4),
             Children =
             {
-                Kit.Text(confirm.Title, 16, important: true),
+                Kit.Text(confirm.Title, 16, bold: true),
                 Kit.Text(confirm.Message, 14, true)
             }
         };
@@ -267,7 +267,7 @@ public sealed class BrowserCloudSettingsDialog
             _confirm = null;
             Rebuild();
             _ = run();
-        }, primary: !confirm.Destructive);
+        }, accent: !confirm.Destructive);
         if (confirm.Destructive)
         {
             confirmButton.Foreground = Kit.Critical;
@@ -286,7 +286,7 @@ public sealed class BrowserCloudSettingsDialog
             Padding = new Thickness(0, 4, 0, 4),
             Children =
             {
-                Kit.Text("Browser Use API Key", 16, important: true),
+                Kit.Text("Browser Use API Key", 16, bold: true),
                 Kit.Text("Paste your Browser Use Cloud API key. It is stored on the computer running Taltedex and checked with Browser Use.", 13, true)
             }
         };
@@ -304,7 +304,7 @@ public sealed class BrowserCloudSettingsDialog
             _keyEntry = null;
             Rebuild();
             _ = _model.SaveKeyAsync(key, entry.ThenAll, _life.Token);
-        }, primary: true, enabled: false);
+        }, accent: true, enabled: false);
         // Save is enabled only when the key has a non-whitespace character. The untrimmed text is
         // what gets saved.
         input.PasswordChanged += (_, _) => save.IsEnabled = input.Password.Trim().Length > 0;

@@ -10,7 +10,6 @@ using Taltedex.Core.Capabilities;
 using Taltedex.Core.Chat;
 using Taltedex.Core.Composer;
 using Taltedex.Core.Model;
-using IxdaZo.App;
 using IxdaZo.Features.Bots;
 using IxdaZo.Features.Capabilities;
 using IxdaZo.Features.Composer;
@@ -22,6 +21,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media.Imaging;
+using BotRow = Taltedex.Core.Bots.BotRow;
 
 namespace IxdaZo.Features.Browser;
 
@@ -200,15 +200,15 @@ public static class BrowserFeature
     /// viewer before it registers.</summary>
     public static BrowserViewerPage Open(BrowserScope scope, BrowserService service, Action<BrowserViewerController> configure = null)
     {
-        // Focus brings the open window forward and CloseFirst closes it before a new one opens. A
-        // Focus verdict with no window showing falls through and opens a new one.
+        // Front brings the open window forward and Replace closes it before a new one opens. A
+        // Front verdict with no window showing falls through and opens a new one.
         var verdict = BrowserViewerController.CheckReopen(scope.Profile, true);
-        if (verdict == BrowserViewerReopen.Focus && BrowserWindow.Showing is { } focus)
+        if (verdict == BrowserViewerReopen.Front && BrowserWindow.Showing is { } focus)
         {
             focus.Activate();
             return focus.Page;
         }
-        if (verdict == BrowserViewerReopen.CloseFirst) BrowserWindow.CloseOpen();
+        if (verdict == BrowserViewerReopen.Replace) BrowserWindow.CloseOpen();
         // Captured on the UI thread the viewer is being opened on.
         var ui = DispatcherQueue.GetForCurrentThread();
         var page = new BrowserViewerPage();

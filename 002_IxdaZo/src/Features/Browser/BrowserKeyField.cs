@@ -59,8 +59,8 @@ internal sealed class BrowserKeyField : Grid
 
         textBox = new TextBox { Width = 1, Height = 1, IsTabStop = false, AcceptsReturn = false };
         textBox.GotFocus += (_, _) =>
-            SetFocus(activeSlot == BrowserKeyboardSlot.Secret
-                ? BrowserKeyboardSlot.Main : activeSlot);
+            SetFocus(activeSlot == BrowserKeyboardSlot.Password
+                ? BrowserKeyboardSlot.Text : activeSlot);
         textBox.LostFocus += (_, _) => ClearFocus(isPassword: false);
         textBox.PreviewKeyDown += OnPreviewKeyDown;
         textBox.CharacterReceived += OnCharacterReceived;
@@ -75,7 +75,7 @@ internal sealed class BrowserKeyField : Grid
         };
 
         passwordBox = new PasswordBox { Width = 1, Height = 1, IsTabStop = false };
-        passwordBox.GotFocus += (_, _) => SetFocus(BrowserKeyboardSlot.Secret);
+        passwordBox.GotFocus += (_, _) => SetFocus(BrowserKeyboardSlot.Password);
         passwordBox.LostFocus += (_, _) => ClearFocus(isPassword: true);
         passwordBox.PreviewKeyDown += OnPreviewKeyDown;
         passwordBox.CharacterReceived += OnCharacterReceived;
@@ -104,9 +104,9 @@ internal sealed class BrowserKeyField : Grid
         // This drops any half surrogate pair from an earlier session, so it never joins the next
         // character.
         highSurrogate = default;
-        if (slot == BrowserKeyboardSlot.Secret)
+        if (slot == BrowserKeyboardSlot.Password)
         {
-            // The password box takes no input scope, so the kind is ignored for the Secret slot.
+            // The password box takes no input scope, so the kind is ignored for the Password slot.
             passwordBox.Focus(FocusState.Programmatic);
         }
         else
@@ -124,7 +124,7 @@ internal sealed class BrowserKeyField : Grid
     /// </summary>
     public void UpdateKind(BrowserKeyboardKind kind)
     {
-        if (activeSlot != BrowserKeyboardSlot.Secret)
+        if (activeSlot != BrowserKeyboardSlot.Password)
         {
             ApplyKind(kind);
         }
@@ -144,10 +144,10 @@ internal sealed class BrowserKeyField : Grid
     {
         InputScopeNameValue name = kind switch
         {
-            BrowserKeyboardKind.Number => InputScopeNameValue.Number,
+            BrowserKeyboardKind.Decimal => InputScopeNameValue.Number,
             BrowserKeyboardKind.Email => InputScopeNameValue.EmailSmtpAddress,
             BrowserKeyboardKind.Url => InputScopeNameValue.Url,
-            BrowserKeyboardKind.Phone => InputScopeNameValue.TelephoneNumber,
+            BrowserKeyboardKind.Tel => InputScopeNameValue.TelephoneNumber,
             BrowserKeyboardKind.Search => InputScopeNameValue.Search,
             _ => InputScopeNameValue.Default,
         };
@@ -173,7 +173,7 @@ internal sealed class BrowserKeyField : Grid
     {
         // A LostFocus that doesn't match the recorded slot is ignored. Then a late LostFocus from
         // the control being left can't clear focus the other control already holds.
-        if (isPassword != (focusedSlot == BrowserKeyboardSlot.Secret))
+        if (isPassword != (focusedSlot == BrowserKeyboardSlot.Password))
         {
             return;
         }

@@ -20,6 +20,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.Web.WebView2.Core;
 using Windows.System;
+using Kit = IxdaZo.Features.Capabilities.Kit;
 
 namespace IxdaZo.Features.Browser;
 

@@ -36,9 +36,11 @@ internal static class PageKit
     /// <summary>
     /// Ellipsis trimming applies only to single-line text.
     /// </summary>
-    public static TextBlock Text(string text, double size = 14, bool bold = false, Brush color = null, bool wrap = true) => new()
+    public static TextBlock Text(string text, double size = 14, bool bold = false, Brush color = null, bool wrap = true,
+        bool alignCenter = false) => new()
     {
         Text = text, FontSize = size,
+        TextAlignment = alignCenter ? TextAlignment.Center : TextAlignment.Left,
         FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
         TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
         TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis,

@@ -36,7 +36,7 @@ public static class BackdropPainter {
         // The app's preferences are always loaded because a chat set to "Same as app" resolves
         // against them; for the app place the same object serves as both.
         var prefs = Prefs.Load(BackdropPlace.App);
-        var thisPlace = place == BackdropPlace.App ? prefs : Prefs.Load(BackdropPlace.Chat);
+        var thisPlace = place == BackdropPlace.App ? prefs : Prefs.Load(BackdropPlace.Chats);
         var source = thisPlace.EffectiveSource(prefs);                 // "Same as app" resolves to the app's
         // A null source means nothing was chosen, so no brush is built.
         if (source is null) return null;
@@ -54,7 +54,7 @@ public static class BackdropPainter {
             case BackdropSource.Photo p: {
                     // With blur on, paint the cached blurred derivative; with it off, the file as picked.
                     // A chat that inherits the app's photo ("Same as app") looks in the app's folder.
-                    var folder = place == BackdropPlace.Chat && thisPlace.SameAsApp
+                    var folder = place == BackdropPlace.Chats && thisPlace.SameAsApp
                         ? PhotoFolder(BackdropPlace.App) : PhotoFolder(place);
                     var file = Path.Combine(folder, p.FileName);
                     // A deleted or moved photo yields null, so the caller keeps its fill instead
@@ -77,15 +77,15 @@ public static class BackdropPainter {
                         BackdropCatalog.ResolveSolidBase(source, dark, tokens.Tint), dark);
                     // Each of the three stops is veiled separately with the same wash, so the
                     // matte keeps its shading while moving toward the page color.
-                    matte = (BlendVeil(matte.Top, tokens.Page, wash), BlendVeil(matte.Mid, tokens.Page, wash),
-                             BlendVeil(matte.Bottom, tokens.Page, wash));
+                    matte = (BlendVeil(matte.Start, tokens.Page, wash), BlendVeil(matte.Mid, tokens.Page, wash),
+                             BlendVeil(matte.End, tokens.Page, wash));
                     return new LinearGradientBrush {
                         StartPoint = new Point(0.5, 0),    // top-to-bottom (#16): the matte rolls
                         EndPoint = new Point(0.5, 1),      // down rather than swinging diagonally
                         GradientStops = {
-                            new GradientStop { Offset = 0, Color = ThemeService.ToColor(matte.Top) },
+                            new GradientStop { Offset = 0, Color = ThemeService.ToColor(matte.Start) },
                             new GradientStop { Offset = 0.45, Color = ThemeService.ToColor(matte.Mid) },
-                            new GradientStop { Offset = 1, Color = ThemeService.ToColor(matte.Bottom) }
+                            new GradientStop { Offset = 1, Color = ThemeService.ToColor(matte.End) }
                         }
                     };
                 }
@@ -94,7 +94,7 @@ public static class BackdropPainter {
             case BackdropSource.Preset p when BackdropCatalog.Find(p.Id) is { } preset: {
                     // The "glow" preset adapts the palette's tint; the others use their catalog colors.
                     // Without a catalog accent the gradient ends on the base color.
-                    var c = p.Id == "glow" ? OkLabSolidAdapt.Adapt(tokens.Tint, dark, isBase: true) : Rgba.Hex(dark ? preset.DarkHex : preset.LightHex, 1);
+                    var c = p.Id == "glow" ? OkLabSolidAdapt.Adapt(tokens.Tint, dark, isTint: true) : Rgba.Hex(dark ? preset.DarkHex : preset.LightHex, 1);
                     var accent = preset.LightAccent != 0 ? Rgba.Hex(dark ? preset.DarkAccent : preset.LightAccent, 1) : c;
                     // The veil is applied after the accent is chosen, so a missing accent and the
                     // base are veiled identically and the fill stays flat.

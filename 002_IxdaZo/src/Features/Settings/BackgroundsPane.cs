@@ -133,7 +133,7 @@ internal static class BackgroundsPane
                 // App source matches this preset.
                 bool chosen = !state.SameAsApp && state.Source is BackdropSource.Preset p && p.Id == preset.Id;
                 var zones = BackdropCatalog.StudioMatteStops(BackdropCatalog.ResolveSolidBase(new BackdropSource.Preset(preset.Id), dark, tint), dark);
-                tile = SwatchTile(preset.Label, zones.Top, zones.Middle, zones.Bottom, chosen,
+                tile = SwatchTile(preset.Label, zones.Start, zones.Mid, zones.End, chosen,
                     "backgrounds.preset." + preset.Id, () => { prefs.SetPreset(place, preset.Id); redraw(); });
             }
             else
@@ -145,7 +145,7 @@ internal static class BackgroundsPane
                 uint hex = state.Source is BackdropSource.CustomColor cc ? cc.Hex : 0x4A84FE;
                 var adapted = OkLabSolidAdapt.Adapt(Rgba.Hex(hex), dark, false);
                 var zones = BackdropCatalog.StudioMatteStops(adapted, dark);
-                tile = SwatchTile("Custom", zones.Top, zones.Middle, zones.Bottom, chosen,
+                tile = SwatchTile("Custom", zones.Start, zones.Mid, zones.End, chosen,
                     "backgrounds.custom-color", async () =>
                     {
                         if (await PickCustomHexAsync(hex) is uint picked)

@@ -318,7 +318,7 @@ internal static class ModelSettingsPane
                     SettingsWords.MainDefaultsFooter(defaultBot),
                     Kit.Picker(null, "Reasoning Effort", null, effortOptions, effort, next =>
                         store.Set("agent.reasoning_effort", JsonValue.Create(next == "none" ? "false" : next)),
-                        automationId: "main-model.reasoning", popupWidth: 240, scroll: true),
+                        id: "main-model.reasoning", maxWidth: 240),
                     Kit.Toggle(null, "Fast Mode", null, fast, on =>
                         store.Set("agent.service_tier", JsonValue.Create(on ? "fast" : "normal")),
                         "main-model.fast")));
@@ -687,7 +687,7 @@ internal static class ModelSettingsPane
                         : task.FollowsMain ? "Main Model" : ModelSettingsWords.Describe(task.Provider, task.Model, providers);
                     return Kit.ChooserButton(
                         null, AuxiliaryAssignment.Label(task.Task), null, valueText,
-                        () => _ = Pick(task), automationId: "aux-task." + task.Task,
+                        () => _ = Pick(task), id: "aux-task." + task.Task,
                         enabled: busyTask == null);
                 }).ToArray();
                 var defaultBot = DefaultBotName();
@@ -870,7 +870,7 @@ internal static class ModelSettingsPane
                         // which preset the gateway uses by default, and nothing is saved.
                         selectedPreset = next;
                         Build();
-                    }, "moa.preset", popupWidth: 240, scroll: true)));
+                    }, "moa.preset", maxWidth: 240)));
             }
             if (preset is JsonObject p)
             {

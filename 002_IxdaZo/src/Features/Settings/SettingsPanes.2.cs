@@ -284,7 +284,7 @@ namespace IxdaZo.Features.Settings
 
             // Whether the chats have a backdrop, after the overall one is taken into account.
             var panes = BackdropPainter.Prefs;
-            var overall = panes.Load(BackdropPlace.Overall);
+            var overall = panes.Load(BackdropPlace.App);
             var paneBackdrop = panes.Load(BackdropPlace.Chats).EffectiveSource(overall) != null;
 
             // The footer paragraphs depend on both the theme state and whether the chats end up

@@ -217,7 +217,7 @@ internal static partial class SettingsPanes
     private static FrameworkElement WorkingRingRow()
     {
         var control = Kit.Toggle("\uEA3A", "Working Ring", null,
-                                 WorkingRing.IsOn, on => WorkingRing.IsOn = on, "row:working-ring", background: true);
+                                 WorkingRing.IsOn, on => WorkingRing.IsOn = on, "row:working-ring");
         // OfType only searches the control's direct children. A ToggleSwitch nested deeper inside
         // would not get this automation id.
         foreach (var toggle in control.Children.OfType<ToggleSwitch>())
@@ -231,7 +231,7 @@ internal static partial class SettingsPanes
         var control = Kit.Toggle(null, "Thinking Bar",
                          "Shows a live summary while the bot is reasoning through a reply.",
                          ThinkingBarRow.IsOn, on => ThinkingBarRow.IsOn = on,
-                         "row:thinking-bar", background: true);
+                         "row:thinking-bar");
         // Same single-level search as the Working Ring row, so the id only lands on a ToggleSwitch
         // that is a direct child.
         foreach (var toggle in control.Children.OfType<ToggleSwitch>())
@@ -331,6 +331,6 @@ internal static partial class SettingsPanes
             state.DesktopLook ? Kit.Section(null,
                 "Sets your messages, boxes, lines and secondary text further apart from the page, in your theme’s own colors. For themes that look flat.",
                 Kit.Toggle(null, "High Contrast", null, state.HighContrast,
-                           on => ThemeService.SetHighContrast(on), "theme.highContrast", background: true)) : null);
+                           on => ThemeService.SetHighContrast(on), "theme.highContrast")) : null);
     }
 }

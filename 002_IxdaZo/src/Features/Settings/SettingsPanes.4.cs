@@ -24,38 +24,17 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.System;
-using IxdaZo.Diagnostics;
 using IxdaZo.Services;
-using IxdaZo.Update;
-using IxdaZo.Sidekick;
-using IxdaZo.Features.Agents;
 using IxdaZo.Features.Composer;
-using IxdaZo.Features.Cron;
-using IxdaZo.Features.Doctor;
-using IxdaZo.Features.FilesBrowser;
-using IxdaZo.Features.Home;
-using IxdaZo.Features.Pair;
-using IxdaZo.Features.Settings.Pages;
-using IxdaZo.Features.Setup;
-using IxdaZo.Features.Snapshots;
-using IxdaZo.Features.Status;
-using IxdaZo.Features.Pulse;
 using IxdaZo.Features.Voice;
 using Taltedex.Core;
-using Taltedex.Core.Approvals;
 using Taltedex.Core.Attachments;
-using Taltedex.Core.ConnectionSetup;
 using Taltedex.Core.Chat;
 using Taltedex.Core.Composer;
-using Taltedex.Core.Cron;
-using Taltedex.Core.Doctor;
-using Taltedex.Core.Files;
 using Taltedex.Core.Sessions;
 using Taltedex.Core.Settings;
-using Taltedex.Core.Snapshots;
 using Taltedex.Core.Transcripts;
 using Taltedex.Core.Voice;
-using Taltedex.Core.Wire;
 
 namespace IxdaZo.Features.Settings;
 
@@ -185,7 +164,7 @@ internal static partial class SettingsPanes
         var strip = Kit.Toggle("\uE8A1", "Other Chats at the Top",
             null,
             SessionStripRules.IsEnabled, on => SessionStripRules.IsEnabled = on,
-            "row:session-strip", changed: true);
+            "row:session-strip");
         // Kit.Toggle returns a panel, and only the ToggleSwitch inside it gets this id; the row
         // keeps its own "row:" tag.
         foreach (var t in strip.Children.OfType<ToggleSwitch>()) AutomationProperties.SetAutomationId(t, "settings.session-strip");
@@ -231,19 +210,19 @@ internal static partial class SettingsPanes
                 Kit.Nav("\uE90F", "Tool Calls", ToolCallStyleWords.Title(ChatDisplaySettings.Style), () => Go(page, "tool-calls"), "settings.tool-calls"),
                 Kit.Toggle("\uE823", "Fewer Timestamps",
                     "Shows a day line only when the date changes, and a time only under the bot’s replies.",
-                    ChatDisplaySettings.FewerTimestamps, on => ChatDisplaySettings.FewerTimestamps = on, "row:fewer-timestamps", changed: true),
+                    ChatDisplaySettings.FewerTimestamps, on => ChatDisplaySettings.FewerTimestamps = on, "row:fewer-timestamps"),
                 Kit.Toggle("\uE76E", "Message Reactions",
                     "Adds Tapbacks to a message’s menu, and lets the bot react to yours.",
-                    ChatDisplaySettings.Reactions, on => ChatDisplaySettings.Reactions = on, "row:message-reactions", changed: true),
+                    ChatDisplaySettings.Reactions, on => ChatDisplaySettings.Reactions = on, "row:message-reactions"),
                 Kit.Toggle(null, "Greeting on Empty Chats",
                     null,
-                    Taltedex.Core.Chat.ChatIntro.IsOn, on => Taltedex.Core.Chat.ChatIntro.IsOn = on, "row:intro-splash", changed: true),
+                    Taltedex.Core.Chat.ChatIntro.IsOn, on => Taltedex.Core.Chat.ChatIntro.IsOn = on, "row:intro-splash"),
             ]),
             Kit.Section("Toolbar & Navigation", null, [
                 Kit.Toggle("\uE8B7", "Files Button in Chats",
                     null,
                     ChatPrefs.FileBrowser, on => ChatPrefs.FileBrowser = on,
-                    "row:file-browser", changed: true),
+                    "row:file-browser"),
                 strip,
             ]),
             Kit.Section("Sending & New Chats", null, [
@@ -256,7 +235,7 @@ internal static partial class SettingsPanes
                 Kit.Toggle("\uE8B7", "New Chat Asks for a Project",
                     "Off, New Chat with a bot picked on Sessions starts in no project at once, with no sheet.",
                     ChatPrefs.NewChatAsksProject, on => ChatPrefs.NewChatAsksProject = on,
-                    "row:new-chat-asks-project", changed: true),
+                    "row:new-chat-asks-project"),
                 noBeyond,
             ]),
             Kit.Section("Models", null, [Kit.Nav("\uE945", "Models", null, () => Go(page, "models"), "settings.models"), Kit.Nav("\uE734", "Auxiliary Models", null, () => Go(page, "auxiliary-models"), "settings.auxiliary-models"), clearModels]));
@@ -280,7 +259,7 @@ internal static partial class SettingsPanes
                     Kit.Toggle("\uE8D4", "Show Tool Icons", null,
                         Prefs.Bool("chatShowToolIcons", def: true),
                         on => Prefs.SetBool("chatShowToolIcons", on),
-                        "row:tool-icons", changed: true),
+                        "row:tool-icons"),
                 ]),
                 Kit.Section("Collapse Verbose Tool Output", "Only applies when collapse is on.", [
                     new ToolCollapseMocksSection(inlineOn, style => Build(), _ => { }),

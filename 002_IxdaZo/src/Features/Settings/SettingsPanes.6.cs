@@ -42,7 +42,7 @@ internal static partial class SettingsPanes
             case WindowsUpdateUiState.Checking:
                 return Kit.Row(null, "Software Update", WindowsUpdateService.StatusDetail ??
                     "Checking GitHub Releases…", Btn("Checking…", "about.updates", "Checking for Updates", () => { }, false),
-                    automationId: "about.updates.row");
+                    id: "about.updates.row");
             // If the state is Available but release is null, this guard fails and the switch falls
             // through to default, which shows the plain Check for Updates row.
             case WindowsUpdateUiState.Available when release is not null:
@@ -54,14 +54,14 @@ internal static partial class SettingsPanes
                     "Open Release Notes in Browser", () => _ = Launcher.LaunchUriAsync(release.ReleaseUrl)));
                 return Kit.Row(null, "Update Available", WindowsUpdateService.StatusDetail ??
                     "Version " + release.Version.ToString(3) + " is ready to install.", actions,
-                    automationId: "about.updates.row");
+                    id: "about.updates.row");
             // Downloading and Applying share one row with a disabled button, so no check or
             // install can be started partway through an update.
             case WindowsUpdateUiState.Downloading:
             case WindowsUpdateUiState.Applying:
                 return Kit.Row(null, "Updating IxdaZo", WindowsUpdateService.StatusDetail ??
                     "Downloading update…", Btn("Updating…", "about.updates", "Updating IxdaZo", () => { }, false),
-                    automationId: "about.updates.row");
+                    id: "about.updates.row");
             // A failure offers a retry through CheckAsync and a fallback that opens the releases
             // page in the browser.
             case WindowsUpdateUiState.Failed:
@@ -72,14 +72,14 @@ internal static partial class SettingsPanes
                     () => _ = Launcher.LaunchUriAsync(
                         new Uri("https://github.com/example-owner/IxdaZo-for-Windows/releases"))));
                 return Kit.Row(null, "Software Update", WindowsUpdateService.StatusDetail ?? "Couldn’t check for updates.",
-                    recover, automationId: "about.updates.row");
+                    recover, id: "about.updates.row");
             // Covers every other state, including Available when no release is set.
             default:
                 return Kit.Row(null, "Software Update",
                     WindowsUpdateService.StatusDetail ?? "Checks GitHub Releases for newer Windows builds.",
                     Btn("Check for Updates", "about.updates", "Check for Updates",
                         () => _ = WindowsUpdateService.CheckAsync()),
-                    automationId: "about.updates.row");
+                    id: "about.updates.row");
         }
     }
 
@@ -182,7 +182,7 @@ internal static partial class SettingsPanes
     private static Button LinkRow(string title, string url, string id = null)
     {
         var content = Kit.Row(null, title, null, new FontIcon { Glyph = "\uE8A7", FontSize = 12,
-            Foreground = Kit.B("TextFillColorTertiaryBrush") }, automationId: id);
+            Foreground = Kit.B("TextFillColorTertiaryBrush") }, id: id);
         var button = new Button { Content = content, Padding = new Thickness(0),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
@@ -258,7 +258,7 @@ internal static partial class SettingsPanes
                 Kit.Value("Account", GatewayNaming.AccountName(client.Session.Account.Username)),
                 Kit.Value("Saved Sign-In", "Windows Credential Locker"),
                 Kit.Value("Status", SettingsWords.StatusLine(gateway.State, gateway.Bots, gateway.Version),
-                    automationId: "settings.gateway-status")),
+                    id: "settings.gateway-status")),
             Kit.Card(actions));
     }
 

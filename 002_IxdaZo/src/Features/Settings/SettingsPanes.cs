@@ -430,8 +430,8 @@ internal static partial class SettingsPanes
         // Loads both places on every call, so the summary reflects the stored prefs at build time.
         // If Chat has no source, Sidebar's prefs provide the summary. Chat's prefs are passed to
         // Summary in either case, so Summary(chat) is called on Chat or on Sidebar.
-        var chat = BackdropPainter.Prefs.Load(Taltedex.Core.Settings.BackdropPlace.Chat);
-        var sidebar = BackdropPainter.Prefs.Load(Taltedex.Core.Settings.BackdropPlace.Sidebar);
+        var chat = BackdropPainter.Prefs.Load(Taltedex.Core.Settings.BackdropPlace.Chats);
+        var sidebar = BackdropPainter.Prefs.Load(Taltedex.Core.Settings.BackdropPlace.App);
         return (chat.Source is not null ? chat : sidebar).Summary(chat);
     }
 
@@ -517,10 +517,10 @@ internal static partial class SettingsPanes
             // Clears the theme first, then the Chat and Sidebar backdrops, then sets the bot chats
             // style back to Inherit. All four make up the reset that the dialog confirms.
             ThemeService.ResetAppearance();
-            BackdropPainter.Prefs.Reset(Taltedex.Core.Settings.BackdropPlace.Chat);
-            BackdropPainter.Prefs.Reset(Taltedex.Core.Settings.BackdropPlace.Sidebar);
+            BackdropPainter.Prefs.Reset(Taltedex.Core.Settings.BackdropPlace.Chats);
+            BackdropPainter.Prefs.Reset(Taltedex.Core.Settings.BackdropPlace.App);
             Taltedex.Core.Sessions.BotChatsStylePrefs.Current = Taltedex.Core.Sessions.BotChatsStyleKind.Inherit;
-        }, enabled: true);
+        });
         // The button is centered inside a stretched, padded panel, which gives it a full-width row
         // of its own in the last section.
         resetAppearance.HorizontalAlignment = HorizontalAlignment.Center;

@@ -71,7 +71,7 @@ public static class ThemeService
     /// The user's light, dark or auto choice, which a skin can override through Appearance.ForcedBy
     /// in Refresh.
     /// </summary>
-    public static AppearanceSetting Chosen { get; private set; } = AppearanceSetting.Auto;
+    public static AppearanceSetting Chosen { get; private set; } = AppearanceSetting.System;
     /// <summary>
     /// Set from the root's actual theme in Refresh, so under Auto it follows the system; it keeps
     /// its old value while no window is attached.
@@ -183,8 +183,8 @@ public static class ThemeService
         ("HQRedBrush", t => t.Red),
         ("HQGreenBrush", t => t.Green),
         ("HQOrangeBrush", t => t.Orange),
-        ("HQWhisperLineBrush", t => t.WhisperLine),
-        ("HQFrostedBarBrush", t => ThemeResolver.FrostedBarVeil(t, !WindowTransparency.IsEnabled || SystemHighContrast)),
+        ("HQWhisperLineBrush", t => t.StrokeTertiary),
+        ("HQFrostedBarBrush", _ => WindowTransparency.CanvasBarVeilColor(ThemeResolver.Resolve(State), Dark, WindowTransparency.IsEnabled && !SystemHighContrast)),
         ("HQGlassVeilBrush", _ => WindowTransparency.ShellBackdropColor(ThemeResolver.Resolve(State), Dark, WindowTransparency.IsEnabled && !SystemHighContrast)),
         ("HQGlassCanvasSurfaceBrush", _ => WindowTransparency.CanvasSurfaceColor(ThemeResolver.Resolve(State), Dark, WindowTransparency.IsEnabled && !SystemHighContrast)),
         ("HQGlassCanvasBorderBrush", _ => WindowTransparency.CanvasBorderColor(Dark)),
@@ -338,18 +338,18 @@ public static class ThemeService
         // Only null before Install; returning early keeps a backdrop event from painting
         // unregistered brushes.
         if (_softCardBrush is null || _listSoftCardBrush is null) return;
-        var global = new BackdropPrefs(FilePreferences.Shared).Load(BackdropPlace.Global);
+        var global = new BackdropPrefs(FilePreferences.Shared).Load(BackdropPlace.App);
         // Card styles apply only with a backdrop source set, desktop look off and no system
         // contrast; otherwise both cards fall back to the plain looks.
         var desktop = !SystemHighContrast && !State.DesktopLook && global.Source is not null;
         // For example, with a source set and the glass style saved, baseStyle is whatever
         // CardStyles.Effective returns given the system reduce-transparency flag; with no source
-        // set it is Soft.
-        var baseStyle = desktop ? CardStyles.Effective(global.CardStyle, GlassShell.SystemReduceTransparency) : CardStyle.Soft;
-        // The primary card uses Air when styles are inactive, which falls to the default branch
+        // set it is Off.
+        var baseStyle = desktop ? CardStyles.Effective(global.Cards ? CardStyles.Parse(FilePreferences.Shared.Get(CardStyles.Key)) ?? CardStyle.Tinted : CardStyle.Off, GlassShell.SystemReduceTransparency) : CardStyle.Off;
+        // The primary card uses Solid when styles are inactive, which falls to the default branch
         // and paints the grouped card colour.
-        ApplySoftCard(_softCardBrush, t, desktop ? baseStyle : CardStyle.Air, false);
-        // The list card passes true, so under Soft it turns transparent instead of filled.
+        ApplySoftCard(_softCardBrush, t, desktop ? baseStyle : CardStyle.Solid, false);
+        // The list card passes true, so under Off it turns transparent instead of filled.
         ApplySoftCard(_listSoftCardBrush, t, baseStyle, true);
         if (_softCardStrokeBrush is not null)
             _softCardStrokeBrush.Color = ToColor(CardStroke(t, desktop, baseStyle));
@@ -364,7 +364,7 @@ public static class ThemeService
         // previous style's mode.
         switch (style)
         {
-            case CardStyle.Soft:
+            case CardStyle.Off:
                 // Flat primary card; list twin stays clear so the Page strip shows.
                 brush.AlwaysUseFallback = true;
                 brush.FallbackColor = transparentWhenOff ? Colors.Transparent : ToColor(t.GroupedCard);
@@ -397,18 +397,18 @@ public static class ThemeService
     /// a white edge for glass and the tint for tinted.
     static Rgba CardStroke(ThemeTokens t, bool desktop, CardStyle style) => !desktop ? t.Separator : style switch
     {
-        CardStyle.Soft => t.Separator,
+        CardStyle.Off => t.Separator,
         CardStyle.Tinted => t.Tint.Alpha(Dark ? 0.14 : 0.10),
         CardStyle.Glass => Dark ? Rgba.White.Alpha(0.28) : Rgba.White.Alpha(0.88),
         _ => t.Separator,
     };
 
     /// <summary>
-    /// The list card has no stroke under Soft or when styles are inactive; otherwise it shares the
+    /// The list card has no stroke under Off or when styles are inactive; otherwise it shares the
     /// primary card's stroke.
     /// </summary>
     static Rgba ListCardStroke(ThemeTokens t, bool active, CardStyle style)
-        => active && style != CardStyle.Soft ? CardStroke(t, active, style) : Rgba.Clear;
+        => active && style != CardStyle.Off ? CardStroke(t, active, style) : Rgba.Clear;
 
     static UISettings? _systemColours;
     /// <summary>
@@ -611,8 +611,8 @@ public static class ThemeService
     /// The log shows the radius clamped to 0 through 20 and rounded away from zero, so 20.5 logs as
     /// 20 and 2.5 as 3.
     /// </summary>
-    public static void SetDesktopRadius(double radius) { Store.SetDesktopRadius(radius); AppLog.Note("settings", $"desktop radius {Math.Round(Math.Clamp(radius, 0, 20), MidpointRounding.AwayFromZero)}"); Reload(); }
-    public static void ResetDesktopRadius() { Store.ResetDesktopRadius(); AppLog.Note("settings", "desktop radius reset"); Reload(); }
+    public static void SetDesktopRadius(double radius) { Store.SetBubbleCorners((int)Math.Round(radius, MidpointRounding.AwayFromZero), desktop: true); AppLog.Note("settings", $"desktop radius {Math.Round(Math.Clamp(radius, 0, 20), MidpointRounding.AwayFromZero)}"); Reload(); }
+    public static void ResetDesktopRadius() { Store.SetBubbleCorners(ThemeState.DefaultDesktopCorners, desktop: true); AppLog.Note("settings", "desktop radius reset"); Reload(); }
     public static void SetPlainReplies(bool plain) { Store.SetPlainReplies(plain); AppLog.Note("settings", $"reply bubbles {(plain ? "off" : "on")}"); Reload(); }
     /// <summary>
     /// Transparency lives outside State, so only Refresh runs; the glass rules in Map read
@@ -630,10 +630,10 @@ public static class ThemeService
     /// </summary>
     public static void ResetAppearance()
     {
-        Store.ResetAppearance(); Chosen = AppearanceSetting.Auto;
+        Store.Reset(); Chosen = AppearanceSetting.System;
         WorkingRing.IsOn = false;
         WindowTransparency.Reset();
-        ThinkingBarRow.IsOn = true; ChatsUnderBotsRow.Current = ChatsUnderBotsChoice.Sometimes;
+        ThinkingBarRow.IsOn = true; ChatsUnderBotsRow.Current = ChatsUnderBotsChoice.Three;
         AppLog.Note("settings", "appearance reset");
         Reload();
     }

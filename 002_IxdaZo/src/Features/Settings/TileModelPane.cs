@@ -343,14 +343,14 @@ internal static class TileModelPane
                     fallback is null ? null : ModelSettingsWords.ProviderName(fallback.Provider, providers),
                     fallback is not null, "tile-model.fallback.pick", () => PickAsync(true))));
 
-            var applyRow = Kit.Push("Apply to Existing Tiles", () => _ = ApplyAsync(), selected: false);
+            var applyRow = Kit.Push("Apply to Existing Tiles", () => _ = ApplyAsync());
             applyRow.IsEnabled = !applying;
             AutomationProperties.SetAutomationId(applyRow, "tile-model.apply");
             var applyRows = new List<UIElement>
             {
                 Kit.Row("\uE895", "Apply to Existing Tiles",
                     "Updates every scheduled tile job to match the choices above.",
-                    applyRow, automationId: "row:tile-model-apply"),
+                    applyRow, id: "row:tile-model-apply"),
             };
             // The progress indicator and the status line are exclusive. The status line appears
             // only once applying is false and a message exists.
@@ -446,8 +446,7 @@ internal static class TileModelPane
                     }
                     var toggleAll = Kit.Push(
                         willPause ? "Pause All Tile Updates" : "Resume All Tile Updates",
-                        () => ToggleAllAsync(willPause),
-                        selected: false);
+                        () => ToggleAllAsync(willPause));
                     toggleAll.IsEnabled = !togglingAll;
                     AutomationProperties.SetAutomationId(toggleAll, "tile-model.toggle-all");
                     actionRow.Children.Add(toggleAll);
@@ -455,7 +454,7 @@ internal static class TileModelPane
                         willPause ? "\uE769" : "\uE768",
                         willPause ? "Pause All Tile Updates" : "Resume All Tile Updates",
                         null, actionRow,
-                        automationId: "row:tile-model-toggle-all"));
+                        id: "row:tile-model-toggle-all"));
                 }
 
                 current.Add(Kit.Section("Tile Activity", null,

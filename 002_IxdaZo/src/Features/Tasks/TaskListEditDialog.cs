@@ -91,7 +91,7 @@ internal static class TaskListEditDialog
 
         void Header(string text)
         {
-            var h = PageKit.Text(text, 13, semibold: true, tone: PageKit.Secondary);
+            var h = PageKit.Text(text, 13, bold: true, color: PageKit.Secondary);
             h.Margin = new Thickness(0, 14, 0, 2);
             AutomationProperties.SetHeadingLevel(h, AutomationHeadingLevel.Level2);
             body.Children.Add(h);
@@ -99,7 +99,7 @@ internal static class TaskListEditDialog
 
         void Note(string text)
         {
-            body.Children.Add(PageKit.Text(text, 12, wrap: true, tone: PageKit.Secondary));
+            body.Children.Add(PageKit.Text(text, 12, wrap: true, color: PageKit.Secondary));
         }
 
         void Row(string label, FrameworkElement control)

@@ -57,7 +57,7 @@ internal static class TaskTagPickerDialog
             catalog.Add(clean);
         }
 
-        var countText = PageKit.Text("", 12, foreground: PageKit.Secondary, wrap: true);
+        var countText = PageKit.Text("", 12, color: PageKit.Secondary, wrap: true);
 
         var input = new TextBox
         {
@@ -71,7 +71,7 @@ internal static class TaskTagPickerDialog
         var selectedHead = PageKit.Header("Selected");
         var availableHead = PageKit.Header("All Tags");
         var emptyAvailable = PageKit.Text("No matching tags. Press Add or Enter to create one.",
-            12, foreground: PageKit.Tertiary, wrap: true);
+            12, color: PageKit.Tertiary, wrap: true);
 
         // Declared early so Refresh can reference it, but assigned only further down, so Refresh
         // must not be called before that assignment.

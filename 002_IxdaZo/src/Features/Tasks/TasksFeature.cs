@@ -203,14 +203,14 @@ internal static class TasksHub
     /// </summary>
     private static void OnPlanTaken(TodoOffer offer)
     {
-        if (offer.Kind != "plan" || offer.State != "accepted"
-            || string.IsNullOrEmpty(offer.Goal)) return;                      // not a plan, declined, or no goal
+        if (offer.Kind != "plan" || offer.Status != "accepted"
+            || string.IsNullOrEmpty(offer.GoalId)) return;                      // not a plan, declined, or no goal
         // Fields are copied to locals so a concurrent Drop cannot null them partway through.
         var client = _client;
         var store = _store;
         if (client is null || store is null) return;
         // Only a live goal's plan — a past goal's plan is history, not direction.
-        if (store.FindGoal(offer.Goal) is not { State: GoalState.Open } g) return;
+        if (store.FindGoal(offer.GoalId) is not { State: GoalState.Active } g) return;
         if (string.IsNullOrEmpty(g.Lead)) return;                            // an assistant's own goal: nobody to hand a plan to
 
         EnsurePlanToldLoaded();
@@ -219,7 +219,7 @@ internal static class TasksHub
         PersistPlanTold(g.Id, offer.Id);
         // With made=2 and added=3 both counts are joined with "and" plus "are on it now"; with
         // made=1 and added=0 it reads "is"; with both zero, the set-up wording is used instead.
-        int made = offer.MadeMilestones.Count, added = offer.Added.Count;    // what's NEW
+        int made = offer.Plan?.Milestones.Count ?? 0, added = offer.Plan?.Tasks.Count ?? offer.AllTasks.Count;    // what's NEW
         var parts = new List<string>();
         if (made > 0) parts.Add(GoalOffers.MilestoneCount(made));
         if (added > 0) parts.Add(TodoOfferRules.Count(added));

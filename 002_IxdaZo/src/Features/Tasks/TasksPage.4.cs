@@ -220,7 +220,7 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
             // Late dates use the critical color in both layouts.
             if (row.When is { } when)
                 dates.Children.Add(PageKit.Text(when, 12.5,
-                    foreground: row.Late ? PageKit.Critical : PageKit.Secondary));
+                    color: row.Late ? PageKit.Critical : PageKit.Secondary));
             if (goal is not null)
                 dates.Children.Add(GoalMarkView(goal, task.IsDone));
             Grid.SetColumn(dates, 2);
@@ -241,11 +241,11 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
                 // A bot-only task shows just the bot's name. A shared task reads "You & " plus the
                 // name, and a task with no helper reads "You".
                 var owner = task.WhoKind == TodoWho.Bot ? PageKit.BotName(helper) : "You & " + PageKit.BotName(helper);
-                ownerPanel.Children.Add(PageKit.Text(owner, 12.5, foreground: PageKit.Secondary));
+                ownerPanel.Children.Add(PageKit.Text(owner, 12.5, color: PageKit.Secondary));
             }
             else
             {
-                ownerPanel.Children.Add(PageKit.Text("You", 12.5, foreground: PageKit.Secondary));
+                ownerPanel.Children.Add(PageKit.Text("You", 12.5, color: PageKit.Secondary));
             }
             Grid.SetColumn(ownerPanel, 3);
             grid.Children.Add(ownerPanel);
@@ -256,7 +256,7 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
             // by the row tone.
             if (row.Note is { } note)
                 text.Children.Add(PageKit.Text(note, 12,
-                    foreground: ThemeService.Ink(ToneColor(row.Tone))));
+                    color: ThemeService.Ink(ToneColor(row.Tone))));
             Grid.SetColumn(text, 1);
             grid.Children.Add(text);
 
@@ -269,7 +269,7 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
 
             if (row.When is { } whenText)
                 side.Children.Add(PageKit.Text(whenText, 12,
-                    foreground: row.Late ? PageKit.Critical : PageKit.Secondary));
+                    color: row.Late ? PageKit.Critical : PageKit.Secondary));
 
             if (goal is not null)
                 side.Children.Add(GoalMarkView(goal, task.IsDone));

@@ -172,7 +172,7 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
         var heading = PageKit.Text(title, 18, true, alignCenter: true);
         heading.TextAlignment = TextAlignment.Center;
         stack.Children.Add(heading);
-        var body = PageKit.Text(text, 13, foreground: PageKit.Secondary, alignCenter: true);
+        var body = PageKit.Text(text, 13, color: PageKit.Secondary, alignCenter: true);
         body.TextAlignment = TextAlignment.Center;
         stack.Children.Add(body);
         if (action is not null && run is not null)
@@ -278,7 +278,7 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
                 var row = new StackPanel { Spacing = 4 };
                 row.Children.Add(PageKit.Text(task.Title, 13, bold: true, alignCenter: true));
                 if (!string.IsNullOrWhiteSpace(task.Offer?.Text))
-                    row.Children.Add(PageKit.Text(task.Offer!.Text, 12, foreground: PageKit.Secondary, alignCenter: true));
+                    row.Children.Add(PageKit.Text(task.Offer!.Text, 12, color: PageKit.Secondary, alignCenter: true));
                 var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
                 var offerCard = (Border?)null;
                 // The offer is cleared first, and the task is marked done only after that call
@@ -292,7 +292,7 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
         }
         // The "up to date" message shows only when there are neither overdue tasks nor offers.
         if (panel.Children.Count == 0)
-            panel.Children.Add(PageKit.Text("Everything for today is up to date.", 14, foreground: PageKit.Secondary, alignCenter: true));
+            panel.Children.Add(PageKit.Text("Everything for today is up to date.", 14, color: PageKit.Secondary, alignCenter: true));
         var dialog = new ContentDialog
         {
             Title = "Today Check-in",

@@ -97,7 +97,7 @@ internal static class TasksSettingsDialog
         }
 
         void Note(string text)
-            => body.Children.Add(PageKit.Text(text, 12, foreground: PageKit.Secondary));
+            => body.Children.Add(PageKit.Text(text, 12, color: PageKit.Secondary));
 
         FrameworkElement Row(string label, FrameworkElement control)
         {
