@@ -2,7 +2,8 @@
 // skills (the bot's skill files; a small hub writes more of them, as actions that finish at once), toolsets, connectors (MCP servers,
 // kept in the bot's config file under mcp_servers; a small catalog installs them with their keys, which go into
 // the bot's environment; a server reaches "connected" once the keys it needs are set), plugins (plugins.manage)
-// and the hosted app connectors (connectors.*), whose sign-in link is a stand-in page that completes it and
+// installed by hand or from the marketplace (/marketplace/plugins.json), with the pages they ship (a plugin folder's dashboard/, listed and served while the plugin is on) and the
+// hosted app connectors (connectors.*), whose sign-in link is a stand-in page that completes it and
 // tells the app (connection.update).
 using System.Text.Json.Nodes;
 
@@ -35,6 +36,12 @@ public sealed partial class GatewayStandIn
         ("github", "GitHub: manage repositories, issues and pull requests", ["GITHUB_PERSONAL_ACCESS_TOKEN"], "npx", null, ["search_repositories", "create_issue"]),
     ];
 
+    /// <summary>The plugin marketplace (plugins.json, as the web catalog serves it): what plugins.manage installs by catalog name.</summary>
+    static readonly (string Name, string About, string Category, int Stars)[] Marketplace =
+    [
+        ("notes", "Keep notes beside your chats, with a page of their own.", "dashboard", 120), ("weather", "Weather tools for your bots.", "tools", 45),
+    ];
+
     static readonly (string Slug, string Name, string Category, string[] Tools)[] Apps =
     [
         ("gmail", "Gmail", "communication", ["send_email", "fetch_emails"]), ("notion", "Notion", "productivity", ["create_page", "search"]),
@@ -62,6 +69,17 @@ public sealed partial class GatewayStandIn
         var known = McpCatalog.FirstOrDefault(c => c.Name == name);
         if (known.Name is null) return ((Str(server, "command") ?? Str(server, "url")) is null ? "failed" : "connected", []);
         return known.Env.All(k => Env(profile).ContainsKey(k)) ? ("connected", known.Tools) : ("failed", []);
+    }
+
+    /// <summary>Where a plugin's files live; a page it ships sits in dashboard/ (manifest.json and what it names).</summary>
+    public string PluginDir(string name) => Path.Combine(Workspace, ".taltedex", "plugins", name);
+
+    /// <summary>The page folder of an installed plugin that is on; null for any other.</summary>
+    string? PageDir(string name)
+    {
+        var dir = Path.Combine(PluginDir(name), "dashboard");
+        lock (_gate)
+            return _plugins.Any(x => Str(x, "name") == name && Str(x, "status") == "enabled") && File.Exists(Path.Combine(dir, "manifest.json")) ? dir : null;
     }
 
     /// <summary>Marks an action as already finished, as an install that completed at once.</summary>
@@ -259,6 +277,7 @@ public sealed partial class GatewayStandIn
                 {
                     case "install":
                         if (string.IsNullOrEmpty(name)) throw new RpcError(4000, "Nothing to install.");
+                        if (Str(p, "catalog_name") is { } listed && Marketplace.All(m => m.Name != listed)) throw new RpcError(4004, listed + " is not in the marketplace.");
                         if (plugin != null && Bool(p, "force") != true) return new JsonObject { ["ok"] = true, ["plugin_name"] = name, ["unchanged"] = true };
                         _plugins.RemoveAll(x => Str(x, "name") == name);
                         _plugins.Add(new JsonObject
@@ -283,6 +302,28 @@ public sealed partial class GatewayStandIn
                 }
                 return new JsonObject { ["ok"] = true, ["plugin_name"] = name, ["restart_required"] = false, ["gateway_reloaded"] = true };
             }
+        });
+
+        app.MapGet("/marketplace/plugins.json", () => Json(new JsonArray([.. Marketplace.Select(m => new JsonObject
+        {
+            ["name"] = m.Name, ["description"] = m.About, ["repo"] = "https://github.com/taltedex-plugins/" + m.Name, ["tier"] = "community",
+            ["category"] = m.Category, ["version"] = "1.0.0", ["stars"] = m.Stars, ["maintainer"] = "stand-in",
+        })])));
+
+        // ── plugin pages
+        app.MapGet("/api/dashboard/plugins", () =>
+        {
+            List<string> names;
+            lock (_gate) names = [.. _plugins.Select(x => Str(x, "name")!)];
+            return Json(new JsonArray([.. names.Select(n => PageDir(n) is { } dir ? JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "manifest.json"))) as JsonObject : null)
+                .OfType<JsonObject>().Select(m => { m["source"] ??= "user"; return m; })]));
+        });
+        app.MapGet("/dashboard-plugins/{**path}", (string path) =>
+        {
+            var parts = path.Split('/', StringSplitOptions.RemoveEmptyEntries).SkipWhile(p => p.StartsWith('@')).ToArray();
+            if (parts.Length < 2 || PageDir(parts[0]) is not { } dir) return Results.NotFound();
+            var file = Path.GetFullPath(Path.Combine([dir, .. parts[1..]]));
+            return file.StartsWith(dir + Path.DirectorySeparatorChar) && File.Exists(file) ? Results.File(file, file.EndsWith(".js") ? "text/javascript" : Mime(file)) : Results.NotFound();
         });
 
         // ── hosted app connectors

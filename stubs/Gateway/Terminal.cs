@@ -1,6 +1,7 @@
 // Stand-in for the gateway's terminal add-on: the ticketed socket /api/plugins/ixdazo-push/terminal with no real
 // shell behind it. What is typed comes back as the shell's output (an echo), kept per session as scrollback so
-// a dial with `since` resumes where the app left off; {"type":"end"} ends the shell with code 0.
+// a dial with `since` resumes where the app left off; {"type":"end"} ends the shell with code 0. The add-on's
+// status (its push side filled in by Notifications.cs) says what the stand-in's add-on serves.
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;

@@ -1,3 +1,4 @@
+using System.Text;
 using Taltedex.Core.Capabilities;
 using Xunit;
 
@@ -59,5 +60,30 @@ public sealed class CapabilitiesTests
         Assert.Equal(("pdf-tools", true), (await api.SkillsAsync("default")).Select(k => (k.Name, k.Enabled)).Single());
         await api.SetSkillAsync("pdf-tools", false, "default");
         Assert.False((await api.SkillsAsync("default")).Single().Enabled);
+    }
+
+    [Fact]
+    public async Task APluginInstalledFromTheMarketplaceServesItsPageOnlyWhileItIsOn()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        await using var client = await Signed.InAsync(gw.Url);
+        var market = MarketCatalogs.Plugins(Signed.TempDir(), gw.Url + "/marketplace/plugins.json");
+        await market.LoadAsync();
+        var notes = market.Entries!.Single(e => e.Name == "notes");
+        var api = new CapabilitiesApi(client.Session, client.Rpc);
+        Assert.True((await api.PluginAsync(new PluginAction.InstallCatalog(notes.Name, true), "default")).Ok);
+        var dashboard = Directory.CreateDirectory(Path.Combine(gw.PluginDir("notes"), "dashboard", "dist")).Parent!.FullName;
+        await File.WriteAllTextAsync(Path.Combine(dashboard, "manifest.json"), """{"name":"notes","label":"Notes","entry":"dist/index.js","tab":{"path":"notes"}}""");
+        await File.WriteAllTextAsync(Path.Combine(dashboard, "dist", "index.js"), "render()");
+        var pages = new DashboardPagesApi(client.Session);
+
+        var page = (await pages.ListAsync("default"))!.Single();
+        var entry = await pages.FetchAssetAsync(PluginDashboardPage.AssetPath(page.Name, page.Entry, "default"), Signed.Wait);
+
+        Assert.Equal(("Notes", "/notes", "render()"), (page.Label, page.TabPath, Encoding.UTF8.GetString(entry.Body)));
+        await api.PluginAsync(new PluginAction.Toggle("notes", false), "default");
+        Assert.False((await api.PluginsAsync("default")).Single().Enabled);
+        Assert.Empty((await pages.ListAsync("default"))!);
+        Assert.Equal(404, (await pages.FetchAssetAsync(PluginDashboardPage.AssetPath(page.Name, page.Entry, "default"), Signed.Wait)).Status);
     }
 }

@@ -34,4 +34,18 @@ public sealed class ConnectAppsTests
         Assert.Equal(session.McpUrl, (await bots.ServerAsync("default"))!.Url);
         Assert.Equal("ck_test_key", await bots.RevealKeyAsync("default"));
     }
+
+    [Fact]
+    public async Task ACheckMintsASessionForOneTheServiceForgotAndAWrongOrMissingKeyReadsAsSuch()
+    {
+        await using var composio = await ComposioStandIn.StartAsync("ck_right");
+        using var service = new ComposioClient(new MemoryComposioKeyStore(), "acct", null, composio.BaseAddress);
+
+        var fresh = await service.CheckAsync("ck_right", "user-1", "trs_forgotten");
+
+        Assert.Equal(("user-1", true, fresh.Id), (fresh.UserId, fresh.MultiAccount, ComposioSession.IdFromMcpUrl(fresh.McpUrl)));
+        Assert.Equal(fresh.Id, (await service.CheckAsync("ck_right", "user-1", fresh.Id)).Id);
+        Assert.Equal(ComposioErrorKind.BadKey, (await Assert.ThrowsAsync<ComposioException>(() => service.CheckAsync("ck_wrong", "user-1"))).Kind);
+        Assert.Equal(ComposioErrorKind.NoKey, (await Assert.ThrowsAsync<ComposioException>(() => service.CreateSessionAsync("user-1"))).Kind);
+    }
 }

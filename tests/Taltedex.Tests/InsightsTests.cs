@@ -59,4 +59,51 @@ public sealed class InsightsTests
         var detail = await StarMapApi.NodeAsync(client.Session, "trains", null);
         Assert.Equal("Use trains.", StarMapNodeDetail.StripFrontMatter(detail.Content));
     }
+
+    [Fact]
+    public async Task ATilePinnedOnOnePcShowsOnAnotherAndOneHiddenThereLeavesHereToo()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        await using var client = await Signed.InAsync(gw.Url);
+        var dir = Signed.TempDir();
+        (TilePinStore, TileHidden, TileSync) Pc(string name)
+        {
+            var (pins, hidden) = (new TilePinStore(Path.Combine(dir, name + ".json")), new TileHidden(Path.Combine(dir, name + "-hidden.json")));
+            return (pins, hidden, new TileSync((m, p, t, ct) => client.Rpc.RequestAsync(m, p, t, ct), pins, hidden, null));
+        }
+        var (pinsHere, hiddenHere, here) = Pc("here");
+        var (pinsThere, hiddenThere, there) = Pc("there");
+
+        var pin = TilePin.Make(TileKind.Link, "https://example.org/tides", "Tides", "default");
+        Assert.True(pinsHere.Pin(pin));
+        await here.SyncAsync();
+        Assert.True(await there.SyncAsync());
+        Assert.Equal("Tides", Assert.Single(pinsThere.Pins).Label);
+
+        hiddenThere.Hide(pin.Id, pinsThere);
+        await there.SyncAsync();
+        Assert.True(await here.SyncAsync());
+        Assert.Empty(pinsHere.Pins);
+        Assert.True(hiddenHere.IsHidden(pin));
+    }
+
+    [Fact]
+    public async Task TheSpawnTreeShowsAHelperUnderItsChatWhileItRuns()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        gw.ChunkDelay = TimeSpan.FromMilliseconds(400);
+        var id = gw.AddSession("default", "Research");
+        await using var client = await Signed.InAsync(gw.Url);
+        var chat = client.OpenChat("default", id, "Research");
+        await chat.OpenAsync();
+        await chat.SendAsync("delegate: find the tide times");
+
+        var loader = new SpawnTreeLoader();
+        var sessions = new Dictionary<string, SpawnTree.Session> { [id] = new("default", "Research") };
+        for (var end = DateTime.UtcNow + Signed.Wait; loader.Tree.Active == 0 && DateTime.UtcNow < end;)
+            await loader.ReadAsync(client, [], sessions, default);
+        Assert.Equal("1 subagent · 1 active", loader.Tree.Header);
+        var row = Assert.Single(Assert.Single(Assert.Single(loader.Tree.Bots).Chats, c => c.Title == "Research").Rows);
+        Assert.Equal("find the tide times", row.Record.Goal);
+    }
 }

@@ -33,6 +33,25 @@ public sealed class SettingsTests
     }
 
     [Fact]
+    public async Task AnEditTheGatewayRefusesFallsBackAndIsKeptToRetryAndAFallbackNobodyOffersIsAnIssue()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        await using var client = await Signed.InAsync(gw.Url);
+        var store = new GatewayConfigStore(new GatewayConfigApi(client.Session));
+        await store.LoadAsync();
+
+        store.Set("model.default", JsonValue.Create("no-such-model"));
+        await store.Flush();
+
+        Assert.Equal("stand-in-echo", store.Value("model.default")!.GetValue<string>());
+        Assert.Equal("no-such-model", ConfigPath.Get(store.Failure!.Patch, "model.default")!.GetValue<string>());
+        store.Set("fallback_providers", new JsonArray("stand-in:retired-model"));
+        await store.Flush();
+        var issue = Assert.Single(await new ConfigIssuesApi(client.Session).FetchAsync());
+        Assert.Equal((true, "Fallback model retired-model is not offered by any provider."), (issue.IsWarning, issue.Message));
+    }
+
+    [Fact]
     public async Task AFavouriteModelMarkedOnOnePcReachesAnotherThroughTheGateway()
     {
         await using var gw = await GatewayFixture.StartAsync();

@@ -35,6 +35,16 @@ public sealed class TileUpdates(GatewaySession session)
         TileCronJob.List(await _session.GetJsonAsync("/api/cron/jobs", ProfileQuery(profile),
                                                  TimeSpan.FromSeconds(60), ct));
 
+    /// <summary>The jobs the given pages are attached to, one lookup each; a page with no job, or whose
+    /// list couldn't be read, adds none, and a job shared by two pages is listed once.</summary>
+    public async Task<List<TileCronJob>> AllJobsAsync(IEnumerable<TilePin> pins, CancellationToken ct = default)
+    {
+        var jobs = new List<TileCronJob>();
+        foreach (var pin in pins)
+            if ((await LookupAsync(pin, ct: ct)).Job is { } job && jobs.All(j => j.Id != job.Id)) jobs.Add(job);
+        return jobs;
+    }
+
     /// <summary>
     /// The job this page is attached to now. A list that once arrived is kept for the
     /// refresh cycle, so a blip on the link does not fail the page while its period runs out;

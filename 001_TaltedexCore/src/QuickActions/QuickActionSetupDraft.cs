@@ -27,6 +27,19 @@ public sealed class QuickActionSetupDraft
     public static string? Words(string text)
         => text.Length != 0 ? text : null;
 
+    /// A slash command as it is stored: trimmed, with its leading slash. Null when nothing but
+    /// slashes and spaces is left.
+    public static string? NormalizeCommand(string? text)
+    {
+        var command = (text ?? "").Trim().TrimStart('/').Trim();
+        return command.Length == 0 ? null : "/" + command;
+    }
+
+    /// The tile at a picked size; a size spanning more than one column also marks it wide, so the
+    /// layouts that read only the flag agree.
+    public static QuickTile ApplySize(QuickTile tile, QuickTileSize size)
+        => tile with { Size = size, Wide = size.IsWideSpan() };
+
     /// You changed it. Not just that a draft exists — a NEW tile is a draft
     /// from the moment it opens. Dismissing the thing you opened on purpose
     /// is not something you took back.

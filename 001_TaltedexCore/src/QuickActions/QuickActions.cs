@@ -15,8 +15,8 @@ namespace Taltedex.Core.QuickActions;
 public sealed record RoutineRunResult(
     bool Ok,
     string BadgeText,
-    QuickTileSaid Said,
-    QuickRoutineStep ForegroundStep,
+    QuickTileSaid? Said,
+    QuickRoutineStep? ForegroundStep,
     int Succeeded,
     int TotalSteps,
     string LastError);

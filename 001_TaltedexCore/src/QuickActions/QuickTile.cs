@@ -44,6 +44,12 @@ public static class QuickTileKinds
         QuickTileKind.DashboardTile => "dashboard-tile",
         QuickTileKind.JobCard => "job-card",
         QuickTileKind.QuickAsk => "quick-ask",
+        QuickTileKind.SlashCommand => "slash-command",
+        QuickTileKind.ActionRoutine => "routine",
+        QuickTileKind.OpenFolder => "open-folder",
+        QuickTileKind.OpenWebAddress => "open-url",
+        QuickTileKind.SavedPrompt => "saved-prompt",
+        QuickTileKind.DashboardWidget => "dashboard-page",
         _ => "search",
     };
 
@@ -62,13 +68,22 @@ public static class QuickTileKinds
     public static bool IsPicture(QuickTileKind kind) => kind == QuickTileKind.DashboardTile;
 
     /// <summary>A card that shows live state rather than firing one action.</summary>
-    public static bool IsLiveCard(QuickTileKind kind) => kind is
+    public static bool IsLiveCard(this QuickTileKind kind) => kind is
         QuickTileKind.NeedsYou or QuickTileKind.Tasks or QuickTileKind.BotCard or QuickTileKind.GatewayStatus or
         QuickTileKind.UsageWindow or QuickTileKind.Goal or QuickTileKind.Jobs or QuickTileKind.KanbanQuick or
         QuickTileKind.GroupChat or QuickTileKind.ChatSession or QuickTileKind.JobCard;
 
     /// <summary>The tiles that take the two-row sizes: live cards and pictures.</summary>
     public static bool IsWidget(QuickTileKind kind) => IsLiveCard(kind) || IsPicture(kind);
+
+    /// <summary>The kinds with a short form: the action tiles, not sections or live cards.</summary>
+    public static bool SupportsShort(QuickTileKind kind) => !IsSection(kind) && !IsLiveCard(kind);
+
+    /// <summary>The kinds that talk to one bot, whose face can stand in for the tile's glyph.</summary>
+    public static bool SupportsAvatarOption(QuickTileKind kind) => NeedsBot(kind);
+
+    /// <summary>The kinds drawn as a tinted glyph, whose icon and colour can be chosen.</summary>
+    public static bool SupportsCustomLook(QuickTileKind kind) => !IsSection(kind) && !IsWidget(kind);
 
     /// <summary>run-job fires without leaving the ribbon.</summary>
     public static bool StaysOnPage(this QuickTileKind kind) => kind == QuickTileKind.RunJob;
@@ -77,7 +92,7 @@ public static class QuickTileKinds
     /// there is no reachable agent.</summary>
     public static bool NeedsBot(this QuickTileKind kind) => kind is
         QuickTileKind.NewChat or QuickTileKind.Memo or QuickTileKind.Talk or QuickTileKind.Send or
-        QuickTileKind.OpenChat or QuickTileKind.QuickAsk;
+        QuickTileKind.OpenChat or QuickTileKind.QuickAsk or QuickTileKind.SlashCommand or QuickTileKind.SavedPrompt;
 
     /// <summary>
     /// Null and empty both fall back to the generic label. Create passes nulls, so a new tile
@@ -107,6 +122,12 @@ public static class QuickTileKinds
         QuickTileKind.DashboardTile => "Dashboard Tile",
         QuickTileKind.JobCard => string.IsNullOrEmpty(job) ? "Job" : job!,
         QuickTileKind.QuickAsk => "Quick Ask",
+        QuickTileKind.SlashCommand => "Command",
+        QuickTileKind.ActionRoutine => "Routine",
+        QuickTileKind.OpenFolder => "Folder",
+        QuickTileKind.OpenWebAddress => "Web Address",
+        QuickTileKind.SavedPrompt => "Saved Prompt",
+        QuickTileKind.DashboardWidget => "Dashboard Page",
         _ => "Search Chats",
     };
 
@@ -134,6 +155,12 @@ public static class QuickTileKinds
         QuickTileKind.DashboardTile => ("chart.xyaxis.line", QuickTileColor.Gray),
         QuickTileKind.JobCard => ("bolt.fill", QuickTileColor.Orange),
         QuickTileKind.QuickAsk => ("questionmark.bubble.fill", QuickTileColor.Indigo),
+        QuickTileKind.SlashCommand => ("command", QuickTileColor.Indigo),
+        QuickTileKind.ActionRoutine => ("list.bullet.rectangle.fill", QuickTileColor.Orange),
+        QuickTileKind.OpenFolder => ("folder.fill", QuickTileColor.Teal),
+        QuickTileKind.OpenWebAddress => ("globe", QuickTileColor.Accent),
+        QuickTileKind.SavedPrompt => ("text.quote", QuickTileColor.Indigo),
+        QuickTileKind.DashboardWidget => ("rectangle.3.group.fill", QuickTileColor.Gray),
         _ => ("magnifyingglass", QuickTileColor.Gray),
     };
 
@@ -203,6 +230,36 @@ public sealed record QuickTile
     public string? RoomName { get; init; }
     public string? SessionId { get; init; }
     public string? SessionTitle { get; init; }
+    /// <summary>The slash command a command tile sends, with its leading slash.</summary>
+    public string? Command { get; init; }
+    /// <summary>The saved prompt a prompt tile was filled from.</summary>
+    public string? PromptId { get; init; }
+    public string? Url { get; init; }
+    public string? FolderPath { get; init; }
+    public string? FolderName { get; init; }
+    /// <summary>A routine's steps, in the order they run.</summary>
+    public IReadOnlyList<QuickRoutineStep>? Steps { get; init; }
+    /// <summary>The Kanban board a Kanban card opens on; null for the current board.</summary>
+    public string? BoardSlug { get; init; }
+    public string? BoardName { get; init; }
+    /// <summary>The Kanban column a Kanban card lists; null for every active column.</summary>
+    public string? ColumnStatus { get; init; }
+    public string? DashboardPageId { get; init; }
+    public string? DashboardPageName { get; init; }
+    /// <summary>True when the tile shows its bot's face instead of its glyph; null for the glyph.</summary>
+    public bool? ShowAvatar { get; init; }
+    /// <summary>True when a section header folds away the tiles under it; null while it is open.</summary>
+    public bool? Collapsed { get; init; }
+
+    /// <summary>The favorites page the tile shows on: its PageId, or the main page.</summary>
+    public string ResolvedPageId => PageId ?? FavoritePage.MainId;
+
+    /// <summary>
+    /// The name to show for a pinned dashboard tile: the one typed for it, else the pin's current
+    /// name, so a pin renamed on the Dashboard is renamed here too while the tile keeps the old one.
+    /// </summary>
+    public string ShownName(string? liveName) =>
+        !string.IsNullOrWhiteSpace(Name) && Name != PinName ? Name : liveName ?? PinName ?? Name;
 
     /// <summary>The size the tile lays out at: the one picked, else Wide or Small by its Wide flag.</summary>
     public QuickTileSize EffectiveSize => Size ?? (Wide ? QuickTileSize.Wide : QuickTileSize.Small);
@@ -216,7 +273,8 @@ public sealed record QuickTile
         if (ReferenceEquals(this, other)) return true;
         // The plain value comparisons run before the string and JSON ones.
         if (other is null || Wide != other.Wide || Short != other.Short || Flag != other.Flag ||
-            Size != other.Size || Days != other.Days) return false;
+            Size != other.Size || Days != other.Days || ShowAvatar != other.ShowAvatar ||
+            Collapsed != other.Collapsed) return false;
         // Id goes through the same comparer that GetHashCode uses, which keeps equal tiles hashing
         // equal.
         bool Same(string? a, string? b) => QuickTileJson.Text.Equals(a, b);
@@ -229,7 +287,13 @@ public sealed record QuickTile
                Same(TaskView, other.TaskView) && Same(TaskViewName, other.TaskViewName) &&
                Same(GoalId, other.GoalId) && Same(GoalName, other.GoalName) && Same(RoomKey, other.RoomKey) &&
                Same(RoomName, other.RoomName) && Same(SessionId, other.SessionId) &&
-               Same(SessionTitle, other.SessionTitle) && QuickTileJson.SameValue(ExtraJson, other.ExtraJson) &&
+               Same(SessionTitle, other.SessionTitle) && Same(Command, other.Command) && Same(PromptId, other.PromptId) &&
+               Same(Url, other.Url) && Same(FolderPath, other.FolderPath) && Same(FolderName, other.FolderName) &&
+               Same(BoardSlug, other.BoardSlug) && Same(BoardName, other.BoardName) &&
+               Same(ColumnStatus, other.ColumnStatus) && Same(DashboardPageId, other.DashboardPageId) &&
+               Same(DashboardPageName, other.DashboardPageName) &&
+               (Steps ?? []).SequenceEqual(other.Steps ?? []) && (Steps is null) == (other.Steps is null) &&
+               QuickTileJson.SameValue(ExtraJson, other.ExtraJson) &&
                QuickTileJson.SameValue(Unreadable, other.Unreadable);
     }
 
@@ -391,7 +455,26 @@ public sealed record QuickTile
             RoomName = Str("roomName"),
             SessionId = Str("sessionId"),
             SessionTitle = Str("sessionTitle"),
+            Command = Str("command"),
+            PromptId = Str("promptId"),
+            Url = Str("url"),
+            FolderPath = Str("folderPath"),
+            FolderName = Str("folderName"),
+            BoardSlug = Str("boardSlug"),
+            BoardName = Str("boardName"),
+            ColumnStatus = Str("columnStatus"),
+            DashboardPageId = Str("dashboardPageId"),
+            DashboardPageName = Str("dashboardPageName"),
+            ShowAvatar = Bl("showAvatar"),
+            Collapsed = Bl("collapsed"),
         };
+        // A routine's steps: a step this build can't read is dropped, and steps that are not an
+        // array drop the tile like any other wrong-typed key.
+        var steps = Take("steps", ref remaining);
+        if (steps.ValueKind == JsonValueKind.Array)
+            tile = tile with { Steps = steps.EnumerateArray().Select(QuickRoutineStep.Read).OfType<QuickRoutineStep>().ToList() };
+        else if (steps.ValueKind is not (JsonValueKind.Undefined or JsonValueKind.Null))
+            ok = false;
         // A size word this build doesn't know reads as no size, like a tile saved before sizes.
         if (Str("size") is { } size) tile = tile with { Size = QuickTileSizes.Parse(size) };
 
@@ -482,6 +565,19 @@ public sealed record QuickTile
         Put("roomName", RoomName);
         Put("sessionId", SessionId);
         Put("sessionTitle", SessionTitle);
+        Put("command", Command);
+        Put("promptId", PromptId);
+        Put("url", Url);
+        Put("folderPath", FolderPath);
+        Put("folderName", FolderName);
+        if (Steps is { } steps) o["steps"] = new JsonArray([.. steps.Select(step => (JsonNode)step.ToJson())]);
+        Put("boardSlug", BoardSlug);
+        Put("boardName", BoardName);
+        Put("columnStatus", ColumnStatus);
+        Put("dashboardPageId", DashboardPageId);
+        Put("dashboardPageName", DashboardPageName);
+        if (ShowAvatar is { } showAvatar) o["showAvatar"] = showAvatar;
+        if (Collapsed is { } collapsed) o["collapsed"] = collapsed;
         return o;
     }
 
@@ -519,6 +615,12 @@ public sealed record QuickTile
             QuickTileKind.DashboardTile => "dashboard",
             QuickTileKind.JobCard => "job",
             QuickTileKind.QuickAsk => "asks " + name,
+            QuickTileKind.SlashCommand => (Command ?? "/command") + " to " + name,
+            QuickTileKind.ActionRoutine => (Steps?.Count ?? 0) == 1 ? "1 step" : (Steps?.Count ?? 0) + " steps",
+            QuickTileKind.OpenFolder => FolderName ?? FolderPath ?? "folder",
+            QuickTileKind.OpenWebAddress => Url ?? "web address",
+            QuickTileKind.SavedPrompt => Flag == true ? "with " + name : "asks " + name,
+            QuickTileKind.DashboardWidget => "dashboard · " + (DashboardPageName ?? DashboardPageId ?? "Main"),
             _ => "needs a newer app",
         };
     }

@@ -1,5 +1,6 @@
 /*
- * Nine quick tile kinds, with NewChat first at zero, then the section header and the live cards.
+ * Nine quick tile kinds, with NewChat first at zero, then the section header and the live cards,
+ * then the command, routine, folder, web address, saved prompt and dashboard page actions.
  */
 namespace Taltedex.Core.QuickActions;
 
@@ -42,6 +43,18 @@ public enum QuickTileKind
     JobCard,
     /// <summary>Asks a bot something typed on the spot; Flag opens its chat with it by default.</summary>
     QuickAsk,
+    /// <summary>Sends a slash command (Command) into a bot's chat.</summary>
+    SlashCommand,
+    /// <summary>Runs its Steps in order: the background ones first, then the last page or chat opens.</summary>
+    ActionRoutine,
+    /// <summary>Opens the files page at a folder (FolderPath), for a bot when one is named.</summary>
+    OpenFolder,
+    /// <summary>Opens a web address (Url) in the system's browser.</summary>
+    OpenWebAddress,
+    /// <summary>Sends a saved prompt's text (Message, from PromptId) to a bot, as Send does.</summary>
+    SavedPrompt,
+    /// <summary>Opens one dashboard page (DashboardPageId).</summary>
+    DashboardWidget,
 
     /// <summary>The names the favorites presets use for the voice memo and blank chat tiles: the same
     /// actions, stored under the same raw words.</summary>

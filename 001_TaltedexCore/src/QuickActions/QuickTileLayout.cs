@@ -27,7 +27,14 @@ public sealed record QuickTileLayoutPlan(
     double Bottom,
     double Gap,
     double AddMinHeight,
-    IReadOnlyList<QuickTileRow> Rows);
+    IReadOnlyList<QuickTileRow> Rows)
+{
+    /// At accessibility text sizes the subtitle drops first, leaving the name its whole cell.
+    public bool DropSubtitle => Stacked;
+
+    /// A subtitle wraps to a second line once the text is scaled up, and keeps to one otherwise.
+    public int SubtitleLines => Gap > QuickTileLayout.BaseGap ? 2 : 1;
+}
 
 /// Where the layout is broken. One rule, used by every place that needs it.
 public static class QuickTileLayout
@@ -52,6 +59,22 @@ public static class QuickTileLayout
     /// every side and gap here is a hard step.
     public static (bool Stacked, double Side, double Gap) Key(double width, double textScaleFactor)
         => (StackedAt(textScaleFactor), Side(width), Gap(textScaleFactor));
+
+    /// The bento grid's whole measure for a width and a text size: the layout key plus the column
+    /// count and the whole-point column width, so a draw is redone only when a tile would move.
+    public static (bool Stacked, double Side, double Gap, int Columns, int ColumnWidth) BentoKey(
+        double width, double textScaleFactor)
+    {
+        var (stacked, side, gap) = Key(width, textScaleFactor);
+        var metrics = new QuickTileBentoMetrics(Math.Max(0, width - 2 * side), gap, stacked, Scale(textScaleFactor));
+        return (stacked, side, gap, metrics.Columns, (int)metrics.ColumnWidth);
+    }
+
+    /// The side margin at a width.
+    public static double SideFor(double width) => Side(width);
+
+    /// The text scale the layout sizes to, clamped to the range it supports.
+    public static double ScaleFor(double textScaleFactor) => Scale(textScaleFactor);
 
     /// cells are the flat, ready-defaulted order, the add card already last.
     public static QuickTileLayoutPlan Fit(
@@ -98,7 +121,18 @@ public static class QuickTileLayout
         double.IsFinite(textScaleFactor) ? Math.Clamp(textScaleFactor, SmallestScale, LargestScale) : SmallestScale;
 }
 
+/// What a runtime knows of its gateway, so a tile that names something gone can say so. Every part
+/// is null while it is unknown, and an unknown part never refuses a tile.
 public sealed record QuickTileWorld(
     IReadOnlyDictionary<string, string>? Bots = null,
     IReadOnlySet<string>? Jobs = null,
-    IReadOnlyDictionary<string, string>? Pages = null);
+    IReadOnlyDictionary<string, string>? Pages = null,
+    IReadOnlyDictionary<string, string>? Pins = null,
+    IReadOnlyDictionary<string, string>? Rooms = null,
+    IReadOnlyDictionary<string, string>? Sessions = null,
+    IReadOnlyDictionary<string, string>? Goals = null,
+    IReadOnlyDictionary<string, string>? TaskLists = null,
+    IReadOnlyDictionary<string, string>? DashboardPages = null,
+    IReadOnlyDictionary<string, string>? Boards = null,
+    bool? TasksEnabled = null,
+    string? CurrentGatewayId = null);

@@ -144,6 +144,168 @@ public sealed class QuickTileList : IEquatable<QuickTileList?>
         _tiles.AddRange(reordered);
     }
 
+    /// <summary>More than the main page to choose from.</summary>
+    public bool HasMultiplePages => AllPages.Count > 1;
+
+    /// <summary>The first tile with this id, or null.</summary>
+    public QuickTile? Find(string id) => _tiles.FirstOrDefault(t => t.Id == id);
+
+    /// <summary>The tiles on one page in list order. A tile naming a page that is gone shows on the
+    /// main page, so deleting or not yet syncing a page never hides its tiles.</summary>
+    public List<QuickTile> TilesOn(string pageId)
+    {
+        var known = AllPages.Select(p => p.Id).ToHashSet();
+        return _tiles.Where(t => t.ResolvedPageId == pageId
+            || (pageId == FavoritePage.MainId && !known.Contains(t.ResolvedPageId))).ToList();
+    }
+
+    /// <summary>The tiles a page shows: those under a collapsed section header are folded away,
+    /// unless <paramref name="showCollapsed"/> (editing or searching) asks for every tile.</summary>
+    public List<QuickTile> VisibleTiles(string pageId, bool showCollapsed)
+    {
+        var shown = new List<QuickTile>();
+        var folded = false;
+        foreach (var tile in TilesOn(pageId))
+        {
+            // A header always shows; whether the tiles after it show follows the header.
+            if (tile.Known == QuickTileKind.Section) folded = tile.Collapsed == true;
+            else if (folded && !showCollapsed) continue;
+            shown.Add(tile);
+        }
+        return shown;
+    }
+
+    /// <summary>How many tiles sit under a section header on a page, up to the next header.</summary>
+    public int SectionItemCount(string sectionId, string pageId) =>
+        TilesOn(pageId).SkipWhile(t => t.Id != sectionId).Skip(1)
+            .TakeWhile(t => t.Known != QuickTileKind.Section).Count();
+
+    /// <summary>Folds or unfolds the tiles under a section header.</summary>
+    public void ToggleSection(string id) =>
+        Update(id, t => t with { Collapsed = t.Collapsed == true ? null : true });
+
+    public void SetSize(string id, QuickTileSize size) => Update(id, t => QuickActionSetupDraft.ApplySize(t, size));
+
+    public void SetShort(string id, bool isShort) => Update(id, t => t with { Short = isShort });
+
+    /// <summary>Moves a tile to the end of another page; the main page is stored as no page.</summary>
+    public void MoveTile(string id, string pageId)
+    {
+        if (Find(id) is not { } tile) return;
+        _tiles.Remove(tile);
+        _tiles.Add(tile with { PageId = pageId == FavoritePage.MainId ? null : pageId });
+    }
+
+    /// <summary>A copy of the tile under a new id, placed right after it; null for an unknown id.</summary>
+    public QuickTile? Duplicate(string id)
+    {
+        var i = _tiles.FindIndex(t => t.Id == id);
+        if (i < 0) return null;
+        var copy = _tiles[i] with { Id = Guid.NewGuid().ToString("D").ToUpperInvariant() };
+        _tiles.Insert(i + 1, copy);
+        return copy;
+    }
+
+    /// <summary><see cref="Step"/> among the tiles of one page: the tile swaps places with its
+    /// neighbour on that page, wherever the two sit in the whole list.</summary>
+    public bool StepOnPage(string id, int delta, string pageId)
+    {
+        var onPage = TilesOn(pageId);
+        var index = onPage.FindIndex(t => t.Id == id);
+        var target = index + delta;
+        if (index < 0 || target < 0 || target >= onPage.Count) return false;
+        int a = _tiles.IndexOf(onPage[index]), b = _tiles.IndexOf(onPage[target]);
+        (_tiles[a], _tiles[b]) = (_tiles[b], _tiles[a]);
+        return true;
+    }
+
+    /// <summary>Appends the tiles the page doesn't have yet: a tile counts as had when one of the
+    /// same kind on the same page acts on the same thing.</summary>
+    public void AddMissing(IEnumerable<QuickTile> tiles)
+    {
+        foreach (var tile in tiles)
+            if (!_tiles.Any(t => SameAction(t, tile)))
+                _tiles.Add(tile);
+    }
+
+    /// <summary>Removes every tile on one page.</summary>
+    public void RemoveOnPage(string pageId)
+    {
+        var ids = TilesOn(pageId).Select(t => t.Id).ToHashSet();
+        _tiles.RemoveAll(t => ids.Contains(t.Id));
+    }
+
+    /// <summary>A new page after the others, with the main page made explicit first; null for a
+    /// blank name.</summary>
+    public FavoritePage? AddPage(string name)
+    {
+        if (string.IsNullOrWhiteSpace(name)) return null;
+        var page = new FavoritePage(Guid.NewGuid().ToString("D").ToLowerInvariant(), name.Trim());
+        SetPages([.. AllPages, page]);
+        return page;
+    }
+
+    public void RenamePage(string id, string name)
+    {
+        if (!string.IsNullOrWhiteSpace(name))
+            SetPages(AllPages.Select(p => p.Id == id ? p with { Name = name.Trim() } : p));
+    }
+
+    public void SetPageSymbol(string id, string? symbol) =>
+        SetPages(AllPages.Select(p => p.Id == id ? p with { Symbol = string.IsNullOrEmpty(symbol) ? null : symbol } : p));
+
+    /// <summary>Deletes a page other than the main one; its tiles move back to the main page.</summary>
+    public void DeletePage(string id)
+    {
+        if (id == FavoritePage.MainId) return;
+        for (var i = 0; i < _tiles.Count; i++)
+            if (_tiles[i].PageId == id) _tiles[i] = _tiles[i] with { PageId = null };
+        SetPages(AllPages.Where(p => p.Id != id));
+    }
+
+    /// <summary>One step left or right along the pages bar; the main page stays first.</summary>
+    public void MovePage(string id, int delta)
+    {
+        var pages = AllPages.ToList();
+        var index = pages.FindIndex(p => p.Id == id);
+        var target = index + delta;
+        if (index <= 0 || target <= 0 || target >= pages.Count) return;
+        (pages[index], pages[target]) = (pages[target], pages[index]);
+        SetPages(pages);
+    }
+
+    /// <summary>A page dropped on another takes its place; the main page stays first.</summary>
+    public void ReorderPage(string sourceId, string targetId)
+    {
+        var pages = AllPages.ToList();
+        var source = pages.FindIndex(p => p.Id == sourceId);
+        var target = pages.FindIndex(p => p.Id == targetId);
+        if (source <= 0 || target <= 0 || source == target) return;
+        var page = pages[source];
+        pages.RemoveAt(source);
+        pages.Insert(target, page);
+        SetPages(pages);
+    }
+
+    /// <summary>The pages kept to the list's invariant: main first, each id once.</summary>
+    private void SetPages(IEnumerable<FavoritePage> pages)
+    {
+        var normalized = FavoritesSync.NormalizedPages(pages);
+        _pages.Clear();
+        _pages.AddRange(normalized);
+    }
+
+    private void Update(string id, Func<QuickTile, QuickTile> change)
+    {
+        var i = _tiles.FindIndex(t => t.Id == id);
+        if (i >= 0) _tiles[i] = change(_tiles[i]);
+    }
+
+    private static bool SameAction(QuickTile a, QuickTile b) =>
+        a.Kind == b.Kind && a.ResolvedPageId == b.ResolvedPageId && a.Bot == b.Bot && a.Job == b.Job &&
+        a.Page == b.Page && a.Pin == b.Pin && a.TaskView == b.TaskView && a.GoalId == b.GoalId &&
+        a.RoomKey == b.RoomKey && a.SessionId == b.SessionId && a.Days == b.Days;
+
     /// <summary>
     /// Seeded is part of equality, so marking an empty list as seeded counts as a change.
     /// </summary>

@@ -10,7 +10,7 @@ public abstract record QuickTileRoute
     /// <summary>False when the route takes the person away from the page, which is what the rail is
     /// open to do. Sending a message is not one of those: it happens beside the chat the person is
     /// already in, and leaving the page to confirm it landed would be a worse answer than staying.</summary>
-    public bool StaysOnPage => this is SendInBackground or RunJob or Unavailable or ToggleSection;
+    public bool StaysOnPage => this is SendInBackground or RunJob or Unavailable or ToggleSection or Link or Routine;
 
     /// <summary>The route for a tile that carries a name IxdaZo does not know yet, a message with
     /// no one to address it to, or a backend too old for what the tile asks. Already worked out
@@ -38,7 +38,7 @@ public abstract record QuickTileRoute
             QuickTileKind.Memo => new Memo(who),
             QuickTileKind.Talk => new Talk(who),
             QuickTileKind.OpenChat => new OpenChat(who),
-            QuickTileKind.Send => words is not null
+            QuickTileKind.Send or QuickTileKind.SavedPrompt => words is not null
                 ? tile.Flag == true ? new SendInChat(who, words) : new SendInBackground(who, words)
                 : new Unavailable("Add the words to send in Edit."),
             QuickTileKind.AddTask => new NewTask(string.IsNullOrEmpty(tile.Bot) ? null : tile.Bot),
@@ -54,12 +54,35 @@ public abstract record QuickTileRoute
             QuickTileKind.Goal => new Goal(tile.GoalId ?? ""),
             QuickTileKind.Jobs => new Page("jobs"),
             QuickTileKind.JobCard => new JobDetail(tile.Job ?? ""),
-            QuickTileKind.KanbanQuick => new Kanban(null, null),
+            QuickTileKind.KanbanQuick => new Kanban(tile.BoardSlug, tile.ColumnStatus),
             QuickTileKind.GroupChat => new GroupChat(tile.RoomKey ?? ""),
             QuickTileKind.ChatSession => new ChatSession(who, tile.SessionId ?? ""),
             QuickTileKind.DashboardTile => new DashboardTile(tile.Pin ?? ""),
+            QuickTileKind.SlashCommand => QuickActionSetupDraft.NormalizeCommand(tile.Command ?? "") is { } command
+                ? new SlashCommand(who, command) : new Unavailable("Add the command to send in Edit."),
+            QuickTileKind.ActionRoutine => tile.Steps is { Count: > 0 } steps
+                ? new Routine(tile.Name, steps) : new Unavailable("Add the routine's steps in Edit."),
+            QuickTileKind.OpenFolder => string.IsNullOrWhiteSpace(tile.FolderPath)
+                ? new Unavailable("Choose a folder for this action in Edit.")
+                : new FilesFolder(tile.FolderPath.Trim(), string.IsNullOrEmpty(tile.Bot) ? null : tile.Bot),
+            QuickTileKind.OpenWebAddress => NormalizedUrl(tile.Url) is { } url
+                ? new Link(url) : new Unavailable("Add a web address for this action in Edit."),
+            QuickTileKind.DashboardWidget => new DashboardPage(tile.DashboardPageId ?? "main"),
             _ => new Search(),
         };
+    }
+
+    /// <summary>
+    /// The web address a link tile opens: an http or https address as typed, or one typed without
+    /// its scheme (<c>example.com/docs</c>) read as https. Null for blank text or any other scheme.
+    /// </summary>
+    public static Uri? NormalizedUrl(string? text)
+    {
+        var trimmed = text?.Trim();
+        if (string.IsNullOrEmpty(trimmed)) return null;
+        var withScheme = trimmed.Contains("://", StringComparison.Ordinal) ? trimmed : "https://" + trimmed;
+        return Uri.TryCreate(withScheme, UriKind.Absolute, out var url) && url.Scheme is "http" or "https" && url.Host.Length > 0
+            ? url : null;
     }
 
     /// <summary>
@@ -146,6 +169,21 @@ public abstract record QuickTileRoute
 
     /// <summary>One pinned dashboard tile, shown on its own.</summary>
     public sealed record DashboardTile(string Id) : QuickTileRoute;
+
+    /// <summary>Sends a slash command into the profile's chat, the same way typing it there would.</summary>
+    public sealed record SlashCommand(string Profile, string Command) : QuickTileRoute;
+
+    /// <summary>Runs the routine's steps; the page stays while its background steps run.</summary>
+    public sealed record Routine(string Name, IReadOnlyList<QuickRoutineStep> Steps) : QuickTileRoute;
+
+    /// <summary>The files page at one folder, for the profile the tile names when it names one.</summary>
+    public sealed record FilesFolder(string Path, string? Profile) : QuickTileRoute;
+
+    /// <summary>A web address, handed to the system's browser.</summary>
+    public sealed record Link(Uri Url) : QuickTileRoute;
+
+    /// <summary>The dashboard at one of its pages.</summary>
+    public sealed record DashboardPage(string Id) : QuickTileRoute;
 
     /// <summary>A tile that names something IxdaZo does not know, or a message with no one to
     /// address it to. Kept rather than thrown, so the tile says what is wrong with it and how to fix

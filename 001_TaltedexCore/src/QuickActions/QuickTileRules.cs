@@ -39,7 +39,59 @@ public static class QuickTileRules
             if (world.Pages is { } pages && !pages.ContainsKey(tile.Page))
                 return (tile.PageName ?? tile.Name) + " isn’t on this gateway.";
         }
-        return null;
+        // The live cards and pins name one thing each; a world that lists those things and lacks
+        // it refuses the tile with that thing's own name.
+        string? Gone(IReadOnlyDictionary<string, string>? known, string? key, string? name) =>
+            known is not null && !string.IsNullOrEmpty(key) && !known.ContainsKey(key)
+                ? (name ?? tile.Name) + " isn’t on this gateway." : null;
+        if (kind is QuickTileKind.Tasks or QuickTileKind.Goal && world.TasksEnabled == false)
+            return "Tasks are turned off on this gateway.";
+        return kind switch
+        {
+            QuickTileKind.GroupChat => Gone(world.Rooms, tile.RoomKey, tile.RoomName),
+            QuickTileKind.ChatSession => Gone(world.Sessions, tile.SessionId, tile.SessionTitle),
+            QuickTileKind.Goal => Gone(world.Goals, tile.GoalId, tile.GoalName),
+            QuickTileKind.Tasks when tile.TaskView is { } view && view.StartsWith("list:", System.StringComparison.Ordinal) =>
+                Gone(world.TaskLists, view["list:".Length..], tile.TaskViewName),
+            QuickTileKind.KanbanQuick => Gone(world.Boards, tile.BoardSlug, tile.BoardName),
+            QuickTileKind.DashboardWidget when tile.DashboardPageId is not (null or "main") =>
+                Gone(world.DashboardPages, tile.DashboardPageId, tile.DashboardPageName),
+            QuickTileKind.DashboardTile when world.Pins is { } pins && !string.IsNullOrEmpty(tile.Pin) && !pins.ContainsKey(tile.Pin) =>
+                NotOnDashboard(tile),
+            _ => null,
+        };
+    }
+
+    /// The reason a pinned dashboard tile can't be shown.
+    public static string NotOnDashboard(QuickTile tile) => (tile.PinName ?? tile.Name) + " isn’t on the Dashboard anymore.";
+
+    /// Whether the tile was pinned while another gateway was open. A tile pinned before gateways
+    /// were recorded, or a world that doesn't know its gateway, counts as this gateway's.
+    public static bool IsOtherGateway(QuickTile tile, QuickTileWorld world) =>
+        !string.IsNullOrEmpty(tile.GatewayId) && !string.IsNullOrEmpty(world.CurrentGatewayId) &&
+        tile.GatewayId != world.CurrentGatewayId;
+
+    // The action-card measures the bento grid draws at (see QuickTileBentoMetrics and
+    // QuickTileBento.Columns): a 200pt column floor, a 12pt gap, 116pt tall and 58pt short cards.
+    const double Column = 200, Gap = 12, ActionTall = 116, ActionShort = 58;
+
+    /// Whether a tile dragged to this size, whatever size it started at, would be drawn past what
+    /// an action tile can take: wider than two wide columns, taller than half again a tall card,
+    /// or narrower than half a column or lower than a short card less a third.
+    public static bool Overflows(double width, double height, bool wide, bool isShort) =>
+        width > 2 * 1.6 * Column + Gap || height > 1.5 * ActionTall || width < Column / 2 || height < ActionShort * 2 / 3;
+
+    /// The width and height flags a dragged action tile lands on. The tile's own flags give the
+    /// change some slack: a wide tile stays wide until it is dragged well under two columns, a
+    /// narrow one turns wide only once well past one; a tall tile turns short past the midpoint of
+    /// the two heights less a quarter, and a short one turns tall past it plus a quarter.
+    public static (bool Wide, bool Short) SizeFromDrag(double width, double height, bool wide, bool isShort)
+    {
+        var twoColumns = 2 * Column + Gap;
+        var toWide = wide ? width > twoColumns * 0.75 : width > twoColumns * 0.9;
+        var middle = (ActionTall + ActionShort) / 2;
+        var toShort = isShort ? height < middle + ActionShort / 4 : height < middle - ActionShort / 4;
+        return (toWide, toShort);
     }
 
     /// The reason a single bot can't be used here.
@@ -58,6 +110,29 @@ public static class QuickTileRules
         QuickTileKind.RunJob,
         QuickTileKind.Page,
         QuickTileKind.Search,
+        // The desktop app also runs the voice, card, section and pin kinds in its own window.
+        QuickTileKind.Memo,
+        QuickTileKind.Talk,
+        QuickTileKind.QuickAsk,
+        QuickTileKind.Section,
+        QuickTileKind.NeedsYou,
+        QuickTileKind.Tasks,
+        QuickTileKind.BotCard,
+        QuickTileKind.GatewayStatus,
+        QuickTileKind.UsageWindow,
+        QuickTileKind.Goal,
+        QuickTileKind.Jobs,
+        QuickTileKind.KanbanQuick,
+        QuickTileKind.GroupChat,
+        QuickTileKind.ChatSession,
+        QuickTileKind.DashboardTile,
+        QuickTileKind.JobCard,
+        QuickTileKind.SlashCommand,
+        QuickTileKind.ActionRoutine,
+        QuickTileKind.OpenFolder,
+        QuickTileKind.OpenWebAddress,
+        QuickTileKind.SavedPrompt,
+        QuickTileKind.DashboardWidget,
     };
 }
 

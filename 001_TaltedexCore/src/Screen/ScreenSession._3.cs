@@ -10,7 +10,7 @@ namespace Taltedex.Core.Screen;
 ///     authenticated transport, and that transport's events narrowed to the types asked for — type-filtering is this
 ///     adapter's whole job.
 /// </summary>
-public sealed class ClientScreenGateway(TaltedexClient client) : IScreenGateway
+public sealed class ClientScreenGateway(TaltedexClient client) : IScreenGateway, IScreenshotGateway
 {
     /// <summary>
     ///     The client this gateway adapts.

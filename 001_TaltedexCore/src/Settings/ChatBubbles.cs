@@ -91,6 +91,16 @@ public static class ChatBubbles
     public static void SetCorners(ThemeStore store, ThemeState state, int points)
         => store.SetBubbleCorners(points, state.DesktopLook);
 
+    /// <summary>Whether a bot's replies are drawn in bubbles: the Reply Bubbles switch shows the applied
+    /// value, which the Desktop Look decides by itself.</summary>
+    public static bool ReplyBubblesOn(ThemeState state, bool dark) => !state.AppliedPlainReplies;
+
+    /// <summary>Why the Reply Bubbles switch can't be changed, or null when it can: under the Desktop Look
+    /// replies have bubbles exactly while High Contrast is on.</summary>
+    public static string? ReplyBubblesDisabledNote(ThemeState state, bool dark) => state.DesktopLook
+        ? "The Desktop Look draws replies without bubbles, and with them while High Contrast is on."
+        : null;
+
     /// <summary>The page's note.</summary>
     public static string Note
         => "How round the corners of messages in chats are, and whether they’re Tinted with the colors of your Chat Background. 12 pt is the standard. With Reduce Transparency on, messages stay solid. The Desktop Look has its own Corners, here once it is on. "

@@ -37,4 +37,31 @@ public static class ChatPrefs
             Changed?.Invoke();
         }
     }
+
+    /// <summary>What Send does while a reply runs: "steer" adds the message to that reply, "queue" sends it
+    /// when the reply finishes. Steer unless "queue" is stored.</summary>
+    public const string SendWhileBusyKey = "hqn.sendWhileBusy";
+
+    public static string SendWhileBusy
+    {
+        get => Store?.Get(SendWhileBusyKey) == "queue" ? "queue" : "steer";
+        set
+        {
+            Store?.Set(SendWhileBusyKey, value == "queue" ? "queue" : null);
+            Changed?.Invoke();
+        }
+    }
+
+    /// <summary>Whether New Chat, with a bot already picked, asks for a project first. On unless "false" is stored.</summary>
+    public const string NewChatAsksProjectKey = "hqn.newChatAsksProject";
+
+    public static bool NewChatAsksProject
+    {
+        get => Store?.Get(NewChatAsksProjectKey) != "false";
+        set
+        {
+            Store?.Set(NewChatAsksProjectKey, value ? null : "false");
+            Changed?.Invoke();
+        }
+    }
 }

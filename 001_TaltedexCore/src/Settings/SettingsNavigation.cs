@@ -3,6 +3,6 @@
  */
 namespace Taltedex.Core.Settings;
 
-public enum SettingsCategory { General, Appearance, Chat, Sounds, Gateway, About }
+public enum SettingsCategory { General, Appearance, Chat, Sounds, Gateway, Account, Tools, About }
 
 public enum TopEdge { Soft, Hard }

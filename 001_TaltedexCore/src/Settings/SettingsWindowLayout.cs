@@ -143,7 +143,8 @@ public static class SettingsCategories
     public static readonly SettingsCategory[] All =
     [
         SettingsCategory.General, SettingsCategory.Appearance, SettingsCategory.Chat,
-        SettingsCategory.Sounds, SettingsCategory.Gateway, SettingsCategory.About,
+        SettingsCategory.Sounds, SettingsCategory.Gateway, SettingsCategory.Account, SettingsCategory.Tools,
+        SettingsCategory.About,
     ];
 
     /// <summary>The heading shown for a district.</summary>
@@ -154,6 +155,8 @@ public static class SettingsCategories
         SettingsCategory.Chat => "Chat",
         SettingsCategory.Sounds => "Sounds",
         SettingsCategory.Gateway => "Taltedex",
+        SettingsCategory.Account => "Accounts",
+        SettingsCategory.Tools => "Tools",
         _ => "About",
     };
 

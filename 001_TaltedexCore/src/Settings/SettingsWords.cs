@@ -111,6 +111,10 @@ public static class SettingsWords
     public static string OneLookNote(Skin skin) =>
         $"{skin.Label} has one look, so Light and Dark draw the same.";
 
+    /// <summary>What Reset Appearance puts back, asked before it does.</summary>
+    public const string ResetAppearanceMessage =
+        "Theme, text size, chat bubbles, backgrounds and the bot chats style go back to how they started. Your chats and bots stay as they are.";
+
     /// <summary>
     /// The Appearance footer: the skin's forced-look note first (when the
     /// skin has one), then the general look note.
@@ -141,6 +145,37 @@ public static class SettingsWords
     /// <summary>The default project folder's page note.</summary>
     public static string DefaultFolderFooter =>
         "New chats start in this folder on the computer running Taltedex unless you pick another. Leave it empty to use the folder set in Settings › Workspace › Projects.";
+
+    // ------------------------------------------------------------------
+    // Model wording
+    // ------------------------------------------------------------------
+
+    /// <summary>Whose models a page shows: with several bots, the default bot's, each bot keeping its own.</summary>
+    private static string Whose(string bot, bool multi) =>
+        multi ? $" These are {bot}’s; each bot keeps its own." : "";
+
+    /// <summary>The Models section's note.</summary>
+    public static string ModelSectionFooter(string defaultBot, bool multi) =>
+        "The models your bot answers with, and the ones it falls back to." + Whose(defaultBot, multi);
+
+    /// <summary>The Main Model section's header.</summary>
+    public static string MainModelHeader(string defaultBot) => defaultBot + "’s Main Model";
+
+    /// <summary>The Main Model section's note.</summary>
+    public static string MainModelFooter(string defaultBot, bool multi) =>
+        "New chats use this model unless you pick another in the chat." + Whose(defaultBot, multi);
+
+    /// <summary>The note under the main model's defaults.</summary>
+    public static string MainDefaultsFooter(string defaultBot) =>
+        $"How hard {defaultBot} thinks before it answers, and whether it asks for the faster tier.";
+
+    /// <summary>A model page's note, naming the bot the page is for when there are several.</summary>
+    public static string BotScoped(string text, string bot, string defaultBot, bool multi) =>
+        !multi ? text : bot == defaultBot ? text + Whose(defaultBot, true) : $"{text} These are {bot}’s.";
+
+    /// <summary>The Mixture of Agents note with a single preset.</summary>
+    public static string MoaFooter(string defaultBot, bool multi) =>
+        "/moa asks several models at once and combines their answers." + Whose(defaultBot, multi);
 
     // ------------------------------------------------------------------
     // Notification wording

@@ -84,6 +84,14 @@ public sealed class GoalPlanGuard
 /// boundaries stay covered by tests.</summary>
 public static class GoalBots
 {
+    /// <summary>A goal needs your decision while one of its offers waits for an answer.</summary>
+    public static bool WaitsForYou(Goal goal, IEnumerable<TodoOffer> offers)
+        => offers.Any(o => o.IsWaiting && o.GoalId == goal.Id);
+
+    /// <summary>The goal a place argument pushes ("goal:g_ab12cd"); null for any other argument.</summary>
+    public static string? PushedGoal(string argument)
+        => argument.StartsWith("goal:", StringComparison.Ordinal) && argument.Length > 5 ? argument[5..] : null;
+
     /// <summary>The card's default bot: the assigned lead, else the first helper, else "default" if it
     /// is available, else the first available bot, else "default".</summary>
     public static string PickPlanner(Goal goal, IReadOnlyList<string> availableBots)

@@ -146,8 +146,4 @@ public sealed partial class TasksStore
         (list[at], list[to]) = (list[to], list[at]);
         return PatchGoalAsync(goalId, new JsonObject { ["milestones"] = GoalWire.Milestones(list) });
     }
-
-    /// <summary>Keeps a task its bot offered to close open: the offer is kept and the task stays
-    /// as it is.</summary>
-    public Task<bool> KeepOfferAsync(string taskId) => KeepTaskOpenAsync(taskId);
 }

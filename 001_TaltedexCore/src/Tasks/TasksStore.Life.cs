@@ -50,6 +50,7 @@ public sealed partial class TasksStore
     {
         _forgotten = true;
         _readGeneration++;
+        TodoTaskStates.Forget();
     }
 
     /// <summary>Saves the board as a full read left it.</summary>
@@ -106,6 +107,8 @@ public sealed partial class TasksStore
     void NoteRead()
     {
         _readAt = DateTimeOffset.Now;
+        TodoTaskStates.NoteReadOnly(ReadOnlyGateway);
+        TodoTaskStates.NoteRead();
         SaveCache();
     }
 

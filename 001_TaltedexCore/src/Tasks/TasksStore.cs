@@ -123,7 +123,12 @@ public sealed partial class TasksStore
     public event Action<string, string?>? Notice;
     /// <summary>The board's task with this ID, when it is on the board.</summary>
     public TodoTask? Find(string id) => _tasks.FirstOrDefault(t => t.Id == id);
-    void Raise() => Changed?.Invoke();
+    void Raise()
+    {
+        // The chat's close cards read the board through the shared registry, kept in step here.
+        if (HasList && !_forgotten) TodoTaskStates.Note(_tasks);
+        Changed?.Invoke();
+    }
     void Tell(string text, string? about = null) => Notice?.Invoke(text, about);
 
     /// <summary>Reads the board. A read that changes nothing on the gateway comes

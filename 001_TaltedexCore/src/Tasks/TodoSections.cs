@@ -74,6 +74,16 @@ public static class TodoSections
     /// it is filed under. Leave it out and a true goal match does not count, which
     /// is what a caller gets when the list itself is all it has.
     /// </param>
+    /// <summary>The search, then the filter chips: one priority, one tag (any case), and whose
+    /// tasks ("me", "bot", "together"; "all" for everyone's).</summary>
+    public static List<TodoTask> Filtered(IEnumerable<TodoTask> tasks, string query, IEnumerable<Goal>? goals,
+        int? priority, string? tag, string who)
+        => Filtered(tasks, query, goals).Where(t =>
+                (priority is not { } p || t.Priority == p)
+                && (string.IsNullOrEmpty(tag) || t.Tags.Contains(tag, StringComparer.OrdinalIgnoreCase))
+                && (who == "all" || t.Who == who))
+            .ToList();
+
     public static List<TodoTask> Filtered(IEnumerable<TodoTask> tasks, string query, IEnumerable<Goal>? goals = null)
     {
         // Trimmed and lowercased once here, with each field lowercased below, so matching ignores

@@ -519,7 +519,7 @@ public static class TodoViews
             {
                 "Today" => "today",
                 "Tomorrow" => "tomorrow",
-                var other => DayHeading(dayKey, now, zone).Title is var title && title == other ? other : title,
+                _ => DayHeading(dayKey, now, zone).Title,
             } + "."
             : "Nothing planned for this day.";
 
@@ -567,7 +567,7 @@ public static class TodoViews
         => WaitsOnYou(task) ? [.. task.Made.Where(m => m.IsLink && m.LinkUrl is not null && !m.IsYours)] : [];
 
     /// <summary>Every tag on the board, each once, in order.</summary>
-    public static IReadOnlyList<string> AllTags(IEnumerable<TodoTask> tasks)
+    public static List<string> AllTags(IEnumerable<TodoTask> tasks)
         => [.. tasks.SelectMany(t => t.Tags).Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase)];
 
     /// <summary>The row's priority mark: "!" to "!!!"; null without a priority.</summary>

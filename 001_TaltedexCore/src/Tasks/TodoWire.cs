@@ -21,7 +21,10 @@ public static class TodoWire
         string title, TodoWho who, string? bot, string? due,
         string? repeatRule, bool prep, string? notes = "",
         IEnumerable<TodoStep>? steps = null,
-        string sourceKind = "app")
+        string sourceKind = "app",
+        bool fields = false,
+        string? goal = null,
+        string? milestone = null)
     {
         var o = new JsonObject
         {
@@ -39,6 +42,15 @@ public static class TodoWire
         o["repeat"] = who == TodoWho.Me ? repeatRule : null;
         o["bot"] = who != TodoWho.Me ? (bot ?? "default") : null;
         o["source"] = new JsonObject { ["kind"] = sourceKind };
+        // A gateway that keeps structured fields gets them from the start, empty.
+        if (fields)
+        {
+            o["priority"] = 0;
+            o["tags"] = new JsonArray();
+        }
+        // Filed under a goal, and under one of its milestones, only when named.
+        if (goal is not null) o["goal"] = goal;
+        if (milestone is not null) o["milestone"] = milestone;
         return o;
     }
 }

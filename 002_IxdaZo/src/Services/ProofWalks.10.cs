@@ -19,7 +19,7 @@ internal static partial class ProofWalks
         await Until(() => Find("shell.tools"), "the sidebar");
         // The rest of the walk expects the sidebar's tools to be a Grid; any other element there
         // means the shell is folded to its narrow layout first.
-        if (Find("shell.tools") is not Grid) await FoldAsync(shell, wide: false);
+        if (Find("shell.tools") is not Grid) await FoldAsync(shell, fold: false);
 
         var hub = await Until(() =>
             IxdaZo.Features.Bots.ListsHub.Current is { } h && h.Groups.Room("id:rfixture-launch") is not null ? h : null,
@@ -73,7 +73,7 @@ internal static partial class ProofWalks
         if (Taltedex.Core.Shell.GroupManageWalkProof.Faces(
                 Shown(sheet).Where(e => Id(e).StartsWith("group-info.member.", StringComparison.Ordinal))
                     .Select(e => (Id(e)[ "group-info.member.".Length ..],
-                        Shown(e).OfType<IxdaZo.Controls.BotHead>().Any(h => h.ActualWidth >= 32 && h.Children.Count > 0)))
+                        Shown(e).OfType<IxdaZo.Controls.BotHead>().Any(h => h.ActualWidth >= 32 && h.Content is not null)))
                     .ToList())
             is { } facesProblem)
             throw new InvalidOperationException(facesProblem);
@@ -128,11 +128,7 @@ internal static partial class ProofWalks
 
         // This reads the page again on every call, so each check sees the current state. The photo
         // argument says whether a photo is expected.
-        string? NamePhotoProblem(bool photo) => Taltedex.Core.Shell.GroupManageWalkProof.NamePhoto(page.Title as string,
-            (FindIn(page, "group-settings.name") as TextBox)?.Text,
-            FindIn(page, "group-settings.photo") is not null,
-            FindIn(page, "group-settings.remove-photo") is not null,
-            photo);
+        string? NamePhotoProblem(bool photo) => new ManageFollow { page = page }.NamePhotoRead(photo);
 
         // the room's real name: the page belongs to one room, and the wording below is that room's.
         if (NamePhotoProblem(false) is { } nameProblem) throw new InvalidOperationException(nameProblem);
@@ -210,7 +206,7 @@ internal static partial class ProofWalks
         if (AppState.Client is null) throw new InvalidOperationException("not signed in");
         var shell = ShellPage.Current ?? throw new InvalidOperationException("the shell isn't showing");
         await Until(() => Find("shell.tools"), "the sidebar");
-        if (Find("shell.tools") is not Grid) await FoldAsync(shell, wide: false);
+        if (Find("shell.tools") is not Grid) await FoldAsync(shell, fold: false);
 
         var hub = await Until(() =>
             IxdaZo.Features.Bots.ListsHub.Current is { } h && h.Groups.Room("id:rfixture-launch") is not null ? h : null,
@@ -232,10 +228,12 @@ internal static partial class ProofWalks
         var page = await Until(() => IxdaZo.Pages.GroupRoomPage.Current is { IsLoaded: true, RoomKey: "id:rfixture-launch" } p ? p : null,
             "Launch Room's chat", 20);
         var box = (TextBox)await Until(() => FindIn(page, "group-room.box"), "the room's message box");
+        // The box's typing, clearing and picks, and the room's activity, read the way the picker's walk reads them.
+        var picker = new PickerShot { page = page, hub = hub, box = box };
 
         // start at the end of an empty box.
-        if (box.Text.Length > 0) await Clear();
-        await Type("@Re", null);
+        if (box.Text.Length > 0) await picker.ClearAsync();
+        await picker.TypeAsync("@Re", null);
 
         // This polls for up to 10 seconds and then checks once more, so a list that never settles
         // throws its last problem.
@@ -250,13 +248,13 @@ internal static partial class ProofWalks
         if (!page.AutomationKey(VirtualKey.Down)) throw new InvalidOperationException("the page didn't take ↓ with the @ list open");
         if (Taltedex.Core.Shell.GroupMentionsWalkProof.Marked(page.MentionMarked, page.MentionRows, page.MentionMarkedDrawn) is { } marked) throw new InvalidOperationException(marked);
         if (!page.AutomationKey(VirtualKey.Enter)) throw new InvalidOperationException("the page didn't take Return with a row marked");
-        await AddressSucceeds("Return");
+        await picker.PickedAsync("Return");
         await Task.Delay(400);
         await shot("group-mention-picked");
 
         // a fresh round for the rest of the walk
-        await Clear();
-        await Type("@Re", null);
+        await picker.ClearAsync();
+        await picker.TypeAsync("@Re", null);
         await Until(() => page.MentionsOpen ? page : null, "the @ list again", 10);
         if (!page.AutomationKey(VirtualKey.Escape)) throw new InvalidOperationException("the page didn't take Esc with the @ list open");
         await Task.Delay(300);
@@ -269,27 +267,27 @@ internal static partial class ProofWalks
         if (Taltedex.Core.Shell.GroupMentionsWalkProof.Escaped(escText, openAfterEsc, page.MentionsOpen) is { } escProblem)
             throw new InvalidOperationException(escProblem);
         AppLog.Note("automation", "walk group-mentions: Esc closed the @ list; typing opened it again");
-        await Clear();
-        await Type("@Re", null);
+        await picker.ClearAsync();
+        await picker.TypeAsync("@Re", null);
         await Until(() => page.MentionsOpen ? page : null, "the @ list for Tab", 10);
         if (!page.AutomationKey(VirtualKey.Tab)) throw new InvalidOperationException("the page didn't take Tab with the @ list open");
-        await AddressSucceeds("Tab");
+        await picker.PickedAsync("Tab");
 
         // The expected text shows that Tab completed "@Re" to "@research ", with the typed words
         // after it.
-        await Type("what's left before launch?", "@research what's left before launch?");
+        await picker.TypeAsync("what's left before launch?", "@research what's left before launch?");
         if (page.MentionsOpen) throw new InvalidOperationException("the @ list shows over a finished tag");
         if (!page.AutomationKey(VirtualKey.Enter)) throw new InvalidOperationException("the page didn't take Return to send");
         // The send loop waits up to 60 seconds for the answers to match the shown rows and for the
         // round to stop running. Either failure is reported after that.
         var until = DateTime.UtcNow.AddSeconds(60);
         string? failed;
-        while (((failed = Taltedex.Core.Shell.GroupMentionsWalkProof.Addressed(HumanReplies(), page.ShownRows())) is not null
+        while (((failed = Taltedex.Core.Shell.GroupMentionsWalkProof.Addressed(picker.ActivityTail(), page.ShownRows())) is not null
                || page.RoomRunning) && DateTime.UtcNow < until) await Task.Delay(250);
         if (failed is not null) throw new InvalidOperationException(failed);
         if (page.RoomRunning) throw new InvalidOperationException("the round didn't settle");
         // Only non-empty, distinct askers are logged.
-        AppLog.Note("automation", $"walk group-mentions: the line asked {string.Join(", ", HumanReplies().Where(a => a.Who.Length > 0).Select(a => a.Who).Distinct())}");
+        AppLog.Note("automation", $"walk group-mentions: the line asked {string.Join(", ", picker.ActivityTail().Where(a => a.Item2.Length > 0).Select(a => a.Item2).Distinct())}");
         await Task.Delay(500);
         await shot("group-mentions");
     }

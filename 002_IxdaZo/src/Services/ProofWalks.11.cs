@@ -44,16 +44,18 @@ namespace IxdaZo.Services
                 var h = ListsHub.Current;
                 return h is not null && h.Groups.Room("id:rfixture-launch") is not null ? h : null;
             }, "Launch Room in the group chats", seconds: 30);
+            // Launch Room's row and the pane's state, read as the room's extra-rows walk reads them.
+            var rows = new ExtraRows { hub = hub, shell = shell };
             // Leave a room that is already showing before the unread is set.
             if (GroupRoomPage.Current is not null)
             {
                 Navigator.Open("sessions");
-                await Until(() => shell.GroupRoomShown ? null : shell, "the room to leave the pane");
+                await Until(rows.RoomClosed, "the room to leave the pane");
             }
             // The unread flag is set only after any open room has left the pane, because an open
             // room marks its row read and the wait below would never see it unread.
             hub.Groups.SetUnread("id:rfixture-launch", true);
-            await Until(() => LaunchRow() is { Unread: true } ? shell : null,
+            await Until(() => rows.LaunchRow() is { Unread: true } ? shell : null,
                 "Launch Room's row unread");
             await Until(() => Find("sidebar.room.id:rfixture-launch"), "Launch Room's row");
             await Task.Delay(500);
@@ -76,16 +78,16 @@ namespace IxdaZo.Services
             if (shell.MarkedKey != BotListHead.RoomKey("id:rfixture-launch"))
                 throw new InvalidOperationException($"the sidebar marks {shell.MarkedKey}, not the room");
             // Opening the room marks its row read.
-            await Until(() => LaunchRow() is { Unread: false } ? page : null, "Launch Room's row read");
+            await Until(() => rows.LaunchRow() is { Unread: false } ? page : null, "Launch Room's row read");
             // A missing row counts as unread, so Opened reports it rather than passing. Opened
             // returns null when the room opened as expected, and otherwise the reason that is
             // thrown.
-            var opened = GroupRoomWalkProof.Opened(page.ShownTitle, page.ShownFaces, LaunchRow()?.Unread ?? true);
+            var opened = GroupRoomWalkProof.Opened(page.ShownTitle, page.ShownFaces, rows.LaunchRow()?.Unread ?? true);
             if (opened is not null) throw new InvalidOperationException(opened);
             await Task.Delay(500);
             await shot("group-room-open");
 
-            var box = (TextBox)await Until(() => ShownIn(page, "chat.composer"), "the room's message box");
+            var box = (TextBox)await Until(() => FindIn(page, "chat.composer"), "the room's message box");
             box.Focus(FocusState.Programmatic);
             // If typed keys don't produce the text, the text is set directly with the caret at its
             // end (36 characters). The check below covers both paths.
@@ -156,9 +158,9 @@ namespace IxdaZo.Services
             }
             var stoppedBy = DateTime.UtcNow.AddSeconds(10);
             // The stop's completion, or the gesture's not landing.
-            while (!hub.Groups.Activity(key).Any(a => a.Kind == GroupActivityKind.GroupRoomStop)
+            while (!hub.Groups.Activity(key).Any(a => a.Kind == GroupActivityKind.Stopped)
                 && page.StopShown && DateTime.UtcNow < stoppedBy) await Task.Delay(100);
-            if (!hub.Groups.Activity(key).Any(a => a.Kind == GroupActivityKind.GroupRoomStop) && page.StopShown)
+            if (!hub.Groups.Activity(key).Any(a => a.Kind == GroupActivityKind.Stopped) && page.StopShown)
             {
                 AppLog.Note("automation", "walk group-room: the click didn't stop the round; invoking Stop");
                 Invoke(stop);
@@ -167,7 +169,7 @@ namespace IxdaZo.Services
             var activity = hub.Groups.Activity(key).Select(a => a.Kind).ToList();
             // Only activity from the last user message on is judged. When there is none,
             // LastIndexOf gives -1 and Math.Max makes it 0, so the whole record is judged.
-            var sentAt = activity.LastIndexOf(GroupActivityKind.UserMessage);
+            var sentAt = activity.LastIndexOf(GroupActivityKind.Queued);
             if (GroupRoomWalkProof.StoppedMidRound(activity.Skip(Math.Max(0, sentAt)).ToList(), page.RoomRunning, page.StopShown)
                 is { } grounds) throw new InvalidOperationException(grounds);
             AppLog.Note("automation", "walk group-room: stopped mid-round");
@@ -240,6 +242,8 @@ namespace IxdaZo.Services
             var shell = ShellPage.Current ?? throw new InvalidOperationException("the shell isn't showing");
             var findings = new List<string>();
             var xamlRoot = Root.XamlRoot;
+            // The focus walk's keys and reads: each stop checked as it is reached.
+            var nav = new Navigation { xamlRoot = xamlRoot, shell = shell };
 
             // The walk needs a loaded roster with at least one entry in its flat layout.
             await Until(() => ListsHub.Current is { Bots.HasRoster: true } h && h.Bots.Layout.Flat.Any() ? h : null, "the roster", seconds: 30);
@@ -253,14 +257,14 @@ namespace IxdaZo.Services
             rowOne.Focus(FocusState.Programmatic);
             // The list starts with the first stop, so Order judges the whole path from the
             // sidebar's start.
-            var forward = new List<string> { Stop(rowOne, findings) };
-            await TabStopsAsync(FocusNavigationDirection.Next, id => id == SidebarKey, forward, findings, "the sidebar's list");
+            var forward = new List<string> { Reach(rowOne, findings) };
+            await nav.MoveUntilAsync(FocusNavigationDirection.Next, nav.IsSidebarItem, forward, findings, "the sidebar's list");
 
             // ↓ through the sidebar to a chat's row.
-            for (int i = 0; i < KeyMoves && Focused() is ListViewItem o
+            for (int i = 0; i < KeyMoves && nav.Focused() is ListViewItem o
                 && o.Tag is not SidebarBot; i++)
-                await StepAsync(FocusNavigationDirection.Down, forward, findings);
-            DependencyObject? landed = Focused();
+                await nav.MoveAsync(FocusNavigationDirection.Down, forward, findings);
+            DependencyObject? landed = nav.Focused();
             var row = landed as ListViewItem;
             SidebarBot? bot = row?.Tag as SidebarBot;
             if (bot is null)
@@ -273,7 +277,7 @@ namespace IxdaZo.Services
             await Task.Delay(800);
             // Losing focus is recorded as a finding, not a failure. Focus goes back to the
             // selected row, or to the row walked to, so Tab continues from the sidebar.
-            if (Focused() is null || !InTree(Focused()))
+            if (nav.Focused() is null || !InTree(nav.Focused()))
             {
                 findings.Add("opening the chat from the sidebar's row lost the keyboard's focus");
                 (Descendants(pane).OfType<ListViewItem>().FirstOrDefault(r => r.IsSelected)
@@ -281,7 +285,7 @@ namespace IxdaZo.Services
             }
 
             // Tab through the chat to the message box.
-            await TabStopsAsync(FocusNavigationDirection.Next, id => id == "chat.composer", forward, findings, "the message box");
+            await nav.MoveUntilAsync(FocusNavigationDirection.Next, id => id == "chat.composer", forward, findings, "the message box");
             // Order returns null when the recorded path fits ChatForward, and otherwise a
             // description of the difference.
             var tabBack = Taltedex.Core.Shell.KeyboardOnlyWalkProof.Order(forward, Taltedex.Core.Shell.KeyboardOnlyWalkProof.ChatForward);
@@ -294,11 +298,11 @@ namespace IxdaZo.Services
             // Counted before the send. Either a new row or the refused state ends the wait.
             var rows = transcript.Items.Count;
             box.Text = "Sent from the keyboard alone";
-            var send = await Until(() => chat.ShownSendEnabled ? chat.ShownInvoke! : null, "Send enabled by the typing", seconds: 10);
+            var send = await Until(() => FindIn(chat, "chat.send") is Control { IsEnabled: true } on ? on : null, "Send enabled by the typing", seconds: 10);
             AppLog.Note("automation", "walk keyboard-only: Enter in the message box; doing what it does (Send)");
             ((IInvokeProvider)FrameworkElementAutomationPeer.CreatePeerForElement(send)).Invoke();
             var sent = await Until(() => transcript.Items.Count > rows ? "sent"
-                : box.Text.Length == 0 && ReferenceEquals(chat.ShownDraft, box.Text) ? "refused"
+                : chat.NoticeText is not null && box.Text == "Sent from the keyboard alone" ? "refused"
                 : null, "the message sent from the keyboard (a new row, or Couldn't Send with the words back in the box)", 15);
             AppLog.Note("automation", sent == "sent"
                 ? "walk keyboard-only: the send is in the transcript; the box emptied"
@@ -306,15 +310,15 @@ namespace IxdaZo.Services
             // Focus is put back on the box, then checked after 400 ms to see whether it stayed.
             box.Focus(FocusState.Programmatic);
             await Task.Delay(400);
-            if (Focused() != box)
-                findings.Add("after the send the focus is on " + FocusKey(Focused())
+            if (nav.Focused() != box)
+                findings.Add("after the send the focus is on " + FocusKey(nav.Focused())
                     + ", not the message box");
-            Stop(box, findings);
+            Reach(box, findings);
             await shot("keyboard-only-composer");
 
             // Shift+Tab back through the chat to the sidebar.
             var back = new List<string>();
-            await TabStopsAsync(FocusNavigationDirection.Previous, id => id.StartsWith("sidebar", StringComparison.Ordinal), back, findings, "the sidebar, going back");
+            await nav.MoveUntilAsync(FocusNavigationDirection.Previous, id => id.StartsWith("sidebar", StringComparison.Ordinal), back, findings, "the sidebar, going back");
             var tabForward = Taltedex.Core.Shell.KeyboardOnlyWalkProof.Order(back, Taltedex.Core.Shell.KeyboardOnlyWalkProof.ChatBackward);
             if (tabForward is not null) findings.Add("Shift+Tab from the message box: " + tabForward);
             AppLog.Note("automation", "walk keyboard-only: Shift+Tab went " + string.Join(" → ", back));
@@ -338,9 +342,9 @@ namespace IxdaZo.Services
             // The keyboard's return to the main window is waited out.
             var landedBy = DateTime.UtcNow.AddSeconds(10);
             // The pattern always matches. The loop runs while focus is null or outside the tree.
-            while (Focused() is var principal
+            while (nav.Focused() is var principal
                 && (principal is null || !InTree(principal)) && DateTime.UtcNow < landedBy) await Task.Delay(100);
-            var principalRest = Focused();
+            var principalRest = nav.Focused();
             if (principalRest is null || !InTree(principalRest))
                 findings.Add("after Settings closed nothing in the main window has the keyboard's focus");
             else AppLog.Note("automation", "walk keyboard-only: after Esc the focus is on " + FocusKey(principalRest));
@@ -349,7 +353,7 @@ namespace IxdaZo.Services
             Navigator.Open("tasks");
             // Tasks must be the main pane, with its search and at least one task row showing,
             // before Tab starts from its first focusable.
-            await Until(() => SenseFacts(Root) is { MainPane: "tasks" } f ? f : null, "Tasks in the main window", seconds: 20);
+            await Until(nav.TasksOpen, "Tasks in the main window", seconds: 20);
             await Until(() => Find(TasksSearchId), "Search Tasks", seconds: 20);
             await Until(() => Shown(Root).FirstOrDefault(e => Id(e).StartsWith("tasks.key.", StringComparison.Ordinal)), "a task's row", seconds: 20);
             await Task.Delay(800);
@@ -357,19 +361,19 @@ namespace IxdaZo.Services
             var tasksFirst = Microsoft.UI.Xaml.Input.FocusManager.FindFirstFocusableElement(main) as Microsoft.UI.Xaml.Controls.Control
                 ?? throw new InvalidOperationException("Tasks has nothing the keyboard can reach");
             tasksFirst.Focus(FocusState.Programmatic);
-            var tasks = new List<string> { Stop(tasksFirst, findings) };
-            await TabStopsAsync(FocusNavigationDirection.Next, id => id.StartsWith("tasks.key.", StringComparison.Ordinal), tasks, findings, "a task's row");
+            var tasks = new List<string> { Reach(tasksFirst, findings) };
+            await nav.MoveUntilAsync(FocusNavigationDirection.Next, id => id.StartsWith("tasks.key.", StringComparison.Ordinal), tasks, findings, "a task's row");
             var strayReorder = Taltedex.Core.Shell.KeyboardOnlyWalkProof.Order(tasks, Taltedex.Core.Shell.KeyboardOnlyWalkProof.TasksForward);
             if (strayReorder is not null) findings.Add("Tab on Tasks: " + strayReorder);
             AppLog.Note("automation", "walk keyboard-only: Tab on Tasks went " + string.Join(" → ", tasks));
 
-            (Focused() as Microsoft.UI.Xaml.Controls.Control)?.Focus(FocusState.Programmatic);
+            (nav.Focused() as Microsoft.UI.Xaml.Controls.Control)?.Focus(FocusState.Programmatic);
             await Task.Delay(400);
             await shot("keyboard-only-tasks");
 
             // Shift+Tab back out of the rows to Search.
             var tasksBack = new List<string>();
-            await TabStopsAsync(FocusNavigationDirection.Previous, id => id == TasksSearchId, tasksBack, findings, "Search Tasks, going back");
+            await nav.MoveUntilAsync(FocusNavigationDirection.Previous, id => id == TasksSearchId, tasksBack, findings, "Search Tasks, going back");
 
             await shot("keyboard-only");
             foreach (var finding in findings)

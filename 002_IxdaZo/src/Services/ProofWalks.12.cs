@@ -75,7 +75,7 @@ internal static partial class ProofWalks
         Navigator.Go(new ChatDestination("research", "s-chat-math", "The maths notes", ""));
         var chat = await Until(() => ChatPage.Current is { IsLoaded: true } c
             && c.StoredId == "s-chat-math" && c.MessageCount >= 2 ? c : null, "the maths notes' messages");
-        var list = await Until(() => chat.DescendantsNamed("messageList").OfType<ListView>().FirstOrDefault(),
+        var list = await Until(() => FindIn(chat, "chat.transcript") as ListView,
             "the transcript");
         var messages = (list.ItemsSource as IEnumerable<object>)?.OfType<MessageItem>().ToList() ?? [];
         // Formulas reads only the shown part of the list, so the last message is brought to the
@@ -91,7 +91,7 @@ internal static partial class ProofWalks
         var bad = MathWalkProof.Formulas(pictures);
         if (bad is not null) throw new InvalidOperationException(bad);
         AppLog.Note("automation", $"walk chat-math: {pictures.Count} formulas, "
-            + $"{pictures.Count(d => d.Kind == MathRunKind.Block)} pictures at scale {pictures.First(d => d.Scale > 0).Scale}");
+            + $"{pictures.Count(d => d.Kind == MathRunKind.Picture)} pictures at scale {pictures.First(d => d.Scale > 0).Scale}");
         await shot("chat-math");
 
         // Copying the whole reply that holds the inline fraction gives the formula's source.
@@ -164,7 +164,7 @@ internal static partial class ProofWalks
     /// of formula each was planned as.
     private static List<(string Type, MathRunKind? Kind)> Holders(ListView list)
         => Shown(list)
-            .Where(e => e is Border or TextBlock && TextOf(e).Contains(@"\stackrel{a}{b}", StringComparison.Ordinal))
+            .Where(e => e is Border or TextBlock && Text(e).Contains(@"\stackrel{a}{b}", StringComparison.Ordinal))
             .Select(e => (e.GetType().Name, MarkdownRenderer.PlanOf(e)?.Kind))
             .ToList();
     /// The rich-text foreground of every reply run that IS a drawn picture, paired with the picture's
@@ -177,7 +177,7 @@ internal static partial class ProofWalks
             foreach (var run in inlines)
             {
                 var plan = MarkdownRenderer.PlanOf(run);
-                if (plan?.Kind == MathRunKind.Block
+                if (plan?.Kind == MathRunKind.Picture
                     && run is InlineUIContainer { Child: Image img }
                     && MathPictures.Of(img) is { } pic
                     && WordsColour(run) is { } words)
@@ -221,19 +221,19 @@ internal static partial class ProofWalks
     /// those drawn as elements of their own.
     private static List<MathWalkProof.Drawn> Formulas(ListView list)
     {
-        var found = new List<MathWalkProof.Drawn>();
+        var drawn = new DrawnMaths { found = new List<MathWalkProof.Drawn>() };
         foreach (var region in Shown(list))
             switch (region)
             {
                 case RichTextBlock rich:
-                    foreach (var paragraph in rich.Blocks.OfType<Paragraph>()) Walk(paragraph.Inlines, found);
+                    foreach (var paragraph in rich.Blocks.OfType<Paragraph>()) WalkAlignedPictures(paragraph.Inlines, ref drawn);
                     continue;
                 default:
                     // Outside rich text, only elements that carry a formula plan are measured.
-                    if (MarkdownRenderer.PlanOf(region) is { } plan) Measure(region, plan, found);
+                    if (MarkdownRenderer.PlanOf(region) is { } plan) ScorePicture(region, plan, ref drawn);
                     continue;
             }
-        return found;
+        return drawn.found;
     }
     /// The Models sheet's rows read back against the proof's rules, and the composer's model pill
     /// against them, with `how` only labelling a failure.

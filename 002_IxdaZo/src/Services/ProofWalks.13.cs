@@ -37,7 +37,7 @@ internal static partial class ProofWalks
         var stored = await client.BotChatIdAsync(settingsBot);
 
         Navigator.Go(new ChatDestination(settingsBot.Name, stored, settingsBot.DisplayName, ""));
-        var chat = await Until(() => Frame.Content as ChatPage, "Taltedex's own chat", timeoutSeconds: 20);
+        var chat = await Until(() => Frame.Content as ChatPage, "Taltedex's own chat", seconds: 20);
         // Gives the chat page time to settle before its controls are looked up.
         await Task.Delay(800);
 
@@ -67,17 +67,17 @@ internal static partial class ProofWalks
 
             var row = await Until(() =>
                 InPopups().OfType<ToggleMenuFlyoutItem>().FirstOrDefault(i => i.Text == "Read Replies Aloud"),
-                "Read Replies Aloud in the ⋯ menu", timeoutSeconds: 15);
+                "Read Replies Aloud in the ⋯ menu", seconds: 15);
             await Task.Delay(300);
-            Sound(ReadRepliesAloudWalkProof.MenuRow(MoreMenuEntries(), false));
+            Anchor(ReadRepliesAloudWalkProof.MenuRow(MoreMenuEntries(), false));
 
             await ReadRepliesClickUntil(row, "Read Replies Aloud",
-                () => center.ReadRepliesAloud,
+                () => VoicePrefs.ReadsRepliesAloud(prefs),
                 () => $"Read Replies Aloud {(row.IsChecked ? "checked" : "unchecked")}", chat);
-            await Until(() => center.ReadRepliesAloud ? chat : null, "Read Replies Aloud to turn on", 10);
-            Sound(ReadRepliesAloudWalkProof.Stored(prefs.Get("hq.voice.readRepliesAloud"), true));
+            await Until(() => VoicePrefs.ReadsRepliesAloud(prefs) ? chat : null, "Read Replies Aloud to turn on", 10);
+            Anchor(ReadRepliesAloudWalkProof.Stored(prefs.Get("hq.voice.readRepliesAloud"), true));
             await Until(() => chat.NoticeText is null ? null : chat, "the chat's notice", 10);
-            Sound(ReadRepliesAloudWalkProof.Notice(chat.NoticeText, true));
+            Anchor(ReadRepliesAloudWalkProof.Notice(chat.NoticeText, true));
             AppLog.Note("automation", $"walk read-replies: the chat says “{chat.NoticeText}”");
             await shot("read-replies-on");
 
@@ -89,7 +89,7 @@ internal static partial class ProofWalks
                 // Waits synchronously inside the Until predicate.
                 var on = chat.Client.IsChatBusyAsync(chat.ChatId).GetAwaiter().GetResult();
                 return on ? null : chat;
-            }, "the chat to be idle", timeoutSeconds: 20);
+            }, "the chat to be idle", seconds: 20);
             // Cleared before sending, so the counts and handed[0] below belong only to this turn.
             lock (handed) handed.Clear();
             lock (voiceLog) voiceLog.Clear();
@@ -101,14 +101,14 @@ internal static partial class ProofWalks
                 if (chat.Client is null || chat.ChatId is null) return null;
                 var on = chat.Client.IsChatBusyAsync(chat.ChatId).GetAwaiter().GetResult();
                 return on ? chat : null;
-            }, "the stand-in's reply to be read", timeoutSeconds: 30);
-            await Until(() => center.IsOpen ? center : null, "the voice to speak", timeoutSeconds: 15);
+            }, "the stand-in's reply to be read", seconds: 30);
+            await Until(() => center.ReadingReplies ? center : null, "the voice to speak", seconds: 15);
             await Until(() =>
             {
                 if (chat.Client is null || chat.ChatId is null) return null;
                 var done = !chat.Client.IsChatBusyAsync(chat.ChatId).GetAwaiter().GetResult();
                 return done ? chat : null;
-            }, "the turn to end", timeoutSeconds: 20);
+            }, "the turn to end", seconds: 20);
             // Gives the reading time to reach the handed list. handed[0] throws if nothing was
             // handed, which fails the walk.
             await Task.Delay(800);
@@ -119,36 +119,36 @@ internal static partial class ProofWalks
             // Locks are always taken handed, then voiceLog, here and below.
             lock (handed)
                 lock (voiceLog)
-                    Sound(ReadRepliesAloudWalkProof.Read(handed.Count, voiceLog, spoke,
+                    Anchor(ReadRepliesAloudWalkProof.Read(handed.Count, voiceLog, spoke,
                         SpeechText.SanitizeForSpeech(reply)));
             AppLog.Note("automation", $"walk read-replies: the reply was handed to the voice ({reply.Length} characters)");
 
             var speaker = await Until(() => FindIn(chat, "chat.readAloud") as Button, "the header's speaker",
-                timeoutSeconds: 10)!;
+                seconds: 10)!;
             speaker!.Flyout!.ShowAt(speaker);
             var stop = await Until(() =>
                 InPopups().OfType<MenuFlyoutItem>().FirstOrDefault(i => i.Text == "Stop Reading Replies Aloud"),
-                "Stop Reading Replies Aloud in the speaker's menu", timeoutSeconds: 15);
+                "Stop Reading Replies Aloud in the speaker's menu", seconds: 15);
             await Task.Delay(300);
             var popups = InPopups().OfType<MenuFlyoutItem>().Select(i => i.Text).ToList();
-            Sound(ReadRepliesAloudWalkProof.Indicator(speaker.Visibility == Visibility.Visible,
+            Anchor(ReadRepliesAloudWalkProof.Indicator(speaker.Visibility == Visibility.Visible,
                 AutomationProperties.GetName(speaker), ToolTipService.GetToolTip(speaker) as string,
                 popups));
             await shot("read-replies-indicator");
 
             await ReadRepliesClickUntil(stop, "Stop Reading Replies Aloud",
-                () => !center.ReadRepliesAloud, () => $"reading on is {center.ReadRepliesAloud}", chat);
-            await Until(() => !center.ReadRepliesAloud ? chat : null, "Read Replies Aloud to turn off", 10);
-            Sound(ReadRepliesAloudWalkProof.Stored(prefs.Get("hq.voice.readRepliesAloud"), false));
+                () => !VoicePrefs.ReadsRepliesAloud(prefs), () => $"reading on is {VoicePrefs.ReadsRepliesAloud(prefs)}", chat);
+            await Until(() => !VoicePrefs.ReadsRepliesAloud(prefs) ? chat : null, "Read Replies Aloud to turn off", 10);
+            Anchor(ReadRepliesAloudWalkProof.Stored(prefs.Get("hq.voice.readRepliesAloud"), false));
             await Until(() =>
                 chat.NoticeText?.Contains("quiet") == true ? chat : null,
-                "the chat's notice to say it is off", timeoutSeconds: 10);
-            Sound(ReadRepliesAloudWalkProof.Notice(chat.NoticeText, false));
+                "the chat's notice to say it is off", seconds: 10);
+            Anchor(ReadRepliesAloudWalkProof.Notice(chat.NoticeText, false));
             // Stopping the reading should close the voice center. The speaker button should then
             // leave the header.
-            await Until(() => !center.IsOpen ? center : null, "the reading to stop", 10);
+            await Until(() => !center.ReadingReplies ? center : null, "the reading to stop", 10);
             await Until(() => FindIn(chat, "chat.readAloud") is null ? chat : null,
-                "the speaker's menu to close", timeoutSeconds: 10);
+                "the speaker's menu to close", seconds: 10);
 
             // The count before sending. A larger count means the reply arrived, because no busy
             // state is checked here.
@@ -156,13 +156,13 @@ internal static partial class ProofWalks
             lock (handed) handed.Clear();
             lock (voiceLog) voiceLog.Clear();
             chat.AutomationSend("Read this back too");
-            await Until(() => chat.MessageCount > rows ? chat : null, "the stand-in's next reply", timeoutSeconds: 30);
+            await Until(() => chat.MessageCount > rows ? chat : null, "the stand-in's next reply", seconds: 30);
             // Leaves time for the feature to hand the reply on, so that a count of zero means it
             // was not read.
             await Task.Delay(1500);
             lock (handed)
                 lock (voiceLog)
-                    Sound(ReadRepliesAloudWalkProof.NotRead(handed.Count,
+                    Anchor(ReadRepliesAloudWalkProof.NotRead(handed.Count,
                         voiceLog.Count(l => l == "read replies aloud: reading the newest reply"),
                         FindIn(chat, "chat.readAloud") is not null));
             AppLog.Note("automation", "walk read-replies: off, the next reply was not read and the speaker is gone");
@@ -218,9 +218,11 @@ internal static partial class ProofWalks
         act();
     }
 
+    private static void RegisterReadRepliesAloudWalks() => Automation.NamedWalks["read-replies"] = ReadRepliesAloudAsync;
+
     private static void RegisterRowStepsWalks()
     {
-        Automation.NamedWalks["row-steps"] = RowStepsAsync;
+        Automation.NamedWalks["row-steps"] = RunRowStepsAsync;
     }
 
     /// <summary>

@@ -400,7 +400,7 @@ internal static partial class ProofWalks
 
     private static void RegisterSelectionAndBarsWalks()
     {
-        Automation.NamedWalks["selection-and-bars"] = SelectionAndBarsAsync;
+        Automation.NamedWalks["selection-and-bars"] = RunBars;
     }
 
     /// <summary>
@@ -471,7 +471,7 @@ internal static partial class ProofWalks
         {
             Navigator.Open("sessions", null);
             await Until(
-                () => shell.WalkState() is { Pane: Taltedex.Core.Shell.OpenPane.Main, PlaceId: "sessions" } f ? f : null,
+                () => shell.WalkState() is { Pane: Taltedex.Core.Shell.OpenPane.Place, PlaceId: "sessions" } f ? f : null,
                 "Sessions in the main window", 20);
             page = await Until(
                 () => Shown(Root!).OfType<SessionsPage>().FirstOrDefault(p => p.IsLoaded),

@@ -39,7 +39,7 @@ internal static partial class ProofWalks
         }
 
         var window = await Until(() => SettingsWindow.Showing, "the Settings window");
-        var page = await Until(() => Automation.Descend<SettingsPage>(window), "Settings in its window");
+        var page = await Until(() => window.Page, "Settings in its window");
         var countReason = SettingsWindowWalkProof.OneWindow(SettingsWindow.OpenCount, window.Title);
         if (countReason is not null) throw new InvalidOperationException(countReason);
         await ShowsAsync(page!, SettingsCategories.Title(opening));
@@ -68,7 +68,7 @@ internal static partial class ProofWalks
         var pick = opening == SettingsCategory.Account ? SettingsCategory.General : SettingsCategory.Account;
         var row = await Until(() => page!.CategoryRow(pick), $"{SettingsCategories.Title(pick)} in the column");
         window.Activate(); row.Focus(FocusState.Keyboard);
-        var picked = Foreground() == handle && Keys.Press(13, window: window);
+        var picked = Foreground() == handle && Keys.Press(13, target: window);
         var pickedBy = DateTime.UtcNow.AddSeconds(10);
         while (picked && page!.PageTitle != SettingsCategories.Title(pick) && DateTime.UtcNow < pickedBy) await Task.Delay(100);
         if (page!.PageTitle == SettingsCategories.Title(pick)) AppLog.Note("automation", $"walk keys: Enter on {SettingsCategories.Title(pick)} by keyboard");
@@ -85,7 +85,7 @@ internal static partial class ProofWalks
         // Ctrl+W is pressed only while the Settings window holds the foreground.
         var inFront = DateTime.UtcNow.AddSeconds(10);
         while (Foreground() is var f && f != handle && DateTime.UtcNow < inFront) { window.Activate(); await Task.Delay(200); }
-        if (Foreground() == handle && Keys.Press(87, true, window: window))
+        if (Foreground() == handle && Keys.Press(87, true, target: window))
         {
             var by = DateTime.UtcNow.AddSeconds(10);
             while (!closed && DateTime.UtcNow < by) await Task.Delay(100);
@@ -104,7 +104,7 @@ internal static partial class ProofWalks
         SettingsWindows.Show();
         var reopened = await Until(() => SettingsWindow.Showing, "the Settings window again");
         if (ReferenceEquals(reopened, window)) throw new InvalidOperationException("the closed Settings window came back");
-        await ShowsAsync(await Until(() => Automation.Descend<SettingsPage>(reopened), "Settings in its window again"), SettingsCategories.Title(pick));
+        await ShowsAsync(await Until(() => reopened.Page, "Settings in its window again"), SettingsCategories.Title(pick));
         reopened.Close();
         await Until(() => ShellPage.Current, "the Settings window to close again");
         shot("the walk's end");
@@ -179,31 +179,31 @@ internal static partial class ProofWalks
         await SettledPostAsync(url, "/__fixture/config", new JsonObject { ["clarify_hold"] = false });
         await SettledPostAsync(url, "/__fixture/release", new JsonObject());
 
-        await Until(() => LastReply(chat) == StandInFixtureServer.ClarifyTurndown() ? chat : null, "the answered question's reply", 20);
+        await Until(() => LastReply(chat) == SettledQuestionsWalkProof.AnsweredReply ? chat : null, "the answered question's reply", 20);
         await Until(() => QuestionDockIn(chat) is null ? chat : null, "the dock gone", 15);
         chat = await ReopenSettledChatAsync(other, bot.Name, storedId, bot.DisplayName, minimum: 2);
-        await CardsAsync(chat, new[] { SettledQuestionsWalkProof.Answered }, "the answered card from history");
+        await ClarifyCards(chat, new[] { SettledQuestionsWalkProof.Answered }, "the answered card from history");
         await shot("questions-settled-card");
 
         // Skipped: the followup's quick way to end a wait, and a skip may never read as an answer.
         await SendFromBoxAsync(chat, "Quick text question about the project name");
         await Until(() => QuestionDockIn(chat), "the second question's dock", 20);
         Invoke(DockButton(QuestionDockIn(chat), "Skip") ?? throw new InvalidOperationException("the dock has no Skip"));
-        await Until(() => LastReply(chat) == StandInFixtureServer.ClarifyTurndown() ? chat : null, "the skipped question's reply", 20);
+        await Until(() => LastReply(chat) == SettledQuestionsWalkProof.SkippedReply ? chat : null, "the skipped question's reply", 20);
         if (SettledQuestionsWalkProof.SkippedOnStandIn(await StandIn(url, "/__fixture/requests")) is { } skipReason)
             throw new InvalidOperationException(skipReason);
 
         // Answer Now on the skipped card: a text answer sent from the dock it opens.
-        var cards = await CardsAsync(chat, new[] { SettledQuestionsWalkProof.Answered, SettledQuestionsWalkProof.Skipped }, "the skipped card with Answer Now");
+        var cards = await ClarifyCards(chat, new[] { SettledQuestionsWalkProof.Answered, SettledQuestionsWalkProof.Skipped }, "the skipped card with Answer Now");
         await shot("questions-answer-now");
         Invoke(cards.Last().Item2 ?? throw new InvalidOperationException("the skipped card has no Answer Now"));
         var answerDock = await Until(() => QuestionDockIn(chat), "Answer Now's dock", 15);
-        if (SettledQuestionsWalkProof.LaterDock(SeenDock(answerDock), editable: false) is { } readReason) throw new InvalidOperationException(readReason);
+        if (SettledQuestionsWalkProof.LaterDock(SeenDock(answerDock), typed: false) is { } readReason) throw new InvalidOperationException(readReason);
         var field = Shown(answerDock).OfType<TextBox>().FirstOrDefault() ?? throw new InvalidOperationException("Answer Now's dock has no answer field");
         field.Text = "Harbor Lights";
         field.SelectionStart = field.Text.Length;
         await Until(() => DockButton(answerDock, "Send"), "Answer Now's Send after typing", 15);
-        if (SettledQuestionsWalkProof.LaterDock(SeenDock(QuestionDockIn(chat) ?? answerDock), editable: true) is { } editReason) throw new InvalidOperationException(editReason);
+        if (SettledQuestionsWalkProof.LaterDock(SeenDock(QuestionDockIn(chat) ?? answerDock), typed: true) is { } editReason) throw new InvalidOperationException(editReason);
         await shot("questions-answer-now-dock");
 
         Invoke(DockButton(QuestionDockIn(chat), "Send") ?? throw new InvalidOperationException("Answer Now's dock has no Send"));
@@ -218,13 +218,13 @@ internal static partial class ProofWalks
             await Task.Delay(250);
         }
         if (sent is not null) throw new InvalidOperationException(sent);
-        await Until(() => LastReply(chat) == StandInFixtureServer.ClarifyTurndown() ? chat : null, "the reply to the late answer", 20);
+        await Until(() => LastReply(chat) == SettledQuestionsWalkProof.AnsweredReply ? chat : null, "the reply to the late answer", 20);
         await BubbleAsync(chat);
-        await CardsAsync(chat, new[] { SettledQuestionsWalkProof.Answered, SettledQuestionsWalkProof.AnsweredLater }, "the card answered later");
+        await ClarifyCards(chat, new[] { SettledQuestionsWalkProof.Answered, SettledQuestionsWalkProof.AnsweredLater }, "the card answered later");
         await shot("questions-answer-now-sent");
 
         chat = await ReopenSettledChatAsync(other, bot.Name, storedId, bot.DisplayName, minimum: 5);
-        await CardsAsync(chat, new[] { SettledQuestionsWalkProof.Answered, SettledQuestionsWalkProof.AnsweredLater }, "both cards from history");
+        await ClarifyCards(chat, new[] { SettledQuestionsWalkProof.Answered, SettledQuestionsWalkProof.AnsweredLater }, "both cards from history");
         await BubbleAsync(chat);
         await shot("questions-settled");
     }

@@ -345,7 +345,7 @@ internal static partial class ProofWalks
         Navigator.Open("tasks");
         // Navigation is confirmed in order: the primary pane on "tasks", then its title, then the
         // page itself.
-        await Until(() => { var f = shell.WalkState(); return f != null && f.Pane == OpenPane.Primary && f.PlaceId == "tasks" ? f : null; }, "Tasks in the main window", 20);
+        await Until(() => { var f = shell.WalkState(); return f != null && f.Pane == OpenPane.Place && f.PlaceId == "tasks" ? f : null; }, "Tasks in the main window", 20);
         await Until(() => Find(PageBar.TitleId("tasks")), "Tasks' title", 20);
         var tasks = await Until(() => Shown(Root).OfType<TasksPage>().FirstOrDefault(), "the Tasks page", 20);
         await Task.Delay(1500);

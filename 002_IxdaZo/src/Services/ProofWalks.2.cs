@@ -153,6 +153,15 @@ internal static partial class ProofWalks
             .Select(p => p.Place.Id)
             .ToList();
 
+    /// <summary>The Sessions page's chat rows as drawn: each row's height and the space over its
+    /// words. A chat row is the page's row button that carries a chat (its Tag is the page's own
+    /// ChatRow).</summary>
+    private static List<(double height, double pad)> SessionRows() =>
+        Shown(Root).OfType<SessionsPage>().SelectMany(p => Shown(p)).OfType<Button>()
+            .Where(b => b.Tag?.GetType().Name == "ChatRow")
+            .Select(b => (b.ActualHeight, b.Content is Grid g ? g.Padding.Top : 0))
+            .ToList();
+
     private static List<(string, int, bool)> SkillRows()
     {
         var rows = new List<(string, int, bool)>();
@@ -210,11 +219,11 @@ internal static partial class ProofWalks
         var pane = shell.FindName("PaneGrid") as FrameworkElement ?? throw new InvalidOperationException("no PaneGrid");
         var sidebar = shell.FindName("SidebarPane") as FrameworkElement ?? throw new InvalidOperationException("no SidebarPane");
         var root = IxdaZo.App.Window?.Content ?? throw new InvalidOperationException("no window");
-        Windows.Foundation.Rect Measured(FrameworkElement element)
+        (double Left, double Top, double Width, double Height) Measured(FrameworkElement element)
         {
             var point = element.TransformToVisual(root)
                 .TransformPoint(new Windows.Foundation.Point(0, 0));
-            return new Windows.Foundation.Rect(point.X, point.Y, element.ActualWidth, element.ActualHeight);
+            return (point.X, point.Y, element.ActualWidth, element.ActualHeight);
         }
         // A trimmed label in the pill is passed to the placement check along with the measured
         // rectangles.
@@ -237,7 +246,7 @@ internal static partial class ProofWalks
         // Archive Chat has 15 seconds, polled every 100 ms, to become allowed in the opened chat.
         var deadline = DateTime.UtcNow.AddSeconds(15);
         // Wait until Archive Chat is allowed in the open chat.
-        while (ChatKeys.Archive(shell.KeyState()) != ArchiveStep.Allowed)
+        while (ChatKeys.Archive(shell.KeyState()) != ArchiveStep.Archive)
         {
             if (DateTime.UtcNow > deadline)
                 throw new InvalidOperationException($"Archive Chat is off in Trip planning ({shell.KeyState()})");

@@ -363,7 +363,7 @@ internal static partial class ProofWalks
             sheet.Hide();
         }
         await Until(() => OpenDialogs().Any() ? null : chat, "the Table sheet to close");
-        await Until(() => chat.CanSend ? chat : null, "the chat to be idle");
+        await Until(() => !chat.IsBusy ? chat : null, "the chat to be idle");
         // The send count is taken before both sends. ExtrasSent later checks both bodies against
         // this mark.
         var fakeBefore = await StandIn(url, "/__extras/state");
@@ -406,7 +406,7 @@ internal static partial class ProofWalks
         models.Hide();
         await Until(() => OpenDialogs().Any() ? null : chat, "the Models sheet to close");
         await ModelsSheetFromPillAsync(chat, shot);
-        await Until(() => chat.CanSend ? chat : null, "the chat to be idle again");
+        await Until(() => !chat.IsBusy ? chat : null, "the chat to be idle again");
         var notesBody = "Send the release notes";
         chat.AutomationSend(notesBody);
         var notice = await Until(() => Find("chat.sendFailure"), "the Couldn’t Send card", 20);

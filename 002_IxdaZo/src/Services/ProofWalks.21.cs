@@ -100,7 +100,7 @@ internal static partial class ProofWalks
 
 		// Sessions, refreshed by Ctrl+R: the stand-in counts the chats listing's reads.
 		Navigator.Open("sessions", null);
-		await Until(() => shell.WalkState() is { Pane: OpenPane.List, PlaceId: "sessions", Sessions.Count: > 0 } q ? q : null,
+		await Until(() => shell.WalkState() is { Pane: OpenPane.Place, PlaceId: "sessions", Sessions.Count: > 0 } q ? q : null,
 			"Sessions with its rows");
 		await Task.Delay(1500);
 		var reads = hub.Sessions.Reads;
@@ -129,7 +129,7 @@ internal static partial class ProofWalks
 		var gets = WalkProof.ListReads(menus, mark, "/api/profiles/sessions/sidebar");
 		await Until(() => hub.Sessions.Reads - reads < gets ? null : hub, $"the {gets} chats listing(s) Ctrl+R read, applied");
 		var refreshed = shell.WalkState();
-		if (refreshed is not { Pane: OpenPane.List, PlaceId: "sessions", Sessions.Count: > 0 })
+		if (refreshed is not { Pane: OpenPane.Place, PlaceId: "sessions", Sessions.Count: > 0 })
 			throw new InvalidOperationException($"Ctrl+R on Sessions left {WalkProof.Showing(refreshed)} with {refreshed?.Sessions?.Count ?? 0} rows");
 
 		// Ctrl+Down on Sessions opens its first row.
@@ -149,7 +149,7 @@ internal static partial class ProofWalks
 		var first = bots[0];
 		var bot = hub.Bots.Bot(first)?.Model ?? throw new InvalidOperationException("no bot " + first);
 		Navigator.Go(new BotChatDestination(bot));
-		await Until(() => shell.WalkState() is { Pane: OpenPane.Bot } y && y.Profile == first ? shell : null, first + "'s chat");
+		await Until(() => shell.WalkState() is { Pane: OpenPane.BotChat } y && y.Profile == first ? shell : null, first + "'s chat");
 		var walkedDown = await WalkBotsAsync(shell, first, true);
 		if (WalkProof.WalkedTo(bots, first, true, walkedDown) is { } wrongDown)
 			throw new InvalidOperationException(wrongDown);
@@ -166,10 +166,10 @@ internal static partial class ProofWalks
 		var at = PlaceKeys.Place(2, places.Count) ?? throw new InvalidOperationException($"only {places.Count} numbered places");
 		var third = places[at];
 		await PressAsync(shell, 51, false,
-			() => shell.WalkState() is { Pane: OpenPane.List } s && s.PlaceId == third,
+			() => shell.WalkState() is { Pane: OpenPane.Place } s && s.PlaceId == third,
 			"Ctrl+3", () => shell.PickNth(3), "the " + third + " page");
 		await PressAsync(shell, 49, false,
-			() => shell.WalkState() is { Pane: OpenPane.Bot } s && s.Profile == first,
+			() => shell.WalkState() is { Pane: OpenPane.BotChat } s && s.Profile == first,
 			"Ctrl+1", () => shell.PickNth(1), first + "'s chat");
 		await Until(() => ChatPage.Current is { IsLoaded: true } ? shell : null, first + "'s chat back");
 		await shot("window-keys");
@@ -225,7 +225,7 @@ internal static partial class ProofWalks
 			if (seen.Count > 50)
 				throw new InvalidOperationException("the walk never stopped");
 			await PressAsync(shell, (ushort)(forward ? KeyMoves : 38), false,
-				() => shell.WalkState() is { Pane: OpenPane.Bot } s && s.Profile == next,
+				() => shell.WalkState() is { Pane: OpenPane.BotChat } s && s.Profile == next,
 				"Ctrl+" + (forward ? "Down" : "Up") + " to " + next, null, next + "'s chat");
 			seen.Add(next);
 			at = next;
@@ -237,7 +237,7 @@ internal static partial class ProofWalks
 		Keys.Press((ushort)(forward ? KeyMoves : 38), true, false, false, null);
 		await Task.Delay(2000);
 		var end = shell.WalkState();
-		if (end is not { Pane: OpenPane.Bot } || end.Profile != at)
+		if (end is not { Pane: OpenPane.BotChat } || end.Profile != at)
 			throw new InvalidOperationException($"Ctrl+{(forward ? "Down" : "Up")} past the {(forward ? "last" : "first")} bot left {at}");
 		// Walk returning true would mean the command still moves past the end.
 		if (shell.Walk(forward))

@@ -70,7 +70,7 @@ internal static partial class ProofWalks
 			// The toggle lives in a popup of the Settings window, so search that window's open
 			// popups and not the shell's tree.
 			var toggle = await Until(() =>
-				VisualTreeHelper.GetOpenPopupsForXamlRoot(window.Content.XamlRoot).SelectMany(p => Sub(p.Child)).OfType<ToggleSwitch>().FirstOrDefault(t => Id(t) == "setting.working-ring"),
+				VisualTreeHelper.GetOpenPopupsForXamlRoot(window.Content.XamlRoot).SelectMany(p => Shown(p.Child)).OfType<ToggleSwitch>().FirstOrDefault(t => Id(t) == "setting.working-ring"),
 				"Working Ring on Appearance", 15);
 			toggle.StartBringIntoView(new BringIntoViewOptions { AnimationDesired = false });
 
@@ -78,7 +78,7 @@ internal static partial class ProofWalks
 			{
 				// RingWalkRows returns null only when both rows show the expected wording, dots
 				// and ring count.
-				await Pause(r => toggle.IsOn == on && RingWalkVisible(toggle) && preferences.Last == preference && RingWalkRows(shell, on) == null,
+				await Until(() => toggle.IsOn == on && RingWalkVisible(toggle) && preferences.Last == preference && RingWalkRows(shell, on) == null ? toggle : null,
 					"working-ring state", 6);
 			}
 
@@ -142,12 +142,12 @@ internal static partial class ProofWalks
 
 	private static string? RingWalkRows(ShellPage shell, bool on)
 	{
-		var bot = shell.SidebarList.Shown().OfType<ListViewItem>()
+		var bot = Shown(shell.SidebarList).OfType<ListViewItem>()
 			.FirstOrDefault(i => i.Tag is SidebarBot b && b.Bot.Id == "ivy");
 		// The session row is matched by the prefix of its automation name, using an ordinal
 		// comparison.
-		var session = Root.Shown().OfType<SessionsPage>().FirstOrDefault()?.FindName("SessionList") is ListView rows
-			? rows.Shown().OfType<ListViewItem>()
+		var session = Shown(Root).OfType<SessionsPage>().FirstOrDefault()?.FindName("SessionList") is ListView rows
+			? Shown(rows).OfType<ListViewItem>()
 			.FirstOrDefault(i => AutomationProperties.GetName(i)?.StartsWith("Trip ideas. ", StringComparison.Ordinal) == true)
 			: null;
 		// Each problem is returned as a message, and null means the rows are as expected.
@@ -158,11 +158,11 @@ internal static partial class ProofWalks
 			?? RowStepsWalkProof.SessionRow(sessionRow.Name, sessionRow.Texts, "Trip ideas", "Running npm test…");
 		if (wordingProblem != null) return wordingProblem;
 		// Whatever the ring's state, the working bot must keep exactly three filled, visible dots.
-		if (!bot.Shown().OfType<StackPanel>().Any(p => p.Children.Count == 3 && p.Children.All(dot => dot is Ellipse e && e.Fill != null && RingWalkVisible(e))))
+		if (!Shown(bot).OfType<StackPanel>().Any(p => p.Children.Count == 3 && p.Children.All(dot => dot is Ellipse e && e.Fill != null && RingWalkVisible(e))))
 			return "the working bot lost its three visible dots";
 		foreach (var row in new ListViewItem[] { bot, session })
 		{
-			var rings = row.Shown().OfType<Border>().Where(r => Equals(r.Tag, "working-ring")).ToList();
+			var rings = Shown(row).OfType<Border>().Where(r => Equals(r.Tag, "working-ring")).ToList();
 			// Each row must have exactly one ring when the setting is on and none when it is off.
 			if (rings.Count != (on ? 1 : 0)) return "working row has the wrong number of rings";
 			// A ring counts as drawn only if it is visible, has a left border thicker than 0 and
@@ -287,7 +287,7 @@ internal static partial class ProofWalks
 	internal static string Text(FrameworkElement e) => e switch
 	{
 		TextBlock t => t.Text ?? "",
-		Border b => string.Join("\n", b.Shown().OfType<TextBlock>().Select(t => t.Text)),
+		Border b => string.Join("\n", Shown(b).OfType<TextBlock>().Select(t => t.Text)),
 		_ => "",
 	};
 
@@ -297,7 +297,7 @@ internal static partial class ProofWalks
 	/// </summary>
 	private static void ScorePicture(object element, Taltedex.Core.Transcripts.MathRun run, ref DrawnMaths a)
 	{
-		if (run.Kind == Taltedex.Core.Transcripts.MathRunKind.Matrix
+		if (run.Kind == Taltedex.Core.Transcripts.MathRunKind.Picture
 			&& element is InlineUIContainer { Child: Image matrixPicture }
 			&& MathPictures.Of(matrixPicture) is { } matrix)
 		{
@@ -372,9 +372,9 @@ internal static partial class ProofWalks
 	private static void CheckFootAtScale(string at, ref Gateway a)
 	{
 		var foot = a.shell.FootGateway;
-		var line = foot.Shown().OfType<GatewayFoot>().FirstOrDefault()
+		var line = Shown(foot).OfType<GatewayFoot>().FirstOrDefault()
 			?? throw new InvalidOperationException("the sidebar's foot has no gateway line");
-		var run = line.Shown().OfType<TextBlock>().FirstOrDefault(t => Id(t) == "shell.gateway")
+		var run = Shown(line).OfType<TextBlock>().FirstOrDefault(t => Id(t) == "shell.gateway")
 			?? throw new InvalidOperationException("the gateway's name isn't showing in the sidebar's foot");
 		// Every value here is an x position in the shell's coordinates. The name is measured at
 		// its run's right edge, the foot at its right edge, and the gear at its left edge. For
@@ -399,4 +399,16 @@ internal static partial class ProofWalks
 		e.TransformToVisual(a.shell).TransformPoint(new Windows.Foundation.Point(x, 0)).X;
 
 	private sealed partial record RestWrite(string Method, string Path, string Query, bool? Archived);
+
+	/// <summary>What placements are measured against: the probe's root.</summary>
+	private struct Probe { public UIElement root; }
+
+	/// <summary>The maths runs scored so far in one reading of the transcript.</summary>
+	private struct DrawnMaths { public List<MathWalkProof.Drawn> found; }
+
+	/// <summary>A menu choice in a chat: the item, the chat it acts on, and the notice it gives.</summary>
+	private struct ScrollVisit { public MenuFlyoutItemBase item; public ChatPage chat; public Func<string> act; }
+
+	/// <summary>The shell whose sidebar foot is measured, and what the measuring found.</summary>
+	private struct Gateway { public ShellPage shell; public List<string> findings; }
 }

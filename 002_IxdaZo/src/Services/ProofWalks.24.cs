@@ -388,7 +388,7 @@ internal static partial class ProofWalks
         internal WalkFacts SessionsOpen()
         {
             var facts = this.shell.WalkState();
-            if ((facts == null) || !(facts.Pane == OpenPane.Sidebar) || !(facts.PlaceId == "sessions"))
+            if ((facts == null) || !(facts.Pane == OpenPane.Place) || !(facts.PlaceId == "sessions"))
             {
                 return null;
             }
@@ -557,7 +557,7 @@ internal static partial class ProofWalks
             // FindLastIndex gives -1 when there is no removal, and Math.Max turns that into 0, so
             // the whole list comes back. Otherwise the removal itself is kept. For example, [join
             // a, removal b, join c] gives [removal b, join c].
-            var after = all.FindLastIndex((ValueTuple<GroupActivityKind, string> a) => a.Item1 == GroupActivityKind.Removal);
+            var after = all.FindLastIndex((ValueTuple<GroupActivityKind, string> a) => a.Item1 == GroupActivityKind.Queued);
             return all.Skip(Math.Max(0, after)).ToList();
         }
 
@@ -778,7 +778,7 @@ internal static partial class ProofWalks
         internal WalkFacts TasksOpen()
         {
             var walk = this.shell.WalkState();
-            if ((walk == null) || !(walk.Pane == OpenPane.Sidebar) || !(walk.PlaceId == "tasks"))
+            if ((walk == null) || !(walk.Pane == OpenPane.Place) || !(walk.PlaceId == "tasks"))
             {
                 return null;
             }
@@ -820,7 +820,7 @@ internal static partial class ProofWalks
             {
                 throw new InvalidOperationException(direction + " from " + ProofWalks.FocusKey(before) + " went nowhere (trapped); the focus went: " + string.Join(" → ", went));
             }
-            went.Add(ProofWalks.cvw(after, found));
+            went.Add(ProofWalks.Reach(after, found));
         }
 
         // One navigation key into `direction` until `reached` says the focus is where the last

@@ -19,6 +19,20 @@ internal static partial class ProofWalks
 {
     private sealed partial class gs
     {
+        public TaltedexClient client;
+
+        public IReadOnlyList<Taltedex.Core.Model.Bot> bots;
+
+        public TextBox field;
+
+        public ListView list;
+
+        public string note;
+
+        public Func<string, Task> shot;
+
+        public Func<Task> gph;
+
         public async Task OpenAsync(string row, Func<SettingsWindow, Task> checkWindow = null)
         {
             NavigationCatch a = new NavigationCatch();
@@ -385,14 +399,14 @@ internal static partial class ProofWalks
         /// </summary>
         public void RequirePane(AboutPane pane)
         {
-            (string id, string title) route = ProofWalks.cvl(pane);
+            (string id, string title) route = ProofWalks.Pane(pane);
             Require(page.PageTitle == route.title, AboutGuard.RouteTitle);
             Require(Single(route.id) != null, AboutGuard.RouteMarker);
             foreach (AboutPane other in Enum.GetValues<AboutPane>())
             {
                 if (other != pane)
                 {
-                    Require(Single(ProofWalks.cvl(other).Item1) == null, AboutGuard.OtherRouteMarker);
+                    Require(Single(ProofWalks.Pane(other).Item1) == null, AboutGuard.OtherRouteMarker);
                 }
             }
             if (pane == AboutPane.Detail)
@@ -417,7 +431,7 @@ internal static partial class ProofWalks
             this.phase = at;
             AboutMarkerWait c = new AboutMarkerWait();
             c.walk = this;
-            c.id = ProofWalks.cvl(pane).Item1;
+            c.id = ProofWalks.Pane(pane).Item1;
             // Marker runs the guards on every poll, and they run again once the marker is found.
             _ = await ProofWalks.Until(c.Marker, Failure(AboutGuard.RouteMarker));
             RequireGuards();
@@ -493,7 +507,7 @@ internal static partial class ProofWalks
 
         public bool SecondRetained()
         {
-            ToggleButton retained = ProofWalks.cvs(this.second);
+            ToggleButton retained = ProofWalks.ToggleNamed(this.second);
             // The second pill must be checked and be the only checked pill.
             return retained != null && retained.IsChecked == true && ProofWalks.Pills().Count(p => p.IsChecked == true) == 1;
         }

@@ -21,7 +21,7 @@ internal static partial class ProofWalks
         ClarifyCards(ChatPage chat, IReadOnlyList<SettledQuestionsWalkProof.CardSeen> expected, string what)
     {
         var list = await Until(() =>
-            AutomationBridge.Finder.Find(chat, "chat.list") as ListView, "the transcript", 15);
+            FindIn(chat, "chat.transcript") as ListView, "the transcript", 15);
         var cards = new List<(SettledQuestionsWalkProof.CardSeen Card, Button Button)>();
         // Starts non-null so that a deadline passing before any gather still throws.
         string? why = "not read";
@@ -38,7 +38,7 @@ internal static partial class ProofWalks
                 await Task.Delay(300);
                 // Containers are recycled, so the view is matched by the item it currently shows,
                 // not by its position.
-                var view = Shown(list).OfType<MessageView>().FirstOrDefault(v => v.CurrentItem == item);
+                var view = Shown(list).OfType<MessageView>().FirstOrDefault(v => v.Item == item);
                 // A row not realized yet is skipped, and a later poll gathers it again.
                 if (view is null) continue;
                 foreach (var note in Shown(view).Where(e => Id(e) == "clarify.note"))

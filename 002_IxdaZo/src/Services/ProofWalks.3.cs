@@ -36,19 +36,19 @@ internal static partial class ProofWalks
                                   && c.MessageCount >= 4
                                   && !c.IsBusy ? c : null,
             "Trip planning's messages");
-        var list = await Until(() => Messages(chat), "the transcript");
+        var list = await Until(() => FindIn(chat, "chat.transcript") as ListView, "the transcript");
 
         // Down to the latest reply, on screen with its Regenerate and More.
-        var reply = await Until(() => Row(list, c => c.Kind == Taltedex.Core.Chat.ChatContent.Response), "the latest reply");
+        var reply = await Until(() => list.Items.OfType<ViewModels.MessageItem>().LastOrDefault(m => m.Role == Taltedex.Core.Model.Role.Assistant), "the latest reply");
         // The list is scrolled and then given a pause so the reply's view exists before it is
         // searched for.
         list.ScrollIntoView(reply, Microsoft.UI.Xaml.Controls.ScrollIntoViewAlignment.Leading);
         await Task.Delay(500);
         // If the reply's own view isn't realised yet, the last MessageView on screen is used in
         // its place.
-        var view = await Until(() => List<Controls.MessageView>(list)
+        var view = await Until(() => Shown(list).OfType<Controls.MessageView>()
             .FirstOrDefault(v => v.DataContext?.Equals(reply) == true)
-            ?? List<Controls.MessageView>(list).LastOrDefault(), "the latest reply on screen");
+            ?? Shown(list).OfType<Controls.MessageView>().LastOrDefault(), "the latest reply on screen");
         await Until(() => FindIn(view, "msg.regenerate"), "the reply's Regenerate");
         await Until(() => FindIn(view, "msg.more"), "the reply's More");
         AppLog.Note("automation", "walk chat-actions: opening the reply's menu as a right-click does");
@@ -107,7 +107,7 @@ internal static partial class ProofWalks
 
         // Both counts must match: rows realised on screen that hold a MessageItem, and the page's
         // own message count. Rows of any other kind are left out of the first.
-        await Until(() => List<Controls.MessageView>(Messages(chat))
+        await Until(() => Shown(Need(chat, "chat.transcript")).OfType<Controls.MessageView>()
                             .Count(v => v.DataContext is ViewModels.MessageItem) == count
                         && chat.MessageCount == count ? chat : null,
             "the branch's messages", 20);
@@ -115,8 +115,8 @@ internal static partial class ProofWalks
 
         // And the notice goes, from both places it shows.
         await Until(() => chat.NoticeText is null
-                          && !InVisual(chat, "chat.notice")
-                          && !InVisual(chat, "msg.notices") ? chat : null, "the notice to go");
+                          && FindIn(chat, "chat.notice") is null
+                          && FindIn(chat, "msg.notices") is null ? chat : null, "the notice to go");
         await shot("chat-actions");
     }
 
@@ -173,15 +173,15 @@ internal static partial class ProofWalks
                     $"the intro's line reads \"{read}\", not \"{Taltedex.Core.Chat.ChatIntro.Body(asset)}\"");
 
             // The role, and the Bot Info and Name Chat buttons.
-            if ((FindIn(page, "chat.intro.role") as TextBlock)?.Text != asset.Role)
+            if ((FindIn(page, "chat.intro.role") as TextBlock)?.Text != asset.Head)
                 throw new InvalidOperationException(
-                    $"the intro's role reads \"{(FindIn(page, "chat.intro.role") as TextBlock)?.Text}\", not \"{asset.Role}\"");
+                    $"the intro's role reads \"{(FindIn(page, "chat.intro.role") as TextBlock)?.Text}\", not \"{asset.Head}\"");
             Need(page, "chat.intro.info");
             Need(page, "chat.intro.name");
             // The walk fails if a Talk button is present.
             if (FindIn(page, "chat.intro.talk") is not null)
                 throw new InvalidOperationException("a Talk button shows; Windows has no Talk");
-            AppLog.Note("automation", $"walk chat-intro: \"{shown}\" / role \"{asset.Role}\" / \"{read}\", Bot Info and Name Chat");
+            AppLog.Note("automation", $"walk chat-intro: \"{shown}\" / role \"{asset.Head}\" / \"{read}\", Bot Info and Name Chat");
 
             // And a draft over it — a chat can be entered into while its intro shows.
             var box = (TextBox)(object)Need(page, "chat.composer");

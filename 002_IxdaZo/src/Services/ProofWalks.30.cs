@@ -39,7 +39,7 @@ static partial class ProofWalks
         var bot = bots.Bots.Bot(first)?.Model ?? throw new InvalidOperationException("no bot " + first);
         Navigator.Go(new BotChatDestination(bot));
         // marks: this bot's own row
-        var row = await Until(() => ListsHub.Current?.Bots.RowFor(first), first + "'s row marked", 15);
+        var row = await Until(() => Shown(shell.SidebarList).OfType<ListViewItem>().FirstOrDefault(i => i.Tag is SidebarBot b && b.Bot.Id == first && i.IsSelected), first + "'s row marked", 15);
         SelectionMark.SetFocus(DesktopLook.Pane.Sidebar);
         // The active fill has to be read with the window active, so an inactive window is brought
         // forward and marked active first.

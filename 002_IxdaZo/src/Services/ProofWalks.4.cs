@@ -215,8 +215,8 @@ internal static partial class ProofWalks
             () => OpenQuicklyPanel.IsOpen, "Ctrl+K"))
             throw new InvalidOperationException("Ctrl+K didn't open Open Quickly (no keys reach the window; it has no other door)");
         var (field, list) = await PanelAsync();
-        await Until(() => list.Logic().Section() ==
-            OpenQuickly.Section.Recent ? list : null, "Recent with the latest chats");
+        await Until(() => Headings(list).FirstOrDefault() == OpenQuickly.RecentTitle ? list : null,
+            "Recent with the latest chats");
         // Recent may show at most 8 chats.
         if (RowIds(list).Count > 8) throw new InvalidOperationException($"Recent shows {RowIds(list).Count} chats");
         if (FocusedIn() != (FrameworkElement)field) throw new InvalidOperationException(
@@ -227,12 +227,12 @@ internal static partial class ProofWalks
         if (!await KeysAsync(() => Keys.Type(name), () => field.Text == name, "typing in Open Quickly"))
         { field.Text = name; field.SelectionStart = name.Length; }
         var botRow = "openquickly.bots." + bot.Name;
-        await Until(() => list.Logic().Section() == OpenQuickly.Section.Search &&
-            list.Logic().Marked() == botRow ? list : null, botRow + " marked");
+        await Until(() => Headings(list).FirstOrDefault() != OpenQuickly.RecentTitle &&
+            Marked(list) == botRow ? list : null, botRow + " marked");
         var headings = Headings(list);
         // Every heading must be one of the MoreSearch kinds' titles, and Chats must be among them.
         var groups = Enum.GetValues<MoreSearch.Kind>().Select(MoreSearch.Title).ToArray();
-        if (!headings.Contains(MoreSearch.Title(MoreSearch.Kind.Chats)) ||
+        if (!headings.Contains(MoreSearch.Title(MoreSearch.Kind.Sessions)) ||
             headings.Any(h => !groups.Contains(h))) throw new InvalidOperationException(
             "the results' headings read " + string.Join(", ", headings));
         await shot("open-quickly-results");
@@ -243,7 +243,7 @@ internal static partial class ProofWalks
         // bots.x, goTo.y] and bots.x at index 1, the target is index 2, goTo.y. If the bot's row
         // is last, the target is that same row, and the ↓ check is already met.
         var target = sequence[Math.Min(sequence.IndexOf(botRow) + 1, sequence.Count - 1)];
-        if (!await KeysAsync(() => Keys.Press(KeyMoves), () => list.Logic().Marked() == target, "↓"))
+        if (!await KeysAsync(() => Keys.Press(KeyMoves), () => Marked(list) == target, "↓"))
             throw new InvalidOperationException("↓ left the mark on " + Marked(list) + ", not " + target);
         // Logs only the row's kind, the second dot-separated part.
         AppLog.Note("automation", "walk open-quickly: ↓ marked " + target.Split('.')[1]);
@@ -260,8 +260,8 @@ internal static partial class ProofWalks
             field.Text == "default project folder", "typing a setting's name"))
             throw new InvalidOperationException("The setting's name didn't reach the Open Quickly field");
         var settingRow = "openquickly.settings.app:default-folder";
-        await Until(() => list.Logic().Section() == OpenQuickly.Section.Search &&
-            list.Logic().Marked() == settingRow ? list : null, settingRow + " marked");
+        await Until(() => Headings(list).FirstOrDefault() != OpenQuickly.RecentTitle &&
+            Marked(list) == settingRow ? list : null, settingRow + " marked");
         if (!Headings(list).Contains(MoreSearch.Title(MoreSearch.Kind.Settings)))
             throw new InvalidOperationException("The Settings heading is missing");
         await shot("open-quickly-settings");
@@ -291,16 +291,24 @@ internal static partial class ProofWalks
         // hands the window it opened to then.
         async Task OpenRowAsync(string row, Func<SettingsWindow, Task>? then)
         {
-            if (!await KeysAsync(() => Keys.Press(13), () => !OpenQuicklyPanel.IsOpen, "Enter on " + row))
-                throw new InvalidOperationException("Enter on " + row + " didn't close Open Quickly");
+            // The first destination asked for while Enter is handled is the one the row went to.
+            Destination? went = null;
+            void Took(Destination d) => went ??= d;
+            Navigator.Requested += Took;
+            try
+            {
+                if (!await KeysAsync(() => Keys.Press(13), () => !OpenQuicklyPanel.IsOpen, "Enter on " + row))
+                    throw new InvalidOperationException("Enter on " + row + " didn't close Open Quickly");
+            }
+            finally { Navigator.Requested -= Took; }
             if (then == null)
             {
                 // Read right after the panel closes, so the navigation has to happen within
                 // Enter's own handling.
-                await OpenedAsync(client, bots, row, Navigator.Current);
+                await OpenedAsync(client, bots, row, went!);
                 return;
             }
-            await then(await Until(() => SettingsWindow.Current, "the Settings window"));
+            await then(await Until(() => SettingsWindow.Showing, "the Settings window"));
         }
     }
 

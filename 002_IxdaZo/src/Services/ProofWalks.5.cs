@@ -144,10 +144,10 @@ internal static partial class ProofWalks
         var transcript = (ListView)Need(page, "chat.transcript");
         // If the list refuses focus, or focus lands outside it or on a text field, the last row
         // gets it. With no items, Math.Max gives index 0 rather than -1.
-        if (!transcript.Focus(FocusState.Keyboard) || FocusedIn() is not { } first || !Within(first, transcript) || IsTextField(first))
+        if (!transcript.Focus(FocusState.Keyboard) || FocusedIn() is not { } first || !Within(first, transcript) || Writes(first))
             (transcript.ContainerFromIndex(Math.Max(0, transcript.Items.Count - 1)) as Control)?.Focus(FocusState.Keyboard);
         var onList = await Until(() => FocusedIn() is { } f && Within(f, transcript) ? f : null, "the transcript to have the keyboard");
-        if (IsTextField(onList))
+        if (Writes(onList))
             throw new InvalidOperationException("the transcript's focus is text (" + onList.GetType().Name + "), not the list");
         AppLog.Note("automation", "walk type-to-chat: the keyboard on the transcript's " + onList.GetType().Name);
         if (!await KeysAsync(() => Keys.Press(0x48) && Keys.Press(0x49), () => box.Text == "hi" && FocusedIn() == box, "H I"))

@@ -191,7 +191,7 @@ internal static partial class ProofWalks
         var archiveDeadline = DateTime.UtcNow.AddSeconds(15);
         // Archive Chat can lag behind the chat opening, so this polls every 100 ms for up to
         // fifteen seconds before pressing the chord.
-        while (ChatKeys.Archive(shell.KeyState()) != ArchiveStep.Ready)
+        while (ChatKeys.Archive(shell.KeyState()) != ArchiveStep.Archive)
         {
             if (DateTime.UtcNow > archiveDeadline)
                 throw new InvalidOperationException($"Archive Chat is off in Trip planning ({shell.KeyState()})");
@@ -242,7 +242,7 @@ internal static partial class ProofWalks
         // Each walk expects the panel closed and the sidebar open at its start.
         if (OpenQuicklyPanel.IsOpen) throw new InvalidOperationException("Open Quickly was already up");
         await Until(() => Find("shell.tools"), "the sidebar's Search and New Chat");
-        if (!SidebarOpen()) throw new InvalidOperationException("the sidebar started folded");
+        if (!HasToolbar()) throw new InvalidOperationException("the sidebar started folded");
         Mouse.Click(Need("shell.search"));
         await Until(() => OpenQuicklyPanel.IsOpen ? Root : null, "Open Quickly from the sidebar's Search");
         await PanelAsync();
@@ -266,12 +266,12 @@ internal static partial class ProofWalks
         await Until(() => OpenQuicklyPanel.IsOpen ? Root : null, "Open Quickly from the rail's Search");
         await PanelAsync();
         // Opening the panel from the rail must leave the sidebar folded.
-        if (!FoldedState())
+        if (!HasButtonRow())
             throw new InvalidOperationException("the sidebar opened when the rail's Search was clicked");
         await shot("sidebar-search");
         if (!await KeysAsync(() => Keys.Press(0x1B), () => !OpenQuicklyPanel.IsOpen, "Esc in the rail"))
             throw new InvalidOperationException("Esc didn't close Open Quickly opened from the rail");
-        if (!FoldedState()) throw new InvalidOperationException("the sidebar opened when Open Quickly closed");
+        if (!HasButtonRow()) throw new InvalidOperationException("the sidebar opened when Open Quickly closed");
         // Unfolds the sidebar again so later walks start with it open.
         await FoldAsync(shell, false);
     }
@@ -280,7 +280,7 @@ internal static partial class ProofWalks
     /// chord isn't taken, falls back to the fold button and says so.</summary>
     private static async Task FoldAsync(ShellPage shell, bool fold)
     {
-        bool reached() => FoldedState() == fold;
+        bool reached() => HasButtonRow() == fold;
         var what = fold ? "the sidebar folded" : "the sidebar open";
         // Puts focus in the window so the chord goes to the window's key handling.
         FocusInWindow();

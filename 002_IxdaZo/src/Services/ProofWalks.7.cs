@@ -43,7 +43,7 @@ internal static partial class ProofWalks
         var client = AppState.Client ?? throw new InvalidOperationException("not signed in");
         // The walk ends with the switch on, so it needs the switch on at the start to leave the
         // stored default as it found it.
-        if (!Settings.DetailedLogging.Enabled)
+        if (!Taltedex.Core.Settings.DetailedLogging.Enabled)
             throw new InvalidOperationException("Detailed Logging was already off (it starts on)");
 
         Navigator.Open("settings");
@@ -72,9 +72,9 @@ internal static partial class ProofWalks
 
         // Enter has to go to the search box, so focus is put back there first.
         search.Focus(FocusState.Keyboard);
-        if (!await KeysAsync(() => Keys.Press(13), () => cvr() != null, "Enter on the results"))
+        if (!await KeysAsync(() => Keys.Press(13), () => LogSwitch() != null, "Enter on the results"))
             Mouse.Click(result); // the result's click lands on About scrolled to the section
-        var toggle = (ToggleSwitch)await Until(() => cvr(), "Detailed Logging on About");
+        var toggle = (ToggleSwitch)await Until(() => LogSwitch(), "Detailed Logging on About");
         if (!toggle.IsOn) throw new InvalidOperationException("Detailed Logging shows off");
 
         // Off from the keyboard: the app log stops writing the detailed line for /api/config the moment this
@@ -93,7 +93,7 @@ internal static partial class ProofWalks
         if (reason != null) throw new InvalidOperationException(reason);
         await shot("about-detailed-log");
 
-        await AboutBackAsync(shot); // the named way back
+        await AboutBackAsync(shot, false); // the named way back
     }
 
     /// <summary>Space on the switch until it lands on <paramref name="on"/>, checked where it's read from first.</summary>
@@ -106,12 +106,12 @@ internal static partial class ProofWalks
         if (!await KeysAsync(() => Keys.Press(32), () => toggle.IsOn == on, what))
             Pattern<IToggleProvider>(toggle, PatternInterface.Toggle).Toggle();
         if (toggle.IsOn != on) throw new InvalidOperationException("Detailed Logging shows " + (toggle.IsOn ? "on" : "off"));
-        await Until(() => Settings.DetailedLogging.Enabled != on ? null : toggle, "Detailed Logging " + (on ? "on" : "off") + " in the app");
+        await Until(() => Taltedex.Core.Settings.DetailedLogging.Enabled != on ? null : toggle, "Detailed Logging " + (on ? "on" : "off") + " in the app");
         // That the change is stored, not just drawn: re-read from disk.
         var store = new FilePreferences(Path.Combine(AppPaths.Root, "preferences.json"));
         // Both the typed value and the raw stored string must agree with the switch. A missing key
         // counts as a mismatch.
-        if (Settings.DetailedLogging.Load(store) != on || store.Get("hqn.log.detailed") != (on ? "true" : "false"))
+        if (Taltedex.Core.Settings.DetailedLogging.Load(store) != on || store.Get("hqn.log.detailed") != (on ? "true" : "false"))
             throw new InvalidOperationException($"preferences.json keeps {"hqn.log.detailed"} = "
                                                 + $"{store.Get("hqn.log.detailed") ?? "nothing"}, not {(on ? "true" : "false")}");
     }
@@ -230,7 +230,9 @@ internal static partial class ProofWalks
         var removed = starter.Single(t => t.Id == "starter-search");
         // The removal badge has a "quick-tile." id with a dot. TileIds only takes the
         // "quick-tile-" prefix with a hyphen, so badges never count as tiles.
-        Mouse.Click((Button)await Until(() => Find("quick-tile." + WalkProof.QuickRemovalAutomationId(removed.Id)),
+        Mouse.Click(await Until(() => Find(WalkProof.QuickTileAutomationId(removed.Id)) is { } tile
+                && Microsoft.UI.Xaml.Media.VisualTreeHelper.GetParent(tile) is Panel layer
+                ? layer.Children.OfType<Button>().FirstOrDefault(b => Id(b) == "quick-tile.remove") : null,
             "Remove " + removed.Name + " laid out"));
         await TilesAsync(page, WalkProof.QuickEditedIds, "the tiles after Remove");
         await shot("quick-actions-editing");

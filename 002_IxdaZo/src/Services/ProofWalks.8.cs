@@ -42,7 +42,7 @@ internal static partial class ProofWalks
         FocusInWindow();
         // KeysAsync answers true whenever the sheet shows, even if the keys went astray, so this
         // only throws when nothing opened it.
-        if (!await KeysAsync(() => Keys.Press(0x4E, control: true, shift: true), () => NewChatDialog() is not null,
+        if (!await KeysAsync(() => Keys.Press(0x4E, ctrl: true, shift: true), () => NewChatDialog() is not null,
                 "Ctrl+Shift+N"))
         {
             throw new InvalidOperationException("Ctrl+Shift+N didn't open the New Chat sheet");
@@ -63,6 +63,10 @@ internal static partial class ProofWalks
             throw new InvalidOperationException(
                 "the pills are " + string.Join(", ", pills.Select(Id)));
         }
+
+        // The lit pill, and whether the second pill is lit and alone.
+        ToggleButton? LitPill() => Pills()?.FirstOrDefault(p => p.IsChecked == true);
+        bool Lit() => ToggleNamed(second) is { IsChecked: true } && Pills()!.Count(p => p.IsChecked == true) == 1;
 
         // the tail of a bot's most recent conversation, under its name
         var rowId = NewChatText.RowId(new("/home/taltedex/reading", "Reading", false));
@@ -85,7 +89,7 @@ internal static partial class ProofWalks
         {
             // When the keys don't reach the window, a click stands in for Space, so the rules
             // below are still checked.
-            Mouse.Click(FindAnywhere(second) ?? throw new InvalidOperationException(second + " isn't showing"));
+            Mouse.Click(ToggleNamed(second) ?? throw new InvalidOperationException(second + " isn't showing"));
         }
 
         await Until(() => LitPill() is { } lit && Id(lit) == second ? lit : null, "research lit");
@@ -100,7 +104,7 @@ internal static partial class ProofWalks
         }
 
         // Compares against the pill looked up again by its ID, not the one captured in pills.
-        if (FocusedIn() != (FrameworkElement?)FindAnywhere(second))
+        if (FocusedIn() != (FrameworkElement?)ToggleNamed(second))
         {
             throw new InvalidOperationException($"the keyboard left {"research"}'s pill after Space ({Id(FocusedIn() ?? Root)})");
         }
@@ -160,7 +164,7 @@ internal static partial class ProofWalks
             throw new InvalidOperationException($"Start opened {went}, not a chat with {"research"}");
         }
 
-        var open = await Until(() => Page<ChatPage>(), "the new chat");
+        var open = await Until(() => ChatPage.Current is { IsLoaded: true } c ? c : null, "the new chat");
         var box = (TextBox)Need(open, "chat.composer");
         // Any focus state but Unfocused counts.
         await Until(() => box.FocusState is not FocusState.Unfocused ? box : null,

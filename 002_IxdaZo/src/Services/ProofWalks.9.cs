@@ -120,12 +120,16 @@ internal static partial class ProofWalks
             field.SelectionChanged += SelectionChanged;
             await Settle("wide", wide, false);
             Assert("wide", wide, wideStacked, true);
-            await Relayout(NarrowPane);
-            // The narrowed phase is still checked against the wide evidence: the bar must keep its
-            // query, focus, matches and Earlier state while squeezed.
-            Assert("expanded", wide, wideStacked, true);
-            await shot(tag + "-expanded");
-            await Relayout(WidenPane);
+            // Capping MaxWidth at the narrow bar width plus the bar's side margins makes the bar
+            // itself reach the narrow width; the limit clears it again before the restored check.
+            await limit.UseAsync(narrow.Bar + bar.Margin.Left + bar.Margin.Right, async () =>
+            {
+                await Relayout(NarrowPane);
+                // The narrowed phase is still checked against the wide evidence: the bar must keep
+                // its query, focus, matches and Earlier state while squeezed.
+                Assert("expanded", wide, wideStacked, true);
+                await shot(tag + "-expanded");
+            }, () => Relayout(WidenPane));
             if (!ReferenceEquals(transcript.XamlRoot, root) || !Within(transcript, Root))
                 throw new InvalidOperationException($"{tag}: the restored fixture is no longer attached");
             finder.Open();
@@ -158,22 +162,19 @@ internal static partial class ProofWalks
             if (field.SelectionStart != selection.Item1 || field.SelectionLength != selection.Item2) disturbed = true;
         }
 
-        FindPaneEvidence Pane()
+        FindPaneEvidence.Widths Pane()
         {
             pane.UpdateLayout();
-            return FindPaneEvidence.Measure(
-                new(0, 0, pane.ActualWidth, pane.ActualHeight),
-                new(0, 0, bar.ActualWidth, bar.ActualHeight),
-                bar.Margin.Left, bar.Margin.Right);
+            return new FindPaneEvidence.Widths(pane.ActualWidth, transcript.ActualWidth, bar.ActualWidth);
         }
 
-        async Task Settle(string phase, FindPaneEvidence evidence, bool stacked) =>
+        async Task Settle(string phase, FindPaneEvidence.Widths evidence, bool stacked) =>
             await Until<FrameworkElement>(
                 () => finder.IsOpen && Pane().Equals(evidence) &&
                     (stacked || ReferenceEquals(FindIn(bar, "chatfind.field"), field)) ? bar : null,
                 $"{tag}: {phase} Find to settle", 15);
 
-        void Assert(string phase, FindPaneEvidence evidence, bool stacked, bool selectionKept)
+        void Assert(string phase, FindPaneEvidence.Widths evidence, bool stacked, bool selectionKept)
         {
             if (!finder.IsOpen || field.Text != query || !ReferenceEquals(FocusedIn(), field))
                 throw new InvalidOperationException($"{tag}: {phase} lost the open Find's focused query");
@@ -209,15 +210,11 @@ internal static partial class ProofWalks
 
         async Task NarrowPane()
         {
-            // Capping MaxWidth at the narrow bar width plus the bar's side margins makes the bar
-            // itself reach the narrow width.
-            limit.Apply(narrow.Bar + bar.Margin.Left + bar.Margin.Right);
             await Until<Grid>(() => Pane().WiderThan(narrow) ? null : pane, $"{tag}: the narrowed pane", 15);
         }
 
         async Task WidenPane()
         {
-            limit.Restore();
             // Restoring must give back exactly the first measurement, not merely a wider one.
             await Until<Grid>(() => Pane().Equals(wide) ? pane : null, $"{tag}: the restored pane", 15);
         }
@@ -265,7 +262,7 @@ internal static partial class ProofWalks
 
     private static void RegisterGoalsWalks()
     {
-        Automation.NamedWalks["tasks-goals"] = TasksGoalsAsync;
+        Automation.NamedWalks["tasks-goals"] = WalkTasksGoals;
     }
 
     private static void ClickGoals(FrameworkElement element)
@@ -302,7 +299,7 @@ internal static partial class ProofWalks
                 hub.Groups.Room("id:rfixture-launch") is not null ? hub : null,
             "Quiet Room and Launch Room in the group chats", 30);
 
-        var quiet = await OpenRoomAsync("id:rfixture-quiet");
+        var quiet = await OpenRoom("id:rfixture-quiet");
         await Until<GroupRoomPage>(() => quiet.EmptyShown ? quiet : null, "Quiet Room's empty view", 10);
         if (GroupActivityWalkProof.EmptyRoom(quiet.EmptyShown, quiet.EmptyName, quiet.EmptyMembers, quiet.EmptyHint) is { } emptyRoom)
             throw new InvalidOperationException(emptyRoom);
@@ -312,16 +309,16 @@ internal static partial class ProofWalks
         var emptyBy = DateTime.UtcNow.AddSeconds(10);
         // This polls for up to 10 s until the empty Activity check passes. The check below runs
         // once more to throw its last message.
-        while (GroupActivityWalkProof.EmptyActivity(GroupActivityDialog.ShownTitle, ActivityRows(), GroupActivityDialog.ShownEmpty) is not null &&
+        while (GroupActivityWalkProof.EmptyActivity(GroupActivityDialog.ShownTitle, DialogRows(), GroupActivityDialog.ShownEmpty) is not null &&
             DateTime.UtcNow < emptyBy)
             await Task.Delay(100);
-        if (GroupActivityWalkProof.EmptyActivity(GroupActivityDialog.ShownTitle, ActivityRows(), GroupActivityDialog.ShownEmpty) is { } emptyActivity)
+        if (GroupActivityWalkProof.EmptyActivity(GroupActivityDialog.ShownTitle, DialogRows(), GroupActivityDialog.ShownEmpty) is { } emptyActivity)
             throw new InvalidOperationException(emptyActivity);
         await Task.Delay(500);
         await shot("group-room-activity-empty");
         await CloseActivity();
 
-        var launch = await OpenRoomAsync("id:rfixture-launch");
+        var launch = await OpenRoom("id:rfixture-launch");
         AppLog.Note("automation", "walk group-room-activity: sending the walk's line as Enter does (the group-room walk proves the keys)");
         launch.AutomationSend("Who has the launch checklist?");
         await Until<GroupRoomPage>(() => launch.DotsShown > 0 ? launch : null, "a typing row while the round runs", 15);
@@ -355,10 +352,10 @@ internal static partial class ProofWalks
         var rowsBy = DateTime.UtcNow.AddSeconds(10);
         // Here the empty text only counts as present or absent, unlike the empty room's check,
         // which reads it.
-        while (GroupActivityWalkProof.Activity(GroupActivityDialog.ShownTitle, ActivityRows(), GroupActivityDialog.ShownEmpty != null) is not null &&
+        while (GroupActivityWalkProof.Activity(GroupActivityDialog.ShownTitle, DialogRows(), GroupActivityDialog.ShownEmpty != null) is not null &&
             DateTime.UtcNow < rowsBy)
             await Task.Delay(100);
-        if (GroupActivityWalkProof.Activity(GroupActivityDialog.ShownTitle, ActivityRows(), GroupActivityDialog.ShownEmpty != null) is { } activity)
+        if (GroupActivityWalkProof.Activity(GroupActivityDialog.ShownTitle, DialogRows(), GroupActivityDialog.ShownEmpty != null) is { } activity)
             throw new InvalidOperationException(activity);
         AppLog.Note("automation", $"walk group-room-activity: Activity shows {GroupActivityDialog.ShownRows.Count} rows, newest first");
         await Task.Delay(500);

@@ -100,7 +100,7 @@ internal static partial class ProofWalks
             await Until(() =>
             {
                 var w = shell.WalkState();
-                return w != null && w.Pane == OpenPane.Main && w.PlaceId == place ? w : null;
+                return w != null && w.Pane == OpenPane.Place && w.PlaceId == place ? w : null;
             }, page + " in the main window", 20);
             // The pane state can match before the page is drawn; the title shows that it is drawn.
             await Until(() => Find(PageBar.TitleId(place)), page + "' title", 20);
@@ -202,22 +202,22 @@ internal static partial class ProofWalks
     {
         // In app-only runs this walk does nothing.
         if (Automation.AppOnly) return;
-        var phase = fromLicenseText ? AboutPhase.ObserveNotice : AboutPhase.ObserveDetail;
-        var proof = Automation.Desktop ?? throw Guard(AboutGuard.DesktopWalk);
-        var client = AppState.Client ?? throw Guard(AboutGuard.FixtureClient);
-        var window = App.Window ?? throw Guard(AboutGuard.CurrentWindow);
-        var page = SettingsPage.Current ?? throw Guard(AboutGuard.CurrentPage);
-        XamlRoot? owner = null, ownerXamlRoot = null;
+        // The walk's guards and steps are AboutBackWalk's; each failure names the phase it broke in.
+        var walk = new AboutBackWalk { phase = fromLicenseText ? AboutPhase.ObserveNotice : AboutPhase.ObserveLoggingDetail, shot = shot };
+        walk.proof = Automation.Desktop ?? throw walk.Fail(AboutGuard.DesktopWalk);
+        walk.client = AppState.Client ?? throw walk.Fail(AboutGuard.FixtureClient);
+        walk.window = App.Window ?? throw walk.Fail(AboutGuard.CurrentWindow);
+        walk.page = SettingsPage.Current ?? throw walk.Fail(AboutGuard.CurrentPage);
         if (fromLicenseText)
         {
-            await ObserveAsync(AboutPhase.ObserveNotice, AboutPane.Notice, null);
-            Follow(AboutPhase.NoticeToLicenses, AboutPane.Notice, "Open-Source Licenses");
-            await ObserveAsync(AboutPhase.ObserveLicenses, AboutPane.Licenses, null);
-            Follow(AboutPhase.LicensesToDetail, AboutPane.Licenses, "About");
+            await walk.ArriveAsync(AboutPhase.ObserveNotice, AboutPane.Notice, null);
+            walk.GoBack(AboutPhase.NoticeToLicenses, AboutPane.Notice, "Open-Source Licenses");
+            await walk.ArriveAsync(AboutPhase.ObserveLicenses, AboutPane.Licenses, null);
+            walk.GoBack(AboutPhase.LicensesToDetail, AboutPane.Licenses, "About");
         }
-        await ObserveAsync(fromLicenseText ? AboutPhase.ObserveDetailFromLicenses : AboutPhase.ObserveDetail, AboutPane.Detail, fromLicenseText ? "licenses-back-about-detail" : null);
-        Follow(fromLicenseText ? AboutPhase.DetailToCategoryFromLicenses : AboutPhase.DetailToCategory, AboutPane.Detail, "About");
-        await ObserveAsync(fromLicenseText ? AboutPhase.ObserveCategoryFromLicenses : AboutPhase.ObserveCategory, AboutPane.Category, fromLicenseText ? "licenses-back-about-category" : "detailed-log-back-about-category");
+        await walk.ArriveAsync(fromLicenseText ? AboutPhase.ObserveLicensesDetail : AboutPhase.ObserveLoggingDetail, AboutPane.Detail, fromLicenseText ? "licenses-back-about-detail" : null);
+        walk.GoBack(fromLicenseText ? AboutPhase.LicensesDetailToCategory : AboutPhase.LoggingDetailToCategory, AboutPane.Detail, "About");
+        await walk.ArriveAsync(fromLicenseText ? AboutPhase.ObserveLicensesCategory : AboutPhase.ObserveLoggingCategory, AboutPane.Category, fromLicenseText ? "licenses-back-about-category" : "detailed-log-back-about-category");
     }
 
 
@@ -293,11 +293,13 @@ internal static partial class ProofWalks
         var window = await Until(() => SettingsWindow.Showing, "the Settings window", 15);
         // A function, so each lookup reads the window's current Content.
         DependencyObject Scope() => window.Content;
-        var page = await Until(() => window.Page is { IsLoaded: true } p ? p : null, "Settings in its window", 15);
+        // The walk's reads of the window and the pages, kept together in one pass.
+        var pass = new SettingsPass { window = window, shot = shot, shell = shell };
+        var page = pass.page = await Until(pass.LoadedPage, "Settings in its window", 15);
         page.ShowCategory(Taltedex.Core.Settings.SettingsCategory.Appearance);
-        await Until(() => window.Page is { Category: Taltedex.Core.Settings.SettingsCategory.Appearance, IsLoaded: true } p ? p : null, "Appearance in the Settings window", 15);
+        await Until(pass.AppearanceShown, "Appearance in the Settings window", 15);
         // The row counts as found only once it is Visible.
-        var row = await Until(() => FindIn(window.Content, AppearancePage.BubblesRowId) is { Visibility: Microsoft.UI.Xaml.Visibility.Visible } r ? r : null, "the Chat Bubbles row", 15);
+        var row = await Until(() => pass.ChatBubblesRow() is { Visibility: Microsoft.UI.Xaml.Visibility.Visible } r ? r : null, "the Chat Bubbles row", 15);
         var bubblesRowRead = AppearanceWalkProof.BubblesRowReads(IxdaZo.Features.Settings.ThemeService.State, AutomationProperties.GetName(row));
         if (bubblesRowRead != null) throw new InvalidOperationException(bubblesRowRead);
         await Task.Delay(500);
@@ -307,34 +309,34 @@ internal static partial class ProofWalks
         // Tinted style.
         Invoke(row);
         await BubblesPageAsync(page, Scope);
-        var corners = await Until(() => FindIn(window.Content, AppearancePage.BubbleCornersId) is Slider s ? s : null, "the Corners slider", 15);
+        var corners = await Until(pass.CornerSlider, "the Corners slider", 15);
         // Sets the slider through its RangeValue pattern. The focus and then the move away stand
         // in for the drag's let-go.
-        Pattern<IRangeValueProvider>(corners, PatternInterface.RangeValue).SetValue(20);
+        Pattern<IRangeValueProvider>(corners, PatternInterface.RangeValue).SetValue(AppearanceWalkProof.WalkCorners);
         corners.Focus(FocusState.Programmatic);
         await Task.Delay(200);
         FocusNeutral();
         // The corners value is saved directly only when the let-go path didn't save 20.
-        if (!await WaitAsync(() => IxdaZo.Features.Settings.ThemeService.State.BubbleCorners == 20)) { AppLog.Note("automation", "walk appearance-pages: Corners not saved on the slider's let-go; saving it as the let-go does"); IxdaZo.Features.Settings.ThemeService.SetBubbleCorners(20); }
-        await CornersAsync(Scope, 20);
+        if (!await WaitAsync(() => IxdaZo.Features.Settings.ThemeService.State.BubbleCorners == AppearanceWalkProof.WalkCorners)) { AppLog.Note("automation", "walk appearance-pages: Corners not saved on the slider's let-go; saving it as the let-go does"); IxdaZo.Features.Settings.ThemeService.SetBubbleCorners(AppearanceWalkProof.WalkCorners); }
+        await CornersAsync(Scope, AppearanceWalkProof.WalkCorners);
 
-        var tinted = await Until(() => FindIn(window.Content, AppearancePage.BubbleTintedToggleId) is ToggleSwitch s ? s : null, "the Tinted switch", 15);
+        var tinted = await Until(pass.TintSwitch, "the Tinted switch", 15);
         // Toggled only when off; toggling a switch that is already on would turn Tinted off.
-        if (!tinted.IsOn) Pattern<IToggleProvider>(tinted, PatternInterface.Transform).Toggle();
+        if (!tinted.IsOn) Pattern<IToggleProvider>(tinted, PatternInterface.Toggle).Toggle();
         if (!await WaitAsync(() => IxdaZo.Features.Settings.ThemeService.State.BubbleStyle == Taltedex.Core.Settings.BubbleStyle.Tinted)) throw new InvalidOperationException("Tinted turned on saved no Tinted style");
         // Corners 20 and Tinted are checked together so the style change is proven not to reset
         // the corners.
         var styleSaved = AppearanceWalkProof.BubblesSaved(
             IxdaZo.Features.Settings.ThemeService.State,
-            20,
+            AppearanceWalkProof.WalkCorners,
             Taltedex.Core.Settings.BubbleStyle.Tinted);
         if (styleSaved != null) throw new InvalidOperationException(styleSaved);
 
         // The page again, with the change it just saved.
         await BubblesPageAsync(page, Scope);
-        await CornersAsync(Scope, 20);
+        await CornersAsync(Scope, AppearanceWalkProof.WalkCorners);
         await Task.Delay(500);
-        await ShotOfAsync(window, () => shot("appearance-page-chat-bubbles"));
+        await ShotOfAsync(window, pass.ShootChatBubbles);
 
         // The Desktop Look turned on, the Chat Bubbles page under it, then
         // the look turned off again.
@@ -345,12 +347,13 @@ internal static partial class ProofWalks
         // above.
         await CornersAsync(Scope, IxdaZo.Features.Settings.ThemeService.State.DesktopCorners);
         await Task.Delay(500);
-        await ShotOfAsync(window, () => shot("desktop-look-chat-bubbles"));
+        await ShotOfAsync(window, pass.ShootChatBubblesDesktop);
         await DesktopLookAsync(page, Scope, false);
 
         // Compact density from its segment, then the sidebar and Sessions
         // sized for it.
-        var toggle = await Until(() => FindIn(window.Content, AppearancePage.DensityRowId)?.Descendants().OfType<Microsoft.UI.Xaml.Controls.Primitives.ToggleButton>().FirstOrDefault(b => AutomationProperties.GetName(b) == Taltedex.Core.LookWords.Density.DensityVariants.Title(Taltedex.Core.Settings.ListDensity.Compact)), "Density's Compact", 15);
+        page.ShowCategory(Taltedex.Core.Settings.SettingsCategory.Appearance);
+        var toggle = await Until(pass.DensityButton, "Density's Compact", 15);
         // Toggled only when not checked, for the same reason as Tinted.
         if (FrameworkElementAutomationPeer.CreatePeerForElement(toggle) is IToggleProvider segment && toggle.IsChecked != true) segment.Toggle();
         // If the toggle didn't pick Compact, Compact is picked directly, and that is logged.
@@ -359,80 +362,64 @@ internal static partial class ProofWalks
             AppLog.Note("automation", "walk appearance-pages: Compact's segment toggled without its click; picking Compact as its click does");
             IxdaZo.Features.Settings.ThemeService.SetDensity(Taltedex.Core.Settings.ListDensity.Compact);
         }
-        // Picking Compact must also switch the lists' Compact flag.
-        if (!IxdaZo.Features.Settings.ThemeService.State.Compact) throw new InvalidOperationException("Compact picked, but the lists don't draw Compact");
-        var sidebarSizes = Taltedex.Core.Settings.DensitySizes.Sidebar(compact: true);
-        await ProvenAsync(() => $"a sidebar tab is {ShellPage.Current!.SidebarText!.FontSize:0.#} of {ShellPage.Current.SidebarItems.Count} rows tall, not its {(int)sidebarSizes.TabHeight}/{(int)sidebarSizes.Row} (Sidebar page)", 10);
+        pass.sidebarSizes = Taltedex.Core.Settings.DensitySizes.Sidebar(compact: true);
+        await ProvenAsync(pass.SidebarRowsRead, 10);
         await Task.Delay(500);
         await shot("appearance-density-compact-sidebar");
 
         IxdaZo.Shell.Navigator.Open("sessions");
-        await Until(() => { var w = shell.WalkState(); return w is { Pane: OpenPane.Main, PlaceId: "sessions" } ? w : null; }, "Sessions in the main window", 20);
-        var sessionSizes = Taltedex.Core.Settings.DensitySizes.Sessions(compact: true);
-        await ProvenAsync(() => shell.SessionsPage is { RowsCollection: { } rows } ? $"a session row is {rows.RowSize:0.#} deep, not its {(int)sessionSizes.SessionRow}" : "Sessions has no row collection in the main window (Sidebar page)", 20);
+        await Until(pass.SessionsOpen, "Sessions in the main window", 20);
+        pass.sessionSizes = Taltedex.Core.Settings.DensitySizes.Sessions(compact: true);
+        await ProvenAsync(pass.SessionRowsRead, 20);
         await Task.Delay(500);
         await shot("appearance-density-compact-sessions");
 
         // The Sidebar page: a place added from Add to Sidebar, moved up from
         // its row's menu, then Use Default Tabs.
-        var infos = PlaceInfos();
+        pass.infos = PlaceInfos();
         page.Open("sidebar", false);
-        await Until(() => FindIn(window.Content, AppearancePage.SidebarList) ?? FindIn(window.Content, AppearancePage.SidebarEmpty), "the Sidebar page", 15);
-        // Taken before the add, and used later as the layout Use Default Tabs must restore
-        // exactly.
-        var start = SidebarLayout.Load(SidebarDisk);
-        var shown = start.Shown(infos);
-        await ProvenAsync(() => $"the Sidebar page shows the sidebar's places ({(string.Join(",", shown.Select(p => p.Title)))}) (Sidebar page)", 10);
+        await Until(pass.SidebarShown, "the Sidebar page", 15);
+        // Taken before the add, and used later as the layout Use Default Tabs must restore.
+        pass.start = SidebarLayout.Load(SidebarDisk);
+        pass.shown = pass.start.Shown(pass.infos);
+        await ProvenAsync(pass.SidebarPageRead, 10);
         await Task.Delay(500);
-        await ShotOfAsync(window, () => shot("appearance-sidebar"));
+        await ShotOfAsync(window, pass.ShootSidebarPage);
 
         // A place the sidebar doesn't have, turned on from its switch.
-        var add = start.AddRows(infos).FirstOrDefault() ?? throw new InvalidOperationException("Add to Sidebar has no place to turn on");
-        var addSwitch = await Until(() =>
-        {
-            var panel = FindIn(window.Content, AppearancePage.AddToSidebarPanel)!;
-            foreach (var d in panel.Descendants())
-            {
-                var pub = (d as UIElement) is { } e ? PeerOf(e) : null;
-                // Only the first switch that is off is looked at. It must be `add`'s, or this poll
-                // yields null and the wait tries again.
-                if (pub is IToggleProvider { ToggleState: ToggleState.Off }) return AutomationProperties.GetName(d) == add.Title ? d : null;
-            }
-            return (object?)null;
-        }, add.Title + "'s switch under Add to Sidebar", 15) as ToggleSwitch;
-        Pattern<IToggleProvider>(addSwitch!, PatternInterface.Transform).Toggle();
-        await ProvenAsync(() => $"{add.Title} wasn't saved after its switch (Sidebar page)", 10);
-        var added = SidebarLayout.Load(SidebarDisk).Shown(infos);
-        await ProvenAsync(() => added.SequenceEqual(start.With(add.Id).Shown(infos)) ? "" : $"the sidebar is {string.Join(",", added.Select(p => p.Title))}, not its order with {add.Title} added (Sidebar page)", 10);
+        pass.add = pass.start.AddRows(pass.infos).FirstOrDefault() ?? throw new InvalidOperationException("Add to Sidebar has no place to turn on");
+        var addSwitch = await Until(pass.AddedSwitch, pass.add.Title + "'s switch under Add to Sidebar", 15);
+        Pattern<IToggleProvider>(addSwitch, PatternInterface.Toggle).Toggle();
+        await ProvenAsync(pass.AddedRead, 10);
+        pass.added = SidebarLayout.Load(SidebarDisk).Shown(pass.infos);
+        await ProvenAsync(pass.AddedOrder, 10);
 
         // Move Up on that item's own context menu.
-        var item = await Until(() => FindIn(window.Content, AppearancePage.SidebarList)!.Descendants().OfType<ListViewItem>().FirstOrDefault(i => AutomationProperties.GetName(i.Content as Microsoft.UI.Xaml.DependencyObject ?? i) is string n && n.Contains(add.Title)), add.Title + "'s row under Sidebar", 15);
-        var menu = item!.ContextFlyout as MenuFlyout ?? throw new InvalidOperationException(add.Title + "'s row has no menu");
-        menu.ShowAt(item);
-        // Menu items are found by an id of the form MoveRowId:place id:title.
-        var moveUp = await Until(() => FindMenuItem(window, $"{Taltedex.Core.Shell.SidebarLayout.MoveRowId}:{add.Id}:{add.Title}"), "Move Up in the row's menu", 15);
+        pass.item = await Until(pass.AddedItem, pass.add.Title + "'s row under Sidebar", 15);
+        var menu = pass.item.ContextFlyout as MenuFlyout ?? throw new InvalidOperationException(pass.add.Title + "'s row has no menu");
+        menu.ShowAt(pass.item);
+        var moveUp = await Until(pass.MoveUpItem, "Move Up in the row's menu", 15);
         // An off Move Up means the row can't move, and that fails the walk.
-        if (!moveUp.IsEnabled) throw new InvalidOperationException("Move Up is off for " + add.Title);
+        if (!moveUp.IsEnabled) throw new InvalidOperationException("Move Up is off for " + pass.add.Title);
         Invoke(moveUp);
         // Closed before the proof and the shot.
         menu.Hide();
-        await ProvenAsync(() => $"Move Up wasn't saved (Sidebar page)", 10);
-        var moved = SidebarLayout.Load(SidebarDisk);
-        await ProvenAsync(() => moved.MoveUp(add.Id)!.ListedPlaceIds.SequenceEqual(added.Select(p => p.Id)) ? "" : "Move Up saved an order other than the row's own (Sidebar page)", 10);
-        await ProvenAsync(() => SettingsProof.JournalLines(window.JournalLines(), TextScale()).Length == window.JournalLines().Count ? "" : "the journal's lines aren't each a Log line (Sidebar page)", 10);
+        await ProvenAsync(pass.MovedUpRead, 10);
+        pass.moved = SidebarLayout.Load(SidebarDisk);
+        await ProvenAsync(pass.MovedOrder, 10);
+        await ProvenAsync(pass.MovedPageRead, 10);
         await Task.Delay(500);
-        await ShotOfAsync(window, () => shot("appearance-sidebar-moved"));
+        await ShotOfAsync(window, pass.ShootSidebarMoved);
 
         // Use Default Tabs: the sidebar back to its starting list.
-        Invoke(await Until(() => FindIn(window.Content, AppearancePage.SidebarReset), "Use Default Tabs", 15));
-        // Reset must give back the starting layout itself, not just the same visible tabs.
-        await ProvenAsync(() => SidebarLayout.Load(SidebarDisk).Equals(start) ? "" : "Use Default Tabs didn't put the sidebar back", 10);
-        await ProvenAsync(() => SidebarLayout.Load(SidebarDisk).Shown(infos).SequenceEqual(shown.Select(p => p.Id).ToList()) ? "" : $"the sidebar isn't back to its own tabs after Use Default Tabs (Sidebar page)", 10);
+        Invoke(await Until(pass.DefaultTabsItem, "Use Default Tabs", 15));
+        await ProvenAsync(pass.DefaultsRestored, 10);
+        await ProvenAsync(pass.UseDefaultRead, 10);
 
         // The Capabilities page's Skills tab, its lines on one line.
         IxdaZo.Shell.Navigator.Open("capabilities", new IxdaZo.Features.Capabilities.CapabilitiesTarget(Taltedex.Core.Capabilities.CapabilitiesTab.Skills, null, false, null));
-        var lines = Taltedex.Core.Capabilities.CapabilitiesWords.SkillLineLines(TextScale());
-        await ProvenAsync(() => $"a skill's lines are \"{string.Join("\", \"", lines)}\", not its windowed pair (Skills page)", 20);
+        pass.lines = Taltedex.Core.Capabilities.CapabilitiesWords.SkillLineLines(TextScale());
+        await ProvenAsync(pass.SkillRowsRead, 20);
         await Task.Delay(500);
         await shot("capabilities-skills-oneline");
     }

@@ -203,8 +203,8 @@ public sealed class BrowserViewerPage : UserControl, IBrowserViewerHost, IDispos
 
     public void Announce(string text)
     {
-        if (FrameworkElementAutomationPeer.FromElement(this) ?? FrameworkElementAutomationPeer.CreatePeerForElement(this) is { } peer)
-            peer.RaiseNotificationEvent(AutomationNotificationKind.Other, AutomationNotificationProcessing.MostRecent, text, "browser");
+        var peer = FrameworkElementAutomationPeer.FromElement(this) ?? FrameworkElementAutomationPeer.CreatePeerForElement(this);
+        peer?.RaiseNotificationEvent(AutomationNotificationKind.Other, AutomationNotificationProcessing.MostRecent, text, "browser");
     }
 
     public void CopyText(string text)

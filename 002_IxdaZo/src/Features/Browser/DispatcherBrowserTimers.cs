@@ -8,7 +8,7 @@ namespace IxdaZo.Features.Browser;
 /// its own timer on the dispatcher queue — the queue stays alive, and each timer is
 /// stopped when disposed (or after firing, for a one-shot), so timers never pile up.
 /// </summary>
-internal sealed class DispatcherBrowserTimers : IBrowserTimers
+internal sealed class DispatcherBrowserTimers : IBrowserTimers, Taltedex.Core.Screen.IScreenViewerTimers
 {
     private DispatcherQueue _queue;
 

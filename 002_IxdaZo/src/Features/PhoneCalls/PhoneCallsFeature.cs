@@ -17,6 +17,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using static IxdaZo.Features.Kanban.PageKit;
+using PageKit = IxdaZo.Features.Kanban.PageKit;
 
 /// <summary>
 /// Sets up the phone-call feature: its Phone Calls place, the chat chip, the proposal and result
@@ -125,7 +126,7 @@ public static class PhoneCallsFeature
         var proposal = PhoneProposal.TryParse(uri, fromChat);
         if (proposal == null) return false;
         OpenCallWindow(new PhoneStartIntent(proposal.To, proposal.Goal, proposal.Name, proposal.Voicemail,
-            profile: chatProfile, chatSessionId: chatSessionId), startInReview: true);
+            ChatProfile: chatProfile, ChatSessionId: chatSessionId), startInReview: true);
         return true;
     }
 
@@ -157,7 +158,7 @@ public static class PhoneCallsFeature
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 4, 0, 0) };
         actions.Children.Add(Push("Review & Call", () =>
             OpenCallWindow(new PhoneStartIntent(proposal.To, proposal.Goal, proposal.Name, proposal.Voicemail,
-                profile: chatProfile, chatSessionId: chatSessionId), startInReview: true), primary: true));
+                ChatProfile: chatProfile, ChatSessionId: chatSessionId), startInReview: true), accent: true));
         body.Children.Add(actions);
 
         var card = PageKit.Card(body, 12);
@@ -294,7 +295,7 @@ public static class PhoneCallsFeature
         // Empty number and goal with default voicemail open a blank form; only the chat's profile
         // and session are carried, so the result can return here.
         call.Click += (_, _) => OpenCallWindow(new PhoneStartIntent("", "", null, default,
-            profile: ctx.Session.Profile, chatSessionId: ctx.Session.StoredId));
+            ChatProfile: ctx.Session.Profile, ChatSessionId: ctx.Session.StoredId));
         ctx.MoreMenu.Items.Add(call);
 
         var history = new MenuFlyoutItem { Text = "Phone Call History", Icon = new FontIcon { Glyph = "\uE81C" } };

@@ -196,9 +196,9 @@ public sealed class PhoneHistoryPage : Page
     /// </summary>
     static Color OutcomeColor(PhoneOutcome outcome) => outcome.Kind switch
     {
-        PhoneOutcomeKind.CallerHandled => Green,
-        PhoneOutcomeKind.CalleeDeclined or PhoneOutcomeKind.Busy or PhoneOutcomeKind.NoAnswer => Orange,
-        PhoneOutcomeKind.TechnicalFailure or PhoneOutcomeKind.NoRinging or PhoneOutcomeKind.Cancelled => Red,
+        PhoneOutcomeKind.Finished => Green,
+        PhoneOutcomeKind.Declined or PhoneOutcomeKind.Busy or PhoneOutcomeKind.NoAnswer => Orange,
+        PhoneOutcomeKind.CouldNotConnect or PhoneOutcomeKind.NoSuchNumber => Red,
         _ => Rgb(142, 142, 147),
     };
 }

@@ -81,7 +81,7 @@ public static class PhoneSettingsDialog
                     // fails.
                     controller.SaveApiKey(key);
                     _ = LoadRemoteAsync(key);
-                }, prominent: true);
+                }, accent: true);
                 connectButton.IsEnabled = !busy;
                 Grid.SetColumn(connectButton, 1);
                 hint.Children.Add(connectButton);
@@ -200,12 +200,12 @@ public static class PhoneSettingsDialog
                 var diagList = new StackPanel { Spacing = 6 };
                 foreach (var row in diagnostics)
                 {
-                    // Any state other than Ready, Warning or Error is drawn in grey.
+                    // Any state other than Pass, Warn or Fail is drawn in grey.
                     var color = row.State switch
                     {
-                        PhoneSetupCheckState.Ready => PageKit.Green,
-                        PhoneSetupCheckState.Warning => PageKit.Orange,
-                        PhoneSetupCheckState.Error => PageKit.Red,
+                        PhoneSetupCheckState.Pass => PageKit.Green,
+                        PhoneSetupCheckState.Warn => PageKit.Orange,
+                        PhoneSetupCheckState.Fail => PageKit.Red,
                         _ => PageKit.Rgb(142, 142, 147),
                     };
                     var diagRow = new Grid { ColumnSpacing = 8 };

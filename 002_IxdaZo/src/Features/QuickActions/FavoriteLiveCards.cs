@@ -61,13 +61,13 @@ internal static class FavoriteLiveCards
             QuickTileKind.Tasks => BuildTasksCard(tile, live, actions, editing, size, stacked),
             QuickTileKind.Goal => BuildGoalCard(tile, live, actions, editing, size),
             QuickTileKind.NeedsYou => BuildNeedsYouCard(tile, live, actions, editing, size),
-            QuickTileKind.Bot => BuildBotCard(tile, live, actions, editing, size),
+            QuickTileKind.BotCard => BuildBotCard(tile, live, actions, editing, size),
             QuickTileKind.GroupChat => BuildGroupChatCard(tile, live, size),
             QuickTileKind.ChatSession => BuildChatSessionCard(tile, live, size),
-            QuickTileKind.Job => BuildJobCard(tile, live, actions, editing, size),
-            QuickTileKind.Kanban => BuildKanbanCard(tile, live, size),
+            QuickTileKind.JobCard => BuildJobCard(tile, live, actions, editing, size),
+            QuickTileKind.KanbanQuick => BuildKanbanCard(tile, live, size),
             QuickTileKind.GatewayStatus => BuildGatewayStatusCard(tile, live, size),
-            QuickTileKind.Usage => BuildUsageCard(tile, live, size),
+            QuickTileKind.UsageWindow => BuildUsageCard(tile, live, size),
             // A kind this build doesn't know yet: never a blank hole.
             _ => new TextBlock { Text = tile.Name },
         };
@@ -116,7 +116,7 @@ internal static class FavoriteLiveCards
         // Row cap by size: Small 2, Wide or Tall 6, Large 5, and any other size 3, or 4 when
         // stacked. The cap goes to TasksSnapshot, which returns the rows to draw and the
         // RemainingCount used for the '+N more' line.
-        int cap = size switch { QuickTileSize.Small => 2, QuickTileSize.Wide or QuickTileSize.Tall => 6, QuickTileSize.Large => 5, _ => stacked ? 4 : 3 };
+        int cap = size switch { QuickTileSize.Small => 2, QuickTileSize.Wide or QuickTileSize.TallCard => 6, QuickTileSize.Large => 5, _ => stacked ? 4 : 3 };
         var frame = live.TasksSnapshot(tile, cap);
         // Two rows: an auto-height header, then a star-sized body that takes the rest of the
         // card's height.
@@ -227,8 +227,8 @@ internal static class FavoriteLiveCards
         copy.Children.Add(new TextBlock { Text = data.Line, FontSize = 12, Foreground = PageKit.Secondary, MaxLines = 1, TextTrimming = TextTrimming.CharacterEllipsis });
         if (data.Pace is { } pace)
         {
-            // Pace tone maps Watch to orange and Behind to red; any other tone is green.
-            var paceColor = pace.Tone switch { GoalPaceTone.Watch => PageKit.Orange, GoalPaceTone.Behind => PageKit.Red, _ => PageKit.Green };
+            // Pace tone maps Behind to orange and Late to red; any other tone is green.
+            var paceColor = pace.Tone switch { GoalPaceTone.Behind => PageKit.Orange, GoalPaceTone.Late => PageKit.Red, _ => PageKit.Green };
             copy.Children.Add(BuildSmallTag(pace.Words, paceColor));
         }
         Grid.SetColumn(copy, 1);
@@ -320,7 +320,7 @@ internal static class FavoriteLiveCards
     private static FrameworkElement BuildNeedsYouCard(QuickTile tile, FavoritesLiveModel live, LiveCardActions actions, bool editing, QuickTileSize size)
     {
         // Visible row cap by size: Small 2, Wide or Tall 6, Large 5, anything else 3.
-        int cap = size switch { QuickTileSize.Small => 2, QuickTileSize.Wide or QuickTileSize.Tall => 6, QuickTileSize.Large => 5, _ => 3 };
+        int cap = size switch { QuickTileSize.Small => 2, QuickTileSize.Wide or QuickTileSize.TallCard => 6, QuickTileSize.Large => 5, _ => 3 };
         // Asks for four more items than it shows, so the header count and the '+N more' line can
         // go past the visible rows. Example: the default size caps at 3 and asks for 7; with 7
         // items back, the header reads 7, three rows render and '+4 more' follows.
@@ -583,7 +583,7 @@ internal static class FavoriteLiveCards
         // 'Working', then unread shows 'New'.
         if (session is not null)
         {
-            if (session.Status == SessionStatus.Blocked)
+            if (session.Status == SessionStatus.NeedsInput)
             {
                 var tag = BuildSmallTag("Needs you", PageKit.Orange);
                 Grid.SetColumn(tag, 2);
@@ -656,7 +656,7 @@ internal static class FavoriteLiveCards
         }
 
         // List cap: Small 2, Wide or Tall 5, any other size (Large included) 3.
-        int cap = size switch { QuickTileSize.Small => 2, QuickTileSize.Wide or QuickTileSize.Tall => 5, _ => 3 };
+        int cap = size switch { QuickTileSize.Small => 2, QuickTileSize.Wide or QuickTileSize.TallCard => 5, _ => 3 };
         var upcoming = live.UpcomingJobs(cap);
         var outer = new Grid { RowSpacing = 6 };
         outer.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -703,7 +703,7 @@ internal static class FavoriteLiveCards
     {
         // Top-card cap: Small 0, so no card lines at all, then Wide or Tall 4, Large 3, anything
         // else 2.
-        int cardCap = size switch { QuickTileSize.Small => 0, QuickTileSize.Wide or QuickTileSize.Tall => 4, QuickTileSize.Large => 3, _ => 2 };
+        int cardCap = size switch { QuickTileSize.Small => 0, QuickTileSize.Wide or QuickTileSize.TallCard => 4, QuickTileSize.Large => 3, _ => 2 };
         var data = live.KanbanData(tile, cardCap);
         var grid = new Grid { RowSpacing = 8 };
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });

@@ -118,20 +118,20 @@ internal static class FavoritePresetsDialog
 
         // The dialog result is ignored; only the captured pick decides the outcome.
         await Kanban.PageKit.ShowAsync(root, dialog);
-        // The toggle is read after close, so its last position wins. Example: clicking Inbox with
-        // the toggle on gives Result(Inbox, true), and Cancel gives null.
+        // The toggle is read after close, so its last position wins. Example: clicking Daily Focus
+        // with the toggle on gives Result(DailyFocus, true), and Cancel gives null.
         return picked is { } preset2 ? new Result(preset2, replaceToggle.IsOn) : null;
     }
 
     /// <summary>
-    /// Any preset not listed, including ones added later to the enum, falls back to Sky.
+    /// Any preset not listed, including ones added later to the enum, falls back to Teal.
     /// </summary>
     private static QuickTileColor PresetColor(FavoritePreset preset) => preset switch
     {
-        FavoritePreset.ThisWeek => QuickTileColor.Rose,
-        FavoritePreset.Inbox => QuickTileColor.Blue,
-        FavoritePreset.Linear => QuickTileColor.Violet,
-        FavoritePreset.Calendar => QuickTileColor.Amber,
-        _ => QuickTileColor.Sky,
+        FavoritePreset.CommandCenter => QuickTileColor.Pink,
+        FavoritePreset.DailyFocus => QuickTileColor.Accent,
+        FavoritePreset.VoiceFirst => QuickTileColor.Indigo,
+        FavoritePreset.BuilderOps => QuickTileColor.Yellow,
+        _ => QuickTileColor.Teal,
     };
 }

@@ -118,7 +118,7 @@ internal sealed class FavoriteTiles : IDisposable
 		foreach (var tile in tiles)
 		{
 			// Only tile-kind quick actions point at a dashboard pin; every other kind is skipped.
-			if (tile.Known != QuickTileKind.Tile) continue;
+			if (tile.Known != QuickTileKind.DashboardTile) continue;
 			var pin = Pin(tile.Pin);
 			if (pin is null) continue;
 			var entry = _pictures.Get(pin.Id);

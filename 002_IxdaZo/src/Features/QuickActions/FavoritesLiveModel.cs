@@ -345,34 +345,34 @@ internal sealed class FavoritesLiveModel : IDisposable
         var pageIds = tiles.Where(t => t.Known == QuickTileKind.Page && !string.IsNullOrEmpty(t.Page))
             .Select(t => t.Page!).ToHashSet(StringComparer.Ordinal);
 
-        // Overview tiles need every source. Tasks are fetched once per account unless forced: the
+        // Needs You tiles need every source. Tasks are fetched once per account unless forced: the
         // flag is set before the async call, so re-renders while loading start no duplicates, and
         // a failed first fetch is not retried until forced or the account changes.
-        if ((kinds.Contains(QuickTileKind.TaskView) || kinds.Contains(QuickTileKind.Goal)
-             || kinds.Contains(QuickTileKind.Overview) || pageIds.Contains("tasks"))
+        if ((kinds.Contains(QuickTileKind.Tasks) || kinds.Contains(QuickTileKind.Goal)
+             || kinds.Contains(QuickTileKind.NeedsYou) || pageIds.Contains("tasks"))
             && _tasks != null && (force || !_tasksPrimed))
         {
             _tasksPrimed = true;
             _ = SafeAsync(() => _tasks.RefreshAsync(force: force));
         }
         // Jobs are retried on every non-forced call until the store has a list.
-        if ((kinds.Contains(QuickTileKind.Job) || kinds.Contains(QuickTileKind.JobHistory)
-             || kinds.Contains(QuickTileKind.Overview) || pageIds.Contains("jobs"))
+        if ((kinds.Contains(QuickTileKind.JobCard) || kinds.Contains(QuickTileKind.Jobs)
+             || kinds.Contains(QuickTileKind.NeedsYou) || pageIds.Contains("jobs"))
             && Jobs is { } jobs && (force || !jobs.HasList))
             _ = SafeAsync(() => jobs.RefreshAsync());
         // Kanban uses its own RefreshAll, called directly without SafeAsync.
-        if ((kinds.Contains(QuickTileKind.KanbanBoard) || kinds.Contains(QuickTileKind.Overview) || pageIds.Contains("kanban"))
+        if ((kinds.Contains(QuickTileKind.KanbanQuick) || kinds.Contains(QuickTileKind.NeedsYou) || pageIds.Contains("kanban"))
             && _kanban != null && (force || !_kanbanPrimed))
         {
             _kanbanPrimed = true;
             _kanban.RefreshAll(force: force);
         }
-        // Status is wanted by Gateway and Overview tiles and the command-center page; subagents
-        // only by Gateway and Overview tiles. Both calls are throttled inside by their staleness
+        // Status is wanted by Gateway and Needs You tiles and the command-center page; subagents
+        // only by Gateway and Needs You tiles. Both calls are throttled inside by their staleness
         // windows.
-        if (kinds.Contains(QuickTileKind.Gateway) || kinds.Contains(QuickTileKind.Overview) || pageIds.Contains("command-center"))
+        if (kinds.Contains(QuickTileKind.GatewayStatus) || kinds.Contains(QuickTileKind.NeedsYou) || pageIds.Contains("command-center"))
             _ = FetchGatewayStatusAsync(force);
-        if (kinds.Contains(QuickTileKind.Overview) || kinds.Contains(QuickTileKind.Gateway))
+        if (kinds.Contains(QuickTileKind.NeedsYou) || kinds.Contains(QuickTileKind.GatewayStatus))
             _ = FetchSubagentsAsync(force);
         foreach (var days in UsageDaysIn(tiles))
             _ = FetchUsageAsync(days, force);
@@ -383,7 +383,7 @@ internal sealed class FavoritesLiveModel : IDisposable
     /// one fetch per window, so tiles with 30, none and 14 fetch 30 and 7.
     /// </summary>
     private static IEnumerable<int> UsageDaysIn(IReadOnlyList<QuickTile> tiles)
-        => tiles.Where(t => t.Known == QuickTileKind.Usage)
+        => tiles.Where(t => t.Known == QuickTileKind.UsageWindow)
             .Select(t => t.Days is 30 or 90 ? t.Days!.Value : 7)
             .Distinct();
 
@@ -790,7 +790,7 @@ internal sealed class FavoritesLiveModel : IDisposable
         {
             var now = DateTimeOffset.Now;
             // Only jobs in the overdue section; the subtitle says whether the last run failed.
-            foreach (var job in jobsStore.Jobs.Where(j => JobWords.Section(j, now) == JobSection.Overdue).Take(2))
+            foreach (var job in jobsStore.Jobs.Where(j => JobWords.Section(j, now) == JobSection.NeedsAttention).Take(2))
                 items.Add(new AttentionItem("job-" + job.Key, jobsStore.Title(job),
                     JobWords.LastRunFailed(job) ? "Last run failed" : "Overdue",
                     "Job", AttentionTone.Critical, new AttentionTarget.Jobs()));
@@ -860,7 +860,7 @@ internal sealed class FavoritesLiveModel : IDisposable
                 if (Jobs is not { HasList: true } jobs) return null;
                 var now = DateTimeOffset.Now;
                 // Overdue jobs pulse; otherwise running jobs show.
-                var overdue = jobs.Jobs.Count(j => JobWords.Section(j, now) == JobSection.Overdue);
+                var overdue = jobs.Jobs.Count(j => JobWords.Section(j, now) == JobSection.NeedsAttention);
                 if (overdue > 0) return (overdue.ToString(), true);
                 var running = jobs.Jobs.Count(JobWords.IsRunning);
                 return running > 0 ? (running.ToString(), false) : null;

@@ -16,12 +16,12 @@ public static class FavoritesPinAction
     public static MenuFlyoutItem ForBot(string profile, string name, System.Action<bool>? onToggled = null)
         => Make(
             FavoritesPinRules.BotMatch(profile),
-            () => QuickTile.Create(QuickTileKind.Bot, null, name, null, null, false, QuickTileSize.Wide) with { Bot = profile, BotName = name },
+            () => QuickTile.Create(QuickTileKind.BotCard, null, name, null, null, false, QuickTileSize.Wide) with { Bot = profile, BotName = name },
             onToggled);
     public static MenuFlyoutItem ForRoom(string roomKey, string name, System.Action<bool>? onToggled = null)
         => Make(
             FavoritesPinRules.RoomMatch(roomKey),
-            () => QuickTile.Create(QuickTileKind.Room, null, name, null, null, false, QuickTileSize.Wide) with { RoomKey = roomKey, RoomName = name },
+            () => QuickTile.Create(QuickTileKind.GroupChat, null, name, null, null, false, QuickTileSize.Wide) with { RoomKey = roomKey, RoomName = name },
             onToggled);
     /// <summary>
     /// Sessions are matched by session id alone, so the same id under another profile counts as
@@ -30,7 +30,7 @@ public static class FavoritesPinAction
     public static MenuFlyoutItem ForSession(string profile, string sessionId, string title, string? botName = null, System.Action<bool>? onToggled = null)
         => Make(
             FavoritesPinRules.SessionMatch(sessionId),
-            () => QuickTile.Create(QuickTileKind.Session, null, title, null, null, false, QuickTileSize.Wide) with { Bot = profile, BotName = botName, SessionId = sessionId, SessionTitle = title },
+            () => QuickTile.Create(QuickTileKind.ChatSession, null, title, null, null, false, QuickTileSize.Wide) with { Bot = profile, BotName = botName, SessionId = sessionId, SessionTitle = title },
             onToggled);
     /// <summary>
     /// Unlike the other kinds, dashboard tiles are Medium-sized and carry the optional symbol.
@@ -38,7 +38,7 @@ public static class FavoritesPinAction
     public static MenuFlyoutItem ForDashboardTile(string pinId, string name, string? symbol = null, System.Action<bool>? onToggled = null)
         => Make(
             FavoritesPinRules.DashboardTileMatch(pinId),
-            () => QuickTile.Create(QuickTileKind.DashboardTile, null, name, symbol, null, false, QuickTileSize.Medium) with { Pin = pinId, PinName = name },
+            () => QuickTile.Create(QuickTileKind.DashboardTile, null, name, symbol, null, false, QuickTileSize.Large) with { Pin = pinId, PinName = name },
             onToggled);
     public static MenuFlyoutItem ForGoal(string goalId, string title, System.Action<bool>? onToggled = null)
         => Make(
@@ -48,12 +48,12 @@ public static class FavoritesPinAction
     public static MenuFlyoutItem ForJob(string jobKey, string title, System.Action<bool>? onToggled = null)
         => Make(
             FavoritesPinRules.JobMatch(jobKey),
-            () => QuickTile.Create(QuickTileKind.Job, null, title, null, null, false, QuickTileSize.Wide) with { Job = jobKey, JobName = title },
+            () => QuickTile.Create(QuickTileKind.JobCard, null, title, null, null, false, QuickTileSize.Wide) with { Job = jobKey, JobName = title },
             onToggled);
     public static MenuFlyoutItem ForTaskView(string viewKey, string title, System.Action<bool>? onToggled = null)
         => Make(
             FavoritesPinRules.TaskViewMatch(viewKey),
-            () => QuickTile.Create(QuickTileKind.TaskView, null, title, null, null, false, QuickTileSize.Wide) with { TaskView = viewKey, TaskViewName = title },
+            () => QuickTile.Create(QuickTileKind.Tasks, null, title, null, null, false, QuickTileSize.Wide) with { TaskView = viewKey, TaskViewName = title },
             onToggled);
 
     /// <summary>

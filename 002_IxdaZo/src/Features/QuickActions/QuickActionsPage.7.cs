@@ -36,8 +36,8 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
         var bot = ListsHub.Current?.Bots.Rows.FirstOrDefault();
         // Without a bot, null is passed and generation gets no bot input.
         var botIn = bot is null ? ((string, string)?)null : (bot.Id, bot.Model.DisplayName);
-        // Goal-heading tiles use the goal that is in progress.
-        var goal = _live.Tasks?.Goals.FirstOrDefault(g => g.State == Taltedex.Core.Tasks.GoalState.InProgress);
+        // Goal-heading tiles use the goal that is active.
+        var goal = _live.Tasks?.Goals.FirstOrDefault(g => g.State == Taltedex.Core.Tasks.GoalState.Active);
         var taskIn = goal is null ? ((string, string)?)null : (goal.Id, goal.Shown);
         var generated = FavoritePresets.Tiles(picked.Preset, botIn, taskIn, _currentPage);
         // Tiles are merged into the list before the live view below is handed the list's tiles, so

@@ -3,6 +3,7 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
 using IxdaZo.Features.Capabilities;
 using IxdaZo.Features.Settings;
+using Kit = IxdaZo.Features.Capabilities.Kit;
 using Taltedex.Core.Screen;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Text;
@@ -35,7 +36,7 @@ internal sealed class LatestScreenshotsView : Grid {
     /// <summary>Managed screen service — name the profile's own screen server, and
     /// never show the setup steps Settings automates for it.</summary>
     public bool Managed { get; set; }
-    public ScreenSetupCard Card { get; } = new(full: false);
+    public ScreenSetupCard Card { get; } = new(controlOnly: false);
 
     private readonly TextBlock _heading = new() {
         FontSize = 20, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap,
@@ -212,28 +213,28 @@ internal sealed class LatestScreenshotsView : Grid {
         var host = _feed.HostKind;
         (_heading.Text, _detail.Text) = ScreenshotRules.Heading(
             _reason, _feed.Name, host, _blocker is null ? null : ScreenWire.Plain(_blocker), Managed);
-        Card.WindowsGateway = host == ScreenHostKind.HQWindowsGateway;
-        Card.NeedsUpdate = _reason == ScreenSession.Fallback.NeedsUpdate;
+        Card.WindowsGateway = host == ScreenHostKind.Windows;
+        Card.NeedsUpdate = _reason == ScreenSession.Fallback.Unsupported;
         Card.Visibility = Managed ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
         RenderCaption();
         // Name the picture after whose screen it shows.
         AutomationProperties.SetName(_zoom, $"{_feed.Name}’s latest screenshot");
         var s = _feed.State;
-        // A loaded picture is still hidden once the feed reports Gone or Failed. The status line
-        // takes its place.
-        var show = _hasPicture && s != ScreenshotFeed.FeedState.Gone && s != ScreenshotFeed.FeedState.Failed;
+        // A loaded picture is still hidden once the feed reports none, expired or unloadable. The
+        // status line takes its place.
+        var show = _hasPicture && s is not (ScreenshotFeed.FeedState.None or ScreenshotFeed.FeedState.Expired or ScreenshotFeed.FeedState.Unloadable);
         _zoom.Visibility = show ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
         _status.Text = show ? "" : _feed.EmptyLine;
         _status.Visibility = show ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
         // The spinner runs only while nothing is shown and the feed is still waiting. This reads
-        // as !show && (s is Polling or WaitingHost).
-        var busy = !show && s is ScreenshotFeed.FeedState.Polling or ScreenshotFeed.FeedState.WaitingHost;
+        // as !show && (s is Searching or Loading).
+        var busy = !show && s is ScreenshotFeed.FeedState.Searching or ScreenshotFeed.FeedState.Loading;
         _spinner.IsActive = busy;
         _spinner.Visibility = busy ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
         // The state is part of the id, for example "screenshots.frame.polling".
         AutomationProperties.SetAutomationId(_frame, "screenshots.frame." + s.ToString().ToLowerInvariant());
         // The old picture must not linger past a confirmed empty response.
-        if (s == ScreenshotFeed.FeedState.Gone) SetPicture(null, 0, 0);
+        if (s is ScreenshotFeed.FeedState.None or ScreenshotFeed.FeedState.Expired) SetPicture(null, 0, 0);
         // Render runs often. LoadAsync returns at once when this shot and attempt are already
         // loaded.
         _ = LoadAsync();

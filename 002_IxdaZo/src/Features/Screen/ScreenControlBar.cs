@@ -93,7 +93,7 @@ internal sealed class ScreenControlBar : StackPanel
 
         foreach (var (label, spoken, term, id) in new[]
         {
-            ("Ctrl", "Control", Modifier.Control, "screen.mod.ctrl"),
+            ("Ctrl", "Control", Modifier.Ctrl, "screen.mod.ctrl"),
             ("⌥", "Option", Modifier.Alt, "screen.mod.alt"),
             ("⌘", "Command", Modifier.Meta, "screen.mod.meta"),
         })
@@ -176,9 +176,9 @@ internal sealed class ScreenControlBar : StackPanel
         var busy = m.Busy;
         // Any pending action disables all three buttons, and Take is also gated by TakeEnabled. A
         // null Take hides the button and falls back to the default title.
-        Configure(_take, m.Take ?? "Take Control", m.Take != null, busy == Busy.Taking, m.TakeEnabled && busy is null);
-        Configure(_give, "Give Back", m.Give, busy == Busy.Giving, busy is null);
-        Configure(_force, "End Their Control", m.Force, busy == Busy.Forcing, busy is null);
+        Configure(_take, m.Take ?? "Take Control", m.Take != null, busy == Busy.Take, m.TakeEnabled && busy is null);
+        Configure(_give, "Give Back", m.Give, busy == Busy.Give, busy is null);
+        Configure(_force, "End Their Control", m.Force, busy == Busy.Force, busy is null);
 
         var visible = new[] { m.Take != null, m.Give, m.Force }.Count(b => b);
         // ActualWidth is 0 before the first layout, so the bar starts in the one-row layout. Below
@@ -228,7 +228,7 @@ internal sealed class ScreenControlBar : StackPanel
         if (m.Typing && m.Keyboard)
         {
             keys.AddRange(_specials);
-            mods.Add(_mods[Modifier.Control]);
+            mods.Add(_mods[Modifier.Ctrl]);
             if (m.Mac)
             {
                 mods.Add(_mods[Modifier.Alt]);

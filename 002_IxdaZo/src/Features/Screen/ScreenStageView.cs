@@ -459,7 +459,7 @@ internal sealed class ScreenStageView : Grid
                 PatternInterface.Invoke
                     when ScreenStageAccess.Offers(State, ScreenStageAccess.Invoke) => this,
                 PatternInterface.Scroll
-                    when ScreenStageAccess.Offers(State, ScreenStageAct.ZoomBy) => this,
+                    when ScreenStageAccess.Offers(State, ScreenStageAct.ScrollDown) => this,
                 PatternInterface.Transform or PatternInterface.Transform2 => this,
                 _ => base.GetPatternCore(patternInterface),
             };
@@ -515,7 +515,7 @@ internal sealed class ScreenStageView : Grid
         /// <summary>
         /// Zoom is unavailable until a framebuffer with width exists.
         /// </summary>
-        public bool CanZoom => State.Framebuffer.Width > 0;
+        public bool CanZoom => State.Framebuffer.Item1 > 0;
 
         /// <summary>The current zoom factor.</summary>
         public double ZoomLevel => State.View.Zoom;

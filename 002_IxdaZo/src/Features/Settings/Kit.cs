@@ -32,6 +32,9 @@ internal static class Kit
     // Chooser button cap: wider than the picker because device names run long. Shared for the same drift-proofing.
     public const double DefaultChooserMaxWidth = 260;
 
+    // The widest a page's running text is set, so a line stays readable in a wide window.
+    public const double PageContentMaxWidth = 640;
+
     /// <summary>
     /// Every brush in this class goes through here by resource key, so all factories resolve colors
     /// the same way.
@@ -107,12 +110,12 @@ internal static class Kit
             first = false;
         }
 
-        // The radius comes from ThemeService's Grouped shape role, so cards and controls can round
+        // The radius comes from ThemeService's Group shape role, so cards and controls can round
         // differently.
         return new Border
         {
             Child = stack,
-            CornerRadius = new CornerRadius(ThemeService.State.ShapeRadius(Taltedex.Core.Settings.ShapeRole.Grouped, 10)),
+            CornerRadius = new CornerRadius(ThemeService.State.ShapeRadius(Taltedex.Core.Settings.ShapeRole.Group, 10)),
             BorderThickness = new Thickness(1),
             Background = B("CardBackgroundFillColorDefaultBrush"),
             BorderBrush = B("CardStrokeColorDefaultBrush"),

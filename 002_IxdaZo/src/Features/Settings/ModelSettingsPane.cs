@@ -192,7 +192,7 @@ internal static class ModelSettingsPane
                 // The base URL comes from the catalogue entry with the same slug; a provider not
                 // in the catalogue sends a null base URL.
                 var baseUrl = allOptions.FirstOrDefault(p => p.Slug == provider)?.ApiUrl;
-                await api.SetModelAsync("main", provider, model, baseUrl: baseUrl, confirm: confirm);
+                await api.SetModelAsync("main", provider, model, baseUrl: baseUrl, confirmExpensive: confirm);
                 mainProvider = provider; mainModel = model;
                 AppLog.Note("settings", "main model changed");
                 // Started without awaiting, so the switch does not wait for the bot list to
@@ -422,12 +422,12 @@ internal static class ModelSettingsPane
         {
             if (disposed) return;
             UiTree.DeactivateProgressRings(host);
-            // There are three states: config missing with the load reported Unavailable shows a
+            // There are three states: config missing with the load reported Failed shows a
             // retry row, config missing otherwise shows a spinner, and a loaded config shows the
             // list.
             if (store.Config == null)
             {
-                if (store.Phase == GatewayConfigStore.LoadPhase.Unavailable)
+                if (store.Phase == GatewayConfigStore.LoadPhase.Failed)
                 {
                     // Nothing here calls Build after the retry, so the page updates only through
                     // the store's Changed handler.

@@ -389,7 +389,7 @@ internal static class ProactivityBetaPane
                     if (asked != profile) return;
 
                     if (ProactivityBetaApi.ClassifyMissingRoute(installed)
-                        == ProactivityMissingState.RestartRequired)
+                        == ProactivityMissingState.NeedsRestart)
                     {
                         // Present but not yet loaded — make sure it's enabled for the restart.
                         var item = installed.FirstOrDefault(ProactivityBetaApi.IsProactivityPlugin);
@@ -680,9 +680,9 @@ internal static class ProactivityBetaPane
                 _ when status is { } s => Beta.Headline(s) switch
                 {
                     { Tone: ProactivityTone.Off } h => ("\uE706", "TextFillColorTertiaryBrush", h.Words, "TextFillColorTertiaryBrush"),
-                    { Tone: ProactivityTone.Sunset } h => ("\uE7BA", "SystemFillColorCautionBrush", h.Words, "SystemFillColorCautionBrush"),
-                    { Tone: ProactivityTone.Sleep } h => ("\uE708", "AccentFillColorDefaultBrush", h.Words, "TextFillColorTertiaryBrush"),
-                    { Tone: ProactivityTone.Attention } h => ("\uE706", "HQOrangeBrush", h.Words, "TextFillColorSecondaryBrush"),
+                    { Tone: ProactivityTone.Warn } h => ("\uE7BA", "SystemFillColorCautionBrush", h.Words, "SystemFillColorCautionBrush"),
+                    { Tone: ProactivityTone.Quiet } h => ("\uE708", "AccentFillColorDefaultBrush", h.Words, "TextFillColorTertiaryBrush"),
+                    { Tone: ProactivityTone.Busy } h => ("\uE706", "HQOrangeBrush", h.Words, "TextFillColorSecondaryBrush"),
                     var h => ("\uE706", "HQOrangeBrush", h.Words, "SystemFillColorSuccessBrush"),
                 },
                 _ => ("\uE706", "TextFillColorTertiaryBrush", "Checking…", "TextFillColorTertiaryBrush"),
@@ -755,7 +755,7 @@ internal static class ProactivityBetaPane
             // visible page and refetches.
             if (bots.Count > 1)
             {
-                var picker = new ComboBox { MinWidth = 120, MaxWidth = 200, VerticalAlignment = VerticalAlignment.Center, CornerRadius = new CornerRadius(ThemeService.State.ShapeRadius(ShapeRole.Pill, 6)) };
+                var picker = new ComboBox { MinWidth = 120, MaxWidth = 200, VerticalAlignment = VerticalAlignment.Center, CornerRadius = new CornerRadius(ThemeService.State.ShapeRadius(ShapeRole.Capsule, 6)) };
                 HookDropDown(picker);
                 foreach (var (_, displayName) in bots) picker.Items.Add(displayName);
                 // A profile missing from the list gives FindIndex −1, which is clamped to the
@@ -1165,7 +1165,7 @@ internal static class ProactivityBetaPane
                         Style = (Style)Application.Current.Resources["AccentButtonStyle"],
                         HorizontalAlignment = HorizontalAlignment.Stretch,
                         Padding = new Thickness(16, 8, 16, 8), IsEnabled = !installing,
-                        CornerRadius = new CornerRadius(ThemeService.State.ShapeRadius(ShapeRole.Pill, 6)),
+                        CornerRadius = new CornerRadius(ThemeService.State.ShapeRadius(ShapeRole.Capsule, 6)),
                     };
                     installButton.Click += (_, _) => _ = Install();
                     AutomationProperties.SetAutomationId(installButton, "proactivity.install");

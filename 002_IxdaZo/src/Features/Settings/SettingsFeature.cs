@@ -239,6 +239,22 @@ public static class SettingsFeature
                 DateTimeOffset.UtcNow - _versionReadAt
                     < TimeSpan.FromSeconds(60))
                 return;
+        // The version comes from the gateway's status; done runs once it is kept.
+        _ = System.Threading.Tasks.Task.Run(async () =>
+        {
+            try
+            {
+                var status = await c.Session.GetJsonAsync("/api/status", null, TimeSpan.FromSeconds(10));
+                lock (Gate)
+                {
+                    _versionAccount = c.AccountId;
+                    _version = SettingsWords.Version(status);
+                    _versionReadAt = DateTimeOffset.UtcNow;
+                }
+                done();
+            }
+            catch (Exception ex) { Services.AppLog.Note("settings", "gateway version unread: " + ex.GetType().Name); }
+        });
     }
 
     private static readonly object Gate = new();

@@ -32,7 +32,7 @@ internal sealed class SettingsFileUi : ISettingsFileUi
         success = hud;
     }
 
-    private static Window? OwnerWindow() => SettingsWindow.Showing ?? App.Window;
+    private static Window? OwnerWindow() => (Window?)SettingsWindow.Showing ?? App.Window;
 
     // Narrow test seams: when unset, save/open use the WinAppSDK FileSavePicker/FileOpenPicker.
     internal static Func<string, byte[], Task<bool>>? SaveOverride { get; set; }

@@ -336,9 +336,9 @@ public sealed class SettingsPage : Page
     {
         SettingsCategory.General => "\uE713",
         SettingsCategory.Appearance => "\uE790",
-        SettingsCategory.SoundAndNotifications => "\uE8BD",
-        SettingsCategory.Transcript => "\uE767",
-        SettingsCategory.Advanced => "\uE968",
+        SettingsCategory.Sounds => "\uE8BD",
+        SettingsCategory.Chat => "\uE767",
+        SettingsCategory.Gateway => "\uE968",
         _ => "\uE946",
     };
 

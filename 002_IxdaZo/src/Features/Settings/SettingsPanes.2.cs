@@ -17,6 +17,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 
@@ -46,9 +47,9 @@ namespace IxdaZo.Features.Settings
             // outgrow the small frame. For example, a ShapeRadius of 20 gives 9, and a ShapeRadius
             // of 4 gives 4. The other look always uses 9.
             var mini = isTaltedex ? Math.Min(9d, state.ShapeRadius(ShapeRole.Control, 9d)) : 9d;
-            // Same cap for the sample message bubble, using the Input role and 5.5. A ShapeRadius
+            // Same cap for the sample message bubble, using the Field role and 5.5. A ShapeRadius
             // of 3 gives 3, and anything above 5.5 is held at 5.5.
-            var msgRadius = isTaltedex ? Math.Min(5.5, state.ShapeRadius(ShapeRole.Input, 5.5)) : 5.5;
+            var msgRadius = isTaltedex ? Math.Min(5.5, state.ShapeRadius(ShapeRole.Field, 5.5)) : 5.5;
 
             // A miniature of the thing each look actually draws, not a faithful render — but
             // faithful enough that a sighted user can tell the two apart.
@@ -126,10 +127,9 @@ namespace IxdaZo.Features.Settings
         /// </summary>
         private static FrameworkElement TaltedexCornersRow(ThemeState state)
         {
-            // The stored radius may be fractional; it is rounded once here and the rounded value
-            // drives the readout, the Reset visibility, the slider and the preset highlight.
-            // Math.Round rounds halves to even, so 4.6 becomes 5 and 4.5 becomes 4.
-            var points = (int)Math.Round(state.DesktopRadius);
+            // The stored radius drives the readout, the Reset visibility, the slider and the preset
+            // highlight.
+            var points = state.DesktopCorners;
             var pane = new StackPanel { Padding = new Thickness(14, 10, 14, 12), Spacing = 10, Tag = "row:taltedex-corners" };
 
             // Three columns: the icon and label stretch in the first, and the readout and Reset
@@ -149,7 +149,6 @@ namespace IxdaZo.Features.Settings
 
             // Hidden at the default, 4 pt.
             var reset = new Microsoft.UI.Xaml.Controls.HyperlinkButton { Content = "Reset", Padding = new Thickness(4, 0, 4, 0), Visibility = points == 4 ? Visibility.Collapsed : Visibility.Visible };
-            // Visibility is tested on the rounded value, so a stored 4.4 also hides Reset.
             AutomationProperties.SetAutomationId(reset, "theme.desktopRadiusReset");
             // The handler only calls ThemeService; it changes none of the controls in this row
             // itself.
@@ -187,6 +186,7 @@ namespace IxdaZo.Features.Settings
 
             // Called after the preview card is in the pane, with the same rounded points value the
             // readout shows.
+            _desktopRadiusRow = (readout, [primary, outlined, tag, hiBubble]);
             UpdateDesktopRadiusPreview(points);
 
             // Range 0 to 20 in whole steps, starting at the rounded value. The thumb tooltip is
@@ -270,6 +270,37 @@ namespace IxdaZo.Features.Settings
             return pane;
         }
 
+        /// <summary>The readout and sample chips of the Corners row on screen, which the slider's
+        /// handlers reshape while it moves.</summary>
+        private static (TextBlock Readout, Border[] Chips)? _desktopRadiusRow;
+
+        /// <summary>Shows a radius on the row's readout and sample chips without storing it.</summary>
+        private static void UpdateDesktopRadiusPreview(int points)
+        {
+            if (_desktopRadiusRow is not var (readout, chips)) return;
+            readout.Text = $"{points} pt";
+            foreach (var chip in chips) chip.CornerRadius = new CornerRadius(points);
+        }
+
+        private static void OnDesktopRadiusSliding(object sender, RangeBaseValueChangedEventArgs e)
+        {
+            UpdateDesktopRadiusPreview((int)e.NewValue);
+            AutomationProperties.SetItemStatus((Slider)sender, $"{(int)e.NewValue} points");
+        }
+
+        /// <summary>Stores the slider's radius once a drag or key step ends, only when it differs
+        /// from the stored one.</summary>
+        private static void CommitDesktopRadius(object sender)
+        {
+            var value = (int)((Slider)sender).Value;
+            if (value != ThemeService.State.DesktopCorners) ThemeService.SetDesktopRadius(value);
+        }
+
+        private static void OnDesktopRadiusPointerReleased(object sender, PointerRoutedEventArgs e) => CommitDesktopRadius(sender);
+        private static void OnDesktopRadiusPointerCaptureLost(object sender, PointerRoutedEventArgs e) => CommitDesktopRadius(sender);
+        private static void OnDesktopRadiusKeyUp(object sender, KeyRoutedEventArgs e) => CommitDesktopRadius(sender);
+        private static void OnDesktopRadiusLostFocus(object sender, RoutedEventArgs e) => CommitDesktopRadius(sender);
+
         // ---- Chat Bubbles ---------------------------------------------------------------------
 
         /// <summary>
@@ -305,7 +336,7 @@ namespace IxdaZo.Features.Settings
                 // the raw stored style.
                 tintedToggle = Kit.Toggle(null, "Tinted", null, shown == BubbleStyle.Tinted, on =>
                 {
-                    var chosen = on ? BubbleStyle.Tinted : BubbleStyle.Bubbles;
+                    var chosen = on ? BubbleStyle.Tinted : BubbleStyle.Solid;
                     // Compares against the current state when the switch fires, so switching to
                     // the style already shown does not call SetBubbleStyle.
                     if (chosen != ChatBubbles.Shown(ThemeService.State.BubbleStyle)) ThemeService.SetBubbleStyle(chosen);

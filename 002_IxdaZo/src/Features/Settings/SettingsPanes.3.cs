@@ -125,7 +125,7 @@ internal static partial class SettingsPanes
             // Compares the clamped slider value with the stored corners, so focus leaving after a
             // commit writes nothing. For example, if 12 is stored and the slider shows 12, nothing
             // happens; if it shows 18, SetBubbleCorners(18) runs.
-            if (ChatBubbles.ClampedCorners((int)slider.Value) != ChatBubbles.Corners()) ThemeService.SetBubbleCorners((int)slider.Value);
+            if (Math.Clamp((int)slider.Value, ThemeState.MinCorners, ThemeState.MaxCorners) != ChatBubbles.Corners(ThemeService.State)) ThemeService.SetBubbleCorners((int)slider.Value);
         };
 
         // Three columns: a small, nearly square grip on the left and a rounder pill on the right.

@@ -249,19 +249,19 @@ internal static partial class SettingsPanes
     {
         var host = new ContentControl { IsTabStop = false, HorizontalContentAlignment = HorizontalAlignment.Stretch };
 
-        // Each Build reads the inline flag again, and the collapse section calls Build when a
-        // style is picked, so host.Content is replaced with a page that matches the new flag.
+        // Each Build reads the style again, and the collapse section calls Build when a style is
+        // picked, so host.Content is replaced with a page that matches the new style.
         void Build()
         {
-            var inlineOn = Prefs.Bool("chatToolDisplayIsInline");
+            var inlineOn = ChatDisplaySettings.Style.Folds();
             host.Content = Kit.Page(
                 Kit.Section("Tool Icons", "We always show tool and tool group icons in tool call blocks.", [
                     Kit.Toggle("\uE8D4", "Show Tool Icons", null,
-                        Prefs.Bool("chatShowToolIcons", def: true),
-                        on => Prefs.SetBool("chatShowToolIcons", on),
+                        Prefs.Get("chatShowToolIcons") != "false",
+                        on => Prefs.Set("chatShowToolIcons", on ? "true" : "false"),
                         "row:tool-icons"),
                 ]),
-                Kit.Section("Collapse Verbose Tool Output", "Only applies when collapse is on.", [
+                Kit.Section("Collapse Verbose Tool Output", SettingsWords.ToolCallStyleFooter, [
                     new ToolCollapseMocksSection(inlineOn, style => Build(), _ => { }),
                 ]));
         }
@@ -320,7 +320,7 @@ internal static partial class SettingsPanes
         // Connected, the accounts pane is bound to this client's shared config store;
         // disconnected, a single placeholder row is shown instead.
         return AppState.Client is { } client
-            ? IxdaZo.Features.Settings.Pages.ProviderAccountsPane.Make(ConfigStore(client))
+            ? Pages.ProviderAccountsPane.Make(ConfigStore(client))
             : Kit.Page(Kit.Section("Provider Accounts",
                 "Connect to your gateway to manage multiple Claude and provider accounts.",
                 [Kit.Row(null, "Connect to your gateway to change these settings.", null, null, null)]));
@@ -367,8 +367,8 @@ internal static partial class SettingsPanes
         AutomationProperties.SetName(toggle, "Auto-Archive Stale Chats");
         AutomationProperties.SetAutomationId(toggle, "sessions.auto-archive");
         // Toggled fires on programmatic changes too, so the syncing check is what keeps Render
-        // from saving; user changes are saved without awaiting.
-        toggle.Toggled += (_, _) => { if (!syncing) _ = Async(() => store.SetAsync("session_auto_archive_enabled", toggle.IsOn)); };
+        // from saving; user changes go into the store's draft, which sends them after its pause.
+        toggle.Toggled += (_, _) => { if (!syncing) AutoArchive.Toggle(store, toggle.IsOn); };
 
         // The placeholder shows only when the box is empty; the number input scope asks for a
         // numeric on-screen keyboard.
@@ -408,15 +408,19 @@ internal static partial class SettingsPanes
         {
             syncing = true;
             // Setting IsOn can raise Toggled, which syncing suppresses here.
-            toggle.IsOn = store.AutoArchiveEnabled;
+            toggle.IsOn = AutoArchive.Enabled(store);
             if (!daysFilled || string.IsNullOrWhiteSpace(days.Text))
             {
-                days.Text = store.AutoArchiveDays.ToString();
+                days.Text = AutoArchive.StoredDays(store).ToString();
                 daysFilled = true;
             }
             // Visibility follows the value just set from the store, not a pending user change.
             daysWrap.Visibility = toggle.IsOn ? Visibility.Visible : Visibility.Collapsed;
-            status.Content = SettingsFileErrorText(store.Status);
+            // A failed save shows its card; a failed load its words; otherwise nothing.
+            status.Content = store.Failure is { } failure ? SaveFailureCard(store, failure)
+                : store.Phase == GatewayConfigStore.LoadPhase.Failed && store.LoadError is { } error
+                    ? Kit.Section(AutoArchive.LoadFailedTitle, error, Kit.Push("Try Again", () => _ = store.LoadAsync(true)))
+                    : null;
             syncing = false;
         }
 
@@ -428,28 +432,12 @@ internal static partial class SettingsPanes
         // pane.
         store.Changed += OnChanged;
 
-        // A failed save reloads the store so the controls return to the gateway's values;
-        // daysFilled is reset only after that, so the next Render rewrites the box from the store.
-        async Task Async(Func<Task> action)
+        Task SaveDaysAsync()
         {
-            if (!await store.SaveAsync(action)) await store.LoadAsync();
-            daysFilled = false;
-        }
-
-        async Task SaveDaysAsync()
-        {
-            // Text that is not a whole number, or is below 1, is rejected: "abc", "0" and "-3"
-            // restore the stored count, and an overflowing number fails the parse too; "  14 " is
-            // trimmed and saved as 14.
-            if (!int.TryParse(days.Text.Trim(), out var value) || value < 1)
-            {
-                days.Text = store.AutoArchiveDays.ToString();
-                // The error is written straight into the status slot without touching the store,
-                // and the next Render replaces it with the store's own status.
-                status.Content = SettingsFileErrorText(InlineStatus("Archive After must be a whole number of days, 1 or more."), false);
-                return;
-            }
-            await Async(() => store.SetAsync("session_auto_archive_days", value));
+            // AutoArchive writes a different whole number of 1 or more while the feature is on;
+            // other text shows the stored count again, e.g. "abc", "0" and "-3" give it back.
+            days.Text = AutoArchive.CommitDays(store, days.Text);
+            return Task.CompletedTask;
         }
 
         // Unsubscribing on unload stops the shared store from keeping this pane's Render alive and

@@ -114,16 +114,28 @@ internal static partial class SettingsPanes
         {
             if (checking) return;
             checking = true;
-            // Commit saves synchronously and returns either a problem message or null. The message
-            // is shown, or cleared, before the slower check begins.
-            var m = Taltedex.Core.Settings.DefaultProjectFolder.Commit(accountId, box.Text ?? "", "default");
-            problem.Text = m ?? "";
-            problem.Visibility = m == null ? Visibility.Collapsed : Visibility.Visible;
+            // The folder is saved as typed, trimmed; the box shows what was saved, and any earlier
+            // problem is cleared before the slower check begins.
+            var text = (box.Text ?? "").Trim();
+            Taltedex.Core.Settings.DefaultProjectFolder.Set(text, accountId ?? "", "default");
+            box.Text = text;
+            problem.Visibility = Visibility.Collapsed;
             ring.IsActive = true;
             ring.Visibility = Visibility.Visible;
-            // After the check, the box shows the value CheckAsync returns, which can differ from
-            // what was typed.
-            box.Text = await Taltedex.Core.Settings.DefaultProjectFolder.CheckAsync(accountId, box.Text ?? "");
+            // Then the gateway is asked whether the path is a folder on its computer; a path that
+            // isn't stays saved, with the problem named under it.
+            string? m = null;
+            if (text.Length > 0 && AppState.Client is { } client)
+            {
+                try
+                {
+                    if (!await Taltedex.Core.Settings.DefaultProjectFolder.ExistsAsync(client.Session, text))
+                        m = "There’s no folder at that path on the computer running Taltedex.";
+                }
+                catch (Exception) { m = SettingsWords.FolderFailed; }
+            }
+            problem.Text = m ?? "";
+            problem.Visibility = m == null ? Visibility.Collapsed : Visibility.Visible;
             ring.IsActive = false;
             ring.Visibility = Visibility.Collapsed;
             checking = false;
@@ -182,39 +194,28 @@ internal static partial class SettingsPanes
 
     static FrameworkElement ToolsCategory(SettingsPage page)
     {
-        var pane = new SettingsToolsPane { page = page };
-        pane.host = new ContentControl { IsTabStop = false, HorizontalContentAlignment = HorizontalAlignment.Stretch };
-        // The pane's check state is reset explicitly before any handler or Build can read it.
-        pane.checking = false;
-        pane.checkStatus = null;
-        pane.checkStatusIsIssue = false;
-        pane.disposed = false;
-        // Both static events keep a reference to the pane while its handlers stay subscribed. The
-        // host's Unloaded event is routed to pane.OnUnloaded.
-        Taltedex.Core.Capabilities.PluginUpdateReminder.Changed += pane.OnReminderChanged;
-        Taltedex.Core.Insights.TileModelSync.Shared.Changed += pane.OnTileModelChanged;
-        pane.host.Unloaded += pane.OnUnloaded;
-        pane.Build();
-        return pane.host;
+        // PluginUpdates keeps the check state in its own locals, subscribes to the reminder and
+        // tile model events and lets them go when the host unloads.
+        var host = new ContentControl { IsTabStop = false, HorizontalContentAlignment = HorizontalAlignment.Stretch };
+        PluginUpdates(host, page);
+        return host;
     }
 
     static FrameworkElement Notifications()
     {
-        var pane = new SettingsNotificationsPane();
-        pane.host = new ContentControl { IsTabStop = false, HorizontalContentAlignment = HorizontalAlignment.Stretch };
-        pane.Build();
-        return pane.host;
+        var host = new ContentControl { IsTabStop = false, HorizontalContentAlignment = HorizontalAlignment.Stretch };
+        Notifications(host);
+        return host;
     }
 
     static FrameworkElement AboutCategory(SettingsPage page)
     {
-        var pane = new SettingsAboutCategoryPane { page = page };
         // Clears page.FileActions, which FileActionsSection sets when it builds, so no value left
         // from an earlier build carries over.
-        pane.page.FileActions = null;
-        pane.host = new ContentControl { IsTabStop = false, HorizontalContentAlignment = HorizontalAlignment.Stretch };
-        pane.Build();
-        return pane.host;
+        page.FileActions = null;
+        var host = new ContentControl { IsTabStop = false, HorizontalContentAlignment = HorizontalAlignment.Stretch };
+        Community(host, page);
+        return host;
     }
 
     static FrameworkElement DiscordInviteBanner(Action redraw)
@@ -271,7 +272,7 @@ internal static partial class SettingsPanes
         AutomationProperties.SetAutomationId(join, "more.discord.join");
         // The open goes through SafeOpenUri.Try with a label that names where the request came
         // from.
-        join.Click += (_, _) => SafeOpenUri.Try(CommunityInvite.Url, "Settings Discord invite");
+        join.Click += (_, _) => SafeOpenUri.Try(CommunityInvite.DiscordUrl, "Settings Discord invite");
         var panel = new StackPanel { Spacing = 12, Padding = new Thickness(14, 14, 14, 14) };
         panel.Children.Add(row); panel.Children.Add(join);
         return Kit.Card(panel);
@@ -332,19 +333,9 @@ internal static partial class SettingsPanes
 
     static FrameworkElement About(SettingsPage page)
     {
-        var pane = new SettingsAboutPane { page = page };
-        pane.host = new ContentControl { IsTabStop = false, HorizontalContentAlignment = HorizontalAlignment.Stretch };
-        // The label starts with the gateway version already known, or "Unavailable", and
-        // RefreshVersion is then given pane.ShowVersion as its callback.
-        pane.gateway = new TextBlock { Text = SettingsFeature.Gateway().Version ?? "Unavailable", Foreground = Kit.B("TextFillColorSecondaryBrush") };
-        AutomationProperties.SetAutomationId(pane.gateway, "about.taltedex-version");
-        SettingsFeature.RefreshVersion(pane.ShowVersion);
-        // The update callback is assigned before Loaded and Unloaded are wired and before Build
-        // runs.
-        pane.onUpdateChanged = pane.HandleUpdateChanged;
-        pane.host.Loaded += pane.OnLoaded;
-        pane.host.Unloaded += pane.OnUnloaded;
-        pane.Build();
-        return pane.host;
+        // About keeps the gateway's version line current while the host is loaded.
+        var host = new ContentControl { IsTabStop = false, HorizontalContentAlignment = HorizontalAlignment.Stretch };
+        About(host, page);
+        return host;
     }
 }

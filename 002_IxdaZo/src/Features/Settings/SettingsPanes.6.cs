@@ -51,7 +51,7 @@ internal static partial class SettingsPanes
                     "Install IxdaZo " + release.Version.ToString(3) + " and restart",
                     () => _ = WindowsUpdateService.InstallAvailableAsync()));
                 actions.Children.Add(Btn("Release Notes", "about.updates.notes",
-                    "Open Release Notes in Browser", () => _ = Launcher.LaunchUriAsync(release.ReleaseUrl)));
+                    "Open Release Notes in Browser", () => _ = Launcher.LaunchUriAsync(new Uri(release.HtmlUrl))));
                 return Kit.Row(null, "Update Available", WindowsUpdateService.StatusDetail ??
                     "Version " + release.Version.ToString(3) + " is ready to install.", actions,
                     id: "about.updates.row");

@@ -16,7 +16,6 @@ using IxdaZo.Shell;
 using Taltedex.Core.Capabilities;
 using Taltedex.Core.Insights;
 using Taltedex.Core.Model;
-using Taltedex.Core.Panes;
 using Taltedex.Core.Settings;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -224,6 +223,15 @@ internal static partial class SettingsPanes
         Paint();
     }
 
+    /// <summary>Runs <paramref name="paint"/> on the UI thread: at once when already there, queued from any
+    /// other thread.</summary>
+    private static void Post(Action paint)
+    {
+        var ui = App.Window?.DispatcherQueue;
+        if (ui is null || ui.HasThreadAccess) paint();
+        else ui.TryEnqueue(() => paint());
+    }
+
     // ── Community ─────────────────────────────────────────────────
 
     internal static void Community(ContentControl host, SettingsPage page)
@@ -263,6 +271,8 @@ internal static partial class SettingsPanes
         // while shown and resubscribes on reload.
         host.Loaded += (_, _) => WindowsUpdateService.Changed += onUpdateChanged;
         host.Unloaded += (_, _) => WindowsUpdateService.Changed -= onUpdateChanged;
+        // The gateway's version is read once the page opens, and the line follows it.
+        SettingsFeature.RefreshVersion(onUpdateChanged);
 
         void PainDiagnostics()
         {
@@ -336,11 +346,11 @@ internal static partial class SettingsPanes
     {
         // The empty card is shown at once and filled when loading ends.
         var list = new StackPanel();
-        var card = Kit.Card(list);
+        var card = new ContentControl { IsTabStop = false, HorizontalContentAlignment = HorizontalAlignment.Stretch, Content = Kit.Card(list) };
         host.Content = Kit.Page(null, Kit.Section(null, null, card));
         // The continuation switches to the list's dispatcher before touching UI; a faulted or
         // cancelled task, or a null result, shows the failure message instead.
-        Taltedex.Core.Settings.Licenses.LoadAsync().ContinueWith(t => list.DispatcherQueue?.TryEnqueue(() =>
+        System.Threading.Tasks.Task.Run(LicenseNotices.Load).ContinueWith(t => list.DispatcherQueue?.TryEnqueue(() =>
         {
             if (t.IsCompletedSuccessfully && t.Result is { } all)
                 card.Content = Kit.Card(all.Select(n => LicenseRow(page, n)).ToArray());

@@ -103,11 +103,11 @@ internal static partial class SettingsPanes
         Taltedex.Core.Settings.SettingsCategory.General => General(page),
         Taltedex.Core.Settings.SettingsCategory.Appearance => Appearance(page),
         Taltedex.Core.Settings.SettingsCategory.Chat => Chat(page),
-        Taltedex.Core.Settings.SettingsCategory.Taltedex => TaltedexCategory(page),
+        Taltedex.Core.Settings.SettingsCategory.Sounds => Notifications(),
+        Taltedex.Core.Settings.SettingsCategory.Gateway => TaltedexCategory(page),
         Taltedex.Core.Settings.SettingsCategory.Account => AccountsCategory(page),
         Taltedex.Core.Settings.SettingsCategory.Tools => ToolsCategory(page),
         Taltedex.Core.Settings.SettingsCategory.About => AboutCategory(page),
-        Taltedex.Core.Settings.SettingsCategory.Advanced => General(page),
         _ => AboutCategory(page),
     };
 
@@ -156,7 +156,7 @@ internal static partial class SettingsPanes
     }
 
     /// <summary>
-    /// Builds the page titled "Notifications"; Category also sends Advanced here. The returned
+    /// Builds the page titled "Notifications", the General category. The returned
     /// ContentControl is a stable host whose Content is replaced on every Render.
     /// </summary>
     private static FrameworkElement General(SettingsPage page)
@@ -176,7 +176,7 @@ internal static partial class SettingsPanes
         bool disposed = false;
         // The handler is attached before LoadAsync starts, so a Changed raised when the load
         // finishes is not missed. LoadAsync is not awaited, so the first Render below runs with
-        // whatever CurrentDoc holds at that moment.
+        // whatever Config holds at that moment.
         if (configStore is not null) { configStore.Changed += OnStoreChanged; configStore.LoadAsync(); }
         // These are static events; until the handler is removed they keep the closure, and with it
         // the host, reachable.
@@ -189,8 +189,27 @@ internal static partial class SettingsPanes
         return host;
 
         // Every source rebuilds the whole page rather than patching single controls, so each
-        // toggle shows the latest stored value.
-        void OnStoreChanged() => Render();
+        // toggle shows the latest stored value. The sources may raise off the UI thread, so the
+        // rebuild is queued onto the host's.
+        void OnStoreChanged() => host.DispatcherQueue?.TryEnqueue(Render);
+
+        // A quiet happening's switch, saved into the gateway's settings.
+        ToggleSwitch Switch(bool on, string key, string name)
+        {
+            var toggle = new ToggleSwitch { IsOn = on, OnContent = "", OffContent = "", MinWidth = 0, IsEnabled = configStore?.Config is not null };
+            AutomationProperties.SetName(toggle, name);
+            toggle.Toggled += (_, _) => { if (toggle.IsOn != on) configStore?.Set(key, System.Text.Json.Nodes.JsonValue.Create(toggle.IsOn)); };
+            return toggle;
+        }
+        ToggleSwitch offlineToggle(bool on) => Switch(on, IxdaZo.Features.Notifications.CompactNotificationPreferences.OfflineKey, "Bot went quiet");
+        ToggleSwitch completionToggle(bool on) => Switch(on, IxdaZo.Features.Notifications.CompactNotificationPreferences.CompletionKey, "Reply finished");
+        TextBlock versionUpBodyLabel(bool on) => new() { Text = on ? "On" : "Off", Foreground = Kit.B("TextFillColorSecondaryBrush"), VerticalAlignment = VerticalAlignment.Center };
+
+        // The document with the reminder turned on or off, and the store told of it.
+        System.Text.Json.Nodes.JsonNode DocWithVersionUpReminder(System.Text.Json.Nodes.JsonNode doc, bool on) =>
+            Taltedex.Core.Settings.ConfigPath.Set(doc.DeepClone(), TelegramVersionUpReminderPolicy.ConfigKey, System.Text.Json.Nodes.JsonValue.Create(on));
+        void WriteVersionUpReminder(System.Text.Json.Nodes.JsonNode doc) =>
+            configStore?.Set(TelegramVersionUpReminderPolicy.ConfigKey, Taltedex.Core.Settings.ConfigPath.Get(doc, TelegramVersionUpReminderPolicy.ConfigKey)?.DeepClone()!);
 
         // Removes exactly the three subscriptions made above. A new change source added to General
         // needs its matching removal here, or the static events keep the page alive.
@@ -222,14 +241,14 @@ internal static partial class SettingsPanes
                     new TextBlock { FontSize = 20, FontWeight = FontWeights.SemiBold,
                       Text = "Notifications", TextWrapping = TextWrapping.Wrap },
                     new TextBlock { Text = IxdaZo.Features.Notifications.NotificationsPagePolicy.PageDescription,
-                        FontSize = 12, TextLineHeight = 18, Foreground = Kit.B("TextFillColorSecondaryBrush"),
+                        FontSize = 12, LineHeight = 18, Foreground = Kit.B("TextFillColorSecondaryBrush"),
                         Margin = new Thickness(0, -4, 0, 0), TextWrapping = TextWrapping.Wrap,
                         MaxWidth = Kit.PageContentMaxWidth, HorizontalAlignment = HorizontalAlignment.Left,
                         VerticalAlignment = VerticalAlignment.Top },
                     Kit.Section("Sound",
                         "Bounce and color marks stay on; only the sound is optional.",
                         Kit.Toggle(GSpeaker, "Play a sound when a reply finishes", null,
-                            soundPrefs.OnCompletion, on => soundPrefs.OnCompletion = on,
+                            soundPrefs.IsOn, on => soundPrefs.IsOn = on,
                             "setting.notifications.sound")),
                     Kit.Section("Reminders",
                         "Off by default. Turning one ON is what makes the bell ring; nothing else about notifications changes.",
@@ -245,7 +264,7 @@ internal static partial class SettingsPanes
             // With no store or no document yet, both flags default to false. For example, with no
             // client the pair is (false, false) and both toggles start off. The tuple names must
             // match what Read returns, because off.Offline and off.Completion are used below.
-            var off = configStore?.CurrentDoc is { } doc
+            var off = configStore?.Config is { } doc
                 ? IxdaZo.Features.Notifications.CompactNotificationPreferences.Read(doc)
                 : (Offline: false, Completion: false);
             stack.Children.Add(new Border
@@ -283,7 +302,7 @@ internal static partial class SettingsPanes
         {
             // Before the store has a document, nothing is added. The cards appear on the next
             // Render, once Changed fires.
-            if (configStore?.CurrentDoc is not { } doc)
+            if (configStore?.Config is not { } doc)
             {
                 return;
             }
@@ -387,6 +406,35 @@ internal static partial class SettingsPanes
             Foreground = new SolidColorBrush(Microsoft.UI.Colors.White),
         },
     };
+
+    /// <summary>A card's heading: an optional glyph, the title and what it does, and a badge on the right.</summary>
+    private static UIElement PowerToast(string glyph, string title, string detail, UIElement badge)
+    {
+        var head = new Grid { ColumnSpacing = 10 };
+        head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        if (glyph.Length > 0) head.Children.Add(new FontIcon { Glyph = glyph, FontSize = 16, VerticalAlignment = VerticalAlignment.Top });
+        var words = new StackPanel { Spacing = 2 };
+        words.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
+        words.Children.Add(new TextBlock { Text = detail, FontSize = 12, TextWrapping = TextWrapping.Wrap, Foreground = Kit.B("TextFillColorSecondaryBrush") });
+        Grid.SetColumn(words, 1);
+        head.Children.Add(words);
+        if (badge is FrameworkElement b) b.VerticalAlignment = VerticalAlignment.Top;
+        Grid.SetColumn((FrameworkElement)badge, 2);
+        head.Children.Add(badge);
+        return head;
+    }
+
+    private static UIElement PowerToast(string title, string detail, UIElement badge) => PowerToast("", title, detail, badge);
+
+    /// <summary>One line of a card: a glyph, the title with its note beneath, and the control on the right.</summary>
+    private static UIElement Labelled(string glyph, string title, string detail, UIElement control)
+    {
+        var row = Kit.Row(glyph, title, detail, control, null);
+        AutomationProperties.SetName(row, title);
+        return row;
+    }
 
     /// <summary>
     /// Wraps a Kit.Row in a transparent, borderless, zero-padding Button so the whole row is one
@@ -514,12 +562,12 @@ internal static partial class SettingsPanes
             {
                 return;
             }
-            // Clears the theme first, then the Chat and Sidebar backdrops, then sets the bot chats
-            // style back to Inherit. All four make up the reset that the dialog confirms.
+            // Clears the theme first, then the Chat and App backdrops, then sets the bot chats
+            // style back to its default, Branch. All four make up the reset that the dialog confirms.
             ThemeService.ResetAppearance();
             BackdropPainter.Prefs.Reset(Taltedex.Core.Settings.BackdropPlace.Chats);
             BackdropPainter.Prefs.Reset(Taltedex.Core.Settings.BackdropPlace.App);
-            Taltedex.Core.Sessions.BotChatsStylePrefs.Current = Taltedex.Core.Sessions.BotChatsStyleKind.Inherit;
+            Taltedex.Core.Sessions.BotChatsStylePrefs.Current = Taltedex.Core.Sessions.BotChatsStyleKind.Branch;
         });
         // The button is centered inside a stretched, padded panel, which gives it a full-width row
         // of its own in the last section.
@@ -534,7 +582,7 @@ internal static partial class SettingsPanes
         // only inside the Desktop Look.
         return Kit.Page(
             Kit.Section("Look",
-                Taltedex.Core.Settings.SettingsWords.AppearanceLookFooter(state, systemReduce),
+                Taltedex.Core.Settings.SettingsWords.LookFooter(state),
                 LookModePicker(state),
                 appearanceRow,
                 Kit.Nav(GPalette, "Theme", state.Skin.Label,
@@ -560,7 +608,7 @@ internal static partial class SettingsPanes
                 Kit.Nav(GSidebar, "Sidebar", null,
                     () => Go(page, "sidebar"), "settings.tab-order"),
                 ChatsUnderBotsControl()),
-            Kit.Section(null, Taltedex.Core.Settings.SettingsWords.AppearanceStayFooter,
+            Kit.Section(null, Taltedex.Core.Settings.DeviceWord.OnlyHere,
                 resetRow));
     }
 

@@ -21,7 +21,7 @@ internal static class SidebarSettingsPage
 
     public static FrameworkElement Make()
     {
-        var root = Kit.Page();
+        var root = (StackPanel)Kit.Page();
         Draw(root);
 
         // The sidebar page lives on another page, so it redraws off the change event rather than

@@ -228,8 +228,8 @@ internal static class NewTodoDialog
 
         bool HelperAllowed()
         {
-            var who = helper == null ? TodoWho.Mine : alone ? TodoWho.AssignedToOther : TodoWho.SharedWithOther;
-            return who == TodoWho.Mine || (who == TodoWho.SharedWithOther && store.FieldsSupported);
+            var who = helper == null ? TodoWho.Me : alone ? TodoWho.Bot : TodoWho.Together;
+            return who == TodoWho.Me || (who == TodoWho.Together && store.FieldsSupported);
         }
 
         // Rebuilds every flyout on each call, so menu closures capture the current time and
@@ -630,7 +630,7 @@ internal static class NewTodoDialog
                     detectRepeat: !repeatExplicitlySet && HelperAllowed(),
                     detectPriority: manualPriority == null && store.FieldsSupported,
                     explicitModeOnly: keepLiteral);
-                var who = helper == null ? TodoWho.Mine : alone ? TodoWho.AssignedToOther : TodoWho.SharedWithOther;
+                var who = helper == null ? TodoWho.Me : alone ? TodoWho.Bot : TodoWho.Together;
                 // Falls back to the raw trimmed title when the parsed title comes back empty.
                 var titleText = keepLiteral ? title.Text.Trim() : quickRead.Title.Length > 0 ? quickRead.Title : title.Text.Trim();
                 var effectiveDue = dueExplicitlySet ? manualDue : quickRead.Due;

@@ -159,7 +159,7 @@ internal sealed class TaskPane : UserControl
     // ───────────────────────────────────────────────────────────────────── patches ──
 
     private Task<bool> Patch(JsonObject fields)
-        => _store.PatchAsync(_id, fields, false);
+        => _store.PatchAsync(_id, fields);
 
     /// <summary>Lost Focus happens after navigation away, so a typed title or notes can still be here —
     /// saved now, where the pane and its boxes still exist.</summary>
@@ -292,13 +292,13 @@ internal sealed class TaskPane : UserControl
         // leaves the list empty.
         var grownUp = PageKit.Bots.FirstOrDefault(b => b.Name == profile)?.Canonical?.OpenId;
         if (!string.IsNullOrEmpty(grownUp)) chats.Add(grownUp!);
-        var scope = new BrowserScope(profile, PageKit.BotName(profile), sessions, requireProfile: false, openIds: chats);
+        var scope = new BrowserScope(profile, PageKit.BotName(profile), sessions, chatOnly: false, ownChats: chats);
         // A row that the scope is driving wins over any row that merely matches it.
         var row = scope.DrivenRow(service.Activity.Rows) ?? scope.Row(service.Activity.Rows);
         // && binds tighter than ||. The result is null when there is no row, or when the row is
         // not under human control and has no ask text. A human-controlled row with no text still
         // counts.
-        if (row == null || row.Control != BrowserControl.Human && string.IsNullOrWhiteSpace(row.Ask))
+        if (row == null || row.Control != BrowserControl.Person && string.IsNullOrWhiteSpace(row.Ask))
             return null;
         return (row, scope);
     }
@@ -465,7 +465,7 @@ internal sealed class TaskPane : UserControl
         var links = TodoViews.AskActionLinks(task);
         // While the helper asks, this card replaces the plain status note in the else branch, and
         // the page summary further down is also withheld.
-        if (TodoViews.AsksYou(task))
+        if (TodoViews.WaitsOnYou(task))
         {
             // Only the "needs_you" status is drawn in orange as a question. Any other asking state
             // is drawn in green as the helper having finished its part.
@@ -535,7 +535,7 @@ internal sealed class TaskPane : UserControl
             var words = TodoViews.Row(task, TodoGroupKind.Open, now, Zone, PageKit.BotName);
             if (words.Note is { } line && !task.IsDone)
             {
-                var color = words.Tone switch { TodoTone.Green => PageKit.Green, TodoTone.Red => PageKit.Red, _ => PageKit.Blue };
+                var color = words.Tone switch { TodoTone.Ready => PageKit.Green, TodoTone.Overdue => PageKit.Red, _ => PageKit.Blue };
                 _body.Children.Add(PageKit.Card(PageKit.Text(line, 13, color: ThemeService.Ink(color), wrap: true), 12));
             }
         }
@@ -559,7 +559,7 @@ internal sealed class TaskPane : UserControl
         }
 
         // The task's page in brief — summary and the next move; the full page is one click away below.
-        if (!TodoViews.AsksYou(task) && task.Page is { } page)
+        if (!TodoViews.WaitsOnYou(task) && task.Page is { } page)
         {
             // The page brief appears only when no question is waiting. It shows the summary and
             // the next move, each only when non-blank.
@@ -577,7 +577,7 @@ internal sealed class TaskPane : UserControl
         // TaskNow.Pick may offer no primary. In that case the row starts with the chat button.
         var primaryAct = now2.Primary;
         if (primaryAct != null)
-            actions.Children.Add(PageKit.Push(primaryAct.Title, () => ExecuteNowAction(task, primaryAct), isDefault: true));
+            actions.Children.Add(PageKit.Push(primaryAct.Label, () => ExecuteNowAction(task, primaryAct), accent: true));
         // The chat button is always present. Its label changes by whether a task chat already
         // exists.
         actions.Children.Add(PageKit.Quiet(task.Chat != null ? "Open Task Chat" : "Task Chat",
@@ -587,8 +587,8 @@ internal sealed class TaskPane : UserControl
         if (_store.PagesSupported || task.PageAt != null || task.Page != null)
             actions.Children.Add(PageKit.Quiet("Task Page", () => _ = OpenTaskPageAsync(task)));
         // At most two secondary actions are shown. Any further ones from TaskNow.Pick are dropped.
-        foreach (var secondary in now2.Secondary.Take(2))
-            actions.Children.Add(PageKit.Quiet(secondary.Title, () => ExecuteNowAction(task, secondary)));
+        foreach (var secondary in now2.Actions.Take(2))
+            actions.Children.Add(PageKit.Quiet(secondary.Label, () => ExecuteNowAction(task, secondary)));
         // The action row scrolls sideways with a hidden bar, so extra buttons never widen the
         // pane.
         _body.Children.Add(new ScrollViewer { Content = actions, HorizontalScrollMode = ScrollMode.Auto, HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden, VerticalScrollMode = ScrollMode.Disabled });
@@ -950,62 +950,62 @@ internal sealed class TaskPane : UserControl
         // Maps each TaskNowKind to one effect. Kinds not listed here do nothing.
         switch (action.Kind)
         {
-            case TaskNowKind.Complete:
-                // Complete passes the task id and false to SetDoneAsync. ToggleDone goes through
+            case TaskNowKind.Reopen:
+                // Reopen passes the task id and false to SetDoneAsync. MarkDone goes through
                 // the page instead.
                 _ = _store.SetDoneAsync(task.Id, false);
                 break;
-            case TaskNowKind.ToggleDone:
+            case TaskNowKind.MarkDone:
                 _ = _page.ToggleDone(task);
                 break;
-            case TaskNowKind.CopyLink:
-                // CopyLink launches the target when it parses as an absolute URI. Otherwise
+            case TaskNowKind.OpenLink:
+                // OpenLink launches the target when it parses as an absolute URI. Otherwise
                 // nothing happens.
-                if (action.Target is { } linkTarget && Uri.TryCreate(linkTarget, UriKind.Absolute, out var slideUri))
+                if (action.Detail is { } linkTarget && Uri.TryCreate(linkTarget, UriKind.Absolute, out var slideUri))
                     _ = Windows.System.Launcher.LaunchUriAsync(slideUri);
                 break;
             case TaskNowKind.Call:
                 // A call starts only when a target is present. It is passed as the number, with
                 // the task title.
-                if (action.Target is { } phoneNumber)
+                if (action.Detail is { } phoneNumber)
                     PhoneCallsFeature.OpenCallWindow(
                         new Taltedex.Core.PhoneCalls.PhoneStartIntent(phoneNumber, task.Title));
                 break;
-            case TaskNowKind.CopyResult:
+            case TaskNowKind.Share:
                 // Title and notes are joined by a newline and trimmed. For example, title "Plan"
                 // with empty notes copies just "Plan".
                 PageKit.Copy((task.Title + "\n" + task.Notes).Trim());
                 break;
             case TaskNowKind.Answer:
-                // Answer, Ping, Assign and AssignTogether all open the task chat with a fixed
+                // Answer, AskUpdate, AskStart and AskHelp all open the task chat with a fixed
                 // opening line as the note.
                 OpenTaskChat(task, "Answering your question:");
                 break;
-            case TaskNowKind.Ping:
+            case TaskNowKind.AskUpdate:
                 OpenTaskChat(task, "Can you share a quick update on this task?");
                 break;
-            case TaskNowKind.Assign:
+            case TaskNowKind.AskStart:
                 OpenTaskChat(task, "Please start on this task and let me know what you need.");
                 break;
-            case TaskNowKind.AssignTogether:
+            case TaskNowKind.AskHelp:
                 OpenTaskChat(task, "Help me with this: ask me which parts you should take, then start them.");
                 break;
-            case TaskNowKind.Open:
-                // Open checks in order: a made row with that Ref, then an existing local file,
+            case TaskNowKind.OpenFile:
+                // OpenFile checks in order: a made row with that Ref, then an existing local file,
                 // then an http or https link. Anything else is fetched as a gateway file built
                 // from the target.
-                if (!string.IsNullOrWhiteSpace(action.Target))
+                if (!string.IsNullOrWhiteSpace(action.Detail))
                 {
                     // A made file row or a local file opens here; an http(s) link opens in the browser.
-                    if (task.Made.FirstOrDefault(m => m.Ref == action.Target) is { } made)
+                    if (task.Made.FirstOrDefault(m => m.Ref == action.Detail) is { } made)
                         _ = OpenMadeDocumentAsync(task, made);
-                    else if (System.IO.File.Exists(action.Target))
-                        _ = Attachments.MediaActions.OpenAsync(action.Target!, System.IO.Path.GetFileName(action.Target!));
-                    else if (Uri.TryCreate(action.Target, UriKind.Absolute, out var u)
+                    else if (System.IO.File.Exists(action.Detail))
+                        _ = Attachments.MediaActions.OpenAsync(action.Detail!, System.IO.Path.GetFileName(action.Detail!));
+                    else if (Uri.TryCreate(action.Detail, UriKind.Absolute, out var u)
                              && (u.Scheme == "http" || u.Scheme == "https"))
                         _ = Windows.System.Launcher.LaunchUriAsync(u);
                     else
-                        _ = OpenMadeDocumentAsync(task, new TodoMade("", System.IO.Path.GetFileName(action.Target), "file", action.Target, task.Helper));
+                        _ = OpenMadeDocumentAsync(task, new TodoMade("", System.IO.Path.GetFileName(action.Detail), "file", action.Detail, task.Helper));
                 }
                 break;
         }
@@ -1054,7 +1054,7 @@ internal sealed class TaskPane : UserControl
         try
         {
             // Any exception from the gateway is swallowed, and the local fallback below is used.
-            html = await _store.Api.GetTaskPageHtmlAsync(task.Id, bots);
+            html = await _store.Api.GetTaskPageHtmlAsync(task.Id);
         }
         catch (Exception)
         {
@@ -1268,9 +1268,9 @@ internal sealed class TaskPane : UserControl
             panel.Children.Add(PageKit.Text("· watched by " + PageKit.BotName(watcher), 14, color: PageKit.Secondary));
         // The bot state, when there is one, is coloured by its tone, with blue for anything not
         // green or red.
-        if (TodoViews.BotState(task, false) is (var botState, var botStateTone))
+        if (TodoViews.BotState(task) is (var botState, var botStateTone))
         {
-            var bots = botStateTone switch { TodoTone.Green => PageKit.Green, TodoTone.Red => PageKit.Red, _ => PageKit.Blue };
+            var bots = botStateTone switch { TodoTone.Ready => PageKit.Green, TodoTone.Overdue => PageKit.Red, _ => PageKit.Blue };
             panel.Children.Add(PageKit.Text("· " + botState, 14, color: ThemeService.Ink(bots)));
         }
         // Only an unassigned task says "assign" — a task someone is already on reads plainly.

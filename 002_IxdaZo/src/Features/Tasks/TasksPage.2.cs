@@ -327,7 +327,7 @@ public sealed partial class TasksPage
                     Background = PageKit.Brush("HQListSoftCardBrush"),
                     BorderBrush = PageKit.Brush("HQListSoftCardStrokeBrush"),
                     BorderThickness = new Thickness(1),
-                    CornerRadius = new CornerRadius(Features.Settings.ThemeService.State.ShapeRadius(ShapeRole.ListItem, 12)),
+                    CornerRadius = new CornerRadius(Features.Settings.ThemeService.State.ShapeRadius(ShapeRole.Card, 12)),
                     Padding = new Thickness(10, 2, 10, 8),
                     Margin = new Thickness(0, 4, 0, 8),
                 });

@@ -49,7 +49,7 @@ if(on){
 // Looking wins. Otherwise "Last checked" appears only when RanAt is non-empty and Moment parses
 // it. A missing or unparseable time falls back to the bot names alone.
 var line=looking?"Looking through your recent activity…"
-:page.RanAt is { Length:>0} at&&Moment(at) is not null?$"Suggested by {availability} · Last checked {TodoWords.Ago(at,now,Zone)}"
+:page.LastRunAt is { Length:>0} at&&Moment(at) is not null?$"Suggested by {availability} · Last checked {TodoWords.Ago(at,now,Zone)}"
 :$"Suggested by {availability}";
 copy.Children.Add(Text(line,12,false,Secondary,true));
 }else copy.Children.Add(Text(Taltedex.Core.Tasks.TodoSettingsCopy.IdeasFooter(availability),12,false,Secondary,true));
@@ -68,7 +68,7 @@ actions.Children.Add(look);
 var settings=Quiet("Settings…",()=>TasksSettingsDialog.PresentAsync(XamlRoot,store,ideas));
 actions.Children.Add(settings);
 }else{
-var turnOn=Push("Turn On Ideas",()=>_=ideas.SetOnAsync(true,store),prominent:true);
+var turnOn=Push("Turn On Ideas",()=>_=ideas.SetOnAsync(true,store),accent:true);
 turnOn.IsEnabled=!store.ReadOnlyGateway;
 actions.Children.Add(turnOn);
 }
@@ -83,7 +83,7 @@ if(!on)return;
 if(pending.Count==0){
 // The empty text switches to a looking message while a run is in flight, so an empty list isn't
 // read as "nothing found".
-var empty=Text(looking?"Looking through recent activity…":TodoViews.EmptyText(TodoView.Suggested),14,false,Secondary,true);
+var empty=Text(looking?"Looking through recent activity…":TodoViews.EmptyText(TodoView.Suggested, null),14,false,Secondary,true);
 empty.Margin=new Microsoft.UI.Xaml.Thickness(4,16,4,0);
 _list.Children.Add(empty);
 return;
@@ -108,11 +108,11 @@ if(expanded&&!string.IsNullOrWhiteSpace(item.Help))card.Children.Add(Text($"{Kan
 if(expanded){var from=!string.IsNullOrWhiteSpace(item.Source)?item.Source:item.From?.Line(now,Zone);if(!string.IsNullOrWhiteSpace(from))card.Children.Add(Text($"From {from}",11.5,false,Tertiary,true));}
 var row=new Microsoft.UI.Xaml.Controls.StackPanel{Orientation=Microsoft.UI.Xaml.Controls.Orientation.Horizontal,Spacing=8};
 // Add is always offered; an idea the bot can't help with gets no "Let ... Start" button.
-var add=Push("Add",()=>_=ideas.AddAsync(item,approve:false,store),prominent:!item.BotHelps);add.IsEnabled=!store.ReadOnlyGateway;
+var add=Push("Add",()=>_=ideas.AddAsync(item,letBotStart:false,store),accent:!item.BotHelps);add.IsEnabled=!store.ReadOnlyGateway;
 row.Children.Add(add);
 // The approve button appears only when the bot can help, and then it takes the prominent style
 // from Add.
-if(item.BotHelps){var approve=Push("Add & Let "+Kanban.PageKit.BotName(item.Bot??page.Bot)+" Start",()=>_=ideas.AddAsync(item,approve:true,store),prominent:true);approve.IsEnabled=!store.ReadOnlyGateway;row.Children.Add(approve);}
+if(item.BotHelps){var approve=Push("Add & Let "+Kanban.PageKit.BotName(item.Bot??page.Bot)+" Start",()=>_=ideas.AddAsync(item,letBotStart:true,store),accent:true);approve.IsEnabled=!store.ReadOnlyGateway;row.Children.Add(approve);}
 // Dismiss goes through the undo helper rather than straight to the store.
 var dismiss=Quiet("Dismiss",()=>_=DismissIdeaWithUndoAsync(ideas,item));dismiss.IsEnabled=!store.ReadOnlyGateway;row.Children.Add(dismiss);
 card.Children.Add(row);
@@ -182,7 +182,7 @@ var ideasLeft=_ideasStore!=null&&(store.Settings.Ideas.HasValue||_ideasStore.Pag
 var hasBots=Taltedex.Core.Tasks.TodoViews.ShowsBots(store.Tasks);
 // The local Item adds a toggle item tagged with its view. It is checked when the view equals the
 // current one, so at most the matching entries are ticked.
-void Item(TodoView view,string title){var item=new Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem();item.Text=title;item.Tag=view;item.IsChecked=view.Equals(_viewState.View);menu.Items.Add(item);}
+void Item(TodoView view,string title){var item=new Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem();item.Text=title;item.Tag=view;item.IsChecked=view.Equals(_view);menu.Items.Add(item);}
 Item(TodoView.Today,"Today");Item(TodoView.Upcoming,"Upcoming");Item(TodoView.Inbox,"Inbox");
 // The first element of the goals pill decides whether the Goals view is offered.
 if(goals.Item1)Item(TodoView.Goals,"Goals");

@@ -18,8 +18,6 @@ using System.Threading.Tasks;
 using Windows.Foundation;
 using Windows.System;
 using Taltedex.Core.Bots;
-using Taltedex.Core.Boards;
-using Taltedex.Core.Taltedex;
 using Taltedex.Core.Tasks;
 using IxdaZo.Features.Kanban;
 using IxdaZo.Features.Settings;

@@ -8,7 +8,6 @@
  * `PickCircle` and the Select actions.
  */
 using System.Text.Json.Nodes;
-using Taltedex.Core.Gateway;
 using Taltedex.Core.Model;
 using Taltedex.Core.Tasks;
 using Microsoft.UI;

@@ -24,7 +24,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Windows.UI;
-using TaskStatus = Taltedex.Core.Tasks.TaskStatus;
 
 namespace IxdaZo.Features.Tasks;
 
@@ -128,6 +127,59 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
         row.DragOver += (_, e) => OfferDrop(e, task, row, mark);
         row.DragLeave += (_, _) => ClearDropMark();
         row.Drop += async (_, e) => await DropAsync(e, task, mark);
+    }
+
+    /// <summary>A drag lifts the task by its id, for the rows and the week strip's days.</summary>
+    Task LiftAsync(TodoTask task, DragStartingEventArgs e)
+    {
+        _dragging = task.Id;
+        e.Data.SetText(task.Id);
+        e.Data.RequestedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Move;
+        return Task.CompletedTask;
+    }
+
+    /// <summary>A lifted task over another row: the marker shows above or below it, by which half
+    /// of the row the pointer is in.</summary>
+    void OfferDrop(DragEventArgs e, TodoTask target, Border row, Rectangle mark)
+    {
+        if (_dragging is not { } id || id == target.Id) return;
+        e.AcceptedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Move;
+        var under = e.GetPosition(row).Y > row.ActualHeight / 2;
+        _dropPlace.Set(target.Id, under);
+        ShowDropMark(mark, under);
+    }
+
+    /// <summary>The lifted task lands beside the target, in its list, between the target and its
+    /// neighbour on that side.</summary>
+    async Task DropAsync(DragEventArgs e, TodoTask target, Rectangle mark)
+    {
+        ClearDropMark();
+        var under = _dropPlace.TargetId == target.Id && _dropPlace.Under;
+        _dropPlace.Clear();
+        if (_store is not { } store || _dragging is not { } id || id == target.Id) return;
+        _dragging = null;
+        var siblings = TodoSections.Ordered(store.Tasks.Where(t => !t.IsDone && t.Section == target.Section && t.Id != id),
+            store.Settings.Sort, Zone);
+        var at = siblings.FindIndex(t => t.Id == target.Id);
+        var above = under ? target : at > 0 ? siblings[at - 1] : null;
+        var below = under ? (at + 1 < siblings.Count ? siblings[at + 1] : null) : target;
+        await store.MoveAsync([id], target.Section, TodoSections.Position(above, below, DateTimeOffset.Now));
+    }
+
+    /// <summary>Reads the board again, as after a drag ends.</summary>
+    Task LoadAsync() => _store?.RefreshAsync() ?? Task.CompletedTask;
+
+    /// <summary>A check-in row's new day: the task moves and its row leaves the dialog.</summary>
+    void RescheduleNow(TasksStore store, TodoTask task, DateTimeOffset day, Func<Border?> card)
+    {
+        _ = store.RescheduleAsync([task.Id], day, false, true, Zone);
+        Settle(card);
+    }
+
+    /// <summary>A check-in row that was answered leaves the dialog.</summary>
+    static void Settle(Func<Border?> card)
+    {
+        if (card() is { } row) row.Visibility = Visibility.Collapsed;
     }
 
     void ShowDropMark(Rectangle mark, bool under)
@@ -239,7 +291,7 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
     async Task OpenTodayCheckInDialogAsync(TasksStore store, DateTimeOffset now)
     {
         var today = TodoDates.LocalDay(now, Zone);
-        var overdue = store.Tasks.Where(t => t.Status == TaskStatus.Todo && TodoDates.IsOverdue(t.DueAtUtc, t.Priority, now, Zone)).ToList();
+        var overdue = store.Tasks.Where(t => !t.IsDone && TodoDates.Due(t.Due, Zone) is { } due && TodoDates.LocalDay(due.Date, Zone) < today).ToList();
         // "Looks done" tasks are those not done whose offer exists and has not been kept.
         var offers = store.Tasks.Where(t => !t.IsDone && t.Offer is { Kept: false }).ToList();
 
@@ -258,8 +310,8 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
                 // below, before any button can be clicked.
                 var actionCard = (Border?)null;
                 var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
-                actions.Children.Add(PageKit.Quiet("Today", () => RescheduleNow(store, task, B2Actions.MakeTodayTransition(now, Zone), () => actionCard)));
-                actions.Children.Add(PageKit.Quiet("Tomorrow", () => RescheduleNow(store, task, B2Actions.MakeTomorrowTransition(now, Zone), () => actionCard)));
+                actions.Children.Add(PageKit.Quiet("Today", () => RescheduleNow(store, task, now, () => actionCard)));
+                actions.Children.Add(PageKit.Quiet("Tomorrow", () => RescheduleNow(store, task, now.AddDays(1), () => actionCard)));
                 // Marking done is not awaited, and the row stays in the dialog until the page
                 // re-renders.
                 actions.Children.Add(PageKit.Quiet("Done", () => _ = store.SetDoneAsync(task.Id, true)));
@@ -283,8 +335,8 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
                 var offerCard = (Border?)null;
                 // The offer is cleared first, and the task is marked done only after that call
                 // completes.
-                actions.Children.Add(PageKit.Push("Mark Done", async () => { await store.ClearOfferOutsideSelectionAsync(new[] { task.Id }, () => offerCard); await store.SetDoneAsync(task.Id, true); }, commit: true));
-                actions.Children.Add(PageKit.Quiet("Keep Open", () => _ = store.KeepOfferAsync(new[] { task.Id }, () => offerCard)));
+                actions.Children.Add(PageKit.Push("Mark Done", async () => { Settle(() => offerCard); await store.SetDoneAsync(task.Id, true); }, accent: true));
+                actions.Children.Add(PageKit.Quiet("Keep Open", () => { Settle(() => offerCard); _ = store.KeepTaskOpenAsync(task.Id); }));
                 row.Children.Add(actions);
                 offerCard = PageKit.Card(row, 8);
                 panel.Children.Add(offerCard);

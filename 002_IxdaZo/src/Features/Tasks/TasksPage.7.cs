@@ -7,9 +7,6 @@
  * dismissals raise a six-second Undo notice, while deletion asks for confirmation first and closes
  * the pane if it shows the doomed task.
  */
-using Taltedex.Api;
-using Taltedex.Core.Agents;
-using Taltedex.Core.Logging;
 using Taltedex.Core.Model;
 using Taltedex.Core.Tasks;
 using IxdaZo.Features.Kanban;
@@ -70,20 +67,20 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
                 }
                 // Setup rows are worked out against now and Zone, so the same offer can read
                 // differently depending on the day it is shown.
-                var setup = GoalOffers.SetupRows(o, now, Zone);
+                var setup = o.Plan is { } plan ? GoalOffers.SetupRows(plan, now, Zone) : [];
                 if (setup.Count > 0)
                 {
                     content.Children.Add(PageKit.Text("Also sets", 12, true, PageKit.Secondary, true));
                     foreach (var r in setup) content.Children.Add(PageKit.Text($"{r.Label}: {r.Value}", 12, false, null, true));
                 }
-                if (o.Milestones.Count > 0)
+                if (o.Plan?.Milestones is { Count: > 0 } milestones)
                 {
                     // At most three milestones are listed; with 5 the card shows three rows and
                     // then "2 more milestones ›".
-                    foreach (var ms in o.Milestones.Take(3))
+                    foreach (var ms in milestones.Take(3))
                         content.Children.Add(PageKit.Text($"□  {ms.Title}", 12.5, false, null, true));
-                    if (o.Milestones.Count > 3)
-                        content.Children.Add(PageKit.Text($"{o.Milestones.Count - 3} more milestones ›", 12, false, PageKit.Secondary, true));
+                    if (milestones.Count > 3)
+                        content.Children.Add(PageKit.Text($"{milestones.Count - 3} more milestones ›", 12, false, PageKit.Secondary, true));
                 }
             }
 
@@ -120,7 +117,7 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
                 var b2 = b;
                 // The answer task is discarded, so the click handler returns at once while the
                 // store call runs.
-                var btn = PageKit.Push(b.Label, () => _ = HandleOfferAsync(store, o, b2.Action), primary: b.Primary);
+                var btn = PageKit.Push(b.Label, () => _ = HandleOfferAsync(store, o, b2.Action), accent: b.Primary);
                 // A destructive button that is not primary is drawn with the secondary brush,
                 // which sets it apart from the accept choices.
                 if (b.Destructive && !b.Primary) btn.Foreground = PageKit.Secondary;
@@ -143,22 +140,20 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
     async Task HandleOfferAsync(TasksStore store, TodoOffer offer, TodoOfferAction action)
     {
         // A null answer means nothing was recorded, so no notice or Undo is offered.
-        var answer = await store.AnswerOfferAsync(offer.Id, action, true, true, true);
+        var answer = await store.AnswerOfferAsync(offer.Id, action);
         if (answer is null) return;
-        // Only the four accept variants and Dismiss raise a notice; any other action, Undo
+        // Only the two accept variants and Decline raise a notice; any other action, Undo
         // included, finishes silently.
         switch (action)
         {
             case TodoOfferAction.Accept:
-            case TodoOfferAction.AcceptAndChat:
-            case TodoOfferAction.AcceptDirect:
-            case TodoOfferAction.AcceptAndMilestones:
+            case TodoOfferAction.AcceptNoList:
                 _notice.Show("Offer accepted.",
-                    6, null, "Undo", () => _ = store.AnswerOfferAsync(offer.Id, TodoOfferAction.Undo, true, true, true));
+                    6, null, "Undo", () => _ = store.AnswerOfferAsync(offer.Id, TodoOfferAction.Undo));
                 break;
-            case TodoOfferAction.Dismiss:
+            case TodoOfferAction.Decline:
                 _notice.Show("Offer dismissed.",
-                    6, null, "Undo", () => _ = store.AnswerOfferAsync(offer.Id, TodoOfferAction.Undo, true, true, true));
+                    6, null, "Undo", () => _ = store.AnswerOfferAsync(offer.Id, TodoOfferAction.Undo));
                 break;
         }
     }
@@ -260,15 +255,15 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
             case GoalsAddAction.NewGoal:
                 NewGoal();
                 return;
-            case GoalsAddAction.OfferAddOn:
+            case GoalsAddAction.UpdateAddOn:
                 _ = UpdateGoalsAddOnAsync(_store);
                 return;
         }
         // A start time is passed only in the Today view; other views pass null.
         NewTodoDialog.PresentAsync(XamlRoot, _store, _view.ListId,
-            now: _view == TodoView.Today ? DateTimeOffset.Now : null,
+            startDay: _view == TodoView.Today ? DateTimeOffset.Now : null,
             // A helped task opens the helper's chat.
-            onOpenHelperChat: made =>
+            created: made =>
             {
                 var helper = made?.Helper;
                 if (helper is null) return;
@@ -291,7 +286,7 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
             copy.TextAlignment = TextAlignment.Center;
             AutomationProperties.SetAutomationId(copy, "goals.empty");
             empty.Children.Add(copy);
-            var action = PageKit.Push("New Goal", NewGoal, primary: true);
+            var action = PageKit.Push("New Goal", NewGoal, accent: true);
             action.HorizontalAlignment = HorizontalAlignment.Center;
             action.IsEnabled = !store.ReadOnlyGateway;
             AutomationProperties.SetAutomationId(action, "goals.empty.new");

@@ -90,13 +90,13 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
             detail.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = " · ",
                 Foreground = PageKit.Secondary });
 
-            // At risk reads orange, behind reads red, and anything else green — the words
+            // Behind reads orange, late reads red, and anything else green — the words
             // say it too, so the colour alone never carries it.
             detail.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = pace.Words,
                 Foreground = pace.Tone switch
                 {
-                    GoalPaceTone.AtRisk => PageKit.Solid(PageKit.Orange),
-                    GoalPaceTone.Behind => PageKit.Brush("HQRedBrush"),
+                    GoalPaceTone.Behind => PageKit.Solid(PageKit.Orange),
+                    GoalPaceTone.Late => PageKit.Brush("HQRedBrush"),
                     _ => PageKit.Solid(PageKit.Green),
                 } });
         }
@@ -299,7 +299,7 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
             return submenu;
         }
 
-        if (choice.Kind == GoalChoiceKind.Open)
+        if (choice.Kind == GoalChoiceKind.OpenGoal)
             return Item(choice.Title, "\uE8A7",
                 () =>
                 {
@@ -315,7 +315,7 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
                     }
                 });
 
-        if (choice.Kind == GoalChoiceKind.Standalone)
+        if (choice.Kind == GoalChoiceKind.NoGoal)
             return Item(choice.Title, "\uE738", () => SetGoalAsync(store, task.Id, null, null));
 
         // Every remaining kind becomes a toggle checked from Ticked; only Goal choices get an

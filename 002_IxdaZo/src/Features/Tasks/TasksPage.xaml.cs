@@ -116,7 +116,7 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
             };
             // Under high contrast the icon takes the same ink as the label so the button reads as
             // one colour.
-            if (ContrastPair(ContrastTheme.Surface.Control) is { } controlPair)
+            if (ContrastPair(ContrastTheme.Surface.Pill) is { } controlPair)
             {
                 icon.Foreground = controlPair.ink;
                 ContrastPill(add, "Button", "", controlPair, label);
@@ -177,9 +177,9 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
         var name = store.Sections.FirstOrDefault(s => s.Id == id)?.Name ?? "List";
         foreach (var item in TodoListCopy.Menu(Math.Max(position, 0), store.Sections.Count))
         {
-            // Favorite becomes a pin action followed by a separator rather than a glyph-and-action
+            // The divider becomes a pin action followed by a separator rather than a glyph-and-action
             // button, and skips the rest of the loop.
-            if (item == TodoListMenuItem.Favorite)
+            if (item == TodoListMenuItem.Divider)
             {
                 flyout.Items.Add(Features.QuickActions.FavoritesPinAction.ForTaskView(
                     TodoView.List(id).Key, name, null));
@@ -187,21 +187,21 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
                 continue;
             }
             // The Action cast on the first arm gives every arm one type. The tasks from the async
-            // calls are dropped, so the menu does not wait for them. Move Up and Move Down shift
+            // calls are dropped, so the menu does not wait for them. Move Left and Move Right shift
             // the section by -1 and +1.
             var (glyph, run) = item switch
             {
-                TodoListMenuItem.Edit => ("\uE9E9", (Action)(() => EditListAsync(id))),
+                TodoListMenuItem.EditList => ("\uE9E9", (Action)(() => EditListAsync(id))),
                 TodoListMenuItem.Rename => ("\uE8AC", () => RenameListAsync(id)),
-                TodoListMenuItem.MoveUp => ("\uE72B", () => store.MoveSectionAsync(id, -1)),
-                TodoListMenuItem.MoveDown => ("\uE72A", () => store.MoveSectionAsync(id, 1)),
+                TodoListMenuItem.MoveLeft => ("\uE72B", () => store.MoveSectionAsync(id, -1)),
+                TodoListMenuItem.MoveRight => ("\uE72A", () => store.MoveSectionAsync(id, 1)),
                 _ => ("\uE74D", () => DeleteListAsync(id)),
             };
             var button = Item(TodoListCopy.Title(item), glyph, run);
-            // The id comes from the enum name in lower case, e.g. MoveUp gives
-            // tasks.list-menu.moveup.
+            // The id comes from the enum name in lower case, e.g. MoveLeft gives
+            // tasks.list-menu.moveleft.
             AutomationProperties.SetAutomationId(button, "tasks.list-menu." + item.ToString().ToLowerInvariant());
-            if (item == TodoListMenuItem.Delete) button.Foreground = PageKit.Critical;
+            if (item == TodoListMenuItem.DeleteList) button.Foreground = PageKit.Critical;
             flyout.Items.Add(button);
         }
         return flyout;
@@ -253,7 +253,7 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
         // A read-only gateway gets an error notice before any dialog opens.
         if (store.ReadOnlyGateway)
         {
-            _notice.Show("Changes are off for this gateway.", kind: InfoBarSeverity.Error);
+            _notice.Show("Changes are off for this gateway.");
             return;
         }
         var name = await AskNameAsync("New List",
@@ -289,7 +289,7 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
         // A refusal is shown as an error notice, and no editor opens.
         if (TaskListEditModel.Refusal(store, id) is { } reason)
         {
-            _notice.Show(reason, kind: InfoBarSeverity.Error);
+            _notice.Show(reason);
             return;
         }
 
@@ -324,13 +324,22 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
     }
 
     /// <summary>
-    /// Secondary and Accent share one grey, and any tone not listed falls to another grey.
+    /// Working and Ready share one grey, and any tone not listed falls to another grey.
     /// </summary>
+    /// <summary>The count a view's pill shows: its open tasks; for Goals the goals under way, for
+    /// Suggested the ideas waiting.</summary>
+    int? PillCount(TasksStore store, TodoView view)
+    {
+        if (view == TodoView.Goals) return store.Goals.Count(g => g.State == GoalState.Active);
+        if (view == TodoView.Suggested) return _ideasStore?.VisibleIdeas.Count;
+        return TodoViews.OpenCount(store.Tasks, view, store.Sections, DateTimeOffset.Now, Zone);
+    }
+
     static Windows.UI.Color ToneColor(TodoTone tone) => tone switch
     {
-        TodoTone.Warning => PageKit.Rgb(217, 119, 6),
-        TodoTone.Critical => PageKit.Red,
-        TodoTone.Secondary or TodoTone.Accent => PageKit.Rgb(110, 110, 115),
+        TodoTone.NeedsYou => PageKit.Rgb(217, 119, 6),
+        TodoTone.Overdue => PageKit.Red,
+        TodoTone.Working or TodoTone.Ready => PageKit.Rgb(110, 110, 115),
         _ => PageKit.Rgb(142, 142, 147),
     };
 

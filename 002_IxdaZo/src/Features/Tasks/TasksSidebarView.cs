@@ -78,9 +78,9 @@ internal sealed class TasksSidebarView : UserControl
             TodoViews.OpenCount(store.Tasks, TodoView.Inbox, sections, now, zone), null, current, ViewFavoriteMenu(TodoView.Inbox, "Inbox"));
         // Goals appears only when GoalsAddOn.Pill says so, and its trailing value is that pill
         // rather than an open count.
-        if (goalsPill.show)
+        if (goalsPill.Available)
             AddNavRow(TodoView.Goals, "Goals", GlyphForSymbol("smallcircle.filled.circle"), PageKit.Solid(PageKit.Green),
-                goalsPill.pill, null, current, ViewFavoriteMenu(TodoView.Goals, "Goals"));
+                goalsPill.Count, null, current, ViewFavoriteMenu(TodoView.Goals, "Goals"));
 
         // The section is skipped entirely when there are no lists and editing is off; with editing
         // on it shows even when empty so New List stays reachable.

@@ -147,9 +147,9 @@ internal static class TodoCloseCardView
                 });
                 return;
             }
-            // Buttons appear only for a Prompt on a writable snapshot. A read-only Prompt falls
+            // Buttons appear only for a Waiting card on a writable snapshot. A read-only one falls
             // through to the text line, which reads "Still open" if Words returns null.
-            if (resolution.State == TodoCloseCardState.Prompt && !snapshot.ReadOnly)
+            if (resolution.State == TodoCloseCardState.Waiting && !snapshot.ReadOnly)
             {
                 var mark = new Button
                 {
@@ -180,9 +180,9 @@ internal static class TodoCloseCardView
                 Foreground = PageKit.Brush("TextFillColorSecondaryBrush"),
                 VerticalAlignment = VerticalAlignment.Center,
             });
-            // Undo is offered only for a Resolved state whose resolution permits it; any other
+            // Undo is offered only for a Done state whose resolution permits it; any other
             // state shows just the words.
-            if (resolution.State == TodoCloseCardState.Resolved && resolution.Undo)
+            if (resolution.State == TodoCloseCardState.Done && resolution.Undo)
             {
                 var undo = new HyperlinkButton
                 {
@@ -192,7 +192,7 @@ internal static class TodoCloseCardView
                     FontSize = 12,
                 };
                 AutomationProperties.SetAutomationId(undo, "chat.todo-close.undo");
-                undo.Click += (_, _) => _ = RunActionAsync(TodoCloseCardAction.Undo);
+                undo.Click += (_, _) => _ = RunActionAsync(TodoCloseCardAction.Reopen);
                 _footer.Children.Add(undo);
             }
         }
@@ -215,7 +215,7 @@ internal static class TodoCloseCardView
                     case TodoCloseCardAction.KeepOpen:
                         await store.KeepTaskOpenAsync(_payload.TaskId);
                         break;
-                    case TodoCloseCardAction.Undo:
+                    case TodoCloseCardAction.Reopen:
                         // NoteReopened runs only when SetDoneAsync reports true, so a failed
                         // reopen leaves the recorded states unchanged.
                         if (await store.SetDoneAsync(_payload.TaskId, false))
