@@ -86,4 +86,21 @@ public sealed class CapabilitiesTests
         Assert.Empty((await pages.ListAsync("default"))!);
         Assert.Equal(404, (await pages.FetchAssetAsync(PluginDashboardPage.AssetPath(page.Name, page.Entry, "default"), Signed.Wait)).Status);
     }
+
+    [Fact]
+    public void AToolsLevelSurvivesBeingSwitchedOffAndBackOn()
+    {
+        var tools = new[] { "read", "write" };
+        System.Text.Json.Nodes.JsonNode Save(System.Text.Json.Nodes.JsonNode entry, string[] off, McpToolPermission read) =>
+            McpToolFilter.SetLevels(McpToolFilter.SetDisabled(entry, off, tools), new Dictionary<string, McpToolPermission> { ["read"] = read });
+
+        var asking = Save(System.Text.Json.Nodes.JsonNode.Parse("""{"command":"x"}""")!, [], McpToolPermission.NeedsApproval);
+        var off = Save(asking, ["read"], McpToolPermission.Blocked);
+        Assert.Equal((McpToolPermission.Blocked, McpToolPermission.NeedsApproval, McpToolPermission.AlwaysAllow),
+            (McpToolFilter.PermissionFor(off, "read"), McpToolFilter.StoredLevel(off, "read"), McpToolFilter.Permissions(off, tools)["write"]));
+
+        var back = Save(off, [], McpToolFilter.StoredLevel(off, "read"));
+        Assert.Equal(McpToolPermission.NeedsApproval, McpToolFilter.PermissionFor(back, "read"));
+        Assert.Null(Save(back, [], McpToolPermission.AlwaysAllow)["tools"]);
+    }
 }

@@ -38,6 +38,43 @@ public sealed class WorkspaceTests
         Assert.Equal("/etc/hostname is outside the gateway's workspace.", ChatWorkspace.Reason(outside));
     }
 
+    sealed class Reader(ChatWorkspace workspace, string folder) : IInspectorFilesReader
+    {
+        public Task<List<WorkspaceEntry>> ListAsync(string directory, CancellationToken ct) => workspace.ListAsync(directory, ct);
+        public Task<WorkspaceFileText> ReadTextAsync(string path, CancellationToken ct) => workspace.ReadTextAsync(path, ct);
+        public async Task<string> DownloadAsync(WorkspaceEntry entry, CancellationToken ct)
+        {
+            var target = Path.Combine(folder, entry.Name);
+            await workspace.DownloadAsync(entry.Path, target, ct);
+            return target;
+        }
+    }
+
+    [Fact]
+    public async Task TheChatsFilesTabShowsTextInPlaceAndHandsAPictureOnAsADownloadedCopy()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        await using var client = await Signed.InAsync(gw.Url);
+        await File.WriteAllTextAsync(Path.Combine(gw.Workspace, "plan.md"), "1. ship");
+        await File.WriteAllBytesAsync(Path.Combine(gw.Workspace, "chart.png"), [0x89, (byte)'P', (byte)'N', (byte)'G', 0, 1, 2]);
+        var reader = new Reader(new ChatWorkspace(new SessionWorkspaceRest(client.Session), "default"), Signed.TempDir());
+        var flow = new InspectorFilesFlow(() => gw.Workspace, () => reader, post => post());
+        string? opened = null;
+        flow.OpenExternally += (path, _) => opened = path;
+
+        flow.Attach();
+        await Signed.Until(() => flow.Content is InspectorFilesContent.Listing, "the chat folder's listing");
+        var listing = (InspectorFilesContent.Listing)flow.Content;
+        flow.Open(listing.Rows.Single(e => e.Name == "plan.md"));
+        await Signed.Until(() => flow.Content is InspectorFilesContent.Text, "the text");
+        Assert.Equal("1. ship", ((InspectorFilesContent.Text)flow.Content).File.Text);
+        flow.Back();
+        flow.Open(listing.Rows.Single(e => e.Name == "chart.png"));
+
+        await Signed.Until(() => opened != null, "the downloaded picture");
+        Assert.Equal(await File.ReadAllBytesAsync(Path.Combine(gw.Workspace, "chart.png")), await File.ReadAllBytesAsync(opened!));
+    }
+
     [Fact]
     public async Task TheChangesPageShowsStagedAndUnstagedEditsApartLeavesOutBuildNoiseAndKnowsAFolderWithoutGit()
     {

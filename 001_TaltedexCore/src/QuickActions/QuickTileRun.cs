@@ -168,6 +168,63 @@ public static class QuickTileRun
     }
 
     /// <summary>
+    /// Runs a routine's steps: the background ones (jobs through <c>runJob</c>, messages through
+    /// <c>send</c>) first, in their order, then the last of the others — the page, chat or tile
+    /// the routine ends on — through <c>open</c>. A step this build can't read, or one that throws,
+    /// counts as failed and the rest still run; cancellation stops the run.
+    /// </summary>
+    public static async Task<RoutineRunResult> RunRoutineAsync(IReadOnlyList<QuickRoutineStep> steps, string name,
+        Func<QuickRoutineStep, CancellationToken, Task<QuickTileSaid>> runJob,
+        Func<QuickRoutineStep, CancellationToken, Task<QuickTileSaid>> send,
+        Func<QuickRoutineStep, CancellationToken, Task> open, CancellationToken ct = default)
+    {
+        int succeeded = 0;
+        var lastError = "";
+        // Only the last foreground step runs, so an earlier page or chat never flashes by first.
+        var foreground = steps.LastOrDefault(s => s.KnownKind is { } k && !k.IsBackground());
+        // The callbacks act on the app's window, so each step resumes where the run began.
+        foreach (var step in steps)
+        {
+            try
+            {
+                if (step.KnownKind is not { } kind)
+                    lastError = QuickTileRules.NewerApp;
+                else if (kind.IsBackground())
+                {
+                    var said = await (kind == QuickRoutineStepKind.RunJob ? runJob : send)(step, ct).ConfigureAwait(true);
+                    if (said is QuickTileSaid.Done) succeeded++;
+                    else if (said is QuickTileSaid.Failed failed) lastError = failed.Words;
+                }
+                // An earlier foreground step is passed over, and counts as done.
+                else if (!ReferenceEquals(step, foreground))
+                    succeeded++;
+            }
+            catch (Exception e) when (e is not OperationCanceledException)
+            {
+                lastError = DidNotGoThrough;
+            }
+        }
+        if (foreground is not null)
+        {
+            try
+            {
+                await open(foreground, ct).ConfigureAwait(true);
+                succeeded++;
+            }
+            catch (Exception e) when (e is not OperationCanceledException)
+            {
+                lastError = DidNotGoThrough;
+            }
+        }
+        var ok = succeeded == steps.Count;
+        var badge = ok ? "Done" : succeeded == 0 ? "Failed" : succeeded + "/" + steps.Count;
+        QuickTileSaid summary = ok
+            ? new QuickTileSaid.Done("Ran " + name)
+            : new QuickTileSaid.Failed(succeeded == 0 ? lastError : badge + " steps of " + name + " ran. " + lastError);
+        return new RoutineRunResult(ok, badge, summary, foreground, succeeded, steps.Count, lastError);
+    }
+
+    /// <summary>
     /// Waits a step, then asks <c>deliver</c>, until it says yes or the tries run out.
     /// </summary>
     public static async Task<bool> DeliverAsync(Func<bool> deliver, int tries = 80,

@@ -58,4 +58,15 @@ public static class ChatActionsProof
         "Regenerate", "Branch in New Chat",
     ];
 
+    /// <summary>The reply's menu as read, each item with whether it is on: the latest reply's rows
+    /// in <see cref="LatestReplyRows"/>' order, each one on; null when it reads right.</summary>
+    public static string MenuReads(IReadOnlyList<(string Text, bool Enabled)> items)
+    {
+        // Items the menu holds beyond the reply's own rows are left out of the order.
+        var rows = items.Where(i => LatestReplyRows.Contains(i.Text)).ToList();
+        if (WalkProof.Order([.. rows.Select(r => r.Text)], LatestReplyRows, "the reply's menu") is { } order) return order;
+        var off = rows.FirstOrDefault(r => !r.Enabled);
+        return off.Text is null ? null : $"{off.Text} is off in the reply's menu";
+    }
+
 }

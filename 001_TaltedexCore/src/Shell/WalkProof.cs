@@ -658,4 +658,41 @@ public static class WalkProof
     /// showing differs from before.</summary>
     public static Press Pressed(bool landed, int actedBefore, int actedAfter) =>
         landed ? Press.Landed : actedAfter == actedBefore ? Press.Missed : Press.Elsewhere;
+
+    /// <summary>The words that mark the extras chat's link exchange: the transcript walk knows its
+    /// list by the reply that holds them.</summary>
+    public const string LinkExchangeMark = "https://example.com/releases/2-4";
+
+    /// <summary>Did the New Chat sheet's row start exactly one chat past the mark, for
+    /// <paramref name="profile"/> and in <paramref name="folder"/>?</summary>
+    public static string NewChatStartedIn(JsonNode fixtureState, int mark, string profile, string folder)
+    {
+        var created = (J.Arr(fixtureState, "rpc") ?? new JsonArray()).OfType<JsonNode>().Skip(Math.Max(0, mark))
+            .Where(c => J.Str(c, "method") == "session.create").ToList();
+        if (created.Count != 1) return $"the row made {created.Count} chats, not 1";
+        var made = J.Str(created[0]["params"], "profile");
+        if (made != profile) return "the row made a chat for " + (made ?? "no bot") + ", not " + profile;
+        var cwd = J.Str(created[0]["params"], "cwd");
+        return cwd == folder ? null : "the row's chat started in " + (cwd ?? "no folder") + ", not " + folder;
+    }
+
+    /// <summary>The open file windows' keys, in one order, so two readings compare as sets.</summary>
+    static List<string> Keys(IEnumerable<string> keys) => keys.Distinct().Order(StringComparer.Ordinal).ToList();
+
+    /// <summary>Did opening <paramref name="key"/> add its window, and only its, to the open ones?</summary>
+    public static string WindowOpened(IReadOnlyList<string> before, IReadOnlyList<string> after, string key) =>
+        before.Contains(key) ? key + "'s window was open already"
+        : Order(Keys(after), Keys(before.Append(key)), "the open file windows");
+
+    /// <summary>Did opening <paramref name="key"/> again bring its window forward, opening no other?</summary>
+    public static string BroughtForward(IReadOnlyList<string> before, IReadOnlyList<string> after, string key) =>
+        !before.Contains(key) ? key + "'s window wasn't open to bring forward"
+        : Order(Keys(after), Keys(before), "the open file windows after opening it again");
+
+    /// <summary>Did closing <paramref name="key"/>'s window close only it, leaving the main window's
+    /// chat as it was?</summary>
+    public static string ClosedKeepingChat(IReadOnlyList<string> before, IReadOnlyList<string> after, string key,
+        string chatBefore, string chatNow) =>
+        Order(Keys(after), Keys(before.Where(k => k != key)), "the open file windows after the close")
+        ?? (chatNow == chatBefore ? null : $"the main window shows {chatNow ?? "no chat"}, not {chatBefore}");
 }

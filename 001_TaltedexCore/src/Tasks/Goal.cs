@@ -8,6 +8,15 @@ namespace Taltedex.Core.Tasks;
 /// </summary>
 public sealed record GoalSource(string Kind, string? Ref = null, string? Label = null)
 {
+    /// <summary>The number set by hand, by you.</summary>
+    public static GoalSource You { get; } = new("you");
+
+    /// <summary>The bot that reads the number, for a bot's source; null otherwise.</summary>
+    public string? Bot => Kind == "bot" ? Ref : null;
+
+    /// <summary>What the number is read from, in words.</summary>
+    public string? What => Label;
+
     /// <summary>
     /// Reads one, or null for one without a kind.
     /// </summary>
@@ -91,6 +100,15 @@ public sealed record GoalReading(double Value, string At, string? Note = null, s
 /// </summary>
 public sealed record GoalReview(string Every, string? At = null, string? NextAt = null)
 {
+    /// <summary>A weekly check-in on one weekday (0 is Sunday) at a clock time ("08:00").</summary>
+    public GoalReview(int day, string time) : this(GoalBots.Weekdays[day].ToLowerInvariant(), time) { }
+
+    /// <summary>The weekday of a weekly check-in, 0 for Sunday; -1 for any other cadence.</summary>
+    public int Day => GoalBots.Weekdays.ToList().FindIndex(d => d.Equals(Every, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>The check-in's clock time.</summary>
+    public string? Time => At;
+
     /// <summary>
     /// Reads one, or null for one without a cadence.
     /// </summary>
@@ -131,6 +149,9 @@ public sealed record GoalReview(string Every, string? At = null, string? NextAt 
 /// </summary>
 public sealed record GoalStands(string Summary, string? Next = null, string? At = null, string? By = null)
 {
+    /// <summary>Where it stands, and what comes next when said.</summary>
+    public string Text => string.IsNullOrWhiteSpace(Next) ? Summary : Summary + " Next: " + Next;
+
     /// <summary>
     /// Reads one, or null for one without a summary.
     /// </summary>

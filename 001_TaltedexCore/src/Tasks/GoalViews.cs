@@ -17,6 +17,10 @@ public static class GoalOffers
     /// <summary>The proposal's plain-words sources for the setup. Empty when the proposal named none.</summary>
     public static IReadOnlyList<string> BuiltOnLines(TodoOffer offer) => offer.Plan?.BuiltOn ?? [];
 
+    /// <summary>A goal's offers, waiting ones first, then those settled.</summary>
+    public static IReadOnlyList<TodoOffer> OnGoal(IEnumerable<TodoOffer> offers, string goalId)
+        => [.. offers.Where(o => o.GoalId == goalId).OrderBy(o => o.IsWaiting ? 0 : 1)];
+
     /// <summary>"1 milestone", "3 milestones".</summary>
     public static string MilestoneCount(int milestones) => milestones == 1 ? "1 milestone" : $"{milestones} milestones";
 
@@ -84,6 +88,47 @@ public sealed class GoalPlanGuard
 /// boundaries stay covered by tests.</summary>
 public static class GoalBots
 {
+    /// <summary>Set when a new goal's lead was asked to draft its plan.</summary>
+    public static bool PendingPlan { get; set; }
+
+    /// <summary>The weekdays a check-in falls on, Sunday first, as cron counts them.</summary>
+    public static readonly IReadOnlyList<string> Weekdays = ["Sunday", "Monday", "Tuesday", "Wednesday", "Thursday", "Friday", "Saturday"];
+
+    /// <summary>The clock times a check-in is offered at.</summary>
+    public static readonly IReadOnlyList<string> ReviewTimes = ["08:00", "09:00", "12:00", "17:00", "20:00"];
+
+    /// <summary>"08:00" as "8:00 AM".</summary>
+    public static string Time(string clock)
+        => TimeSpan.TryParse(clock, System.Globalization.CultureInfo.InvariantCulture, out var t)
+            ? DateTime.Today.Add(t).ToString("h:mm tt", System.Globalization.CultureInfo.GetCultureInfo("en-US"))
+            : clock;
+
+    /// <summary>"Mondays at 8:00 AM", "Off" without a check-in.</summary>
+    public static string ReviewWords(GoalReview? review)
+    {
+        if (review is null) return "Off";
+        var day = review.Day >= 0 ? Weekdays[review.Day] + "s" : review.Every;
+        return review.Time is { Length: > 0 } at ? day + " at " + Time(at) : day;
+    }
+
+    /// <summary>Who keeps the number and when it last moved: "Scout reads it · 3h ago".</summary>
+    public static string? SourceWords(GoalMeasure measure, DateTimeOffset now, Func<string, string> botName, TimeZoneInfo zone)
+    {
+        var when = TodoWords.Ago(measure.At ?? measure.CheckedAt, now, zone);
+        if (measure.EffectiveSource?.Bot is { Length: > 0 } bot)
+            return botName(bot) + " reads it" + (when.Length > 0 ? " · " + when : "");
+        return when.Length > 0 ? "updated " + when : null;
+    }
+
+    /// <summary>A bot's "looks done" word on a live goal, while not answered.</summary>
+    public static GoalDoneOffer? LooksDone(Goal goal)
+        => goal.State == GoalState.Active && goal.Offer is { Kept: false } offer ? offer : null;
+
+    public static string LooksDoneText(GoalDoneOffer offer, Goal goal, Func<string, string> botName)
+        => $"{botName(offer.By)} thinks “{goal.Shown}” is done." + (string.IsNullOrWhiteSpace(offer.Text) ? "" : " " + offer.Text.Trim());
+
+    public static string LooksDoneYes(GoalDoneOffer offer) => "Mark Achieved";
+
     /// <summary>A goal needs your decision while one of its offers waits for an answer.</summary>
     public static bool WaitsForYou(Goal goal, IEnumerable<TodoOffer> offers)
         => offers.Any(o => o.IsWaiting && o.GoalId == goal.Id);

@@ -76,6 +76,10 @@ namespace Taltedex.Core.Tasks
 
         public IReadOnlyList<GoalReading> History { get; init; } = Array.Empty<GoalReading>();
 
+        /// <summary>Who keeps the number: its own source, else the bot that logged the last reading.</summary>
+        public GoalSource? EffectiveSource => Source
+            ?? (History.LastOrDefault()?.By is { Length: > 0 } by && by != "you" ? new GoalSource("bot", by) : null);
+
         public static GoalMeasure From(JsonNode? n)
         {
             // A missing or non-object node yields null, so callers must check the result.

@@ -18,6 +18,9 @@ public sealed record TodoOfferTask(
     string? Milestone = null,
     string? Notes = null)
 {
+    /// <summary>The bot that would take the task: its own, else the offering bot; none for yours.</summary>
+    public string? BotFor(TodoOffer offer) => Who == "me" ? null : Bot ?? offer.By;
+
     public static TodoOfferTask? From(JsonNode? n)
     {
         if (n is not JsonObject) return null;

@@ -1329,8 +1329,8 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
     void Compose_Click(object sender, RoutedEventArgs e)
     {
         // The new-chat sheet is opened for the filtered bot, or with no bot when nothing is
-        // filtered.
-        if (Store is { } store) NewChatSheet.Show(XamlRoot, store.BotFilter, true);
+        // filtered; whether it asks for a project first is the Chat setting's.
+        if (Store is { } store) NewChatSheet.Show(XamlRoot, store.BotFilter, Taltedex.Core.Settings.ChatPrefs.NewChatAsksProject);
     }
 
     void Refresh_Click(object sender, RoutedEventArgs e) => Store?.RefreshAsync();

@@ -37,7 +37,7 @@ internal static partial class ProofWalks
         var stored = await client.BotChatIdAsync(settingsBot);
 
         Navigator.Go(new ChatDestination(settingsBot.Name, stored, settingsBot.DisplayName, ""));
-        var chat = await Until(() => Frame.Content as ChatPage, "Taltedex's own chat", seconds: 20);
+        var chat = await Until(() => ChatPage.Current is { IsLoaded: true } c ? c : null, "Taltedex's own chat", seconds: 20);
         // Gives the chat page time to settle before its controls are looked up.
         await Task.Delay(800);
 
@@ -83,32 +83,16 @@ internal static partial class ProofWalks
 
             // Wait out any earlier turn first; otherwise the busy check after sending could see
             // the old turn and pass too early.
-            await Until(() =>
-            {
-                if (chat.Client is null || chat.ChatId is null) return null;
-                // Waits synchronously inside the Until predicate.
-                var on = chat.Client.IsChatBusyAsync(chat.ChatId).GetAwaiter().GetResult();
-                return on ? null : chat;
-            }, "the chat to be idle", seconds: 20);
+            await Until(() => !chat.IsBusy ? chat : null, "the chat to be idle", seconds: 20);
             // Cleared before sending, so the counts and handed[0] below belong only to this turn.
             lock (handed) handed.Clear();
             lock (voiceLog) voiceLog.Clear();
             chat.AutomationSend("Read this back");
             // This only sees the turn start (busy). The end is awaited separately after the voice
             // opens.
-            await Until(() =>
-            {
-                if (chat.Client is null || chat.ChatId is null) return null;
-                var on = chat.Client.IsChatBusyAsync(chat.ChatId).GetAwaiter().GetResult();
-                return on ? chat : null;
-            }, "the stand-in's reply to be read", seconds: 30);
+            await Until(() => chat.IsBusy ? chat : null, "the stand-in's reply to be read", seconds: 30);
             await Until(() => center.ReadingReplies ? center : null, "the voice to speak", seconds: 15);
-            await Until(() =>
-            {
-                if (chat.Client is null || chat.ChatId is null) return null;
-                var done = !chat.Client.IsChatBusyAsync(chat.ChatId).GetAwaiter().GetResult();
-                return done ? chat : null;
-            }, "the turn to end", seconds: 20);
+            await Until(() => !chat.IsBusy ? chat : null, "the turn to end", seconds: 20);
             // Gives the reading time to reach the handed list. handed[0] throws if nothing was
             // handed, which fails the walk.
             await Task.Delay(800);

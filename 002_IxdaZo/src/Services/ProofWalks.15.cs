@@ -36,9 +36,9 @@ internal static partial class ProofWalks
         // drawn.
         if (chip is null || !(chip.ActualWidth > 0)) return "no Working count is drawn";
         var whole = ChipWords(page);
-        // Either form of the text for a count of 1 is accepted, with or without span.
-        if (whole != SessionsHeaderRow.CountText(SessionStatusChip.Working, 1)
-            && whole != SessionsHeaderRow.CountText(SessionStatusChip.Working, 1, span: false)) return $"the Working count says \"{whole}\"";
+        // Either form of the text for a count of 1 is accepted, with or without its words.
+        if (whole != SessionsHeaderRow.CountText(SessionStatusChip.Working, 1, words: true)
+            && whole != SessionsHeaderRow.CountText(SessionStatusChip.Working, 1, words: false)) return $"the Working count says \"{whole}\"";
         var at = chip.TransformToVisual(pane).TransformPoint(new Point());
         var right = at.X + chip.ActualWidth;
         // The list's inner right edge is its width minus right padding and border. With width 320,
@@ -63,6 +63,32 @@ internal static partial class ProofWalks
     /// <summary>Proof walk: the settings file buttons.</summary>
     private static void RegisterSettingsFileWalks() =>
         Automation.NamedWalks["settings-file"] = SettingsFileAsync;
+
+    /// <summary>The settings file walk, with the file pickers replaced: an export is kept in
+    /// memory for the steps to read, and an import opens the file the steps hand over. The pickers
+    /// are put back however the steps end.</summary>
+    private static async Task SettingsFileAsync(Func<string, Task> shot)
+    {
+        var client = AppState.Client ?? throw new InvalidOperationException("not signed in");
+        var url = client.Session.Address.ToString();
+        // A fresh folder for each run keeps the files the steps write from earlier runs'.
+        var folder = Path.Combine(Path.GetTempPath(), "hq-walk-settings", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        (string Name, byte[] Data)? saved = null;
+        string? picked = null;
+        SettingsFileUi.SaveOverride = (name, data) => { saved = (name, data); return Task.FromResult(true); };
+        SettingsFileUi.PickOverride = async () =>
+            new PickedSettingsFile(picked is null ? null! : await File.ReadAllBytesAsync(picked));
+        try
+        {
+            await SettingsFileStepsAsync(shot, client, url, folder, () => saved, path => picked = path);
+        }
+        finally
+        {
+            SettingsFileUi.SaveOverride = null;
+            SettingsFileUi.PickOverride = null;
+        }
+    }
 
     private static async Task SettingsFileStepsAsync(Func<string, Task> shot, TaltedexClient client,
         string url, string folder, Func<(string Name, byte[] Data)?> saved, Action<string> pick)
@@ -145,7 +171,7 @@ internal static partial class ProofWalks
         // Two stars and one recent are seeded so the confirmation can be checked against those
         // counts.
         models.SetFavorites(new[] { "quavavan::fixture-walk-model-a", "openrouter::fixture-walk-model-b" });
-        models.Remember(new ModelChoice("fixture-walk-model-c", "Fixture Walk C", "quavavan"));
+        models.Remember(new Taltedex.Core.Models.ModelChoice("fixture-walk-model-c", "Fixture Walk C", "quavavan"));
         if (models.Favorites.Count != 2 || models.Recents.Count != 1) throw new InvalidOperationException($"seeded {models.Favorites.Count} stars and {models.Recents.Count} recents, not 2 and 1");
         mark = await StandInMarkAsync(url);
         Invoke(clearModels);
@@ -178,8 +204,8 @@ internal static partial class ProofWalks
         await DialogButtonAsync(ask, "CloseButton");
         await Task.Delay(1000);
         var untouched = await StandIn(url, "/__settings/state");
-        if (SettingsFileWalkProof.NothingWritten(untouched, mark, "Cancel")
-            ?? SettingsFileWalkProof.NoDefaultsRead(untouched, mark, "Cancel") is { } then) throw new InvalidOperationException(then);
+        if ((SettingsFileWalkProof.NothingWritten(untouched, mark, "Cancel")
+            ?? SettingsFileWalkProof.NoDefaultsRead(untouched, mark, "Cancel")) is { } then) throw new InvalidOperationException(then);
         Invoke(reset);
         await DialogButtonAsync(await DialogAsync("Reset All Settings to Defaults?"), "PrimaryButton");
         await Until(() => Find("settings.file-status") as TextBlock is { Text: "Settings reset to Taltedex defaults." } t ? t : null, "“Settings reset to Taltedex defaults.”");
@@ -210,8 +236,8 @@ internal static partial class ProofWalks
         await Task.Delay(1000);
         // The confirm was Cancelled, so neither the settings PATCH nor the defaults read it makes may appear.
         var searchUntouched = await StandIn(url, "/__settings/state");
-        if (SettingsFileWalkProof.NothingWritten(searchUntouched, mark, "Cancel from search")
-            ?? SettingsFileWalkProof.NoDefaultsRead(searchUntouched, mark, "Cancel from search") is { } wrote2) throw new InvalidOperationException(wrote2);
+        if ((SettingsFileWalkProof.NothingWritten(searchUntouched, mark, "Cancel from search")
+            ?? SettingsFileWalkProof.NoDefaultsRead(searchUntouched, mark, "Cancel from search")) is { } wrote2) throw new InvalidOperationException(wrote2);
 
         // Clear Model Favorites through its search card; Cancel keeps the favorite again.
         models.SetFavorites(new[] { "quavavan::fixture-walk-model-a" });

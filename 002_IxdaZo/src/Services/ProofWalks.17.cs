@@ -429,12 +429,31 @@ internal static partial class ProofWalks
 
         // Bounds are mapped into the root's coordinates, so they can be compared with the root's
         // own size.
-        Windows.Foundation.Rect Bounds(FrameworkElement element) =>
-            element.TransformToVisual(root).TransformBounds(new Windows.Foundation.Rect(0, 0, element.ActualWidth, element.ActualHeight));
+        System.Drawing.RectangleF Bounds(FrameworkElement element)
+        {
+            var r = element.TransformToVisual(root).TransformBounds(new Windows.Foundation.Rect(0, 0, element.ActualWidth, element.ActualHeight));
+            return new System.Drawing.RectangleF((float)r.X, (float)r.Y, (float)r.Width, (float)r.Height);
+        }
 
-        Windows.Foundation.Rect Viewport() => new Windows.Foundation.Rect(0, 0, root.ActualWidth, root.ActualHeight);
+        // The viewports on the way from the pill up to the window's root, nearest first: each
+        // scroller's content viewport, the scroll viewer that frames it, then the root itself.
+        IEnumerable<(Taltedex.Core.Shell.TaskPillViewportProof.Boundary, System.Drawing.RectangleF)> Viewports()
+        {
+            for (var cur = VisualTreeHelper.GetParent(presenter); cur is not null; cur = VisualTreeHelper.GetParent(cur))
+            {
+                if (ReferenceEquals(cur, root))
+                {
+                    yield return (Taltedex.Core.Shell.TaskPillViewportProof.Boundary.Root, Bounds(root));
+                    yield break;
+                }
+                if (cur is ScrollContentPresenter content)
+                    yield return (Taltedex.Core.Shell.TaskPillViewportProof.Boundary.ContentViewport, Bounds(content));
+                else if (cur is ScrollViewer scroller)
+                    yield return (Taltedex.Core.Shell.TaskPillViewportProof.Boundary.ScrollViewer, Bounds(scroller));
+            }
+        }
 
-        return Taltedex.Core.Shell.TaskPillViewportProof.InView(Bounds(presenter), Viewport());
+        return Taltedex.Core.Shell.TaskPillViewportProof.InView(Bounds(presenter), Viewports());
     }
 
     /// <summary>The #RRGGBB of an opaque solid brush, or nothing for any other brush or a translucent one.</summary>

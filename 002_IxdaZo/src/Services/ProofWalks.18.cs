@@ -174,12 +174,11 @@ internal static partial class ProofWalks
         var findings = new List<string>();
         void sidebar(string when)
         {
-            findings.Add($"{when}: sidebar " + (shell.SidebarCollapsed == null ? "open"
-                : shell.SidebarCollapsed == true ? "a foot" : "a dot") + ", probe "
-                + (Taltedex.Core.Constants.SidebarWidth.FootProbeWidth(shell.SidebarWidth).ToString() ?? "the foot's fixed 52")
+            var main = (shell.FindName("ContentFrame") as Frame)?.Content as DependencyObject ?? new Border();
+            findings.Add($"{when}: sidebar " + (HasToolbar() ? "open" : "folded")
                 + " at width "
                 + (shell.FindName("SidebarPane") is FrameworkElement p && p.ActualWidth > 0 ? p.ActualWidth.ToString("0") : "none")
-                + $", transcript {InTranscript(shell.MainContent?.Content as DependencyObject ?? new Border(), shell.MainContent?.Content as DependencyObject ?? new Border())}");
+                + $", transcript {InTranscript(main, main)}");
         }
         sidebar("at the kept width");
         // The 200 width is for the walk only. Null in finally restores the kept width even if the
@@ -285,7 +284,7 @@ internal static partial class ProofWalks
     }
 
     /// <summary>
-    /// The host page's user bubble pairs: each BUBBLE judged by its own <see cref="ContrastTheme.Surface.ConstrainedPair"/>
+    /// The host page's user bubble pairs: each BUBBLE judged by its own <see cref="ContrastTheme.Surface.UserBubble"/>
     /// state, bounded by the high-contrast adjustment the TEXT actually holds.
     /// Found absent is a recorded failure, not a vacuous pass.
     /// </summary>
@@ -300,7 +299,7 @@ internal static partial class ProofWalks
         {
             if (b.Child is not TextBlock t || t.Foreground is not SolidColorBrush words || b.Background is not SolidColorBrush paper)
             { fails.Add("Chats · your bubble isn't a solid fill under words"); continue; }
-            string? f = ContrastTheme.Judge("Chats · your bubble", ContrastTheme.Surface.ConstrainedPair,
+            string? f = ContrastTheme.Judge("Chats · your bubble", ContrastTheme.Surface.UserBubble,
                 Rgb(paper.Color), Rgb(words.Color), t.HighContrastAdjustment != ElementHighContrastAdjustment.None, named);
             if (f != null) fails.Add(f);
         }

@@ -27,7 +27,7 @@ internal static partial class ProofWalks
         var lists = await Until(() =>
             Features.Bots.ListsHub.Current is { } c && c.Bots.HasRoster && c.Bots.Bot("ivy") is not null ? c : null, "the roster with Ivy", 30);
         // Pinned to one call, not left to whatever the last walk chose
-        Taltedex.Core.Transcripts.ChatDisplaySettings.Style = Taltedex.Core.Transcripts.ToolCallStyle.CollapsedWords;
+        Taltedex.Core.Transcripts.ChatDisplaySettings.Style = Taltedex.Core.Transcripts.ToolCallStyle.Line;
         // The inspector tab is set to Info here, so Steps showing after the row's click comes from
         // the click and not from a remembered tab.
         Features.Transcript.FilePreferences.Shared.Set("HQMacInspectorTab", Features.Transcript.ChatInspector.Tab.Info.ToString());

@@ -293,18 +293,36 @@ internal static partial class ProofWalks
             "Release review's messages");
         // The transcript list is the one whose items include the link exchange mark, not simply
         // the first ListView.
-        var list = await Until(() => Descendants<ListView>(chat)
-            .FirstOrDefault(l => Items(l).Any(c => c is MessageItem m
-                && m.Message.Text.Contains(Taltedex.Core.Shell.WalkProof.LinkExchangeMark))),
+        var list = await Until(() => Shown(chat).OfType<ListView>()
+            .FirstOrDefault(l => l.Items.OfType<MessageItem>().Any(m => m.Message.Text?.Contains(
+                Taltedex.Core.Shell.WalkProof.LinkExchangeMark, StringComparison.Ordinal) == true)),
             "the transcript");
-        var botName = Items(list).OfType<MessageItem>().First().Display.Context.BotName;
+        var botName = list.Items.OfType<MessageItem>().First().Display.Context.BotName;
         var seen = new HashSet<string>();
-        foreach (var item in Items(list).OfType<MessageItem>())
+        // A message's bubble as drawn: brought into view until its row is realised.
+        async Task<IxdaZo.Controls.MessageView> ViewOfAsync(MessageItem item)
+        {
+            list.ScrollIntoView(item, ScrollIntoViewAlignment.Leading);
+            return await Until(() => Shown(list).OfType<IxdaZo.Controls.MessageView>().FirstOrDefault(v => v.Item == item),
+                "the message's bubble on screen");
+        }
+        // Every word and spoken name a bubble shows goes into what the transcript was seen to show.
+        async Task ReadBubbleAsync(MessageItem item)
+        {
+            var view = await ViewOfAsync(item);
+            await Task.Delay(300);
+            foreach (var e in Shown(view))
+            {
+                if (e is TextBlock { Text.Length: > 0 } t) seen.Add(t.Text);
+                if (AutomationProperties.GetName(e) is { Length: > 0 } name) seen.Add(name);
+            }
+        }
+        foreach (var item in list.Items.OfType<MessageItem>())
             await ReadBubbleAsync(item);
         var shown = Taltedex.Core.Shell.WalkProof.ExtrasShown(seen, botName);
         if (shown != null)
             throw new InvalidOperationException(shown);
-        var linkBubble = Items(list).OfType<MessageItem>()
+        var linkBubble = list.Items.OfType<MessageItem>()
             .FirstOrDefault(i => i.Message.Text.Contains(
                 "https://example.com/releases/2-4", StringComparison.Ordinal))
             ?? throw new InvalidOperationException("no reply holds the link");
@@ -314,7 +332,8 @@ internal static partial class ProofWalks
             "https://example.com/releases/2-4",
             new Uri("https://example.com/releases/2-4"),
             new LinkPreview("Release 2.4 notes", null)).AccessibleName;
-        var chipElement = await Until(() => Descendants<FrameworkElement>(linkBubble)
+        var linkBubbleView = await ViewOfAsync(linkBubble);
+        var chipElement = await Until(() => Shown(linkBubbleView)
             .FirstOrDefault(e => AutomationProperties.GetName(e) == expected),
             "the link chip's fetched title", 20);
         var actualText = AutomationProperties.GetName(chipElement);
@@ -323,11 +342,12 @@ internal static partial class ProofWalks
         if (title != null)
             throw new InvalidOperationException(title);
         await shot("transcript-extras-chip");
-        var tableBubble = Items(list).OfType<MessageItem>()
+        var tableBubble = list.Items.OfType<MessageItem>()
             .FirstOrDefault(i => i.Message.Text.Contains("| Build | Platform |", StringComparison.Ordinal))
             ?? throw new InvalidOperationException("no reply holds the table");
         await ReadBubbleAsync(tableBubble);
-        var expand = await Until(() => Descendants<FrameworkElement>(tableBubble)
+        var tableBubbleView = await ViewOfAsync(tableBubble);
+        var expand = await Until(() => Shown(tableBubbleView)
             .FirstOrDefault(e => AutomationProperties.GetName(e) == "Expand table"),
             "the table's Expand");
         // If the element named "Expand table" is not a Button, this cast throws
@@ -426,7 +446,7 @@ internal static partial class ProofWalks
         if (sent != null)
             throw new InvalidOperationException(sent);
         // The last message is scrolled to the top edge before the final shot.
-        list.ScrollIntoView(Items(list).OfType<MessageItem>().Last(), ScrollIntoViewAlignment.Leading);
+        list.ScrollIntoView(list.Items.OfType<MessageItem>().Last(), ScrollIntoViewAlignment.Leading);
         await Task.Delay(400);
         await shot("transcript-extras");
     }

@@ -263,7 +263,7 @@ internal static partial class ProofWalks
 		{
 			case WalkProof.Press.Landed:
 				return;
-			case WalkProof.Press.OpenedElsewhere:
+			case WalkProof.Press.Elsewhere:
 				throw new InvalidOperationException(WalkProof.OpenedInstead(what, shell.WalkState(), expected));
 			default:
 				AppLog.Note("automation", "walk window-keys: " + what + " unproven by keyboard (the shell never acted on it); calling what the key calls");
@@ -386,6 +386,12 @@ internal static partial class ProofWalks
 		await Until(() => ArtifactFileWindow.OpenKeys.Count == 0 ? shell : null, "the note's window to close");
 	}
 
+	/// <summary>Fetches a gateway file into the walk's own folder, the way a file link's open fetches
+	/// it, and answers the local copy's path.</summary>
+	private static Task<string> FetchFileAsync(Taltedex.Core.TaltedexClient client, string folder, string path, string name,
+		string session, string profile) =>
+		new Taltedex.Core.Attachments.MediaStore(client.Session, folder).GatewayFileAsync(path, name, profile, session);
+
 	/// <summary>Opens a file in its own window and proves the window, its bar and its title.</summary>
 	private static async Task<ArtifactFileWindow> OpenFileWindowAsync(string file, string name, string key)
 	{
@@ -416,7 +422,7 @@ internal static partial class ProofWalks
 		var view = window.Body as ArtifactHtmlView ?? throw new InvalidOperationException(what + " shows no page Preview");
 		// The limit is the preview's own settle limit plus five seconds of grace. PageDrawn judges
 		// whatever phase is left when time runs out.
-		var by = DateTime.UtcNow + PagePreviewLife.SettleLimit + TimeSpan.FromSeconds(5);
+		var by = DateTime.UtcNow + PagePreviewLife.StartLimit + PagePreviewLife.DrawLimit + TimeSpan.FromSeconds(5);
 		while ((view.Phase is PagePreviewPhase.Pending or PagePreviewPhase.Loading) && DateTime.UtcNow < by)
 			await Task.Delay(100);
 		var text = await view.PageTextAsync();

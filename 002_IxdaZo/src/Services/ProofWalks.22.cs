@@ -78,7 +78,7 @@ internal static partial class ProofWalks
 			{
 				// RingWalkRows returns null only when both rows show the expected wording, dots
 				// and ring count.
-				await Until(() => toggle.IsOn == on && RingWalkVisible(toggle) && preferences.Last == preference && RingWalkRows(shell, on) == null ? toggle : null,
+				await Until(() => toggle.IsOn == on && RingWalkVisible(toggle) && preferences.Value == preference && RingWalkRows(shell, on) == null ? toggle : null,
 					"working-ring state", 6);
 			}
 

@@ -258,7 +258,7 @@ internal static partial class ProofWalks
             // app's handle and process id.
             var verdict = global::Taltedex.Core.Shell.ClickAim.Judge(Target(window), Keys.Handle.ToInt64(), Environment.ProcessId, InOpenPopup(element));
             if (global::Taltedex.Core.Shell.ClickAim.Refusal(verdict, Id(element), aim.X, aim.Y, window.ToInt64()) is { } refusal) throw new InvalidOperationException(refusal);
-            if (verdict == global::Taltedex.Core.Shell.AimVerdict.OwnPopupWindow) AppLog.Note("automation", $"walk pointer: {Id(element)} is in the app's own popup window (0x{window.ToInt64():x})");
+            if (verdict == global::Taltedex.Core.Shell.AimVerdict.OwnPopup) AppLog.Note("automation", $"walk pointer: {Id(element)} is in the app's own popup window (0x{window.ToInt64():x})");
             // Everything is re-read just before the cursor moves. If eligibility changed or a
             // different window now sits under the aim, nothing moves.
             if (!Keys.Eligible(App.Window) || GetAncestor(WindowFromPoint(aim), RootAncestor) != window || !SetCursorPos(aim.X, aim.Y))

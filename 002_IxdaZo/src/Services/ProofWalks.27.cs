@@ -146,16 +146,16 @@ internal static partial class ProofWalks
         await shot("owner-wait");
 
         await UntilChecked(
-            () => DeliveryWalkProof.OwnerWaitDone(session.Messages),
+            () => DeliveryWalkProof.OwnerSent(session.Messages),
             "the waiting message sent and answered", 30);
         await UntilDeliveryWire(stand,
-            node => DeliveryWalkProof.OwnerWaitWire(node, mark),
+            node => DeliveryWalkProof.OwnerWire(node, mark),
             "the refusals then one send");
         var after = await StandIn(stand, "/__fixture/state");
         AppLog.Note("automation", "walk chat-delivery: sent after the wait ("
             + DeliveryWalkProof.Describe(after, mark) + ")");
         await UntilChecked(
-            () => DeliveryWalkProof.WorkingMoment(hub.Bots.Bot("default")),
+            () => hub.Bots.Bot("default") is { IsWorking: true } ? "the bot row still says Working…" : null,
             "the bot row's Working… to go");
         LastIntoView(chat);
         await Task.Delay(400);
@@ -181,7 +181,8 @@ internal static partial class ProofWalks
             () => FindIn(chat, "chat.problem"),
             "the locked chat's card");
         await UntilChecked(
-            () => DeliveryWalkProof.LockedSettled(session, (locked as Panel)?.Children),
+            () => DeliveryWalkProof.LockedCard((FindIn(locked, "chat.problem.title") as TextBlock)?.Text,
+                (FindIn(locked, "chat.problem.body") as TextBlock)?.Text, box.Text),
             "the locked chat's card and the words back");
         if (DeliveryWalkProof.LockedButtons(
                 ((FindIn(locked, "chat.problem.copy") as Button)?.Parent as Panel)?.Children
@@ -228,8 +229,7 @@ internal static partial class ProofWalks
             // external prompt and the working state when it starts.
             var other = await DeliveryChatAsync(hub, "sam");
             var ownSession = ComposerController.For(other).Composer.Session;
-            await UntilChecked(() => DeliveryWalkProof.ExternalMoment(
-                    sam, ownSession.ExternalWork, ownSession.Messages),
+            await UntilChecked(() => DeliveryWalkProof.Header(HeaderStatus(other) ?? ""),
                 "the header's Working…", 20);
             // Working… from any other source doesn't count; it must come from the ledger.
             if (ownSession.ExternalWork != ExternalTurn.Source.Ledger)
@@ -254,8 +254,10 @@ internal static partial class ProofWalks
                 DeliveryWalkProof.IdleBody());
             await DeliveryPostAsync(stand, "/__fixture/finish",
                 "{\"profile\":\"sam\",\"text\":\"Synthetic answer to the other app.\"}");
-            await UntilChecked(() => DeliveryWalkProof.ExternalEnded(
-                    sam, ownSession.ExternalWork, ownSession.Messages),
+            await UntilChecked(() => HeaderStatus(other) == DeliveryWalkProof.Working
+                    ? "external: the header still says Working…"
+                    : ownSession.Messages.Any(m => m.Text == "Synthetic answer to the other app.") ? null
+                    : "external: the other app's answer isn't shown",
                 "Working… to end");
         }
         finally

@@ -13,7 +13,7 @@ internal static partial class ProofWalks
     private static async Task<string?> ReadWindowsHistory(ToastRecord record, NotificationCopy copy, ReplyPhase? phase, DesktopProof proof)
     {
         // A refused toast never reaches history, so its reason is returned without reading it.
-        if (record.Delivery == ToastDelivery.Refused)
+        if (record.Delivery == ToastDelivery.NotShown)
         {
             Note($"{ProcessElevation.GapLabel(NotificationsFeature.Elevation)}: {record.Toast.Kind}: {record.Why}");
             return record.Why;
@@ -26,7 +26,9 @@ internal static partial class ProofWalks
         catch (Exception e) { return $"own notification history unavailable: {e.GetType().Name} 0x{e.HResult:X8}"; }
         // Matches on the toast's argument as an ordinal substring of the payload, so the app's
         // other notifications are ignored.
-        var history = all.Where(n => n.Payload.Contains(record.Toast.Argument, StringComparison.Ordinal)).ToArray();
+        // The toast's argument is the first one Windows keeps (empty values are left out).
+        var argument = record.Toast.Arguments.FirstOrDefault(a => a.Value.Length > 0).Value ?? record.Toast.Id;
+        var history = all.Where(n => n.Payload.Contains(argument, StringComparison.Ordinal)).ToArray();
         // Zero or several matches both fail, because a duplicate cannot be told from the one just
         // sent.
         if (history.Length != 1) return "missing or ambiguous fixture notification in this app's history";

@@ -63,7 +63,7 @@ internal static partial class ProofWalks {
             if (left != null) { throw new InvalidOperationException(left); }
             Navigator.Open("sessions", null);
             // Rows are read only after Sessions stops being busy, so they are the loaded ones.
-            await Until(() => root.Facts() is { Page: "sessions", Busy: false } wf ? wf : null,
+            await Until(() => root.WalkState() is { Pane: Taltedex.Core.Shell.OpenPane.Place, PlaceId: "sessions" } wf ? wf : null,
                 "Sessions in the main window", 20);
             await UntilChecked(() => BotRowSays(root, "ivy", row =>
                     Taltedex.Core.Shell.RowStepsWalkProof.BotRow(row.Name, row.Texts, "Ivy",
@@ -133,7 +133,7 @@ internal static partial class ProofWalks {
                 Taltedex.Core.Shell.RowStepsWalkProof.BotRowSettled(row.Name, row.Texts, "Research",
                     "Waking up…")),
             "Waking up… to leave Research's row", 20);
-        await Until(() => root.OpenChat("research"), "Research's chat open", 20);
+        await Until(() => ChatPage.Current is { IsLoaded: true, Profile: "research" } open ? open : null, "Research's chat open", 20);
         var staNow = await StandIn(bearing, "/__settings/state");
         // SlowOpenTaken returns null once the slow open has been used. A message here means the
         // chat opened some other way.

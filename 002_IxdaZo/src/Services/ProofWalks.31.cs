@@ -51,7 +51,7 @@ internal static partial class ProofWalks
             ClickGoals(Need("goals.shelf.heading"));
             await Until(() => Find("goals.shelf.cards"), "the shelf opened");
         }
-        await Until(() => shelf.DescendantsAndSelf<TextBlock>().Count() >= 3 ? shelf : null,
+        await Until(() => Shown(shelf).OfType<TextBlock>().Count() >= 3 ? shelf : null,
             "the shelf's three cards");
         // A card's accessible name is preferred over its visible text, and the text is used only
         // when the name is empty.
@@ -82,7 +82,7 @@ internal static partial class ProofWalks
         goals = await Until(() => Find("tasks.view." + TodoView.Goals.Key) as ToggleButton
             is { IsChecked: true } gt ? gt : null, "the Goals view");
         string[] folded = [..GoalsWalkProof.ActiveTitles, ..GoalsWalkProof.SomedayTitles];
-        await Until(() => shelf.DescendantsAndSelf<TextBlock>().Count() >= 3
+        await Until(() => Shown(shelf).OfType<TextBlock>().Count() >= 3
             && Find(TodoViews.SectionAutomationId("Someday")) is not null
             && Find("goals.new") is not null
             && Need(GoalViews.FoldId(GoalGroupKey.Achieved)) is HyperlinkButton { Content: "Show" }

@@ -33,7 +33,6 @@ using IxdaZo.Features.PhoneCalls;
 using IxdaZo.Features.Threads;
 using IxdaZo.Features.Voice;
 using IxdaZo.Features.Browser;
-using IxdaZo.Features.Screen;
 using IxdaZo.Features.Coding;
 using IxdaZo.Services;
 
@@ -80,7 +79,6 @@ public static class FeatureRegistry
         DictationFeature.Register();
         TalkFeature.Register();
         BrowserFeature.Register();
-        ScreenFeature.Register();
         CodingFeature.Register();
         PhoneCallsFeature.Register();
         ThreadsFeature.Register();

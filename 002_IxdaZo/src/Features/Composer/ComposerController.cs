@@ -234,7 +234,8 @@ internal sealed class ComposerController : IModelSwitchUi
         }
 
         _drawer.Close();
-        _c.Send(text, queue: false);
+        // Send steers a running reply or queues behind it, as the Chat setting says.
+        _c.Send(text, queue: Taltedex.Core.Settings.ChatPrefs.SendWhileBusy == "queue");
         return true;
     }
 
@@ -303,7 +304,8 @@ internal sealed class ComposerController : IModelSwitchUi
             if (ComposerText.SendText(text).Length == 0) return true;
 
             _drawer.Close();
-            _c.Send(text, queue: true);
+            // Ctrl+Return does the other of what Send does.
+            _c.Send(text, queue: Taltedex.Core.Settings.ChatPrefs.SendWhileBusy != "queue");
             SetText("");
             return true;
         }

@@ -1204,6 +1204,9 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         // Versions, where this tile's saves are kept (§3.9.8.3). A tile with no such path has none.
         if (VersionsItem(pin) is { } versions) menu.Items.Add(versions);
         Item(menu, "Rename…", "\uE8AC", () => RenameTile(pin));
+        // The favorites action is keyed by pin id and uses the name shown when the menu was filled.
+        menu.Items.Add(QuickActions.FavoritesPinAction.ForDashboardTile(pin.Id, pins.Name(pin), null,
+            added => Toast(added ? "Added to Favorites" : "Removed from Favorites")));
         // Move to Page, only where pages divide the view.
         if (ShowsPages)
         {

@@ -25,7 +25,6 @@ internal static class PageKit
     public static Brush Tertiary => Brush("TextFillColorTertiaryBrush");
     public static Brush Critical => Brush("SystemFillColorCriticalBrush");
     public static Brush Accent => Brush("AccentTextFillColorPrimaryBrush");
-    public static Brush Primary => Brush("TextFillColorPrimaryBrush");
     public static Brush Success => Brush("SystemFillColorSuccessBrush");
     public static Brush Caution => Brush("SystemFillColorCautionBrush");
     public static readonly Windows.UI.Color Red = Rgb(255, 59, 48);
@@ -83,6 +82,18 @@ internal static class PageKit
         Background = new SolidColorBrush(tone) { Opacity = 0.12 },
         BorderBrush = new SolidColorBrush(tone) { Opacity = 0.35 }, BorderThickness = new Thickness(1)
     };
+
+    /// <summary>A dialog's primary button, for turning it on and off.</summary>
+    public static DialogButton Primary(ContentDialog dialog) => new(dialog);
+
+    public sealed class DialogButton(ContentDialog dialog)
+    {
+        public bool IsEnabled
+        {
+            get => dialog.IsPrimaryButtonEnabled;
+            set => dialog.IsPrimaryButtonEnabled = value;
+        }
+    }
 
     public static Brush AccentWash(double opacity)
     {

@@ -134,7 +134,7 @@ internal sealed class FavoriteTiles : IDisposable
 	// The shortcut stays put; the click is refused with a reason rather than
 	// the shortcut disappearing out from under the user.
 	public static TilePin StandInPin(string id, string name)
-		=> new() { Id = id, Kind = TileKind.Text, Value = name, Label = name, Title = name };
+		=> new() { Id = id, Kind = TileKind.File, Value = name, Label = name, Title = name };
 
 	// The pinned dashboard tile: a framed preview window above a title row.
 	// A page tile gets a refresh button in that row; an unpinned tile keeps its

@@ -116,7 +116,7 @@ static class QuickActionDialogs
                     // its real thumbnail. Any other choice gets a generic badge in its kind's
                     // default tint, and the choice's own symbol, if it has one, overrides the
                     // default glyph.
-                    if (choice.Kind == QuickTileKind.Dashboard && choice.PinId is { } pinId
+                    if (choice.Kind == QuickTileKind.DashboardTile && choice.PinId is { } pinId
                         && tileStore?.Pin(pinId) is { } pin)
                         row.Children.Add(FavoriteTiles.BuildThumb(pin, tileStore));
                     else
@@ -125,8 +125,8 @@ static class QuickActionDialogs
                         row.Children.Add(new Border
                         {
                             Width = 28, Height = 28, CornerRadius = new CornerRadius(6),
-                            Background = QuickActionsPage.TileBrush(look.Tint),
-                            Child = new FontIcon { Glyph = QuickActionsPage.Glyph(choice.Symbol ?? look.Symbol),
+                            Background = QuickActionsPage.TileBrush(look.color),
+                            Child = new FontIcon { Glyph = QuickActionsPage.Glyph(choice.Symbol ?? look.symbol),
                                 FontSize = 14, Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Colors.White) }
                         });
                     }
@@ -196,13 +196,13 @@ static class QuickActionDialogs
         var fields = new List<Control>();
         // These two kinds get a bot picker with a leading empty entry even when the kind itself
         // doesn't require a bot.
-        var asksGreeting = known is QuickTileKind.BotTask or QuickTileKind.OpenFolder;
+        var asksGreeting = known is QuickTileKind.AddTask or QuickTileKind.OpenFolder;
         // The bot picker appears when the kind needs a bot or takes the optional greeting bot.
         if (known is { } k && (QuickTileKinds.NeedsBot(k) || asksGreeting))
         {
             var picker = new ComboBox
             {
-                Header = k == QuickTileKind.BotTask ? "Task For"
+                Header = k == QuickTileKind.AddTask ? "Task For"
                     : k == QuickTileKind.OpenFolder ? "Bot (Optional)" : "Bot",
                 HorizontalAlignment = HorizontalAlignment.Stretch,
             };
@@ -227,7 +227,7 @@ static class QuickActionDialogs
                 index = ids.IndexOf(bots[0].Id);
                 // Talking with a bot needs to know which one, so the setup
                 // picks the first bot rather than waiting to be asked later.
-                var nameless = (k is QuickTileKind.ChatStreaming or QuickTileKind.ChatStreaming_persisted)
+                var nameless = (k is QuickTileKind.OpenChat or QuickTileKind.BotCard)
                     && (tile.Name is "Open Chat" or "Bot Card" || string.IsNullOrEmpty(tile.Name));
                 // A chat tile still carrying a placeholder name, such as "Open Chat", "Bot Card"
                 // or empty, takes the bot's name. Any other name stays.
@@ -249,7 +249,7 @@ static class QuickActionDialogs
                 // On chat kinds the name follows the bot while it still equals the previous bot's
                 // name or a placeholder. Example: name "Ada" with BotName "Ada", then picking
                 // "Max", gives name "Max"; a name like "Morning" stays.
-                var assumedName = (k is QuickTileKind.ChatStreaming or QuickTileKind.ChatStreaming_persisted)
+                var assumedName = (k is QuickTileKind.OpenChat or QuickTileKind.BotCard)
                     && (tile.Name == (tile.BotName ?? "") || tile.Name is "Open Chat" or "Bot Card")
                     && name is not null;
                 tile = tile with { Bot = id, BotName = name, Name = assumedName ? name! : tile.Name };
@@ -261,7 +261,7 @@ static class QuickActionDialogs
             panel.Children.Add(picker);
             fields.Add(picker);
         }
-        if (tile.Known == QuickTileKind.ProjectStreaming)
+        if (tile.Known == QuickTileKind.NewChat)
         {
             var projects = context?.Projects;
             // With no projects, no project field is built and the tile's project is left as it
@@ -329,15 +329,15 @@ static class QuickActionDialogs
                 pp.Tag = prompts;
             }
         }
-        if (known is QuickTileKind.ProjectStreaming or QuickTileKind.AssistantText or QuickTileKind.SavedPrompt)
+        if (known is QuickTileKind.NewChat or QuickTileKind.Send or QuickTileKind.SavedPrompt)
         {
             // For text and saved-prompt tiles the switch means open the chat; for project tiles it
             // means send the message.
-            var opensChat = known is QuickTileKind.AssistantText or QuickTileKind.SavedPrompt;
+            var opensChat = known is QuickTileKind.Send or QuickTileKind.SavedPrompt;
             var words = new TextBox
             {
                 Header = known == QuickTileKind.SavedPrompt ? "Prompt Text" : "Message",
-                PlaceholderText = known == QuickTileKind.ProjectStreaming ? "First Message (Optional)" : "Message",
+                PlaceholderText = known == QuickTileKind.NewChat ? "First Message (Optional)" : "Message",
                 AcceptsReturn = true,
                 Text = tile.Message ?? "",
                 TextWrapping = TextWrapping.Wrap,
@@ -378,7 +378,7 @@ static class QuickActionDialogs
             panel.Children.Add(flag);
             fields.Add(flag);
         }
-        if (known == QuickTileKind.AssistantStreaming)
+        if (known == QuickTileKind.QuickAsk)
         {
             var open = new ToggleSwitch
             {
@@ -426,18 +426,18 @@ static class QuickActionDialogs
             panel.Children.Add(cmdBox);
             TrackField(fields, cmdBox);
         }
-        if (known is QuickTileKind.BackgroundJob or QuickTileKind.RunNow)
+        if (known is QuickTileKind.RunJob or QuickTileKind.JobCard)
         {
             // The run-now kind gets a leading "Upcoming Jobs (Overview)" entry whose job id is
             // null.
-            var overview = known == QuickTileKind.RunNow;
+            var overview = known == QuickTileKind.JobCard;
             // A null job list counts as empty. QuickTileRun.JobChoices decides what the picker
             // offers for this tile.
             var choices = QuickTileRun.JobChoices(tile, (IEnumerable<(string Id, string Name)>)(jobs ?? Array.Empty<(string, string)>()));
             // A new background-job tile with no job starts on the first choice. The current
             // nameTouched state is passed along.
             if (isNew && !overview && string.IsNullOrEmpty(tile.Job) && choices.Count > 0)
-                tile = QuickTileRun.PickJob(tile, choices[0].Id, choices, nameTouched);
+                tile = QuickTileRun.PickJob(tile, choices[0].Key, choices, nameTouched);
             var picker = new ComboBox { Header = "Job", PlaceholderText = "Choose", HorizontalAlignment = HorizontalAlignment.Stretch };
             AutomationProperties.SetAutomationId(picker, "quick.setup.job");
             var keys = new List<string?>();
@@ -464,7 +464,7 @@ static class QuickActionDialogs
             if (choices.Count == 0 && !overview)
                 panel.Children.Add(Text("Open Jobs once, and its jobs are listed here.", 12, false, Secondary, true));
         }
-        if (known == QuickTileKind.TaskSelection)
+        if (known == QuickTileKind.Tasks)
         {
             // Without task views from the context, these four built-in views are offered.
             var views = context?.TaskViews is { Count: > 0 } tv ? (IReadOnlyList<(string Id, string Name)>)tv
@@ -487,7 +487,7 @@ static class QuickActionDialogs
             panel.Children.Add(picker);
             TrackField(fields, picker);
         }
-        if (known == QuickTileKind.GoalProgress)
+        if (known == QuickTileKind.Goal)
         {
             // A missing list counts as empty: the picker stays empty and a hint is added below it.
             var goals = context?.Goals ?? Array.Empty<(string, string)>();
@@ -506,7 +506,7 @@ static class QuickActionDialogs
             TrackField(fields, picker);
             if (goals.Count == 0) panel.Children.Add(Text("Create a goal in Tasks, and it will appear here.", 12, false, Secondary, true));
         }
-        if (known == QuickTileKind.GroupChatStreaming)
+        if (known == QuickTileKind.GroupChat)
         {
             // Same pattern as goals: a new tile takes the first room and its name, and an empty
             // list shows a hint.
@@ -522,7 +522,7 @@ static class QuickActionDialogs
             TrackField(fields, picker);
             if (rooms.Count == 0) panel.Children.Add(Text("Start a group chat first to pin it here.", 12, false, Secondary, true));
         }
-        if (known == QuickTileKind.TaskLinkChatStreaming_persisted)
+        if (known == QuickTileKind.ChatSession)
         {
             // Each session carries its bot, so picking a chat also sets the tile's bot.
             var sessions = context?.Sessions ?? Array.Empty<(string, string, string)>();
@@ -539,7 +539,7 @@ static class QuickActionDialogs
             panel.Children.Add(picker);
             TrackField(fields, picker);
         }
-        if (known == QuickTileKind.TaskKanban)
+        if (known == QuickTileKind.KanbanQuick)
         {
             var boards = context?.Boards ?? Array.Empty<(string, string)>();
             var boardPicker = new ComboBox { Header = "Board", HorizontalAlignment = HorizontalAlignment.Stretch };
@@ -572,7 +572,7 @@ static class QuickActionDialogs
             panel.Children.Add(colPicker);
             TrackField(fields, colPicker);
         }
-        if (known == QuickTileKind.UsageStats)
+        if (known == QuickTileKind.UsageWindow)
         {
             var periodPicker = new ComboBox { Header = "Period", HorizontalAlignment = HorizontalAlignment.Stretch };
             AutomationProperties.SetAutomationId(periodPicker, "quick.setup.days");
@@ -735,27 +735,27 @@ static class QuickActionDialogs
                 var kind = allStepKinds[Math.Max(0, stepKindPicker.SelectedIndex)];
                 switch (kind)
                 {
-                    case QuickRoutineStepKind.BackgroundJob:
+                    case QuickRoutineStepKind.RunJob:
                         foreach (var (id, name) in jobs ?? Array.Empty<(string, string)>())
                         { stepTargetValues.Add((id, name)); stepTargetPicker.Items.Add(name); }
                         stepTargetBox.Visibility = Visibility.Collapsed;
                         break;
-                    case QuickRoutineStepKind.AssistantText:
-                    case QuickRoutineStepKind.NativeSlashCommand:
-                    case QuickRoutineStepKind.ChatStreaming:
+                    case QuickRoutineStepKind.Send:
+                    case QuickRoutineStepKind.SlashCommand:
+                    case QuickRoutineStepKind.OpenChat:
                         foreach (var (id, name) in bots)
                         { stepTargetValues.Add((id, name)); stepTargetPicker.Items.Add(name); }
                         // A chat step only needs a bot. Message and command steps also show the
                         // box, with a placeholder that fits the kind.
-                        stepTargetBox.Visibility = kind == QuickRoutineStepKind.ChatStreaming ? Visibility.Collapsed : Visibility.Visible;
-                        stepTargetBox.PlaceholderText = kind == QuickRoutineStepKind.NativeSlashCommand ? "/status" : "Message to send";
+                        stepTargetBox.Visibility = kind == QuickRoutineStepKind.OpenChat ? Visibility.Collapsed : Visibility.Visible;
+                        stepTargetBox.PlaceholderText = kind == QuickRoutineStepKind.SlashCommand ? "/status" : "Message to send";
                         break;
-                    case QuickRoutineStepKind.RoutineActionWorkspacePage:
+                    case QuickRoutineStepKind.OpenPage:
                         foreach (var (slug, name, route) in context?.Pages ?? Array.Empty<(string, string, string)>())
                         { stepTargetValues.Add((slug, name)); stepTargetPicker.Items.Add(name); }
                         stepTargetBox.Visibility = Visibility.Collapsed;
                         break;
-                    case QuickRoutineStepKind.RoutineActionShowPin:
+                    case QuickRoutineStepKind.OpenTile:
                         foreach (var (id, name) in context?.Pins ?? Array.Empty<(string, string)>())
                         { stepTargetValues.Add((id, name)); stepTargetPicker.Items.Add(name); }
                         stepTargetBox.Visibility = Visibility.Collapsed;
@@ -778,12 +778,12 @@ static class QuickActionDialogs
                 // Otherwise the click does nothing.
                 var newStep = kind switch
                 {
-                    QuickRoutineStepKind.BackgroundJob when target is { } j => QuickRoutineStep.Create(kind)! with { Job = j.Id, JobName = j.Name },
-                    QuickRoutineStepKind.AssistantText when target is { } b && !string.IsNullOrWhiteSpace(stepTargetBox.Text) => QuickRoutineStep.Create(kind)! with { Bot = b.Id, BotName = b.Name, Message = stepTargetBox.Text.Trim() },
-                    QuickRoutineStepKind.NativeSlashCommand when target is { } b && QuickActionSetupDraft.NormalizeCommand(stepTargetBox.Text) is { } command => QuickRoutineStep.Create(kind)! with { Bot = b.Id, BotName = b.Name, Command = command },
-                    QuickRoutineStepKind.RoutineActionWorkspacePage when target is { } p => QuickRoutineStep.Create(kind)! with { Page = p.Id, PageName = p.Name },
-                    QuickRoutineStepKind.ChatStreaming when target is { } b => QuickRoutineStep.Create(kind)! with { Bot = b.Id, BotName = b.Name },
-                    QuickRoutineStepKind.RoutineActionShowPin when target is { } p => QuickRoutineStep.Create(kind)! with { Pin = p.Id, PinName = p.Name },
+                    QuickRoutineStepKind.RunJob when target is { } j => QuickRoutineStep.Create(kind)! with { Job = j.Id, JobName = j.Name },
+                    QuickRoutineStepKind.Send when target is { } b && !string.IsNullOrWhiteSpace(stepTargetBox.Text) => QuickRoutineStep.Create(kind)! with { Bot = b.Id, BotName = b.Name, Message = stepTargetBox.Text.Trim() },
+                    QuickRoutineStepKind.SlashCommand when target is { } b && QuickActionSetupDraft.NormalizeCommand(stepTargetBox.Text) is { } command => QuickRoutineStep.Create(kind)! with { Bot = b.Id, BotName = b.Name, Command = command },
+                    QuickRoutineStepKind.OpenPage when target is { } p => QuickRoutineStep.Create(kind)! with { Page = p.Id, PageName = p.Name },
+                    QuickRoutineStepKind.OpenChat when target is { } b => QuickRoutineStep.Create(kind)! with { Bot = b.Id, BotName = b.Name },
+                    QuickRoutineStepKind.OpenTile when target is { } p => QuickRoutineStep.Create(kind)! with { Pin = p.Id, PinName = p.Name },
                     _ => null,
                 };
                 if (newStep is null) return;
@@ -964,7 +964,7 @@ static class QuickActionDialogs
     /// </summary>
     static string ColorName(QuickTileColor color) => color switch
     {
-        QuickTileColor.Theme => "Theme",
+        QuickTileColor.Accent => "Theme",
         QuickTileColor.Red => "Red",
         QuickTileColor.Orange => "Orange",
         QuickTileColor.Yellow => "Yellow",

@@ -233,7 +233,7 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
         if (_editing)
         {
             addIndex = tiles.Count;
-            tiles.Add(QuickTile.Create(QuickTileKind.Add, "quick-actions.add", null, null, null, false, null));
+            tiles.Add(QuickTile.Create(QuickTileKind.Page, "quick-actions.add", null, null, null, false, null));
         }
 
         var plan = QuickTileLayout.Fit(tiles, _scroll.ActualWidth, scale);
@@ -268,7 +268,7 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
             // Bento placement uses only the visible tiles. The placement whose index equals
             // visible.Count is the Add tile, so the list with the appended Add entry is not used
             // here.
-            var bento = QuickTileLayout.Compute(visible, metrics, _editing);
+            var bento = QuickTileBento.Compute(visible, metrics, _editing);
             _grid.Spacing = 0;
             _grid.Padding = new Thickness(plan.Side, plan.Top, plan.Side, plan.Bottom);
             var canvas = new Canvas { Width = width, Height = Math.Max(0, bento.TotalHeight) };

@@ -36,7 +36,7 @@ public sealed partial class QuickActionsPage : Page, IxdaZo.Shell.IKeyRefreshing
     private FrameworkElement Empty()
     {
         // The empty state derives the SAME outer inset as the grid: one width formula, one inset.
-        var gutter = QuickTileLayout.Key(_scroll.ActualWidth, TextScale()).Gutter;
+        var gutter = QuickTileLayout.Key(_scroll.ActualWidth, TextScale()).Side;
         var panel = new StackPanel
         {
             Spacing = 8,
@@ -135,7 +135,7 @@ public sealed partial class QuickActionsPage : Page, IxdaZo.Shell.IKeyRefreshing
                 {
                     if (_editing) ShowSetupAsync(tile, false); else _ = RunLoggedAsync(tile);
                 },
-                () => { var pin = _dashboardTiles.Pin(tile.Pin); if (pin is not null) _ = _dashboardTiles.ReadAsync(pin, force: true); });
+                () => { var pin = _dashboardTiles.Pin(tile.Pin); if (pin is not null) _ = _dashboardTiles.ReadAsync(pin, fresh: true); });
             button.ContextFlyout = Menu(tile);
             return WrapEditChrome(button, tile, plan);
         }
@@ -160,14 +160,14 @@ public sealed partial class QuickActionsPage : Page, IxdaZo.Shell.IKeyRefreshing
 
     /// <summary>Handlers the auto-refreshing live cards press (moved out for legibility).</summary>
     private FavoriteLiveCards.LiveCardActions BuildLiveCardActions() => new(
-        Press: t => { if (_editing) ShowSetupAsync(t, false); else _ = RunLoggedAsync(t); },
-        ToggleTask: id => _live.ToggleTaskDoneAsync(id),
-        OpenTasks: bot => { _dismissSheet?.Invoke(); IxdaZo.Shell.Navigator.Open("tasks", bot); },
-        NewChat: profile => _ = RunLoggedAsync(QuickTile.Create(QuickTileKind.NewChat) with { Bot = profile }),
-        Compose: profile => _ = RunLoggedAsync(QuickTile.Create(QuickTileKind.TaskComposer) with { Bot = profile }),
-        QuickCapture: profile => _ = RunLoggedAsync(QuickTile.Create(QuickTileKind.QuickCapture) with { Bot = profile, Flag = true }),
+        OpenTile: t => { if (_editing) ShowSetupAsync(t, false); else _ = RunLoggedAsync(t); },
+        ToggleTaskDone: id => _ = _live.ToggleTaskDoneAsync(id),
+        QuickAddTask: profile => _ = RunLoggedAsync(QuickTile.Create(QuickTileKind.AddTask) with { Bot = profile }),
+        OpenBotMemo: profile => _ = RunLoggedAsync(QuickTile.Create(QuickTileKind.Memo) with { Bot = profile }),
+        OpenBotTalk: profile => _ = RunLoggedAsync(QuickTile.Create(QuickTileKind.Talk) with { Bot = profile }),
+        OpenBotNewChat: profile => _ = RunLoggedAsync(QuickTile.Create(QuickTileKind.NewChat) with { Bot = profile }),
         RunJobNow: (tile, job) => _ = RunJobCardNowAsync(tile, job),
-        FocusAttention: OpenAttentionTarget,
+        OpenAttention: OpenAttentionTarget,
         ToggleSection: id => Change(l => l.ToggleSection(id)));
 
     /// <summary>
@@ -294,11 +294,11 @@ public sealed partial class QuickActionsPage : Page, IxdaZo.Shell.IKeyRefreshing
         {
             content.Children.Add(FavoriteLiveCards.BuildRunningOverlay());
         }
-        else if (tile.Known == QuickTileKind.OpenPage && _live.PageBadgeFor(tile.Page) is { } badge)
+        else if (tile.Known == QuickTileKind.Page && _live.PageBadgeFor(tile.Page) is { } badge)
         {
-            // Only an OpenPage tile whose page has a badge reaches this branch, and then only when
+            // Only a Page tile whose page has a badge reaches this branch, and then only when
             // the tile has no feedback and is not running.
-            var pill = FavoriteLiveCards.BuildBadgePill(badge.Label, badge.Paused);
+            var pill = FavoriteLiveCards.BuildBadgePill(badge.Label, badge.Pulse);
             pill.HorizontalAlignment = HorizontalAlignment.Right; pill.VerticalAlignment = VerticalAlignment.Top;
             // In the horizontal layout the pill goes in the caption column so it sits at the
             // tile's top-right rather than over the mark column.
@@ -440,7 +440,7 @@ public sealed partial class QuickActionsPage : Page, IxdaZo.Shell.IKeyRefreshing
             var (wide, shortH) = QuickTileRules.SizeFromDrag(startW + p.X - startPt.X, startH + p.Y - startPt.Y, bits.Item1, bits.Item2);
             // A press that never passed the deadzone commits nothing, even though a size was still
             // computed.
-            if (dragged) _ = FinishResizeAsync(id, wide, shortH);
+            if (dragged) SetDimensions(id, wide, shortH);
         };
         resize.PointerReleased += release;
         // PointerCaptureLost also runs the release handler, so an interrupted drag is handled the

@@ -551,7 +551,7 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
         _live.SetRunning(tileId, true);
         try
         {
-            var result = await QuickTileRun.RunJobAsync(api, job.Value.Key, job.Value.Bot, name);
+            var result = await QuickTileRun.RunJobAsync(api, job.Value.Profile, job.Value.Id, name);
             AppLog.Note("quick-actions",
                 result is QuickTileSaid.Done ? "run job: started" : "run job: refused");
             // A Done result records "Running", because the job has only started; any other result

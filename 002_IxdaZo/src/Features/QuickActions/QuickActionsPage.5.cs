@@ -91,7 +91,7 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
                     // produces no result.
                     switch (step.KnownKind)
                     {
-                        case QuickRoutineStepKind.BotSend when !string.IsNullOrEmpty(step.Bot) && !string.IsNullOrEmpty(step.Command):
+                        case QuickRoutineStepKind.SlashCommand when !string.IsNullOrEmpty(step.Bot) && !string.IsNullOrEmpty(step.Command):
                             await SendInBotChatAsync(step.Bot, step.Command!);
                             break;
                         // _dismissSheet, when set, runs before every navigation, so the page isn't
@@ -102,7 +102,7 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
                             break;
                         // The bot is looked up while the routine runs, so a bot that has been
                         // removed makes this step a no-op.
-                        case QuickRoutineStepKind.BotChat when !string.IsNullOrEmpty(step.Bot)
+                        case QuickRoutineStepKind.OpenChat when !string.IsNullOrEmpty(step.Bot)
                                                               && hub?.Bots.Bot(step.Bot) is { } stepBot:
                             _dismissSheet?.Invoke();
                             Navigator.Go(new BotChatDestination(stepBot.Model));
@@ -110,9 +110,9 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
                         // A temporary Pin tile carries the pin id and name, so the viewer and its
                         // not-on-Dashboard notice can name it. It falls back to "Tile" when the
                         // pin has no name.
-                        case QuickRoutineStepKind.Pin:
+                        case QuickRoutineStepKind.OpenTile:
                             if (!string.IsNullOrEmpty(step.Pin))
-                                OpenDashboardTileViewer(QuickTile.Create(QuickTileKind.Pin, null, step.PinName ?? "Tile") with { Pin = step.Pin, PinName = step.PinName }, step.Pin);
+                                OpenDashboardTileViewer(QuickTile.Create(QuickTileKind.DashboardTile, null, step.PinName ?? "Tile") with { Pin = step.Pin, PinName = step.PinName }, step.Pin);
                             break;
                     }
                 });
@@ -259,17 +259,17 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
 
     // The Setup form's external input: data only this window can see.
     private QuickActionDialogs.SetupContext BuildSetupContext() => new(
-        TileTargets: ListsHub.Current?.Sessions.ProjectEntries().Where(p => !string.IsNullOrEmpty(p.Key)).Select(p => (p.Key, p.Label)).ToList() ?? [],
-        Groups: ListsHub.Current?.Groups.Rows().Where(r => !r.Hidden).Select(r => (r.Id, r.Name)).ToList() ?? [],
-        Chats: ListsHub.Current?.Sessions.LiveSummaries().Take(30).Select(s => (s.Profile, s.Id, s.Title)).ToList() ?? [],
-        Tasks: _live.Tasks?.Goals.Select(g => (g.Id, g.Shown)).ToList() ?? [],
-        TodoDestinations: new List<(string, string)> { ("today", "Today"), ("upcoming", "Upcoming"), ("inbox", "Inbox"), ("bots", "Bots") }
+        Projects: ListsHub.Current?.Sessions.ProjectEntries().Where(p => !string.IsNullOrEmpty(p.Key)).Select(p => (p.Key, p.Label)).ToList() ?? [],
+        Rooms: ListsHub.Current?.Groups.Rows().Where(r => !r.Hidden).Select(r => (r.Id, r.Name)).ToList() ?? [],
+        Sessions: ListsHub.Current?.Sessions.LiveSummaries().Take(30).Select(s => (s.Profile, s.Id, s.Title)).ToList() ?? [],
+        Goals: _live.Tasks?.Goals.Select(g => (g.Id, g.Shown)).ToList() ?? [],
+        TaskViews: new List<(string, string)> { ("today", "Today"), ("upcoming", "Upcoming"), ("inbox", "Inbox"), ("bots", "Bots") }
             .Concat(_live.Tasks?.Sections.Select(s => ("list:" + s.Id, s.Name)) ?? []).ToList(),
-        Projects: _live.Kanban?.Boards?.Boards.Select(b => (b.Slug, KanbanModel.BoardTitle(b.Slug, b.Name))).ToList() ?? [],
+        Boards: _live.Kanban?.Boards?.Boards.Select(b => (b.Slug, KanbanModel.BoardTitle(b.Slug, b.Name))).ToList() ?? [],
         DashboardPages: _dashboardTiles.Pages.Select(p => (p.Id, p.Name)).ToList(),
-        DashboardPins: _dashboardTiles.VisiblePins.Select(p => (p.Id, _dashboardTiles.Name(p))).ToList(),
-        PageChoices: PageChoices(), Prompts: ComposerServices.Prompts.Prompts,
-        Commands: AppState.Client is { } cl ? ComposerServices.Prefs(cl.AccountId).FavoriteCommands : []);
+        Pins: _dashboardTiles.VisiblePins.Select(p => (p.Id, _dashboardTiles.Name(p))).ToList(),
+        Pages: PageChoices(), Prompts: ComposerServices.Prompts.Prompts,
+        FavoriteCommands: AppState.Client is { } cl ? ComposerServices.Prefs(cl.AccountId).FavoriteCommands : []);
 
     /// <summary>Bot roster for the Setup form's Bot choices: (id, display name).</summary>
     private static IReadOnlyList<(string id, string name)> Bots()

@@ -71,7 +71,7 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
 				// then no chat is created; otherwise `chatId` is set inside the lambda only if the
 				// creation call completes.
 				var started = XamlRoot is not null && await Prompts.RunAsync(XamlRoot, "Couldn’t Start a New Chat",
-					async () => chatId = await hub.Bots.NewChatAsync(n.Bot));
+					async () => chatId = await hub.Sessions.NewChatAsync(n.Bot, n.Project));
 				if (!started || chatId is null)
 					break;
 
@@ -87,20 +87,21 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
 				// The outcome of the bounded wait is only logged; the navigation above has already
 				// happened either way.
 				if (n.Send && !string.IsNullOrWhiteSpace(n.Message))
-					// Bounded wait: if the chat never comes up we still make a *finite*
-					// attempt but do not claim delivery.
-					if (!await QuickTileRun.DeliverAsync(() => ChatHandoff.Current is not null, 80))
+					// Bounded wait: the words go through the chat's own composer once it is on
+					// screen; if the chat never comes up we still make a *finite* attempt but do
+					// not claim delivery.
+					if (!await QuickTileRun.DeliverAsync(() => QuickActionsFeature.SendInOpenChat(n.Bot, chatId, n.Message), 80))
 						AppLog.Note("quick-actions", "new chat send: chat never came up");
 				break;
 			}
 
 			case QuickTileRoute.Memo m:
 				// Memo and Talk share one helper; only the `talk` flag differs.
-				await OpenBotVoiceAsync(m.Profile, tile, talk: false);
+				await OpenBotVoiceAsync(m.Profile, tile, startTalk: false);
 				break;
 
 			case QuickTileRoute.Talk t:
-				await OpenBotVoiceAsync(t.Profile, tile, talk: true);
+				await OpenBotVoiceAsync(t.Profile, tile, startTalk: true);
 				break;
 
 			case QuickTileRoute.SendInBackground b:
@@ -171,7 +172,7 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
 			case QuickTileRoute.Search:
 				_dismissSheet?.Invoke();
 				OpenQuicklyPanel.Show(XamlRoot, hub, new OpenQuicklyPanel.ShellActions(
-					ShowGroupComposer, () => Navigator.Open("profiles", "new")));
+					() => _ = NewChatAsync(hub), () => Navigator.Open("profiles", "new")));
 				break;
 
 			case QuickTileRoute.DashboardTile d:
@@ -261,7 +262,7 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
 			case QuickTileRoute.ToggleSection ts:
 				// This changes the list in place through `Change`; it opens no page and keeps the
 				// sheet open.
-				Change(list => list.ToggleSection(ts.Kind));
+				Change(list => list.ToggleSection(ts.Id));
 				break;
 
 			default:

@@ -22,16 +22,17 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
 {
     /// <summary>
     /// Preset flyout: build the picked preset's tiles from the first bot and
-    /// the in-progress goal, then add the ones the page doesn't have yet.
+    /// the in-progress goal, then add the ones the page doesn't have yet —
+    /// after clearing the page when the pick asked to replace it.
     /// </summary>
-    private async Task PresetsAsync()
+    private async Task<FavoritePresetsDialog.Result?> PresetsAsync()
     {
         // The dialog is given the current page's name, or "Home" when no page matches the current
         // id.
         var name = _list.AllPages.FirstOrDefault(p => p.Id == _currentPage)?.Name ?? "Home";
         var picked = await FavoritePresetsDialog.ShowAsync(XamlRoot, name);
         // A null pick ends here, leaving the tiles unchanged.
-        if (picked == null) return;
+        if (picked == null) return null;
         // Generation's inputs: the first bot's id and model, if there is one.
         var bot = ListsHub.Current?.Bots.Rows.FirstOrDefault();
         // Without a bot, null is passed and generation gets no bot input.
@@ -42,8 +43,14 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
         var generated = FavoritePresets.Tiles(picked.Preset, botIn, taskIn, _currentPage);
         // Tiles are merged into the list before the live view below is handed the list's tiles, so
         // the refresh includes the new ones.
-        Change(l => l.AddMissing(generated));
+        Change(l =>
+        {
+            if (picked.ReplaceCurrentPage)
+                l.RemoveOnPage(_currentPage);
+            l.AddMissing(generated);
+        });
         _live.UpdateTiles(_list.Tiles);
         _notice.Show($"Applied {FavoritePresets.Title(picked.Preset)}");
+        return picked;
     }
 }

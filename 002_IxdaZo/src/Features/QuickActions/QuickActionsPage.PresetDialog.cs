@@ -10,21 +10,12 @@ namespace IxdaZo.Features.QuickActions;
 
 public sealed partial class QuickActionsPage
 {
-    async Task ShowPresetsAsync()
+    async Task<FavoritePresetsDialog.Result?> ShowPresetsAsync()
     {
-        // This is true only when the current page id matches an existing page; the same value
-        // fills both context flags.
-        bool onPage = _list.Pages.Any(p => p.Id == _currentPage);
-        var picked = await FavoritePresetsDialog.ShowAsync(XamlRoot,
-            new FavoritePresetsDialog.Context(onPage, onPage), _editing);
-        // A null result or null tile list changes nothing, and neither does anything picked while
-        // editing.
-        if (picked?.Tiles is { } generated && !_editing)
-            _list.Modify(l =>
-            {
-                if (picked.ReplaceCurrentPage)
-                    l.RemoveOnPage(_currentPage);
-                foreach (var t in generated) l.Add(t);
-            });
+        // Nothing picked while editing changes the page, so the picker waits until editing is
+        // done; PresetsAsync shows it, clears the page when asked and adds the preset's tiles in
+        // a single list change.
+        if (_editing) return null;
+        return await PresetsAsync();
     }
 }

@@ -68,7 +68,7 @@ public sealed partial class QuickActionsPage
             if (!dragged) return;               // plain click — handled by the click
 
             var t = page._list.Tiles.FirstOrDefault(x => x.Id == id) ?? tile!;
-            if (t.Known is { } k && QuickTileKinds.SupportsMultiRowSize(k))
+            if (t.Known is { } k && QuickTileKinds.IsWidget(k))
             {
                 // Thresholds come from the start width. With startW 160, a normal tile turns wide
                 // once dx is above 48; a wide tile stays wide until dx drops to -40 or below.
@@ -76,8 +76,8 @@ public sealed partial class QuickActionsPage
                 // Dragging down past 30% of the start height picks a long size (startH 100 needs
                 // dy above 30); otherwise a single-row size is used.
                 var newSize = dy > startH * 0.3
-                    ? (toWide ? QuickTileSize.WideLong : QuickTileSize.TallLong)
-                    : (toWide ? QuickTileSize.Wide : QuickTileSize.Normal);
+                    ? (toWide ? QuickTileSize.Large : QuickTileSize.TallCard)
+                    : (toWide ? QuickTileSize.Wide : QuickTileSize.Small);
                 // The size is set on every move past the threshold, even when it matches the
                 // current size.
                 page.SetSize(id!, newSize);

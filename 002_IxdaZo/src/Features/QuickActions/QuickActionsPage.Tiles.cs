@@ -8,6 +8,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Taltedex.Core.QuickActions;
 using IxdaZo.Features.Kanban;
+using IxdaZo.Icons;
 
 namespace IxdaZo.Features.QuickActions;
 

@@ -11,5 +11,5 @@ namespace IxdaZo.Features.QuickActions;
 public sealed partial class QuickActionsPage
 {
     bool OpensRealPlace(Place x, QuickTileRoute.Page r) => x.Id == r.Id && x.Page != typeof(PlaceholderPage);
-    void ToggleRouteSection(QuickTileRoute.ToggleSection r) => _list.Modify(l => l.ToggleSection(r.Id));
+    void ToggleRouteSection(QuickTileRoute.ToggleSection r) => Change(l => l.ToggleSection(r.Id));
 }

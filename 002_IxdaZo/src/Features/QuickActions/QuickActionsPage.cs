@@ -66,7 +66,7 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
   private bool _editing;
   private FavoritesSync _sync;
   private string _syncAccountId;
-  private System.Action _syncHook;
+  private System.Action<QuickTileList> _syncHook;
   private readonly Windows.UI.ViewManagement.UISettings _ui = new();
   /// <summary>
   /// Layout keys recorded by the last draw; SizeChanged compares them with fresh values to skip
@@ -294,7 +294,7 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
     // A forced dashboard reload, a live refresh and a sync are all started without awaiting, so
     // the notice shows right away.
     var tiles = CurrentVisibleTiles();
-    _dashboardTiles.EnsureLoaded(tiles, refresh: true);
+    _dashboardTiles.EnsureLoaded(tiles, fresh: true);
     _live.RefreshAllAsync(tiles);
     SyncNowAsync();
     _notice.Show("Refreshed live cards");
@@ -335,7 +335,7 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
     LoadList();
     // Live cards watch every tile in the list, while dashboard tiles load only the visible ones.
     _live.Start(_list.Tiles);
-    _dashboardTiles.EnsureLoaded(CurrentVisibleTiles(), refresh: false);
+    _dashboardTiles.EnsureLoaded(CurrentVisibleTiles(), fresh: false);
     SyncNowAsync();
   }
 
@@ -380,7 +380,7 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
     sync.Adopted += OnSyncAdopted;
     _sync = sync;
     // Every local save (this window or another one on this account) synced upward.
-    _syncHook = () => _sync?.SchedulePush();
+    _syncHook = _ => _sync?.SchedulePush();
     QuickTileStore.OnLocalSave += _syncHook;
   }
 
@@ -465,21 +465,12 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
       mi.Click += (_, _) => run();
       menu.Items.Add(mi);
     }
-    item("Add Section Header", "\uE8FD", async () =>
-    {
-      var label = await PageKit.PromptAsync(XamlRoot, "Add Section Header", "Label for the new section header.", placeholder: "Section name");
-      string text = label?.Trim();
-      if (string.IsNullOrEmpty(text)) return;
-      _list.AddSection(text);
-      // Saved before the reload so the reload reads the list with the new header in it.
-      Save();
-      Reload();
-      _notice.Show("Added header \"" + text + "\"");
-    });
+    // The header lands on the page being shown, through the same prompt as the page's own menu.
+    item("Add Section Header", "\uE8FD", () => AddSectionHeaderAsync());
     item("New Page…", "\uE8F4", () => AddPageAsync());
     item("Starter Presets…", "\uE734", async () =>
     {
-      if (await QuickActionPresets.ShowAsync(XamlRoot) != null) { Reload(); _notice.Show("Preset added"); }
+      if (await ShowPresetsAsync() != null) { Reload(); _notice.Show("Preset added"); }
     });
     menu.Items.Add(new MenuFlyoutSeparator());
     item("Search Favorites (Ctrl+F)", "\uE721", ToggleSearch);  // "Search"
@@ -510,7 +501,7 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
     _currentPage = chosen;
     // The chosen page is persisted to the store, and both tile consumers are pointed at its tiles.
     QuickTileStore.SetCurrentPage(chosen, QuickActionsFeature.Store);
-    _dashboardTiles.EnsureLoaded(CurrentVisibleTiles(), refresh: false);
+    _dashboardTiles.EnsureLoaded(CurrentVisibleTiles(), fresh: false);
     _live.UpdateTiles(_list.Tiles);
     Reload(); // repaint only; contents are unchanged
   }
@@ -529,7 +520,7 @@ public sealed partial class QuickActionsPage : Page, IKeyRefreshing
   private async Task RenamePageAsync(FavoritePage page)
   {
     string name = await PageKit.PromptAsync(XamlRoot, "Rename Page", "Choose a new name for this page.",
-      initial: page.Name, confirm: "Save", placeholder: page.Name);
+      value: page.Name, action: "Save", placeholder: page.Name);
     // The trimmed name is compared, so adding only surrounding spaces does not count as a rename.
     if (string.IsNullOrWhiteSpace(name) || name.Trim() == page.Name) return;
     Change(l => l.RenamePage(page.Id, name));

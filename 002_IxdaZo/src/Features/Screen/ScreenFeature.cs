@@ -1,7 +1,7 @@
 /*
- * The screen viewer as a feature: one ScreenService per signed-in account, a "Watch Screen" item
- * in every chat's More menu, and Open, which builds the viewer, its page and its window. Setup
- * requests go through the shared ledger and ScreenSetupHost, as the setup card and sheet expect.
+ * The screen viewer as a feature: one ScreenService per signed-in account, the bot menu's "Watch
+ * Screen" item, and Open, which builds the viewer, its page and its window. Setup requests go
+ * through the shared ledger and ScreenSetupHost, as the setup card and sheet expect.
  */
 using System;
 using System.Collections.Generic;
@@ -13,10 +13,10 @@ using Taltedex.Core.Insights;
 using Taltedex.Core.Screen;
 using IxdaZo.Features.Browser;
 using IxdaZo.Services;
-using IxdaZo.Shell;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
+using BotRow = Taltedex.Core.Bots.BotRow;
 
 namespace IxdaZo.Features.Screen;
 
@@ -25,38 +25,33 @@ public static class ScreenFeature
     static readonly ScreenHolds Holds = new(new JsonFileStore(Path.Combine(AppPaths.Root, "screen.json")));
     static ScreenService? _service;
     static string? _serviceAccount;
-    static bool _registered;
 
-    /// <summary>Adds the chat menu item and follows account changes.</summary>
-    public static void Register()
+    static bool _following;
+
+    /// <summary>Where the latest screenshots are read from instead of the account's gateway, when
+    /// set (a stand-in screen).</summary>
+    internal static Func<IScreenshotGateway>? Stand { get; set; }
+
+    /// <summary>The bot menu item, or null while there is no connection.</summary>
+    public static MenuFlyoutItem? MenuItem(BotRow bot)
     {
-        if (_registered) return;
-        _registered = true;
-        AppState.ClientChanged += client =>
-        {
-            // Another account, or none, closes the viewer and drops that account's service.
-            if (client is null || client.AccountId != _serviceAccount) { ScreenWindow.CloseOpen(); Drop(); }
-        };
-        ChatExtensions.OnOpen.Add(ctx =>
-        {
-            var item = new MenuFlyoutItem { Text = ScreenKind.Live.MenuTitle(), Icon = new FontIcon { Glyph = "\uE7F4" } };
-            AutomationProperties.SetAutomationId(item, "chat-menu.screen");
-            item.Click += (_, _) => Open(ctx.Session.Profile, ctx.Session.Title);
-            ctx.MoreMenu.Items.Add(item);
-            ctx.Closed += () => ctx.MoreMenu.Items.Remove(item);
-        });
+        if (AppState.Client is null) return null;
+        var item = new MenuFlyoutItem { Text = ScreenKind.Live.MenuTitle(), Icon = new FontIcon { Glyph = "\uE7F4" } };
+        AutomationProperties.SetAutomationId(item, "bot-menu.screen");
+        item.Click += (_, _) => Open(bot.Id, bot.Name);
+        return item;
     }
 
     /// <summary>Opens the screen of one profile in its window; the open window when it already shows
     /// that profile, null without a connection or while another screen is open.</summary>
-    internal static ScreenViewerPage? Open(string profile, string name)
+    internal static ScreenViewerPage? Open(string profile, string name, ScreenService? with = null)
     {
         if (ScreenWindow.Showing is { } showing && showing.Page.Viewer.Profile == profile)
         {
             showing.Activate();
             return showing.Page;
         }
-        if (AppState.Client is not { } client || Service(client) is not { } service) return null;
+        if (AppState.Client is not { } client || (with ?? Service(client)) is not { } service) return null;
         var ui = DispatcherQueue.GetForCurrentThread();
         ScreenViewerPage? page = null;
         var viewer = ScreenViewerController.Open(profile, name, service, new PageHost(() => page),
@@ -69,7 +64,7 @@ public static class ScreenFeature
                     () => App.Window?.Activate(), null);
             });
         if (viewer is null) return null;
-        var feed = service.Client is IScreenshotGateway shots ? new ScreenshotFeed(shots, profile, name) : null;
+        var feed = (Stand?.Invoke() ?? service.Client as IScreenshotGateway) is { } shots ? new ScreenshotFeed(shots, profile, name) : null;
         page = new ScreenViewerPage(viewer, feed, (src, owner) => ReadImageAsync(client, src, owner));
         var window = new ScreenWindow(page);
         viewer.Load();
@@ -94,6 +89,15 @@ public static class ScreenFeature
     {
         if (_service is not null && _serviceAccount == client.AccountId) return _service;
         Drop();
+        if (!_following)
+        {
+            // Another account, or none, closes the viewer and drops that account's service.
+            _following = true;
+            AppState.ClientChanged += next =>
+            {
+                if (next is null || next.AccountId != _serviceAccount) { ScreenWindow.CloseOpen(); Drop(); }
+            };
+        }
         _service = ScreenService.For(client, Holds);
         _service.Note = line => AppLog.Note("screen", line);
         _serviceAccount = client.AccountId;

@@ -307,6 +307,10 @@ public sealed class SettingsPage : Page
         }
     }
 
+    /// <summary>The category column's row for <paramref name="category"/>, null until it is built.</summary>
+    internal ListViewItem? CategoryRow(SettingsCategory category) =>
+        _categories.Items.OfType<ListViewItem>().FirstOrDefault(i => i.Tag is SettingsCategory c && c == category);
+
     /// <summary>Opens a target, optionally going back to the marked category's first pane
     /// first.</summary>
     internal void ShowAsAsked(string target, bool backToIndex)

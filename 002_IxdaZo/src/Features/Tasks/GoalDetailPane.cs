@@ -517,21 +517,21 @@ internal sealed class GoalDetailPane : UserControl
 		bool expanded = _expandedOffers.Contains(offer.Id);
 		// Accepted offers prefix their items with "+", while undone or declined offers grey out
 		// and strike through their items and setup values.
-		bool added = offer.State == "accepted";
-		bool done = offer.State == "undone" || offer.State == "declined";
+		bool added = offer.Status == "accepted";
+		bool done = offer.Status == "undone" || offer.Status == "declined";
 		var stack = new StackPanel { Spacing = 6 };
 		// Only check-in offers get the bot face and name header.
 		if (offer.Kind == "checkin")
 		{
 			// A pending check-in shows the bot's avatar and name.
 			var head = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-			head.Children.Add(PageKit.Face(offer.Bot, 16));
-			head.Children.Add(PageKit.Text(PageKit.BotName(offer.Bot) + " · Check-in", 12, true, PageKit.Accent));
+			head.Children.Add(PageKit.Face(offer.By, 16));
+			head.Children.Add(PageKit.Text(PageKit.BotName(offer.By) + " · Check-in", 12, true, PageKit.Accent));
 			stack.Children.Add(head);
 		}
 		stack.Children.Add(PageKit.Text(TodoOfferRules.OfferTitle(offer, PageKit.BotName), 14, true, wrap: true));
 		// Goal offers show Why as their body; check-ins and every other kind show Summary.
-		string body = offer.Kind == "checkin" ? offer.Summary : offer.Kind == "goal" ? offer.Why : offer.Summary;
+		string body = offer.Kind == "checkin" ? offer.Summary : offer.Kind == "goal" ? offer.Plan?.Why ?? offer.Summary : offer.Summary;
 		if (!string.IsNullOrWhiteSpace(body))
 			stack.Children.Add(PageKit.Text(body, 13, false, PageKit.Secondary, true));
 		// Context lines appear under a "BUILT ON" label only when there are any.
@@ -542,7 +542,7 @@ internal sealed class GoalDetailPane : UserControl
 			foreach (var line in ctx) stack.Children.Add(PageKit.Text("• " + line, 12, false, PageKit.Secondary, true));
 		}
 		// Setup rows sit in a fixed 60-wide label column beside their values.
-		var setup = GoalOffers.SetupRows(offer, now, Zone);
+		var setup = offer.Plan is { } plan ? GoalOffers.SetupRows(plan, now, Zone) : [];
 		if (setup.Count > 0)
 		{
 			stack.Children.Add(PageKit.Text("Also sets".ToUpperInvariant(), 11, true, PageKit.Secondary, true));
@@ -559,9 +559,8 @@ internal sealed class GoalDetailPane : UserControl
 				stack.Children.Add(rowGrid);
 			}
 		}
-		// Milestones come from the offer itself, fall back to its plan's milestones when the offer
-		// has none, and otherwise are empty. Tasks below follow the same rule.
-		var milestones = offer.Milestones.Count > 0 ? offer.Milestones : (offer.Plan?.Milestones ?? Array.Empty<GoalOfferMilestone>());
+		// Milestones come from the offer's plan, and otherwise are empty. Tasks below follow the same rule.
+		var milestones = offer.Plan?.Milestones ?? Array.Empty<GoalOfferMilestone>();
 		if (milestones.Count > 0)
 		{
 			stack.Children.Add(PageKit.Text(GoalOffers.MilestoneCount(milestones.Count).ToUpperInvariant(), 11, true, PageKit.Secondary, true));
@@ -643,7 +642,7 @@ internal sealed class GoalDetailPane : UserControl
 		// plan and in-goal flag. On a read-only gateway they are shown but disabled.
 		foreach (var b in GoalOffers.Buttons(offer))
 		{
-			var btn = PageKit.Push(b.Label, () => _store.AnswerOfferAsync(offer.Id, b.Action, b.MakesList, b.Plan, b.InGoal), b.Primary);
+			var btn = PageKit.Push(b.Label, () => _store.AnswerOfferAsync(offer.Id, b.Action), b.Primary);
 			btn.IsEnabled = !_store.ReadOnlyGateway;
 			// Destructive styling applies only to non-primary buttons.
 			if (b.Destructive && !b.Primary) btn.Foreground = PageKit.Critical;
@@ -700,10 +699,10 @@ internal sealed class GoalDetailPane : UserControl
 		Entry("Achieved", "achieved");
 		Entry("Let Go", "let_go");
 		// The button label is the group title for the goal's state; paused goals map to
-		// SometimeSoon.
+		// Someday.
 		var button = new DropDownButton { Content = GoalViews.GroupTitle(goal.State switch
 		{
-			GoalState.Paused => GoalGroupKey.SometimeSoon,
+			GoalState.Paused => GoalGroupKey.Someday,
 			GoalState.Achieved => GoalGroupKey.Achieved,
 			GoalState.LetGo => GoalGroupKey.LetGo,
 			_ => GoalGroupKey.Active
@@ -786,7 +785,7 @@ internal sealed class GoalDetailPane : UserControl
 		string? html = null;
 		// Any failure fetching the server page is swallowed and handled the same way as an empty
 		// page.
-		try { html = await _store.Api.GetGoalPageHtmlAsync(goal.Id, teamNames); }
+		try { html = await _store.Api.GetGoalPageHtmlAsync(goal.Id); }
 		catch (Exception) { /* fall through to the synthesized page below */ }
 		// An empty page is replaced by text from the name, why, and Where It Stands (or the goal
 		// line), trimmed and wrapped as HTML. A fragment with neither an html nor a body tag is

@@ -362,7 +362,7 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
             var who = lead is not null && createdGoal is null
                 ? $" {lead} couldn't be reached to help." + (team.Count == 1 ? "" : " The others can still be asked.")
                 : "";
-            _notice.Show($"Added \"{store.Goals[0].Name}\".{asked}{who}");
+            _notice.Show($"Added \"{store.Goals[0].Shown}\".{asked}{who}");
             // Remember the picked teammates for the next goal now it has actually been set up.
             SaveRememberedGoalTeam(team);
         };
