@@ -308,4 +308,63 @@ internal static partial class ProofWalks
     {
         Automation.NamedWalks["new-chat-here"] = NewChatHereAsync;
     }
+
+    /// <summary>
+    /// New Chat Here from a chat whose folder sits below a project's home: Ctrl+Alt+N opens a new
+    /// chat with the same bot, started in that project's home and sending nothing; on a page that
+    /// is no chat the chord starts nothing.
+    /// </summary>
+    private static async Task NewChatHereAsync(Func<string, Task> shot)
+    {
+        var client = AppState.Client ?? throw new InvalidOperationException("not signed in");
+        var shell = ShellPage.Current ?? throw new InvalidOperationException("the shell isn't showing");
+        var url = client.Session.Address.ToString();
+        // The chat the walk starts from: one the gateway lists in the nested folder.
+        var listed = Taltedex.Core.Sessions.SidebarPayload.Decode(await client.Session.GetJsonAsync(WalkProof.SessionsListPath));
+        var nested = (listed.Recents ?? []).FirstOrDefault(r => r.Cwd == HereNested)
+            ?? throw new InvalidOperationException("the stand-in lists no chat in " + HereNested);
+        await Until(() => IxdaZo.Features.Bots.ListsHub.Current?.Sessions.Row(nested.Profile, nested.Id),
+            "the chat's row in the lists", 30);
+        Navigator.Go(new ChatDestination(nested.Profile, nested.Id, nested.Title ?? "", ""));
+        var from = await Until(() => ChatPage.Current is { IsLoaded: true } c && c.StoredId == nested.Id ? c : null,
+            "the nested folder's chat", 20);
+        await Task.Delay(800);
+
+        // The chord from the chat: a new chat with the same bot, in the project's home.
+        var mark = WalkProof.RpcCount(await StandIn(url, "/__fixture/state"));
+        FocusInWindow();
+        if (!await KeysAsync(() => Keys.Press(0x4E, ctrl: true, alt: true), () => ChatPage.Current != from, "Ctrl+Alt+N"))
+        {
+            AppLog.Note("automation", "walk new-chat-here: Ctrl+Alt+N unproven by keyboard; calling what the key calls");
+            shell.NewChatHere();
+        }
+        var page = await Until(() => ChatPage.Current is { IsLoaded: true } c && c != from && c.StoredId != nested.Id ? c : null,
+            "the chat New Chat Here opened", 20);
+        if (page.Profile != nested.Profile)
+            throw new InvalidOperationException($"New Chat Here opened a chat with {page.Profile}, not {nested.Profile}");
+        // The stand-in's record is read until the start shows up, for at most ten seconds.
+        string? wrong = "not read";
+        var end = DateTime.UtcNow.AddSeconds(10);
+        while (wrong is not null && DateTime.UtcNow < end)
+        {
+            wrong = WalkProof.NewChatStartedIn(await StandIn(url, "/__fixture/state"), mark, nested.Profile, HereNestedHome);
+            if (wrong is not null) await Task.Delay(200);
+        }
+        if (wrong is not null) throw new InvalidOperationException(wrong);
+        AppLog.Note("automation", $"walk new-chat-here: a chat with {nested.Profile} started in {HereNestedHome}");
+        await shot("new-chat-here");
+
+        // On Sessions, no chat is open here: the chord starts nothing.
+        Navigator.Open("sessions");
+        await Until(() => shell.WalkState() is { Pane: OpenPane.Place, PlaceId: "sessions" } f ? f : null,
+            "Sessions in the main window", 20);
+        mark = WalkProof.RpcCount(await StandIn(url, "/__fixture/state"));
+        FocusInWindow();
+        Keys.Press(0x4E, ctrl: true, alt: true);
+        // The pause gives a start the chord might make time to reach the stand-in.
+        await Task.Delay(1000);
+        if (Taltedex.Core.Shell.NewChatHere.StartedNothing(await StandIn(url, "/__fixture/state"), mark) is { } started)
+            throw new InvalidOperationException(started);
+        AppLog.Note("automation", "walk new-chat-here: the chord on Sessions started nothing");
+    }
 }

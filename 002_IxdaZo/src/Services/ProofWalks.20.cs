@@ -32,30 +32,33 @@ internal static partial class ProofWalks
             || DesktopProof.ForRunner(Environment.GetEnvironmentVariable, OperatingSystem.IsWindows())?.Stamp
                 != proof.Stamp)
             throw new InvalidOperationException("wrong fixture for the desktop reply walk");
-        RecordedToastActions.Verify(RecordedToastActions.Sample());
+        // Record throws on a button whose label or route is wrong, so recording every button of
+        // the sample approval checks them all.
+        var recorded = new RecordedToastActions();
+        foreach (var button in RecordedToastActions.Sample().Buttons) recorded.Record(button);
         Note("sensitive labels and routing verified in memory only; no action sent");
         // The quiet check is repeated after each await, so a chat change that appears during a
         // call is caught at the step that made it.
-        quiet.RequireChat(QuietChat.NoneAllowed);
+        quiet.RequireChat(QuietChat.B);
         var bots = await client.BotsAsync();
         var sam = bots.Single(b => b.Name == "sam");
         var defaultBot = bots.Single(b => b.Name == "default");
-        quiet.RequireChat(QuietChat.NoneAllowed);
+        quiet.RequireChat(QuietChat.B);
         var storedA = await client.BotChatIdAsync(sam);
-        quiet.RequireChat(QuietChat.NoneAllowed);
+        quiet.RequireChat(QuietChat.B);
         var storedB = await client.BotChatIdAsync(defaultBot);
         // Both stored ids must match the fixture exactly: A belongs to "sam" and B to "default".
         // Later steps tell the chats apart only by these ids.
         if (storedA != "20260929_120000_aabbcc02" || storedB != "20260929_120000_aabbcc01")
             throw new InvalidOperationException("wrong fixture chats");
-        quiet.RequireChat(QuietChat.NoneAllowed);
+        quiet.RequireChat(QuietChat.B);
         Navigator.Go(new ChatDestination(sam.Name, storedA!, sam.DisplayName));
         await Showing(storedA!);
         await Until(ChatARuntime, "chat A's runtime id");
         // Chat A is now expected to be selected, so settling uses Selected. Every check from here
         // on uses NoneAllowed again.
-        await SettleAsync(QuietChat.Selected);
-        quiet.RequireChat(QuietChat.NoneAllowed);
+        await SettleAsync(QuietChat.A);
+        quiet.RequireChat(QuietChat.B);
         // Clearing the log means only toasts raised by this walk are counted.
         ToastLog.Shared.Clear();
         // The window, page and presenter are captured before any toast. Later checks compare them
@@ -74,42 +77,42 @@ internal static partial class ProofWalks
         };
         try
         {
-            quiet.RequireChat(QuietChat.NoneAllowed);
+            quiet.RequireChat(QuietChat.B);
             await shot("toast-before-reply");
-            quiet.Checkpoint(QuietPoint.Visible);
+            quiet.Checkpoint(QuietPoint.BeforeFirst);
             // Each raise returns a pair. Item1 is the toast record, and Item2 is a gap text, or
             // null when the step fully ran.
             var replyBefore = await RaiseToastAsync(
                 "/__toast/warm",
                 "message.complete",
-                proof.Copy(ReplyPhase.BeforeRun),
-                ReplyPhase.BeforeRun);
+                proof.Copy(ReplyPhase.Warm),
+                ReplyPhase.Warm);
             var reply = replyBefore;
-            quiet.RequireChat(QuietChat.NoneAllowed);
+            quiet.RequireChat(QuietChat.B);
             await shot("toast-reply");
             var failureBefore = await RaiseToastAsync("/__toast/failure", "turnError", ToastsWalkProof.Failure);
             var failure = failureBefore;
-            quiet.RequireChat(QuietChat.NoneAllowed);
+            quiet.RequireChat(QuietChat.B);
             await shot("toast-failure");
-            quiet.RequireChat(QuietChat.NoneAllowed);
+            quiet.RequireChat(QuietChat.B);
             if (!ReferenceEquals(App.Window, window) || window.AppWindow.Presenter != presenter)
                 throw QuietWalkStopped.Incomplete();
-            quiet.Checkpoint(QuietPoint.OtherChat);
+            quiet.Checkpoint(QuietPoint.BeforeAway);
             presenter.Minimize();
             // The check reads App.Window on each poll, not the captured window, so a swapped
             // window never counts as minimized.
-            await Until(() => { var live = App.Window; return live?.AppWindow.Presenter.State == OverlappedPresenterState.Minimized
+            await Until(() => { var live = App.Window; return (live?.AppWindow.Presenter as OverlappedPresenter)?.State == OverlappedPresenterState.Minimized
                 ? live.AppWindow.Presenter as OverlappedPresenter : null; },
                 "the window minimized", 15);
             await Task.Delay(500);
             var awayPair = await RaiseToastAsync("/__toast/away", "message.complete", ToastsWalkProof.ReplyAway);
             var away = awayPair.Item1;
-            EndAway();
+            quiet.RequireAwayLifetime();
             presenter.Restore();
             await Showing(storedB!);
-            quiet.Checkpoint(QuietPoint.Restored);
+            quiet.Checkpoint(QuietPoint.AfterAway);
             await shot("toast-reply-away");
-            quiet.RequireChat(QuietChat.NoneAllowed);
+            quiet.RequireChat(QuietChat.B);
             // A null receipt means there is nothing to report. A "bug:" prefix fails the walk, and
             // any other text is only noted.
             var receipt = ToastsWalkProof.AwayDelivered(away, NotificationsFeature.Elevation);
@@ -143,17 +146,17 @@ internal static partial class ProofWalks
             // The activation count is taken before the warm invoke, so the gap branch can prove
             // that no activation happened.
             var activations = NotificationsFeature.WarmActivations;
-            quiet.RequireChat(QuietChat.NoneAllowed);
+            quiet.RequireChat(QuietChat.B);
             // When the reply toast already reported a gap, the probe is not run. A null gap means
             // the probe clicked the toast, so chat A must open.
             var gap = reply.Item2 ?? await InvokeWarmAsync();
-            var afterWarm = QuietChat.NoneAllowed;
+            var afterWarm = QuietChat.B;
             if (gap == null)
             {
                 await Until(() => ChatPage.Current is { } c && c.StoredId == storedA ? c : null,
                     "a new NotificationInvoked opening chat A");
-                afterWarm = QuietChat.Selected;
-                quiet.RequireChat(QuietChat.Selected);
+                afterWarm = QuietChat.A;
+                quiet.RequireChat(QuietChat.A);
                 await shot("toast-warm-opened");
                 Note("warm: NotificationInvoked opened chat A");
             }
@@ -171,8 +174,8 @@ internal static partial class ProofWalks
             await shot("toasts");
             await SettleAsync(afterWarm);
             // The cold toast is raised only after the warm result has settled.
-            var cold = await RaiseToastAsync("/__toast/cold", "message.complete", proof.Copy(ReplyPhase.AfterRun), ReplyPhase.AfterRun);
-            quiet.RequireChat(QuietChat.NoneAllowed);
+            var cold = await RaiseToastAsync("/__toast/cold", "message.complete", proof.Copy(ReplyPhase.Cold), ReplyPhase.Cold);
+            quiet.RequireChat(QuietChat.B);
             if (cold.Item2 == null)
             {
                 // CreateNew throws IOException if a receipt already exists, so an old receipt is
@@ -183,7 +186,7 @@ internal static partial class ProofWalks
                            FileAccess.Write,
                            FileShare.None))
                     file.Write(System.Text.Encoding.ASCII.GetBytes(proof.Stamp));
-                quiet.RequireChat(QuietChat.NoneAllowed);
+                quiet.RequireChat(QuietChat.B);
                 Note("cold toast left for chat key " +
                      ToastLog.ChatKey(storedA) + " run " + proof.Stamp);
                 // The walk returns here with the cold toast still raised.
@@ -194,6 +197,34 @@ internal static partial class ProofWalks
         finally
         {
             http?.Dispose();
+        }
+
+        // Chat A's runtime id, once its page is open on it.
+        string? ChatARuntime() =>
+            ChatPage.Current is { StoredId: var stored } page && stored == storedA ? page.Chat?.Session.RuntimeId : null;
+
+        // A pause for the chat's selection to settle, then the quiet check of which chat it is.
+        async Task SettleAsync(QuietChat chat)
+        {
+            await Task.Delay(500);
+            quiet.RequireChat(chat);
+        }
+
+        // The stand-in raises the event at `path`; the app's own notification path posts the toast,
+        // which must be chat A's `kind` in the expected words, then be read back from Windows.
+        // Answers the toast's record and the gap that stopped it, or null.
+        async Task<(ToastRecord, string?)> RaiseToastAsync(string path, string kind, NotificationCopy copy, ReplyPhase? phase = null)
+        {
+            var before = ToastLog.Shared.Newest(kind, storedA!);
+            using (var content = new StringContent("{}", System.Text.Encoding.UTF8, "application/json"))
+            using (var response = await http.PostAsync(path, content))
+                if (!response.IsSuccessStatusCode)
+                    throw new InvalidOperationException($"the stand-in's {path} answered {(int)response.StatusCode}");
+            var record = await Until(() => ToastLog.Shared.Newest(kind, storedA!) is { } r && r != before ? r : null,
+                "the " + kind + " toast");
+            if (ToastsWalkProof.Raised(record, kind, copy, storedA!, false) is { } wrong)
+                throw new InvalidOperationException(wrong);
+            return (record, await ReadWindowsHistory(record, copy, phase, proof));
         }
     }
 
