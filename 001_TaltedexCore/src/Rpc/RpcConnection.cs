@@ -17,6 +17,8 @@ public sealed class RpcConnection : IAsyncDisposable
     private readonly ConcurrentDictionary<long, Pending> _pending = new();
     private readonly SemaphoreSlim _sendGate = new(1, 1);
     private readonly ConcurrentDictionary<string, long> _lastSeq = new();
+    // Live events of a session whose replay is in flight wait here, so they follow what it missed.
+    private readonly Dictionary<string, List<RpcEvent>> _held = new();
     private ClientWebSocket? _ws;
     private long _nextId;
     private TaskCompletionSource _ready = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -455,6 +457,8 @@ public sealed class RpcConnection : IAsyncDisposable
                         continue;
                     }
                     NoteGeneration(ev.Generation, ev.SessionId);
+                    lock (_held)
+                        if (_held.TryGetValue(ev.SessionId, out var held)) { held.Add(ev); continue; }
                     if (ev.Seq is { } es && ev.SessionId.Length > 0)
                         _lastSeq.AddOrUpdate(ev.SessionId, es, (_, old) => Math.Max(old, es));
                     Deliver(Event, ev);
@@ -549,6 +553,7 @@ public sealed class RpcConnection : IAsyncDisposable
     {
         // Only the 8 sessions with the highest remembered seq are replayed, two at a time.
         var sessions = _lastSeq.ToArray().OrderByDescending(kv => kv.Value).Take(8).ToArray();
+        lock (_held) foreach (var kv in sessions) _held.TryAdd(kv.Key, []);
         using var gate = new SemaphoreSlim(2);
         await Task.WhenAll(sessions.Select(async kv =>
         {
@@ -579,7 +584,19 @@ public sealed class RpcConnection : IAsyncDisposable
                     Deliver(Event, new RpcEvent("hq.replay_truncated", kv.Key, null, null));
             }
             catch (GatewayException) { }
-            finally { gate.Release(); }
+            finally
+            {
+                gate.Release();
+                // The held live events follow, less those the replay already brought.
+                lock (_held)
+                    if (_held.Remove(kv.Key, out var held))
+                        foreach (var ev in held)
+                        {
+                            if (ev.Seq is { } seq && seq <= _lastSeq.GetValueOrDefault(kv.Key)) continue;
+                            if (ev.Seq is { } s) _lastSeq[kv.Key] = s;
+                            Deliver(Event, ev);
+                        }
+            }
         }));
     }
 

@@ -204,6 +204,64 @@ internal static partial class ProofWalks
 
     private static void RegisterReadRepliesAloudWalks() => Automation.NamedWalks["read-replies"] = ReadRepliesAloudAsync;
 
+    private static void RegisterReadAloudWalks() => Automation.NamedWalks["read-aloud"] = ReadAloudAsync;
+
+    /// <summary>
+    /// Read Aloud from a reply's menu: the menu offers Read Aloud, the reading starts, the menu then
+    /// offers Stop Reading, and stopping leaves nothing reading with the voice quieted once. The
+    /// voice is replaced for the walk, so nothing speaks.
+    /// </summary>
+    private static async Task ReadAloudAsync(Func<string, Task> shot)
+    {
+        if (AppState.Client is null) throw new InvalidOperationException("not signed in");
+        Navigator.Go(new ChatDestination(ChatActionsProof.TripBot, ChatActionsProof.TripStoredId, ChatActionsProof.TripTitle, ""));
+        var chat = await Until(() => ChatPage.Current is { IsLoaded: true } c && c.StoredId == ChatActionsProof.TripStoredId
+                                     && c.MessageCount > 0 && !c.IsBusy ? c : null, "Trip planning's messages", seconds: 20);
+        var list = await Until(() => FindIn(chat, "chat.transcript") as ListView, "the transcript");
+        var reply = await Until(() => list.Items.OfType<IxdaZo.ViewModels.MessageItem>().LastOrDefault(m => m.Role == Role.Assistant),
+            "the latest reply");
+        list.ScrollIntoView(reply, ScrollIntoViewAlignment.Leading);
+        var view = await Until(() => Shown(list).OfType<IxdaZo.Controls.MessageView>().FirstOrDefault(v => v.Item == reply),
+            "the latest reply on screen");
+
+        var center = ReadAloudFeature.Center;
+        var real = center.Voice;
+        var voice = new HeldVoice();
+        // Swapped for the walk so nothing speaks. The finally block puts the real voice back.
+        center.Voice = voice;
+        try
+        {
+            // The reply's menu offers Read Aloud, and its pick starts the reading.
+            view.OpenMenu();
+            var read = await Until(() => InPopups().OfType<MenuFlyoutItem>().FirstOrDefault(i => Id(i) == "message-menu.readaloud"),
+                "Read Aloud in the reply's menu");
+            if (read.Text != ReadAloudWalkProof.ReadAloud)
+                throw new InvalidOperationException($"the reply's menu offers “{read.Text}”, not {ReadAloudWalkProof.ReadAloud}");
+            Invoke(read);
+            await Until(() => center.IsReading(reply.Id) ? center : null, "the reply to be read", seconds: 15);
+            await Task.Delay(400);
+            await shot("read-aloud-reading");
+
+            // While it reads, the same row offers Stop Reading, and its pick stops it.
+            view.OpenMenu();
+            var stop = await Until(() => InPopups().OfType<MenuFlyoutItem>().FirstOrDefault(i => Id(i) == "message-menu.readaloud"
+                                                                                             && i.Text == ReadAloudWalkProof.StopReading),
+                "Stop Reading in the reply's menu");
+            Invoke(stop);
+            await Until(() => center.IsReading(reply.Id) ? null : center, "the reading to stop", seconds: 10);
+            // A beat for the voice's own stop to be counted.
+            await Task.Delay(300);
+            Anchor(ReadAloudWalkProof.Stopped(ReadAloudFeature.StateName, voice.Stops));
+            AppLog.Note("automation", "walk read-aloud: read from the reply's menu, stopped, the voice quieted once");
+            await shot("read-aloud");
+        }
+        finally
+        {
+            center.Stop();
+            center.Voice = real;
+        }
+    }
+
     private static void RegisterRowStepsWalks()
     {
         Automation.NamedWalks["row-steps"] = RunRowStepsAsync;

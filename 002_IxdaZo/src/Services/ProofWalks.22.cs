@@ -336,6 +336,47 @@ internal static partial class ProofWalks
 		}
 	}
 
+	private static void RegisterPageCardsWalks() => Automation.NamedWalks["page-cards"] = PageCardsAsync;
+
+	/// <summary>
+	/// The page cards of a chat that hands over one page twice: the earlier card folded and the
+	/// newest full, each reading its face; the newest card's picture arriving without moving the
+	/// card; and the card's menu.
+	/// </summary>
+	private static async Task PageCardsAsync(Func<string, Task> shot)
+	{
+		if (AppState.Client is null) throw new InvalidOperationException("not signed in");
+		Navigator.Go(new ChatDestination(PageCardsWalkProof.Bot, PageCardsWalkProof.Session, PageCardsWalkProof.Title, ""));
+		var chat = await Until(() => ChatPage.Current is { IsLoaded: true } c && c.StoredId == PageCardsWalkProof.Session
+			&& c.MessageCount > 0 ? c : null, "the release page's chat", 20);
+		var list = await Until(() => FindIn(chat, "chat.transcript") as ListView, "the transcript");
+		// The newest message is brought into view, so both cards below the earlier one are drawn.
+		if (list.Items.Count > 0) list.ScrollIntoView(list.Items[^1], ScrollIntoViewAlignment.Leading);
+		var cards = await Until(() => Shown(list).OfType<PageCardView>().ToList() is { Count: >= 2 } drawn ? drawn : null,
+			"the page's cards", 20);
+		Anchor(PageCardsWalkProof.Cards([.. cards.Select(Seen)], PageCardView.CardHeight, PageCardView.FoldedCardHeight));
+		await shot("page-cards");
+
+		// The newest card's picture, within its wait, and the card keeping its height.
+		var newest = cards[^1];
+		var by = DateTime.UtcNow + PageCardsWalkProof.PictureWait;
+		while (newest.PictureShown is null && DateTime.UtcNow < by) await Task.Delay(200);
+		newest.UpdateLayout();
+		Anchor(PageCardsWalkProof.Pictured(newest.PictureShown, newest.PictureTook ?? PageCardsWalkProof.PictureWait,
+			newest.HeightBeforePicture ?? 0, newest.ActualHeight, PageCardView.CardHeight));
+		await Task.Delay(400);
+		await shot("page-cards-picture");
+
+		// The card's menu, before anything is pinned.
+		var menu = newest.ContextFlyout as MenuFlyout ?? throw new InvalidOperationException("the page card has no menu");
+		menu.ShowAt(newest);
+		var titles = await Until(() => InPopups().OfType<MenuFlyoutItem>().Select(i => i.Text).ToList() is { Count: > 0 } t ? t : null,
+			"the page card's menu");
+		Anchor(PageCardsWalkProof.MenuReads(titles, pinned: false));
+		await shot("page-cards-menu");
+		menu.Hide();
+	}
+
 	/// <summary>What one rendered card put on screen, read by an automation walk.</summary>
 	internal static PageCardsWalkProof.Card Seen(PageCardView v) =>
 		new PageCardsWalkProof.Card(v.PagePath, v.Folded, v.ActualHeight, v.NameShown, v.HintShown, v.PinShown);
