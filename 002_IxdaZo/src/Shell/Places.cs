@@ -37,7 +37,6 @@ public static class Places
         new("sessions","Sessions","\uE8BD",Main,typeof(SessionsPage),["chats","history"]),
         new("jobs","Jobs","\uE823",Main,typeof(PlaceholderPage),["cron","schedule"]),
         new("artifacts","Artifacts","\uE8B9",Main,typeof(PlaceholderPage),["files","images"]),
-        new("briefs","Briefs","\uE8A5",Main,typeof(PlaceholderPage),["digest","reports","cron"]),
         new("quick-actions","Favorites","\uE735",Tools,typeof(PlaceholderPage),
             [..MoreSearch.PageKeywords["favorites"],"Quick Actions","tiles","actions","quick"]),
         new("tasks","Tasks","\uE9D5",Tools,typeof(PlaceholderPage),["todo"]),

@@ -14,7 +14,6 @@ public static class BriefsFeature
 {
     public static void Register()
     {
-        Places.Register("briefs", typeof(BriefsPage));
         BriefsHub.Use(AppState.Client?.AccountId);
         AppState.ClientChanged += client => BriefsHub.Use(client?.AccountId);
         ChatExtensions.OnOpen.Add(ctx =>
