@@ -172,13 +172,11 @@ internal static partial class ProofWalks
     {
         var shell = ShellPage.Current ?? throw new InvalidOperationException("the shell isn't showing");
         var findings = new List<string>();
+        // The gateway's name in the sidebar's foot, measured at this width: a misfit is a finding.
         void sidebar(string when)
         {
-            var main = (shell.FindName("ContentFrame") as Frame)?.Content as DependencyObject ?? new Border();
-            findings.Add($"{when}: sidebar " + (HasToolbar() ? "open" : "folded")
-                + " at width "
-                + (shell.FindName("SidebarPane") is FrameworkElement p && p.ActualWidth > 0 ? p.ActualWidth.ToString("0") : "none")
-                + $", transcript {InTranscript(main, main)}");
+            var foot = new Gateway { shell = shell, findings = findings };
+            CheckFootAtScale(when, ref foot);
         }
         sidebar("at the kept width");
         // The 200 width is for the walk only. Null in finally restores the kept width even if the
