@@ -3,7 +3,8 @@
  * startup theme and installs three exception loggers. Only the XAML handler can keep the app
  * alive, and only outside shutdown. OnLaunched registers features first. If registration throws
  * QuietWalkStopped, it runs the app shutdown and exits without creating a window. Otherwise it
- * creates the main window, stores it in Window, activates it and awaits its StartAsync.
+ * creates the main window, stores it in Window, activates it, starts the hourly renewal of the saved
+ * accounts' tokens and awaits its StartAsync.
  */
 namespace IxdaZo;
 
@@ -70,6 +71,15 @@ public partial class App : Application
         Features.Voice.VoiceMemosFeature.EnsureStarted();
         Window = new MainWindow();
         Window.Activate();
+        _ = KeepSignInsFreshAsync();
         await Window.StartAsync();
+    }
+
+    /// <summary>The saved Quavavan accounts, current or parked, renew their tokens once they are due.</summary>
+    static async Task KeepSignInsFreshAsync()
+    {
+        using var timer = new System.Threading.PeriodicTimer(TimeSpan.FromHours(1));
+        do await Taltedex.Core.Auth.QuavavanSessionKeepAlive.RefreshDueAsync(AppState.Store);
+        while (await timer.WaitForNextTickAsync());
     }
 }
