@@ -90,7 +90,7 @@ public static class FavoritePresets
                 // tile in it is stamped but not bound to the profile.
                 if (bot is not null)
                 {
-                    tiles.Add(ForBot(QuickTile.Create(QuickTileKind.VoiceMemo, name: "Memo", size: QuickTileSize.Mini)));
+                    tiles.Add(ForBot(QuickTile.Create(QuickTileKind.Memo, name: "Memo", size: QuickTileSize.Mini)));
                     tiles.Add(ForBot(QuickTile.Create(QuickTileKind.Talk, name: "Talk", size: QuickTileSize.Mini)));
                     tiles.Add(ForBot(QuickTile.Create(QuickTileKind.QuickAsk, name: "Ask", size: QuickTileSize.Mini))
                                  with { Flag = true });
@@ -129,7 +129,7 @@ public static class FavoritePresets
                 // search tile otherwise, so the tile count here depends only on the goal.
                 if (bot is not null)
                     tiles.Add(ForBot(
-                        QuickTile.Create(QuickTileKind.VoiceMemo, size: QuickTileSize.Small)));
+                        QuickTile.Create(QuickTileKind.Memo, size: QuickTileSize.Small)));
                 else
                     tiles.Add(Stamp(QuickTile.Create(QuickTileKind.Search, size: QuickTileSize.Small)));
                 return tiles;
@@ -142,13 +142,13 @@ public static class FavoritePresets
                 // and Search remain, giving two tiles instead of seven.
                 if (bot is { } voiceBot)
                 {
-                    tiles.Add(ForBot(QuickTile.Create(QuickTileKind.VoiceMemo, name: "Voice Memo",
+                    tiles.Add(ForBot(QuickTile.Create(QuickTileKind.Memo, name: "Voice Memo",
                                  size: QuickTileSize.Small)));
                     tiles.Add(ForBot(QuickTile.Create(QuickTileKind.Talk, name: "Talk", size: QuickTileSize.Small)));
                     tiles.Add(ForBot(QuickTile.Create(QuickTileKind.QuickAsk, name: "Quick Ask",
                                  size: QuickTileSize.Wide)) with
                               { Flag = true });
-                    tiles.Add(ForBot(QuickTile.Create(QuickTileKind.BlankChat, name: "New Chat",
+                    tiles.Add(ForBot(QuickTile.Create(QuickTileKind.NewChat, name: "New Chat",
                                  size: QuickTileSize.Wide)) with
                               { Flag = true });
                     tiles.Add(ForBot(QuickTile.Create(QuickTileKind.BotCard, name: voiceBot.Name,

@@ -109,20 +109,11 @@ public sealed record QuickActionChoice(string Id, QuickTileKind Kind, string Tit
         IReadOnlyList<QuickActionChoice> pages, IReadOnlyList<QuickActionChoice>? dashboardTiles = null,
         string words = "", IReadOnlySet<QuickTileKind>? runs = null)
     {
-        var q = words.Trim();
-        var groups = new List<(string, IReadOnlyList<QuickActionChoice>)>();
-        foreach (var (title, items) in new[]
-                 {
-                     ("Chats", Chats), ("Work", Work), ("Live Cards", LiveCards),
-                     ("Dashboard", dashboardTiles ?? []), ("Pages", pages),
-                 })
-        {
-            var rows = items.Where(c => (runs is null || runs.Contains(c.Kind))
-                && (q.Length == 0 || c.Title.Contains(q, System.StringComparison.OrdinalIgnoreCase)
-                                  || c.Detail.Contains(q, System.StringComparison.OrdinalIgnoreCase))).ToList();
-            if (rows.Count > 0) groups.Add((title, rows));
-        }
-        return groups;
+        // Each later group is filtered as Groups filters its pages; with none given it holds the chat and work groups.
+        IEnumerable<(string, IReadOnlyList<QuickActionChoice>)> Filtered(string title, IReadOnlyList<QuickActionChoice> items)
+            => Groups(items, words, runs).Where(g => g.Title == "Pages").Select(g => (title, g.Items));
+        return [.. Groups([], words, runs), .. Filtered("Live Cards", LiveCards),
+            .. Filtered("Dashboard", dashboardTiles ?? []), .. Filtered("Pages", pages)];
     }
 
     /// What's said when finding finds nothing to offer: "No actions or pages match “ors”.".

@@ -1,5 +1,5 @@
 /*
- * Nine quick tile kinds, with NewChat first at zero, then the section header and the live cards,
+ * The quick tile kinds, with NewChat first at zero, then the section header and the live cards,
  * then the command, routine, folder, web address, saved prompt and dashboard page actions.
  */
 namespace Taltedex.Core.QuickActions;
@@ -55,9 +55,4 @@ public enum QuickTileKind
     SavedPrompt,
     /// <summary>Opens one dashboard page (DashboardPageId).</summary>
     DashboardWidget,
-
-    /// <summary>The names the favorites presets use for the voice memo and blank chat tiles: the same
-    /// actions, stored under the same raw words.</summary>
-    VoiceMemo = Memo,
-    BlankChat = NewChat,
 }

@@ -9,8 +9,9 @@ using Windows.System;
 
 namespace IxdaZo.Features.Attachments;
 
-/// <summary>A chat's photos at full size in a window of their own, paged with the arrow keys or the
-/// buttons. One window serves every chat: showing other photos brings the same window forward.</summary>
+/// <summary>A chat's photos, or the artifacts' pictures, at full size in a window of their own, paged
+/// with the arrow keys or the buttons. One window serves them all: showing other photos brings the
+/// same window forward.</summary>
 internal sealed class MediaViewerWindow : Window
 {
     private static MediaViewerWindow? _open;
@@ -106,7 +107,7 @@ internal sealed class MediaViewerWindow : Window
         catch (Exception ex)
         {
             if (load != _loads) return;
-            _failure.Text = new MediaLoadException(MediaLoadException.Kinds.Unavailable).FileMessage;
+            _failure.Text = item.Failure?.Invoke(ex) ?? new MediaLoadException(MediaLoadException.Kinds.Unavailable).FileMessage;
             AppLog.Error("attachments", ex);
         }
         finally { if (load == _loads) _spinner.IsActive = false; }

@@ -207,18 +207,10 @@ public sealed class BrowserViewerPage : UserControl, IBrowserViewerHost, IDispos
         peer?.RaiseNotificationEvent(AutomationNotificationKind.Other, AutomationNotificationProcessing.MostRecent, text, "browser");
     }
 
-    public void CopyText(string text)
-    {
-        var package = new DataPackage();
-        package.SetText(text);
-        Clipboard.SetContent(package);
-    }
+    public void CopyText(string text) => SafeClipboard.TrySetText(text);
 
-    public async Task<string?> ReadClipboardAsync()
-    {
-        var content = Clipboard.GetContent();
-        return content.Contains(StandardDataFormats.Text) ? await content.GetTextAsync() : null;
-    }
+    public async Task<string?> ReadClipboardAsync() =>
+        SafeClipboard.TryGetContent() is { } content && content.Contains(StandardDataFormats.Text) ? await content.GetTextAsync() : null;
 
     public bool KeyboardFocused => _keys.IsFocused;
 
@@ -295,9 +287,8 @@ public sealed class BrowserViewerPage : UserControl, IBrowserViewerHost, IDispos
         // The viewer may already be gone, so the main window carries the message.
         var root = XamlRoot ?? App.Window?.Content?.XamlRoot;
         if (root is null) return;
-        _ = ShowQuietlyAsync(new ContentDialog
+        _ = SafeDialog.ShowAsync(root, new ContentDialog
         {
-            XamlRoot = root,
             Title = "Couldn’t Ask " + helperName,
             Content = Line(14, text: reason),
             CloseButtonText = "OK",
@@ -395,14 +386,7 @@ public sealed class BrowserViewerPage : UserControl, IBrowserViewerHost, IDispos
 
     private static async Task OfferAsync(ContentDialog box, Action accept)
     {
-        if (await ShowQuietlyAsync(box) == ContentDialogResult.Primary) accept();
-    }
-
-    /// <summary>A dialog that can't open (another is already up) counts as dismissed.</summary>
-    private static async Task<ContentDialogResult> ShowQuietlyAsync(ContentDialog box)
-    {
-        try { return await box.ShowAsync(); }
-        catch (Exception ex) when (ex is InvalidOperationException or System.Runtime.InteropServices.COMException) { return ContentDialogResult.None; }
+        if (await SafeDialog.ShowAsync(box.XamlRoot, box) == ContentDialogResult.Primary) accept();
     }
 
     private static void Show(TextBlock block, string text)

@@ -4,7 +4,6 @@
  * through the shared ledger and ScreenSetupHost, as the setup card and sheet expect.
  */
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using Taltedex.Core;
@@ -76,13 +75,8 @@ public static class ScreenFeature
     }
 
     /// <summary>A saved screenshot's bytes, read from the gateway host's files.</summary>
-    static async Task<byte[]> ReadImageAsync(TaltedexClient client, string path, string? profile)
-    {
-        var query = new List<KeyValuePair<string, string>> { new("path", path) };
-        if (!string.IsNullOrEmpty(profile)) query.Add(new("profile", profile));
-        var json = await client.Session.GetJsonAsync("/api/fs/read-data-url", query, TimeSpan.FromSeconds(60));
-        return TileFiles.DecodeDataUrl(J.Str(json, "dataUrl") ?? J.Str(json, "data_url") ?? "");
-    }
+    static Task<byte[]> ReadImageAsync(TaltedexClient client, string path, string? profile) =>
+        TileFiles.ImageAsync(client.Session, new TilePin { Id = path, Kind = TileKind.Image, Value = path, Profile = profile ?? "" });
 
     /// <summary>The service for the signed-in account, made on first use and kept per account.</summary>
     static ScreenService? Service(TaltedexClient client)

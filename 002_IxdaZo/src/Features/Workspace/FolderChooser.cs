@@ -1,3 +1,4 @@
+using IxdaZo.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
@@ -70,8 +71,7 @@ internal static class FolderChooser
             PrimaryButtonText = "Choose", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Primary,
         };
         Open(start);
-        try { return await dialog.ShowAsync() == ContentDialogResult.Primary ? current : null; }
-        catch (Exception ex) when (ex is InvalidOperationException or System.Runtime.InteropServices.COMException) { return null; }
+        try { return await SafeDialog.ShowAsync(root, dialog) == ContentDialogResult.Primary ? current : null; }
         finally { read?.Cancel(); }
     }
 }

@@ -52,12 +52,7 @@ internal static class ProviderAccountsPane
             await Load();
         }
 
-        async Task<ContentDialogResult> Show(ContentDialog dialog)
-        {
-            if (host.XamlRoot is not { } root) return ContentDialogResult.None;
-            dialog.XamlRoot = root;
-            return await dialog.ShowAsync();
-        }
+        Task<ContentDialogResult> Show(ContentDialog dialog) => SafeDialog.ShowAsync(host.XamlRoot, dialog);
 
         async void AddKey(string provider)
         {
