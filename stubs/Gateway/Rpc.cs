@@ -56,8 +56,9 @@ public sealed partial class GatewayStandIn
             if (!SocketAllowed(ctx)) { ctx.Response.StatusCode = 401; return; }
             using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
             var conn = new Conn(ws);
-            _conns[conn] = 0;
+            // The ready goes first, so no event reaches the app ahead of it.
             conn.Post(Frame("gateway.ready", new JsonObject { ["replay_epoch"] = ReplayEpoch, ["heartbeat"] = true, ["version"] = "stand-in" }));
+            _conns[conn] = 0;
             var pump = conn.PumpAsync();
             try { await ReadAsync(conn); }
             catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }
