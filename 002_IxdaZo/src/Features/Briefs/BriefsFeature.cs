@@ -1,5 +1,6 @@
 /*
- * Keeps the briefs of the signed-in account: the store follows AppState's client, each chat that
+ * Adds the sidebar's "briefs" place (BriefsPage, seated in Productivity by SidebarToolGroups) and
+ * keeps the briefs of the signed-in account: the store follows AppState's client, each chat that
  * opens hands the cron deliveries it holds to the store (TranscriptFilter routes a brief whose job
  * is not whitelisted out of the transcript), and signing out removes that account's file.
  */
@@ -14,6 +15,8 @@ public static class BriefsFeature
 {
     public static void Register()
     {
+        Places.All.Add(new Place("briefs", "Briefs", "\uE8A5", Places.Tools, typeof(BriefsPage),
+            ["digest", "reports", "cron"]));
         BriefsHub.Use(AppState.Client?.AccountId);
         AppState.ClientChanged += client => BriefsHub.Use(client?.AccountId);
         ChatExtensions.OnOpen.Add(ctx =>
