@@ -1,14 +1,17 @@
 using System.Text.Json.Nodes;
 using Taltedex.Core.Asks;
+using Taltedex.Core.Briefs;
 using Taltedex.Core.Drafts;
 using Taltedex.Core.Model;
+using Taltedex.Core.Shell;
 using Taltedex.Core.Shopping;
 using Taltedex.Core.Travel;
 using Xunit;
 
 namespace Taltedex.Tests;
 
-/// <summary>Job 31: the cards a bot's reply carries (travel, shopping, drafts, asks), read from its tool calls.</summary>
+/// <summary>Job 31: the cards a bot's reply carries (travel, shopping, drafts, asks), read from its tool calls; briefs
+/// routed out of a chat into the account's store, shown at the sidebar's "briefs" place.</summary>
 public sealed class CardsTests
 {
     [Fact]
@@ -38,5 +41,30 @@ public sealed class CardsTests
         // Booking the flight goes back as a message, and the card reads as booked.
         await chat.SendAsync(TravelCards.FormatMessage(TravelAsk.Book, flight));
         await Signed.Until(() => !chat.Busy && TravelCards.Answers(chat.Messages).For(flight.Id).Contains(TravelAsk.Book), "the booking");
+    }
+
+    [Fact]
+    public async Task ABriefLeavesTheChatForTheAccountsStoreByJobAndTheSidebarSeatsItsPlace()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        var id = gw.AddSession("default", "Chat", ["hi", "[Cronjob \"Morning\"]\n---\nRain at noon", "thanks", "[Cronjob \"Proactivity\"]\nAll quiet"]);
+        await using var client = await Signed.InAsync(gw.Url);
+        var chat = client.OpenChat("default", id, "Chat");
+        await chat.OpenAsync();
+
+        // As BriefsFeature ingests on each change of an open chat: a job not whitelisted leaves the transcript once.
+        var view = TranscriptFilter.Project(chat.Messages, chat.StoredId, false, false);
+        Assert.Equal(["hi", "thanks", "[Cronjob \"Proactivity\"]\nAll quiet"], view.VisibleMessages.Select(m => m.Text));
+        var file = Path.Combine(Signed.TempDir(), "briefs.json");
+        Assert.Equal(1, new BriefsStore(file).Ingest(chat.Profile, chat.StoredId, view.RoutedBriefs));
+        var store = new BriefsStore(file);
+        Assert.Equal(0, store.Ingest(chat.Profile, chat.StoredId, view.RoutedBriefs));
+
+        // BriefsPage draws the account's file: one group per job with its unread count, until it is marked read.
+        var group = Assert.Single(store.Groups());
+        Assert.Equal(("Morning", "Rain at noon", 1), (group.JobName, group.Entries.Single().Body, group.UnreadCount));
+        store.MarkJobRead("Morning");
+        Assert.Equal(0, new BriefsStore(file).TotalUnreadCount);
+        Assert.Equal(["quick-actions", "briefs", "tasks"], SidebarToolGroups.Partition(["tasks", "briefs", "quick-actions"]).Single().PlaceIds);
     }
 }
