@@ -14,3 +14,5 @@ public abstract record DraftAnswer
     /// text," which is what a blank draft field answers.
     public sealed record Send(string? Body) : DraftAnswer;
 }
+
+// DraftThreadMessage stands in CachedDrafts.cs; the identical repeat that stood here is left out (DraftAnswer.2.cs).

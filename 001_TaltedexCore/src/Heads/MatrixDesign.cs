@@ -1,7 +1,7 @@
 namespace Taltedex.Core.Heads;
 
 // MatrixSilhouette, MatrixEyes and MatrixMouth stand in HeadModels.cs (the vocabulary the drawing code
-// names, Round first, Slits and None at zero); the second vocabulary that stood here is left out.
+// names, Round first, Slits and None at zero); the second vocabulary that stood here is left out (MatrixDesign.2.cs).
 
 /// <summary>Head wire words → the silhouette vocabulary (the round silhouette on an unknown word).</summary>
 public static class MatrixSilhouettes
@@ -97,7 +97,7 @@ public readonly record struct MatrixPose(int Gaze = 0, int Lift = 0, int Lids = 
 /// its heat.
 /// </summary>
 public readonly record struct MatrixDot(int Col, int Row, MatrixDotKind Kind, double Light, double Hot);
-// MatrixDotKind stands in HeadModels.cs (Body, Hole, White, Blush, Pupil); the second set that stood here is left out.
+// MatrixDotKind stands in HeadModels.cs (Body, Hole, White, Blush, Pupil); the second set that stood here is left out (MatrixDesign.2.cs).
 
 /// <summary>A cell of the body field.</summary>
 public readonly record struct Cell(int Col, int Row);

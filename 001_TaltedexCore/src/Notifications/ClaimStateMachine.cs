@@ -8,8 +8,7 @@
  */
 namespace Taltedex.Core.Notifications;
 
-/// <summary>How much of the fleet a clear targets.</summary>
-// NotificationClearScope stands in ChatViewing.cs; the identical repeat that stood here is left out.
+// NotificationClearScope stands in ChatViewing.cs; the identical repeat that stood here is left out (ClaimStateMachine.2.cs).
 
 public static class NotificationClearScopes
 {

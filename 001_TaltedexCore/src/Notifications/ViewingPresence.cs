@@ -10,7 +10,7 @@ namespace Taltedex.Core.Notifications;
 /// <summary>One chat being viewed: its session and the profile owning the gateway behind it.</summary>
 public sealed record ViewingChat(string Session, string Profile);
 
-// ViewingStepKind stands in ChatViewing.cs; the identical repeat that stood here is left out.
+// ViewingStepKind stands in ChatViewing.cs; the identical repeat that stood here is left out (ViewingPresence.2.cs).
 
 /// <summary>What one evaluation tick should do about the shown chat.</summary>
 public readonly record struct ViewingStep(ViewingStepKind Kind, ViewingChat Chat = null);

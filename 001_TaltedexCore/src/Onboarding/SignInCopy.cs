@@ -4,6 +4,8 @@ using Taltedex.Core.Net;
 
 namespace Taltedex.Core.Onboarding;
 
+// SignInWays stands in OnboardingSteps.cs; the identical repeat that stood here is left out (SignInCopy.2.cs).
+
 /// <summary>
 /// Both is the only value for which ShowsQuavavan and ShowsPassword are both true. Quavavan and Password
 /// each hide exactly one way.

@@ -26,3 +26,4 @@ public interface IScreenSocket
     string CloseReason { get; }
 }
 
+// RfbErrorKind stands in ScreenWireData.cs (same members, with notes); the repeat that stood here is left out (ScreenStreaming.2.cs).

@@ -6,7 +6,7 @@ using Taltedex.Core.Rpc;
 
 namespace Taltedex.Core.Sessions;
 
-// BotChatsMode stands in BotChats.cs; the identical repeat that stood here is left out.
+// BotChatsMode stands in BotChats.cs; the identical repeat that stood here is left out (SessionModels.2.2.cs).
 
 public enum NewChatKey
 {

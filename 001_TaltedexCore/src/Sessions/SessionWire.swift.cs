@@ -91,7 +91,7 @@ public sealed record SessionProject(string Id, string Label, string Root, IReadO
     }
 }
 
-// SessionGroup stands in SessionModels.cs; the repeat of it (same members) that stood here is left out.
+// SessionGroup stands in SessionModels.cs; the repeat of it (same members) that stood here is left out (SessionWire.swift.2.cs).
 
 /// A minimal (key,label) entry for the bridge's loose project surface (/projects,
 /// the add-project response). Distinct from the canonical SessionProject record.

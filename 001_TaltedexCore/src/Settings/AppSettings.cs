@@ -7,8 +7,8 @@ using System.Text.Json.Nodes;
 
 namespace Taltedex.Core.Settings;
 
-// AppearanceSetting stands in Appearance.cs; the identical repeat that stood here is left out.
+// AppearanceSetting stands in Appearance.cs; the identical repeat that stood here is left out (AppSettings.2.cs).
 public enum BubbleStyle { Solid, Glass, Tinted, Card }
 public enum BackdropGroup { Classic, Solids, Photographic, Illustrated, Painted, Doodles }
 public enum BackdropPlace { App, Chats }
-// ChatsUnderBotsChoice stands in ChatsUnderBotsRow.cs; the identical repeat that stood here is left out.
+// ChatsUnderBotsChoice stands in ChatsUnderBotsRow.cs; the identical repeat that stood here is left out (AppSettings.2.cs).

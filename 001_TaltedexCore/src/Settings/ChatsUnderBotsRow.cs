@@ -95,7 +95,7 @@ public static class ChatsUnderBotsRow
 }
 
 // BackdropGroup stands in AppSettings.cs (Classic, Solids, Photographic, Illustrated, Painted, Doodles: the
-// groups BackdropGroups and BackdropSource name); the two-group set that stood here is left out.
+// groups BackdropGroups and BackdropSource name); the two-group set that stood here is left out (ChatsUnderBotsRow.2.cs).
 
 /// <summary>One of the backdrop’s presets: its id, label and group,
 /// a light and a dark color, and the accents a preset may carry.

@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 
 namespace Taltedex.Core.Settings;
 
-// LicenseNotice stands in LicenseNotice.cs (the same record with Meta); the repeat that stood here is left out.
+// LicenseNotice stands in LicenseNotice.cs (the same record with Meta); the repeat that stood here is left out (LicenseNotices.2.cs).
 
 /// Pure decision rules for the license viewer. The generated bundle (`licenses.json`) is
 /// decoded and validated here so a corrupt asset degrades to a friendly inline row.

@@ -79,7 +79,7 @@ public sealed class SettingsWindowRegistry<T> where T : class
     public void Closed(T window) => _one.Closed(window);
 }
 
-// SettingsWindowOutcome stands in SettingsWindow.cs (same members); the repeat that stood here is left out.
+// SettingsWindowOutcome stands in SettingsWindow.cs (same members); the repeat that stood here is left out (SettingsWindowLayout.2.cs).
 
 /// <summary>
 /// Show carries the requested target unchanged. BackToIndex is true only when an already open
@@ -109,7 +109,7 @@ public static class SettingsWindowPlan
 }
 
 // SettingsWindowKeyPress and SettingsWindowKeyAction stand in SettingsWindow.cs (GoBack, the name the app
-// handles, for the Back that stood here); the second copies that stood here are left out.
+// handles, for the Back that stood here); the second copies that stood here are left out (SettingsWindowLayout.2.cs).
 
 public static class SettingsWindowKeys
 {

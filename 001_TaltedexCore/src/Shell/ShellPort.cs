@@ -3,7 +3,7 @@
  */
 namespace Taltedex.Core.Shell;
 
-// WalkList stands in WalkKeys.cs; the identical repeat that stood here is left out.
+// WalkList stands in WalkKeys.cs; the identical repeat that stood here is left out (ShellPort.2.cs).
 
 public enum ReplyPhase { Warm, Cold }
 

@@ -1,6 +1,7 @@
 namespace Taltedex.Core.Voice;
 
-// TalkRouteKind (the kind of device a route is) stands in VoiceEnums.cs.
+// TalkRouteKind (the kind of device a route is) stands in VoiceEnums.cs; the one that stood here (which half a
+// route serves: Input, Output) is left out (TalkRouting.2.cs).
 
 /// <summary>
 /// One audio destination the OS reports.

@@ -46,6 +46,8 @@ public enum MemoPhase { Idle, Pressing, Holding, Locked, Ending, Review }
 
 public enum MemoPlayState { Idle, Loading, Playing, Paused }
 
+// MemoSaidKind stands in MemoSaid.cs; the identical repeat that stood here is left out (VoiceEnums.2.cs).
+
 public enum MemoSessionNoticeKind { NoTranscript, SavedAsDraft }
 
 public enum MemoStopReason { Interrupted, RouteLost, Reset, Background, Error, Limit, Cancel }
@@ -53,6 +55,8 @@ public enum MemoStopReason { Interrupted, RouteLost, Reset, Background, Error, L
 public enum MemoSystemEvent { InterruptionBegan, InterruptionEnded, OldDeviceUnavailable, RouteChanged, MediaServicesReset, EnteredBackground }
 
 public enum MemoTip { NowHold, HoldToRecord, Talk }
+
+// MemoTranscriptKind stands in MemoTranscript.cs; the identical repeat that stood here is left out (VoiceEnums.2.cs).
 
 /// <summary>
 /// Same three names in the same order as ReadAloudPhase, so each pair shares a numeric value.

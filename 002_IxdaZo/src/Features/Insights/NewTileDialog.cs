@@ -20,6 +20,8 @@ using Microsoft.UI.Xaml.Media;
 
 namespace IxdaZo.Features.Insights;
 
+// NewTileRequest stands in NewTileRequest.cs (What, PageId); the one that stood here (Prompt, TargetPageId) is left out (NewTileDialog.2.cs).
+
 /// <summary>
 /// Make a tile by asking for it. The tile describes what it shows and the bot builds it. Built entirely in code, no XAML.
 /// Returns the request, or null for Cancel or Escape. On Cancel it first offers to keep a typed prompt.

@@ -1,0 +1,3 @@
+namespace Taltedex.Core.Notifications;
+
+public enum ViewingStepKind { Nothing, Report, Clear }

@@ -1,0 +1,3 @@
+namespace Taltedex.Core.Shell;
+
+public enum WalkList { None, Bots, Sessions }
