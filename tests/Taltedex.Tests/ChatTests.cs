@@ -1,7 +1,9 @@
+using System.Text.Json.Nodes;
 using Taltedex.Core.Bots;
 using Taltedex.Core.Chat;
 using Taltedex.Core.Composer;
 using Taltedex.Core.Net;
+using Taltedex.Core.Rpc;
 using Taltedex.Stubs.Gateway;
 using Xunit;
 
@@ -87,6 +89,33 @@ public sealed class ChatTests
         Assert.Equal(SendOutcome.Refused, await chat.SendAsync("   "));
         Assert.Equal(("   ", "There is nothing to send."), returned);
         Assert.Empty(chat.Messages);
+    }
+
+    [Fact]
+    public async Task AChatOpenedAgainSendsANewMessageAndARetriedSubmitIsOneTurn()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        var id = gw.AddSession("default", "Chat");
+        await using var client = await Signed.InAsync(gw.Url);
+        var first = client.OpenChat("default", id, "Chat");
+        await first.OpenAsync();
+        Assert.Equal(SendOutcome.Sent, await first.SendAsync("hello"));
+        await Signed.Until(() => !first.Busy && first.Messages[^1].Text == GatewayStandIn.Reply("hello"), "the first reply");
+        await first.DisposeAsync();
+
+        // The chat page makes a new session each time it opens the chat; its rows' local ids start over.
+        var again = client.OpenChat("default", id, "Chat");
+        await again.OpenAsync();
+        Assert.Equal(SendOutcome.Sent, await again.SendAsync("are you still there"));
+        await Signed.Until(() => !again.Busy && again.Messages[^1].Text == GatewayStandIn.Reply("are you still there"), "the reply in the chat opened again");
+
+        // A retry sends the same row's submit again.
+        JsonObject Submit() => new() { ["session_id"] = again.RuntimeId, ["text"] = "once only", ["profile"] = "default",
+            ["submission_id"] = AuthorityWire.SubmissionId("a-session", "local-user-1") };
+        await client.Rpc.RequestAsync("prompt.submit", Submit(), Signed.Wait);
+        await client.Rpc.RequestAsync("prompt.submit", Submit(), Signed.Wait);
+        await Signed.Until(() => gw.Rows(id)!.Any(r => (string?)r["content"] == GatewayStandIn.Reply("once only")), "the retried prompt's reply");
+        Assert.Single(gw.Rows(id)!, r => (string?)r["content"] == "once only");
     }
 
     [Fact]

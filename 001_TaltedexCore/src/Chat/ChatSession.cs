@@ -302,6 +302,9 @@ public sealed partial class ChatSession : IMemoChatSession, IAsyncDisposable
 
     private readonly Transcript _t = new();
 
+    /// <summary>Made once per session: every new session's local row ids start over.</summary>
+    private readonly string _submitNonce = Guid.NewGuid().ToString("N");
+
     private readonly object _lock = new();
 
     private readonly object _externalGate = new();
@@ -604,7 +607,7 @@ public sealed partial class ChatSession : IMemoChatSession, IAsyncDisposable
         JsonObject? extra = null, string? localId = null)
     {
         var p = new JsonObject { ["session_id"] = runtime, ["text"] = text, ["profile"] = Profile };
-        if (localId != null) p["submission_id"] = AuthorityWire.SubmissionId(localId);
+        if (localId != null) p["submission_id"] = AuthorityWire.SubmissionId(_submitNonce, localId);
         if (queued) p["queued"] = true;
         if (extra != null)
             foreach ((string key, JsonNode? value) in extra) p[key] = value?.DeepClone();
@@ -1363,7 +1366,7 @@ public sealed partial class ChatSession : IMemoChatSession, IAsyncDisposable
         CancellationToken ct)
     {
         var p = new JsonObject { ["session_id"] = runtime, ["text"] = text, ["profile"] = Profile,
-            ["submission_id"] = AuthorityWire.SubmissionId(localId) };
+            ["submission_id"] = AuthorityWire.SubmissionId(_submitNonce, localId) };
         if (sent.SubmitAttachments.Count > 0) p["attachments"] = sent.SubmitAttachments.DeepClone();
         return _client.Rpc.RequestAsync("prompt.submit", p, TimeSpan.FromSeconds(1800), ct);
     }

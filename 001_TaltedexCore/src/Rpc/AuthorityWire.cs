@@ -24,6 +24,7 @@ public static class AuthorityWire
     /// names none.</summary>
     public static long? Generation(JsonNode? node) => node is null ? null : J.Int(node, "generation");
 
-    /// <summary>The id a submit is known by, so a retried submit of the same row is one turn.</summary>
-    public static string SubmissionId(string localId) => localId;
+    /// <summary>The id a submit is known by: the sending chat session's nonce with the row's local id,
+    /// so a retried submit of the same row is one turn and any other message has an id of its own.</summary>
+    public static string SubmissionId(string sessionNonce, string localId) => sessionNonce + ":" + localId;
 }
