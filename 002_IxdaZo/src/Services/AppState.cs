@@ -19,6 +19,7 @@ using IxdaZo.Features.Browser;
 using IxdaZo.Features.Composer;
 using IxdaZo.Features.Jobs;
 using IxdaZo.Features.PhoneCalls;
+using IxdaZo.Features.Tasks;
 using IxdaZo.Features.Voice;
 using Taltedex.Core;
 using Taltedex.Core.Auth;
@@ -209,6 +210,7 @@ public static class AppState
         ComposerServices.SignedOut(key);
         BrowserFeature.SignedOut(key);
         BriefsFeature.SignedOut(key);
+        TasksFeature.SignedOut(key);
         LostSends.Purge(key);
     }
 
