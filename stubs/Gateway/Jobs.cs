@@ -1,6 +1,7 @@
 // Stand-in for the gateway server's scheduled jobs: jobs kept in memory with a 5-field cron or an
 // "every N minutes/hours/days" schedule, blueprints that fill a prompt and a daily time, and runs (on
-// schedule or on demand) that open a cron session holding the bot's reply and land in the cron inbox.
+// schedule or on demand) that open a cron session holding the bot's reply and land in the cron inbox. Every
+// job write and run is told on the RPC socket as "cron.changed".
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -97,8 +98,12 @@ public sealed partial class GatewayStandIn
         job["last_run_at"] = DateTimeOffset.Now.ToString("o");
         job["last_status"] = "ok";
         if (job["schedule"] is JsonObject schedule) job["next_run_at"] = NextRun(schedule, DateTimeOffset.Now)?.ToString("o");
+        CronChanged(id);
         return job;
     }
+
+    /// <summary>Tells every open socket a job was written, run or deleted.</summary>
+    void CronChanged(string id) => Broadcast("cron.changed", new JsonObject { ["job_id"] = id });
 
     JsonObject? Job(string id, HttpRequest r) =>
         _jobs.TryGetValue(id, out var job) && (r.Query["profile"].ToString() is not { Length: > 0 } p || p == Str(job, "profile")) ? job : null;
@@ -114,6 +119,7 @@ public sealed partial class GatewayStandIn
         if (ApplyJob(job, body) is { } refused) return Detail(400, refused);
         if (job["schedule"] is null) return Detail(400, "A job needs a schedule.");
         _jobs[Str(job, "id")!] = job;
+        CronChanged(Str(job, "id")!);
         return Json(job.DeepClone());
     }
 
@@ -151,12 +157,18 @@ public sealed partial class GatewayStandIn
                 var trial = (JsonObject)job.DeepClone();
                 if (ApplyJob(trial, updates) is { } refused) return Detail(400, refused);
                 _jobs[id] = trial;
+                CronChanged(id);
                 return Json(trial.DeepClone());
             }
         });
         app.MapDelete("/api/cron/jobs/{id}", (string id, HttpRequest r) =>
         {
-            lock (_gate) return Job(id, r) is not null && _jobs.Remove(id) ? Json(new JsonObject { ["ok"] = true }) : Detail(404, "not found");
+            lock (_gate)
+            {
+                if (Job(id, r) is null || !_jobs.Remove(id)) return Detail(404, "not found");
+                CronChanged(id);
+                return Json(new JsonObject { ["ok"] = true });
+            }
         });
         app.MapPost("/api/cron/jobs/{id}/{action}", (string id, string action, HttpRequest r) =>
         {
@@ -168,6 +180,7 @@ public sealed partial class GatewayStandIn
                     case "pause" or "resume":
                         job["enabled"] = action == "resume";
                         job["state"] = action == "resume" ? "scheduled" : "paused";
+                        CronChanged(id);
                         return Json(job.DeepClone());
                     case "trigger": return Json(RunJob(job).DeepClone());
                     default: return Detail(404, "not found");

@@ -154,6 +154,13 @@ public sealed partial class GatewayStandIn
         }
     }
 
+    /// <summary>Pushes an event that belongs to no session to every open socket.</summary>
+    void Broadcast(string type, JsonObject payload)
+    {
+        var frame = Frame(type, payload);
+        foreach (var c in _conns.Keys) c.Post(frame);
+    }
+
     /// <summary>Cuts every open socket, as a network drop does; the app reconnects and replays.</summary>
     public void DropSockets()
     {
