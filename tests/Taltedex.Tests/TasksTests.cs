@@ -54,4 +54,42 @@ public sealed class TasksTests
         Assert.Equal("This task changed somewhere else. Showing the latest.", notice);
         Assert.Equal("done", there.Find(task.Id)!.Status);
     }
+
+    [Fact]
+    public async Task AnIdeaAddedForItsBotBecomesATaskThatItsCloseOfferCloses()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        gw.AddSession("default", "Trip", ["book the train to Lyon"]);
+        await using var client = await Signed.InAsync(gw.Url);
+        var api = new TasksApi(new GatewaySessionRest(client.Session));
+        var (store, ideas) = (new TasksStore(api, null), new TaskIdeasStore(api, null));
+        await store.RefreshAsync();
+
+        Assert.True(await ideas.LookNowAsync());
+        var idea = Assert.Single(ideas.VisibleIdeas);
+        var task = (await ideas.AddAsync(idea, letBotStart: true, store))!;
+        Assert.Equal(idea.Title, task.Title);
+        await Signed.Until(() => store.Offers.Any(o => o.IsWaiting), "the bot's close offer");
+
+        Assert.NotNull(await store.AnswerOfferAsync(Assert.Single(store.Offers).Id, TodoOfferAction.Accept));
+        Assert.Equal("done", store.Find(task.Id)!.Status);
+        await ideas.RefreshAsync();
+        Assert.Empty(ideas.VisibleIdeas);
+    }
+
+    [Fact]
+    public async Task AnOpenBoardShowsATaskAddedOnAnotherDeviceWithoutARefresh()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        await using var here = await Signed.InAsync(gw.Url);
+        await using var there = await Signed.InAsync(gw.Url);
+        var (shown, other) = (Store(here), Store(there));
+        here.Rpc.Event += e => { if (e.Type == "tasks.changed") shown.ApplyTasksChangedEvent(); };
+        await shown.RefreshAsync();
+        await other.RefreshAsync();
+
+        var task = (await other.AddAsync(Todo("Post the letter")))!;
+
+        await Signed.Until(() => shown.Find(task.Id) is not null, "the other device's task");
+    }
 }
