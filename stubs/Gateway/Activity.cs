@@ -5,7 +5,8 @@
 // - "delegate: GOAL" has a helper subagent answer the goal in a child session (subagent.* events, and
 //   subagent.list/tail/steer/interrupt, subagent.roster, agents.list);
 // - "ask @name" or "tell @name" hands the message to the teammate bot of that name, which answers it in its
-//   own chat; a name no bot here has fails the delivery (bot_delivery.list).
+//   own chat; bot_delivery.list shows the hand-off queued, then picked up, then working until the answer is in
+//   (when it leaves the list), and a name no bot here has fails the delivery.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -15,7 +16,7 @@ public sealed partial class GatewayStandIn
 {
     /// <summary>Background processes and helper subagents, under the runtime id of the session that started them.</summary>
     readonly Dictionary<string, List<JsonObject>> _processes = [], _subagents = [];
-    /// <summary>Teammate deliveries that did not go through, with the sending bot under "profile".</summary>
+    /// <summary>Teammate deliveries under way or failed, with the sending bot under "profile".</summary>
     readonly List<JsonObject> _deliveries = [];
 
     static List<JsonObject> Under(Dictionary<string, List<JsonObject>> map, string runtimeId) =>
@@ -116,19 +117,42 @@ public sealed partial class GatewayStandIn
         lock (_gate)
         {
             if (name == rt.S.Profile) return;
+            var row = new JsonObject
+            {
+                ["delivery_id"] = "dl_" + NewId(4), ["profile"] = rt.S.Profile, ["target"] = name, ["target_handle"] = "@" + name,
+                ["state"] = "queued", ["since"] = Now, ["preview"] = text.Length > 80 ? text[..80] : text,
+            };
+            _deliveries.Add(row);
             if (FindProfile(name) is null)
             {
-                _deliveries.Add(new JsonObject
-                {
-                    ["delivery_id"] = "dl_" + NewId(4), ["profile"] = rt.S.Profile, ["target"] = name, ["target_handle"] = "@" + name,
-                    ["state"] = "failed", ["reason"] = "runtime_offline", ["since"] = Now, ["preview"] = text.Length > 80 ? text[..80] : text,
-                });
+                row["state"] = "failed";
+                row["reason"] = "runtime_offline";
                 return;
             }
-            var chat = NewSession(name, "From " + rt.S.Profile, "teammate", false, rt.S.Cwd);
+            _ = HandOffAsync(row, rt.S.Profile, name, text, rt.S.Cwd);
+        }
+    }
+
+    /// <summary>The teammate picks the message up in its own chat, works on it, and answers; the answered hand-off
+    /// leaves the ledger.</summary>
+    async Task HandOffAsync(JsonObject row, string from, string name, string text, string? cwd)
+    {
+        await Task.Delay(ChunkDelay);
+        StoredSession chat;
+        lock (_gate)
+        {
+            chat = NewSession(name, "From " + from, "teammate", false, cwd);
             AddRow(chat, "user", text);
+            row["state"] = "claimed";
+        }
+        await Task.Delay(ChunkDelay);
+        lock (_gate) row["state"] = "working";
+        await Task.Delay(ChunkDelay);
+        lock (_gate)
+        {
             AddRow(chat, "assistant", Reply(text));
             chat.Unread = true;
+            _deliveries.Remove(row);
         }
     }
 
