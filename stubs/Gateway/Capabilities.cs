@@ -407,8 +407,7 @@ public sealed partial class GatewayStandIn
                 target["connection_id"] = connection;
                 o["seq"] = (Long(o, "seq") ?? 0) + 1;
                 if ((o["targets"] as JsonArray)!.All(t => Str(t, "state") == "connected")) { o["settled"] = true; o["settled_by"] = "connected"; }
-                var update = Frame("connection.update", Operation(o));
-                foreach (var c in _conns.Keys) c.Post(update);
+                Broadcast("connection.update", Operation(o));
                 return Results.Content($"<html><body>{slug} is connected. You can close this window.</body></html>", "text/html");
             }
         });

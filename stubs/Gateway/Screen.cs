@@ -60,8 +60,7 @@ public sealed partial class GatewayStandIn
         d.Epoch++;
         d.Version++;
         var lease = ScreenLease(d);
-        var frame = Frame("display.lease", new JsonObject { ["profile"] = profile, ["profile_key"] = Path.Combine(Workspace, "profiles", profile), ["lease"] = lease.DeepClone() });
-        foreach (var c in _conns.Keys) c.Post(frame);
+        Broadcast("display.lease", new JsonObject { ["profile"] = profile, ["profile_key"] = Path.Combine(Workspace, "profiles", profile), ["lease"] = lease.DeepClone() });
         return new JsonObject { ["lease"] = lease };
     }
 
