@@ -63,11 +63,10 @@ public static class BackgroundJobWords
             // Its ROLE is a verb or subcommand right after the binary (`claude -p …`, `codex exec
             // … --yolo`, `gemini -p …`) — past that, a bare `exec` is not one.
             var role = -1;
-            // The role is the first token after the executable that is in its set; without one,
-            // this occurrence is not an agent run (`claude --version`) and the outer loop keeps
-            // looking.
-            for (var j = i + 1; j < tokens.Count; j++)
-                if (flags.Contains(tokens[j])) { role = j; break; }
+            // The role is the token right after the executable, when it is in its set; without
+            // one, this occurrence is not an agent run (`claude --version`) and the outer loop
+            // keeps looking.
+            if (i + 1 < tokens.Count && flags.Contains(tokens[i + 1])) role = i + 1;
             if (role < 0) continue;
 
             // First prompt-ish token after the verb: skip flags and values they swallow
