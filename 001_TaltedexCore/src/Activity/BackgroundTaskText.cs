@@ -131,16 +131,16 @@ public static class BackgroundTaskText
             string? rest = null;
             // When a bare operator is the last word there is no operand, so rest stays null and
             // the scan moves on.
-            if (w == ">" || w == ">>" || w == "&>" || w == "1>") rest = i + 1 < words.Length ? words[i + 1] : null;
+            if (w == ">" || w == ">>" || w == "&>" || w == "1>" || w == "&>>" || w == "1>>") rest = i + 1 < words.Length ? words[i + 1] : null;
             // `&>log`: the operator carries its own operand.
             else if (w.StartsWith(">>", StringComparison.Ordinal) || w.StartsWith("&>", StringComparison.Ordinal) || w.StartsWith("1>", StringComparison.Ordinal))
-                rest = w[2..];
+                rest = w[2..].TrimStart('>');
             else if (w.StartsWith('>') && !w.StartsWith(">&", StringComparison.Ordinal)) rest = w[1..];
 
             // The trim strips quotes and trailing shell punctuation, so `>"out.log";` yields
             // out.log. A stderr form such as `2>err.log` matches no branch above, so it never
             // counts as the output file.
-            string? target = rest?.Trim(RedirectTrimChars);
+            string? target = rest is not null && rest.StartsWith('&') ? rest : rest?.Trim(RedirectTrimChars);
 
             // `2>&1` and `>&2` redirect TO a descriptor: there is no file behind them.
             if (string.IsNullOrEmpty(target) || target.StartsWith('&') || target == "/dev/null") continue;
@@ -238,7 +238,9 @@ public static class BackgroundTaskText
 
         // The words are rejoined so a path containing spaces survives: `cd "my dir/"` trims to my
         // dir/, whose leaf is "my dir".
-        string target = string.Join(" ", words[1..]).Trim(PathTrimChars);
+        int end = Array.FindIndex(words, 1, w => w.StartsWith('>') || w.StartsWith("1>", StringComparison.Ordinal) ||
+            w.StartsWith("2>", StringComparison.Ordinal) || w.StartsWith("&>", StringComparison.Ordinal));
+        string target = string.Join(" ", words[1..(end < 0 ? words.Length : end)]).Trim(PathTrimChars);
         string leaf = LastPathComponent(target) ?? target;
         // A bare "cd" leaves an empty target, and "cd ~" leaves a tilde; both become "home", while
         // "cd ~/x" gives x.
