@@ -166,7 +166,7 @@ public sealed record HelperTailReport(
             // The mode prefix lets the same path appear once as read and once as written. For
             // example, "a.cs" listed in files_written and again in files with written true
             // produces a single entry.
-            string key = (written ? "W:" : "R:") + path;
+            string key = (written ? "W:" : "R:") + path.Trim();
             if (!seen.Add(key)) return;
             files.Add(new(path.Trim(), written));
         }
