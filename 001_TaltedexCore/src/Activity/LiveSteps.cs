@@ -4,7 +4,7 @@ using Taltedex.Core.Bots;
 using Taltedex.Core.Rpc;
 using Taltedex.Core.Transcripts;
 using Seat = Taltedex.Core.Groups.DeliveryMessages.Seat;
-using Json = Taltedex.Core.Activity.ActivityJson;
+using J = Taltedex.Core.Activity.ActivityJson;
 
 namespace Taltedex.Core.Activity;
 using JNode=System.Text.Json.Nodes.JsonNode;
