@@ -133,10 +133,10 @@ public sealed class SubagentRoster
 		var before = _items;
 		var current = _items;
 		var ids = children.Select(c => ActivityJson.Str(c["subagent_id"])).Where(s => s.Length > 0).ToHashSet(StringComparer.Ordinal);
-		// Terminal rows survive the snapshot. A non-terminal row the server no longer lists is
-		// dropped.
+		// Terminal rows and stand-ins survive the snapshot. Any other row the server no longer
+		// lists is dropped.
 		var next = current
-			.Where(s => s.Status.IsTerminal() || ids.Contains(s.Id))
+			.Where(s => s.Status.IsTerminal() || s.IsDelegateStandIn || ids.Contains(s.Id))
 			.ToList();
 
 		foreach (var child in children)
