@@ -247,11 +247,12 @@ namespace Taltedex.Core.Activity
                 if (_wanted == on)
                     return;
                 _wanted = on;
-                // The token source is swapped under the lock and cancelled outside it. The old
-                // loop stops on its own token even if on is true again, so at most one loop keeps
-                // running.
+                // The token source is swapped and cancelled under the lock and disposed outside
+                // it. The old loop stops on its own token even if on is true again, so at most one
+                // loop keeps running.
                 previous = _loopCts;
                 _loopCts = null;
+                previous?.Cancel();
                 if (on)
                 {
                     created = new CancellationTokenSource();
@@ -316,6 +317,7 @@ namespace Taltedex.Core.Activity
                 // sessions known before Stop; tombstones and the roster cooldown are not reset
                 // here.
                 _lastByRoute.Clear();
+                previous?.Cancel();
             }
 
             CancelQuietly(previous);
@@ -355,6 +357,8 @@ namespace Taltedex.Core.Activity
             bool changed;
             lock (_gate)
             {
+                if (ct.IsCancellationRequested)
+                    return;
                 if (ledger != null)
                     _lastByRoute[LedgerPath] = ledger;
                 if (serve != null)
@@ -573,6 +577,8 @@ namespace Taltedex.Core.Activity
             var changed = false;
             lock (_gate)
             {
+                if (ct.IsCancellationRequested)
+                    return;
                 _backgroundByProfile = next;
                 _rosterWorkByProfile = nextWork;
                 // Tasks are compared with SequenceEqual because record equality on RosterWorkEntry
