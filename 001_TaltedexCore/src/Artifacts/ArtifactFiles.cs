@@ -250,7 +250,7 @@ public static class ArtifactFiles
 
     /// <summary>Whether a failure says the artifact is no longer on the gateway.</summary>
     public static bool IsMissing(Exception error) =>
-        Status(error) is 404 or 400;
+        Status(error) is 404;
 
     /// <summary>Whether a failure is one replaying has a chance of fixing: the
     /// request timed out, the gateway dropped off the network, the server
