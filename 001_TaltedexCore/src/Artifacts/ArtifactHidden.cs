@@ -15,6 +15,7 @@ public sealed class ArtifactHidden
     private readonly List<string> _order;
     private readonly HashSet<string> _keys;
     private readonly object _gate = new();
+    private readonly object _write = new();
 
     /// <summary>Creates a store, reading any keys the file already holds.</summary>
     public ArtifactHidden(string? filePath)
@@ -103,20 +104,24 @@ public sealed class ArtifactHidden
                 foreach (var evicted in _order.Take(_order.Count - Limit)) _keys.Remove(evicted);
                 _order.RemoveRange(0, _order.Count - Limit);
             }
-            // The file is written from this snapshot, so the disk write happens outside the lock.
-            order = _order.ToArray();
         }
         if (FilePath is not null)
         {
-            try
+            // The snapshot is taken under the write lock, so the last write holds the newest
+            // order; the disk write stays outside _gate.
+            lock (_write)
             {
-                // Write failures are swallowed. The key stays hidden in memory and Changed still
-                // fires.
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-                File.WriteAllText(FilePath, new JsonArray(order.Select(k => (JsonNode)k).ToArray()).ToJsonString());
+                lock (_gate) order = _order.ToArray();
+                try
+                {
+                    // Write failures are swallowed. The key stays hidden in memory and Changed still
+                    // fires.
+                    Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+                    File.WriteAllText(FilePath, new JsonArray(order.Select(k => (JsonNode)k).ToArray()).ToJsonString());
+                }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
             }
-            catch (IOException) { }
-            catch (UnauthorizedAccessException) { }
         }
         Changed?.Invoke();
     }
