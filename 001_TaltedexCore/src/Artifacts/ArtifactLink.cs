@@ -42,7 +42,7 @@ public static class ArtifactLinks
     /// closing hash run and trailing whitespace are left out of the captured text, including a "\r"
     /// left by splitting on "\n".
     /// </summary>
-    static readonly Regex Heading = new(@"^ {0,3}#{1,6}\s+(.*?)\s*#*\s*$", RegexOptions.CultureInvariant);
+    static readonly Regex Heading = new(@"^ {0,3}#{1,6}\s+(.*?)(?:\s+#+)?\s*$", RegexOptions.CultureInvariant);
     /// <summary>
     /// Strips emphasis and code marks, and replaces a markdown link with its bracket text through
     /// group 1.
@@ -217,9 +217,9 @@ public static class ArtifactLinks
         if (!text.StartsWith("---\n", StringComparison.Ordinal))
             return ([], text);
         // Any line beginning with three dashes ends the block, including "----".
-        var close = text.IndexOf("\n---", 4, StringComparison.Ordinal);
+        var close = text.IndexOf("\n---", 3, StringComparison.Ordinal);
         if (close < 0) return ([], text);
-        var header = text[4..close];
+        var header = close < 4 ? "" : text[4..close];
         var facts = new System.Collections.Generic.List<(string Key, string Value)>();
 
         string? key = null;
