@@ -94,6 +94,8 @@ public static class ArtifactListWords
     public static (string Title, string Time) Parts(
         string sessionTitle, double timestamp, DateTimeOffset? now = null, TimeZoneInfo? zone = null)
     {
+        // A NaN or infinite stamp can't become an instant, so it gets no time.
+        if (!double.IsFinite(timestamp)) return (RunStamp.Replace(sessionTitle.Trim(), "", 1), "");
         zone ??= TimeZoneInfo.Local;
         var date = Local(timestamp, zone);
         var today = Local(now ?? DateTimeOffset.Now, zone);
