@@ -327,5 +327,6 @@ public sealed class ArtifactsStore
         // After Reset the store no longer reacts to dismissals.
         Hidden.Changed -= HiddenChanged;
         Artifacts = Array.Empty<ArtifactRecord>();
+        Refreshing = false;
     }
 }
