@@ -189,7 +189,7 @@ public static class AskCards
             }
         }
 
-        var replies = Array.Empty<string>();
+        IReadOnlyList<string> replies = Array.Empty<string>();
         AskReplyTo? replyTo = null;
         // Replies line up with choices by index, so the array must have exactly as many entries as
         // the final choice list. For example, five distinct choices are capped to three, so five
@@ -449,10 +449,15 @@ public static class AskCards
         if (!match.Success) return null;
         var askId = match.Groups[1].Value;
         var which = match.Groups[2].Value;
-        // The second line holds the choice sentence, the free text or the send line, depending on
-        // the answer kind.
+        // The second line holds the choice sentence or the send line, depending on the answer
+        // kind; free text runs from the marker up to the question line.
         var second = SecondLine(text);
-        if (which == "other") return (askId, new AskAnswer.Other(second));
+        if (which == "other")
+        {
+            var body = text[match.Length..];
+            var end = body.LastIndexOf("\n(Your question was: \"", StringComparison.Ordinal);
+            return (askId, new AskAnswer.Other((end < 0 ? body : body[..end]).Trim()));
+        }
         // Takes only the digit, so "2 send" gives 2.
         if (!int.TryParse(which[..1], out var number)) return null;
         if (!match.Groups[3].Success) return (askId, new AskAnswer.Choice(number, second));
