@@ -424,12 +424,16 @@ public sealed partial class AttachmentCenter : IDisposable
             _queue.RemoveAll(i => !_items.ContainsKey(i));
             // Entries that are not waiting stay in the queue and are skipped, so the first waiting
             // one uploads even if it isn't at the head.
-            int idx = _queue.FindIndex(i => _items[i].Upload is UploadState.Waiting);
-            if (idx < 0) return;
-            string id = _queue[idx];
-            _queue.RemoveAt(idx);
-            item = _items[id];
-            if (item.IsLink || item.LocalFile.Length == 0) return;
+            string id;
+            while (true)
+            {
+                int idx = _queue.FindIndex(i => _items[i].Upload is UploadState.Waiting);
+                if (idx < 0) return;
+                id = _queue[idx];
+                _queue.RemoveAt(idx);
+                item = _items[id];
+                if (!(item.IsLink || item.LocalFile.Length == 0)) break;
+            }
             profile = _profiles.GetValueOrDefault(id) ?? "";
             // The state and _current are set in the same lock, so a concurrent Pump sees the slot
             // taken and returns.
