@@ -42,6 +42,26 @@ public sealed class MediaStore(GatewaySession session, string root)
         Credentials = null,
         MaxConnectionsPerServer = 4,
         ConnectTimeout = TimeSpan.FromSeconds(20),
+        // The socket connects only to addresses resolved and judged here, in the same lookup. A
+        // connection to a proxy, rather than to the image's own host, is not judged.
+        ConnectCallback = async (context, ct) =>
+        {
+            var addrs = await Dns.GetHostAddressesAsync(context.DnsEndPoint.Host, ct);
+            if (context.DnsEndPoint.Host == context.InitialRequestMessage.RequestUri?.IdnHost
+                && (addrs.Length == 0 || !addrs.All(IsPublicAddress)))
+                throw new MediaLoadException(MediaLoadException.Kinds.Forbidden);
+            var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
+            try
+            {
+                await socket.ConnectAsync(addrs, context.DnsEndPoint.Port, ct);
+                return new NetworkStream(socket, ownsSocket: true);
+            }
+            catch
+            {
+                socket.Dispose();
+                throw;
+            }
+        },
     })
     {
         Timeout = TimeSpan.FromSeconds(60),
@@ -351,7 +371,7 @@ public sealed class MediaStore(GatewaySession session, string root)
                 // Totals run newest first, so once the cap is passed every older file is deleted
                 // too, even one small enough to fit. With files of 200, 50 and 10 MB, newest
                 // first, the running totals are 200, 250 and 260 MB, so only the 10 MB file goes.
-                if (total > MaxTotalBytes) f.Delete();
+                if (total > MaxTotalBytes && !ReferenceEquals(f, all[0])) f.Delete();
             }
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
