@@ -46,7 +46,7 @@ public sealed class SignIn
                 QuavavanProtocol.Offered(methods),
                 providers.Any(p => J.AsString(p) == "basic"),
                 methods,
-                Known: true, Answered: false);
+                Known: true, Answered: true);
         }
         catch (GatewayException _) { return Probe.Unknown; }
     }
