@@ -112,6 +112,8 @@ public sealed class GatewayActionRun
             try
             {
                 status = await _status(name, ct);
+                if (ct.IsCancellationRequested)
+                    break;
             }
             catch (Exception ex)
             {
