@@ -219,7 +219,7 @@ public static partial class PagesRest
     {
         if (value is JsonValue jv && jv.TryGetValue<double>(out var seconds))
         {
-            if (!double.IsFinite(seconds) || seconds <= 0) return null;
+            if (!double.IsFinite(seconds) || seconds <= 0 || seconds * 1000 > DateTimeOffset.MaxValue.ToUnixTimeMilliseconds()) return null;
             // Numbers are Unix seconds: 1.5 becomes 1500 ms. Zero, negative and non-finite values
             // give null.
             return DateTimeOffset.FromUnixTimeMilliseconds((long)(seconds * 1000));
@@ -227,7 +227,8 @@ public static partial class PagesRest
         var raw = J.AsString(value)?.Trim();
         if (string.IsNullOrEmpty(raw)) return null;
         // A numeric string is read as seconds too.
-        if (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var ns) && ns > 0)
+        if (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var ns) && ns > 0
+            && ns * 1000 <= DateTimeOffset.MaxValue.ToUnixTimeMilliseconds())
             return DateTimeOffset.FromUnixTimeMilliseconds((long)(ns * 1000));
         // A time with no Z and no ±hh:mm or ±hhmm suffix gets Z, so it is read as UTC rather than
         // local time.
