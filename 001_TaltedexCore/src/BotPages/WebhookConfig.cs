@@ -140,7 +140,7 @@ public sealed partial record WebhookForm
         // on while Log Only is selected goes out as false.
         var o = new JsonObject
         {
-            ["name"] = Name.Trim(),
+            ["name"] = NormalizedName,
             ["deliver"] = Deliver,
             ["deliver_only"] = DeliverOnly && CanDeliverOnly,
         };
