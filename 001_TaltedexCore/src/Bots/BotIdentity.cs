@@ -38,7 +38,7 @@ public static class BotIdentity
 
         // Empty when the input has none of the allowed characters. Trimming happens before the cut
         // to max.
-        var slug = output.ToString().Trim('-');
+        var slug = output.ToString().TrimStart('-', '_').TrimEnd('-');
         return slug.Length <= max ? slug : slug[..max];
     }
 
@@ -165,11 +165,11 @@ public static class BotIdentity
         lines.Add("");
         lines.Add("```");
         lines.Add("taltedex -p <agent-name> chat --in ~ -c \"Bot Chat\" --create-if-missing -Q -q \"Message from 🤖 " + senderName + " (@" + senderName + "): your message\"");
+        lines.Add("```");
         lines.Add("");
         lines.Add("Run the send with background=true and notify_on_complete=true on the");
         lines.Add("terminal tool, then finish your turn — the reply arrives later as a");
         lines.Add("background process notification. Never block waiting for it.");
-        lines.Add("```");
         lines.Add("");
         lines.Add("(`--in ~ -c \"Bot Chat\" --create-if-missing` resumes their canonical");
         lines.Add("conversation in the home workspace, creating it if the target has no");
