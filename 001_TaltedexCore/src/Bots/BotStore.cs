@@ -77,8 +77,10 @@ public sealed class BotStore
   private void Persist()
   {
     lock (_gate)
+    {
       Device.Rows = _rows;
-    DeviceJson.Save(_disk, _diskKey, Device);
+      DeviceJson.Save(_disk, _diskKey, Device);
+    }
   }
 
   private List<RosterProfile> Profiles()
@@ -1150,6 +1152,7 @@ public sealed class BotStore
           reason ??= BotWriteException.ReasonOf(e);
         }
         if (descriptionApplied == true)
+        {
           lock (_gate)
           {
             var index = _rows.FindIndex(r => RosterText.Trimmed(r["name"]) == name);
@@ -1161,9 +1164,10 @@ public sealed class BotStore
             }
             // The description overlay holds until the next full read, which clears every overlay.
             _descriptions[name] = description.Trim();
-            Persist();
-            Rebuild();
           }
+          Persist();
+          Rebuild();
+        }
       }
       return new EditOutcome(titleApplied, descriptionApplied, reason);
     });
