@@ -59,7 +59,7 @@ public sealed record RosterSnapshot(
                 || !known.TryGetValue(name, out var carried))
             {
                 // Cloned so the output shares no nodes with the input.
-                return row!.DeepClone();
+                return row?.DeepClone();
             }
             var merged = (JsonObject)slimmed.DeepClone();
             foreach (var key in fields)
