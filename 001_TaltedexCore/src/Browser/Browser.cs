@@ -154,7 +154,7 @@ public abstract record PreviewTarget
 
         if (cleaned.StartsWith("file://", StringComparison.OrdinalIgnoreCase) &&
             Uri.TryCreate(cleaned, UriKind.Absolute, out var fileUri))
-            return new File(fileUri.AbsolutePath);
+            return new File(Uri.UnescapeDataString(fileUri.AbsolutePath));
 
         var candidate = cleaned.Contains("://", StringComparison.Ordinal) ? cleaned : (IsLoopback(cleaned) ? "http://" : "https://") + cleaned;
         // Any scheme other than http or https, or an address with no host, is kept as the cleaned
