@@ -134,7 +134,7 @@ public sealed class BrowserCloudSettingsModel {
             // The cloud is switched off before the key goes. If switching off fails, the catch
             // runs, the key is kept and Skipped stays as it was.
             if (Cloud?.All == true)
-                await Service.SetCloudForAllAsync(false, ct).ConfigureAwait(false);
+                Cloud = await Service.SetCloudForAllAsync(false, ct).ConfigureAwait(false);
             Cloud = await Service.SaveCloudKeyAsync("", ct).ConfigureAwait(false);
             // With the key gone no cloud switch is left, so no bot counts as skipped.
             Skipped = Array.Empty<string>();
