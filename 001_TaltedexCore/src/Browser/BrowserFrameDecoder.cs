@@ -120,6 +120,6 @@ public sealed class BrowserFrameDecoder
             }
         }
 
-        lock (_gate) _busy = false;
+        if (frame is not null) lock (_gate) _busy = false;
     }
 }
