@@ -19,6 +19,7 @@ public sealed record OwnBrowser(string Status, string Error = null)
         if (value["bots"] is not JsonArray bots) return null;
         // When a profile appears twice, the first entry wins.
         var bot = bots.FirstOrDefault(item => BrowserJson.Str(item, "profile") == profile);
+        if (bot is null) return null;
         // A missing status reads as "unknown", which NoBrowser treats as still opening.
         var status = BrowserJson.Prefix(BrowserJson.Str(bot, "status") ?? "unknown", 40);
         var error = BrowserJson.Str(bot, "error");
