@@ -301,7 +301,7 @@ public sealed class BrowserWatchSession
         var unreachable = false;
         lock (_gate)
         {
-            if (!_shown || _stopped) return;
+            if (!_shown || _stopped || Ended) return;
             // After the service has shut down, the session ends without dialing.
             if (Service.IsShutDown)
             {
@@ -402,6 +402,10 @@ public sealed class BrowserWatchSession
             Service.Post(() =>
             {
                 if (!IsDial(dial)) return;
+                IBrowserSocket? s; BrowserFrameDecoder? d;
+                lock (_gate) { s = _socket; _socket = null; d = _decoder; _decoder = null; CancelCts(ref _watchdogCts); }
+                d?.Close();
+                s?.Close(1000);
                 OnNotice?.Invoke(message, false);
                 ScheduleRetry();
             });
