@@ -81,7 +81,8 @@ public static class DashboardPagesMerge {
         // Run is started for every profile at once below, but each call waits on the gate first.
         // With 5 profiles and width 2, at most two fetches run together.
         async Task<(string Profile, IReadOnlyList<PluginDashboardPage>? Result)> Run(string profile) {
-            await gate.WaitAsync(ct).ConfigureAwait(false);
+            try { await gate.WaitAsync(ct).ConfigureAwait(false); }
+            catch (OperationCanceledException) { return (profile, null); }
             try {
                 // A read that gets a slot after cancellation returns null without calling fetch,
                 // and is then left out of the results.
