@@ -200,13 +200,14 @@ public static class McpCatalog
     public static List<McpCatalogEntry> Ordered(IEnumerable<McpCatalogEntry> entries)
     {
         // ToDictionary throws if a name appears twice in LeadOrder. Ranks are looked up by exact
-        // Name.
+        // Name, then by Name without a "_mcp" suffix.
         Dictionary<string, int> rank = LeadOrder
             .Select((n, i) => (n, i)).ToDictionary(p => p.n, p => p.i);
         // Unlisted names rank int.MaxValue, so they sort after every lead entry. The title
         // tiebreak uses the current culture, so ties may order differently per locale.
         return [.. entries
-            .OrderBy(e => rank.GetValueOrDefault(e.Name, int.MaxValue))
+            .OrderBy(e => rank.GetValueOrDefault(e.Name,
+                e.Name.EndsWith("_mcp") ? rank.GetValueOrDefault(e.Name[..^4], int.MaxValue) : int.MaxValue))
             .ThenBy(e => e.Title, StringComparer.CurrentCultureIgnoreCase)];
     }
 
