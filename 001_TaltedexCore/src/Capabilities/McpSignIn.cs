@@ -95,7 +95,10 @@ public sealed class McpSignIn(CapabilitiesApi api)
             {
                 // Anything but an approved sign-in frees the gateway's slot and its app listener.
                 if (outcome is not Outcome.SignedIn && sessionId is not null)
-                    await api.OAuthCancelAsync(server, sessionId, profile);
+                {
+                    try { await api.OAuthCancelAsync(server, sessionId, profile); }
+                    catch (Exception) { /* the outcome already prepared stands */ }
+                }
             }
         }
     }
