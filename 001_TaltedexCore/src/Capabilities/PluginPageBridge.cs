@@ -508,7 +508,9 @@ public static class PluginPageBridge {
             } else {
                 // A raw non-ASCII character is re-encoded to its UTF-8 bytes, so it sits correctly
                 // beside escaped bytes in the same buffer.
-                bytes.AddRange(Encoding.UTF8.GetBytes(new[] { character }));
+                var length = char.IsHighSurrogate(character) && index + 1 < text.Length && char.IsLowSurrogate(text[index + 1]) ? 2 : 1;
+                bytes.AddRange(Encoding.UTF8.GetBytes(text.ToCharArray(index, length)));
+                index += length - 1;
             }
             index++;
         }
