@@ -7,7 +7,7 @@ namespace Taltedex.Core.Capabilities;
 /// <summary>The gateway's JSON answer to a plugin action, read field by field.</summary>
 public sealed record PluginResult(
     bool Ok,
-    string Name,
+    string? Name,
     bool RestartRequired,
     bool GatewayReloaded,
     IReadOnlyList<string> MissingEnv,
