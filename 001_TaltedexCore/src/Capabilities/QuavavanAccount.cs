@@ -13,6 +13,7 @@ public sealed class QuavavanAccount
     private CancellationTokenSource? _polling;
     private string? _session;
     private string _profile = "default";
+    private string _loginProfile = "default";
 
     public QuavavanAccount(GatewaySession session)
     {
@@ -115,6 +116,7 @@ public sealed class QuavavanAccount
         // Captured once so a RefreshAsync for another profile while this login runs cannot
         // redirect its polls.
         var profile = _profile;
+        _loginProfile = profile;
         // The login runs off the caller's thread, so State changes and the Changed and SignedIn
         // events raised from it arrive on a thread-pool thread.
         _ = Task.Run(async () =>
@@ -136,6 +138,15 @@ public sealed class QuavavanAccount
                 _session = id;
                 // The code may be empty; ApproveDetail then drops the "check the code" sentence.
                 Set(new States.Waiting(J.Str(j, "user_code") ?? ""));
+                if (cts.IsCancellationRequested)
+                {
+                    // Cancelled while the reply was arriving: whoever takes the session deletes it.
+                    if (Interlocked.CompareExchange(ref _session, null, id) == id)
+                        _ = Gw.SendAsync(HttpMethod.Delete, "/api/providers/oauth/sessions/" + Uri.EscapeDataString(id!),
+                            Q(profile));
+                    Set(new States.SignedOut());
+                    return;
+                }
                 Open?.Invoke(page);
 
                 // Taltedex sets the spacing, but never below MinimumPoll: a requested 1 s becomes 2
@@ -212,10 +223,10 @@ public sealed class QuavavanAccount
 
         // The delete is not awaited and its result is ignored; the session is cleared and
         // SignedOut shown whatever the gateway answers.
-        var session = _session;
+        var session = Interlocked.Exchange(ref _session, null);
         if (session is not null)
             _ = Gw.SendAsync(HttpMethod.Delete, "/api/providers/oauth/sessions/" + Uri.EscapeDataString(session),
-                Q(_profile));
+                Q(_loginProfile));
 
         _session = null;
         Set(new States.SignedOut());
