@@ -149,6 +149,7 @@ public sealed class ServerIssues
     {
         var now = _now();
         List<ServerIssue> next;
+        bool changed;
         lock (_gate)
         {
             var cutoff = now - Lifetime;
@@ -195,16 +196,22 @@ public sealed class ServerIssues
             // Servers of this profile that no longer fail lose their pending first-failure stamp.
             foreach (var key in _firstFailure.Keys.Where(k => k.StartsWith(profile + "::") && !failing.Contains(k)).ToList())
                 _firstFailure.Remove(key);
+            changed = Commit(next);
         }
-        Set(next);
+        if (changed) Changed?.Invoke();
     }
 
     /// <summary>A server recovered or was removed: its row goes, and a pending first failure starts over.</summary>
     public void Clear(string profile, string name)
     {
-        lock (_gate) _firstFailure.Remove($"{profile}::{name}");
-        // Issues is already filtered, so this also prunes expired rows.
-        Set(Issues.Where(i => !(i.Profile == profile && i.Name == name)).ToList());
+        bool changed;
+        lock (_gate)
+        {
+            _firstFailure.Remove($"{profile}::{name}");
+            // Issues is already filtered, so this also prunes expired rows.
+            changed = Commit(Issues.Where(i => !(i.Profile == profile && i.Name == name)).ToList());
+        }
+        if (changed) Changed?.Invoke();
     }
 
     /// <summary>Drop a profile's rows outright.</summary>
@@ -219,42 +226,47 @@ public sealed class ServerIssues
 
     private void Set(List<ServerIssue> next)
     {
+        // Raised after the lock is released.
+        if (Commit(next)) Changed?.Invoke();
+    }
+
+    private bool Commit(List<ServerIssue> next)
+    {
         // When the ordered list equals the stored one, nothing is written and Changed is not
         // raised.
         var ordered = next.OrderByDescending(i => i.SeenAt).ToList();
         string account;
         lock (_gate)
         {
-            if (ordered.SequenceEqual(_stored)) return;
+            if (ordered.SequenceEqual(_stored)) return false;
             _stored = ordered;
             account = _account;
-        }
-        // With no account the list lives only in memory.
-        if (account.Length > 0)
-        {
-            if (ordered.Count == 0)
+            // With no account the list lives only in memory.
+            if (account.Length > 0)
             {
-                // An empty list removes the key instead of storing an empty array.
-                _store.Set(Key(account), null);
-            }
-            else
-            {
-                var arr = new JsonArray();
-                foreach (var issue in ordered)
+                if (ordered.Count == 0)
                 {
-                    var node = new JsonObject { ["profile"] = issue.Profile, ["name"] = issue.Name };
-                    node["kind"] = issue.Kind == IssueKind.NeedsAuth ? "needs-auth" : "error";
-                    // Unix milliseconds, matching the FromUnixTimeMilliseconds read in Use.
-                    node["seenAt"] = issue.SeenAt.ToUnixTimeMilliseconds();
-                    // Omitted when null; Use reads a missing confirmedAt as null.
-                    if (issue.ConfirmedAt is { } at) node["confirmedAt"] = at.ToUnixTimeMilliseconds();
-                    arr.Add((JsonNode)node);
+                    // An empty list removes the key instead of storing an empty array.
+                    _store.Set(Key(account), null);
                 }
-                _store.Set(Key(account), arr.ToJsonString());
+                else
+                {
+                    var arr = new JsonArray();
+                    foreach (var issue in ordered)
+                    {
+                        var node = new JsonObject { ["profile"] = issue.Profile, ["name"] = issue.Name };
+                        node["kind"] = issue.Kind == IssueKind.NeedsAuth ? "needs-auth" : "error";
+                        // Unix milliseconds, matching the FromUnixTimeMilliseconds read in Use.
+                        node["seenAt"] = issue.SeenAt.ToUnixTimeMilliseconds();
+                        // Omitted when null; Use reads a missing confirmedAt as null.
+                        if (issue.ConfirmedAt is { } at) node["confirmedAt"] = at.ToUnixTimeMilliseconds();
+                        arr.Add((JsonNode)node);
+                    }
+                    _store.Set(Key(account), arr.ToJsonString());
+                }
             }
         }
-        // Raised after the lock is released.
-        Changed?.Invoke();
+        return true;
     }
 
     /// <summary>The default profile first, then the rest, up to <see cref="SweepLimit"/>.</summary>
