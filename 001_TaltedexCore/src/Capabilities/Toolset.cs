@@ -70,10 +70,10 @@ public sealed record Toolset(
         foreach (var rune in element.EnumerateRunes())
         {
             int cp = rune.Value;
-            // Digits, '#' and '*' count as decorative here, so leading ones are stripped with the
-            // emoji.
-            if (Rune.IsWhiteSpace(rune) || cp is 0xFE0F or 0x200D || cp is >= '0' and <= '9'
-                || cp is '#' or '*') continue;
+            // Digits, '#' and '*' count as decorative only inside a keycap sequence, so those are
+            // stripped with the emoji.
+            if (Rune.IsWhiteSpace(rune) || cp is 0xFE0F or 0x200D
+                || (cp is >= '0' and <= '9' or '#' or '*' or 0x20E3 && element.Contains('\u20E3'))) continue;
             bool emoji = cp is >= 0x1F000
                     or >= 0x2600 and <= 0x27BF
                     or >= 0x2190 and <= 0x21FF
@@ -108,8 +108,8 @@ public sealed record Toolset(
 
         long c = Math.Max(0, count);
         if (c < 1_000) return c.ToString(inv);
-        if (c < 1_000_000) return Short(c / 1_000.0, "K");
-        if (c < 1_000_000_000) return Short(c / 1_000_000.0, "M");
+        if (c < 999_500) return Short(c / 1_000.0, "K");
+        if (c < 999_500_000) return Short(c / 1_000_000.0, "M");
         // Every count from a billion up stays in B, so 5,000,000,000,000 reads "5000B".
         return Short(c / 1_000_000_000.0, "B");
     }
