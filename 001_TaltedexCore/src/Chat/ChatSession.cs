@@ -810,7 +810,7 @@ public sealed partial class ChatSession : IMemoChatSession, IAsyncDisposable
             _runtimeId = null;
             return;
         }
-        if (e.SessionId.Length == 0 || e.SessionId != _runtimeId)
+        if (e.SessionId.Length == 0 || e.SessionId != _runtimeId || e.Type == "hq.replay_truncated")
         {
             if (e.Type == "hq.replay_truncated" && e.SessionId == _runtimeId) RefreshQuietly();
             return;
@@ -915,7 +915,7 @@ public sealed partial class ChatSession : IMemoChatSession, IAsyncDisposable
             // Stored under both the row key and the text key, so the mark is found before and
             // after the bubble gets its row id.
             TurnMarks[MarkKey(bubble with { RowId = null })] = seconds;
-            if (TurnMarks.Count > 400) TurnMarks.Remove(TurnMarks.Keys.First());
+            while (TurnMarks.Count > 400) TurnMarks.Remove(TurnMarks.Keys.First());
         }
     }
 
@@ -2616,7 +2616,8 @@ public sealed partial class ChatSession : IMemoChatSession, IAsyncDisposable
         ["feishu"] = "Feishu",
     };
 
-    private static readonly Dictionary<string, double> TurnMarks = new();
+    // In insertion order, so the cap in MarkTurn removes the oldest marks.
+    private static readonly OrderedDictionary<string, double> TurnMarks = new();
 
     /// <summary>
     /// What one attachment send placed on the gateway. This is enough to submit, detach or
