@@ -146,7 +146,10 @@ public static class HistoryFold
            if (turn[position] is not ToolPart { Call: { State: ToolState.Running } call }) continue;
            // Matches by call id when the row has one, otherwise by name. With neither, the first
            // running call takes the result.
-           if (callId is not null ? call.Id != callId : name is not null && call.Name != name) continue;
+           if (callId is not null
+               ? call.Id != callId && !call.Id.StartsWith($"{callId}-stored-row-", StringComparison.Ordinal)
+                   && !call.Id.StartsWith($"{callId}-history-page-", StringComparison.Ordinal)
+               : name is not null && call.Name != name) continue;
            var resultText = Coerce(J.Get(r, "content"));
            turn[position] = new ToolPart(call with { State = ToolState.Done, Summary = Summary(resultText), ResultText = Bounded(resultText) });
            return;
