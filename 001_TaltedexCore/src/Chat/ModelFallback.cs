@@ -31,7 +31,7 @@ public sealed record ModelFallback(
     /// origin, and whatever follows the match is handed to ExtractReason.
     /// </summary>
     private static readonly Regex ModelLead = new(
-        @"Model fallback:\s*(\S+)\s+via\s+(\S+)\s+", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        @"Model fallback:\s*(\S+)\s+via\s+(\S+)(?:\s+|$)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     /// <summary>
     /// Anchored at the start of the tail; the lazy provider group stops at a period followed by
     /// whitespace or the end, so "sonnet via api. Primary retry..." yields "sonnet" and "api".
