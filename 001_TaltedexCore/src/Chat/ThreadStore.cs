@@ -834,6 +834,7 @@ public sealed class ThreadStore
         var scope = ScopeKey(parent);
         ChatSession? reuseLive = null;
         string? existingKey = null;
+        Entry? adoptEntry = null;
         lock (_gate)
         {
             // The single take. The window's own stand is one answer, never
@@ -845,7 +846,12 @@ public sealed class ThreadStore
                 existingKey = existing.Key;
                 // An entry with no stored id yet cannot be reopened; in that case the code below
                 // starts a new thread and replaces the latch.
-                reuseLive = existing.Live ?? OpenSessionLocked(existing);
+                reuseLive = existing.Live;
+                if (reuseLive is null && (reuseLive = OpenSessionLocked(existing)) is not null)
+                {
+                    existing.Live = reuseLive;
+                    adoptEntry = existing;
+                }
                 if (reuseLive is not null)
                 {
                     // Reuse refreshes the latch's activity time and keeps it on the reconciliation
@@ -858,6 +864,8 @@ public sealed class ThreadStore
         }
         if (reuseLive is not null && existingKey is not null)
         {
+            // A session opened just now is attached to its entry before the send.
+            if (adoptEntry is not null) Adopt(reuseLive, adoptEntry);
             // Detached like the first send: one awaited send would hold every
             // later reuse of this thread behind it.
             reuseLive.ListenOffScreen();
@@ -990,10 +998,9 @@ public sealed class ThreadStore
                     // thread for the same source may already have provided a link,
                     // but is no longer this callback's `entry`. Its failure belongs
                     // on that later recipient, never in an unrelated existing reply.
-                    if (entry.StoredId is null)
+                    if (entry.StoredId == storedId)
                     {
-                        // An entry that already has a stored id is kept; only an empty placeholder
-                        // is taken back.
+                        // Only the entry still carrying this attempt's stored id is taken back.
                         _entries.Remove(entry);
                         if (_busyThreads.TryGetValue(scope, out var placeholderLatch) &&
                             placeholderLatch.Key == entry.Key)
