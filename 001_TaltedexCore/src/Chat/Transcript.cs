@@ -69,7 +69,7 @@ public sealed class Transcript
         // match is by saved row when known, else by text, but never when the text match is an
         // interrupted turn's anchor, since that row is the stopped prompt.
         if (Busy
-            && local.FirstOrDefault(m => m.Role == Role.User) is { } sent
+            && local.FirstOrDefault(m => m.Role == Role.User && m.Error == null) is { } sent
             && page.LastOrDefault(m => m.Role == Role.User) is { } stored
             && (sent.RowId is { } sentRow
                 ? stored.RowId == sentRow
@@ -449,6 +449,7 @@ public sealed class Transcript
                         .Concat(m.Parts.Where(x => x is not ReasoningPart)).ToList() });
                 return Outcome.Changed;
             case "thinking.delta":
+                if (_stopped) return Outcome.None;
                 var thought = HistoryFold.Coerce(J.Get(p, "text")).Trim();
                 // A blank thought still shows the generic label.
                 Status = thought is { Length: > 0 } ? thought : "Thinking…";
@@ -641,7 +642,7 @@ public sealed class Transcript
         var parts = m.Parts.ToList();
         // Example: prior "Hel", final "Hello". "lo" joins the last part when that part is text;
         // otherwise it becomes a new text part after the tools or reasoning.
-        if (text.StartsWith(prior))
+        if (text.StartsWith(prior, StringComparison.Ordinal))
         {
             var suffix = text[prior.Length..];
             var i = parts.FindLastIndex(x => x is TextPart);
