@@ -193,8 +193,11 @@ public static class VerificationCodePrompt
             bool openCueAfterCompletion =
                 after.Contains('?', StringComparison.Ordinal)
                 || ContainsAny(after, DirectPhrases)
+                || DigitCodeRegex.IsMatch(after)
+                || (OtpWordRegex.IsMatch(after) && HasAuthOrDeliveryContext(after))
+                || (PasscodeWordRegex.IsMatch(after) && HasAuthOrDeliveryContext(after))
                 || ContainsAny(after, ContextualCodeAsks);
-            // Unlike the earlier cue check, only "?" or a direct or contextual ask reopens the
+            // Unlike the earlier cue check, only "?" or a code ask of the kinds above reopens the
             // request here; words like "please" after the completion do not.
             if (!openCueAfterCompletion) return false;
         }
