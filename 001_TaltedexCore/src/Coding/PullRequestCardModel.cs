@@ -268,7 +268,7 @@ public sealed record PullRequestCardModel
     {
         var label = checks.State switch
         {
-            SessionPRCheckState.Failed => checks.Failed == 1 ? "1 check failing" : $"{Math.Max(1, checks.Failed)} checks failing",
+            SessionPRCheckState.Failed => Math.Max(1, checks.Failed) == 1 ? "1 check failing" : $"{checks.Failed} checks failing",
             SessionPRCheckState.Running => checks.Running > 0
                 ? $"{checks.Running} running · {checks.Passed} passed"
                 : "Checks running",
