@@ -1278,8 +1278,10 @@ public sealed class ChatComposer : IQueueHost, IDisposable
             {
                 // The task is registered only after Finish, so RowId is the id of the "started"
                 // row that OnEvent later replaces with the answer.
-                _sideTasks[taskId] = (kind, arg, output.RowId);
+                done = _sideDone.Contains(taskId);
+                if (!done) _sideTasks[taskId] = (kind, arg, output.RowId);
             }
+            if (done && output.RowId is { } startedRow) Session.UpdateLocalRow(startedRow, null);
         }
         catch (GatewayException e)
         {
