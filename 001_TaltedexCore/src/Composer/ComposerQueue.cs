@@ -146,9 +146,10 @@ public sealed class ComposerQueue
         try { outcome = await _host.SendAsync(message, queued); }
         catch (Exception) { outcome = SendOutcome.Refused; }
 
-        if (queued && outcome == SendOutcome.NotSent)
+        if (queued && outcome is not (SendOutcome.Sent or SendOutcome.Unconfirmed))
         {
             // A drained row that was not sent goes back to the head, not the tail, so order holds.
+            // An unconfirmed one may have gone out, so it is not sent again.
             // The id check stops it being added twice.
             lock (_lock) if (_items.All(m => m.Id != message.Id)) _items.Insert(0, message);
             Park();
@@ -242,8 +243,8 @@ public sealed class ComposerQueue
             _drain?.Cancel();
             _drain = null;
             row = _items[0];
-            // The row leaves the lane before delivery. Deliver puts it back at the head on
-            // NotSent.
+            // The row leaves the lane before delivery. Deliver puts it back at the head when it
+            // was not sent.
             _items.RemoveAt(0);
         }
         Changed?.Invoke();
@@ -289,7 +290,7 @@ public sealed class ComposerQueue
     {
         lock (_lock)
         {
-            if (!_host.Busy || RedirectUnsupported || _steering.Contains(id)) return false;
+            if (!_host.Busy || RedirectUnsupported || _steering.Contains(id) || id == EditingId) return false;
             var m = _items.Find(i => i.Id == id);
             return m != null && SteerRule.Steerable(m);
         }
@@ -316,7 +317,7 @@ public sealed class ComposerQueue
         {
             row = _items.Find(m => m.Id == id);
             // Only one queued steer runs at a time. Any steer in flight refuses another.
-            if (!_host.Busy || _steering.Count > 0 || row == null || !SteerRule.Steerable(row)) row = null;
+            if (!_host.Busy || _steering.Count > 0 || row == null || id == EditingId || !SteerRule.Steerable(row)) row = null;
             else _steering.Add(id);
         }
         // If the reply ended meanwhile, the card falls back to a normal send-now. A refusal while
@@ -369,7 +370,7 @@ public sealed class ComposerQueue
             // Chaining on the previous task keeps the outcomes ordered without blocking the caller.
             _typedSteers = Task.Run(async () =>
             {
-                await previous;
+                try { await previous; } catch (Exception) { }
                 var (outcome, unsupported) = await _host.FinishSteerAsync(local, text);
                 if (unsupported) RedirectUnsupported = true;
                 if (outcome != SteerOutcome.Failed) return;
@@ -412,8 +413,11 @@ public sealed class ComposerQueue
             {
                 // The staged prompt is awaited before the previous steer, so an upload prepares
                 // alongside earlier steers while outcomes still land in order.
-                var (prompt, withdrawn) = await staged;
-                await previous;
+                string prompt;
+                bool withdrawn;
+                try { (prompt, withdrawn) = await staged; }
+                catch (Exception) { (prompt, withdrawn) = (null, false); }
+                try { await previous; } catch (Exception) { }
                 if (withdrawn) return;
                 // A null prompt counts as a failure: the typed text and its payload return to the
                 // lane.
