@@ -152,7 +152,7 @@ public sealed class ModelCatalogCache
 		if (_entries.TryGetValue(key, out var entry))
 		{
 			// Keeps At unchanged, so Sibling's newest-first order is not disturbed.
-			_entries[key] = entry with { Stale = true };
+			_entries.TryUpdate(key, entry with { Stale = true }, entry);
 		}
 	}
 
@@ -165,7 +165,7 @@ public sealed class ModelCatalogCache
 		// makes a catalog fresh.
 		if (_entries.TryGetValue(key, out var entry))
 		{
-			_entries[key] = entry with { Options = entry.Options with { Model = model, Provider = provider } };
+			_entries.TryUpdate(key, entry with { Options = entry.Options with { Model = model, Provider = provider } }, entry);
 		}
 	}
 
