@@ -349,7 +349,7 @@ public sealed class ProviderPrefs : System.IEquatable<ProviderPrefs>
         var providerKey = ProviderKey(provider);
         if (Extras.TryGetValue(providerKey, out var list))
         {
-            list.RemoveAll(m => m == model);
+            list.RemoveAll(m => m == model.Trim());
             // The provider's Extras entry is removed once its list is empty, so no empty list is
             // serialised or merged. The model's rename and hide are removed too, even when it was
             // never an extra.
