@@ -170,9 +170,9 @@ public static class GroupSnapshot
             // truncated; otherwise the existing flag stays.
             return entry with { Text = text, Truncated = shortened ? true : entry.Truncated, From = entry.From with { Gateway = null } };
         }).ToList();
-        // The larger of the stored count and the entries cut here: 40 entries with 3 already
-        // omitted gives max(3, 24) = 24.
-        mirror.Omitted = Math.Max(room.Omitted, room.Log.Count - mirror.Log.Count);
+        // The stored count plus the entries cut here: 40 entries with 3 already
+        // omitted gives 3 + 24 = 27.
+        mirror.Omitted = room.Omitted + (room.Log.Count - mirror.Log.Count);
         mirror.Extra = (JsonObject)room.Extra.DeepClone()!;
         return mirror;
     }
@@ -267,8 +267,8 @@ public static class GroupSnapshot
         return 4;
     }
 
-    /// Length of one JSON string, quotes included: the short escapes, the quote, the
-    /// backslash, the comma and the colon count two, other controls and every
+    /// Length of one JSON string, quotes included: the short escapes, the quote and the
+    /// backslash count two, other controls and every
     /// non-ASCII UTF-16 unit a six-character \u escape.
     private static int StringSize(string s)
     {
@@ -278,7 +278,7 @@ public static class GroupSnapshot
         foreach (var ch in s)
             size += ch switch
             {
-                '"' or '\\' or ',' or ':' => 2,
+                '"' or '\\' => 2,
                 < ' ' when ch is '\b' or '\t' or '\n' or '\f' or '\r' => 2,
                 < ' ' => 6,
                 < (char)0x80 => 1,
