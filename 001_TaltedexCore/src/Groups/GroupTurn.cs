@@ -226,8 +226,8 @@ public sealed class GroupTurn
 
     /// <summary>
     /// Runs one seat's turn and returns its reply, or null when it finished without one.
-    /// <paramref name="onAccepted"/> reports the session once the turn is really
-    /// in. Everything before then is provably not-sent.
+    /// <paramref name="onAccepted"/> reports the session once the turn is in, or
+    /// may have landed. Everything before then is provably not-sent.
     /// </summary>
     public async Task<string?> RunAsync(
         GroupRoom room, string thread, GroupSeat seat, string basePrompt,
@@ -275,12 +275,18 @@ public sealed class GroupTurn
         // the session is read again and the prompt goes to its current runtime.
         async Task SendAsync(string id)
         {
-            await Client.CallAsync("prompt.submit", new JsonObject
+            // A timeout or dropped connection after the request went out may have landed,
+            // so it is waited on like an accepted turn rather than reported as not sent.
+            try
             {
-                ["session_id"] = id,
-                ["profile"] = seat.Name,
-                ["text"] = prompt,
-            }, Timing.Call);
+                await Client.CallAsync("prompt.submit", new JsonObject
+                {
+                    ["session_id"] = id,
+                    ["profile"] = seat.Name,
+                    ["text"] = prompt,
+                }, Timing.Call);
+            }
+            catch (GatewayException g) when (g.Code == "timeout" || g.IsConnectionLost) { }
         }
         try
         {
@@ -301,7 +307,7 @@ public sealed class GroupTurn
         }
         catch (Exception e) { throw new GroupTurnException(GroupTurnFailure.NotSent, Reason(e)); }
 
-        // Reached only after submit returned. Every earlier exit threw NotSent.
+        // Reached only after submit returned or may have landed. Every earlier exit threw NotSent.
         onAccepted(before, session.Stored);
 
         var since = submitted;
