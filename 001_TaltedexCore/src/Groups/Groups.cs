@@ -38,7 +38,7 @@ public sealed class GroupMentionList
         string? caretText,
         IReadOnlyList<(string Tag, string Name, ChatSender Sender)> choices)
     {
-        var query = GroupMentions.TypingQuery(caretText);
+        var query = GroupMentions.TypingQuery(caretText ?? "");
         if (query == null) return Array.Empty<Row>();
         var rows = new List<Row>
         {
