@@ -123,13 +123,13 @@ public sealed class HostedRoomsApi(Func<string, JsonObject, TimeSpan, Cancellati
         if (leadMemberId is not null) p["lead_member_id"] = leadMemberId;
         var r = await call("groups.context", p, TimeSpan.FromSeconds(20), ct);
         // When From gives null for the reply's context, the context is rebuilt from the sent
-        // values. Only a null routing becomes "everyone", so a whitespace routing is kept as given
-        // in this fallback.
+        // values. A null or whitespace routing becomes "everyone", matching the request that left
+        // it out.
         return HostedRoomContext.From(J.Get(r, "context")) ??
             new HostedRoomContext(
                 normalizedPurpose,
                 notes,
-                routing ?? "everyone",
+                string.IsNullOrWhiteSpace(routing) ? "everyone" : routing,
                 leadMemberId ?? "");
     }
 
