@@ -295,10 +295,15 @@ public sealed class BotMoods
     public void Started(string? profile)
     {
         if (string.IsNullOrEmpty(profile)) return;
-        // The existence check and the Set below take the lock separately.
+        var now = Clock();
+        // The existence check and the insertion below take the lock together.
         lock (_lock)
+        {
             if (_states.ContainsKey(profile)) return;
-        Set(profile, BotMood.Thinking);
+            _states[profile] = new State { Mood = BotMood.Thinking, Since = now, Heard = now };
+            PlanLocked(profile);
+        }
+        Notify(profile);
     }
 
     /// A run is over — a sent askID ended without a completion event, or the gateway is gone.
@@ -306,9 +311,15 @@ public sealed class BotMoods
     public void Settle(string? profile)
     {
         if (string.IsNullOrEmpty(profile)) return;
+        Timer? stale = null;
         lock (_lock)
+        {
             if (!_states.TryGetValue(profile, out var s) || s.Mood.IsOnce()) return;
-        Clear(profile);
+            _states.Remove(profile);
+            if (_timers.Remove(profile, out var timer)) stale = timer;
+        }
+        stale?.Dispose();
+        Notify(profile);
     }
 
     /// Forget everyone — the gateway went away, so nothing it had to say still holds.
