@@ -123,7 +123,7 @@ public sealed class BotPhotos
                         TimeSpan.FromSeconds(30), CancellationToken.None);
                     // Nothing is written for a stale channel; the finally block still releases the
                     // gate.
-                    if (epoch != _epoch) return;               // the channel moved mid-flight
+                    if (epoch != _epoch) break;                // the channel moved mid-flight
                     bool found = msg["found"] is JsonValue f && f.TryGetValue<bool>(out var b) && b;
                     var c = BotPicture.Classify(found, J.Str(msg, "data"));
                     var prior = _entries.TryGetValue(name, out var p) ? p : null;
@@ -139,7 +139,7 @@ public sealed class BotPhotos
         }
         finally { _pump.Release(); }
         // A name queued while this pump held the gate started no pump of its own, so pick it up here.
-        if (epoch == _epoch && !_queued.IsEmpty) _ = PumpAsync(epoch);
+        if (!_queued.IsEmpty) _ = PumpAsync(Volatile.Read(ref _epoch));
     }
 
     private sealed record Entry(PhotoVerdict Verdict, string Fingerprint, int BotsRevision, int HeadRevision, byte[]? Bytes);
