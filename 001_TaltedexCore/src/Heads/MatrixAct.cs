@@ -77,9 +77,8 @@ public sealed record MatrixAct
             : dx <= -1.15 ? -2
             : dx <= -0.32 ? -1
             : 0;
-        // The downward threshold reuses ElasticSquashScale (0.38), so changing that scale also
-        // moves this bucket.
-        var floor = dy <= -1.15 ? -2 : dy <= -0.32 ? -1 : dy >= ElasticSquashScale ? 1 : 0;
+        // The downward threshold uses 0.32, the same as the sideways buckets.
+        var floor = dy <= -1.15 ? -2 : dy <= -0.32 ? -1 : dy >= 0.32 ? 1 : 0;
         var blink = eyes.Lids >= 0.72 ? 2 : eyes.Lids >= 0.24 ? 1 : 0;
         // Eyes are round only when fully open and not at floor -2, so wide eyes during a blink
         // stay flat.
