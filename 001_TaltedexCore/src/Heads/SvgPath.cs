@@ -205,7 +205,8 @@ public static class SvgPath
         }
     }
 
-    // Min/max over all control and end points (including the invisible Z end);
+    // Min/max over all control and end points (including the invisible Z end),
+    // and for arcs a box of their ellipse's diameter around the arc's start;
     // curves' extremes are ≤ the hull, so as a transform bound it is safe.
     public static (double MinX, double MinY, double MaxX, double MaxY) Bounds(
         List<SvgFigure> figures
@@ -217,8 +218,12 @@ public static class SvgPath
             minY = double.MaxValue,
             maxX = double.MinValue,
             maxY = double.MinValue;
+        // The last point added; every case adds its end point last, so before an arc this is
+        // where the arc starts.
+        P last = default;
         void Add(P p)
         {
+            last = p;
             minX = Math.Min(minX, p.X);
             minY = Math.Min(minY, p.Y);
             maxX = Math.Max(maxX, p.X);
@@ -243,11 +248,30 @@ public static class SvgPath
                         Add(q.To);
                         break;
                     case SvgSegment.Arc a:
+                        P arcFrom = last;
+                        double reach = ArcReach(arcFrom, a);
+                        Add(new P(arcFrom.X - reach, arcFrom.Y - reach));
+                        Add(new P(arcFrom.X + reach, arcFrom.Y + reach));
                         Add(a.To);
                         break;
                 }
         }
         return (minX, minY, maxX, maxY);
+    }
+
+    // Twice the larger radius, after the SVG scale-up when the radii are too small to span
+    // the endpoints; every point of the arc lies within this distance of its start.
+    private static double ArcReach(P from, SvgSegment.Arc a)
+    {
+        if (a.Rx == 0 || a.Ry == 0)
+            return 0;
+        double phi = a.Rotation * Math.PI / 180,
+            dx = (from.X - a.To.X) / 2,
+            dy = (from.Y - a.To.Y) / 2,
+            x1 = Math.Cos(phi) * dx + Math.Sin(phi) * dy,
+            y1 = -Math.Sin(phi) * dx + Math.Cos(phi) * dy,
+            lambda = x1 * x1 / (a.Rx * a.Rx) + y1 * y1 / (a.Ry * a.Ry);
+        return 2 * Math.Max(a.Rx, a.Ry) * Math.Max(1, Math.Sqrt(lambda));
     }
 
     // The number/command token reader. Numbers: optional sign, digits, [.digits],
