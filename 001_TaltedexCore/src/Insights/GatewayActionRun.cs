@@ -111,8 +111,8 @@ public sealed class GatewayActionRun
 	/// </summary>
 	private async Task PollAsync(string name, CancellationToken ct)
 	{
-		// New lines never reset this clock, so Patience bounds total polling time rather than
-		// quiet time. With the defaults that is at most about 45 polls at 2s before Stalled.
+		// New lines reset this clock, so Patience bounds quiet time rather than total polling
+		// time. With the defaults that is at most about 45 quiet polls at 2s before Stalled.
 		var clock = Stopwatch.StartNew();
 		var sawRunning = false;
 		while (!ct.IsCancellationRequested)
@@ -153,6 +153,11 @@ public sealed class GatewayActionRun
 			{
 				if (status.Lines.Count > 0)
 				{
+					if (!status.Lines.SequenceEqual(Lines))
+					{
+						clock.Restart();
+						if (Phase is ActionPhase.StalledPhase) Phase = ActionPhase.Running;
+					}
 					Lines = status.Lines;
 					Changed?.Invoke();
 				}
