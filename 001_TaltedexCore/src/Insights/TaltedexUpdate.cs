@@ -258,6 +258,9 @@ public sealed class TaltedexUpdate {
     public void Check() {
         Phase = PhaseKind.Checking;
         End = null;
+        _refusal = null;
+        Note = null;
+        Action = null;
         Steps = new List<TaltedexUpdate.Step> {
             new(TaltedexUpdateStepId.Check, Title(TaltedexUpdateStepId.Check)) {
                 State = TaltedexUpdateStepState.Active, Started = DateTimeOffset.Now,
