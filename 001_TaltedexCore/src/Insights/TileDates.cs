@@ -43,6 +43,10 @@ public static partial class TileDates
         var date = new DateTime(year, month, day, hour, minute, Math.Min(second, 59), DateTimeKind.Unspecified)
             .AddSeconds(fraction + (second == 60 ? 1 : 0));
 
+        // An offset with minutes past 59 or beyond ±14:00 is not a real one: no answer.
+        var written = match.Groups[8].Value;
+        if (match.Groups[8].Success && written != "Z" && (int.Parse(written[^2..]) > 59 || Math.Abs(OffsetMinutes(written)) > 14 * 60)) return null;
+
         TimeSpan offset;
         // A written offset wins even on a bare date: "2024-05-01+02:00" is midnight at +02:00.
         if (match.Groups[8].Success)
