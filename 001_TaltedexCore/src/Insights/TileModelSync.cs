@@ -182,7 +182,9 @@ public sealed class TileModelSync
         var failed = new List<string>();
         foreach (var pin in pins.Where(p => p.IsPage))
         {
-            var job = await lookupJob(pin, ct).ConfigureAwait(false);
+            TileCronJob? job;
+            try { job = await lookupJob(pin, ct).ConfigureAwait(false); }
+            catch (Exception) { if (changed > 0 || failed.Count > 0) NotifyChanged(accountId); throw; }
             if (job is null || !seen.Add(job.Key)) continue;
             // force bypasses the plan memo so a batch re-applies plans already tried. A job that
             // already has a write in flight is still skipped.
@@ -247,7 +249,7 @@ public sealed class TileModelSync
             lock (_lock) _botModels[key] = (display, DateTimeOffset.UtcNow);
             return display;
         }
-        catch (Exception) { lock (_lock) _botModels[key] = (null, DateTimeOffset.UtcNow); return null; }
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested) { lock (_lock) _botModels[key] = (null, DateTimeOffset.UtcNow); return null; }
     }
 
     /// <summary>What the picker opens to — up to 6 provider+model combos built from favorites,
