@@ -370,8 +370,7 @@ public static class TileModels
         {
             sentences.Add("This fallback goes only with a picked model: a tile given its own model falls back to it. Tiles on their bot’s own model use that bot’s fallbacks.");
         }
-
-        if (fallback is not null)
+        else if (fallback is not null)
         {
             sentences.Add("The fallback goes with a picked model. Until your gateway’s Taltedex can carry a fallback for each job, a tile on a picked model won’t fall back: if its model fails, the update fails.");
         }
