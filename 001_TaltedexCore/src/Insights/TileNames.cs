@@ -241,9 +241,9 @@ public static partial class TileNames
     {
         foreach (var (from, to) in new[]
         {
-            ("&amp;", "&"), ("&lt;", "<"), ("&gt;", ">"), ("&quot;", "\""),
+            ("&lt;", "<"), ("&gt;", ">"), ("&quot;", "\""),
             ("&#39;", "'"), ("&apos;", "'"), ("&nbsp;", " "), ("&middot;", "·"),
-            ("&mdash;", "—"), ("&ndash;", "–"),
+            ("&mdash;", "—"), ("&ndash;", "–"), ("&amp;", "&"),
         }) text = text.Replace(from, to);
         return text;
     }
