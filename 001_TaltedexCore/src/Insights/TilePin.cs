@@ -19,7 +19,7 @@ public sealed record TilePin
         string profile, string sessionId = "", string sessionTitle = "", double? pinnedAt = null)
     {
         // An empty profile is stored as "default", the same fallback that Key applies.
-        var p = string.IsNullOrEmpty(profile) ? "default" : profile;
+        var p = string.IsNullOrWhiteSpace(profile) ? "default" : profile.Trim();
         return new TilePin
         {
             Id = Key(p, value),
