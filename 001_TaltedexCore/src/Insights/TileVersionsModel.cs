@@ -182,6 +182,12 @@ public sealed class TileVersionsModel
             Changed?.Invoke();
             return null;
         }
+        catch (OperationCanceledException)
+        {
+            RollingBack = null;
+            Changed?.Invoke();
+            throw;
+        }
     }
 
     private void Set(State state)
