@@ -31,10 +31,10 @@ public static class UsageFormat
             return sign + s + unit;
         }
         if (n < 1000) return sign + ((long)n).ToString(CultureInfo.InvariantCulture);
-        // The cutoff sits at 999_950 because anything from there would round to "1000K". For
-        // example, 999_950 falls through to M and shows as "1M".
-        if (n < 999_950) return Scaled(1000, "K");
-        if (n < 999_950_000) return Scaled(1_000_000, "M");
+        // The cutoff sits at 999_500 because anything from there would round to "1000K". For
+        // example, 999_500 falls through to M and shows as "1M".
+        if (n < 999_500) return Scaled(1000, "K");
+        if (n < 999_500_000) return Scaled(1_000_000, "M");
         return Scaled(1_000_000_000, "B");
     }
 
