@@ -33,7 +33,7 @@ public sealed record UsageReport
         double? cost = J.Num(totals, "total_estimated_cost");
 
         // Dates are distinct and counts are not negative. A document that repeats a day must not draw the same bar twice.
-        var seen = new HashSet<string>();
+        var seen = new HashSet<DateTime>();
         var days = new List<Day>();
         foreach (JsonNode? node in J.Arr(json, "daily") ?? new JsonArray())
         {
@@ -42,9 +42,9 @@ public sealed record UsageReport
             if (J.Get(node, "day") is JsonValue dayValue && dayValue.TryGetValue(out string? text))
             {
                 DateTime? date = ParseDate(text);
-                // The raw text is the key, so the first row for a key wins and later repeats are
+                // The parsed date is the key, so the first row for a date wins and later repeats are
                 // dropped.
-                if (date is DateTime asDate && seen.Add(text))
+                if (date is DateTime asDate && seen.Add(asDate))
                 {
                     // A missing count reads as zero, and a negative one is raised to zero.
                     days.Add(new Day(text, asDate, Math.Max(0, J.Int(node, "input_tokens") ?? 0), Math.Max(0, J.Int(node, "output_tokens") ?? 0), Math.Max(0, J.Int(node, "sessions") ?? 0)));
@@ -179,9 +179,9 @@ public sealed record UsageReport
 
     /// <summary>
     /// Ten sessions over four days gives 2.5, which rounds to 3. The floor of one keeps a sparse
-    /// month from reading "about 0 a day".
+    /// month from reading "about 0 a day"; only a total of none reads that.
     /// </summary>
-    public string? SessionsNote => Sessions is long s ? $"about {Math.Max(1, (long)Math.Round((double)s / DayCount, MidpointRounding.AwayFromZero))} a day" : null;
+    public string? SessionsNote => Sessions is long s ? $"about {(s > 0 ? Math.Max(1, (long)Math.Round((double)s / DayCount, MidpointRounding.AwayFromZero)) : 0)} a day" : null;
 
     /// <summary>
     /// A cost of 3.0 over 30 days reads as 0.1 a day.
