@@ -648,7 +648,7 @@ public sealed class JobEditorModel
 
     private async Task RefreshJobAsync(CronJob job)
     {
-        var (found, fresh) = await Store.ReloadAsync(job).ConfigureAwait(false);
+        var (found, fresh) = await Store.ReloadAsync(job);
         if (found && fresh is not null) Absorb(fresh);
     }
 
