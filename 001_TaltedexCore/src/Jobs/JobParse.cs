@@ -78,7 +78,9 @@ public static partial class PagesDate
         if (month is < 1 or > 12 || day is < 1 or > 31 || hour >= 24 || minute >= 60 || second >= 61) return null;
         // ".5" becomes 0.5 s, added below as 5,000,000 ticks.
         var frac = m.Groups[7].Success ? double.Parse("0." + m.Groups[7].Value, CultureInfo.InvariantCulture) : 0d;
-        var tz = m.Groups[8].Success ? JobClock.Fixed(OffsetMinutes(m.Groups[8].Value))
+        var offset = m.Groups[8].Success ? OffsetMinutes(m.Groups[8].Value) : 0;
+        if (Math.Abs(offset) > 14 * 60 || (m.Groups[8].Value.Length > 1 && int.Parse(m.Groups[8].Value[^2..]) > 59)) return null;
+        var tz = m.Groups[8].Success ? JobClock.Fixed(offset)
                  : m.Groups[4].Success ? zone
                  : TimeZoneInfo.Utc;
         return JobClock.FromWall(year, month, day, hour, minute, second, tz)?.AddTicks((long)Math.Round(frac * 10_000_000));
