@@ -1014,7 +1014,7 @@ public static partial class JobWords
     [GeneratedRegex(@"^(?:[A-Za-z_][\w.]*(?:Error|Exception)|Exception):\s*")]
     private static partial Regex ErrorPrefix();
 
-    [GeneratedRegex(@"^\[[a-z_]+(?::[a-z_]+)?\]\s*")]
+    [GeneratedRegex(@"^\[[a-z_-]+(?::[a-z_-]+)?\]\s*")]
     private static partial Regex ErrorMarker();
 
     [GeneratedRegex("^(?:⚠\uFE0F?|🛑|❌|🚫)\\s*")]
