@@ -78,7 +78,7 @@ public sealed record JobTimeFields
     {
         Hour = hour;
         Minute = minute;
-        _weekdays = [weekday];
+        _weekdays = CleanDays([weekday]);
         Day = day;
     }
 
