@@ -37,6 +37,7 @@ public sealed class JobsDiskCache : IJobsCache
         // A missing file returns null without an exception being thrown.
         try { return File.Exists(PathOf(name)) ? File.ReadAllText(PathOf(name)) : null; }
         catch (IOException) { return null; }
+        catch (UnauthorizedAccessException) { return null; }
     }
 
     public void Write(string name, string text)
