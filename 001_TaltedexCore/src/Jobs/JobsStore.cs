@@ -360,6 +360,7 @@ public sealed class JobsStore : IDisposable
         lock (_lock)
         {
             _due?.Cancel();
+            _due?.Dispose();
             _due = null;
             if (_life.IsCancellationRequested || NextDueRead(Jobs, DateTimeOffset.Now, Timing, _showing > 0) is not { } d)
                 return;
@@ -372,7 +373,7 @@ public sealed class JobsStore : IDisposable
         {
             // Capped at a day. A clean read at that point arms the next due read again.
             try { await Task.Delay(TimeSpan.FromSeconds(Math.Min(s, 86_400)), cts.Token).ConfigureAwait(false); }
-            catch (OperationCanceledException) { return; }
+            catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException) { return; }
             await RefreshAsync().ConfigureAwait(false);
         });
     }
@@ -569,7 +570,7 @@ public sealed class JobsStore : IDisposable
             if (fresh is null)
             {
                 // 200 with no value is the gateway not knowing, not the job going away, so the row stays.
-                return (true, null);
+                return (false, null);
             }
 
             Replace(fresh);
@@ -655,9 +656,10 @@ public sealed class JobsStore : IDisposable
         // Say a pause marks token 4 and a run then marks 5 on the same job. When the pause ends,
         // Clear(key, 4) finds 5 and leaves the marker, so the job stays busy until the run clears
         // it.
-        lock (_lock) _busy[key] = ++_nextToken;
+        int token;
+        lock (_lock) _busy[key] = token = ++_nextToken;
         Notify();
-        return _nextToken;
+        return token;
     }
 
     private void Clear(string key, int token)
