@@ -193,8 +193,8 @@ public sealed partial class GatewaySession : IDisposable, IAsyncDisposable
         // Bodyless reads stay bodyless. A GET spelled with an empty JSON payload is
         // correct for most servers, and immediately wrong behind proxies or origin checks
         // that treat every body declaration on a safe read as a request-shape violation.
-        req.Content = new StringContent(body?.ToJsonString() ?? (method == HttpMethod.Get ? "" : "{}"), Encoding.UTF8, "application/json");
-        if (method == HttpMethod.Get && body is null) req.Content.Headers.ContentLength = 0;
+        if (body is not null || !IsRead(method))
+            req.Content = new StringContent(body?.ToJsonString() ?? "{}", Encoding.UTF8, "application/json");
         // Control answers are JSON forever. The gateway can reply HTML, below and above the
         // API, when a proxy path serves a shell or an older backend misses the route. Asking
         // for JSON keeps the transport honest.
