@@ -364,6 +364,24 @@ public sealed class QuavavanRenewals
                     saved = false;
                 }
 
+                // A background retry may already have stored the sent pair in place of the older one.
+                if (!saved && priorUnsaved is not null)
+                {
+                    try
+                    {
+                        saved = keep(sent, renewed);
+                    }
+                    catch (Exception)
+                    {
+                        saved = false;
+                    }
+
+                    if (saved)
+                    {
+                        expected = sent;
+                    }
+                }
+
                 lock (_gate)
                 {
                     // If only the expiry changed, the pair is saved but no supersession is
@@ -400,7 +418,9 @@ public sealed class QuavavanRenewals
                     }
                     else
                     {
-                        _unsaved[accountKey] = new UnsavedRotation(expected, renewed, keep);
+                        // Once the tracker for the sent pair is gone, storage holds the sent pair.
+                        var pendingSent = _unsaved.TryGetValue(accountKey, out var pending) && pending.Renewed.SamePair(sent);
+                        _unsaved[accountKey] = new UnsavedRotation(pendingSent ? expected : sent, renewed, keep);
                     }
                 }
             }
