@@ -70,7 +70,9 @@ public sealed class SharedConfigReads
   /// document bytes. Pure, so it is tested without a socket.</summary>
   public static string Key(
       IEnumerable<KeyValuePair<string, string>> query) =>
-      string.Join("&", query.Select(q => q.Key + "=" + q.Value));
+      string.Join("&", query.Select(q =>
+          (q.Key?.Length ?? 0) + ":" + q.Key + "="
+          + (q.Value?.Length ?? 0) + ":" + q.Value));
 
   /// <summary>Accounting for the contract test: how many wire reads
   /// actually started (N poll loops -> 1).</summary>
