@@ -23,7 +23,7 @@ public static partial class NotificationRules
     /// The pattern needs at least one character. Valid checks null, empty and the 160-character cap
     /// first, because IsMatch throws on null.
     /// </summary>
-    [GeneratedRegex(@"^[A-Za-z0-9_-]+$")]
+    [GeneratedRegex(@"^[A-Za-z0-9_-]+\z")]
     private static partial Regex IdShape();
 
     /// <summary>
