@@ -83,6 +83,10 @@ public sealed class FilePhoneHistoryStore : IPhoneHistoryStore
             {
                 return Array.Empty<PhoneCallRecord>();
             }
+            catch (JsonException)
+            {
+                return Array.Empty<PhoneCallRecord>();
+            }
         }
     }
 
