@@ -248,6 +248,11 @@ public sealed class PhoneCallController
             return ActiveCall;
         }
 
+        // A hangup that started during the reads above owns the record now; its Ending or Ended
+        // state is left in place.
+        if (ActiveCall is not { } current || current.Id != call.Id
+            || current.State is PhoneCallState.Ending or PhoneCallState.Ended)
+            return ActiveCall;
         // Hold is a local state that remote status does not report, so it is kept until toggled
         // off.
         var state = call.State == PhoneCallState.OnHold ? PhoneCallState.OnHold
