@@ -213,11 +213,12 @@ public static partial class PhoneFormatting
             var normalized = "+" + digits;
             return IsE164(normalized) ? normalized : null;
         }
-        // The 10- and 11-digit rules apply only when the default code is exactly "1". Otherwise
-        // such numbers reach the generic branch and are read as already carrying a country code.
-        if (digits.Length == 10 && defaultCountryCode == "1")
+        // A bare 10-digit number gets the default code. The 11-digit rule applies only when the
+        // default code is exactly "1". Otherwise such numbers reach the generic branch and are
+        // read as already carrying a country code.
+        if (digits.Length == 10)
         {
-            var normalized = "+1" + digits;
+            var normalized = "+" + defaultCountryCode + digits;
             return IsE164(normalized) ? normalized : null;
         }
         if (digits.Length == 11 && digits.StartsWith('1') && defaultCountryCode == "1")
