@@ -240,7 +240,7 @@ public static class PhoneSetupCheck
         // The number listing doubles as the key probe. If it throws, its formatted message becomes
         // KeyError and no further reads run.
         try { numbers = await api.AllPhoneNumbersAsync(apiKey, ct); }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             return Evaluate(setup, hasKey: true, new PhoneSetupCheckReads { KeyError = PhoneMessages.Format(ex, apiKey), DestinationNumber = destinationNumber });
         }
@@ -250,22 +250,22 @@ public static class PhoneSetupCheck
             // Each later read is optional. An exception leaves its value null, so Evaluate reports
             // Unknown or Fail instead of throwing.
             try { app = await api.CallControlAppAsync(apiKey, setup.ConnectionId!, ct); }
-            catch (Exception) { /* left null → Unknown */ }
+            catch (Exception) when (!ct.IsCancellationRequested) { /* left null → Unknown */ }
         }
         // This read depends on the connection read, so a failed or skipped app read also skips the
         // profile read.
         if (!string.IsNullOrWhiteSpace(app?.OutboundVoiceProfileId))
         {
             try { profile = await api.VoiceProfileAsync(apiKey, app!.OutboundVoiceProfileId!, ct); }
-            catch (Exception) { }
+            catch (Exception) when (!ct.IsCancellationRequested) { }
         }
         if (!string.IsNullOrWhiteSpace(setup.AssistantId))
         {
             try { assistant = await api.AssistantAsync(apiKey, setup.AssistantId!, ct); }
-            catch (Exception) { }
+            catch (Exception) when (!ct.IsCancellationRequested) { }
         }
         // The balance is read even when earlier optional reads failed.
-        try { balance = await api.BalanceAsync(apiKey, ct); } catch (Exception) { }
+        try { balance = await api.BalanceAsync(apiKey, ct); } catch (Exception) when (!ct.IsCancellationRequested) { }
 
         return Evaluate(setup, hasKey: true, new PhoneSetupCheckReads
         {
