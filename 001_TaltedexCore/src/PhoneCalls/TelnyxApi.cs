@@ -168,10 +168,10 @@ public sealed class TelnyxApi : ITelnyxApi, IDisposable
             .Select(J.AsString)
             .OfType<string>()
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        // Either signal counts: the feature flag, or merely the presence of a telephony_settings
-        // object.
+        // The feature flag decides when enabled_features is present; only without that array does
+        // the presence of a telephony_settings object count.
         var telephonyOn = featureSet.Contains("telephony")
-                          || J.Obj(d, "telephony_settings") is not null;
+                          || (J.Arr(d, "enabled_features") is null && J.Obj(d, "telephony_settings") is not null);
 
         // Recording is spelled two ways — accept either.
         var telephony = J.Obj(d, "telephony_settings");
