@@ -253,15 +253,21 @@ public sealed class samplehostApi : IsamplehostApi, IDisposable
 
     // ── Assistant writes ─────────────────────────────────────────────────────────────────
 
-    public Task UpdateTelephonyAsync(string apiKey, string assistantId, bool enabled, CancellationToken ct = default)
+    public async Task UpdateTelephonyAsync(string apiKey, string assistantId, bool enabled, CancellationToken ct = default)
     {
-        // The enabled_features array sent here is the whole list: ["telephony"] when enabling, an
-        // empty array when disabling.
+        // The enabled_features array sent here is the whole list: the assistant's current features
+        // are carried over, with telephony added when enabling and removed when disabling.
+        var detail = await AssistantAsync(apiKey, assistantId, ct);
+        var features = new JsonArray();
+        foreach (var f in detail?.EnabledFeatures ?? Array.Empty<string>())
+            if (!string.Equals(f, "telephony", StringComparison.OrdinalIgnoreCase))
+                features.Add(f);
+        if (enabled) features.Add("telephony");
         var body = new JsonObject
         {
-            ["enabled_features"] = enabled ? new JsonArray("telephony") : new JsonArray(),
+            ["enabled_features"] = features,
         };
-        return SendJsonAsync(apiKey, HttpMethod.Post,
+        await SendJsonAsync(apiKey, HttpMethod.Post,
             "ai/assistants/" + Uri.EscapeDataString(assistantId), body, null, ct);
     }
 
@@ -276,13 +282,13 @@ public sealed class samplehostApi : IsamplehostApi, IDisposable
         JsonObject? telephony = null;
         try
         {
-            // If the read throws a provider error or returns null, telephony stays null, and the
-            // write goes ahead with a block that holds only the two recording flags.
+            // If the read reports the assistant as not found or returns null, telephony stays null,
+            // and the write goes ahead with a block that holds only the two recording flags.
             var detail = await AssistantAsync(apiKey, assistantId, ct);
             if (!string.IsNullOrEmpty(detail?.TelephonySettingsJson))
                 telephony = J.Parse(detail!.TelephonySettingsJson!) as JsonObject;
         }
-        catch (samplehostException)
+        catch (samplehostException ex) when (ex.IsNotFound)
         {
             // Fall through to a minimal settings object below.
         }
