@@ -601,6 +601,7 @@ public sealed class QuestionCenter : IDisposable
             var promptIds = o.PromptIds?.ToHashSet();
             // True whenever the session's rows changed, whether removed or added.
             var silent = false;
+            var bump = false;
             var keep = new List<Entry>();
             foreach (var e in _entries)
             {
@@ -638,7 +639,7 @@ public sealed class QuestionCenter : IDisposable
                         continue;
                     }
                     _drafts.Remove(e.Id);
-                    if (e.Kind == PromptKind.Approval) BumpApprovals(session);
+                    if (e.Kind == PromptKind.Approval) bump = true;
                     silent = true;
                     continue;
                 }
@@ -648,7 +649,7 @@ public sealed class QuestionCenter : IDisposable
                         e.UnconfirmedSince = null;
                     else
                     {
-                        BumpApprovals(session);
+                        bump = true;
                         silent = true;
                         continue;
                     }
@@ -657,6 +658,7 @@ public sealed class QuestionCenter : IDisposable
             }
             _entries.Clear();
             _entries.AddRange(keep);
+            if (bump) BumpApprovals(session);
             var qid = pa != null ? J.Str(pa, "request_id") : null;
             // A pending approval the gateway reports but nothing here holds becomes a queue-only
             // row.
@@ -714,6 +716,7 @@ public sealed class QuestionCenter : IDisposable
             foreach (var e in _entries) e.UnconfirmedSince ??= generation;
             // Only the newest reconnect's sweep runs. It covers older generations too.
             _staleTask?.Cancel();
+            _staleTask?.Dispose();
             var cts = _staleTask = CancellationTokenSource.CreateLinkedTokenSource(_life.Token);
             _ = After(_timing.StaleDrop, cts.Token, () => DropUnconfirmed(generation));
         }
@@ -814,7 +817,7 @@ public sealed class QuestionCenter : IDisposable
 
     private void CancelClarifyWatch(string session)
     {
-        if (_clarifyWatch.Remove(session, out var cts)) cts.Cancel();
+        if (_clarifyWatch.Remove(session, out var cts)) { cts.Cancel(); cts.Dispose(); }
     }
 
     /// <summary>
@@ -830,6 +833,7 @@ public sealed class QuestionCenter : IDisposable
             _ = After(_timing.ProbeDebounce, cts.Token, () =>
             {
                 lock (_gate) _probeTasks.Remove(session);
+                cts.Dispose();
                 _ = ProbeAsync(session);
             });
         }
@@ -883,6 +887,7 @@ public sealed class QuestionCenter : IDisposable
                 if (cts.IsCancellationRequested || !_clarifyWatch.ContainsKey(session)) return;
                 if (_entries.Any(e => e.SessionId == session && e.Kind == PromptKind.Clarify)) return;
                 _clarifyWatch.Remove(session);
+                cts.Dispose();
                 _undelivered.Add(session);
                 Changed(session);
             }
@@ -1233,23 +1238,25 @@ public sealed class QuestionCenter : IDisposable
             if (gone.SrqOpen)
             {
                 SendResult(id, new JsonObject { ["choice"] = "deny" });
-                return;
             }
-            NoteAnswered(id);
-            var p = new JsonObject { ["session_id"] = gone.SessionId, ["choice"] = "deny", ["all"] = false };
-            if (gone.QueueRequestId is { } queueRequest) p["request_id"] = queueRequest;
-            if (_runtimes.GetValueOrDefault(gone.SessionId)?.Profile is { } profile) p["profile"] = profile;
-            _ = Task.Run(async () =>
+            else
             {
-                try
+                NoteAnswered(id);
+                var p = new JsonObject { ["session_id"] = gone.SessionId, ["choice"] = "deny", ["all"] = false };
+                if (gone.QueueRequestId is { } queueRequest) p["request_id"] = queueRequest;
+                if (_runtimes.GetValueOrDefault(gone.SessionId)?.Profile is { } profile) p["profile"] = profile;
+                _ = Task.Run(async () =>
                 {
-                    await _transport.CallAsync("approval.respond", p, TimeSpan.FromSeconds(30));
-                }
-                catch (GatewayException)
-                {
-                    // Best-effort cleanup.
-                }
-            });
+                    try
+                    {
+                        await _transport.CallAsync("approval.respond", p, TimeSpan.FromSeconds(30));
+                    }
+                    catch (GatewayException)
+                    {
+                        // Best-effort cleanup.
+                    }
+                });
+            }
         }
         Flush();
     }
