@@ -96,9 +96,13 @@ public sealed partial class FavoritesSync : IDisposable
     private JsonObject _state;
     /// <summary>
     /// Set only while adopted lists are being saved, so MarkLocalChanged or SchedulePush calls made
-    /// during that save are ignored.
+    /// on the saving thread during that save are ignored.
     /// </summary>
     private bool _adopting;
+    private int _adoptingThread;
+    private readonly object _stateLock = new();
+    private int _edits;
+    private bool AdoptingHere => _adopting && _adoptingThread == Environment.CurrentManagedThreadId;
     private bool _disposed;
 
     public FavoritesSync(Rpc rpc, IKeyValueStore store, string? statePath = null)
@@ -226,16 +230,20 @@ public sealed partial class FavoritesSync : IDisposable
     /// <summary>A user edit since the last sync: mark the lists as pending upload.</summary>
     public void MarkLocalChanged()
     {
-        if (_adopting || _disposed)
+        if (AdoptingHere || _disposed)
             return;
         // A new edit allows the next sync to try publishing again.
         CantWrite = false;
-        SetState(pending: true);
+        lock (_stateLock)
+        {
+            _edits++;
+            SetState(pending: true);
+        }
     }
 
     public void SchedulePush(TimeSpan? delay = null)
     {
-        if (_adopting || _disposed)
+        if (AdoptingHere || _disposed)
             return;
         // Marked pending right away, so the edit stays queued even if this push is later
         // cancelled.
@@ -300,16 +308,19 @@ public sealed partial class FavoritesSync : IDisposable
     /// </summary>
     private void SetState(double? baseAt = null, bool? pending = null, JsonNode? known = null)
     {
-        var sync = J.Obj(_state, SyncName) ?? new JsonObject();
-        if (baseAt != null)
-            sync["base"] = baseAt;
-        if (pending != null)
-            sync["pending"] = pending;
-        // Cloned because the given node may already belong to another tree.
-        if (known != null)
-            sync["known"] = known.DeepClone();
-        _state[SyncName] = sync;
-        SaveState();
+        lock (_stateLock)
+        {
+            var sync = J.Obj(_state, SyncName) ?? new JsonObject();
+            if (baseAt != null)
+                sync["base"] = baseAt;
+            if (pending != null)
+                sync["pending"] = pending;
+            // Cloned because the given node may already belong to another tree.
+            if (known != null)
+                sync["known"] = known.DeepClone();
+            _state[SyncName] = sync;
+            SaveState();
+        }
     }
 
     private void SaveState()
@@ -336,6 +347,7 @@ public sealed partial class FavoritesSync : IDisposable
         var adopted = AdoptSynced(QuickTileStore.Load(_store), data, merge, Known);
         if (adopted == null)
             return false;
+        _adoptingThread = Environment.CurrentManagedThreadId;
         _adopting = true;
         bool saved;
         try
@@ -355,6 +367,9 @@ public sealed partial class FavoritesSync : IDisposable
 
     private bool Pull(JsonNode row)
     {
+        int edits;
+        lock (_stateLock)
+            edits = _edits;
         var envelope = Envelope.From(J.Obj(row, "ui_meta") is { } meta ? J.Get(meta, MetaKey) : null);
         if (envelope == null)
         {
@@ -374,7 +389,8 @@ public sealed partial class FavoritesSync : IDisposable
         var local = CurrentValue();
         // Still pending if the merged local value differs from the remote one, as when first
         // contact appended local tiles, so the result gets uploaded.
-        SetState(baseAt: envelope.At, pending: !JsonNode.DeepEquals(local, envelope.Data));
+        lock (_stateLock)
+            SetState(baseAt: envelope.At, pending: _edits != edits || !JsonNode.DeepEquals(local, envelope.Data));
         return changed;
     }
 
@@ -396,6 +412,9 @@ public sealed partial class FavoritesSync : IDisposable
     /// </summary>
     private async Task PublishAsync(JsonNode row, CancellationToken ct)
     {
+        int edits;
+        lock (_stateLock)
+            edits = _edits;
         var value = CurrentValue();
         var at = (double)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var envelope = new Envelope(at, DeviceName, value).Json;
@@ -421,7 +440,9 @@ public sealed partial class FavoritesSync : IDisposable
             return;
         Writes++;
         // What was written is the new base, so the next pull doesn't adopt this PC's own envelope.
-        SetState(baseAt: at, pending: false, known: value);
+        // An edit made while the write was in flight stays pending.
+        lock (_stateLock)
+            SetState(baseAt: at, pending: _edits != edits, known: value);
     }
 
     private static JsonNode? Wire(JsonNode node) => JsonNode.Parse(node.ToJsonString());
