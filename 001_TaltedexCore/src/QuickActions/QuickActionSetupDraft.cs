@@ -45,9 +45,9 @@ public sealed class QuickActionSetupDraft
     /// is not something you took back.
     public bool Changed => Tile != Original;
     /// <summary>
-    /// A new tile never counts as changed here, so closing it never asks before discarding.
+    /// A new tile counts as changed once edited, so closing it asks before discarding.
     /// </summary>
-    public bool HasChanges => !IsNew && Changed;
+    public bool HasChanges => Changed;
 
     public bool CanSave => !Saved && QuickTileDraft.CanSave(Tile);
 
