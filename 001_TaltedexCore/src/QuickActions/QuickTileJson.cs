@@ -166,7 +166,7 @@ internal static class QuickTileJson
             case JsonValueKind.Number:
                 // "1", "1.0" and "1e0" are equal. Integers above 2^53 that round to the same
                 // Double also compare equal.
-                return a.GetDouble() == b.GetDouble();
+                return a.TryGetDouble(out double da) && b.TryGetDouble(out double db) && da == db;
             default:
                 // Null, True and False carry no payload, so matching kinds is enough.
                 return true;
