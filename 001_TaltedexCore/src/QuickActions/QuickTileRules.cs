@@ -22,7 +22,7 @@ public static class QuickTileRules
         // AddTask checks its bot only when it names one. A null bot map means the world can't
         // vouch either way, so nothing is refused.
         if (QuickTileKinds.NeedsBot(kind) || (kind == QuickTileKind.AddTask && tile.Bot is not null))
-            if (tile.Bot is { } bot && world.Bots is { } allBots && !allBots.ContainsKey(bot))
+            if (tile.Bot is { Length: > 0 } bot && world.Bots is { } allBots && !allBots.ContainsKey(bot))
                 return (tile.BotName ?? bot) + " isn’t on this gateway.";
         // A named bot that's absent is reported above, before this empty-bot check.
         if (QuickTileKinds.NeedsBot(kind) && string.IsNullOrEmpty(tile.Bot)) return "Choose a bot for this action in Edit.";
