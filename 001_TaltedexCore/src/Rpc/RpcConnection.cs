@@ -446,6 +446,7 @@ public sealed class RpcConnection : IAsyncDisposable
                         // reaches the gateway ahead of any waiting request.
                         _socketReady = true;
                         onReady();
+                        var reopened = EverOpen;
                         EverOpen = true;
                         FailedDials = 0; LastFailure = null;
                         SetState(ConnectionState.Open);
@@ -453,7 +454,7 @@ public sealed class RpcConnection : IAsyncDisposable
                         // Replay goes through RequestAsync, which needs the _ready completion set
                         // just above.
                         if (doReplay) _ = ReplayAsync();
-                        Deliver(Reconnected, restarted);
+                        if (reopened) Deliver(Reconnected, restarted);
                         continue;
                     }
                     NoteGeneration(ev.Generation, ev.SessionId);
