@@ -112,7 +112,7 @@ public sealed class ScreenFramebuffer
         // Out-of-range coordinates clamp to the edge, so (-5, Height + 3) reads column 0 of the
         // last row.
         var i = Math.Min(Height - 1, Math.Max(0, y)) * Stride + Math.Min(Width - 1, Math.Max(0, x)) * 4;
-        return (pixels[i], pixels[i + 1], pixels[i + 2]);
+        return (pixels[i + 2], pixels[i + 1], pixels[i]);
     }
 
     /// <summary>Colours of five points, as hex, for a quick check that a picture changed.</summary>
