@@ -340,7 +340,7 @@ public static class ToolScreenshots
             if (url is { Length: > 0 } && IsInline(url)) return url;
         }
         // meta.screenshot_path.
-        if (AsText(J.Get(J.Get(o, "meta"), "screenshot_path")) is { } meta) return meta;
+        if (AsText(J.Get(J.Get(o, "meta"), "screenshot_path")) is { Length: > 0 } meta) return meta;
         // Top-level screenshot_path.
         if (AsText(J.Get(o, "screenshot_path")) is { } top) return top;
         // Any top-level string that names a saved screenshot, keys in ordinal order.
