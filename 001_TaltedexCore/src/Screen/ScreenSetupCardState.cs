@@ -104,6 +104,12 @@ public sealed class ScreenSetupCardState
         ScreenSetupError? failure;
         try { failure = await OnSetup(); }
         catch (ScreenSetupError error) { failure = error; }
+        catch (System.Exception)
+        {
+            Busy = false;
+            Changed?.Invoke();
+            throw;
+        }
         // Busy is cleared before the final Changed, which then carries both the outcome and the
         // re-enabled controls.
         Busy = false;
