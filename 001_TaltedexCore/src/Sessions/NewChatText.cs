@@ -35,7 +35,7 @@ public static class NewChatText
     /// ids here.
     /// </summary>
     public static string RowId(NewChatEntry e) => $"new-chat-{(e.IsFolder ? "folder" : "project")}-{e.Label}";
-    public static string AllRowId(NewChatEntry e) => $"new-chat-all-{e.Label}";
+    public static string AllRowId(NewChatEntry e) => $"new-chat-all-{(e.IsFolder ? "folder" : "project")}-{e.Label}";
     public const string StartId = "new-chat-start", NewProjectId = "new-chat-project-new",
         AllId = "new-chat-project-all", SearchId = "new-chat-all-search";
 }
