@@ -45,8 +45,8 @@ public sealed record ProfileSessionsChange(
         return new ProfileSessionsChange(
             profile,
             seq,
-            ids!,
-            deleted!,
+            ids ?? Array.Empty<string>(),
+            deleted ?? Array.Empty<string>(),
             Taltedex.Core.Bots.RosterText.Bool(node?["full_refresh"]) == true,
             Taltedex.Core.Bots.RosterText.Bool(node?["tree_changed"]) == true);
     }
