@@ -43,8 +43,8 @@ public sealed record ProjectSessionsPageResult(
             RosterText.Trimmed(project?["id"]) ?? projectId,
             repos,
             sessions,
-            RosterText.Bool(node?["hasMore"]) ?? RosterText.Bool(node?["has_more"]) ?? RosterText.Bool(project?["hasMore"]) ?? false,
+            RosterText.Bool(node?["hasMore"]) ?? RosterText.Bool(node?["has_more"]) ?? RosterText.Bool(project?["hasMore"]) ?? RosterText.Bool(project?["has_more"]) ?? false,
             RosterText.Trimmed(node?["nextCursor"]) ?? RosterText.Trimmed(node?["next_cursor"]) ?? RosterText.Trimmed(project?["nextCursor"]) ?? RosterText.Trimmed(project?["next_cursor"]),
-            (RosterText.Count(node?["sessionCount"]) ?? RosterText.Count(node?["session_count"]) ?? RosterText.Count(project?["sessionCount"])) is long a ? (int)a : null);
+            (RosterText.Count(node?["sessionCount"]) ?? RosterText.Count(node?["session_count"]) ?? RosterText.Count(project?["sessionCount"]) ?? RosterText.Count(project?["session_count"])) is long a ? (int)a : null);
     }
 }
