@@ -89,7 +89,7 @@ public static class SessionListPipeline
                 !scopedKeys.Contains(SessionProjects.KeyOf(s.Cwd, s.Profile, input.ProjectsByProfile))) continue;
             // One chat can count toward several chips.
             foreach (var chip in Enum.GetValues<SessionStatusChip>())
-                if (Matches(chip, s)) counts[chip]++;
+                if (Matches(chip, s, input.KeepNew)) counts[chip]++;
         }
         return counts;
     }
@@ -262,13 +262,12 @@ public static class SessionListPipeline
                 var home = "project-home";
                 // OrderBy is stable. Ties keep ProjectGroups' order, which puts the most recently
                 // active group first.
-                grouped = ProjectGroups(sorted)
+                grouped.AddRange(ProjectGroups(sorted)
                     .Select((g, i) => (G: g, I: i))
                     .OrderBy(x => x.G.Id == home ? 1 : 0)
                     .ThenBy(x => BestState(x.G))
                     .ThenBy(x => x.I)
-                    .Select(x => x.G)
-                    .ToList();
+                    .Select(x => x.G));
                 break;
             }
             case SessionGroupBy.Bot:
