@@ -600,7 +600,8 @@ public sealed class SessionStore
         if (row is null) return;
         // Holds the value the user saw before: the device pin if there is one, otherwise the
         // server's flag.
-        bool? before = Device.Pins.TryGetValue(row.WriteKey, out bool now) ? now : row.Pinned;
+        bool hadPin = Device.Pins.TryGetValue(row.WriteKey, out bool now);
+        bool? before = hadPin ? now : row.Pinned;
         Device.Pins[row.WriteKey] = pinned;
         Update(s.Profile, s.Id, r => r with { Pinned = pinned });
         Persist();
@@ -609,7 +610,10 @@ public sealed class SessionStore
         try { await SessionWrite.PatchAsync(_gw, s.Id, s.Profile, new Json.JsonObject { ["pinned"] = pinned }); }
         catch (GatewayException)
         {
+            if (hadPin) Device.Pins[row.WriteKey] = now;
+            else Device.Pins.Remove(row.WriteKey);
             Update(s.Profile, s.Id, r => r with { Pinned = before });
+            Persist();
             throw;
         }
     }
