@@ -205,9 +205,9 @@ public static class SessionStripRules
             // Any other session needs at least one reason to hold a tab: kept, working, unread or
             // pinned.
             if (!show && !kept && !working && !chat.Unread && !chat.Pinned) continue;
-            // The count includes the bot entry, so at most seven other session tabs pass; the
-            // current session can still be added after that, making nine entries.
-            if (!show && meta.Count >= Most) continue;
+            // The count leaves out the bot entry, so at most eight other session tabs pass; the
+            // current session can still be added after that, making ten entries.
+            if (!show && meta.Count - 1 >= Most) continue;
             meta.Add(new SessionStripEntry(chat.Id, chat.Title, false, working, chat.Unread && !show, show,
                                            TabDetail(chat), chat.Pinned));
         }
