@@ -49,7 +49,7 @@ public sealed record CustomEndpointDraft(
         // A typed key takes precedence over RemoveKey when both are set. With neither, no api_key
         // property is sent.
         if (secret.Length > 0) o["api_key"] = secret;
-        else if (RemoveKey) o["api_key"] = "";
+        else if (RemoveKey) o["api_key"] = null;
 
         // A zero or negative length is never sent. With ClearContextLength set, the property is
         // sent as JSON null; otherwise it is left out.
