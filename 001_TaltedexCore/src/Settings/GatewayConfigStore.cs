@@ -107,8 +107,8 @@ public sealed class GatewayConfigStore
     {
         lock (_lock)
         {
-            // Edits made before the first good load are dropped.
-            if (Config == null) return;
+            // Edits made before the first good load, or on a read-only store, are dropped.
+            if (Config == null || _readOnly) return;
             Config = ConfigPath.Set(Config, key, value);
             _dirty = true;
             Failure = null;
@@ -187,11 +187,11 @@ public sealed class GatewayConfigStore
             Log?.Invoke("config saved");
             lock (_lock)
             {
-                // Stays dirty only if another edit is still waiting on its timer.
-                _dirty = _pending != null;
+                // Stays dirty if an edit was made during the send or another edit is waiting on its timer.
+                _dirty |= _pending != null;
                 // Merging into the baseline keeps the next diff from sending these leaves again.
                 _baseline = ConfigPath.Merge(_baseline, patch);
-                if (Config != null) Config = ConfigPath.Merge(Config, patch);
+                if (Config != null && !_dirty) Config = ConfigPath.Merge(Config, patch);
             }
         }
         catch (Exception error)
