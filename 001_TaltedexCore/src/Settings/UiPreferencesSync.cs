@@ -240,26 +240,39 @@ public sealed class UiPreferencesSync : IDisposable
     void OnCatalogStored(string accountId)
     {
         if (accountId != _accountId || _disposed) return;
-        // Nothing to do unless a merge parked visibility while the catalog was missing.
-        if (_pendingVisibility is not (var visible, var known)) return;
-        var providers = _catalogCache.RawProviders(_accountId);
-        // An empty catalog keeps the parked value for a later store event.
-        if (providers.Count == 0) return;
-        _pendingVisibility = null;
-        var prevVis = UiPreferencesMerge.DecodeVisibilitySet(
-            _baselineValues.GetValueOrDefault("taltedex.desktop.visible-models"));
-        // Marks the update as remote-sourced, so LocalChanged ignores any provider-prefs
-        // notification raised during it.
-        _applyingRemote = true;
-        try
+        _ = Task.Run(async () =>
         {
-            _providerPrefs.Update(prefs => DesktopModelVisibility.ApplyToProviderPrefs(
-                visible, known, prevVis, providers, prefs));
-        }
-        finally { _applyingRemote = false; }
-        // Raised whenever parked visibility is replayed, because no before/after comparison is
-        // made here.
-        Adopted?.Invoke();
+            // Replayed under _gate, so it never interleaves with a reconcile.
+            await _gate.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                if (_disposed) return;
+                // Nothing to do unless a merge parked visibility while the catalog was missing.
+                if (_pendingVisibility is not (var visible, var known)) return;
+                var providers = _catalogCache.RawProviders(_accountId);
+                // An empty catalog keeps the parked value for a later store event.
+                if (providers.Count == 0) return;
+                _pendingVisibility = null;
+                var prevVis = UiPreferencesMerge.DecodeVisibilitySet(
+                    _baselineValues.GetValueOrDefault("taltedex.desktop.visible-models"));
+                // Marks the update as remote-sourced, so LocalChanged ignores any provider-prefs
+                // notification raised during it.
+                _applyingRemote = true;
+                try
+                {
+                    _providerPrefs.Update(prefs => DesktopModelVisibility.ApplyToProviderPrefs(
+                        visible, known, prevVis, providers, prefs));
+                }
+                finally { _applyingRemote = false; }
+                // Raised whenever parked visibility is replayed, because no before/after comparison is
+                // made here.
+                Adopted?.Invoke();
+            }
+            finally
+            {
+                _gate.Release();
+            }
+        });
     }
 
     #region Scheduling
@@ -356,10 +369,14 @@ public sealed class UiPreferencesSync : IDisposable
         if (_disposed) return;
         lock (_timerLock)
         {
-            // Stops a scheduled push, so it does not follow this reconcile with another one.
-            _pushCts?.Cancel();
-            _pushCts?.Dispose();
-            _pushCts = null;
+            // Stops a scheduled push, so it does not follow this reconcile with another one; the
+            // timer's own call keeps its source, so its token stays usable.
+            if (_pushCts?.Token != ct)
+            {
+                _pushCts?.Cancel();
+                _pushCts?.Dispose();
+                _pushCts = null;
+            }
         }
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
