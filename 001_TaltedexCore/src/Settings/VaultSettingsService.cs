@@ -35,7 +35,7 @@ public sealed record VaultItemSummary(
         var label = J.Str(o, "label")?.Trim();
         if (string.IsNullOrEmpty(id) && string.IsNullOrEmpty(label)) return null;
         return new VaultItemSummary(
-            Id: id ?? label ?? "",
+            Id: string.IsNullOrEmpty(id) ? label ?? "" : id!,
             Label: string.IsNullOrEmpty(label) ? id ?? "" : label!,
             Kind: J.Str(o, "kind")?.Trim() ?? "login",
             Origin: J.Str(o, "origin")?.Trim(),
