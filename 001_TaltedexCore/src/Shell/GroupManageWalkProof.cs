@@ -102,8 +102,8 @@ namespace Taltedex.Core.Shell
                 return "the picks are " + string.Join(", ", picked);
             // At the two-bot minimum, every picked row must be disabled and every unpicked row
             // enabled.
-            if (bots.Any(b => b.Pick && b.Disabled)) return "a pick can be taken away at 2 bots";
-            if (bots.Any(b => !b.Pick && !b.Disabled)) return "a bot can't be added";
+            if (bots.Any(b => b.Pick && !b.Disabled)) return "a pick can be taken away at 2 bots";
+            if (bots.Any(b => !b.Pick && b.Disabled)) return "a bot can't be added";
             if (footer != "A group chat needs at least 2 bots, so none can be removed.")
                 return "the picker's footer reads " + footer;
             return null;
