@@ -42,7 +42,7 @@ public sealed class OpenQuicklyState
         Marked = MoreSearch.StartRow(Groups, query);
     }
 
-    public string Header(int section) => Text.Length == 0 ? "Recent" : MoreSearch.Title(Groups[section].Kind);
+    public string Header(int section) => Text.Trim().Length == 0 ? "Recent" : MoreSearch.Title(Groups[section].Kind);
 
     /// <summary>
     /// The note showing while no rows show, or null while some do: “No recent chats” while the
