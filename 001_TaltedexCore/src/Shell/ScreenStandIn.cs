@@ -98,7 +98,7 @@ public sealed class ScreenStandIn : IScreenGateway, IScreenRpc, IScreenRest, ISc
             var (r, g, b) = Pixel(x, y);
             // Four bytes per pixel, matching the 32 bits per pixel declared in the server init;
             // 320 x 200 pixels come to 256000 bytes.
-            rfb.AddRange([r, g, b, 0]);
+            rfb.AddRange([b, g, r, 0]);
         }
         return rfb.ToArray();
     }
