@@ -61,7 +61,7 @@ public static class ScreenWireWalkProof
         int d = Math.Abs(drawn.R - v.R) + Math.Abs(drawn.G - v.G) + Math.Abs(drawn.B - v.B);
         return d <= tolerance
             ? null
-            : $"the picture at {x},{y} is #{drawn.B:x2}{drawn.G:x2}{drawn.R:x2}, not #{v.B:x2}{v.G:x2}{v.R:x2}";
+            : $"the picture at {x},{y} is #{drawn.R:x2}{drawn.G:x2}{drawn.B:x2}, not #{v.R:x2}{v.G:x2}{v.B:x2}";
     }
 
     /// <summary>setup-card: the bar disabled, the setup card filling the stage.</summary>
