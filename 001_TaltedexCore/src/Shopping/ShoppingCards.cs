@@ -155,8 +155,8 @@ public static class ShoppingCards
     /// </summary>
     private static void PickUpImages(JsonNode? value, Accumulator acc)
     {
-        // Once the list holds nine images, further candidates are ignored.
-        if (acc.Images.Count >= 9) return;
+        // Once the list holds MaxImages images, further candidates are ignored.
+        if (acc.Images.Count >= MaxImages) return;
         if (ParseHttps(Trimmed(value)) is not { } image) return;
         if (acc.Seen.Add(image)) acc.Images.Add(image);
     }
