@@ -182,7 +182,7 @@ public static class TaskChatLinks
     /// <summary>The task's id is part of the text so the receiving bot can refer back to it.</summary>
     public static string OutgoingTaskPrompt(TodoTask task, string? actionNote = null)
     {
-        var title = task.Title.Length == 0 ? "Untitled Task" : task.Title;
+        var title = string.IsNullOrWhiteSpace(task.Title) ? "Untitled Task" : task.Title;
         var parts = new List<string> { $"Regarding task “{title}” (id: {task.Id}):" };
         var lines = parts;
         var notes = task.Notes;
