@@ -1,12 +1,12 @@
 /*
- * Turns one task list's name, task count and optional subtitle into a row identifier and a
- * comma-joined spoken label.
+ * Turns one task list's id into a row identifier, and its name, task count and optional subtitle
+ * into a comma-joined spoken label.
  */
 namespace Taltedex.Core.Tasks;
 
 /// <summary>
 /// One list-row item on the tasks list view — Next up / This week / Recurring.
-/// <see cref="Identifier"/> uses the list name
+/// <see cref="Identifier"/> uses the list id
 /// (e.g. <c>tasks.view.list.recurring</c>).
 /// </summary>
 public sealed record TasksOverviewListModel(
@@ -19,7 +19,7 @@ public sealed record TasksOverviewListModel(
     int Index,
     int Total)
 {
-    public string Identifier => $"tasks.view.list.{Name}";
+    public string Identifier => $"tasks.view.list.{Id}";
 
     public string Spoken
     {
