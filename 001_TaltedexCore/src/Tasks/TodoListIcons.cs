@@ -214,7 +214,11 @@ namespace Taltedex.Core.Tasks
                 return false;
             }
             Name = clean;
-            if (clean == Draft.Name) return false;
+            if (clean == Draft.Name)
+            {
+                Changed?.Invoke();
+                return false;
+            }
             return await Change(Draft with { Name = clean });
         }
 
