@@ -106,14 +106,15 @@ public sealed class TerminalConnection
         // Record the size first, so the first dial's query carries this window even when a run is
         // already going.
         Resize(cols, rows);
+        CancellationToken token;
         lock (_lock)
         {
             // Start runs once. A second call only resizes, and a call after Stop does nothing,
             // because Stop is final.
             if (_runner != null || _closed) return;
             _runner = new CancellationTokenSource();
+            token = _runner.Token;
         }
-        var token = _runner.Token;
         _ = Task.Run(() => RunAsync(token));
     }
 
@@ -265,6 +266,12 @@ public sealed class TerminalConnection
             catch (GatewayException e) when (e.Code == "session-ended")
             {
                 _closed = true;
+                lock (_lock) if (_socket == opened) _socket = null;
+                opened?.Close();
+                // After Stop nothing is shown, and a phase already shown ending keeps the code the
+                // shell gave it.
+                if (!ct.IsCancellationRequested && CurrentPhase is not Phase.Ended)
+                    SetPhase(new Phase.Ended(null));
                 return; // this machine had nothing to give back, and there is no point asking again
             }
             catch (Exception)
@@ -378,9 +385,16 @@ public sealed class TerminalConnection
                             Shown = ready.Offset;
                             Shell = ready.Shell;
                             Failures = 0;
-                            SetPhase(new Phase.Live());
+                            Phase? raised = null;
                             lock (_lock)
                             {
+                                // Live is set under the same lock as the flush, so no new input
+                                // is sent ahead of what was held.
+                                if (_phase is not Phase.Live)
+                                {
+                                    _phase = new Phase.Live();
+                                    raised = _phase;
+                                }
                                 if (_waiting.Count > 0)
                                 {
                                     // Held input goes in one frame, ahead of the size.
@@ -391,6 +405,7 @@ public sealed class TerminalConnection
                                 // window changed during the dial.
                                 SendSize();
                             }
+                            if (raised != null) PhaseChanged?.Invoke(raised);
                             break;
                         case TerminalWire.Message.Exit exit:
                             SetPhase(new Phase.Ended(exit.Code));
