@@ -36,6 +36,7 @@ public sealed class ClientTerminalSocket : ITerminalSocket
             ws.Dispose();
             return new RefusedSocket(status);
         }
+        catch { ws.Dispose(); throw; }
         return new ClientTerminalSocket(ws);
     }
 
