@@ -115,7 +115,7 @@ namespace Taltedex.Core.Transcripts
                 && " :-–—_".Contains(p[b.Length]))
                 p = p[b.Length..].TrimStart(" :-–—_".ToCharArray());
             if (p.Length == 0) p = f; // prefix was the whole name
-            return TxText.Cap(HumanJobTitle(p));
+            return SlugName.Test(p.Trim()) ? HumanJobTitle(p) : TxText.Cap(p);
         }
 
         /// <summary>
