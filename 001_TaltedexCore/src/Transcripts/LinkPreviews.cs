@@ -142,7 +142,19 @@ public sealed class LinkPreviews
                 owner = true;
             }
         }
-        Outcome outcome = await flight;
+        Outcome outcome;
+        try
+        {
+            outcome = await flight;
+        }
+        catch
+        {
+            if (owner)
+            {
+                lock (_gate) _flights.Remove(raw);
+            }
+            throw;
+        }
         // Only the caller that started the flight records its outcome, so it is stored exactly
         // once.
         if (owner)
