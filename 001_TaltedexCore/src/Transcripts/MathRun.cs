@@ -116,7 +116,7 @@ public static class MathRunPlan
         }
 
         return new MathRun(MathRunKind.Source, formula.Source, true, null,
-            new[] { new MathTextPiece(formula.Source, 0, basePointSize, 0.0) }, 0, 0, 0, false, formula.Source, 0.0, 0.0);
+            new[] { new MathTextPiece(formula.Source, 0, basePointSize, 0.0) }, 0, 0, 0, false, formula.Source, top, BlockGap);
     }
 
     /// <summary>Readable words with a word joiner between every text element, so the run does not break apart.</summary>
