@@ -113,7 +113,7 @@ public static class PageSnapshotRules
         "for(var j=0;j<all.length;j++){var e=all[j],s=getComputedStyle(e);if(s.visibility==='hidden'||+s.opacity===0)continue;" +
         "var q=e.getBoundingClientRect();if(q.width<1||q.height<1)continue;var text=false;" +
         "for(var c=e.firstChild;c;c=c.nextSibling)if(c.nodeType===3&&c.nodeValue.trim()){text=true;break}" +
-        "var fill=s.backgroundImage!=='none'||(!/rgba\\\\(.*, 0\\\\)$|transparent/.test(s.backgroundColor)&&bg.indexOf(s.backgroundColor)<0);" +
+        "var fill=s.backgroundImage!=='none'||(!/rgba\\(.*, 0\\)$|transparent/.test(s.backgroundColor)&&bg.indexOf(s.backgroundColor)<0);" +
         "if(!text&&!fill&&!/^(IMG|SVG|CANVAS|VIDEO|INPUT|BUTTON|SELECT|TEXTAREA)$/i.test(e.tagName))continue;" +
         // A filled backdrop covering the whole page with no text on it does not widen the crop.
         "if(fill&&!text&&q.width>=w-1&&q.height>=d.clientHeight-1)continue;" +
