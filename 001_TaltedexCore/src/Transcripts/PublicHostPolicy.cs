@@ -36,7 +36,7 @@ public static partial class PublicHostPolicy
         }
         // IdnHost gives the ASCII form that DNS is asked for, so the suffix and number tests see
         // the same name as the lookup does.
-        var host = url.IdnHost.ToLowerInvariant();
+        var host = url.IdnHost.ToLowerInvariant().TrimEnd('.');
         // Requiring a dot refuses single-label names such as "localhost". The colon and
         // HostNameType tests refuse IPv6 literals.
         if (host.Length == 0 || !host.Contains('.')
