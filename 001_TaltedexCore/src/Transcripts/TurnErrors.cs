@@ -197,6 +197,7 @@ public static class TurnErrors
         // clause and does not end up as a stray leading "Send it again".
         var cleaned = ThenRetry.Replace(s, ", then send it again");
         cleaned = TryAgain.Replace(cleaned, "send it again");
+        if (cleaned.StartsWith("send it again", StringComparison.Ordinal)) cleaned = TxText.Cap(cleaned);
         cleaned = LeadRetry.Replace(cleaned, "Send it again");
         return cleaned;
     }
