@@ -895,11 +895,11 @@ public static class UpdateGroups
       {
         foreach (var row in At(i))
         {
-          if (EndsTalk(row))
-            return false;
           var key = CronJobKey(row);
           if (key != null && key == job)
             seen = true;
+          else if (EndsTalk(row))
+            return false;
           else if (seen && IsBotsReply(row))
             return true;
         }
