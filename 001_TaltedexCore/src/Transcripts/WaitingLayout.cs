@@ -44,8 +44,8 @@ public sealed record WaitingLayout(
         // point. Its width never goes negative.
         var text = new WaitingRect(textX, gap + (height - vh) / 2,
             Math.Max(0, width - textX - TrailingInset), vh);
-        // The returned height counts the leading gap as well as the row itself.
-        return new WaitingLayout(gap + height, face, cap, text);
+        // The returned height is the row's own height; the leading gap is not counted.
+        return new WaitingLayout(height, face, cap, text);
     }
 
     /// <summary>Backdrop pill margin around the capsule. Zero on plain rows.</summary>
