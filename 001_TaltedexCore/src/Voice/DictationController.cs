@@ -151,6 +151,8 @@ namespace Taltedex.Core.Voice
                 // gesture — an unavailable recognizer is a silent miss.
                 if (_liveWords != null && _liveWords.IsAvailable)
                     await _liveWords.StartAsync(_cts.Token);
+                // Cancel ran while live words were starting; it already stopped the capture.
+                if (gen != _generation) return;
                 // Recording is entered only after live words have started. The level, PCM and
                 // live-word handlers ignore everything before this point.
                 _phase = DictationPhase.Recording;
@@ -160,7 +162,11 @@ namespace Taltedex.Core.Voice
             catch (OperationCanceledException)
             {
                 // stopped mid-start (Cancel) — Cancel already returned the controller to Idle
-                if (gen == _generation) ResetState();
+                if (gen == _generation)
+                {
+                    _ = StopAndDiscardQuietly();
+                    ResetState();
+                }
             }
             catch (DictationCaptureException ex)
             {
@@ -182,6 +188,7 @@ namespace Taltedex.Core.Voice
             catch (Exception ex)
             {
                 if (gen != _generation) return;
+                _ = StopAndDiscardQuietly();
                 ResetState();
                 var failure = VoicePlainWords.Plain(ex, "start dictation");
                 NoticePosted?.Invoke(scope, new MemoNotice(
@@ -254,7 +261,10 @@ namespace Taltedex.Core.Voice
                 // The sources are tried in this order: the finished live result, then the take's
                 // own live words, then the last partial text. Audio goes to the gateway only when
                 // all of them tidy to blank.
-                var liveText = LiveWordsTidy.Tidy(liveResult ?? take?.LiveWords ?? _liveWordsText.Text, _fixes);
+                var liveText = new[] { liveResult, take?.LiveWords, _liveWordsText.Text }
+                    .Where(t => !string.IsNullOrWhiteSpace(t))
+                    .Select(t => LiveWordsTidy.Tidy(t!, _fixes))
+                    .FirstOrDefault(t => !string.IsNullOrWhiteSpace(t));
                 if (!string.IsNullOrWhiteSpace(liveText))
                 {
                     ResetState();
