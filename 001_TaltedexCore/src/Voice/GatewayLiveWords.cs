@@ -231,10 +231,11 @@ public sealed class GatewayLiveWords : ILiveWordsListening
         _settled = "";
         _pending = "";
 
+        IGatewayWordsSocket? socket = null;
         try
         {
             var (uri, token, account) = await _resolveEndpoint(ct);
-            var socket = _socketFactory();
+            socket = _socketFactory();
             // Subscribed before connecting, so no frame sent during or right after the handshake
             // is missed.
             socket.FrameReceived += OnFrame;
@@ -252,6 +253,11 @@ public sealed class GatewayLiveWords : ILiveWordsListening
         {
             // Any failure in resolving, connecting or sending the start frame reports false
             // instead of throwing.
+            if (socket is not null)
+            {
+                socket.FrameReceived -= OnFrame;
+                _ = socket.DisposeAsync();
+            }
             Cancel();
             return false;
         }
