@@ -59,7 +59,9 @@ public static class LiveTalkLoop
                     Status = state.IsMuted ? TalkStatus.Muted : TalkStatus.Listening,
                     ReconnectAttempts = 0,
                     Notice = null
-                }, new LiveTalkEffect[] { new LiveTalkEffect.StartMic(), new LiveTalkEffect.PlayChime(), new LiveTalkEffect.Haptic(TalkHaptic.Started) });
+                }, state.IsMuted
+                    ? new LiveTalkEffect[] { new LiveTalkEffect.PlayChime(), new LiveTalkEffect.Haptic(TalkHaptic.Started) }
+                    : new LiveTalkEffect[] { new LiveTalkEffect.StartMic(), new LiveTalkEffect.PlayChime(), new LiveTalkEffect.Haptic(TalkHaptic.Started) });
 
             case LiveTalkInput.Disconnected dc:
                 // Drops after End or fallback are ignored, so they cannot start a reconnect.
@@ -96,7 +98,7 @@ public static class LiveTalkLoop
                 });
 
             case LiveTalkInput.UserSpeechStarted:
-                if (state.IsMuted) return (state, effects);
+                if (state.IsMuted || state.Status == TalkStatus.Idle) return (state, effects);
                 var started = new List<LiveTalkEffect>();
                 // Barge-in: user speech over playback drops queued audio and cancels the response.
                 if (state.Status == TalkStatus.Speaking) { started.Add(new LiveTalkEffect.FlushAudio()); started.Add(new LiveTalkEffect.CancelResponse()); }
