@@ -155,7 +155,7 @@ public static class LiveVoiceWire
 
     /// <summary>
     /// Parses one server frame; <c>null</c> for unknown or malformed events.  Error text is
-    /// scrubbed for secrets before it reaches callers, and error events carry a restart flag.
+    /// scrubbed for secrets before it reaches callers, and error events carry a fatal flag.
     /// </summary>
     public static LiveServerEvent? ParseEvent(string json)
     {
@@ -194,17 +194,20 @@ public static class LiveVoiceWire
         };
     }
 
-    private static LiveServerEvent ParseError(JsonNode root)
+    private static LiveServerEvent? ParseError(JsonNode root)
     {
         JsonObject? error = J.Obj(root, "error");
         // The message is taken from error.message, then the top-level message, then fixed text,
         // and is scrubbed in every case.
         string message = VoiceReport.Scrub((error is null ? null : J.Str(error, "message")) ?? J.Str(root, "message") ?? "Live voice error.");
         string kind = (error is null ? null : J.Str(error, "type")) ?? "";
-        // Only these three error kinds ask for a restart. Any other kind, or a missing type, gives
-        // false.
-        bool restart = kind is "invalid_request_error" or "authentication_error" or "server_error";
-        return new LiveServerEvent.Error(message, restart);
+        // A routine invalid request, such as a cancel sent when no response is running, leaves
+        // the session open, so it is not reported as a drop.
+        if (kind is "invalid_request_error") return null;
+        // These two kinds are fatal: the session is not reconnected. Any other kind, or a missing
+        // type, gives false, and the session reconnects.
+        bool fatal = kind is "authentication_error" or "server_error";
+        return new LiveServerEvent.Error(message, fatal);
     }
 
     private static byte[]? TryBase64(string? base64)
