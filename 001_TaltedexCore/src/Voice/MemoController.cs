@@ -567,7 +567,12 @@ public sealed class MemoController : IDisposable
 		ShownPhase = MemoPhase.Idle;
 		// Settle runs here every time, because Changed only settles on a move into Idle.
 		Settle();
+		var cleared = _notices.Keys.ToList();
 		_notices.Clear();
+		foreach (var scope in cleared)
+		{
+			NoticesChanged?.Invoke(scope);
+		}
 		host?.MemoStateChanged();
 	}
 
