@@ -266,7 +266,11 @@ public sealed class MemoPlayer
 		catch (Exception) { ready = false; } // interruption owned by the player
 		if (_startGeneration != generation || State != MemoPlayState.Playing ||
 			_player != player)
+		{
+			// A stale acquire that did succeed is handed back, since its release already ran.
+			if (ready) _session.Release();
 			return;
+		}
 		// Rate before the start, so the first instant is not at 1x then at speed.
 		player.Rate = (float)Speed;
 		// A false from Play counts as a failed start, the same as a session that could not be
