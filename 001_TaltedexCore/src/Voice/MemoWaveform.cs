@@ -293,6 +293,18 @@ public sealed class WavMemoAudio : IMemoAudioSource
         /// <summary>
         /// The source owns the file stream; disposing it closes the file.
         /// </summary>
-        public IMemoAudioSource Open(string path) => new WavMemoAudio(File.OpenRead(path));
+        public IMemoAudioSource Open(string path)
+        {
+            var stream = File.OpenRead(path);
+            try
+            {
+                return new WavMemoAudio(stream);
+            }
+            catch
+            {
+                stream.Dispose();
+                throw;
+            }
+        }
     }
 }
