@@ -180,9 +180,11 @@ public sealed class ReadAloudCenter
         {
             // A reading that became audible, or is no longer current, is not timed out.
             if (!ReferenceEquals(_reading, reading) || reading.Audible) return;
+            _reading = null;
         }
         // Ending the reading cancels the voice too, rather than leaving it talking to no one.
-        End(announce: true);
+        reading.Cancel.Cancel();
+        Publish();
         OnFailure?.Invoke(reading.Scope, NoAnswer);
     }
 
@@ -192,8 +194,15 @@ public sealed class ReadAloudCenter
     public bool StopReplies(string scope)
     {
         // Only an automatic reading started in this scope is stopped.
-        lock (_lock) { if (_reading is not { Auto: true } r || r.Scope != scope) return false; }
-        End(announce: true);
+        Reading? reading;
+        lock (_lock)
+        {
+            if (_reading is not { Auto: true } r || r.Scope != scope) return false;
+            reading = r;
+            _reading = null;
+        }
+        reading.Cancel.Cancel();
+        Publish();
         return true;
     }
 
