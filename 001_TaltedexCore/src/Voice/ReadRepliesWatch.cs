@@ -51,8 +51,9 @@ public sealed class ReadRepliesWatch
         // Marked heard even when it is not read, so a later refresh never reads it.
         _heardId = reply.MessageId;
         // A reply that appeared without a running turn being seen is not read.
-        if (!_sawRunning || !switchOn) return null;
+        if (!_sawRunning) return null;
         _sawRunning = false;
+        if (!switchOn) return null;
         if (!ReadsCompletedReply(switchOn, false)) return null;
         return Next(reply.MessageId, messages, switchOn, readingHere);
     }
