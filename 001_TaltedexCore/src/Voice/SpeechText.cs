@@ -279,7 +279,7 @@ public static class SpeechText
     /// </summary>
     private static readonly Regex ThinkingPrefix = R(@"^\s*(?:\([^)\n]{1,48}\)\s*)?(?:processing|thinking|reasoning|analyzing|pondering|contemplating|musing|cogitating|ruminating|deliberating|mulling|reflecting|computing|synthesizing|formulating|brainstorming)\.\.\.\s*", RegexOptions.IgnoreCase);
 
-    private static readonly Regex Url = R(@"\bhttps?://\S+", RegexOptions.IgnoreCase);
+    private static readonly Regex Url = R(@"\bhttps?://\S+?(?=[.,;:!?)\]]*(?:\s|\z))", RegexOptions.IgnoreCase);
 
     private static readonly Regex HyphenBreak = R(@"(\p{L})-\n(\p{L})");
 
@@ -304,10 +304,11 @@ public static class SpeechText
     private static readonly Regex EscapedPipe = R(@"\\\|");
 
     /// <summary>
-    /// Trailing whitespace is required, so a stop at the very end of the buffer waits for more text
-    /// or a flush, and "3.5" is never cut.
+    /// Trailing whitespace is required after a Latin stop, and a full-width stop needs some following
+    /// text, so a stop at the very end of the buffer waits for more text or a flush, and "3.5" is
+    /// never cut.
     /// </summary>
-    private static readonly Regex SentenceEnd = R(@"[.!?…。！？]+[""'”’)\]]*\s+");
+    private static readonly Regex SentenceEnd = R(@"[.!?…]+[""'”’)\]]*\s+|(?>[。！？]+[""'”’)\]]*)(?:\s+|(?=\S))");
 
     private static readonly Regex ClosedCodeBlock = R(@"```[\s\S]*?```");
 
