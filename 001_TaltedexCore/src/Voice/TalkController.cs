@@ -1101,7 +1101,7 @@ public sealed class TalkController : IDisposable
             case MemoSystemEvent.InterruptionBegan:
                 if (_engine.IsLive())
                 {
-                    DispatchLive(new LiveTalkInput.MuteToggle());
+                    if (!_live.IsMuted) DispatchLive(new LiveTalkInput.MuteToggle());
                 }
                 else
                 {
