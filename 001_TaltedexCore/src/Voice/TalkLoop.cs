@@ -48,9 +48,9 @@ public static class TalkLoop
                 return (new TalkLoopState(TalkStatus.Starting, false, false, state.SpeakReplies, 0, 0, 0, null), [new TalkLoopEffect.StartCapture()]);
 
             case TalkLoopInput.Started:
-                // Paused is accepted as well as Starting. Any other status leaves the state
+                // Only Starting is accepted. Any other status leaves the state
                 // unchanged.
-                if (state.Status is not (TalkStatus.Starting or TalkStatus.Paused))
+                if (state.Status != TalkStatus.Starting)
                 {
                     return (state, effects); // ended, or already restarting
                 }
