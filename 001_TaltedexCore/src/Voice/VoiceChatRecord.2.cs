@@ -206,8 +206,10 @@ namespace Taltedex.Core.Voice
             // A turn longer than the cap on its own keeps only its tail.
             if (lines.Count == 1 && lines[0].Length > MaxChars)
             {
-                // Example: a single 30,000-character line keeps only its last 24,000 characters.
-                lines[0] = lines[0][(lines[0].Length - MaxChars)..];
+                // Example: a single 30,000-character line keeps its side label and the tail of its
+                // text, 24,000 characters in all.
+                var label = lines[0][..(lines[0].IndexOf(": ", StringComparison.Ordinal) + 2)];
+                lines[0] = label + lines[0][(lines[0].Length - MaxChars + label.Length)..];
                 cut = true;
             }
             // Layout: the head, BotNote, an empty line, CutNote when lines were dropped or
