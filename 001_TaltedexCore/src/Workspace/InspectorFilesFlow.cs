@@ -204,7 +204,7 @@ public sealed class InspectorFilesFlow
                 var rows = WorkspaceRoot.Deduped(await reader.ListAsync(folder, cts.Token));
                 answer = new InspectorFilesContent.Listing(folder, up, rows, Failure: null);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cts.IsCancellationRequested)
             {
                 // Nothing is posted: _load already belongs to whoever cancelled.
                 return;     // cancelled; whoever cancelled has begun its own
@@ -346,7 +346,7 @@ public sealed class InspectorFilesFlow
                     land = () => OpenExternally?.Invoke(local, entry.Name);
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cts.IsCancellationRequested)
             {
                 return;     // detached or superseded by a second open
             }
