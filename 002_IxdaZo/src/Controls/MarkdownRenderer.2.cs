@@ -290,7 +290,7 @@ public static class MarkdownRenderer
             // Nested containers (list items, blockquotes) indent by depth.
             Margin = new Thickness(depth * 16, 0, 0, 8),
             // A fixed line height per point size.
-            LineHeight = _chatType == null ? 21 : _lineHeight,
+            LineHeight = _lineHeight,
         };
         // A null inline gives an empty paragraph that still carries its margin and line height.
         if (inline == null) return p;
