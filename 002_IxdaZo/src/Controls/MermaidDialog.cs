@@ -57,7 +57,7 @@ public static class MermaidDialog
         // ScrollViewer scrolls exactly the zoomed extent, pan works both ways.
         var scaledHost = new Grid
         {
-            Width = naturalW, Height = naturalH,
+            Width = Math.Ceiling(naturalW) + 16, Height = Math.Ceiling(naturalH) + 16,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
             Background = ThemeBrushes.Get("HQCodeFillBrush"),
@@ -132,9 +132,9 @@ public static class MermaidDialog
             showsSource = !showsSource;
             sourceBox.Visibility = showsSource ? Visibility.Visible : Visibility.Collapsed;
             scroller.Visibility = showsSource ? Visibility.Collapsed : Visibility.Visible;
-            // The zoom buttons are disabled while the source shows; zoom keeps its value, so the
-            // diagram returns at the same scale.
-            zoomOut.IsEnabled = zoomIn.IsEnabled = zoomReset.IsEnabled = !showsSource;
+            // The zoom buttons and Save PNG are disabled while the source shows; zoom keeps its
+            // value, so the diagram returns at the same scale.
+            zoomOut.IsEnabled = zoomIn.IsEnabled = zoomReset.IsEnabled = saveBtn.IsEnabled = !showsSource;
             toggleSource.Content = showsSource ? "Diagram" : "Source";
         };
         copyBtn.Click += async (_, _) =>
