@@ -468,6 +468,24 @@ public static class MermaidRenderer
                 // tallest node plus rankGap.
                 top += rowHeight + crossGap;
             }
+            // Edges whose straight chord would touch another node are also drawn as arches to the
+            // right, so the canvas makes room for them as well.
+            bool ChordBlocked(MermaidFlowEdge e)
+            {
+                if (e.From == e.To || !frames.TryGetValue(e.From, out var a) || !frames.TryGetValue(e.To, out var b))
+                    return false;
+                var (p, q) = EdgeEndpoints(a, b, false);
+                var chord = new Windows.Foundation.Rect(
+                    Math.Min(p.X, q.X) - 2,
+                    Math.Min(p.Y, q.Y) - 2,
+                    Math.Abs(q.X - p.X) + 4,
+                    Math.Abs(q.Y - p.Y) + 4);
+                return frames.Any(f => f.Key != e.From && f.Key != e.To &&
+                    Intersects(new Windows.Foundation.Rect(f.Value.Left - 4, f.Value.Top - 4, f.Value.Width + 8, f.Value.Height + 8), chord));
+            }
+            var blockedCount = edges.Count(ChordBlocked);
+            if (blockedCount > 0)
+                canvasWidth = Math.Max(canvasWidth, widest + 24 + 58 + Math.Max(0, Math.Min(loopCount + blockedCount, ArchTiers) - 1) * ArchStep);
             // The last rankGap is taken off and a 24 bottom margin added, with a 140 minimum.
             var canvasHeight = Math.Max(140, top - crossGap + 24);
 
