@@ -62,6 +62,7 @@ internal static class ArtifactActions
         // An empty label falls back to the source file name, and each invalid file-name character
         // becomes '_', so "Q1/Q2 report.pdf" becomes "Q1_Q2 report.pdf".
         var leaf = new string((name.Length > 0 ? name : Path.GetFileName(path)).Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
+        if (Path.GetExtension(leaf).Length == 0) leaf += Path.GetExtension(path);
         var dst = Path.Combine(folder, leaf);
         File.Copy(path, dst, overwrite: true);
         return dst;
