@@ -115,9 +115,9 @@ internal sealed class ArtifactPreviews
         var fromDisk = !_staleSessions.Contains(record.SessionId) && File.Exists(file);
         if (fromDisk)
         {
-            var bytes = await File.ReadAllBytesAsync(file);
-            // A disk copy that won't decode falls through to the source.
-            fromDisk = await DecodeAsync(id, bytes, pixels);
+            // A disk copy that can't be read or won't decode falls through to the source.
+            try { fromDisk = await DecodeAsync(id, await File.ReadAllBytesAsync(file), pixels); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { fromDisk = false; }
         }
         if (fromDisk)
         {
