@@ -102,8 +102,9 @@ sealed class ArtifactTextView : ArtifactViewer
     {
         try
         {
-            _text = await _load(token);
+            var text = await _load(token);
             if (token.IsCancellationRequested) return;
+            _text = text;
             // IsReady is set before Notify, so a host reacting to Changed already sees HasModes
             // true.
             IsReady = true;
