@@ -476,6 +476,7 @@ public sealed class ArtifactsPage : Page, IKeyRefreshing
         _skeletonTimer ??= DispatcherQueue.CreateTimer();
         _skeletonTimer.Interval = TimeSpan.FromSeconds(1.5);
         _skeletonTimer.IsRepeating = false;
+        _skeletonTimer.Tick -= SkeletonTick;
         _skeletonTimer.Tick += SkeletonTick;
         _skeletonTimer.Start();
     }
@@ -700,11 +701,12 @@ public sealed class ArtifactsPage : Page, IKeyRefreshing
         }
         AutomationProperties.SetName(button, "Show More");
         button.Click += (_, _) => grow();
+        var queued = false;
         button.EffectiveViewportChanged += (_, e) =>
         {
             // Within 40 px of coming into view, the window grows by 100 on its own. The grow is
             // queued so Reload does not run inside the viewport event.
-            if (e.BringIntoViewDistanceY < 40 && button.IsLoaded) DispatcherQueue.TryEnqueue(grow);
+            if (e.BringIntoViewDistanceY < 40 && button.IsLoaded && !queued) queued = DispatcherQueue.TryEnqueue(grow);
         };
         return button;
     }
@@ -1049,6 +1051,7 @@ public sealed class ArtifactsPage : Page, IKeyRefreshing
             var button = new Button { Content = label, Style = (Style)Application.Current.Resources["QuietButtonStyle"], Foreground = Look.Brush("AccentTextFillColorPrimaryBrush") };
             button.Click += (_, _) => { act(); HideNotice(); };
             content.Children.Add(button);
+            _notice.Padding = new Thickness(16, 8, 10, 8);
         }
         else
         {
