@@ -158,7 +158,7 @@ static class Look
         {
             // New windows never open in the app, whether or not the user asked for them.
             args.Handled = true;
-            ArtifactActions.OpenOutside(args.Uri);
+            if (args.IsUserInitiated) ArtifactActions.OpenOutside(args.Uri);
         };
     }
 }
