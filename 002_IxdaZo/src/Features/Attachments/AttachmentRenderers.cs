@@ -299,7 +299,8 @@ internal static class AttachmentRenderers
             m.Center.ItemChanged += OnChanged;
             // Removing the scrim here keeps exactly one scrim per subscription across load and
             // unload cycles.
-            Root.Unloaded += (_, _) => { m.Center.ItemChanged -= OnChanged; _watching = false; Root.Children.Remove(scrim); };
+            void OnUnloaded(object sender, RoutedEventArgs e) { m.Center.ItemChanged -= OnChanged; _watching = false; Root.Children.Remove(scrim); Root.Unloaded -= OnUnloaded; }
+            Root.Unloaded += OnUnloaded;
             Signal();
         }
 
@@ -548,8 +549,10 @@ internal static class AttachmentRenderers
         async Task<string?> DownloadAsync(bool opening = false)
         {
             // This is set before the first await and cleared in finally, so it is non-null only
-            // while a download is in flight.
-            _download = new CancellationTokenSource();
+            // while a download is in flight. A download started while another runs (Share during
+            // Open) shares its token, and only the first one clears it and the detail line.
+            var first = _download is null;
+            _download ??= new CancellationTokenSource();
             var ui = Root.DispatcherQueue;
             try
             {
@@ -573,8 +576,11 @@ internal static class AttachmentRenderers
             }
             finally
             {
-                _download = null;
-                _detail.Text = Detail();
+                if (first)
+                {
+                    _download = null;
+                    _detail.Text = Detail();
+                }
             }
         }
 
