@@ -339,7 +339,7 @@ internal sealed class ChatAttachments
                     ? PickSource.Files : source))
             .ToList();
         // With no room left, picks is empty, and AddAsync shows only the limit alert.
-        await AddAsync(picks, files.Count > room);
+        await AddAsync(picks, files.Count > Math.Min(8, room));
     }
 
     /// <summary>Camera: a single JPEG photo from the capture dialog.</summary>
