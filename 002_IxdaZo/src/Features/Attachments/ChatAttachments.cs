@@ -454,13 +454,13 @@ internal sealed class ChatAttachments
             {
                 var fileName = System.IO.Path.GetFileName(f.Path);
                 var itemSource = source == PickSource.Picker
-                    && MediaKinds.Kind(fileName) != MediaKind.Other
+                    && MediaKinds.Kind(fileName) == MediaKind.Other
                     ? PickSource.FilePicker
                     : source;
                 return new PickedItem(f.Path, fileName, itemSource);
             })
             .ToList();
-        await AddAsync(items, dropped: withPath.Count > room);
+        await AddAsync(items, dropped: withPath.Count > System.Math.Min(8, room));
     }
 
     /// <summary>Adds already-picked items to this composer's draft.</summary>
@@ -682,7 +682,10 @@ internal sealed class ChatAttachments
         // The center returns a rejection message for each item it refused to add. Refresh is
         // queued whether or not anything was added.
         var rejections = await _center.AddPicksAsync(Scope, Profile, picks);
-        _ui.TryEnqueue(Refresh);
+        _ui.TryEnqueue(() =>
+        {
+            if (!_closed && !AppShutdown.Stopping) Refresh();
+        });
         // Only one alert is shown: the first rejection if there is one, otherwise the too-many
         // message when items were cut. The full count goes to the log.
         var first = rejections.FirstOrDefault()
