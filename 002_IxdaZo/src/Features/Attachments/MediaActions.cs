@@ -88,12 +88,12 @@ internal static class MediaActions
         string safe = AttachmentCenter.SafeName(string.IsNullOrWhiteSpace(name) ? Path.GetFileName(path) : name);
         string extension = Path.GetExtension(path);
         // The extension is added only when it exists, the name lacks it, and MediaKinds and
-        // FileWindowRoute class the name as an Office file shown extracted; otherwise the safe
-        // name stands.
+        // FileWindowRoute class the name with that extension as an Office file shown extracted;
+        // otherwise the safe name stands.
         if (extension.Length > 0
             && !safe.EndsWith(extension, StringComparison.OrdinalIgnoreCase)
-            && MediaKinds.Kind(safe) == MediaKind.Office
-            && FileWindowRoute.For(safe, 1) == FileWindowShows.Extracted)
+            && MediaKinds.Kind(safe + extension) == MediaKind.Office
+            && FileWindowRoute.For(safe + extension, 1) == FileWindowShows.Extracted)
             safe += extension;
         string copy = Path.Combine(folder, safe);
         File.Copy(path, copy, true);
