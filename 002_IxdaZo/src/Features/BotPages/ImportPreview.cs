@@ -188,7 +188,7 @@ internal sealed class ImportPreview(ImportList list, ForeignSession session) : S
             {
                 footer.Children.Add(Kit.Text(ForeignWords.ImportsInto(Host.BotName(list.Store.Profile)), 12, Kit.Secondary, false, wrap: true));
             }
-            if (!Host.Online)
+            if (!Host.Online && Host.BotChoices.Count > 1)
             {
                 footer.Children.Add(Kit.Text("You can change this once your gateway is back.", 12, Kit.Secondary, false, wrap: true));
             }
