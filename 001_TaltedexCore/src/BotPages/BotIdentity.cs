@@ -17,8 +17,8 @@ public static partial class BotIdentity
 
     /// <summary>
     /// Lowercases, keeps only ASCII a–z, 0–9, '_' and '-', and turns each run of other characters
-    /// into one dash. It then trims dashes from both ends and cuts to max. Example: "Inbox Triage!"
-    /// becomes "inbox-triage".
+    /// into one dash. It then trims dashes from both ends and underscores from the start, and cuts
+    /// to max. Example: "Inbox Triage!" becomes "inbox-triage".
     /// </summary>
     public static string Slugify(string value, int max = 64)
     {
@@ -41,7 +41,7 @@ public static partial class BotIdentity
             }
         }
 
-        var trimmed = slug.ToString().Trim('-');
+        var trimmed = slug.ToString().TrimStart('-', '_').TrimEnd('-');
         return trimmed.Length <= max ? trimmed : trimmed[..max];
     }
 
@@ -118,8 +118,8 @@ public static partial class BotIdentity
     }
 
     /// <summary>
-    /// The pattern also needs an alphanumeric first character. So a name like "_bot" slugs to
-    /// "_bot" but is still invalid.
+    /// The pattern also needs an alphanumeric first character. Slugify trims leading '_', so a
+    /// name like "_bot" slugs to "bot".
     /// </summary>
     public static bool IsValidProfileId(string slug) => slug.Length > 0 && ProfileIdPattern().IsMatch(slug);
 
@@ -196,9 +196,9 @@ public static partial class BotIdentity
             "into it, like a DM. To message a teammate, run:", "",
             "```",
             $"taltedex -p <agent-name> chat --in ~ -c \"Bot Chat\" --create-if-missing -Q -q \"Message from {identifier} {cmdName} (@{cmdName}): your message\"",
-            "", "Run the send with background=true and notify_on_complete=true on the",
+            "```", "", "Run the send with background=true and notify_on_complete=true on the",
             "terminal tool, then finish your turn — the reply arrives later as a",
-            "background process notification. Never block waiting for it.", "```", "",
+            "background process notification. Never block waiting for it.", "",
             $"(`--in ~ -c \"Bot Chat\" --create-if-missing` resumes their canonical",
             $"conversation in the home workspace, creating it if the target has no",
             $"\"Bot Chat\" yet. `-Q` keeps output clean. Always open with the",
