@@ -217,11 +217,13 @@ public sealed class ServerIssues
     /// <summary>Drop a profile's rows outright.</summary>
     public void Forget(string profile)
     {
+        bool changed;
         lock (_gate)
         {
             foreach (var k in _firstFailure.Keys.Where(k => k.StartsWith(profile + "::")).ToList()) _firstFailure.Remove(k);
+            changed = Commit(Issues.Where(i => i.Profile != profile).ToList());
         }
-        Set(Issues.Where(i => i.Profile != profile).ToList());
+        if (changed) Changed?.Invoke();
     }
 
     private void Set(List<ServerIssue> next)
