@@ -139,9 +139,9 @@ public sealed class KanbanApi(IPagesRest rest, KanbanNudger? nudger = null)
     public static string EstimateWords(double tokens, string complexity)
     {
         // Rounds to one decimal, and "0.##" drops a trailing zero: 12,400 gives "12.4K" and 2,000
-        // gives "2K". Rounding can overshoot a boundary, so 999,999 gives "1000K", not "1M". Under
-        // 1000 the value is truncated, so 999.9 gives "999".
-        var magnitude = tokens >= 1_000_000
+        // gives "2K". M starts at 999,950, where K would round to "1000K", so 999,999 gives "1M".
+        // Under 1000 the value is truncated, so 999.9 gives "999".
+        var magnitude = tokens >= 999_950
             ? (Math.Round(tokens / 100_000) / 10).ToString("0.##", CultureInfo.InvariantCulture) + "M"
             : tokens >= 1000
                 ? (Math.Round(tokens / 100) / 10).ToString("0.##", CultureInfo.InvariantCulture) + "K"
