@@ -31,7 +31,7 @@ public sealed record ForeignSession(string Id, string Source, string Label, stri
             label.Length == 0 ? ForeignWords.SourceName(source) : label,
             J.Str(json, "title") ?? "",
             string.IsNullOrWhiteSpace(cwd) ? null : cwd,
-            mtime is { } m && double.IsFinite(m) && m > 0
+            mtime is { } m && double.IsFinite(m) && m > 0 && m * 1000 <= DateTimeOffset.MaxValue.ToUnixTimeMilliseconds()
                 ? DateTimeOffset.FromUnixTimeMilliseconds((long)(m * 1000))
                 : null,
             (int)Math.Max(0, J.Int(json, "turn_count") ?? 0),
