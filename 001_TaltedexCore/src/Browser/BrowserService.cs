@@ -35,12 +35,13 @@ public sealed record BrowserChoice(
             ? ChromeProfile.Parse(value["source"])
             : null;
         var blocked = BrowserJson.Str(value, "blocked");
-        // copied_at is in seconds with a fraction, e.g. 1.5 becomes 1500 ms; NaN and infinity are
-        // rejected before the cast.
+        // copied_at is in seconds with a fraction, e.g. 1.5 becomes 1500 ms; NaN, infinity and
+        // values past the year 9999 are rejected before the cast.
         return new BrowserChoice(
             profile,
             copy,
             BrowserJson.Double(value, "copied_at") is { } epoch && double.IsFinite(epoch)
+                && epoch * 1000 <= DateTimeOffset.MaxValue.ToUnixTimeMilliseconds()
                 ? DateTimeOffset.FromUnixTimeMilliseconds((long)(epoch * 1000))
                 : null,
             BrowserJson.Str(value, "window") == "normal",
