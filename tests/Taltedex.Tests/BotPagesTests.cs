@@ -19,6 +19,10 @@ public sealed class BotPagesTests
 
         var api = new ProfilesApi(pages);
         Assert.Contains("Sorts the mail", (await api.SoulAsync("inbox-triage")).Content);
+        // A name led by '_' still makes a valid id, and the soul's fence holds the command alone.
+        Assert.Equal("scout", (await new NewBotApi(pages).CreateAsync("_Scout", "", "", [], serverInjectsProtocol: false)).Slug);
+        Assert.Contains("your message\"\n```\n", (await api.SoulAsync("scout")).Content);
+        await api.DeleteAsync("scout", "Scout");
         Assert.Equal("mail", (await api.RenameAsync("inbox-triage", "mail")).Name);
         await api.SaveSoulAsync("mail", "Be brief.");
         Assert.Equal("Be brief.", (await api.SoulAsync("mail")).Content);
@@ -61,6 +65,25 @@ public sealed class BotPagesTests
         Assert.Equal(new GatewayActionRun.Phase.Finished(true, "Gateway restarted"), run.Current);
         await Signed.Until(() => restarted == true, "the socket to come back to the restarted gateway");
         Assert.NotNull(await client.Rpc.RequestAsync("gateway.ping", new(), Signed.Wait));
+
+        // Reset while a poll is in flight: its late answer neither finishes the run nor replaces Idle.
+        var polled = new TaskCompletionSource();
+        var late = new TaskCompletionSource<GatewayActionStatus>();
+        var reset = new GatewayActionRun((_, _) => { polled.TrySetResult(); return late.Task; }) { Interval = TimeSpan.FromMilliseconds(10) };
+        var following = reset.Start(_ => Task.FromResult("restart"));
+        await polled.Task;
+        reset.Reset();
+        late.SetResult(new GatewayActionStatus("restart", false, 0, []));
+        await following;
+        Assert.IsType<GatewayActionRun.Phase.Idle>(reset.Current);
+    }
+
+    [Fact]
+    public void AWebhookGoesOutUnderItsCheckedNameAndAListedMillisecondDateReadsAsNone()
+    {
+        Assert.Equal("github-push", (string?)new WebhookForm { Name = " GitHub Push " }.Payload()["name"]);
+        var listed = WebhooksAnswer.From(System.Text.Json.Nodes.JsonNode.Parse("""{"enabled":true,"subscriptions":[{"name":"push","created_at":1765000000000}]}"""));
+        Assert.Null(listed!.Subscriptions.Single().CreatedAt);
     }
 
     [Fact]

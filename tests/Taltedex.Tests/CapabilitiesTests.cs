@@ -78,6 +78,10 @@ public sealed class CapabilitiesTests
         var pages = new DashboardPagesApi(client.Session);
 
         var page = (await pages.ListAsync("default"))!.Single();
+        // Cancelled during the first read, the profiles still waiting for a slot are left out, not thrown.
+        using var stop = new CancellationTokenSource();
+        var read = await DashboardPagesMerge.ReadPagesAsync(["default", "other"], p => { stop.Cancel(); return pages.ListAsync(p); }, 1, stop.Token);
+        Assert.Equal(["default"], read.Keys);
         var entry = await pages.FetchAssetAsync(PluginDashboardPage.AssetPath(page.Name, page.Entry, "default"), Signed.Wait);
 
         Assert.Equal(("Notes", "/notes", "render()"), (page.Label, page.TabPath, Encoding.UTF8.GetString(entry.Body)));
