@@ -26,6 +26,8 @@ public sealed class BrowserTests
         viewer.Appeared();
         await Signed.Until(() => stage.Frames > 0, "a frame of the page");
         Assert.Equal(new BrowserSize(320, 200), stage.Size);
+        // A bot the add-on's file does not list has no entry there, so its view can suggest the update.
+        Assert.Null(await viewer.Service.OwnBrowserAsync("ghost"));
 
         viewer.TakeControl();
         await Signed.Until(() => viewer.Session!.Mine, "control of the browser");
