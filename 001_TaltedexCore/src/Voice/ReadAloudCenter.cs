@@ -211,7 +211,15 @@ public sealed class ReadAloudCenter
     /// <summary>Stops the reading if it started in this scope.</summary>
     public void Stop(string scope)
     {
-        if (Scope == scope) End(announce: true);
+        Reading? reading;
+        lock (_lock)
+        {
+            if (_reading is not { } r || r.Scope != scope) return;
+            reading = r;
+            _reading = null;
+        }
+        reading.Cancel.Cancel();
+        Publish();
     }
 
     private void End(bool announce)
