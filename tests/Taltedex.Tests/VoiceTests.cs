@@ -8,6 +8,70 @@ namespace Taltedex.Tests;
 /// <summary>Job 27: the gateway's speech and a voice memo sent into a chat with its transcript.</summary>
 public sealed class VoiceTests
 {
+    sealed class Mic : IDictationCapturing
+    {
+        public bool Stopped;
+        public MemoMicPermission Permission => MemoMicPermission.Granted;
+        public int SampleRate => 16_000;
+        public Task<bool> RequestPermissionAsync() => Task.FromResult(true);
+        public event Action<double, double>? LevelChanged;
+        public event Action<short[]>? PcmCaptured;
+        public event Action<DictationCaptureError, string>? Interrupted;
+        public Task StartAsync(double limitSeconds, CancellationToken ct = default) => Task.CompletedTask;
+        public Task<DictationTake> StopAsync(bool cancel) { Stopped = true; return Task.FromResult<DictationTake>(null!); }
+        public void Dispose() { }
+    }
+
+    sealed class Words(Task<bool> started) : ILiveWordsListening
+    {
+        public LiveWordsSource Source => LiveWordsSource.Device;
+        public bool IsAvailable => true;
+        public event Action<LiveWordsText>? Changed;
+        public Task<bool> StartAsync(CancellationToken ct = default) => started;
+        public void FeedPcm(ReadOnlySpan<short> pcm, int sampleRate) { }
+        public Task<string> FinishAsync(CancellationToken ct = default) => Task.FromResult("");
+        public void Cancel() { }
+    }
+
+    [Fact]
+    public async Task ADictationStoppedWhileItsLiveWordsStartLeavesTheMicOffAndCanStartAgain()
+    {
+        // Cancelled while the live words are still starting: the take ends for good.
+        var opening = new TaskCompletionSource<bool>();
+        var dictation = new DictationController(new Mic(), liveWords: new Words(opening.Task));
+        var start = dictation.StartAsync("chat");
+        dictation.Cancel();
+        opening.SetResult(true);
+        await start;
+        Assert.False(dictation.IsActive);
+
+        // The live words fail to start after the capture has: the microphone is stopped too.
+        var mic = new Mic();
+        await new DictationController(mic, liveWords: new Words(Task.FromException<bool>(new IOException("no recognizer")))).StartAsync("chat");
+        Assert.True(mic.Stopped);
+    }
+
+    [Fact]
+    public void TalkKeepsAPauseOrMuteWhenTheMicOrLinkAnswersLate()
+    {
+        // An interruption pauses a classic talk that is still starting; its late Started leaves it paused.
+        var starting = TalkLoop.Reduce(TalkLoopState.Initial, new TalkLoopInput.Start()).State;
+        var paused = TalkLoop.Reduce(starting, new TalkLoopInput.Pause(TalkPauseCause.Interrupted, TalkNotice.Interrupted())).State;
+        Assert.Equal(TalkStatus.Paused, TalkLoop.Reduce(paused, new TalkLoopInput.Started()).State.Status);
+
+        // A muted live talk whose link drops and comes back stays muted, with the microphone off.
+        var live = LiveTalkLoop.Reduce(LiveTalkState.Initial, new LiveTalkInput.Connected()).State;
+        live = LiveTalkLoop.Reduce(live, new LiveTalkInput.MuteToggle()).State;
+        live = LiveTalkLoop.Reduce(live, new LiveTalkInput.Disconnected("dropped")).State;
+        var (back, effects) = LiveTalkLoop.Reduce(live, new LiveTalkInput.Connected());
+        Assert.Equal(TalkStatus.Muted, back.Status);
+        Assert.DoesNotContain(effects, e => e is LiveTalkEffect.StartMic);
+
+        // Cancelling on barge-in when no reply is running keeps the live talk; a refused sign-in ends it.
+        Assert.Null(LiveVoiceWire.ParseEvent("""{"type":"error","error":{"type":"invalid_request_error","message":"no active response"}}"""));
+        Assert.True(Assert.IsType<LiveServerEvent.Error>(LiveVoiceWire.ParseEvent("""{"type":"error","error":{"type":"authentication_error","message":"bad key"}}""")).Fatal);
+    }
+
     [Fact]
     public async Task ASpokenClipSentAsAVoiceMemoLandsInTheChatWithItsTranscript()
     {
