@@ -50,6 +50,22 @@ public sealed class WorkspaceTests
         }
     }
 
+    sealed class TimingOut : IInspectorFilesReader
+    {
+        public Task<List<WorkspaceEntry>> ListAsync(string directory, CancellationToken ct) => Task.FromException<List<WorkspaceEntry>>(new TaskCanceledException("timed out"));
+        public Task<WorkspaceFileText> ReadTextAsync(string path, CancellationToken ct) => throw new NotSupportedException();
+        public Task<string> DownloadAsync(WorkspaceEntry entry, CancellationToken ct) => throw new NotSupportedException();
+    }
+
+    [Fact]
+    public async Task TheChatsFilesTabShowsAFailureWhenTheListingTimesOut()
+    {
+        var flow = new InspectorFilesFlow(() => Signed.TempDir(), () => new TimingOut(), post => post());
+        flow.Attach();
+        await Signed.Until(() => !flow.IsBusy, "the listing to settle");
+        Assert.NotNull(Assert.IsType<InspectorFilesContent.Listing>(flow.Content).Failure);
+    }
+
     [Fact]
     public async Task TheChatsFilesTabShowsTextInPlaceAndHandsAPictureOnAsADownloadedCopy()
     {
