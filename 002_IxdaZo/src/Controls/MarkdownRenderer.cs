@@ -316,10 +316,10 @@ public static class MarkdownRenderer
 
     private static Paragraph Para(ContainerInline? inline, int depth = 0)
     {
-        // The indent is 16 per nesting level. Without a type ramp the line height is fixed at 21,
-        // so a heading's raised line height applies only with a ramp.
+        // The indent is 16 per nesting level. The line height is the current one, so a heading
+        // gets its raised line height with or without a ramp.
         var paragraph = new Paragraph { Margin = new Thickness(depth * 16, 0, 0, 8),
-            LineHeight = _chatType is null ? 21 : _lineHeight };
+            LineHeight = _lineHeight };
         if (inline is not null)
             foreach (var run in Inlines(inline)) paragraph.Inlines.Add(run);
         return paragraph;
@@ -561,8 +561,7 @@ public static class MarkdownRenderer
                 // values even if building throws.
                 _size = size;
                 // Example for 16.17: 16.17 / 0.77 = 21, times 1.28 is 26.88, rounded up to 27, and
-                // 27 × 0.77 = 20.79. Without a ramp, level 1 at 20 gives 34 × 0.77 = 26.18, but
-                // Para has already fixed 21.
+                // 27 × 0.77 = 20.79. Without a ramp, level 1 at 20 gives 34 × 0.77 = 26.18.
                 _lineHeight = Math.Ceiling(size / 0.77d * 1.28d) * 0.77d;
                 Paragraph headingParagraph;
                 try { headingParagraph = Para(heading.Inline); }
