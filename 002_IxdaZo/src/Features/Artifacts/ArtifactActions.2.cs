@@ -59,6 +59,8 @@ static class ArtifactActions
         // characters become '_', so "a/b.txt" becomes "a_b.txt".
         var clean = new string((name.Length > 0 ? name : Path.GetFileName(path))
             .Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
+        // A name without an extension takes the stored file's, so the copy still opens.
+        if (Path.GetExtension(clean).Length == 0) clean += Path.GetExtension(path);
         var target = Path.Combine(folder, clean);
         // This copies into the temp folder, so the share target or app works on the copy rather
         // than the file at path.
