@@ -47,7 +47,8 @@ internal sealed class WindowsLiveVoiceTransport : ILiveVoiceTransport, IAsyncDis
             ws.Options.SetRequestHeader("OpenAI-Beta", "realtime=v1");
         }
 
-        await ws.ConnectAsync(url, ct);
+        try { await ws.ConnectAsync(url, ct); }
+        catch { ws.Dispose(); throw; }
         // Set before the first message, because SendControlAsync drops anything while _ws is null
         // or not open.
         _ws = ws;
