@@ -34,4 +34,25 @@ public sealed class SessionsTests
         await store.RefreshAsync();
         Assert.Equal(new[] { made, trip }.Order(), store.LiveSummaries().Select(s => s.Id).Order());
     }
+
+    [Fact]
+    public async Task GroupedByProjectTheNewAndPinnedSectionsStayAndTheNewChipCountsKeptChats()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        var kept = gw.AddSession("default", "Kept", ["hello", "hi"]);
+        var pinned = gw.AddSession("default", "Pinned", ["pin me", "ok"]);
+        await using var client = await Signed.InAsync(gw.Url);
+        var store = new SessionStore(new ClientGateway(client), new FileDeviceStore(Signed.TempDir()));
+        await store.RefreshAsync();
+        SessionSummary Row(string id) => store.LiveSummaries().Single(s => s.Id == id);
+        await store.SetPinnedAsync(Row(pinned), true);
+        store.KeepNew.Add(SessionListPipeline.Key(Row(kept)));
+        store.ApplyFilter(new SessionFilterAction(SessionFilterActionKind.Group, SessionGroupBy.Project), "default");
+
+        var groups = store.Groups();
+        Assert.Contains(kept, groups.Single(g => g.Id == SessionListPipeline.NewId).Sessions.Select(s => s.Id));
+        Assert.Equal([pinned], groups.Single(g => g.Id == "pinned").Sessions.Select(s => s.Id));
+        Assert.Equal(groups.Single(g => g.Id == SessionListPipeline.NewId).Sessions.Count,
+            SessionListPipeline.ChipCounts(store.Input())[SessionStatusChip.New]);
+    }
 }
