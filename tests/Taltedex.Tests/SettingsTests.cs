@@ -68,5 +68,15 @@ public sealed class SettingsTests
 
         Assert.Equal([ModelPrefs.Key("stand-in", "stand-in-echo-large")], there.Favorites);
         Assert.True(thereSync.GatewaySupported);
+
+        // Unmarked and left to the debounce, with no flush, it reaches the other PC too.
+        hereSync.Debounce = TimeSpan.FromMilliseconds(50);
+        here.ToggleFavorite("stand-in", "stand-in-echo-large");
+        for (var i = 0; i < 50 && there.Favorites.Count > 0; i++)
+        {
+            await Task.Delay(100);
+            await thereSync.PullNowAsync(force: true);
+        }
+        Assert.Empty(there.Favorites);
     }
 }
