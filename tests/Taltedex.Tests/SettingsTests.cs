@@ -52,6 +52,41 @@ public sealed class SettingsTests
     }
 
     [Fact]
+    public async Task AnEditMadeWhileTheLastSaveIsOnItsWayIsSavedToo()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        await using var client = await Signed.InAsync(gw.Url);
+        var api = new HeldSave(new GatewayConfigApi(client.Session));
+        var store = new GatewayConfigStore(api);
+        await store.LoadAsync();
+
+        store.Set("agent.reasoning_effort", JsonValue.Create("high"));
+        var first = store.Flush();
+        await api.Sending.Task;
+        store.Set("agent.reasoning_effort", JsonValue.Create("low"));
+        api.Go.SetResult();
+        await first;
+        await store.Flush();
+
+        Assert.Equal("low", store.Value("agent.reasoning_effort")!.GetValue<string>());
+        Assert.Equal("low", ConfigPath.Get(await store.FreshAsync(), "agent.reasoning_effort")!.GetValue<string>());
+    }
+
+    /// <summary>The gateway's config API, with the first save held until the test lets it go.</summary>
+    sealed class HeldSave(IGatewayConfigApi api) : IGatewayConfigApi
+    {
+        public readonly TaskCompletionSource Sending = new(), Go = new();
+        public Task<JsonNode> ConfigAsync(CancellationToken ct = default) => api.ConfigAsync(ct);
+        public Task<JsonNode> DefaultsAsync(CancellationToken ct = default) => api.DefaultsAsync(ct);
+        public async Task SaveConfigAsync(JsonObject patch, CancellationToken ct = default)
+        {
+            Sending.TrySetResult();
+            await Go.Task;
+            await api.SaveConfigAsync(patch, ct);
+        }
+    }
+
+    [Fact]
     public async Task AFavouriteModelMarkedOnOnePcReachesAnotherThroughTheGateway()
     {
         await using var gw = await GatewayFixture.StartAsync();
