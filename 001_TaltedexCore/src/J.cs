@@ -37,6 +37,6 @@ public static class J
 	public static JsonObject? Obj(this JsonNode node,string key)=>node.Get(key) as JsonObject;
 	/// Parse text into a JSON tree, null on malformed payloads so network/replay callers can ignore bad frames.
 	public static JsonNode? Parse(string text){try{return JsonNode.Parse(text);}catch(System.Text.Json.JsonException){return null;}}
-	/// Gateway time in Unix seconds; missing or non-positive → null.
-	public static DateTimeOffset? UnixTime(this JsonNode node,string key)=>node.Num(key) is {} t&&t>0?DateTimeOffset.FromUnixTimeMilliseconds((long)(t*1000)):null;
+	/// Gateway time in Unix seconds; missing, non-positive or past the last date (sent in ms) → null.
+	public static DateTimeOffset? UnixTime(this JsonNode node,string key)=>node.Num(key) is {} t&&t>0&&t*1000<=DateTimeOffset.MaxValue.ToUnixTimeMilliseconds()?DateTimeOffset.FromUnixTimeMilliseconds((long)(t*1000)):null;
 }

@@ -22,9 +22,10 @@ public sealed record BotRow
     /// <summary>
     /// Time is unix seconds and may be fractional; scaling to milliseconds keeps sub-second
     /// precision, e.g. 1700000000.25 becomes 1700000000250 ms. The cast drops anything below a
-    /// millisecond. Zero or negative yields null, meaning no activity.
+    /// millisecond. Zero, negative or past the last date (a time sent in milliseconds) yields null,
+    /// meaning no activity.
     /// </summary>
-    public DateTimeOffset? LastActive => Time > 0 ? DateTimeOffset.FromUnixTimeMilliseconds((long)(Time * 1000)) : null;
+    public DateTimeOffset? LastActive => Time > 0 && Time * 1000 <= DateTimeOffset.MaxValue.ToUnixTimeMilliseconds() ? DateTimeOffset.FromUnixTimeMilliseconds((long)(Time * 1000)) : null;
     public bool IsWorking { get; init; }
     public bool Unread { get; init; }
     public bool Pinned { get; init; }

@@ -403,8 +403,8 @@ public sealed class SessionStore
     private SessionSummary Summary(SidebarSessionRow row, bool archived = false)
     {
         // Gateway times are seconds, possibly fractional: 12.345 becomes 12345 ms. Null, zero and
-        // negative values give no time at all.
-        var at = static (double? s) => s is > 0 ? DateTimeOffset.FromUnixTimeMilliseconds((long)(s.Value * 1000)) : (DateTimeOffset?)null;
+        // negative values, and values past the last date (sent in milliseconds), give no time at all.
+        var at = static (double? s) => s is > 0 && s * 1000 <= DateTimeOffset.MaxValue.ToUnixTimeMilliseconds() ? DateTimeOffset.FromUnixTimeMilliseconds((long)(s.Value * 1000)) : (DateTimeOffset?)null;
         // A null Selected fails the pattern, so nothing counts as selected.
         bool selected = Selected is (var p, var i) && p == row.Profile && i == row.Id;
         bool listed;
