@@ -279,8 +279,8 @@ public static class BackgroundTaskText
         {
             // The cut happens at the first operator-like word, so "npm run build > log 2>&1"
             // yields "npm run build". A pipe only counts as a separate word; "a|b" stays whole.
-            if (word == "|" || word == "&" || word.StartsWith('>') || word.StartsWith("2>", StringComparison.Ordinal) ||
-                word.StartsWith("&>", StringComparison.Ordinal)) break;
+            if (word == "|" || word == "&" || word.StartsWith('>') || word.StartsWith("1>", StringComparison.Ordinal) ||
+                word.StartsWith("2>", StringComparison.Ordinal) || word.StartsWith("&>", StringComparison.Ordinal)) break;
             if (word.StartsWith('<')) break;
             program.Add(word);
         }
