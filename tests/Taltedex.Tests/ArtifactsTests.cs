@@ -33,5 +33,11 @@ public sealed class ArtifactsTests
         var next = new ArtifactsStore(store.Source, Path.Combine(dir, "index.json"), ArtifactHidden.Of(client.AccountId, dir));
         next.Prepare();
         Assert.Equal(store.Artifacts.Select(a => a.Value), next.Artifacts.Select(a => a.Value));
+
+        // A note opens whole, as the viewer splits it: an empty front matter block, a heading ending in '#', a rule.
+        var (facts, body) = ArtifactLinks.FrontMatter("---\n---\n## Notes on C#\nFirst part.\n\n---\n\nSecond part.");
+        Assert.Empty(facts);
+        Assert.Equal("## Notes on C#\nFirst part.\n\n---\n\nSecond part.", body);
+        Assert.Equal("Notes on C#", Assert.Single(ArtifactLinks.Headings(body)).Text);
     }
 }

@@ -41,6 +41,12 @@ public sealed class CardsTests
         // Booking the flight goes back as a message, and the card reads as booked.
         await chat.SendAsync(TravelCards.FormatMessage(TravelAsk.Book, flight));
         await Signed.Until(() => !chat.Busy && TravelCards.Answers(chat.Messages).For(flight.Id).Contains(TravelAsk.Book), "the booking");
+
+        // Something else, written over two lines, reads back whole on the ask card.
+        var ask = AskCards.Parse(Of(AskCards.Tool))!;
+        await chat.SendAsync(AskCards.OtherMessage(ask, "Not yet.\nAfter lunch."));
+        await Signed.Until(() => !chat.Busy && AskCards.Answers(chat.Messages).ContainsKey(ask.Id), "the answer");
+        Assert.Equal("You answered: Not yet.\nAfter lunch.", AskCards.StatusText(ask, AskCards.Answers(chat.Messages)[ask.Id]));
     }
 
     [Fact]
