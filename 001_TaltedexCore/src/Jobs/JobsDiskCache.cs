@@ -63,5 +63,6 @@ public sealed class JobsDiskCache : IJobsCache
     {
         try { File.Delete(PathOf(name)); }
         catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
     }
 }
