@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Taltedex.Core.Insights;
 using Xunit;
 
@@ -22,6 +23,14 @@ public sealed class InsightsTests
         Assert.Equal([(1L, 3L), (4L, 3L)], usage.Daily.Select(d => (d.Input, d.Output)));
         Assert.Equal((11L, 2L), (usage.Tokens!.Value, usage.Sessions!.Value));
         Assert.Equal(usage.Daily[1], usage.Peak);
+    }
+
+    [Fact]
+    public void AUsageDocumentDrawsADayOnceHoweverItsDateIsWritten()
+    {
+        var usage = UsageReport.Parse(JsonNode.Parse("""{"daily":[{"day":"2024-05-01","input_tokens":5},{"day":"2024-05-01T00:00:00","input_tokens":7}]}""")!, 30);
+        Assert.Equal([5L], usage.Daily.Select(d => d.Input));
+        Assert.Equal("1M", UsageFormat.Compact(999_600));
     }
 
     [Fact]

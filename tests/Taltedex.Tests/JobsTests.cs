@@ -1,3 +1,5 @@
+using System.Text.Json.Nodes;
+using Taltedex.Core.Insights;
 using Taltedex.Core.Jobs;
 using Xunit;
 
@@ -46,5 +48,13 @@ public sealed class JobsTests
         Assert.StartsWith("Invalid schedule", editor.Failure);
         await store.RefreshAsync();
         Assert.Empty(store.Jobs);
+    }
+
+    [Fact]
+    public void AJobDateWithAnOffsetPastFourteenHoursReadsAsNoDate()
+    {
+        var wire = JsonNode.Parse("""{"id":"tides","last_run_at":"2024-05-01T09:00:00+15:00","next_run_at":"2024-05-02T09:00:00+15:00"}""")!;
+        Assert.Null(JobWords.NextRunOverdue(CronJob.Parse(wire)!));
+        Assert.StartsWith("Not updated yet", TileJobs.Status(TileCronJob.FromJson(wire)!, DateTimeOffset.Now));
     }
 }

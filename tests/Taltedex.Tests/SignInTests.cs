@@ -61,6 +61,29 @@ public sealed class SignInTests
     }
 
     [Fact]
+    public async Task ARenewalLandingAfterTheRetrySavedTheLastRotationIsStillSaved()
+    {
+        // Storage holds a; saving b fails at first, and the renewal of b is on its way when the retry saves b.
+        var renewals = new QuavavanRenewals();
+        QuavavanTokens Pair(string n) => new("access-" + n, "refresh-" + n, 1, "user");
+        var vault = Pair("a");
+        var refuse = true;
+        bool Keep(QuavavanTokens expected, QuavavanTokens renewed)
+        {
+            if (refuse || !vault.SamePair(expected)) return refuse = false;
+            vault = renewed;
+            return true;
+        }
+        await renewals.RenewAsync("acct", vault, _ => Task.FromResult<QuavavanRenewals.Outcome>(new QuavavanRenewals.Outcome.Tokens(Pair("b"))), Keep);
+        var answer = new TaskCompletionSource<QuavavanRenewals.Outcome>();
+        var second = renewals.RenewAsync("acct", Pair("a"), _ => answer.Task, Keep);
+        renewals.RetryUnsaved();
+        answer.SetResult(new QuavavanRenewals.Outcome.Tokens(Pair("c")));
+        await second;
+        Assert.Equal("refresh-c", vault.RefreshToken);
+    }
+
+    [Fact]
     public async Task ASignInTheGatewayNoLongerTakesEndsTheSession()
     {
         await using var gw = await GatewayFixture.StartAsync();
