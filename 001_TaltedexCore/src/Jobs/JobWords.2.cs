@@ -623,10 +623,10 @@ public static partial class JobWords
     {
         var z = Z(zone);
         // Start time is preferred over last activity; both are Unix seconds, with fractions kept
-        // to the millisecond.
+        // to the millisecond. A time past the last date (sent in milliseconds) counts as none.
         double? moment = run.StartedAt ?? run.LastActive;
         string title;
-        if (moment is { } seconds)
+        if (moment is { } seconds && seconds * 1000 <= DateTimeOffset.MaxValue.ToUnixTimeMilliseconds())
         {
             var d = DateTimeOffset.FromUnixTimeMilliseconds((long)(seconds * 1000));
             title = DayDate(d, z) + ", " + Clock(d, z);
