@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using Taltedex.Core.Bots;
 using Taltedex.Core.Chat;
 using Taltedex.Core.Composer;
+using Taltedex.Core.Model;
 using Taltedex.Core.Net;
 using Taltedex.Core.Rpc;
 using Taltedex.Stubs.Gateway;
@@ -89,6 +90,22 @@ public sealed class ChatTests
         Assert.Equal(SendOutcome.Refused, await chat.SendAsync("   "));
         Assert.Equal(("   ", "There is nothing to send."), returned);
         Assert.Empty(chat.Messages);
+    }
+
+    [Fact]
+    public void AStoredTurnWithTwoCallsOfOneIdPairsBothResults()
+    {
+        // With a stored row id and without one, the repeated call gets a different suffix.
+        foreach (var rowId in new long?[] { 7, null })
+        {
+            var assistant = new JsonObject { ["role"] = "assistant", ["content"] = "",
+                ["tool_calls"] = new JsonArray(new JsonObject { ["id"] = "c1", ["name"] = "read" }, new JsonObject { ["id"] = "c1", ["name"] = "read" }) };
+            if (rowId is { } id) assistant["row_id"] = id;
+            var folded = HistoryFold.Fold([assistant,
+                new JsonObject { ["role"] = "tool", ["tool_call_id"] = "c1", ["content"] = "one" },
+                new JsonObject { ["role"] = "tool", ["tool_call_id"] = "c1", ["content"] = "two" }]);
+            Assert.Equal(["one", "two"], folded.Single().Parts.OfType<ToolPart>().Select(t => t.Call.ResultText));
+        }
     }
 
     [Fact]
