@@ -109,6 +109,12 @@ public sealed class ChatTests
     }
 
     [Fact]
+    public void AFallbackNoticeWithoutAReasonReadsAsItsRow()
+    {
+        Assert.Equal("opus didn’t reply · sonnet answered", ModelFallbackRow.Parse("Model fallback: opus via config; using sonnet.")?.Title);
+    }
+
+    [Fact]
     public async Task AChatOpenedAgainSendsANewMessageAndARetriedSubmitIsOneTurn()
     {
         await using var gw = await GatewayFixture.StartAsync();
