@@ -2539,9 +2539,11 @@ public sealed partial class ChatSession : IMemoChatSession, IAsyncDisposable
     private static DateTimeOffset TurnStartedAt(JsonNode snapshot)
     {
         // turn_started_at is in Unix seconds and may be fractional: 12.5 becomes 12500 ms. A
-        // missing, non-numeric or non-positive value falls back to now.
+        // missing, non-numeric or non-positive value, or one past the last date (sent in
+        // milliseconds), falls back to now.
         if (J.Get(snapshot, "turn_started_at") is not JsonValue value
-            || !value.TryGetValue(out double seconds) || !(seconds > 0))
+            || !value.TryGetValue(out double seconds) || !(seconds > 0)
+            || seconds * 1000 > DateTimeOffset.MaxValue.ToUnixTimeMilliseconds())
             return DateTimeOffset.Now;
         return DateTimeOffset.FromUnixTimeMilliseconds((long)(seconds * 1000));
     }
