@@ -236,8 +236,9 @@ public sealed class samplehostApi : IsamplehostApi, IDisposable
             id,
             J.Text(data, "name") ?? "Phone Assistant",
             J.Text(data, "model"),
-            // Telephony is on when the feature is listed OR a telephony_settings block exists.
-            featureSet.Contains("telephony") || telephonyObj is not null,
+            // Telephony is on when the feature is listed; only without an enabled_features array
+            // does a telephony_settings block count.
+            featureSet.Contains("telephony") || (J.Arr(data, "enabled_features") is null && telephonyObj is not null),
             recordingEnabled,
             J.Text(J.Obj(data, "voice_settings"), "voice"),
             J.Text(J.Obj(data, "transcription"), "model"),
