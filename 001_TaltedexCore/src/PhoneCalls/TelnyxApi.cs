@@ -190,13 +190,20 @@ public sealed class TelnyxApi : ITelnyxApi, IDisposable
             J.Text(J.Obj(d, "voice_settings"), "voice"));
     }
 
-    public Task UpdateTelephonyAsync(string apiKey, string assistantId, bool enabled, CancellationToken ct = default)
+    public async Task UpdateTelephonyAsync(string apiKey, string assistantId, bool enabled, CancellationToken ct = default)
     {
+        // enabled_features is the whole list, so the assistant's other features are carried over.
+        var node = await SendJsonAsync(apiKey, HttpMethod.Get, "ai/assistants/" + Uri.EscapeDataString(assistantId), null, null, ct);
+        var features = new JsonArray();
+        foreach (var f in (J.Arr(J.Obj(node, "data") ?? node as JsonObject, "enabled_features") ?? []).Select(J.AsString).OfType<string>())
+            if (!string.Equals(f, "telephony", StringComparison.OrdinalIgnoreCase))
+                features.Add(f);
+        if (enabled) features.Add("telephony");
         var body = new JsonObject
         {
-            ["enabled_features"] = enabled ? new JsonArray("telephony") : new JsonArray(),
+            ["enabled_features"] = features,
         };
-        return SendJsonAsync(apiKey, HttpMethod.Post,
+        await SendJsonAsync(apiKey, HttpMethod.Post,
             "ai/assistants/" + Uri.EscapeDataString(assistantId), body, null, ct);
     }
 
