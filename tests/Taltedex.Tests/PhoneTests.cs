@@ -29,4 +29,13 @@ public sealed class PhoneTests
         Assert.Equal((PhoneCallState.Ended, PhoneOutcomeKind.Finished), (ended!.State, ended.Outcome!.Kind));
         Assert.Equal(ended.Id, phone.History.Single().Id);
     }
+
+    [Fact]
+    public void AHistoryFileCutShortOpensAsAnEmptyHistory()
+    {
+        var history = new FilePhoneHistoryStore(Directory.CreateTempSubdirectory().FullName);
+        File.WriteAllText(history.FilePathFor("me"), "[{\"id\":\"a1\",\"to\":");
+        using var api = new TelnyxApi();
+        Assert.Empty(new PhoneCallController("me", api, new MemoryPhoneKeyStore(), history).History);
+    }
 }

@@ -34,6 +34,16 @@ public sealed class QuickActionsTests
     }
 
     [Fact]
+    public async Task ANewTileFilledInAndClosedAsksBeforeItIsThrownAway()
+    {
+        var draft = new QuickActionSetupDraft(QuickTileStore.Starter("default", "Taltedex")[0], isNew: true);
+        draft.Tile = draft.Tile with { Name = "Water the plants" };
+        var asked = 0;
+        Assert.Null(await draft.RunAsync(() => Task.FromResult(true), () => { asked++; return Task.FromResult(true); }));
+        Assert.Equal(1, asked);
+    }
+
+    [Fact]
     public void PagesSectionsAndNewKindsSurviveAReloadAndDeletingAPageKeepsItsTiles()
     {
         var store = new MemoryStore();
