@@ -24,16 +24,13 @@ public sealed record ForeignSession(string Id, string Source, string Label, stri
         string source = J.Str(json, "source") ?? "";
         string label = J.Str(json, "label")?.Trim() ?? "";
         string? cwd = J.Str(json, "cwd");
-        double? mtime = J.Num(json, "mtime");
         return new ForeignSession(
             id,
             source,
             label.Length == 0 ? ForeignWords.SourceName(source) : label,
             J.Str(json, "title") ?? "",
             string.IsNullOrWhiteSpace(cwd) ? null : cwd,
-            mtime is { } m && double.IsFinite(m) && m > 0 && m * 1000 <= DateTimeOffset.MaxValue.ToUnixTimeMilliseconds()
-                ? DateTimeOffset.FromUnixTimeMilliseconds((long)(m * 1000))
-                : null,
+            J.UnixTime(json, "mtime"),
             (int)Math.Max(0, J.Int(json, "turn_count") ?? 0),
             J.Str(json, "excerpt") ?? "");
     }

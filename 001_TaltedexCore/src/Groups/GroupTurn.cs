@@ -286,7 +286,7 @@ public sealed class GroupTurn
                     ["text"] = prompt,
                 }, Timing.Call);
             }
-            catch (GatewayException g) when (g.Code == "timeout" || g.IsConnectionLost) { }
+            catch (GatewayException g) when (Chat.ChatSession.MayHaveGoneOut(g)) { }
         }
         try
         {
