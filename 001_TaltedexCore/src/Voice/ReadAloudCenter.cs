@@ -176,16 +176,10 @@ public sealed class ReadAloudCenter
     {
         try { await Task.Delay(AnswerTimeout, reading.Cancel.Token); }
         catch (OperationCanceledException) { return; }
-        lock (_lock)
-        {
-            // A reading that became audible, or is no longer current, is not timed out.
-            if (!ReferenceEquals(_reading, reading) || reading.Audible) return;
-            _reading = null;
-        }
-        // Ending the reading cancels the voice too, rather than leaving it talking to no one.
-        reading.Cancel.Cancel();
-        Publish();
-        OnFailure?.Invoke(reading.Scope, NoAnswer);
+        // A reading that became audible, or is no longer current, is not timed out. Ending the
+        // reading cancels the voice too, rather than leaving it talking to no one.
+        if (End(announce: true, r => ReferenceEquals(r, reading) && !r.Audible))
+            OnFailure?.Invoke(reading.Scope, NoAnswer);
     }
 
     public bool ReadingReplies { get { lock (_lock) return _reading is { Auto: true }; } }
@@ -194,42 +188,27 @@ public sealed class ReadAloudCenter
     public bool StopReplies(string scope)
     {
         // Only an automatic reading started in this scope is stopped.
-        Reading? reading;
-        lock (_lock)
-        {
-            if (_reading is not { Auto: true } r || r.Scope != scope) return false;
-            reading = r;
-            _reading = null;
-        }
-        reading.Cancel.Cancel();
-        Publish();
-        return true;
+        return End(announce: true, r => r.Auto && r.Scope == scope);
     }
 
     public void Stop() => End(announce: true);
 
     /// <summary>Stops the reading if it started in this scope.</summary>
-    public void Stop(string scope)
+    public void Stop(string scope) => End(announce: true, r => r.Scope == scope);
+
+    /// <summary>Ends the current reading, or only one that <paramref name="which"/> picks; returns whether one ended.</summary>
+    private bool End(bool announce, Func<Reading, bool>? which = null)
     {
         Reading? reading;
+        // Checked, taken and cleared under the lock, so only one caller cancels a given reading.
         lock (_lock)
         {
-            if (_reading is not { } r || r.Scope != scope) return;
-            reading = r;
+            if ((reading = _reading) is null || which?.Invoke(reading) == false) return false;
             _reading = null;
         }
         reading.Cancel.Cancel();
-        Publish();
-    }
-
-    private void End(bool announce)
-    {
-        Reading? reading;
-        // Taken and cleared under the lock, so only one caller cancels a given reading.
-        lock (_lock) { reading = _reading; _reading = null; }
-        if (reading is null) return;
-        reading.Cancel.Cancel();
         if (announce) Publish();
+        return true;
     }
 
     private void Publish() => Changed?.Invoke();
