@@ -514,7 +514,7 @@ public static class Kit
     /// is the default and the Escape.</summary>
     public static Task<bool> ConfirmRestart(XamlRoot? root) => Confirm(root,
         "Restart Your Gateway?",
-        "Bots stop for a moment and running replies are interrupted.", "Restart", destructive: false);
+        "Bots stop for a moment and running replies are interrupted.", "Restart", destructive: true);
 
     /// <summary>Return on a text box = the row's primary action (§4 table).</summary>
     public static void OnEnter(Control c, Action run) => c.KeyDown += (_, e) =>
