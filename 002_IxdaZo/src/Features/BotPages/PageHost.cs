@@ -141,7 +141,7 @@ public abstract class PageHost : Page, Shell.IKeyRefreshing
     public Panel Overlay => _overlay;
 
     /// <summary>
-    /// Null while the stack is empty: when signed out, or after navigating away.
+    /// Null while the stack is empty: when signed out.
     /// </summary>
     public Screen? Top => _stack.Count > 0 ? _stack[^1] : null;
 
@@ -204,6 +204,8 @@ public abstract class PageHost : Page, Shell.IKeyRefreshing
         // user's place. A new client is a fresh page: it opens at its first screen.
         if (_client is not null && ReferenceEquals(_client, AppState.Client) && _stack.Count > 0)
         {
+            _client.Rpc.StateChanged += StateChanged;
+            Top?.Shown();
             Reopened(carried);
             return;
         }
@@ -232,11 +234,10 @@ public abstract class PageHost : Page, Shell.IKeyRefreshing
 
     protected override void OnNavigatedFrom(NavigationEventArgs e)
     {
-        // Each screen gets Left before the stack and client are dropped.
+        // Each screen gets Left; the stack and client are kept, so coming back with the same
+        // client keeps the place and shows the top screen again.
         if (_client is not null) _client.Rpc.StateChanged -= StateChanged;
         foreach (var s in _stack) s.Left();
-        _stack.Clear();
-        _client = null;
     }
 
     // ---- the stack ----------------------------------------------------------------
