@@ -73,6 +73,7 @@ internal sealed class ProfilesList : Screen
         // Reloads on the way back online. Unsubscribing first keeps a list that
         // is shown again from subscribing twice.
         Host.OnlineChanged -= Link;
+        _wasOnline = Host.Online;
         Host.OnlineChanged += Link;
         // Not every visit: only while nothing has loaded yet.
         if (!_loaded) Load();
