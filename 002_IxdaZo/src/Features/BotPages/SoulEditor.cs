@@ -51,6 +51,7 @@ internal sealed class SoulEditor : Screen
     private string? _failure;
     private DispatcherTimer? _draftTimer;
     private bool _wired;
+    private UIElement? _hint;
 
     public SoulEditor(string profile, string botName)
     {
@@ -73,6 +74,10 @@ internal sealed class SoulEditor : Screen
         _edit = new Button { Content = "Edit" };
         _cancel = new Button { Content = "Cancel" };
         _save = new Button { Content = "Save" };
+        _text.TextChanged += (_, _) =>
+        {
+            if (_hint is not null) _hint.Visibility = _text.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
+        };
 
         // Empty and equal until the file has arrived: there is nothing to edit and no text to be
         // dirty against.
@@ -177,7 +182,7 @@ internal sealed class SoulEditor : Screen
             var doc = await Api.SoulAsync(profile, default);
             // _loading is cleared inside the same UI callback that shows the document, so the page
             // never sees neither state.
-            Host.Ui(() => { _loading = false; Show(doc); });
+            Host.Ui(() => { _loading = false; if (!_editing) Show(doc); });
         }
         catch (Exception e)
         {
@@ -490,6 +495,7 @@ internal sealed class SoulEditor : Screen
 
         // The hint is added only when the box is empty at build time. After that it is hidden or
         // shown as the text changes.
+        _hint = null;
         if (_text.Text.Length == 0)
         {
             // Empty → show the placeholder as a label over the box.
@@ -501,7 +507,7 @@ internal sealed class SoulEditor : Screen
             lay.Children.Add(hint);
 
             // Toggle it with the content it describes.
-            _text.TextChanged += (_, _) => hint.Visibility = _text.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
+            _hint = hint;
         }
 
         return lay;
