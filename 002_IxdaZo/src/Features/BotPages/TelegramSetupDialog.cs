@@ -46,6 +46,8 @@ internal static class TelegramSetupDialog
             InputScope = null,
         };
         AutomationProperties.SetAutomationId(typedIds, "telegram.user-id");
+        // The box outlives each rebuild, so only the latest Finish button listens to it.
+        TextChangedEventHandler? idsChanged = null;
 
         // Stays set for the rest of the dialog, so the open-failed line reappears on every later
         // Waiting render.
@@ -226,7 +228,10 @@ internal static class TelegramSetupDialog
                 if (ids is not null)
                     setup.Finish(ids);
             };
-            typedIds.TextChanged += (_, _) => finish.IsEnabled = TelegramSetup.UserIds(typedIds.Text) is not null;
+            if (idsChanged is not null)
+                typedIds.TextChanged -= idsChanged;
+            idsChanged = (_, _) => finish.IsEnabled = TelegramSetup.UserIds(typedIds.Text) is not null;
+            typedIds.TextChanged += idsChanged;
             body.Children.Add(finish);
         }
 
