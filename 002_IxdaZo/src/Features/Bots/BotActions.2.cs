@@ -611,13 +611,15 @@ public sealed class BotActions
 
         settings.Children.Add(Section("Organize"));
         var pinned = new ToggleSwitch { Header = "Pinned", IsOn = bot.Pinned };
-        // bot.Pinned is the value from when the card opened. The write happens only when the
-        // switch disagrees with it.
-        pinned.Toggled += (_, _) => { if (pinned.IsOn != bot.Pinned) Pin(bot, pinned.IsOn); };
+        var pinnedNow = bot.Pinned;
+        // pinnedNow starts as the value from when the card opened and follows each write. The
+        // write happens only when the switch disagrees with it.
+        pinned.Toggled += (_, _) => { if (pinned.IsOn != pinnedNow) { pinnedNow = pinned.IsOn; Pin(bot, pinnedNow); } };
         var shown = new ToggleSwitch { Header = "Show in Bots", IsOn = !bot.Hidden };
+        var hiddenNow = bot.Hidden;
         // The switch is inverted from Hidden, so equality here means the switch disagrees with the
         // stored state.
-        shown.Toggled += (_, _) => { if (shown.IsOn == bot.Hidden) Hide(bot, !shown.IsOn); };
+        shown.Toggled += (_, _) => { if (shown.IsOn == hiddenNow) { hiddenNow = !shown.IsOn; Hide(bot, hiddenNow); } };
         settings.Children.Add(pinned);
         settings.Children.Add(shown);
 
