@@ -655,13 +655,15 @@ public sealed class BotActions
         settings.Children.Add(Header("Organize"));
         // The switches apply as the user toggles them.
         var pinned = new ToggleSwitch { Header = "Pinned", IsOn = bot.Pinned };
-        // Saves only when the switch differs from bot.Pinned, which is the value read when the
-        // panel was built.
-        pinned.Toggled += (_, _) => { if (pinned.IsOn != bot.Pinned) _ = Pin(bot, pinned.IsOn); };
+        // Saves only when the switch differs from the last value this panel applied, which starts
+        // as bot.Pinned when the panel is built.
+        var pinnedNow = bot.Pinned;
+        pinned.Toggled += (_, _) => { if (pinned.IsOn != pinnedNow) { pinnedNow = pinned.IsOn; _ = Pin(bot, pinned.IsOn); } };
         var shown = new ToggleSwitch { Header = "Show in Bots", IsOn = !bot.Hidden };
         // Show in Bots is on when the bot isn't hidden, so IsOn equal to Hidden means the user
         // wants a change.
-        shown.Toggled += (_, _) => { if (shown.IsOn == bot.Hidden) _ = Hide(bot, !shown.IsOn); };
+        var hiddenNow = bot.Hidden;
+        shown.Toggled += (_, _) => { if (shown.IsOn == hiddenNow) { hiddenNow = !shown.IsOn; _ = Hide(bot, hiddenNow); } };
         settings.Children.Add(pinned);
         settings.Children.Add(shown);
         var current = PinnedSection.Current(Store.CurrentMeta(bot.Id));
@@ -676,7 +678,7 @@ public sealed class BotActions
         // it.
         none.Click += (_, _) => { Close(); _ = Move(bot, null); };
         sectionsMenu.Items.Add(none);
-        foreach (var section in Store.Device.Sections)
+        foreach (var section in Store.Device.Sections.Where(s => s.Id != "ixdazo-pinned"))
         {
             var item = new ToggleMenuFlyoutItem { Text = section.Name, IsChecked = section.Id == current };
             item.Click += (_, _) => { Close(); _ = Move(bot, section.Id); };
