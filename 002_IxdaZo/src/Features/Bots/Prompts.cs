@@ -35,8 +35,9 @@ namespace IxdaZo.Features.Bots
                 var reason = ex is BotWriteException named ? named.Reason : SessionStore.ReasonOf(ex);
                 // Retrying goes back through RunAsync, so the same token check and exception
                 // filter apply and a second refusal gets its own dialog.
-                await FailureAsync(root, title, reason, () => RunAsync(root, fallbackTitle, write, stop));
-                return false;
+                var retried = false;
+                await FailureAsync(root, title, reason, async () => { retried = await RunAsync(root, fallbackTitle, write, stop); });
+                return retried;
             }
         }
 
