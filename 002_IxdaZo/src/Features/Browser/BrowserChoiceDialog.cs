@@ -73,9 +73,6 @@ internal sealed partial class BrowserChoiceDialog
         {
             await content.ShowAsync();
         }
-        catch (Exception)
-        {
-        }
         finally
         {
             // Unsubscribes before cancelling, so a Changed raised by the cancellation can't queue
