@@ -21,7 +21,7 @@ public sealed class BrowserCloudSettingsDialog
     /// These popup bounds are cleared when the body is embedded in a pane.
     /// </summary>
     private readonly Grid _host = new() { MinWidth = 440, MaxWidth = 520 };
-    private readonly CancellationTokenSource _life = new();
+    private CancellationTokenSource _life = new();
 
     // The single active non-form surface shown inside the dialog.
     private PendingConfirm? _confirm;
@@ -45,8 +45,19 @@ public sealed class BrowserCloudSettingsDialog
         controller._host.MinWidth = 0;
         controller._host.MaxWidth = double.PositiveInfinity;
         model.Changed += controller.OnModelChanged;
-        // Each load is tied to _life, which Unloaded cancels.
-        controller._host.Loaded += (_, _) => model.LoadAsync(controller._life.Token);
+        // Each load is tied to _life, which Unloaded cancels; a later Loaded starts a fresh one.
+        controller._host.Loaded += (_, _) =>
+        {
+            if (controller._life.IsCancellationRequested)
+            {
+                controller._life.Dispose();
+                controller._life = new();
+            }
+            model.Changed -= controller.OnModelChanged;
+            model.Changed += controller.OnModelChanged;
+            controller.Rebuild();
+            model.LoadAsync(controller._life.Token);
+        };
         controller._host.Unloaded += (_, _) =>
         {
             model.Changed -= controller.OnModelChanged;
