@@ -127,7 +127,11 @@ internal sealed class BrowserStageView : Grid
         PointerCaptureLost += OnPointerLost;
         PointerWheelChanged += OnPointerWheelChanged;
         // Stops a bloom still running when the view leaves the tree.
-        Unloaded += (_, _) => _clickFlash?.Stop();
+        Unloaded += (_, _) =>
+        {
+            _clickFlash?.Stop();
+            _clickRing.Opacity = 0;
+        };
     }
 
     /// <summary>
@@ -212,6 +216,7 @@ internal sealed class BrowserStageView : Grid
         // transform and opacity.
         _clickFlash?.Stop();
         _clickFlash = null;
+        _clickRing.Opacity = 0;
 
         // Reduce-motion: no bloom.
         if (!AnimationsEnabled())
