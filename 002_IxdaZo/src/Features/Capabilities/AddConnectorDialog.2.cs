@@ -71,11 +71,14 @@ internal static class AddConnectorDialog
             // Taken before any await, so edits made during the request cannot change the name that
             // is reported.
             var name = draft.TrimmedName;
+            string? reason = null;
             try
             {
                 await api.McpAddAsync(name, draft.Config, draft.Bearer, model.Profile);
                 // The token is dropped from the draft once the service has taken it.
                 draft.Token = "";
+                added = name;
+                e.Cancel = false;
                 var reloaded = await api.ReloadMcpAsync();
                 // Its tools appear once this program is running: take the answer, so
                 // the card says so (PLAN.md §13m connectors 1.0.6).
@@ -83,8 +86,6 @@ internal static class AddConnectorDialog
                 // A false reload still means the connector was saved; the card explains when its
                 // tools appear.
                 if (!reloaded) model.ServersNotice = "Saved. Its tools load in new chats.";
-                added = name;
-                e.Cancel = false;
             }
             catch (Exception ex)
             {
@@ -92,12 +93,12 @@ internal static class AddConnectorDialog
                 // (PLAN.md §13p). Say it at the name, not on the card behind the
                 // dialog: that NOTICE meant "clicking again might help", which is not
                 // what happens once the field has been corrected.
-                var reason = ConnectorDraft.Reason(ex);
-                if (reason is not null) { nameNote.Text = reason; nameNote.Foreground = Kit.Critical; }
-                else refused.Add(name);
+                reason = added is null ? ConnectorDraft.Reason(ex) : null;
+                if (added is null && reason is null) refused.Add(name);
             }
             adding = false;
             if (added is null) Captions();   // to show why it was refused
+            if (reason is not null) { nameNote.Text = reason; nameNote.Foreground = Kit.Critical; }
             deferral.Complete();
         };
 
@@ -107,7 +108,7 @@ internal static class AddConnectorDialog
         {
             // Closing goes ahead without asking after a successful Add, when nothing was typed, or
             // once armed.
-            if (e.Result == ContentDialogResult.Primary || added is not null || !draft.HasContent || armed) return;
+            if (!adding && (e.Result == ContentDialogResult.Primary || added is not null || !draft.HasContent || armed)) return;
             // Losing what was typed with one misclick is not discretion, it is clutter
             // (PLAN.md §13j, 1.0.5). Cancel only disarms: the second press is Discard.
             if (adding) { e.Cancel = true; return; }
@@ -263,9 +264,9 @@ internal static class AddConnectorDialog
                 remove.Click += (_, _) => { list.Remove(pair); Refresh(); };
                 Grid.SetColumn(remove, 2);
                 grid.Children.Add(remove);
-                // Every time a key loses focus the whole form is rebuilt, so the value becomes a
-                // PasswordBox once the key matches.
-                key.LostFocus += (_, _) => Refresh();   // hide the value once its key is settled as a secret
+                // When a key loses focus and its match no longer fits the value's box, the whole form
+                // is rebuilt, so the value becomes a PasswordBox once the key matches.
+                key.LostFocus += (_, _) => { if ((value is PasswordBox) != (secretValues && McpEntryMask.SECRET_KEY.IsMatch(pair.Key))) Refresh(); };   // hide the value once its key is settled as a secret
                 form.Children.Add(grid);
             }
             form.Children.Add(Kit.Link("+ " + add, () => { list.Add(new ConnectorDraft.Pair()); Refresh(); }));
