@@ -585,12 +585,24 @@ public static class AddOnUpdateDialog
                     AddOnReminder.Update(loadedVersion, card.To);
                 }
             }
-            catch (Exception)
+            catch (OperationCanceledException) { return; }
+            catch (Exception ex)
             {
+                AppLog.Note("plugins", "addon verify failed: " + CapabilitiesWords.Detail(ex));
+                UiStep(() =>
+                {
+                    steps[3].State = StepState.Failed;
+                    steps[3].Detail = null;
+                    endTitle = "Couldn’t Check " + title;
+                    endReason = "Taltedex didn’t answer while checking the add-on loaded. Try again in a moment.";
+                    phase = Phase.Failed;
+                    Render();
+                });
+                return;
             }
 
-            // Verification errors were swallowed above, so a failed read leaves the card's target
-            // as it was and the step still ends Done.
+            // A failed read ends above in the Failed phase, so the step only ends Done once the
+            // reads succeeded.
             UiStep(() =>
             {
                 /* Show the version Taltedex reports now, when it's a valid one. */
