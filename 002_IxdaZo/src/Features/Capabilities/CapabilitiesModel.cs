@@ -199,7 +199,7 @@ internal sealed class CapabilitiesModel
 		SkillsNotice = null; ServersNotice = null; PluginNotice = null;
 		RefreshFailed = false;
 		HubQuery = null; HubResults = null; HubError = null; HubInstalled = [];
-		HubUnsupported = false;
+		HubUnsupported = false; HubSearching = false;
 		// Every stamp goes, so the Load below fetches each list for the new profile instead of
 		// trusting the freshness window.
 		_loadedAt.Clear();
