@@ -16,8 +16,8 @@ using IxdaZo.Services;
 internal static class CapabilitiesServices
 {
     /// <summary>
-    /// At most one sweep loop runs at a time: Sweep returns at once while this source is live, and
-    /// Use cancels it so the next client can start its own.
+    /// At most one sweep loop runs at a time: Sweep cancels the running loop before it starts its
+    /// own, and Use cancels it so the next client can start its own.
     /// </summary>
     static CancellationTokenSource _sweep;
 
@@ -173,10 +173,12 @@ internal static class CapabilitiesServices
     static void Sweep()
     {
         IReadOnlyList<Bot> bots = Client?.Bots;
-        if (bots is null || Api is not { } api || _sweep is { IsCancellationRequested: false })
+        if (bots is null || Api is not { } api)
         {
             return;
         }
+
+        _sweep?.Cancel();
 
         // The loop keeps its own source, so it keeps checking its own cancellation after _sweep is
         // replaced.
