@@ -174,7 +174,10 @@ internal sealed class ConnectorScreen : Screen
             _redacted = Entry != null && McpToolFilter.LooksRedacted(Entry);
             ApplyRules();
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            Kit.Fail(Root, "Couldn’t Read " + Name, McpEntryMask.Phone.Text(CapabilitiesWords.Detail(ex)));
+        }
         Render();
     }
 
