@@ -219,7 +219,7 @@ static class Kit
         sw.Loaded += (_, _) => ready = true;
         // Toggled events raised before the switch has loaded are dropped through the ready flag,
         // so only user flips after load reach the callback.
-        sw.Toggled += (_, _) => { if (ready && sw.IsOn != on) changed(sw.IsOn); };
+        sw.Toggled += (_, _) => { if (ready && sw.IsOn != on) { on = sw.IsOn; changed(on); } };
         return sw;
     }
 
