@@ -18,10 +18,10 @@ internal sealed class PluginCatalogEntryScreen : Screen
 	CapabilitiesModel dto;
 	PluginCatalogEntry dtp;
 	/// <summary>
-	/// The profile this screen was opened for. Installs always target it, even if the shared model
-	/// later switches profile.
+	/// The profile this screen installs for, set when opened and when the bot row picks another.
+	/// Installs always target it, even if the shared model later switches profile.
 	/// </summary>
-	readonly string _profile;
+	string _profile;
 	bool _installing, _uncertain, _expanded;
 	string? _error;
 
@@ -107,12 +107,16 @@ internal sealed class PluginCatalogEntryScreen : Screen
 				// A timeout may still finish on the gateway. Block retries, then reload after 30
 				// seconds and clear the flag.
 				_uncertain = true;
-				_ = Task.Delay(TimeSpan.FromSeconds(30)).ContinueWith(async _ =>
+				_ = ((Func<Task>)(async () =>
 				{
-					await dto.ReloadPlugins();
-					_uncertain = false;
-					Render();
-				});
+					await Task.Delay(TimeSpan.FromSeconds(30));
+					try { await dto.ReloadPlugins(); }
+					finally
+					{
+						_uncertain = false;
+						Render();
+					}
+				}))();
 			}
 			else _error = new string(McpEntryMask.Phone.Text(detail).Take(600).ToArray());
 		}
@@ -173,7 +177,7 @@ internal sealed class PluginCatalogEntryScreen : Screen
 
 		var action = new StackPanel { Spacing = 10, Margin = new Thickness(0, 0, 0, 18) };
 		if (CapabilitiesServices.Bots().Count > 1)
-			action.Children.Add(BotRow.Make(dto.Profile, includeAll: false, changed: p => { dto.SetProfile(p); Render(); }));
+			action.Children.Add(BotRow.Make(dto.Profile, includeAll: false, changed: p => { dto.SetProfile(p); _profile = p; Render(); }));
 		if (Installed is not null)
 		{
 			action.Children.Add(Kit.Text($"✓ Installed for {dto.BotName}", 13, secondary: false, semibold: true, wrap: true, tone: Kit.Success).Also(t => t.HorizontalAlignment = HorizontalAlignment.Center));
@@ -211,7 +215,8 @@ internal sealed class PluginCatalogEntryScreen : Screen
 			var rows = new List<UIElement>();
 			if (dtp.Disclosure is { } d)
 				rows.Add(Kit.Plain(d, divider: false));
-			page.Children.Add(Kit.Section("What It Shares", rows, "From the plugin’s catalog listing, which Quavavan checks."));
+			if (rows.Count > 0)
+				page.Children.Add(Kit.Section("What It Shares", rows, "From the plugin’s catalog listing, which Quavavan checks."));
 		}
 
 		// Other plugins from the same maintainer.
