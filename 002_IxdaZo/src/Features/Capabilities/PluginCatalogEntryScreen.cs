@@ -157,7 +157,14 @@ sealed class PluginCatalogEntryScreen : Screen
 			if (ex is GatewayException { RpcCode: 4090 }
 				|| detail.Contains("already installed", StringComparison.OrdinalIgnoreCase))
 			{
-				await _model.ReloadPlugins();
+				try
+				{
+					await _model.ReloadPlugins();
+				}
+				catch (Exception)
+				{
+					// no reload no state
+				}
 				if (Installed == null)
 				{
 					_error = $"{_entry.Title} is already on the computer running Taltedex for {_model.BotName}. Open Plugins to turn it on.";
@@ -314,14 +321,15 @@ sealed class PluginCatalogEntryScreen : Screen
 
 		var getIt = new StackPanel { Spacing = 10, Margin = new Thickness(0, 0, 0, 18) };
 		// The picker appears only with more than one bot. Choosing one changes the model's
-		// profile; Installed then returns null here, because _profile keeps the profile the page
+		// profile and reopens this page for it, because _profile keeps the profile the page
 		// opened with.
 		if (CapabilitiesServices.Bots().Count > 1)
 		{
 			getIt.Children.Add(BotRow.Make(_model.Profile, false, p =>
 			{
 				_model.SetProfile(p);
-				Render();
+				Pop();
+				Push(new PluginCatalogEntryScreen(_model, _entry));
 			}));
 		}
 		if (Installed != null)
