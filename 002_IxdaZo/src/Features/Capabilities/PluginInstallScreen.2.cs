@@ -66,7 +66,7 @@ internal sealed class PluginInstallScreen : Screen
             if ((ex is GatewayException { RpcCode: 4090 }) || d.Contains("already installed", StringComparison.OrdinalIgnoreCase))
             { _already = id + " is already installed. Turn on Replace If Already Installed to install it again."; }
             else if (d.Contains("timed out", StringComparison.OrdinalIgnoreCase) || d.Contains("took too long", StringComparison.OrdinalIgnoreCase))
-            { _uncertain = true; _lockedUntil = DateTimeOffset.UtcNow.AddSeconds(30); _ = Task.Delay(TimeSpan.FromSeconds(30)).ContinueWith(_ => { _lockedUntil = null; Render(); }); }
+            { _uncertain = true; _lockedUntil = DateTimeOffset.UtcNow.AddSeconds(30); _ = Task.Delay(TimeSpan.FromSeconds(30)).ContinueWith(_ => { _lockedUntil = null; Render(); }, TaskScheduler.FromCurrentSynchronizationContext()); }
             else Kit.Fail(Root, "Couldn’t Install Plugin", new string(McpEntryMask.Phone.Text(d).Take(600).ToArray()));
         }
         finally { _installing = false; Running = false; Render(); }
