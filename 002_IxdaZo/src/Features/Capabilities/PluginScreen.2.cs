@@ -204,10 +204,15 @@ internal sealed class PluginScreen(CapabilitiesModel model, PluginInfo plugin) :
       var result = await api.PluginAsync(new PluginAction.Update(plugin.Name), _profile);
       // The first call asks without consent; the update is only repeated with consent if the user
       // agrees to the listed changes.
-      if (result.ConsentRequired
-          && await Kit.Confirm(Root, "Update " + plugin.Name + "?",
-              string.Join("\n", result.DeltaLines), "Update", destructive: false))
+      if (result.ConsentRequired) {
+        if (!await Kit.Confirm(Root, "Update " + plugin.Name + "?",
+              string.Join("\n", result.DeltaLines), "Update", destructive: false)) {
+          _busy = false;
+          Render();
+          return;
+        }
         result = await api.PluginAsync(new PluginAction.Update(plugin.Name, Consent: true), _profile);
+      }
       if (result.ScanBlocked)
         Kit.Fail(Root, "Couldn’t Update " + plugin.Name,
             string.Join("\n", new[] {
