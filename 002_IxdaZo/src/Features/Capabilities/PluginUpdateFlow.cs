@@ -124,7 +124,11 @@ namespace IxdaZo.Features.Capabilities
                 string packages = PluginUpdateWords.PackagesIn(exception.Message);
                 // Only an rpc gateway error whose message passes IsForComputer comes here. Every
                 // other exception reaches the general catch below.
-                await HandlePythonPackagesAsync(root, model, api, profile, plugin, packages, accepted, forced, acceptedLines);
+                try { await HandlePythonPackagesAsync(root, model, api, profile, plugin, packages, accepted, forced, acceptedLines); }
+                catch (Exception error)
+                {
+                    Kit.Fail(root, PluginUpdateWords.Couldnt(new[] { plugin.Name }), McpEntryMask.Phone.Text(CapabilitiesWords.Detail(error)));
+                }
             }
             catch (Exception error)
             {
@@ -156,7 +160,7 @@ namespace IxdaZo.Features.Capabilities
             if (!profiles.Contains(model.Profile)) profiles.Insert(0, model.Profile);
 
             // The token is shared by the progress dialog and the check loop, and closing the
-            // dialog cancels it.
+            // dialog before the check ends cancels it.
             using var cts = new CancellationTokenSource();
             var progressDialog = new ContentDialog
             {
@@ -167,7 +171,8 @@ namespace IxdaZo.Features.Capabilities
             };
             // The Closed handler can run after the using block has disposed the source, so
             // ObjectDisposedException is ignored.
-            progressDialog.Closed += (_, _) => { try { cts.Cancel(); } catch (ObjectDisposedException) { } };
+            bool checkEnded = false;
+            progressDialog.Closed += (_, _) => { if (checkEnded) return; try { cts.Cancel(); } catch (ObjectDisposedException) { } };
 
             // Holds an entry only for each profile whose list came back. A profile that failed is
             // absent, so it contributes nothing to update.
@@ -221,7 +226,7 @@ namespace IxdaZo.Features.Capabilities
                     {
                         progressDialog.DispatcherQueue?.TryEnqueue(() =>
                         {
-                            finished = true;
+                            finished = true; checkEnded = true;
                             if (opened) { try { progressDialog.Hide(); } catch (Exception) { } }
                         });
                     }
