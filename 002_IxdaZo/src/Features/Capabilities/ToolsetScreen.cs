@@ -170,11 +170,18 @@ internal sealed partial class ToolsetScreen : Screen
 
         try
         {
-            _models = await api.ToolModelsAsync(_toolset.Name, p.Name, _profile);
+            var read = await api.ToolModelsAsync(_toolset.Name, p.Name, _profile);
+            if (Expanded?.Name == p.Name)
+            {
+                _models = read;
+            }
         }
         catch (Exception)
         {
-            _models = null;
+            if (Expanded?.Name == p.Name)
+            {
+                _models = null;
+            }
         }
     }
 
