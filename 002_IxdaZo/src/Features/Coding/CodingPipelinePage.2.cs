@@ -204,6 +204,7 @@ public sealed class CodingPipelinePage : Page, IKeyRefreshing
                                 Archived = r.Archived,
                                 Model = r.Model,
                                 MessageCount = r.MessageCount,
+                                Cwd = r.Cwd,
                             })
                             .Where(s => MatchesProject(s, projectRoot))
                             .ToList();
