@@ -101,8 +101,8 @@ public sealed class ProjectRepositoryPage : Page
         {
             // "Other folder" is selected when the project has no root folder, or when the linked
             // path differs from the root after normalization, compared case-insensitively.
-            _useOtherFolder = !string.IsNullOrEmpty(projectPath)
-                              && !string.Equals(RepoPathHelpers.NormalizeFolderPath(repo.Path),
+            _useOtherFolder = string.IsNullOrEmpty(projectPath)
+                              || !string.Equals(RepoPathHelpers.NormalizeFolderPath(repo.Path),
                                   projectPath, StringComparison.OrdinalIgnoreCase);
             _otherFolder = repo.Path;
             _mainBranch = string.IsNullOrWhiteSpace(repo.Main) ? "main" : repo.Main;
