@@ -242,7 +242,7 @@ public sealed class ProjectRepositoryPage : Page
                 ? "main"
                 : repo.Main;
             // An empty result here makes Render tick "The Folder’s Own" row.
-            _publicRepo = !repo.Mirror && string.IsNullOrWhiteSpace(repo.PublicRepo)
+            _publicRepo = !repo.Mirror || string.IsNullOrWhiteSpace(repo.PublicRepo)
                 ? ""
                 : repo.PublicRepo ?? "";
         }
