@@ -143,9 +143,15 @@ public sealed class PullRequestCardView : UserControl
         // Any change to the draft comments rebuilds the whole card, which keeps the per-file note
         // counts and the send-review row current.
         _comments.Changed += OnCommentsChanged;
-        // The handler is attached only in the constructor, so after Unloaded the card no longer
-        // re-renders on comment changes, even if it is loaded again.
+        // The handler is detached on Unloaded and attached again on Loaded, and the card re-renders
+        // then to pick up any changes made while it was unloaded.
         Unloaded += (_, _) => _comments.Changed -= OnCommentsChanged;
+        Loaded += (_, _) =>
+        {
+            _comments.Changed -= OnCommentsChanged;
+            _comments.Changed += OnCommentsChanged;
+            Render();
+        };
         Render();
     }
 
