@@ -214,7 +214,7 @@ internal sealed class ComposerController : IModelSwitchUi
         if (_editingId is not null)
         {
             // Save changes; empty removes the message.
-            if (word.Length > 0) SaveEdit(word);
+            SaveEdit(word);
             return false;
         }
         // When the memo sends, the typed text is not sent by this call.
@@ -623,6 +623,8 @@ internal sealed class ComposerController : IModelSwitchUi
         var id = _editingId;
         if (id is null) return;
         EndEditStrip();
+        // Empty text discards the message; the save below then finds it gone.
+        if (text.Length == 0) _c.Queue.Discard(id);
         var removed = _c.Queue.SaveEdit(id, text);
         // A save that removed the message brings the draft back as it was. Otherwise
         // QueueWords.EditedField chooses from the saved text and the draft.
