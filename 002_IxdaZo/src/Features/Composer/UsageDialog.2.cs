@@ -49,7 +49,6 @@ internal static class UsageDialog
                 // the dialog reopens and asks again.
                 page.Children.Add(Ui.Text(
                     failure is not null ? "Couldn’t read your plans." : "Checking your plans…", 13, true, wrap: true));
-                return;
             }
             else
             {
