@@ -209,7 +209,7 @@ internal static class UsageDialog
                 Content = new TextBlock
                 {
                     Text = reportText ?? (report is UsageRead<IReadOnlyDictionary<string, UsageBalance>>.Failed f
-                        ? f.Why : "Checking…"),
+                        ? f.Why : c.Offline ? "Unavailable while offline." : "Checking…"),
                     FontFamily = Ui.Res<Microsoft.UI.Xaml.Media.FontFamily>("CodeFont"),
                     FontSize = 12,
                     TextWrapping = TextWrapping.Wrap,
