@@ -327,9 +327,8 @@ internal sealed class ComposioModel : IDisposable
         {
             return;
         }
-        // Keeps the last eight in ordinal id order, not the eight most recent; with nine ids the
-        // ordinally smallest is dropped.
-        ComposioLocalCache.WriteStringSet(MultiKey, known.OrderBy(x => x, StringComparer.Ordinal).TakeLast(8));
+        // Keeps at most eight: the new id always, plus the last seven others in ordinal id order.
+        ComposioLocalCache.WriteStringSet(MultiKey, known.Where(x => x != made.Id).OrderBy(x => x, StringComparer.Ordinal).TakeLast(7).Append(made.Id));
     }
 
     /// <summary>
@@ -390,8 +389,8 @@ internal sealed class ComposioModel : IDisposable
             ConnectLink link;
             try
             {
-                // Only ComposioException becomes an outcome here; any other exception leaves the
-                // method, with the finally block still resetting the phase.
+                // Only ComposioException and cancellation become outcomes here; any other
+                // exception leaves the method, with the finally block still resetting the phase.
                 link = await _client.LinkAsync(sessionId, slug, alias, null, cts.Token);
             }
             catch (ComposioException e)
@@ -401,6 +400,11 @@ internal sealed class ComposioModel : IDisposable
                 ConnectOutcome = ComposioSignIn.IsOwnAppRefusal(e)
                     ? new ComposioConnectOutcome.NeedsOwnApp()
                     : new ComposioConnectOutcome.Failed(e.Message);
+                return;
+            }
+            catch (OperationCanceledException)
+            {
+                ConnectOutcome = new ComposioConnectOutcome.Unfinished();
                 return;
             }
 
@@ -1034,6 +1038,9 @@ internal sealed class ComposioModel : IDisposable
         var states = BotStates != null
             ? new Dictionary<string, ComposioBotState>(BotStates, StringComparer.Ordinal)
             : new Dictionary<string, ComposioBotState>(StringComparer.Ordinal);
+        var before = BotStates != null
+            ? new Dictionary<string, ComposioBotState>(BotStates, StringComparer.Ordinal)
+            : null;
         var ids = Bots.Select(b => b.Name).ToList();
         // Three bots are read at a time.
         for (var start = 0; start < ids.Count; start += 3)
@@ -1061,6 +1068,17 @@ internal sealed class ComposioModel : IDisposable
                 if (on is { } value && (value || states.GetValueOrDefault(id) is not ComposioBotState.Failed))
                 {
                     states[id] = value ? new ComposioBotState.On() : new ComposioBotState.Off();
+                }
+            }
+        }
+        // States recorded by a toggle while this reload ran are kept over the readings above.
+        if (BotStates != null)
+        {
+            foreach (var (id, state) in BotStates)
+            {
+                if (!ReferenceEquals(state, before?.GetValueOrDefault(id)))
+                {
+                    states[id] = state;
                 }
             }
         }
