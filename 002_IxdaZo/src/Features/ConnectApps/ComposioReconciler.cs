@@ -46,6 +46,7 @@ namespace IxdaZo.Features.ConnectApps
         private int _tries;
         private DateTimeOffset? _retryAt;
         private DateTimeOffset? _changedAt;
+        private readonly object _retryLock = new object();
 
         public void Start(TaltedexClient client)
         {
@@ -55,8 +56,7 @@ namespace IxdaZo.Features.ConnectApps
             if (client == null) return;
             _account = client.AccountId;
             _hasKey = ConnectAppsFeature.KeyStore.Status(_account).Saved;
-            _tries = 0;
-            _retryAt = null;
+            lock (_retryLock) { _tries = 0; _retryAt = null; }
             _rosterCount = -1;
             _changedAt = DateTimeOffset.UtcNow;
             var cts = new CancellationTokenSource();
@@ -74,12 +74,12 @@ namespace IxdaZo.Features.ConnectApps
         public void KeySaved()
         {
             _hasKey = true;
-            _retryAt = null;
-            _tries = 0;
+            lock (_retryLock) { _retryAt = null; _tries = 0; }
         }
 
         private async Task RunLoopAsync(TaltedexClient client, CancellationToken ct)
         {
+            var account = _account;
             while (!ct.IsCancellationRequested)
             {
                 try { await Task.Delay(TimeSpan.FromSeconds(2), ct).ConfigureAwait(false); }
@@ -100,16 +100,17 @@ namespace IxdaZo.Features.ConnectApps
                 }
                 var ids = bots.Select(b => b.Name).ToList();
                 var verified = ComposioLocalCache.PrunedVerified(
-                    ComposioLocalCache.ReadStringSet(ComposioLocalCache.VerifiedKey(_account)), ids);
+                    ComposioLocalCache.ReadStringSet(ComposioLocalCache.VerifiedKey(account)), ids);
                 // The pruned set is written back on every pass, even when no bot is missing.
-                ComposioLocalCache.WriteStringSet(ComposioLocalCache.VerifiedKey(_account), verified);
+                ComposioLocalCache.WriteStringSet(ComposioLocalCache.VerifiedKey(account), verified);
                 var missing = ids.Where(id => !verified.Contains(id)).ToList();
                 if (missing.Count == 0) continue;
 
                 // Let a roster change settle before deciding anything is missing.
                 if (_changedAt is { } changed && DateTimeOffset.UtcNow - changed < TimeSpan.FromSeconds(2)) continue;
                 // Honour the back-off after a failed attempt.
-                if (_retryAt is { } retryAt && DateTimeOffset.UtcNow < retryAt) continue;
+                DateTimeOffset? retryAtNow; lock (_retryLock) retryAtNow = _retryAt;
+                if (retryAtNow is { } retryAt && DateTimeOffset.UtcNow < retryAt) continue;
                 // Five failures wait 30, 60, 120, 240 and 480 seconds; after the sixth, attempts
                 // stop.
                 if (_tries >= 6 || !_hasKey) continue;
@@ -124,13 +125,13 @@ namespace IxdaZo.Features.ConnectApps
                     {
                         // Not recorded yet; not a failure, just come back later.
                         _changedAt = null;
-                        _retryAt = DateTimeOffset.UtcNow.AddSeconds(60);
+                        lock (_retryLock) _retryAt = DateTimeOffset.UtcNow.AddSeconds(60);
                         continue;
                     }
 
-                    string secret = ConnectAppsFeature.KeyStore.ReadKey(_account);
+                    string secret = ConnectAppsFeature.KeyStore.ReadKey(account);
                     if (string.IsNullOrEmpty(secret)) { BackOff(); continue; }
-                    using (var composio = new ComposioClient(ConnectAppsFeature.KeyStore, _account))
+                    using (var composio = new ComposioClient(ConnectAppsFeature.KeyStore, account))
                     {
                         var session = await composio.ReadSessionAsync(record.SessionId, ct).ConfigureAwait(false);
                         // done starts with the already verified names, so the merge below keeps
@@ -151,18 +152,18 @@ namespace IxdaZo.Features.ConnectApps
                                         await gateway.TurnOnAsync(profile, secret, session.McpUrl, ct).ConfigureAwait(false);
                                     done.Add(profile);
                                 }
-                                catch (Exception) { failed = true; }
+                                catch (Exception) when (!ct.IsCancellationRequested) { failed = true; }
                             }
                         }
                         // The cache is read again here, so the union uses its current contents
                         // rather than the copy taken at the start of the pass.
-                        var merged = ComposioLocalCache.ReadStringSet(ComposioLocalCache.VerifiedKey(_account));
+                        var merged = ComposioLocalCache.ReadStringSet(ComposioLocalCache.VerifiedKey(account));
                         merged.UnionWith(done);
-                        ComposioLocalCache.WriteStringSet(ComposioLocalCache.VerifiedKey(_account), merged);
+                        ComposioLocalCache.WriteStringSet(ComposioLocalCache.VerifiedKey(account), merged);
                         // One failed bot backs off the whole pass, but bots that succeeded are
                         // already saved and are skipped next time.
                         if (failed) { BackOff(); continue; }
-                        _tries = 0; _retryAt = null;
+                        lock (_retryLock) { _tries = 0; _retryAt = null; }
                     }
                 }
                 catch (OperationCanceledException) { break; }
@@ -172,10 +173,13 @@ namespace IxdaZo.Features.ConnectApps
 
         private void BackOff()
         {
-            _tries++;
-            // The delay doubles with each try: _tries 1 gives 30 s, 2 gives 60 s, and 3 gives 120
-            // s.
-            _retryAt = DateTimeOffset.UtcNow.AddSeconds(30 * Math.Pow(2, _tries - 1));
+            lock (_retryLock)
+            {
+                _tries++;
+                // The delay doubles with each try: _tries 1 gives 30 s, 2 gives 60 s, and 3 gives
+                // 120 s.
+                _retryAt = DateTimeOffset.UtcNow.AddSeconds(30 * Math.Pow(2, _tries - 1));
+            }
         }
     }
 }
