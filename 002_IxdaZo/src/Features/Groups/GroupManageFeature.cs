@@ -401,9 +401,16 @@ public static class GroupManageFeature
             };
             // SelectedItem is set above before this handler is attached, so loading the current
             // mode doesn't send it back.
-            combo.SelectionChanged += (_, _) =>
+            var stored = current;
+            combo.SelectionChanged += async (_, _) =>
             {
-                if (combo.SelectedItem is string mode) _ = api.SetApprovalModeAsync(profile, mode);
+                if (combo.SelectedItem is not string mode || mode == stored) return;
+                try { await api.SetApprovalModeAsync(profile, mode); stored = mode; }
+                catch (Exception e)
+                {
+                    AppLog.Note("groups", $"approval mode update failed: {e.Message}");
+                    combo.SelectedItem = stored;
+                }
             };
             body.Children.Add(combo);
         }
