@@ -151,6 +151,7 @@ public sealed class AnimatedHeadFace : Grid
             // unchanged.
             _drawnKey = "";
             RebuildLayers();
+            _samples = null;
             SyncMood();
         }
     }
@@ -233,6 +234,7 @@ public sealed class AnimatedHeadFace : Grid
         _isLoaded = false;
         BotMoods.Shared.Changed -= OnMoodChanged;
         StopRendering();
+        _activeMood = null;
     }
 
     private void OnMoodChanged(string profile)
