@@ -185,6 +185,7 @@ public sealed class CommandCenterModel
         Client.Rpc.StateChanged += OnState;
         Client.Rpc.Reconnected += OnReconnected;
         TaltedexUpdateCenter.Shared.Changed += OnUpdateCenter;
+        OnState(Client.Rpc.State);
         if (_appeared)
         {
             return;
@@ -258,7 +259,7 @@ public sealed class CommandCenterModel
                 {
                     StatusLoad = new Load.Loading();
                     Changed?.Invoke();
-                    await CheckUpdateAsync(false);
+                    _ = CheckUpdateAsync(false);
                 }
                 await LoadStatusAsync();
             }
