@@ -35,6 +35,7 @@ internal static class NewTileDialog
         // With no XamlRoot there is nowhere to show a dialog, so the method returns null without
         // building anything.
         if (root is null) return null;
+        show ??= static d => d.ShowAsync().AsTask();
 
         // Bots named "default" sort to the front; OrderBy is stable, so the other bots keep their
         // given order.
@@ -45,7 +46,7 @@ internal static class NewTileDialog
         TileSize selectedSize = TileSize.Small;
         TileScheduleChoice selectedSchedule = TileScheduleChoice.Auto;
         // The current page is used only if it exists in pages; otherwise the tile targets "main".
-        string selectedPageId = pages!.Any(p => p.Id == currentPageId) ? currentPageId! : "main";
+        string selectedPageId = pages?.Any(p => p.Id == currentPageId) == true ? currentPageId! : "main";
 
         var dialog = new ContentDialog
         {
@@ -286,7 +287,7 @@ internal static class NewTileDialog
         ComboBox? pageCombo = null;
         // The page picker appears only when there is more than one page. With a single page,
         // selectedPageId keeps the value chosen at the start.
-        if (pages!.Count > 1)
+        if (pages is { Count: > 1 })
         {
             pageCombo = new ComboBox { Header = "Page" };
             pageCombo.HorizontalAlignment = HorizontalAlignment.Stretch;
