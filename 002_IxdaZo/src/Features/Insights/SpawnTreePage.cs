@@ -243,7 +243,17 @@ public sealed partial class SpawnTreePage : InsightsPage
                 if (changed) OnUi(Render);
             } while (_again && !ct.IsCancellationRequested);
         }
-        finally { _reading = false; }
+        finally
+        {
+            _reading = false;
+            // A request left pending by a cancelled pass wakes the current poll loop instead of
+            // waiting out its interval.
+            if (_again)
+            {
+                _again = false;
+                if (_kick.CurrentCount == 0) _kick.Release();
+            }
+        }
     }
 
     private static async Task<IReadOnlyList<Bot>> SafeBots(TaltedexClient client, CancellationToken ct)
