@@ -125,6 +125,7 @@ namespace IxdaZo.Features.Insights
             // Detaches from the global Rendering event so it does not keep running after the
             // control is unloaded.
             Unloaded += (_, _) => StopRendering();
+            Loaded += (_, _) => { if (_moving || _appearing) StartRendering(); };
         }
 
         /// <summary>
