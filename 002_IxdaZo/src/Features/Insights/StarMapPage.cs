@@ -248,6 +248,7 @@ public sealed class StarMapPage : InsightsPage, IKeyRefreshing {
     /// loaded at the same profile, so the graph reads memoize rather
     /// than trusting they ran first (plan 0019c §10.3).</summary>
     async Task StartAsync(Taltedex.Core.TaltedexClient client) {
+        var before = _profile;
         try {
             // Uses the client's bot list when it already has one, and queries only otherwise.
             var bots = client.Bots ?? await client.BotsAsync();
@@ -257,7 +258,15 @@ public sealed class StarMapPage : InsightsPage, IKeyRefreshing {
             _profile = "default";
         }
         // A retry may already have loaded a graph while the bot query ran. In that case a render
-        // is enough to show the picker, and no second read is issued.
+        // is enough to show the picker, and no second read is issued, unless the picker settled
+        // on a different profile, whose graph is then read in place of the held one.
+        if (_graph != null && _profile != before) {
+            _refreshFailedShown = false;
+            _graph = null;
+            _nodes = new Dictionary<string, StarMapNode>();
+            _shown = new StarMapShown();
+            _phase = Phase.Loading;
+        }
         if (_graph == null) Load(); else Render();
     }
 
