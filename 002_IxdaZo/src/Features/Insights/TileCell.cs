@@ -406,12 +406,13 @@ public sealed class TileCell : Microsoft.UI.Xaml.Controls.Grid
                 _pictureContent.Children.Add(_web);
                 // Not awaited: the card shows the empty WebView2 at once and the page arrives when
                 // it is ready.
+                _shownHtml = carried;
                 _ = StartWeb(_web, carried, dark);
             }
-            else if (_shownHtml != carried && _web.CoreWebView2 is not null)
+            else if (_shownHtml != carried)
             {
                 _shownHtml = carried;
-                TileWeb.Show(_web, carried);
+                if (_web.CoreWebView2 is not null) TileWeb.Show(_web, carried);
             }
             // Reapplied on every call, because the entry can turn live or stop being live while
             // the same WebView2 stays.
@@ -435,7 +436,7 @@ public sealed class TileCell : Microsoft.UI.Xaml.Controls.Grid
                 // Decoding at 480 wide, with no height set, keeps the aspect ratio and bounds the
                 // memory a large embedded image takes.
                 bitmap = new BitmapImage { DecodePixelWidth = 480 };
-                _ = SetSource(bitmap, embedded);
+                _ = SetSourceOrFail(bitmap, embedded);
             }
 
             // With neither a URL nor bytes, the card falls through to the symbol.
@@ -502,6 +503,22 @@ public sealed class TileCell : Microsoft.UI.Xaml.Controls.Grid
         catch (Exception ex) when (ex is COMException || ex is ArgumentException) { /* unreadable: the symbol stays */ }
     }
 
+    async Task SetSourceOrFail(BitmapImage bitmap, byte[] bytes)
+    {
+        await SetSource(bitmap, bytes);
+        // Nothing decoded: the failure symbol replaces the empty image, if that image is still shown.
+        if (bitmap.PixelWidth > 0) return;
+        var shown = _pictureContent.Children.Count == 1 ? _pictureContent.Children[0] as Image : null;
+        if (!ReferenceEquals(shown?.Source, bitmap)) return;
+        _pictureContent.Children.Clear();
+        _pictureContent.Children.Add(new FontIcon
+        {
+            Glyph = Glyph(Pin, true), FontSize = _view == TilesView.List ? 18 : 26,
+            Foreground = Kit.Brush("TextFillColorTertiaryBrush"),
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
+        });
+    }
+
     async Task StartWeb(WebView2 web, string html, bool dark)
     {
         if (!await TileWeb.PrepareAsync(web, dark, talks: true, inTile: true)) return;
@@ -514,17 +531,17 @@ public sealed class TileCell : Microsoft.UI.Xaml.Controls.Grid
             // Messages TileWeb.Read cannot make sense of come back null and are not raised.
             if (message is not null) WebMessage?.Invoke(this, message, web);
         };
-        _shownHtml = html;
-        TileWeb.Show(web, html);
+        TileWeb.Show(web, _shownHtml);
     }
 
     /// <summary>A running instruction put a new page on the card — same WebView2, new document.</summary>
     public void Reload(string html)
     {
-        // This does nothing before the WebView2 has started and for the document already shown.
-        if (_web?.CoreWebView2 is null || html == _shownHtml) return;
+        // This does nothing for the document already shown. Before the WebView2 has started, StartWeb
+        // shows the document noted here.
+        if (_web is null || html == _shownHtml) return;
         _shownHtml = html;
-        TileWeb.Show(_web, html);
+        if (_web.CoreWebView2 is not null) TileWeb.Show(_web, html);
     }
 
     public bool HasWeb => _web is not null;
