@@ -228,10 +228,10 @@ public sealed class TileViewer : Grid
                         _themeKey = TileWeb.ThemeKey(dark);
                         if (!await TileWeb.PrepareAsync(wv, dark, talks: true, inTile: false))
                         {
-                            // The WebView is closed only when it has been orphaned; if it is still
-                            // current it stays in the body with no content.
-                            if (_closed || !ReferenceEquals(_web, wv)) try { wv.Close(); } catch { }
-                            return;
+                            // The WebView is closed here only when it has been orphaned; if it is
+                            // still current the error path below drops it and offers a retry.
+                            if (_closed || !ReferenceEquals(_web, wv)) { try { wv.Close(); } catch { } return; }
+                            throw new System.Runtime.InteropServices.COMException("WebView preparation failed.");
                         }
                         // Close or the error path may have run CloseWeb during PrepareAsync,
                         // leaving this control stale.
