@@ -76,6 +76,10 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
             // A gateway failure becomes a toast instead of escaping the async void handler.
             Toast("Couldn’t Update", null);
         }
+        catch (OperationCanceledException)
+        {
+            // Leaving the page ends the poll quietly.
+        }
     }
 
     void FixTile(TilePin pin, TileJobs.Health health) => ShowChangeTileAsync(pin, false, TileJobs.FixPrefill(health.Why));
