@@ -223,6 +223,8 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         // fresh token.
         _life?.Cancel();
         _life = new CancellationTokenSource();
+        if (_pins != null) _pins.Changed -= OnPinsChanged;
+        if (_hidden != null) _hidden.Changed -= OnPinsChanged;
         _client = Client;
         _cells.Clear();
         _canvas.Children.Clear();
