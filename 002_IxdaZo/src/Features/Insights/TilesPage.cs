@@ -395,8 +395,8 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         _hidden.Changed += OnPinsChanged;
         _bots = _client.Bots ?? Array.Empty<Bot>();
         // The saved scope is kept only if it is "all" or a bot in the client's current list;
-        // otherwise it resets to "all". LoadBotsAsync later rebuilds the filter with the fetched
-        // list.
+        // otherwise it resets to "all". LoadBotsAsync later restores it and rebuilds the filter
+        // with the fetched list.
         _scope = Prefs.Get("scope." + account) is { } s &&
                  (s == "all" || _bots.Any(b => b.Name == s)) ? s : "all";
         BuildFilter();
@@ -443,10 +443,19 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         if (_client == null) return;
         try
         {
-            // Replaces the client's cached bot list, then rebuilds the filter, restores pending
-            // makers and re-renders. A failure keeps the earlier list.
+            // Replaces the client's cached bot list, then restores the saved scope, rebuilds the
+            // filter, restores pending makers and re-renders. A failure keeps the earlier list.
+            var account = _client.AccountId;
             _bots = await _client.BotsAsync(ct);
-            OnUi(() => { BuildFilter(); RestorePendingMakers(); Render(); });
+            OnUi(() =>
+            {
+                if (Prefs.Get("scope." + account) is { } s && s != _scope && _bots.Any(b => b.Name == s))
+                {
+                    _scope = s;
+                    _selected.Clear();
+                }
+                BuildFilter(); RestorePendingMakers(); Render();
+            });
         }
         catch (Exception) { }
     }
