@@ -291,11 +291,13 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
             a.Data.SetData(DragKey, cell.Pin.Id);
         };
         cell.DragOver += (_, a) => { if (a.DataView.Contains(DragKey)) a.AcceptedOperation = DataPackageOperation.Move; };
-        cell.Drop += (_, a) =>
+        cell.Drop += async (_, a) =>
         {
             if (!a.DataView.Contains(DragKey)) return;
             a.AcceptedOperation = DataPackageOperation.None;
-            var id = (string)a.DataView.GetDataAsync(DragKey).GetAwaiter().GetResult();
+            var deferral = a.GetDeferral();
+            var id = (string)await a.DataView.GetDataAsync(DragKey);
+            deferral.Complete();
             if (_pins is null || _client is null) return;
             // The "all" scope maps to an empty scope string; the dragged id is moved relative to
             // the drop target's pin.
