@@ -358,8 +358,15 @@ public static class UpdateSheet
             var retry = run.Again;
             if (TaltedexUpdateCenter.Shared.Run(run.Key) == run)
                 TaltedexUpdateCenter.Shared.Forget(run.Key);
+            // The new run waits for Closed, after Show's own handler has cleared _open.
+            dialog.Closed += RetryAfterClose;
             dialog.Hide();
-            retry?.Invoke();
+
+            void RetryAfterClose(ContentDialog sender, ContentDialogClosedEventArgs args)
+            {
+                dialog.Closed -= RetryAfterClose;
+                retry?.Invoke();
+            }
         }
 
         switch (run.Phase)
