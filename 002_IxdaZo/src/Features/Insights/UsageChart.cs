@@ -73,7 +73,8 @@ internal sealed class UsageChart : Microsoft.UI.Xaml.Controls.UserControl
             _canvas.Children.Add(new Microsoft.UI.Xaml.Shapes.Line
             { X1 = 42, X2 = w, Y1 = y, Y2 = y, Stroke = hairline, StrokeThickness = 1 });
             var label = new Microsoft.UI.Xaml.Controls.TextBlock
-            { Text = Taltedex.Core.Insights.UsageFormat.Compact((long)v), FontSize = 10.5,
+            { Text = step % 1 != 0 ? v.ToString("0.##", System.Globalization.CultureInfo.CurrentCulture)
+                              : Taltedex.Core.Insights.UsageFormat.Compact((long)v), FontSize = 10.5,
               Foreground = ink, Width = 36, TextAlignment = Microsoft.UI.Xaml.TextAlignment.Right };
             Microsoft.UI.Xaml.Controls.Canvas.SetLeft(label, 0);
             Microsoft.UI.Xaml.Controls.Canvas.SetTop(label, y - 7);
