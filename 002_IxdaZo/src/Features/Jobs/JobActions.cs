@@ -201,9 +201,9 @@ internal sealed class JobActions
                     Refused();
                     break;
                 case RunKind.Failed:
-                    // A plain Failed result offers no Try Again. Only unlisted kinds, in the
-                    // default case, get a retry.
-                    Failure("Couldn’t Run Job", result.Reason ?? "", null);
+                    // A plain Failed result offers Try Again, resolving off the store's current
+                    // snapshot as the default case does.
+                    Failure("Couldn’t Run Job", result.Reason ?? "", () => RunNow(store.Job(job.Key) ?? job));
                     break;
                 case RunKind.RestorePauseFailed:
                     Failure("Couldn’t Restore Pause",
@@ -323,31 +323,35 @@ internal sealed class JobActions
 
     async Task Present(JobEditorModel model)
     {
-        // The root is read at the moment the editor opens, the same way the actions read it for
-        // their confirmations.
-        var outcome = await JobEditorDialog.ShowAsync(model, root());
-        switch (outcome.Kind)
+        try
         {
-            case EditorOutcomeKind.Created:
-                hud("Job Created");
-                OnCreated?.Invoke(outcome.Key!);
-                // Form.RunNow is the editor's offer to run the new job as soon as it is saved. The
-                // run's own acknowledgement follows the "Job Created" notice.
-                if (model.Form.RunNow)
-                {
-                    // The store's copy under the outcome's own key first, then
-                    // the model's record.
-                    var job = (outcome.Key != null ? store.Job(outcome.Key) : null) ?? model.Created;
-                    if (job != null) await PerformRunAsync(job);
-                    else Failure("Couldn’t Start the First Run",
-                        "The job was made. Run it from its page with Run Now.", null);
-                }
-                break;
-            // Any other outcome kind, such as a dismissed editor, falls through with no notice.
-            case EditorOutcomeKind.Saved:
-                hud("Job Saved");
-                break;
+            // The root is read at the moment the editor opens, the same way the actions read it for
+            // their confirmations.
+            var outcome = await JobEditorDialog.ShowAsync(model, root());
+            switch (outcome.Kind)
+            {
+                case EditorOutcomeKind.Created:
+                    hud("Job Created");
+                    OnCreated?.Invoke(outcome.Key!);
+                    // Form.RunNow is the editor's offer to run the new job as soon as it is saved. The
+                    // run's own acknowledgement follows the "Job Created" notice.
+                    if (model.Form.RunNow)
+                    {
+                        // The store's copy under the outcome's own key first, then
+                        // the model's record.
+                        var job = (outcome.Key != null ? store.Job(outcome.Key) : null) ?? model.Created;
+                        if (job != null) await PerformRunAsync(job);
+                        else Failure("Couldn’t Start the First Run",
+                            "The job was made. Run it from its page with Run Now.", null);
+                    }
+                    break;
+                // Any other outcome kind, such as a dismissed editor, falls through with no notice.
+                case EditorOutcomeKind.Saved:
+                    hud("Job Saved");
+                    break;
+            }
         }
+        catch (System.Exception ex) { IxdaZo.Services.AppLog.Error("jobs", ex); }
     }
 
     // MARK: acknowledgement
