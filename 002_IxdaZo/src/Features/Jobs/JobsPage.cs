@@ -523,9 +523,9 @@ public sealed class JobsPage : Page
         _loading.IsActive = !store.HasList && store.Loading;
         _loading.Visibility = _loading.IsActive ? Visibility.Visible : Visibility.Collapsed;
         // && binds tighter than ||. The state hides when rows exist, while the first list is still
-        // loading, or when blueprints show without a search, since the blueprint block brings its
-        // own "No Jobs" heading.
-        if (visibleCount > 0 || (!store.HasList && store.Loading || blueprintsShown && words.Length == 0))
+        // loading, or when blueprints show, since those rows are results of their own (and without
+        // a search the blueprint block brings its own "No Jobs" heading).
+        if (visibleCount > 0 || (!store.HasList && store.Loading || blueprintsShown))
         {
             HideState();
             return;
