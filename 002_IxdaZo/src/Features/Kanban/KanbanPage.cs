@@ -354,6 +354,7 @@ public sealed class KanbanPage : Page
         Render();
         // A string argument is taken as a task id and opened in the panel after the first render.
         if (e.Parameter is PlaceArgs a && a.Argument is string path) OpenTask(path);  // push deep link
+        else if (_selected is { } open) OpenTask(open);
     }
 
     protected override void OnNavigatedFrom(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
@@ -362,6 +363,9 @@ public sealed class KanbanPage : Page
         // Teardown order: stop the panel's work, close Manage Boards, drop the link subscription,
         // abandon any drag state, then detach from the store.
         _taskPanel?.Stop();
+        _taskPanel = null;
+        _panelHost.Content = null;
+        _panel.Visibility = Visibility.Collapsed;
         CloseBoardList();
         WatchClient(null);
         _dragging = null;
