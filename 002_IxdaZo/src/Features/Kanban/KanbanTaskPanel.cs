@@ -300,6 +300,8 @@ sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
         // The epoch moves first, so upload progress, upload finishes and dictation results still
         // in flight already see a stale context when they land.
         _epoch++;
+        _busy.Remove("upload");
+        _uploadProgress = null;
         StopDictation();
         _poll?.Cancel();
         _poll = null;
@@ -1014,8 +1016,8 @@ sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
     }
 
     /// <summary>
-    /// A finish for an older epoch leaves the busy set and bar alone; `Open` already cleared those
-    /// for the new task.
+    /// A finish for an older epoch leaves the busy set and bar alone; `Open` or `Stop` already
+    /// cleared those.
     /// </summary>
     void FinishUpload(int epoch)
     {
