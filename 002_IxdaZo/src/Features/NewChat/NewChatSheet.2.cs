@@ -463,6 +463,7 @@ public static class NewChatSheet
             // The rows are rebuilt on every change to the search text.
             _search.TextChanged += (_, _) => DrawAll();
             panel.Children.Add(_search);
+            if (_allRows.Parent is Panel old) old.Children.Remove(_allRows);
             panel.Children.Add(_allRows);
             DrawAll();
 
