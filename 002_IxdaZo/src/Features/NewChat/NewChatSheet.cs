@@ -644,6 +644,7 @@ public static class NewChatSheet
             // Every keystroke rebuilds the rows through the model's filter.
             _search.TextChanged += (_, _) => DrawAll();
             stack.Children.Add(_search);
+            (_allRows.Parent as Panel)?.Children.Remove(_allRows);
             stack.Children.Add(_allRows);
             DrawAll();
             _scroll.Content = stack;
