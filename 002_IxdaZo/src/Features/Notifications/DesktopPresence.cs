@@ -193,8 +193,12 @@ internal sealed class DesktopPresence
                 }
                 // A failed report leaves _reported null, so the next Step sees a difference and
                 // tries again.
-                if (Volatile.Read(ref _generation) == gen)
-                    _reported = ok ? chat : null;
+                ViewingChat? reported = ok ? chat : null;
+                _ui?.TryEnqueue(() =>
+                {
+                    if (Volatile.Read(ref _generation) == gen)
+                        _reported = reported;
+                });
             }
             else if (step.Kind == ViewingStepKind.Clear)
             {
