@@ -406,7 +406,7 @@ internal sealed class QuestionDock
         }
         else
         {
-            (_primary.Visibility is Visibility.Visible && _primary.IsEnabled ? _primary : _skip)
+            (_foot.Visibility is Visibility.Visible && _primary.Visibility is Visibility.Visible && _primary.IsEnabled ? _primary : _skip)
                 .Focus(FocusState.Programmatic);
         }
     });
