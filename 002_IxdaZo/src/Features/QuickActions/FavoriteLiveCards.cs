@@ -301,12 +301,12 @@ internal static class FavoriteLiveCards
             figure.Segments.Add(new Microsoft.UI.Xaml.Media.ArcSegment { Point = end, Size = new Windows.Foundation.Size(radius, radius), IsLargeArc = clamped > 0.5, SweepDirection = Microsoft.UI.Xaml.Media.SweepDirection.Clockwise });
             grid.Children.Add(new Microsoft.UI.Xaml.Shapes.Path { Data = new Microsoft.UI.Xaml.Media.PathGeometry { Figures = { figure } }, Stroke = PageKit.Solid(color), StrokeThickness = thickness, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round });
         }
-        // The label floors the unclamped, unrounded fraction, so 0.426 reads 42%, and a null
+        // The label floors the unclamped fraction, so 0.426 reads 42%, and a null
         // fraction shows a dash. The font is 10 on rings narrower than 44 px, which means the 40
         // px Small ring.
         grid.Children.Add(new TextBlock
         {
-            Text = fraction is { } f ? $"{(int)Math.Floor(f * 100)}%" : "—",
+            Text = fraction is { } f ? $"{(int)Math.Floor(Math.Round(f * 100, 6))}%" : "—",
             FontSize = side < 44 ? 10 : 11,
             FontWeight = FontWeights.SemiBold,
             HorizontalAlignment = HorizontalAlignment.Center,
