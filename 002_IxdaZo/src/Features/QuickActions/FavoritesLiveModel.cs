@@ -488,7 +488,12 @@ internal sealed class FavoritesLiveModel : IDisposable
         catch (Exception)
         {
             // On failure any earlier report and timestamp stay, so a later poll retries.
-            OnUi(() => { UsageLoadingDays.Remove(days); Bump(); });
+            OnUi(() =>
+            {
+                if (_accountId != client.AccountId) return;
+                UsageLoadingDays.Remove(days);
+                Bump();
+            });
         }
     }
 
