@@ -196,6 +196,13 @@ internal static class QuickActionDialogs
                     && (tile.Name == (tile.BotName ?? "") || tile.Name == "Open Chat")
                     && name is not null;
                 tile = tile with { Bot = id, BotName = name, Name = followName ? name : tile.Name };
+                // Mirror the name the pick filled in.
+                if (nameBox is not null && nameBox.Text != tile.Name)
+                {
+                    following = true;
+                    nameBox.Text = tile.Name;
+                    following = false;
+                }
                 RevalidateDraft();
             };
             stack.Children.Add(picker);
