@@ -531,7 +531,7 @@ static class QuickActionDialogs
             foreach (var (_, _, title) in sessions) picker.Items.Add(title);
             var chosen = sessions.ToList().FindIndex(s => s.SessionId == tile.SessionId);
             // A new tile takes the first chat's bot, session, title and name.
-            if (chosen < 0 && isNew && sessions.Count > 0) { chosen = 0; var s = sessions[0]; tile = tile with { Bot = s.BotId, SessionId = s.SessionId, SessionTitle = s.Title, Name = s.Title }; }
+            if (chosen < 0 && isNew && sessions.Count > 0) { chosen = 0; var s = sessions[0]; tile = tile with { Bot = s.BotId, BotName = bots.FirstOrDefault(c => c.Id == s.BotId).Name, SessionId = s.SessionId, SessionTitle = s.Title, Name = s.Title }; }
             picker.SelectedIndex = chosen;
             // FirstOrDefault on a tuple list gives a default tuple when the bot is missing, so
             // BotName becomes null.
