@@ -616,7 +616,7 @@ public sealed class QuickActionsPage : Page
     /// first action.</summary>
     FrameworkElement Empty()
     {
-        var sideMargin = QuickTileLayout.Key(_scroll.ActualWidth, TextScale()).width;
+        var sideMargin = QuickTileLayout.Fit(_list.Tiles.ToList(), _scroll.ActualWidth, TextScale()).Side;
         var panel = new StackPanel
         {
             Spacing = 8,
