@@ -26,7 +26,7 @@ public sealed partial class QuickActionsPage
         string? id;
         QuickTile? tile;
         readonly FrameworkElement cell;
-        bool startWide, startShort;
+        bool startWide, startShort, startLong;
         double startW, startH;
         uint? pointer;
         bool dragged;
@@ -50,6 +50,7 @@ public sealed partial class QuickActionsPage
             var t = page._list.Tiles.FirstOrDefault(x => x.Id == id) ?? tile!;
             startWide = t.Wide;
             startShort = t.Short;
+            startLong = QuickTileSizes.RowSpan(t.EffectiveSize) == 2;
             // anchor at the tile's current size — every move is recomputed from THIS
             startW = cell.ActualWidth > 0 ? cell.ActualWidth : 160;
             startH = cell.ActualHeight > 0 ? cell.ActualHeight : 100;
@@ -74,8 +75,10 @@ public sealed partial class QuickActionsPage
                 // once dx is above 48; a wide tile stays wide until dx drops to -40 or below.
                 var toWide = startWide ? dx > -startW * 0.25 : dx > startW * 0.3;
                 // Dragging down past 30% of the start height picks a long size (startH 100 needs
-                // dy above 30); otherwise a single-row size is used.
-                var newSize = dy > startH * 0.3
+                // dy above 30); a long tile stays long until dragged up past 30% of the start
+                // height; otherwise a single-row size is used.
+                var toLong = startLong ? dy > -startH * 0.3 : dy > startH * 0.3;
+                var newSize = toLong
                     ? (toWide ? QuickTileSize.Large : QuickTileSize.TallCard)
                     : (toWide ? QuickTileSize.Wide : QuickTileSize.Small);
                 // The size is set on every move past the threshold, even when it matches the
