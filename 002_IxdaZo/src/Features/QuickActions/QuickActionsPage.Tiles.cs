@@ -45,6 +45,7 @@ public sealed partial class QuickActionsPage
         }
 
         var icon = TaltedexIcons.ForReference(glyph);
+        if (horizontal) Grid.SetColumn((FrameworkElement)icon, 1);
 
         // the horizontal layout is icon + title side by side, vertical is icon + title stacked
         UIElement content = horizontal
