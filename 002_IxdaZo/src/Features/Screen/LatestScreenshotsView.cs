@@ -276,6 +276,7 @@ internal sealed class LatestScreenshotsView : Grid {
         // The shot changed during the await, so this result is dropped.
         if (_feed.Shot?.Id != shot.Id) return;
         BitmapImage? image = bytes is null ? null : await Decode(bytes);
+        if (_feed.Shot?.Id != shot.Id) return;
         // Bytes that arrived but would not decode are reported as permanent, like gone.
         if (image is not null) {
             SetPicture(image, image.PixelWidth, image.PixelHeight);
