@@ -206,6 +206,7 @@ internal sealed class ScreenControlBar : StackPanel
             Grid.SetRow(_buttons, 0);
             Grid.SetColumn(_buttons, 1);
             Grid.SetColumnSpan(_buttons, 1);
+            _controlRow.RowSpacing = 0;
             _caption.TextWrapping = TextWrapping.NoWrap;
             _buttons.HorizontalAlignment = HorizontalAlignment.Right;
         }
