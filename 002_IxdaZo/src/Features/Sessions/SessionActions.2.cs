@@ -46,7 +46,7 @@ public sealed class SessionActions
         items.Clear();
         items.Add(Item(s.Pinned ? "Unpin" : "Pin", s.Pinned ? "\uE77A" : "\uE718", () => Pin(s)));
         items.Add(Item(s.Unread ? "Mark Read" : "Mark Unread", s.Unread ? "\uE8C3" : "\uE715",
-            () => Store.SetUnreadAsync(s, !s.Unread)));
+            () => Prompts.RunAsync(root(), s.Unread ? "Couldn’t Mark Chat as Read" : "Couldn’t Mark Chat as Unread", () => Store.SetUnreadAsync(s, !s.Unread))));
         items.Add(new MenuFlyoutSeparator());
         items.Add(Item("Rename…", "\uE8AC", () => RenameAsync(s)));
         items.Add(Item("Branch in New Chat", "\uE8A9", () => BranchAsync(s)));
