@@ -156,15 +156,21 @@ internal static class DiagnosticsPane
                     "IxdaZo-logs-" + Guid.NewGuid().ToString("N"));
                 // The GUID gives each share its own staging folder, so two shares never mix files.
                 Directory.CreateDirectory(staging);
-                foreach (string log in Directory.GetFiles(folder))
+                try
                 {
-                    File.Copy(log, Path.Combine(staging, Path.GetFileName(log)));
-                }
+                    foreach (string log in Directory.GetFiles(folder))
+                    {
+                        File.Copy(log, Path.Combine(staging, Path.GetFileName(log)));
+                    }
 
-                // The staging folder itself is not an entry; the log files sit at the archive
-                // root.
-                ZipFile.CreateFromDirectory(staging, zip);
-                Directory.Delete(staging, recursive: true);
+                    // The staging folder itself is not an entry; the log files sit at the archive
+                    // root.
+                    ZipFile.CreateFromDirectory(staging, zip);
+                }
+                finally
+                {
+                    Directory.Delete(staging, recursive: true);
+                }
             });
             // Logged only once the zip has been written.
             AppLog.Note("screen", "share logs");
