@@ -1177,7 +1177,7 @@ internal static class ModelSettingsPane
         }
         // IndexOf returns -1 when the current provider is empty or unknown, and Max turns that
         // into 0, so the first provider is preselected.
-        providerBox.SelectedIndex = System.Math.Max(0, slugs.IndexOf(currentProvider));
+        providerBox.SelectedIndex = slugs.Count > 0 ? System.Math.Max(0, slugs.IndexOf(currentProvider)) : -1;
 
         var modelBox = new ComboBox
         {
