@@ -610,9 +610,10 @@ internal static class ProactivityBetaPane
                 SetFeedback($"Check-in started. Look in {ProfileDisplayName()}’s chat.", FeedbackPlace.RightNow);
                 try
                 {
-                    // The follow-up status is what starts polling. Its result is written without a
-                    // profile re-check, since the check above passed just before.
+                    // The follow-up status is what starts polling. Its result is dropped if the
+                    // picker moved on while it was pending.
                     var fresh = await api.StatusAsync(asked);
+                    if (asked != profile) return;
                     confirmedStatus = fresh;
                     RecomputeFromConfirmed();
                 }
