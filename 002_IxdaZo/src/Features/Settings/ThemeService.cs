@@ -699,12 +699,13 @@ public static class ThemeService
     static void PaintWindow()
     {
         // Without effective transparency a non-standard look paints the root
-        // with the sidebar colour; a standard look hands the backdrop back.
-        if (_root is Panel panel && !GlassShell.IsTransparencyEffective)
+        // with the sidebar colour; a standard look or effective transparency
+        // hands the backdrop back.
+        if (_root is Panel panel)
         {
             // A non-standard look without effective transparency gets the opaque sidebar fill on
             // the root.
-            if (!Set.IsStandardLook)
+            if (!Set.IsStandardLook && !GlassShell.IsTransparencyEffective)
             {
                 panel.Background = Brushes["HQSidebarBrush"];
                 _paintedRoot = true;
