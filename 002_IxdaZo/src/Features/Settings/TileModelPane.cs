@@ -568,7 +568,7 @@ internal static class TileModelPane
         }
         // An empty or unknown current provider makes IndexOf return -1, which is clamped to the
         // first entry.
-        providerBox.SelectedIndex = Math.Max(0, slugs.IndexOf(currentProvider));
+        providerBox.SelectedIndex = slugs.Count > 0 ? Math.Max(0, slugs.IndexOf(currentProvider)) : -1;
 
         var modelBox = new ComboBox { Header = "Model" };
         modelBox.HorizontalAlignment = HorizontalAlignment.Stretch;
