@@ -1,12 +1,12 @@
 /*
  * Builds and keeps up to date a scrolling pane for one goal, which it looks up by id in the shared
  * TasksStore on every render instead of holding it. Render tears down and rebuilds the whole body
- * from the store's current goal, tasks and offers. It stops early while any of the four text boxes
- * has focus, so a refresh cannot erase typing. Every edit, whether inline text, a menu choice, a
- * dialog or an offer answer, goes to the store as a patch or a dedicated call, and callers invoke
- * Render again to show the result. Unloading flushes uncommitted title and why text, the owning
- * TasksPage handles closing, opening tasks and toggling done, and a read-only gateway hides or
- * disables every write path.
+ * from the store's current goal, tasks and offers. It stops early while the title or why box has
+ * focus, or an add box has focus and holds text, so a refresh cannot erase typing. Every edit,
+ * whether inline text, a menu choice, a dialog or an offer answer, goes to the store as a patch
+ * or a dedicated call, and callers invoke Render again to show the result. Unloading flushes
+ * uncommitted title and why text, the owning TasksPage handles closing, opening tasks and toggling
+ * done, and a read-only gateway hides or disables every write path.
  */
 using System;
 using System.Collections.Generic;
@@ -150,8 +150,10 @@ internal sealed class GoalDetailPane : UserControl
 	}
 
 	/// <summary>Don't wipe in-progress text on a background refresh.</summary>
-	private bool Typing => new TextBox?[] { _titleBox, _whyBox, _newMilestoneBox, _newTaskBox }
-		.Any(box => box is { FocusState: not FocusState.Unfocused });
+	private bool Typing => new TextBox?[] { _titleBox, _whyBox }
+		.Any(box => box is { FocusState: not FocusState.Unfocused })
+		|| new TextBox?[] { _newMilestoneBox, _newTaskBox }
+		.Any(box => box is { FocusState: not FocusState.Unfocused, Text.Length: > 0 });
 
 	private void FillMoreMenu(MenuFlyout menu)
 	{
@@ -209,10 +211,12 @@ internal sealed class GoalDetailPane : UserControl
 	/// </summary>
 	public void Render()
 	{
-		// Typing is true when the title, why, add-milestone or add-task box has focus. Skipping
-		// then keeps the user's text and caret, and the next Render after focus leaves picks up
-		// whatever changed.
+		// Typing is true when the title or why box has focus, or an add box has focus and holds
+		// text. Skipping then keeps the user's text and caret, and the next Render after focus
+		// leaves picks up whatever changed.
 		if (Typing) return;
+		bool msFocused = _newMilestoneBox is { FocusState: not FocusState.Unfocused };
+		bool taskFocused = _newTaskBox is { FocusState: not FocusState.Unfocused };
 		_body.Children.Clear();
 		var goal = _store.FindGoal(_goalId);
 		// A missing goal leaves only a notice, and the bar falls back to "Goals".
@@ -484,6 +488,7 @@ internal sealed class GoalDetailPane : UserControl
 				_ = _store.AddGoalMilestoneAsync(goal.Id, t);
 			};
 			_newMilestoneBox = addMs;
+			if (msFocused) addMs.Loaded += (_, _) => addMs.Focus(FocusState.Programmatic);
 			_body.Children.Add(addMs);
 		}
 		// Loose tasks are the goal's tasks that belong to no milestone.
@@ -505,6 +510,7 @@ internal sealed class GoalDetailPane : UserControl
 				_ = _store.AddAsync(wire);
 			};
 			_newTaskBox = addTask;
+			if (taskFocused) addTask.Loaded += (_, _) => addTask.Focus(FocusState.Programmatic);
 			_body.Children.Add(addTask);
 		}
 	}
