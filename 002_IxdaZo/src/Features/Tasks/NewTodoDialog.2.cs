@@ -93,7 +93,7 @@ internal static class NewTodoDialog
             AutomationProperties.SetName(button, name); AutomationProperties.SetAutomationId(button, "tasks.new.person." + (id ?? "you"));
             // Picking "You" resets the mode to working together, because the mode row is hidden
             // without a helper.
-            button.Click += (_, _) => { helper = id; if (id is null) alone = false; status.Tag = null; Refresh(); };
+            button.Click += (_, _) => { helper = id; if (id is null) { alone = false; anyone.IsChecked = true; } status.Tag = null; Refresh(); };
             buttons.Add((id, ring)); people.Children.Add(button);
         }
         // "You" comes first, then the bot named "default". OrderBy is stable, so the other bots
