@@ -178,7 +178,7 @@ internal static class NewTodoDialog
             var tile = new Button { Content = ring, Padding = new Thickness(0), Style = PageKit.Style("QuietButtonStyle") };
             AutomationProperties.SetName(tile, name);
             AutomationProperties.SetAutomationId(tile, "tasks.new.person." + (id ?? "you"));
-            tile.Click += (_, _) => { helper = id; if (id == null) alone = false; status.Tag = null; Refresh(); };
+            tile.Click += (_, _) => { helper = id; if (id == null) { alone = false; work.IsChecked = true; } status.Tag = null; Refresh(); };
             buttons.Add((id, ring));
             people.Children.Add(tile);
         }
