@@ -603,8 +603,8 @@ internal sealed class TaskPane : UserControl
             e.Handled = true;
 
             // The new step goes to the user and starts not done. The whole list is sent, built
-            // from the task as it was at the last Render.
-            IEnumerable<TodoStep> steps = task.Steps.Append(new TodoStep(
+            // from the store's latest copy of the task.
+            IEnumerable<TodoStep> steps = (_store.Find(_id) ?? task).Steps.Append(new TodoStep(
                 TodoIds.Make(), add.Text.Trim(), "me", false));
 
             // Cleared before the patch returns, so pressing Enter again right away cannot add the
@@ -683,7 +683,7 @@ internal sealed class TaskPane : UserControl
             label.Children.Add(
                 PageKit.Text(string.IsNullOrWhiteSpace(item.Title) ? item.Ref : item.Title, 13, true, null, false));
 
-            if (!string.IsNullOrWhiteSpace(item.Ref) && item.Ref != item.Title)
+            if (!string.IsNullOrWhiteSpace(item.Ref) && !string.IsNullOrWhiteSpace(item.Title) && item.Ref != item.Title)
             {
                 label.Children.Add(PageKit.Text(item.Ref, 11, false, PageKit.Secondary, false));
             }
