@@ -183,8 +183,8 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
         Accelerator(VirtualKey.Escape, VirtualKeyModifiers.None, () =>
         {
             // The selection handles Escape first; the open task closes only when it reports
-            // Select.
-            if (_selection.OnEscape() == TodoSelection.EscapeAction.Select)
+            // Close.
+            if (_selection.OnEscape() == TodoSelection.EscapeAction.Close)
                 CloseTask();
         });
     }
