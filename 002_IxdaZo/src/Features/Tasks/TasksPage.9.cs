@@ -333,11 +333,10 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
                 args.Cancel = true;
                 return;
             }
-            // Bots are attached only when there is a team and the title parses to a result with a
-            // name; the goal is looked up by that name. If the title does not parse, add stays
-            // null and the flow carries on without storing teammates.
-            var add = team.Count > 0 && TasksStore.ParseSuccess(title.Text) is { Name: var name }
-                ? store.UpdateGoalBots(name, team)
+            // Bots are attached only when there is a team; the goal just added is looked up by
+            // its saved title.
+            var add = team.Count > 0
+                ? store.UpdateGoalBots(store.Goals[0].Title, team)
                 : null;
             // The dialog stays open and shows the message, with the goal already saved.
             if (add != null)
@@ -364,7 +363,7 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
                 : "";
             _notice.Show($"Added \"{store.Goals[0].Shown}\".{asked}{who}");
             // Remember the picked teammates for the next goal now it has actually been set up.
-            SaveRememberedGoalTeam(team);
+            if (offersPlan) SaveRememberedGoalTeam(team);
         };
         // Render runs after the dialog closes, whether the user added a goal or cancelled.
         await PageKit.ShowAsync(XamlRoot, dialog);
