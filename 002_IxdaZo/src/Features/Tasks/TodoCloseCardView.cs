@@ -45,6 +45,7 @@ internal static class TodoCloseCardView
         /// disabled controls, and RunActionAsync ignores further clicks.
         /// </summary>
         private bool _busy;
+        private string? _error;
 
         public CardControl(TodoCloseCardToolPayload payload)
         {
@@ -130,6 +131,17 @@ internal static class TodoCloseCardView
         private void Refresh()
         {
             _footer.Children.Clear();
+            if (_error is not null)
+            {
+                _footer.Children.Add(new TextBlock
+                {
+                    Text = _error,
+                    FontSize = 12,
+                    TextWrapping = TextWrapping.Wrap,
+                    Foreground = PageKit.Brush("SystemFillColorCriticalBrush"),
+                    VerticalAlignment = VerticalAlignment.Center,
+                });
+            }
             var snapshot = TodoTaskStates.GetSnapshot();
             var resolution = TodoCloseCards.State(_payload.Asked, _payload.Offer, _payload.TaskId, true, snapshot);
             // A null resolution means the snapshot cannot place this task yet. The card calls Want
@@ -203,29 +215,34 @@ internal static class TodoCloseCardView
             // pattern whose first part is non-null; otherwise the click does nothing.
             if (_busy || TasksHub.Current is not ({ } store, _)) return;
             _busy = true;
+            _error = null;
             // Rebuilds at once so the buttons show as disabled while the store call is awaited.
             Refresh();
+            var ok = false;
             try
             {
                 switch (action)
                 {
                     case TodoCloseCardAction.MarkDone:
-                        await store.SetDoneAsync(_payload.TaskId, true);
+                        ok = await store.SetDoneAsync(_payload.TaskId, true);
                         break;
                     case TodoCloseCardAction.KeepOpen:
-                        await store.KeepTaskOpenAsync(_payload.TaskId);
+                        ok = await store.KeepTaskOpenAsync(_payload.TaskId);
                         break;
                     case TodoCloseCardAction.Reopen:
                         // NoteReopened runs only when SetDoneAsync reports true, so a failed
                         // reopen leaves the recorded states unchanged.
-                        if (await store.SetDoneAsync(_payload.TaskId, false))
-                            TodoTaskStates.NoteReopened(_payload.TaskId);
+                        ok = await store.SetDoneAsync(_payload.TaskId, false);
+                        if (ok) TodoTaskStates.NoteReopened(_payload.TaskId);
                         break;
                 }
             }
             catch { }
             finally
             {
+                // The store reports a failed write as false, and a throw leaves ok false too, so
+                // the card says so instead of quietly showing the buttons again.
+                if (!ok) _error = "Couldn't update the task. Try again.";
                 // Runs after success or a thrown error alike. Clearing the flag and going through
                 // OnStatesChanged re-enables the controls on the captured dispatcher, whichever
                 // thread the await resumed on.
