@@ -248,6 +248,7 @@ public static class ThreadWindow
             sendBtn.Content = session.Busy ? "Stop" : "Send";
             // Jumps to the bottom without animation after each rebuild, so the newest message and
             // typing row stay in view.
+            scroll.UpdateLayout();
             scroll.ChangeView(null, scroll.ScrollableHeight, null, true);
         }
 
