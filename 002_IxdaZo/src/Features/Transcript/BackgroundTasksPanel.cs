@@ -334,8 +334,8 @@ public sealed class BackgroundTasksPanel : UserControl
         finally
         {
             // Clearing the task field lets EnsurePolling start a new loop once this one has ended
-            // for any reason.
-            _pollTask = null;
+            // for any reason, unless a newer loop already owns the field.
+            if (_pollCts is { } live && live.Token == ct) _pollTask = null;
         }
     }
 
