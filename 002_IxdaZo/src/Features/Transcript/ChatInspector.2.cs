@@ -116,7 +116,7 @@ public sealed class ChatInspector
         {
             Tab.Info => Info(),
             Tab.Steps => _step is { } step && Find(step) is { } call ? StepSheet(call) : Steps(),
-            Tab.Files => Note("\uE8B7", "No Folder", "This chat isn’t working in a folder, so there are no files to show."),
+            Tab.Files => FilesView is { } files ? files(_session) : Note("\uE8B7", "No Folder", "This chat isn’t working in a folder, so there are no files to show."),
             _ => Helpers()
         };
     }
