@@ -101,9 +101,11 @@ internal static class PagePictures
         try
         {
             // Every capture awaits the same environment task.
-            _environment ??= CoreWebView2Environment.CreateWithOptionsAsync(
+            var pending = _environment ??= CoreWebView2Environment.CreateWithOptionsAsync(
                 null, Path.Combine(AppPaths.Root, "webview2"), null).AsTask();
-            var environment = await _environment;
+            CoreWebView2Environment environment;
+            try { environment = await pending; }
+            catch (Exception) { if (_environment == pending) _environment = null; throw; }
             var options = environment.CreateCoreWebView2ControllerOptions();
             // The colour scheme is set on the profile, so each theme gets its own profile.
             // Concurrent light and dark captures then never flip each other's scheme.
