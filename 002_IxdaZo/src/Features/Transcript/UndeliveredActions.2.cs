@@ -83,6 +83,10 @@ public static class UndeliveredActions
 		{
 			outcome = await session.CheckDeliveryAsync(id);
 		}
+		catch (Exception)
+		{
+			outcome = null;
+		}
 		finally
 		{
 			// Removing in finally keeps a failed or throwing request from leaving the id stuck and
