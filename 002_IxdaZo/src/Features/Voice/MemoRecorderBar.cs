@@ -190,6 +190,8 @@ public sealed class MemoRecorderBar : UserControl
         _waveHost.PointerPressed += OnWavePointerPressed;
         _waveHost.PointerMoved += OnWavePointerMoved;
         _waveHost.PointerReleased += OnWavePointerReleased;
+        _waveHost.PointerCanceled += OnWavePointerReleased;
+        _waveHost.PointerCaptureLost += OnWavePointerReleased;
 
         _lockedClock = new TextBlock
         {
