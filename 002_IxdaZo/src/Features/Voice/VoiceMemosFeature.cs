@@ -614,7 +614,7 @@ public static class VoiceMemosFeature
         {
             // Player changes repaint the chip's playback state, and the recorder row only on the
             // screen that is active.
-            _draftChip.Update(_wiring.Stores.Drafts?.Draft(Scope), _wiring.Player);
+            _draftChip.Update(_wiring.Controller.IsActive(this) ? null : _wiring.Stores.Drafts?.Draft(Scope), _wiring.Player);
             if (_wiring.Controller.IsActive(this)) _recorderBar.Refresh(this, AttachmentsPreparing);
         });
 
