@@ -163,6 +163,13 @@ internal sealed class WindowsDictationCapture : IDictationCapturing
 
     public void Dispose()
     {
+        WinMmWaveInCapture? cap;
+        lock (_gate)
+        {
+            cap = _capture;
+            _capture = null;
+        }
+        cap?.Dispose();
         lock (_gate) CleanupLocked(deleteFile: true);
     }
 }
