@@ -27,6 +27,7 @@ internal sealed class WindowsMemoAudioTake : IMemoAudioTake
     private Timer? _limitTimer;
     private int _dataBytes;
     private bool _stopped;
+    private bool _writeFailed;
     /// <summary>
     /// Starts at -160 dB as the floor reading until the first buffer arrives. It is written on the
     /// waveIn thread and read through Volatile, so the meter never waits on the gate.
@@ -73,7 +74,17 @@ internal sealed class WindowsMemoAudioTake : IMemoAudioTake
             if (_stream is null && !Prepare()) return false;
             try
             {
-                _capture?.Dispose();
+                var old = _capture;
+                _capture = null;
+                if (old is not null)
+                {
+                    // Dispose joins the callbacks, and OnPcm needs _gate, so the gate is released
+                    // while the previous capture is disposed.
+                    Monitor.Exit(_gate);
+                    try { old.Dispose(); }
+                    finally { Monitor.Enter(_gate); }
+                    if (_stopped) return false;
+                }
                 _capture = new WinMmWaveInCapture(24000, 50, OnPcm, OnCaptureError);
                 _capture.Start();
                 // Zero, negative, NaN or infinite seconds mean no time limit.
@@ -128,7 +139,7 @@ internal sealed class WindowsMemoAudioTake : IMemoAudioTake
         Volatile.Write(ref _powerDb, (float)db);
         lock (_gate)
         {
-            if (_stopped || _stream is null) return;
+            if (_stopped || _writeFailed || _stream is null) return;
             try
             {
                 _stream.Write(bytes, 0, bytes.Length);
@@ -139,7 +150,7 @@ internal sealed class WindowsMemoAudioTake : IMemoAudioTake
             catch (Exception)
             {
                 // After a write failure every later buffer is dropped.
-                _stopped = true;
+                _writeFailed = true;
                 EncodeError?.Invoke(this);
             }
         }
@@ -184,7 +195,15 @@ public sealed class WindowsMemoAudioOutput : IMemoAudioOutput
         // than surfacing as a media failure.
         if (!File.Exists(file)) throw new FileNotFoundException("Audio file not found.", file);
         var track = new WindowsMemoAudioTrack(file);
-        await track.OpenAsync();
+        try
+        {
+            await track.OpenAsync();
+        }
+        catch
+        {
+            track.Stop();
+            throw;
+        }
         return track;
     }
 }
@@ -226,6 +245,7 @@ internal sealed class WindowsMemoAudioTrack : IMemoAudioTrack
         {
             // NaturalDuration can read zero or non-finite before or after opening. The last good
             // value is cached so Duration does not fall back to 0.
+            if (_disposed) return _duration;
             var d = _player.PlaybackSession.NaturalDuration.TotalSeconds;
             if (d > 0 && double.IsFinite(d)) _duration = d;
             return _duration;
