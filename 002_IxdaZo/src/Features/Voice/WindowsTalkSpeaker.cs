@@ -47,7 +47,8 @@ internal sealed class WindowsTalkSpeaker : ITalkSpeaker
 
         // Linked, so either the caller's token or Stop cancels this reply.
         _speakCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        var token = _speakCts.Token;
+        var mine = _speakCts;
+        var token = mine.Token;
 
         IsSpeaking = true;
         try
@@ -91,8 +92,12 @@ internal sealed class WindowsTalkSpeaker : ITalkSpeaker
         }
         finally
         {
-            IsSpeaking = false;
-            LevelChanged?.Invoke(0);
+            // Only the newest call clears the speaking state; a replaced call leaves it alone.
+            if (ReferenceEquals(_speakCts, mine))
+            {
+                IsSpeaking = false;
+                LevelChanged?.Invoke(0);
+            }
         }
     }
 
@@ -109,7 +114,16 @@ internal sealed class WindowsTalkSpeaker : ITalkSpeaker
               clip.Mime.Contains("m4a", StringComparison.OrdinalIgnoreCase) ? "m4a"
             : "mp3";
         var temp = Path.Combine(Path.GetTempPath(), $"taltedex-tts-{Guid.NewGuid():N}.{ext}");
-        await File.WriteAllBytesAsync(temp, clip.Audio, ct);
+        try
+        {
+            await File.WriteAllBytesAsync(temp, clip.Audio, ct);
+        }
+        catch
+        {
+            try { File.Delete(temp); }
+            catch (Exception) { }
+            throw;
+        }
 
         var player = new MediaPlayer
         {
