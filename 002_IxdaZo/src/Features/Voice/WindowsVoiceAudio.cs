@@ -178,46 +178,56 @@ internal sealed class WinMmWaveInCapture : IDisposable
         {
             foreach (var idx in queue.GetConsumingEnumerable())
             {
-                // The loop exits once Stop clears _running, even with indices still queued.
-                if (!_running) break;
-                // StopLocked swaps _headers for an empty array, so an index that arrives late is
-                // skipped.
-                if (idx < 0 || idx >= _headers.Length) continue;
-                var hdr = _headers[idx];
-                if (hdr == nint.Zero) continue;
-                var header = Marshal.PtrToStructure<WinMm.WaveHdr>(hdr);
-                // Clamped to the array length. After a stop or reset, dwBytesRecorded can be
-                // smaller than the buffer.
-                var filled = (int)Math.Min(header.dwBytesRecorded, (uint)_buffers[idx].Length);
-                // An odd trailing byte is kept in bytes but left out of samples. For example, 641
-                // bytes give 320 samples.
-                if (filled >= sizeof(short))
+                nint hdr;
+                byte[]? bytes = null;
+                lock (_gate)
                 {
-                    // A fresh array is used for each chunk, so the callee may keep it after the
-                    // pinned buffer is reused.
-                    var bytes = new byte[filled];
-                    Buffer.BlockCopy(_buffers[idx], 0, bytes, 0, filled);
-                    var samples = new short[filled / sizeof(short)];
+                    // The loop exits once Stop clears _running, even with indices still queued.
+                    if (!_running) break;
+                    // StopLocked swaps _headers for an empty array, so an index that arrives late is
+                    // skipped.
+                    if (idx < 0 || idx >= _headers.Length) continue;
+                    hdr = _headers[idx];
+                    if (hdr == nint.Zero) continue;
+                    var header = Marshal.PtrToStructure<WinMm.WaveHdr>(hdr);
+                    // Clamped to the array length. After a stop or reset, dwBytesRecorded can be
+                    // smaller than the buffer.
+                    var filled = (int)Math.Min(header.dwBytesRecorded, (uint)_buffers[idx].Length);
+                    // An odd trailing byte is kept in bytes but left out of samples. For example, 641
+                    // bytes give 320 samples.
+                    if (filled >= sizeof(short))
+                    {
+                        // A fresh array is used for each chunk, so the callee may keep it after the
+                        // pinned buffer is reused.
+                        bytes = new byte[filled];
+                        Buffer.BlockCopy(_buffers[idx], 0, bytes, 0, filled);
+                    }
+                }
+                if (bytes is not null)
+                {
+                    var samples = new short[bytes.Length / sizeof(short)];
                     Buffer.BlockCopy(bytes, 0, samples, 0, samples.Length * sizeof(short));
                     _onBuffer(samples, bytes);
                 }
 
                 // Requeue while the device is still recording (do NOT unprepare the headers here).
-                if (_running && _handle != nint.Zero)
+                var mr = WinMm.MmsysErrNoError;
+                lock (_gate)
                 {
-                    var mr = WinMm.waveInAddBuffer(_handle, hdr, hdrSize);
-                    // An error after Stop has cleared _running is expected and is not reported.
-                    if (mr != WinMm.MmsysErrNoError && _running)
-                    {
-                        _onError?.Invoke(WinMm.ToException(mr, "waveInAddBuffer"));
-                        break;
-                    }
+                    if (_running && _handle != nint.Zero)
+                        mr = WinMm.waveInAddBuffer(_handle, hdr, hdrSize);
+                }
+                // An error after Stop has cleared _running is expected and is not reported.
+                if (mr != WinMm.MmsysErrNoError && _running)
+                {
+                    _onError?.Invoke(WinMm.ToException(mr, "waveInAddBuffer"));
+                    break;
                 }
             }
         }
-        catch (Exception ex) when (_running)
+        catch (Exception ex)
         {
-            _onError?.Invoke(ex);
+            if (_running) _onError?.Invoke(ex);
         }
     }
 
