@@ -227,7 +227,7 @@ public sealed class TerminalPage : Page
         {
             case TerminalWire.AddOn.Missing: SetState(new State.NeedsAddOn()); break;
             // Locked and NoBridge show as a stopped connection, so the card's button runs Connect
-            // on the Front tab to try again.
+            // on the Front tab and on every tab with no connection to try again.
             case TerminalWire.AddOn.Locked: SetState(new State.Connection(new TerminalConnection.Phase.Stopped(new(TerminalWire.EndingKind.Locked, null)))); break;
             case TerminalWire.AddOn.NoBridge: SetState(new State.Connection(new TerminalConnection.Phase.Stopped(new(TerminalWire.EndingKind.Bridge, null)))); break;
             // Every tab connects, not just the Front one, so background shells are live when their
@@ -609,7 +609,11 @@ public sealed class TerminalPage : Page
                         front = Card(TerminalWords.Ended(e.Code, tab.EndedHere), () => _ = NewShellAsync(confirm: false));
                         break;
                     case TerminalConnection.Phase.Stopped s:
-                        front = Card(TerminalWords.Stopped(s.Ending, Computer), () => Connect(tab));
+                        front = Card(TerminalWords.Stopped(s.Ending, Computer), () =>
+                        {
+                            foreach (var t in _tabs.ToList()) if (t.Connection is null && !ReferenceEquals(t, tab)) Connect(t);
+                            Connect(tab);
+                        });
                         break;
                 }
                 break;
