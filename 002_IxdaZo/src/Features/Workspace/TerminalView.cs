@@ -181,7 +181,7 @@ internal sealed class TerminalView : UserControl
         var total = Screen.TotalLines;
         // This is re-clamped on each paint because history length and row count can change while
         // _scroll is held.
-        _scroll = Math.Clamp(_scroll, 0, total - Screen.Rows);
+        _scroll = Math.Clamp(_scroll, 0, Math.Max(0, total - Screen.Rows));
         var first = total - Screen.Rows - _scroll;
         var selection = Selection();
         for (var row = 0; row < _rows.Count && row < Screen.Rows; row++)
