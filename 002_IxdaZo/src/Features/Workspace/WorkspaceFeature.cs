@@ -80,8 +80,7 @@ internal static class ChatFolders
 
         // The note and its account change together under the lock, so Current never pairs a note
         // with another account's record.
-        lock (Gate) { _live = Record(); _liveAccount = account; }
-        _live.Write(FilePreferences.Shared, account);
+        lock (Gate) { _live = Record(); _liveAccount = account; _live.Write(FilePreferences.Shared, account); }
         session.InfoChanged += Changed;
         // Unhooked on close so a closed chat stops rewriting the shared preferences.
         ctx.Closed += () => session.InfoChanged -= Changed;
