@@ -403,7 +403,7 @@ public sealed class GroupRoomSession : IDisposable
         var turn = room.Turn is { } t ? $"{t.Name}|{t.Thread}|{t.WaitingOnUser}" : "-";
         // Keys are sorted ordinally so that dictionary enumeration order cannot make identical
         // state look changed.
-        return $"{room.Name}|{room.Running}|{turn}" +
+        return $"{room.Name}|{room.Image?.GetHashCode()}|{room.Running}|{turn}" +
             $"|{string.Join(",", room.Holds.Keys.Order(StringComparer.Ordinal))}" +
             $"|{string.Join(",", seats.Select(s => s.Display))}" +
             $"|{string.Join(",", room.Undelivered.Keys.Order(StringComparer.Ordinal))}" +

@@ -75,6 +75,7 @@ public sealed class GroupRoomPage : Page {
 	readonly TextBlock title;
 	readonly TextBlock status;
 	readonly Grid avatar;
+	string? avatarImage;
 	readonly Button more;
 	readonly MenuFlyout moreMenu;
 	readonly Grid emptyRoom;
@@ -526,11 +527,13 @@ public sealed class GroupRoomPage : Page {
 		if (stored is null) return;
 		// One derivation, the pane's, so the icon shows the same faces.
 		var faces = GroupRoomChrome.Faces(hub!.Groups, stored).Select(f => f.Profile).ToList();
-		// The head is rebuilt only when the face profiles change or the panel is empty.
-		if (faces.SequenceEqual(ShownFaces) && avatar.Children.Count > 0) return;
-		ShownFaces = faces;
 		var row = hub.Groups.Rows().FirstOrDefault(r => r.Id == session.RoomKey);
+		var image = $"{row?.Image}";
+		// The head is rebuilt only when the face profiles or the image change, or the panel is empty.
+		if (faces.SequenceEqual(ShownFaces) && image == avatarImage && avatar.Children.Count > 0) return;
+		ShownFaces = faces;
 		if (row is null) return;
+		avatarImage = image;
 		avatar.Children.Clear();
 		avatar.Children.Add(new GroupAvatar(row with { Faces = GroupRoomChrome.Faces(hub.Groups, stored) },
 			34, p => hub.Bots.Bot(p)?.Model));
