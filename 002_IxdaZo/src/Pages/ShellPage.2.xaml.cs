@@ -126,6 +126,8 @@ public sealed partial class ShellPage : Page
     /// Keeps ArchiveChatAsync to one request in flight. A second press while one runs does nothing.
     /// </summary>
     private bool _archiving;
+    /// <summary>Set once a service's account-menu entries are in the menu.</summary>
+    private bool _accountItemsAdded;
 
     public ShellPage()
     {
@@ -277,7 +279,9 @@ public sealed partial class ShellPage : Page
         if (ShellExtensions.GatewayFoot is { } gatewayFoot) GatewayFootHost.Content = gatewayFoot(_client);
         // A service can add to the account menu, two places below the account row.
         var signOut = AccountMenu.Items.IndexOf(AccountItem) + 2;
-        foreach (var item in ShellExtensions.AccountMenu) AccountMenu.Items.Insert(signOut++, item());
+        if (!_accountItemsAdded)
+            foreach (var item in ShellExtensions.AccountMenu) AccountMenu.Items.Insert(signOut++, item());
+        _accountItemsAdded = true;
 
         // Taken before OnConnection first runs, so a service notice already suppresses the
         // built-in bar.
@@ -878,7 +882,8 @@ public sealed partial class ShellPage : Page
             () => Prompts.RunAsync(XamlRoot, chat.Pinned ? "Couldn’t Unpin Chat" : "Couldn’t Pin Chat",
                 () => store.SetPinnedAsync(chat, !chat.Pinned))));
         items.Add(Item(chat.Unread ? "Mark Read" : "Mark Unread", chat.Unread ? "\uE8C3" : "\uE715",
-            () => store.SetUnreadAsync(chat, !chat.Unread)));
+            () => Prompts.RunAsync(XamlRoot, chat.Unread ? "Couldn’t Mark Chat Read" : "Couldn’t Mark Chat Unread",
+                () => store.SetUnreadAsync(chat, !chat.Unread))));
         items.Add(new MenuFlyoutSeparator());
         items.Add(Item("Archive", "\uE7B8",
             () => Prompts.RunAsync(XamlRoot, "Couldn’t Archive Chat", () => store.SetArchivedAsync(chat, true))));
@@ -1191,17 +1196,20 @@ public sealed partial class ShellPage : Page
                 try
                 {
                     var id = await store.BotChatIdAsync(bot.Name);
-                    if (_wakingBot == bot.Name) _wakingBot = null;
+                    var stillWanted = _wakingBot == bot.Name;
+                    if (stillWanted) _wakingBot = null;
                     // If this open never switched the pane, end the wake here. The late id
                     // still caches so the next open is instant.
-                    if (!OpenChat(new(bot.Name, id, bot.DisplayName, ""), botChat: true))
+                    if (!stillWanted || !OpenChat(new(bot.Name, id, bot.DisplayName, ""), botChat: true))
                         store.NoteBotOpening(bot.Name, false);
                     store.MarkRead(bot.Name);
                 }
                 catch (Exception ex) when (ex is GatewayException or BotWriteException)
                 {
-                    if (_wakingBot == bot.Name) _wakingBot = null;
+                    var stillWanted = _wakingBot == bot.Name;
+                    if (stillWanted) _wakingBot = null;
                     store.NoteBotOpening(bot.Name, false);
+                    if (!stillWanted) break;
                     AppLog.Note("open", "bot chat failed");
                     // A busy gateway says so; anything else asks for another try.
                     if (RosterRules.IsGatewayBusy(ex))
