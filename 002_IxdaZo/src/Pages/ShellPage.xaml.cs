@@ -1228,7 +1228,7 @@ public sealed partial class ShellPage : Page
             // A refused write shows a prompt; the row keeps its place.
             () => _ = Prompts.RunAsync(XamlRoot, chat.Pinned ? "Couldn’t Unpin Chat" : "Couldn’t Pin Chat", () => store.SetPinnedAsync(chat, !chat.Pinned))));
         items.Add(Item(chat.Unread ? "Mark Read" : "Mark Unread", chat.Unread ? "\uE8C3" : "\uE715",
-            () => store.SetUnreadAsync(chat, !chat.Unread)));
+            () => _ = Prompts.RunAsync(XamlRoot, chat.Unread ? "Couldn’t Mark Chat Read" : "Couldn’t Mark Chat Unread", () => store.SetUnreadAsync(chat, !chat.Unread))));
         items.Add(new MenuFlyoutSeparator());
         // The archive runs without being awaited; ArchiveFromSidebarAsync shows its own failure
         // prompt.
