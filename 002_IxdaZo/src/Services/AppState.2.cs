@@ -169,7 +169,14 @@ public static class AppState
         // throws.
         Purge(key);
 
-        await client.Session.SignOutAsync();
+        try
+        {
+            await client.Session.SignOutAsync();
+        }
+        catch (Exception e)
+        {
+            AppLog.Note("account", "network sign-out failed: " + e.GetType().Name);
+        }
         await client.DisposeAsync();
 
         var saved = Gateways.Saved();
