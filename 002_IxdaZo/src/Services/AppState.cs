@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using IxdaZo.Features.Attachments;
@@ -148,7 +149,15 @@ public static class AppState
         // Local data is purged before the session's own sign-out is awaited, so the purge has
         // already happened if that call throws.
         Purge(key);
-        await client.Session.SignOutAsync();
+        ExceptionDispatchInfo? failed = null;
+        try
+        {
+            await client.Session.SignOutAsync();
+        }
+        catch (Exception e)
+        {
+            failed = ExceptionDispatchInfo.Capture(e);
+        }
         await client.DisposeAsync();
 
         var rest = Gateways.Saved();
@@ -170,6 +179,7 @@ public static class AppState
         Taltedex.Core.Gateways.HostWord.GatewayName = null;
         AppLog.Note("account", "signed out");
         ClientChanged?.Invoke(Client);
+        failed?.Throw();
         return next;
     }
 
