@@ -73,7 +73,7 @@ internal static partial class ProofWalks
 
             await ReadRepliesClickUntil(row, "Read Replies Aloud",
                 () => VoicePrefs.ReadsRepliesAloud(prefs),
-                () => $"Read Replies Aloud {(row.IsChecked ? "checked" : "unchecked")}", chat);
+                () => { chat.ShowNotice(ReadRepliesAloud.Toggle(prefs), ReadRepliesAloud.NoticeDuration, false); return $"Read Replies Aloud {(row.IsChecked ? "checked" : "unchecked")}"; }, chat);
             await Until(() => VoicePrefs.ReadsRepliesAloud(prefs) ? chat : null, "Read Replies Aloud to turn on", 10);
             Anchor(ReadRepliesAloudWalkProof.Stored(prefs.Get("hq.voice.readRepliesAloud"), true));
             await Until(() => chat.NoticeText is null ? null : chat, "the chat's notice", 10);
