@@ -84,7 +84,7 @@ internal static partial class ProofWalks
         pills[1].Focus(FocusState.Keyboard);
         // Waits for the focus state to catch up, so Space doesn't land on whatever had the
         // keyboard before.
-        await Until(() => pills.FirstOrDefault(p => p.FocusState == FocusState.Keyboard), "the keyboard on the second pill");
+        await Until(() => pills[1].FocusState == FocusState.Keyboard ? pills[1] : null, "the keyboard on the second pill");
         if (!await KeysAsync(() => Keys.Press(0x20), Lit, "Space on the second pill"))
         {
             // When the keys don't reach the window, a click stands in for Space, so the rules
