@@ -184,12 +184,18 @@ internal sealed class WindowShutdown
             return;
         }
         Claim();
-        await StopOwnersAsync("window closing");
-        // OnClosed may have run during cleanup, for example File > Exit; the window is then
-        // already closed.
-        if (!_closed)
+        try
         {
-            close();
+            await StopOwnersAsync("window closing");
+        }
+        finally
+        {
+            // OnClosed may have run during cleanup, for example File > Exit; the window is then
+            // already closed.
+            if (!_closed)
+            {
+                close();
+            }
         }
     }
 
