@@ -100,12 +100,16 @@ public static class WindowsUpdateService
 
     private static async Task<UpdateCheckResult> RunCheckAsync(bool silent)
     {
-        if (!silent)
+        if (!silent && State is not (WindowsUpdateUiState.Downloading or WindowsUpdateUiState.Applying))
             SetState(WindowsUpdateUiState.Checking, AvailableRelease, 0d, "Checking GitHub Releases…");
 
         var current = CurrentVersion;
         var arch = RuntimeInformation.ProcessArchitecture;
         var result = await WindowsAppUpdater.CheckForUpdateAsync(Http, current, arch);
+
+        // An install that is downloading or applying keeps its state and release.
+        if (State is WindowsUpdateUiState.Downloading or WindowsUpdateUiState.Applying)
+            return result;
 
         switch (result.Status)
         {
