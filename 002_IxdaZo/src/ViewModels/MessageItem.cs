@@ -91,12 +91,17 @@ public sealed class MessageItem(ChatMessage m, ChatViewModel? owner = null, Mess
 
         // Everything read from the message may have changed, so raise it all here.
         Revision++;
+        Raise(nameof(Message));
         Raise(nameof(Parts));
         Raise(nameof(Text));
         Raise(nameof(IsStreaming));
         Raise(nameof(Footer));
         Raise(nameof(HasError));
         Raise(nameof(StreamingVisibility));
+        if (displayChanged)
+        {
+            Raise(nameof(Display));
+        }
         // Raised last, so a row that re-shapes on Revision sees every other property already
         // announced.
         Raise(nameof(Revision));
