@@ -34,9 +34,11 @@ namespace Taltedex.Typeset
         internal SKBitmap Bitmap()
         {
             var bmp = new SKBitmap(new SKImageInfo(Width, Height, SKColorType.Bgra8888, SKAlphaType.Premul));
-            // Copies Bgra byte for byte into the pixel memory, so it must already be premultiplied
-            // BGRA in Skia's row layout.
-            System.Runtime.InteropServices.Marshal.Copy(Bgra, 0, bmp.GetPixels(), Bgra.Length);
+            // Copies each row of Bgra into the pixel memory, so it must already be premultiplied
+            // BGRA.
+            var pixels = bmp.GetPixels();
+            for (int y = 0; y < Height; y++)
+                System.Runtime.InteropServices.Marshal.Copy(Bgra, y * Stride, pixels + y * bmp.RowBytes, Width * 4);
             return bmp;
         }
     }
