@@ -635,7 +635,7 @@ public sealed class BotActions
         // The card closes before the move starts, so it does not stay open while the move runs.
         unassigned.Click += (_, _) => { dialog?.Hide(); Move(bot, null); };
         flyout.Items.Add(unassigned);
-        foreach (var r in Store.Device.Sections)
+        foreach (var r in Store.Device.Sections.Where(s => s.Id != "ixdazo-pinned"))
         {
             var item = new ToggleMenuFlyoutItem { Text = r.Name, IsChecked = r.Id == current };
             item.Click += (_, _) => { dialog?.Hide(); Move(bot, r.Id); };
