@@ -393,7 +393,7 @@ public sealed class CommandCenterPage : InsightsPage, Shell.IKeyRefreshing
             Content = "Bots stop for a moment and running replies are interrupted.",
             PrimaryButtonText = "Restart",
             CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Primary,
+            DefaultButton = ContentDialogButton.Close,
             XamlRoot = XamlRoot
         };
         // Only the primary button restarts; Cancel or dismissing the dialog does nothing.
