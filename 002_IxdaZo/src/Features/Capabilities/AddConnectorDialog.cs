@@ -273,6 +273,7 @@ internal static class AddConnectorDialog
             adding = true;
             Refresh();
             var name = draft.TrimmedName;
+            string? reason = null;
             try
             {
                 // If this throws, the reload is skipped and the dialog stays open.
@@ -290,25 +291,22 @@ internal static class AddConnectorDialog
             }
             catch (Exception exception)
             {
-                // An exception with a readable reason shows it under the name. Otherwise the name
-                // goes into refused, which makes Refresh report it as taken and keeps Add
-                // disabled.
-                string? reason = ConnectorDraft.Reason(exception);
-                if (reason is not null)
-                {
-                    nameNote.Text = reason;
-                    nameNote.Foreground = Kit.Critical;
-                }
-                else
-                {
-                    // A refused name counts as taken from now on.
-                    refused.Add(name);
-                }
+                // An exception with a readable reason shows it under the name, after the Refresh
+                // below. Otherwise the name goes into refused, which makes Refresh report it as
+                // taken and keeps Add disabled.
+                reason = ConnectorDraft.Reason(exception);
+                // A refused name counts as taken from now on.
+                if (reason is null) refused.Add(name);
             }
             adding = false;
             // After a success the dialog is closing, so only a failed add needs the form
             // refreshed.
             if (added is null) Refresh();
+            if (reason is not null)
+            {
+                nameNote.Text = reason;
+                nameNote.Foreground = Kit.Critical;
+            }
             // Completing last lets the dialog act on the final Cancel value.
             deferral.Complete();
         };
@@ -317,12 +315,12 @@ internal static class AddConnectorDialog
         bool armed = false;
         dialog.Closing += (_, args) =>
         {
+            // No dismissal is allowed while an add is still running.
+            if (adding) { args.Cancel = true; return; }
             // The close goes through for the primary result, after a successful add, for an empty
             // draft, or on the second dismissal once armed.
             if (args.Result is ContentDialogResult.Primary || added is not null || !draft.HasContent || armed)
                 return;
-            // No dismissal is allowed while an add is still running.
-            if (adding) { args.Cancel = true; return; }
             args.Cancel = true;
             armed = true;
             dialog.CloseButtonText = "Discard";
