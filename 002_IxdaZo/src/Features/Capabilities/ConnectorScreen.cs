@@ -238,12 +238,13 @@ internal sealed class ConnectorScreen(CapabilitiesModel model, McpServer server)
             // A redacted entry turns off editing through CanEditTools and selects the footer shown
             // under the tool list.
             _redacted = Entry is not null && McpToolFilter.LooksRedacted(Entry);
-            // Failures are swallowed so Entry stays as it was; Render still runs so the page
-            // reflects what is known.
             ApplyRules();
         }
-        catch (Exception)
+        catch (Exception error)
         {
+            // Entry stays as it was and the failure is said; Render still runs so the page
+            // reflects what is known.
+            Kit.Fail(Root, $"Couldn’t Read {Name}", McpEntryMask.Phone.Text(CapabilitiesWords.Detail(error)));
         }
         Render();
     }
