@@ -567,9 +567,9 @@ internal sealed class ComposerController : IModelSwitchUi
         var save = new Button { Content = "Save", Style = Ui.Res<Style>("AccentButtonStyle") };
         save.Click += (_, _) =>
         {
-            // The composer's text, trimmed as Send would.
+            // The composer's text, trimmed as Send would; empty removes the message.
             var word = ComposerText.SendText(_ctx.Composer.Text);
-            if (word.Length > 0) SaveEdit(word);
+            SaveEdit(word);
         };
         Grid.SetColumn(save, 2);
         grid.Children.Add(save);
