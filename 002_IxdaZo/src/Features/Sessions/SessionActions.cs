@@ -40,9 +40,7 @@ public sealed class SessionActions(ListsHub hub, Func<XamlRoot> root, Panel pill
         // Label, glyph and the value sent to the store all come from s at build time; choosing Pin
         // on an unpinned chat sends true.
         items.Add(Item(s.Pinned ? "Unpin" : "Pin", s.Pinned ? "\uE77A" : "\uE718", () => Pin(s)));
-        // Unlike the other rows, the unread toggle calls the store directly rather than through
-        // Prompts.RunAsync, so no failure title is attached.
-        items.Add(Item(s.Unread ? "Mark Read" : "Mark Unread", s.Unread ? "\uE8C3" : "\uE715", () => Store.SetUnreadAsync(s, !s.Unread)));
+        items.Add(Item(s.Unread ? "Mark Read" : "Mark Unread", s.Unread ? "\uE8C3" : "\uE715", () => Prompts.RunAsync(root(), s.Unread ? "Couldn’t Mark Chat as Read" : "Couldn’t Mark Chat as Unread", () => Store.SetUnreadAsync(s, !s.Unread))));
         items.Add(new MenuFlyoutSeparator());
         items.Add(Item("Rename…", "\uE8AC", () => RenameAsync(s)));
         items.Add(Item("Branch in New Chat", "\uE8A9", () => BranchAsync(s)));
