@@ -77,12 +77,12 @@ internal static class UsageDialog
             var current = c.Current();
             page.Children.Add(Ui.Header("Plan Limits"));
             // Until model options arrive, only the header and a status line are shown, and failure
-            // picks the wording. The early return skips every later section, including the usage
-            // report.
+            // picks the wording. The early return skips every later section but the usage report.
             if (options == null)
             {
                 page.Children.Add(Ui.Text(failure != null ? "Couldn’t read your plans." : "Checking your plans…",
                     13, secondary: true, wrap: true));
+                DrawReport();
                 return;
             }
             var blocks = UsageLimitsModel.Blocks(options, current.Provider, now);
@@ -199,6 +199,11 @@ internal static class UsageDialog
                     "Balances as Taltedex reports them. A provider paid by API key may not report one.", 12, secondary: true, wrap: true));
             }
 
+            DrawReport();
+        }
+
+        void DrawReport()
+        {
             // /usage ends in prose, not a command result, so there’s nothing to
             // lay out as fields. Leave it where it was asked for rather than
             // reformatted.
