@@ -509,7 +509,11 @@ public sealed class TileCell : Microsoft.UI.Xaml.Controls.Grid
         // Nothing decoded: the failure symbol replaces the empty image, if that image is still shown.
         if (bitmap.PixelWidth > 0) return;
         var shown = _pictureContent.Children.Count == 1 ? _pictureContent.Children[0] as Image : null;
-        if (!ReferenceEquals(shown?.Source, bitmap)) return;
+        if (ReferenceEquals(shown?.Source, bitmap)) ShowFailed();
+    }
+
+    void ShowFailed()
+    {
         _pictureContent.Children.Clear();
         _pictureContent.Children.Add(new FontIcon
         {
@@ -521,7 +525,13 @@ public sealed class TileCell : Microsoft.UI.Xaml.Controls.Grid
 
     async Task StartWeb(WebView2 web, string html, bool dark)
     {
-        if (!await TileWeb.PrepareAsync(web, dark, talks: true, inTile: true)) return;
+        if (!await TileWeb.PrepareAsync(web, dark, talks: true, inTile: true))
+        {
+            // A WebView2 that could not start gives way to the failure symbol; the next read of the
+            // page builds a new one.
+            if (web == _web) { _web = null; ShowFailed(); }
+            return;
+        }
         // The message handler is attached only after this check, so a WebView2 the card has
         // dropped never raises WebMessage.
         if (web != _web) return; // the card has moved on since
