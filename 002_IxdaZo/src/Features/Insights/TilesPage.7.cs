@@ -282,9 +282,15 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         if (_client is null) return;
         try
         {
-            // On a gateway failure the list taken in Shown stays in use.
+            // On a gateway failure the list taken in Shown stays in use. A saved scope that Shown
+            // could not find among the bots is restored once they are read.
+            var account = _client.AccountId;
             _bots = await _client.BotsAsync(ct);
-            OnUi(() => { BuildFilter(); Render(); });
+            OnUi(() =>
+            {
+                if (Prefs.Get("scope." + account) is { } s && _bots.Any(b => b.Name == s)) _scope = s;
+                BuildFilter(); Render();
+            });
         }
         catch (Exception ex) when (ex is GatewayException or OperationCanceledException) { }
     }
