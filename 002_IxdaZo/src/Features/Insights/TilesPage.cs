@@ -361,6 +361,8 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         // twice.
         _life?.Cancel();
         _life = new CancellationTokenSource();
+        if (_pins != null) _pins.Changed -= OnPinsChanged;
+        if (_hidden != null) _hidden.Changed -= OnPinsChanged;
 
         _client = Client;
         // Removing the handler before adding it keeps a single subscription however often Shown
@@ -389,8 +391,8 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         _sync = stores.Sync;
         _updates = stores.Updates;
         _pictures = TilePictures.Of(account);
-        // These subscriptions are removed in Hidden; each Shown without a matching Hidden would
-        // add another Render per change.
+        // These subscriptions are removed in Hidden and at the top of Shown, so a Shown without a
+        // matching Hidden adds no second Render per change.
         _pins.Changed += OnPinsChanged;
         _hidden.Changed += OnPinsChanged;
         _bots = _client.Bots ?? Array.Empty<Bot>();
