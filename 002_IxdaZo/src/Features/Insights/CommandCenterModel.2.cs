@@ -91,6 +91,7 @@ public sealed class CommandCenterModel
 		// Appear loads.
 		Client.Rpc.StateChanged += OnState;
 		TaltedexUpdateCenter.Shared.Changed += OnUpdateCenter;
+		OnState(Client.Rpc.State);
 		if (_appeared) return;
 		_appeared = true;
 		_ = LoadStatusAsync();
@@ -146,7 +147,7 @@ public sealed class CommandCenterModel
 				{
 					StatusLoad = new Load.Loading();
 					Changed?.Invoke();
-					await CheckUpdateAsync(false);
+					_ = CheckUpdateAsync(false);
 				}
 				await LoadStatusAsync();
 			}
