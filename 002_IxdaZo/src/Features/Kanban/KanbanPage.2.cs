@@ -269,12 +269,17 @@ public sealed class KanbanPage : Page
         // A board link navigates with its task as the argument.
         if (e.Parameter is Shell.PlaceArgs { Argument: string id })
             OpenTask(id);
+        else if (_selected is { } open)
+            OpenTask(open);
     }
 
     protected override void OnNavigatedFrom(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
     {
         base.OnNavigatedFrom(e);
         _taskPanel?.Stop();
+        _taskPanel = null;
+        _panelHost.Content = null;
+        _panel.Visibility = Visibility.Collapsed;
         // Runs before the store check so an open list never outlives the page.
         CloseBoardList();
         if (_store is null)
