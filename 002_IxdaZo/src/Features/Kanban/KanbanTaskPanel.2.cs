@@ -164,6 +164,8 @@ internal sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
         // Turning the epoch here makes reads, uploads and file opens that finish after the page
         // closed drop their results and messages.
         _epoch++;
+        _busy.Remove("upload");
+        _uploadProgress = null;
         _poll?.Cancel();
         _poll = null;
         Watch(null);
