@@ -37,7 +37,7 @@ namespace Taltedex.Core.Tasks
         /// <summary>"42 percent" - VoiceOver never says "4 2"; no fraction reads
         /// "No plan yet".</summary>
         public string RingWords =>
-            Fraction is double f ? $"{(int)Math.Floor(f * 100)} percent" : "No plan yet";
+            Fraction is double f ? $"{(int)Math.Floor(Math.Round(f * 100, 6))} percent" : "No plan yet";
 
         /// <summary>
         /// The id is built from the title, so it changes when the goal is renamed.

@@ -121,7 +121,7 @@ public static class GoalViews
     }
 
     /// <summary>The percentage a ring's centre reads, rounded down so 99.7% isn't 100%.</summary>
-    public static string Percent(double fraction) => $"{(int)Math.Floor(fraction * 100)}%";
+    public static string Percent(double fraction) => $"{(int)Math.Floor(Math.Round(fraction * 100, 6))}%";
 
     // --- conversational phrases ----------------------------------------------------------------
 
@@ -279,7 +279,7 @@ public static class GoalViews
         var sentences = new List<string>
         {
             goal.Title,
-            Fraction(goal, all) is { } fraction ? $"{(int)Math.Floor(fraction * 100)} percent" : "No plan yet",
+            Fraction(goal, all) is { } fraction ? $"{(int)Math.Floor(Math.Round(fraction * 100, 6))} percent" : "No plan yet",
         };
 
         // Pace is given only for active goals and StatusLine only for the other states, so a

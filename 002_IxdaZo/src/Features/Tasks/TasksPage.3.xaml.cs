@@ -62,7 +62,7 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
         AutomationProperties.SetName(cardView, card.Spoken);
         // Floor keeps an unfinished goal from reading as done, so 0.999 is spoken as 99 percent. A
         // goal with no fraction reads "No plan yet".
-        AutomationProperties.SetItemStatus(cardView, card.Fraction is { } shown ? $"{(int)System.Math.Floor(shown * 100)} percent" : "No plan yet");
+        AutomationProperties.SetItemStatus(cardView, card.Fraction is { } shown ? $"{(int)System.Math.Floor(System.Math.Round(shown * 100, 6))} percent" : "No plan yet");
         AutomationProperties.SetAutomationId(cardView, card.AutomationId);
         return cardView;
     }

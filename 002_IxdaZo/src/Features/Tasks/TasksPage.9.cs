@@ -160,7 +160,7 @@ public sealed partial class TasksPage : Page, IKeyRefreshing
         AutomationProperties.SetName(border, card.Spoken);
         // The percent is floored, so 0.678 reads "67 percent". A null fraction reads "No plan
         // yet".
-        AutomationProperties.SetItemStatus(border, card.Fraction is { } fraction ? $"{(int)Math.Floor(fraction * 100)} percent" : "No plan yet");
+        AutomationProperties.SetItemStatus(border, card.Fraction is { } fraction ? $"{(int)Math.Floor(Math.Round(fraction * 100, 6))} percent" : "No plan yet");
         AutomationProperties.SetAutomationId(border, card.AutomationId);
         return border;
     }
