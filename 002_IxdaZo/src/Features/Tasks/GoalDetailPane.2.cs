@@ -70,12 +70,14 @@ internal sealed class GoalDetailPane : UserControl
     }
 
     /// <summary>
-    /// Render skips rebuilding while any of these editors has focus, so a store refresh never wipes
-    /// text the user is typing or pulls focus away. FocusState is Unfocused only when the box holds
-    /// no focus at all.
+    /// Render skips rebuilding while the title or why box has focus, or an add box has focus and
+    /// holds text, so a store refresh never wipes text the user is typing. FocusState is Unfocused
+    /// only when the box holds no focus at all.
     /// </summary>
-    bool Typing => new TextBox?[] { _titleBox, _whyBox, _newMilestoneBox, _newTaskBox }
-        .Any(b => b is not null && b.FocusState != FocusState.Unfocused);
+    bool Typing => new TextBox?[] { _titleBox, _whyBox }
+        .Any(b => b is not null && b.FocusState != FocusState.Unfocused)
+        || new TextBox?[] { _newMilestoneBox, _newTaskBox }
+        .Any(b => b is not null && b.FocusState != FocusState.Unfocused && b.Text.Length > 0);
 
     /// <summary>
     /// Rebuilds the whole body from the store on every call. The four editor fields are replaced
@@ -86,6 +88,8 @@ internal sealed class GoalDetailPane : UserControl
         // While the user is typing, the pane stays stale until Render is called again after focus
         // leaves. Nothing here schedules that call.
         if (Typing) return;
+        bool msFocused = _newMilestoneBox is { FocusState: not FocusState.Unfocused };
+        bool taskFocused = _newTaskBox is { FocusState: not FocusState.Unfocused };
         _body.Children.Clear();
         var goal = _store.FindGoal(_goalId);
         if (goal is null)
@@ -248,6 +252,7 @@ internal sealed class GoalDetailPane : UserControl
             _newMilestoneBox.Text = "";
             _ = _store.AddGoalMilestoneAsync(goal.Id, title);
         };
+        if (msFocused) _newMilestoneBox.Loaded += (s, _) => ((TextBox)s).Focus(FocusState.Programmatic);
         _body.Children.Add(_newMilestoneBox);
 
         // Tasks driven by this goal but still outside any milestone.
@@ -266,6 +271,7 @@ internal sealed class GoalDetailPane : UserControl
             _newTaskBox.Text = "";
             _ = _store.AddAsync(t);
         };
+        if (taskFocused) _newTaskBox.Loaded += (s, _) => ((TextBox)s).Focus(FocusState.Programmatic);
         _body.Children.Add(_newTaskBox);
 
         // Compares against the goal snapshot from the last full Render, not the store's current
