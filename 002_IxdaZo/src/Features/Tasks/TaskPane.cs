@@ -735,8 +735,8 @@ internal sealed class TaskPane : UserControl
             if (e.Key != Windows.System.VirtualKey.Enter || add.Text.Trim().Length == 0) return;
             e.Handled = true;
             // The new step gets a fresh id, belongs to "me" and is not done. It is appended to the
-            // current list, and the whole list is patched as "steps".
-            var steps = task.Steps.Append(new TodoStep(TodoIds.Make(), add.Text.Trim(), "me", false));
+            // store's latest list, and the whole list is patched as "steps".
+            var steps = (_store.Find(_id) ?? task).Steps.Append(new TodoStep(TodoIds.Make(), add.Text.Trim(), "me", false));
             // The box is cleared at once, so a second Enter cannot add the same step again.
             add.Text = "";
             _ = Patch(new JsonObject { ["steps"] = TodoWire.Steps(steps) });
@@ -775,10 +775,10 @@ internal sealed class TaskPane : UserControl
             row.Children.Add(new FontIcon { Glyph = glyph, FontSize = 14, Foreground = PageKit.Secondary, VerticalAlignment = VerticalAlignment.Center });
 
             var labels = new StackPanel { Spacing = 1 };
-            // The bold label falls back to Ref when the title is blank. Ref then appears again as
-            // a smaller second line only when it differs from the title.
+            // The bold label falls back to Ref when the title is blank. Ref then appears as a
+            // smaller second line only when the title is set and differs from it.
             labels.Children.Add(PageKit.Text(string.IsNullOrWhiteSpace(item.Title) ? item.Ref : item.Title, 13, bold: true));
-            if (!string.IsNullOrWhiteSpace(item.Ref) && item.Ref != item.Title)
+            if (!string.IsNullOrWhiteSpace(item.Ref) && !string.IsNullOrWhiteSpace(item.Title) && item.Ref != item.Title)
                 labels.Children.Add(PageKit.Text(item.Ref, 11, color: PageKit.Secondary));
             Grid.SetColumn(labels, 1);
             row.Children.Add(labels);
