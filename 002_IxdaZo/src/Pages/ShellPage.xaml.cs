@@ -143,6 +143,8 @@ public sealed partial class ShellPage : Page
 
     // The bot whose chat is still waking up while it opens.
     string? _wakingBot;
+    // Set once a service's account-menu entries are in the menu.
+    bool _accountItemsAdded;
 
     // Navigations that arrive back to back: only the newest one finishes.
     int _navGeneration;
@@ -480,7 +482,9 @@ public sealed partial class ShellPage : Page
         // Extension items go right after the account item and its separator, in the order
         // ShellExtensions lists them; insertAt moves on after each one.
         var insertAt = AccountMenu.Items.IndexOf(AccountItem) + 2;
-        foreach (var extend in ShellExtensions.AccountMenu) AccountMenu.Items.Insert(insertAt++, extend());
+        if (!_accountItemsAdded)
+            foreach (var extend in ShellExtensions.AccountMenu) AccountMenu.Items.Insert(insertAt++, extend());
+        _accountItemsAdded = true;
 
         _notice = ShellExtensions.ConnectionNotice?.Invoke(_client, ConnectionBar);
 
