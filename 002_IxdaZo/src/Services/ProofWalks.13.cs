@@ -121,7 +121,7 @@ internal static partial class ProofWalks
             await shot("read-replies-indicator");
 
             await ReadRepliesClickUntil(stop, "Stop Reading Replies Aloud",
-                () => !VoicePrefs.ReadsRepliesAloud(prefs), () => $"reading on is {VoicePrefs.ReadsRepliesAloud(prefs)}", chat);
+                () => !VoicePrefs.ReadsRepliesAloud(prefs), () => { chat.ShowNotice(ReadRepliesAloud.TurnOff(prefs), ReadRepliesAloud.NoticeDuration, false); return $"reading on is {VoicePrefs.ReadsRepliesAloud(prefs)}"; }, chat);
             await Until(() => !VoicePrefs.ReadsRepliesAloud(prefs) ? chat : null, "Read Replies Aloud to turn off", 10);
             Anchor(ReadRepliesAloudWalkProof.Stored(prefs.Get("hq.voice.readRepliesAloud"), false));
             await Until(() =>
