@@ -153,6 +153,8 @@ public sealed class MemoBubbleView : UserControl
         _waveHost.PointerPressed += OnWavePressed;
         _waveHost.PointerMoved += OnWaveMoved;
         _waveHost.PointerReleased += OnWaveReleased;
+        _waveHost.PointerCanceled += OnWaveReleased;
+        _waveHost.PointerCaptureLost += OnWaveReleased;
         _waveHost.KeyDown += OnWaveKeyDown;
 
         _clock = new TextBlock
