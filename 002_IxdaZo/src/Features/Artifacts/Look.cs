@@ -132,9 +132,12 @@ static class Look
     {
         // The Task itself is cached, so callers that arrive before creation finishes all await the
         // same environment. Its user data folder lives under AppPaths.Root.
-        _environment ??= CoreWebView2Environment.CreateWithOptionsAsync(
+        var pending = _environment ??= CoreWebView2Environment.CreateWithOptionsAsync(
             null, Path.Combine(AppPaths.Root, "webview2"), null).AsTask();
-        await web.EnsureCoreWebView2Async(await _environment);
+        CoreWebView2Environment environment;
+        try { environment = await pending; }
+        catch (Exception) { if (_environment == pending) _environment = null; throw; }
+        await web.EnsureCoreWebView2Async(environment);
     }
 
     /// <summary>An artifact never navigates its own web view. A click that leaves the local page is
