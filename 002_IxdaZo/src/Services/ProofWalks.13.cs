@@ -125,7 +125,7 @@ internal static partial class ProofWalks
             await Until(() => !VoicePrefs.ReadsRepliesAloud(prefs) ? chat : null, "Read Replies Aloud to turn off", 10);
             Anchor(ReadRepliesAloudWalkProof.Stored(prefs.Get("hq.voice.readRepliesAloud"), false));
             await Until(() =>
-                chat.NoticeText?.Contains("quiet") == true ? chat : null,
+                chat.NoticeText == ReadRepliesAloud.IsOff ? chat : null,
                 "the chat's notice to say it is off", seconds: 10);
             Anchor(ReadRepliesAloudWalkProof.Notice(chat.NoticeText, false));
             // Stopping the reading should close the voice center. The speaker button should then
