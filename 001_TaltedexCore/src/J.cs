@@ -38,5 +38,7 @@ public static class J
 	/// Parse text into a JSON tree, null on malformed payloads so network/replay callers can ignore bad frames.
 	public static JsonNode? Parse(string text){try{return JsonNode.Parse(text);}catch(System.Text.Json.JsonException){return null;}}
 	/// Gateway time in Unix seconds; missing, non-positive or past the last date (sent in ms) → null.
-	public static DateTimeOffset? UnixTime(this JsonNode node,string key)=>node.Num(key) is {} t&&t>0&&t*1000<=DateTimeOffset.MaxValue.ToUnixTimeMilliseconds()?DateTimeOffset.FromUnixTimeMilliseconds((long)(t*1000)):null;
+	public static DateTimeOffset? UnixTime(this JsonNode node,string key)=>UnixSeconds(node.Num(key));
+	/// Unix seconds, fractions kept to the ms; null, non-positive, NaN or past the last date (sent in ms) → null.
+	public static DateTimeOffset? UnixSeconds(double? t)=>t is {} s&&s>0&&s*1000<=DateTimeOffset.MaxValue.ToUnixTimeMilliseconds()?DateTimeOffset.FromUnixTimeMilliseconds((long)(s*1000)):null;
 }

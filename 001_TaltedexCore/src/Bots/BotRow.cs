@@ -25,7 +25,7 @@ public sealed record BotRow
     /// millisecond. Zero, negative or past the last date (a time sent in milliseconds) yields null,
     /// meaning no activity.
     /// </summary>
-    public DateTimeOffset? LastActive => Time > 0 && Time * 1000 <= DateTimeOffset.MaxValue.ToUnixTimeMilliseconds() ? DateTimeOffset.FromUnixTimeMilliseconds((long)(Time * 1000)) : null;
+    public DateTimeOffset? LastActive => J.UnixSeconds(Time);
     public bool IsWorking { get; init; }
     public bool Unread { get; init; }
     public bool Pinned { get; init; }

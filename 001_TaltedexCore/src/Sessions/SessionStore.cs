@@ -404,7 +404,7 @@ public sealed class SessionStore
     {
         // Gateway times are seconds, possibly fractional: 12.345 becomes 12345 ms. Null, zero and
         // negative values, and values past the last date (sent in milliseconds), give no time at all.
-        var at = static (double? s) => s is > 0 && s * 1000 <= DateTimeOffset.MaxValue.ToUnixTimeMilliseconds() ? DateTimeOffset.FromUnixTimeMilliseconds((long)(s.Value * 1000)) : (DateTimeOffset?)null;
+        var at = J.UnixSeconds;
         // A null Selected fails the pattern, so nothing counts as selected.
         bool selected = Selected is (var p, var i) && p == row.Profile && i == row.Id;
         bool listed;
