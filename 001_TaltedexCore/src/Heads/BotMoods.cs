@@ -311,15 +311,7 @@ public sealed class BotMoods
     public void Settle(string? profile)
     {
         if (string.IsNullOrEmpty(profile)) return;
-        Timer? stale = null;
-        lock (_lock)
-        {
-            if (!_states.TryGetValue(profile, out var s) || s.Mood.IsOnce()) return;
-            _states.Remove(profile);
-            if (_timers.Remove(profile, out var timer)) stale = timer;
-        }
-        stale?.Dispose();
-        Notify(profile);
+        Clear(profile, s => !s.Mood.IsOnce());
     }
 
     /// Forget everyone — the gateway went away, so nothing it had to say still holds.
@@ -458,12 +450,15 @@ public sealed class BotMoods
         Notify(profile);
     }
 
-    private void Clear(string profile)
+    /// <summary>Removes the profile's mood, or only one that <paramref name="which"/> picks, with
+    /// the check in the same lock.</summary>
+    private void Clear(string profile, Func<State, bool>? which = null)
     {
         Timer? stale = null;
         bool had;
         lock (_lock)
         {
+            if (which is not null && (!_states.TryGetValue(profile, out var s) || !which(s))) return;
             // Only the stored mood is removed; an open ticket in _asking survives, and listeners
             // hear nothing if there was no state.
             had = _states.Remove(profile);
