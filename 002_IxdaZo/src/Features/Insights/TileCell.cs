@@ -471,8 +471,7 @@ public sealed class TileCell : Microsoft.UI.Xaml.Controls.Grid
             Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
             Children =
             {
-                new FontIcon { Glyph = Glyph(Pin, gone), FontSize = _view == TilesView.List ? 18 : 26,
-                    Foreground = gone ? Kit.Brush("TextFillColorTertiaryBrush") : Kit.Brush("AccentTextFillColorPrimaryBrush") },
+                Symbol(gone),
             }
         };
         if (_view == TilesView.Grid && !showsName)
@@ -512,15 +511,20 @@ public sealed class TileCell : Microsoft.UI.Xaml.Controls.Grid
         if (ReferenceEquals(shown?.Source, bitmap)) ShowFailed();
     }
 
+    /// <summary>The card's symbol: the kind's glyph, or the gone one, dimmed.</summary>
+    FontIcon Symbol(bool gone) => new()
+    {
+        Glyph = Glyph(Pin, gone), FontSize = _view == TilesView.List ? 18 : 26,
+        Foreground = gone ? Kit.Brush("TextFillColorTertiaryBrush") : Kit.Brush("AccentTextFillColorPrimaryBrush"),
+    };
+
     void ShowFailed()
     {
         _pictureContent.Children.Clear();
-        _pictureContent.Children.Add(new FontIcon
-        {
-            Glyph = Glyph(Pin, true), FontSize = _view == TilesView.List ? 18 : 26,
-            Foreground = Kit.Brush("TextFillColorTertiaryBrush"),
-            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
-        });
+        var symbol = Symbol(true);
+        symbol.HorizontalAlignment = HorizontalAlignment.Center;
+        symbol.VerticalAlignment = VerticalAlignment.Center;
+        _pictureContent.Children.Add(symbol);
     }
 
     async Task StartWeb(WebView2 web, string html, bool dark)
