@@ -362,10 +362,7 @@ public sealed class KanbanPage : Page
         base.OnNavigatedFrom(e);
         // Teardown order: stop the panel's work, close Manage Boards, drop the link subscription,
         // abandon any drag state, then detach from the store.
-        _taskPanel?.Stop();
-        _taskPanel = null;
-        _panelHost.Content = null;
-        _panel.Visibility = Visibility.Collapsed;
+        DropPanel();
         CloseBoardList();
         WatchClient(null);
         _dragging = null;
@@ -1352,12 +1349,18 @@ public sealed class KanbanPage : Page
     internal void CloseTask()
     {
         if (_taskPanel is null) return;
-        _taskPanel.Stop();
+        DropPanel();
+        _selected = null;
+        Render();
+    }
+
+    /// <summary>Stops the task panel and takes it off the page; the selection is kept.</summary>
+    void DropPanel()
+    {
+        _taskPanel?.Stop();
         _taskPanel = null;
         _panelHost.Content = null;
         _panel.Visibility = Visibility.Collapsed;
-        _selected = null;
-        Render();
     }
 
     /// <summary>
