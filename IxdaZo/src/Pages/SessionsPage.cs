@@ -258,7 +258,7 @@ public sealed partial class SessionsPage : Page, IKeyRefreshing
     static string SessionModeSignature(SessionStore store) =>
         $"{(ThemeService.State.Compact ? '1' : '0')}|{(WorkingRing.IsOn ? '1' : '0')}|{(ThemeService.Dark ? 'D' : 'L')}|{ThemeService.State.SkinId}|{(ThemeService.State.DesktopLook ? '1' : '0')}|{ThemeService.State.ShapeRadius(ShapeRole.Control, 12):0.##}|{(store.Prefs.BotFaces ? '1' : '0')}|{(store.Prefs.RecentRows ? '1' : '0')}|{string.Join(",", store.Prefs.ShownDetail.OrderBy(d => d).Select(d => (int)d))}";
 
-    // Section signatures must change whenever any visible row signal changes. #486
+    // Section signatures must change whenever any visible row signal changes.
     string SessionRowSignature(Row row, SessionStore store) => row switch
     {
         HeaderRow h => $"H|{h.Group.Id}|{h.Group.Title}|{h.Group.Sessions.Count}|{h.Group.Total}|{h.Group.Unread}|{(h.Group.Collapsed ? '1' : '0')}",

@@ -23,7 +23,7 @@ internal static partial class ProofWalks
 {
 
 
-    /// <summary>ROADMAP §12 slice 1: a synthetic message the computer never
+    /// <summary>A synthetic message the computer never
     /// acknowledged reaches the chat as a plain, marked line and one tap —
     /// "Check" — and Check writes nothing to the wire. Then a
     /// message whose Send waits behind a background task says so on the
@@ -213,7 +213,7 @@ internal static partial class ProofWalks
         // Empties the locked chat's box so its words don't linger after this step.
         box.Text = "";
 
-        // ROADMAP §12's slice 3: a prompt another app sends reaches the watch
+        // A prompt another app sends reaches the watch
         // (which names the chat) and the chat shows it — and a synthetic
         // answer plays Working…/end down every layer of the watch.
         var sam = hub.Bots.Bot("sam")!;

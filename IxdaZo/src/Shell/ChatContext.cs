@@ -39,10 +39,10 @@ public sealed class ChatContext
     /// <summary>The chip shelf above the composer — features render their status chips here.</summary>
     public required StackPanel Shelf { get; init; }
 
-    /// <summary>The control row's leading lane (svc 11.19).</summary>
+    /// <summary>The control row's leading lane.</summary>
     public required StackPanel ComposerLeading { get; init; }
 
-    /// <summary>The control row's trailing lane (svc 11.19).</summary>
+    /// <summary>The control row's trailing lane.</summary>
     public required StackPanel ComposerTrailing { get; init; }
 
     /// <summary>Opens the surface's model picker; null where the surface has none.</summary>
@@ -57,7 +57,7 @@ public sealed class ChatContext
     public required ContentControl Dock { get; init; }
 
     /// <summary>
-    /// The ⋯ flyout (svc 11.15): every per-session lifecycle/power action other controls reach for —
+    /// The ⋯ flyout: every per-session lifecycle/power action other controls reach for —
     /// export, export-as-bot, retry/fork, pause, save for later.
     /// </summary>
     public required MenuFlyout MoreMenu { get; init; }
@@ -93,7 +93,7 @@ public sealed class ChatContext
     public required Grid TranscriptEmpty { get; init; }
 
     /// <summary>
-    /// Where the open sequence stands (svc 11.18) — read/write as the surface advances: Attaching throughout
+    /// Where the open sequence stands — read/write as the surface advances: Attaching throughout
     /// <see cref="ChatExtensions.OnOpen"/>; Replaying (retained rows load + first render); Ready IS a dispatch. Setting it
     /// raises <see cref="TranscriptChanged"/> (empty panel / open button / write gating read it).
     /// </summary>
@@ -188,12 +188,12 @@ public sealed class ChatContext
     }
 
     /// <summary>
-    /// Global model chip (svc 11.19) — the connected Taltedex model; empty hides.
+    /// Global model chip — the connected Taltedex model; empty hides.
     /// </summary>
     internal Action<string> SetModelChip { get; set; } = _ => { };
 
     /// <summary>
-    /// svc 11.21c / §12.1 Phase 3 M.7+M.8 — read/write accessors onto the surface's own transcript state,
+    /// Read/write accessors onto the surface's own transcript state,
     /// for features that decide "and then? what does the user still owe". Surfaces that don't wire these
     /// leave the defaults (false / 0 / false).
     /// </summary>
@@ -217,12 +217,12 @@ public sealed class ChatContext
     public List<Func<bool>> HoldsSend { get; } = new();
 
     /// <summary>
-    /// Every send handler (svc 11.13) contributed while this session was attached.
+    /// Every send handler contributed while this session was attached.
     /// </summary>
     public List<Func<string, bool>> SendHandlers { get; } = new();
 
     /// <summary>
-    /// Redraws the compose band in place (svc 11.21c §12.1 Phase 3 M.2). Empty ⇒ the band's mode chrome
+    /// Redraws the compose band in place. Empty ⇒ the band's mode chrome
     /// doesn't depend on the text.
     /// </summary>
     public Action RefreshComposer { get; internal set; } = () => { };
@@ -231,7 +231,7 @@ public sealed class ChatContext
     public Action Submit { get; internal set; } = () => { };
 
     /// <summary>
-    /// "The keyboard" across surfaces (§11.14g): every feature's composer-key interception contributes here on
+    /// "The keyboard" across surfaces: every feature's composer-key interception contributes here on
     /// attach — the same protocol-selector keys regardless of whether the surface is the full transcript or an
     /// expanded thread.
     /// </summary>

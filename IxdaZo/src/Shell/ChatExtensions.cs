@@ -28,7 +28,7 @@ public static class ChatExtensions
         StepRequested?.Invoke(session, message, call);
 
     /// <summary>
-    /// The on-open seam (§11.14g): handlers run AFTER a chat surface's transcript/composer/controls are
+    /// The on-open seam: handlers run AFTER a chat surface's transcript/composer/controls are
     /// wired, with that surface's context — attach a transcript renderer, contribute a composer chip or
     /// a ⋯ flyout item, observe what opened. The context carries everything a feature used to reach
     /// into the view for. Absence of subscription is the off switch.
@@ -36,14 +36,14 @@ public static class ChatExtensions
     public static readonly List<Action<ChatContext>> OnOpen = new();
 
     /// <summary>
-    /// Renderers for one NON-TEXT part kind (svc 11.14c), looked up by the part's concrete type: a part with a
+    /// Renderers for one NON-TEXT part kind, looked up by the part's concrete type: a part with a
     /// registered renderer gets that control instead of the text remainder.
     /// Keys are CONCRETE part types: exact-type lookup, no walking the inheritance graph.
     /// </summary>
     public static readonly Dictionary<Type, Func<ChatPart, ChatMessage, UIElement>> PartRenderers = new();
 
     /// <summary>
-    /// Per-tool drawers (svc 11.14c): the tool-call card looks up its tool's drawer by exact kind here —
+    /// Per-tool drawers: the tool-call card looks up its tool's drawer by exact kind here —
     /// registered tools draw their own body, unregistered ones keep the default lines.
     /// </summary>
     public static readonly Dictionary<string, Func<ToolCall, ChatMessage, UIElement>> ToolRenderers = new();

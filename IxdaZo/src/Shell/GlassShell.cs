@@ -254,6 +254,6 @@ public static class GlassShell
     public static Windows.UI.Color GlassVeilColor() => ThemeService.ToColor(WindowTransparency.GlassVeilColor(
         ThemeService.Set, ThemeService.Dark));
 
-    /// <summary>1px rim on the floating body silo (svc 15.2 — shows against both full-bleed glass and the opaque docked board).</summary>
+    /// <summary>1px rim on the floating body silo (shows against both full-bleed glass and the opaque docked board).</summary>
     public static Windows.UI.Color CanvasBorderColor() => ThemeService.ToColor(WindowTransparency.CanvasBorderColor(ThemeService.Dark));
 }
