@@ -31,7 +31,7 @@ public static class SidebarRowView
 {
     /// <summary>The resource, read through <see cref="ThemeBrushes"/>. The two secondary brushes are
     /// remapped same-appearance, because a rule fires when its target's value is not a solid brush —
-    /// Microsoft's resource is an acrylic one (hub#1085). One path, no drift.</summary>
+    /// Microsoft's resource is an acrylic one. One path, no drift.</summary>
     static Brush Res(string key) => ThemeBrushes.Get(key switch
     {
         "TextFillColorSecondaryBrush" => "HQLabel2Brush",
@@ -67,7 +67,7 @@ public static class SidebarRowView
         row.Content = rail ? RailView(item, named) : OpenView(item, row);
         if (item is not SidebarDivider)
         {
-            // MinHeight bounds the selection mark; the ring adds per side (hub#1113).
+            // MinHeight bounds the selection mark; the ring adds per side.
             SelectionMark.Shape(row);
             row.MinHeight = Math.Max(0, row.MinHeight - 2 - 2);
         }
@@ -88,7 +88,7 @@ public static class SidebarRowView
     }
 
     /// <summary>The row's name, for a screen reader — what it says and the
-    /// pill on it (hub#1001). Once: who speaks for this row knows, and a newly
+    /// pill on it. Once: who speaks for this row knows, and a newly
     /// accessible container says more, not less.</summary>
     private static void AutomationName(DependencyObject target, SidebarItem item)
     {
@@ -144,7 +144,7 @@ public static class SidebarRowView
         grid.Children.Add(Face(bot, density.Face));
 
         // A Value isn't Good News, and the colour like the tint on the
-        // open bubble reads success (hub#1030).
+        // open bubble reads success.
         var (emphasis, text, tone) = BotList.SecondLine(bot);
         var name = RowName(row, bot.Name, density.Name, BotList.ShowsUnread(bot));
         var middle = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { name } };
@@ -174,12 +174,12 @@ public static class SidebarRowView
         grid.Children.Add(end);
 
         // A row you (dis)appear is a tile card until it's done, and the ring
-        // costs a row 6 on each side (hub#1102).
+        // costs a row 6 on each side.
         return WorkingRingView.Wrap(grid, WorkingRing.ShowsBotRing(bot, WorkingRing.IsOn), new Thickness(6, 1, 6, 1));
     }
 
     /// <summary>A room under Chats: its face, its name, and its own status — the
-    /// line for a thing you turned on is how you hold onto it (IA plan s8, #218).
+    /// line for a thing you turned on is how you hold onto it.
     /// The pill its Home carries is one screen away, over there.</summary>
     private static UIElement RoomRowView(SidebarRoom r, ListViewItem row)
     {
@@ -212,7 +212,7 @@ public static class SidebarRowView
 
     /// <summary>One face for a room — the shared tile, with the accent dot on its
     /// corner when the room's mark calls for it, and for an unread room where the
-    /// caller asks for the unread mark (#598).</summary>
+    /// caller asks for the unread mark.</summary>
     private static Grid RoomFace(GroupRowModel room, double size, bool unreadMark = false)
     {
         var tile = new Grid
@@ -241,16 +241,16 @@ public static class SidebarRowView
     }
 
     /// <summary>The avatar's face, and on top of it the one thing its bot is doing
-    /// — the bot list's, and the pills' too (hub#1002): a !, ..., a ring, or a dot
+    /// — the bot list's, and the pills' too: a !, ..., a ring, or a dot
     /// when nothing's doing, and for a bot you off the list entirely. The behaviour
-    /// lives in Taltedex.Core (hub#1027); this is the drawing of each state.</summary>
+    /// lives in Taltedex.Core; this is the drawing of each state.</summary>
     private static Grid Face(BotRow bot, double size, bool tile = false)
     {
         var grid = new Grid { Width = size, Height = size, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
         grid.Children.Add(new Controls.BotHead { Bot = bot.Model, Width = size, Height = size });
         // Waking gets nothing below. A 2px glyph cannot read, and the ring says so
         // for every bot over the same period. "Use dreaming" governs Present only,
-        // exactly as the old page did (hub#1027).
+        // exactly as the old page did.
         switch (BotList.FaceBadgeOf(bot, tile, WorkingRing.IsOn))
         {
             case BotList.FaceBadge.Attention: grid.Children.Add(AttentionBadge(BotList.BadgeSize(size))); break;
@@ -265,7 +265,7 @@ public static class SidebarRowView
     /// <summary>The ring every badge carries, in the page behind the badge — one of
     /// the two legend brushes, newly applied, so it sits on the page. Not on the
     /// attention mark: an 11px red dot with a card-coloured halo stops being a
-    /// strong red one (hub#1027).</summary>
+    /// strong red one.</summary>
     private static Brush Ring => Res(BotList.BadgeRingBrushKey(BotList.BadgeGround.Page));
 
     private static Grid RingedDot(double dot, string fill)
@@ -284,15 +284,15 @@ public static class SidebarRowView
     }
 
     /// <summary>The dot a bot with an Avatar05 still carries — it has no
-    /// speech-bubble fallback, and speaking is where it matters (hub#1027).</summary>
+    /// speech-bubble fallback, and speaking is where it matters.</summary>
     private static Grid PresenceDot(double dot) => RingedDot(dot, "TextFillColorPrimaryBrush");
 
     /// <summary>"Menu & Tray", Waiting — the tray's caution dot, on the bot face's
     /// corner, at the same size the page draws it at.</summary>
     private static Grid WaitingBadge(double dot) => RingedDot(dot, "SystemFillColorCautionBrush");
 
-    /// <summary>Work — the accent chip with the three dots, pulsing as the page's are
-    /// (hub#1027). The dots are fitted to the badge and the spacing is half that,
+    /// <summary>Work — the accent chip with the three dots, pulsing as the page's are.
+    /// The dots are fitted to the badge and the spacing is half that,
     /// from Taltedex.Core; the wave is restarted when the face is Loaded, because a
     /// face can be built outside any window.</summary>
     private static Grid WorkingBadge(double badge)
@@ -312,7 +312,7 @@ public static class SidebarRowView
         {
             if (waves.Count > 0 || !new Windows.UI.ViewManagement.UISettings().AnimationsEnabled) return;
             // One clock for all three, offset by their index: staggered starts made
-            // the last dot a beat late (hub#693).
+            // the last dot a beat late.
             var now = Environment.TickCount64 / 1000.0;
             for (int i = 0; i < dots.Children.Count; i++)
                 try { waves.Add(GroupRoomPage.Wave(dots.Children[i], i, now)); } catch (System.Runtime.InteropServices.COMException) { }
@@ -345,7 +345,7 @@ public static class SidebarRowView
     }
 
     /// <summary>"Menu & Tray", Attention — the warning triangle in its CautionBrush,
-    /// on the page's own ring now (hub#1027), sized to the face: 11 on a tile, 13 on
+    /// on the page's own ring now, sized to the face: 11 on a tile, 13 on
     /// the body.</summary>
     private static Grid AttentionBadge(double badge)
     {
@@ -382,7 +382,7 @@ public static class SidebarRowView
     /// <summary>A session under the open bot — its files or its terminal, with the
     /// agent's word (committed, exited, merged) where it has one and the time
     /// where it doesn't (chat-sessions.pen "Rows"). No avatar of its own; the
-    /// tree's elbow is the membership (DESIGN §9.2).</summary>
+    /// tree's elbow is the membership.</summary>
     private static UIElement ChatRow(SidebarChat c)
     {
         var density = Sizes;
@@ -404,12 +404,12 @@ public static class SidebarRowView
         if (c.Chat.Unread) right.Children.Add(new Ellipse { Width = 7, Height = 7, Fill = Res("AccentFillColorDefaultBrush") });
         Grid.SetColumn(right, 2);
         grid.Children.Add(right);
-        // Its agent is answering (hub#1054): the ring, outside the padding that
+        // Its agent is answering: the ring, outside the padding that
         // holds its tree line under the bot row.
         return WorkingRingView.Wrap(grid, WorkingRing.ShowsChatRing(c.Chat, WorkingRing.IsOn), new Thickness(2, 1, 6, 1));
     }
 
-    /// <summary>"All N" — expand the rest (prototype sidebar.pen, #48).</summary>
+    /// <summary>"All N" — expand the rest (prototype sidebar.pen).</summary>
     private static UIElement MoreRow(SidebarMore m)
     {
         var grid = new Grid { ColumnSpacing = 8, Margin = new Thickness(12, 0, 0, 0) };
@@ -442,9 +442,9 @@ public static class SidebarRowView
         return canvas;
     }
 
-    /// <summary>A row's name: semibold once selected, the rest's convention (#59).
+    /// <summary>A row's name: semibold once selected, the rest's convention.
     /// Room rows also go semibold while they carry their Unread float, so a
-    /// floated room reads as special without selecting it (IA plan s8, #80).</summary>
+    /// floated room reads as special without selecting it.</summary>
     private static TextBlock RowName(ListViewItem row, string title, double size, bool unread = false)
     {
         void Sync(TextBlock t) => t.FontWeight = new Windows.UI.Text.FontWeight { Weight = (ushort)((unread || row.IsSelected) ? 600 : 400) };
@@ -480,7 +480,7 @@ public static class SidebarRowView
     }
 
     /// <summary>An action row: a verb, not a destination (prototype sidebar.pen —
-    /// "Compose" under GROUPS; #59) — TextSecondary, the icon at the bot
+    /// "Compose" under GROUPS) — TextSecondary, the icon at the bot
     /// glyphs' 13.</summary>
     private static UIElement ActionRow(string title, string glyph)
     {
@@ -504,12 +504,12 @@ public static class SidebarRowView
                     HorizontalAlignment = HorizontalAlignment.Center,
                     Children = { Face(b.Bot, 34, tile: true) }
                 };
-                // Caption under the collapsed-rail face (IA plan §6.7a #38) — the
-                // bot's name, to tell two faces apart when hunting (#1002).
+                // Caption under the collapsed-rail face — the
+                // bot's name, to tell two faces apart when hunting.
                 if (named) stack.Children.Add(new TextBlock { Text = b.Name, FontSize = 11, MaxWidth = 100, TextTrimming = TextTrimming.CharacterEllipsis, HorizontalAlignment = HorizontalAlignment.Center });
                 return stack;
             }
-            // Groups may share one face — the notes tile (DESIGN §9.2, #253); the
+            // Groups may share one face — the notes tile; the
             // caption labels it as it labels a bot.
             case SidebarRoom r:
             {
@@ -522,8 +522,8 @@ public static class SidebarRowView
                 if (named) stack.Children.Add(new TextBlock { Text = r.Name, FontSize = 11, MaxWidth = 100, TextTrimming = TextTrimming.CharacterEllipsis, HorizontalAlignment = HorizontalAlignment.Center });
                 return stack;
             }
-            // A place's own badge in the rail too — the same word, same tone (hub
-            // #323): waiting on you is waiting on you in every width.
+            // A place's own badge in the rail too — the same word, same tone:
+            // waiting on you is waiting on you in every width.
             case SidebarPlace p:
             {
                 var stack = new StackPanel
