@@ -173,7 +173,7 @@ internal static partial class ProofWalks
         // is about to be reassigned.
         var before = again;
         again = await Until(
-            () => IxdaZo.Features.Groups.GroupManageFeature.InfoDialog is { } aga2 && aga2.IsLoaded && aga2 == before ? aga2 : null,
+            () => IxdaZo.Features.Groups.GroupManageFeature.InfoDialog is { } dialog && dialog.IsLoaded && dialog == before ? dialog : null,
             "Group Info after Name & Photo");
         again.Hide();
         // Until finishes on any non-null result, so it returns the shell once no loaded Info
