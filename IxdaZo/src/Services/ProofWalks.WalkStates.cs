@@ -17,7 +17,7 @@ namespace IxdaZo.Services;
 
 internal static partial class ProofWalks
 {
-    private sealed partial class gs
+    private sealed partial class OpenQuicklyWalk
     {
         public TaltedexClient client;
 
@@ -31,7 +31,7 @@ internal static partial class ProofWalks
 
         public Func<string, Task> shot;
 
-        public Func<Task> gph;
+        public Func<Task> settingsOpenedShot;
 
         public async Task OpenAsync(string row, Func<SettingsWindow, Task> checkWindow = null)
         {
@@ -147,7 +147,7 @@ internal static partial class ProofWalks
             _ = await ProofWalks.Until(
                 () => window.Page?.PageTitle == "Archiving & Project Folder" && window.Content != null ? ProofWalks.FindIn(window.Content, "sessions.default-folder") as TextBox : null,
                 "the Default Project Folder field in the Settings window");
-            await ProofWalks.ShotOfAsync(window, this.gph ?? (this.gph = () => this.shot("open-quickly-settings-opened")));
+            await ProofWalks.ShotOfAsync(window, this.settingsOpenedShot ?? (this.settingsOpenedShot = () => this.shot("open-quickly-settings-opened")));
         }
 
         public bool FieldHasNonsense()
