@@ -157,7 +157,7 @@ internal static partial class ProofWalks
             if (page.MessageCount != 0) throw new InvalidOperationException($"the new chat has {page.MessageCount} rows");
             var live = bots.Bots.Bot(bot.Name);
             var headed = Taltedex.Core.Chat.ChatIntro.BotName(live.Name, bot.Name);
-            var shown = ((TextBlock)(object)Need(page, "chat.intro.title")).Text;
+            var shown = ((TextBlock)Need(page, "chat.intro.title")).Text;
             if (shown != headed)
                 throw new InvalidOperationException($"the intro names \"{shown}\", not the bot \"{headed}\"");
             // A heading that equals the chat's title fails, even when it also equals the bot's
@@ -167,7 +167,7 @@ internal static partial class ProofWalks
 
             // The line, read off the bot's role and model.
             var asset = Taltedex.Core.Chat.ChatIntro.Lines(headed, live.Role, live.Model.Description);
-            var read = ((TextBlock)(object)Need(page, "chat.intro.body")).Text;
+            var read = ((TextBlock)Need(page, "chat.intro.body")).Text;
             if (read != Taltedex.Core.Chat.ChatIntro.Body(asset))
                 throw new InvalidOperationException(
                     $"the intro's line reads \"{read}\", not \"{Taltedex.Core.Chat.ChatIntro.Body(asset)}\"");
@@ -184,7 +184,7 @@ internal static partial class ProofWalks
             AppLog.Note("automation", $"walk chat-intro: \"{shown}\" / role \"{asset.Head}\" / \"{read}\", Bot Info and Name Chat");
 
             // And a draft over it — a chat can be entered into while its intro shows.
-            var box = (TextBox)(object)Need(page, "chat.composer");
+            var box = (TextBox)Need(page, "chat.composer");
             box.Focus(Microsoft.UI.Xaml.FocusState.Keyboard);
             // If typed keys don't reach the box, the text is set directly with the caret at its
             // end, so the draft checks that follow still have words to check.
@@ -335,7 +335,7 @@ internal static partial class ProofWalks
         // Enter falls after it.
         var mark = Taltedex.Core.Shell.WalkProof.LastCallAt(await StandIn(url, "/__menus/state"));
 
-        var box = (TextBox)(object)await Until(() => FindIn(old, "chat.composer"), "the message box");
+        var box = (TextBox)await Until(() => FindIn(old, "chat.composer"), "the message box");
         box.Focus(Microsoft.UI.Xaml.FocusState.Keyboard);
         if (!await KeysAsync(() => Keys.Type("/new draft words"), () => box.Text == "/new draft words",
                 "typing"))
@@ -359,7 +359,7 @@ internal static partial class ProofWalks
             "the new chat");
         if (page.ChatTitle != "New Chat")
             throw new InvalidOperationException($"the new chat is titled {page.ChatTitle}");
-        var newBox = (TextBox)(object)Need(page, "chat.composer");
+        var newBox = (TextBox)Need(page, "chat.composer");
         await Until(() => newBox.Text == Draft ? newBox : null, "\"draft words\" in the new chat's box");
         // The pause lets any send still in progress reach the log before it is read, and the box
         // is checked again after it.
