@@ -491,7 +491,7 @@ public sealed class GroupRoomPage : Page {
 			foreach (var item in sections[s2]) {
 				// An id with no case here gets a blank glyph and a click that does nothing.
 				var (glyph, run) = item.Id switch {
-					"find" => ((string?)"\uE721", (Action)(() => find?.Open())),
+					"find" => ("\uE721", (Action)(() => find?.Open())),
 					"info" => ("\uE946", () => {
 						if (XamlRoot is not null) GroupManageFeature.ShowInfoAsync(XamlRoot, key);
 					}),

@@ -333,9 +333,9 @@ public static class Automation
     internal static Task SaveColdFixtureChatAsync(ChatPage chat)
     {
         if (AppState.Client?.Session.Address.ToString() != "http://127.0.0.1:9736" ||
-            !((FrameworkElement)chat).IsLoaded ||
+            !chat.IsLoaded ||
             chat.StoredId != "20260929_120000_aabbcc02" ||
-            ChatPage.Current != (Page)chat) throw new InvalidOperationException("not the cold fixture chat");
+            ChatPage.Current != chat) throw new InvalidOperationException("not the cold fixture chat");
         // This always writes to the default shots folder, not to the plan's shots path.
         return SaveAsync(chat, Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "shots", "toast-cold-opened.png")));
     }

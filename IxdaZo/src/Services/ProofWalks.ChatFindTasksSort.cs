@@ -178,7 +178,7 @@ internal static partial class ProofWalks
         // → should open the Sort By submenu. Otherwise it is expanded through UI Automation.
         if (!await KeysAsync(() => Keys.Press(0x27), () => InPopups().Any(e => Id(e) == "tasks.sort.due"), "→ on Sort By"))
             Pattern<IExpandCollapseProvider>(Popped("tasks.sort.menu"), PatternInterface.ExpandCollapse).Expand();
-        var due = (FrameworkElement)await Until(
+        var due = await Until(
             () => InPopups().FirstOrDefault(e => Id(e) == "tasks.sort.due"), "Due Date");
         var keyed = await KeyToAsync("tasks.sort.due", KeyMoves, 5);
         // Enter is pressed only if the arrow keys reached Due Date. Invoke covers a failure at

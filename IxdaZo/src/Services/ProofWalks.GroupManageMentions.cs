@@ -96,7 +96,7 @@ internal static partial class ProofWalks
         await Until(() => FindIn(picker, "group-picker.bot.ivy"), "the picker's bots");
         // name, checked, and whether a bot's box can be changed — so what's offered is what this room truly has.
         var listed = Shown(picker).OfType<CheckBox>().Where(b => Id(b).StartsWith("group-picker.bot.", StringComparison.Ordinal))
-            .Select(b => (Id(b)[ "group-picker.bot.".Length ..], b.IsChecked ?? false, ((Control)b).IsEnabled)).ToList();
+            .Select(b => (Id(b)[ "group-picker.bot.".Length ..], b.IsChecked ?? false, b.IsEnabled)).ToList();
         // A checkbox whose IsChecked is null was counted as unchecked when the list was built.
         if (Taltedex.Core.Shell.GroupManageWalkProof.Picker(picker.Title as string,
                 (FindIn(picker, "group-picker.line") as TextBlock)?.Text,

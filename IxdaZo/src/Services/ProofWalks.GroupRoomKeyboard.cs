@@ -145,7 +145,7 @@ namespace IxdaZo.Services
                 "a member's typing row with its face", seconds: 10);
             await shot("group-room-typing");
             // Stop by the pointer; invoked when the click fails.
-            var stop = (FrameworkElement)Need(page, "chat.send");
+            var stop = Need(page, "chat.send");
             try
             {
                 Mouse.Click(stop);
@@ -182,7 +182,7 @@ namespace IxdaZo.Services
             var roomTranscript = (Microsoft.UI.Xaml.Controls.Control)Need(page, "chat.transcript");
             // Kept before Find opens so the padding after Find closes can be compared with it.
             var originalRoomPadding = roomTranscript.Padding;
-            var more = (FrameworkElement)Need(page, "room.more");
+            var more = Need(page, "room.more");
             try
             {
                 Mouse.Click(more);
@@ -197,7 +197,7 @@ namespace IxdaZo.Services
                 page.CloseMore();
                 page.AutomationFindInChat();
             }
-            var bar = (ChatFindBar)await Until(() => page.FindBar is { IsOpen: true } b ? b : null, "Find over the room", seconds: 10);
+            var bar = await Until(() => page.FindBar is { IsOpen: true } b ? b : null, "Find over the room", seconds: 10);
             bar.AutomationFind("noted");
             var foundBy = DateTime.UtcNow.AddSeconds(10);
             // Found returns null once matches are shown. It is polled every 100 ms for up to 10 s.
@@ -329,7 +329,7 @@ namespace IxdaZo.Services
             AppLog.Note("automation", "walk keyboard-only: Ctrl+,; doing what its accelerator does (SettingsWindows.Show)");
             SettingsWindows.Show();
             var window = await Until(() => SettingsWindow.Showing, "the Settings window");
-            var settings = await Until(() => window.Content as UIElement, "Settings in its window");
+            var settings = await Until(() => window.Content, "Settings in its window");
             await Until(() => Descendants(settings).OfType<FrameworkElement>().FirstOrDefault(e => e.Name == "Search Settings"), "Search Settings in the window");
             if (!settings.KeyboardAccelerators.Any(a => a.Key == VirtualKey.Escape && a.Modifiers == VirtualKeyModifiers.None))
                 findings.Add("the Settings window has no Esc");

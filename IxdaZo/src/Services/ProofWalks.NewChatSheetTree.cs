@@ -104,7 +104,7 @@ internal static partial class ProofWalks
         }
 
         // Compares against the pill looked up again by its ID, not the one captured in pills.
-        if (FocusedIn() != (FrameworkElement?)ToggleNamed(second))
+        if (FocusedIn() != ToggleNamed(second))
         {
             throw new InvalidOperationException($"the keyboard left {"research"}'s pill after Space ({Id(FocusedIn() ?? Root)})");
         }

@@ -70,17 +70,17 @@ internal static partial class ProofWalks
         // Enter on the drawer should pick /new and leave "/new " in the box;
         // a second Enter sends it and opens the chat.
         if (await KeysAsync(() => Keys.Press(13), () => textBox.Text == "/new " ||
-            ChatPage.Current != (Page)bare, "Enter on the drawer"))
+            ChatPage.Current != bare, "Enter on the drawer"))
         {
             // One Enter that both picked and sent counts as a failure. The pick must leave the
             // same page up.
-            if (ChatPage.Current != (Page)bare)
+            if (ChatPage.Current != bare)
                 throw new InvalidOperationException("Enter on \"/new\" opened a chat without the drawer's pick first");
             AppLog.Note("automation", "walk new-chat-bare: Enter picked /new in the drawer; the box reads \"/new \"");
             await Task.Delay(500);
             var e = WalkProof.NewChatPickSentNothing(await StandIn(url, "/__menus/state"), empty);
             if (e != null) throw new InvalidOperationException(e);
-            if (!await KeysAsync(() => Keys.Press(13), () => ChatPage.Current != (Page)bare,
+            if (!await KeysAsync(() => Keys.Press(13), () => ChatPage.Current != bare,
                 "Enter")) Invoke(Need(bare, "chat.send"));
         }
         else Invoke(Need(bare, "chat.send"));
@@ -129,7 +129,7 @@ internal static partial class ProofWalks
         else days.Text = "14";
         if (days.Text != "14") throw new InvalidOperationException("Archive After reads \"" + days.Text + "\"");
         // Leaving the field is what saves its days.
-        ((Control)toggle).Focus(FocusState.Keyboard);
+        toggle.Focus(FocusState.Keyboard);
         // With no save yet, leave the page and come back so the field commits.
         var why = await SavedAsync(url, mark, 10);
         if (why != null)
@@ -219,7 +219,7 @@ internal static partial class ProofWalks
             "Recent with the latest chats");
         // Recent may show at most 8 chats.
         if (RowIds(list).Count > 8) throw new InvalidOperationException($"Recent shows {RowIds(list).Count} chats");
-        if (FocusedIn() != (FrameworkElement)field) throw new InvalidOperationException(
+        if (FocusedIn() != field) throw new InvalidOperationException(
             "the panel's field doesn't have the keyboard");
         await shot("open-quickly-recent");
 
@@ -318,7 +318,7 @@ internal static partial class ProofWalks
             "openquickly.field");
         var list = (ListView)await Until(() => All(PopupRoots(), "openquickly.results"), "openquickly.results");
         // The panel counts as ready only once its field holds the caret.
-        await Until(() => FocusedIn() == (FrameworkElement)field ? field : null,
+        await Until(() => FocusedIn() == field ? field : null,
             "the caret in the panel's field");
         return (field, list);
     }

@@ -61,7 +61,7 @@ internal static partial class ProofWalks
             // This puts the caret after the query, where typing would have left it.
             search.SelectionStart = search.Text.Length; // the caret after the query, where typing left it
         }
-        var result = (FrameworkElement)await Until(() => Find("search.app:detailed-log"),
+        var result = await Until(() => Find("search.app:detailed-log"),
             "Detailed Logging in the results");
         // This checks ranking, not just presence: the first "search." id in the shown tree has to
         // be Detailed Logging.
@@ -74,7 +74,7 @@ internal static partial class ProofWalks
         search.Focus(FocusState.Keyboard);
         if (!await KeysAsync(() => Keys.Press(13), () => LogSwitch() != null, "Enter on the results"))
             Mouse.Click(result); // the result's click lands on About scrolled to the section
-        var toggle = (ToggleSwitch)await Until(() => LogSwitch(), "Detailed Logging on About");
+        var toggle = await Until(() => LogSwitch(), "Detailed Logging on About");
         if (!toggle.IsOn) throw new InvalidOperationException("Detailed Logging shows off");
 
         // Off from the keyboard: the app log stops writing the detailed line for /api/config the moment this
@@ -157,7 +157,7 @@ internal static partial class ProofWalks
 
         // The starter tiles name the first bot of the roster. What's in the store now is cleared first so the
         // starter set seeds.
-        var hub = (IxdaZo.Features.Bots.ListsHub)await Until(() =>
+        var hub = await Until(() =>
         {
             var current = IxdaZo.Features.Bots.ListsHub.Current;
             return current != null && current.Bots.HasRoster && current.Bots.Rows.Count > 0 ? current : null;
@@ -217,7 +217,7 @@ internal static partial class ProofWalks
         if (!await KeysAsync(() => Keys.Press(121, shift: true),
                 () => MenuItem("Move Down") != null, "Shift+F10 on Memo"))
             memoTile.ContextFlyout.ShowAt(memoTile);
-        var moveDown = (MenuFlyoutItem)await Until(() => MenuItem("Move Down"), "Move Down in the tile's menu");
+        var moveDown = await Until(() => MenuItem("Move Down"), "Move Down in the tile's menu");
         var reached = await KeyToItemAsync("Move Down", KeyMoves, 5);
         // When the arrow keys never reached Move Down, Enter isn't sent at all and the item is
         // invoked through UI Automation instead.
@@ -368,7 +368,7 @@ internal static partial class ProofWalks
         var url = client.Session.Address.ToString();
 
         // Needs the default bot in the roster.
-        var hub = (IxdaZo.Features.Bots.ListsHub)await Until(() =>
+        var hub = await Until(() =>
         {
             var current = IxdaZo.Features.Bots.ListsHub.Current;
             return current != null && current.Bots.HasRoster && current.Bots.Bot("default") != null ? current : null;
@@ -414,7 +414,7 @@ internal static partial class ProofWalks
         var client = AppState.Client ?? throw new InvalidOperationException("not signed in");
         var url = client.Session.Address.ToString();
         // The send tile names the default bot, or "default" where the roster has none.
-        var hub = (IxdaZo.Features.Bots.ListsHub)await Until(() =>
+        var hub = await Until(() =>
         {
             var current = IxdaZo.Features.Bots.ListsHub.Current;
             return current != null && current.Bots.HasRoster && current.Bots.Rows.Count > 0 ? current : null;

@@ -242,7 +242,7 @@ internal static partial class ProofWalks
             // A preview that is present but has no image fill still reads as null.
             if (preview == null || !ProofWalks.Shown(preview).OfType<Ellipse>().Any<Ellipse>(delegate (Ellipse e)
             {
-                return ((Shape)e).Fill is ImageBrush;
+                return e.Fill is ImageBrush;
             }))
             {
                 return null;
@@ -456,7 +456,7 @@ internal static partial class ProofWalks
 
         internal bool IsAddedItem(ListViewItem i)
         {
-            return (((FrameworkElement)i).Tag as string == this.@add.Id);
+            return (i.Tag as string == this.@add.Id);
         }
 
         internal MenuFlyoutItem MoveUpItem()
@@ -710,7 +710,7 @@ internal static partial class ProofWalks
             // Items with zero width are skipped, so the first bot row found has been laid out.
             return ProofWalks.Descendants(this.pane).OfType<ListViewItem>().FirstOrDefault<ListViewItem>(delegate (ListViewItem i)
                 {
-                    return (((FrameworkElement)i).Tag is SidebarBot) && (((FrameworkElement)i).ActualWidth > 0d);
+                    return (i.Tag is SidebarBot) && (i.ActualWidth > 0d);
                 });
         }
 
@@ -722,13 +722,13 @@ internal static partial class ProofWalks
 
         internal bool IsBotItem(ListViewItem i)
         {
-            return (((FrameworkElement)i).Tag is SidebarBot bot) && (bot.Bot.Id == this.bot.Bot.Id);
+            return (i.Tag is SidebarBot bot) && (bot.Bot.Id == this.bot.Bot.Id);
         }
 
         internal Button SendEnabled()
         {
             var button = ProofWalks.FindIn(this.chat, "chat.send") as Button;
-            if ((button == null) || !((Control)button).IsEnabled)
+            if ((button == null) || !button.IsEnabled)
             {
                 return null;
             }

@@ -429,7 +429,7 @@ internal static partial class ProofWalks
             .OrderBy(p => p.X)
             .Select(p => p.Id)
             .ToList();
-        var message = SelectionAndBarsWalkProof.Bar(name, title.FontSize, (int)title.FontWeight.Weight, order, expected, desktop);
+        var message = SelectionAndBarsWalkProof.Bar(name, title.FontSize, title.FontWeight.Weight, order, expected, desktop);
         if (message != null)
         {
             throw new InvalidOperationException(message);

@@ -48,7 +48,7 @@ internal static partial class ProofWalks
         if (right > edge + 0.5) return $"the Working count ends at {right:0.#}, past the list's edge {edge:0.#}";
         if (at.X < pane.Padding.Left - 0.5) return $"the Working count starts at {at.X:0.#}";
         // The row check is skipped when no "sessions.header" element is found.
-        var row = FindIn((UIElement)page, "sessions.header");
+        var row = FindIn(page, "sessions.header");
         if (row is not null)
         {
             var left = row.TransformToVisual(pane).TransformPoint(new Point()).X;

@@ -99,7 +99,7 @@ internal static partial class ProofWalks
                     var map = IxdaZo.Features.Insights.StarMapPage.Current;
                     // A page is accepted only once it is loaded and its phase word has left
                     // "loading".
-                    return map is not null && map.IsLoaded && map.PhaseWord != "loading" ? map : (IxdaZo.Features.Insights.StarMapPage?)null;
+                    return map is not null && map.IsLoaded && map.PhaseWord != "loading" ? map : null;
                 }, "the " + name + " opening's first read", 20);
 
                 // The loading element is skipped here. Only when the canvas shows with stars is
@@ -107,7 +107,7 @@ internal static partial class ProofWalks
                 if (Id(await Until(() => Taltedex.Core.Shell.StarMapFirstOpenWalkProof.StateIds.Select(id => Find(id)).FirstOrDefault(e => e is not null && Id(e) != "more.page.loading"), "the " + name + " opening's state on screen", 15)) == "starmap.canvas"
                     && page.ShownStars > 0)
                 {
-                    await Until(() => page.DrawnStars > 0 && page.MapSettled ? page : (IxdaZo.Features.Insights.StarMapPage?)null, "the Map's stars", 15);
+                    await Until(() => page.DrawnStars > 0 && page.MapSettled ? page : null, "the Map's stars", 15);
                 }
 
                 // Any late read still lands before the count is taken.

@@ -109,7 +109,7 @@ internal static partial class ProofWalks
     private static string? InspectorSteps(Pages.ChatPage chat)
     {
         // If FindName finds nothing, the check still runs on empty lists and on InspectorShown.
-        var content = ((FrameworkElement)chat).FindName("Inspector") as DependencyObject;
+        var content = chat.FindName("Inspector") as DependencyObject;
         var shown = content == null ? [] : Shown(content).ToList();
         // Only toggles with text content count, as label and checked pairs. An indeterminate
         // toggle (null) counts as unchecked.
@@ -126,7 +126,7 @@ internal static partial class ProofWalks
         // StepsKept is not told whether the inspector is shown, so a closed inspector is reported
         // here.
         if (!chat.InspectorShown) return "the inspector closed";
-        var content = ((FrameworkElement)chat).FindName("Inspector") as DependencyObject;
+        var content = chat.FindName("Inspector") as DependencyObject;
         var shown = content == null ? [] : Shown(content).ToList();
         var checks = shown.OfType<ToggleButton>().Where(t => t.Content is string)
             .Select(t => ((string)t.Content!, t.IsChecked == true)).ToList();

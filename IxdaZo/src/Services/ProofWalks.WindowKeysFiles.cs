@@ -306,8 +306,8 @@ internal static partial class ProofWalks
 		Directory.CreateDirectory(folder);
 		var pageFile = await FetchFileAsync(client, folder, "/home/taltedex/site/index.html", "index.html", "s-report", "deploys");
 		var noteFile = await FetchFileAsync(client, folder, "/home/taltedex/app/notes/index.md", "index.md", "s-notes", "research");
-		var pageKey = FileWindowKey.Page((string?)null, pageFile);
-		var noteKey = FileWindowKey.Page((string?)null, noteFile);
+		var pageKey = FileWindowKey.Page(null, pageFile);
+		var noteKey = FileWindowKey.Page(null, noteFile);
 
 		var pageWindow = await OpenFileWindowAsync(pageFile, "index.html", pageKey);
 		await PageDrawnAsync(pageWindow, "the page's window");

@@ -639,7 +639,7 @@ public static class SidebarRowView
         grid.Children.Add(title);
         // The place's shared badge (Places.BadgeContent, ia.md Need attention); a place
         // without one shows its plain count in a light tone.
-        var badge = (FrameworkElement?)p.Place.Badge?.Invoke(false)
+        var badge = p.Place.Badge?.Invoke(false)
             ?? new TextBlock { Text = p.Count, FontSize = 11.2 * 1.1, Foreground = Res("TextFillColorTertiaryBrush") };
         Grid.SetColumn(badge, 2);
         grid.Children.Add(badge);
