@@ -1015,8 +1015,7 @@ public static class MermaidRenderer
         {
             case MermaidNodeShape.Circle:
             {
-                var ellipse = new Ellipse { Width = w, Height = h, Fill = fill, Stroke = stroke, StrokeThickness = strokeThickness };
-                return ellipse;
+                return new Ellipse { Width = w, Height = h, Fill = fill, Stroke = stroke, StrokeThickness = strokeThickness };
             }
             case MermaidNodeShape.Diamond:
             {

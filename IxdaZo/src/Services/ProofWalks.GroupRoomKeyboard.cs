@@ -264,8 +264,7 @@ namespace IxdaZo.Services
             for (int i = 0; i < KeyMoves && nav.Focused() is ListViewItem o
                 && o.Tag is not SidebarBot; i++)
                 await nav.MoveAsync(FocusNavigationDirection.Down, forward, findings);
-            DependencyObject? landed = nav.Focused();
-            var row = landed as ListViewItem;
+            var row = nav.Focused() as ListViewItem;
             SidebarBot? bot = row?.Tag as SidebarBot;
             if (bot is null)
                 throw new InvalidOperationException("↓ in the sidebar never reached a chat's row; the focus went: " + string.Join(" → ", forward));

@@ -110,8 +110,7 @@ internal static partial class ProofWalks
         }
 
         // the recent conversation's row, pressed, closes the sheet and opens the chat
-        var rowControl = await Until(() => Find($"new-chat-row:{rowId}"), "Reading for research");
-        var row = (Button)rowControl;
+        var row = (Button)await Until(() => Find($"new-chat-row:{rowId}"), "Reading for research");
         // The RPC count before the press marks where this walk's traffic begins. NewChatStartedIn
         // is given it so only later traffic is judged.
         var messages = await StandIn(url, "/__fixture/state");

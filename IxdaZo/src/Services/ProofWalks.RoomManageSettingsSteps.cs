@@ -381,8 +381,7 @@ internal static partial class ProofWalks
         // The density pass's measured read of the sidebar rows.
         internal string SidebarRowsRead()
         {
-            var snapshot = this.shell;
-            return AppearanceWalkProof.SidebarRowsAt(ProofWalks.SidebarRows(snapshot), this.sidebarSizes);
+            return AppearanceWalkProof.SidebarRowsAt(ProofWalks.SidebarRows(this.shell), this.sidebarSizes);
         }
 
         internal WalkFacts SessionsOpen()

@@ -82,16 +82,14 @@ internal static partial class ProofWalks
             quiet.Checkpoint(QuietPoint.BeforeFirst);
             // Each raise returns a pair. Item1 is the toast record, and Item2 is a gap text, or
             // null when the step fully ran.
-            var replyBefore = await RaiseToastAsync(
+            var reply = await RaiseToastAsync(
                 "/__toast/warm",
                 "message.complete",
                 proof.Copy(ReplyPhase.Warm),
                 ReplyPhase.Warm);
-            var reply = replyBefore;
             quiet.RequireChat(QuietChat.B);
             await shot("toast-reply");
-            var failureBefore = await RaiseToastAsync("/__toast/failure", "turnError", ToastsWalkProof.Failure);
-            var failure = failureBefore;
+            var failure = await RaiseToastAsync("/__toast/failure", "turnError", ToastsWalkProof.Failure);
             quiet.RequireChat(QuietChat.B);
             await shot("toast-failure");
             quiet.RequireChat(QuietChat.B);

@@ -60,10 +60,9 @@ internal static partial class ProofWalks
                 {
                     throw new InvalidOperationException("Enter on " + row + " didn't open the Settings window");
                 }
-                SettingsWindow settings = await ProofWalks.Until(
+                SettingsWindow window = await ProofWalks.Until(
                     () => SettingsWindow.Showing,
                     "the Settings window");
-                SettingsWindow window = settings;
                 // The window is closed in finally so a failed check does not leave it open for the
                 // next walk's check above.
                 try

@@ -192,8 +192,7 @@ public static class SidebarRowView
             {
                 // The spinner sits at 12 before the text in a horizontal stack, replacing the bare
                 // TextBlock as the sub-line content.
-                var row2 = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { Spinner(12), sub } };
-                subContent = row2;
+                subContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { Spinner(12), sub } };
             }
             text.Children.Add(subContent);
         }
