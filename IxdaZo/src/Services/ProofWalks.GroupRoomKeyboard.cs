@@ -323,7 +323,7 @@ namespace IxdaZo.Services
             AppLog.Note("automation", "walk keyboard-only: Shift+Tab went " + string.Join(" → ", back));
 
             // Ctrl+, from the main window opens Settings; Esc closes it.
-            if (!shell.KeyboardAccelerators.Any(a => (int)a.Key == 188 && a.Modifiers == VirtualKeyModifiers.Control))
+            if (!shell.KeyboardAccelerators.Any(a => (int)a.Key == VkComma && a.Modifiers == VirtualKeyModifiers.Control))
                 findings.Add("the main window has no Ctrl+, (KeyCommands.swift \"Settings…\", \",\", .command)");
             AppLog.Note("automation", "walk keyboard-only: Ctrl+,; doing what its accelerator does (SettingsWindows.Show)");
             SettingsWindows.Show();

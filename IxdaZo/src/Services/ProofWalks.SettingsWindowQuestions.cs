@@ -32,7 +32,7 @@ internal static partial class ProofWalks
 
         // A keystroke that doesn't land is reported, not failed, and Settings opens the way the key opens it.
         FocusNeutral();
-        if (!await KeysAsync(() => Keys.Press(188, true), () => SettingsWindow.Showing is not null, "Ctrl+,"))
+        if (!await KeysAsync(() => Keys.Press(VkComma, true), () => SettingsWindow.Showing is not null, "Ctrl+,"))
         {
             AppLog.Note("automation", "walk settings-window: Ctrl+, unproven by keyboard; calling what the key calls");
             SettingsWindows.Show();
@@ -52,7 +52,7 @@ internal static partial class ProofWalks
         // Ctrl+, again must find the same window, exactly one, and bring it forward.
         FocusNeutral();
 
-        if (!await KeysAsync(() => Keys.Press(188, true), () => window.AppWindow.IsVisible, "Ctrl+, again"))
+        if (!await KeysAsync(() => Keys.Press(VkComma, true), () => window.AppWindow.IsVisible, "Ctrl+, again"))
         {
             AppLog.Note("automation", "walk settings-window: Ctrl+, again unproven by keyboard; calling what the key calls");
             SettingsWindows.Show();

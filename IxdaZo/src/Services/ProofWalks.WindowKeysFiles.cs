@@ -109,7 +109,7 @@ internal static partial class ProofWalks
 		FocusNeutral();
 		Keys.Front();
 		// A false return means the key was never sent, which goes straight to the shell's Refresh.
-		var byKeyboard = Keys.Press(82, true, false, false, null);
+		var byKeyboard = Keys.Press(VkR, true, false, false, null);
 		if (byKeyboard)
 			byKeyboard = await RecordAsync(url, "/__menus/state",
 				st => WalkProof.Refetched(st, mark, "/api/profiles/sessions/sidebar")) == null;
@@ -168,7 +168,7 @@ internal static partial class ProofWalks
 		await PressAsync(shell, 51, false,
 			() => shell.WalkState() is { Pane: OpenPane.Place } s && s.PlaceId == third,
 			"Ctrl+3", () => shell.PickNth(3), "the " + third + " page");
-		await PressAsync(shell, 49, false,
+		await PressAsync(shell, Vk1, false,
 			() => shell.WalkState() is { Pane: OpenPane.BotChat } s && s.Profile == first,
 			"Ctrl+1", () => shell.PickNth(1), first + "'s chat");
 		await Until(() => ChatPage.Current is { IsLoaded: true } ? shell : null, first + "'s chat back");
@@ -224,7 +224,7 @@ internal static partial class ProofWalks
 			// at most 51 presses are made.
 			if (seen.Count > 50)
 				throw new InvalidOperationException("the walk never stopped");
-			await PressAsync(shell, (ushort)(forward ? KeyMoves : 38), false,
+			await PressAsync(shell, (ushort)(forward ? KeyMoves : VkUp), false,
 				() => shell.WalkState() is { Pane: OpenPane.BotChat } s && s.Profile == next,
 				"Ctrl+" + (forward ? "Down" : "Up") + " to " + next, null, next + "'s chat");
 			seen.Add(next);
@@ -234,7 +234,7 @@ internal static partial class ProofWalks
 		Keys.Front();
 		// The loop ended because Target returned null. The key is still pressed, and with no
 		// landing condition a fixed two-second wait stands in for one.
-		Keys.Press((ushort)(forward ? KeyMoves : 38), true, false, false, null);
+		Keys.Press((ushort)(forward ? KeyMoves : VkUp), true, false, false, null);
 		await Task.Delay(2000);
 		var end = shell.WalkState();
 		if (end is not { Pane: OpenPane.BotChat } || end.Profile != at)
