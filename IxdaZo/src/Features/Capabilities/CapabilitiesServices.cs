@@ -96,7 +96,7 @@ internal static class CapabilitiesServices
         }
     }
 
-    // The Quavavan account this machine has for the profile (#131): signed in with somebody's
+    // The Quavavan account this machine has for the profile: signed in with somebody's
     // subscription, or not, auto-reload switched on. The home page shows it under Models; the
     // Providers page offers to set it up. One per profile, because each profile has its own
     // connector.

@@ -80,7 +80,7 @@ public static class BackdropPainter {
                     matte = (BlendVeil(matte.Start, tokens.Page, wash), BlendVeil(matte.Mid, tokens.Page, wash),
                              BlendVeil(matte.End, tokens.Page, wash));
                     return new LinearGradientBrush {
-                        StartPoint = new Point(0.5, 0),    // top-to-bottom (#16): the matte rolls
+                        StartPoint = new Point(0.5, 0),    // top-to-bottom: the matte rolls
                         EndPoint = new Point(0.5, 1),      // down rather than swinging diagonally
                         GradientStops = {
                             new GradientStop { Offset = 0, Color = ThemeService.ToColor(matte.Start) },
@@ -100,7 +100,7 @@ public static class BackdropPainter {
                     // base are veiled identically and the fill stays flat.
                     c = BlendVeil(c, tokens.Page, wash);
                     accent = BlendVeil(accent, tokens.Page, wash);
-                    return new LinearGradientBrush {             // diagonal, like the preview (#16)
+                    return new LinearGradientBrush {             // diagonal, like the preview
                         StartPoint = new Point(0, 0),
                         EndPoint = new Point(1, 1),
                         GradientStops = {
