@@ -70,7 +70,7 @@ public sealed class StarMapPage : InsightsPage, IKeyRefreshing {
 
     /// <summary>Full graph reads issued (initial load, retry, profile
     /// change). Filter and mode changes never increment it — the entire
-    /// coherence argument (plan 0019c §3) is checkable from this count
+    /// coherence argument is checkable from this count
     /// without reading screenshots. Diagnostics only.</summary>
     public int GraphReads { get; private set; }
     /// <summary>Retry invocations. Diagnostics only.</summary>
@@ -246,7 +246,7 @@ public sealed class StarMapPage : InsightsPage, IKeyRefreshing {
     /// then 2-second retry", reusing the shared primitive), then the
     /// graph. The picker's query can resolve after a retry already
     /// loaded at the same profile, so the graph reads memoize rather
-    /// than trusting they ran first (plan 0019c §10.3).</summary>
+    /// than trusting they ran first.</summary>
     async Task StartAsync(Taltedex.Core.TaltedexClient client) {
         var before = _profile;
         try {
@@ -384,7 +384,7 @@ public sealed class StarMapPage : InsightsPage, IKeyRefreshing {
             return;
         }
         // Never a graph read: the shown map recomputes from the graph
-        // already held (plan 0019c §3/§4). Off the UI thread because a
+        // already held. Off the UI thread because a
         // 2000-edge layout solve isn't a click handler's budget, and a
         // newer filter change supersedes it by generation.
         var generation = ++_generation;
@@ -569,7 +569,7 @@ public sealed class StarMapPage : InsightsPage, IKeyRefreshing {
 
     /// <summary>A node's content, fetched on tap — InsightsApi's
     /// universal <c>{status,data}</c> envelope, never a raw terminal
-    /// response (plan 0019c §8.3/§9).</summary>
+    /// response.</summary>
     void Open(string id) {
         // Ignores ids not in the current graph, a second tap while a sheet is open, and taps
         // before the page has a XamlRoot, which the dialog needs.

@@ -28,7 +28,7 @@ namespace IxdaZo.Features.Voice;
 /// talk dock view (Chunks 10-15).
 public static class TalkFeature
 {
-    // One conversation in the app at a time (PARITY.md §7), so the Talk controller is process-shared
+    // One conversation in the app at a time, so the Talk controller is process-shared
     // too. Built lazily so Register() can run before the audio/voice plumbing exists.
     private static readonly Lazy<TalkController> SharedController = new(BuildController);
 
@@ -112,7 +112,7 @@ public static class TalkFeature
         // The first-Talk notice gates BEFORE anything mutates (Memos/dictation untouched until accepted).
         if (!await TalkIntroDialog.EnsureIntroAcceptedAsync(ctx.Page.XamlRoot, ctx.Session.Title, true)) return;
 
-        // Talk owns playback and the mic exactly as dictation does (PARITY.md §7 "voice services").
+        // Talk owns playback and the mic exactly as dictation does.
         ReadAloudFeature.Center.Stop();
         if (DictationFeature.Controller.IsActive) DictationFeature.Controller.Cancel();
 
@@ -185,7 +185,7 @@ public static class TalkFeature
         return controller;
     }
 
-    // --- the per-chat bridge the engine drives (Talk model PARITY.md §5's seam) ---
+    // --- the per-chat bridge the engine drives ---
 
     private sealed class SessionTalkBridge : ITalkChatBridge, IDisposable
     {
@@ -265,7 +265,7 @@ public static class TalkFeature
             return await _session.SendAsync(text, ct);
         }
 
-        /// Briefing delivery (reference-talk-flow-wrapup.md §1), schedules included: if the chat is
+        /// Briefing delivery, schedules included: if the chat is
         /// mid-turn, wait for it to go idle (three-minute cap inside the wait, cancellable for
         /// App.xaml.cs's shutdown timeout) and then send; otherwise send straight away.
         /// SendAsync's own post-turn hook still owns queued plain drafts; the shell's
