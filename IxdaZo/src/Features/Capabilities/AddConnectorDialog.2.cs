@@ -1,10 +1,9 @@
-// IxdaZo — Add a Connector (PLAN.md w14). Every part of a connector is a form —
-// including a command's arguments and each environment variable (PLAN §13m). The
+// IxdaZo — Add a Connector. Every part of a connector is a form —
+// including a command's arguments and each environment variable. The
 // values go to the service, which writes them to the bot's own file.
 //
 // A service's answer comes back in the dialog — a word against the field it
-// concerns — and is never followed by a "Please try again" notice on the card:
-// PLAN.md §13p.
+// concerns — and is never followed by a "Please try again" notice on the card.
 
 using System;
 using System.Collections.Generic;
@@ -29,7 +28,7 @@ internal static class AddConnectorDialog
         var draft = new ConnectorDraft();
         // Names whose add failed without a reason to show. Names() counts them as taken, so the
         // same name cannot be submitted again while the dialog is open.
-        var refused = new HashSet<string>();   // a name a service has said no to (§13m 1.0.6)
+        var refused = new HashSet<string>();   // a name a service has said no to
         // True while a request is in flight. It blocks a second submit and any way of closing the
         // dialog.
         bool adding = false;
@@ -81,7 +80,7 @@ internal static class AddConnectorDialog
                 e.Cancel = false;
                 var reloaded = await api.ReloadMcpAsync();
                 // Its tools appear once this program is running: take the answer, so
-                // the card says so (PLAN.md §13m connectors 1.0.6).
+                // the card says so.
                 await model.ReloadServers();
                 // A false reload still means the connector was saved; the card explains when its
                 // tools appear.
@@ -89,8 +88,8 @@ internal static class AddConnectorDialog
             }
             catch (Exception ex)
             {
-                // Refused means the service is running and its answer is definitive
-                // (PLAN.md §13p). Say it at the name, not on the card behind the
+                // Refused means the service is running and its answer is definitive.
+                // Say it at the name, not on the card behind the
                 // dialog: that NOTICE meant "clicking again might help", which is not
                 // what happens once the field has been corrected.
                 reason = added is null ? ConnectorDraft.Reason(ex) : null;
@@ -109,8 +108,8 @@ internal static class AddConnectorDialog
             // Closing goes ahead without asking after a successful Add, when nothing was typed, or
             // once armed.
             if (!adding && (e.Result == ContentDialogResult.Primary || added is not null || !draft.HasContent || armed)) return;
-            // Losing what was typed with one misclick is not discretion, it is clutter
-            // (PLAN.md §13j, 1.0.5). Cancel only disarms: the second press is Discard.
+            // Losing what was typed with one misclick is not discretion, it is clutter.
+            // Cancel only disarms: the second press is Discard.
             if (adding) { e.Cancel = true; return; }
             e.Cancel = true;
             armed = true;
@@ -125,11 +124,11 @@ internal static class AddConnectorDialog
         return added;
 
         // Another connector's name — and a name a service has refused — cannot be
-        // this one's (PLAN.md §13m 1.0.6).
+        // this one's.
         IEnumerable<string> Names() =>
             (model.Servers ?? new()).Select(s => s.Name).Concat(refused);
 
-        // Redraws the panel around the name and fields they are about (PLAN.md §13p):
+        // Redraws the panel around the name and fields they are about:
         // a service's refusal lands beside them, not on the card behind the dialog.
         void Refresh()
         {
@@ -139,7 +138,7 @@ internal static class AddConnectorDialog
             form.Children.Add(Field("Name", draft.Name, v => draft.Name = v, "Name"));
             form.Children.Add(nameNote);
             // A sentence beside each option, not a tooltip read on a mouse: a hovered
-            // note is unreachable by the keyboard (PLAN.md §13h, 1.0.5).
+            // note is unreachable by the keyboard.
             form.Children.Add(Captioned("Type"));
             var type = new RadioButtons { MaxColumns = 2 };
             type.Items.Add("Web Address");
@@ -197,7 +196,7 @@ internal static class AddConnectorDialog
                 form.Children.Add(Captioned("Command"));
                 form.Children.Add(Field("npx", draft.Command, v => draft.Command = v, "Command"));
                 // One row per argument: sorting what the person typed would put "-y"
-                // before the command they meant to run (PLAN.md §13m, measurement).
+                // before the command they meant to run.
                 form.Children.Add(Captioned("Arguments"));
                 foreach (var arg in draft.Args.ToList())
                 {
@@ -224,7 +223,7 @@ internal static class AddConnectorDialog
         {
             var t = new TextBox { PlaceholderText = placeholder, Text = value, IsSpellCheckEnabled = false };
             // The placeholder says what goes there only until the person types; this says
-            // it to every assistive technology the whole time (PLAN.md §13r 1.0.9).
+            // it to every assistive technology the whole time.
             AutomationProperties.SetName(t, name);
             // Each keystroke updates the draft and the captions without rebuilding, so the cursor
             // stays put.
@@ -245,7 +244,7 @@ internal static class AddConnectorDialog
                 key.FontFamily = Kit.Res<FontFamily>("CodeFont");
                 grid.Children.Add(key);
                 // What was typed here is a secret the moment its key matches a name the
-                // format calls secret (PLAN.md §13m, 1.0.5): a PasswordBox, because
+                // format calls secret: a PasswordBox, because
                 // the alternative is a secret that shows itself.
                 FrameworkElement value;
                 // The box type is chosen when the row is built. A value typed before its key
@@ -298,7 +297,7 @@ internal static class AddConnectorDialog
             dialog.PrimaryButtonText = adding ? "Adding…" : "Add";
         }
 
-        // A caption is wired to its field by placement alone (PLAN.md §13p 1.0.9).
+        // A caption is wired to its field by placement alone.
         static UIElement Captioned(string text) => Kit.Text(text, 12, false, true, true, Kit.Secondary);
     }
 }

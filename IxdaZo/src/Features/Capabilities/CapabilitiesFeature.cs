@@ -1,7 +1,7 @@
 // IxdaZo — what it means for the Shell to open a Capabilities destination. The
 // Capabilities folder holds the page, the marketplace page, the card, the install form,
 // and this: the small amount of coupling between the feature and everything else — the
-// services it reads and the pages it opens (PLAN.md §13s).
+// services it reads and the pages it opens.
 
 using IxdaZo.Shell;
 using Taltedex.Core;
@@ -10,10 +10,10 @@ using Taltedex.Core.Model;
 
 namespace IxdaZo.Features.Capabilities;
 
-/// <summary>What a Page is handed when it is opened (PLAN.md §13o): the tab to appear
+/// <summary>What a Page is handed when it is opened: the tab to appear
 /// on — a card's "See Available" opens Available N Selected, not Tools — which bot
 /// context it applies to (null reads as all bots), whether that bot is locked
-/// (PLAN.md §13m connectors 1.0.6: a card behind the agent switcher), and what to
+/// (a card behind the agent switcher), and what to
 /// show foremost once it is opened.</summary>
 public sealed record CapabilitiesTarget(
     CapabilitiesTab? Tab = null,
@@ -43,21 +43,21 @@ public static class CapabilitiesFeature
     }
 
     /// <summary>"Manage Capabilities" on a bot's settings card: its tools, its skills,
-    /// its connectors — locked to that bot (PLAN.md §13s).</summary>
+    /// its connectors — locked to that bot.</summary>
     public static void OpenForBot(Bot bot)
         => IxdaZo.Shell.Navigator.Open("capabilities",
             new IxdaZo.Features.Capabilities.CapabilitiesTarget(Profile: bot.Name, BotLocked: true));
 
     /// <summary>A card's action button: "Configure Tools" opens the Tools tab,
     /// "Installed" the Skills tab, "See Available"/"Browse" the lists on theirs —
-    /// for that bot (PLAN.md §13m).</summary>
+    /// for that bot.</summary>
     public static void OpenForBot(Bot bot, CapabilitiesTab tab)
         => IxdaZo.Shell.Navigator.Open("capabilities",
             new IxdaZo.Features.Capabilities.CapabilitiesTarget(Tab: tab, Profile: bot.Name, BotLocked: true));
 
     /// <summary>Everything the marketplace has that <paramref name="bot"/> does not —
     /// tools under Tools, connectors under Connections, packages under Skills, each
-    /// dimmed with a one-click install (PLAN.md §13t).</summary>
+    /// dimmed with a one-click install.</summary>
     public static void OpenMarketplace(Bot? bot = null)
         => IxdaZo.Shell.Navigator.Open("marketplace", bot?.Name);
 }
