@@ -29,13 +29,13 @@ using Thickness = Microsoft.UI.Xaml.Thickness;
 
 namespace IxdaZo.Features.Insights;
 
-/// <summary>Tiles — artifacts you keep (design Guide 01 §3.7): one card per artifact, sized like an app tile, live when it's a page.</summary>
+/// <summary>Tiles — artifacts you keep: one card per artifact, sized like an app tile, live when it's a page.</summary>
 public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
 {
     // the view choices, kept across restarts
     static readonly IKeyValueStore Prefs = new JsonFileStore(Path.Combine(AppPaths.Root, "tiles-view.json"));
 
-    /// <summary>How the pinboard lays out (Guide 01 §3.11.1).</summary>
+    /// <summary>How the pinboard lays out.</summary>
     static TilesView View
     {
         // Any stored value other than "cards" or "list", including none, means Tiles.
@@ -94,7 +94,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
     string _scope = "all";      // "all" or a profile
     string _query = "";
     bool _editing;
-    readonly HashSet<string> _selected = new();   // tile ids being arranged (§3.7.13)
+    readonly HashSet<string> _selected = new();   // tile ids being arranged
 
     readonly Grid _header;
     readonly TextBlock _count;
@@ -182,7 +182,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         };
         _overlay = new Grid { Children = { _root, _toast } };
 
-        // New is always one click on this page (§3.7.4): the shared bar carries it.
+        // New is always one click on this page: the shared bar carries it.
         _newTileBar = Kit.BarButton("\uE710", "New Tile", () => ShowNewTileAsync());
         AutomationProperties.SetAutomationId(_newTileBar, "tile.new.bar");
         _activityBar = Kit.BarButton("\uE823", "Tile Activity", () => ShowActivityAsync());
@@ -205,7 +205,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
 
     /// <summary>
     ///     Refresh here is a manual check of every live page tile — the crons already
-    ///     refresh themselves; this is the same read, now (§3.7.27.7).
+    ///     refresh themselves; this is the same read, now.
     /// </summary>
     public void KeyRefresh() => RefreshAllTiles();
 
@@ -245,7 +245,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         // Client.Bots may be null before the bot list has been read; LoadBotsAsync fills it in.
         _bots = _client.Bots ?? Array.Empty<Bot>();
 
-        // Scope is remembered per account (§3.7.10), but a bot deleted since last time must not
+        // Scope is remembered per account, but a bot deleted since last time must not
         // strand an empty filter with no way out.
         _scope = Prefs.Get("scope." + account) is { } s && (s == "all" || _bots.Any(b => b.Name == s))
             ? s : "all";
@@ -534,7 +534,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         flyout.Opening += (_, _) => FillMenu(flyout, cell.Pin);
         cell.ContextFlyout = flyout;
 
-        // Drag to reorder (§3.7.12), only while arranging.
+        // Drag to reorder, only while arranging.
         cell.CanDrag = cell.AllowDrop = true;
         cell.DragStarting += (_, e) =>
         {
@@ -651,7 +651,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
                 Render();
             };
             _headerButtons.Children.Add(selectAll);
-            // Batch edits apply to every selected tile at once (§3.7.19, §3.7.20.7). Size
+            // Batch edits apply to every selected tile at once. Size
             // and Move To work on whatever's selected — Unpin below is the destructive one and
             // already only runs on that selection too.
             if (_selected.Count > 0 && _pins is { } batchStore)
@@ -711,7 +711,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
                 };
                 _headerButtons.Children.Add(unpin);
             }
-            // One sweep of every tile update on this page (§3.9.2).
+            // One sweep of every tile update on this page.
             var sweep = new DropDownButton { Content = "Updates", FontSize = GridSpacing, Padding = new Thickness(10, 4, 8, 5) };
             AutomationProperties.SetAutomationId(sweep, "tiles.batch.updates");
             var updates = new MenuFlyout();
@@ -739,7 +739,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
                 item.Click += (_, _) => { View = mode; _cells.Clear(); Render(); };
                 flyout.Items.Add(item);
             }
-            if (View == TilesView.Grid) // names are this layout's choice (§3.7.20)
+            if (View == TilesView.Grid) // names are this layout's choice
             {
                 flyout.Items.Add(new MenuFlyoutSeparator());
                 var names = new ToggleMenuFlyoutItem { Text = "Show Names", IsChecked = ShowsNames };
@@ -749,7 +749,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
                 edit.Click += (_, _) => SetEditing(true);
                 flyout.Items.Add(edit);
             }
-            // One sweep of every tile update on this page (§3.9.2).
+            // One sweep of every tile update on this page.
             flyout.Items.Add(new MenuFlyoutSeparator());
             Item(flyout, "Update All Now", "\uE72C", () => UpdateAllPageTilesAsync());
             Item(flyout, "Pause All Updates", "\uE769", () => SetAllPageTilesPausedAsync(true));
@@ -788,13 +788,13 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         var pins = _pins;
         _band.Visibility = Visibility.Visible;
         var pagesList = pins.Pages;
-        // Tap jumps to a page; right-click offers its menu (Guide 01 §3.7.27).
+        // Tap jumps to a page; right-click offers its menu.
         for (int i = 0; i < pagesList.Count; i++)
         {
             var page = pagesList[i];
             // Captured per tab, so each menu knows its own position.
             int index = i;
-            // An icon only shows when one's been chosen (§3.7.21.2) — the ordinary page stays just a name.
+            // An icon only shows when one's been chosen — the ordinary page stays just a name.
             UIElement content = string.IsNullOrEmpty(page.Symbol)
                 ? new TextBlock { Text = page.Name }
                 : new StackPanel
@@ -802,7 +802,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
                     Orientation = Orientation.Horizontal, Spacing = 6,
                     Children =
                     {
-                        // A page's own symbol, mapped straight to its glyph (§3.7.21.3).
+                        // A page's own symbol, mapped straight to its glyph.
                         new FontIcon
                         {
                             Glyph = TileSymbolGlyphs.Glyph(page.Symbol),
@@ -862,7 +862,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         rename.Click += async (_, _) => { var n = await AskName("Rename Page", page.Name, "Rename"); if (n != null) { pins.RenamePage(page.Id, n); SyncSoon(); } };
         menu.Items.Add(rename);
 
-        // A symbol picker from the fixed set of choices (§3.7.21.2); "No Icon" is always there too.
+        // A symbol picker from the fixed set of choices; "No Icon" is always there too.
         var icon = new MenuFlyoutSubItem { Text = "Icon", Icon = new FontIcon { Glyph = "\uE735" } };
         var none = new RadioMenuFlyoutItem { Text = "No Icon", GroupName = "page-icon", IsChecked = string.IsNullOrEmpty(page.Symbol) };
         none.Click += (_, _) => { pins.SetPageSymbol(page.Id, null); SyncSoon(); };
@@ -940,7 +940,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         var empty = Kit.Empty("\uE718", title,
             "Pin the pages, pictures and files your bots make, and keep them one click away.",
             newTile, openArtifacts);
-        // Say where pinning happens: from a chat or from Artifacts (§3.7.17.5).
+        // Say where pinning happens: from a chat or from Artifacts.
         if (empty is Grid emptyGrid && emptyGrid.Children.Count > 0
             && emptyGrid.Children[0] is StackPanel emptyStack)
         {
@@ -1079,7 +1079,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         }
     }
 
-    /// <summary>Pulls the MEDIA:path marker the agent emits on its own line (Guide 01 §3.7.17).</summary>
+    /// <summary>Pulls the MEDIA:path marker the agent emits on its own line.</summary>
     static string? ExtractMediaPath(string text)
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
@@ -1088,7 +1088,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
     }
 
     //
-    // Tile jobs outlive any one chat (§3.9.3): this lists the tiles being made and the jobs
+    // Tile jobs outlive any one chat: this lists the tiles being made and the jobs
     // that keep page tiles updated.
     //
     async Task ShowActivityAsync()
@@ -1121,7 +1121,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
 
     /// <summary>
     ///     Starts what the Updates flyout's Update Now does, for every one of this page's tiles
-    ///     that has a job at all (§3.9.2) — paused jobs are skipped.
+    ///     that has a job at all — paused jobs are skipped.
     /// </summary>
     async Task UpdateAllPageTilesAsync()
     {
@@ -1143,7 +1143,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         Toast(triggered == 0 ? "No active tile jobs on this page" : $"Updating {triggered} {(triggered == 1 ? "tile" : "tiles")}…");
     }
 
-    /// <summary>Sets pause on every one of this page's tiles' jobs that has one at all, skipping any already in that state (§3.9.2).</summary>
+    /// <summary>Sets pause on every one of this page's tiles' jobs that has one at all, skipping any already in that state.</summary>
     async Task SetAllPageTilesPausedAsync(bool pause)
     {
         if (_updates is null) return;
@@ -1201,7 +1201,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         menu.Items.Add(new MenuFlyoutSeparator());
         if (pin.IsPage)
         {
-            // Change / Duplicate send a chat prompt, so not offered on a read-only gateway (§3.9.7).
+            // Change / Duplicate send a chat prompt, so not offered on a read-only gateway.
             if (!ReadOnlyGateway && pin.GatewayPath != null)
             {
                 Item(menu, "Change…", "\uE70F", () => ShowChangeTileAsync(pin, false));
@@ -1209,7 +1209,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
             }
             menu.Items.Add(UpdatesMenu(pin));
         }
-        // Versions, where this tile's saves are kept (§3.9.8.3). A tile with no such path has none.
+        // Versions, where this tile's saves are kept. A tile with no such path has none.
         if (VersionsItem(pin) is { } versions) menu.Items.Add(versions);
         Item(menu, "Rename…", "\uE8AC", () => RenameTile(pin));
         // The favorites action is keyed by pin id and uses the name shown when the menu was filled.
@@ -1218,7 +1218,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         // Move to Page, only where pages divide the view.
         if (ShowsPages)
         {
-            // A submenu (§3.7.20.6) — a page list can outgrow the flyout itself — with
+            // A submenu — a page list can outgrow the flyout itself — with
             // a new page one of its own rows.
             var moveTo = new MenuFlyoutSubItem { Text = "Move to Page", Icon = new FontIcon { Glyph = "\uE8AB" } };
             var here = pins.PageId(pin);
@@ -1305,7 +1305,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
             ShowDialog,
             number =>
             {
-                _pins.NoteVersion(pin.Id, number); // the placement pin, so every surface knows (§3.9.2)
+                _pins.NoteVersion(pin.Id, number); // the placement pin, so every surface knows
                 SyncSoon();
                 Reread(pin.Id);
                 Toast(TileWords.VersionShownToast(name, number));
@@ -1414,7 +1414,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         {
             Toast("Updating…");
             if (!await Write(() => _updates.RunNowAsync(job), null, "Couldn’t Update")) return;
-            // The subtitle/status above still say what was, until a read (§3.9.2/§3.9.8.1) sees the job move on
+            // The subtitle/status above still say what was, until a read sees the job move on
             foreach (var delay in new[] { 20, 60, 180 })
             {
                 await Task.Delay(TimeSpan.FromSeconds(delay));
@@ -1483,7 +1483,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
         if (await LocalCopy(pin) is { } path) await MediaActions.OpenAsync(path, pin.Label);
     }
 
-    /// <summary>Downloads a tile's file to a temp folder under its real name (§3.7.1.5) — the card shows a picture, the file keeps its own type.</summary>
+    /// <summary>Downloads a tile's file to a temp folder under its real name — the card shows a picture, the file keeps its own type.</summary>
     async Task<string?> LocalCopy(TilePin pin)
     {
         if (_client is null) return null;
@@ -1526,7 +1526,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
     {
         if (_pins is null) return;
         var pins = _pins;
-        // Remember the slot — a removal is undoable (§3.7.17.1), and Undo puts the card back
+        // Remember the slot — a removal is undoable, and Undo puts the card back
         // where it was rather than at the end of the pinboard.
         int index = pins.IndexOf(pin.Id);
         var name = pins.Name(pin);
@@ -1552,7 +1552,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
     async Task RenameTile(TilePin pin)
     {
         if (_pins is null) return;
-        // The automatic title — what clearing the name goes back to (§3.7.17.2).
+        // The automatic title — what clearing the name goes back to.
         var automatic = pin.NamedByFile ? _pins.Name(pin) : pin.AutomaticName;
         var box = new TextBox { Text = _pins.Name(pin), PlaceholderText = automatic };
         AutomationProperties.SetAutomationId(box, "tile.rename.field");
@@ -1576,7 +1576,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
     }
 
     /// <summary>
-    ///     Messages a live tile's own page sends (Guide 01 §3.7.27.3): open, refresh, or a
+    ///     Messages a live tile's own page sends: open, refresh, or a
     ///     short prompt for the tile's bot, acknowledged back to the page by its id.
     /// </summary>
     void OnWebMessage(TilePin pin, TileWeb.Message m, WebView2 web)
@@ -1721,7 +1721,7 @@ public sealed partial class TilesPage : InsightsPage, IKeyRefreshing
             Entry(bot.Name, bot.DisplayName);
         _filter.Flyout = flyout;
 
-        // A bare glyph has no name either (§3.7.30.8.7) — say which bot the filter's on.
+        // A bare glyph has no name either — say which bot the filter's on.
         var filterTitle = _scope == "all" ? "All Bots" : BotName(_scope);
         ToolTipService.SetToolTip(_filter, filterTitle);
         AutomationProperties.SetName(_filter, filterTitle);
