@@ -59,18 +59,18 @@ namespace IxdaZo.Features.Settings
             // Taltedex branch reacts to the radius setting.
             if (isTaltedex)
             {
-                bars.Children.Add(new Border { Width = 68, Height = 6, CornerRadius = new CornerRadius(3), HorizontalAlignment = HorizontalAlignment.Left, Background = (Brush)Kit.B("TextFillColorSecondaryBrush"), Opacity = 0.5 });
-                bars.Children.Add(new Border { Width = 48, Height = 11, CornerRadius = new CornerRadius(msgRadius), HorizontalAlignment = HorizontalAlignment.Right, Background = (Brush)Kit.B("HQMeBubbleBrush"), BorderBrush = (Brush)Kit.B("AccentTextFillColorPrimaryBrush"), BorderThickness = new Thickness(1) });
+                bars.Children.Add(new Border { Width = 68, Height = 6, CornerRadius = new CornerRadius(3), HorizontalAlignment = HorizontalAlignment.Left, Background = Kit.B("TextFillColorSecondaryBrush"), Opacity = 0.5 });
+                bars.Children.Add(new Border { Width = 48, Height = 11, CornerRadius = new CornerRadius(msgRadius), HorizontalAlignment = HorizontalAlignment.Right, Background = Kit.B("HQMeBubbleBrush"), BorderBrush = Kit.B("AccentTextFillColorPrimaryBrush"), BorderThickness = new Thickness(1) });
             }
             else
             {
-                bars.Children.Add(new Border { Width = 62, Height = 10, CornerRadius = new CornerRadius(5), HorizontalAlignment = HorizontalAlignment.Left, Background = (Brush)Kit.B("HQBotBubbleBrush") });
-                bars.Children.Add(new Border { Width = 44, Height = 10, CornerRadius = new CornerRadius(5), HorizontalAlignment = HorizontalAlignment.Right, Background = (Brush)Kit.B("AccentFillColorDefaultBrush") });
+                bars.Children.Add(new Border { Width = 62, Height = 10, CornerRadius = new CornerRadius(5), HorizontalAlignment = HorizontalAlignment.Left, Background = Kit.B("HQBotBubbleBrush") });
+                bars.Children.Add(new Border { Width = 44, Height = 10, CornerRadius = new CornerRadius(5), HorizontalAlignment = HorizontalAlignment.Right, Background = Kit.B("AccentFillColorDefaultBrush") });
             }
 
             // The frame uses mini, so only the Taltedex card's frame tracks the setting; the other
             // card's frame is always 9.
-            var frame = new Border { Child = bars, Padding = new Thickness(8), MinHeight = 46, CornerRadius = new CornerRadius(mini), Background = (Brush)Kit.B("HQPageBrush"), BorderBrush = (Brush)Kit.B("CardStrokeColorDefaultBrush"), BorderThickness = new Thickness(1) };
+            var frame = new Border { Child = bars, Padding = new Thickness(8), MinHeight = 46, CornerRadius = new CornerRadius(mini), Background = Kit.B("HQPageBrush"), BorderBrush = Kit.B("CardStrokeColorDefaultBrush"), BorderThickness = new Thickness(1) };
 
             // The whole thumbnail and caption are one button — so the picture has to stay out
             // of the way for a screen reader, which announces the button's name instead.
@@ -87,7 +87,7 @@ namespace IxdaZo.Features.Settings
             {
                 // The marker is created only for the selected card, and it uses the same accent
                 // brush as the selected card's border.
-                var marker = new FontIcon { Glyph = "\uE73E", FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Foreground = (Brush)Kit.B("AccentTextFillColorPrimaryBrush") };
+                var marker = new FontIcon { Glyph = "\uE73E", FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Foreground = Kit.B("AccentTextFillColorPrimaryBrush") };
                 Grid.SetColumn(marker, 1);
                 mark.Children.Add(marker);
             }
@@ -103,8 +103,8 @@ namespace IxdaZo.Features.Settings
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 HorizontalContentAlignment = HorizontalAlignment.Stretch,
                 CornerRadius = new CornerRadius(cardRadius),
-                Background = (Brush)Kit.B("HQGroupedBrush"),
-                BorderBrush = (Brush)Kit.B(selected ? "AccentTextFillColorPrimaryBrush" : "CardStrokeColorDefaultBrush"),
+                Background = Kit.B("HQGroupedBrush"),
+                BorderBrush = Kit.B(selected ? "AccentTextFillColorPrimaryBrush" : "CardStrokeColorDefaultBrush"),
                 BorderThickness = new Thickness(selected ? 2 : 1),
             };
             // The name carries the selection state, so a screen reader hears ", selected" after
@@ -143,7 +143,7 @@ namespace IxdaZo.Features.Settings
             labels.Children.Add(new TextBlock { Text = "Corners", VerticalAlignment = VerticalAlignment.Center });
             heading.Children.Add(labels);
 
-            var readout = new TextBlock { Text = $"{points} pt", VerticalAlignment = VerticalAlignment.Center, Foreground = (Brush)Kit.B("TextFillColorSecondaryBrush") };
+            var readout = new TextBlock { Text = $"{points} pt", VerticalAlignment = VerticalAlignment.Center, Foreground = Kit.B("TextFillColorSecondaryBrush") };
             Grid.SetColumn(readout, 1);
             heading.Children.Add(readout);
 
@@ -159,10 +159,10 @@ namespace IxdaZo.Features.Settings
 
             // The sample chips set no corner radius of their own here, and they mix a filled
             // button, an outlined button, a tag and a sent bubble.
-            var primary = new Border { Padding = new Thickness(10, 4, 10, 4), Background = (Brush)Kit.B("AccentFillColorDefaultBrush"), Child = new TextBlock { Text = "Primary", FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = (Brush)Kit.B("TextOnAccentFillColorPrimaryBrush") } };
-            var outlined = new Border { Padding = new Thickness(10, 4, 10, 4), BorderBrush = (Brush)Kit.B("CardStrokeColorDefaultBrush"), BorderThickness = new Thickness(1), Child = new TextBlock { Text = "Button", FontSize = 11, Foreground = (Brush)Kit.B("TextFillColorPrimaryBrush") } };
-            var tag = new Border { Padding = new Thickness(8, 3, 8, 3), Background = (Brush)Kit.B("HQSettingsFieldBrush"), Child = new TextBlock { Text = "Tag", FontSize = 10, FontWeight = FontWeights.Medium, Foreground = (Brush)Kit.B("TextFillColorSecondaryBrush") } };
-            var hiBubble = new Border { Padding = new Thickness(9, 3, 9, 3), HorizontalAlignment = HorizontalAlignment.Right, Background = (Brush)Kit.B("HQMeBubbleBrush"), BorderBrush = (Brush)Kit.B("HQMeBorderBrush"), BorderThickness = new Thickness(1), Child = new TextBlock { Text = "Hi!", FontSize = 11, Foreground = (Brush)Kit.B("HQMeTextBrush") } };
+            var primary = new Border { Padding = new Thickness(10, 4, 10, 4), Background = Kit.B("AccentFillColorDefaultBrush"), Child = new TextBlock { Text = "Primary", FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = Kit.B("TextOnAccentFillColorPrimaryBrush") } };
+            var outlined = new Border { Padding = new Thickness(10, 4, 10, 4), BorderBrush = Kit.B("CardStrokeColorDefaultBrush"), BorderThickness = new Thickness(1), Child = new TextBlock { Text = "Button", FontSize = 11, Foreground = Kit.B("TextFillColorPrimaryBrush") } };
+            var tag = new Border { Padding = new Thickness(8, 3, 8, 3), Background = Kit.B("HQSettingsFieldBrush"), Child = new TextBlock { Text = "Tag", FontSize = 10, FontWeight = FontWeights.Medium, Foreground = Kit.B("TextFillColorSecondaryBrush") } };
+            var hiBubble = new Border { Padding = new Thickness(9, 3, 9, 3), HorizontalAlignment = HorizontalAlignment.Right, Background = Kit.B("HQMeBubbleBrush"), BorderBrush = Kit.B("HQMeBorderBrush"), BorderThickness = new Thickness(1), Child = new TextBlock { Text = "Hi!", FontSize = 11, Foreground = Kit.B("HQMeTextBrush") } };
             // Three Auto columns hold the chips at their natural width, and the last star column
             // takes the rest. Because the bubble is right-aligned inside it, the bubble sits at
             // the far right edge.
@@ -179,7 +179,7 @@ namespace IxdaZo.Features.Settings
             Grid.SetColumn(hiBubble, 3);
             chipRow.Children.Add(hiBubble);
 
-            var previewCard = new Border { Child = chipRow, Padding = new Thickness(10), Background = (Brush)Kit.B("HQEditorBrush"), BorderBrush = (Brush)Kit.B("CardStrokeColorDefaultBrush"), BorderThickness = new Thickness(1) };
+            var previewCard = new Border { Child = chipRow, Padding = new Thickness(10), Background = Kit.B("HQEditorBrush"), BorderBrush = Kit.B("CardStrokeColorDefaultBrush"), BorderThickness = new Thickness(1) };
             // A sample, not something to operate — kept out of the screen reader's way.
             AutomationProperties.SetAccessibilityView(previewCard, AccessibilityView.Raw);
             pane.Children.Add(previewCard);
@@ -222,8 +222,8 @@ namespace IxdaZo.Features.Settings
             sliderRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             // The end glyphs have fixed radii of 2 and 6 and do not follow the setting. Both are
             // hidden from screen readers just below.
-            var squareEnd = new Border { Width = 14, Height = 14, CornerRadius = new CornerRadius(2), BorderThickness = new Thickness(1.5), BorderBrush = (Brush)Kit.B("TextFillColorSecondaryBrush"), VerticalAlignment = VerticalAlignment.Center };
-            var roundEnd = new Border { Width = 22, Height = 12, CornerRadius = new CornerRadius(6), BorderThickness = new Thickness(1.5), BorderBrush = (Brush)Kit.B("TextFillColorSecondaryBrush"), VerticalAlignment = VerticalAlignment.Center };
+            var squareEnd = new Border { Width = 14, Height = 14, CornerRadius = new CornerRadius(2), BorderThickness = new Thickness(1.5), BorderBrush = Kit.B("TextFillColorSecondaryBrush"), VerticalAlignment = VerticalAlignment.Center };
+            var roundEnd = new Border { Width = 22, Height = 12, CornerRadius = new CornerRadius(6), BorderThickness = new Thickness(1.5), BorderBrush = Kit.B("TextFillColorSecondaryBrush"), VerticalAlignment = VerticalAlignment.Center };
             AutomationProperties.SetAccessibilityView(squareEnd, AccessibilityView.Raw);
             AutomationProperties.SetAccessibilityView(roundEnd, AccessibilityView.Raw);
             sliderRow.Children.Add(squareEnd);
@@ -249,7 +249,7 @@ namespace IxdaZo.Features.Settings
                     Content = tick.ToString(),
                     FontSize = 11,
                     FontWeight = tick == points ? FontWeights.SemiBold : FontWeights.Normal,
-                    Foreground = (Brush)Kit.B(tick == points ? "TextFillColorPrimaryBrush" : "TextFillColorTertiaryBrush"),
+                    Foreground = Kit.B(tick == points ? "TextFillColorPrimaryBrush" : "TextFillColorTertiaryBrush"),
                     Background = new SolidColorBrush(Colors.Transparent),
                     BorderThickness = new Thickness(0),
                     Padding = new Thickness(4, 2, 4, 2),
