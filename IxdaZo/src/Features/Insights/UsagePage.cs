@@ -366,8 +366,7 @@ public sealed class UsagePage : InsightsPage, IKeyRefreshing
             AutomationProperties.SetName(row, r.Id + ", " + UsageFormat.Compact(r.Tokens) + " tokens, " + UsageFormat.Sessions(r.Sessions));
             list.Children.Add(row);
         }
-        var card = CommandCenterPage.DashCard("By Model", list, Kit.Text(usage.Models.Count + (usage.Models.Count == 1 ? " model" : " models"), 11.5, true, false, false));
-        return card;
+        return CommandCenterPage.DashCard("By Model", list, Kit.Text(usage.Models.Count + (usage.Models.Count == 1 ? " model" : " models"), 11.5, true, false, false));
     }
 
     /// "Top Skills": the skills bots used most. Capped at twelve.
