@@ -233,12 +233,12 @@ public static class PluginPagesService
                 bool any = false;
                 lock (Gate)
                 {
-                    if (!PagesByAccount.TryGetValue(account, out var byProfile2))
-                    { PagesByAccount[account] = byProfile2 = new Dictionary<string, IReadOnlyList<PluginDashboardPage>>(StringComparer.Ordinal); }
+                    if (!PagesByAccount.TryGetValue(account, out var storedByProfile))
+                    { PagesByAccount[account] = storedByProfile = new Dictionary<string, IReadOnlyList<PluginDashboardPage>>(StringComparer.Ordinal); }
                     foreach (var (profile, pages) in byProfile)
                     {
-                        if (!byProfile2.TryGetValue(profile, out var old) || !old.SequenceEqual(pages))
-                        { byProfile2[profile] = pages; any = true; }
+                        if (!storedByProfile.TryGetValue(profile, out var old) || !old.SequenceEqual(pages))
+                        { storedByProfile[profile] = pages; any = true; }
                     }
                 }
                 // Raised once per cycle, and only if some profile's list changed.

@@ -242,10 +242,10 @@ public static class TileVersionsSheet
 
         // The star column lets the open button fill the width; the auto column sizes to the
         // action.
-        var row2 = new Grid { ColumnSpacing = 8 };
-        row2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        row2.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        row2.Children.Add(openButton);
+        var rowGrid = new Grid { ColumnSpacing = 8 };
+        rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        rowGrid.Children.Add(openButton);
 
         FrameworkElement action = busyThisRow
             ? new ProgressRing { IsActive = true, Width = 16, Height = 16, Margin = new Thickness(0, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center }
@@ -259,7 +259,7 @@ public static class TileVersionsSheet
             b.Click += (_, _) => onAction();
         }
         Grid.SetColumn(action, 1);
-        row2.Children.Add(action);
-        return row2;
+        rowGrid.Children.Add(action);
+        return rowGrid;
     }
 }

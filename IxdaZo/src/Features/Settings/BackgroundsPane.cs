@@ -298,14 +298,14 @@ internal static class BackgroundsPane
             // stores it against that same place.
             string folder = BackdropPainter.PhotoFolder(place);
             Directory.CreateDirectory(folder);
-            string ext2 = Path.GetExtension(file.Name);
-            if (string.IsNullOrEmpty(ext2))
+            string extension = Path.GetExtension(file.Name);
+            if (string.IsNullOrEmpty(extension))
             {
-                ext2 = ".jpg";
+                extension = ".jpg";
             }
             // A fresh GUID name means a new pick never overwrites a photo that is still in use.
             // The overwrite flag only covers an unlikely collision.
-            string name = Guid.NewGuid().ToString("N") + ext2;
+            string name = Guid.NewGuid().ToString("N") + extension;
             File.Copy(file.Path, Path.Combine(folder, name), true);
             return name;
         }

@@ -131,10 +131,10 @@ internal static partial class SettingsPanes
             else if (PluginUpdateReminder.BadgeLabel is {} badge) actionRow.Children.Add(ReminderBadge(badge));
             // The task is discarded; failures inside the check are caught in CheckNowAsync and
             // turned into status text.
-            var check2 = Kit.Push(checking ? "Checking…" : "Check for Plugin Updates", () => _ = CheckNowAsync(), false);
-            check2.IsEnabled = pluginsClient is not null && !checking;
-            AutomationProperties.SetAutomationId(check2, "settings.check-plugin-updates");
-            actionRow.Children.Add(check2);
+            var checkButton = Kit.Push(checking ? "Checking…" : "Check for Plugin Updates", () => _ = CheckNowAsync(), false);
+            checkButton.IsEnabled = pluginsClient is not null && !checking;
+            AutomationProperties.SetAutomationId(checkButton, "settings.check-plugin-updates");
+            actionRow.Children.Add(checkButton);
             UIElement? statusBlock = null;
             if (!String.IsNullOrEmpty(checkStatus))
                 statusBlock = new TextBlock
