@@ -274,7 +274,7 @@ internal static partial class SettingsPanes
         // The gateway's version is read once the page opens, and the line follows it.
         SettingsFeature.RefreshVersion(onUpdateChanged);
 
-        void PainDiagnostics()
+        void Paint()
         {
             // The mark row exists only while performance logging is on.
             var enabled = PerformanceLogPrefs.IsEnabled(Prefs);
@@ -321,7 +321,7 @@ internal static partial class SettingsPanes
                         {
                             // Repaints so the mark row appears or disappears with the setting.
                             PerformanceLogPrefs.SetEnabled(Prefs, on, AppLog.Note);
-                            PainDiagnostics();
+                            Paint();
                         },
                         "about.perf-log", true),
                     Kit.Toggle(null, "Detailed Logging", DetailedLogging.Note, DetailedLogging.Enabled,
@@ -334,7 +334,7 @@ internal static partial class SettingsPanes
         // then.
         void Refresh() => host.DispatcherQueue?.TryEnqueue(() =>
         {
-            if (host.IsLoaded) PainDiagnostics();
+            if (host.IsLoaded) Paint();
         });
 
         Refresh();
