@@ -417,8 +417,8 @@ sealed class ListScreen : Screen
             page.Children.Add(Kit.Section(null, [Kit.Plain(CapabilitiesWords.ToolsTooOld, secondary: false)]));
             return;
         }
-        if (m.ToolsError is { } terror)
-            page.Children.Add(Kit.LoadError("Couldn’t Load Tools", terror, () => m.ReloadTools()));
+        if (m.ToolsError is { } toolsError)
+            page.Children.Add(Kit.LoadError("Couldn’t Load Tools", toolsError, () => m.ReloadTools()));
         else if (!Waiting(page)) page.Children.Add(Kit.Skeletons());
     }
 
