@@ -119,7 +119,7 @@ public sealed partial class SpawnTreePage : InsightsPage
         // One scroll; a second one inside would fight it.
         _dashScroll = new ScrollViewer { Content = _dashColumn, HorizontalScrollMode = ScrollMode.Disabled };
         AutomationProperties.SetAutomationId(_dashScroll, "spawn-tree.dashboard");
-        _listScroll = Kit.Column(out _listColumn, 640);
+        _listScroll = Kit.Column(out _listColumn, Kit.ReadableWidth);
         AutomationProperties.SetAutomationId(_listScroll, "spawn-tree.list");
 
         // Re-renders only when the width crosses the wide threshold, not on every resize.

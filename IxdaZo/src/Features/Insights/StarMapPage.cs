@@ -503,7 +503,7 @@ public sealed class StarMapPage : InsightsPage, IKeyRefreshing {
     /// Memory, read from the same <see cref="StarMapShown"/> the visual
     /// map draws.</summary>
     FrameworkElement List() {
-        var scroll = Kit.Column(out var panel, 640);
+        var scroll = Kit.Column(out var panel, Kit.ReadableWidth);
         AutomationProperties.SetAutomationId(scroll, "starmap.list");
         foreach (var section in _shown.Sections)
             panel.Children.Add(Kit.Section(section.Header,

@@ -87,7 +87,7 @@ public sealed class UsagePage : InsightsPage, IKeyRefreshing
 
     private ScrollViewer List(UsagePageModel m)
     {
-        var panel = Kit.Column(out var col, 640);
+        var panel = Kit.Column(out var col, Kit.ReadableWidth);
         AutomationProperties.SetAutomationId(panel, "more-usage.list");
         var period = new ComboBox { MinWidth = 120, VerticalAlignment = VerticalAlignment.Center };
         foreach (var n in UsageFormat.Periods) period.Items.Add(new ComboBoxItem { Content = $"{n} Days", Tag = n });
