@@ -318,7 +318,7 @@ internal static class ModelSettingsPane
                     SettingsWords.MainDefaultsFooter(defaultBot),
                     Kit.Picker(null, "Reasoning Effort", null, effortOptions, effort, next =>
                         store.Set("agent.reasoning_effort", JsonValue.Create(next == "none" ? "false" : next)),
-                        id: "main-model.reasoning", maxWidth: 240),
+                        id: "main-model.reasoning", maxWidth: Kit.DefaultPickerMaxWidth),
                     Kit.Toggle(null, "Fast Mode", null, fast, on =>
                         store.Set("agent.service_tier", JsonValue.Create(on ? "fast" : "normal")),
                         "main-model.fast")));
@@ -870,7 +870,7 @@ internal static class ModelSettingsPane
                         // which preset the gateway uses by default, and nothing is saved.
                         selectedPreset = next;
                         Build();
-                    }, "moa.preset", maxWidth: 240)));
+                    }, "moa.preset", maxWidth: Kit.DefaultPickerMaxWidth)));
             }
             if (preset is JsonObject p)
             {

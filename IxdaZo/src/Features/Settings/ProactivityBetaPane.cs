@@ -821,7 +821,7 @@ internal static class ProactivityBetaPane
                     // Re-selecting the current time sends nothing.
                     if (next == current) return;
                     Edit(key, next, place, s => apply(s, next));
-                }, id, 240, enabled);
+                }, id, Kit.DefaultPickerMaxWidth, enabled);
         }
 
         // Wraps a subpage so it re-renders on every RequestDraw through its listener. Unloading
@@ -874,7 +874,7 @@ internal static class ProactivityBetaPane
                     Kit.Picker("\uE787", "Days",
                         null,
                         Beta.DayChoices.Select(d => (d.Item2, d.Item1)).ToList(), s.CheckinDays,
-                        next => { if (next != s.CheckinDays) Edit("checkin_days", next, FeedbackPlace.Schedule, x => x with { CheckinDays = next }); }, "proactivity.checkin-days", 240),
+                        next => { if (next != s.CheckinDays) Edit("checkin_days", next, FeedbackPlace.Schedule, x => x with { CheckinDays = next }); }, "proactivity.checkin-days", Kit.DefaultPickerMaxWidth),
                 };
                 // Shown only when the loaded status says the plugin supports a morning all-clear.
                 if (s.HasMorningAllClear)
@@ -1285,7 +1285,7 @@ internal static class ProactivityBetaPane
                                         // "pace" key, and Beta.ApplyPace applies them to the draft
                                         // together.
                                         EditFields(fields, "pace", FeedbackPlace.Schedule, x => Beta.ApplyPace(x, next), $"Pace set to {Beta.PaceTitle(next)}.");
-                                    }, "proactivity.pace", 240));
+                                    }, "proactivity.pace", Kit.DefaultPickerMaxWidth));
                                 rows.Add(RowButton("\uE706", "Morning Check-In", null, Beta.MorningSummary(s),
                                     () => PushSubpage("Morning Check-In", MorningEditorPage), "proactivity.morning-row", morningInQuiet));
                                 rows.Add(RowButton(GClock, "Midday Check-In", null, Beta.MiddaySummary(s),
@@ -1301,7 +1301,7 @@ internal static class ProactivityBetaPane
                                 {
                                     rows.Add(Kit.Picker("\uE890", "Daytime Looks", "Between check-ins",
                                         Beta.LookChoices.Select(l => (l.Item2, l.Item1)).ToList(), s.LiveRadarHours,
-                                        next => { if (next != s.LiveRadarHours) Edit("live_radar_hours", next, FeedbackPlace.Schedule, x => x with { LiveRadarHours = next }); }, "proactivity.daytime-looks", 240));
+                                        next => { if (next != s.LiveRadarHours) Edit("live_radar_hours", next, FeedbackPlace.Schedule, x => x with { LiveRadarHours = next }); }, "proactivity.daytime-looks", Kit.DefaultPickerMaxWidth));
                                 }
                             }
                         }

@@ -231,7 +231,7 @@ internal static partial class SettingsPanes
                 Kit.Picker("\uE724", "Send While Replying",
                     "What Send does while a reply runs: Steer adds your message to that reply, Queue sends it when the reply finishes. Ctrl+Enter does the other one.",
                     new[] { ("Steer", "steer"), ("Queue", "queue") }, ChatPrefs.SendWhileBusy,
-                    v => ChatPrefs.SendWhileBusy = v, "row:send-while-busy", 240, true),
+                    v => ChatPrefs.SendWhileBusy = v, "row:send-while-busy", Kit.DefaultPickerMaxWidth, true),
                 Kit.Toggle("\uE8B7", "New Chat Asks for a Project",
                     "Off, New Chat with a bot picked on Sessions starts in no project at once, with no sheet.",
                     ChatPrefs.NewChatAsksProject, on => ChatPrefs.NewChatAsksProject = on,

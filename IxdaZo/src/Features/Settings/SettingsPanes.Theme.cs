@@ -210,7 +210,7 @@ internal static partial class SettingsPanes
             .ToList();
         return Kit.Picker(null, "Chats Under Bots Style", null, options,
             BotChatsStylePrefs.Current, v => BotChatsStylePrefs.Current = v,
-            "row:bot-chats-style", 240);
+            "row:bot-chats-style", Kit.DefaultPickerMaxWidth);
     }
 
     /// The Working Ring toggle.
