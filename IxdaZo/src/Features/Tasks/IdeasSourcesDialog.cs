@@ -284,8 +284,7 @@ internal static class IdeasSourcesDialog
         {
             try
             {
-                var got = await ideasStore!.GetAvailableSourcesAsync();
-                available = got;
+                available = await ideasStore!.GetAvailableSourcesAsync();
             }
             catch (Exception)
             {
