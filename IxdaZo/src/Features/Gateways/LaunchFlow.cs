@@ -373,7 +373,7 @@ public static class LaunchFlow {
     // MainWindow.Closed is the intentional teardown boundary.  It is not
     // awaited: a native WinUI close callback must not block process teardown;
     // short rollback waits no longer run here either.  Quit paths still
-    // proceed immediately after request (spec §6.3/#63).
+    // proceed immediately after request (spec §6.3).
     internal static async Task StopTimersForQuit() {
         // Every field is cleared first, so a queued callback that lands during teardown sees
         // Quitting and finds no clock or window to act on.

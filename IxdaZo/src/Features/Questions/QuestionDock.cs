@@ -26,13 +26,13 @@ using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority
 
 namespace IxdaZo.Features.Questions;
 
-/// <summary>Inline question dock (#900) — one question per page, paged. Stages choice and
+/// <summary>Inline question dock — one question per page, paged. Stages choice and
 /// typed answers, advances automatically after a single pick on an upper page, and hands
 /// back an ordered answer list. The last page's primary button sends; earlier pages show
 /// Next. Back restores that page's staged answers.</summary>
 internal sealed class QuestionDock
 {
-    /// <summary>Shared method-selection answer (#928).</summary>
+    /// <summary>Shared method-selection answer.</summary>
     public const string ExplainFirstAnswer =
         "Please explain the context and options in chat first before asking me to choose.";
 
@@ -360,7 +360,7 @@ internal sealed class QuestionDock
     }
 
     /// <summary>Fold answers replayed from chat transcript history into questions not yet
-    /// staged (#910), asking <see cref="ClarifyStaging.Replay"/> for each. Returns whether
+    /// staged, asking <see cref="ClarifyStaging.Replay"/> for each. Returns whether
     /// anything folded in.</summary>
     public bool MergeReplayed(IReadOnlyDictionary<string, string> locked)
     {
@@ -441,7 +441,7 @@ internal sealed class QuestionDock
         }
         // Cleared first; only the branches that build a text box set it again.
         _field = null;
-        // A verification-code prompt gets a one-time-code text box (#591).
+        // A verification-code prompt gets a one-time-code text box.
         var vision = VerificationCodePrompt.AsksForCode(q.Question);
         // Choice pages list rows split by hairlines, then either the open free-text field or a
         // Something else button that opens it.
@@ -572,7 +572,7 @@ internal sealed class QuestionDock
         UpdateScrollCap();
     }
 
-    /// <summary>Explain first only where a method pick exists; never on an auto-advance page (#928).</summary>
+    /// <summary>Explain first only where a method pick exists; never on an auto-advance page.</summary>
     public bool ShowsExplain =>
         !Later && Draft.Page == 0 && !FootHidden
         && Prompt.Questions.Count > 0 && Prompt.Questions[0] is { Choices.Count: > 0 } first
@@ -684,7 +684,7 @@ internal sealed class QuestionDock
     { Height = 1, Background = QuestionUi.Brush("DividerStrokeColorDefaultBrush") };
 
     /// <summary>Free-text answer box; Enter goes to the next page or sends. A
-    /// verification-code variant is single-line and takes a numeric input scope (#591).</summary>
+    /// verification-code variant is single-line and takes a numeric input scope.</summary>
     private TextBox Field(string placeholder, string text, bool locked, bool oneTimeCode)
     {
         // AcceptsReturn is off so Enter never inserts a newline; the KeyDown handler turns it into
@@ -719,7 +719,7 @@ internal sealed class QuestionDock
         return field;
     }
 
-    /// <summary>Esc = Skip all — question cards only, never normal typing/chat (#902).</summary>
+    /// <summary>Esc = Skip all — question cards only, never normal typing/chat.</summary>
     private void OnKey(object sender, KeyRoutedEventArgs e)
     {
         // Ignored while sending, so Escape cannot skip mid-send.

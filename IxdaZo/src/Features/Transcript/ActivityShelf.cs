@@ -616,7 +616,7 @@ public sealed class ActivityShelf
 
         var menu = new MenuFlyout();
         // goal actions ride the shared product catalogue (04 §38.7.6 "menu
-        // below the goal body", #135) — the menu is requested from the
+        // below the goal body") — the menu is requested from the
         // existing Button (Flyout), never raw text; the wire action is the
         // same opaque token the dashboard sends, and destructive entries
         // (clear) confirm here exactly as desktop-ui's confirmClearGoal
