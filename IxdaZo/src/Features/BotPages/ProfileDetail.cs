@@ -61,12 +61,12 @@ internal sealed class ProfileDetail(ProfilesList list, string name) : Screen
             folder.Foreground = Kit.Secondary;
             folder.MaxLines = 4;
             where.Children.Add(folder);
-            var row2 = Kit.Row(where, minHeight: 44);
+            var folderRow = Kit.Row(where, minHeight: 44);
             // The row is a custom container, so its accessible name is given explicitly: the
             // label, then the path.
-            AutomationProperties.SetName(row2, "Folder, " + path);
-            row2.ContextFlyout = Kit.CopyMenu(path);
-            facts.Add(row2);
+            AutomationProperties.SetName(folderRow, "Folder, " + path);
+            folderRow.ContextFlyout = Kit.CopyMenu(path);
+            facts.Add(folderRow);
         }
 
         column.Children.Add(Kit.Card(facts.ToArray()));

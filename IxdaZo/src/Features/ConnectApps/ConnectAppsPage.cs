@@ -700,16 +700,16 @@ public sealed partial class ConnectAppsPage : Page, IKeyRefreshing
 			UIXElement? detail = null;
 			if (state is ComposioBotState.Failed failed)
 			{
-				var stack2 = new StackPanel { Spacing = 4 };
-				stack2.Children.Add(Kit.Text("Couldn’t turn " + (failed.IntendedOn ? "on" : "off") + ": " + failed.Reason, 12, color: Kit.Critical));
+				var failure = new StackPanel { Spacing = 4 };
+				failure.Children.Add(Kit.Text("Couldn’t turn " + (failed.IntendedOn ? "on" : "off") + ": " + failed.Reason, 12, color: Kit.Critical));
 				if (!model.ReadOnly)
 				{
 					var retry = Kit.RowAction("Try Again", () => model.SetBotAsync(bot, failed.IntendedOn));
 					retry.HorizontalAlignment = HorizontalAlignment.Left;
 					AutomationProperties.SetAutomationId(retry, "connect-bot-retry-" + bot.Name);
-					stack2.Children.Add(retry);
+					failure.Children.Add(retry);
 				}
-				detail = stack2;
+				detail = failure;
 			}
 
 			UIXElement? trailing = null;

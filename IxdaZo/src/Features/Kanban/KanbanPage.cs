@@ -1159,11 +1159,11 @@ public sealed class KanbanPage : Page
         var note = !running && reported.Count > (hasComments ? 1 : 0) ? reported[0].Text : "";
         if (note.Length > 0)
         {
-            var note2 = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3, VerticalAlignment = VerticalAlignment.Center };
+            var notePanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3, VerticalAlignment = VerticalAlignment.Center };
             // Done tasks prefix the note with a green icon.
-            if (done) note2.Children.Add(new FontIcon { Glyph = "\uE930", FontSize = 11, Foreground = PageKit.Success, Opacity = 0.85, VerticalAlignment = VerticalAlignment.Center });
-            note2.Children.Add(PageKit.Text(note, 11.5, false, PageKit.Tertiary, false));
-            signals.Children.Add(note2);
+            if (done) notePanel.Children.Add(new FontIcon { Glyph = "\uE930", FontSize = 11, Foreground = PageKit.Success, Opacity = 0.85, VerticalAlignment = VerticalAlignment.Center });
+            notePanel.Children.Add(PageKit.Text(note, 11.5, false, PageKit.Tertiary, false));
+            signals.Children.Add(notePanel);
         }
         Grid.SetColumn(signals, 1);
         footer.Children.Add(signals);

@@ -77,7 +77,7 @@ internal sealed class TerminalView : UserControl
         _root.Background = Panel;
         _root.Padding = new Thickness(12, 10, 12, 10);
         _root.Children.Add(_canvas);
-        Measure0();
+        MeasureCell();
         _cursor.Fill = W.Res<Brush>("AccentFillColorDefaultBrush");
         _cursor.Opacity = 0.85;
         AutomationProperties.SetAutomationId(this, "terminal.screen");
@@ -106,7 +106,7 @@ internal sealed class TerminalView : UserControl
     {
         _family = family;
         _size = size;
-        Measure0();
+        MeasureCell();
         foreach (var (_, block) in _rows)
         {
             // Rows added later by Fit read _family and _size, so they match too.
@@ -119,7 +119,7 @@ internal sealed class TerminalView : UserControl
 
     /// <summary>A fixed glyph advances by a fixed width. The row pitch is rounded up so rows neither
     /// overlap nor leave gaps.</summary>
-    void Measure0()
+    void MeasureCell()
     {
         var probe = new TextBlock { Text = new string('M', 40), FontFamily = new FontFamily(_family), FontSize = _size };
         probe.Measure(new Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));

@@ -85,7 +85,7 @@ internal static class W
     /// </summary>
     public static FrameworkElement State(string symbol, string title, string body,
         (string Title, Action Run)? primary = null, (string Title, Action Run)? secondary = null,
-        string id = "workspace.state", Brush? ink = null, Brush? ink2 = null)
+        string id = "workspace.state", Brush? ink = null, Brush? bodyInk = null)
     {
         var panel = new StackPanel
         {
@@ -100,7 +100,7 @@ internal static class W
         panel.Children.Add(new FontIcon
         {
             Glyph = Symbol(symbol), FontSize = 40,
-            Foreground = ink2 ?? Secondary,
+            Foreground = bodyInk ?? Secondary,
             HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 0, 0, 6),
         });
@@ -116,7 +116,7 @@ internal static class W
         {
             panel.Children.Add(new TextBlock
             {
-                Text = body, FontSize = 14, Foreground = ink2 ?? Secondary,
+                Text = body, FontSize = 14, Foreground = bodyInk ?? Secondary,
                 TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap,
                 HorizontalAlignment = HorizontalAlignment.Center,
             });

@@ -531,10 +531,10 @@ public abstract class WorkspaceListPage : Page
         row.Children.Add(status);
         // Anything before the last '/' is dimmed as the folder part. For example "src/app/main.cs"
         // shows "src/app/" dimmed and "main.cs" plain.
-        var index0 = change.Path.LastIndexOf('/');
+        var lastSlash = change.Path.LastIndexOf('/');
         var path = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, FontSize = 14 };
-        if (index0 > 0) path.Inlines.Add(new Run { Text = change.Path[..(index0 + 1)], Foreground = W.Secondary });
-        path.Inlines.Add(new Run { Text = change.Path[(index0 + 1)..] });
+        if (lastSlash > 0) path.Inlines.Add(new Run { Text = change.Path[..(lastSlash + 1)], Foreground = W.Secondary });
+        path.Inlines.Add(new Run { Text = change.Path[(lastSlash + 1)..] });
         Grid.SetColumn(path, 1);
         row.Children.Add(path);
         var info = W.Text(change.StatusName, 13, W.Secondary);
