@@ -17,21 +17,21 @@ namespace IxdaZo.Features.Bots;
 /// on the Bots page, its avatar.
 public sealed class BotActions
 {
-    private ListsHub dvp;
-    private Func<Microsoft.UI.Xaml.XamlRoot> dvq;
-    private Panel dvr;
+    private ListsHub _hub;
+    private Func<Microsoft.UI.Xaml.XamlRoot> _root;
+    private Panel _pillHost;
 
     public BotActions(ListsHub hub, Func<XamlRoot> root, Panel pillHost)
     {
-        dvp = hub;
-        dvq = root;
-        dvr = pillHost;
+        _hub = hub;
+        _root = root;
+        _pillHost = pillHost;
     }
 
     /// <summary>
     /// This is read through the hub on every access, not cached.
     /// </summary>
-    BotStore Store => dvp.Bots;
+    BotStore Store => _hub.Bots;
 
     /// Pages are wired in. Bot Info can open them, and Ctrl+K and Trigger Actions reach the
     /// same commands from the keyboard.
@@ -74,7 +74,7 @@ public sealed class BotActions
             Title = "New Bot",
             PrimaryButtonText = "Create",
             CloseButtonText = "Cancel",
-            XamlRoot = dvq(),
+            XamlRoot = _root(),
             DefaultButton = ContentDialogButton.Primary,
             Content = new StackPanel
             {
@@ -115,7 +115,7 @@ public sealed class BotActions
                 var made = await Store.CreateBotAsync(name.Text, title.Text, about.Text);
                 // The new bot is made the visible one before navigating. Navigation happens only
                 // if the store returns the bot under the name it reported.
-                dvp.Bots.VisibleBot = made.Name;
+                _hub.Bots.VisibleBot = made.Name;
                 // Land in the new bot's first conversation.
                 var created = Store.Bot(made.Name);
                 if (created != null) Shell.Navigator.Go(new Shell.BotChatDestination(created.Model));
@@ -147,10 +147,10 @@ public sealed class BotActions
 
     public async Task<bool> DeleteAsync(BotRow bot)
     {
-        if (!await Prompts.ConfirmAsync(dvq(), $"Delete “{bot.Name}”?",
+        if (!await Prompts.ConfirmAsync(_root(), $"Delete “{bot.Name}”?",
             $"{bot.Name}’s memory, skills, settings and chats are deleted from the computer running Taltedex. This can’t be undone.",
             "Delete Bot", true)) return false;
-        return await Prompts.RunAsync(dvq(), $"Couldn’t Delete {bot.Name}", () => Store.DeleteAsync(bot.Id, bot.Name));
+        return await Prompts.RunAsync(_root(), $"Couldn’t Delete {bot.Name}", () => Store.DeleteAsync(bot.Id, bot.Name));
     }
 
     static MenuFlyoutItem Item(string text, string glyph, Action run, bool enabled = true)
@@ -193,7 +193,7 @@ public sealed class BotActions
             Item("Edit Bot…", "\uE70F", () => EditAsync(bot)),
         };
         if (ChangeFace != null)
-            quick.Add(Item("Change Face…", "\uE76E", () => ChangeFace(bot, dvq())));
+            quick.Add(Item("Change Face…", "\uE76E", () => ChangeFace(bot, _root())));
         quick.Add(Item("New Chat", "\uE8BD", () => NewChat?.Invoke(bot.Id)));
         // Hidden bots do not get View Sessions or Chats Under.
         if (!bot.Hidden) quick.Add(Item("View Sessions", "\uE8F2", () => ViewSessions?.Invoke(bot.Id)));
@@ -201,7 +201,7 @@ public sealed class BotActions
         if (ScreenFeature.MenuItem(bot) is { } screen) quick.Add(screen);
         if (Browser.BrowserFeature.MenuItem(bot) is { } browser)
             quick.Add(browser);
-        if (Browser.BrowserFeature.ChoiceMenuItem(bot, dvq) is { } browserChoice)
+        if (Browser.BrowserFeature.ChoiceMenuItem(bot, _root) is { } browserChoice)
             quick.Add(browserChoice);
         Group(items, quick.ToArray());
 
@@ -235,7 +235,7 @@ public sealed class BotActions
         }
         // A factory that returns null adds no entry for this bot.
         foreach (var make in PlaceItems)
-            if (make(bot, dvq()) is { } placed) moves.Add(placed);
+            if (make(bot, _root()) is { } placed) moves.Add(placed);
         moves.Add(Item("Duplicate Bot", "\uE8C8", () => DuplicateAsync(bot)));
         Group(items, moves.ToArray());
 
@@ -368,7 +368,7 @@ public sealed class BotActions
             Item("New Bot", "\uE710", () => NewBotAsync()),
         };
         // Each factory is called again on every build, with the current XamlRoot.
-        added.AddRange(AddItems.Select(f => f(dvq())));
+        added.AddRange(AddItems.Select(f => f(_root())));
         added.Add(Item("New Section…", "\uE8F4", () => NewSectionAsync(null)));
         Group(trigger, added.ToArray());
 
@@ -383,11 +383,11 @@ public sealed class BotActions
     }
 
     public Task Pin(BotRow bot, bool pinned) =>
-        Prompts.RunAsync(dvq(), pinned ? $"Couldn’t Pin {bot.Name}" : $"Couldn’t Unpin {bot.Name}",
+        Prompts.RunAsync(_root(), pinned ? $"Couldn’t Pin {bot.Name}" : $"Couldn’t Unpin {bot.Name}",
             () => Store.SetPinnedAsync(bot.Id, bot.Name, pinned));
 
     public Task Move(BotRow bot, string section) =>
-        Prompts.RunAsync(dvq(), $"Couldn’t Move {bot.Name}",
+        Prompts.RunAsync(_root(), $"Couldn’t Move {bot.Name}",
             () => Store.MoveAsync(bot.Id, bot.Name, section));
 
     public async Task Hide(BotRow bot, bool hidden)
@@ -396,18 +396,18 @@ public sealed class BotActions
         // The undo pill appears only when hiding and only if the store is writable. Its undo
         // action is the reverse call, Hide(bot, false).
         if (hidden && !Store.ReadOnly)
-            dismiss = UndoPill.Show(dvr, "Hidden", "Find it under Hidden, below your bots.",
+            dismiss = UndoPill.Show(_pillHost, "Hidden", "Find it under Hidden, below your bots.",
                 () => Hide(bot, false), 4);
         // When RunAsync reports failure the pill is dismissed, so no undo is offered for a hide
         // that did not happen.
-        if (!await Prompts.RunAsync(dvq(), hidden ? $"Couldn’t Hide {bot.Name}" : $"Couldn’t Show {bot.Name}",
+        if (!await Prompts.RunAsync(_root(), hidden ? $"Couldn’t Hide {bot.Name}" : $"Couldn’t Show {bot.Name}",
             () => Store.SetHiddenAsync(bot.Id, bot.Name, hidden)))
             dismiss?.Invoke();
     }
 
     public async Task NewSectionAsync(BotRow filing)
     {
-        var name = await Prompts.TextAsync(dvq(), "New Section", "", "e.g. Clients", "Create", max: 40,
+        var name = await Prompts.TextAsync(_root(), "New Section", "", "e.g. Clients", "Create", max: 40,
             validate: n => BotList.SectionNameProblem(n,
                 Store.Device.Sections.Select(s => s.Name)));
         if (name == null) return;
@@ -419,12 +419,12 @@ public sealed class BotActions
     async Task RenameSectionAsync(string id)
     {
         if (Store.Device.Sections.FirstOrDefault(s => s.Id == id) is not { } record) return;
-        var name = await Prompts.TextAsync(dvq(), "Rename Section", record.Name, record.Name, "Save", max: 40,
+        var name = await Prompts.TextAsync(_root(), "Rename Section", record.Name, record.Name, "Save", max: 40,
             validate: n => BotList.SectionNameProblem(n,
                 Store.Device.Sections.Where(s => s.Id != id).Select(s => s.Name)));
         // A cancelled or unchanged name skips the write.
         if (name == null || name == record.Name) return;
-        await Prompts.RunAsync(dvq(), $"Couldn’t Rename {record.Name}",
+        await Prompts.RunAsync(_root(), $"Couldn’t Rename {record.Name}",
             () => Store.RenameSectionAsync(id, name));
     }
 
@@ -435,15 +435,15 @@ public sealed class BotActions
         var message = BotList.DeleteSectionMessage(Store.Members(id).Count);
         // A null message skips the confirmation entirely. Otherwise a declined confirmation stops
         // the deletion.
-        if (message != null && !await Prompts.ConfirmAsync(dvq(), $"Delete “{record.Name}”?",
+        if (message != null && !await Prompts.ConfirmAsync(_root(), $"Delete “{record.Name}”?",
             message, "Delete Section", true)) return;
 
-        await Prompts.RunAsync(dvq(), $"Couldn’t Delete “{record.Name}”", async () =>
+        await Prompts.RunAsync(_root(), $"Couldn’t Delete “{record.Name}”", async () =>
         {
             // A null deletion means there is nothing to delete, so no pill is shown. The pill
             // appears before the slow finishing step so undo is available while it runs.
             if (Store.BeginDeleteSection(id) is not { } deletion) return;
-            var dismiss = UndoPill.Show(dvr, $"Deleted “{record.Name}”", null,
+            var dismiss = UndoPill.Show(_pillHost, $"Deleted “{record.Name}”", null,
                 () => Store.UndoDeleteSection(deletion), 8);
             // If finishing throws, the pill is dismissed first and the exception is rethrown, so
             // RunAsync still shows its failure prompt.
@@ -454,7 +454,7 @@ public sealed class BotActions
 
     async Task DuplicateAsync(BotRow bot)
     {
-        await Prompts.RunAsync(dvq(), $"Couldn’t Duplicate {bot.Name}", () => Store.DuplicateAsync(bot.Id, bot.Name));
+        await Prompts.RunAsync(_root(), $"Couldn’t Duplicate {bot.Name}", () => Store.DuplicateAsync(bot.Id, bot.Name));
         // This refresh is not awaited and runs whether or not the duplicate succeeded.
         Store.RefreshAsync();
     }
@@ -471,7 +471,7 @@ public sealed class BotActions
         var dialog = await new ContentDialog
         {
             Title = "Edit Bot", PrimaryButtonText = "Save", CloseButtonText = "Cancel",
-            XamlRoot = dvq(), DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = _root(), DefaultButton = ContentDialogButton.Primary,
             Content = new StackPanel
             {
                 Spacing = 12, MinWidth = 360,
@@ -497,13 +497,13 @@ public sealed class BotActions
             // TitleApplied is compared to false, not negated, so a null result falls through to
             // the description message. Only an explicit false reports the whole save as failed.
             if (!outcome.Succeeded)
-                await Prompts.FailureAsync(dvq(),
+                await Prompts.FailureAsync(_root(),
                     outcome.TitleApplied == false ? "Couldn’t Save Changes" : "Couldn’t Save the Description",
                     outcome.Reason ?? "Your gateway didn’t save the change.");
         }
         catch (BotWriteException ex)
         {
-            await Prompts.FailureAsync(dvq(), ex.Title, ex.Reason);
+            await Prompts.FailureAsync(_root(), ex.Title, ex.Reason);
         }
     }
 
@@ -568,7 +568,7 @@ public sealed class BotActions
         var activity = new StackPanel { Spacing = 6 };
         activity.Children.Add(Link("Bot Chat", () => { dialog?.Hide(); Shell.Navigator.Go(new Shell.BotChatDestination(bot.Model)); }));
         // The three most recently active live sessions for this bot, newest first.
-        foreach (var s in dvp.Sessions.LiveSummaries()
+        foreach (var s in _hub.Sessions.LiveSummaries()
             .Where(s => s.Profile == bot.Id)
             .OrderByDescending(s => s.LastActive).Take(3))
             activity.Children.Add(Link(s.Title, () =>
@@ -658,7 +658,7 @@ public sealed class BotActions
 
         settings.Children.Add(new TextBlock
         {
-            Text = $"Bot ID {bot.Id} · {dvp.Client.Session.Account.Label ?? dvp.Client.Session.Address.Base.Host}",
+            Text = $"Bot ID {bot.Id} · {_hub.Client.Session.Account.Label ?? _hub.Client.Session.Address.Base.Host}",
             FontSize = 12, Foreground = secondary,
         });
 
@@ -671,7 +671,7 @@ public sealed class BotActions
         {
             Title = "Bot Info",
             CloseButtonText = "Done", PrimaryButtonText = "Edit", // Edit opens editing
-            XamlRoot = dvq(),
+            XamlRoot = _root(),
             Content = new StackPanel { Spacing = 12, MinWidth = 420, Children = { header, tabs } },
         };
 

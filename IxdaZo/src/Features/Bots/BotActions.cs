@@ -39,28 +39,28 @@ public sealed class BotActions
     /// The hub passed to the constructor. Store, the Bot Info session list and the gateway label
     /// all read through it.
     /// </summary>
-    private readonly ListsHub flh;
+    private readonly ListsHub _hub;
     /// <summary>
     /// Called each time a dialog or prompt opens, so every dialog takes the root current at that
     /// moment instead of one fixed when the actions were built.
     /// </summary>
-    private readonly Func<XamlRoot> fli;
+    private readonly Func<XamlRoot> _root;
     /// <summary>
     /// The panel UndoPill.Show draws its pills on, both for a hidden bot and for a deleted section.
     /// </summary>
-    private readonly Microsoft.UI.Xaml.Controls.Panel flj;
+    private readonly Microsoft.UI.Xaml.Controls.Panel _pillHost;
 
     public BotActions(ListsHub hub, Func<XamlRoot> root, Microsoft.UI.Xaml.Controls.Panel pillHost)
     {
-        flh = hub;
-        fli = root;
-        flj = pillHost;
+        _hub = hub;
+        _root = root;
+        _pillHost = pillHost;
     }
 
     /// <summary>
     /// Read through the hub on every use, so each call sees the hub's current BotStore.
     /// </summary>
-    private BotStore Store => flh.Bots;
+    private BotStore Store => _hub.Bots;
 
     /// <summary>Opens View Sessions for the bot.</summary>
     public System.Action<string>? ViewSessions { get; set; }
@@ -123,7 +123,7 @@ public sealed class BotActions
         // Change Face… appears only while some other code has set the static hook, and the root is
         // fetched when the item is clicked.
         if (ChangeFace is { } changeFace)
-            actions.Add(Item("Change Face…", "\uE76E", () => changeFace(bot, fli())));
+            actions.Add(Item("Change Face…", "\uE76E", () => changeFace(bot, _root())));
         actions.Add(Item("New Chat", "\uE8BD", () => NewChat?.Invoke(bot.Id)));
         // Hidden bots get New Chat but not View Sessions.
         if (!bot.Hidden)
@@ -134,7 +134,7 @@ public sealed class BotActions
             // Each feature returns null when it has nothing for this bot, and a null adds no
             // entry.
             if (Browser.BrowserFeature.MenuItem(bot) is { } browserItem) actions.Add(browserItem);
-            if (Browser.BrowserFeature.ChoiceMenuItem(bot, fli) is { } choice) actions.Add(choice);
+            if (Browser.BrowserFeature.ChoiceMenuItem(bot, _root) is { } choice) actions.Add(choice);
         }
         Group(items, actions.ToArray());
         var changes = new List<MenuFlyoutItemBase>();
@@ -175,10 +175,10 @@ public sealed class BotActions
             if (order > 0) organize.Add(Item("Move Pin Up", "\uE70E", () => Store.MovePin(bot.Id, -1)));
             if (order < Store.Layout.Tiles.Count - 1) organize.Add(Item("Move Pin Down", "\uE70D", () => Store.MovePin(bot.Id, 1)));
         }
-        // fli is called once for each registered provider, and a provider that returns null adds
+        // _root is called once for each registered provider, and a provider that returns null adds
         // nothing.
         foreach (var extra in PlaceItems)
-            if (extra(bot, fli()) is { } placeItem) organize.Add(placeItem);
+            if (extra(bot, _root()) is { } placeItem) organize.Add(placeItem);
         organize.Add(QuickActions.FavoritesPinAction.ForBot(bot.Id, bot.Name, null));
         organize.Add(Item("Duplicate Bot", "\uE8C8", () => _ = DuplicateAsync(bot)));
         Group(items, organize.ToArray());
@@ -311,7 +311,7 @@ public sealed class BotActions
         var add = new List<MenuFlyoutItemBase> { Item("New Bot", "\uE710", () => _ = NewBotAsync()) };
         // Each registered provider gets the current root, and its item goes after New Bot and
         // before New Section….
-        add.AddRange(AddItems.Select(a => a(fli())));
+        add.AddRange(AddItems.Select(a => a(_root())));
         // New Section… from here passes no bot, so the new section starts empty.
         add.Add(Item("New Section…", "\uE8F4", () => _ = NewSectionAsync(null)));
         Group(items, add.ToArray());
@@ -332,14 +332,14 @@ public sealed class BotActions
 
     // MARK: Placement (each reports a failed save)
 
-    public Task Pin(BotRow bot, bool pinned) => Prompts.RunAsync(fli(),
+    public Task Pin(BotRow bot, bool pinned) => Prompts.RunAsync(_root(),
         pinned ? "Couldn’t Pin " + bot.Name : "Couldn’t Unpin " + bot.Name,
         () => Store.SetPinnedAsync(bot.Id, bot.Name, pinned));
 
     /// <summary>
     /// A null section removes the bot from its section. The failure title names the bot.
     /// </summary>
-    public Task Move(BotRow bot, string? section) => Prompts.RunAsync(fli(),
+    public Task Move(BotRow bot, string? section) => Prompts.RunAsync(_root(),
         "Couldn’t Move " + bot.Name, () => Store.MoveAsync(bot.Id, bot.Name, section));
 
     public async Task Hide(BotRow bot, bool hidden)
@@ -349,10 +349,10 @@ public sealed class BotActions
         // A pill appears only when hiding and only when the store isn't read-only. The pill's Undo
         // calls Hide with false, which shows no pill of its own.
         if (hidden && !Store.ReadOnly)
-            dismiss = UndoPill.Show(flj, "Hidden", "Find it under Hidden, below your bots.", () => _ = Hide(bot, false), 4);
+            dismiss = UndoPill.Show(_pillHost, "Hidden", "Find it under Hidden, below your bots.", () => _ = Hide(bot, false), 4);
         // The pill is already on screen before the save starts, so it is taken down only when
         // RunAsync reports that the save failed.
-        var ok = await Prompts.RunAsync(fli(), hidden ? "Couldn’t Hide " + bot.Name : "Couldn’t Show " + bot.Name,
+        var ok = await Prompts.RunAsync(_root(), hidden ? "Couldn’t Hide " + bot.Name : "Couldn’t Show " + bot.Name,
             () => Store.SetHiddenAsync(bot.Id, bot.Name, hidden));
         if (!ok) dismiss?.Invoke();
     }
@@ -365,7 +365,7 @@ public sealed class BotActions
     {
         // The name is checked against every existing section name. A null result means the user
         // cancelled, and nothing is created.
-        var name = await Prompts.TextAsync(fli(), "New Section", "", "e.g. Clients", "Create", 40,
+        var name = await Prompts.TextAsync(_root(), "New Section", "", "e.g. Clients", "Create", 40,
             n => Taltedex.Core.Bots.BotList.SectionNameProblem(n, Store.Device.Sections.Select(s => s.Name)));
         if (name == null) return;
         // The section is appended before the bot is moved, so if the move fails, the new section
@@ -381,10 +381,10 @@ public sealed class BotActions
         if (section == null) return;
         // The section's own name is left out of the clash check, so the current name isn't
         // flagged. An unchanged name then returns without a save.
-        var name = await Prompts.TextAsync(fli(), "Rename Section", section.Name, section.Name, "Save", 40,
+        var name = await Prompts.TextAsync(_root(), "Rename Section", section.Name, section.Name, "Save", 40,
             n => Taltedex.Core.Bots.BotList.SectionNameProblem(n, Store.Device.Sections.Where(s => s.Id != id).Select(s => s.Name)));
         if (name == null || name == section.Name) return;
-        await Prompts.RunAsync(fli(), "Couldn’t Rename " + section.Name,
+        await Prompts.RunAsync(_root(), "Couldn’t Rename " + section.Name,
             () => Store.RenameSectionAsync(id, name));
     }
 
@@ -394,14 +394,14 @@ public sealed class BotActions
         if (section == null) return;
         // The prompt only shows when there is something to say about the members.
         var detail = Taltedex.Core.Bots.BotList.DeleteSectionMessage(Store.Members(id).Count);
-        if (detail != null && !await Prompts.ConfirmAsync(fli(), "Delete “" + section.Name + "”?",
+        if (detail != null && !await Prompts.ConfirmAsync(_root(), "Delete “" + section.Name + "”?",
                 detail, "Delete Section", destructive: true)) return;
-        await Prompts.RunAsync(fli(), "Couldn’t Delete “" + section.Name + "”", async () =>
+        await Prompts.RunAsync(_root(), "Couldn’t Delete “" + section.Name + "”", async () =>
         {
             // A null from BeginDeleteSection ends quietly. Otherwise the returned deletion drives
             // both the pill's Undo and the finishing save.
             if (Store.BeginDeleteSection(id) is not { } deletion) return;
-            var dismiss = UndoPill.Show(flj, "Deleted “" + section.Name + "”", null,
+            var dismiss = UndoPill.Show(_pillHost, "Deleted “" + section.Name + "”", null,
                 () => Store.UndoDeleteSection(deletion), 8);
             // If finishing throws, the pill is dismissed so its Undo isn't left showing, and the
             // rethrow lets RunAsync report the failure.
@@ -415,7 +415,7 @@ public sealed class BotActions
     private async Task DuplicateAsync(BotRow bot)
     {
         // The duplicate's failure is reported under the source bot's name.
-        await Prompts.RunAsync(fli(), "Couldn’t Duplicate " + bot.Name,
+        await Prompts.RunAsync(_root(), "Couldn’t Duplicate " + bot.Name,
             () => Store.DuplicateAsync(bot.Id, bot.Name));
         // The store is refreshed after the attempt whether or not it succeeded, and the refresh
         // isn't awaited.
@@ -428,10 +428,10 @@ public sealed class BotActions
     /// </summary>
     public async Task<bool> DeleteAsync(BotRow bot)
     {
-        if (!await Prompts.ConfirmAsync(fli(), "Delete “" + bot.Name + "”?",
+        if (!await Prompts.ConfirmAsync(_root(), "Delete “" + bot.Name + "”?",
                 bot.Name + "’s memory, skills, settings and chats are deleted from the computer running Taltedex. This can’t be undone.",
                 "Delete Bot", destructive: true)) return false;
-        return await Prompts.RunAsync(fli(), "Couldn’t Delete " + bot.Name,
+        return await Prompts.RunAsync(_root(), "Couldn’t Delete " + bot.Name,
             () => Store.DeleteAsync(bot.Id, bot.Name));
     }
 
@@ -455,7 +455,7 @@ public sealed class BotActions
             Title = "New Bot",
             PrimaryButtonText = "Create",
             CloseButtonText = "Cancel",
-            XamlRoot = fli(),
+            XamlRoot = _root(),
             DefaultButton = ContentDialogButton.Primary,
             Content = new StackPanel { Spacing = 12, MinWidth = 360, Children = { name, note, title, about, hint } },
         };
@@ -491,7 +491,7 @@ public sealed class BotActions
                 var created = await Store.CreateBotAsync(name.Text, title.Text, about.Text);
                 // VisibleBot is set to the created name first. Navigation happens only if the
                 // store already returns a row for that name.
-                flh.Bots.VisibleBot = created.Name;
+                _hub.Bots.VisibleBot = created.Name;
                 if (Store.Bot(created.Name) is { } made)
                     Navigator.Go(new BotChatDestination(made.Model));
             }
@@ -514,7 +514,7 @@ public sealed class BotActions
                 deferral.Complete();
             }
         };
-        await SafeDialog.ShowAsync(fli(), dialog);
+        await SafeDialog.ShowAsync(_root(), dialog);
     }
 
     public async Task EditAsync(BotRow bot)
@@ -528,7 +528,7 @@ public sealed class BotActions
             Title = "Edit Bot",
             PrimaryButtonText = "Save",
             CloseButtonText = "Cancel",
-            XamlRoot = fli(),
+            XamlRoot = _root(),
             DefaultButton = ContentDialogButton.Primary,
             Content = new StackPanel { Spacing = 12, MinWidth = 360, Children =
             {
@@ -538,7 +538,7 @@ public sealed class BotActions
             } },
         };
         // Anything but Save, including closing the dialog, leaves the bot unchanged.
-        if (await SafeDialog.ShowAsync(fli(), dialog) != ContentDialogResult.Primary) return;
+        if (await SafeDialog.ShowAsync(_root(), dialog) != ContentDialogResult.Primary) return;
         // Each field is trimmed and compared with its current value, and an unchanged field
         // becomes null. Changing only the description passes a null name; with both null, nothing
         // is saved.
@@ -551,10 +551,10 @@ public sealed class BotActions
             // The title depends on TitleApplied. False gives Couldn’t Save Changes, while true or
             // null gives Couldn’t Save the Description.
             if (!outcome.Succeeded)
-                await Prompts.FailureAsync(fli(), outcome.TitleApplied == false ? "Couldn’t Save Changes" : "Couldn’t Save the Description",
+                await Prompts.FailureAsync(_root(), outcome.TitleApplied == false ? "Couldn’t Save Changes" : "Couldn’t Save the Description",
                     outcome.Reason ?? "Your gateway didn’t save the change.", null);
         }
-        catch (BotWriteException e) { await Prompts.FailureAsync(fli(), e.Title, e.Reason, null); }
+        catch (BotWriteException e) { await Prompts.FailureAsync(_root(), e.Title, e.Reason, null); }
     }
 
     // MARK: Bot Info
@@ -615,7 +615,7 @@ public sealed class BotActions
         chats.Children.Add(Row("Bot Chat", () => { Close(); Navigator.Go(new BotChatDestination(bot.Model)); }));
         // Up to three of the bot's live sessions, newest LastActive first, each with its formatted
         // time on the right. Opening one closes the panel first.
-        foreach (var s in flh.Sessions.LiveSummaries()
+        foreach (var s in _hub.Sessions.LiveSummaries()
                      .Where(s => s.Profile == bot.Id)
                      .OrderByDescending(s => s.LastActive)
                      .Take(3))
@@ -699,7 +699,7 @@ public sealed class BotActions
             settings.Children.Add(delete);
         }
         // The bot's id and its gateway.
-        settings.Children.Add(new TextBlock { Text = "Bot ID " + bot.Id + " · " + (flh.Client.Session.Account.Label ?? flh.Client.Session.Address.Base.Host),
+        settings.Children.Add(new TextBlock { Text = "Bot ID " + bot.Id + " · " + (_hub.Client.Session.Account.Label ?? _hub.Client.Session.Address.Base.Host),
             FontSize = 12, Foreground = secondary });
 
         // Each tab scrolls inside a 360 maximum height, so a long tab doesn't stretch the dialog.
@@ -711,12 +711,12 @@ public sealed class BotActions
         dialog = new ContentDialog
         {
             Title = "Bot Info",
-            CloseButtonText = "Done", PrimaryButtonText = "Edit", XamlRoot = fli(),
+            CloseButtonText = "Done", PrimaryButtonText = "Edit", XamlRoot = _root(),
             Content = new StackPanel { Spacing = 12, MinWidth = 420, Children = { header, tabs } },
         };
         // Only the Edit button goes on to EditAsync. Done, or a row that closed the panel through
         // Close, ends here.
-        if (await SafeDialog.ShowAsync(fli(), dialog) == ContentDialogResult.Primary)
+        if (await SafeDialog.ShowAsync(_root(), dialog) == ContentDialogResult.Primary)
             await EditAsync(bot);
     }
 

@@ -17,7 +17,7 @@ internal sealed class DispatcherClock : Taltedex.Core.Offline.ILaunchClock, IDis
     /// <summary>
     /// Only ever read on the UI thread: every alarm gets its timer from this queue.
     /// </summary>
-    private DispatcherQueue dny;
+    private DispatcherQueue _ui;
     private readonly HashSet<Alarm>
         _armed;
     private bool _ended;
@@ -25,7 +25,7 @@ internal sealed class DispatcherClock : Taltedex.Core.Offline.ILaunchClock, IDis
     /// <summary>bind the UI queue the gate arms its retries and rechecks on</summary>
     public DispatcherClock(DispatcherQueue ui)
     {
-        dny = ui;
+        _ui = ui;
         _armed = [];
     }
 
@@ -39,7 +39,7 @@ internal sealed class DispatcherClock : Taltedex.Core.Offline.ILaunchClock, IDis
         var a = new Alarm(this);
         // never arm once this clock is disposed or the app is stopping
         if (!_ended && !AppShutdown.Stopping)
-            a.Start(dny.CreateTimer(), after, run);
+            a.Start(_ui.CreateTimer(), after, run);
         return a;
     }
 
@@ -53,9 +53,9 @@ internal sealed class DispatcherClock : Taltedex.Core.Offline.ILaunchClock, IDis
     /// so a late tick runs nothing</summary>
     private sealed class Alarm : IDisposable
     {
-        private DispatcherClock pdc; private DispatcherQueueTimer _timer; private Action _run;
+        private DispatcherClock _clock; private DispatcherQueueTimer _timer; private Action _run;
         /// <summary>the clock that tracks this alarm</summary>
-        public Alarm(DispatcherClock clock) => pdc = clock;
+        public Alarm(DispatcherClock clock) => _clock = clock;
 
         /// <summary>register, then arm; a timer that refuses leaves the alarm disarmed
         /// and the exception escaping to the caller</summary>
@@ -65,7 +65,7 @@ internal sealed class DispatcherClock : Taltedex.Core.Offline.ILaunchClock, IDis
             // stop it and unregister the alarm again.
             _timer = timer;
             _run = run;
-            pdc._armed.Add(this);
+            _clock._armed.Add(this);
             try { timer.Interval = after; timer.IsRepeating = false; timer.Tick += Tick; timer.Start(); }
             catch { Dispose(); throw; }
         }
@@ -89,7 +89,7 @@ internal sealed class DispatcherClock : Taltedex.Core.Offline.ILaunchClock, IDis
                 return;
             _timer = null;
             _run = null;
-            pdc._armed.Remove(this);
+            _clock._armed.Remove(this);
             // detach so a late tick finds nothing and stop so an unfired one is gone;
             // the timer stops even when the detach raises
             try { timer.Tick -= Tick; }
