@@ -429,7 +429,7 @@ public sealed class JobsPage : Page
         host.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         if (fit.ShowsFace)
         {
-            var face = (FrameworkElement)JobsUi.Face(job.Owner, fit.FaceSize);
+            var face = JobsUi.Face(job.Owner, fit.FaceSize);
             face.Margin = new Thickness(0, fit.FaceTop, 10, 0);
             host.Children.Add(face);
         }

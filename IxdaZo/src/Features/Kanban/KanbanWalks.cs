@@ -48,7 +48,7 @@ internal static class KanbanWalks
         if (ticked is not ["kanban.boards.menu.release-2-4"]) throw new InvalidOperationException("ticked: " + string.Join(", ", ticked));
         await shot("kanban-boards-menu");
 
-        ((Button)button).Flyout?.Hide();
+        button.Flyout?.Hide();
         // Any non-null value ends the wait; the button only signals that no toggle item is left in
         // any popup.
         await Until(() => InPopups().OfType<ToggleMenuFlyoutItem>().Any() ? null : button, "the menu to close");

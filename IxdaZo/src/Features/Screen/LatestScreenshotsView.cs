@@ -146,17 +146,17 @@ internal sealed class LatestScreenshotsView : Grid {
         if (!_hasPicture && _page.ViewportHeight > 0) {
             try {
                 // Gap is the frame's top within the stack, and below is its bottom.
-                var gap = ((GeneralTransform)_frame.TransformToVisual(_stack))
+                var gap = _frame.TransformToVisual(_stack)
                     .TransformPoint(new Windows.Foundation.Point(0, 0)).Y;
                 var below = gap + _frame.ActualHeight;
                 var needed = 0.0;
                 // The card — once it is on-screen — stands below the frame, and
                 // the frame may not reach far enough to leave its buttons behind.
                 if (Card.Visibility == Microsoft.UI.Xaml.Visibility.Visible)
-                    needed = ((GeneralTransform)Card.TransformToVisual(_stack))
+                    needed = Card.TransformToVisual(_stack)
                         .TransformPoint(new Windows.Foundation.Point(0, 0)).Y - below + Card.ButtonsBottom;
                 else if (_caption.Visibility == Microsoft.UI.Xaml.Visibility.Visible)
-                    needed = ((GeneralTransform)_caption.TransformToVisual(_stack))
+                    needed = _caption.TransformToVisual(_stack)
                         .TransformPoint(new Windows.Foundation.Point(0, 0)).Y - below + _caption.ActualHeight;
                 // Needed is the distance from the frame's bottom down to the end of whatever must
                 // stay visible under it.
