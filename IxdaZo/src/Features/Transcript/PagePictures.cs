@@ -189,12 +189,11 @@ internal static class PagePictures
                 "if(R<0)return [w,0,0,w,Math.min(h,260)];" +
                 "L=Math.max(0,L-8);T=Math.max(0,T-8);R=Math.min(w,R+8);B=Math.min(h,B+8);" +
                 "return [w,L,T,R-L,(B-T)<=(R-L)*1.25?B-T:Math.min(B-T,260)]})()");
-            var raw3 = PageSnapshotRules.CaptureRect(raw ?? Array.Empty<double>(), web.Width);
-            if (!(raw3 is { } rect3)) return null;
+            if (!(PageSnapshotRules.CaptureRect(raw ?? Array.Empty<double>(), web.Width) is { } crop)) return null;
             // The crop reaches below the view, so grow the view 20 past it and let it repaint
             // before capturing.
-            if (rect3.MaxY > web.Height) { web.Height = rect3.MaxY + 20; await Task.Delay(PageSnapshotRules.Repaint); }
-            return await CaptureAsync(web, rect3);
+            if (crop.MaxY > web.Height) { web.Height = crop.MaxY + 20; await Task.Delay(PageSnapshotRules.Repaint); }
+            return await CaptureAsync(web, crop);
         }
         catch (Exception e) { AppLog.Note("page-cards", "page picture failed: " + e.GetType().Name); return null; }
         finally { host.Children.Remove(web); try { web.Close(); } catch (Exception) { } }
