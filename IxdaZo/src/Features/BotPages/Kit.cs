@@ -506,8 +506,7 @@ public static class Kit
             b.HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Left;
             stack.Children.Add(b);
         }
-        var grid = Row(stack);
-        return Card(grid);
+        return Card(Row(stack));
     }
 
     /// <summary>The short restart confirmation (design section 10.5): cancel

@@ -385,8 +385,7 @@ internal static class KanbanDialogs
                 }
                 // Saves the last field's caret and selection so the next dialog can put them back.
                 var at = lastField.SelectionStart;
-                var length = lastField.SelectionLength;
-                selected = length;
+                selected = lastField.SelectionLength;
                 caret = at;
             });
             dialog.Opened += onOpened ??= (d, e) =>
