@@ -191,7 +191,7 @@ public sealed class ActivityShelf
         IReadOnlyList<BackgroundProcess> running = _backgroundPanel.RunningProcesses;
         IReadOnlyList<BotDeliveryRow> teammates = VisibleTeammates();
         // Poll /processes.list only while this shelf is actually visible/in the
-        // tree (F14/F15); a hidden shelf leaves the flag false and reads the
+        // tree; a hidden shelf leaves the flag false and reads the
         // retained result instead of duplicating the poll here.
         if (_card.IsLoaded && (_session.Busy || running.Count > 0))
             _backgroundPanel.EnsurePolling();
@@ -259,7 +259,7 @@ public sealed class ActivityShelf
         // and the background section are open.
         UiTree.DetachFromParent(_backgroundPanel);
         // discarded budget: the previous card tree and its rings arrive
-        // active while rebuilds recur (F12); drop -> shutdown sweep
+        // active while rebuilds recur; drop -> shutdown sweep
         UiTree.DeactivateProgressRings(_card);
         var stack = new StackPanel { Spacing = 6 };
         var header = new Button { Background = new SolidColorBrush(Colors.Transparent), BorderThickness = new(0), Padding = new(0), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };

@@ -532,7 +532,7 @@ public sealed class BackgroundTasksPanel : UserControl
     {
         // The old card content is about to be unparented wholesale; release
         // any live ProgressRing in rows/detail so it stops registering as a
-        // live layout surface (R1129).
+        // live layout surface.
         UiTree.DeactivateProgressRings(_host);
         // Everything built before is discarded, including column and row definitions left by a
         // wide layout.
