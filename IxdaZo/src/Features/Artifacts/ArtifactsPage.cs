@@ -625,7 +625,7 @@ public sealed class ArtifactsPage : Page, IKeyRefreshing
         var name = new TextBlock { Text = record.Label.Length == 0 ? record.Value : record.Label, FontSize = 14, TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.NoWrap, Foreground = Look.Brush(missing ? "TextFillColorSecondaryBrush" : "TextFillColorPrimaryBrush") };
         var (chat, when) = ArtifactListWords.Parts(record.SessionTitle, record.Timestamp);
         var subtitle = ArtifactListWords.Subtitle(record.SessionTitle, record.Timestamp);
-        var second = new TextBlock { Text = subtitle, FontSize = Gap, TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.NoWrap, Foreground = Look.Brush("TextFillColorSecondaryBrush") };
+        var second = new TextBlock { Text = subtitle, FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis, TextWrapping = TextWrapping.NoWrap, Foreground = Look.Brush("TextFillColorSecondaryBrush") };
         // When the subtitle is cut short, the hour goes first.
         second.SizeChanged += (_, _) =>
         {
@@ -645,7 +645,7 @@ public sealed class ArtifactsPage : Page, IKeyRefreshing
         body.Children.Add(text);
         if (record.RepeatBadge is { } badge)
         {
-            var repeats = new TextBlock { Text = badge, FontSize = Gap, VerticalAlignment = VerticalAlignment.Center, Foreground = Look.Brush("TextFillColorSecondaryBrush") };
+            var repeats = new TextBlock { Text = badge, FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Foreground = Look.Brush("TextFillColorSecondaryBrush") };
             AutomationProperties.SetName(repeats, record.RepeatSpoken ?? badge);
             AutomationProperties.SetAutomationId(repeats, "artifact-repeats");
             Grid.SetColumn(repeats, 2);
