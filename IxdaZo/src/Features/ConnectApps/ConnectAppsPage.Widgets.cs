@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
-using UIXElement = Microsoft.UI.Xaml.UIElement;
 using VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment;
 
 namespace IxdaZo.Features.ConnectApps;
@@ -18,10 +17,10 @@ public sealed partial class ConnectAppsPage : Page
 	/// <summary>
 	/// A round app mark, from the app's logo address (or its slug's).
 	/// </summary>
-	private static UIXElement AppLogo(string slug, string name, string? logo, double size) => Kit.Logo(ComposioClient.LogoUrl(slug, logo)?.ToString(), name, size);
+	private static UIElement AppLogo(string slug, string name, string? logo, double size) => Kit.Logo(ComposioClient.LogoUrl(slug, logo)?.ToString(), name, size);
 
 	/// <summary>A rounded square of one colour behind a glyph.</summary>
-	private static UIXElement ColorTile(string glyph, uint rgb)
+	private static UIElement ColorTile(string glyph, uint rgb)
 	{
 		var color = Windows.UI.Color.FromArgb(255, (byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
 		var tile = new Microsoft.UI.Xaml.Controls.Border { Width = 28, Height = 28, CornerRadius = new CornerRadius(7), Background = new SolidColorBrush(color) };
@@ -31,7 +30,7 @@ public sealed partial class ConnectAppsPage : Page
 
 	/// <summary>A notice in the same card shape everything else uses, its
 	/// icon red for an error and yellow otherwise.</summary>
-	private static UIXElement NoticeCard(ComposioNotice notice, string? automationId = null)
+	private static UIElement NoticeCard(ComposioNotice notice, string? automationId = null)
 	{
 		var copy = new StackPanel { Spacing = 2 };
 		copy.Children.Add(Kit.Text(notice.Title, 13, bold: true));
@@ -55,7 +54,7 @@ public sealed partial class ConnectAppsPage : Page
 
 	/// <summary>"This app won't let Composio act in its name…" plus the
 	/// dashboard link.</summary>
-	private static UIXElement OwnAppFooter(string name)
+	private static UIElement OwnAppFooter(string name)
 	{
 		var stack = new StackPanel
 		{

@@ -16,7 +16,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using Windows.System;
-using UIXElement = Microsoft.UI.Xaml.UIElement;
 using VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment;
 
 namespace IxdaZo.Features.ConnectApps;
@@ -433,7 +432,7 @@ public sealed partial class ConnectAppsPage : Page, IKeyRefreshing
 		// takes the accent when one of them needs attention.
 		var (rowTitle, rowDetail, needsAttention) = model.BotsRowWords;
 		var botsList = model.OnBots;
-		UIXElement botsTile;
+		UIElement botsTile;
 		if (botsList.Count == 0) { botsTile = Kit.Tile("\uE710", 30); }
 		else
 		{
@@ -515,7 +514,7 @@ public sealed partial class ConnectAppsPage : Page, IKeyRefreshing
 		        }
 
 		// BROWSE - every category first, then one all-apps row.
-		var browseRows = new List<UIXElement>();
+		var browseRows = new List<UIElement>();
 		foreach (var cat in ComposioCatalog.Categories)
 		{
 			var row = Kit.Row(cat.Title, null, ColorTile(cat.Glyph, cat.Color), null,
@@ -637,7 +636,7 @@ public sealed partial class ConnectAppsPage : Page, IKeyRefreshing
 		}
 		if (allAppsItems is not { } items) { column.Children.Add(Kit.Skeletons(3, null)); return; }
 		var shown = model?.Shown(items) ?? items;
-		List<UIXElement> rows = [];
+		List<UIElement> rows = [];
 		if (shown.Count == 0)
 		{
 			var query = allAppsQuery.Trim();
@@ -697,7 +696,7 @@ public sealed partial class ConnectAppsPage : Page, IKeyRefreshing
 			var face = new BotHead { Bot = bot, Width = 28, Height = 28 };
 
 			// A bot that fails names it and offers the one thing it can offer.
-			UIXElement? detail = null;
+			UIElement? detail = null;
 			if (state is ComposioBotState.Failed failed)
 			{
 				var failure = new StackPanel { Spacing = 4 };
@@ -712,7 +711,7 @@ public sealed partial class ConnectAppsPage : Page, IKeyRefreshing
 				detail = failure;
 			}
 
-			UIXElement? trailing = null;
+			UIElement? trailing = null;
 			if (model.BotBusy.Contains(bot.Name))
 			{
 				trailing = Kit.Spinner(16);
@@ -848,7 +847,7 @@ public sealed partial class ConnectAppsPage : Page, IKeyRefreshing
 					signIn.Children.Add(Kit.Button("Cancel", () => model.CancelConnect()));
 				}
 
-				UIXElement status;
+				UIElement status;
 				var outcome = addingAccount ? null : model.ConnectOutcome;
 				if (outcome is ComposioConnectOutcome.Failed failed)
 				    {
@@ -880,7 +879,7 @@ public sealed partial class ConnectAppsPage : Page, IKeyRefreshing
 					.Select((prompt, idx) =>
 					{
 						// Same prompt still being placed: that row spins.
-						UIXElement trailing = askingPrompt == prompt
+						UIElement trailing = askingPrompt == prompt
 							? Kit.Spinner(14)
 							: Kit.Text("Ask " + bot.DisplayName, 13, false, false, false, Kit.Accent);
 						var r = Kit.Row("\u201c" + prompt + "\u201d", null, null, trailing,
@@ -901,7 +900,7 @@ public sealed partial class ConnectAppsPage : Page, IKeyRefreshing
 		}
 		else
 		{
-			List<UIXElement> rows = [.. detailTools.Take(3).Select(t => Kit.Row(t.Name, null, Kit.Glyph("\uE73E", 13, Kit.Accent)))];
+			List<UIElement> rows = [.. detailTools.Take(3).Select(t => Kit.Row(t.Name, null, Kit.Glyph("\uE73E", 13, Kit.Accent)))];
 			if (detailTools.Count > 3)
 			{
 				var browse = Kit.BrowseRow("See All Actions", detailTools.Count,
@@ -938,7 +937,7 @@ public sealed partial class ConnectAppsPage : Page, IKeyRefreshing
 		if (account is not null && toolkit.Connected)
 		{
 			var list = model.AppAccounts.GetValueOrDefault(toolkit.Slug) is { Count: > 0 } found ? found : [account];
-			List<UIXElement> accountRows = [];
+			List<UIElement> accountRows = [];
 			for (var i = 0; i < list.Count; i++)
 			{
 				accountRows.Add(BuildAccountRow(toolkit, list[i], i + 1, several: list.Count > 1, list));
@@ -959,7 +958,7 @@ public sealed partial class ConnectAppsPage : Page, IKeyRefreshing
 
 			// One footer owns the account section: a notice about what was
 			// just done beats the standing lines.
-			UIXElement? footer = null;
+			UIElement? footer = null;
 			if (!string.IsNullOrEmpty(accountNotice))
 			    {
 			        footer = Kit.Text(accountNotice!, 12, color: Kit.Critical);
@@ -1002,7 +1001,7 @@ public sealed partial class ConnectAppsPage : Page, IKeyRefreshing
 
 	/// <summary>One signed-in account of the app, with its own page
 	/// and ⋯ menu.</summary>
-	private UIXElement BuildAccountRow(ComposioToolkit toolkit, ComposioAccount account, int number, bool several, List<ComposioAccount> all)
+	private UIElement BuildAccountRow(ComposioToolkit toolkit, ComposioAccount account, int number, bool several, List<ComposioAccount> all)
 	{
 		var model = this.model!;
 		var identity = model.Identities.GetValueOrDefault(account.Id);
@@ -1017,7 +1016,7 @@ public sealed partial class ConnectAppsPage : Page, IKeyRefreshing
 			caption.Children.Add(Kit.Text(string.IsNullOrEmpty(connected) ? "Connected" : "Connected " + connected, 12, true, false, false));
 		}
 
-		UIXElement trailing;
+		UIElement trailing;
 		if (busyAccountId == account.Id) { trailing = Kit.Spinner(16); }
 		else
 		{
@@ -1089,8 +1088,8 @@ public sealed partial class ConnectAppsPage : Page, IKeyRefreshing
 			column.Children.Add(Kit.Section(null, [Kit.Pad(sign, 10)], "You sign in to " + toolkit.Name + " again in a secure browser window."));
 		}
 
-		List<UIXElement> rows = [];
-		UIXElement rename = busyAccountId == account.Id ? Kit.Spinner(14)
+		List<UIElement> rows = [];
+		UIElement rename = busyAccountId == account.Id ? Kit.Spinner(14)
 			: Kit.Link(string.IsNullOrEmpty(account.Alias) ? "Name This Account…" : "Rename…",
 				() => _ = PromptRenameAccountAsync(toolkit, account, number, list));
 		rows.Add(Kit.Row("Name", string.IsNullOrEmpty(account.Alias) ? "Not named" : ComposioAlias.Shown(account.Alias), null, rename));

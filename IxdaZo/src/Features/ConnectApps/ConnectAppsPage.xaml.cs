@@ -15,7 +15,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
-using UIXElement = Microsoft.UI.Xaml.UIElement;
 using VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment;
 
 namespace IxdaZo.Features.ConnectApps;
@@ -212,11 +211,11 @@ public sealed partial class ConnectAppsPage : Microsoft.UI.Xaml.Controls.Page, I
 
 	/// <summary>One row per app: its mark, its name, and a line about its
 	/// state. Clicking it opens the app's page.</summary>
-	private UIXElement ToolkitRow(ComposioToolkit toolkit, bool connectedStyle = false)
+	private UIElement ToolkitRow(ComposioToolkit toolkit, bool connectedStyle = false)
 	{
 		string intro;
 		Microsoft.UI.Xaml.Media.Brush? introColor = null;
-		UIXElement? connected;
+		UIElement? connected;
 		if (toolkit.NeedsSignIn)
 		{
 			// Broken, not merely signed out - say so where "Connected" sits.
