@@ -35,7 +35,6 @@ using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.Windows.Storage.Pickers;
-using FFTextPart = Taltedex.Core.Kanban.KanbanTextPart;
 using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
 using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 
@@ -1190,7 +1189,7 @@ sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
         if (task.Result is { Length: > 0 } result)
         {
             _page.Children.Add(PageKit.Header("Result"));
-            _page.Children.Add(Folded(result, FFTextPart.Result));
+            _page.Children.Add(Folded(result, KanbanTextPart.Result));
         }
 
         Description(task);
@@ -1199,7 +1198,7 @@ sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
         if (!Running && KanbanModel.LatestUpdate(task) is { } latest)
         {
             _page.Children.Add(PageKit.Header("Latest Update"));
-            _page.Children.Add(Folded(latest, FFTextPart.LatestUpdate));
+            _page.Children.Add(Folded(latest, KanbanTextPart.LatestUpdate));
         }
 
         if (task.LastFailureError is { Length: > 0 } failure)
@@ -1438,7 +1437,7 @@ sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
                 Height = 1, Background = PageKit.Brush("DividerStrokeColorDefaultBrush"),
             });
             stack.Children.Add(PageKit.Text("Latest Update", 12, bold: true, color: PageKit.Secondary));
-            stack.Children.Add(Folded(update, FFTextPart.WorkingUpdate));
+            stack.Children.Add(Folded(update, KanbanTextPart.WorkingUpdate));
         }
 
         var card = PageKit.TintedCard(stack, PageKit.Green);
@@ -1690,7 +1689,7 @@ sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
     /// Renders markdown into a height-capped window with a Show More/Show Less toggle that appears
     /// only when the content overflows.
     /// </summary>
-    static FrameworkElement Folded(string text, FFTextPart part)
+    static FrameworkElement Folded(string text, KanbanTextPart part)
     {
         double fold = KanbanText.FoldLines(part) * FoldLineHeight;
         var stack = new StackPanel { Spacing = 4 };
@@ -1817,7 +1816,7 @@ sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
             var view = KanbanText.Description(task.Body, null);
             if (view is { Mode: KanbanDescriptionMode.Markdown })
             {
-                _page.Children.Add(PageKit.Card(Folded(task.Body!, FFTextPart.Description)));
+                _page.Children.Add(PageKit.Card(Folded(task.Body!, KanbanTextPart.Description)));
             }
             else
             {
@@ -1907,7 +1906,7 @@ sealed class KanbanTaskPanel : UserControl, IKanbanDetailHost
                         Foreground = PageKit.Tertiary, FontSize = 12,
                     });
                     words.Children.Add(who);
-                    words.Children.Add(Folded(comment.Body, FFTextPart.Comment));
+                    words.Children.Add(Folded(comment.Body, KanbanTextPart.Comment));
                     Grid.SetColumn(words, 1);
                     row.Children.Add(words);
                     stack.Children.Add(row);
