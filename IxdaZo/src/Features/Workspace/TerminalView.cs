@@ -11,7 +11,7 @@ using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
-using Exe = Windows.UI.Text.FontStyle;
+using FontStyle = Windows.UI.Text.FontStyle;
 using Deco = Windows.UI.Text.TextDecorations;
 using Windows.UI.Core;
 using Windows.System;
@@ -203,7 +203,7 @@ internal sealed class TerminalView : UserControl
                 var fg = TerminalColors.Resolve(rs).Fg;
                 var inline = new Run { Text = run.ToString(), Foreground = Cached(fg) };
                 if (rs.Has(CellStyle.Attr.Bold)) inline.FontWeight = FontWeights.Bold;
-                if (rs.Has(CellStyle.Attr.Italic)) inline.FontStyle = Exe.Italic;
+                if (rs.Has(CellStyle.Attr.Italic)) inline.FontStyle = FontStyle.Italic;
                 if (rs.Has(CellStyle.Attr.Underline)) inline.TextDecorations = Deco.Underline;
                 // The |= operator lets strikethrough combine with underline instead of replacing
                 // it.
