@@ -28,11 +28,11 @@ public static class HeadDrawing
 {
     /// <summary>
     /// Path data parsed through Geometry and filled with the board's outer colour; it is added
-    /// before Squircle20, which is filled with the inner colour, so the inner path paints over it.
+    /// before InnerSquircle, which is filled with the inner colour, so the inner path paints over it.
     /// </summary>
     private const string Squircle = "M350 0h324c101 0 151 0 205 17 60 22 106 68 128 128 17 54 17 104 17 205v324c0 101 0 151-17 205-22 60-68 106-128 128-54 17-104 17-205 17h-324c-101 0-151 0-205-17-60-22-106-68-128-128-17-54-17-104-17-205v-324c0-101 0-151 17-205 22-60 68-106 128-128 54-17 104-17 205-17z";
 
-    private const string Squircle20 = "M322 54h380c77 0 116 0 157 13 46 17 81 52 98 98 13 41 13 80 13 157v380c0 77 0 116-13 157-17 46-52 81-98 98-41 13-80 13-157 13h-380c-77 0-116 0-157-13-46-17-81-52-98-98-13-41-13-80-13-157v-380c0-77 0-116 13-157 17-46 52-81 98-98 41-13 80-13 157-13z";
+    private const string InnerSquircle = "M322 54h380c77 0 116 0 157 13 46 17 81 52 98 98 13 41 13 80 13 157v380c0 77 0 116-13 157-17 46-52 81-98 98-41 13-80 13-157 13h-380c-77 0-116 0-157-13-46-17-81-52-98-98-13-41-13-80-13-157v-380c0-77 0-116 13-157 17-46 52-81 98-98 41-13 80-13 157-13z";
 
     /// <summary>Rasterised on first sight and kept: an SVG re-parsed on every poller tick
     /// would burn CPU.</summary>
@@ -124,7 +124,7 @@ public static class HeadDrawing
                 if (layout.Board is { } board)
                 {
                     canvas.Children.Add(new Path { Data = Geometry(Squircle), Fill = Brush(board.Outer) });
-                    canvas.Children.Add(new Path { Data = Geometry(Squircle20), Fill = Brush(board.Face) });
+                    canvas.Children.Add(new Path { Data = Geometry(InnerSquircle), Fill = Brush(board.Face) });
                 }
                 var flatten = new Canvas { Width = 1024, Height = 1024 };
                 if (layout.Placement is { } placement)
@@ -232,7 +232,7 @@ public static class HeadDrawing
         if (layout.Board is { } board)
         {
             canvas.Children.Add(new Path { Data = Geometry(Squircle), Fill = Brush(board.Outer) });
-            canvas.Children.Add(new Path { Data = Geometry(Squircle20), Fill = Brush(board.Face) });
+            canvas.Children.Add(new Path { Data = Geometry(InnerSquircle), Fill = Brush(board.Face) });
         }
 
         var face = new Canvas { Width = 1024, Height = 1024 };
