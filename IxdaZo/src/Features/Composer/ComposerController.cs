@@ -568,8 +568,7 @@ internal sealed class ComposerController : IModelSwitchUi
         save.Click += (_, _) =>
         {
             // The composer's text, trimmed as Send would; empty removes the message.
-            var word = ComposerText.SendText(_ctx.Composer.Text);
-            SaveEdit(word);
+            SaveEdit(ComposerText.SendText(_ctx.Composer.Text));
         };
         Grid.SetColumn(save, 2);
         grid.Children.Add(save);
