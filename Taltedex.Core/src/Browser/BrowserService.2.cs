@@ -187,8 +187,8 @@ public sealed class BrowserService
                     // 404.
                     _base = candidate;
                 }
-                // If the bundled surface drifted to a desktop gateway
-                // (influx #28), retell it where the OS pointer is.
+                // If the bundled surface drifted to a desktop gateway,
+                // retell it where the OS pointer is.
                 if (HostedGateway && BrowserHealth.KnowsHosted(health) && !BrowserHealth.Hosted(health))
                 {
                     // Best effort: if the POST or the re-read fails, the first health answer is

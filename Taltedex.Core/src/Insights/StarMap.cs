@@ -36,7 +36,7 @@ public static class StarMapApi
         return await Task.Run<StarMapGraph>(() => StarMapGraph.FromJson(json), ct);
     }
 
-    // `id` rides with the active profile (#500 P13) — the memory it opens lives in that profile.
+    // `id` rides with the active profile — the memory it opens lives in that profile.
     public static List<KeyValuePair<string, string>> NodeQuery(string id, string? profile)
     {
         var q = new List<KeyValuePair<string, string>> { new("id", id) };
@@ -48,7 +48,7 @@ public static class StarMapApi
         CancellationToken ct = default) =>
         StarMapNodeDetail.FromJson(await GetAsync(session, NodePath, NodeQuery(id, profile), ct));
 
-    // A 404 is “this memory is gone, or stale in the graph we read” (#500 P35) — a card the user
+    // A 404 is “this memory is gone, or stale in the graph we read” — a card the user
     // tapped, so this screen should say it plainly rather than failing generically. Any other
     // failure is not that.
     public static bool IsMissing(Exception e) => e is GatewayException { Code: "http", Status: 404 };
@@ -76,7 +76,7 @@ public static class StarMapFilters
 }
 
 // Sections and stars are derived per redraw off the graph plus the active filter — no cache, so the
-// two can’t drift (#500 P16).
+// two can’t drift.
 public sealed record StarMapSection(string Category, string Title, IReadOnlyList<StarMapNode> Nodes)
 {
     public string Header => $"{Title} · {Nodes.Count}";
@@ -84,8 +84,8 @@ public sealed record StarMapSection(string Category, string Title, IReadOnlyList
 
 public static class StarMapRules
 {
-    // Skills grouped by category, ordered for reading (#500 P8): by use, then name. Categories never
-    // drop skills, and memory keeps its own lane (#500 P12) — it isn’t a category.
+    // Skills grouped by category, ordered for reading: by use, then name. Categories never
+    // drop skills, and memory keeps its own lane — it isn’t a category.
     public static List<StarMapSection> Sections(IEnumerable<StarMapNode> nodes, StarMapFilter filter)
     {
         var groups = new Dictionary<string, List<StarMapNode>>(StringComparer.Ordinal);
@@ -136,7 +136,7 @@ public static class StarMapRules
     public static string UsedLine(int count) =>
         count > 0 ? $"Used {count} time{(count == 1 ? "" : "s")}" : "Not used yet";
 
-    // Real category strings look like "superpowers" or "domain" (#500 P13); acronyms keep their case.
+    // Real category strings look like "superpowers" or "domain"; acronyms keep their case.
     public static string CategoryTitle(string raw)
     {
         // Separators are dropped, so "machine-learning" gives "Machine Learning" and "API_tools"
@@ -158,7 +158,7 @@ public static class StarMapRules
 
     public static string StateWord(string state) => CategoryTitle(state);
 
-    // Every owner the gateway has named keeps its voice (#500 round 7).
+    // Every owner the gateway has named keeps its voice.
     public static string? CreatedByWord(string createdBy) => createdBy switch
     {
         null or "" => null,
@@ -169,20 +169,20 @@ public static class StarMapRules
         _ => CategoryTitle(createdBy),
     };
 
-    // Speaker copy for a category the user tapped (#500 round 7); a screen reader won’t read “superpowers,
+    // Speaker copy for a category the user tapped; a screen reader won’t read “superpowers,
     // 12 skills” usefully without it.
     public static string ClusterSpoken(string title, int count, bool memory) =>
         $"{title}, {count} {(memory ? (count == 1 ? "memory" : "memories") : (count == 1 ? "skill" : "skills"))}";
 
-    // Past 140 characters or four line breaks a body ships folded (#500 P19).
+    // Past 140 characters or four line breaks a body ships folded.
     public static bool Folds(string body) => body.Length > 140 || body.Count(c => c == '\n') >= 4;
 
-    // Never a numeric rank (#500 P17).
+    // Never a numeric rank.
     public static List<string> Tags(StarMapNode n) =>
         new[] { KindWord(n), CategoryTitle(n.Category), StateWord(n.State), n.Pinned ? "Pinned" : "" }
             .Where(t => t.Length > 0).ToList();
 
-    // Never the action label again (#500 round 8 — no prefabricated scripts).
+    // Never the action label again, no prefabricated scripts.
     public static string? QuietLine(StarMapNode n)
     {
         var timing = n.Kind == StarMapKind.Skill ? UsedLine(n.UseCount) : null;
@@ -194,7 +194,7 @@ public static class StarMapRules
 }
 
 // What the map screen shows: everything derived from the graph and the active filter, so no cache
-// can drift (#500 P16).
+// can drift.
 public sealed class StarMapShown
 {
     public IReadOnlyList<StarMapSection> Sections { get; init; } = Array.Empty<StarMapSection>();
@@ -209,7 +209,7 @@ public sealed class StarMapShown
         var sections = StarMapRules.Sections(graph.Nodes, filter);
         var stars = StarMapRules.Stars(graph.Nodes, filter);
         // Only edges with BOTH endpoints visible keep a pulse: skill–memory links stay hidden while
-        // memory is (#500 round 3).
+        // memory is.
         var kept = new HashSet<string>(stars.Select(s => s.Id), StringComparer.Ordinal);
         // Colours come from every node's category, not just the kept stars, so this input doesn't
         // change with the filter.
