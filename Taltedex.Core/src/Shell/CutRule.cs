@@ -1,7 +1,7 @@
 namespace Taltedex.Core.Shell;
 
 /// <summary>
-/// A visible control whose own text may be cut by its own layout box (St15):
+/// A visible control whose own text may be cut by its own layout box:
 /// where it is, whether it wraps, whether mac truncates it, what it shows, and
 /// its Swift counterpart.
 /// </summary>

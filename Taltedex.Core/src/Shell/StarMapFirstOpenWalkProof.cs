@@ -7,7 +7,7 @@ using Taltedex.Core.Insights;
 namespace Taltedex.Core.Shell;
 
 /// <summary>
-/// Checks each way the Star Map's first opening can go (St16): the graph
+/// Checks each way the Star Map's first opening can go: the graph
 /// arriving, the gateway failing, the graph being empty, a persona too old to
 /// serve the graph, and a bare answer that must read like the missing route.
 /// </summary>

@@ -4,7 +4,7 @@ using System.Drawing;
 namespace Taltedex.Core.Shell;
 
 /// <summary>
-/// Whether a task pill's fill is still visible inside its viewports (St14).
+/// Whether a task pill's fill is still visible inside its viewports.
 /// The fill is clipped by each boundary on the walk from the pill to its
 /// window, nearest first. The walk must be made of content viewports each
 /// framed by a scroll viewer, and must end at the root; anything else leaves
