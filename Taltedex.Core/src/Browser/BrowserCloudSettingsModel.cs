@@ -185,12 +185,12 @@ public sealed class BrowserCloudSettingsModel {
         // names must not be null. Example: A, B, C, D gives "A, B and 2 more were left as they
         // were: …". One name switches to the singular.
         if (names.Count == 0) return null;
-        string names2 = names.Count switch {
+        string listed = names.Count switch {
             1 => names[0],
             2 => names[0] + " and " + names[1],
             _ => $"{names[0]}, {names[1]} and {names.Count - 2} more",
         };
-        return $"{names2} {(names.Count == 1 ? "was" : "were")} left as {(names.Count == 1 ? "it was" : "they were")}: "
+        return $"{listed} {(names.Count == 1 ? "was" : "were")} left as {(names.Count == 1 ? "it was" : "they were")}: "
             + $"{(names.Count == 1 ? "its" : "their")} browser tools or the browser add‑on are turned off.";
     }
 }

@@ -53,11 +53,11 @@ public static class BrowserKeyboard
             var ch = textElements.GetTextElement();
             // The size limit counts Unicode scalars, not UTF-16 chars. For example, a flag made of
             // two scalars adds 2 to the run.
-            var size0 = 0;
-            foreach (var _ in ch.EnumerateRunes()) size0++;
+            var scalars = 0;
+            foreach (var _ in ch.EnumerateRunes()) scalars++;
             // Without the Length check, one element longer than the limit would flush an empty
             // chunk. With it, that element goes into a chunk on its own.
-            if (run + size0 > size && current.Length > 0)
+            if (run + scalars > size && current.Length > 0)
             {
                 chunks.Add(current.ToString());
                 // At 50 chunks the rest of the text is dropped, not sent.
@@ -66,7 +66,7 @@ public static class BrowserKeyboard
                 run = 0;
             }
             current.Append(ch);
-            run += size0;
+            run += scalars;
         }
         // Empty text gives an empty list. The tail is kept only while there is still room under
         // the 50-chunk cap.

@@ -249,13 +249,13 @@ public sealed class BrowserStageState
                 Apply(grow);
                 return;
             }
-            double now2 = now ?? _now();
+            double sampleTime = now ?? _now();
             // Floored at 1 ms so two samples with the same timestamp can't divide by zero.
-            double millis = Math.Max(0.001, now2 - two.Time) * 1000;
+            double millis = Math.Max(0.001, sampleTime - two.Time) * 1000;
             var applied = Pan(mid.X - two.Mid.X, mid.Y - two.Mid.Y);
             var delta = BrowserTrackpadMath.ScrollDelta(applied.Dx, applied.Dy, Drawn.DrawnSize, PageSize);
             _scroll = new BrowserVector(_scroll.Dx + delta.Dx, _scroll.Dy + delta.Dy);
-            two.Mid = mid; two.Time = now2;
+            two.Mid = mid; two.Time = sampleTime;
             // Velocity is in scroll units per millisecond, the unit the 0.4 fling threshold and
             // FlingStep expect.
             two.Vx = delta.Dx / millis; two.Vy = delta.Dy / millis;

@@ -505,16 +505,16 @@ public sealed class BrowserWatchSession
 
         // Acknowledgements leave no faster than one per frame interval; a burst of
         // frames has its acknowledgements spread out rather than sent all at once.
-        long now2 = Stopwatch.GetTimestamp();
+        long nowTicks = Stopwatch.GetTimestamp();
         var interval = (long)(BrowserWire.FrameInterval.TotalSeconds * Stopwatch.Frequency);
         // Worked example with a 33 ms interval: three frames shown at once at t=0 get acks
         // released at 0, 33 and 66 ms, and _nextAckTicks ends at 99 ms.
-        long release = Math.Max(now2, _nextAckTicks);
+        long release = Math.Max(nowTicks, _nextAckTicks);
         _nextAckTicks = release + interval;
         var ack = new BrowserClientMessage.Ack(frame.Seq).ToJson();
-        if (release > now2)
+        if (release > nowTicks)
         {
-            var delayMs = (release - now2) * 1000.0 / Stopwatch.Frequency;
+            var delayMs = (release - nowTicks) * 1000.0 / Stopwatch.Frequency;
             _ = System.Threading.Tasks.Task.Run(async () =>
             {
                 await Task.Delay(TimeSpan.FromMilliseconds(delayMs)).ConfigureAwait(false);

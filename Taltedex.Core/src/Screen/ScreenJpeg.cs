@@ -286,12 +286,12 @@ public sealed partial class ScreenJpeg : IScreenJpegDecoder
                     if (body.Length < 6 || body[0] != 8) return null;      // 8-bit samples only
                     height = (body[1] << 8) | body[2];
                     width = (body[3] << 8) | body[4];
-                    byte count2 = body[5];
-                    if (height <= 0 || width <= 0 || !ScreenFramebuffer.Allowed(width, height) || count2 is not (1 or 3)) return null;
+                    byte componentCount = body[5];
+                    if (height <= 0 || width <= 0 || !ScreenFramebuffer.Allowed(width, height) || componentCount is not (1 or 3)) return null;
                     // A second frame header is rejected, and so is a header too short for its
                     // components.
-                    if (components.Count != 0 || body.Length < 6 + 3 * count2) return null;
-                    for (int index = 0; index < count2; index++)
+                    if (components.Count != 0 || body.Length < 6 + 3 * componentCount) return null;
+                    for (int index = 0; index < componentCount; index++)
                     {
                         Component component = new() { Id = body[6 + 3 * index], H = body[7 + 3 * index] >> 4, V = body[7 + 3 * index] & 15, Tq = body[8 + 3 * index] & 3 };
                         if (component.H is < 1 or > 4 || component.V is < 1 or > 4) return null;
