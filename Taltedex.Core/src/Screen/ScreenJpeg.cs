@@ -33,18 +33,18 @@ public sealed partial class ScreenJpeg : IScreenJpegDecoder
     /// <summary>Builds the <c>Cosines</c> table.</summary>
     private static float[,] MakeCosines()
     {
-        float[,] earries = new float[8, 8];
+        float[,] cosines = new float[8, 8];
         for (int row = 0; row < 8; row++)
         {
             for (int column = 0; column < 8; column++)
             {
                 // Column 0 carries the 1/√2 factor, so every entry in that column is √0.5 ≈ 0.7071
                 // times the plain cosine.
-                earries[row, column] = (float)((column == 0 ? Math.Sqrt(0.5) : 1.0)
+                cosines[row, column] = (float)((column == 0 ? Math.Sqrt(0.5) : 1.0)
                                        * Math.Cos((2 * row + 1) * column * Math.PI / 16.0));
             }
         }
-        return earries;
+        return cosines;
     }
 
     /// <summary>The SPEC's EXTEND: a received magnitude of the given bit length turned into its signed value.</summary>
@@ -75,7 +75,7 @@ public sealed partial class ScreenJpeg : IScreenJpegDecoder
         public Huffman(ReadOnlySpan<byte> counts, byte[] values)
         {
             Values = values;
-            int earry = 0, entry = 0;
+            int code = 0, entry = 0;
             for (int length = 1; length <= 16; length++)
             {
                 byte count = counts[length - 1];
@@ -87,17 +87,17 @@ public sealed partial class ScreenJpeg : IScreenJpegDecoder
                     // Canonical codes double at each longer length even when a length is empty.
                     // For counts 0, 2, 1, length 2 holds 00 and 01, and length 3 starts at (0 + 2)
                     // << 1 = 4, which is 100.
-                    earry <<= 1;
+                    code <<= 1;
                     continue;
                 }
                 // ValPtr is the index into Values of this length's first code, so a code's value
                 // is Values[ValPtr + code − MinCode].
                 ValPtr[length] = entry;
-                MinCode[length] = earry;
-                earry += count;
+                MinCode[length] = code;
+                code += count;
                 entry += count;
-                MaxCode[length] = earry - 1;
-                earry <<= 1;
+                MaxCode[length] = code - 1;
+                code <<= 1;
             }
             MaxCode[17] = int.MaxValue;
         }
@@ -178,10 +178,10 @@ public sealed partial class ScreenJpeg : IScreenJpegDecoder
 
         public int Receive(int length)
         {
-            int earry = 0;
+            int value = 0;
             // A length of zero reads nothing and returns 0.
-            for (int bit = 0; bit < length; bit++) earry = (earry << 1) | Bit();
-            return earry;
+            for (int bit = 0; bit < length; bit++) value = (value << 1) | Bit();
+            return value;
         }
 
         /// <summary>Reads one Huffman code against the table, one bit per step, and returns its value.</summary>
@@ -269,16 +269,16 @@ public sealed partial class ScreenJpeg : IScreenJpegDecoder
                 case 0xC4:                                                 // DHT
                     for (int at = 0; at < body.Length;)
                     {
-                        int worth = body[at] >> 4, destination = body[at] & 3;
+                        int tableClass = body[at] >> 4, destination = body[at] & 3;
                         // Seventeen bytes are needed: the class byte plus the sixteen counts.
                         if (at + 17 > body.Length) return null;
                         ReadOnlySpan<byte> counts = body.Slice(at + 1, 16);
                         int values = 0;
                         foreach (byte count in counts) values += count;
                         if (at + 17 + values > body.Length) return null;
-                        Huffman captain = new(counts, body.Slice(at + 17, values).ToArray());
+                        Huffman table = new(counts, body.Slice(at + 17, values).ToArray());
                         // Class 0 is DC. Any other class is stored as AC.
-                        if (worth == 0) dc[destination] = captain; else ac[destination] = captain;
+                        if (tableClass == 0) dc[destination] = table; else ac[destination] = table;
                         at += 17 + values;
                     }
                     break;
@@ -371,7 +371,7 @@ public sealed partial class ScreenJpeg : IScreenJpegDecoder
             if (quant[component.Tq] is null || dc[component.Td & 3] is null || ac[component.Ta & 3] is null) return -1;
             component.Pred = 0;
         }
-        Bits Bits = new(data, start);
+        Bits reader = new(data, start);
         int[] block = new int[64];
         int blocks = 0;
         if (scan.Count == 1)
@@ -391,8 +391,8 @@ public sealed partial class ScreenJpeg : IScreenJpegDecoder
                 {
                     // With an interval of 4, a restart comes before block 4, then before block 8,
                     // and so on. No restart comes before the first block.
-                    if (interval > 0 && blocks > 0 && blocks % interval == 0) Resume(ref Bits, scan);
-                    DecodeBlock(ref Bits, component, quant, dc, ac, block, column, row);
+                    if (interval > 0 && blocks > 0 && blocks % interval == 0) Resume(ref reader, scan);
+                    DecodeBlock(ref reader, component, quant, dc, ac, block, column, row);
                     blocks++;
                 }
             }
@@ -401,20 +401,20 @@ public sealed partial class ScreenJpeg : IScreenJpegDecoder
         {
             // an interleaved scan: each MCU holds every component's H×V blocks, and the MCUs
             // run in raster order over the frame.
-            int mcus = (width + 8 * hMax - 1) / (8 * hMax);
-            int columns = (height + 8 * vMax - 1) / (8 * vMax);
-            for (int row = 0; row < columns; row++)
+            int mcusPerLine = (width + 8 * hMax - 1) / (8 * hMax);
+            int mcusPerColumn = (height + 8 * vMax - 1) / (8 * vMax);
+            for (int row = 0; row < mcusPerColumn; row++)
             {
-                for (int column = 0; column < mcus; column++)
+                for (int column = 0; column < mcusPerLine; column++)
                 {
-                    if (interval > 0 && blocks > 0 && blocks % interval == 0) Resume(ref Bits, scan);
+                    if (interval > 0 && blocks > 0 && blocks % interval == 0) Resume(ref reader, scan);
                     foreach (Component component in scan)
                     {
                         for (int vertical = 0; vertical < component.V; vertical++)
                         {
                             for (int horizontal = 0; horizontal < component.H; horizontal++)
                             {
-                                DecodeBlock(ref Bits, component, quant, dc, ac, block,
+                                DecodeBlock(ref reader, component, quant, dc, ac, block,
                                     column * component.H + horizontal, row * component.V + vertical);
                             }
                         }
@@ -426,9 +426,9 @@ public sealed partial class ScreenJpeg : IScreenJpegDecoder
         }
         // A small overrun is tolerated. Past 64 zero bytes, Decode throws InvalidDataException
         // rather than returning null.
-        if (Bits.Overrun > 64) throw new InvalidDataException("the scan ran out of data");
+        if (reader.Overrun > 64) throw new InvalidDataException("the scan ran out of data");
         // the stream ends where the stuffing does: at the FF that meets a marker.
-        int ended = Bits.At;
+        int ended = reader.At;
         // The search steps over stuffed FF 00 pairs and restart markers. If no other marker
         // follows, it stops at the last byte.
         while (ended + 1 < data.Length)
@@ -511,7 +511,7 @@ public sealed partial class ScreenJpeg : IScreenJpegDecoder
     /// </summary>
     private static byte[] ToRgb(List<Component> components, int width, int height, int hMax, int vMax)
     {
-        byte[] earries = new byte[width * height * 3];
+        byte[] rgb = new byte[width * height * 3];
         for (int y = 0; y < height; y++)
         {
             for (int x = 0; x < width; x++)
@@ -519,24 +519,24 @@ public sealed partial class ScreenJpeg : IScreenJpegDecoder
                 int at = (y * width + x) * 3;
                 if (components.Count == 1)
                 {
-                    Component green = components[0];
+                    Component single = components[0];
                     // Samples are repeated, not interpolated. With H = 1 and hMax = 2, pixels x =
                     // 4 and x = 5 both read plane column 2.
-                    byte grey = green.Plane[(y * green.V / vMax) * green.BlocksPerLine * 8 + x * green.H / hMax];
-                    earries[at] = earries[at + 1] = earries[at + 2] = grey;
+                    byte grey = single.Plane[(y * single.V / vMax) * single.BlocksPerLine * 8 + x * single.H / hMax];
+                    rgb[at] = rgb[at + 1] = rgb[at + 2] = grey;
                     continue;
                 }
-                float Sample(Component xComponent) =>
-                    xComponent.Plane[y * xComponent.V / vMax * xComponent.BlocksPerLine * 8 + x * xComponent.H / hMax];
+                float Sample(Component component) =>
+                    component.Plane[y * component.V / vMax * component.BlocksPerLine * 8 + x * component.H / hMax];
                 // The chroma planes centre on 128, so they are shifted to signed values before the
                 // JFIF conversion.
                 float luma = Sample(components[0]), chromaBlue = Sample(components[1]) - 128f,
                     chromaRed = Sample(components[2]) - 128f;
-                earries[at] = (byte)Math.Clamp((int)MathF.Round(luma + 1.402f * chromaRed), 0, 255);
-                earries[at + 1] = (byte)Math.Clamp((int)MathF.Round(luma - 0.344136f * chromaBlue - 0.714136f * chromaRed), 0, 255);
-                earries[at + 2] = (byte)Math.Clamp((int)MathF.Round(luma + 1.772f * chromaBlue), 0, 255);
+                rgb[at] = (byte)Math.Clamp((int)MathF.Round(luma + 1.402f * chromaRed), 0, 255);
+                rgb[at + 1] = (byte)Math.Clamp((int)MathF.Round(luma - 0.344136f * chromaBlue - 0.714136f * chromaRed), 0, 255);
+                rgb[at + 2] = (byte)Math.Clamp((int)MathF.Round(luma + 1.772f * chromaBlue), 0, 255);
             }
         }
-        return earries;
+        return rgb;
     }
 }
