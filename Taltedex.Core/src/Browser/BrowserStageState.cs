@@ -384,11 +384,11 @@ public sealed class BrowserStageState
     {
         if (_one is not { } one) return;
         CancelHold();
-        bool amounted = !one.Moved;
+        bool tapped = !one.Moved;
         if (!Control)
         {
             Reset();
-            if (!amounted) return;
+            if (!tapped) return;
             // double tap zooms here; a single tap on a frame the sibling
             // navigates to comes back once it is known not to be part of
             // one (same shape as iOS's WKWebView tap handling)

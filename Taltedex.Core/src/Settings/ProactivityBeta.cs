@@ -550,8 +550,8 @@ public static class ProactivityBeta
             // A one-minute grace lets a run that just started still show, as "today, …". When the
             // server sends the field, an older or null value gives null instead of a locally
             // computed time.
-            return s.NextCheckinAt is { } serverated && serverated > moment.AddMinutes(-1)
-                ? DayAndTime(serverated, moment, zone, culture)
+            return s.NextCheckinAt is { } serverNext && serverNext > moment.AddMinutes(-1)
+                ? DayAndTime(serverNext, moment, zone, culture)
                 : null;
         }
 
