@@ -111,7 +111,7 @@ internal static class BrowserJson
         // locale.
         if (jv.GetValueKind() == JsonValueKind.String)
             return double.TryParse(jv.GetValue<string>(), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) ? parsed : null;
-        return jv.GetValueKind() == JsonValueKind.Number ? jv.GetValue<double>() : (double?)null;
+        return jv.GetValueKind() == JsonValueKind.Number ? jv.GetValue<double>() : null;
     }
 
     public static int? Int(JsonNode node, string key)

@@ -100,7 +100,7 @@ public static class BrowserTrackpadMath
             return null;
         }
         double across = (point.X - view.X) / drawn.Width, down = (point.Y - view.Y) / drawn.Height;
-        return across is >= 0 and <= 1 && down is >= 0 and <= 1 ? new BrowserPoint(across, down) : (BrowserPoint?)null;
+        return across is >= 0 and <= 1 && down is >= 0 and <= 1 ? new BrowserPoint(across, down) : null;
     }
 
     /// <summary>

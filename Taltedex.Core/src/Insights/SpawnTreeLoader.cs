@@ -87,7 +87,7 @@ public sealed class SpawnTreeLoader
         var results = await Task.WhenAll(profiles.Select(async p =>
         {
             try { return (p, status: (DelegationStatus?)await SpawnTreeApi.StatusAsync(client, p, ct), error: (Exception?)null); }
-            catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested) { return (p, status: (DelegationStatus?)null, error: e); }
+            catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested) { return (p, status: null, error: e); }
         }));
         // A cancel that lands while the reads finish still wins, so no results are applied.
         ct.ThrowIfCancellationRequested();

@@ -614,7 +614,7 @@ public sealed class TaltedexUpdate {
         var parts = new List<string> { $"Update Taltedex on {Name}", Headline };
         if (Line is { } line) parts.Add(line);
         // The cast gives both sides of ?? the same type.
-        parts.AddRange(Action?.Lines ?? (IReadOnlyList<string>)Array.Empty<string>());
+        parts.AddRange(Action?.Lines ?? Array.Empty<string>());
         return InsightsWire.Scrubbed(string.Join("\n", parts));
     }
 

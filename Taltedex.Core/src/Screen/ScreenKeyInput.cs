@@ -46,7 +46,7 @@ public sealed class ScreenKeyInput {
 
     /// <summary>The closed named-key catalog, by virtual key. Null for any other key.</summary>
     public static ScreenKeys.Named? Named(int virtualKey)
-        => NamedKeys.TryGetValue(virtualKey, out var key) ? key : (ScreenKeys.Named?)null;
+        => NamedKeys.TryGetValue(virtualKey, out var key) ? key : null;
 
     /// <summary>The modifiers an event carried: Shift and Meta always; Control and Alt are suppressed while AltGr is held.</summary>
     public static HashSet<ScreenKeys.Modifier> Mods(

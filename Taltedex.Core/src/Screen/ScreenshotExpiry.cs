@@ -95,7 +95,7 @@ public sealed class ScreenshotExpiry
     {
         lock (_gate)
         {
-            return _noted.TryGetValue(toolCallId, out var gone) ? gone : (bool?)null;
+            return _noted.TryGetValue(toolCallId, out var gone) ? gone : null;
         }
     }
 
@@ -104,7 +104,7 @@ public sealed class ScreenshotExpiry
     public async Task<bool> CheckAsync(string toolCallId, string path, double? completedAt, double? now = null)
     {
         var at = now ??
-            (double)System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
+            System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
         if (string.IsNullOrEmpty(toolCallId) || path.Length == 0 ||
             ToolScreenshots.IsRemote(path))
         {

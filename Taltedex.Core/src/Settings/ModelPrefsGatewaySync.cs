@@ -565,7 +565,7 @@ public sealed partial class ModelPrefsGatewaySync : IDisposable
             {
                 // Only one side has a value: that side is taken whole. Both null gives keep-local.
                 if (localVal is null)
-                    return remoteVal is not null ? (remoteVal.DeepClone(), remoteAt) : ((JsonNode?)null, (double?)null);
+                    return remoteVal is not null ? (remoteVal.DeepClone(), remoteAt) : (null, null);
                 if (remoteVal is null)
                     return (localVal.DeepClone(), Math.Max(now, Math.Max(remoteAt + 1, localAt)));
                 if (JsonNode.DeepEquals(localVal, remoteVal)) return (remoteVal.DeepClone(), Math.Max(remoteAt, localAt));
@@ -574,7 +574,7 @@ public sealed partial class ModelPrefsGatewaySync : IDisposable
                 // The stamp is max(1000, max(501, 801)) = 1000, newer than both sides, so the
                 // union is pushed and wins elsewhere.
                 var unionAt = JsonNode.DeepEquals(unionVal, remoteVal) ? Math.Max(remoteAt, localAt) : Math.Max(now, Math.Max(remoteAt + 1, localAt + 1));
-                return (unionVal, (double?)unionAt);
+                return (unionVal, unionAt);
             }
             default: // ThreeWay
             {
@@ -592,7 +592,7 @@ public sealed partial class ModelPrefsGatewaySync : IDisposable
                 // If the rebase reproduces the remote value, no fresh stamp is needed. Otherwise
                 // it is stamped past both sides, as in first contact.
                 var rebaseAt = JsonNode.DeepEquals(rebaseVal, remoteVal) ? Math.Max(remoteAt, localAt) : Math.Max(now, Math.Max(remoteAt + 1, localAt + 1));
-                return (rebaseVal, (double?)rebaseAt);
+                return (rebaseVal, rebaseAt);
             }
         }
     }

@@ -49,7 +49,7 @@ public static class ScreenWireWalkProof
             return y >= py + title
                 ? ((byte)236, (byte)236, (byte)236)
                 : ((byte)200, (byte)120, (byte)40);
-        return ((byte)(120 + (x * 100) / Width), (byte)(70 + (y * 60) / Height), (byte)40);
+        return ((byte)(120 + (x * 100) / Width), (byte)(70 + (y * 60) / Height), 40);
     }
 
     public static string? PixelAt((byte R, byte G, byte B) drawn, int x, int y)

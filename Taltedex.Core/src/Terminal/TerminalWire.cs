@@ -45,7 +45,7 @@ public static class TerminalWire
         {
             "https" => "wss",
             "http" => "ws",
-            _ => (string?)null,
+            _ => null,
         };
         if (scheme is null) return null;
 
