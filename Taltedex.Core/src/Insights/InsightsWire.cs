@@ -147,8 +147,7 @@ public static partial class InsightsWire
             {
                 return asString;
             }
-            string? nested = J.Text(detail, "message");
-            return nested;
+            return J.Text(detail, "message");
         }
         return J.Text(parsed, "error");
     }

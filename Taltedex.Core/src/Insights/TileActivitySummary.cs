@@ -72,8 +72,7 @@ public sealed record TileActivitySummary(
             // paused".
             if (ActiveJobs == 0)
             {
-                var pausedWord = PausedJobs == 1 ? "1 tile paused" : $"{PausedJobs} tiles paused";
-                return pausedWord;
+                return PausedJobs == 1 ? "1 tile paused" : $"{PausedJobs} tiles paused";
             }
 
             // A sum that rounded to 0 shows no run count at all.

@@ -342,8 +342,7 @@ public sealed class InspectorFilesFlow
                 else
                 {
                     var path = await reader.DownloadAsync(entry, cts.Token);
-                    var local = path;
-                    land = () => OpenExternally?.Invoke(local, entry.Name);
+                    land = () => OpenExternally?.Invoke(path, entry.Name);
                 }
             }
             catch (OperationCanceledException) when (cts.IsCancellationRequested)
