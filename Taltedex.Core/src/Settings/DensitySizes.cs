@@ -66,10 +66,10 @@ public static class DensitySizes
     public const double HeaderAboveStandard = 10;
 
     /// <summary>
-    /// Compact gives 10×12/20 = 6. The literal 10 matches HeaderAboveStandard.
+    /// Compact gives 10×12/20 = 6.
     /// </summary>
     public static double HeaderAbove(bool compact)
-        => compact ? Step(HeaderAboveStandard, MacBreakAbove, MacBreakAboveCompact) : 10;
+        => compact ? Step(HeaderAboveStandard, MacBreakAbove, MacBreakAboveCompact) : HeaderAboveStandard;
 
     /// First-run model names are two lines in Standard, one in Compact.
     public static int DescriptionLines(bool compact) => compact ? 1 : 2;

@@ -49,7 +49,7 @@ public readonly record struct SettingsColumnLayout(ThemeState State)
     double ReadablePoints => Round(720 * State.UiScalePercent / 100 * ChatStyle.MacBase(false));
     /// <summary>The form's side margin in a viewport: half of what exceeds the readable width,
     /// at least 15.4.</summary>
-    public double FormSide(double viewport) => Math.Max(15.4, Round((viewport / Catalyst - ReadablePoints) / 2) * Catalyst);
+    public double FormSide(double viewport) => Math.Max(FormGutter, Round((viewport / Catalyst - ReadablePoints) / 2) * Catalyst);
 
     /// <summary>
     /// Type sizes follow State.Scale, while the column and form widths follow UiScalePercent.
