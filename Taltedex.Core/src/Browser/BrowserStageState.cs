@@ -184,7 +184,7 @@ public sealed class BrowserStageState
         {
             // Notched wheels under control skip the picture and scroll the remote page directly,
             // inverted and scaled by 4: dy 3 adds -12.
-            _scroll = new BrowserVector(_scroll.Dx - dx * 4, _scroll.Dy - dy * 4);
+            _scroll = new BrowserVector(_scroll.Dx - dx * BrowserTrackpadMath.PixelsPerWheelPoint, _scroll.Dy - dy * BrowserTrackpadMath.PixelsPerWheelPoint);
             ScheduleFlush();
             return;
         }
@@ -231,7 +231,7 @@ public sealed class BrowserStageState
             {
                 // More than 6% change in spread means pinch. Otherwise the midpoint must travel
                 // more than 8 px before deciding; until then nothing happens.
-                if (Math.Abs(ratio - 1) > 0.06) two.Mode = TwoMode.Zoom;
+                if (Math.Abs(ratio - 1) > BrowserTrackpadMath.PinchStart) two.Mode = TwoMode.Zoom;
                 else if (BrowserTrackpadMath.Hypot(mid.X - two.Mid.X, mid.Y - two.Mid.Y) > 8)
                     two.Mode = Control ? TwoMode.Scroll : TwoMode.Zoom;
                 else return;
@@ -322,7 +322,7 @@ public sealed class BrowserStageState
             }
         }
         // Only under control; without timers a hold never fires.
-        _holdTimer = _timers?.Schedule(TimeSpan.FromSeconds(0.45), repeats: false, SingleHoldFired);
+        _holdTimer = _timers?.Schedule(TimeSpan.FromSeconds(BrowserTrackpadMath.HoldSeconds), repeats: false, SingleHoldFired);
     }
 
     public void SingleHoldFired()
@@ -341,7 +341,7 @@ public sealed class BrowserStageState
     {
         if (_one is not { } one) return;
         // Direct touches get a 4 px slop, relative pointer touches 8.
-        double threshold = one.Press.Kind == BrowserOneFingerKind.Direct ? 4 : 8;
+        double threshold = one.Press.Kind == BrowserOneFingerKind.Direct ? BrowserTrackpadMath.DirectDragSlop : BrowserTrackpadMath.TapSlop;
         // slop is judged from where the finger actually went down, not from the last sample
         if (!one.Moved && !one.Press.ButtonDown
             && BrowserTrackpadMath.Hypot(now.X - one.Start.X, now.Y - one.Start.Y) < threshold)
@@ -392,14 +392,14 @@ public sealed class BrowserStageState
             // double tap zooms here; a single tap on a frame the sibling
             // navigates to comes back once it is known not to be part of
             // one (same shape as iOS's WKWebView tap handling)
-            if (now - _lastTap < 0.32)
+            if (now - _lastTap < BrowserTrackpadMath.DoubleTapSeconds)
             {
                 _lastTap = 0;
                 _tapTimer?.Dispose();
                 _tapTimer = null;
                 Apply(Drawn.Zoom > 1.05
                     ? BrowserTrackpadMath.Place(Bounds, PageSize, 1, 0, 0)
-                    : BrowserTrackpadMath.Zoom(Drawn, 2.5, one.Start, Bounds, PageSize));
+                    : BrowserTrackpadMath.Zoom(Drawn, BrowserTrackpadMath.DoubleTapZoom, one.Start, Bounds, PageSize));
                 Host?.StageZoomed();
                 return;
             }
@@ -410,7 +410,7 @@ public sealed class BrowserStageState
             {
                 _tapTimer?.Dispose();
                 if (_timers is not null)
-                    _tapTimer = _timers.Schedule(TimeSpan.FromSeconds(0.32),
+                    _tapTimer = _timers.Schedule(TimeSpan.FromSeconds(BrowserTrackpadMath.DoubleTapSeconds),
                                                  repeats: false, () => Host?.StageWatchTap());
                 else Host?.StageWatchTap();
             }
@@ -565,7 +565,7 @@ public sealed class BrowserStageState
         _flingLast = now;
         _scroll = new BrowserVector(_scroll.Dx + _flingVelocity.Dx * millis,
                                     _scroll.Dy + _flingVelocity.Dy * millis);
-        _flingVelocity = new BrowserVector(_flingVelocity.Dx * 0.92, _flingVelocity.Dy * 0.92);
+        _flingVelocity = new BrowserVector(_flingVelocity.Dx * BrowserTrackpadMath.FlingDecay, _flingVelocity.Dy * BrowserTrackpadMath.FlingDecay);
         Flush();
         if (BrowserTrackpadMath.Hypot(_flingVelocity.Dx, _flingVelocity.Dy) <= 0.1) StopFling();
     }
