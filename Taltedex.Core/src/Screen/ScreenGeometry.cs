@@ -168,7 +168,7 @@ public static class ScreenViewMath
     }
 
     /// <summary>Pan vertically so a drawn point stays at least <paramref name="margin"/> from the stage's top and bottom edges.</summary>
-    public static ScreenView KeepVisible(ScreenView view, double pointY, double width, double height, double margin = 40)
+    public static ScreenView KeepVisible(ScreenView view, double pointY, double width, double height, double margin = KeepClear)
     {
         // Capped at half the height so the top and bottom bands never overlap.
         margin = Min(margin, height / 2.0);

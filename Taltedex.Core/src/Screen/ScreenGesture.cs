@@ -68,7 +68,7 @@ public sealed class ScreenGesture
             // Tapped's Y is used here as a fraction of the drawn height. For example, 0.5 on a
             // 600-point rect at MinY 100 gives 400.
             var cy = rect.MinY + tap.Item2 * rect.Height;
-            v = ScreenViewMath.ClampToDesktop(ScreenViewMath.KeepVisible(v, cy, context.Stage.Width, context.Stage.Height, 40),
+            v = ScreenViewMath.ClampToDesktop(ScreenViewMath.KeepVisible(v, cy, context.Stage.Width, context.Stage.Height, ScreenViewMath.KeepClear),
                 context.Stage.Width, context.Stage.Height, context.Aspect);
         }
         View = v;
@@ -246,7 +246,7 @@ public sealed class ScreenGesture
                 }
                 // A double tap needs a second tap within 0.32 seconds and 30 points of the first
                 // one's start, and only works without control.
-                if (_lastTap is { } lastTap && now - lastTap.Item1 < DoubleTap && Hypot(start.X - lastTap.Item2.X, start.Y - lastTap.Item2.Y) < 30)
+                if (_lastTap is { } lastTap && now - lastTap.Item1 < DoubleTap && Hypot(start.X - lastTap.Item2.X, start.Y - lastTap.Item2.Y) < ScreenViewMath.DoubleTapReach)
                 {
                     var stageW = context.Stage.Width;
                     var stageH = context.Stage.Height;
