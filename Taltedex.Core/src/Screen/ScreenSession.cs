@@ -662,7 +662,7 @@ public sealed class ScreenSession
             if (IsMac) Spawn(ReadHealth);
             return;
         }
-        if (code == 4000 || reason.Contains("control-taken", StringComparison.Ordinal))
+        if (code == ScreenWire.Close.ControlTaken || reason.Contains("control-taken", StringComparison.Ordinal))
         {
             var now = _env.Now();
             // Counts control-taken closes that each came within EvictionWindow seconds of their
@@ -681,7 +681,7 @@ public sealed class ScreenSession
                 Attach(true);
             }
         }
-        else if (code == 4401)
+        else if (code == ScreenWire.Close.Ticket)
         {
             // The ticket is single-use and expires: one fresh ticket, attached at once, and then
             // the failure surfaces as it always did.
@@ -699,7 +699,7 @@ public sealed class ScreenSession
                 Connection = new Conn.Error(StreamEnded, null);
             }
         }
-        else if (code == 4001)
+        else if (code == ScreenWire.Close.NotRunning)
         {
             var now = _env.Now();
             // Clearing the retry lets AfterStatus, run by the Refresh below, reattach from Idle; a

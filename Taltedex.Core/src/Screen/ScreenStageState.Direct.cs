@@ -246,10 +246,10 @@ public sealed partial class ScreenStageState {
             _wheelScrolled += -delta;
             List<ScreenGesture.Action>? ticks = null;
             // One continuous event can hold several notches; each one becomes its own click.
-            while (Math.Abs(_wheelScrolled) >= 120) {
+            while (Math.Abs(_wheelScrolled) >= ScreenPointerButtons.WheelNotch) {
                 var scrolledDown = _wheelScrolled > 0;
                 (ticks ??= []).Add(new ScreenGesture.Action.Wheel(scrolledDown));
-                _wheelScrolled -= (scrolledDown ? 1 : -1) * 120;
+                _wheelScrolled -= (scrolledDown ? 1 : -1) * ScreenPointerButtons.WheelNotch;
             }
             if (ticks != null) Apply(ticks);
         }
