@@ -9,7 +9,7 @@ using Taltedex.Core.Net;
 
 namespace Taltedex.Core.BotPages;
 
-/// Gap #3: user wording, kept together so a copy pass touches one file.
+/// User wording, kept together so a copy pass touches one file.
 public static class NewBotWords
 {
     public const string Title = "New Bot";
@@ -39,7 +39,7 @@ public sealed class NewBotInlineException : Exception
     public NewBotInlineException(string message) : base(message) { }
 }
 
-/// <summary>Gap #3: bot creation as a pure async function — `CreateAsync` calls `profiles.create`
+/// <summary>Bot creation as a pure async function — `CreateAsync` calls `profiles.create`
 /// with `CreateTimeout`, and on a timeout or offline error falls back to `profiles.list`, which
 /// flips to success if the bot shows up.</summary>
 public sealed class NewBotApi

@@ -5,7 +5,7 @@ using System.Linq;
 namespace Taltedex.Core.BotPages;
 
 /// <summary>"Search Apps"-style local filtering shared by the Agent, Cron and Apps lists
-/// (gap #2) — mirrors <c>macos/Taltedex/Chat/HistorySearch.swift</c>.</summary>
+/// — mirrors <c>macos/Taltedex/Chat/HistorySearch.swift</c>.</summary>
 public static class ListSearch
 {
     /// <summary>Wording verbatim from Apple's Mail/Notes no-results title; sentence case, no

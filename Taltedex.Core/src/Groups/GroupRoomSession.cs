@@ -5,8 +5,7 @@ using System.Text.Json.Nodes;
 
 namespace Taltedex.Core.Groups;
 
-/// Presents one group as the messages page presents one agent (⟨G20⟩,
-/// GROUP_PLAN §Phase 9.10): the same observation → snapshot/delta → state /
+/// Presents one group as the messages page presents one agent: the same observation → snapshot/delta → state /
 /// event delivery the server connection gives a bot conversation, so the
 /// page and its view are untouched.
 ///
@@ -16,11 +15,11 @@ namespace Taltedex.Core.Groups;
 ///        keep working on the new key, the page stops at the room's end;
 ///  * no model step — the transcript is the room log itself, each exchange
 ///        entry one message, every turn still identifiable so an in-flight
-///        one's text can be replaced in place as it grows (⟨G18⟩);
+///        one's text can be replaced in place as it grows;
 ///  * no commands — slash commands aren't supported in group chats (refused
 ///        before assignment), and nothing here offers any;
 ///  * explicit state — the room controls the page's model's place, telling
-///        a chosen member's turn from a reply-wait (⟨G11⟩);
+///        a chosen member's turn from a reply-wait;
 ///  * no scrollback — who a departed member was is the seat's own fate.
 public sealed class GroupRoomSession : IDisposable
 {
@@ -122,7 +121,7 @@ public sealed class GroupRoomSession : IDisposable
             ReplyTarget = null;
     }
 
-    // room-owned surface (⟨G20⟩) — the page reads this instead of the
+    // room-owned surface — the page reads this instead of the
     // messages page's account/agent kind, which a group room doesn't have
     public string LayoutScope => accountId + "|room|" + uid.ToString().ToUpperInvariant();
 
@@ -141,7 +140,7 @@ public sealed class GroupRoomSession : IDisposable
 
     public string Title => Room?.Name ?? lastName;
 
-    /// Groups have no profile — one toolset apiece is a later change (⟨G26⟩).
+    /// Groups have no profile — one toolset apiece is a later change.
     public string Profile => "";
 
     /// <summary>
@@ -225,8 +224,8 @@ public sealed class GroupRoomSession : IDisposable
     public void ResumeAll() => engine.ResumeAll(RoomKey);
 
     /// Looks the entry up by its message id — the rows the page carries
-    /// around are a detached snapshot a later change may have replaced, the
-    /// ⟨C37⟩ lesson (GroupRoomSessionTests.RetryAndDeleteFindTheirEntryFreshWhenTheRowIsStale).
+    /// around are a detached snapshot a later change may have replaced
+    /// (GroupRoomSessionTests.RetryAndDeleteFindTheirEntryFreshWhenTheRowIsStale).
     public void Retry(string messageId)
     {
         if (Entry(messageId)?.Id is not { } entryId) return;
@@ -245,13 +244,13 @@ public sealed class GroupRoomSession : IDisposable
     /// The mention tag a message's author can be called by — and only what
     /// resolves to a current member: a departed or unknown author yields
     /// none, because mention becomes appending plain "@Name" text and that
-    /// must never be stale (⟨G16⟩).
+    /// must never be stale.
     public string? MentionTag(string messageId) =>
         Entry(messageId) is { } e && e.From is { Kind: GroupAuthorKind.Member }
             && Seats.FirstOrDefault(s => s.Name == e.From.Name) is { } seat
                 ? GroupMentions.TagFor(seat) : null;
 
-    /// The header of a reply thread's context, per ⟨G17⟩.
+    /// The header of a reply thread's context.
     public string ReplyHeader(GroupMessage entry)
     {
         // The user's own entries are headed "You". A member falls back to the raw name when no
@@ -476,7 +475,7 @@ public sealed class GroupRoomSession : IDisposable
     }
 
     /// Forced pass — a name edit keeps the uid and the persistence paths, so
-    /// the availability-preserving flow (⟨G6⟩ for bot chats) applies.
+    /// the availability-preserving flow (as for bot chats) applies.
     public void RefreshState()
     {
         if (Room is not { } room) return;
