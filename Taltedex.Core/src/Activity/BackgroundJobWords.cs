@@ -166,11 +166,11 @@ public static class BackgroundJobWords
                         var said = TerminalCommand(call.ArgsJson) ?? TerminalCommand(call.ArgsText);
                         if (said is null) break;
 
-                        var said0 = said.Trim();
+                        var trimmed = said.Trim();
                         // A prefix match, since the process may hold less of the line than the
                         // transcript: process `npm run dev` matches a said `npm run dev -- --port
                         // 3000`.
-                        if (!said0.StartsWith(cmd, StringComparison.Ordinal)) break;
+                        if (!trimmed.StartsWith(cmd, StringComparison.Ordinal)) break;
 
                         // The card sentence is capped at 90 characters; the full form on the next
                         // line is the same sentence unclipped.
@@ -181,7 +181,7 @@ public static class BackgroundJobWords
                         var context = prose is null ? null : ContextParagraph(prose, fullBotWords ?? botWords);
                         // The transcript's line is reported only when it is longer than the
                         // process's command.
-                        var full = said0.Length > cmd.Length ? said : null;
+                        var full = trimmed.Length > cmd.Length ? said : null;
                         return new TranscriptMatch(botWords, fullBotWords, context, full);
                 }
             }

@@ -26,12 +26,12 @@ public sealed class SoulDraftStore
     {
         // The first 16 hex characters of the account's hash (64 bits), so the raw account never
         // appears in the file name.
-        var short32 = SoulDraft.Hash(account)[..16];
+        var accountHash = SoulDraft.Hash(account)[..16];
         // char.IsLetterOrDigit also admits uppercase and non-ASCII letters; none of them is a path
         // separator.
         var safe = profile.Length is > 0 and <= 64 && profile.All(c => char.IsLetterOrDigit(c) || c == '-' || c == '_');
         var token = safe ? profile : SoulDraft.Hash(profile)[..16];
-        return $"soul-draft-{short32}-{token}.txt";
+        return $"soul-draft-{accountHash}-{token}.txt";
     }
 
     public string PathFor(string account, string profile) => System.IO.Path.Combine(Directory, FileName(account, profile));

@@ -76,13 +76,13 @@ public static class BotIdentity
         }
         // Adjacent escapes produce "--", so dash runs are collapsed first. int.MaxValue skips
         // Slugify's cut so the 64-limit can be applied at a boundary below.
-        var value2 = Slugify(Regex.Replace(mapped.ToString(), "-+", "-"), int.MaxValue);
-        if (value2.Length <= 64) return value2;
-        var prefix = value2[..64];
+        var slug = Slugify(Regex.Replace(mapped.ToString(), "-+", "-"), int.MaxValue);
+        if (slug.Length <= 64) return slug;
+        var prefix = slug[..64];
         // Prefers cutting at a '-' so an escape such as "-u4e2d-" is not split. With no dash after
         // position 0, the hard 64-char prefix is used.
-        var boundary = value2[64] == '-' ? 64 : prefix.LastIndexOf('-');
-        return (boundary > 0 ? value2[..boundary] : prefix).TrimEnd('-');
+        var boundary = slug[64] == '-' ? 64 : prefix.LastIndexOf('-');
+        return (boundary > 0 ? slug[..boundary] : prefix).TrimEnd('-');
     }
 
     /// <summary>Stable profile id plus display title. A supplied title wins; otherwise a name

@@ -220,9 +220,9 @@ public sealed partial class FavoritesSync : IDisposable
                 return new QuickTileList(firstTiles, true, firstPages);
             default:
                 // A missing or undecodable base is treated as empty lists for the three-way merge.
-                var base0 = baseValue != null ? (DecodeSynced(baseValue) ?? new SyncedFavorites([], [])) : new SyncedFavorites([], []);
-                var mergedTiles = TilePinStore.Merged(decoded.Tiles.ToList(), local.Tiles.ToList(), base0.Tiles.ToList(), t => t.Id);
-                var mergedPages = NormalizedPages(TilePinStore.Merged(pages, local.Pages.ToList(), base0.Pages.ToList(), p => p.Id));
+                var baseFavorites = baseValue != null ? (DecodeSynced(baseValue) ?? new SyncedFavorites([], [])) : new SyncedFavorites([], []);
+                var mergedTiles = TilePinStore.Merged(decoded.Tiles.ToList(), local.Tiles.ToList(), baseFavorites.Tiles.ToList(), t => t.Id);
+                var mergedPages = NormalizedPages(TilePinStore.Merged(pages, local.Pages.ToList(), baseFavorites.Pages.ToList(), p => p.Id));
                 return new QuickTileList(mergedTiles, true, mergedPages);
         }
     }

@@ -145,12 +145,12 @@ public static class QuickTileBento
 
         var result = new List<QuickTilePlacement>(working.Count);
         double yCursor = 0;
-        int index2 = 0;
-        // Each branch advances index2 itself and consumes at least one tile per pass, so the loop
+        int index = 0;
+        // Each branch advances index itself and consumes at least one tile per pass, so the loop
         // always ends.
-        while (index2 < working.Count)
+        while (index < working.Count)
         {
-            var tile = working[index2];
+            var tile = working[index];
 
             // A section always takes the full width at SectionHeight and consumes exactly one
             // tile.
@@ -159,9 +159,9 @@ public static class QuickTileBento
                 double h = metrics.SectionHeight;
                 // A section below earlier content gets 4 px of extra room above it.
                 if (yCursor > 0) yCursor += 4;
-                result.Add(new QuickTilePlacement(index2, new QuickTileRect(0, yCursor, metrics.Width, h)));
+                result.Add(new QuickTilePlacement(index, new QuickTileRect(0, yCursor, metrics.Width, h)));
                 yCursor += h + gap;
-                index2++;
+                index++;
             }
             else if (tile.EffectiveSize == QuickTileSize.Mini)
             {
@@ -177,12 +177,12 @@ public static class QuickTileBento
                 int miniCol = 0;
                 // The run continues only while tiles are minis, so a section or any other size
                 // ends it.
-                while (index2 < working.Count && working[index2].EffectiveSize == QuickTileSize.Mini)
+                while (index < working.Count && working[index].EffectiveSize == QuickTileSize.Mini)
                 {
                     double left = miniCol * (side + mGap);
                     result.Add(new QuickTilePlacement(
-                        index2, new QuickTileRect(left, yCursor, side, metrics.MiniHeight)));
-                    index2++;
+                        index, new QuickTileRect(left, yCursor, side, metrics.MiniHeight)));
+                    index++;
                     miniCol++;
                     // After the last dense column the cursor wraps to column 0 and moves down one
                     // mini row plus the small gap.
@@ -262,11 +262,11 @@ public static class QuickTileBento
                         return true;
                     }
 
-                    // The leading tile is placed by this same loop, since index2 still points at
+                    // The leading tile is placed by this same loop, since index still points at
                     // it; on the empty grid it lands at column 0, row 0.
-                    while (index2 < working.Count)
+                    while (index < working.Count)
                     {
-                        var partner = working[index2];
+                        var partner = working[index];
                         // Sections and minis end the band without being consumed and start the
                         // next pass.
                         if (partner.Known is QuickTileKind.Section
@@ -283,20 +283,20 @@ public static class QuickTileBento
                             for (int c = cell.Col; c < cell.Col + pSpan; c++)
                                 grid[r, c] = true;
                         if (partner.Known is { } pk && QuickTileKinds.IsPicture(pk)) hasPicture = true;
-                        placed.Add((index2, cell.Col, pSpan, pRows,
+                        placed.Add((index, cell.Col, pSpan, pRows,
                             cell.Row, partner.Known is { } pk2 && QuickTileKinds.IsPicture(pk2)));
-                        index2++;
+                        index++;
                         if (RowIsPacked()) break;
                     }
 
                     foreach (var entry in placed)
                     {
                         double width = TilesWidth(entry.ColSpan);
-                        double height2 = entry.RowSpan == 2 ? span2Band : rowUnit;
+                        double height = entry.RowSpan == 2 ? span2Band : rowUnit;
                         // The second row's top sits one rowUnit plus a gap below the first.
                         double top = yCursor + entry.Row * (rowUnit + gap);
                         result.Add(new QuickTilePlacement(
-                            entry.Index, new QuickTileRect(ColLeft(entry.Col), top, width, height2),
+                            entry.Index, new QuickTileRect(ColLeft(entry.Col), top, width, height),
                             hasPicture && !entry.Picture));
                     }
                     // The band always advances by its full two-row height, even when its second
@@ -312,9 +312,9 @@ public static class QuickTileBento
                     // The first tile of a pass is always taken, so each pass consumes at least one
                     // tile.
                     int col = 0;
-                    while (index2 < working.Count)
+                    while (index < working.Count)
                     {
-                        var t = working[index2];
+                        var t = working[index];
                         if (t.Known == QuickTileKind.Section || t.EffectiveSize == QuickTileSize.Mini)
                             break;
                         int spanOf = QuickTileSizes.ColSpan(t.EffectiveSize, cols);
@@ -323,9 +323,9 @@ public static class QuickTileBento
                         // columns ends the row and waits for the next pass.
                         if (row.Count > 0 && (rowSpanOf == 2 || col + spanOf > cols))
                             break;
-                        row.Add((index2, col, spanOf, t));
+                        row.Add((index, col, spanOf, t));
                         col += spanOf;
-                        index2++;
+                        index++;
                         // A two-row first tile closes the row alone, as does filling the last
                         // column. Example with 3 columns: a Small at column 0 and a Wide at column
                         // 1 bring col to 3, closing the row.
@@ -349,11 +349,11 @@ public static class QuickTileBento
                         double width = TilesWidth(entry.ColSpan);
                         // A pictureTile marked Short keeps ActionShortHeight; every other tile
                         // stretches to the row height.
-                        double height2 = pictureTile && entry.Tile.Short
+                        double height = pictureTile && entry.Tile.Short
                             ? metrics.ActionShortHeight
                             : rowHeight;
                         result.Add(new QuickTilePlacement(
-                            entry.Index, new QuickTileRect(ColLeft(entry.Col), yCursor, width, height2),
+                            entry.Index, new QuickTileRect(ColLeft(entry.Col), yCursor, width, height),
                             rowHasPicture && pictureTile && !entry.Tile.Short));
                     }
                     // The cursor advances by the full row height, even where short tiles leave

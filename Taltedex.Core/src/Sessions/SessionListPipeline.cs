@@ -332,7 +332,7 @@ public static class SessionListPipeline
                 ? 1 : (int)SessionProjects.StateOf(s))
             .ToList();
         // On the project page, the New chip means NeedsYou, Ready or kept new, not IsNew.
-        var rows2 = input.StatusChip is { } chip
+        var chipRows = input.StatusChip is { } chip
             ? shown.Where(s => chip == SessionStatusChip.New
                 ? SessionProjects.StateOf(s) is SessionProjectState.NeedsYou or SessionProjectState.Ready
                     || input.KeepNew.Contains(Key(s))
@@ -341,8 +341,8 @@ public static class SessionListPipeline
         // Done is left out under a status chip.
         var sections = new (string Id, string Title, List<SessionSummary> Rows, bool Capped)[]
         {
-            ("pinned", "Pinned", rows2.Where(s => s.Pinned || s.ProjectPinned).ToList(), false),
-            ("active", "Active", rows2.Where(s => !s.Pinned && !s.ProjectPinned).ToList(), true),
+            ("pinned", "Pinned", chipRows.Where(s => s.Pinned || s.ProjectPinned).ToList(), false),
+            ("active", "Active", chipRows.Where(s => !s.Pinned && !s.ProjectPinned).ToList(), true),
             ("done", "Done", input.StatusChip is null ? Sort(done, SessionSortBy.Updated) : [], true),
         };
         // Under a status filter or chip, sections are never collapsed or capped.

@@ -121,8 +121,8 @@ public static class SessionsHeaderRow
 
         // This equals max(width, content + menu), so it is never below `width` and rises above it
         // only when the menu's floor forces an overflow.
-        double content2 = (switchWidth ?? 0) + free + menu + counts.Sum() + gaps;
-        return new(switchX, menuX, menu, countXs, content2);
+        double rowWidth = (switchWidth ?? 0) + free + menu + counts.Sum() + gaps;
+        return new(switchX, menuX, menu, countXs, rowWidth);
     }
 
     /// A count's width: padding on both sides, its mark, the gap and its words.
