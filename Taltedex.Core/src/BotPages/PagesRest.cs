@@ -90,7 +90,7 @@ public static partial class PagesRest
 
     public static int? Status(Exception e)
     {
-        return e is GatewayException { Code: "http" } ge ? ge.Status : (int?)null;
+        return e is GatewayException { Code: "http" } ge ? ge.Status : null;
     }
 
     /// <summary>Unimplemented by any build: the 404/405 is the answer

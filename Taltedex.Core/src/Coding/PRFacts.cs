@@ -56,7 +56,7 @@ public static class PRFacts
         var url = ValidGitHubPullUrl(J.Str(node, "url"));
 
         // Zero or negative numbers become null, so only a positive PR number is kept.
-        int? number = J.Int(node, "number") is > 0 and var n ? (int)n : (int?)null;
+        int? number = J.Int(node, "number") is > 0 and var n ? (int)n : null;
 
         // Alias keys are tried in order and the first present wins. A negative count is clamped to
         // 0 below.
@@ -111,7 +111,7 @@ public static class PRFacts
             : SessionPRSource.Github;
         var state = ParseState(J.Str(node, "state"));
 
-        int? number = J.Int(node, "number") is > 0 and var n ? (int)n : (int?)null;
+        int? number = J.Int(node, "number") is > 0 and var n ? (int)n : null;
         var comments = J.Int(node, "comments") ?? J.Int(node, "comments_count") ?? 0;
         return new SessionPRItem(
             src,
@@ -161,7 +161,7 @@ public static class PRFacts
             "passed" or "success" => SessionPRCheckState.Passed,
             "failed" or "failure" or "error" => SessionPRCheckState.Failed,
             "queued" or "running" or "pending" or "in_progress" => SessionPRCheckState.Running,
-            _ => (SessionPRCheckState?)null,
+            _ => null,
         };
         if (state is null) return null;
 

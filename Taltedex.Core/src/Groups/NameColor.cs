@@ -47,7 +47,7 @@ public static class NameColor
         {
             var h = m.Groups[1].Value;
             // Short hex doubles each digit, so "#f80" reads as "ff8800".
-            uint n = Convert.ToUInt32(h.Length == 3 ? string.Concat(h.Select(c => (string)$"{c}{c}")) : h, 16);
+            uint n = Convert.ToUInt32(h.Length == 3 ? string.Concat(h.Select(c => $"{c}{c}")) : h, 16);
             return new Rgb(n >> 16 & 0xff, n >> 8 & 0xff, n & 0xff);
         }
         m = RgbRx.Match(s);

@@ -361,7 +361,7 @@ public sealed partial class FavoritesSync : IDisposable
         }
         // After Replace, known records the list as it now reads locally, re-encoded; after a merge
         // it records the remote data.
-        SetState(known: merge == TileSyncMerge.Replace ? (JsonNode)CurrentValue() : data);
+        SetState(known: merge == TileSyncMerge.Replace ? CurrentValue() : data);
         return saved;
     }
 

@@ -562,7 +562,7 @@ public static class TravelCards
         if (value is JsonValue jv)
         {
             if (jv.GetValueKind() == JsonValueKind.Number && TryReadDouble(jv, out var n))
-                return double.IsFinite(n) && Math.Abs(n) < 1e12 ? n : (double?)null;
+                return double.IsFinite(n) && Math.Abs(n) < 1e12 ? n : null;
             if (jv.TryGetValue<string>(out var s) && double.TryParse(s.Trim().Replace(",", "", StringComparison.Ordinal),
                                                                       NumberStyles.Float, CultureInfo.InvariantCulture, out var p)
                 && double.IsFinite(p) && Math.Abs(p) < 1e12) return p;
