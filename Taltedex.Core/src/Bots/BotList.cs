@@ -121,8 +121,7 @@ public static class BotList
 
     private static List<BotListHead> PinsOrder(BotListSection s)
     {
-        List<BotListHead> order = [.. s.Bots.Select(b => new BotListHead(b, null)), .. s.Rooms.Select(r => new BotListHead(null, r))];
-        return order;
+        return [.. s.Bots.Select(b => new BotListHead(b, null)), .. s.Rooms.Select(r => new BotListHead(null, r))];
     }
 
     /// <summary>Case-insensitive, in any order - a bot found by its name, handle, role,
