@@ -14,13 +14,13 @@ public sealed class MessagingApi
     /// </summary>
     static readonly TimeSpan Thirty = TimeSpan.FromSeconds(30);
 
-    private IPagesGateway ixw;
-    public MessagingApi(IPagesGateway gw) { ixw = gw; }
+    private IPagesGateway gateway;
+    public MessagingApi(IPagesGateway gw) { gateway = gw; }
 
     /// <summary>The messaging platforms, each with its on-switch and its list of keys.</summary>
     public async Task<IReadOnlyList<MessagingPlatform>> PlatformsAsync(string profile, CancellationToken ct = default)
     {
-        JsonNode answer = await PagesRest.JsonAsync(ixw, "GET", "/api/messaging/platforms", PagesRest.ProfileQuery(profile), null, Thirty, ct);
+        JsonNode answer = await PagesRest.JsonAsync(gateway, "GET", "/api/messaging/platforms", PagesRest.ProfileQuery(profile), null, Thirty, ct);
         // The listing must carry a "platforms" array. Without it the answer is rejected as
         // unreadable here, rather than being handed to the list builder.
         if (J.Arr(answer, "platforms") == null) throw PagesRest.UnreadableAnswer(answer);
@@ -32,7 +32,7 @@ public sealed class MessagingApi
     {
         // Every id placed in a path in this class (platform, pairing id) goes through Segment
         // first. The profile always travels as a query.
-        JsonNode answer = await PagesRest.JsonAsync(ixw, "PUT", "/api/messaging/platforms/" + PagesRest.Segment(platform),
+        JsonNode answer = await PagesRest.JsonAsync(gateway, "PUT", "/api/messaging/platforms/" + PagesRest.Segment(platform),
             PagesRest.ProfileQuery(profile), body, Thirty, ct);
         // Only an explicit true counts as served live. Any other answer returns false, meaning the
         // change waits on a gateway restart.
@@ -43,7 +43,7 @@ public sealed class MessagingApi
     public async Task<MessagingTestResult> TestAsync(string platform, string profile, CancellationToken ct = default)
     {
         // A real check can take several seconds, so this call waits longer than the 30-second default.
-        JsonNode answer = await PagesRest.JsonAsync(ixw, "POST", "/api/messaging/platforms/" + PagesRest.Segment(platform) + "/test",
+        JsonNode answer = await PagesRest.JsonAsync(gateway, "POST", "/api/messaging/platforms/" + PagesRest.Segment(platform) + "/test",
             PagesRest.ProfileQuery(profile), null, TimeSpan.FromSeconds(45), ct);
         return MessagingTestResult.From(answer);
     }
@@ -52,24 +52,24 @@ public sealed class MessagingApi
     public async Task<MessagingPairing> PairingAsync(string profile, CancellationToken ct = default)
     {
         // Approve and Revoke below send no query. Their profile goes inside the body instead.
-        JsonNode answer = await PagesRest.JsonAsync(ixw, "GET", "/api/pairing", PagesRest.ProfileQuery(profile), null, Thirty, ct);
+        JsonNode answer = await PagesRest.JsonAsync(gateway, "GET", "/api/pairing", PagesRest.ProfileQuery(profile), null, Thirty, ct);
         return MessagingPairing.From(answer);
     }
 
     /// <summary>Approve a waiting messenger.</summary>
     public Task ApproveAsync(string platform, string requestId, string profile, CancellationToken ct = default)
-        => ixw.RestAsync("POST", "/api/pairing/approve", null, MessagingBodies.Approve(platform, requestId, profile), Thirty, ct);
+        => gateway.RestAsync("POST", "/api/pairing/approve", null, MessagingBodies.Approve(platform, requestId, profile), Thirty, ct);
 
     /// <summary>Turn off a messenger's access.</summary>
     public Task RevokeAsync(string platform, string userId, string profile, CancellationToken ct = default)
-        => ixw.RestAsync("POST", "/api/pairing/revoke", null, MessagingBodies.Revoke(platform, userId, profile), Thirty, ct);
+        => gateway.RestAsync("POST", "/api/pairing/revoke", null, MessagingBodies.Revoke(platform, userId, profile), Thirty, ct);
 
     /// <summary>Start Telegram's guided setup — Taltedex creates the bot and waits for the first message.</summary>
     public async Task<TelegramSetupStart> TelegramStartAsync(string botName, string profile, CancellationToken ct = default)
     {
         // The bot name travels in the body and the profile in the query. This waits 45 seconds,
         // longer than the default, like the key test.
-        JsonNode answer = await PagesRest.JsonAsync(ixw, "POST", "/api/messaging/telegram/onboarding/start",
+        JsonNode answer = await PagesRest.JsonAsync(gateway, "POST", "/api/messaging/telegram/onboarding/start",
             PagesRest.ProfileQuery(profile), MessagingBodies.TelegramStart(botName), TimeSpan.FromSeconds(45), ct);
         // A start answer that From can't turn into a result becomes an error here, so callers
         // never get null.
@@ -80,7 +80,7 @@ public sealed class MessagingApi
     public async Task<TelegramSetupStatus> TelegramStatusAsync(string pairingId, string profile, CancellationToken ct = default)
     {
         // A status check waits only 20 seconds, shorter than the default.
-        JsonNode answer = await PagesRest.JsonAsync(ixw, "GET", "/api/messaging/telegram/onboarding/" + PagesRest.Segment(pairingId),
+        JsonNode answer = await PagesRest.JsonAsync(gateway, "GET", "/api/messaging/telegram/onboarding/" + PagesRest.Segment(pairingId),
             PagesRest.ProfileQuery(profile), null, TimeSpan.FromSeconds(20), ct);
         return TelegramSetupStatus.From(answer);
     }
@@ -90,14 +90,14 @@ public sealed class MessagingApi
     {
         // The longest wait in this class (60 seconds). The profile is sent twice, once in the
         // query and once inside the body built with the allowed IDs.
-        JsonNode answer = await PagesRest.JsonAsync(ixw, "POST", "/api/messaging/telegram/onboarding/" + PagesRest.Segment(pairingId) + "/apply",
+        JsonNode answer = await PagesRest.JsonAsync(gateway, "POST", "/api/messaging/telegram/onboarding/" + PagesRest.Segment(pairingId) + "/apply",
             PagesRest.ProfileQuery(profile), MessagingBodies.TelegramApply(allowed, profile), TimeSpan.FromSeconds(60), ct);
         return TelegramSetupApplied.From(answer);
     }
 
     /// <summary>Stop a live setup.</summary>
     public Task TelegramCancelAsync(string pairingId, string profile, CancellationToken ct = default)
-        => ixw.RestAsync("DELETE", "/api/messaging/telegram/onboarding/" + PagesRest.Segment(pairingId), PagesRest.ProfileQuery(profile), null, TimeSpan.FromSeconds(15), ct);
+        => gateway.RestAsync("DELETE", "/api/messaging/telegram/onboarding/" + PagesRest.Segment(pairingId), PagesRest.ProfileQuery(profile), null, TimeSpan.FromSeconds(15), ct);
 }
 
 /// <summary>Which messengers are failing, and the Issues row that names them.</summary>
