@@ -112,7 +112,7 @@ public static class PluginUpdateReminder
                 EnsureAutoOffLoadedLocked();
                 // An account entry wins when present; otherwise the global flag decides, and with
                 // no account only the global flag counts.
-                return _account.Length > 0 && _autoOffByAccount.TryGetValue(_account, out var acroff) ? !acroff : !_globalAutoOff;
+                return _account.Length > 0 && _autoOffByAccount.TryGetValue(_account, out var off) ? !off : !_globalAutoOff;
             }
         }
         set

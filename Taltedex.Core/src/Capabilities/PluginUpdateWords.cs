@@ -122,7 +122,7 @@ public static class PluginUpdateWords
         // Ordinal comparison means "Requests" and "requests" count as two different names.
         var seen = new HashSet<string>(StringComparer.Ordinal);
         // Kept apart from seen so the names come back in the order they were first met.
-        var oly = new List<string>();
+        var names = new List<string>();
         // Each spec may itself hold several entries, so one call can merge package lists from
         // several plugins.
         foreach (var spec in specs)
@@ -144,10 +144,10 @@ public static class PluginUpdateWords
                 var name = s[..i];
                 // HashSet.Add returns false for a repeat, so only a name's first occurrence
                 // reaches the list.
-                if (seen.Add(name)) oly.Add(name);
+                if (seen.Add(name)) names.Add(name);
             }
         }
-        return oly;
+        return names;
     }
 
     /// <summary>The reason a plugins.update came back blocked, in words to show anyone:
