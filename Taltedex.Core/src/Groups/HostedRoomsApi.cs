@@ -97,7 +97,7 @@ public sealed class HostedRoomsApi(Func<string, JsonObject, TimeSpan, Cancellati
     {
         // The size check runs before normalization and before any request, so a note of exactly
         // 4096 bytes passes.
-        if (HostedRoomContext.NotesUtf8Count(notes) > 4096)
+        if (HostedRoomContext.NotesUtf8Count(notes) > HostedRoomContext.MaxNotesBytes)
         {
             throw new ArgumentException(
                 "Shared notes exceed 4096 UTF-8 bytes.",

@@ -133,7 +133,7 @@ public sealed class SessionStore
             Device.Latest[key] = word;
             // Only entries for rows missing from all three lists are removed. If all 401 entries
             // belong to listed rows, nothing goes and the map stays above 400.
-            if (Device.Latest.Count > 400)
+            if (Device.Latest.Count > SessionLatestRules.Keep)
             {
                 var known = _recents.Concat(_messaging).Concat(_archived)
                     .Select(r => r.WriteKey).ToHashSet();
