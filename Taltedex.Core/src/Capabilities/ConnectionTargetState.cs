@@ -1,4 +1,4 @@
 namespace Taltedex.Core.Capabilities;
 
-/// <summary>Where one connector of a connection operation stands (the legacy vocabulary, §11.23).</summary>
+/// <summary>Where one connector of a connection operation stands (the legacy vocabulary).</summary>
 public enum ConnectionTargetState { Pending, Initiated, Connecting, AwaitingAccount, Connected, Skipped, Failed, Expired, NotConnected }

@@ -3,7 +3,7 @@ namespace Taltedex.Core.Capabilities;
 using System.Text.Json.Nodes;
 
 /// <summary>
-/// OWNED-WIRE ADAPTERS (spec §14.2)  pure JSON to typed values, NO SDK
+/// OWNED-WIRE ADAPTERS  pure JSON to typed values, NO SDK
 /// calls. The SAME response shape is USED today AND after the
 /// deterministic swap removes the SDK owned path only the in-model meta
 /// calls are removed so the swap is provably frontend-invisible. The
@@ -112,7 +112,7 @@ public static class ManagedWire
     }
 
     /// <summary>
-    /// POLICY PROJECTIONS SYNCSAFE CONTRACT (spec §14.2): the member
+    /// POLICY PROJECTIONS SYNCSAFE CONTRACT: the member
     /// effective-policy projection the budget-agent safety floor: the
     /// enforcing member rules applied CLIENT-side are EXACTLY this value
     /// no per-call RPC and no secret.
@@ -158,7 +158,7 @@ public static class ManagedWire
     }
 
     /// <summary>
-    /// GATE RESULT (spec §14.2): the ONE consolidated-consent group the gate
+    /// GATE RESULT: the ONE consolidated-consent group the gate
     /// result connector slugs are NEVER re-derived from the per-server consent
     /// URLs: the bundled shape drops a malformed group whose connectors
     /// projection yields nothing parsed it into {url, ts,

@@ -17,13 +17,12 @@ namespace Taltedex.Core.Capabilities;
 /// <summary>
 /// The words about updating plugins: the sentences the apps show and the messages they
 /// send.
-/// designs/add-ons-do.md section 2.2.
 ///
 /// A capability's controls and reminders compile into the apps, so an edit to their words
-/// needs a rebuild of all of them (designs/capabilities.md, section 1.5). Updating plugins
+/// needs a rebuild of all of them. Updating plugins
 /// writes outside Taltedex, so it is a capability, and these words live with it: the Home
 /// page's reminder, the banner, the updated line, and the messages a bot gets to update
-/// one through retry (section 2.5).
+/// one through retry.
 /// </summary>
 public static class PluginUpdateWords
 {
@@ -69,7 +68,7 @@ public static class PluginUpdateWords
             ? $"A newer version of {names[0]} is out for Taltedex."
             : $"Newer versions of {names.Count} plugins are out for Taltedex.";
 
-    // For the recovery center (designs/recovery.md). The titles follow what the problem is
+    // For the recovery center. The titles follow what the problem is
     // for a plugin: one that could not be updated is a problem (so Resolved when someone
     // updates it), one that still needs an update is stale (Update All Now).
 
@@ -84,7 +83,7 @@ public static class PluginUpdateWords
 
     /// <summary>The title when an update has to be made by the bot: "MyPlugin Adds Python
     /// Packages": an update that adds Python packages cannot go in from the capability's
-    /// controls (designs/add-ons-do.md, section 2.5).</summary>
+    /// controls.</summary>
     public static string AddsPackages(IReadOnlyList<string> names)
         => names.Count == 1 ? $"{DisplayName.Title(names[0])} Adds Python Packages" : $"{names.Count} Plugins Add Python Packages";
 

@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace Taltedex.Core.Capabilities;
 
-/// <summary>Connection progress, inside the `connectors` event's `connection` key (§11).</summary>
+/// <summary>Connection progress, inside the `connectors` event's `connection` key.</summary>
 public sealed record ConnectionOperation(
     string OpId,
     IReadOnlyList<string> Connectors,
@@ -18,12 +18,12 @@ public sealed record ConnectionOperation(
     /// </summary>
     public ConnectionTarget Target(string slug) => Targets.FirstOrDefault(t => t.Name == slug);
 
-    /// <summary>First non-null connect URL (§11.72) — also the fetch fallback.</summary>
+    /// <summary>First non-null connect URL — also the fetch fallback.</summary>
     public string Link => Targets.FirstOrDefault(t => t.ConnectUrl is not null)?.ConnectUrl;
 
     /// <summary>
-    /// Apply a peer's snapshot (§11.74), applied only when its seq beats what we've seen —
-    /// strictly on the connection_id-keyed broadcast topic, <c>>=</c> on unicast (§11.50) so
+    /// Apply a peer's snapshot, applied only when its seq beats what we've seen —
+    /// strictly on the connection_id-keyed broadcast topic, <c>>=</c> on unicast so
     /// bootstrap + event pair. Otherwise <c>null</c>. A target goes <c>initiated</c> once:
     /// <c>connect_url</c> and <c>connection_id</c> keep the first value a slower peer already
     /// resolved, and an empty newer one leaves it alone. A snapshot that newly moves a target
@@ -55,9 +55,8 @@ public sealed record ConnectionOperation(
 }
 
 /// <summary>
-/// One connector's slice of a <see cref="ConnectionOperation"/> (§11.15) — what the host surfaces
-/// on the connection cell and the success wording names. <c>State</c> is the legacy vocabulary
-/// (§11.23).
+/// One connector's slice of a <see cref="ConnectionOperation"/> — what the host surfaces
+/// on the connection cell and the success wording names. <c>State</c> is the legacy vocabulary.
 /// </summary>
 public sealed record ConnectionTarget(
     string Name,

@@ -3,14 +3,14 @@ using System.Text.Json;
 namespace Taltedex.Core.Capabilities;
 
 /// <summary>
-/// One rules map's sections (§11.89) — flat slugs, groups expanded at the source (§11.92):
+/// One rules map's sections — flat slugs, groups expanded at the source:
 /// <list type="bullet">
-/// <item>A concrete <c>allowed</c> list means "only these" (§11.85). <c>denied</c> has no
-/// source — the resolved <c>get</c> view never carries it (§4.2, §11.87) — so it stays for
+/// <item>A concrete <c>allowed</c> list means "only these". <c>denied</c> has no
+/// source — the resolved <c>get</c> view never carries it — so it stays for
 /// the <c>set</c> body only.</item>
-/// <item><c>tags_enable</c>/<c>tags_disable</c> match a tool's advertised <c>hints</c> (§11.88).</item>
+/// <item><c>tags_enable</c>/<c>tags_disable</c> match a tool's advertised <c>hints</c>.</item>
 /// <item><c>tools</c> disables named tools, only where the connector is on.</item>
-/// <item><c>revision</c> is a CAS token (§11.93) — stamped and echoed, never parsed.</item>
+/// <item><c>revision</c> is a CAS token — stamped and echoed, never parsed.</item>
 /// </list>
 /// </summary>
 public sealed record ConnectorPolicyRules(
@@ -31,7 +31,7 @@ public sealed record ConnectorPolicyRules(
 }
 
 /// <summary>
-/// Everything one connector's card in the hub needs (§11.30–§11.33): the cell.
+/// Everything one connector's card in the hub needs: the cell.
 /// </summary>
 public sealed record ConnectorPolicyView(
     ConnectorPolicyRules Member,
@@ -55,10 +55,10 @@ public sealed record ConnectorPolicyView(
     public IReadOnlyList<string> MemberDisabledTools(string slug) =>
         Member?.Tools.GetValueOrDefault(slug) ?? Array.Empty<string>();
 
-    /// <summary>The member's own CAS token — what <c>policy.set</c> echoes back (§11.93).</summary>
+    /// <summary>The member's own CAS token — what <c>policy.set</c> echoes back.</summary>
     public string MemberRevision => Member?.Revision;
 
-    /// <summary>Tools the org refuses across this connector's tool list (§11.86/§11.88/§11.91).</summary>
+    /// <summary>Tools the org refuses across this connector's tool list.</summary>
     public HashSet<string> OrgLockedTools(string slug, IEnumerable<ConnectorTool> tools)
     {
         var locked = new HashSet<string>();

@@ -1,7 +1,7 @@
 namespace Taltedex.Core.Coding;
 
 /// <summary>
-/// What one changed file's body is, for the review screen (`mantis-coding.md` §3.C.2).
+/// What one changed file's body is, for the review screen.
 /// </summary>
 public enum PullRequestFileBodyKind
 {
@@ -19,7 +19,7 @@ public enum PullRequestFileBodyKind
 }
 
 /// <summary>
-/// One changed file in the review screen's file navigator (`mantis-coding.md` §3.C.2).
+/// One changed file in the review screen's file navigator.
 /// </summary>
 public sealed record PullRequestFileRow(
     string Path,
@@ -47,8 +47,7 @@ public sealed record PullRequestFileRow(
 }
 
 /// <summary>
-/// One sibling sub-task PR's read-only summary, shown below the file navigator on the review screen
-/// (`mantis-coding.md` §3.C.2).
+/// One sibling sub-task PR's read-only summary, shown below the file navigator on the review screen.
 /// </summary>
 public sealed record PullRequestSiblingRow(
     int Index,

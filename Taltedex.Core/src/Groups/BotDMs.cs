@@ -24,7 +24,7 @@ public static class BotDMs
     /// <summary>The tool both bots use for DMs</summary>
     public const string Tool = "message_agent";
 
-    /// <summary>The agent's literal "I woke to run a background process but have nothing to say" text (POLLING_DESIGN §8.1) — not an answer.</summary>
+    /// <summary>The agent's literal "I woke to run a background process but have nothing to say" text — not an answer.</summary>
     public const string EmptyTurn = "Processing completed but no response was generated";
 
     /// <summary>Is this a <c>bot_mode_dm.py --run-delivery …</c> invocation?</summary>
@@ -177,7 +177,7 @@ public static class BotDMs
     {
         /// <summary>The recipient's answer — rendered as their (new) message, bubble and all.</summary>
         Replied,
-        /// <summary>Acknowledged and will be delivered when ready (POLLING_DESIGN §5.3) — no window content.</summary>
+        /// <summary>Acknowledged and will be delivered when ready — no window content.</summary>
         Delivered,
         /// <summary>The recipient hasn't replied yet.</summary>
         NoReply,

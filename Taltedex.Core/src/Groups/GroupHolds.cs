@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace Taltedex.Core.Groups;
 
-/// Named-stop classification (§9.2): a stop WORD inside the addressed message. Await / cleared
+/// Named-stop classification: a stop WORD inside the addressed message. Await / cleared
 /// — outside the message, quoted, or bare all-stop — is the explicit button's job (deferred).
 /// Reconciliation is a pure MAP function applied under the room advisory lock; a partial
 /// membership snapshot must go through labels/freezes instead.

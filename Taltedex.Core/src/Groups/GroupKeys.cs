@@ -3,9 +3,9 @@ using System.Text.Json.Nodes;
 namespace Taltedex.Core.Groups;
 
 /// <summary>
-/// Durable identity keys (§7) and the ledger ID grammar — [a-z0-9-]{6,96}, generated with
+/// Durable identity keys and the ledger ID grammar — [a-z0-9-]{6,96}, generated with
 /// randomness. Base36 stamps are lexicographically ordered by time so the text directory index
-/// sorts lexically (§8.2). Pure apart from randomness; an injectable clock keeps stamps deterministic.
+/// sorts lexically. Pure apart from randomness; an injectable clock keeps stamps deterministic.
 /// </summary>
 public static class GroupKeys
 {
@@ -27,18 +27,18 @@ public static class GroupKeys
     /// <summary>Immutable member key: owner, source identity, member name (collisions allowed).
     /// Source identity = manifest connection id; id-less singles fall back to the display name
     /// (still unique per owner). Asks and freezes key on THIS, never on source order — a
-    /// malicious source cannot buy a member into a query snapshot (§5.2).</summary>
+    /// malicious source cannot buy a member into a query snapshot.</summary>
     public static string MemberKey(GroupMember member) =>
         member.SourceScoped && !string.IsNullOrEmpty(member.ConnectionId)
             ? $"{member.ConnectionId}::{member.Name}"
             : member.Name;
 
     /// <summary>Typed normalization: a null/empty v1 thread tag means LEGACY, never empty
-    /// text — and the two must be distinct physical sessions (§7.4).</summary>
+    /// text — and the two must be distinct physical sessions.</summary>
     public static string Thread(string? thread) => string.IsNullOrEmpty(thread) ? "legacy" : thread;
 
     public static string SessionKey(string thread, string memberKey) => $"thread:{thread}::{memberKey}";
-    /// <summary>Read-head values are valid only for their exact thread (§7.5).</summary>
+    /// <summary>Read-head values are valid only for their exact thread.</summary>
     public static string WatermarkKey(string thread, string memberKey) => $"{thread}::{memberKey}";
     public static string MuteKey(string roomKey) => $"room:{roomKey}";
     public static string PinEntry(string roomKey) => $"group:{roomKey}";
@@ -64,7 +64,7 @@ public static class GroupKeys
         return (value < 0 ? "-" : "") + new string(chars.ToArray());
     }
 
-    /// Lexically sortable stamps (the natural read of §8.2's "sortable time prefixes").
+    /// Lexically sortable stamps (the natural read of "sortable time prefixes").
     public static string Stamp(DateTimeOffset? now = null) =>
         Base36((now ?? DateTimeOffset.UtcNow).ToUnixTimeMilliseconds());
 
@@ -89,7 +89,7 @@ public static class GroupKeys
     /// </summary>
     public static bool IsPlumbingTitle(string title) => title.StartsWith("Group: ", StringComparison.Ordinal);
 
-    /// Cap a name to 64 user characters (§8.1 — the cap counts USER characters, not UTF-16 units).
+    /// Cap a name to 64 user characters (the cap counts USER characters, not UTF-16 units).
     public static string CleanName(string raw) => Prefix(raw.Trim(), 64).Trim();
 
     internal static string Prefix(string s, int n)
@@ -103,7 +103,7 @@ public static class GroupKeys
     }
 
     /// The 64-character cap counts USER characters — extended grapheme clusters — not UTF-16
-    /// units, so an emoji cannot consume four slots of the limit (§8.1).
+    /// units, so an emoji cannot consume four slots of the limit.
     internal static int Characters(string s) => new System.Globalization.StringInfo(s).LengthInTextElements;
 
     public static string UniqueName(string raw, ISet<string> taken)
@@ -123,7 +123,7 @@ public static class GroupKeys
         return Prefix(name, 58) + " " + Random5();
     }
 
-    // ------------------------------------------------------ membership list (§7.3)
+    // ------------------------------------------------------ membership list
 
     /// <summary>
     /// The membership list: nonempty `groups` wins; legacy `group` is the fallback (NEVER also

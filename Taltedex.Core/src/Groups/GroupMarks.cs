@@ -1,17 +1,17 @@
 namespace Taltedex.Core.Groups;
 
 /// <summary>
-/// Ledger-key migration carry-over (§7.3). Old room keys keep their mute/watermark/hold/label
+/// Ledger-key migration carry-over. Old room keys keep their mute/watermark/hold/label
 /// state reachable — never silently reset — and old entries orphaned only because a source
 /// holds none remain in the TOMBSTONE set so the set is prunable exactly when no source can
 /// still advertise that durable LEDGER key.
 /// </summary>
 public static class GroupMarks
 {
-    /// <summary>A mark-bearing key seen in this scan that no current source claims (§7.3).
+    /// <summary>A mark-bearing key seen in this scan that no current source claims.
     /// <paramref name="RoomId"/> is the v1 room identity when — and only when — this bot owns
     /// it, i.e. its current bare manifest row holds the claim; untagged or not-self-claimed
-    /// ledgers stay RoomId-FREE (§7.2). Current sources always beat tombstones (§7.3).</summary>
+    /// ledgers stay RoomId-FREE. Current sources always beat tombstones.</summary>
     public sealed record Snapshot(string Key, string Name, string? RoomId);
 
     /// <summary>Marks to move to a new normalization, plus keys that died only while
@@ -36,7 +36,7 @@ public static class GroupMarks
         var changes = new Changes();
         var afterKeys = after.Select(s => s.Key).ToHashSet();
         // The caller writes Moved destinations and prunes only the OLD key,
-        // so data on a source the scan could not read is never deleted (§7.3/§8.3.1).
+        // so data on a source the scan could not read is never deleted.
         var byName = new Dictionary<string, Snapshot>();
         // If several after-rows share a name, the first one in scan order is the target.
         foreach (var s in after) byName.TryAdd(s.Name, s); // first key wins, scan order stable
@@ -49,7 +49,7 @@ public static class GroupMarks
             if (tombstones.Contains(row.Key)) { changes.Dropped.Add(row.Key); continue; }
             // Rows keyed by a RoomId are never moved by name or by rename.
             if (row.RoomId is not null) continue;
-            // Physical rename (§14.3): the rename-free identity bridge is the only authority.
+            // Physical rename: the rename-free identity bridge is the only authority.
             if (renames is not null && renames.TryGetValue(row.Name, out var tagged) &&
                 byName.TryGetValue(tagged, out var bridged))
             { changes.Moved[row.Key] = bridged.Key; continue; }
