@@ -80,7 +80,7 @@ public static class GroupKeys
     public static string NewEntryId() => Guid.NewGuid().ToString().ToLowerInvariant();
 
     /// <summary>A host-created group transcript session. v1 has no opaque session id, so the
-    /// R1 fallback is this title shape.</summary>
+    /// fallback is this title shape.</summary>
     public static string SessionTitle(GroupRoom room, string thread) =>
         $"Group: {room.RoomId ?? room.Name} · {thread}";
 
