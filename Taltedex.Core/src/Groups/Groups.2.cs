@@ -343,7 +343,7 @@ public sealed class GroupSessionState
             string content;
             // Content may be a string or an array of strings and {text} parts, which are joined.
             // Otherwise the top-level text is used.
-            if (GroupMember.Str(m, "content") is string s2) content = s2;
+            if (GroupMember.Str(m, "content") is string text) content = text;
             else if (J.Arr(m, "content") is { } parts)
                 content = string.Concat(parts.Select(p => p is JsonValue v && v.TryGetValue<string>(out var s) ? s : GroupMember.Str(p, "text") ?? ""));
             else content = GroupMember.Str(m, "text") ?? "";
