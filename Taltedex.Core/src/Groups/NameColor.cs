@@ -34,7 +34,7 @@ public static class NameColor
     /// Invariant culture keeps "0.5" parsing the same in every locale. A regex match such as
     /// "1.2.3" still fails here, and Parse returns null.
     /// </summary>
-    private static bool D(string s, out double d)
+    private static bool TryNumber(string s, out double d)
         => double.TryParse(s, System.Globalization.NumberStyles.Float,
             System.Globalization.CultureInfo.InvariantCulture, out d);
 
@@ -51,10 +51,10 @@ public static class NameColor
             return new Rgb(n >> 16 & 0xff, n >> 8 & 0xff, n & 0xff);
         }
         m = RgbRx.Match(s);
-        if (m.Success && D(m.Groups[1].Value, out var r) && D(m.Groups[2].Value, out var g) && D(m.Groups[3].Value, out var b))
+        if (m.Success && TryNumber(m.Groups[1].Value, out var r) && TryNumber(m.Groups[2].Value, out var g) && TryNumber(m.Groups[3].Value, out var b))
             return new Rgb(r, g, b);
         m = HslRx.Match(s);
-        if (m.Success && D(m.Groups[1].Value, out var hDeg) && D(m.Groups[2].Value, out var sP) && D(m.Groups[3].Value, out var lP))
+        if (m.Success && TryNumber(m.Groups[1].Value, out var hDeg) && TryNumber(m.Groups[2].Value, out var sP) && TryNumber(m.Groups[3].Value, out var lP))
         {
             // Hue wraps into one turn: 480 becomes 120 degrees, then 1/3.
             var @h = hDeg % 360.0 / 360.0;
