@@ -60,7 +60,7 @@ public sealed class RpcConnection : IAsyncDisposable
         lock (_generations) return _generations.TryGetValue(session, out var g) ? g : (long?)null;
     }
 
-    /// <summary>Seam 2 — track per-session generation as events pass: snapshots move freely
+    /// <summary>Tracks per-session generation as events pass: snapshots move freely
     /// up and down (later wins), events only move forward.</summary>
     private void NoteGeneration(long? generation, string session, bool snapshot = false)
     {
@@ -154,7 +154,7 @@ public sealed class RpcConnection : IAsyncDisposable
             var frame = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["method"] = wireMethod, ["params"] = wireParams };
             await SendFrameAsync(frame, t.Token, method);
             var result = await tcs.Task.WaitAsync(t.Token);
-            // Seam 2 — the response's envelope generation pins this session's floor.
+            // The response's envelope generation pins this session's floor.
             if (J.Str(result, "session_id") is { Length: > 0 } gsid)
                 NoteGeneration(AuthorityWire.Generation(result), gsid, snapshot: true);
             return result;
