@@ -57,7 +57,7 @@ public sealed class RpcConnection : IAsyncDisposable
     /// adapt so an in-flight command carries the pin. Null when unknown.</summary>
     public long? GenerationOf(string session)
     {
-        lock (_generations) return _generations.TryGetValue(session, out var g) ? g : (long?)null;
+        lock (_generations) return _generations.TryGetValue(session, out var g) ? g : null;
     }
 
     /// <summary>Tracks per-session generation as events pass: snapshots move freely
