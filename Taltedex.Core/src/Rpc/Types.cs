@@ -63,8 +63,7 @@ public sealed record SessionReplayWindow(
         var sid = J.Text(json, "session_id");
         // The session id is the only required field, and without it the whole window is rejected.
         if (sid is null) return null;
-        var eventsArr = J.Arr(json, "events") ?? new JsonArray();
-        var events = eventsArr.OfType<JsonNode?>().ToList();
+        var events = (J.Arr(json, "events") ?? new JsonArray()).OfType<JsonNode?>().ToList();
         var latestSeq = J.Int(json, "latest_seq") ?? 0;
         // The epoch is resolved first so that replay_epoch can fall back to it, which means both
         // fields hold the same value when only one is present.

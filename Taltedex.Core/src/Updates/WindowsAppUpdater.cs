@@ -141,8 +141,7 @@ public static class WindowsAppUpdater
             var version = ParseVersion(tag);
             if (version == new Version(0, 0, 0)) continue;
 
-            var assetsArray = release["assets"] as JsonArray;
-            var assets = ParseAssets(assetsArray);
+            var assets = ParseAssets(release["assets"] as JsonArray);
             var zip = assets.FirstOrDefault(a => string.Equals(a.Name, exactName, StringComparison.OrdinalIgnoreCase))
                 ?? assets.FirstOrDefault(a =>
                     a.Name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) &&
