@@ -10,8 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 /// <summary>
-/// The bounded upload and download under the STALL bound
-/// (transfer-timeout-bound): the caller's
+/// The bounded upload and download under the STALL bound: the caller's
 /// HttpClient.Timeout is disabled and replaced by a timer that fires an
 /// idle interval after the last byte moved -- reset on every
 /// transferred buffer -- while timeoutMs stays the TOTAL bound.
