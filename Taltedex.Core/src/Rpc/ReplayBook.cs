@@ -110,12 +110,12 @@ internal sealed class ReplayBook
                 _parkedBytes += b;
                 return (null, false);
             }
-            if (ev.Seq is { } s1 && ev.SessionId.Length > 0)
+            if (ev.Seq is { } s && ev.SessionId.Length > 0)
             {
                 // Events at or below the cursor are duplicates and are dropped. Events without a
                 // sequence or session pass through and leave cursors unchanged.
-                if (_cursors.TryGetValue(ev.SessionId, out var e0) && s1 <= e0.seq) return (null, false);
-                SetCursorLocked(ev.SessionId, s1);
+                if (_cursors.TryGetValue(ev.SessionId, out var e) && s <= e.seq) return (null, false);
+                SetCursorLocked(ev.SessionId, s);
             }
             return (ev, false);
         }
