@@ -7,7 +7,7 @@ namespace Taltedex.Core.Tasks;
 
 public enum GoalGroupKey { Active, Someday, Achieved, LetGo, Found }
 
-// GoalState stands in Goal.2.cs; the identical repeat that stood here is left out (GoalsSupport.2.cs).
+// GoalState stands in Goal.Record.cs; the identical repeat that stood here is left out (GoalsSupport.2.cs).
 
 public enum GoalsAddAction { NewTask, NewGoal, UpdateAddOn }
 
