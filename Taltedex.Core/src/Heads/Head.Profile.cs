@@ -29,7 +29,7 @@ public static class HeadWire
 /// A profile's head. `Theme Shape` draws the profile's own robot parametrically; every other theme is a
 /// record of mk/ fields resolved against LL's built-in artwork.
 ///
-/// Parse returns null on a malformed head (taltedex-desktop#221) rather than throwing, so callers can
+/// Parse returns null on a malformed head rather than throwing, so callers can
 /// fall back to a profile theme or an uploaded image instead of crashing the chat that drew it.
 public sealed record Head
 {
@@ -56,8 +56,8 @@ public sealed record Head
         return true;
     }
 
-    /// A dashboard profile's robot (taltedex-desktop#221). Parametric Shape, or one of dashboard's own face
-    /// icons (taltedex-desktop#253), whose artwork svgHead draws - Settings > Profile's editor shows them too.
+    /// A dashboard profile's robot. Parametric Shape, or one of dashboard's own face
+    /// icons, whose artwork svgHead draws - Settings > Profile's editor shows them too.
     public static Head? Parse(JsonNode? raw)
     {
         if (raw is not JsonObject obj) return null;
@@ -108,8 +108,8 @@ public sealed record Head
         return HeadRecord.Parse(raw) is { } record ? FromRecord(record) ?? DefaultHead(profile) : DefaultHead(profile);
     }
 
-    /// Whether a record names art the app can draw, or something uploaded instead (taltedex-desktop#140,
-    /// #234). An unrecognised theme is not an error - appears on the wire and is drawn as an image
+    /// Whether a record names art the app can draw, or something uploaded instead.
+    /// An unrecognised theme is not an error - appears on the wire and is drawn as an image
     public static Head? FromRecord(HeadRecord record)
     {
         // shape stores a serialised robot profile; draw it rather than treat it as unknown art
@@ -146,7 +146,7 @@ public sealed record Head
         return key.Length > 0 ? key : "default";
     }
 
-    /// An auto-generated robot for a profile with none of its own (taltedex-desktop#221): the profile's name
+    /// An auto-generated robot for a profile with none of its own: the profile's name
     /// picks its colour, form and seed - no hat or specs, since those only read clearly dark on
     /// a light orb and the auto robot must look right on every chat surface
     public static Head DefaultShapeHead(string profile)
@@ -258,7 +258,7 @@ public sealed record Head
     private static readonly HashSet<string> RobotShapes =
         ["dome", "blob", "puff", "pebble", "shield", "diamond", "cat", "ghost", "cloud", "heart", "star", "drop"];
 
-    /// Dashboard's face icons for home-screen shortcuts (taltedex-desktop#253); LL's own `shape` wins
+    /// Dashboard's face icons for home-screen shortcuts; LL's own `shape` wins
     private static readonly HashSet<string> RobotFaces =
         ["visor", "pill", "dots", "surprised", "happy", "content", "wink", "sleepy", "bars", "side", "angry", "worried", "heart", "sparkle", "dizzy", "scanner"];
 
