@@ -54,7 +54,7 @@ public static partial class HeadGeometry
     /// down.
     /// </summary>
     static P[] Ring(int count, Func<int, double> reach, double dy = 0) => [.. Enumerable.Range(0, count)
-        .Select(i => { var a = -Math.PI / 2 + (double)i * Tau / count; return new P(Math.Cos(a) * reach(i), Math.Sin(a) * reach(i) + dy); })];
+        .Select(i => { var a = -Math.PI / 2 + i * Tau / count; return new P(Math.Cos(a) * reach(i), Math.Sin(a) * reach(i) + dy); })];
 
     /// <summary>
     /// Each corner becomes two points, cut of the way toward its previous and next neighbour, which

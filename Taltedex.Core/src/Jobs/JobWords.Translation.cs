@@ -139,7 +139,7 @@ public static partial class JobWords
         {
             return null;
         }
-        var day = dom == "*" ? (int?)null : Int(dom);
+        var day = dom == "*" ? null : Int(dom);
         // When both day fields are restricted, cron fires when either matches, and that doesn't
         // fit one phrase. Day of month must also be a plain number.
         if (dom != "*" && (day == null || dayPart.Length > 0))

@@ -48,7 +48,7 @@ public static class GoalStall
         var latest = moments.OfType<DateTimeOffset>().OrderByDescending(d => d).FirstOrDefault();
         // That default becomes null, so "no moments" reads as no clock; a real moment equal to
         // that default would read the same way.
-        return latest == default ? (DateTimeOffset?)null : latest;
+        return latest == default ? null : latest;
     }
 
     /// <summary>The card's own sentence — how long the goal has been quiet and how to answer. The

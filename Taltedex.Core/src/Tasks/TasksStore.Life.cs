@@ -63,11 +63,11 @@ public sealed partial class TasksStore
             var node = new JsonObject
             {
                 ["rev"] = Rev,
-                ["tasks"] = new JsonArray([.. _tasks.Where(t => !TodoIds.IsLocal(t.Id)).Select(t => (JsonNode)t.Raw.DeepClone())]),
+                ["tasks"] = new JsonArray([.. _tasks.Where(t => !TodoIds.IsLocal(t.Id)).Select(t => t.Raw.DeepClone())]),
                 ["settings"] = Settings.Wire(),
             };
             if (SectionsSupported) node["sections"] = new JsonArray([.. Sections.Select(s => (JsonNode)s.Wire())]);
-            if (GoalsSupported) node["goals"] = new JsonArray([.. Goals.Select(g => (JsonNode)g.Raw.DeepClone())]);
+            if (GoalsSupported) node["goals"] = new JsonArray([.. Goals.Select(g => g.Raw.DeepClone())]);
             File.WriteAllText(file + ".tmp", node.ToJsonString());
             File.Move(file + ".tmp", file, overwrite: true);
         }
