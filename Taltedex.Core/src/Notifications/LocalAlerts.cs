@@ -139,7 +139,7 @@ public sealed class LocalAlerts(
         if (!NotificationRules.ShouldPost(stored, active(), viewing ?? viewingStored, viewingStored)
             || runtime == viewing)
             return AlertDecision.Skip("chat on screen");
-        var previewText = failed ? text : NotificationText.Preview(text, 180);
+        var previewText = failed ? text : NotificationText.Preview(text, NotificationText.PreviewMax);
         var current = prefs();
         if (!current.Allows(NotificationRules.Preference(kind))) return AlertDecision.Skip("preference off");
         if (NotificationRules.Silenced(kind) && entry is { Profile: { Length: > 0 } p } && muted(p))
