@@ -29,8 +29,7 @@ public sealed class KanbanDetailWrites
 
     public KanbanDetailStart Run(KanbanDetailStep step)
     {
-        Task course;
-        return Start(step, out course);
+        return Start(step, out _);
     }
 
     public KanbanDetailStart Start(KanbanDetailStep step, out Task course)
