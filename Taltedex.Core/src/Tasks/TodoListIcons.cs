@@ -411,10 +411,10 @@ namespace Taltedex.Core.Tasks
 
             // 60 characters, graphemes: a combining mark or emoji stays whole. UTF-16 code
             // units are not this limit -- an emoji is two of them.
-            var text1 = new System.Globalization.StringInfo(clean);
-            return text1.LengthInTextElements <= NameLimit
+            var graphemes = new System.Globalization.StringInfo(clean);
+            return graphemes.LengthInTextElements <= NameLimit
                 ? clean
-                : text1.SubstringByTextElements(0, NameLimit);
+                : graphemes.SubstringByTextElements(0, NameLimit);
         }
 
         /// <summary>What the menu shows for a list sitting at <paramref name="index"/> of
