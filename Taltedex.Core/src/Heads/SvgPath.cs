@@ -279,7 +279,7 @@ public static class SvgPath
     private sealed class Tokens
     {
         private string _text;
-        private int _i;
+        private int _pos;
 
         public Tokens(string text) => _text = text;
 
@@ -288,15 +288,15 @@ public static class SvgPath
             get
             {
                 Skip();
-                return _i >= _text.Length;
+                return _pos >= _text.Length;
             }
         }
 
         private void Skip()
         {
             // Commas are treated the same as whitespace, and any run of separators is skipped.
-            while (_i < _text.Length && _text[_i] is ' ' or '\t' or '\n' or '\r' or ',')
-                _i++;
+            while (_pos < _text.Length && _text[_pos] is ' ' or '\t' or '\n' or '\r' or ',')
+                _pos++;
         }
 
         // The next command letter, consuming it. Null before a number or at end.
@@ -305,9 +305,9 @@ public static class SvgPath
         public char? Command()
         {
             Skip();
-            if (_i >= _text.Length || !char.IsLetter(_text[_i]) || _text[_i] is 'E' or 'e')
+            if (_pos >= _text.Length || !char.IsLetter(_text[_pos]) || _text[_pos] is 'E' or 'e')
                 return null;
-            return _text[_i++];
+            return _text[_pos++];
         }
 
         // Binary flag (A/a): a single 0 or 1, no sign/exponent grammar.
@@ -316,61 +316,61 @@ public static class SvgPath
             Skip();
             // Flags are a single character, so packed forms such as "a5 5 0 0110 10" still read as
             // two flags.
-            if (_i >= _text.Length || _text[_i] is not ('0' or '1'))
+            if (_pos >= _text.Length || _text[_pos] is not ('0' or '1'))
                 return null;
-            return _text[_i++] == '1';
+            return _text[_pos++] == '1';
         }
 
         public double? Number()
         {
             Skip();
-            int start = _i;
-            if (_i < _text.Length && _text[_i] is '+' or '-')
-                _i++;
+            int start = _pos;
+            if (_pos < _text.Length && _text[_pos] is '+' or '-')
+                _pos++;
             bool digits = false,
                 dot = false;
             // One dot is allowed, and a second dot or a sign ends the number, so "0.5.5" reads as
             // 0.5 and .5, and "10-5" reads as 10 and -5.
-            while (_i < _text.Length)
+            while (_pos < _text.Length)
             {
-                char c = _text[_i];
+                char c = _text[_pos];
                 if (c is >= '0' and <= '9')
                 {
                     digits = true;
-                    _i++;
+                    _pos++;
                 }
                 else if (c is '.' && !dot)
                 {
                     dot = true;
-                    _i++;
+                    _pos++;
                 }
                 else
                     break;
             }
             // The exponent is taken only when a digit follows it. Otherwise the 'e' is left in
             // place, and since Command() also rejects it, parsing stops there.
-            if (digits && _i < _text.Length && _text[_i] is 'e' or 'E')
+            if (digits && _pos < _text.Length && _text[_pos] is 'e' or 'E')
             {
-                int j = _i + 1;
+                int j = _pos + 1;
                 if (j < _text.Length && _text[j] is '+' or '-')
                     j++;
                 if (j < _text.Length && _text[j] is >= '0' and <= '9')
                 {
-                    _i = j;
-                    while (_i < _text.Length && _text[_i] is >= '0' and <= '9')
-                        _i++;
+                    _pos = j;
+                    while (_pos < _text.Length && _text[_pos] is >= '0' and <= '9')
+                        _pos++;
                 }
             }
             if (!digits)
             {
                 // A lone sign or dot is not a number, so the position rewinds to before the sign.
-                _i = start;
+                _pos = start;
                 return null;
             }
             // The invariant culture keeps '.' as the decimal point whatever the thread culture is.
             // A value out of range, such as 1e999, parses as infinity.
             return double.Parse(
-                _text.AsSpan(start, _i - start),
+                _text.AsSpan(start, _pos - start),
                 NumberStyles.Float,
                 CultureInfo.InvariantCulture
             );
