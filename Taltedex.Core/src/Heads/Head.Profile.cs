@@ -71,7 +71,7 @@ public sealed record Head
         // A field that is absent or not a JSON string reads as null and falls back to that field's
         // default.
         string? S(string key) => obj[key] is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
-        var header = HeadWire.Parse<HeadTheme>(S("theme")) ?? HeadTheme.Shape;
+        var headTheme = HeadWire.Parse<HeadTheme>(S("theme")) ?? HeadTheme.Shape;
         // A missing or non-numeric version counts as 0, the oldest, so a shape head without one
         // loses its mouth, blush and tile.
         var v = HeadRecord.Number(obj["v"]) ?? 0;
@@ -79,13 +79,13 @@ public sealed record Head
         var blush = obj["blush"] is JsonValue b && b.TryGetValue<bool>(out var bv) && bv;
         var tile = HeadWire.Parse<HeadTile>(S("tile")) ?? HeadTile.None;
         // LL's shape heads before v5/v6 had no mouth or blush and no tile field; dashboard gained all three
-        // at v5/v6, so a header below either threshold must keep its old rendering whatever it now reads.
-        if (header == HeadTheme.Shape && v < 5) { mouth = HeadMouth.None; blush = false; }
+        // at v5/v6, so a head below either threshold must keep its old rendering whatever it now reads.
+        if (headTheme == HeadTheme.Shape && v < 5) { mouth = HeadMouth.None; blush = false; }
         // At v5 a shape head keeps its mouth and blush but not yet a tile.
-        if (header == HeadTheme.Shape && v < 6) tile = HeadTile.None;
+        if (headTheme == HeadTheme.Shape && v < 6) tile = HeadTile.None;
         return new Head
         {
-            Theme = header,
+            Theme = headTheme,
             Color = HeadWire.Parse<HeadColor>(S("color")) ?? HeadColor.Mint,
             Seed = HeadRecord.ParseSeed(obj["seed"]),
             Form = HeadWire.Parse<HeadForm>(S("form")) ?? HeadForm.Round,
