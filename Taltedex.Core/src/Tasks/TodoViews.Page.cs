@@ -3,7 +3,7 @@ using System.Globalization;
 namespace Taltedex.Core.Tasks;
 
 /// <summary>
-/// gRGzqrB4: pure grouping, words, and automation ids for the To Do page.
+/// Pure grouping, words, and automation ids for the To Do page.
 /// The page does I/O and the screen; this class decides.
 /// </summary>
 public static class TodoViews
@@ -14,24 +14,24 @@ public static class TodoViews
     /// <summary>A task waits on you while its bot is ready or has a question.</summary>
     public static bool WaitsOnYou(TodoTask task) => task.Status is "ready" or "needs_you";
 
-    /// <summary>gRGzqrB4: bot-owned.</summary>
+    /// <summary>Bot-owned.</summary>
     public static bool BotsOwn(TodoTask task) => task.WhoKind == TodoWho.Bot;
 
     /// <summary>
-    /// gRGzqrB4's Today leaves out a bot's own work, save a bot task that
+    /// Today leaves out a bot's own work, save a bot task that
     /// waits on you.
     /// </summary>
     public static bool InYourDay(TodoTask task) => !BotsOwn(task) || WaitsOnYou(task);
 
     public static string DayKey(DateTime localDay) => localDay.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-    /// <summary>gRGzqrB4: the filter row appears only when one exists to filter.</summary>
+    /// <summary>The filter row appears only when one exists to filter.</summary>
     public static bool ShowsBots(IEnumerable<TodoTask> tasks) => tasks.Any(BotsOwn);
 
     /// <summary>
-    /// gRGzqrB4 groups, in order, with empty groups omitted. Done is one
+    /// The groups, in order, with empty groups omitted. Done is one
     /// collapsed group placed last. `sort` reorders Open groups only —
-    /// gRGzqrB4: "Done order doesn't change with the sort."
+    /// "Done order doesn't change with the sort."
     /// </summary>
     public static List<TodoGroup> Groups(
         IReadOnlyList<TodoTask> tasks,
@@ -45,7 +45,7 @@ public static class TodoViews
         var today = TodoDates.LocalDay(now, zone);
         var known = sections.Select(s => s.Id).ToHashSet();
 
-        // gRGzqrB4 done order: newest first, stamps equal, id descending.
+        // Done order: newest first, stamps equal, id descending.
         static List<TodoTask> NewestDone(IEnumerable<TodoTask> items) =>
             items.OrderByDescending(Finished)
                  .ThenByDescending(t => t.Id, StringComparer.Ordinal).ToList();
@@ -106,7 +106,7 @@ public static class TodoViews
             // appears twice on Today.
             var shownToday = dated.Union(waiting.Select(t => t.Id)).ToHashSet();
 
-            // gRGzqrB4 Today next peek, within each user section: Next 1-3,
+            // Today next peek, within each user section: Next 1-3,
             // then "N more in <list>". Overdue/Today/Waiting win a task first,
             // so each task renders exactly once.
             foreach (var section in sections.Where(s => s.InToday))
@@ -171,7 +171,7 @@ public static class TodoViews
             foreach (var key in bots.Where(perBot.ContainsKey)
                 .Concat(perBot.Keys.Where(k => !bots.Contains(k)).Order(StringComparer.Ordinal)))
             {
-                // gRGzqrB4 Bots: working first, then oldest
+                // Bots: working first, then oldest
                 // due (no date last), then oldest added, id ascending.
                 Add(TodoGroupKind.Bot(key), perBot[key]
                     .OrderBy(t => t.Status == "working" ? 0 : 1)
@@ -186,7 +186,7 @@ public static class TodoViews
     }
 
     /// <summary>
-    /// gRGzqrB4's "every task count": open tasks Due soonest first, the list
+    /// The "every task count": open tasks Due soonest first, the list
     /// sort ignored, done newest first, and an empty result a valid search
     /// state rather than the Empty slot.
     /// </summary>
@@ -210,7 +210,7 @@ public static class TodoViews
         return output;
     }
 
-    /// <summary>gRGzqrB4's disabled-section rule: len(Open stored).</summary>
+    /// <summary>The disabled-section rule: len(Open stored).</summary>
     public static int OpenCount(IReadOnlyList<TodoTask> tasks, TodoView view, IReadOnlyList<TodoUserSection> sections, DateTimeOffset now, TimeZoneInfo zone) =>
         Groups(tasks, view, sections, Array.Empty<string>(), now, zone).Where(g => !g.Kind.IsNext && g.Kind != TodoGroupKind.Done).Sum(g => g.Tasks.Count);
 
@@ -222,7 +222,7 @@ public static class TodoViews
     /// <summary>
     /// A calendar date beyond the named days, spoken forward: a day two to
     /// six days out says its weekday ("Tue"); anything else keeps the day
-    /// words (rule 25; M5bIe6me).
+    /// words.
     /// </summary>
     public static string Soon(DateTimeOffset date, DateTimeOffset now, TimeZoneInfo zone)
     {
@@ -258,7 +258,7 @@ public static class TodoViews
         return TodoWords.Day(start.Value, now, zone) == "Tomorrow" ? ("Tomorrow", date) : (date, null);
     }
 
-    /// <summary>All per-row words for `task` above `kind` (rules 13-27, oRRpY22c).</summary>
+    /// <summary>All per-row words for `task` above `kind`.</summary>
     public static TodoRowWords Row(TodoTask task, TodoGroupKind kind, DateTimeOffset now, TimeZoneInfo zone,
         Func<string, string> botName)
     {
@@ -292,7 +292,7 @@ public static class TodoViews
             }
             else if (kind.IsDay && kind.Arg != DayKey(day))
             {
-                // gRGzqrB4: a day view is truthful, so a row shown under a day
+                // A day view is truthful, so a row shown under a day
                 // other than its own says its own day.
                 result = result with { When = "Due " + Soon(due.Date, now, zone) };
             }
@@ -354,11 +354,11 @@ public static class TodoViews
                     var when = TodoDates.Moment(task.CreatedAt) is { } created ? TodoWords.Day(created, now, zone) : null;
                     // OfType drops the null day when the creation stamp is missing, so no dangling
                     // " · " appears.
-                    result = result with { Note = string.Join(" · ", new[] { $"Added by {botName(task.CreatedBy)}", when }.OfType<string>()) };   // NoE1sSIw
+                    result = result with { Note = string.Join(" · ", new[] { $"Added by {botName(task.CreatedBy)}", when }.OfType<string>()) };
                 }
                 else if (kind.IsBot && task.Status == "working" && note.Length > 0)
                 {
-                    result = result with { Note = note };   // NoE1sSIw
+                    result = result with { Note = note };
                 }
                 break;
         }
@@ -366,8 +366,8 @@ public static class TodoViews
     }
 
     /// <summary>
-    /// The visible section header for `kind` (rules 20, 23; oRRpY22c), or
-    /// null when the page omits one (rule 20).
+    /// The visible section header for `kind`, or
+    /// null when the page omits one.
     /// </summary>
     public static (string Title, string? Subtitle)? Heading(TodoGroupKind kind, DateTimeOffset now, TimeZoneInfo zone, IReadOnlyList<TodoUserSection> sections, Func<string, string> botName)
     {
@@ -397,7 +397,7 @@ public static class TodoViews
 
     /// <summary>
     /// The heading the To Do page actually draws for `kind` (Open/Done on one
-    /// page, rule 22). Today's two conditional relabelings — "Open" on Today
+    /// page). Today's two conditional relabelings — "Open" on Today
     /// with no search, "Done Today" on Today with none — live here rather than
     /// in Heading, which every other view shares.
     /// </summary>
@@ -417,7 +417,7 @@ public static class TodoViews
 
     /// <summary>
     /// Whether `kind`'s rows are drawn at all. Done's rows wait behind the
-    /// fold unless it's open or a search is running (rule 22 — search
+    /// fold unless it's open or a search is running (search
     /// forces it open); every other group always shows its rows.
     /// </summary>
     public static bool ShowsRows(TodoGroupKind kind, bool doneOpen, bool searching) =>
@@ -427,7 +427,7 @@ public static class TodoViews
     public static string? DoneFold(TodoGroupKind kind, bool doneOpen, bool searching) =>
         kind == TodoGroupKind.Done && !searching ? (doneOpen ? "Hide" : "Show") : null;
 
-    /// <summary>Only the Overdue heading carries the urgent color (gRGzqrB4).</summary>
+    /// <summary>Only the Overdue heading carries the urgent color.</summary>
     public static bool HeadingIsRed(TodoGroupKind kind) => kind == TodoGroupKind.Overdue;
 
     public static string SectionAutomationId(string title) => "tasks.section." + title;
@@ -451,8 +451,8 @@ public static class TodoViews
     };
 
     /// <summary>
-    /// The List picker's current value (pcM1TTME). A task in no list reads *No
-    /// List*. No lists shows *Task* (HeUga8yN). A task in a list that fell
+    /// The List picker's current value. A task in no list reads *No
+    /// List*. No lists shows *Task*. A task in a list that fell
     /// away reads as unfiled rather than blank.
     /// </summary>
     public static string ListTitle(TodoTask task, IReadOnlyList<TodoUserSection> sections)
@@ -465,7 +465,7 @@ public static class TodoViews
         return task.Section != null && sections.FirstOrDefault(s => s.Id == task.Section) is { } list ? list.Name : "No List";
     }
 
-    /// <summary>gRGzqrB4's empty-state words.</summary>
+    /// <summary>The empty-state words.</summary>
     public static string EmptyText(TodoView view, string? listName) => view.Key switch
     {
         "today" => "Nothing due today.",
