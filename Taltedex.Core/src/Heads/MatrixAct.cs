@@ -243,7 +243,7 @@ public sealed record MatrixAct
         {
             var first = -1;
             var last = -1;
-            for (var col = 0; col < 20; col++)
+            for (var col = 0; col < MatrixHead.Grid; col++)
             {
                 if (!leds[row][col])
                 {

@@ -122,9 +122,9 @@ public static class MatrixHeadSvg
         var design = MatrixDesign.Of(head);
         var palette = MatrixPalette.Make(design, dark);
         // The 1024 viewBox is split into 20 cells, so each cell is 51.2 units wide.
-        var px = 1024.0 / 20.0;
+        var px = 1024.0 / MatrixHead.Grid;
         var dots = MatrixHead.Dots(design, pose ?? MatrixPose.Look);
-        var fill = Fill(pointSide / 20.0);
+        var fill = Fill(pointSide / MatrixHead.Grid);
         var s = new StringBuilder("<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 1024 1024\">");
         if (dark)
         {
