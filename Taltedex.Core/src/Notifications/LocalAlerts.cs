@@ -224,18 +224,18 @@ public sealed class LocalAlerts(
         {
             case PromptKind.Approval:
                 subject = NotificationText.CommandSummary(Str(parameters, "command") ?? "", 120);
-                context = NotificationText.Preview(Str(parameters, "description") ?? "", 180);
+                context = NotificationText.Preview(Str(parameters, "description") ?? "", NotificationText.PreviewMax);
                 break;
             case PromptKind.Clarify:
                 // Uses the first entry of a non-empty questions array, falling back to a top-level
                 // question string.
                 var questions = parameters?["questions"] as JsonArray;
                 subject = NotificationText.Preview((questions is { Count: > 0 } ? Str(questions[0], "question") : null)
-                                  ?? Str(parameters, "question") ?? "", 180);
+                                  ?? Str(parameters, "question") ?? "", NotificationText.PreviewMax);
                 context = "";
                 break;
             default:
-                subject = NotificationText.Preview(NotificationText.ValueRequestLine(kind, parameters), 180);
+                subject = NotificationText.Preview(NotificationText.ValueRequestLine(kind, parameters), NotificationText.PreviewMax);
                 context = "";
                 break;
         }
