@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 namespace Taltedex.Core.Voice;
 
 /// <summary>
-/// The streaming endpoint speaking, as pure vocabulary (issue #330).
+/// The streaming endpoint speaking, as pure vocabulary.
 ///
 /// Parsing and serialising these is what a device test cannot affordably
 /// exercise — a handshake and a microphone every run — while it is exactly

@@ -8,7 +8,7 @@ using Taltedex.Core.Transcripts;
 namespace Taltedex.Core.Voice;
 
 /// <summary>
-/// Voice memos, assembled (issue #195).
+/// Voice memos, assembled.
 ///
 /// The piece each platform glue had to restate: the one shared filesystem and
 /// the one audio channel, the account switch (stores, controller, player and
@@ -103,7 +103,7 @@ public sealed class MemoAppWiring
 
     /// <summary>
     /// Stops whatever is live — controller, playback and uploads — before
-    /// any directory it holds a path into can change beneath it (#130).
+    /// any directory it holds a path into can change beneath it.
     /// </summary>
     public void TearDown()
     {
@@ -112,7 +112,7 @@ public sealed class MemoAppWiring
         Controller.Reset();
         Player?.Stop();
         // A transfer deferred by the departing account belongs to it: its
-        // in-memory waiter would otherwise settle on the new account (#127).
+        // in-memory waiter would otherwise settle on the new account.
         Uploads.Reset();
         Stores.Deactivate(purge: false);
     }
@@ -196,7 +196,7 @@ public sealed class NoMemoSystemEvents : IMemoSystemEvents
 }
 
 /// <summary>
-/// The one audio channel, shared by the recorder and the player (issue #128).
+/// The one audio channel, shared by the recorder and the player.
 ///
 /// Whoever acquires it becomes its holder; when recording takes it from
 /// playback, playback is told it was preempted.
@@ -287,14 +287,14 @@ public sealed class MemoAudioSessions
 
 /// <summary>
 /// Which account a memo's target was pointed at, with what host and what
-/// session (issue #131).
+/// session.
 ///
 /// Weak, because the controller is app-level and outlives every session; `Armed`
 /// counts a dead target as unarmed, and `Scope` keeps a re-arm on a new session
 /// under the same account from reading as the old one.
 ///
 /// Host and session are one value precisely so the record could not say which
-/// account this memo was intended for while naming something else (#196's
+/// account this memo was intended for while naming something else (the
 /// account-consistency demand).
 ///
 /// A UI-thread object like `ChatSessionViewModel`: immutable, but handed around
