@@ -28,7 +28,7 @@ public static class ThreadFetch
                 // A hidden row without an anchor still sets hiddenPresent, which alone turns off
                 // the closing-note cut below.
                 if (J.Str(row, "content") is { } content && ThreadSeed.AnchorRow(content) is { } f)
-                    { int v = (int)f; anchor = v; }
+                    anchor = f;
             }
             else rest.Add(row);
         }
@@ -42,7 +42,7 @@ public static class ThreadFetch
             if (headCut is { } cut)
             {
                 if (anchor is null && J.Str(rest[cut], "content") is { } content
-                    && ThreadSeed.AnchorRow(content) is { } f) anchor = (int)f;
+                    && ThreadSeed.AnchorRow(content) is { } f) anchor = f;
                 // Example: rows user, assistant note, user, assistant with no hidden rows give cut
                 // 1, so only the last two are folded and the anchor comes from the note.
                 rest = rest.Skip(cut + 1).ToList();
