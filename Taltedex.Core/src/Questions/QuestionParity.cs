@@ -174,7 +174,7 @@ public static class ClarifyStaging
             if (answer != null && q.MultiSelect && J.Parse(answer) is JsonArray parsed)
             {
                 // A multi-select answer is sent back as comma text: ["A","B"] -> "A, B".
-                return new SentClarifyRow(q.Question, string.Join(", ", parsed.Select(n => J.AsString((JsonNode?)n) ?? "")));
+                return new SentClarifyRow(q.Question, string.Join(", ", parsed.Select(n => J.AsString(n) ?? "")));
             }
             return new SentClarifyRow(q.Question, answer);
         }).ToList();
