@@ -48,11 +48,10 @@ public static class ChatStyle {
 	/// of exactly 1 is the default category.</summary>
 	public static int Category(double textScale) {
 		double k = Text(textScale);
-		// 3 is DefaultCategory.
-		if (k == 1.0) return 3;
+		if (k == 1.0) return DefaultCategory;
 		int match = 0;
 		for (int i = 0; i < Categories.Count; i++)
-			if (Categories[i].Base / Categories[3].Base <= k + 1e-9) match = i;
+			if (Categories[i].Base / Categories[DefaultCategory].Base <= k + 1e-9) match = i;
 		return match;
 	}
 
@@ -65,7 +64,7 @@ public static class ChatStyle {
 	/// category's ratio, capped and floored. Otherwise the message-row size is scaled within the cap.</summary>
 	public static double NoticePoints(bool desktopLook, int uiScalePercent, double textScale) {
 		var (_, basePt, messageRow) = Categories[Category(textScale)];
-		double ratio = basePt / Categories[3].Base;
+		double ratio = basePt / Categories[DefaultCategory].Base;
 		// A percent below 1 counts as 1, so the scale never reaches zero.
 		double scale = Math.Max(1, uiScalePercent) / 100.0 * MacBase(desktopLook);
 		if (desktopLook) {
