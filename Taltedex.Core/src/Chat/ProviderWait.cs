@@ -89,29 +89,29 @@ public static class ProviderWait
             // For "origin/opus[ctx]" the bracket suffix goes first, then everything up to the last
             // slash, leaving "opus" for the display function; a blank result from that function
             // falls back to the stripped id.
-            var noment = id!;
-            if (noment.EndsWith(']'))
+            var bareId = id!;
+            if (bareId.EndsWith(']'))
             {
-                var open = noment.LastIndexOf('[');
-                if (open >= 0) noment = noment[..open];
+                var open = bareId.LastIndexOf('[');
+                if (open >= 0) bareId = bareId[..open];
             }
             // The placeholder check runs before the slash split, so only a bare "primary" or
             // "fallback" id becomes the friendly words; an empty placeholder turns the check off.
-            if (placeholder.Length > 0 && noment.Equals(placeholder, StringComparison.OrdinalIgnoreCase))
+            if (placeholder.Length > 0 && bareId.Equals(placeholder, StringComparison.OrdinalIgnoreCase))
                 return fallbackWords;
-            var slash = noment.LastIndexOf('/');
+            var slash = bareId.LastIndexOf('/');
             string named;
             if (slash >= 0)
             {
-                noment = noment[(slash + 1)..];
-                named = display(noment);
+                bareId = bareId[(slash + 1)..];
+                named = display(bareId);
             }
             else
             {
-                named = providerShape ? provider(noment) : display(noment);
+                named = providerShape ? provider(bareId) : display(bareId);
             }
             var resolved = (named ?? "").Trim();
-            return resolved.Length > 0 ? resolved : noment;
+            return resolved.Length > 0 ? resolved : bareId;
         }
 
         var fb = ModelFallback.Parse(text);
