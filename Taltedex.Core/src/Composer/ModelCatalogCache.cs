@@ -6,26 +6,24 @@ using Taltedex.Core.Models;
 namespace Taltedex.Core.Composer;
 
 // =============================================================================
-// ModelCatalogCache — the process-wide model-catalog cache (PORTABILITY.md
-// L286). Owned by nobody in particular: it lives for the SESSION, not for any
+// ModelCatalogCache — the process-wide model-catalog cache. Owned by nobody
+// in particular: it lives for the SESSION, not for any
 // one Composer window or App instance, so tab 2's picker opens on tab 1's
-// freshly fetched catalog instead of a cold "Loading models…" (L291 A3,
-// "Tabs and the cache").
+// freshly fetched catalog instead of a cold "Loading models…".
 //
 // It is the cache SUBSTRATE and nothing else: no UI, no timers, no single
-// flights — those land in A4. A3 proves only that an entry outlives every
-// Composer instance, keyed by account + profile + scope.
+// flights. It only makes an entry outlive every Composer instance, keyed by
+// account + profile + scope.
 //
 // N.B. THE KEY. A model catalog is not account-global: two profiles of one
-// account see two genuinely different catalogs (L194). It is also not simply
+// account see two genuinely different catalogs. It is also not simply
 // per profile once the same profile has been OPENED WITH DIFFERENT JOINS — the
 // ?vault=…&root=… bind REPLACES the /home/taltedex/.taltedex root, and with it
 // config.yaml, .env, models.yaml and the active session (ServerSelfUpdate.cs:38-40
 // and :212-213) — so default and default+work are different effective
 // profiles. `scope` is the .vhd join of the opened profile only; a window that
 // joined a different vault/root of the same profile hashes to a different
-// scope and never reads this entry (M11 and M16's hash proofs already pin
-// that hashing).
+// scope and never reads this entry.
 //
 // The cache stores the WIRE answer ModelOptions, never a view model: the
 // model line's labels are derived per read at that read's
@@ -61,7 +59,7 @@ public sealed class ModelCatalogCache
 	// threads: the load watcher's executor and health task write it from their
 	// own thread, and the gate's poll timers and every UI read work on the
 	// dispatcher. The dictionary already locks per bucket, which is the entire
-	// lock A3 needs — no further lock of our own, so the store can never nest
+	// lock it needs — no further lock of our own, so the store can never nest
 	// one inside another and a reader never blocks behind a fetch.
 	private readonly ConcurrentDictionary<Key, Entry> _entries = new();
 	/// <summary>
@@ -74,14 +72,14 @@ public sealed class ModelCatalogCache
 	/// </summary>
 	private readonly ConcurrentDictionary<(string Account, string Profile), string> _profileEfforts = new();
 
-	// Cached reasoning per profile (A5, PORTABILITY.md L291, "a tab switch over
-	// a cached profile reproduces [yolo] before the load watcher even runs"). The
-	// per-profile cache exists but no A4-era caller read it: a switch/window-open
+	// Cached reasoning per profile, so a tab switch over a cached profile
+	// reproduces [yolo] before the load watcher even runs. The
+	// per-profile cache exists but no earlier caller read it: a switch/window-open
 	// preselect waited on the async ReasoningResponse (GrokTui.Configuration.cs),
 	// so once the cache is session-wide the switch must source reasoning from it
 	// synchronously — the same bar as the model sibling below. A tab switch
 	// OVERWRITES the effort this store holds, mirroring runs-here's profile-global
-	// ArtifactRegistry._reasoning (PORTABILITY.md L1652), so the store is
+	// ArtifactRegistry._reasoning, so the store is
 	// last-writer-wins rather than once-per-key.
 	public string ProfileEffort(string account, string profile)
 		=> _profileEfforts.GetValueOrDefault((account, profile));
@@ -107,8 +105,8 @@ public sealed class ModelCatalogCache
 			.Select(p => p.Value.Options)
 			.FirstOrDefault();
 
-	// Fresh means BOTH conditions — within FreshFor AND not invalidated
-	// (PORTABILITY.md L291). A stale entry is still returnable for painting and
+	// Fresh means BOTH conditions — within FreshFor AND not invalidated.
+	// A stale entry is still returnable for painting and
 	// for the gate's baseline; it just must not steer a load.
 	public ModelOptions Fresh(Key key, DateTimeOffset? now = null)
 	{

@@ -493,7 +493,7 @@ public sealed class ProviderPrefs : System.IEquatable<ProviderPrefs>
     /// "untouched here" and still drops — see docs/design-tile-families.md.
     /// </summary>
     /// <param name="basePrefs">The last merge result (persisted across
-    /// sessions); null on a first merge, treated as empty — so the pre-3b
+    /// sessions); null on a first merge, treated as empty — so the earlier
     /// first-push-seeds behaviour is the degenerate case.</param>
     public static ProviderPrefs Merged(ProviderPrefs local, ProviderPrefs remote,
                                        ProviderPrefs? basePrefs,
