@@ -155,7 +155,7 @@ public sealed class ModelCatalogCache
 	}
 
 	// Repaints the cached answer with the machine's settings — one shared
-	// picture for the taltedex CLI, the web app and chat (Slice 446), and every
+	// picture for the taltedex CLI, the web app and chat, and every
 	// Composer window bound to the cache paints this same answer.
 	public void Paint(Key key, string model, string provider)
 	{
