@@ -439,7 +439,7 @@ public static class TimelineNotes
             return null;
         // The groups are the whole declaration, the optional origin, the job name and the optional
         // parenthesized id.
-        if (SelfDeclaredWake.Groups(t) is not [{ } prefix2, var origin, { } job, var id, ..])
+        if (SelfDeclaredWake.Groups(t) is not [{ } declaration, var origin, { } job, var id, ..])
             return null;
         var named = job.Trim();
         if (named.Length == 0) return null;
@@ -449,13 +449,13 @@ public static class TimelineNotes
         // "Nightly backup".
         if (origin?.Trim() is { Length: > 0 } modifier && GenericWakeNouns.Contains(named.ToLowerInvariant()))
             prefixWord = UppercaseFirst(modifier.ToLowerInvariant()) + " " + named.ToLowerInvariant();
-        var annotation2 = id?.Trim();
-        var tail = t[prefix2.Length..].Trim();
+        var trimmedId = id?.Trim();
+        var tail = t[declaration.Length..].Trim();
         // The id moves into the body as "ID: …", after the remaining text when there is any. With
         // neither, the whole text is kept.
         var body = tail.Length == 0
-            ? (!string.IsNullOrEmpty(annotation2) ? $"ID: {annotation2}" : t)
-            : (!string.IsNullOrEmpty(annotation2) ? tail + "\n\nID: " + annotation2 : tail);
+            ? (!string.IsNullOrEmpty(trimmedId) ? $"ID: {trimmedId}" : t)
+            : (!string.IsNullOrEmpty(trimmedId) ? tail + "\n\nID: " + trimmedId : tail);
         return (prefixWord, body);
     }
 }
