@@ -186,8 +186,8 @@ public static class ComposerDrawer
         // a query that matched nothing.
         var sections = SlashCatalog.Sections(catalog, isBotChat, forDrawer: true);
         var none = sections.All(s => s.Rows.Count == 0);
-        var q2 = query.ToLowerInvariant();
-        if (q2.Length == 0)
+        var lowerQuery = query.ToLowerInvariant();
+        if (lowerQuery.Length == 0)
         {
             // Favorites lead the command sections, or sit above them as a section of their own.
             var starred = SlashCatalog.FavoritesSection(sections, favorites);
@@ -211,8 +211,8 @@ public static class ComposerDrawer
         IReadOnlyList<Section> cat = remote is not null
             ? RemoteCommandSections(remote, catalog, isBotChat) : [];
         if (cat.Count == 0)
-            cat = Grouped(Rank(sections.SelectMany(s => s.Rows).ToList(), q2));
-        var ordered = FavoritesFirst(cat, q2, favorites);
+            cat = Grouped(Rank(sections.SelectMany(s => s.Rows).ToList(), lowerQuery));
+        var ordered = FavoritesFirst(cat, lowerQuery, favorites);
         return ordered.Count > 0 ? ordered : none ? NoCommandsNote() : Note(NoMatches);
     }
 
@@ -503,10 +503,10 @@ public static class ComposerDrawer
                 // File and folder references show their leaf as the title and the path before it
                 // as Parent. "@file:src/app/main.cs" shows "main.cs" under "src/app/", and
                 // "@folder:src/app/" shows "app/" under "src/".
-                if (RefLeaf(item.Text) is { } leaf2 && item.Text.IndexOf(':') is var cut and >= 0)
+                if (RefLeaf(item.Text) is { } refLeaf && item.Text.IndexOf(':') is var cut and >= 0)
                 {
                     var typed = item.Text[(cut + 1)..];
-                    var shown = leaf2 + (typed.EndsWith('/') ? "/" : "");
+                    var shown = refLeaf + (typed.EndsWith('/') ? "/" : "");
                     var parent = typed[..^shown.Length];
                     // An empty leaf, as from "@file:", falls back to the display or the raw text.
                     row = row with { Title = shown.Length == 0 ? item.Display ?? item.Text : shown,
@@ -515,10 +515,10 @@ public static class ComposerDrawer
                 catRows.Add(row);
             }
         }
-        var all2 = new List<Section>();
-        if (locked.Count > 0) all2.Add(new Section("Bots", locked));
-        if (catRows.Count > 0) all2.Add(new Section(null, catRows));
-        if (all2.Count > 0) return all2;
+        var sections = new List<Section>();
+        if (locked.Count > 0) sections.Add(new Section("Bots", locked));
+        if (catRows.Count > 0) sections.Add(new Section(null, catRows));
+        if (sections.Count > 0) return sections;
         // While the lookup is in flight, the previous rows stay up when there are any; otherwise a
         // spinner note shows.
         if (remote is null && waiting && !failed) return previous is { Count: > 0 } ? previous : Note(Looking, spinner: true);
