@@ -162,7 +162,7 @@ public static class AttachmentHydration
 			: string.Join('\n', rest);
 		// Leading refs are peeled after image and MEDIA lines are gone, so an '@file:' line below
 		// an '@image:' line still counts as leading.
-		var (refs, rest2) = SplitLeadingRefs(strippedText);
+		var (refs, afterRefs) = SplitLeadingRefs(strippedText);
 
 		var lifted = new List<MessageAttachment>();
 		foreach (var line in refs)
@@ -177,10 +177,10 @@ public static class AttachmentHydration
 			else if (line.StartsWith("@file:")) lifted.Add(FileAt(Unquote(line["@file:".Length..])));
 		}
 
-		// Text is trimmed only when something was lifted. rest2 is already trimmed.
+		// Text is trimmed only when something was lifted. afterRefs is already trimmed.
 		var text = refs.Count == 0
 			? (images.Count == 0 && files.Count == 0 ? strippedText : strippedText.Trim())
-			: rest2;
+			: afterRefs;
 
 		// Attachment order is MEDIA files, then leading refs, then images. Refs are the image ref
 		// lines followed by the peeled ref lines.
