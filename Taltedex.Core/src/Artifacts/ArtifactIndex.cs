@@ -324,11 +324,11 @@ public sealed class ArtifactIndex
             // Unlisted entries are trimmed oldest first until at most retain remain, sparing the
             // ones chosen as retained above. Since at most retain keys are spared, the loop always
             // reaches the bound. With retain 2, 5 unlisted and 2 spared, the 3 oldest others go.
-            var retainedKeys2 = _entries.Count(e => !listed.Contains(e.Key));
+            var unlisted = _entries.Count(e => !listed.Contains(e.Key));
             foreach (var key in _entries.OrderBy(e => e.Value.At).Select(e => e.Key).ToList())
             {
-                if (retainedKeys2 <= retain) break;
-                if (!listed.Contains(key) && !retainedKeys.Contains(key)) { _entries.Remove(key); retainedKeys2--; _unsaved = true; }
+                if (unlisted <= retain) break;
+                if (!listed.Contains(key) && !retainedKeys.Contains(key)) { _entries.Remove(key); unlisted--; _unsaved = true; }
             }
         }
         Save();
