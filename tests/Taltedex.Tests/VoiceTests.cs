@@ -73,6 +73,29 @@ public sealed class VoiceTests
     }
 
     [Fact]
+    public async Task AWaveformViewerLeavingAfterItsLoadFinishedKeepsTheNextLoadOfThatMemo()
+    {
+        var queue = new MemoWaveformQueue();
+        var peaks = new MemoPeaks([1.0], 1);
+        var first = queue.Load("memo.wav", _ => Task.FromResult(peaks));
+        await first;
+
+        // A second bubble for the same memo starts a new load once the first one has finished.
+        var decoding = new TaskCompletionSource();
+        Task<MemoPeaks> second;
+        while (ReferenceEquals(second = queue.Load("memo.wav", async ct => { await decoding.Task; ct.ThrowIfCancellationRequested(); return peaks; }), first))
+        {
+            queue.Leave("memo.wav");
+            await Task.Delay(10);
+        }
+
+        // The first bubble unloads: it leaves its own finished load, not the second bubble's.
+        queue.Leave("memo.wav");
+        decoding.SetResult();
+        Assert.Equal(peaks, await second);
+    }
+
+    [Fact]
     public async Task ASpokenClipSentAsAVoiceMemoLandsInTheChatWithItsTranscript()
     {
         await using var gw = await GatewayFixture.StartAsync();

@@ -118,6 +118,9 @@ public sealed class MemoWaveformQueue
 
     private readonly object _gate = new();
     private readonly Dictionary<string, Entry> _pending = new(StringComparer.Ordinal);
+    /// <summary>Per path, the users of finished loads that have not left yet; their Leave must not
+    /// reach a newer load for the same path.</summary>
+    private readonly Dictionary<string, int> _finishedUsers = new(StringComparer.Ordinal);
     private Task _tail = Task.CompletedTask;
 
     public Task<MemoPeaks> Load(string path, Func<CancellationToken, Task<MemoPeaks>> work)
@@ -157,6 +160,11 @@ public sealed class MemoWaveformQueue
     {
         lock (_gate)
         {
+            if (_finishedUsers.TryGetValue(path, out var finished))
+            {
+                if (finished > 1) _finishedUsers[path] = finished - 1; else _finishedUsers.Remove(path);
+                return;
+            }
             if (!_pending.TryGetValue(path, out var entry)) return;
             if (--entry.Users <= 0)
             {
@@ -171,8 +179,12 @@ public sealed class MemoWaveformQueue
         lock (_gate)
         {
             // Removes only this entry. If Leave removed it and a new Load registered the same
-            // path, the newer entry must stay.
-            if (_pending.TryGetValue(path, out var current) && ReferenceEquals(current, entry)) _pending.Remove(path);
+            // path, the newer entry must stay. Its users still to leave are counted for Leave.
+            if (_pending.TryGetValue(path, out var current) && ReferenceEquals(current, entry))
+            {
+                _pending.Remove(path);
+                _finishedUsers[path] = _finishedUsers.GetValueOrDefault(path) + entry.Users;
+            }
         }
     }
 }
