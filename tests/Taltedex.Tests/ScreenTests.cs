@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Taltedex.Core.Composer;
 using Taltedex.Core.Screen;
 using Xunit;
@@ -26,5 +27,16 @@ public sealed class ScreenTests
         await Signed.Until(() => gw.ScreenText("default") == "hi" && frames > before, "the keys on the screen");
         session.HandBack();
         await Signed.Until(() => !session.Holding, "the hand-back");
+    }
+
+    [Fact]
+    public void AViewOnlyMacWhoseHelperIsPausedIsToldToResumeNotThatViewingIsReady()
+    {
+        var health = JsonNode.Parse("""
+            {"installed":true,"platform":"darwin","ok":true,"drift":[],"enabled":true,"control":false,
+             "helper":{"ok":true,"tcc":{"screen":true},"paused":true}}
+            """)!;
+        var status = new ScreenStatus { Supported = true, Installed = true, Display = "This Mac" };
+        Assert.Equal("Resume sharing from IxdaZo Screen’s menu on the Mac.", MacScreenReadiness.Message(health, status));
     }
 }

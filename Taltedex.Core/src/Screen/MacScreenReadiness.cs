@@ -40,12 +40,12 @@ public static class MacScreenReadiness
         if (ScreenJson.Bool(helper, "ok") != true) return "The Mac screen helper has not reported a healthy status yet.";
         var tcc = At(helper, "tcc");
         if (ScreenJson.Bool(tcc, "screen") != true) return "Allow Screen Recording for IxdaZo Screen on the Mac.";
+        if (ScreenJson.Bool(helper, "paused") == true) return "Resume sharing from IxdaZo Screen’s menu on the Mac.";
+        if (Text(At(helper, "capture_error")) is { } helperError) return helperError;
         // Only operator input is gated on Accessibility.
         if (ScreenJson.Bool(health, "control") != true) return "Viewing is ready. Finish setup with Taltedex to enable pointer, clicks, and typing.";
         // Accessibility is checked only once control is enabled.
         if (ScreenJson.Bool(tcc, "events") != true) return "Allow Accessibility for IxdaZo Screen on the Mac to use control.";
-        if (ScreenJson.Bool(helper, "paused") == true) return "Resume sharing from IxdaZo Screen’s menu on the Mac.";
-        if (Text(At(helper, "capture_error")) is { } helperError) return helperError;
         // Everything else is healthy at this point, so the only thing left is that sharing has not
         // started.
         if (!status.Running) return "The Mac screen helper is ready. Open Screen to start sharing.";
