@@ -45,6 +45,10 @@ public sealed partial class ModelPrefsGatewaySync : IDisposable
     /// direct SyncAsync or FlushNowAsync call.
     /// </summary>
     private readonly SemaphoreSlim _gate = new(1, 1);
+    /// <summary>
+    /// Guards _debounceCts, and also _stamps, _lastLocal and _state with its file, which change
+    /// events and sync cycles write from different threads.
+    /// </summary>
     private readonly object _debounceLock = new();
     /// <summary>
     /// Only the newest scheduled push keeps a live token; each reschedule cancels the previous one.
@@ -184,29 +188,32 @@ public sealed partial class ModelPrefsGatewaySync : IDisposable
     /// <summary>Returns true when any synced model key's encoded value changed locally.</summary>
     private bool ScanLocalSettings()
     {
-        var now = NowMs();
-        var encoded = SnapshotLocalEncoded();
-        var changed = false;
-        foreach (var (key, node) in encoded)
+        lock (_debounceLock)
         {
-            _lastLocal.TryGetValue(key, out var last);
-            // Deep equality on the encoded form means that rewriting an identical list bumps no
-            // stamp.
-            if (JsonNode.DeepEquals(node, last)) continue;
-            _stamps.TryGetValue(key, out var prev);
-            // Stamps rise strictly, even within one millisecond: with now=1000 and a previous
-            // stamp of 1000, the new stamp is 1001.
-            _stamps[key] = Math.Max(now, prev + 1);
-            changed = true;
+            var now = NowMs();
+            var encoded = SnapshotLocalEncoded();
+            var changed = false;
+            foreach (var (key, node) in encoded)
+            {
+                _lastLocal.TryGetValue(key, out var last);
+                // Deep equality on the encoded form means that rewriting an identical list bumps no
+                // stamp.
+                if (JsonNode.DeepEquals(node, last)) continue;
+                _stamps.TryGetValue(key, out var prev);
+                // Stamps rise strictly, even within one millisecond: with now=1000 and a previous
+                // stamp of 1000, the new stamp is 1001.
+                _stamps[key] = Math.Max(now, prev + 1);
+                changed = true;
+            }
+            if (changed)
+            {
+                // The whole snapshot is replaced only when something changed; otherwise the old one
+                // still matches.
+                _lastLocal = encoded;
+                PersistStamps();
+            }
+            return changed;
         }
-        if (changed)
-        {
-            // The whole snapshot is replaced only when something changed; otherwise the old one
-            // still matches.
-            _lastLocal = encoded;
-            PersistStamps();
-        }
-        return changed;
     }
 
     public void SchedulePush(TimeSpan? delay = null)
@@ -257,7 +264,8 @@ public sealed partial class ModelPrefsGatewaySync : IDisposable
 
             // Pull runs first so that a publish builds on already merged data, not on stale local
             // values.
-            var adopted = Pull(row);
+            bool adopted;
+            lock (_debounceLock) adopted = Pull(row);
 
             if (Pending(SettingsDoc) || Pending(ProvidersDoc))
             {
@@ -838,14 +846,17 @@ public sealed partial class ModelPrefsGatewaySync : IDisposable
     /// </summary>
     private void SetDoc(string doc, double? baseAt = null, bool? pending = null, JsonNode? known = null)
     {
-        // The write goes back into _state with the same key, so the object read here is updated
-        // there.
-        var s = J.Obj(_state, doc) ?? new JsonObject();
-        if (baseAt.HasValue) s["base"] = baseAt;
-        if (pending.HasValue) s["pending"] = pending;
-        if (known is not null) s["known"] = known.DeepClone();
-        _state[doc] = s;
-        SaveState();
+        lock (_debounceLock)
+        {
+            // The write goes back into _state with the same key, so the object read here is updated
+            // there.
+            var s = J.Obj(_state, doc) ?? new JsonObject();
+            if (baseAt.HasValue) s["base"] = baseAt;
+            if (pending.HasValue) s["pending"] = pending;
+            if (known is not null) s["known"] = known.DeepClone();
+            _state[doc] = s;
+            SaveState();
+        }
     }
 
     private void PersistStamps()
