@@ -156,10 +156,10 @@ public sealed class MessageView : ContentControl
     private void OnPalette()
     {
         // Compares against the high-contrast value captured in _drawnLook at the last build;
-        // Rebuild then still applies its own cache check.
+        // the palette is not in that key, so Redraw forces the rebuild past the cache check.
         bool shapeChange = _drawnLook.hc != ThemeService.SystemHighContrast
             || ThemeService.State.AppliedBubbleStyle is BubbleStyle.Solid or BubbleStyle.Tinted;
-        if (shapeChange) Rebuild();
+        if (shapeChange) Redraw();
     }
 
     public const string UserBubbleName = "chat.user.bubble";
