@@ -96,6 +96,8 @@ internal sealed class WebhooksModel : Screen
 	{
 		_search = new PageSearchBox("Search webhooks");
 		_search.QueryChanged += _ => Host.Top?.Redraw();
+		_new = new Button { Content = "New Webhook…" };
+		_new.Click += NewWebhookClicked;
 	}
 
 	/// <summary>Until a read succeeds, a missing endpoint fails the whole page.</summary>
