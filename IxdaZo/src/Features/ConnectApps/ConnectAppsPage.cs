@@ -566,6 +566,7 @@ public sealed partial class ConnectAppsPage : Page, IKeyRefreshing
 			var page = await model.Client.ToolkitsAsync(session.Id, "", category.Slugs, "", 30);
 			var order = category.Slugs.Select((s, i) => (s, i)).ToDictionary(x => x.s, x => x.i, StringComparer.Ordinal);
 			categoryItems = [.. page.Items.OrderBy(t => order.GetValueOrDefault(t.Slug, 99))];
+			categoryError = null;
 		}
 		catch (ComposioException ex) { categoryError = ex.Message; }
 		Render();
