@@ -598,6 +598,8 @@ internal sealed class TaskPane : UserControl
             _body.Children.Add(Line("\uE71B", PageKit.Text("From " + from, 12, color: PageKit.Secondary, wrap: true)));
 
         // Notes only appear when there are some, or one was asked for — an empty row would be in the way.
+        // A render without them drops the old box, so a flush never patches its stale text back.
+        _notesBox = null;
         if (task.Notes.Length > 0 || _notes != null)
         {
             _body.Children.Add(PageKit.Header("Notes"));
