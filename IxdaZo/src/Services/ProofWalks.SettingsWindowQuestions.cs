@@ -45,7 +45,7 @@ internal static partial class ProofWalks
         await ShowsAsync(page!, SettingsCategories.Title(opening));
 
         await Until(() => window.Content is FrameworkElement f ? f.FindName("SettingsSearch") as FrameworkElement : null, "Search Settings in the window");
-        shot("");
+        await shot("");
         await ShotOfAsync(window, () => { window.Activate(); return Task.CompletedTask; });
 
         var handle = WinRT.Interop.WindowNative.GetWindowHandle(window);
@@ -64,7 +64,7 @@ internal static partial class ProofWalks
         while (Foreground() != handle && DateTime.UtcNow < forwardBy) await Task.Delay(100);
         AppLog.Note("automation", Foreground() == handle ? "walk settings-window: the Settings window came forward" : "walk settings-window: forward unproven (another process holds the foreground)");
 
-        shot("Ctrl+, again");
+        await shot("Ctrl+, again");
         var pick = opening == SettingsCategory.Account ? SettingsCategory.General : SettingsCategory.Account;
         var row = await Until(() => page!.CategoryRow(pick), $"{SettingsCategories.Title(pick)} in the column");
         window.Activate(); row.Focus(FocusState.Keyboard);
@@ -76,7 +76,7 @@ internal static partial class ProofWalks
         await ShowsAsync(page!, SettingsCategories.Title(pick));
         if (FilePreferences.Shared.Get("hqn.settings.lastCategory") != SettingsCategories.Key(pick))
             throw new InvalidOperationException($"{SettingsCategories.Title(pick)} isn't kept as the category to open on");
-        shot($"{SettingsCategories.Title(pick)} picked");
+        await shot($"{SettingsCategories.Title(pick)} picked");
         await ShotOfAsync(window, () => { window.Activate(); return Task.CompletedTask; });
 
         // Ctrl+W closes the Settings window by the keyboard.
@@ -98,7 +98,7 @@ internal static partial class ProofWalks
             window.Close();
         }
         await Until(() => ShellPage.Current, "the Settings window to close");
-        shot("");
+        await shot("");
 
         // Opening Settings again makes a new window, on the category picked last.
         SettingsWindows.Show();
@@ -107,7 +107,7 @@ internal static partial class ProofWalks
         await ShowsAsync(await Until(() => reopened.Page, "Settings in its window again"), SettingsCategories.Title(pick));
         reopened.Close();
         await Until(() => ShellPage.Current, "the Settings window to close again");
-        shot("the walk's end");
+        await shot("the walk's end");
         Keys.Front();
     }
 
