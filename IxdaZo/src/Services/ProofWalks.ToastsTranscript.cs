@@ -55,10 +55,12 @@ internal static partial class ProofWalks
         Navigator.Go(new ChatDestination(sam.Name, storedA!, sam.DisplayName));
         await Showing(storedA!);
         await Until(ChatARuntime, "chat A's runtime id");
-        // Chat A is now expected to be selected, so settling uses Selected. Every check from here
-        // on uses NoneAllowed again.
+        // Chat A is now expected to be selected, so settling checks chat A. Then chat B is shown
+        // again, and every check from here on expects chat B until the warm toast opens chat A.
         await SettleAsync(QuietChat.A);
-        quiet.RequireChat(QuietChat.B);
+        Navigator.Go(new ChatDestination(defaultBot.Name, storedB!, defaultBot.DisplayName));
+        await Showing(storedB!);
+        await SettleAsync(QuietChat.B);
         // Clearing the log means only toasts raised by this walk are counted.
         ToastLog.Shared.Clear();
         // The window, page and presenter are captured before any toast. Later checks compare them
