@@ -72,6 +72,27 @@ public sealed class SettingsTests
         Assert.Equal("low", ConfigPath.Get(await store.FreshAsync(), "agent.reasoning_effort")!.GetValue<string>());
     }
 
+    [Fact]
+    public async Task AnImportFileThatCouldNotBeReadIsToldAsNotASettingsFile()
+    {
+        await using var gw = await GatewayFixture.StartAsync();
+        await using var client = await Signed.InAsync(gw.Url);
+        var ui = new Unreadable();
+        await new SettingsFileActions(new GatewayConfigStore(new GatewayConfigApi(client.Session)), ui).PickImportAsync();
+        Assert.Equal((SettingsFileWords.ImportFailedTitle, SettingsFileWords.NotASettingsFile), ui.Failed);
+    }
+
+    /// <summary>The platform's file dialogs, where the picked file could not be read.</summary>
+    sealed class Unreadable : ISettingsFileUi
+    {
+        public (string, string)? Failed;
+        public Task<bool> ConfirmAsync(string title, string message, string action) => Task.FromResult(false);
+        public Task<bool> SaveAsync(string fileName, byte[] data) => Task.FromResult(false);
+        public Task<PickedSettingsFile> PickAsync() => Task.FromResult(new PickedSettingsFile(null!));
+        public void Fail(string title, string reason) => Failed = (title, reason);
+        public void Done(string title, string detail) { }
+    }
+
     /// <summary>The gateway's config API, with the first save held until the test lets it go.</summary>
     sealed class HeldSave(IGatewayConfigApi api) : IGatewayConfigApi
     {

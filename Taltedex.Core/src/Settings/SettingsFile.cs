@@ -37,9 +37,10 @@ public static partial class SettingsFile
         return Encoding.UTF8.GetBytes(file.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
     }
 
-    /// <summary>The config a settings file carries, or null for bytes that aren't one.</summary>
+    /// <summary>The config a settings file carries, or null for bytes that aren't one (or none: a file that couldn't be read).</summary>
     public static JsonObject? Parse(byte[] data)
     {
+        if (data is null) return null;
         string text;
         try { text = new UTF8Encoding(false, true).GetString(data).TrimStart('\uFEFF'); }
         catch (DecoderFallbackException) { return null; }
