@@ -66,23 +66,23 @@ internal sealed class ManagedCatalogScreen : Screen
 		}
 
 		// A connected app is listed here whatever its state. Apps that are neither connected,
-		// Ready nor Disabled fall into no section.
+		// Available nor Off fall into no section.
 		var connected = ManagedJoin.Mine(filtered.Where(a => a.Connected));
-		var available = System.Linq.Enumerable.ToList(filtered.Where(a => a.State == ManagedState.Ready).OrderBy(a => a.Name, System.StringComparer.CurrentCultureIgnoreCase));
-		var off       = filtered.Where(a => a.State == ManagedState.Disabled && !a.Connected).ToList();
+		var available = System.Linq.Enumerable.ToList(filtered.Where(a => a.State == ManagedState.Available).OrderBy(a => a.Name, System.StringComparer.CurrentCultureIgnoreCase));
+		var off       = filtered.Where(a => a.State == ManagedState.Off && !a.Connected).ToList();
 
 		if (connected.Count > 0)
 			page.Children.Add(Kit.Section("Connected",
-				connected.Select(a => ManagedSection.Row(_m, a, () => Push(new ManagedAppScreen(_m, a.Slug)), appearing: false, tryable: false)),
+				connected.Select(a => ManagedSection.Row(_m, a, () => Push(new ManagedAppScreen(_m, a.Slug)), showDescription: false, connectButton: false)),
 				"Broken connections first."));
 
 		if (available.Count > 0)
 			page.Children.Add(Kit.Section("Available",
-				available.Select(a => ManagedSection.Row(_m, a, () => Push(new ManagedAppScreen(_m, a.Slug)), appearing: true, tryable: true))));
+				available.Select(a => ManagedSection.Row(_m, a, () => Push(new ManagedAppScreen(_m, a.Slug)), showDescription: true, connectButton: true))));
 
 		if (off.Count > 0)
 			page.Children.Add(Kit.Section("Turned Off",
-				off.Select(a => ManagedSection.Row(_m, a, () => Push(new ManagedAppScreen(_m, a.Slug)), appearing: false, tryable: false)),
+				off.Select(a => ManagedSection.Row(_m, a, () => Push(new ManagedAppScreen(_m, a.Slug)), showDescription: false, connectButton: false)),
 				"Sign-ins are kept."));
 	}
 }
