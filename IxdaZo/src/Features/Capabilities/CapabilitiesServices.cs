@@ -16,10 +16,14 @@ using IxdaZo.Services;
 internal static class CapabilitiesServices
 {
     /// <summary>
-    /// At most one sweep loop runs at a time: Sweep cancels the running loop before it starts its
-    /// own, and Use cancels it so the next client can start its own.
+    /// At most one sweep loop runs at a time: Sweep leaves the running loop alone while its profile
+    /// list is unchanged, otherwise cancels it before it starts its own, and Use cancels it so the
+    /// next client can start its own.
     /// </summary>
     static CancellationTokenSource _sweep;
+
+    // The running loop's profile list.
+    static List<string> _sweepProfiles;
 
     static readonly Dictionary<string, ManagedAppsState> ManagedStates = [];
 
@@ -178,13 +182,21 @@ internal static class CapabilitiesServices
             return;
         }
 
+        // The profile list is fixed when the loop starts.
+        List<string> profiles = ServerIssues.SweepOrder(bots.Where(b => !b.Hidden).Select(b => b.Name));
+        // BotsChanged fires after every read of the bot list, so a live loop is restarted only when
+        // the list it sweeps changed.
+        if (_sweep is { IsCancellationRequested: false } && profiles.SequenceEqual(_sweepProfiles))
+        {
+            return;
+        }
+
         _sweep?.Cancel();
+        _sweepProfiles = profiles;
 
         // The loop keeps its own source, so it keeps checking its own cancellation after _sweep is
         // replaced.
         CancellationTokenSource cts = _sweep = new CancellationTokenSource();
-        // The profile list is fixed when the loop starts.
-        List<string> profiles = ServerIssues.SweepOrder(bots.Where(b => !b.Hidden).Select(b => b.Name));
         _ = Task.Run(async () =>
         {
             while (!cts.IsCancellationRequested)
