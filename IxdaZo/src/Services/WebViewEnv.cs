@@ -1,5 +1,6 @@
 /*
- * The one WebView2 environment the app's web surfaces share (tiles, plugin pages, preview tabs).
+ * The one WebView2 environment the app's web surfaces share (tiles, plugin pages, preview tabs,
+ * artifact views, page pictures).
  * Its user data lives under the app's own data root, since an unpackaged app's folder beside the
  * executable may not be writable. Created once, on first use; a failed creation is not kept, so the
  * next surface tries again.

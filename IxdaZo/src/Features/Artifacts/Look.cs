@@ -125,19 +125,10 @@ static class Look
         return strip;
     }
 
-    /// <summary>One WebView2 environment for every artifact web view in the process.</summary>
-    static Task<CoreWebView2Environment>? _environment;
-
     public static async Task EnsureAsync(WebView2 web)
     {
-        // The Task itself is cached, so callers that arrive before creation finishes all await the
-        // same environment. Its user data folder lives under AppPaths.Root.
-        var pending = _environment ??= CoreWebView2Environment.CreateWithOptionsAsync(
-            null, Path.Combine(AppPaths.Root, "webview2"), null).AsTask();
-        CoreWebView2Environment environment;
-        try { environment = await pending; }
-        catch (Exception) { if (_environment == pending) _environment = null; throw; }
-        await web.EnsureCoreWebView2Async(environment);
+        // Artifact web views share the app's one environment, which lives under AppPaths.Root.
+        await web.EnsureCoreWebView2Async(await WebViewEnv.GetAsync());
     }
 
     /// <summary>An artifact never navigates its own web view. A click that leaves the local page is

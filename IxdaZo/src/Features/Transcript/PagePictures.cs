@@ -23,8 +23,6 @@ namespace IxdaZo.Features.Transcript;
 /// <summary>Finished-turn page cards: app plumbing around <see cref="PageSnapshots"/>.</summary>
 internal static class PagePictures
 {
-    // One environment per process, shared by every capture WebView.
-    private static Task<CoreWebView2Environment>? _environment;
     private static Canvas? _host;
 
     public static readonly PageSnapshots<PagePicture> Shared = new(ReadAsync, DrawAsync);
@@ -100,12 +98,8 @@ internal static class PagePictures
         Canvas.SetLeft(web, -10000); host.Children.Add(web);
         try
         {
-            // Every capture awaits the same environment task.
-            var pending = _environment ??= CoreWebView2Environment.CreateWithOptionsAsync(
-                null, Path.Combine(AppPaths.Root, "webview2"), null).AsTask();
-            CoreWebView2Environment environment;
-            try { environment = await pending; }
-            catch (Exception) { if (_environment == pending) _environment = null; throw; }
+            // Every capture uses the app's one shared environment.
+            var environment = await WebViewEnv.GetAsync();
             var options = environment.CreateCoreWebView2ControllerOptions();
             // The colour scheme is set on the profile, so each theme gets its own profile.
             // Concurrent light and dark captures then never flip each other's scheme.
