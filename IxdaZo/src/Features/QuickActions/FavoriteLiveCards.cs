@@ -306,7 +306,7 @@ internal static class FavoriteLiveCards
         // px Small ring.
         grid.Children.Add(new TextBlock
         {
-            Text = fraction is { } f ? $"{(int)Math.Floor(Math.Round(f * 100, 6))}%" : "—",
+            Text = fraction is { } f ? GoalViews.Percent(f) : "—",
             FontSize = side < 44 ? 10 : 11,
             FontWeight = FontWeights.SemiBold,
             HorizontalAlignment = HorizontalAlignment.Center,
