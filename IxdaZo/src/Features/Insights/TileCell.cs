@@ -407,7 +407,7 @@ public sealed class TileCell : Microsoft.UI.Xaml.Controls.Grid
                 // Not awaited: the card shows the empty WebView2 at once and the page arrives when
                 // it is ready.
                 _shownHtml = carried;
-                _ = StartWeb(_web, carried, dark);
+                _ = StartWeb(_web, dark);
             }
             else if (_shownHtml != carried)
             {
@@ -527,7 +527,7 @@ public sealed class TileCell : Microsoft.UI.Xaml.Controls.Grid
         _pictureContent.Children.Add(symbol);
     }
 
-    async Task StartWeb(WebView2 web, string html, bool dark)
+    async Task StartWeb(WebView2 web, bool dark)
     {
         if (!await TileWeb.PrepareAsync(web, dark, talks: true, inTile: true))
         {
