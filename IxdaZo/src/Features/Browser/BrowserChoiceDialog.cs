@@ -71,7 +71,7 @@ internal sealed partial class BrowserChoiceDialog
 
         try
         {
-            await content.ShowAsync();
+            await IxdaZo.Services.SafeDialog.ShowAsync(root, content);
         }
         finally
         {
