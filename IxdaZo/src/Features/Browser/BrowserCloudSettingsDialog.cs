@@ -45,17 +45,17 @@ public sealed class BrowserCloudSettingsDialog
         controller._host.MinWidth = 0;
         controller._host.MaxWidth = double.PositiveInfinity;
         model.Changed += controller.OnModelChanged;
-        // Each load is tied to _life, which Unloaded cancels; a later Loaded starts a fresh one.
+        // Each load is tied to _life, which Unloaded cancels; a later Loaded starts a fresh one and
+        // subscribes and redraws again (for the first Loaded, BuildContent has done both).
         controller._host.Loaded += (_, _) =>
         {
             if (controller._life.IsCancellationRequested)
             {
                 controller._life.Dispose();
                 controller._life = new();
+                model.Changed += controller.OnModelChanged;
+                controller.Rebuild();
             }
-            model.Changed -= controller.OnModelChanged;
-            model.Changed += controller.OnModelChanged;
-            controller.Rebuild();
             model.LoadAsync(controller._life.Token);
         };
         controller._host.Unloaded += (_, _) =>
