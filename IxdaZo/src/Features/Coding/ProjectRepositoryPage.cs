@@ -244,7 +244,7 @@ public sealed class ProjectRepositoryPage : Page
             // An empty result here makes Render tick "The Folder’s Own" row.
             _publicRepo = !repo.Mirror || string.IsNullOrWhiteSpace(repo.PublicRepo)
                 ? ""
-                : repo.PublicRepo ?? "";
+                : repo.PublicRepo;
         }
         else if (string.IsNullOrWhiteSpace(_folder))
         {
