@@ -611,7 +611,7 @@ public sealed class TerminalPage : Page
                     case TerminalConnection.Phase.Stopped s:
                         front = Card(TerminalWords.Stopped(s.Ending, Computer), () =>
                         {
-                            foreach (var t in _tabs.ToList()) if (t.Connection is null && !ReferenceEquals(t, tab)) Connect(t);
+                            foreach (var t in _tabs) if (t.Connection is null && !ReferenceEquals(t, tab)) Connect(t);
                             Connect(tab);
                         });
                         break;
