@@ -1,5 +1,6 @@
 using Taltedex.Core.Browser;
 using IxdaZo.Features.Capabilities;
+using IxdaZo.Services;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml.Automation;
@@ -71,7 +72,7 @@ internal sealed partial class BrowserChoiceDialog
 
         try
         {
-            await IxdaZo.Services.SafeDialog.ShowAsync(root, content);
+            await SafeDialog.ShowAsync(root, content);
         }
         finally
         {
